@@ -1,0 +1,15 @@
+using System;
+
+namespace CameraOffloadService.Interfaces.Proxies
+{
+    /// <summary>
+    /// Keep alive thread events
+    /// </summary>
+    public interface IKeepAliveThreadEvents
+    {
+        /// <summary>
+        /// Fired when the keep alive request fails
+        /// </summary>
+        event Action<(string message, DateTime utcTimestamp)> KeepAliveFailed;
+    }
+}

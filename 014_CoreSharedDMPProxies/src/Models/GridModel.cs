@@ -1,0 +1,6 @@
+namespace Core.Shared.DMPProxies.Models
+{
+    public class GridModel : EntityBaseModel
+    {
+    }
+}

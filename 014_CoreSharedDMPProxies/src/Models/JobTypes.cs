@@ -1,0 +1,12 @@
+namespace Core.Shared.DMPProxies.Models
+{
+    public enum JobTypes
+    {
+        /// <summary>
+        /// Unknown is the default value, zero.
+        /// </summary>
+        Unknown,
+        Upload,
+        Offload
+    }
+}

@@ -1,0 +1,20 @@
+namespace Rendario.Applications.WelterenMineral.BasicTypes
+{
+    /// <summary>
+    /// Tracks an edited threshold against its last saved value, so the caller can tell when a save
+    /// is pending.
+    /// </summary>
+    public class ThresholdValues
+    {
+        public int CurrentValue { get; set; }
+
+        public int SavedValue { get; set; }
+
+        public bool Changed => CurrentValue != SavedValue;
+
+        public void Save()
+        {
+            SavedValue = CurrentValue;
+        }
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Rendario.Applications.WelterenMineral.Utils.FileLoading;
+
+namespace Rendario.Applications.WelterenMineral.Utils
+{
+    /// <summary>
+    ///     Includes helpers for dealing with disk usage and free space.
+    /// </summary>
+    public static class FileHelpers
+    {
+        /// <summary>
+        ///     Returns the available space (in bytes) of the drive designated by
+        ///     the supplied filename.
+        /// </summary>
+        /// <param name="filename">File to check</param>
+        /// <returns>The available space in bytes, as a long</returns>
+        public static long AvailableSpace(string filename)
+        {
+            string rootPath = Path.GetPathRoot(new FileInfo(filename).FullName);
+            foreach (DriveInfo drive in DriveInfo.GetDrives())
+            {
+                if (drive.IsReady && drive.Name == rootPath)
+                {
+                    return drive.TotalFreeSpace;
+                }
+            }
+
+            return -1;
+        }
+
+        [DllImport("Kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool CreateHardLink(string lpFileName, string lpExistingFileName, IntPtr lpSecurityAttributes);
+
+        public static void CopyDirectory(
+            string source,
+            string dest,
+            Action<double> progressUpdate)
+        {
+            foreach (string dirPath in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(dirPath.Replace(source, dest));
+            }
+
+            IEnumerable<string> srcFiles = Directory.GetFiles(source, "*.*", SearchOption.AllDirectories).ToList();
+            int filesCount = srcFiles.Count();
+            int filesCopied = 0;
+
+            foreach (string newPath in srcFiles)
+            {
+                CreateHardLink(newPath, newPath.Replace(source, dest));
+                filesCopied++;
+                progressUpdate.Invoke((double)filesCopied / filesCount * 100);
+            }
+        }
+
+        public static void CopyDirectoryForce8Bit(
+            string source,
+            string dest,
+            Action<double> progressUpdate)
+        {
+            foreach (string dirPath in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(dirPath.Replace(source, dest));
+            }
+
+            IEnumerable<string> srcFiles = Directory.GetFiles(source, "*.*", SearchOption.AllDirectories).ToList();
+            int filesCount = srcFiles.Count();
+            int filesCopied = 0;
+
+            foreach (string newPath in srcFiles)
+            {
+                if (Path.GetExtension(newPath).ToUpper() == ".TIF")
+                {
+                    GrayscaleFileLoader fl = new GrayscaleFileLoader(newPath);
+                    fl.Save(newPath.Replace(source, dest));
+                }
+                else
+                {
+                    CreateHardLink(newPath, newPath.Replace(source, dest));
+                }
+
+                filesCopied++;
+                progressUpdate.Invoke((double)filesCopied / filesCount * 100);
+            }
+        }
+
+        private static readonly IEnumerable<FileAttributes> AttributesToRemove = new[]
+                                                                      {
+                                                                          FileAttributes.ReadOnly,
+                                                                          FileAttributes.Hidden,
+                                                                          FileAttributes.System
+                                                                      };
+
+        private static FileAttributes GetFileAttributesAndRemoveUndesriableOnes(string fileName)
+        {
+            var originalFileAttributes = FileAttributes.Normal;
+
+            if (File.Exists(fileName))
+            {
+                originalFileAttributes = File.GetAttributes(fileName);
+                FileAttributes modifiedAttributes = AttributesToRemove.Aggregate(
+                    originalFileAttributes, 
+                    (current, undesirableAttribute) => current & ~undesirableAttribute);
+
+                File.SetAttributes(fileName, modifiedAttributes);
+            }
+
+            return originalFileAttributes;
+        }
+
+        private static void CreateHardLink(string sourceFile, string destinationFile)
+        {
+            // Even if destinationFile has to be deleted beforehand the action of creating a hard link  would fail
+            // if any unnecessary file attributes are present (likes ReadOnly, Hidden, System, etc.); this is why
+            // we need to get the original file attributes and remove any undesirable ones - let's go the extra mile
+            // to copy destinationFile original attributes back to it later on.
+
+            FileAttributes originalAttributes = GetFileAttributesAndRemoveUndesriableOnes(destinationFile);
+            if (File.Exists(destinationFile))
+            {
+                File.Delete(destinationFile);
+            }
+
+            File.Copy(sourceFile, destinationFile);
+
+            // Bring back destinationFile's file attributes
+            File.SetAttributes(destinationFile, originalAttributes);
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
+
+namespace Rendario.Applications.WelterenMineral.Utils
+{
+    /// <summary>
+    /// Runs loops over the thread pool, capped at one worker per processor, with each worker
+    /// dropped to the lowest thread priority while it runs loop bodies.
+    /// </summary>
+    public static class ParallelForLoopExtensions
+    {
+        /// <summary>
+        /// Note: This is a work around for the fact that Xunit ignores the per test timeout attribute when it runs in parallel!
+        /// </summary>
+        /// <param name="upperBound"></param>
+        /// <param name="action"></param>
+        public static void RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(int upperBound, Action<int> action)
+        {
+            // Covers the range 0 to upperBound - 1; an upperBound of 0 or less runs nothing.
+            RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(0,upperBound,action);
+        }
+        
+        /// <summary>
+        /// The lower bound is inclusive and the upper bound exclusive. Both overloads always run in
+        /// parallel, whatever the build configuration.
+        /// </summary>
+        public static void RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(int lowerBound, int upperBound,
+            Action<int> action)
+        {
+
+            // Each worker gets one ThreadPriorityIdle when it starts and disposes it after its
+            // last iteration, so the priority change lasts for the worker's whole share of the
+            // loop rather than being set per item.
+            Parallel.For(lowerBound,
+                upperBound,
+                new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount },
+                () => new ThreadPriorityIdle(ThreadPriority.Lowest),
+                (i,
+                    loopState,
+                    tpi) =>
+                {
+                    // An exception here stops the loop, and Parallel.For rethrows it wrapped in an
+                    // AggregateException.
+                    action(i);
+                    return tpi;
+                },
+                tp =>
+                {
+                    // This must run for every worker so its priority is handed back before the
+                    // thread returns to the pool.
+                    tp.Dispose();
+                }
+                );
+        }
+
+        public static void RunForEachInParallelInReleaseModeButSequentiallyInDebugMode<T>(this IEnumerable<T> enumeration,
+            Action<T> action, CancellationToken? cancellationToken = null)
+        {
+            // Without a token the loop cannot be cancelled. With one, cancelling makes
+            // Parallel.ForEach throw OperationCanceledException.
+            var parallelOptions = cancellationToken.HasValue
+                ? new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount, CancellationToken = cancellationToken.Value }
+                : new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
+            // Uses the same per-worker priority scope as the For overload. The enumeration is read
+            // once, with items handed out to workers as they become free.
+            Parallel.ForEach(
+                enumeration,
+                parallelOptions,
+                () => new ThreadPriorityIdle(ThreadPriority.Lowest),
+                (item,
+                    loopState,
+                    tpi) =>
+                {
+                    action(item);
+                    return tpi;
+                },
+                tp =>
+                {
+                    tp.Dispose();
+                }
+                );
+        }
+    }
+}

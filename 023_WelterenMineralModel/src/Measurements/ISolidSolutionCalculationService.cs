@@ -1,0 +1,32 @@
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
+using Welteren.Utils.Common.Geometry;
+using System.Collections.Generic;
+
+namespace WelterenMineralModel.Measurements
+{
+    /// <summary>
+    /// Computes properties of a solid-solution mineral at a given species position within a
+    /// compositional range from the mineral database.
+    /// </summary>
+    public interface ISolidSolutionCalculationService
+    {
+        double SolidSolutionDensity(IMineralDatabase mineralDatabase, SolidSolutionCompositionalRangeId compositionalRangeId, PointSingle speciesPosition);
+
+        MineralReferenceSpectrum CalculateReferenceSpectrum(
+            IMineralDatabase mineralDatabase,
+            SolidSolutionCompositionalRangeId compositionalRangeId,
+            PointSingle speciesPosition);
+
+        /// <summary>
+        /// The assay is keyed by an int and returned as a SortedList, so entries are ordered by
+        /// that key.
+        /// </summary>
+        SortedList<int, ElementalData> CalculateReferenceAssay(
+            IMineralDatabase mineralDatabase,
+            SolidSolutionCompositionalRangeId compositionalRangeId,
+            PointSingle speciesPosition);
+    }
+}

@@ -1,0 +1,15 @@
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Rendario.Applications.WelterenMineral.Report.Types;
+
+namespace WelterenMineralModel.Reporting
+{
+    public static class DataGridDenormalisedSourceExtensions
+    {
+        public static string GetSeriesDescription(string projectName, string tilesetName)
+        {
+            // For example project "P1" and tileset "T2" give "P1:T2".
+            return projectName + ":" + tilesetName;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using Rendario.Applications.WelterenMineral.Report.Types;
+
+namespace WelterenMineralModel.Reporting
+{
+    static class DictionaryExtensionStuff
+    {
+        /// <summary>
+        /// Adds the value onto the stored total in place. On first use the passed object itself is
+        /// stored, so later additions change that instance.
+        /// </summary>
+        public static void AddToTotal<TKey, T>(this IDictionary<TKey, T> dict, TKey key, T value) where T : StronglyTypedDouble<T>, new()
+        {
+            if (dict.TryGetValue(key, out var trait))
+            {
+                trait.Add(value);
+            }
+            else
+            {
+                dict[key] = value;
+            }
+        }
+    }
+}

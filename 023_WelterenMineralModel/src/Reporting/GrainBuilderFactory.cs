@@ -1,0 +1,28 @@
+using System;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.ImageProcessing.GrainProcessing;
+using Rendario.Applications.WelterenMineral.ImageProcessing.ParticleProcessing;
+using Rendario.Applications.WelterenMineral.Report.Types;
+
+namespace WelterenMineralModel.Reporting
+{
+    public class GrainBuilderFactory : IGrainBuilderFactory
+    {
+        private readonly IGrainFusing _grainFusing;
+        private readonly IGrainPathCalculator _grainPathCalculator;
+
+        public GrainBuilderFactory(IGrainFusing grainFusing, IGrainPathCalculator grainPathCalculator)
+        {
+            _grainFusing = grainFusing;
+            _grainPathCalculator = grainPathCalculator;
+        }
+
+        public IGrainBuilder Create(Guid tilesetId, IStitchInformation stitchInformation, double backgroundBseThreshold, MicronsPerPixel pixelResolution)
+        {
+            // Each call builds a new builder for one tileset, with shared fusing and path
+            // services.
+            return new GrainBuilder(tilesetId, stitchInformation, _grainFusing, _grainPathCalculator, backgroundBseThreshold, pixelResolution);
+        }
+    }
+}

@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.ProcessingTypes;
+using Rendario.Applications.WelterenMineral.Report.Types;
+using WelterenMineralModel.MineralDatabase;
+using Welteren.Database;
+
+namespace WelterenMineralModel.Reporting
+{
+    public class GrainSegmentationRunner : IGrainSegmentationRunner
+    {
+        private Task<List<Grain>> _task;
+        private CancellationTokenSource _cancellationTokenSource;
+        private readonly IXRayDbContextFactoryFactory _xrayDbFactoryFactory;
+        private readonly IPropertyCalculatorFactory _propertyCalculatorFactory;
+        private readonly ILiberationAreaCalculationService _liberationAreaCalculationService;
+        private readonly ILiberationPerimeterCalculationService _liberationPerimeterCalculationService;
+        private readonly IESDCalculationService _esdCalculationService;
+
+        public GrainSegmentationRunner(IXRayDbContextFactoryFactory xrayDbFactoryFactory, IPropertyCalculatorFactory propertyCalculatorFactory, ILiberationAreaCalculationService liberationAreaCalculationService, ILiberationPerimeterCalculationService liberationPerimeterCalculationService, IESDCalculationService esdCalculationService)
+        {
+            _xrayDbFactoryFactory = xrayDbFactoryFactory;
+            _propertyCalculatorFactory = propertyCalculatorFactory;
+            _liberationAreaCalculationService = liberationAreaCalculationService;
+            _liberationPerimeterCalculationService = liberationPerimeterCalculationService;
+            _esdCalculationService = esdCalculationService;
+        }
+
+        /// <summary>
+        /// Builds grains from particles into the measurement database through buffered writes. The
+        /// returned list is always empty, or null when cancelled.
+        /// </summary>
+        public async Task<List<Grain>> RunWithParticles(Particle[] particles, IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay)
+        {
+            List<Grain> results = new List<Grain>();
+            var solidSolutions = new List<SolidSolution>();
+            var dbFactory = _xrayDbFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder, null);
+            Dictionary<SolidSolutionCompositionalRangeId, Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification.VolumeWeight> dictionaryBulkModeWeightAnalysis = null;
+            using (var contextManager = new ReadWriteContextManager(dbFactory))
+            using (var grainSource = new GrainSource(contextManager))
+            {
+                Guid tilesetId = measurementDataSource.Guid();
+
+                IPropertyCalculator propertyCalculator;
+                TileSet tileSet;
+                Densitygcm3 porosityDensity;
+                Welteren.BasicTypes.Classification.IPixelPereimeterStageCoordinateCalculator stageCoordinateCalculator;
+                using (var dc = dbFactory.Connect(DbConnectMode.ReadWrite))
+                {
+                    // If grains already exist the run is skipped, so segmenting again never
+                    // duplicates stored grains.
+                    if (dc.GetRowCount<Grain>() > 0)
+                    {
+                        return new List<Grain>();
+                    }
+                    solidSolutions = dc.SolidSolutionsList.ToList();
+
+                    tileSet = dc.TileSets.Find(tilesetId);
+                    // Without porosity metadata the porosity density falls back to 0.
+                    porosityDensity = Densitygcm3.Create(dc.SumSpectrumMetadata
+                        .Where(o => o.CompositionalRangeId == BusinessConstants.Porosity_CompositionalRangeId).FirstOrDefault()
+                        ?.Density ?? 0);
+
+
+                    // The calculator is created while the connection is open, because its
+                    // constructor takes the context.
+                    stageCoordinateCalculator = new PixelPereimeterStageCoordinateCalculator(dc, tileSet.Id);
+                }
+                propertyCalculator = _propertyCalculatorFactory.Create(mineralDatabase, _liberationAreaCalculationService, _liberationPerimeterCalculationService, _esdCalculationService, stageCoordinateCalculator, tileSet.BsePixelSpacingMicrons);
+                try
+                {
+                    var backgroundBseThreshold = tileSet.BackgroundBseThreshold ?? 0;
+                    // Runs on a pool thread so the caller's thread stays free during the long
+                    // build.
+                    dictionaryBulkModeWeightAnalysis = await Task.Factory.StartNew(() => grainBuilder.CreateGrainsFromParticles(propertyCalculator, grainSource, mineralDatabase, progressDisplay, tilesetId, particles, backgroundBseThreshold, porosityDensity));
+                }
+                catch (OperationCanceledException)
+                {
+                    progressDisplay?.SetProgressState(ProgressStates.ReadyProgressState);
+                    // Cancellation leaves the progress display ready and returns null instead of a
+                    // list, and the bulk modal results are not saved.
+                    return null;
+                }
+                // Saved only after every grain has been built, because the dictionary comes from
+                // the whole run.
+                contextManager.SaveBulkModalMineralogy(tileSet.Id, dictionaryBulkModeWeightAnalysis);
+
+                return results;
+            }
+        }
+
+        public Task CancelAsync()
+        {
+            // Returns the pending task so callers can await the wind-down, or a finished task when
+            // nothing is running.
+            if (_cancellationTokenSource != null)
+            {
+                _cancellationTokenSource.Cancel();
+                var task = _task;
+                _cancellationTokenSource = null;
+                _task = null;
+                return task;
+            }
+
+            _cancellationTokenSource = null;
+            _task = null;
+            return Task.FromResult(false);
+        }
+    }
+}

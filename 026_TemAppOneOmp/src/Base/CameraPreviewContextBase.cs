@@ -1,0 +1,41 @@
+namespace TemApp.OneOmp.Base
+{
+    #region
+
+    using Rendario.Applications.Common.Omp.Interface;
+    using Rendario.Applications.Common.Omp.Interface.Interface;
+    using Rendario.Imaging.gen.Pipeline;
+    using TemApp.Core.Utilities.Dispose;
+    using TemApp.Core.Utilities.Extensions;
+    using TemApp.OneOmp.IOM4;
+
+    #endregion
+
+    /// <summary>
+    /// Wraps a device preview context and turns its errors into CameraDetectorException.
+    /// </summary>
+    public abstract class CameraPreviewContextBase<TIOMICameraPreviewContext> : DisposableObjectBase,
+        ICameraPreviewContext
+        where TIOMICameraPreviewContext : class
+    {
+        protected TIOMICameraPreviewContext IOMCameraPreviewContext { get; }
+
+        #region ICameraPreviewContext Members
+
+        object ICameraPreviewContext.IOMSource => this.IOMCameraPreviewContext;
+
+        string ICameraPreviewContext.CameraName => COMUtils.Try(() => this.CameraName,
+            typeof(CameraDetectorException),
+            x => ErrorCodes.OverrideCOMMessage(x, nameof(this.CameraName)));
+
+        /// <summary>
+        /// Here the original message is kept, because no override is given for PreviewOutput.
+        /// </summary>
+        IPipelineSource ICameraPreviewContext.PreviewOutput => COMUtils.Try(() => this.PreviewOutput, typeof(CameraDetectorException));
+        #endregion
+
+        protected abstract string CameraName { get; }
+
+        protected abstract IPipelineSource PreviewOutput { get; }
+    }
+}

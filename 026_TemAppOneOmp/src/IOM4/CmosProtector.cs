@@ -1,0 +1,26 @@
+using IomAcquisitionCameraRCW;
+using Rendario.Applications.Common.Omp.Interface;
+using TemApp.Core.Utilities.Interfaces;
+using TemApp.OneOmp.Base;
+using TemApp.OneOmp.IOM4.Extensions;
+using TemApp.OneOmp.Interfaces;
+
+namespace TemApp.OneOmp.IOM4
+{
+    /// <summary>
+    /// Wraps the platform's CMOS protector and converts its state into the common model's
+    /// CmosProtectorState.
+    /// </summary>
+    public class CmosProtector : CmosProtectorBase<ICmosProtector>
+    {
+        public CmosProtector(IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument, ICmosProtector iomCmosProtector)
+            : base(disposeStack, platformAccess, instrument, iomCmosProtector)
+        {
+        }
+        
+        protected override CmosProtectorState GetState()
+        {
+            return IOMCmosProtector.GetState().ToOmpCmosProtectorState();
+        }
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using Rendario.Applications.Common.Omp.Interface;
+using IomGunRCW;
+using TemApp.Core.Utilities.Dispose;
+using TemApp.Core.Utilities.Extensions;
+using TemApp.Core.Utilities.Monads;
+using TemApp.Core.Utilities.Tasks;
+using Constants = TemApp.OneOmp.Common.Constants;
+using IDisposable = TemApp.Core.Utilities.Interfaces.IDisposable;
+using StagePosition = Rendario.SharedObjects.StagePosition;
+using TargetPositions = Rendario.SharedObjects.TargetPositions;
+
+namespace TemApp.OneOmp.IOM4.Extensions
+{
+    public static class SourceExtensions
+    {
+        /// <summary>
+        /// Walks source, gun and gun info in turn; the first level that does not support the
+        /// required interface stops the walk with a failed result naming it.
+        /// </summary>
+        public static Result<IFieldEmissionGunInfo> ToSource2_1GunInfo(this ISource iomSource)
+        {
+            if (!(iomSource is ISource2_1 iomISource2_1))
+            {
+                return Result.Failed("IOMISource2_1 is not supported");
+            }
+
+            if (!(iomISource2_1.Gun is IFieldEmissionGun2 iomIFieldEmissionGun2))
+            {
+                return Result.Failed("IOMIFieldEmissionGun2 is not supported");
+            }
+
+            if (!(iomIFieldEmissionGun2.GunInfo is IFieldEmissionGunInfo iomIFieldEmissionGunInfo))
+            {
+                return Result.Failed("IOMIFieldEmissionGunInfo is not supported");
+            }
+
+            return Result.Ok(iomIFieldEmissionGunInfo);
+
+        }
+        /// <summary>
+        /// Same walk as ToSource2_1GunInfo but through ISource2 and IFieldEmissionGun; a source
+        /// supporting only one of the two chains fails in the other method.
+        /// </summary>
+        public static Result<IFieldEmissionGunInfo> ToSource2GunInfo(this ISource iomSource)
+        {
+            if (!(iomSource is ISource2 iomISource2))
+            {
+                return Result.Failed("IOMISource2 is not supported");
+            }
+
+            if (!(iomISource2.Gun is IFieldEmissionGun iomIFieldEmissionGun))
+            {
+                return Result.Failed("IOMIFieldEmissionGun is not supported");
+            }
+
+            if (!(iomIFieldEmissionGun.GunInfo is IFieldEmissionGunInfo iomIFieldEmissionGunInfo))
+            {
+                return Result.Failed("IOMIFieldEmissionGunInfo is not supported");
+            }
+
+            return Result.Ok(iomIFieldEmissionGunInfo);
+        }
+    }
+}
