@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Installs what is missing (Mono, Xvfb, native build tools), builds everything and runs all tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+need=()
+for p in mono-complete xvfb gcc libsqlite3-dev; do dpkg -s "$p" >/dev/null 2>&1 || need+=("$p"); done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+# Native stand-ins (C), each folder under stubs/ with a build.sh builds its own.
+for b in stubs/*/build.sh; do [ -f "$b" ] && bash "$b"; done
+dotnet build Welteren.sln -nologo -v q -clp:ErrorsOnly
+# WinForms needs a display: a virtual one.
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 &
+  export DISPLAY=:99
+fi
+export MONO_IOMAP=all
+nuget=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+mono "$nuget/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Tests.dll -noshadow "$@"
