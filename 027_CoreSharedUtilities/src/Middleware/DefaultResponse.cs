@@ -1,0 +1,10 @@
+namespace Core.Shared.Utilities.Middleware
+{
+    /// <summary>
+    /// The body of a successful response: { "Data": ... }.
+    /// </summary>
+    public class DefaultResponse<T>
+    {
+        public T Data { get; set; }
+    }
+}
