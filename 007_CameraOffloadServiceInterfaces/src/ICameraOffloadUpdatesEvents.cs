@@ -16,30 +16,30 @@ namespace CameraOffloadService.Interfaces
         /// <summary>
         /// Fired when an acquisition run is created
         /// </summary>
-        event Action<(string cookie, AcquisitionRunModel acquisitionRunModel)> AcquisitionRunCreated;
+        event Action<(string Cookie, AcquisitionRunModel AcquisitionRun)> AcquisitionRunCreated;
         /// <summary>
         /// Fired when an acquisition run model is updated
         /// </summary>
-        event Action<(string cookie, AcquisitionRunModel acquisitionRunModel)> AcquisitionRunUpdated;
+        event Action<(string Cookie, AcquisitionRunModel AcquisitionRun)> AcquisitionRunUpdated;
         /// <summary>
         /// Fired when an acquisition run is removed
         /// </summary>
-        event Action<(string cookie, string acquisitionRunId)> AcquisitionRunRemoved;
+        event Action<(string Cookie, string AcquisitionRunId)> AcquisitionRunRemoved;
         /// <summary>
         /// Fired when a camera offload job is created
         /// </summary>
-        event Action<(string cookie, CameraOffloadJobModel cameraOffloadJobModel)> CameraOffloadJobCreated;
+        event Action<(string Cookie, CameraOffloadJobModel CameraOffloadJob)> CameraOffloadJobCreated;
         /// <summary>
         /// Fired when a camera offload job is updated
         /// </summary>
-        event Action<(string cookie, CameraOffloadJobModel cameraOffloadJobModel)> CameraOffloadJobUpdated;
+        event Action<(string Cookie, CameraOffloadJobModel CameraOffloadJob)> CameraOffloadJobUpdated;
         /// <summary>
         /// Fired when a camera offload job is removed
         /// </summary>
-        event Action<(string cookie, string acquisitionRunId, string cameraOffloadJobId)> CameraOffloadJobRemoved;
+        event Action<(string Cookie, string CameraOffloadJobId, string BlobSetId)> CameraOffloadJobRemoved;
         /// <summary>
         /// Fired when an acquisition file is registered at the dmp
         /// </summary>
-        event Action<(string cookie, AcquisitionFileModel acquisitionFileModel)> AcquisitionFileRegistered;
+        event Action<(string Cookie, AcquisitionFileModel AcquisitionFile)> AcquisitionFileRegistered;
     }
 }

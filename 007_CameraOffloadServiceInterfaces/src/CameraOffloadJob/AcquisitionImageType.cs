@@ -17,7 +17,7 @@ namespace CameraOffloadService.Interfaces.CameraOffloadJob
         /// </summary>
         [Description("Fractions")]
         [EntityType(EntityType.FractionsFile)]
-        Fractions,
+        Source_TFS,
 
         /// <summary>
         /// Integrated image
@@ -72,6 +72,6 @@ namespace CameraOffloadService.Interfaces.CameraOffloadJob
         /// </summary>
         [Description("EER")]
         [EntityType(EntityType.EER)]
-        EER
+        Source_TFS_EER
     }
 }

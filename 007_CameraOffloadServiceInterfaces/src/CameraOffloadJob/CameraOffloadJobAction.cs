@@ -18,7 +18,7 @@ namespace CameraOffloadService.Interfaces.CameraOffloadJob
         /// <summary>
         /// Copy file preserving original
         /// </summary>
-        Copy,
+        CopyAndSave,
 
         /// <summary>
         /// Moves file
@@ -28,6 +28,11 @@ namespace CameraOffloadService.Interfaces.CameraOffloadJob
         /// <summary>
         /// Deletes file
         /// </summary>
-        Delete
+        Delete,
+
+        /// <summary>
+        /// Registers the file where it is, without copying it
+        /// </summary>
+        Register
     }
 }

@@ -115,7 +115,7 @@ namespace CameraOffloadService.Interfaces.CameraOffloadJob
         {
             // Registering, Scheduled and Running are not completed. A job that has been offloaded
             // but is still registering at the DMP reports IsCompleted false.
-            return status == CameraOffloadJobStatus.Finished || status == CameraOffloadJobStatus.Failed || status == CameraOffloadJobStatus.Stale;
+            return status == CameraOffloadJobStatus.Completed || status == CameraOffloadJobStatus.Failed || status == CameraOffloadJobStatus.Stale;
         }
     }
 }

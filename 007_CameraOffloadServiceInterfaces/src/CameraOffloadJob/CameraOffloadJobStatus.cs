@@ -20,7 +20,7 @@ namespace CameraOffloadService.Interfaces.CameraOffloadJob
         /// <summary>
         /// Camera offload job has finished
         /// </summary>
-        Finished,
+        Completed,
         /// <summary>
         /// Camera offload job has failed
         /// </summary>

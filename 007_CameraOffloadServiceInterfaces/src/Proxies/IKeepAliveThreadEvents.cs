@@ -10,6 +10,6 @@ namespace CameraOffloadService.Interfaces.Proxies
         /// <summary>
         /// Fired when the keep alive request fails
         /// </summary>
-        event Action<(string message, DateTime utcTimestamp)> KeepAliveFailed;
+        event Action<(string acquisitionRunId, DateTime timeStamp)> KeepAliveFailed;
     }
 }
