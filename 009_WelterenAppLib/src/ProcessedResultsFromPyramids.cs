@@ -13,7 +13,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using WelterenAppLib.Classification;
 using WelterenMineralModel;
 using WelterenMineralModel.Classification;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 
 namespace WelterenAppLib
 {

@@ -16,7 +16,7 @@ using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Common;
 using Rendario.Common.Options;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Microsoft.Practices.ServiceLocation;
 using WelterenMineralModel.Measurements;
 using WelterenMineralModel.Measurements.Maps;

@@ -23,7 +23,7 @@ using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils.NonLinearProgress;
 using Rendario.Mre.Business;
 using Rendario.XrayAnalysis.WelterenMineralAnalysis;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using ImageProcessing.ParticleProcessing;
 using Microsoft.Practices.ServiceLocation;
 using Welteren;

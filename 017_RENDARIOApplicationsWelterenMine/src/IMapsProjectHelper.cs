@@ -1,5 +1,5 @@
 using System;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes
 {
@@ -27,7 +27,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         /// <summary>
         /// The caller owns the returned results, which are disposable.
         /// </summary>
-        RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.IProcessedResults Create(MineralDatabase.IMineralDatabase mineralDatabase,
+        Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.IProcessedResults Create(MineralDatabase.IMineralDatabase mineralDatabase,
             MineralDatabase.IElementDatabase elementDatabase,
             Tuple<Models.RecipeId, string> classifiedRecipe,
             Report.IBseReporting porosityReporting);

@@ -11,7 +11,7 @@ using Autofac.Features.OwnedInstances;
 
 using CommonServiceLocator;
 
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
@@ -23,10 +23,10 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 
-using Welteren.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Welteren.SpectrumProcessing;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 
 using WelterenMineralModel.Classification.Pyramids;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;

@@ -1,5 +1,5 @@
 using System;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 
 namespace WelterenMineralModel

@@ -7,7 +7,7 @@ using WelterenMineralModel.Classification.Pyramids;
 
 namespace WelterenMineralModel
 {
-    using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+    using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 
     public class LegacyProcessedResults
     {

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace WelterenMineralModel
 {
-    using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults;
+    using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults;
 
     /// <summary>
     /// Dispose releases only ProcessedImages; files on disk are removed only through DeleteData.

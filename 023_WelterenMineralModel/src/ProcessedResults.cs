@@ -8,8 +8,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResultsRendering;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
@@ -17,7 +17,7 @@ using Rendario.Applications.WelterenMineral.Utils;
 using WelterenMineralModel.Classification;
 using System.Collections.Concurrent;
 using System.Reactive.Linq;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 
 namespace WelterenMineralModel
 {

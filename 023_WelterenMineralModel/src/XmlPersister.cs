@@ -3,7 +3,7 @@ using System.IO;
 using System.Xml.Serialization;
 
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common.System;
+using Rendario.Applications.WelterenMineral.Utils.System;
 
 namespace WelterenMineralModel
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification

@@ -2,7 +2,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData
 {
     using System;
     using System.IO;
-    using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+    using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 
     /// <summary>
     /// A measurement source built from a saved data file; its paths resolve relative to that file's

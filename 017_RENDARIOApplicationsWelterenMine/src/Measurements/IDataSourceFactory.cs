@@ -1,4 +1,4 @@
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using System;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Measurements

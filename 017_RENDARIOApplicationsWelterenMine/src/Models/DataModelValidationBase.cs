@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq.Expressions;
-using Welteren.BasicTypes.Validation;
+using Rendario.Applications.WelterenMineral.BasicTypes.Validation;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils;
 

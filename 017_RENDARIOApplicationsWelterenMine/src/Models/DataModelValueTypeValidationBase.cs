@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using Welteren.BasicTypes.Validation;
+using Rendario.Applications.WelterenMineral.BasicTypes.Validation;
 using Rendario.Applications.WelterenMineral.Utils;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models

@@ -8,9 +8,9 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResultsRendering;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 
-namespace RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults
+namespace Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults
 {
     /// <summary>
     /// How the BSE image is stretched for display; the names list which of the measured, normalised

@@ -1,6 +1,6 @@
 namespace Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResultsRendering
 {
-    using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults;
+    using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults;
 
     /// <summary>
     /// Layer, heat map and histogram can change after construction; stretching and the porosity and

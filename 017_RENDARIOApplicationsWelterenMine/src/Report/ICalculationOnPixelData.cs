@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Report
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 using Rendario.Applications.WelterenMineral.BasicTypes.CalibratedStandards;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 

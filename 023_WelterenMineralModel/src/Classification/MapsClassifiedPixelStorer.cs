@@ -12,7 +12,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.BulkInsert;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using WelterenMineralModel.Measurements.Maps;
 
 namespace WelterenMineralModel.Classification

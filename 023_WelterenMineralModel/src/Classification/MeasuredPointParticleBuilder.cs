@@ -9,7 +9,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.BulkInsert;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Report.Types;
-using Welteren.BasicTypes.Models.Recipe;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
 
 namespace WelterenMineralModel.Classification
 {

@@ -8,7 +8,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Mre.Business;
 using WelterenMineralModel.MineralDatabase;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Classification
 {

@@ -1,8 +1,8 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.BasicTypes.Classification;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel.MineralDatabase;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Report.Types;
 using Rendario.Applications.WelterenMineral.Utils;
 using Welteren.Report.Types;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;

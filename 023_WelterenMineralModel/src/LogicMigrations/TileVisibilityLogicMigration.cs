@@ -1,6 +1,6 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
-using Welteren.BasicTypes.Models.Tiles;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Tiles;
 using Newtonsoft.Json;
 using System.Linq;
 

@@ -25,7 +25,7 @@ namespace WelterenMineralModel.Measurements
         readonly RecipeId _recipeId;
         readonly IMineralReferenceDataLoaderFactory _mineralReferenceDataLoaderFactory;
         readonly ManualResetEvent _cancel;
-        Welteren.BasicTypes.EdsCalibration.IEdsDetectorCalibration _edsDetectorCalibration;
+        Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.IEdsDetectorCalibration _edsDetectorCalibration;
         readonly Guid _tilesetId;
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace WelterenMineralModel.Measurements
             _tilesetId = LoadTilesetAndExistingCalibrationIfPresent(xrayDbContextFactory, out _edsDetectorCalibration);
         }
 
-        private static Guid LoadTilesetAndExistingCalibrationIfPresent(IXRayDbContextFactory xrayDbContextFactory, out Welteren.BasicTypes.EdsCalibration.IEdsDetectorCalibration edsDetectorCalibration)
+        private static Guid LoadTilesetAndExistingCalibrationIfPresent(IXRayDbContextFactory xrayDbContextFactory, out Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.IEdsDetectorCalibration edsDetectorCalibration)
         {
             using (var db = xrayDbContextFactory.Connect())
             {
@@ -70,7 +70,7 @@ namespace WelterenMineralModel.Measurements
         /// MineralReferenceData is only set by LoadMineralogyClassificationData, so calling this
         /// earlier fails on a null reference.
         /// </summary>
-        public void ApplyCalibrationToAnalysers(IWelterenMineralAnalyser welterenMineralAnalyser, IElementalAnalyser elementAnalyser, Welteren.BasicTypes.EdsCalibration.IEdsDetectorCalibration edsDetectorCalibration)
+        public void ApplyCalibrationToAnalysers(IWelterenMineralAnalyser welterenMineralAnalyser, IElementalAnalyser elementAnalyser, Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.IEdsDetectorCalibration edsDetectorCalibration)
         {
             MineralReferenceData.ApplyToAnalyzers(welterenMineralAnalyser, elementAnalyser, _measurementCalibration, edsDetectorCalibration);
         }

@@ -15,7 +15,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.BulkInsert;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using WelterenMineralModel.Classification;
 using WelterenMineralModel.Measurements.Maps;
 

@@ -5,11 +5,11 @@ using System.IO.Abstractions;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.Linq;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Welteren.Utils.Common.System;
+using Rendario.Applications.WelterenMineral.Utils.System;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
@@ -158,7 +158,7 @@ namespace WelterenMineralModel.Measurements
         /// </summary>
         private static T GetConfigValueOrDefault<T>(string key, System.Func<ElementalQuantificationParameters, T> valueSelector, Dictionary<string, string> settings)
         {
-            using (Welteren.Utils.Common.System.CultureScope.SetInvariantCulture())
+            using (Rendario.Applications.WelterenMineral.Utils.System.CultureScope.SetInvariantCulture())
             {
                 if (settings.TryGetValue(key, out string value))
                 {

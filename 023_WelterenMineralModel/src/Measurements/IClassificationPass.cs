@@ -1,5 +1,5 @@
 using System;
-using Welteren.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;

@@ -2,7 +2,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using System.Collections.Generic;
 
 namespace WelterenMineralModel.Measurements

@@ -12,15 +12,15 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Report.Types;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
 using Welteren.Math.CurveFitting;
 using Welteren.SpectrumProcessing.PeakAlignment;
 using Welteren.SpectrumProcessing.Types;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.MathHelpers;
-using Welteren.Utils.Common.System;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
+using Rendario.Applications.WelterenMineral.Utils.System;
 using WelterenMineralModel.Classification;
 using static Welteren.SpectrumProcessing.EdsCalibrationPersistence;
 
@@ -94,7 +94,7 @@ namespace WelterenMineralModel.Measurements
             ISemConfiguration semConfiguration,
             IPeakFit peakFitter,
             ICurveFitFactory curveFitFactory,
-            Welteren.BasicTypes.EdsCalibration.PeakAlignment.IPeakAlignmentResampler spectrumResampler
+            Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment.IPeakAlignmentResampler spectrumResampler
         )
         {
             _imageUpdater = mainClassificationPassParams.ImageUpdater;

@@ -13,17 +13,17 @@ using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Report.Types;
 using ImageProcessing.ParticleProcessing.EdgeParticles;
-using Welteren.BasicTypes.Classification;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.BasicTypes.Models.Classification;
-using Welteren.BasicTypes.Models.Recipe;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
 using Welteren.Math.CurveFitting;
 using Welteren.Report.Types;
 using Welteren.SpectrumProcessing;
 using Welteren.SpectrumProcessing.Types;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 using WelterenMineralModel.Classification;
 using WelterenMineralModel.Classification.Pyramids;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
@@ -49,7 +49,7 @@ namespace WelterenMineralModel.Measurements
 	public class MeasurementAnalyser: IDisposable
 	{
 		public delegate Autofac.Features.OwnedInstances.Owned<MeasurementAnalyser> Factory(
-			RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
+			Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
 			IMineralDatabase mineralDatabase,
 			IElementDatabase elementDatabase,
 			IWelterenMineralAnalyser mineralAnalyser,
@@ -57,7 +57,7 @@ namespace WelterenMineralModel.Measurements
 			IDemonstrationSecondaryListFactoryFactory copperSulfideSecondaryListFactoryFactory,
 			Func<IRawPyramidAccess> bsePyramidFunc);
 
-		protected readonly RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource _measurementDataSource;
+		protected readonly Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource _measurementDataSource;
 
 		/// <summary>
 		/// The configured delta is clamped at zero or above. With 0, every recomputed value
@@ -114,7 +114,7 @@ namespace WelterenMineralModel.Measurements
 		private readonly IFileSystem _fileSystem;
 		private readonly IElementalRequantificationPass _elementalRequantificationPass;
 
-		public MeasurementAnalyser(RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
+		public MeasurementAnalyser(Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
 			IMeasurementData measurementData,
 			IMineralDatabase mineralDatabase,
 			IMineralEndMemberClamp mineralEndMemberClamp,
@@ -723,7 +723,7 @@ namespace WelterenMineralModel.Measurements
 		}
 
 		private Task BuildPorosityFragmentsAndPyramidsIfRequired(
-						RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
+						Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
 						Dictionary<ReclassifyActions.ReclassifyAction, string> reclassificationActions,
 						Particle[] particles, PorositySettings porosityThreshold,
 						Size imageSizePixels,

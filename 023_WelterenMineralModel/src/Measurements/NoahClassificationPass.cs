@@ -8,7 +8,7 @@ namespace WelterenMineralModel.Measurements
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
     using WelterenMineralModel.Classification;
 
-    using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
+    using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
     using Welteren.Data.Import;
     using Welteren.Math.CurveFitting;
     using Welteren.SpectrumProcessing.Types;

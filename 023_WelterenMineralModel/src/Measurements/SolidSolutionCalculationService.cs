@@ -2,20 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.Report.Types;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.BasicTypes.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.Geometry;
-using Welteren.Utils.Common.QSUtils;
-using Welteren.Utils.Common.MathHelpers;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
 using CommonServiceLocator;
-using Welteren.Utils.Common.ArrayHelpers;
+using Rendario.Applications.WelterenMineral.Utils.ArrayHelpers;
 
 namespace WelterenMineralModel.Measurements
 {

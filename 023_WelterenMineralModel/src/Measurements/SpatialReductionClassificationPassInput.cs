@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Report.Types;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using System.Diagnostics;
 using System.Linq;
 using System.Drawing;

@@ -12,7 +12,7 @@ namespace WelterenMineralModel.Measurements
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
     using Rendario.Applications.WelterenMineral.Report.Types;
 
-    using Welteren.BasicTypes.EdsCalibration;
+    using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 
     /// <summary>
     /// Setup pass that finds candidate mineral matches per pixel and records which solid solutions

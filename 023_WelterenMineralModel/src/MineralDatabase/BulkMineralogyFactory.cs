@@ -16,7 +16,7 @@ namespace WelterenMineralModel.MineralDatabase
 
     using WelterenMineralModel.SampleProperties;
 
-    using Welteren.Utils.Common.QSUtils;
+    using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
     /// <summary>
     /// Loads bulk mineral areas and elemental deportment for one measurement and builds deferred

@@ -14,7 +14,7 @@ using WelterenMineralModel.Reporting.ExcelExport.GrainMorphologyDenormalisedSour
 using WelterenMineralModel.Reporting.ExcelExport.ParticleMorphologyDenormalisedSource;
 using Welteren.Database;
 
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 
 
 namespace WelterenMineralModel.MineralDatabase

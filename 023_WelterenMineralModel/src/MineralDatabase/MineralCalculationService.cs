@@ -2,9 +2,9 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using JetBrains.Annotations;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using QemScan.Measurement.XraySpectrumAnalysis;
 using System.Collections.Generic;
 using System.Linq;
@@ -101,7 +101,7 @@ using System.Threading;
                 .ToDictionary(c => c.atomicNumber, c => (double)c.value));
 
             // If the composition total fails the weight validation, no live time is computed.
-            if (!Welteren.BasicTypes.Models.Mineral.MineralElementValidation.IsTotalWeightValid(computedComposition.Values.Sum()))
+            if (!Rendario.Applications.WelterenMineral.BasicTypes.Models.Mineral.MineralElementValidation.IsTotalWeightValid(computedComposition.Values.Sum()))
             {
                 synthesisedLiveTimePerCount = 0;
                 return null;

@@ -16,14 +16,14 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.ColorHelpers;
-using Welteren.Utils.Common.MathHelpers;
-using Welteren.Utils.Common.QSUtils;
-using Welteren.Utils.Common.Validation;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.ColorHelpers;
+using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.Validation;
 using Color = System.Drawing.Color;
 
 namespace WelterenMineralModel.MineralDatabase

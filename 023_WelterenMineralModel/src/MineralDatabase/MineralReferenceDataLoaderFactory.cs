@@ -2,8 +2,8 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.Report.Types;
 using JetBrains.Annotations;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.Utils.Common;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.Utils;
 
  namespace WelterenMineralModel.MineralDatabase
 {

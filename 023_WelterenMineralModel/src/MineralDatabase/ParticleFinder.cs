@@ -5,8 +5,8 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Drawing;
 using System.Linq;
-using Welteren.Utils.Common.Databases;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 
 namespace WelterenMineralModel.MineralDatabase
 {

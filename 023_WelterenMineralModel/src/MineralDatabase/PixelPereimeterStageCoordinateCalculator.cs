@@ -1,7 +1,7 @@
 using JetBrains.Annotations;
-using Welteren.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Welteren.Math;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils;

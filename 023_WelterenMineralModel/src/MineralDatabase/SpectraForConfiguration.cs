@@ -7,7 +7,7 @@ namespace WelterenMineralModel.MineralDatabase
     using Rendario.Applications.WelterenMineral.BasicTypes.Models;
     using System.Linq;
     using Rendario.Applications.WelterenMineral.BasicTypes.XrayMatrixCorrections;
-    using Welteren.Utils.Common.Geometry;
+    using Rendario.Applications.WelterenMineral.Utils.Geometry;
     using System;
     using Rendario.Applications.WelterenMineral.Database;
 

@@ -1,8 +1,8 @@
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 using System;
 using System.IO;
 using System.Threading.Tasks;

@@ -7,7 +7,7 @@ using Rendario.Applications.WelterenMineral.Report.Query.Common.Calculations;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Reporting.ExcelExport;
 using WelterenMineralModel.SampleProperties;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace WelterenMineralModel.Reporting
 {

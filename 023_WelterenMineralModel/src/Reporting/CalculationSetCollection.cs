@@ -5,8 +5,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using WelterenMineralModel.Dialogs.ViewResultsDialog;
 
 namespace WelterenMineralModel.Reporting

@@ -7,9 +7,9 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDa
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Welteren.Report.Query;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using WelterenMineralModel.Reporting.Queries;
 
 namespace WelterenMineralModel.Reporting

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Welteren.Report.Query;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace WelterenMineralModel.Reporting
 {

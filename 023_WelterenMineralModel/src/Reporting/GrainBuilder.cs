@@ -20,8 +20,8 @@ using ImageProcessing.ParticleProcessing;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Report.Types;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 
 namespace WelterenMineralModel.Reporting
 {

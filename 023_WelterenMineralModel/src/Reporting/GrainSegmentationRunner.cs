@@ -8,7 +8,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Report.Types;
@@ -54,7 +54,7 @@ namespace WelterenMineralModel.Reporting
                 IPropertyCalculator propertyCalculator;
                 TileSet tileSet;
                 Densitygcm3 porosityDensity;
-                Welteren.BasicTypes.Classification.IPixelPereimeterStageCoordinateCalculator stageCoordinateCalculator;
+                Rendario.Applications.WelterenMineral.BasicTypes.Classification.IPixelPereimeterStageCoordinateCalculator stageCoordinateCalculator;
                 using (var dc = dbFactory.Connect(DbConnectMode.ReadWrite))
                 {
                     // If grains already exist the run is skipped, so segmenting again never

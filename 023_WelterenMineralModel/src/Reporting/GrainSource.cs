@@ -7,7 +7,7 @@ using System.Threading;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Welteren.Database;
 
 namespace WelterenMineralModel.Reporting

@@ -1,8 +1,8 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.DataSource;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Welteren.Utils.Common.IO;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.Utils.IO;
 using System.Drawing;
 
 namespace WelterenMineralModel.Reporting

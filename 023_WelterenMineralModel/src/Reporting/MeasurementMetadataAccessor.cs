@@ -7,7 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.TileSetInformation;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MigratorService.Interfaces;
 using Welteren.Report.Types;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 
 namespace WelterenMineralModel.Reporting
 {

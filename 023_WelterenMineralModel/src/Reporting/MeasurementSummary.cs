@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.Database;
-using Welteren.BasicTypes.Models.MeasurementDuration;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.MeasurementDuration;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.StagePosition;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common;
+using Rendario.Applications.WelterenMineral.Utils;
 
 namespace WelterenMineralModel.Reporting
 {

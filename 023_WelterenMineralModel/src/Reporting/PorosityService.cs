@@ -11,12 +11,12 @@ namespace WelterenMineralModel.Reporting
     using Rendario.Applications.WelterenMineral.Database;
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
     using Rendario.Applications.WelterenMineral.Utils;
-    using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+    using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
     using WelterenMineralModel.Classification.Pyramids;
     using WelterenMineralModel.Classification.Pyramids.RawAccess;
-    using Welteren.BasicTypes.Classification;
+    using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
     using Welteren.Report.Types;
-    using Welteren.Utils.Common.Geometry;
+    using Rendario.Applications.WelterenMineral.Utils.Geometry;
 
     /// <summary>
     /// Service providing functions relating to porosity measurements.

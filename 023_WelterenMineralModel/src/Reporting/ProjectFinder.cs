@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
@@ -16,9 +16,9 @@ using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Welteren.Data.Import.Qemscan;
 using Welteren.Report.Query.Common.ReportingTypes;
 using Welteren.Report.Types;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Databases;
-using Welteren.Utils.Common.FileHelpers;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Rendario.Applications.WelterenMineral.Utils.FileHelpers;
 using WelterenMineralModel.Measurements.Maps;
 
 namespace WelterenMineralModel.Reporting

@@ -1,7 +1,7 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

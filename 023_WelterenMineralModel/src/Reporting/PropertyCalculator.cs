@@ -10,10 +10,10 @@ using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Report.Types;
 using ImageProcessing.Extensions;
 using ImageProcessing.ParticleProcessing;
-using Welteren.BasicTypes.Classification;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Disposable;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -2,7 +2,7 @@ using Autofac;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using ImageProcessing.ParticleProcessing;
-using Welteren.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -1,4 +1,4 @@
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.SampleProperties
 {

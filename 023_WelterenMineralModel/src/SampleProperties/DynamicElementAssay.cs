@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace WelterenMineralModel.SampleProperties
 {

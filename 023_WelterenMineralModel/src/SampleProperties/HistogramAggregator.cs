@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using System.Diagnostics;
 using System.Linq;
 using System;

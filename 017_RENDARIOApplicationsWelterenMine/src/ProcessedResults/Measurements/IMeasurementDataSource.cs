@@ -1,6 +1,6 @@
 using System;
 
-namespace RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements
+namespace Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements
 {
     /// <summary>
     /// Describes where one measurement's data is stored and how it is named.

@@ -11,7 +11,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Spectrum;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Database;
-using Welteren.BasicTypes.Models.Recipe;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
 
 namespace WelterenMineralModel.Classification.Maps
 {

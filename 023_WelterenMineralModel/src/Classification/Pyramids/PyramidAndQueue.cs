@@ -1,5 +1,5 @@
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 using System;
 
 namespace WelterenMineralModel.Classification.Pyramids

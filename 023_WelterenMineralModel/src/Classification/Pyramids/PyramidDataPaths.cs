@@ -1,5 +1,5 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Welteren.Utils.Common.FileHelpers;
+using Rendario.Applications.WelterenMineral.Utils.FileHelpers;
 using System;
 using System.Collections.Generic;
 using System.IO;

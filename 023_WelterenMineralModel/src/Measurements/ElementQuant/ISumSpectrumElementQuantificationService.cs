@@ -2,7 +2,7 @@ using System;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Report.Types;
-using Welteren.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;

@@ -1,7 +1,7 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using System.Collections.Generic;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 

@@ -13,12 +13,12 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.Report.Types;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
 using Welteren.SpectrumProcessing;
-using Welteren.Utils.Common.Disposable;
-using Welteren.Utils.Common.Geometry;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace WelterenMineralModel.Measurements.ElementQuant
 {

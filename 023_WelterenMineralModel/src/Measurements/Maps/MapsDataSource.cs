@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 
 namespace WelterenMineralModel.Measurements.Maps
 {
@@ -82,7 +82,7 @@ namespace WelterenMineralModel.Measurements.Maps
         }
 
 
-        private void Factory_MigrationIsAboutToHappen(object sender, Welteren.Utils.Common.Databases.MigrationEventArgs e)
+        private void Factory_MigrationIsAboutToHappen(object sender, Rendario.Applications.WelterenMineral.Utils.Databases.MigrationEventArgs e)
         {
             MigrationIsAboutToHappen?.Invoke(this, e);
         }

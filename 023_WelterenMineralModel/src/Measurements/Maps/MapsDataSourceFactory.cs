@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
 
 namespace WelterenMineralModel.Measurements.Maps

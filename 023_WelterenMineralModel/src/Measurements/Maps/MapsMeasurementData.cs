@@ -4,15 +4,15 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Welteren.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Welteren.SpectrumProcessing;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using QemScan.SampleMeasurement;
 
 namespace WelterenMineralModel.Measurements.Maps

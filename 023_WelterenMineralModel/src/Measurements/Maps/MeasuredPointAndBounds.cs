@@ -5,7 +5,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Measurements.Maps
 {

@@ -8,7 +8,7 @@ using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Measurements.Maps
 {
@@ -44,13 +44,13 @@ namespace WelterenMineralModel.Measurements.Maps
     // If quantified elements are to be included, the records in the ElementalClassificationRecords table are joined into that same query.
     public class PixelCollection : IReadOnlyCollectionLong<IMeasuredPointBounds>
     {
-        private readonly RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource _dataSource;
+        private readonly Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource _dataSource;
         private readonly IXRayDbContext _dbContext;
         private readonly bool _loadQuantifiedElements;
         private readonly IStitchInformation _stitchInformation;
         private readonly ICollection<Rectangle> _regionsToReclassify;
 
-        public PixelCollection(RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource dataSource, IXRayDbContext dbContext, IStitchInformation stitchInformation, bool loadQuantifiedElements, ICollection<Rectangle> regionsToReclassify = null)
+        public PixelCollection(Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource dataSource, IXRayDbContext dbContext, IStitchInformation stitchInformation, bool loadQuantifiedElements, ICollection<Rectangle> regionsToReclassify = null)
         {
             _dataSource = dataSource;
             _dbContext = dbContext;

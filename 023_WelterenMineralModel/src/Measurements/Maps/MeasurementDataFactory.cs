@@ -9,7 +9,7 @@ namespace WelterenMineralModel.Measurements.Maps
     /// </summary>
     public class MeasurementDataFactory
     {
-        public static IMeasurementData Create(RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
+        public static IMeasurementData Create(Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements.IMeasurementDataSource measurementDataSource,
             IXRayDbContextFactoryFactory dbConnectionFactoryFactory)
         {
             return new MapsMeasurementData(measurementDataSource, dbConnectionFactoryFactory);

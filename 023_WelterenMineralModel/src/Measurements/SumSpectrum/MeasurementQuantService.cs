@@ -10,7 +10,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Welteren.SpectrumProcessing;
 using WelterenMineralModel.Measurements.ElementQuant;
 

@@ -9,11 +9,11 @@ using System.Runtime.InteropServices;
 using Rendario.Applications.WelterenMineral.Report.Export;
 using Rendario.Applications.WelterenMineral.Utilities;
 using Microsoft.Office.Interop.Excel;
-using Welteren.BasicTypes;
-using Welteren.BasicTypes.Histograms;
-using Welteren.BasicTypes.MLA;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.Histograms;
+using Rendario.Applications.WelterenMineral.BasicTypes.MLA;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {
@@ -315,7 +315,7 @@ namespace WelterenMineralModel.Reporting.ExcelExport
         private void WriteEmsSpectrumToDisk(string excelExportFileName, GrainMorphologyDenormalisedSource.GrainMineralArea grain)
         {
             var emsFilename = grain.GetSpectrumFilename(excelExportFileName);
-            Welteren.Utils.Common.FileHelpers.PathEx.CreateDirectoryAndAllRequiredParentDirectoriesForFile(emsFilename);
+            Rendario.Applications.WelterenMineral.Utils.FileHelpers.PathEx.CreateDirectoryAndAllRequiredParentDirectoriesForFile(emsFilename);
             grain.LongCountSpectrum.SaveAs(emsFilename);
         }
 
@@ -485,7 +485,7 @@ namespace WelterenMineralModel.Reporting.ExcelExport
             }
 
             // Liberation values are fractions from 0 to 1, so bins are linear over that range.
-            var histogramReport = container.ComputeAggregatedHistogramReport(HistogramBins, Welteren.Utils.Common.Collections.ArrayFactory.HistogramBinSpacing.Linear, 0, 1);
+            var histogramReport = container.ComputeAggregatedHistogramReport(HistogramBins, Rendario.Applications.WelterenMineral.Utils.Collections.ArrayFactory.HistogramBinSpacing.Linear, 0, 1);
             var worksheet = excelApplication.AddWorkSheet();
             worksheet.Name = liberationHistogramSheet;
             var writer = excelApplication.GetWorksheetWriter(worksheet);

@@ -7,7 +7,7 @@ using System.Linq;
 using System.IO;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel.Reporting.Morphology;
 
 namespace WelterenMineralModel.Reporting.ExcelExport

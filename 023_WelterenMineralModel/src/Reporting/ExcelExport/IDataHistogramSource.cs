@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Welteren.BasicTypes.Histograms;
-using Welteren.Utils.Common.Collections.ArrayFactory;
+using Rendario.Applications.WelterenMineral.BasicTypes.Histograms;
+using Rendario.Applications.WelterenMineral.Utils.Collections.ArrayFactory;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {

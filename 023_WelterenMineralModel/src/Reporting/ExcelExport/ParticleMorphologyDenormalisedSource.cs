@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Welteren.Utils.Common.Databases;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using WelterenMineralModel.ExcelIO;
 
 namespace WelterenMineralModel.Reporting.ExcelExport

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 
-namespace RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess
+namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess
 {
     /// <summary>
     /// Brightness statistics for an image region; several regions can be merged into one.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Welteren.BasicTypes.Validation
+namespace Rendario.Applications.WelterenMineral.BasicTypes.Validation
 {
     /// <summary>
     /// Creates its ObjectValidator only on first demand, so objects nobody has asked about never

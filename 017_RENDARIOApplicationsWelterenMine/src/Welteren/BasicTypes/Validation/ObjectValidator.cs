@@ -7,10 +7,10 @@ using System.Diagnostics;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Validation;
 using Rendario.Applications.WelterenMineral.Utils;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 using MoreLinq;
 
-namespace Welteren.BasicTypes.Validation
+namespace Rendario.Applications.WelterenMineral.BasicTypes.Validation
 {
     /// <summary>
     /// Keeps the latest validation messages per property name and calls raiseErrorsChanged for

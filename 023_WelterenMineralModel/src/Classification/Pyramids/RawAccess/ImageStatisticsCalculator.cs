@@ -6,8 +6,8 @@ using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Classification.Pyramids.RawAccess
 {
