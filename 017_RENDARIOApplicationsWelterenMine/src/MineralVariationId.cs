@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes
 {

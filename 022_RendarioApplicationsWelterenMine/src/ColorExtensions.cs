@@ -34,7 +34,7 @@ namespace Rendario.Applications.WelterenMineral.Utils
 
         }
 
-        public static System.Drawing.Color FromHexString(string hex)
+        public static System.Drawing.Color FromHexString(this string hex)
         {
             // Any alpha in the string is discarded. The result is always opaque.
             var col = (System.Windows.Media.Color)ColorConverter.ConvertFromString(hex);
@@ -137,13 +137,13 @@ namespace Rendario.Applications.WelterenMineral.Utils
             return Color.FromArgb(red,green,blue);
         }
 
-        public static byte ClampAsPixelColourByte(double d)
+        public static byte ClampAsPixelColourByte(this double d)
         {
             // Math.Round rounds halves to even: 2.5 gives 2 and 3.5 gives 4.
             return (byte) MathEx.Clamp(Math.Round(d), 0d, 255d);
         }
 
-        public static byte ConvertProportionToPixelColourByte(double d)
+        public static byte ConvertProportionToPixelColourByte(this double d)
         {
             // Example: 0.5 gives 127.5, which rounds to even as 128.
             return ClampAsPixelColourByte(d*255);

@@ -9,7 +9,7 @@ namespace Rendario.Applications.WelterenMineral.Utils
     /// </summary>
     public static class GZip
     {
-        public static byte[] Zip<T>(T obj)
+        public static byte[] Zip<T>(this T obj)
         {
             using (MemoryStream ms = new MemoryStream())
             {
@@ -23,7 +23,7 @@ namespace Rendario.Applications.WelterenMineral.Utils
             }
         }
 
-        public static T Unzip<T>(byte[] data)
+        public static T Unzip<T>(this byte[] data)
         {
             using (MemoryStream ms = new MemoryStream(data))
             {

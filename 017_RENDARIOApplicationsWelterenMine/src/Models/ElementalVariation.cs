@@ -6,7 +6,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
   using System.ComponentModel.DataAnnotations.Schema;
   using System.Linq;
   using Rendario.Applications.WelterenMineral.Utils;
-  using Microsoft.Practices.ServiceLocation;
+  using CommonServiceLocator;
   using Utils.QSUtils;
   using ValidationMessage = Utils.ValidationMessage;
 

@@ -7,7 +7,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
   using System.Linq;
   using Rendario.Applications.WelterenMineral.Utils;
   using JetBrains.Annotations;
-  using Microsoft.Practices.ServiceLocation;
+  using CommonServiceLocator;
   using Properties;
   using Utils.Collections;
   using ValidationMessage = Utils.ValidationMessage;

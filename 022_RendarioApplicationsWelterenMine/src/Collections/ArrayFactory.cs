@@ -11,7 +11,8 @@ namespace Rendario.Applications.WelterenMineral.Utils.Collections
             Linear,
             Log2,
             Log10,
-            FourSqrt2
+            FourSqrt2,
+            OrderOfMagnitude = Log10
         }
         /// <summary>
         /// Returns bin start edges. Equal bounds give one value whatever the length, because that
