@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Utils;
-using Rendario.Applications.WelterenMineral.Utils.MathUtilities;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes
 {

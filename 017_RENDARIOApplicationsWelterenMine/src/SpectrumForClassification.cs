@@ -2,7 +2,6 @@ using System;
 using Rendario.Applications.WelterenMineral.Utils;
 using System.Linq;
 using System.IO;
-using Rendario.Applications.WelterenMineral.Utils.MathUtilities;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes
 {

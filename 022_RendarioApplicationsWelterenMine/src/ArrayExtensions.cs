@@ -67,6 +67,11 @@ namespace Rendario.Applications.WelterenMineral.Utils
         #region Serialisation
 
         /// <summary>
+        /// Byte masks are filled with an int constant such as 255, which the generic overload cannot infer.
+        /// </summary>
+        public static byte[,,] Fill(this byte[,,] originalArray, byte with) => Fill<byte>(originalArray, with);
+
+        /// <summary>
         /// WARNING: F-YI.  Not for use in loops etc. 
         /// Returns the originalArray serialised by using the internal
         /// <see cref="BinaryFormatter"/> to produce a byte array.

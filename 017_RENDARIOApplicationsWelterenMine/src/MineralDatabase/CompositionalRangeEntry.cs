@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
@@ -65,7 +64,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
         /// </summary>
         public EntryLabel GetLabelAtLevel(MineralDatabaseHierarchy.ReportingLevel level)
         {
-            var synthesised = level != MineralDatabaseHierarchy.ReportingLevel.All &&
+            var synthesised = level != MineralDatabaseHierarchy.ReportingLevel.Class &&
                               level != MineralDatabaseHierarchy.ReportingLevel.Type;
             return new EntryLabel(Name[level], synthesised);
         }
@@ -107,8 +106,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
             Color? compositionalRangeColour,
             double density,
             double sequence,
-            Dictionary<string, CustomMineralProperty> customProperties,
-            IReadOnlyDictionary<QSElement, double> assay)
+            Dictionary<string, CustomMineralProperty> customProperties = null,
+            IReadOnlyDictionary<QSElement, double> assay = null)
         {
             UpdateColourIfValid(MineralDatabaseHierarchy.ReportingLevel.Class, classColour);
             UpdateColourIfValid(MineralDatabaseHierarchy.ReportingLevel.Type, typeColour);

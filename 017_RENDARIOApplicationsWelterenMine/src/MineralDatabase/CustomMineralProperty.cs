@@ -1,4 +1,3 @@
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase

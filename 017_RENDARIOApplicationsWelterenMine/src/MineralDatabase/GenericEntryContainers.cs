@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.Classification;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
 {

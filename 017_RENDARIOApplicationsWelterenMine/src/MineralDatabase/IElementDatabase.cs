@@ -8,8 +8,6 @@ using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
 {
-    public delegate void ElementListChanged();
-
     public static class IElementDatabaseExtensions
     {
         /// <summary>
@@ -24,19 +22,6 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
             }
             return elementDatabase.GetElementColour(element.AtomicNumber);
         }
-    }
-
-    public interface IElementDatabase
-    {
-        event ElementListChanged ElementListChanged;
-
-        Color GetElementColour(int atomicNumber);
-
-        IEnumerable<int> GetElementsInDisplayOrder();
-
-        IEnumerable<int> GetDefaultDisplayElements();
-
-        int MaxAtomicNumber { get; }
     }
 
     public class ElementDatabase : IElementDatabase

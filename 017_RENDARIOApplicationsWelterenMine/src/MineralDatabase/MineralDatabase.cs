@@ -6,7 +6,6 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
-using MoreLinq;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
 {

@@ -77,7 +77,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             }
         }
 
-        protected void RaisePropertyChanged(string propertyName)
+        protected void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
             // Validation runs before PropertyChanged is raised, so handlers already see up-to-date
             // errors.

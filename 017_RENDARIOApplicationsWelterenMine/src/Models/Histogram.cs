@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Rendario.Applications.WelterenMineral.Utils;
-using Rendario.Applications.WelterenMineral.Utils.Algorithms;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 {

@@ -8,7 +8,6 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
   using Rendario.Applications.WelterenMineral.Utils;
   using JetBrains.Annotations;
   using CommonServiceLocator;
-  using Properties;
   using Utils.Collections;
   using ValidationMessage = Utils.ValidationMessage;
 

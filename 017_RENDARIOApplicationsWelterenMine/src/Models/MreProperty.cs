@@ -290,7 +290,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             }
 
             /////////////////////////// A special case of validation for spectra only -- custom properties are required ///////////////////////////
-            if (property.PropertyDescriptor.ParentType == ParentType.Spectrum && property.PropertyDescriptor.IsCustom)
+            if (property.PropertyDescriptor.ParentType == ParentTypeEnum.Spectrum && property.PropertyDescriptor.IsCustom)
             {
                 if (value == null)
                 {

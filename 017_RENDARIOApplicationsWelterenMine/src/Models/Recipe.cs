@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Validation;
 using Rendario.Applications.WelterenMineral.Utils;
-using MoreLinq;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 {
@@ -693,7 +692,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
                                                     "bse range",
                                                     "Both BSE ranges cannot be of the same type");
 
-                return new AggregateValidationResult(message);
+                return new AggregateValidationResult(new[] { message });
             }
 
             return ValidationResult.Success;

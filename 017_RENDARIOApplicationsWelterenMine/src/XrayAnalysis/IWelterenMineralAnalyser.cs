@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
-using Rendario.Applications.WelterenMineral.BasicTypes.CalibratedStandards;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis

@@ -4,9 +4,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
     using Annotations;
-    using Rendario.Applications.WelterenMineral.BasicTypes.BMPs;
     using Rendario.Applications.WelterenMineral.BasicTypes.Models.BseCalibration;
-    using Rendario.Applications.WelterenMineral.BasicTypes.MQAs;
     using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
     using Rendario.Applications.WelterenMineral.Utils.Databases;
 
