@@ -80,7 +80,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
             };
 
             var factory = new SQLiteDbFactory();
-            var generator = new MreSQLiteGenerator { compatabilityMode = CompatabilityMode.STRICT };
+            var generator = new MreSQLiteGenerator { CompatibilityMode = CompatibilityMode.STRICT };
             var processor = new MreSQLiteProcessor(connection, generator, announcer, options, factory);
             return new MreMigrationRunner(_initialMigration.Assembly, connection, runnerContext, processor);
         }
@@ -211,7 +211,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
         public class MigrationOptions : IMigrationProcessorOptions
         {
             public bool PreviewOnly { get; set; }
-            public int Timeout { get; set; }
+            public int? Timeout { get; set; }
             public string ProviderSwitches { get; set; }
         }
     }

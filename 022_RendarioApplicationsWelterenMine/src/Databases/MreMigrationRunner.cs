@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -6,6 +7,11 @@ using FluentMigrator;
 using FluentMigrator.Infrastructure;
 using FluentMigrator.Runner;
 using FluentMigrator.Runner.Initialization;
+using FluentMigrator.Runner.Logging;
+using FluentMigrator.Runner.Processors;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace Rendario.Applications.WelterenMineral.Utils.Databases
 {
@@ -25,10 +31,50 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
         public SQLiteTransaction Transaction;
 
         public MreMigrationRunner(Assembly assembly, SQLiteConnection connection, IRunnerContext runnerContext, IMigrationProcessor processor)
-            : base(assembly, runnerContext, processor)
+            : this(CreateServices(assembly, connection, runnerContext, processor), processor)
         {
             OutOfTransactionMigrations = new ConcurrentDictionary<string, List<IMreMigration>>();
             _connection = connection;
+        }
+
+        private MreMigrationRunner(IServiceProvider services, IMigrationProcessor processor)
+            : base(services.GetRequiredService<IOptions<RunnerOptions>>(), services.GetRequiredService<IOptionsSnapshot<ProcessorOptions>>(),
+                services.GetRequiredService<IProfileLoader>(), services.GetRequiredService<IProcessorAccessor>(),
+                services.GetRequiredService<IMaintenanceLoader>(), services.GetRequiredService<IMigrationInformationLoader>(),
+                services.GetRequiredService<ILogger<MigrationRunner>>(), services.GetRequiredService<IStopWatch>(),
+                services.GetRequiredService<IMigrationRunnerConventionsAccessor>(), services.GetRequiredService<IAssemblySource>(),
+                services.GetRequiredService<MigrationValidator>(), services,
+                new MigrationScopeHandler(processor, services.GetRequiredService<IOptionsSnapshot<ProcessorOptions>>().Value))
+        {
+            services.GetRequiredService<RunnerHolder>().Runner = this;
+        }
+
+        /// <summary>
+        /// The services the runner is built from: the migrations of the assembly in the context's
+        /// namespace, run by the given processor on the given connection.
+        /// </summary>
+        private static IServiceProvider CreateServices(Assembly assembly, SQLiteConnection connection, IRunnerContext runnerContext, IMigrationProcessor processor)
+        {
+            return new ServiceCollection()
+                .AddFluentMigratorCore()
+                .ConfigureRunner(rb => rb.AddSQLite().WithGlobalConnectionString(connection.ConnectionString).ScanIn(assembly).For.Migrations())
+                .Configure<TypeFilterOptions>(o => { o.Namespace = runnerContext.Namespace; o.NestedNamespaces = runnerContext.NestedNamespaces; })
+                .AddLogging(lb => lb.AddProvider(new LegacyFluentMigratorLoggerProvider(runnerContext.Announcer)))
+                .AddScoped<IProcessorAccessor>(_ => new ProcessorAccessor(processor))
+                .AddSingleton<RunnerHolder>()
+                .AddScoped<IMigrationRunner>(sp => sp.GetRequiredService<RunnerHolder>().Runner)
+                .BuildServiceProvider();
+        }
+
+        private class RunnerHolder
+        {
+            public IMigrationRunner Runner { get; set; }
+        }
+
+        private class ProcessorAccessor : IProcessorAccessor
+        {
+            public ProcessorAccessor(IMigrationProcessor processor) { Processor = processor; }
+            public IMigrationProcessor Processor { get; }
         }
 
         public static void AddOutOfTransactionMigration(string connection, IMreMigration migration)

@@ -1,9 +1,15 @@
+using System;
 using System.Data;
 using FluentMigrator;
 using FluentMigrator.Expressions;
 using FluentMigrator.Runner;
 using FluentMigrator.Runner.Processors;
 using FluentMigrator.Runner.Processors.SQLite;
+using FluentMigrator.Runner.Generators.SQLite;
+using FluentMigrator.Runner.Initialization;
+using FluentMigrator.Runner.Logging;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
 {
@@ -15,9 +21,22 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
         private readonly IMreSQLiteMigrationGenerator sqliteGenerator;
         
         public MreSQLiteProcessor(IDbConnection connection, IMreSQLiteMigrationGenerator generator, IAnnouncer announcer, IMigrationProcessorOptions options, IDbFactory factory) 
-            : base(connection, generator, announcer, options, factory)
+            : base((SQLiteDbFactory)factory, (SQLiteGenerator)generator,
+                new Logger<SQLiteProcessor>(new LoggerFactory(new[] { new LegacyFluentMigratorLoggerProvider(announcer) })),
+                new OptionsManager<ProcessorOptions>(new OptionsFactory<ProcessorOptions>(
+                    new[] { new ConfigureOptions<ProcessorOptions>(o => { o.PreviewOnly = options.PreviewOnly; o.ProviderSwitches = options.ProviderSwitches; o.ConnectionString = connection.ConnectionString; o.Timeout = options.Timeout.HasValue ? TimeSpan.FromSeconds(options.Timeout.Value) : (TimeSpan?)null; }) },
+                    new IPostConfigureOptions<ProcessorOptions>[0])),
+                new ConnectionStringAccessor(connection.ConnectionString), null, new SQLiteQuoter(false))
         {
             this.sqliteGenerator = generator;
+            // The caller's connection (and its transaction) is used instead of one the base would open.
+            Connection = connection;
+        }
+
+        private class ConnectionStringAccessor : IConnectionStringAccessor
+        {
+            public ConnectionStringAccessor(string connectionString) { ConnectionString = connectionString; }
+            public string ConnectionString { get; }
         }
 
         /// <summary>

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Linq;
 using FluentMigrator;
 using FluentMigrator.Expressions;
 using FluentMigrator.Model;
+using FluentMigrator.Validation;
 
 namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
 {
@@ -9,7 +11,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
     /// Create-table expression that carries foreign keys for output inside the CREATE TABLE
     /// statement.
     /// </summary>
-    public class SQLiteCreateTableExpression : CreateTableExpression
+    public class SQLiteCreateTableExpression : CreateTableExpression, IValidationChildren
     {
         public SQLiteCreateTableExpression()
         {
@@ -18,28 +20,9 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
         
         public IList<ForeignKeyDefinition> ForeignKeys { get; set; }
         /// <summary>
-        /// Conventions must reach each foreign key as well, or their default names stay unset.
+        /// Validation must reach each foreign key as well, so that invalid keys fail validation
+        /// along with the table.
         /// </summary>
-        public override void ApplyConventions(IMigrationConventions conventions)
-        {
-            base.ApplyConventions(conventions);
-            foreach (var fk in ForeignKeys)
-            {
-                fk.ApplyConventions(conventions);
-            }
-        }
-
-        /// <summary>
-        /// Errors from each foreign key are added so that invalid keys fail validation along with
-        /// the table.
-        /// </summary>
-        public override void CollectValidationErrors(ICollection<string> errors)
-        {
-            base.CollectValidationErrors(errors);
-            foreach (var fk in ForeignKeys)
-            {
-                fk.CollectValidationErrors(errors);
-            }
-        }
+        IEnumerable<object> IValidationChildren.Children => Columns.Cast<object>().Concat(ForeignKeys);
     }
 }
