@@ -24,7 +24,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 
       // TileSetProperties rows reuse the tile set id as their own Id, so each tile set can have at
       // most one row.
-      var tablePropertiesMigration = MreMigration.MreCreate.MreTable("TileSetProperties");
+      var tablePropertiesMigration = MreCreate.MreTable("TileSetProperties");
       tablePropertiesMigration.WithColumn("Id").AsGuid().PrimaryKey();
       tablePropertiesMigration.SQLiteForeignKey("fk_TileSetId", "TileSets", "Id").OnDeleteOrUpdate(Rule.Cascade);
       tablePropertiesMigration.WithColumn("PorosityThreshold").AsInt32().NotNullable();
@@ -55,7 +55,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 
 
       //migrate TileSetResults table, dropping PropertyDescriptor_Id non-null and Value, adding Mineral_Id refs
-      var tileSetResultsMigration = MreMigration.MreCreate.MreTable("TileSetResults_New");
+      var tileSetResultsMigration = MreCreate.MreTable("TileSetResults_New");
       // SQLite cannot change column nullability or drop columns in place, so the table is rebuilt
       // under a new name and copied.
       tileSetResultsMigration.WithColumn("Id").AsGuid().NotNullable().PrimaryKey();
@@ -80,7 +80,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
       // Association records are dropped, not copied, so existing associations are lost and must be
       // recalculated.
       Delete.Table("MineralAssociationRecords");
-      var mineralAssociationsMigration = MreMigration.MreCreate.MreTable("MineralAssociationRecords");
+      var mineralAssociationsMigration = MreCreate.MreTable("MineralAssociationRecords");
       mineralAssociationsMigration.WithColumn("Id").AsGuid().NotNullable().PrimaryKey();
       mineralAssociationsMigration.WithColumn("RegionOfInterestId").AsGuid().NotNullable();
       mineralAssociationsMigration.SQLiteForeignKey("fk_RegionOfInterestId", "RegionsOfInterest", "Id").OnDeleteOrUpdate(Rule.Cascade);

@@ -1,0 +1,23 @@
+using FluentMigrator.Builders.Create.Table;
+
+namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
+{
+    /// <summary>
+    /// SQLiteForeignKey for the column just declared anywhere in an MreTable chain (the builder
+    /// returns itself from each column option), and without a primary table schema.
+    /// </summary>
+    public static class SQLiteForeignKeyExtensions
+    {
+        public static ICreateTableColumnOptionOrForeignKeyCascadeOrWithColumnSyntax SQLiteForeignKey(this ICreateTableWithColumnSyntax syntax,
+            string foreignKeyName, string primaryTableSchema, string primaryTableName, string primaryColumnName)
+        {
+            return ((IMreSQLiteCreateTableSyntax)syntax).SQLiteForeignKey(foreignKeyName, primaryTableSchema, primaryTableName, primaryColumnName);
+        }
+
+        public static ICreateTableColumnOptionOrForeignKeyCascadeOrWithColumnSyntax SQLiteForeignKey(this ICreateTableWithColumnSyntax syntax,
+            string foreignKeyName, string referencedTable, string primaryColumns)
+        {
+            return ((IMreSQLiteCreateTableSyntax)syntax).SQLiteForeignKey(foreignKeyName, null, referencedTable, primaryColumns);
+        }
+    }
+}
