@@ -21,7 +21,6 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models.ParticlesSeparatio
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Spectrum;
 using Rendario.Applications.WelterenMineral.Database.BulkInsert;
-using Rendario.Applications.WelterenMineral.Database.Extensions;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using System.Data.Entity.ModelConfiguration.Conventions;

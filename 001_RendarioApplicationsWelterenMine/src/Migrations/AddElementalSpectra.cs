@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Classes;
 using Rendario.Applications.WelterenMineral.Utils.Databases.Migrations;
  
 namespace Rendario.Applications.WelterenMineral.Database.Migrations

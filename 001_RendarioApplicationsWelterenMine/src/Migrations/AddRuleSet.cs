@@ -1,7 +1,6 @@
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Classes;
 using Rendario.Applications.WelterenMineral.Utils.Databases.Migrations;
  
 namespace Rendario.Applications.WelterenMineral.Database.Migrations

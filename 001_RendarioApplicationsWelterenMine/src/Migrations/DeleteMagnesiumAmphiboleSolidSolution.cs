@@ -1,12 +1,9 @@
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Models;
 using System.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Tables;
 using System.Data.SQLite;
-using Rendario.Applications.WelterenMineral.BasicTypes.DatabaseTypes;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations
 {

@@ -1,5 +1,4 @@
 using System;
-using Rendario.Applications.WelterenMineral.Database.Updates;
 using Rendario.Applications.WelterenMineral.Utils.Databases.Migrations;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations

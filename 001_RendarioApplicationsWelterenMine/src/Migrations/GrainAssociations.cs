@@ -1,8 +1,6 @@
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Models;
 using System.Data;
 using System;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Tables;
 using System.Drawing;
 using Newtonsoft.Json;
 using System.Data.SQLite;

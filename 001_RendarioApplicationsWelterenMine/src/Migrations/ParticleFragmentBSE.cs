@@ -1,8 +1,6 @@
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Models;
 using System;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Tables;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations
 {

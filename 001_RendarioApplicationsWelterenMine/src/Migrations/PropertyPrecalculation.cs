@@ -1,7 +1,5 @@
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Models;
 using System.Data;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Tables;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations
 {

@@ -7,7 +7,6 @@ using System.Text;
 using Rendario.Applications.WelterenMineral.Utils;
 using FluentMigrator;
 using Newtonsoft.Json;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Sqlite;
 using GuidUtility = Rendario.Applications.WelterenMineral.Utils.GuidUtility;
 
 namespace  Rendario.Applications.WelterenMineral.Database.Migrations

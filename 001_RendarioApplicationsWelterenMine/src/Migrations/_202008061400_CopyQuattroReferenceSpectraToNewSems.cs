@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using Rendario.Applications.WelterenMineral.BasicTypes.Hardware;
-using Rendario.Applications.WelterenMineral.Models.Migrations.Interfaces;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils.Databases.Migrations;
 using FluentMigrator;
-using FluentMigrator.SqlServer;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations
 {

@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Linq;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports;
+
+namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
+{
+    /// <summary>
+    /// Inserts entities of one type through the context, inside the caller's transaction. Only the
+    /// entities given are inserted: entities they reference are taken as already stored (each type
+    /// has its own writer, run in order).
+    /// </summary>
+    public abstract class BatchEntityWriterBase<T> : IBatchEntityWriter<T> where T : class
+    {
+        private readonly DbContext _context;
+        private readonly IDbTransaction _transaction;
+
+        protected BatchEntityWriterBase(IXRayDbContext context, IDbTransaction transaction)
+        {
+            _context = (DbContext)context;
+            _transaction = transaction;
+        }
+
+        public void WriteToDb(IEnumerable<T> entities)
+        {
+            using (var writer = StreamEntitiesToDatabase())
+            {
+                writer.AddRange(entities);
+            }
+        }
+
+        public IStreamingDatabaseBulkWriter<T> StreamEntitiesToDatabase()
+        {
+            return new StreamingWriter(this);
+        }
+
+        private void Insert(IReadOnlyCollection<T> entities)
+        {
+            if (entities.Count == 0)
+            {
+                return;
+            }
+            _context.Database.UseTransaction((DbTransaction)_transaction);
+            try
+            {
+                _context.Set<T>().AddRange(entities);
+                foreach (var related in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added && !(e.Entity is T)).ToList())
+                {
+                    related.State = EntityState.Unchanged;
+                }
+                _context.SaveChanges();
+                foreach (var entry in _context.ChangeTracker.Entries().ToList())
+                {
+                    entry.State = EntityState.Detached;
+                }
+            }
+            finally
+            {
+                _context.Database.UseTransaction(null);
+            }
+        }
+
+        private sealed class StreamingWriter : IStreamingDatabaseBulkWriter<T>
+        {
+            private readonly BatchEntityWriterBase<T> _owner;
+            private readonly List<T> _pending = new List<T>();
+
+            public StreamingWriter(BatchEntityWriterBase<T> owner)
+            {
+                _owner = owner;
+            }
+
+            public void AddRange(IEnumerable<T> entities)
+            {
+                _pending.AddRange(entities);
+            }
+
+            public void Dispose()
+            {
+                _owner.Insert(_pending);
+                _pending.Clear();
+            }
+        }
+    }
+
+    public class BatchGrainWriter : BatchEntityWriterBase<Grain>
+    {
+        public BatchGrainWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchGrainPropertyWriter : BatchEntityWriterBase<GrainProperties>
+    {
+        public BatchGrainPropertyWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchGrainModalMinWriter : BatchEntityWriterBase<ModalMinRecord>
+    {
+        public BatchGrainModalMinWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchGrainAssociationWriter : BatchEntityWriterBase<GrainAssociation>
+    {
+        public BatchGrainAssociationWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchParticleMineralPropertyWriter : BatchEntityWriterBase<ParticleMineralProperty>
+    {
+        public BatchParticleMineralPropertyWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchParticleCompositionPropertyWriter : BatchEntityWriterBase<ParticleCompositionProperty>
+    {
+        public BatchParticleCompositionPropertyWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+}
