@@ -106,7 +106,16 @@ namespace Welteren.BulkInsert.Implementation
     private LithotypeModel.Particle ConvertDtoToParticle(
       Guid sampleId, Particle inputParticle, IReadOnlyDictionary<Guid, MineralEnt> minerals)
     {
-      return null;
+      // Each layer is keyed by its name: a mineral layer's name is the id of its mineral, an
+      // elemental layer's the element and a textural layer's the property.
+      var particleId = Guid.NewGuid();
+      var layers = inputParticle.ImageLayers.Select(layer =>
+        layer.ImageType == ImageLayer.ImageTypeEnum.Mineral
+          ? new ParticleMineralImageLayer(particleId, minerals[Guid.Parse(layer.LayerName)], layer.Intensities)
+          : layer.ImageType == ImageLayer.ImageTypeEnum.Elemental
+            ? new ParticlElementImageLayer(particleId, layer.LayerName, layer.Intensities)
+            : (ParticleImageLayer)new ParticlTexturalImageLayer(particleId, layer.LayerName, layer.Intensities));
+      return new LithotypeModel.Particle(particleId, sampleId, layers);
     }
 
     #endregion

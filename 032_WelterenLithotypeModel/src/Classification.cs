@@ -5,7 +5,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.IO;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
 using Rendario.Applications.WelterenMineral.Utils;
 using Welteren.LithotypeModel.Rules;
 

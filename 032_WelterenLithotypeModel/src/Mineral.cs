@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
 
 namespace Welteren.LithotypeModel
 {

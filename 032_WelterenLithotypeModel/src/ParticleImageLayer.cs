@@ -4,7 +4,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
 using ProtoBuf;
 using Rendario.Applications.WelterenMineral.Utils;
 

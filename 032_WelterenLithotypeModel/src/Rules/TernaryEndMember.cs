@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralId;
 using MoreLinq;
 
 namespace Welteren.LithotypeModel.Rules
