@@ -1,4 +1,3 @@
-using Rendario.Applications.WelterenMineral.Database.DataModels;
 
 using System.Drawing;
 using System.Windows;
