@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Rendario.Applications.WelterenMineral.BasicTypes.Extensions;
 using Rendario.Applications.WelterenMineral.BasicTypes.Hardware;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;

@@ -159,7 +159,7 @@ namespace Rendario.Applications.WelterenMineral.Database
             var createConnectionFunc = new Func<DbConnection, bool, XRayDbContext>(
                 (conn, ownsConnection) =>
                     XRayDbContext.Factory(conn, ownsConnection, DbConnectMode.Write, _readerWriterLock));
-            var migator = new Migrator(typeof(InitialMigration), RaiseOnStartDataMigration, RaiseOnEndDataMigration);
+            var migator = new Migrator(typeof(InitialMREMigration), RaiseOnStartDataMigration, RaiseOnEndDataMigration);
             migator.MigrationIsAboutToHappen += Migrator_MigrationIsAboutToHappen;
             // Missing-file tolerance follows OnDbNotFound: only Throw makes a missing file an
             // error.
@@ -196,7 +196,7 @@ namespace Rendario.Applications.WelterenMineral.Database
                     XRayDbContext.Factory(conn, ownsConnection, connectMode, _readerWriterLock));
             // Normal connects only check the schema version and do not migrate; MigrateToLatest
             // must have run first.
-            var migrationBehaviourDefault = new MigrationChecker(typeof(InitialMigration));
+            var migrationBehaviourDefault = new MigrationChecker(typeof(InitialMREMigration));
             return DBUtils.Connect(DatabaseFilePath,
                 true,
                 createConnectionFunc,
@@ -211,7 +211,7 @@ namespace Rendario.Applications.WelterenMineral.Database
             var createConnectionFunc = new Func<DbConnection, bool, XRayDbContext>(
                 (conn, ownsConnection) =>
                     XRayDbContext.Factory(conn, ownsConnection, connectMode, _readerWriterLock));
-            var migrationBehaviourDefault = new MigrationChecker(typeof(InitialMigration));
+            var migrationBehaviourDefault = new MigrationChecker(typeof(InitialMREMigration));
             return DBUtils.Connect(DatabaseFilePath,
                 true,
                 out sqliteConnection,

@@ -88,7 +88,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
             String clearDefaults = "UPDATE ElementColours SET DefaultChecked=0;";
             // Mn appears twice in the list; the IN clause is unaffected by the duplicate.
             String setNewDefaults = "UPDATE ElementColours SET DefaultChecked=1 WHERE AtomicNumber IN (" +
-                                    DefaultEnabledElements.Join(",") +
+                                    string.Join(",", DefaultEnabledElements) +
                                     ")";
             Execute.Sql(clearDefaults);
             Execute.Sql(setNewDefaults);

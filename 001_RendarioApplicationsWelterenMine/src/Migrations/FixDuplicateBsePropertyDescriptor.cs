@@ -161,9 +161,9 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
             /// </summary>
             public static string DefaultValue => "null";
 
-            public static ParentTypeEnum ParentType => ParentTypeEnum.MassSpectrum;
+            public static ParentTypeEnum ParentType => ParentTypeEnum.Spectrum;
 
-            public static TypeEnum DataType => TypeEnum.FLOAT;
+            public static TypeEnum DataType => TypeEnum.Numeric;
 
             /// <summary>
             /// Keys are matched exactly against PropertyDescriptor.Name and are also written as the

@@ -57,8 +57,8 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
             /// than a string.
             /// </summary>
             public static string DefaultValue => "null";
-            public static ParentTypeEnum ParentType => ParentTypeEnum.TileSetResult;
-            public static TypeEnum DataType => TypeEnum.Property;
+            public static ParentTypeEnum ParentType => ParentTypeEnum.MeasuredItem;
+            public static TypeEnum DataType => TypeEnum.Numeric;
 
             /// <summary>
             /// Returns a new dictionary with new ids on every access, so it is read once into

@@ -38,7 +38,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
                 }
                 catch (SQLiteException ex)
                 {
-                    if (ex.ResultCode == SQLiteErrorCode.NotADatabase)
+                    if (ex.ResultCode == SQLiteErrorCode.NotADb)
                     {
                         throw new InvalidDatasetException("Attempt to open a file that is not a database file.", ex);
                     }

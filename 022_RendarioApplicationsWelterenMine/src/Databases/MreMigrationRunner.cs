@@ -8,6 +8,7 @@ using FluentMigrator.Infrastructure;
 using FluentMigrator.Runner;
 using FluentMigrator.Runner.Initialization;
 using FluentMigrator.Runner.Logging;
+using Rendario.Applications.WelterenMineral.Utils.Databases.Migrations;
 using FluentMigrator.Runner.Processors;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -59,7 +60,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
                 .AddFluentMigratorCore()
                 .ConfigureRunner(rb => rb.AddSQLite().WithGlobalConnectionString(connection.ConnectionString).ScanIn(assembly).For.Migrations())
                 .Configure<TypeFilterOptions>(o => { o.Namespace = runnerContext.Namespace; o.NestedNamespaces = runnerContext.NestedNamespaces; })
-                .AddLogging(lb => lb.AddProvider(new LegacyFluentMigratorLoggerProvider(runnerContext.Announcer)))
+                .AddLogging(lb => lb.AddProvider(new AnnouncerLoggerProvider(runnerContext.Announcer)))
                 .AddScoped<IProcessorAccessor>(_ => new ProcessorAccessor(processor))
                 .AddSingleton<RunnerHolder>()
                 .AddScoped<IMigrationRunner>(sp => sp.GetRequiredService<RunnerHolder>().Runner)

@@ -68,7 +68,7 @@ namespace Welteren.LithotypeModel.Rules
 
             // The hash set removes minerals reached through several ids, e.g. both a group and one
             // of its names.
-            var correspondingMinerals = requestedMinerals.SelectMany(m => m.Minerals).ToHashSet();
+            var correspondingMinerals = MoreLinq.MoreEnumerable.ToHashSet(requestedMinerals.SelectMany(m => m.Minerals));
 
             return new TernaryEndMember(storedEndMember.Name, correspondingMinerals);
         }

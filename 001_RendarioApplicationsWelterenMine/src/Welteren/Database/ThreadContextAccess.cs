@@ -195,7 +195,7 @@ namespace Welteren.Database
       IQueryable<PixelClassificationSpatialLookup> candidates = null;
       switch(xrayType)
       {
-        case GrainSourceXrayLoad.Any:
+        case GrainSourceXrayLoad.AllXrays:
           candidates = _xrayDbContext.PixelClassificationLookup.AsNoTracking()
           .Where(pcl => (
             pcl.TileSetId == tilesetId 
@@ -203,7 +203,7 @@ namespace Welteren.Database
             && pcl.GlobalPositionX < bottomRight.X && pcl.GlobalPositionY < bottomRight.Y)
           );
           break;
-        case GrainSourceXrayLoad.LongOnly:
+        case GrainSourceXrayLoad.OnlyLongCountXrays:
           candidates = _xrayDbContext.PixelClassificationLookup.AsNoTracking()
           .Where(pcl => (
             pcl.TileSetId == tilesetId 

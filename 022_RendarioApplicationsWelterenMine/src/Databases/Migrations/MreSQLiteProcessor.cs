@@ -22,7 +22,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
         
         public MreSQLiteProcessor(IDbConnection connection, IMreSQLiteMigrationGenerator generator, IAnnouncer announcer, IMigrationProcessorOptions options, IDbFactory factory) 
             : base((SQLiteDbFactory)factory, (SQLiteGenerator)generator,
-                new Logger<SQLiteProcessor>(new LoggerFactory(new[] { new LegacyFluentMigratorLoggerProvider(announcer) })),
+                new Logger<SQLiteProcessor>(new LoggerFactory(new[] { new AnnouncerLoggerProvider(announcer) })),
                 new OptionsManager<ProcessorOptions>(new OptionsFactory<ProcessorOptions>(
                     new[] { new ConfigureOptions<ProcessorOptions>(o => { o.PreviewOnly = options.PreviewOnly; o.ProviderSwitches = options.ProviderSwitches; o.ConnectionString = connection.ConnectionString; o.Timeout = options.Timeout.HasValue ? TimeSpan.FromSeconds(options.Timeout.Value) : (TimeSpan?)null; }) },
                     new IPostConfigureOptions<ProcessorOptions>[0])),
