@@ -82,7 +82,7 @@ namespace Rendario.Applications.WelterenMineral.Database
                     }
                 }
                 // look in the ancient I-set related updates versions of MRE
-                var previousMreFile = @"C:\ProgramData\RENDARIO\Mineral Reference\MineralReferenceStandard.db";
+                var previousMreFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RENDARIO", "Mineral Reference", "MineralReferenceStandard.db");
                 // When no source is found anywhere, the folder is left empty and the database is
                 // created later by the caller.
                 if (File.Exists(previousMreFile))
