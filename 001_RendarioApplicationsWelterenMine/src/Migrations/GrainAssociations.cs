@@ -159,6 +159,9 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 			//Recreate the ModalMinRecords table.
 
 			Delete.Table("ModalMinRecords");
+			// The ModalMass view reads columns the new table no longer has (nothing uses it since
+			// ReportingViews), so it goes with the old table.
+			Execute.Sql("DROP VIEW IF EXISTS ModalMass");
 
 			var modalMinRecords = MreCreate.MreTable("ModalMinRecords");
 			// Recreating ModalMinRecords drops all existing modal records.

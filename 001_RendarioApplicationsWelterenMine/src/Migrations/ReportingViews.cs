@@ -11,6 +11,8 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
             // Gives each element's share of the summed Percentage across all ranges, rescaled to
             // 100. The join to Totals has no condition, so every row carries the single grand
             // total.
+            // The view of the same name from AddRegionOfInterest is replaced.
+            Execute.Sql("DROP VIEW IF EXISTS ElementalAssay");
             Execute.Sql(@"CREATE VIEW ElementalAssay AS
                         WITH
                             Concentrations(AtomicNumber, InterimElementTotal) AS

@@ -47,6 +47,8 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
             resultsTable.WithColumn("BseHistogram_Id").AsGuid();
             resultsTable.SQLiteForeignKey("fk_BseHistogram", null, "Histogram", "Id").OnDeleteOrUpdate(Rule.Cascade);
             resultsTable.WithColumn("PorosityThreshold").AsInt32().NotNullable();
+            // MineralTextureHistograms (201511041103) carries Porosity over from this table.
+            resultsTable.WithColumn("Porosity").AsFloat().Nullable();
 
             Execute.WithConnection((c, t) =>
             {

@@ -185,6 +185,14 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
                             // The transactional migrations are committed together;
                             // MigrateOutOfTransaction then runs the steps that cannot run inside a
                             // transaction.
+                            // The migrations rename tables that views use; SQLite 3.26 and later
+                            // re-check those views on a rename unless the legacy behaviour the
+                            // migrations were written for is asked for.
+                            using (var pragma = connection.CreateCommand())
+                            {
+                                pragma.CommandText = "PRAGMA legacy_alter_table=ON";
+                                pragma.ExecuteNonQuery();
+                            }
                             using (var transaction = connection.BeginTransaction())
                             {
                                 runner.Transaction = transaction;
