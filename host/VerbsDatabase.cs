@@ -23,13 +23,17 @@ namespace Host
             public void RunMigration(IXRayDbContext dbContext) { }
         }
 
-        private static void UseSQLite()
+        private static bool _sqliteConfigured;
+
+        /// <summary>
+        /// As the host application's bootstrapper does, once per process.
+        /// </summary>
+        internal static void UseSQLite()
         {
-            // As the host application's bootstrapper does.
-            if (!(DbConfiguration.DependencyResolver is XRayDbConfiguration))
+            if (!_sqliteConfigured)
             {
-                try { DbConfiguration.SetConfiguration(new XRayDbConfiguration()); }
-                catch (InvalidOperationException) { }
+                DbConfiguration.SetConfiguration(new XRayDbConfiguration());
+                _sqliteConfigured = true;
             }
         }
 
