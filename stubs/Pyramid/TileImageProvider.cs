@@ -73,8 +73,7 @@ namespace Rendario.Common.Pyramid
             Bitmap tile;
             if (File.Exists(file))
             {
-                using (var stream = new MemoryStream(File.ReadAllBytes(file)))
-                using (var loaded = new Bitmap(stream))
+                using (var loaded = TiffFile.Read(file))
                 {
                     tile = loaded.PixelFormat == PixelFormat ? TileBitmaps.CopyOf(loaded) : TileBitmaps.Convert(loaded, PixelFormat);
                 }
@@ -93,7 +92,7 @@ namespace Rendario.Common.Pyramid
                 throw new InvalidOperationException("The pyramid was opened read-only");
             var file = GenerateFilename(_folder, FilePathTemplate, level, column, row);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            tile.Save(file, ImageFormat.Tiff);
+            TiffFile.Write(file, tile);
             _cache?.Put(file, tile);
         }
     }
