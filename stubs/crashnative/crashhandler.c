@@ -210,7 +210,7 @@ static int write_all(int fd, const char *s)
 {
     size_t n = strlen(s);
     while (n > 0) {
-        ssize_t w = write(fd, s, n);
+        ssize_t w = send(fd, s, n, MSG_NOSIGNAL); /* a server gone away must not end the client */
         if (w <= 0) return -1;
         s += w;
         n -= (size_t)w;
@@ -318,7 +318,7 @@ static void fatal_signal_handler(int sig, siginfo_t *info, void *context)
     int i;
     for (i = 0; i < FATAL_COUNT && fatal_signals[i] != sig; i++)
         ;
-    if (sig != SIGABRT && !terminating && fault_in_managed_code(context)) {
+    if (sig != SIGABRT && fault_in_managed_code(context)) {
         struct sigaction *prev = &previous[i];
         if (prev->sa_flags & SA_SIGINFO) { prev->sa_sigaction(sig, info, context); return; }
         if (prev->sa_handler != SIG_DFL && prev->sa_handler != SIG_IGN) { prev->sa_handler(sig); return; }
