@@ -52,17 +52,18 @@ namespace Rendario.Common.Pyramid
             if (sourceRect.Width <= 0 || sourceRect.Height <= 0)
                 return;
             var bytesPerPixel = Image.GetPixelFormatSize(source.PixelFormat) / 8;
-            var s = source.LockBits(sourceRect, ImageLockMode.ReadOnly, source.PixelFormat);
+            // Whole bitmaps are locked (Mono's GDI+ mishandles locks of part of an indexed bitmap).
+            var s = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat);
             try
             {
-                var t = target.LockBits(new Rectangle(targetPos, sourceRect.Size), ImageLockMode.WriteOnly, target.PixelFormat);
+                var t = target.LockBits(new Rectangle(0, 0, target.Width, target.Height), ImageLockMode.ReadWrite, target.PixelFormat);
                 try
                 {
                     var row = new byte[sourceRect.Width * bytesPerPixel];
                     for (var y = 0; y < sourceRect.Height; y++)
                     {
-                        Marshal.Copy(s.Scan0 + y * s.Stride, row, 0, row.Length);
-                        Marshal.Copy(row, 0, t.Scan0 + y * t.Stride, row.Length);
+                        Marshal.Copy(s.Scan0 + (sourceRect.Y + y) * s.Stride + sourceRect.X * bytesPerPixel, row, 0, row.Length);
+                        Marshal.Copy(row, 0, t.Scan0 + (targetPos.Y + y) * t.Stride + targetPos.X * bytesPerPixel, row.Length);
                     }
                 }
                 finally
