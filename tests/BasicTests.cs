@@ -185,12 +185,12 @@ namespace Tests
             var p = info.PyramidParameters;
             using (var reader = new ImagePyramid(p.TileSize, p.ImagePos, p.ImageSize, p.Step,
                        new GrayscaleTileImageProvider(Path.Combine(dir, "data"), p.TileSize, p.FilePathTemplate, null, true)))
-            using (var image = (Bitmap)reader.ReadImage(new Rectangle(1499, 1499, 1502, 1)))
+            using (var image = (Bitmap)reader.ReadImage(new Rectangle(1499, 1499, 1501, 1)))
             using (var pixels = LockedBitmap.CreateReadonly(image))
             {
                 Assert.Equal(128, pixels.GetPixelIndex(pixels.PixelOffset(0, 0)));
                 Assert.Equal(0, pixels.GetPixelIndex(pixels.PixelOffset(1, 0)));
-                Assert.Equal(255, pixels.GetPixelIndex(pixels.PixelOffset(1501, 0)));
+                Assert.Equal(255, pixels.GetPixelIndex(pixels.PixelOffset(1500, 0)));
             }
         }
     }
