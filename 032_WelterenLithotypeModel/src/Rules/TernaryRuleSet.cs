@@ -37,7 +37,7 @@ namespace Welteren.LithotypeModel.Rules {
             // make sure sums to 1
             var totalFraction = fullParticleComposition.Values.Sum();
             // Allows 1% rounding slack, so a total of 0.995 passes while 0.98 throws.
-            if (Math.Abs(1.00 - totalFraction) > 0.01) {
+            if (System.Math.Abs(1.00 - totalFraction) > 0.01) {
                 throw new ArgumentException(string.Format("Particle composition must sum to 100% : got {0:P2}", totalFraction));
             }
 
