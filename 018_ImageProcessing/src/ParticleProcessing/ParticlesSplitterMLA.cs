@@ -1,7 +1,6 @@
 namespace ImageProcessing.ParticleProcessing
 {
     using ClassifiedResult.Id;
-    using ClassifiedResult.Interface;
     using ClassifiedResult.Interface.DataSource;
     using ClassifiedResult.Interface.Particles;
     using ClassifiedResult.Types;

@@ -60,7 +60,7 @@ namespace ImageProcessing.ParticleProcessing
                 // The splitter is disposed as soon as this call returns, so the result it gives
                 // back must not depend on the splitter staying alive.
                 using (var particleSplitter = _particleSplitterFactory
-                                              .Create(ParticleSplitterAlgorithm.BasicGpuHeapParticleSplitter))
+                                              .Create(ParticleSplitterAlgorithm.Old))
                 {
                     // This basic path always passes 0 as the second threshold and an empty
                     // cancellation token, so it can't be cancelled.
@@ -94,7 +94,7 @@ namespace ImageProcessing.ParticleProcessing
                     webGLImageData.ROI = new Rectangle(0,0, tile.Width, tile.Height);
                 }
                 using (var particleSplitter = _particleSplitterFactory
-                                              .Create(ParticleSplitterAlgorithm.DistanceTransformBasedSplit))
+                                              .Create(ParticleSplitterAlgorithm.New))
                 {
                     return particleSplitter.FindParticleFragments(tile
                                                                 , webGLImageData
@@ -132,7 +132,7 @@ namespace ImageProcessing.ParticleProcessing
                     webGLImageData.ROI = new Rectangle(0,0, tile.Width, tile.Height);
                 }
                 using (var particleSplitter = _particleSplitterFactory
-                                              .Create(ParticleSplitterAlgorithm.MLASeparation))
+                                              .Create(ParticleSplitterAlgorithm.MLA))
                 {
                     // The upper threshold is passed where the other paths pass their single
                     // background threshold, and the lower threshold takes the slot that is 0
