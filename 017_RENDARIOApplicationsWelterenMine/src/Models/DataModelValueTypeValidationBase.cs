@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using Welteren.BasicTypes.Validation;
+using Rendario.Applications.WelterenMineral.BasicTypes.Validation;
 using Rendario.Applications.WelterenMineral.Utils;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
@@ -77,7 +77,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             }
         }
 
-        protected void RaisePropertyChanged(string propertyName)
+        protected void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
             // Validation runs before PropertyChanged is raised, so handlers already see up-to-date
             // errors.
