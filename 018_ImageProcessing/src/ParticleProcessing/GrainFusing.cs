@@ -291,7 +291,7 @@ namespace ImageProcessing.ParticleProcessing
                 try
                 {
                     var fragmentBounds = fragment.GlobalBounds;
-                    candidatePoints.Count.RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(cpid =>
+                    ParallelForLoopExtensions.RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(candidatePoints.Count, cpid =>
                     {
                         var points = FitSingleGrainToMask(
                             mineralDatabase,
