@@ -1,6 +1,6 @@
 using System;
 using System.Drawing;
-using Rendario.Applications.WelterenMineral.ImageProcessing;
+using ImageProcessing;
 using Rendario.Applications.WelterenMineral.Utils;
 
 namespace WelterenMineralModel.Measurements

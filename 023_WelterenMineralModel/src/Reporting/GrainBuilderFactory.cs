@@ -1,8 +1,8 @@
 using System;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Rendario.Applications.WelterenMineral.ImageProcessing.GrainProcessing;
-using Rendario.Applications.WelterenMineral.ImageProcessing.ParticleProcessing;
+using ImageProcessing.GrainProcessing;
+using ImageProcessing.ParticleProcessing;
 using Rendario.Applications.WelterenMineral.Report.Types;
 
 namespace WelterenMineralModel.Reporting
