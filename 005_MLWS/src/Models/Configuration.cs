@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace MLWS.Models
+{
+    public class DeviceConfiguration
+    {
+        [JsonProperty(PropertyName = "device_name")]
+        public string DeviceName { get; set; }
+
+        [JsonProperty(PropertyName = "device_type")]
+        public string DeviceType { get; set; }
+
+        [JsonProperty(PropertyName = "classes")]
+        public List<string> Classes { get; set; }
+    }
+
+    public class TrainingConfiguration
+    {
+        [JsonProperty(PropertyName = "device_name")]
+        public string DeviceName { get; set; }
+
+        [JsonProperty(PropertyName = "epochs")]
+        public int Epochs { get; set; }
+
+        [JsonProperty(PropertyName = "batch_size")]
+        public int BatchSize { get; set; }
+
+        [JsonProperty(PropertyName = "image_size")]
+        public int ImageSize { get; set; }
+    }
+
+    public class TrainedDeviceConfiguration
+    {
+        [JsonProperty(PropertyName = "project_name")]
+        public string ProjectName { get; set; }
+
+        [JsonProperty(PropertyName = "pixel_size")]
+        public float PixelSize { get; set; }
+
+        [JsonProperty(PropertyName = "promoted")]
+        public bool Promoted { get; set; }
+    }
+
+    public class AZAConfiguration
+    {
+        [JsonProperty(PropertyName = "min_pixel_size")]
+        public float MinPixelSize { get; set; }
+
+        [JsonProperty(PropertyName = "max_pixel_size")]
+        public float MaxPixelSize { get; set; }
+    }
+
+    public class ServerConfiguration
+    {
+        [JsonProperty(PropertyName = "version")]
+        public string Version { get; set; }
+
+        [JsonProperty(PropertyName = "use_gpu")]
+        public bool UseGpu { get; set; }
+    }
+
+    public class FeatureThresholds
+    {
+        public float Confidence { get; set; }
+
+        public float Overlap { get; set; }
+    }
+
+    public class DeviceAnchors
+    {
+        public int ID { get; set; }
+
+        public float X { get; set; }
+
+        public float Y { get; set; }
+    }
+}
