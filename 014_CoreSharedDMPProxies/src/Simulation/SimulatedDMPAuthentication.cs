@@ -29,7 +29,7 @@ namespace Core.Shared.DMPProxies.Simulation
         /// <summary>
         /// OCcurs when the Refresh Loop status has changed.
         /// </summary>
-        public event Action<(RefreshLoopStatus Status, int Interval)> TokenRefreshLoopStatusChanged;
+        public event Action<(RefreshLoopStatus status, int consecutiveFailures)> TokenRefreshLoopStatusChanged;
 
         #endregion
 

@@ -61,7 +61,7 @@ namespace Core.Shared.DMPProxies.Simulation
             var files = builder.Seed(seed, "File").WithParent(datasets).Build<FileModel>((args) =>
                                                                                          {
                                                                                              args.Item1.ImageType = "mrc";
-                                                                                             args.Item1.Location = @"\\192.168.10.2\OffloadData";
+                                                                                             args.Item1.Location = SimulationBehavior.OffloadDataLocation;
                                                                                              args.Item1.LocationName = string.Format("File{0}.mrc", fileIndex++);
                                                                                          });
 

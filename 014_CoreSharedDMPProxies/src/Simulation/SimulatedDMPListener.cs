@@ -33,7 +33,7 @@ namespace Core.Shared.DMPProxies.Simulation
         /// The wildcard host binds on every interface, and HttpListener accepts a prefix only if it
         /// ends with a slash, hence the trailing "/" in each endpoint below.
         /// </summary>
-        private string AuthorizationBaseURL => "http://*:5012";
+        private string AuthorizationBaseURL => $"http://{SimulationBehavior.ListenerHost}:{SimulationBehavior.AuthorizationPort}";
         private string AuthorizationLocalPath => "api/authorization";
         private string AuthorizationEndPoint => $"{AuthorizationBaseURL}/{AuthorizationLocalPath}/";
 
@@ -41,7 +41,7 @@ namespace Core.Shared.DMPProxies.Simulation
 
         #region Import Offload
 
-        private string ImportEndpoint => "http://*:5010";
+        private string ImportEndpoint => $"http://{SimulationBehavior.ListenerHost}:{SimulationBehavior.ImportPort}";
         private string FilesLocalPath => "api/import/files";
         private string JobsLocalPath => "api/import/jobs";
         private string FilesEndpoint => $"{ImportEndpoint}/{FilesLocalPath}/";
@@ -55,7 +55,7 @@ namespace Core.Shared.DMPProxies.Simulation
         /// Each service listens on its own port, as 5010 to 5013 here, to look like separate
         /// servers.
         /// </summary>
-        private string EntityEndpoint => "http://*:5011";
+        private string EntityEndpoint => $"http://{SimulationBehavior.ListenerHost}:{SimulationBehavior.EntityPort}";
         private string ProjectsEntityLocalPath => "api/entity/api/projects";
         private string ExperimentsEntityLocalPath => "api/entity/api/experiments";
         private string WorkflowsEntityLocalPath => "api/entity/api/workflows";
@@ -81,7 +81,7 @@ namespace Core.Shared.DMPProxies.Simulation
 
         #region Storage
 
-        private string StorageEndpoint => "http://*:5013";
+        private string StorageEndpoint => $"http://{SimulationBehavior.ListenerHost}:{SimulationBehavior.StoragePort}";
         private string FilesStorageLocalPath => "api/storage/files";
         private string FilesStorageEndpoint => $"{StorageEndpoint}/{FilesStorageLocalPath}/";
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 
 namespace Core.Shared.DMPProxies.Simulation
@@ -64,6 +65,27 @@ namespace Core.Shared.DMPProxies.Simulation
         /// The artificial access token expiry. Token length in seconds. Defaults to 20 minutes.
         /// </summary>
         public static int AccessTokenExpiresInSeconds { get; set; } = 1200;
+        #endregion
+
+        #region Listener
+
+        /// <summary>
+        /// Host the simulated services listen on; this machine by default.
+        /// </summary>
+        public static string ListenerHost { get; set; } = "127.0.0.1";
+
+        /// <summary>
+        /// Ports of the import, entity, authorization and storage services.
+        /// </summary>
+        public static int ImportPort { get; set; } = 5010;
+        public static int EntityPort { get; set; } = 5011;
+        public static int AuthorizationPort { get; set; } = 5012;
+        public static int StoragePort { get; set; } = 5013;
+
+        /// <summary>
+        /// Folder named as the location of every simulated file.
+        /// </summary>
+        public static string OffloadDataLocation { get; set; } = Path.Combine(Path.GetTempPath(), "OffloadData");
         #endregion
 
         #region FilesApi
