@@ -29,7 +29,7 @@ namespace Core.Shared.DMPProxies.Simulation
             var thumbnails = builder
                              .Seed(seed, "thumbnail").Build<ThumbnailModel>((args) =>
                                                                            {
-                                                                               args.Item1.FileFormat = FileFormat.Jpeg;
+                                                                               args.Item1.FileFormat = FileFormat.Jpg;
                                                                                args.Item1.Bytes = DatasetThumbnails[thumbnailIndex];
                                                                                // With five images, thumbnails 0 to 4 get images 0
                                                                                // to 4, and thumbnail 5 gets image 0 again.
