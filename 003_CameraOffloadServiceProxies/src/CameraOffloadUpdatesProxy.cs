@@ -297,7 +297,8 @@ namespace CameraOffloadService.Proxies {
 
          try {
             CameraOffloadUpdatesURL = Interfaces.Constants.GetCameraOffloadUpdatesURL(ServiceURL);
-            HubConnection = new HubConnectionBuilder().WithUrl(CameraOffloadUpdatesURL).Build();
+            // Value tuples travel as their fields, so the JSON protocol must include fields (the service does the same).
+            HubConnection = new HubConnectionBuilder().WithUrl(CameraOffloadUpdatesURL).AddJsonProtocol(options => options.PayloadSerializerOptions.IncludeFields = true).Build();
             // All handlers are registered before StartAsync, so no notification can arrive without
             // a handler.
             HubConnection.On<(string Cookie, AcquisitionRunModel AcquisitionRun)>(Interfaces.Constants.AcquisitionRunCreated, OnAcquisitionRunCreated);
