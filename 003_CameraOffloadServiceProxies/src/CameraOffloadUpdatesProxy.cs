@@ -6,6 +6,7 @@ using Core.Shared.Utilities.Dispatcher;
 using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -319,7 +320,7 @@ namespace CameraOffloadService.Proxies {
             // next call starts from null and tries again.
             if (HubConnection != null) {
                HubConnection.Closed -= OnHubConnectionClosedAsync;
-               HubConnection.DisposeAsync().Wait();
+               HubConnection.DisposeAsync().AsTask().Wait();
             }
 
             HubConnection = null;
@@ -339,7 +340,7 @@ namespace CameraOffloadService.Proxies {
             // Disconnected.
             HubConnection.Closed -= OnHubConnectionClosedAsync;
             HubConnection.StopAsync().Wait();
-            HubConnection.DisposeAsync().Wait();
+            HubConnection.DisposeAsync().AsTask().Wait();
          } catch {
             // Dispose must not throw.
          }

@@ -283,7 +283,7 @@ namespace CameraOffloadService.Proxies.Helpers
                 {
                     Log.Error($"Cannot retrieve Camera Offload Job details for {offloadJobId}, considering it removed.{Environment.NewLine}{ex}");
                     // A job that cannot be fetched is cancelled for the waiting party.
-                    HandleCameraOffloadJobRemoved((SubscriptionCookie, string.Empty, offloadJobId));
+                    HandleCameraOffloadJobRemoved((SubscriptionCookie, offloadJobId, string.Empty));
                 }
             }
         }
@@ -331,7 +331,7 @@ namespace CameraOffloadService.Proxies.Helpers
             PendingOffloadJobs.Remove(args.cameraOffloadJobModel.CameraOffloadJobId);
         }
 
-        private void OnCameraOffloadJobRemoved((string subscriptionCookie, string acquisitionRunId, string cameraOffloadJobId) args)
+        private void OnCameraOffloadJobRemoved((string subscriptionCookie, string cameraOffloadJobId, string blobSetId) args)
         {
             Dispatcher.Post(() =>
             {
@@ -339,7 +339,7 @@ namespace CameraOffloadService.Proxies.Helpers
             });
         }
 
-        private void HandleCameraOffloadJobRemoved((string subscriptionCookie, string acquisitionRunId, string cameraOffloadJobId) args)
+        private void HandleCameraOffloadJobRemoved((string subscriptionCookie, string cameraOffloadJobId, string blobSetId) args)
         {
             if (IsDisposed)
             {
