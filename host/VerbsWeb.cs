@@ -175,10 +175,12 @@ namespace Host
                 var token = authentication.AccessToken;
                 var created = entities.Datasets.CreateDatasetAsync(token, args[4], new DatasetModel { Name = args[5], Description = "created by host" }).GetAwaiter().GetResult();
                 Console.WriteLine($"created dataset {created.Id} {created.Name} under step {created.ParentId}");
-                created.Description = $"updated at {DateTime.UtcNow:O}";
+                var sample = entities.Samples.GetAllAsync(token).GetAwaiter().GetResult().First();
+                created.SampleId = sample.Id;
+                created.GridId = entities.Grids.GetByParentAsync(token, sample.Id).GetAwaiter().GetResult().First().Id;
                 entities.Datasets.UpdateDatasetAsync(token, created).GetAwaiter().GetResult();
                 var read = entities.Datasets.GetAsync(token, created.Id).GetAwaiter().GetResult();
-                Console.WriteLine($"read back: {read.Name}: {read.Description}");
+                Console.WriteLine($"read back: {read.Name}: {read.Description}, sample {read.SampleId}, grid {read.GridId}, updated {read.UpdateDate:O}");
                 return 0;
             }
         }

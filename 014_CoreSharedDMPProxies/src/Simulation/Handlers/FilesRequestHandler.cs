@@ -46,8 +46,13 @@ namespace Core.Shared.DMPProxies.Simulation.Handlers
         {
             // Only jobId echoes the request; timestamp, status, errorId and correlationId are
             // random or current values on every call.
+            // id, entityId, storageId and creationDate are the StoredDMPFile the client reads back.
             return JsonConvert.SerializeObject(new
             {
+                id = Guid.NewGuid().ToString(),
+                entityId = new Random().Next(100),
+                storageId = Guid.NewGuid().ToString(),
+                creationDate = DateTime.UtcNow,
                 timestamp = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture),
                 status = new Random().Next(100),
                 errorId = Guid.NewGuid().ToString(),
