@@ -148,14 +148,17 @@ namespace Tests
                 using (var authentication = new AuthenticationService(server.AuthConfig, null))
                 {
                     var renewed = new ManualResetEventSlim();
-                    var statuses = new List<Core.Shared.DMPProxies.Interfaces.RefreshLoopStatus>();
                     Assert.True(authentication.LoginAsync("user", "secret").Result);
                     var refreshToken = authentication.RefreshToken;
-                    authentication.Events.TokenRefreshLoopStatusChanged += s => { lock (statuses) statuses.Add(s.status); };
-                    authentication.Events.GetAccessTokenSucceed += _ => renewed.Set();
+                    authentication.Events.TokenRefreshLoopStatusChanged += s =>
+                    {
+                        if (s.status == Core.Shared.DMPProxies.Interfaces.RefreshLoopStatus.Running && s.consecutiveFailures == 0)
+                        {
+                            renewed.Set();
+                        }
+                    };
                     Assert.True(renewed.Wait(TimeSpan.FromSeconds(10)));
                     Assert.NotEqual(refreshToken, authentication.RefreshToken);
-                    lock (statuses) Assert.Contains(Core.Shared.DMPProxies.Interfaces.RefreshLoopStatus.Running, statuses);
                 }
             }
             finally
