@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace MLWS.Models
@@ -7,39 +6,18 @@ namespace MLWS.Models
     {
         [JsonProperty(PropertyName = "device_name")]
         public string DeviceName { get; set; }
-
-        [JsonProperty(PropertyName = "device_type")]
-        public string DeviceType { get; set; }
-
-        [JsonProperty(PropertyName = "classes")]
-        public List<string> Classes { get; set; }
     }
 
     public class TrainingConfiguration
     {
         [JsonProperty(PropertyName = "device_name")]
         public string DeviceName { get; set; }
-
-        [JsonProperty(PropertyName = "epochs")]
-        public int Epochs { get; set; }
-
-        [JsonProperty(PropertyName = "batch_size")]
-        public int BatchSize { get; set; }
-
-        [JsonProperty(PropertyName = "image_size")]
-        public int ImageSize { get; set; }
     }
 
     public class TrainedDeviceConfiguration
     {
         [JsonProperty(PropertyName = "project_name")]
         public string ProjectName { get; set; }
-
-        [JsonProperty(PropertyName = "pixel_size")]
-        public float PixelSize { get; set; }
-
-        [JsonProperty(PropertyName = "promoted")]
-        public bool Promoted { get; set; }
     }
 
     public class AZAConfiguration
@@ -55,9 +33,6 @@ namespace MLWS.Models
     {
         [JsonProperty(PropertyName = "version")]
         public string Version { get; set; }
-
-        [JsonProperty(PropertyName = "use_gpu")]
-        public bool UseGpu { get; set; }
     }
 
     public class FeatureThresholds

@@ -29,9 +29,6 @@ namespace MLWS.Models
         [JsonProperty(PropertyName = "data_name")]
         public string DataName { get; set; }
 
-        [JsonProperty(PropertyName = "user_tag")]
-        public string UserTag { get; set; }
-
         [JsonIgnore]
         public string ImageFileName { get; set; }
 
@@ -55,9 +52,6 @@ namespace MLWS.Models
     {
         [JsonProperty(PropertyName = "project_name")]
         public string ProjectName { get; set; }
-
-        [JsonProperty(PropertyName = "class_name")]
-        public string ClassName { get; set; }
     }
 
     public class ProjectDetails

@@ -31,12 +31,6 @@ namespace MLWS.Models
     {
         [JsonProperty(PropertyName = "data_name")]
         public string DataName { get; set; }
-
-        [JsonProperty(PropertyName = "class_name")]
-        public string ClassName { get; set; }
-
-        [JsonProperty(PropertyName = "user_tag")]
-        public string UserTag { get; set; }
     }
 
     public class EvalDnnItem
@@ -53,9 +47,6 @@ namespace MLWS.Models
     /// </summary>
     public class DataItem
     {
-        [JsonProperty(PropertyName = "data_name")]
-        public string DataName { get; set; }
-
         [JsonProperty(PropertyName = "image")]
         public string ImageBase64 { get; set; }
 
