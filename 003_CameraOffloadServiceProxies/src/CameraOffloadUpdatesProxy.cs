@@ -6,6 +6,7 @@ using Core.Shared.Utilities.Dispatcher;
 using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -297,7 +298,8 @@ namespace CameraOffloadService.Proxies {
 
          try {
             CameraOffloadUpdatesURL = Interfaces.Constants.GetCameraOffloadUpdatesURL(ServiceURL);
-            HubConnection = new HubConnectionBuilder().WithUrl(CameraOffloadUpdatesURL).Build();
+            // Value tuples travel as their fields, so the JSON protocol must include fields (the service does the same).
+            HubConnection = new HubConnectionBuilder().WithUrl(CameraOffloadUpdatesURL).AddJsonProtocol(options => options.PayloadSerializerOptions.IncludeFields = true).Build();
             // All handlers are registered before StartAsync, so no notification can arrive without
             // a handler.
             HubConnection.On<(string Cookie, AcquisitionRunModel AcquisitionRun)>(Interfaces.Constants.AcquisitionRunCreated, OnAcquisitionRunCreated);
@@ -318,7 +320,7 @@ namespace CameraOffloadService.Proxies {
             // next call starts from null and tries again.
             if (HubConnection != null) {
                HubConnection.Closed -= OnHubConnectionClosedAsync;
-               HubConnection.DisposeAsync().Wait();
+               HubConnection.DisposeAsync().AsTask().Wait();
             }
 
             HubConnection = null;
@@ -338,7 +340,7 @@ namespace CameraOffloadService.Proxies {
             // Disconnected.
             HubConnection.Closed -= OnHubConnectionClosedAsync;
             HubConnection.StopAsync().Wait();
-            HubConnection.DisposeAsync().Wait();
+            HubConnection.DisposeAsync().AsTask().Wait();
          } catch {
             // Dispose must not throw.
          }
