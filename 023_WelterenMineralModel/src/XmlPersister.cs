@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml.Serialization;
 
 using Rendario.Applications.WelterenMineral.Utils;
-using Rendario.Applications.WelterenMineral.Utils.System;
 
 namespace WelterenMineralModel
 {

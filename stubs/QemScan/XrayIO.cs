@@ -1,13 +1,19 @@
 // Stand-in for QemScan.SampleMeasurement.XrayIO, the .isdx X-ray spectra file of another product.
-// Only the members the migrations call. The file written here is this stand-in's own plain format:
-// the metadata, then the spectra, each as a count of channels followed by the channel counts.
+// The members the migrations and the classification engine (through IXrayIO) call. The file written
+// here is this stand-in's own plain format: the metadata, then the spectra, each as a count of
+// channels followed by the channel counts, then (when one is set) the system calibration.
+// Compiled into the Welteren assembly, as it implements the BasicTypes' IXrayIO.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 
 namespace QemScan.SampleMeasurement
 {
-    public class XrayIO : IDisposable
+    public class XrayIO : IXrayIO
     {
         private readonly List<long[]> _spectra = new List<long[]>();
         private string _fileName;
@@ -24,6 +30,29 @@ namespace QemScan.SampleMeasurement
 
         public bool IsOpen => _fileName != null;
         public uint SpectraCount => (uint)_spectra.Count;
+        public IEdsSystemCalibration EdsCalibration { get; set; }
+        public string FileName => _fileName;
+        public double FileVersion => DefaultFileVersion;
+        public double DefaultFileVersion => 1.0;
+
+        /// <summary>
+        /// The file as stored against the spectra's plain size (8 bytes a channel).
+        /// </summary>
+        public double CompressionRatio => _fileName == null || !File.Exists(_fileName) ? 1.0
+            : _spectra.Sum(s => (double)s.Length * sizeof(long)) / Math.Max(1, new FileInfo(_fileName).Length);
+
+        public int NumChannelsForAllSpectra => _spectra.Count == 0 ? 0 : _spectra[0].Length;
+
+        public ISemConfiguration SemConfiguration
+        {
+            get => new SystemConfiguration(SemType, XrayDetectorModelID, BeamVoltageKeV);
+            set
+            {
+                SemType = value?.SemType;
+                XrayDetectorModelID = value?.XrayDetector;
+                BeamVoltageKeV = value?.BeamVoltageKV ?? 0;
+            }
+        }
 
         public bool OpenForWriting(string filename)
         {
@@ -62,10 +91,42 @@ namespace QemScan.SampleMeasurement
                     }
                     _spectra.Add(spectrum);
                 }
+                EdsCalibration = null;
+                if (reader.BaseStream.Position < reader.BaseStream.Length)
+                {
+                    EdsCalibration = new SystemCalibration(reader.ReadDouble(), reader.ReadDouble());
+                }
             }
             _fileName = filename;
             _writable = true;
             return true;
+        }
+
+        /// <summary>
+        /// Opens a file to add spectra to; without retainExistingData it starts empty.
+        /// </summary>
+        public bool OpenAndAppendExistingFile(string filename, bool retainExistingData)
+        {
+            if (retainExistingData && File.Exists(filename))
+            {
+                return OpenForReading(filename);
+            }
+            return OpenForWriting(filename);
+        }
+
+        public long[] GetSpectrumAsLong(uint idx)
+        {
+            return (long[])_spectra[(int)idx].Clone();
+        }
+
+        public long[] GetSpectrumAsLong(uint idx, long[] buffer)
+        {
+            if (buffer == null)
+            {
+                return GetSpectrumAsLong(idx);
+            }
+            Array.Copy(_spectra[(int)idx], buffer, Math.Min(buffer.Length, _spectra[(int)idx].Length));
+            return buffer;
         }
 
         public bool AppendSpectra(long[] spectrum)
@@ -107,6 +168,11 @@ namespace QemScan.SampleMeasurement
                     {
                         writer.Write(count);
                     }
+                }
+                if (EdsCalibration?.CurrentMnFwhmKv != null)
+                {
+                    writer.Write(EdsCalibration.CurrentMnFwhmKv.Value);
+                    writer.Write(EdsCalibration.CountRateCalibration);
                 }
             }
         }

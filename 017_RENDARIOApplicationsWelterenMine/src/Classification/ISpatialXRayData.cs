@@ -22,6 +22,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// </summary>
         ISpectrum GetSpectrumRepresentingPoint(Point point, out Point xrayPosition);
         /// <summary>
+        /// As above, also giving the particle the point lies in and the measured point's id.
+        /// </summary>
+        ISpectrum GetSpectrumRepresentingPoint(Point point, out Point xrayPosition, out System.Guid? parentParticleId, out System.Guid? measuredPointId);
+        /// <summary>
         /// Check this before reading a spectrum at the point.
         /// </summary>
         bool IsDataAvailableAt(Point point);

@@ -19,7 +19,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
     /// reach past the image bounds or overlap other tiles. Ownership of each pixel is settled in
     /// TileInfo.
     /// </summary>
-    public class StitchInformation
+    public class StitchInformation : IStitchInformation
     {
         /// <summary>
         /// This same image size is used for the stitched image files, as well as for the reference BSE image.
@@ -34,6 +34,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         {
             get { return new Rectangle(new Point(0, 0), StitchedImageSize); }
         }
+
+        /// <summary>
+        /// The size of one acquired tile (all tiles of a measurement share it).
+        /// </summary>
+        [JsonIgnore]
+        public Size AcquisitionTileSize => Tiles.Select(t => t.Region.Size).FirstOrDefault();
 
         public IEnumerable<Tile> Tiles
         {

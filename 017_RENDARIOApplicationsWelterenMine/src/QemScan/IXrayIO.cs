@@ -23,6 +23,15 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.QemScan {
         /// </summary>
         long[] GetSpectrumAsLong(uint idx);
         /// <summary>
+        /// Reads into the given buffer (of NumChannelsForAllSpectra channels) when one is given.
+        /// </summary>
+        long[] GetSpectrumAsLong(uint idx, long[] buffer);
+
+        /// <summary>
+        /// The number of channels every spectrum of the file has.
+        /// </summary>
+        int NumChannelsForAllSpectra { get; }
+        /// <summary>
         /// Returns false when the spectrum could not be appended.
         /// </summary>
         bool AppendSpectra(long[] spectrum);

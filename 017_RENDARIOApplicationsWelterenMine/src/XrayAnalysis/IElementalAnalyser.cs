@@ -15,6 +15,16 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
 
         void SetReferencesForConfiguration(ISemConfiguration configuration, IDictionary<int, ISpectrumForClassification<long>> spectra);
 
+        /// <summary>
+        /// The settings of the quantification (minimum concentration, ZAF corrections).
+        /// </summary>
+        ElementalQuantificationParameters ElementalQuantificationParameters { get; set; }
+
+        /// <summary>
+        /// The detector's peak alignment and resolution; null when none was worked out.
+        /// </summary>
+        EdsCalibration.IEdsDetectorCalibration EdsXraySkywalkerCalibration { get; set; }
+
         double MinimumElementConcentrationThreshold { get; set; }
         double MinimumTemplateEnergyKv { get; set; }
 

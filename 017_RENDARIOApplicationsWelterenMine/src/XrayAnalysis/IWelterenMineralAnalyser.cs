@@ -67,6 +67,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
 
         WelterenMineralSettings Settings { get; set; }
 
+        /// <summary>
+        /// The detector's peak alignment and resolution; null when none was worked out.
+        /// </summary>
+        EdsCalibration.IEdsDetectorCalibration EdsXraySkywalkerCalibration { get; set; }
+
         [Obsolete]
         void DumpAllReferenceSpectraToFolder(string folder);
     }

@@ -8,8 +8,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.BulkInsert;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using static Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
 
 namespace WelterenMineralModel.Classification
 {

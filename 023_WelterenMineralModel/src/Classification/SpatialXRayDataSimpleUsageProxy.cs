@@ -49,6 +49,22 @@ namespace WelterenMineralModel.Classification
         /// <summary>
         /// The out values come straight from the inner call before its instance is disposed.
         /// </summary>
+        public long TotalSpectraStored
+        {
+            get
+            {
+                using (var spatialXRayData = _xRayDataFactory())
+                {
+                    return spatialXRayData.Value.TotalSpectraStored;
+                }
+            }
+        }
+
+        public ISpectrum GetSpectrumRepresentingPoint(Point point, out Point xrayPosition)
+        {
+            return GetSpectrumRepresentingPoint(point, out xrayPosition, out _, out _);
+        }
+
         public ISpectrum GetSpectrumRepresentingPoint(Point point, out Point xrayPosition, out Guid? parentParticleId, out Guid? measuredPointId)
         {
             using (var spatialXRayData = _xRayDataFactory())

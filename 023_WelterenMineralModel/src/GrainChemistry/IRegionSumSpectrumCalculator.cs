@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Welteren.Database.ReadWriteContextManager;
+using static Welteren.Database.ReadWriteContextManager;
 
 namespace WelterenMineralModel.GrainChemistry
 {

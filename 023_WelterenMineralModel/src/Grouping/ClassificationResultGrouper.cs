@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 
 namespace WelterenMineralModel.Grouping

@@ -1,10 +1,8 @@
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.Compositional;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Report.Types;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Newtonsoft.Json;
 using System;

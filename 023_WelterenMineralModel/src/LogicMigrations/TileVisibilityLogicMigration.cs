@@ -1,6 +1,5 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.Tiles;
 using Newtonsoft.Json;
 using System.Linq;
 

@@ -3,6 +3,9 @@ using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Measurements
 {
@@ -48,6 +51,17 @@ namespace WelterenMineralModel.Measurements
         {
             _classificationPasses.ForEach(pass => pass.ClassificationFinished(analyser));
         }
+
+        public void ClassificationFinished(IXRayDbContext context, IWelterenMineralAnalyser analyser)
+        {
+            _classificationPasses.ForEach(pass => pass.ClassificationFinished(context, analyser));
+        }
+
+        public bool HasEdsCalibrationChanged => _classificationPasses.Any(pass => pass.HasEdsCalibrationChanged);
+
+        public IEdsDetectorCalibration EdsDetectorCalibrationModel => _classificationPasses.LastOrDefault(pass => pass.EdsDetectorCalibrationModel != null)?.EdsDetectorCalibrationModel;
+
+        public VoltageKv MnFwhm => _classificationPasses.LastOrDefault(pass => pass.MnFwhm != null)?.MnFwhm;
 
         /// <summary>
         /// Uses the smallest hint among the passes so that every pass gets batches no larger than

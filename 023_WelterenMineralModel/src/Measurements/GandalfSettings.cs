@@ -1,4 +1,3 @@
-using Rendario.Applications.WelterenMineral.BasicTypes.Settings;
 
 namespace WelterenMineralModel.Measurements
 {

@@ -11,7 +11,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
@@ -19,8 +19,6 @@ using Welteren.Math.CurveFitting;
 using Welteren.SpectrumProcessing.PeakAlignment;
 using Welteren.SpectrumProcessing.Types;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
-using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
-using Rendario.Applications.WelterenMineral.Utils.System;
 using WelterenMineralModel.Classification;
 using static Welteren.SpectrumProcessing.EdsCalibrationPersistence;
 

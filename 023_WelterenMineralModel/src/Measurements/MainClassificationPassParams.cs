@@ -2,7 +2,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurem
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using System;
 
 namespace WelterenMineralModel.Measurements

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
@@ -13,9 +13,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
-using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
 using CommonServiceLocator;
-using Rendario.Applications.WelterenMineral.Utils.ArrayHelpers;
 
 namespace WelterenMineralModel.Measurements
 {

@@ -10,7 +10,7 @@ namespace WelterenMineralModel.Measurements
     using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
     using Rendario.Applications.WelterenMineral.Database;
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
-    using Rendario.Applications.WelterenMineral.Report.Types;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
     using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 

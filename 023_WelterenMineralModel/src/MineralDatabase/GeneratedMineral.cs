@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Rendario.Applications.WelterenMineral.Utils.ArrayHelpers;
 using QemScan.Measurement.XraySpectrumAnalysis;
 
 namespace WelterenMineralModel.MineralDatabase

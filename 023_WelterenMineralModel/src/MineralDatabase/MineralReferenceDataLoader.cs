@@ -20,10 +20,7 @@ using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
-using Rendario.Applications.WelterenMineral.Utils.ColorHelpers;
-using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
-using Rendario.Applications.WelterenMineral.Utils.Validation;
 using Color = System.Drawing.Color;
 
 namespace WelterenMineralModel.MineralDatabase

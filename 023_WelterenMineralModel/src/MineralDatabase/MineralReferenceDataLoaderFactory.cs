@@ -1,6 +1,6 @@
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using JetBrains.Annotations;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.Utils;

@@ -6,7 +6,6 @@ namespace WelterenMineralModel.MineralDatabase
     using Rendario.Applications.WelterenMineral.BasicTypes;
     using Rendario.Applications.WelterenMineral.BasicTypes.Models;
     using System.Linq;
-    using Rendario.Applications.WelterenMineral.BasicTypes.XrayMatrixCorrections;
     using Rendario.Applications.WelterenMineral.Utils.Geometry;
     using System;
     using Rendario.Applications.WelterenMineral.Database;

@@ -11,7 +11,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Spectrum;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
+using static Rendario.Applications.WelterenMineral.BasicTypes.Models.Recipe;
 
 namespace WelterenMineralModel.Classification.Maps
 {
@@ -75,6 +75,13 @@ namespace WelterenMineralModel.Classification.Maps
 		public ISpectrum GetSpectrumAtExactPoint(Point point)
 		{
 			return FindSpectrum(point, false, out _, out _, out _);
+		}
+
+		public long TotalSpectraStored => _xrayIO.SpectraCount;
+
+		public ISpectrum GetSpectrumRepresentingPoint(Point point, out Point xrayPosition)
+		{
+			return GetSpectrumRepresentingPoint(point, out xrayPosition, out _, out _);
 		}
 
 		public ISpectrum GetSpectrumRepresentingPoint(Point point, out Point xrayPosition, out Guid? parentParticleId, out Guid? measuredPointId)

@@ -63,7 +63,7 @@ LIMIT {1} OFFSET {2}";
         /// If the table is empty, MIN and MAX return one row of NULLs, and GetDouble throws on
         /// those.
         /// </summary>
-        public (double minValue, double maxValue) GetCountRateMinMax(IXRayDbContext context)
+        public (double min, double max) GetCountRateMinMax(IXRayDbContext context)
         {
             using (var command = context.DbConnection.CreateCommand())
             {

@@ -1,7 +1,7 @@
 using System;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;

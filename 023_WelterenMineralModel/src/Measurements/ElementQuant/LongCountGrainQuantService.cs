@@ -3,7 +3,6 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.Particles;
 using Welteren.Database;
 using Rendario.Applications.WelterenMineral.Utils.Disposable;
 using System;

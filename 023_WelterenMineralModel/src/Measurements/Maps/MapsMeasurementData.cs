@@ -12,6 +12,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Welteren.SpectrumProcessing;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using QemScan.SampleMeasurement;
 
