@@ -185,7 +185,6 @@ namespace Host
             var factory = MeasurementFactory(args[0], XRayDbContextFactory.OnDbNotFound.Throw);
             using (var connection = factory.ConnectRaw(DbConnectMode.Write))
             {
-                connection.Open();
                 using (var transaction = connection.BeginTransaction())
                 {
                     new CreateDefaultSecondaryListCommand().Run(connection, transaction);

@@ -11,7 +11,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
 
         private readonly IForeignKey _foreignKey;
 
-        public MreSQLiteGenerator() : base()
+        public MreSQLiteGenerator() : base(new MreSQLiteQuoter())
         {
             // Foreign keys are quoted with the same quoter as the rest of the generated SQL.
             this._foreignKey = new SQLiteForeignKey(Quoter);

@@ -1,5 +1,20 @@
+using FluentMigrator.Runner.Generators.SQLite;
+
 namespace Rendario.Applications.WelterenMineral.Utils.Databases.Migrations
 {
+    /// <summary>
+    /// SQLite has no schemas: a schema named in a migration (InSchema("dbo")) is left out of the
+    /// SQL, as the FluentMigrator the migrations were written for did.
+    /// </summary>
+    public class MreSQLiteQuoter : SQLiteQuoter
+    {
+        public MreSQLiteQuoter() : base(false)
+        {
+        }
+
+        public override string QuoteSchemaName(string schemaName) => string.Empty;
+    }
+
     public partial class MreSQLiteGenerator
     {
         /// <summary>
