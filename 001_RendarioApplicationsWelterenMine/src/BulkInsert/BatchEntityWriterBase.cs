@@ -5,6 +5,7 @@ using System.Data.Entity;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports;
 
 namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
@@ -115,5 +116,29 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
     public class BatchParticleCompositionPropertyWriter : BatchEntityWriterBase<ParticleCompositionProperty>
     {
         public BatchParticleCompositionPropertyWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+    public class BatchQuantifiedElementWriter : BatchEntityWriterBase<QuantifiedElement>
+    {
+        public BatchQuantifiedElementWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchPixelClassificationWriter : BatchEntityWriterBase<PixelClassification>
+    {
+        public BatchPixelClassificationWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchParticleWriter : BatchEntityWriterBase<Particle>
+    {
+        public BatchParticleWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchParticleFragmentWriter : BatchEntityWriterBase<ParticleFragment>
+    {
+        public BatchParticleFragmentWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchParticlePropertyWriter : BatchEntityWriterBase<ParticleProperties>
+    {
+        public BatchParticlePropertyWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
     }
 }
