@@ -24,7 +24,7 @@ namespace Host
 
         private static double D(string s) => double.Parse(s, Inv);
 
-        [Verb("formula", "FORMULA... : weight percent of each element, mean atomic number and calibrated BSE grey level")]
+        [Verb("formula", "FORMULA...  weight percent of each element, mean atomic number and calibrated BSE grey level")]
         static int Formula(string[] args)
         {
             if (args.Length == 0) { Console.WriteLine("usage: formula FORMULA..."); return 2; }
@@ -41,7 +41,7 @@ namespace Host
             return 0;
         }
 
-        [Verb("spectrum", "FILE(.spx|.msa|.ems) [--remove-zero-peak] : channels and energy calibration of a spectrum file")]
+        [Verb("spectrum", "FILE(.spx|.msa|.ems) [--remove-zero-peak]  channels and energy calibration of a spectrum file")]
         static int ReadSpectrum(string[] args)
         {
             if (args.Length == 0) { Console.WriteLine("usage: spectrum FILE [--remove-zero-peak]"); return 2; }
@@ -64,7 +64,7 @@ namespace Host
             return 0;
         }
 
-        [Verb("bse-calibrate", "STANDARDS.csv GREY... : BSE calibration curve from standards (name,formula,measured grey) and the calibrated grey levels")]
+        [Verb("bse-calibrate", "STANDARDS.csv GREY...  BSE calibration curve from standards (name,formula,measured grey) and the calibrated grey levels")]
         static int BseCalibrate(string[] args)
         {
             if (args.Length == 0) { Console.WriteLine("usage: bse-calibrate STANDARDS.csv GREY..."); return 2; }
@@ -90,7 +90,7 @@ namespace Host
             return check == BseCalibrationCurveFactory.BseCalibrationValidationChecks.Success ? 0 : 1;
         }
 
-        [Verb("bse-theoretical", "MATERIALS.csv [FORMULA...] : theoretical BSE curve from formulae and measured BSE (formula,measured)")]
+        [Verb("bse-theoretical", "MATERIALS.csv [FORMULA...]  theoretical BSE curve from formulae and measured BSE (formula,measured)")]
         static int BseTheoretical(string[] args)
         {
             if (args.Length == 0) { Console.WriteLine("usage: bse-theoretical MATERIALS.csv [FORMULA...]"); return 2; }
@@ -103,7 +103,7 @@ namespace Host
             return 0;
         }
 
-        [Verb("quad-transform", "FROM(8 numbers: TLx,TLy,TRx,TRy,BRx,BRy,BLx,BLy) TO(8 numbers) X,Y... : quad-to-quad transform of pixel coordinates")]
+        [Verb("quad-transform", "FROM(8 numbers: TLx,TLy,TRx,TRy,BRx,BRy,BLx,BLy) TO(8 numbers) X,Y...  quad-to-quad transform of pixel coordinates")]
         static int QuadTransform(string[] args)
         {
             if (args.Length < 3) { Console.WriteLine("usage: quad-transform FROM TO X,Y..."); return 2; }
@@ -128,7 +128,7 @@ namespace Host
             return 0;
         }
 
-        [Verb("pyramid-write", "DIR WIDTH HEIGHT X,Y,W,H=FRACTION... : write a grey-level image pyramid with the given rectangles")]
+        [Verb("pyramid-write", "DIR WIDTH HEIGHT X,Y,W,H=FRACTION...  write a grey-level image pyramid with the given rectangles")]
         static int PyramidWrite(string[] args)
         {
             if (args.Length < 3) { Console.WriteLine("usage: pyramid-write DIR WIDTH HEIGHT X,Y,W,H=FRACTION..."); return 2; }
@@ -146,7 +146,7 @@ namespace Host
             return 0;
         }
 
-        [Verb("pyramid-read", "DIR [X,Y...] : the stored parameters of a pyramid, its tiles and the grey levels at points")]
+        [Verb("pyramid-read", "DIR [X,Y...]  the stored parameters of a pyramid, its tiles and the grey levels at points")]
         static int PyramidRead(string[] args)
         {
             if (args.Length < 1) { Console.WriteLine("usage: pyramid-read DIR [X,Y...]"); return 2; }

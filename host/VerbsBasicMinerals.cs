@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models.Colour;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
@@ -106,7 +107,7 @@ namespace Host
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        [Verb("minerals", "MINERALS.json [NAME...] : the mineral database: minerals, hierarchy, colours, densities, assays and compositional ranges")]
+        [Verb("minerals", "MINERALS.json [NAME...]  the mineral database: minerals, hierarchy, colours, densities, assays and compositional ranges")]
         static int Minerals(string[] args)
         {
             if (args.Length == 0) { Console.WriteLine("usage: minerals MINERALS.json [NAME...]"); return 2; }
@@ -135,7 +136,7 @@ namespace Host
         private static Dictionary<MineralVariationId, double> Composition(MineralReferenceFile.Loaded loaded, string text) =>
             text.Split(',').Select(p => p.Split('=')).ToDictionary(p => loaded.VariationsByName[p[0].Trim()].Id, p => double.Parse(p[1], Inv));
 
-        [Verb("flatten", "MINERALS.json NAME=PROPORTION,... : place a mixture of end members on the compositional ranges of its solid solutions")]
+        [Verb("flatten", "MINERALS.json NAME=PROPORTION,...  place a mixture of end members on the compositional ranges of its solid solutions")]
         static int Flatten(string[] args)
         {
             if (args.Length < 2) { Console.WriteLine("usage: flatten MINERALS.json NAME=PROPORTION,..."); return 2; }
@@ -170,7 +171,7 @@ namespace Host
             public override Dictionary<CompositionalRangeEntry, double> BulkValuePercent { get; protected set; }
         }
 
-        [Verb("deportment", "MINERALS.json RANGE=WEIGHT... : how each element's mass is split across the minerals of a bulk weight result")]
+        [Verb("deportment", "MINERALS.json RANGE=WEIGHT...  how each element's mass is split across the minerals of a bulk weight result")]
         static int Deportment(string[] args)
         {
             if (args.Length < 2) { Console.WriteLine("usage: deportment MINERALS.json RANGE=WEIGHT..."); return 2; }
@@ -205,7 +206,7 @@ namespace Host
             public bool LongCountPixel => false;
         }
 
-        [Verb("classify-points", "MINERALS.json PYRAMIDDIR WIDTH HEIGHT X,Y,SIZE:NAME=PROPORTION,...[:MATCH] ... : classify X-ray points from their mineral matches and write the dominant concentration into a grey-level pyramid")]
+        [Verb("classify-points", "MINERALS.json PYRAMIDDIR WIDTH HEIGHT X,Y,SIZE:NAME=PROPORTION,...[:MATCH] ...  classify X-ray points from their mineral matches and write the dominant concentration into a grey-level pyramid")]
         static int ClassifyPoints(string[] args)
         {
             if (args.Length < 5) { Console.WriteLine("usage: classify-points MINERALS.json PYRAMIDDIR WIDTH HEIGHT X,Y,SIZE:NAME=PROPORTION,...[:MATCH] ..."); return 2; }
@@ -229,6 +230,32 @@ namespace Host
             using (var pyramid = new GrayScalePyramid(args[1], new Size(int.Parse(args[2], Inv), int.Parse(args[3], Inv)), new PyramidImageCache()))
                 pyramid.Update(updates);
             Console.WriteLine("written to pyramid " + args[1]);
+            return 0;
+        }
+
+        [Verb("elements", "ELEMENTS.csv [SYMBOL...]  the element database: element colours, display order and default display elements")]
+        static int Elements(string[] args)
+        {
+            if (args.Length == 0) { Console.WriteLine("usage: elements ELEMENTS.csv [SYMBOL...]"); return 2; }
+            // The element palette rows (atomic number, colour, display order, shown by default), as the host reads them from the reference database.
+            var colours = new Dictionary<int, ElementColour>();
+            foreach (var line in File.ReadAllLines(args[0]).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
+            {
+                var cells = line.Split(',');
+                var z = int.Parse(cells[0], Inv);
+                colours[z] = new ElementColour(z, (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(cells[1].Trim()))
+                {
+                    SortOrder = int.Parse(cells[2], Inv),
+                    DefaultChecked = bool.Parse(cells[3].Trim())
+                };
+            }
+            var elements = new ElementDatabase();
+            elements.ReInitialise(colours);
+            Console.WriteLine($"{elements.MaxAtomicNumber} elements");
+            foreach (var symbol in args.Skip(1))
+                Console.WriteLine($"{symbol}: colour {ColorTranslator.ToHtml(elements.GetElementColour(symbol))}");
+            Console.WriteLine("display order: " + string.Join(" ", elements.GetElementsInDisplayOrder().Take(20).Select(z => QSPeriodicTable.GetElement(z).Symbol)) + " ...");
+            Console.WriteLine("shown by default: " + string.Join(" ", elements.GetDefaultDisplayElements().Select(z => QSPeriodicTable.GetElement(z).Symbol)));
             return 0;
         }
     }

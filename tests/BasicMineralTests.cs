@@ -140,5 +140,43 @@ namespace Tests
             Assert.Equal(0, none.SpectralMatch);
             Assert.True(double.IsNaN(none.RawError));
         }
+
+        private static string RunHost(params string[] args)
+        {
+            var output = new StringWriter();
+            var previous = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, Host.Program.Main(args));
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void ElementDatabaseGivesElementColoursAndNeedsAllElements()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "elements-" + Guid.NewGuid().ToString("N") + ".csv");
+            try
+            {
+                File.WriteAllLines(file, Enumerable.Range(1, 92).Select(z => $"{z},#0000{z:X2},{93 - z},{z == 26}"));
+                var output = RunHost("elements", file, "Fe");
+                Assert.Contains("Fe: colour #00001A", output);
+                Assert.Contains("shown by default: Fe" + Environment.NewLine, output);
+                Assert.Contains("display order: U Pa Th", output);
+
+                File.WriteAllLines(file, Enumerable.Range(1, 91).Select(z => $"{z},#000000,{z},false"));
+                var tooFew = Assert.ThrowsAny<Exception>(() => RunHost("elements", file));
+                Assert.IsType<ArgumentException>(tooFew.InnerException);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
