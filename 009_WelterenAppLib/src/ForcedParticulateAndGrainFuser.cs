@@ -6,7 +6,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace WelterenAppLib
 {

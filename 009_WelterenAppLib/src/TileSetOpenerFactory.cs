@@ -17,7 +17,7 @@ using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Common;
 using Rendario.Common.Options;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using WelterenMineralModel.Measurements;
 using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.Measurements.Mineralogy;

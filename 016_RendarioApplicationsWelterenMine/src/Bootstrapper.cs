@@ -25,7 +25,7 @@ using Rendario.Mre.Business;
 using Rendario.XrayAnalysis.WelterenMineralAnalysis;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using ImageProcessing.ParticleProcessing;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Welteren;
 using Welteren.Configuration.Model;
 using Welteren.Configuration.Model.Migrations;
