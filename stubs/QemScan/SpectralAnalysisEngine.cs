@@ -64,7 +64,7 @@ namespace QemScan.Measurement.XraySpectrumAnalysis
         /// <summary>
         /// The Mn FWHM of the references last set (the detector calibration's when one is set).
         /// </summary>
-        public double? CurrentMnFwhmKv
+        public double CurrentMnFwhmKv
         {
             get
             {

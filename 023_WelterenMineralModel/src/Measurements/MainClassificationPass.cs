@@ -1,3 +1,4 @@
+using Rendario.Applications.WelterenMineral.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

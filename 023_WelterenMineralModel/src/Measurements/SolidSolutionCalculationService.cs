@@ -1,3 +1,4 @@
+using Rendario.Applications.WelterenMineral.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,7 +126,7 @@ namespace WelterenMineralModel.Measurements
             List<long> weightedSpectrumData, double? mnFWHMKv)
         {
             var mineralReferenceSpectrum = new MineralReferenceSpectrum(systemConfig, energyPerChannelKeV,
-                zeroPeakChannelOffset, weightedSpectrumData, mnFWHMKv, MineralReferenceSpectrum.Type.Endmembers);
+                zeroPeakChannelOffset, weightedSpectrumData, mnFWHMKv, MineralReferenceSpectrum.Type.Synthetic);
             //apply calibration
             if (EdsSkywalkerCalibration != null)
             {
@@ -136,7 +137,7 @@ namespace WelterenMineralModel.Measurements
                 // default of the nullable applies.
                 var mnFwhm = MnFwhm == null ? mnFWHMKv.GetValueOrDefault() : MnFwhm.Value;
                 mineralReferenceSpectrum = new MineralReferenceSpectrum(systemConfig, energyPerChannelKeV,
-                    zeroPeakChannelOffset, calibratedSpectrum.ChannelCounts, mnFwhm, MineralReferenceSpectrum.Type.Endmembers);
+                    zeroPeakChannelOffset, calibratedSpectrum.ChannelCounts, mnFwhm, MineralReferenceSpectrum.Type.Synthetic);
             }
 
             return mineralReferenceSpectrum;

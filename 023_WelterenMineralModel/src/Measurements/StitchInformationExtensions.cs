@@ -7,7 +7,7 @@ namespace Rendario.Applications.WelterenMineral.Database
         /// <summary>
         /// The stitch layout stored with the tile set; null when the tile set holds none.
         /// </summary>
-        public static IStitchInformation GetStitchInformation(this IXRayDbContext context, TileSet tileSet)
+        public static StitchInformation GetStitchInformation(this IXRayDbContext context, TileSet tileSet)
         {
             return tileSet.StitchInformation;
         }

@@ -1,3 +1,4 @@
+using Rendario.Applications.WelterenMineral.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -82,7 +83,7 @@ namespace WelterenMineralModel.MineralDatabase
         /// </summary>
         public void SubtractSpectrum(ISpectrumForClassification<long> s)
         {
-            SynthesizedReferenceSpectrum = ProcessSpectrumImpl(s, IntArrayExtensions.ElementWiseSubtract);
+            SynthesizedReferenceSpectrum = ProcessSpectrumImpl(s, LongArrayExtensions.ElementWiseSubtract);
         }
         
         /// <summary>
@@ -103,7 +104,13 @@ namespace WelterenMineralModel.MineralDatabase
                 AdjustNegativePeak(peak, channelCounts);
             }
 
-            SynthesizedReferenceSpectrum.SetXrayCountsManually(channelCounts);
+            SynthesizedReferenceSpectrum = new MineralReferenceSpectrum(new SystemConfiguration(_configuration),
+                SynthesizedReferenceSpectrum.EnergyPerChannelKeV, SynthesizedReferenceSpectrum.ZeroPeakChannelOffset,
+                channelCounts, MnFwhmKv, MineralReferenceSpectrum.Type.Synthetic)
+            {
+                LiveTime = SynthesizedReferenceSpectrum.LiveTime,
+                RealTime = SynthesizedReferenceSpectrum.RealTime
+            };
         }
 
         // This method iterates through the channels of the negative peak and
@@ -210,10 +217,10 @@ namespace WelterenMineralModel.MineralDatabase
             var result = new MineralReferenceSpectrum(
                 new SystemConfiguration(_configuration),
                 energyPerChannel,
-                zeroPeakChannelOffset,
+                (int)zeroPeakChannelOffset,
                 p,
                 MnFwhmKv,
-                MineralReferenceSpectrum.Type.Mineral);
+                MineralReferenceSpectrum.Type.Synthetic);
 
             result.LiveTime = liveTime;
             result.RealTime = realTime;
@@ -266,11 +273,12 @@ namespace WelterenMineralModel.MineralDatabase
                 result = new MineralReferenceSpectrum(
                     new SystemConfiguration(_configuration),
                     computedSpectrum.EnergyPerChannelKeV, computedSpectrum.ZeroPeakChannelOffset, counts,
-                    MnFwhmKv, MineralReferenceSpectrum.Type.Mineral);
+                    MnFwhmKv, MineralReferenceSpectrum.Type.Synthetic);
             }
             else
             {
-                result = MineralReferenceSpectrum.Empty(_configuration);
+                result = new MineralReferenceSpectrum(new SystemConfiguration(_configuration),
+                    _elements.Values.Select(e => e.EnergyPerChannelKeV).FirstOrDefault(), 0, new long[0], null, MineralReferenceSpectrum.Type.Synthetic);
             }
 
             // An infinite live time per count leaves the spectrum's default live and real time in

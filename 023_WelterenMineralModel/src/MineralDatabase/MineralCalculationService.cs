@@ -101,7 +101,7 @@ using System.Threading;
                 .ToDictionary(c => c.atomicNumber, c => (double)c.value));
 
             // If the composition total fails the weight validation, no live time is computed.
-            if (!Rendario.Applications.WelterenMineral.BasicTypes.Models.Mineral.MineralElementValidation.IsTotalWeightValid(computedComposition.Values.Sum()))
+            if (!computedComposition.Values.Sum().AlmostEquals(100, 2.01))
             {
                 synthesisedLiveTimePerCount = 0;
                 return null;

@@ -225,7 +225,7 @@ namespace WelterenMineralModel.MineralDatabase
 						var isTrace = solidSolution.Value.IsTrace;
 						// Every recipe solid solution starts switched on and is not marked as a
 						// trace mineral at the database level. The trace state comes from isTrace.
-						var solidSolutionDefaultState = SolidSolutionEntry.SolidSolutionDefaultState.On;
+						var solidSolutionDefaultState = SolidSolutionEntry.SolidSolutionDefaultState.Enabled;
 						return new
 						{
 							SolidSolutionEntry = new SolidSolutionEntry(solidSolution.Value.SolidSolution.Id, solidSolution.Key, mineralDatabaseEntries, traceMineral, isTrace, solidSolutionDefaultState), 
@@ -280,8 +280,8 @@ namespace WelterenMineralModel.MineralDatabase
 					
 					// Value throws if a numeric mineral property has no MaxRange. Duplicate
 					// descriptor names throw in ToDictionary.
-					var maxCustomPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Double).ToDictionary(pd => pd.Name, pd=> pd.MaxRange.Value);
-					var booleanPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Boolean).ToDictionary(pd => pd.Name, pd => 1.0);
+					var maxCustomPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Numeric).ToDictionary(pd => pd.Name, pd=> pd.MaxRange.Value);
+					var booleanPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Bool).ToDictionary(pd => pd.Name, pd => 1.0);
 
 					// Union on key/value pairs removes exact duplicates only. A name that is both
 					// Double and Boolean would make ToDictionary throw.
@@ -472,7 +472,7 @@ namespace WelterenMineralModel.MineralDatabase
 				var solidSolutionEntry = ss.Key;
 				var endMembers = ss.Value;
 
-				bool isOn = solidSolutionEntry.DefaultState == SolidSolutionEntry.SolidSolutionDefaultState.On;
+				bool isOn = solidSolutionEntry.DefaultState == SolidSolutionEntry.SolidSolutionDefaultState.Enabled;
 				bool isTrace = solidSolutionEntry.IsTrace;
 
 				var missingStandardMinerals = endMembers.Where(m => !standardMineralsByMineral.ContainsKey(m)).ToList();
@@ -931,10 +931,10 @@ namespace WelterenMineralModel.MineralDatabase
 					CustomMineralProperty newProperty = null;
 					switch(mp.PropertyDescriptor.DataType)
 					{
-						case TypeEnum.Double:
+						case TypeEnum.Numeric:
 							newProperty = new CustomNumericMineralProperty(mp.PropertyDescriptor.Name, mp.ValueDouble, mp.PropertyDescriptor.Unit);
 							break;
-						case TypeEnum.Boolean:
+						case TypeEnum.Bool:
 							newProperty = new CustomBooleanMineralProperty(mp.PropertyDescriptor.Name, mp.ValueBoolean, mp.PropertyDescriptor.Unit);
 							break;
 						case TypeEnum.String:

@@ -78,7 +78,7 @@ namespace WelterenMineralModel.MineralDatabase
                 return null;
             }
 
-            return new ReferenceMineralAndSpectrum(closestMineral, referenceSpectraAndMinerals.MineralWithSpectra[closestMineral].SpectrumForClassification, mineral.NameCached, mineralChemistryError);
+            return new ReferenceMineralAndSpectrum(closestMineral, referenceSpectraAndMinerals.MineralWithSpectra[closestMineral].SpectrumForClassification, mineral.Name, mineralChemistryError);
         }
 
         public sealed class MineralDistance

@@ -37,7 +37,7 @@ namespace WelterenMineralModel.MineralDatabase
         private static Dictionary<Mineral, MineralReferenceSpectrum> LoadMineralAndSpectraForConfiguration(IMreDbContext context, ISemConfiguration configuration)
         {
             var result = new Dictionary<Mineral, MineralReferenceSpectrum>();
-            var mineralList = context.MineralsList;
+            IQueryable<Mineral> mineralList = context.MineralsList;
 
             // I profiled these two alternatives. This variant is faster.
             context.CategoriesList.Load();
@@ -58,7 +58,7 @@ namespace WelterenMineralModel.MineralDatabase
             {
                 // The name is read here so it is cached on the mineral while the context is still
                 // available for lazy loading.
-                var mineralName = m.NameCached; // force it to load and cache before we lose the database context
+                var mineralName = m.Name; // force it to load and cache before we lose the database context
                 if (m.ListSpectrum.Any())
                 {
                     foreach (var spectrum in m.ListSpectrum)

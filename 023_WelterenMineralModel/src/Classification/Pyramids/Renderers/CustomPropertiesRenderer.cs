@@ -20,7 +20,7 @@ namespace WelterenMineralModel.Classification.Pyramids.Renderers {
                 return;
 
             var propertyTypesForPyramidGeneration = new List<TypeEnum> {
-            TypeEnum.Boolean,
+            TypeEnum.Bool,
             TypeEnum.Numeric
         };
 
