@@ -15,6 +15,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.BulkInsert;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using WelterenMineralModel.Classification;
 using WelterenMineralModel.Measurements.Maps;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO.Abstractions;
+using IFileSystem = System.IO.Abstractions.IFileSystem;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;

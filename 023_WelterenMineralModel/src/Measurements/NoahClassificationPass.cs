@@ -9,7 +9,6 @@ namespace WelterenMineralModel.Measurements
     using WelterenMineralModel.Classification;
 
     using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
-    using Welteren.Data.Import;
     using Welteren.Math.CurveFitting;
     using Welteren.SpectrumProcessing.Types;
 

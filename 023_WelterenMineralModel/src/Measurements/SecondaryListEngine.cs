@@ -4,6 +4,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.SharedCommands;
 using WelterenMineralModel.Reporting.SecondaryLists;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using System.Diagnostics;
 using System.Linq;

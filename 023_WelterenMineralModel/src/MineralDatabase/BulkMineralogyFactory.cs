@@ -16,6 +16,7 @@ namespace WelterenMineralModel.MineralDatabase
 
     using WelterenMineralModel.SampleProperties;
 
+    using Rendario.Applications.WelterenMineral.Utils;
     using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
     /// <summary>

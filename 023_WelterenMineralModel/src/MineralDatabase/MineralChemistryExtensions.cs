@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models

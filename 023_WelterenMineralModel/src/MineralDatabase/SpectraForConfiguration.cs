@@ -6,6 +6,7 @@ namespace WelterenMineralModel.MineralDatabase
     using Rendario.Applications.WelterenMineral.BasicTypes;
     using Rendario.Applications.WelterenMineral.BasicTypes.Models;
     using System.Linq;
+    using Rendario.Applications.WelterenMineral.Utils;
     using Rendario.Applications.WelterenMineral.Utils.Geometry;
     using System;
     using Rendario.Applications.WelterenMineral.Database;

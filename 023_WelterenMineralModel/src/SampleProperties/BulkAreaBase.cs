@@ -7,6 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.SampleProperties

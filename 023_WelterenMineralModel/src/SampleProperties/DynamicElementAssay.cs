@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 

@@ -14,7 +14,7 @@ namespace WelterenMineralModel.Classification.Pyramids
         public ColourPyramid(string path, Size imageSize, PyramidImageCache pyramidImageCache) : base(
             path, 
             imageSize, 
-            default(Color), 
+            PyramidType.MergedColour, 
             pyramidImageCache
             )
         {

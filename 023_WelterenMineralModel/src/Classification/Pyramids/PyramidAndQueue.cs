@@ -1,4 +1,5 @@
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Disposable;
 using System;
 

@@ -1,5 +1,6 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Rendario.Applications.WelterenMineral.Utils.FileHelpers;
+using Rendario.Applications.WelterenMineral.Utils;
+using static Rendario.Applications.WelterenMineral.Utils.FileHelpers;
 using System;
 using System.Collections.Generic;
 using System.IO;

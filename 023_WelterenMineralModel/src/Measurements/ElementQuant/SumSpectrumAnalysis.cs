@@ -1,6 +1,7 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using System.Collections.Generic;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 
 namespace WelterenMineralModel.Measurements.Maps

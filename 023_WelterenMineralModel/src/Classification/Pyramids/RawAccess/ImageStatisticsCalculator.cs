@@ -7,6 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Classification.Pyramids.RawAccess
