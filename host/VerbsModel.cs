@@ -46,6 +46,7 @@ namespace Host
         {
             VerbsDatabase.UseSQLite();
             var factory = new MineralReferenceDbContextFactory(Path.GetFullPath(file), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            new XRayDbContextWarmup(factory).Initialize();
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
                 return new ElementSpectraService().ReferencesForSystemConfig(context, config);

@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using Host;
+using QemScan.Measurement.XraySpectrumAnalysis;
+using QemScan.SampleMeasurement;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Welteren.Math.CurveFitting;
+using Welteren.SpectrumProcessing;
+using Welteren.SpectrumProcessing.PeakAlignment;
+using Welteren.SpectrumProcessing.Types;
+using WelterenMineralModel;
+using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.Measurements.Maps;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Jobs of the classification engine (023) on databases and files made in a temp folder.
+    /// </summary>
+    public class ModelTests : IDisposable
+    {
+        private static readonly SystemConfiguration Config = new SystemConfiguration("Teneo", "XFlash 6 Series", 15);
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "modeltests-" + Guid.NewGuid().ToString("N"));
+
+        public ModelTests()
+        {
+            Directory.CreateDirectory(_dir);
+            VerbsDatabase.UseSQLite();
+        }
+
+        public void Dispose()
+        {
+            XRayDbContextFactory.ReleaseXrayDatabaseLocks();
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private string File(string name) => Path.Combine(_dir, name);
+
+        private IDictionary<int, ISpectrumForClassification<long>> References()
+        {
+            var factory = new MineralReferenceDbContextFactory(File("reference.db"), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            new XRayDbContextWarmup(factory).Initialize();
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            {
+                return new ElementSpectraService().ReferencesForSystemConfig(context, Config);
+            }
+        }
+
+        private static Mineral Quartz()
+        {
+            var mineral = new Mineral();
+            mineral.ListComponents.Add(new MineralComponent { ElementSymbol = "Si", Percentage = 46.74f });
+            mineral.ListComponents.Add(new MineralComponent { ElementSymbol = "O", Percentage = 53.26f });
+            return mineral;
+        }
+
+        [Fact]
+        public void SynthesisedMineralSpectrumQuantifiesBackToItsChemistry()
+        {
+            var references = References();
+            var spectrum = new MineralService(new NearbyMineralFinderService())
+                .MineralCalculationService.CreateSyntheticSpectrumForMineral(Config, references, Quartz(), null);
+
+            var engine = new SpectralAnalysisEngine();
+            engine.SetReferencesForConfiguration(Config, references);
+            var composition = engine.AnalyseSpectrum(spectrum.SpectrumForClassification).Single().MineralComposition;
+
+            Assert.Equal(new[] { 8, 14 }, composition.Keys);
+            Assert.Equal(46.74, composition[14].ElementWeightPercentage, 1);
+            Assert.True(spectrum.LiveTime > 0);
+        }
+
+        [Fact]
+        public void PeakAlignmentFindsTheEnergyShiftOfAMeasuredSpectrum()
+        {
+            var references = References();
+            var quartz = new MineralService(new NearbyMineralFinderService())
+                .MineralCalculationService.CreateSyntheticSpectrumForMineral(Config, references, Quartz(), null);
+            // The detector reads 0.04 keV low: a channel of nominal energy E holds E + 0.04 keV.
+            var shifted = new EmsSpectrum(new PeakAlignmentResampler().Resample(quartz.SpectrumForClassification, 1.0, 0.04),
+                quartz.ZeroPeakChannelOffset, quartz.EnergyPerChannelKeV, quartz.BeamKeV, quartz.LiveTime, quartz.RealTime, null, "shifted", quartz.MnFWHMKv, 0);
+
+            var calibration = new SpectrumShiftFactory(new GaussianPeakFit(), VoltageKv.Create(15), new CurveFitFactory(), new PeakAlignmentResampler())
+                .AlignElementReferencesToMineralStandards(Config,
+                    new[] { new MineralSpectrumChemistry("quartz", shifted, new Dictionary<int, double> { { 14, 0.4674 }, { 8, 0.5326 } }) },
+                    references);
+
+            Assert.Equal(0.04, calibration.Gain * 1.74 + calibration.OffsetKeV - 1.74, 2);
+        }
+
+        [Fact]
+        public void XrayFileWrittenForAMeasurementIsReadBackByTheXrayReader()
+        {
+            var counts = Enumerable.Range(0, 64).Select(i => (long)(i % 7)).ToArray();
+            using (var writer = new XrayIO())
+            {
+                writer.OpenForWriting(File("m.isdx"));
+                writer.SemConfiguration = Config;
+                writer.ChannelEnergyKeV = 0.01;
+                writer.ZeroPeakChannelOffset = 2;
+                writer.MnFwHmKv = 0.13f;
+                writer.AppendSpectra(counts);
+                writer.AppendSpectra(counts.Select(c => c * 2).ToArray());
+            }
+
+            using (var reader = new MapsXRayReader(File("m.isdx"), () => new XrayIO()))
+            {
+                Assert.Equal(2u, reader.XrayCount);
+                Assert.Equal(64, reader.NumChannelsForAllSpectra);
+                Assert.Equal(counts.Sum(), reader.GetSampleSpectrum().TotalCounts);
+                Assert.Equal("Teneo", reader.SemConfiguration.SemType);
+            }
+        }
+
+        [Fact]
+        public void XrayFileThatDoesNotExistIsRefusedByTheReader()
+        {
+            Assert.Throws<InvalidOperationException>(() => new MapsXRayReader(File("none.isdx"), () => new XrayIO()));
+        }
+
+        [Fact]
+        public void LogicMigrationRunsOnAnOpenedMeasurementDatabase()
+        {
+            Assert.Equal(0, Program.Main(new[] { "logic-migrate", File("measurement.db") }));
+        }
+
+        [Fact]
+        public void LogicMigrationRefusesAReadOnlyContext()
+        {
+            Assert.Equal(0, Program.Main(new[] { "db-migrate", File("measurement.db") }));
+            var factory = VerbsDatabase.MeasurementFactory(File("measurement.db"), XRayDbContextFactory.OnDbNotFound.Throw);
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            {
+                Assert.ThrowsAny<Exception>(() => new MineralLiveTimeLogicMigration(new MineralService(new NearbyMineralFinderService())).RunMigration(context));
+            }
+        }
+
+        [Fact]
+        public void ChemistryDistanceSumsTheWeightDifferencesOverAllElements()
+        {
+            var distance = NearbyMineralFinderService.ComputeErrorMetric(
+                new Dictionary<int, double> { { 26, 50 }, { 8, 50 } },
+                new Dictionary<int, double> { { 26, 70 }, { 16, 30 } });
+            Assert.Equal(100, distance, 6);
+        }
+
+        [Fact]
+        public void SavedDetectorCalibrationIsLoadedBackAndAChangeIsReported()
+        {
+            Assert.Equal(0, Program.Main(new[] { "db-migrate", File("measurement.db") }));
+            var factory = VerbsDatabase.MeasurementFactory(File("measurement.db"), XRayDbContextFactory.OnDbNotFound.Throw);
+            var tileSet = Guid.NewGuid();
+            using (var context = factory.Connect(DbConnectMode.ReadWrite))
+            {
+                Assert.Null(EdsCalibrationPersistence.LoadCalibrationFromDatabase(context, tileSet));
+                var calibration = new Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.EdsDetectorCalibration(1.01, -0.02, 0.13);
+                Assert.True(EdsCalibrationPersistence.SaveCalibrationToDatabase(context, tileSet, calibration, true));
+                Assert.False(EdsCalibrationPersistence.SaveCalibrationToDatabase(context, tileSet, calibration, true));
+                Assert.Equal(-0.02, EdsCalibrationPersistence.LoadCalibrationFromDatabase(context, tileSet).OffsetKeV, 6);
+            }
+        }
+    }
+}
