@@ -21,6 +21,7 @@ using Welteren.SpectrumProcessing.Types;
 using WelterenMineralModel;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Measurements.Maps;
+using WelterenMineralModel.Classification.Pyramids.RawAccess;
 
 namespace Host
 {
@@ -154,6 +155,32 @@ namespace Host
                     reader.XrayCount, reader.NumChannelsForAllSpectra, reader.BeamVoltageKeV, reader.ChannelEnergyKeV, reader.ZeroPeakChannelOffset, reader.MnFwHmKv));
                 var sample = reader.GetSampleSpectrum();
                 Console.WriteLine($"sample spectrum: {sample.TotalCounts} counts, {sample.SemType()}");
+            }
+
+            return 0;
+        }
+
+        [Verb("pyramid-raw", "DIR [X,Y,W,H] [X,Y...]  raw access to a grey-level result pyramid: its tiles, the histogram of a region and the values at points")]
+        static int PyramidRaw(string[] args)
+        {
+            var info = new PyramidInfo(args[0], GrayScalePyramid.GetPyramidParameters(args[0]));
+            using (var access = new RawPyramidAccessFactory(new RawPyramidTileProvider()).Create(info))
+            {
+                Console.WriteLine($"tiles {access.NumTiles()} of {access.TileSize.Width}x{access.TileSize.Height}");
+                foreach (var arg in args.Skip(1))
+                {
+                    var n = arg.Split(',').Select(v => int.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    if (n.Length == 4)
+                    {
+                        var histogram = access.GetHistogram(new ImageRegion(new System.Drawing.Rectangle(n[0], n[1], n[2], n[3])));
+                        var levels = histogram.Data.Select((count, grey) => new { grey, count }).Where(h => h.count > 0);
+                        Console.WriteLine($"region {arg}: " + string.Join(" ", levels.Select(h => $"{h.grey}:{h.count}")));
+                    }
+                    else
+                    {
+                        Console.WriteLine($"({n[0]}, {n[1]}) {access.GetValueAtPoint(new System.Drawing.Point(n[0], n[1]))}");
+                    }
+                }
             }
 
             return 0;
