@@ -1,5 +1,6 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
+using WelterenMineralModel.LogicMigrations;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
