@@ -22,6 +22,8 @@ using WelterenMineralModel;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
+using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
+using Rendario.XrayAnalysis.WelterenMineralAnalysis;
 
 namespace Host
 {
@@ -181,6 +183,50 @@ namespace Host
                         Console.WriteLine($"({n[0]}, {n[1]}) {access.GetValueAtPoint(new System.Drawing.Point(n[0], n[1]))}");
                     }
                 }
+            }
+
+            return 0;
+        }
+
+        private sealed class SolidSolutionSource : SolidSolutionName.ISource
+        {
+            public SolidSolutionSource(string name) { NameAsString = name; Id = Guid.NewGuid(); }
+            public string NameAsString { get; }
+            public Guid Id { get; }
+        }
+
+        /// <summary>
+        /// The mineral analyser set up with one solid solution per mineral NAME:SYMBOL=WT%,..., each
+        /// with its reference spectrum synthesised from its chemistry.
+        /// </summary>
+        public static WelterenMineralAnalyser MineralAnalyser(ISemConfiguration config, IDictionary<int, ISpectrumForClassification<long>> references, IEnumerable<string> minerals)
+        {
+            var calculation = new MineralService(new NearbyMineralFinderService()).MineralCalculationService;
+            var spectra = new Dictionary<MineralVariationIdStandard, ISpectrumForClassification<long>>();
+            var solidSolutions = new List<SolidSolutionSpecification>();
+            foreach (var definition in minerals)
+            {
+                var name = definition.Substring(0, definition.IndexOf(':'));
+                var id = new MineralVariationIdStandard(name);
+                spectra[id] = calculation.CreateSyntheticSpectrumForMineral(config, references, MineralFromChemistry(definition.Substring(name.Length + 1)), null).SpectrumForClassification;
+                solidSolutions.Add(new SolidSolutionSpecification(new SolidSolutionName(new SolidSolutionSource(name)), true, false, new[] { id }));
+            }
+
+            var analyser = new WelterenMineralAnalyser();
+            analyser.SetReferencesForConfiguration(config, references, spectra, solidSolutions, Enumerable.Empty<ElementExchangeGroupVariation>());
+            return analyser;
+        }
+
+        [Verb("classify-spectrum", "REFDB SPECTRUM.msa NAME:SYMBOL=WT%,... [NAME:...]  classify a measured spectrum as a mix of the minerals (mineral analyser; references synthesised from the chemistry)")]
+        static int ClassifySpectrum(string[] args)
+        {
+            var config = Configuration(args, args.Length);
+            var analyser = MineralAnalyser(config, ElementReferences(args[0], config), args.Skip(2));
+            var spectrum = EmsSpectrum.LoadFromFile(args[1], false);
+            foreach (var match in analyser.GetPossibleMatches(spectrum.SpectrumForClassification, 3, false, Enumerable.Empty<SolidSolutionName>()))
+            {
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: spectral match {1:F4}, error {2:F3}%  {3}", match.MineralNameAsString, match.SpectralMatch, match.RawError,
+                    string.Join(" ", match.MineralCompositionsNormalized.Select(c => string.Format(CultureInfo.InvariantCulture, "{0}={1:F3}", c.Key.AsReadableString(), c.Value)))));
             }
 
             return 0;

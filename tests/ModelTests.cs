@@ -19,6 +19,7 @@ using Welteren.SpectrumProcessing.Types;
 using WelterenMineralModel;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Measurements.Maps;
+using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Xunit;
 
 namespace Tests
@@ -168,6 +169,45 @@ namespace Tests
                 Assert.False(EdsCalibrationPersistence.SaveCalibrationToDatabase(context, tileSet, calibration, true));
                 Assert.Equal(-0.02, EdsCalibrationPersistence.LoadCalibrationFromDatabase(context, tileSet).OffsetKeV, 6);
             }
+        }
+        private static readonly string[] Minerals = { "Quartz:Si=46.74,O=53.26", "Pyrite:Fe=46.55,S=53.45", "Wollastonite:Ca=34.5,Si=24.18,O=41.32" };
+
+        private ISpectrumForClassification<long> QuartzAndPyrite(IDictionary<int, ISpectrumForClassification<long>> references)
+        {
+            var mix = new Mineral();
+            foreach (var part in new[] { ("Si", 32.7f), ("O", 37.3f), ("Fe", 14.0f), ("S", 16.0f) })
+            {
+                mix.ListComponents.Add(new MineralComponent { ElementSymbol = part.Item1, Percentage = part.Item2 });
+            }
+
+            return new MineralService(new NearbyMineralFinderService()).MineralCalculationService
+                .CreateSyntheticSpectrumForMineral(Config, references, mix, null).SpectrumForClassification;
+        }
+
+        [Fact]
+        public void MineralAnalyserClassifiesAMixedSpectrumAsItsMinerals()
+        {
+            var references = References();
+            var analyser = VerbsModel.MineralAnalyser(Config, references, Minerals);
+            var match = analyser.AnalyseSpectrumWithMineralConstraint(QuartzAndPyrite(references), Enumerable.Empty<SolidSolutionName>(), true);
+
+            Assert.Equal("Pyrite,Quartz", match.MineralNameAsString);
+            Assert.True(match.SpectralMatch > 0.99);
+            Assert.True(match.MineralCompositionsNormalized.Values.Max() > 0.5);
+        }
+
+        [Fact]
+        public void MineralAnalyserLeavesOutBarredSolidSolutionsAndRefusesPoorMatches()
+        {
+            var references = References();
+            var analyser = VerbsModel.MineralAnalyser(Config, references, Minerals);
+            var pyrite = analyser.SolidSolutionNames.Single(n => n.AsString == "Pyrite");
+
+            var match = analyser.AnalyseSpectrumWithMineralConstraint(QuartzAndPyrite(references), new[] { pyrite }, false);
+            Assert.Equal("Quartz", match.MineralNameAsString);
+
+            analyser.Settings.UnclassifiedSpectralMatchThreshold = 0.95;
+            Assert.Null(analyser.AnalyseSpectrumWithMineralConstraint(QuartzAndPyrite(references), new[] { pyrite }, true));
         }
     }
 }
