@@ -1,8 +1,6 @@
 using FluentMigrator;
-using Rendario.Applications.WelterenMineral.Database.Models;
 using System.Data;
 using System;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Tables;
 using System.Drawing;
 using Newtonsoft.Json;
 using System.Data.SQLite;
@@ -161,6 +159,9 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 			//Recreate the ModalMinRecords table.
 
 			Delete.Table("ModalMinRecords");
+			// The ModalMass view reads columns the new table no longer has (nothing uses it since
+			// ReportingViews), so it goes with the old table.
+			Execute.Sql("DROP VIEW IF EXISTS ModalMass");
 
 			var modalMinRecords = MreCreate.MreTable("ModalMinRecords");
 			// Recreating ModalMinRecords drops all existing modal records.

@@ -7,7 +7,6 @@ using System.Text;
 using Rendario.Applications.WelterenMineral.Utils;
 using FluentMigrator;
 using Newtonsoft.Json;
-using Rendario.Applications.WelterenMineral.Utils.Databases.Sqlite;
 using GuidUtility = Rendario.Applications.WelterenMineral.Utils.GuidUtility;
 
 namespace  Rendario.Applications.WelterenMineral.Database.Migrations
@@ -24,13 +23,13 @@ namespace  Rendario.Applications.WelterenMineral.Database.Migrations
             //Drop existing table and create new table
             MreCreate.MreTable("PixelClassifications")
                 .WithColumn("Id").AsGuid().PrimaryKey()
-                .SQLiteForeignKey("fk_MeasuredPoint", foreignTable: "MeasuredPoints", primaryColumns: "Id")
+                .SQLiteForeignKey("fk_MeasuredPoint", referencedTable: "MeasuredPoints", primaryColumns: "Id")
                     .OnDeleteOrUpdate(Rule.Cascade)
                 .WithColumn("AnalysisConfidence").AsDouble().Nullable()
                 .WithColumn("CountRate").AsDouble()
                 .WithColumn("CompositionStore").AsString().Nullable()
                 .WithColumn("DominantSolidSolutionId").AsGuid().Nullable()
-                .SQLiteForeignKey("fk_SolidSolution", foreignTable: "SolidSolution", primaryColumns: "Id")
+                .SQLiteForeignKey("fk_SolidSolution", referencedTable: "SolidSolution", primaryColumns: "Id")
                     .OnDeleteOrUpdate(Rule.Cascade)
                 .WithColumn("DominantSolidSolutionBinDescription").AsString().Nullable()
                 .WithColumn("GlobalPositionX").AsInt32()
