@@ -47,7 +47,7 @@ namespace Welteren.Report.Query.Common.Calculations
 				_numHistogramBins = value;
 				// The bins span the full 0.0 to 1.0 liberation range; with the default of 20 bins
 				// each bin is 0.05 wide.
-				HistogramBins = ArrayFactory.CreateBins(0.0, 1.0, _numHistogramBins, ArrayFactory.HistogramBinSpacing.Uniform);
+				HistogramBins = ArrayFactory.CreateBins(0.0, 1.0, _numHistogramBins, ArrayFactory.HistogramBinSpacing.Linear);
 			}
 		}
 

@@ -5,10 +5,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Utils;
-using ParticleStatisticsRaw = Rendario.Applications.WelterenMineral.BasicTypes.Models.ParticleStatistics;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Welteren.Report.Query.Common.ReportingTypes;
-using Path =Rendario.Applications.WelterenMineral.Utils.Path;
 
 namespace Welteren.Report.Query.Common.GroupFilteringHelpers
 {

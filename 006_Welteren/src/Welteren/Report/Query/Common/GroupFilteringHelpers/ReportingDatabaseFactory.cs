@@ -8,6 +8,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Welteren.Report.Query.Common.ReportingTypes;
+using SecondaryList = Welteren.Report.Query.Common.ReportingTypes.SecondaryList;
 
 namespace Welteren.Report.Query.Common.GroupFilteringHelpers
 {

@@ -25,11 +25,11 @@ namespace Welteren.Report.Query.Common.GroupFilteringHelpers
             // returned.
             var area1 = reportingParticle.TotalAreaFromGrains;
             var area2 = reportingParticle.SourceParticle.Grains.Values.Select(g => g.Area).Sum();
-            var diff = Math.Abs(area1.Value - area2.Value);
+            var diff = System.Math.Abs(area1.Value - area2.Value);
 
             var weight1 = reportingParticle.TotalWeightFromGrains;
             var weight2 = reportingParticle.SourceParticle.Grains.Values.Select(g => g.GetWeight()).Sum();
-            var diff2 = Math.Abs(weight1.Value - weight2.Value);
+            var diff2 = System.Math.Abs(weight1.Value - weight2.Value);
 
             return reportingParticle;
         }

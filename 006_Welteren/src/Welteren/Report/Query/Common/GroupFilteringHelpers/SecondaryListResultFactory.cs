@@ -19,7 +19,7 @@ namespace Welteren.Report.Query.Common.GroupFilteringHelpers
 
             // Particles are processed in batches of 16 to cut per-item scheduling cost; for 35
             // particles this gives 3 jobs covering 0-15, 16-31 and 32-34.
-            var jobsCount = (int)Math.Ceiling(particles.Count / (double)16);
+            var jobsCount = (int)System.Math.Ceiling(particles.Count / (double)16);
             var parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount };
 
             Parallel.For(0, jobsCount, parallelOptions, i =>
@@ -27,7 +27,7 @@ namespace Welteren.Report.Query.Common.GroupFilteringHelpers
                 var outerLoop = i * 16;
                 // The last batch is clamped to the particle count so it never indexes past the
                 // end.
-                var outerLoopBound = Math.Min(outerLoop + 16, particles.Count);
+                var outerLoopBound = System.Math.Min(outerLoop + 16, particles.Count);
 
                 for (int j = outerLoop; j < outerLoopBound; j++)
                 {

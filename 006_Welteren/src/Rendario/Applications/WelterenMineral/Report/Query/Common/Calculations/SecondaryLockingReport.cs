@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Welteren.Report.Query.Common.GroupFilteringHelpers;
 using Welteren.Report.Query.Common.ReportingTypes;
 
