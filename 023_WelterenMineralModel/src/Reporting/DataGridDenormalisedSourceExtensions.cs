@@ -1,6 +1,6 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {

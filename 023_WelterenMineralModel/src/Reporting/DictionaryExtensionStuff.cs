@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {
@@ -19,6 +19,15 @@ namespace WelterenMineralModel.Reporting
             {
                 dict[key] = value;
             }
+        }
+
+        /// <summary>
+        /// Adds the value onto the stored total, starting from the value on first use.
+        /// </summary>
+        public static void AddToTotal<TKey>(this IDictionary<TKey, double> dict, TKey key, double value)
+        {
+            dict.TryGetValue(key, out var total);
+            dict[key] = total + value;
         }
     }
 }

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Welteren.Report.Query;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
-using WelterenMineralModel.Reporting.Queries;
 
 namespace WelterenMineralModel.Reporting
 {

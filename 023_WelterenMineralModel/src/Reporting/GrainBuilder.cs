@@ -18,7 +18,7 @@ using ImageProcessing.GrainProcessing;
 using ImageProcessing.MaskProcessing;
 using ImageProcessing.ParticleProcessing;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.Disposable;

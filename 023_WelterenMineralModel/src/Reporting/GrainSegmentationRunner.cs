@@ -11,7 +11,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using WelterenMineralModel.MineralDatabase;
 using Welteren.Database;
 

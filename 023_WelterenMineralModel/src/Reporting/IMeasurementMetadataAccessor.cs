@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Welteren.Report.Query.Common.BasicTypes.Models;
 using Welteren.Report.Query.Common.ReportingTypes;
 
 namespace WelterenMineralModel.Reporting

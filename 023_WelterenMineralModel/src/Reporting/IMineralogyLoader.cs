@@ -1,8 +1,6 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
-using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.DataSource;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Rendario.Applications.WelterenMineral.Utils.IO;
 using System.Drawing;
 
 namespace WelterenMineralModel.Reporting

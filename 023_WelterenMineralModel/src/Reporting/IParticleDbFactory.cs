@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Welteren.Report.Query.Common.BasicTypes.Models;
 using ClassifiedResult.Interface.DataSource;
 using ClassifiedResult.Interface.Math;
 using ClassifiedResult.Interface.Particles;

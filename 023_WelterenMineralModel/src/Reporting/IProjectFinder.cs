@@ -1,4 +1,3 @@
-using Welteren.Report.Query.Common.BasicTypes.DataSource;
 using System;
 using System.Threading;
 

@@ -5,7 +5,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.MeasurementDuration;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.StagePosition;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils;
 

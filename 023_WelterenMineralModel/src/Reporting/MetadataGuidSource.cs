@@ -1,7 +1,7 @@
 namespace WelterenMineralModel.Reporting
 {
     using System;
-    using Rendario.Applications.WelterenMineral.BasicTypes.Models.RecipeId;
+    using static Rendario.Applications.WelterenMineral.BasicTypes.Models.RecipeId;
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1815:OverrideEqualsAndOperatorEqualsOnValueTypes", Justification = "Not useful requirement. Internal types.")]
     public class MetadataGuidSource : IIdSource

@@ -24,7 +24,7 @@ using Rendario.Applications.WelterenMineral.Utils;
 using ImageProcessing.SampleSegmentation;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.SegmentationSettings;
-using Welteren.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using WelterenMineralModel.Classification;

@@ -7,7 +7,7 @@ namespace WelterenMineralModel.Reporting
     using System.IO;
     using System.Linq;
     using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-    using Rendario.Applications.WelterenMineral.BasicTypes.TextureLayer;
+    using Rendario.Applications.WelterenMineral.BasicTypes;
     using Rendario.Applications.WelterenMineral.Database;
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
     using Rendario.Applications.WelterenMineral.Utils;
@@ -15,7 +15,7 @@ namespace WelterenMineralModel.Reporting
     using WelterenMineralModel.Classification.Pyramids;
     using WelterenMineralModel.Classification.Pyramids.RawAccess;
     using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
-    using Welteren.Report.Types;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
     using Rendario.Applications.WelterenMineral.Utils.Geometry;
 
     /// <summary>

@@ -15,7 +15,7 @@ using Rendario.Applications.WelterenMineral.Database.ReportQuery;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Welteren.Data.Import.Qemscan;
 using Welteren.Report.Query.Common.ReportingTypes;
-using Welteren.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils.FileHelpers;

@@ -7,7 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurem
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Welteren.Report.Query.Common.ReportingTypes;
-using Welteren.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -1,9 +1,9 @@
 namespace WelterenMineralModel.Reporting
 {
     using System;
-    using Rendario.Applications.WelterenMineral.BasicTypes.Models.RecipeId;
+    using Rendario.Applications.WelterenMineral.BasicTypes.Models;
     using Rendario.Applications.WelterenMineral.Database;
-    using Welteren.Report.Types;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
     /// <summary>
     /// Project/measurement search result.

@@ -7,7 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using ImageProcessing.Extensions;
 using ImageProcessing.ParticleProcessing;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;

@@ -2,7 +2,7 @@ using Rendario.Applications.WelterenMineral.Utils.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Welteren.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -10,7 +10,7 @@ using Rendario.Applications.WelterenMineral.Report.Export;
 using Rendario.Applications.WelterenMineral.Utilities;
 using Microsoft.Office.Interop.Excel;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Rendario.Applications.WelterenMineral.BasicTypes.Histograms;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MLA;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;

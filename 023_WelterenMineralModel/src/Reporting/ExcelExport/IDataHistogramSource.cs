@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using Rendario.Applications.WelterenMineral.BasicTypes.Histograms;
-using Rendario.Applications.WelterenMineral.Utils.Collections.ArrayFactory;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using static Rendario.Applications.WelterenMineral.Utils.Collections.ArrayFactory;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {

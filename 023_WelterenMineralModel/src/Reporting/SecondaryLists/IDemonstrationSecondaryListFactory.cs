@@ -18,6 +18,6 @@ namespace WelterenMineralModel.Reporting.SecondaryLists
         /// Saves the copper sulphide demonstration secondary list under the given recipe and
         /// returns the stored list.
         /// </summary>
-        ReportingSecondaryList SaveCuSulphideSecondaryListToContext(RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions, IMineralDatabase mineralDatabase);
+        SecondaryList SaveCuSulphideSecondaryListToContext(RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions, IMineralDatabase mineralDatabase);
     }
 }

@@ -55,7 +55,7 @@ order by rs.DisplayName,rg.DisplayName";
                 throw new ArgumentException(@"The context must be in write mode", nameof(context));
         }
 
-        public ReportingSecondaryList SaveCuSulphideSecondaryListToContext(RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions, IMineralDatabase mineralDatabase)
+        public SecondaryList SaveCuSulphideSecondaryListToContext(RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions, IMineralDatabase mineralDatabase)
         {
             // The list is built without throwing on missing minerals, so unmatched codes are
             // dropped silently before saving.
@@ -67,7 +67,7 @@ order by rs.DisplayName,rg.DisplayName";
             return secondaryList;
         }
 
-        public ReportingSecondaryList BuildSecondaryList(
+        public SecondaryList BuildSecondaryList(
             RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions,
             IMineralDatabase mineralDatabase, bool throwOnMissingMinerals = false
             )
@@ -82,7 +82,7 @@ order by rs.DisplayName,rg.DisplayName";
                 throw new DataLoadException($"Missing {missingRanges.Count} minerals: {string.Join(",", missingRanges.ToArray())} (Found {lookup.Count} successfully)");
             }
 
-            var secondaryList = new ReportingSecondaryList(
+            var secondaryList = new SecondaryList(
                 GuidUtility.CreateSecondaryListGuid(secondaryListDefinitions.SecondaryListName),
                 secondaryListDefinitions.SecondaryListName);
 
@@ -93,7 +93,7 @@ order by rs.DisplayName,rg.DisplayName";
         }
 
         private List<ReportingGroup> BuildSecondaryListEntries<T>(string secondaryListName,
-            Dictionary<string, T> compositionalRangeFromStringLookup, ReportingSecondaryList secondaryList
+            Dictionary<string, T> compositionalRangeFromStringLookup, SecondaryList secondaryList
             ) where T : IEnumerable<CompositionalRange>
         {
             var compositionalRangesAlreadyProcessed = new Dictionary<Guid, string>();
