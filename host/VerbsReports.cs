@@ -1,18 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
+using System.Data.Common;
+using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Report.Query.Common.Calculations;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Welteren.Report.Query;
+using Welteren.Report.Query.Common.GroupFilteringHelpers;
+using Welteren.Report.Query.Common.ReportingTypes;
 
 namespace Host
 {
     /// <summary>
-    /// The report calculation jobs (parts 006, 029 and 023/Reporting) on a measurement database.
+    /// The report calculation jobs (parts 006, 029 and 023/Reporting) on a measurement database
+    /// (FOLDER/XRayData.db, made by the database part's code from the reference database).
     /// </summary>
     public static class VerbsReports
     {
@@ -21,39 +27,193 @@ namespace Host
             public void RunMigration(IXRayDbContext dbContext) { }
         }
 
-        private static bool _sqliteConfigured;
-
-        /// <summary>
-        /// As the host application's bootstrapper does, once per process.
-        /// </summary>
-        private static void UseSQLite()
-        {
-            if (_sqliteConfigured)
-                return;
-            try { DbConfiguration.SetConfiguration(new XRayDbConfiguration()); }
-            catch (InvalidOperationException) { }
-            _sqliteConfigured = true;
-        }
-
         internal static IXRayDbContextFactory MeasurementDb(string folder, bool create = false)
         {
-            UseSQLite();
+            VerbsDatabase.UseSQLite();
             var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new NoLogicMigration());
-            if (!create)
-                return factories.CreateFactoryForMeasurementDb(folder);
-            // A new measurement starts from the reference database compiled into the program, then migrates.
-            var factory = new XRayDbContextFactory(Path.Combine(folder, factories.DefaultDatabaseFilename),
-                XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData, new NoLogicMigration(),
-                new ReaderWriterLockSlimTrace(new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion)),
-                new MigratedDatabaseCacheManager());
-            factory.MigrateToLatest();
-            return factories.CreateFactoryForMeasurementDb(folder);
+            if (create)
+            {
+                // A new measurement starts from the reference database compiled into the program, then migrates.
+                var factory = new XRayDbContextFactory(Path.Combine(Path.GetFullPath(folder), factories.DefaultDatabaseFilename),
+                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData, new NoLogicMigration(),
+                    new ReaderWriterLockSlimTrace(new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion)),
+                    new MigratedDatabaseCacheManager());
+                factory.MigrateToLatest();
+            }
+            return factories.CreateFactoryForMeasurementDb(Path.GetFullPath(folder));
         }
 
-        [Verb("reports-create", "FOLDER  create FOLDER/XRayData.db, migrated")]
-        static int ReportsCreate(string[] args)
+        /// <summary>
+        /// The results tables the classification writes and the report queries read, where the
+        /// migrations in the repository do not make them (they end at 2021-02; the later ones are
+        /// not in the repository). Columns as 017's entities map them.
+        /// </summary>
+        private static void EnsureResultsTables(DbConnection db)
         {
-            MeasurementDb(args[0], true);
+            Execute(db, "CREATE TABLE IF NOT EXISTS SumSpectrumMetadata (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, CompositionalRangeId UNIQUEIDENTIFIER NOT NULL, TileSet_Id UNIQUEIDENTIFIER NOT NULL, Spectrum BLOB, TotalCounts INTEGER NOT NULL, Density NUMERIC NOT NULL)");
+            Execute(db, "CREATE TABLE IF NOT EXISTS ParticleCompositionProperty (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, PixelArea NUMERIC NOT NULL, Density NUMERIC NOT NULL, Weight NUMERIC NOT NULL)");
+            using (var command = db.CreateCommand())
+            {
+                command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('Grains') WHERE name = 'CompositionalRangeId'";
+                if (Convert.ToInt64(command.ExecuteScalar()) == 0)
+                    Execute(db, "ALTER TABLE Grains ADD COLUMN CompositionalRangeId UNIQUEIDENTIFIER");
+            }
+        }
+
+        private static void Execute(DbConnection db, string sql, params object[] values)
+        {
+            using (var command = db.CreateCommand())
+            {
+                command.CommandText = sql;
+                for (var i = 0; i < values.Length; i++)
+                    command.Parameters.Add(new SQLiteParameter("@p" + i, values[i]));
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// Writes a measurement's minerals, particles, grains, contacts and secondary lists from a
+        /// text file, one record a line (what the acquisition and classification write):
+        ///   mineral NAME DENSITY
+        ///   list LIST ENTRY MINERAL...
+        ///   particle NAME AREA PERIMETER DENSITY WEIGHT
+        ///   grain PARTICLE NAME MINERAL AREA PERIMETER
+        ///   contact GRAIN GRAIN|background LENGTH
+        /// </summary>
+        [Verb("reports-fill", "FOLDER FILE  create FOLDER/XRayData.db and write the minerals, particles, grains, contacts and secondary lists of FILE")]
+        static int ReportsFill(string[] args)
+        {
+            var factory = MeasurementDb(args[0], true);
+            var ids = new Dictionary<string, Guid>();
+            Guid Id(string name) => ids.TryGetValue(name, out var id) ? id : ids[name] = Guid.NewGuid();
+            double D(string text) => double.Parse(text, CultureInfo.InvariantCulture);
+            var tileSetId = Guid.NewGuid();
+            using (var context = factory.Connect(DbConnectMode.Write))
+            {
+                var db = (DbConnection)context.DbConnection;
+                if (db.State != ConnectionState.Open)
+                    db.Open();
+                EnsureResultsTables(db);
+                Execute(db, "INSERT INTO TileSets (Id, SemType, BeamVoltageKeV, XRayDetectorModel, PixelSizeMicrons) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                    tileSetId, "SEM", 20.0, "EDS", 1.0);
+                // Contacts with "background" are the grains' free surface.
+                ids["background"] = Rendario.Applications.WelterenMineral.BasicTypes.Models.Grain.BackgroundGrainId;
+                Execute(db, "INSERT INTO Grains (Id, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, 0, 0, 0, 0)", ids["background"]);
+                foreach (var line in File.ReadAllLines(args[1]))
+                {
+                    var f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (f.Length == 0 || f[0].StartsWith("#"))
+                        continue;
+                    switch (f[0])
+                    {
+                        case "mineral":
+                            Execute(db, "INSERT INTO SolidSolution (Id, Name) VALUES (@p0, @p1)", Id("ss:" + f[1]), f[1]);
+                            Execute(db, "INSERT INTO SolidSolutionCompositionalRangeDefinition (Id, SolidSolutionId) VALUES (@p0, @p1)", Id("def:" + f[1]), Id("ss:" + f[1]));
+                            Execute(db, "INSERT INTO SolidSolutionCompositionalRange (Id, SolidSolutionCompositionalRangeDefinitionId, Name, Colour, EntireRangeFlag) VALUES (@p0, @p1, 'All', '#808080', 1)", Id(f[1]), Id("def:" + f[1]));
+                            Execute(db, "INSERT INTO SumSpectrumMetadata (Id, CompositionalRangeId, TileSet_Id, TotalCounts, Density) VALUES (@p0, @p1, @p2, 0, @p3)", Guid.NewGuid(), Id(f[1]), tileSetId, D(f[2]));
+                            break;
+                        case "list":
+                            if (!ids.ContainsKey("list:" + f[1]))
+                                Execute(db, "INSERT INTO ReportingSecondaryList (Id, DisplayName) VALUES (@p0, @p1)", Id("list:" + f[1]), f[1]);
+                            Execute(db, "INSERT INTO ReportingGroup (Id, ReportingSecondaryListId, DisplayName, Colour) VALUES (@p0, @p1, @p2, '#808080')", Id("group:" + f[1] + ":" + f[2]), Id("list:" + f[1]), f[2]);
+                            foreach (var mineral in f.Skip(3))
+                                Execute(db, "INSERT INTO ReportingGroupEntry (ReportingGroupId, SolidSolutionCompositionalRangeId) VALUES (@p0, @p1)", Id("group:" + f[1] + ":" + f[2]), Id(mineral));
+                            break;
+                        case "particle":
+                            Execute(db, "INSERT INTO Particles (Id, TileSetId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, 0, 0, 0, 0)", Id(f[1]), tileSetId);
+                            Execute(db, "INSERT INTO ParticleProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength) VALUES (@p0, @p1, @p1, '', @p2)", Id(f[1]), D(f[2]), D(f[3]));
+                            Execute(db, "INSERT INTO ParticleCompositionProperty (Id, PixelArea, Density, Weight) VALUES (@p0, @p1, @p2, @p3)", Id(f[1]), D(f[2]), D(f[4]), D(f[5]));
+                            break;
+                        case "grain":
+                            Execute(db, "INSERT INTO Grains (Id, ParticleId, SolidSolutionId, CompositionalRangeId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, @p2, @p3, 0, 0, 0, 0)", Id(f[2]), Id(f[1]), Id("ss:" + f[3]), Id(f[3]));
+                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength) VALUES (@p0, @p1, @p1, '', @p2)", Id(f[2]), D(f[4]), D(f[5]));
+                            break;
+                        case "contact":
+                            Execute(db, "INSERT INTO GrainAssociations (Id, GrainId, AssociatedGrainId, AssociationLength) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid(), Id(f[1]), Id(f[2]), D(f[3]));
+                            break;
+                        default:
+                            throw new InvalidDataException("unknown record: " + line);
+                    }
+                }
+            }
+            Console.WriteLine($"tileset {tileSetId}");
+            return 0;
+        }
+
+        private static Guid TileSetId(IXRayDbContextFactory factory)
+        {
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+                return context.TileSets.Select(t => t.Id).First();
+        }
+
+        /// <summary>
+        /// Reads the particles of the measurement's tile set for the secondary list named (the
+        /// per-mineral list "None" when no name is given), as the report loader does.
+        /// </summary>
+        private static SecondaryReportFactoryFactory Load(string folder, string listName)
+        {
+            var factory = MeasurementDb(folder);
+            var tileSetId = TileSetId(factory);
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            {
+                var list = new ReportingDatabaseFactory(context).SecondaryLists
+                    .First(l => string.Equals(l.Name, string.IsNullOrEmpty(listName) ? SecondaryListId.DefaultNameForUngroupedSecondaryList : listName, StringComparison.OrdinalIgnoreCase));
+                return new SecondaryReportFactoryFactory(context, tileSetId, list.Id);
+            }
+        }
+
+        private static string Name(ISecondaryParticles particles, SecondaryListEntryId id) => particles.SecondaryList.ReportingGroups[id].Name;
+
+        [Verb("reports-liberation", "FOLDER [LIST] [BINS]  liberation by area and by perimeter per secondary list entry (weight% per liberation bin)")]
+        static int ReportsLiberation(string[] args)
+        {
+            var reports = Load(args[0], args.ElementAtOrDefault(1));
+            var factory = reports.LiberationFactory;
+            if (args.Length > 2)
+                factory.NumHistogramBins = int.Parse(args[2], CultureInfo.InvariantCulture);
+            var report = factory.CalculateLiberation();
+            Console.WriteLine($"particles {report.ProcessedParticles.Count}, bins from {string.Join(" ", factory.HistogramBins.Select(b => b.ToString("0.##", CultureInfo.InvariantCulture)))}");
+            foreach (var type in report.Results)
+                foreach (var entry in type.Value.OrderBy(e => Name(report.SourceData, e.Key)))
+                {
+                    var total = entry.Value.Y.Sum();
+                    Console.WriteLine($"{type.Key} {Name(report.SourceData, entry.Key)}: {string.Join(" ", entry.Value.Y.Select(y => (100 * y / total).ToString("0.#", CultureInfo.InvariantCulture)))}");
+                }
+            return 0;
+        }
+
+        [Verb("reports-locking", "FOLDER [LIST]  locking per secondary list entry: liberated, binary, ternary, complex (%), and the associations")]
+        static int ReportsLocking(string[] args)
+        {
+            var report = Load(args[0], args.ElementAtOrDefault(1)).LockingFactory.CalculateLocking();
+            string Split(LockingDetailEntry e) => string.Join(" ", e.Liberation.OrderBy(l => l.Key)
+                .Select(l => $"{l.Key}={(100 * l.Value.Value).ToString("0.#", CultureInfo.InvariantCulture)}"));
+            Console.WriteLine($"particles {report.ProcessedParticles.Count}, threshold {report.LockingPercentThreshold}");
+            foreach (var type in report.Results)
+            {
+                foreach (var entry in type.Value.Summary.OrderBy(e => Name(report.SourceData, e.Key)))
+                    Console.WriteLine($"{type.Key} {Name(report.SourceData, entry.Key)}: {Split(entry.Value)}");
+                foreach (var mineral in type.Value.LockingAssociationByMineral.OrderBy(e => Name(report.SourceData, e.Key)))
+                    foreach (var other in mineral.Value.Where(o => o.Value != null).OrderBy(o => Name(report.SourceData, o.Key)))
+                        Console.WriteLine($"{type.Key} {Name(report.SourceData, mineral.Key)} with {Name(report.SourceData, other.Key)}: {Split(other.Value)}");
+            }
+            return 0;
+        }
+
+        [Verb("reports-secondary-lists", "FOLDER [LIST]  the secondary lists, then per particle the merged grains of LIST's entries")]
+        static int ReportsSecondaryLists(string[] args)
+        {
+            var factory = MeasurementDb(args[0]);
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            {
+                foreach (var list in new ReportingDatabaseFactory(context).SecondaryLists)
+                    Console.WriteLine($"list {list.Name}: {string.Join(", ", list.ReportingGroups.Values.Select(e => e.Name + " (" + string.Join(" ", e.CompositionalRangesInEntry.Values.Select(m => m.Name)) + ")"))}");
+            }
+            var result = Load(args[0], args.ElementAtOrDefault(1)).SecondaryListResult;
+            foreach (ReportingParticle particle in result.Particles.OrderByDescending(p => ((ReportingParticle)p).SourceParticle.AreaMicronsSquaredIncludingInternalVoids.Value))
+                Console.WriteLine($"particle {particle.SourceParticle.AreaMicronsSquaredIncludingInternalVoids}: {string.Join(", ", particle.MergedGrains.Select(g => $"{g.ReportingGroupInfo.Name} {g.Grains.Count} grain(s) {g.Area}, free surface {g.FreeSurfacePerimeter}"))}");
+            foreach (var total in result.TotalWeightByMineral.OrderBy(t => Name(result, t.Key)))
+                Console.WriteLine($"total {Name(result, total.Key)}: {result.TotalAreaByMineral[total.Key]}, {total.Value}");
             return 0;
         }
     }
