@@ -27,7 +27,7 @@ namespace Host
             public void RunMigration(IXRayDbContext dbContext) { }
         }
 
-        internal static IXRayDbContextFactory MeasurementDb(string folder, bool create = false)
+        public static IXRayDbContextFactory MeasurementDb(string folder, bool create = false)
         {
             VerbsDatabase.UseSQLite();
             var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new NoLogicMigration());

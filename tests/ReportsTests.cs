@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Rendario.Applications.WelterenMineral.Report.Query.Common.Calculations;
+using Welteren.Report.Query;
+using Welteren.Report.Query.Common.GroupFilteringHelpers;
+using Welteren.Report.Query.Common.ReportingTypes;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>A measurement database filled by the host's reports-fill, shared by the report tests.</summary>
+    public sealed class ReportsMeasurement : IDisposable
+    {
+        public const string Data = @"
+mineral Chalcopyrite 4.2
+mineral Pyrite 5.0
+mineral Quartz 2.65
+list Sulphides Cu-Fe-Sulphides Chalcopyrite Pyrite
+list Sulphides Gangue Quartz
+particle p1 100 40 3.4 340
+grain p1 g1 Chalcopyrite 60 30
+grain p1 g2 Quartz 40 25
+contact g1 g2 10
+contact g1 background 20
+contact g2 background 15
+particle p2 50 28 5.0 250
+grain p2 g3 Pyrite 50 28
+contact g3 background 28
+particle p3 90 38 3.9 351
+grain p3 g4 Chalcopyrite 30 20
+grain p3 g5 Pyrite 30 20
+grain p3 g6 Quartz 30 22
+contact g4 g5 6
+contact g5 g6 6
+contact g4 background 14
+contact g5 background 8
+contact g6 background 16
+";
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "reportstests-" + Guid.NewGuid().ToString("N"));
+
+        public ReportsMeasurement()
+        {
+            Directory.CreateDirectory(Folder);
+            var file = Path.Combine(Folder, "measurement.txt");
+            File.WriteAllText(file, Data);
+            Assert.Equal(0, Host.Program.Main(new[] { "reports-fill", Folder, file }));
+        }
+
+        /// <summary>The particles of the measurement for one secondary list, as the report loader reads them.</summary>
+        public SecondaryReportFactoryFactory Load(string listName)
+        {
+            var factory = Host.VerbsReports.MeasurementDb(Folder);
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            {
+                var tileSetId = context.TileSets.Select(t => t.Id).First();
+                var list = new ReportingDatabaseFactory(context).SecondaryLists.First(l => l.Name == listName);
+                return new SecondaryReportFactoryFactory(context, tileSetId, list.Id);
+            }
+        }
+
+        public void Dispose() => Directory.Delete(Folder, true);
+    }
+
+    /// <summary>Jobs of 006 (liberation, locking, secondary lists) on a measurement database.</summary>
+    public class ReportsTests : IClassFixture<ReportsMeasurement>
+    {
+        private readonly ReportsMeasurement _measurement;
+
+        public ReportsTests(ReportsMeasurement measurement) => _measurement = measurement;
+
+        private static SecondaryListEntryId Entry(ISecondaryParticles particles, string name) =>
+            particles.SecondaryList.ReportingGroups.Values.Single(e => e.Name == name).Id;
+
+        private static double[] WeightPercent(Rendario.Applications.WelterenMineral.BasicTypes.Models.HistogramNonLinear histogram) =>
+            histogram.Y.Select(y => Math.Round(100 * y / histogram.Y.Sum(), 1)).ToArray();
+
+        [Fact]
+        public void LiberationByAreaAndPerimeterPerSecondaryListEntry()
+        {
+            var factory = _measurement.Load("Sulphides").LiberationFactory;
+            factory.NumHistogramBins = 10;
+            var report = factory.CalculateLiberation();
+
+            var sulphides = Entry(report.SourceData, "Cu-Fe-Sulphides");
+            // 378 g of Cu-Fe sulphide are 60% of p1's area, 400 g 2/3 of p3's, 250 g all of p2.
+            Assert.Equal(new[] { 0, 0, 0, 0, 0, 0, 67.9, 0, 0, 32.1 }, WeightPercent(report.Results[LiberationReportType.Area][sulphides]));
+            // Free surface: 20 of p1's 35, 22 of p3's 38, all of p2's 28.
+            Assert.Equal(new[] { 0, 0, 0, 0, 0, 67.9, 0, 0, 0, 32.1 }, WeightPercent(report.Results[LiberationReportType.Perimeter][sulphides]));
+            Assert.Equal(3, report.ProcessedParticles.Count);
+        }
+
+        [Fact]
+        public void LockingSplitsLiberatedBinaryTernaryAndAssociations()
+        {
+            var report = _measurement.Load("None").LockingFactory.CalculateLocking();
+            var area = report.Results[LiberationReportType.Area];
+            Percentage Share(SecondaryListEntryId id, LockingLiberationCategory c) => area.Summary[id].Liberation[c];
+
+            var pyrite = Entry(report.SourceData, "Pyrite");
+            var chalcopyrite = Entry(report.SourceData, "Chalcopyrite");
+            var quartz = Entry(report.SourceData, "Quartz");
+            Assert.Equal(0.625, Share(pyrite, LockingLiberationCategory.Liberated).Value, 3);
+            Assert.Equal(0.375, Share(pyrite, LockingLiberationCategory.TernaryLocked).Value, 3);
+            Assert.Equal(2 / 3.0, Share(chalcopyrite, LockingLiberationCategory.BinaryLocked).Value, 3);
+            Assert.Equal(2 / 3.0, area.LockingAssociationByMineral[chalcopyrite][quartz].Liberation[LockingLiberationCategory.BinaryLocked].Value, 3);
+        }
+
+        [Fact]
+        public void SecondaryListMergesTouchingGrainsOfOneEntry()
+        {
+            var result = _measurement.Load("Sulphides").SecondaryListResult;
+            var p3 = result.Particles.Cast<ReportingParticle>().Single(p => p.SourceParticle.AreaMicronsSquaredIncludingInternalVoids.Value == 90);
+            var merged = p3.MergedGrains.Single(g => g.ReportingGroupInfo.Name == "Cu-Fe-Sulphides");
+
+            Assert.Equal(2, merged.Grains.Count);
+            Assert.Equal(34, merged.MergedPerimeter.Value, 6); // 20 + 20 less the 6 they share
+            Assert.Equal(22, merged.FreeSurfacePerimeter.Value, 6);
+            Assert.Equal(778, result.TotalWeightByMineral[Entry(result, "Cu-Fe-Sulphides")].Value, 6);
+        }
+
+        private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));
+
+        [Fact]
+        public void SecondaryListRejectsAMineralInTwoEntries()
+        {
+            var quartz = Mineral("Quartz");
+            var list = new SecondaryList(SecondaryListId.CreateAnonymous(), "list");
+            foreach (var name in new[] { "a", "b" })
+            {
+                var entry = new SecondaryListEntry(SecondaryListEntryId.CreateAnonymous(), name);
+                entry.CompositionalRangesInEntry.Add(quartz.Id, quartz);
+                list.ReportingGroups[entry.Id] = entry;
+            }
+
+            Assert.Throws<Exception>(() => { new SecondaryListResultFactory().CreateSecondaryListResult(list, new List<IParticleInfo>(), new ReportingParticleFactory()); });
+        }
+
+        [Fact]
+        public void MergedGrainsNeedEveryMineralInTheList()
+        {
+            var grain = new GrainInfo(GrainId.CreateAnonymous(), Mineral("Pyrite"), AreaMicronsSquared.Create(1), LengthMicrons.Create(1));
+
+            Assert.Throws<KeyNotFoundException>(() => new MergedGrainCalculator().FindMergedGrains(
+                new Dictionary<CompositionalRangeId, ISecondaryListEntry>(), new Dictionary<GrainId, IClassificationGrain> { { grain.Id, grain } }));
+        }
+    }
+}
