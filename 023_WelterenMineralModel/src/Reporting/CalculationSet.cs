@@ -107,7 +107,7 @@ namespace WelterenMineralModel.Reporting
 
                 // The Lazy loads the liberation report once; area and free-surface views then
                 // share that one loaded report.
-                return new LiberationDenormalisedSource(_liberationReport.Value, LiberationReportType.ByArea);
+                return new LiberationDenormalisedSource(_liberationReport.Value, LiberationReportType.Area);
             }
         }
 
@@ -120,7 +120,7 @@ namespace WelterenMineralModel.Reporting
                     return null;
                 }
 
-                return new LiberationDenormalisedSource(_liberationReport.Value, LiberationReportType.ByFreeSurface);
+                return new LiberationDenormalisedSource(_liberationReport.Value, LiberationReportType.Perimeter);
             }
         }
 
@@ -135,7 +135,7 @@ namespace WelterenMineralModel.Reporting
 
                 // The locking report is loaded by the Lazy on its first use and shared by all four
                 // locking views.
-                return new LockingSummaryDenormalisedSource(_lockingReport.Value, LiberationReportType.ByArea);
+                return new LockingSummaryDenormalisedSource(_lockingReport.Value, LiberationReportType.Area);
             }
         }
 
@@ -148,7 +148,7 @@ namespace WelterenMineralModel.Reporting
                     return null;
                 }
 
-                return new LockingSummaryDenormalisedSource(_lockingReport.Value, LiberationReportType.ByFreeSurface);
+                return new LockingSummaryDenormalisedSource(_lockingReport.Value, LiberationReportType.Perimeter);
             }
         }
 
@@ -161,7 +161,7 @@ namespace WelterenMineralModel.Reporting
                     return null;
                 }
 
-                return new LockingDetailsDenormalisedSource(_lockingReport.Value, LiberationReportType.ByArea);
+                return new LockingDetailsDenormalisedSource(_lockingReport.Value, LiberationReportType.Area);
             }
         }
 
@@ -174,7 +174,7 @@ namespace WelterenMineralModel.Reporting
                     return null;
                 }
 
-                return new LockingDetailsDenormalisedSource(_lockingReport.Value, LiberationReportType.ByFreeSurface);
+                return new LockingDetailsDenormalisedSource(_lockingReport.Value, LiberationReportType.Perimeter);
             }
         }
 
