@@ -6,7 +6,7 @@ namespace WelterenMineralModel.Reporting
 {
     public static class DataGridDenormalisedSourceExtensions
     {
-        public static string GetSeriesDescription(string projectName, string tilesetName)
+        public static string GetSeriesDescription(this string projectName, string tilesetName)
         {
             // For example project "P1" and tileset "T2" give "P1:T2".
             return projectName + ":" + tilesetName;

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Rendario.Applications.WelterenMineral.Report.Export;
+using WelterenMineralModel.ExcelIO;
 using Rendario.Applications.WelterenMineral.Utilities;
 using Microsoft.Office.Interop.Excel;
 using Rendario.Applications.WelterenMineral.BasicTypes;

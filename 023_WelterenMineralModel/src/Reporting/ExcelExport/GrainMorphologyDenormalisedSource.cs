@@ -8,7 +8,6 @@ using System.IO;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
-using WelterenMineralModel.Reporting.Morphology;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelterenMineralModel.Reporting.Measurements;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Welteren.DelimitedReportWrite;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {
