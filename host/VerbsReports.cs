@@ -13,6 +13,9 @@ using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Welteren.Report.Query;
 using Welteren.Report.Query.Common.GroupFilteringHelpers;
 using Welteren.Report.Query.Common.ReportingTypes;
+using WelterenMineralModel.ExcelIO;
+using WelterenMineralModel.Reporting;
+using WelterenMineralModel.Reporting.ExcelExport;
 
 namespace Host
 {
@@ -214,6 +217,54 @@ namespace Host
                 Console.WriteLine($"particle {particle.SourceParticle.AreaMicronsSquaredIncludingInternalVoids}: {string.Join(", ", particle.MergedGrains.Select(g => $"{g.ReportingGroupInfo.Name} {g.Grains.Count} grain(s) {g.Area}, free surface {g.FreeSurfacePerimeter}"))}");
             foreach (var total in result.TotalWeightByMineral.OrderBy(t => Name(result, t.Key)))
                 Console.WriteLine($"total {Name(result, total.Key)}: {result.TotalAreaByMineral[total.Key]}, {total.Value}");
+            return 0;
+        }
+
+        /// <summary>
+        /// The locking summaries and details (by area and by free surface) of the measurement as
+        /// sheets of a workbook, through the Excel stand-in, saved as FILE (.xlsx). The project's
+        /// aggregate report writer does this for all its reports once the rest of 023 builds.
+        /// </summary>
+        [Verb("reports-excel", "FOLDER FILE [LIST]  locking summary and details by area and by free surface as workbook sheets (Excel stand-in), saved as FILE (.xlsx)")]
+        static int ReportsExcel(string[] args)
+        {
+            var report = Load(args[0], args.ElementAtOrDefault(2)).LockingFactory.CalculateLocking();
+            var sources = new Dictionary<string, IDataGridDenormalisedSource>
+            {
+                { "Locking Summary Area%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Area) },
+                { "Locking Details Area%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Area) },
+                { "Locking Summary Free Surface%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Perimeter) },
+                { "Locking Details Free Surface%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Perimeter) },
+            };
+            using (var excel = new ExcelApplication())
+            {
+                foreach (var source in sources)
+                {
+                    var sheet = excel.AddWorkSheet();
+                    sheet.Name = source.Key;
+                    var writer = excel.GetWorksheetWriter(sheet);
+                    foreach (var header in source.Value.ColumnHeaders)
+                        writer.WriteFieldBold(header.Name);
+                    writer.WriteLine();
+                    foreach (var row in source.Value.GetAllRows(Path.GetFileName(Path.GetFullPath(args[0])), "tileset", args[1], false))
+                    {
+                        for (var i = 0; i < row.Columns.Count; i++)
+                        {
+                            if (source.Value.ColumnHeaders[i].Type == ColumnType.Percentage)
+                                writer.WritePercentage((double)row.Columns[i]);
+                            else
+                                writer.WriteField(row.Columns[i]);
+                        }
+                        writer.WriteLine();
+                    }
+                    writer.FlushToExcel();
+                    writer.AddWorksheetSortFilter();
+                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
+                }
+                excel.ActiveWorkbook.SaveAs(Path.GetFullPath(args[1]), Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
+                    Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                excel.ActiveWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
+            }
             return 0;
         }
     }

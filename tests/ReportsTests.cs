@@ -8,6 +8,7 @@ using Rendario.Applications.WelterenMineral.Report.Query.Common.Calculations;
 using Welteren.Report.Query;
 using Welteren.Report.Query.Common.GroupFilteringHelpers;
 using Welteren.Report.Query.Common.ReportingTypes;
+using WelterenMineralModel.Reporting.ExcelExport;
 using Xunit;
 
 namespace Tests
@@ -120,6 +121,36 @@ contact g6 background 16
             Assert.Equal(34, merged.MergedPerimeter.Value, 6); // 20 + 20 less the 6 they share
             Assert.Equal(22, merged.FreeSurfacePerimeter.Value, 6);
             Assert.Equal(778, result.TotalWeightByMineral[Entry(result, "Cu-Fe-Sulphides")].Value, 6);
+        }
+
+        [Fact]
+        public void LiberationSourceGivesOneHistogramRowPerEntry()
+        {
+            var report = _measurement.Load("Sulphides").LiberationFactory.CalculateLiberation();
+            var source = new LiberationDenormalisedSource(report, LiberationReportType.Perimeter);
+
+            var rows = source.GetHistogramRows("project", "tileset").ToList();
+
+            Assert.Equal(new[] { "Cu-Fe-Sulphides", "Gangue" }, rows.Select(r => r.HeaderColumns.Last()));
+            Assert.Equal(3 + 20, source.HeaderRow.Count);
+            Assert.Equal(1.0, rows[1].Data.Y.Sum(), 6); // the shares of all the quartz weight
+        }
+
+        [Fact]
+        public void ExcelStandInSavesTheLockingSheets()
+        {
+            var file = Path.Combine(_measurement.Folder, "locking.xlsx");
+            Assert.Equal(0, Host.Program.Main(new[] { "reports-excel", _measurement.Folder, file, "Sulphides" }));
+
+            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            {
+                var summary = book.Worksheet("Locking Summary Area%");
+                Assert.Equal("BinaryLocked", summary.Cell(1, 5).GetString());
+                Assert.Equal("Gangue", summary.Cell(3, 3).GetString());
+                Assert.Equal(1.0, summary.Cell(3, 5).GetDouble(), 6);
+                Assert.Equal("0.00%", summary.Cell(3, 5).Style.NumberFormat.Format);
+                Assert.Equal("Cu-Fe-Sulphides", book.Worksheet("Locking Details Free Surface%").Cell(3, 4).GetString());
+            }
         }
 
         private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));
