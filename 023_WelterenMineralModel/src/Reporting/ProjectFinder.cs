@@ -18,7 +18,7 @@ using Welteren.Report.Query.Common.ReportingTypes;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
-using Rendario.Applications.WelterenMineral.Utils.FileHelpers;
+using static Rendario.Applications.WelterenMineral.Utils.FileHelpers;
 using WelterenMineralModel.Measurements.Maps;
 
 namespace WelterenMineralModel.Reporting
