@@ -9,7 +9,12 @@ using Welteren.Report.Query;
 using Welteren.Report.Query.Common.GroupFilteringHelpers;
 using Welteren.Report.Query.Common.ReportingTypes;
 using WelterenMineralModel.Reporting.ExcelExport;
+using PropertyCalculation;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Xunit;
+using Models = Rendario.Applications.WelterenMineral.BasicTypes.Models;
 
 namespace Tests
 {
@@ -76,7 +81,7 @@ contact g6 background 16
         private static SecondaryListEntryId Entry(ISecondaryParticles particles, string name) =>
             particles.SecondaryList.ReportingGroups.Values.Single(e => e.Name == name).Id;
 
-        private static double[] WeightPercent(Rendario.Applications.WelterenMineral.BasicTypes.Models.HistogramNonLinear histogram) =>
+        private static double[] WeightPercent(Models.HistogramNonLinear histogram) =>
             histogram.Y.Select(y => Math.Round(100 * y / histogram.Y.Sum(), 1)).ToArray();
 
         [Fact]
@@ -177,6 +182,54 @@ contact g6 background 16
 
             Assert.Throws<KeyNotFoundException>(() => new MergedGrainCalculator().FindMergedGrains(
                 new Dictionary<CompositionalRangeId, ISecondaryListEntry>(), new Dictionary<GrainId, IClassificationGrain> { { grain.Id, grain } }));
+        }
+
+#pragma warning disable 612, 618 // entities built as the database loads them
+        private static Models.CompositionalRange Range(string name)
+        {
+            var solidSolution = new Models.SolidSolution(name,
+                new Models.Category(name, null, new Models.GroupingLevel { Name = "Group" }));
+            var range = Models.CompositionalRange.CreateFullRange(name, System.Drawing.Color.Gray);
+            range.SetSolidCompositionalRangeForTests(new Models.SolidSolutionCompositionalRangeDefinition(
+                solidSolution, new List<Models.CompositionalRange> { range }));
+            return range;
+        }
+
+        [Fact]
+        public void LiberationServicesShareAreaAndFreeSurfaceButNotBordersWithinAMineral()
+        {
+            var background = Range("Background");
+            var a = Range("A");
+            var b = Range("B");
+            var database = new MineralDatabase(
+                new List<Models.ISolidSolution>(), new List<Models.SolidSolutionCompositionalRangeDefinition>(),
+                new List<MineralDatabaseVariation>(), new Dictionary<string, double>(), System.Drawing.Color.Orange, 1.0,
+                Rendario.Applications.WelterenMineral.BasicTypes.MineralId.Unclassified, background.SolidSolutionCompositionalRangeDefinition,
+                Models.RecipeId.EmptyRecipeId,
+                new List<Models.CompositionalRangeAssay>(), new List<Models.SumSpectrumMetadata>());
+            LiberationData Grain(Models.CompositionalRange range, double area, params (Models.CompositionalRange, double)[] contacts) =>
+                new LiberationData(new Models.Grain(), range, area,
+                    contacts.Select(c => new AssociationData(c.Item1.GetTypeSafeId, c.Item2)).ToList());
+            var grains = new List<LiberationData>
+            {
+                Grain(a, 20, (background, 12), (b, 6), (a, 4)),
+                Grain(a, 10, (background, 8), (b, 4), (a, 4)),
+                Grain(b, 10, (background, 10), (a, 10)),
+            };
+
+            var byArea = new LiberationByAreaCalculationService().Calculate(database, grains);
+            var byPerimeter = new LiberationByPerimeterCalculationService().Calculate(database, grains);
+
+            Assert.Equal(0.75, byArea[a.GetTypeSafeId], 9);
+            Assert.Equal(2 / 3.0, byPerimeter[a.GetTypeSafeId], 9); // 20 free of 30; the 8 between the A grains is inside A
+            Assert.Equal(0.5, byPerimeter[b.GetTypeSafeId], 9);
+        }
+#pragma warning restore 612, 618
+
+        [Fact]
+        public void EsdOfACircleIsItsDiameter()
+        {
+            Assert.Equal(6.0, new ESDCalculationService().Calculate(Math.PI * 9, 2 * Math.PI * 3), 9);
         }
     }
 }
