@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
+using Rendario.Applications.WelterenMineral.Utilities;
 
 namespace WelterenMineralModel.ExcelIO
 {
@@ -124,28 +125,18 @@ namespace WelterenMineralModel.ExcelIO
                         values[r, c] = _rows[r][c];
                 }
             }
-            var last = transpose ? Address(columns, rows) : Address(rows, columns);
+            var last = ExcelConventions.RowColumnToExcel(rows, columns, transpose);
             _worksheet.Range["A1", last].Value2 = values;
             foreach (var format in _formats)
             {
-                var cell = transpose ? Address(format.Key.Item2, format.Key.Item1) : Address(format.Key.Item1, format.Key.Item2);
+                var cell = ExcelConventions.RowColumnToExcel(format.Key.Item1, format.Key.Item2, transpose);
                 _worksheet.Range[cell, cell].NumberFormat = format.Value;
             }
             foreach (var bold in _bold)
             {
-                var cell = transpose ? Address(bold.Item2, bold.Item1) : Address(bold.Item1, bold.Item2);
+                var cell = ExcelConventions.RowColumnToExcel(bold.Item1, bold.Item2, transpose);
                 _worksheet.Range[cell, cell].Font.Bold = true;
             }
-        }
-
-        private static string Address(int row, int column)
-        {
-            var name = string.Empty;
-            for (; column > 0; column = (column - 1) / 26)
-            {
-                name = (char)('A' + (column - 1) % 26) + name;
-            }
-            return name + row.ToString(CultureInfo.InvariantCulture);
         }
 
         public void AddWorksheetSortFilter()
