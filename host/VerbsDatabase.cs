@@ -53,6 +53,8 @@ namespace Host
         /// </summary>
         public static void UseSQLite()
         {
+            lock (typeof(VerbsDatabase))
+            {
             if (!_sqliteConfigured)
             {
                 DbConfiguration.SetConfiguration(new XRayDbConfiguration());
@@ -62,6 +64,7 @@ namespace Host
             {
                 AutoMapper.Mapper.Initialize(cfg => cfg.AddProfile<BulkInsertAutoMapperProfile>());
                 _mapperConfigured = true;
+            }
             }
         }
 
