@@ -214,21 +214,24 @@ namespace Host
             }
             var result = Load(args[0], args.ElementAtOrDefault(1)).SecondaryListResult;
             foreach (ReportingParticle particle in result.Particles.OrderByDescending(p => ((ReportingParticle)p).SourceParticle.AreaMicronsSquaredIncludingInternalVoids.Value))
-                Console.WriteLine($"particle {particle.SourceParticle.AreaMicronsSquaredIncludingInternalVoids}: {string.Join(", ", particle.MergedGrains.Select(g => $"{g.ReportingGroupInfo.Name} {g.Grains.Count} grain(s) {g.Area}, free surface {g.FreeSurfacePerimeter}"))}");
+                Console.WriteLine($"particle {particle.SourceParticle.AreaMicronsSquaredIncludingInternalVoids}: {string.Join(", ", particle.MergedGrains.Select(g => $"{g.ReportingGroupInfo.Name} {g.Grains.Count} grain(s) {g.Area}, perimeter {g.MergedPerimeter}, free surface {g.FreeSurfacePerimeter}"))}");
             foreach (var total in result.TotalWeightByMineral.OrderBy(t => Name(result, t.Key)))
                 Console.WriteLine($"total {Name(result, total.Key)}: {result.TotalAreaByMineral[total.Key]}, {total.Value}");
             return 0;
         }
 
         /// <summary>
-        /// The locking summaries and details (by area and by free surface) of the measurement as
-        /// sheets of a workbook, through the Excel stand-in, saved as FILE (.xlsx). The project's
-        /// aggregate report writer does this for all its reports once the rest of 023 builds.
+        /// The liberation histograms and the locking summaries and details (by area and by free
+        /// surface) of the measurement as sheets of a workbook, through the Excel stand-in, saved as
+        /// FILE (.xlsx). The project's aggregate report writer does this for all its reports once
+        /// the rest of 023 builds.
         /// </summary>
-        [Verb("reports-excel", "FOLDER FILE [LIST]  locking summary and details by area and by free surface as workbook sheets (Excel stand-in), saved as FILE (.xlsx)")]
+        [Verb("reports-excel", "FOLDER FILE [LIST]  liberation, locking summary and locking details, by area and by free surface, as workbook sheets (Excel stand-in) saved as FILE (.xlsx)")]
         static int ReportsExcel(string[] args)
         {
-            var report = Load(args[0], args.ElementAtOrDefault(2)).LockingFactory.CalculateLocking();
+            var reports = Load(args[0], args.ElementAtOrDefault(2));
+            var liberation = reports.LiberationFactory.CalculateLiberation();
+            var report = reports.LockingFactory.CalculateLocking();
             var sources = new Dictionary<string, IDataGridDenormalisedSource>
             {
                 { "Locking Summary Area%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Area) },
@@ -236,8 +239,32 @@ namespace Host
                 { "Locking Summary Free Surface%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Perimeter) },
                 { "Locking Details Free Surface%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Perimeter) },
             };
+            var histograms = new Dictionary<string, IDataHistogramSource>
+            {
+                { "Liberation Area%", new LiberationDenormalisedSource(liberation, LiberationReportType.Area) },
+                { "Liberation Free Surface%", new LiberationDenormalisedSource(liberation, LiberationReportType.Perimeter) },
+            };
+            var project = Path.GetFileName(Path.GetFullPath(args[0]));
             using (var excel = new ExcelApplication())
             {
+                foreach (var source in histograms)
+                {
+                    var sheet = excel.AddWorkSheet();
+                    sheet.Name = source.Key;
+                    var writer = excel.GetWorksheetWriter(sheet);
+                    source.Value.HeaderRow.ForEach(writer.WriteFieldBold);
+                    writer.WriteLine();
+                    foreach (var row in source.Value.GetHistogramRows(project, "tileset"))
+                    {
+                        foreach (var h in row.HeaderColumns)
+                            writer.WriteField(h);
+                        foreach (var y in row.Data.Y)
+                            writer.WritePercentage(y);
+                        writer.WriteLine();
+                    }
+                    writer.FlushToExcel();
+                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
+                }
                 foreach (var source in sources)
                 {
                     var sheet = excel.AddWorkSheet();
@@ -246,7 +273,7 @@ namespace Host
                     foreach (var header in source.Value.ColumnHeaders)
                         writer.WriteFieldBold(header.Name);
                     writer.WriteLine();
-                    foreach (var row in source.Value.GetAllRows(Path.GetFileName(Path.GetFullPath(args[0])), "tileset", args[1], false))
+                    foreach (var row in source.Value.GetAllRows(project, "tileset", args[1], false))
                     {
                         for (var i = 0; i < row.Columns.Count; i++)
                         {

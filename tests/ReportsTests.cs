@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
-using Rendario.Applications.WelterenMineral.Report.Query.Common.Calculations;
-using Welteren.Report.Query;
 using Welteren.Report.Query.Common.GroupFilteringHelpers;
 using Welteren.Report.Query.Common.ReportingTypes;
-using WelterenMineralModel.Reporting.ExcelExport;
 using PropertyCalculation;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
@@ -53,18 +50,28 @@ contact g6 background 16
             Directory.CreateDirectory(Folder);
             var file = Path.Combine(Folder, "measurement.txt");
             File.WriteAllText(file, Data);
-            Assert.Equal(0, Host.Program.Main(new[] { "reports-fill", Folder, file }));
+            Run("reports-fill", Folder, file);
         }
 
-        /// <summary>The particles of the measurement for one secondary list, as the report loader reads them.</summary>
-        public SecondaryReportFactoryFactory Load(string listName)
+        /// <summary>
+        /// Runs a host verb in a child process (the database layer's one-per-process set-up stays
+        /// out of the test process) and gives its output lines.
+        /// </summary>
+        public static string[] Run(params string[] args)
         {
-            var factory = Host.VerbsReports.MeasurementDb(Folder);
-            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
             {
-                var tileSetId = context.TileSets.Select(t => t.Id).First();
-                var list = new ReportingDatabaseFactory(context).SecondaryLists.First(l => l.Name == listName);
-                return new SecondaryReportFactoryFactory(context, tileSetId, list.Id);
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, output + error.Result);
+                return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
             }
         }
 
@@ -78,74 +85,44 @@ contact g6 background 16
 
         public ReportsTests(ReportsMeasurement measurement) => _measurement = measurement;
 
-        private static SecondaryListEntryId Entry(ISecondaryParticles particles, string name) =>
-            particles.SecondaryList.ReportingGroups.Values.Single(e => e.Name == name).Id;
-
-        private static double[] WeightPercent(Models.HistogramNonLinear histogram) =>
-            histogram.Y.Select(y => Math.Round(100 * y / histogram.Y.Sum(), 1)).ToArray();
-
         [Fact]
         public void LiberationByAreaAndPerimeterPerSecondaryListEntry()
         {
-            var factory = _measurement.Load("Sulphides").LiberationFactory;
-            factory.NumHistogramBins = 10;
-            var report = factory.CalculateLiberation();
+            var lines = ReportsMeasurement.Run("reports-liberation", _measurement.Folder, "Sulphides", "10");
 
-            var sulphides = Entry(report.SourceData, "Cu-Fe-Sulphides");
             // 378 g of Cu-Fe sulphide are 60% of p1's area, 400 g 2/3 of p3's, 250 g all of p2.
-            Assert.Equal(new[] { 0, 0, 0, 0, 0, 0, 67.9, 0, 0, 32.1 }, WeightPercent(report.Results[LiberationReportType.Area][sulphides]));
+            Assert.Contains("Area Cu-Fe-Sulphides: 0 0 0 0 0 0 67.9 0 0 32.1", lines);
             // Free surface: 20 of p1's 35, 22 of p3's 38, all of p2's 28.
-            Assert.Equal(new[] { 0, 0, 0, 0, 0, 67.9, 0, 0, 0, 32.1 }, WeightPercent(report.Results[LiberationReportType.Perimeter][sulphides]));
-            Assert.Equal(3, report.ProcessedParticles.Count);
+            Assert.Contains("Perimeter Cu-Fe-Sulphides: 0 0 0 0 0 67.9 0 0 0 32.1", lines);
+            Assert.StartsWith("particles 3,", lines[0]);
         }
 
         [Fact]
         public void LockingSplitsLiberatedBinaryTernaryAndAssociations()
         {
-            var report = _measurement.Load("None").LockingFactory.CalculateLocking();
-            var area = report.Results[LiberationReportType.Area];
-            Percentage Share(SecondaryListEntryId id, LockingLiberationCategory c) => area.Summary[id].Liberation[c];
+            var lines = ReportsMeasurement.Run("reports-locking", _measurement.Folder);
 
-            var pyrite = Entry(report.SourceData, "Pyrite");
-            var chalcopyrite = Entry(report.SourceData, "Chalcopyrite");
-            var quartz = Entry(report.SourceData, "Quartz");
-            Assert.Equal(0.625, Share(pyrite, LockingLiberationCategory.Liberated).Value, 3);
-            Assert.Equal(0.375, Share(pyrite, LockingLiberationCategory.TernaryLocked).Value, 3);
-            Assert.Equal(2 / 3.0, Share(chalcopyrite, LockingLiberationCategory.BinaryLocked).Value, 3);
-            Assert.Equal(2 / 3.0, area.LockingAssociationByMineral[chalcopyrite][quartz].Liberation[LockingLiberationCategory.BinaryLocked].Value, 3);
+            Assert.Contains("Area Pyrite: Liberated=62.5 BinaryLocked=0 TernaryLocked=37.5 ComplexLocked=0", lines);
+            Assert.Contains("Area Chalcopyrite: Liberated=0 BinaryLocked=66.7 TernaryLocked=33.3 ComplexLocked=0", lines);
+            Assert.Contains("Area Chalcopyrite with Quartz: Liberated=0 BinaryLocked=66.7 TernaryLocked=11.5 ComplexLocked=0", lines);
         }
 
         [Fact]
         public void SecondaryListMergesTouchingGrainsOfOneEntry()
         {
-            var result = _measurement.Load("Sulphides").SecondaryListResult;
-            var p3 = result.Particles.Cast<ReportingParticle>().Single(p => p.SourceParticle.AreaMicronsSquaredIncludingInternalVoids.Value == 90);
-            var merged = p3.MergedGrains.Single(g => g.ReportingGroupInfo.Name == "Cu-Fe-Sulphides");
+            var lines = ReportsMeasurement.Run("reports-secondary-lists", _measurement.Folder, "Sulphides");
 
-            Assert.Equal(2, merged.Grains.Count);
-            Assert.Equal(34, merged.MergedPerimeter.Value, 6); // 20 + 20 less the 6 they share
-            Assert.Equal(22, merged.FreeSurfacePerimeter.Value, 6);
-            Assert.Equal(778, result.TotalWeightByMineral[Entry(result, "Cu-Fe-Sulphides")].Value, 6);
+            Assert.Contains("list Sulphides: Cu-Fe-Sulphides (Chalcopyrite Pyrite), Gangue (Quartz)", lines);
+            // In p3 chalcopyrite and pyrite touch: one merged grain, 20 + 20 less the 6 they share.
+            Assert.Contains(lines, l => l.StartsWith("particle 90 um^2: Cu-Fe-Sulphides 2 grain(s) 60 um^2, perimeter 34 um, free surface 22 um"));
+            Assert.Contains("total Cu-Fe-Sulphides: 170 um^2, 778 g", lines);
         }
 
         [Fact]
-        public void LiberationSourceGivesOneHistogramRowPerEntry()
+        public void ExcelStandInSavesTheLiberationAndLockingSheets()
         {
-            var report = _measurement.Load("Sulphides").LiberationFactory.CalculateLiberation();
-            var source = new LiberationDenormalisedSource(report, LiberationReportType.Perimeter);
-
-            var rows = source.GetHistogramRows("project", "tileset").ToList();
-
-            Assert.Equal(new[] { "Cu-Fe-Sulphides", "Gangue" }, rows.Select(r => r.HeaderColumns.Last()));
-            Assert.Equal(3 + 20, source.HeaderRow.Count);
-            Assert.Equal(1.0, rows[1].Data.Y.Sum(), 6); // the shares of all the quartz weight
-        }
-
-        [Fact]
-        public void ExcelStandInSavesTheLockingSheets()
-        {
-            var file = Path.Combine(_measurement.Folder, "locking.xlsx");
-            Assert.Equal(0, Host.Program.Main(new[] { "reports-excel", _measurement.Folder, file, "Sulphides" }));
+            var file = Path.Combine(_measurement.Folder, "report.xlsx");
+            ReportsMeasurement.Run("reports-excel", _measurement.Folder, file, "Sulphides");
 
             using (var book = new ClosedXML.Excel.XLWorkbook(file))
             {
@@ -155,6 +132,10 @@ contact g6 background 16
                 Assert.Equal(1.0, summary.Cell(3, 5).GetDouble(), 6);
                 Assert.Equal("0.00%", summary.Cell(3, 5).Style.NumberFormat.Format);
                 Assert.Equal("Cu-Fe-Sulphides", book.Worksheet("Locking Details Free Surface%").Cell(3, 4).GetString());
+                var liberation = book.Worksheet("Liberation Free Surface%");
+                Assert.Equal("Mineral", liberation.Cell(1, 3).GetString());
+                Assert.Equal("Gangue", liberation.Cell(3, 3).GetString());
+                Assert.Equal(1.0, liberation.Cell(3, 3 + 9).GetDouble(), 6); // all the quartz in the 0.40-0.45 bin
             }
         }
 
