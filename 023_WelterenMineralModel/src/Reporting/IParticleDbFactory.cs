@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using ClassifiedResult.Interface.DataSource;
-using ClassifiedResult.Interface.Math;
 using ClassifiedResult.Interface.Particles;
-using ClassifiedResult.Interface.Tiles;
 
 namespace WelterenMineralModel.Reporting
 {
