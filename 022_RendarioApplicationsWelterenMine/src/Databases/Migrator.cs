@@ -80,7 +80,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
             };
 
             var factory = new SQLiteDbFactory();
-            var generator = new MreSQLiteGenerator { compatabilityMode = CompatabilityMode.STRICT };
+            var generator = new MreSQLiteGenerator { CompatibilityMode = CompatibilityMode.STRICT };
             var processor = new MreSQLiteProcessor(connection, generator, announcer, options, factory);
             return new MreMigrationRunner(_initialMigration.Assembly, connection, runnerContext, processor);
         }
@@ -185,6 +185,14 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
                             // The transactional migrations are committed together;
                             // MigrateOutOfTransaction then runs the steps that cannot run inside a
                             // transaction.
+                            // The migrations rename tables that views use; SQLite 3.26 and later
+                            // re-check those views on a rename unless the legacy behaviour the
+                            // migrations were written for is asked for.
+                            using (var pragma = connection.CreateCommand())
+                            {
+                                pragma.CommandText = "PRAGMA legacy_alter_table=ON";
+                                pragma.ExecuteNonQuery();
+                            }
                             using (var transaction = connection.BeginTransaction())
                             {
                                 runner.Transaction = transaction;
@@ -211,7 +219,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
         public class MigrationOptions : IMigrationProcessorOptions
         {
             public bool PreviewOnly { get; set; }
-            public int Timeout { get; set; }
+            public int? Timeout { get; set; }
             public string ProviderSwitches { get; set; }
         }
     }
