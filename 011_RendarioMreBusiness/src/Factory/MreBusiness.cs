@@ -39,7 +39,7 @@ namespace Rendario.Mre.Business.Factory
             // When populatedIfNotExists is false a missing database is created empty rather than
             // populated.
             XRayDbContextFactory factory = populatedIfNotExists
-                ? new XRayDbContextFactory(databasePath, XRayDbContextFactory.OnDbNotFound.Create, migration, rwLock, migratedDatabaseCacheManager)
+                ? new XRayDbContextFactory(databasePath, XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData, migration, rwLock, migratedDatabaseCacheManager)
                 : new XRayDbContextFactory(databasePath, XRayDbContextFactory.OnDbNotFound.CreateEmpty, migration, rwLock, migratedDatabaseCacheManager);
 
             // Migration must run before Connect, because the connection below does not update the

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database;
+
+namespace Rendario.Mre.Business
+{
+    /// <summary>
+    /// The solid solutions (series of end-member minerals) of the database.
+    /// </summary>
+    public class SolidSolutionBusiness : ISolidSolutionBusiness
+    {
+        private readonly IMreDbContext _context;
+
+        public SolidSolutionBusiness(IMreDbContext context)
+        {
+            _context = context;
+        }
+
+        public List<SolidSolution> GetAll()
+        {
+            _context.SolidSolutionsList.Load();
+            return _context.SolidSolutionsList.Local.OrderBy(s => s.Name).ToList();
+        }
+
+        /// <summary>
+        /// Adds the solid solution; its links to the end-member minerals are stored with it. The
+        /// palette is not needed for what is stored.
+        /// </summary>
+        public SolidSolution CreateSolidSolution(SolidSolution solidSol, Palette palette)
+        {
+            return _context.SolidSolutionsList.Add(solidSol);
+        }
+
+        /// <summary>
+        /// Its links to the end-member minerals are deleted with it.
+        /// </summary>
+        public void DeleteSolidSolution(SolidSolution solidSolution)
+        {
+            _context.SolidSolutionsList.Remove(solidSolution);
+        }
+
+        /// <summary>
+        /// Changes to a solid solution read from this context are tracked already; one from
+        /// elsewhere is attached, so SaveChanges stores its links.
+        /// </summary>
+        public void UpdateSolidSolution(SolidSolution solidSolution, Palette palette)
+        {
+            _context.SolidSolutionsList.Attach(solidSolution);
+        }
+
+        public bool NameExists(string solidSolutionName)
+        {
+            return GetAll().Any(s => string.Equals(s.Name, solidSolutionName, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+}
