@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Mre.Business.Factory;
@@ -23,12 +24,16 @@ namespace Rendario.Mre.Business
         }
 
         /// <summary>
-        /// Stored and newly added minerals, without those marked for deletion, by position.
+        /// Stored and newly added minerals, without those marked for deletion, by position. The
+        /// reserved Unclassified and Unmeasured minerals (added by the migrations) are not
+        /// reference minerals and are left out.
         /// </summary>
         public List<Mineral> GetAll()
         {
             _context.MineralsList.Load();
-            return _context.MineralsList.Local.OrderBy(m => m.Position).ToList();
+            return _context.MineralsList.Local
+                .Where(m => m.Id != MineralId.Unclassified && m.Id != MineralId.Unmeasured)
+                .OrderBy(m => m.Position).ToList();
         }
 
         /// <summary>

@@ -17,14 +17,13 @@ namespace Rendario.Mre.Business
 
         public MineralComponent AddComponent(Mineral mineral, string elementSymbol, float percentage)
         {
-            var component = _context.MineralComponentsList.Add(new MineralComponent
+            // Adding it with its mineral set also puts it in the mineral's ListComponents.
+            return _context.MineralComponentsList.Add(new MineralComponent
             {
                 ElementSymbol = elementSymbol,
                 Percentage = percentage,
                 Mineral = mineral
             });
-            mineral.ListComponents.Add(component);
-            return component;
         }
     }
 }
