@@ -19,22 +19,13 @@ namespace Host
     public static class VerbsMre
     {
         /// <summary>
-        /// The logic migration the host registers runs in 023 (MineralLiveTimeLogicMigration); the
-        /// editor's jobs run the schema migrations only.
+        /// As the editor opens a database: created from the reference database when missing, and
+        /// migrated (the schema migrations only, as the database jobs run them).
         /// </summary>
-        private sealed class NoLogicMigration : ILogicMigration
-        {
-            public void RunMigration(IXRayDbContext dbContext) { }
-        }
-
-        /// <summary>
-        /// As the editor opens a database: created from the reference database when missing (empty
-        /// with populated false) and migrated.
-        /// </summary>
-        internal static MreBusiness Open(string path, bool populated = true)
+        public static MreBusiness Open(string path)
         {
             VerbsDatabase.UseSQLite();
-            return new MreBusiness(Path.GetFullPath(path), new MigratedDatabaseCacheManager(), new NoLogicMigration(), populated);
+            return new MreBusiness(Path.GetFullPath(path), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
         }
 
         private static Color ParseColour(string text) => (Color)ColorConverter.ConvertFromString(text);
@@ -68,10 +59,10 @@ namespace Host
             }
         }
 
-        [Verb("mre-open", "DB [--empty]  open DB as the editor does (created from the reference database, or empty, when missing; migrated) and count what it holds")]
+        [Verb("mre-open", "DB  open DB as the editor does (created from the reference database when missing, migrated) and count what it holds")]
         static int MreOpen(string[] args)
         {
-            using (var mre = Open(args[0], !args.Contains("--empty")))
+            using (var mre = Open(args[0]))
             {
                 Console.WriteLine($"minerals {mre.Mineral.GetAll().Count}");
                 Console.WriteLine($"recipes {mre.Recipe.GetAll().Count}");

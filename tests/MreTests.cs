@@ -1,0 +1,165 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Windows.Media;
+using Host;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Mre.Business.Factory;
+using Rendario.Mre.Exceptions;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Jobs of the mineral reference editor's business (011) on databases made in a temp folder.
+    /// </summary>
+    public class MreTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "mretests-" + Guid.NewGuid().ToString("N"));
+        private readonly string _db;
+
+        public MreTests()
+        {
+            Directory.CreateDirectory(_dir);
+            _db = Path.Combine(_dir, "mre.db");
+        }
+
+        public void Dispose()
+        {
+            XRayDbContextFactory.ReleaseXrayDatabaseLocks();
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private static readonly Color Red = Color.FromRgb(0xFF, 0, 0);
+
+        /// <summary>
+        /// Class, group and mineral categories, then the mineral with its variety and chemistry.
+        /// </summary>
+        private static Mineral AddMineral(MreBusiness mre, string name, params (string Element, float Percent)[] chemistry)
+        {
+            var levels = mre.MineralGrouping.GetGroupingLevels();
+            var danaClass = mre.MineralGrouping.CreateDanaCategory("Oxides", levels[0], null, Red);
+            var group = mre.MineralGrouping.CreateDanaCategory("Hematite group", levels[1], danaClass, Red);
+            var danaMineral = mre.MineralGrouping.CreateDanaCategory(name, levels[2], group, Red);
+            var mineral = mre.Mineral.CreateMineral();
+            mre.MineralGrouping.CreateDanaVariety(name, levels[3], danaMineral, Red, mineral);
+            foreach (var component in chemistry)
+            {
+                mre.MineralComponent.AddComponent(mineral, component.Element, component.Percent);
+            }
+            return mineral;
+        }
+
+        [Fact]
+        public void Open_CreatesTheDatabaseFromTheReferenceAndOffersItsConfigurations()
+        {
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.True(File.Exists(_db));
+                Assert.Empty(mre.Mineral.GetAll());
+                var service = (ISemConfigurationService)mre.GetService(typeof(ISemConfigurationService));
+                Assert.NotEmpty(service.SupportedConfigurations());
+                Assert.False(mre.HasChanges());
+            }
+        }
+
+        [Fact]
+        public void AddRenameAndListMinerals_AreStored()
+        {
+            using (var mre = VerbsMre.Open(_db))
+            {
+                AddMineral(mre, "Hematite", ("Fe", 69.9f), ("O", 30.1f));
+                mre.SaveChanges();
+            }
+            using (var mre = VerbsMre.Open(_db))
+            {
+                var mineral = mre.Mineral.GetAll().Single();
+                Assert.Equal("Hematite", mineral.Name);
+                Assert.Equal(100.0, mineral.ListComponents.Sum(c => c.Percentage.Value), 3);
+                mineral.DanaVarietyCategory.Name = "Specularite";
+                mre.SaveChanges();
+            }
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.Equal("Oxides | Hematite group | Hematite | Specularite", mre.Mineral.GetAll().Single().DanaVarietyCategory.FullName);
+            }
+        }
+
+        [Fact]
+        public void CategoryHierarchyAndColours_MoveRenumbersAndColourIsStored()
+        {
+            using (var mre = VerbsMre.Open(_db))
+            {
+                AddMineral(mre, "Hematite", ("Fe", 69.9f), ("O", 30.1f));
+                var group = mre.MineralGrouping.GetDisplayDanaGroups().Single();
+                var corundum = mre.MineralGrouping.CreateDanaCategory("Corundum", mre.MineralGrouping.GetGroupingLevels()[2], group, Red);
+                Assert.True(mre.MineralGrouping.DanaNameAlreadyExists("corundum", group));
+                mre.MineralGrouping.MoveToIndex(corundum, group.SubCategories.Single(c => c.Name == "Hematite"), true);
+                corundum.SetColor(mre.CategoryPalette.GetDefaultPalette(), Color.FromRgb(0x0F, 0x52, 0xBA));
+                mre.SaveChanges();
+            }
+            using (var mre = VerbsMre.Open(_db))
+            {
+                var minerals = mre.MineralGrouping.GetDanaLevelOrderedByPosition(2);
+                Assert.Equal(new[] { "Corundum", "Hematite" }, minerals.Select(c => c.Name));
+                Assert.Equal(minerals[1].CategoryId + ".01", minerals[1].SubCategories.Single().CategoryId);
+                Assert.Equal(Color.FromRgb(0x0F, 0x52, 0xBA), minerals[0].GetColor(mre.CategoryPalette.GetDefaultPalette()));
+                // Only categories holding minerals are displayed.
+                Assert.Equal(new[] { "Hematite" }, mre.MineralGrouping.GetDisplayDanaMinerals().Select(c => c.Name));
+            }
+        }
+
+        [Fact]
+        public void SolidSolution_IsStoredWithItsEndMembers()
+        {
+            using (var mre = VerbsMre.Open(_db))
+            {
+                var hematite = AddMineral(mre, "Hematite", ("Fe", 69.9f), ("O", 30.1f));
+                var solidSolution = new SolidSolution("Hematite-Ilmenite", hematite.DanaGroupCategory);
+                solidSolution.ListEndMembers.Add(hematite);
+                mre.SolidSolution.CreateSolidSolution(solidSolution, mre.CategoryPalette.GetDefaultPalette());
+                mre.SaveChanges();
+            }
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.True(mre.SolidSolution.NameExists("hematite-ilmenite"));
+                Assert.Equal("Hematite-Ilmenite", mre.Mineral.GetAll().Single().ListSolidSolutions.Single().Name);
+            }
+        }
+
+        [Fact]
+        public void RecipesAndElementSpectra_AreListedPerConfiguration()
+        {
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.Empty(mre.Recipe.GetAll());
+                var configuration = mre.SystemConfiguration.SupportedConfigurations().First();
+                var spectra = mre.ElementSpectrum.GetElementSpectra(configuration);
+                Assert.NotEmpty(spectra);
+                Assert.All(spectra, s => Assert.True(s.SystemConfig.IsIdenticalTo(configuration)));
+                Assert.Equal(spectra.Select(s => s.AtomicNumber).OrderBy(z => z), spectra.Select(s => s.AtomicNumber));
+            }
+        }
+
+        [Fact]
+        public void Save_InvalidMineralWithEmptyName_ThrowsMreExceptionAndStoresNothing()
+        {
+            using (var mre = VerbsMre.Open(_db))
+            {
+                var mineral = AddMineral(mre, "");
+                var ex = Assert.Throws<MreException>(() => mre.SaveChanges());
+                Assert.Contains("invalid", ex.Message);
+                Assert.Contains(mineral.GetErrorsAndWarnings(), m => m.Message.Contains("should sum up to 100%"));
+                Assert.True(mre.HasChanges());
+            }
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.Empty(mre.Mineral.GetAll());
+            }
+        }
+    }
+}
