@@ -87,7 +87,7 @@ namespace Host
                 {
                     var siblings = parent != null ? parent.SubCategories : mre.MineralGrouping.GetAllDanaClasses();
                     parent = mre.MineralGrouping.DanaNameAlreadyExists(names[i], parent)
-                        ? siblings.First(c => c.Name == names[i])
+                        ? siblings.First(c => string.Equals(c.Name.Trim(), names[i].Trim(), StringComparison.OrdinalIgnoreCase))
                         : mre.MineralGrouping.CreateDanaCategory(names[i], levels[i], parent, colour);
                 }
 
