@@ -18,6 +18,7 @@ using Rendario.Applications.WelterenMineral.Database.Copying;
 using Rendario.Applications.WelterenMineral.Database.SharedCommands;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Welteren.Report.Calculations;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Bootstrap;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils.NonLinearProgress;
@@ -32,9 +33,7 @@ using Welteren.Configuration.Model.Migrations;
 using Welteren.LithotypeModel;
 using Welteren.LithotypeModel.Infrastructure;
 using Welteren.LithotypeModel.Rules;
-using Welteren.Migrations;
 using WelterenAppLib;
-using WelterenAppLib.Reporting;
 using WelterenMineralModel;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
 using WelterenMineralModel.MineralDatabase;
@@ -204,7 +203,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          var automapperProfiles = _internalAutofacContainer.Resolve<IEnumerable<Profile>>();
          // Mapper.Initialize sets AutoMapper's static configuration for the whole process,
          // replacing anything configured earlier.
-         AutoMapper.Mapper.Initialize(cfg => automapperProfiles.Each(cfg.AddProfile));
+         AutoMapper.Mapper.Initialize(cfg => automapperProfiles.ForEach(cfg.AddProfile));
 
          CreateServiceLocator(_internalAutofacContainer);
       }
