@@ -15,8 +15,9 @@ namespace Rendario.XrayAnalysis.WelterenMineralAnalysis
     /// Matches a measured spectrum against the reference spectra of the end members of the enabled
     /// solid solutions (and their element-exchange variations): each combination of up to
     /// MaxNumMineralsPerSpectrum references is fitted to the spectrum by non-negative least squares;
-    /// its spectral match is the cosine similarity of the fit and the spectrum, and combinations
-    /// of more minerals have to match better by AllowFewerMineralsPerSpectrumFactor per mineral.
+    /// its spectral match is the cosine similarity of the fit and the spectrum. Combinations are
+    /// ranked by their mismatch (1 - match), divided by AllowFewerMineralsPerSpectrumFactor once
+    /// per mineral beyond the first, so more minerals have to leave less unexplained.
     /// </summary>
     public class WelterenMineralAnalyser : IWelterenMineralAnalyser
     {
@@ -295,10 +296,10 @@ namespace Rendario.XrayAnalysis.WelterenMineralAnalysis
 
                 var names = combination.Select(i => candidates[i].SolidSolution.AsString).Distinct().ToList();
                 var match = new MineralCombinationMatch(compositions, spectralMatch, rawError, concentrations.Sum(), combination.Length, names, (long)measuredTotal);
-                fits.Add(Tuple.Create(spectralMatch * Math.Pow(fewerFactor, combination.Length - 1), (IMineralCombinationMatch)match));
+                fits.Add(Tuple.Create((1 - spectralMatch) / Math.Pow(fewerFactor, combination.Length - 1), (IMineralCombinationMatch)match));
             }
 
-            return fits.OrderByDescending(f => f.Item1).Select(f => f.Item2).ToList();
+            return fits.OrderBy(f => f.Item1).Select(f => f.Item2).ToList();
         }
 
         /// <summary>
