@@ -15,15 +15,10 @@ using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Common;
-using Rendario.Common.Options;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using CommonServiceLocator;
 using WelterenMineralModel.Measurements;
 using WelterenMineralModel.Measurements.Maps;
-using WelterenMineralModel.Measurements.Mineralogy;
-using WelterenMineralModel.Settings;
-using WelterenMineralModel.Settings.Rendario;
-using Welteren.Data.Import.Isis;
 using GenericDisposable = Rendario.Applications.WelterenMineral.Utils.GenericDisposable;
 
 namespace WelterenAppLib
