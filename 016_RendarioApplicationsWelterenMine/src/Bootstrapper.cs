@@ -157,6 +157,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          configuration.RegisterType<MapsMeasurementData>().Keyed<IMeasurementData>(typeof(MapsMineralogyDataSource));
 
          configuration.RegisterType<MineralService>().AsImplementedInterfaces();
+         configuration.RegisterType<NearbyMineralFinderService>().AsImplementedInterfaces();
          configuration.RegisterType<MineralLiveTimeLogicMigration>().AsImplementedInterfaces();
          configuration.RegisterType<ElementSpectraService>().AsImplementedInterfaces();
 
