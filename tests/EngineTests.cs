@@ -114,3 +114,63 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    using System.Data.SQLite;
+    using System.IO;
+    using Host;
+    using Rendario.Applications.WelterenMineral.Database;
+    using Rendario.Applications.WelterenMineral.Database.Copying;
+    using Rendario.Applications.WelterenMineral.Utils.Databases;
+
+    /// <summary>The recipe copier the Bootstrapper registers: a recipe of the reference database into a measurement database.</summary>
+    [Collection("Test collection for Tests.DatabaseTests")]
+    public class RecipeCopierTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "recipecopier-" + Guid.NewGuid().ToString("N"));
+
+        public RecipeCopierTests()
+        {
+            Directory.CreateDirectory(_dir);
+            VerbsDatabase.UseSQLite();
+        }
+
+        public void Dispose()
+        {
+            XRayDbContextFactory.ReleaseXrayDatabaseLocks();
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void RecipeAndItsReferenceDataAreCopiedIntoTheMeasurementDatabase()
+        {
+            var reference = new MineralReferenceDbContextFactory(Path.Combine(_dir, "reference.db"), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            reference.MigrateToLatest();
+            RecipeId recipeId;
+            using (var context = reference.Connect(DbConnectMode.Write))
+            {
+                var recipe = new Recipe("Copied recipe", context.PalettesList.FirstOrDefault() ?? new Palette { Name = "Palette" },
+                    context.ElementPalettes.FirstOrDefault() ?? new ElementPalette("Elements"));
+                context.RecipesList.Add(recipe);
+                context.SaveChanges();
+                recipeId = recipe.Id;
+            }
+
+            var measurement = VerbsDatabase.MeasurementFactory(Path.Combine(_dir, "XRayData.db"), XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData);
+            measurement.MigrateToLatest();
+            var copier = new RecipeCopier(reference);
+
+            Assert.True(copier.CopyFromMineralReferenceDatabase(recipeId, measurement));
+            Assert.False(copier.CopyFromMineralReferenceDatabase(RecipeId.EmptyRecipeId, measurement));
+            using (var context = measurement.Connect(DbConnectMode.ReadOnly))
+            using (var referenceContext = reference.Connect(DbConnectMode.ReadOnly))
+            {
+                Assert.Equal("Copied recipe", context.RecipesList.AsEnumerable().Single(r => r.Id == recipeId).Name);
+                Assert.Equal(referenceContext.MineralsList.Count(), context.MineralsList.Count());
+                Assert.Equal(referenceContext.ElementReferenceSpectra.Count(), context.ElementReferenceSpectra.Count());
+            }
+        }
+    }
+}
