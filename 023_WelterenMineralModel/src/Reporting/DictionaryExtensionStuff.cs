@@ -20,14 +20,5 @@ namespace WelterenMineralModel.Reporting
                 dict[key] = value;
             }
         }
-
-        /// <summary>
-        /// Adds the value onto the stored total, starting from the value on first use.
-        /// </summary>
-        public static void AddToTotal<TKey>(this IDictionary<TKey, double> dict, TKey key, double value)
-        {
-            dict.TryGetValue(key, out var total);
-            dict[key] = total + value;
-        }
     }
 }

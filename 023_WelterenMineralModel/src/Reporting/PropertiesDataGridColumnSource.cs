@@ -1,6 +1,7 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using System;
 using System.Collections.Generic;
