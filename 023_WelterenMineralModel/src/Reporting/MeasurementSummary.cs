@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models.MeasurementDuration;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;

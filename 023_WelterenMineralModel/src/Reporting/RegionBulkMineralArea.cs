@@ -42,7 +42,7 @@ namespace WelterenMineralModel.Reporting
                     continue;
                 }
 
-                _bseHistograms.Add(mineralStat.BseHistogram, KeyValuePair.Create(mineralId, 1.0));
+                _bseHistograms.Add(mineralStat.BseHistogram, new[] { KeyValuePair.Create(mineralId, 1.0) });
 
                 // A negative value means the region had no dominant pixel, so nothing is recorded.
                 if (mineralStat.BrightestDominantPixel >= 0)
