@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using WelterenMineralModel.ExcelIO;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
