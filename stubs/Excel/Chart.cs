@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.Office.Interop.Excel (the Excel host program's COM interop): shapes, charts, axes, series and
 // pivot tables keep what the report sets on them (titles, types, series ranges, scales, fields); nothing is drawn.
+// Members Excel declares as object are dynamic, as the embedded interop types give them to the caller.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -46,6 +47,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public Worksheet SourceSheet { get; }
         public XlChartType ChartType { get; set; }
+        public XlRowCol PlotBy { get; set; }
         public bool HasTitle { get; set; }
         public string Title { get; set; }
         public Range SourceData { get; private set; }
@@ -71,7 +73,7 @@ namespace Microsoft.Office.Interop.Excel
             SourceData = Source;
         }
 
-        public object Axes(object Type, object AxisGroup)
+        public dynamic Axes(object Type, object AxisGroup)
         {
             var type = (XlAxisType)Type;
             if (!_axes.TryGetValue(type, out var axis))
@@ -79,7 +81,7 @@ namespace Microsoft.Office.Interop.Excel
             return axis;
         }
 
-        public object SeriesCollection(object Index = null)
+        public dynamic SeriesCollection(object Index = null)
         {
             if (Index is int i)
                 return _series.Item(i);
@@ -197,7 +199,7 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; }
         public IReadOnlyDictionary<string, PivotField> Fields => _fields;
 
-        public object PivotFields(object Index)
+        public dynamic PivotFields(object Index)
         {
             var name = (string)Index;
             if (!_fields.TryGetValue(name, out var field))

@@ -119,7 +119,7 @@ namespace Microsoft.Office.Interop.Excel
 
         private readonly PivotTables _pivotTables = new PivotTables();
 
-        public object PivotTables() => _pivotTables;
+        public dynamic PivotTables() => _pivotTables;
 
         public RangeIndexer Range => new RangeIndexer(this);
 

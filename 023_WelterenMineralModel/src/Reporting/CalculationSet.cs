@@ -189,10 +189,10 @@ namespace WelterenMineralModel.Reporting
             var dynamicAssay = new DynamicElementAssay(weight);
             // Every table starts at the SingleSolHelper level; ChangeLevel moves the area, weight
             // and deportment tables together.
-            this.ModalArea = new MineralsDataGridColumnSource(area, database, MineralDatabaseHierarchy.ReportingLevel.SingleSolHelper, name + " (Area%)", indicateSynthetics);
-            this.ModalWeight = new MineralsDataGridColumnSource(weight, database, MineralDatabaseHierarchy.ReportingLevel.SingleSolHelper, name + " (Wt%)", indicateSynthetics);
+            this.ModalArea = new MineralsDataGridColumnSource(area, database, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, name + " (Area%)", indicateSynthetics);
+            this.ModalWeight = new MineralsDataGridColumnSource(weight, database, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, name + " (Wt%)", indicateSynthetics);
             this.Assay = new ElementsDataGridColumnSource(dynamicAssay, database.AllAvailableElements, name + " (Wt%)");
-            this.ElementalDeportment = new ElementalDeportmentDataGridColumnSource(weight, fullDeportment, MineralDatabaseHierarchy.ReportingLevel.SingleSolHelper, name, indicateSynthetics);
+            this.ElementalDeportment = new ElementalDeportmentDataGridColumnSource(weight, fullDeportment, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, name, indicateSynthetics);
             this.Properties = new PropertiesDataGridColumnSource(area, database, name);
             this.Name = name;
             this.Id = id;
@@ -203,7 +203,7 @@ namespace WelterenMineralModel.Reporting
         /// This constructor is for the whole measurement. It uses the measurement ROI name and code
         /// and adds loaders that are only read when their reports are asked for.
         /// </summary>
-        public CalculationSet(Rendario.Applications.WelterenMineral.BasicTypes.Report.IBulkMineralResult area, Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.IMineralDatabase database, Dictionary<QSElement, Rendario.Applications.WelterenMineral.BasicTypes.Report.ElementalDeportment> fullDeportment, IDeferredDatabaseParticleLoader particleLoader, IDeferredDatabaseGrainLoader grainLoader, IDeferredDatabaseLockingAndLiberationLoader lockingAndLiberationDeferredLoader, List<FiducialData> fiducialData, IMeasurementSummary measurementSummary, bool indicateSynthetics, ExportSizeDistributionMetric sizeMetric) :
+        public CalculationSet(Rendario.Applications.WelterenMineral.BasicTypes.Report.IBulkMineralResult area, Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.IMineralDatabase database, Dictionary<QSElement, Rendario.Applications.WelterenMineral.BasicTypes.Report.ElementalDeportment> fullDeportment, IDeferredDatabaseParticleLoader particleLoader, IDeferredDatabaseGrainLoader grainLoader, IDeferredDatabaseLockingAndLiberationLoader lockingAndLiberationDeferredLoader, List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial> fiducialData, IMeasurementSummary measurementSummary, bool indicateSynthetics, ExportSizeDistributionMetric sizeMetric) :
             this(area, database, fullDeportment, RegionOfInterest.MeasurementRoiName, RegionOfInterest.EntireMeasurementRoiCode, indicateSynthetics)
         {
             _particleLoader = particleLoader;

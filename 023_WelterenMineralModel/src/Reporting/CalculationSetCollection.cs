@@ -5,9 +5,9 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using static Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports;
 using Rendario.Applications.WelterenMineral.BasicTypes.Report;
+using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
-using WelterenMineralModel.Dialogs.ViewResultsDialog;
 
 namespace WelterenMineralModel.Reporting
 {

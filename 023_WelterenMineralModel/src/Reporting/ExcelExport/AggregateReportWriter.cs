@@ -10,8 +10,8 @@ using WelterenMineralModel.ExcelIO;
 using Rendario.Applications.WelterenMineral.Utilities;
 using Microsoft.Office.Interop.Excel;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MLA;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 
@@ -1301,7 +1301,7 @@ namespace WelterenMineralModel.Reporting.ExcelExport
                 return;
             }
 
-            this.WriteReportTableToSheet(excelApplication, worksheet, reportData);
+            WriteReportTableToSheet(excelApplication, worksheet, reportData);
             if (generateStackedBarChart)
             {
                 AddStackBarChart(excelApplication, worksheet, reportData, workbookName);
