@@ -36,6 +36,8 @@ namespace Maps.Licensing.Interfaces
         [Description(@"Big Snapshot")]
         BigSnapshot,
         [Description(@"Mineralogy")]
-        Mineralogy
+        Mineralogy,
+        [Description(@"XPS Viewer")]
+        XpsViewer
     }
 }
