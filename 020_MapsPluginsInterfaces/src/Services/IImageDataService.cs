@@ -153,6 +153,8 @@ namespace Maps.Plugins.Interfaces.Services
         /// <returns>The <see cref="BitmapSource"/> of the stored image.</returns>
         Stream GetTileImageStream(Guid tileLayerGuid, int row, int column, int plane, int channel, int timeFrame);
 
+        Stream GetTileImageStream(Guid tileLayerGuid, int row, int column);
+
 
 
 

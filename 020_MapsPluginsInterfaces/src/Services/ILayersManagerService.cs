@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Resources;
 
 using Maps.Common.Definitions.DataStructures;
-using Maps.Plugins.Interfaces.Annotations;
 
 namespace Maps.Plugins.Interfaces.Services
 {
