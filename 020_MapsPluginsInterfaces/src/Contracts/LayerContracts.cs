@@ -83,6 +83,11 @@ namespace Maps.Plugins.Interfaces
     {
         Guid PluginGuid { get; }
         string Name { get; set; }
+
+        /// <summary>
+        /// What the owning plugin keeps with the template.
+        /// </summary>
+        object PluginData { get; set; }
     }
 
     public interface IHolderInfo
