@@ -25,6 +25,7 @@ namespace Rendario.Applications.Perseus.Plugin.Tomography.Plugin.Manager
     /// Per-area settings stored on an annotation layer; the fields use DataMember, so their names
     /// form the stored contract.
     /// </summary>
+    [DataContract]
     public class BatchPositionAreaParameters : INotifyPropertyChanged
     {
         [DataMember]

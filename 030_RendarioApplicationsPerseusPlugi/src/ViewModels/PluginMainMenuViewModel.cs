@@ -6,6 +6,7 @@ using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Services;
 using Maps.Plugins.ViewModels;
+using Maps.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.Tomography.Plugin.ViewModels
 {
