@@ -15,9 +15,8 @@ namespace Maps.Plugins.Interfaces
     /// <summary>
     /// Ties a layer to the plugin that owns its data.
     /// </summary>
-    public interface ILayerPluginInfo
+    public interface ILayerPluginInfo : ILayer
     {
-        Guid Guid { get; }
         Guid PluginGuid { get; }
     }
 
