@@ -108,6 +108,61 @@ namespace Host
             return host;
         }
 
+        private static Tomography.ViewModels.PluginMainMenuViewModel TomographyMenu(MapsHost host)
+        {
+            var menu = host.MenuViewModel<Tomography.ViewModels.PluginMainMenuViewModel>("menuBar", Tomography.PluginGuidHolder.Guid);
+            if (menu == null) throw new InvalidOperationException("the Tomography plug-in registered no menu");
+            return menu;
+        }
+
+        [Verb("tomo-batch", "FILE.xml   Tomography > Import Tomography Batch Position List... with FILE picked in the file prompt")]
+        static int TomoBatch(string[] args)
+        {
+            var host = StartTomography(true);
+            var menu = TomographyMenu(host);
+            Console.WriteLine($"menu item 'Import Tomography Batch Position List...' visible: {menu.EnableBatchPositionsImport}");
+            host.Dialogs.FilesToOpen.Enqueue(Path.GetFullPath(args[0]));
+            menu.ImportTomographyBatchPositionsCommand.Execute(null);
+            host.PrintMessages();
+            var data = new Tomography.Manager.TomographyDataService();
+            foreach (var root in host.Layers.GetRootLayerGroups()) PrintTomographyLayer(host, data, root, "");
+            return host.Dialogs.Messages.Count == 0 ? 0 : 1;
+        }
+
+        private static void PrintTomographyLayer(MapsHost host, Tomography.Manager.TomographyDataService data, ILayer layer, string indent)
+        {
+            switch (layer)
+            {
+                case AnnotationLayer area:
+                    var a = data.GetParameters(area);
+                    Console.WriteLine($"{indent}area '{area.DisplayName}' colour {area.Color.Name} visible {area.Visible} at {area.Position}" +
+                                      (a == null ? "" : $" | {a.TemplateAreaType} offset {a.RelativePosition}"));
+                    break;
+                case LayerGroup group:
+                    var g = data.GetParameters(group);
+                    Console.WriteLine($"{indent}group '{group.DisplayName}'" + (g == null ? "" :
+                        $" | {g.BatchPositionStatus} {g.InstrumentMode} stage {g.StagePosition} defocus {g.Defocus} tilt axis {g.TiltAxisAngleInDegrees} low dose {g.LowDoseEnabled} phase plate {g.UsePhasePlate} overview {g.OverviewImageName} '{g.Comment}'"));
+                    foreach (var child in host.Layers.ChildrenOf(group)) PrintTomographyLayer(host, data, child, indent + "  ");
+                    break;
+            }
+        }
+
+        [Verb("tomo-presets", "PRESET_FOLDER   Tomography > Import Tomography Presets... from the microscope's presets (PRESET_FOLDER/Tem, PRESET_FOLDER/Stem)")]
+        static int TomoPresets(string[] args)
+        {
+            var host = StartTomography(true, Path.GetFullPath(args[0]));
+            TomographyMenu(host).ImportTomographyPresetsCommand.Execute(null);
+            host.PrintMessages();
+            foreach (var template in host.Templates.Templates)
+            {
+                var tem = (TemTemplateData)template.PluginData;
+                var parameters = (TemAcquisitionParameters)tem.AcquisitionParameters;
+                Console.WriteLine($"template '{template.Name}' ({template.PluginGuid}) mode {tem.Mode} spot size {parameters.SpotSize} defocus {parameters.Defocus} magnification index {parameters.Preset.Magnification.MagnificationIndex}");
+            }
+
+            return 0;
+        }
+
         [Verb("tomo-init", "connected|disconnected   initialise the Tomography plug-in with the TEM microscope manager (dis)connected")]
         static int TomoInit(string[] args)
         {
