@@ -22,6 +22,7 @@ using Maps.Common.Extensions;
 
 using SALTypes = Rendario.Applications.SAL;
 using Rendario.Common.Metadata;
+using SEM = Rendario.Applications.Perseus.Plugin.SEM;
 
 namespace Plugin.Cryo.AutoTemBridge.Service
 {
