@@ -12,6 +12,19 @@ using Maps.Plugins.ViewModels.Messaging;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Tomography = Rendario.Applications.Perseus.Plugin.Tomography.Plugin;
+using System.Drawing;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Threading;
+using Maps.Common.Services.Metadata.Interfaces;
+using Maps.Plugins.Services.Layers.DataCache;
+using Plugin.Cryo.AutoTemBridge.Interfaces;
+using Plugin.Cryo.AutoTemBridge.Service;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.Cryo.Manager;
+using Rendario.Applications.Perseus.Plugin.SEM.Interfaces;
+using Rendario.Applications.Perseus.Plugin.SEM.Interoperability;
+using Rendario.Common.Metadata;
 
 namespace Host
 {
@@ -160,6 +173,161 @@ namespace Host
                 Console.WriteLine($"template '{template.Name}' ({template.PluginGuid}) mode {tem.Mode} spot size {parameters.SpotSize} defocus {parameters.Defocus} magnification index {parameters.Preset.Magnification.MagnificationIndex}");
             }
 
+            return 0;
+        }
+
+        /// <summary>The AutoTEM client's side: prints what the bridge tells it.</summary>
+        public sealed class AutoTemClient : IAutoTemBridgeServiceCallback
+        {
+            private int received;
+            public readonly List<string> Lines = new List<string>();
+
+            private void Add(string line)
+            {
+                lock (Lines) { Lines.Add(line); Console.WriteLine("  callback: " + line); }
+                Interlocked.Increment(ref received);
+            }
+
+            /// <summary>Waits (up to 5 s) until count callbacks in all have come.</summary>
+            public void WaitFor(int count)
+            {
+                for (var i = 0; i < 100 && Volatile.Read(ref received) < count; i++) Thread.Sleep(50);
+            }
+
+            public void OnProjectOpened(ProjectDefinition project) => Add($"OnProjectOpened '{project.Name}' locked {project.IsLocked} sites {project.Sites.Count}");
+            public void OnProjectClosed() => Add("OnProjectClosed");
+            public void OnSiteAdded(SiteDefinition site) => Add("OnSiteAdded " + Describe(site));
+            public void OnSiteDeleted(Guid guid) => Add("OnSiteDeleted " + guid);
+            public void OnSiteUpdated(SiteDefinition site) => Add("OnSiteUpdated " + Describe(site));
+        }
+
+        public static string Describe(SiteDefinition site) => site == null ? "(none)" :
+            $"'{site.Name}' grid '{site.GridName}' {site.Status} enabled {site.Enabled} at {site.Position} ({site.CoordinateSystem})";
+
+        /// <summary>The AutoTEM bridge as the Cryo plug-in sets it up in the host, with a project holding one grid.</summary>
+        public sealed class CryoBridge
+        {
+            public readonly MapsHost Host = new MapsHost();
+            public readonly SiteManager Sites = new SiteManager();
+            public readonly AutoTemBridgeService Service;
+            public ILayerGroup Grid;
+            public TileLayer Tiles;
+
+            public CryoBridge()
+            {
+                var holder = new CryoProjectSettingsHolder(Host.Projects, Host.Configuration);
+                Service = new AutoTemBridgeService(new SemManager(new Stage { IsSamplePlaneSet = true }), Host.Projects, Host.Layers,
+                    Host.ImageData, Host.Viewer, Host.Configuration, Sites, new AnnotationLayerDataCache<SiteParameters>(PluginGuidHolder.Guid),
+                    holder, new MetadataService());
+            }
+
+            /// <summary>Opens a project whose grid "Grid 1" holds a 2 x 2 tile layer (100 um tiles from the stage origin), the
+            /// tiles acquired (image and metadata), and one lamella site.</summary>
+            public void OpenProject(string folder)
+            {
+                Grid = Host.Layers.CreateLayerGroup("Grid 1");
+                Tiles = Host.Layers.AddTileLayer("Grid 1 overview", Grid, 0, 0, 0.0001, 0.0001, 2, 2);
+                for (var row = 0; row < 2; row++)
+                    for (var column = 0; column < 2; column++)
+                        AcquireTile(folder, row, column, new DateTime(2026, 1, 1, 10, row * 2 + column, 0));
+                AddSite("Lamella 1", 0.00005, 0.00015);
+                Host.Projects.OpenProject("Cryo grid project", folder);
+            }
+
+            private void AcquireTile(string folder, int row, int column, DateTime time)
+            {
+                var path = Path.Combine(folder, "LayersData", "Layer_" + Tiles.Guid, Host.ImageData.GetTileFilename(row, column, 0, 0, 0, ".tif"));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (var bitmap = new Bitmap(8, 8)) bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Tiff);
+                var metadata = new MetadataQuantified { Acquisition = new Acquisition { AcquisitionDatetime = time },
+                    StagePosition = new StagePosition((column + 0.5) * 0.0001, (row + 0.5) * 0.0001, 0, 0, 0, 0) };
+                File.AppendAllText(path, metadata.Serialize());
+            }
+
+            /// <summary>A lamella site drawn on the grid (the Cryo plug-in's site annotation).</summary>
+            public IAnnotationLayer AddSite(string name, double x, double y)
+            {
+                return Host.Layers.CreateAnnotationLayer(name, Grid, new Position(Length.FromMeters(x), Length.FromMeters(y)),
+                    Angle.Empty, Length.Empty, Length.Empty, Sites);
+            }
+        }
+
+        /// <summary>The bridge's endpoint: net.tcp on this machine (the port is the setting).</summary>
+        public static Binding BridgeBinding() =>
+            new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap11WSAddressing10, System.Text.Encoding.UTF8),
+                new TcpTransportBindingElement { TransferMode = TransferMode.Buffered });
+
+        [Verb("cryo-bridge", "PROJECT_FOLDER [PORT]   host the AutoTEM bridge (net.tcp://127.0.0.1:PORT, default 8737), connect a client and run its calls")]
+        static int CryoBridgeVerb(string[] args)
+        {
+            var folder = Path.GetFullPath(args[0]);
+            var port = args.Length > 1 ? int.Parse(args[1]) : 8737;
+            var bridge = new CryoBridge();
+            bridge.OpenProject(folder);
+
+            var address = $"net.tcp://127.0.0.1:{port}/AutoTemBridge";
+            var serviceHost = new ServiceHost(bridge.Service);
+            serviceHost.AddServiceEndpoint(typeof(IAutoTemBridgeService), BridgeBinding(), address);
+            serviceHost.Open();
+            Console.WriteLine("bridge listening on " + address);
+            bridge.Service.ClientConnected += (s, e) => Console.WriteLine("service: client connected " + e.ClientName);
+            bridge.Service.ClientDisconnected += (s, e) => Console.WriteLine("service: client disconnected " + e.ClientName);
+
+            var client = new AutoTemClient();
+            var factory = new DuplexChannelFactory<IAutoTemBridgeService>(new InstanceContext(client), BridgeBinding(), new EndpointAddress(address));
+            var bridgeClient = factory.CreateChannel();
+            bridgeClient.Connect("AutoTEM");
+
+            var project = bridgeClient.GetProject();
+            Console.WriteLine($"GetProject: '{project.Name}' locked {project.IsLocked} sites {project.Sites.Count}");
+            bridgeClient.SetProjectLocked(true);
+            Console.WriteLine("SetProjectLocked(true); IsProjectLocked: " + bridgeClient.IsProjectLocked());
+            Console.WriteLine("GetProjectPath: " + bridgeClient.GetProjectPath());
+            foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
+
+            Console.WriteLine("host: a second site is drawn on the grid");
+            var second = bridge.AddSite("Lamella 2", 0.00015, 0.00005);
+            client.WaitFor(1);
+            var first = bridgeClient.GetAllSites().First(s => s.Name == "Lamella 1");
+            bridgeClient.SetSiteStatus(first.Guid, ELamellaStatus.InProgress);
+            bridgeClient.SetSiteMillingPosition(first.Guid, new Rendario.Applications.SAL.Position(0.00005, 0.000151, 0, 0, 0.2, 0));
+            bridgeClient.SetSiteEnabled(second.Guid, false);
+            Console.WriteLine("client: status, milling position and enabled set; GetSite: " + Describe(bridgeClient.GetSite(first.Guid)));
+            Console.WriteLine("host: the second site is renamed");
+            ((Layer)second).DisplayName = "Lamella 2b";
+            client.WaitFor(2);
+            foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
+
+            var image = bridgeClient.GetSiteImageData(first.Guid);
+            Console.WriteLine($"GetSiteImageData: position in tile ({image.NormalizedXPos:0.###}, {image.NormalizedYPos:0.###}), metadata {image.Metadata.Length} characters, acquired " +
+                              new MetadataService().GetImageMetadata<MetadataQuantified>(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(image.Metadata))).Acquisition.AcquisitionDatetime);
+            using (var stream = bridgeClient.GetSiteImageStream(first.Guid))
+            {
+                var bytes = new MemoryStream();
+                stream.CopyTo(bytes);
+                Console.WriteLine($"GetSiteImageStream: {bytes.Length} bytes");
+            }
+
+            Console.WriteLine("GetSiteMetadataPath: " + bridgeClient.GetSiteMetadataPath(first.Guid));
+            var unknown = Guid.NewGuid();
+            Console.WriteLine("GetSite(unknown site): " + Describe(bridgeClient.GetSite(unknown)));
+            // Mono's duplex WCF client cannot read a fault back (the call never returns), so the call that faults is
+            // made on the service itself, as the WCF dispatcher makes it.
+            try
+            {
+                bridge.Service.SetSiteStatus(unknown, ELamellaStatus.Failed);
+            }
+            catch (FaultException<SiteNotFoundFault> fault)
+            {
+                Console.WriteLine($"SetSiteStatus(unknown site): fault SiteNotFoundFault {fault.Detail.Guid}");
+            }
+
+            Console.WriteLine("host: the project is opened again");
+            bridge.Host.Projects.OpenProject("Cryo grid project", folder);
+            client.WaitFor(4);
+            bridgeClient.Disconnect("AutoTEM");
+            ((IClientChannel)bridgeClient).Close();
+            serviceHost.Close();
             return 0;
         }
 
