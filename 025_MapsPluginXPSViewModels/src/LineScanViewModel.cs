@@ -11,6 +11,7 @@ namespace MapsPlugin.XPS.ViewModels
     using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Interfaces.Services.DialogService;
     using Maps.Plugins.ViewModels;
+    using Maps.Logging;
 
     using MapsPlugin.XPS.Manager;
 

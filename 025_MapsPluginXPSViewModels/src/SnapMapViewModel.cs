@@ -9,6 +9,7 @@ namespace MapsPlugin.XPS.ViewModels
     using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Interfaces.Services.DialogService;
     using Maps.Plugins.ViewModels;
+    using Maps.Logging;
     using Maps.Plugins.ViewModels.Messaging;
 
     using MapsPlugin.XPS.Manager;

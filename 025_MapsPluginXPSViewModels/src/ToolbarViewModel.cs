@@ -11,6 +11,7 @@ namespace MapsPlugin.XPS.ViewModels
     using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Interfaces.Workflow;
     using Maps.Plugins.ViewModels;
+    using Maps.Logging;
     using Maps.Plugins.ViewModels.Messaging;
 
     using MapsPlugin.XPS.Manager;

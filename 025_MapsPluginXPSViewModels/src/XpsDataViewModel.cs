@@ -8,6 +8,7 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.ViewModels;
+using Maps.Logging;
 using MapsPlugin.XPS.Manager;
 
 namespace MapsPlugin.XPS.ViewModels
