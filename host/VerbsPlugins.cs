@@ -21,10 +21,13 @@ using Maps.Plugins.Services.Layers.DataCache;
 using Plugin.Cryo.AutoTemBridge.Interfaces;
 using Plugin.Cryo.AutoTemBridge.Service;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.Cryo.Manager;
+using Cryo = Rendario.Applications.Perseus.Plugin.Cryo.Manager;
 using Rendario.Applications.Perseus.Plugin.SEM.Interfaces;
 using Rendario.Applications.Perseus.Plugin.SEM.Interoperability;
 using Rendario.Common.Metadata;
+using MapsPlugin.XPS;
+using MapsPlugin.XPS.Manager;
+using MapsPlugin.XPS.ViewModels;
 
 namespace Host
 {
@@ -208,16 +211,16 @@ namespace Host
         public sealed class CryoBridge
         {
             public readonly MapsHost Host = new MapsHost();
-            public readonly SiteManager Sites = new SiteManager();
+            public readonly Cryo.SiteManager Sites = new Cryo.SiteManager();
             public readonly AutoTemBridgeService Service;
             public ILayerGroup Grid;
             public TileLayer Tiles;
 
             public CryoBridge()
             {
-                var holder = new CryoProjectSettingsHolder(Host.Projects, Host.Configuration);
+                var holder = new Cryo.CryoProjectSettingsHolder(Host.Projects, Host.Configuration);
                 Service = new AutoTemBridgeService(new SemManager(new Stage { IsSamplePlaneSet = true }), Host.Projects, Host.Layers,
-                    Host.ImageData, Host.Viewer, Host.Configuration, Sites, new AnnotationLayerDataCache<SiteParameters>(PluginGuidHolder.Guid),
+                    Host.ImageData, Host.Viewer, Host.Configuration, Sites, new AnnotationLayerDataCache<Cryo.SiteParameters>(Cryo.PluginGuidHolder.Guid),
                     holder, new MetadataService());
             }
 
@@ -328,6 +331,105 @@ namespace Host
             bridgeClient.Disconnect("AutoTEM");
             ((IClientChannel)bridgeClient).Close();
             serviceHost.Close();
+            return 0;
+        }
+
+        private static (MapsHost Host, XpsPlugin Xps) StartXps(string projectFolder)
+        {
+            var host = new MapsHost();
+            var xps = host.LoadPlugins(typeof(XpsPlugin)).OfType<XpsPlugin>().Single();
+            host.Projects.OpenProject("XPS project", Path.GetFullPath(projectFolder));
+            Console.WriteLine($"plugin: {xps.DisplayName} {xps.PluginGuid}; workflows offered: {string.Join(", ", xps.GetWorkflows().Select(w => w.DisplayName))}");
+            return (host, xps);
+        }
+
+        [Verb("xps-init", "PROJECT_FOLDER   initialise the XPS plug-in and show its menus' and toolbar's state")]
+        static int XpsInit(string[] args)
+        {
+            var (host, xps) = StartXps(args[0]);
+            Console.WriteLine($"toolbar 'Import XPS data': visible {xps.Toolbar.IsImportXpsDataVisible}, enabled {xps.Toolbar.IsImportXpsDataEnabled} (licence option XpsViewer)");
+            Console.WriteLine($"main menu 'Export': visible {xps.MainMenu.ExportCommandVisible}, enabled {xps.MainMenu.ExportCommand.CanExecute(null)}");
+            Console.WriteLine($"main menu 'Initialize Holder': visible {xps.MainMenu.InitializeHolderCommandVisible}, enabled {xps.MainMenu.InitializeHolderCommand.CanExecute(null)}");
+            return 0;
+        }
+
+        [Verb("xps-import", "PROJECT_FOLDER FILE   toolbar 'Import XPS data' with FILE picked (refused without the XpsViewer licence option)")]
+        static int XpsImport(string[] args)
+        {
+            var (host, xps) = StartXps(args[0]);
+            return XpsImport(host, xps, Path.GetFullPath(args[1]));
+        }
+
+        /// <summary>The toolbar button is enabled only while the licence option is activated; the host clicks it only then.</summary>
+        public static int XpsImport(MapsHost host, XpsPlugin xps, string file)
+        {
+            if (!xps.Toolbar.IsImportXpsDataEnabled)
+            {
+                Console.WriteLine($"Import XPS data refused: licence option XpsViewer is not activated ({host.Licenses.NotValidErrorMessage})");
+                return 1;
+            }
+
+            host.Dialogs.FilesToOpen.Enqueue(file);
+            xps.Toolbar.ImportXpsDataCommand.Execute(null);
+            foreach (var layer in host.Layers.GetAllLayers()) Console.WriteLine("layer: " + layer);
+            foreach (var init in host.Workflows.HolderInitializations)
+                Console.WriteLine($"holder initialization started by {init.PluginGuid} with {init.FiducialSourceInfos.Count} fiducials (continue with holder alignment: {init.ContinueWithHolderAlignment})");
+            return 0;
+        }
+
+        [Verb("xps-peaks", "PROJECT_FOLDER PEAKS_FILE   an XPS point's panel > Show peak table (PEAKS_FILE relative to the project folder)")]
+        static int XpsPeaks(string[] args)
+        {
+            var (host, xps) = StartXps(args[0]);
+            var layer = host.Layers.AddAnnotationLayer("XPS point 1", PluginGuidHolder.Guid, new Position(Length.FromMeters(0.001), Length.FromMeters(0.002)));
+            var parameters = new AnnotationLayerDataCache<XpsDataParameters>(PluginGuidHolder.Guid).GetOrCreateParameters(layer);
+            parameters.Technique = "XPS point";
+            parameters.PeaksPathInProject = args[1];
+            var panel = (XpsDataViewModel)xps.CreateLayerViewModel(layer);
+            Console.WriteLine($"panel of '{layer.DisplayName}': {panel.Technique}; 'Show peak table' enabled {panel.ShowPeakTableCommand.CanExecute(null)}");
+            panel.ShowPeakTableCommand.Execute(null);
+            var window = (PeakTableWindowViewModel)host.Dialogs.Dialogs.Last();
+            Console.WriteLine($"dialog '{window.Title}' (modal {window.IsModal}):");
+            var table = window.PeakTable.DataTable;
+            Console.WriteLine("  " + string.Join(" | ", table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName)));
+            foreach (System.Data.DataRow row in table.Rows) Console.WriteLine("  " + string.Join(" | ", row.ItemArray));
+            return 0;
+        }
+
+        [Verb("xps-export", "PROJECT_FOLDER   main menu 'Export': start the XPS export workflow over the project's layers")]
+        static int XpsExport(string[] args)
+        {
+            var (host, xps) = StartXps(args[0]);
+            host.Layers.AddImageLayer("Snap map C1s", "snapmap_c1s.tif");
+            host.Layers.AddAnnotationLayer("XPS point 1", PluginGuidHolder.Guid, new Position(Length.FromMeters(0.001), Length.FromMeters(0.002)));
+            var workflow = (ExportWorkflow)xps.GetWorkflows().Single();
+            var step = new ExportWorkflowStepViewModel((ExportWorkflowStep)workflow.Steps[0]);
+            Console.WriteLine("Export enabled: " + xps.MainMenu.ExportCommand.CanExecute(null));
+            xps.MainMenu.ExportCommand.Execute(null);
+            Console.WriteLine($"current workflow: {host.Workflows.CurrentWorkflow?.DisplayName}; Export enabled: {xps.MainMenu.ExportCommand.CanExecute(null)}");
+            foreach (var layer in step.Layers)
+                Console.WriteLine($"  step '{workflow.Steps[0].DisplayName}': {layer.Name} export as {layer.ExportType} (of {string.Join(", ", layer.AvailableExportTypes)}) selected {layer.IsSelected}");
+            step.SelectedLayer = step.Layers.Last();
+            step.SelectedLayer.IsSelected = true;
+            step.CenterOnSelection();
+            Console.WriteLine($"selected: {host.Selection.CurrentLayer?.DisplayName}; viewer centred on: {string.Join(", ", host.Viewer.CenteredOn.Select(l => l.DisplayName))}");
+            host.Layers.AddImageLayer("Snap map O1s", "snapmap_o1s.tif");
+            Console.WriteLine("layer added while exporting; step lists: " + string.Join(", ", step.Layers.Select(l => l.Name)));
+            return 0;
+        }
+
+        [Verb("xps-settings", "ENABLED(true|false)   the XPS settings tab: import the settings, set 'enabled', apply (twice)")]
+        static int XpsSettingsVerb(string[] args)
+        {
+            var host = new MapsHost();
+            var xps = host.LoadPlugins(typeof(XpsPlugin)).OfType<XpsPlugin>().Single();
+            var tab = xps.SettingsTab;
+            tab.ImportSettings();
+            Console.WriteLine($"settings tab: enabled {tab.XpsIsEnabled}, dirty {tab.IsDirty}, valid {tab.IsValid}");
+            tab.XpsIsEnabled = bool.Parse(args[0]);
+            Console.WriteLine($"set enabled {tab.XpsIsEnabled}: dirty {tab.IsDirty}");
+            Console.WriteLine($"apply: {tab.Apply()}; stored enabled {xps.Settings.Enabled}; dirty {tab.IsDirty}");
+            Console.WriteLine($"apply again: {tab.Apply()}");
             return 0;
         }
 

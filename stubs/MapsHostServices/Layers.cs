@@ -110,6 +110,12 @@ namespace Maps.Host.Services
             return Add(new ImageLayer { DisplayName = name, SourceImagePath = sourceImagePath }, parent);
         }
 
+        /// <summary>The host's side of a data import: a new annotation layer owned by a plugin.</summary>
+        public AnnotationLayer AddAnnotationLayer(string name, Guid pluginGuid, Position position, ILayerGroup parent = null)
+        {
+            return Add(new AnnotationLayer { DisplayName = name, PluginGuid = pluginGuid, Position = position }, parent);
+        }
+
         public IReadOnlyList<ILayer> ChildrenOf(ILayerGroup group) => layers.Where(l => FindParent(l.Guid) == group).ToList();
 
         public void DeleteLayer(ILayer layer)
