@@ -1,0 +1,265 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using Host;
+using Maps.Host.Services;
+using Maps.Licensing.Interfaces;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Services.Layers.DataCache;
+using MapsPlugin.XPS;
+using MapsPlugin.XPS.Manager;
+using MapsPlugin.XPS.ViewModels;
+using Plugin.Cryo.AutoTemBridge.Interfaces;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using Xunit;
+using Tomography = Rendario.Applications.Perseus.Plugin.Tomography.Plugin;
+
+namespace Tests
+{
+    public class PluginsTests
+    {
+        private static readonly string Samples = Path.Combine(FindRoot(), "host", "samples", "plugins");
+
+        private static string FindRoot()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Welteren.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        private static string TempFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "plugins-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static VerbsPlugins.MapsHost StartTomography(bool connected, string presetFolder = ".")
+        {
+            var host = new VerbsPlugins.MapsHost(new TemMicroscopeManager(new Microscope(presetFolder), connected));
+            host.LoadPlugins(typeof(Tomography.TomographyPlugin));
+            return host;
+        }
+
+        private static Tomography.ViewModels.PluginMainMenuViewModel TomographyMenu(VerbsPlugins.MapsHost host) =>
+            host.MenuViewModel<Tomography.ViewModels.PluginMainMenuViewModel>("menuBar", Tomography.PluginGuidHolder.Guid);
+
+        [Fact]
+        public void TomographyInitializeRegistersItsMenuOnlyWithAConnectedMicroscope()
+        {
+            Assert.Empty(StartTomography(false).Menus.Addons);
+            var host = StartTomography(true);
+            Assert.Equal(("menuBar", Tomography.PluginGuidHolder.Guid), host.Menus.Addons.Keys.Single());
+            Assert.NotNull(TomographyMenu(host));
+        }
+
+        [Fact]
+        public void TomographyBatchPositionImportMakesGroupsAndColouredAreasWithTheirParameters()
+        {
+            var host = StartTomography(true);
+            host.Dialogs.FilesToOpen.Enqueue(Path.Combine(Samples, "batch-positions.xml"));
+            TomographyMenu(host).ImportTomographyBatchPositionsCommand.Execute(null);
+
+            Assert.Empty(host.Dialogs.Messages);
+            var root = host.Layers.GetRootLayerGroups().Single();
+            var positions = host.Layers.ChildrenOf(root).Cast<LayerGroup>().ToList();
+            Assert.Equal(new[] { "Set_A001_Position_02", "Set_A001_Position_01" }, positions.Select(p => p.DisplayName));
+            var data = new Tomography.Manager.TomographyDataService();
+            Assert.Equal(InstrumentMode.Tem, data.GetParameters(positions[1]).InstrumentMode);
+
+            var areas = host.Layers.ChildrenOf(positions[1]).Cast<AnnotationLayer>().ToDictionary(a => a.DisplayName);
+            Assert.Equal(new[] { "CA001_Position_01", "FA001_Position_01", "TA001_Position_01", "EA001_Position_01" }, areas.Keys);
+            Assert.Equal(Color.Red, areas["CA001_Position_01"].Color);
+            Assert.False(areas["CA001_Position_01"].Visible);
+            Assert.Equal(Length.FromMeters(0.000102), areas["CA001_Position_01"].Position.X);
+            Assert.Equal(Tomography.Manager.TemplateAreaType.FocusArea, data.GetParameters(areas["FA001_Position_01"]).TemplateAreaType);
+            // The second position has no focus offset: no focus area; its phase plate shows the condition area.
+            var second = host.Layers.ChildrenOf(positions[0]).Cast<AnnotationLayer>().ToList();
+            Assert.DoesNotContain(second, a => a.DisplayName.StartsWith("F"));
+            Assert.True(second.Single(a => a.DisplayName.StartsWith("C")).Visible);
+        }
+
+        [Fact]
+        public void TomographyBatchPositionImportOfAMissingFileShowsTheErrorDialog()
+        {
+            var host = StartTomography(true);
+            host.Dialogs.FilesToOpen.Enqueue(Path.Combine(TempFolder(), "missing.xml"));
+            TomographyMenu(host).ImportTomographyBatchPositionsCommand.Execute(null);
+            Assert.Contains("Cannot Import Batch Positions", host.Dialogs.Messages.Single());
+            Assert.Empty(host.Layers.GetAllLayers());
+        }
+
+        [Fact]
+        public void TomographyPresetImportMakesTemplatesAndSetsMagnificationIndexTwo()
+        {
+            var host = StartTomography(true, Path.Combine(Samples, "presets"));
+            TomographyMenu(host).ImportTomographyPresetsCommand.Execute(null);
+
+            var templates = host.Templates.Templates.ToList();
+            Assert.Equal(new[] { "Exposure", "Search", "Tracking" }, templates.Select(t => t.Name));
+            var tracking = (TemTemplateData)templates[2].PluginData;
+            Assert.Equal(InstrumentMode.Stem, tracking.Mode);
+            Assert.Equal(2, ((TemAcquisitionParameters)tracking.AcquisitionParameters).Preset.Magnification.MagnificationIndex);
+        }
+
+        [Fact]
+        public void TomographyPresetReaderReportsUnreadableAndIncompletePresetsAndSkipsThem()
+        {
+            var folder = TempFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "Tem"));
+            File.WriteAllText(Path.Combine(folder, "Tem", "Broken.xml"), "<MicroscopeSettings");
+            File.WriteAllText(Path.Combine(folder, "Tem", "NoMagnification.xml"), "<MicroscopeSettings xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\"><SpotSize>3</SpotSize></MicroscopeSettings>");
+            var host = new VerbsPlugins.MapsHost();
+            var reader = new Tomography.Imports.TomographyPresetReader(new TemMicroscopeManager(new Microscope(folder), true), host.Dialogs, host.Dialogs, host.Templates);
+
+            Assert.Empty(reader.ReadPresets(InstrumentMode.Tem));
+            Assert.Equal(2, host.Dialogs.Messages.Count);
+            Assert.Empty(host.Templates.Templates);
+            Assert.Throws<NotSupportedException>(() => reader.ReadPresets(InstrumentMode.Eftem));
+        }
+
+        private static (VerbsPlugins.MapsHost Host, XpsPlugin Xps) StartXps(string project)
+        {
+            var host = new VerbsPlugins.MapsHost();
+            var xps = host.LoadPlugins(typeof(XpsPlugin)).OfType<XpsPlugin>().Single();
+            host.Projects.OpenProject("XPS", project);
+            return (host, xps);
+        }
+
+        [Fact]
+        public void XpsInitializeGivesItsViewModelsAndTheImportIsOffWithoutTheLicence()
+        {
+            var (host, xps) = StartXps(TempFolder());
+            Assert.True(xps.Toolbar.IsImportXpsDataVisible);
+            Assert.False(xps.Toolbar.IsImportXpsDataEnabled);
+            Assert.True(xps.MainMenu.ExportCommand.CanExecute(null));
+            Assert.Equal(1, VerbsPlugins.XpsImport(host, xps, Path.Combine(Samples, "xps", "point1.vgd")));
+            Assert.Empty(host.Layers.GetAllLayers());
+        }
+
+        [Fact]
+        public void XpsImportWithTheLicenceAddsTheLayerAndStartsHolderInitialization()
+        {
+            var project = TempFolder();
+            var holder = new XpsHolder();
+            holder.Fiducials.Add(new XpsFiducial { FiducialGuid = Guid.NewGuid(), ImageGuid = Guid.NewGuid() });
+            var host = new VerbsPlugins.MapsHost();
+            host.Projects.OpenProject("XPS", project);
+            host.Configuration.StoreProjectData(PluginGuidHolder.Guid, new XpsProjectSettings { Holder = holder });
+            host.Application.IsOnline = true;
+            var xps = host.LoadPlugins(typeof(XpsPlugin)).OfType<XpsPlugin>().Single();
+            host.Projects.OpenProject("XPS", project);
+            host.Licenses.SetActivated(LicenseOptionName.XpsViewer, true);
+
+            Assert.Equal(0, VerbsPlugins.XpsImport(host, xps, Path.Combine(Samples, "xps", "point1.vgd")));
+            Assert.Equal("point1", host.Layers.GetAllLayers().Single().DisplayName);
+            var init = host.Workflows.HolderInitializations.Single();
+            Assert.Equal(PluginGuidHolder.Guid, init.PluginGuid);
+            Assert.True(init.ContinueWithHolderAlignment);
+            Assert.Equal(holder.Fiducials[0].ImageGuid, init.FiducialSourceInfos.Single().LayerGuid);
+        }
+
+        [Fact]
+        public void XpsPeakTableIsReadIntoTheDialogFromTheLayersPanel()
+        {
+            var project = TempFolder();
+            File.WriteAllText(Path.Combine(project, "peaks.csv"), "Name, Position (eV)\n\nC1s, 284.8\nO1s, 532.1\n");
+            var (host, xps) = StartXps(project);
+            var layer = host.Layers.AddAnnotationLayer("point", PluginGuidHolder.Guid, new Position(Length.Empty, Length.Empty));
+            new AnnotationLayerDataCache<XpsDataParameters>(PluginGuidHolder.Guid).GetOrCreateParameters(layer).PeaksPathInProject = "peaks.csv";
+
+            ((XpsDataViewModel)xps.CreateLayerViewModel(layer)).ShowPeakTableCommand.Execute(null);
+
+            var table = ((PeakTableWindowViewModel)host.Dialogs.Dialogs.Single()).PeakTable.DataTable;
+            Assert.Equal(new[] { "Name", "Position (eV)" }, table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new object[] { "O1s", "532.1" }, table.Rows[1].ItemArray);
+        }
+
+        [Fact]
+        public void XpsExportListsTheLayersAndBlocksASecondStart()
+        {
+            var (host, xps) = StartXps(TempFolder());
+            host.Layers.AddImageLayer("snap", "snap.tif");
+            var workflow = (ExportWorkflow)xps.GetWorkflows().Single();
+            var step = new ExportWorkflowStepViewModel((ExportWorkflowStep)workflow.Steps[0]);
+
+            xps.MainMenu.ExportCommand.Execute(null);
+
+            Assert.Same(workflow, host.Workflows.CurrentWorkflow);
+            Assert.Equal(new[] { LayerExportType.Image }, step.Layers.Single().AvailableExportTypes.ToArray());
+            Assert.False(xps.MainMenu.ExportCommand.CanExecute(null));
+            host.Workflows.EndWorkflow(false);
+            Assert.Empty(step.Layers);
+        }
+
+        [Fact]
+        public void XpsSettingsApplyNeedsARestartOnlyWhenEnabledChanges()
+        {
+            var tab = new XpsSettingsViewModel(new XpsSettings { Enabled = true });
+            tab.ImportSettings();
+            Assert.Equal(Maps.Plugins.Interfaces.ApplySettingsResult.None, tab.Apply());
+            tab.XpsIsEnabled = false;
+            Assert.Equal(Maps.Plugins.Interfaces.ApplySettingsResult.NeedsRestart, tab.Apply());
+            Assert.False(tab.IsDirty);
+        }
+
+        [Fact]
+        public void CryoBridgeServesAConnectedClientOverWcf()
+        {
+            var bridge = new VerbsPlugins.CryoBridge();
+            var folder = TempFolder();
+            bridge.OpenProject(folder);
+            var address = "net.tcp://127.0.0.1:8738/AutoTemBridge";
+            var serviceHost = new ServiceHost(bridge.Service);
+            serviceHost.AddServiceEndpoint(typeof(IAutoTemBridgeService), VerbsPlugins.BridgeBinding(), address);
+            serviceHost.Open();
+            try
+            {
+                var client = new VerbsPlugins.AutoTemClient();
+                var bridgeClient = new DuplexChannelFactory<IAutoTemBridgeService>(new InstanceContext(client), VerbsPlugins.BridgeBinding(), new EndpointAddress(address)).CreateChannel();
+                bridgeClient.Connect("test");
+
+                Assert.False(bridgeClient.GetProject().IsLocked);
+                bridgeClient.SetProjectLocked(true);
+                Assert.True(bridgeClient.IsProjectLocked());
+                var site = bridgeClient.GetAllSites().Single();
+                Assert.Equal("Grid 1", site.GridName);
+
+                bridge.AddSite("Lamella 2", 0.00015, 0.00005);
+                client.WaitFor(1);
+                Assert.StartsWith("OnSiteAdded 'Lamella 2'", client.Lines.Single());
+
+                bridgeClient.SetSiteStatus(site.Guid, ELamellaStatus.Finished);
+                Assert.Equal(ELamellaStatus.Finished, bridgeClient.GetSite(site.Guid).Status);
+                var image = bridgeClient.GetSiteImageData(site.Guid);
+                Assert.Equal(0.5, image.NormalizedXPos, 6);
+                Assert.Contains("2026-01-01T10:02:00", image.Metadata);
+                Assert.StartsWith(folder, bridgeClient.GetSiteMetadataPath(site.Guid));
+                Assert.Null(bridgeClient.GetSite(Guid.NewGuid()));
+                bridgeClient.Disconnect("test");
+            }
+            finally
+            {
+                serviceHost.Close();
+            }
+
+            // Mono's duplex client cannot read faults back: the fault is checked on the service itself.
+            Assert.Throws<FaultException<SiteNotFoundFault>>(() => bridge.Service.SetSiteEnabled(Guid.NewGuid(), false));
+        }
+
+        [Fact]
+        public void CryoSiteGridNameIsTheNearestGroupNamedGridAndNumber()
+        {
+            var bridge = new VerbsPlugins.CryoBridge();
+            bridge.OpenProject(TempFolder());
+            var inner = bridge.Host.Layers.CreateLayerGroup("grid 2", bridge.Grid);
+            var site = bridge.Host.Layers.CreateAnnotationLayer("deep", inner, new Position(Length.FromMeters(0), Length.FromMeters(0)),
+                Angle.Empty, Length.Empty, Length.Empty, bridge.Sites);
+            Assert.Equal("Grid 1", bridge.Service.GetSite(site.Guid).GridName);
+        }
+    }
+}
