@@ -329,7 +329,8 @@ namespace Host
             bridge.Host.Projects.OpenProject("Cryo grid project", folder);
             client.WaitFor(4);
             bridgeClient.Disconnect("AutoTEM");
-            ((IClientChannel)bridgeClient).Close();
+            // Mono's duplex channel does not finish a graceful close (it times out): the client drops its channel.
+            ((IClientChannel)bridgeClient).Abort();
             serviceHost.Close();
             return 0;
         }
