@@ -1,3 +1,4 @@
+using Rendario.Applications.WelterenMineral.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,16 +12,14 @@ using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.Measurements;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
 using Welteren.Math.CurveFitting;
 using Welteren.SpectrumProcessing.PeakAlignment;
 using Welteren.SpectrumProcessing.Types;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.MathHelpers;
-using Welteren.Utils.Common.System;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using WelterenMineralModel.Classification;
 using static Welteren.SpectrumProcessing.EdsCalibrationPersistence;
 
@@ -94,7 +93,7 @@ namespace WelterenMineralModel.Measurements
             ISemConfiguration semConfiguration,
             IPeakFit peakFitter,
             ICurveFitFactory curveFitFactory,
-            Welteren.BasicTypes.EdsCalibration.PeakAlignment.IPeakAlignmentResampler spectrumResampler
+            Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment.IPeakAlignmentResampler spectrumResampler
         )
         {
             _imageUpdater = mainClassificationPassParams.ImageUpdater;

@@ -1,21 +1,20 @@
+using Rendario.Applications.WelterenMineral.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.Report.Types;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.BasicTypes.Measurements;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.Geometry;
-using Welteren.Utils.Common.QSUtils;
-using Welteren.Utils.Common.MathHelpers;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using CommonServiceLocator;
-using Welteren.Utils.Common.ArrayHelpers;
 
 namespace WelterenMineralModel.Measurements
 {
@@ -127,7 +126,7 @@ namespace WelterenMineralModel.Measurements
             List<long> weightedSpectrumData, double? mnFWHMKv)
         {
             var mineralReferenceSpectrum = new MineralReferenceSpectrum(systemConfig, energyPerChannelKeV,
-                zeroPeakChannelOffset, weightedSpectrumData, mnFWHMKv, MineralReferenceSpectrum.Type.Endmembers);
+                zeroPeakChannelOffset, weightedSpectrumData, mnFWHMKv, MineralReferenceSpectrum.Type.Synthetic);
             //apply calibration
             if (EdsSkywalkerCalibration != null)
             {
@@ -138,7 +137,7 @@ namespace WelterenMineralModel.Measurements
                 // default of the nullable applies.
                 var mnFwhm = MnFwhm == null ? mnFWHMKv.GetValueOrDefault() : MnFwhm.Value;
                 mineralReferenceSpectrum = new MineralReferenceSpectrum(systemConfig, energyPerChannelKeV,
-                    zeroPeakChannelOffset, calibratedSpectrum.ChannelCounts, mnFwhm, MineralReferenceSpectrum.Type.Endmembers);
+                    zeroPeakChannelOffset, calibratedSpectrum.ChannelCounts, mnFwhm, MineralReferenceSpectrum.Type.Synthetic);
             }
 
             return mineralReferenceSpectrum;

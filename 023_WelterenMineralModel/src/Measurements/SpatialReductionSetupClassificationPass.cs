@@ -10,9 +10,9 @@ namespace WelterenMineralModel.Measurements
     using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
     using Rendario.Applications.WelterenMineral.Database;
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
-    using Rendario.Applications.WelterenMineral.Report.Types;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
-    using Welteren.BasicTypes.EdsCalibration;
+    using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 
     /// <summary>
     /// Setup pass that finds candidate mineral matches per pixel and records which solid solutions

@@ -8,10 +8,10 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using WelterenMineralModel.MineralDatabase;
 using Welteren.Database;
 
@@ -54,7 +54,7 @@ namespace WelterenMineralModel.Reporting
                 IPropertyCalculator propertyCalculator;
                 TileSet tileSet;
                 Densitygcm3 porosityDensity;
-                Welteren.BasicTypes.Classification.IPixelPereimeterStageCoordinateCalculator stageCoordinateCalculator;
+                Rendario.Applications.WelterenMineral.BasicTypes.Classification.IPixelPereimeterStageCoordinateCalculator stageCoordinateCalculator;
                 using (var dc = dbFactory.Connect(DbConnectMode.ReadWrite))
                 {
                     // If grains already exist the run is skipped, so segmenting again never
