@@ -1,7 +1,8 @@
+using Rendario.Applications.WelterenMineral.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.BasicTypes.Measurements;
@@ -13,9 +14,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
-using Rendario.Applications.WelterenMineral.Utils.MathHelpers;
 using CommonServiceLocator;
-using Rendario.Applications.WelterenMineral.Utils.ArrayHelpers;
 
 namespace WelterenMineralModel.Measurements
 {
@@ -127,7 +126,7 @@ namespace WelterenMineralModel.Measurements
             List<long> weightedSpectrumData, double? mnFWHMKv)
         {
             var mineralReferenceSpectrum = new MineralReferenceSpectrum(systemConfig, energyPerChannelKeV,
-                zeroPeakChannelOffset, weightedSpectrumData, mnFWHMKv, MineralReferenceSpectrum.Type.Endmembers);
+                zeroPeakChannelOffset, weightedSpectrumData, mnFWHMKv, MineralReferenceSpectrum.Type.Synthetic);
             //apply calibration
             if (EdsSkywalkerCalibration != null)
             {
@@ -138,7 +137,7 @@ namespace WelterenMineralModel.Measurements
                 // default of the nullable applies.
                 var mnFwhm = MnFwhm == null ? mnFWHMKv.GetValueOrDefault() : MnFwhm.Value;
                 mineralReferenceSpectrum = new MineralReferenceSpectrum(systemConfig, energyPerChannelKeV,
-                    zeroPeakChannelOffset, calibratedSpectrum.ChannelCounts, mnFwhm, MineralReferenceSpectrum.Type.Endmembers);
+                    zeroPeakChannelOffset, calibratedSpectrum.ChannelCounts, mnFwhm, MineralReferenceSpectrum.Type.Synthetic);
             }
 
             return mineralReferenceSpectrum;
