@@ -15,10 +15,7 @@ namespace Tests
 {
     /// <summary>
     /// Jobs of the mineral reference editor's business (011) on databases made in a temp folder.
-    /// In the database tests' collection (xunit's name for it), so the two never run at once: both
-    /// do the host's once-per-process database set-up (VerbsDatabase.UseSQLite), which takes no lock.
     /// </summary>
-    [Collection("Test collection for Tests.DatabaseTests")]
     public class MreTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "mretests-" + Guid.NewGuid().ToString("N"));
