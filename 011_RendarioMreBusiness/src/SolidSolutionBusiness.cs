@@ -44,7 +44,7 @@ namespace Rendario.Mre.Business
 
         /// <summary>
         /// Changes to a solid solution read from this context are tracked already; one from
-        /// elsewhere is attached, so SaveChanges stores its links.
+        /// elsewhere is attached, so the changes made to it from then on are saved.
         /// </summary>
         public void UpdateSolidSolution(SolidSolution solidSolution, Palette palette)
         {
