@@ -13,7 +13,7 @@ namespace Rendario.Applications.WelterenMineral.Database
     {
         ReadOnly,
         Write,
-        WriterAndReader,
+        WriterAndReader = Write,
         ReadWrite = Write
     }
 
