@@ -238,7 +238,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OfflineDatasetsDropTheDescriptionLikeAthena()
+        public void OfflineDatasetsDropTheDescriptionWhenSimulated()
         {
             var datasets = new OfflineDMPDatasets(new DatasetModel[0]) { SimulateAthenaDescriptionBehavior = true };
             var created = datasets.CreateDatasetAsync("token", "2", new DatasetModel { Name = "a", Description = "lost" }).Result;
