@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autofac;
+using Autofac.Core;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
+using Rendario.Applications.WelterenMineral.Classification;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Database.Copying;
+using Rendario.Applications.WelterenMineral.Utils;
+using Welteren.BulkInsert;
+
+namespace Host
+{
+    /// <summary>
+    /// The classification engine's composition root, built as the host application builds it.
+    /// </summary>
+    public static class VerbsEngine
+    {
+        /// <summary>
+        /// Builds the Bootstrapper over the program's assemblies, as the host application does.
+        /// It sets the process's Entity Framework and AutoMapper configuration (the bulk-insert
+        /// profile among the scanned ones), so no other set-up may run in the same process.
+        /// </summary>
+        public static Bootstrapper CreateBootstrapper(Action<ContainerBuilder> registerAdditionalTypes = null)
+        {
+            return new Bootstrapper(registerAdditionalTypes ?? (builder => { }),
+                new[] { typeof(Bootstrapper).Assembly, typeof(Core.Shared.Utilities.Extensions.EnumExtensions).Assembly });
+        }
+
+        [Verb("engine", "[SERVICE...]  build the engine's container (Bootstrapper): list its registered services, then resolve the engine's services (or those named) and print what each resolves to")]
+        static int Engine(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper())
+            {
+                var scope = bootstrapper.Container.GetInstance<ILifetimeScope>();
+                var registrations = scope.ComponentRegistry.Registrations.ToList();
+                foreach (var registration in registrations)
+                {
+                    var services = registration.Services.Select(s => s.Description).ToList();
+                    Console.WriteLine($"registered {registration.Activator.LimitType.Name}: {string.Join(", ", services)}");
+                }
+
+                var serviceTypes = args.Length > 0
+                    ? registrations.SelectMany(r => r.Services.OfType<IServiceWithType>()).Select(s => s.ServiceType)
+                        .Where(t => args.Contains(t.Name) || args.Contains(t.FullName)).Distinct().ToArray()
+                    : new[]
+                    {
+                        typeof(IMineralDatabase), typeof(IElementDatabase), typeof(IWelterenMineralAnalyser), typeof(IElementalAnalyser),
+                        typeof(IRecipeCopier), typeof(IMapsProjectHelper), typeof(INonLinearProgress), typeof(IDbDataInserter)
+                    };
+                foreach (var serviceType in serviceTypes)
+                {
+                    var instance = bootstrapper.Container.GetInstance(serviceType);
+                    Console.WriteLine($"resolved {serviceType.Name} -> {instance.GetType().FullName}");
+                }
+
+                Console.WriteLine($"registrations {registrations.Count}");
+            }
+            return 0;
+        }
+
+        [Verb("engine-bulk", "CONFIG FOLDER ID MINERALS.csv PARTICLES.csv  insert a mineral list, a sample and its particles into FOLDER/ID.db through the engine's container (bulk inserter behind its call-logging and unit-of-work interceptors; the host's configuration database registered over the app setting)")]
+        static int EngineBulk(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper(builder => builder.Register(c => VerbsDatabase.ConfigurationContext(args[0]))))
+            {
+                bootstrapper.Container.GetInstance<DataLocation>().Update(Path.GetFullPath(args[1]), args[2]);
+                var inserter = bootstrapper.Container.GetInstance<IDbDataInserter>();
+                Console.WriteLine($"inserter {inserter.GetType().Name}");
+                // MINERALS.csv: Class;Group;MineralName;MineralVariety per line.
+                var listId = Guid.NewGuid();
+                var minerals = File.ReadAllLines(args[3]).Where(l => l.Trim().Length > 0).Select(l => l.Split(';')).Select(f => new Welteren.BulkInsert.Mineral
+                {
+                    Id = Guid.NewGuid(), Class = f[0], Group = f[1], MineralName = f[2], MineralVariety = f[3]
+                }).ToArray();
+                inserter.InsertMineralList(new MineralList { Id = listId, Minerals = minerals });
+                var sampleId = Guid.NewGuid();
+                inserter.AddSample(new Welteren.BulkInsert.Classification { Id = sampleId, Name = Path.GetFileNameWithoutExtension(args[4]), CreationDate = DateTime.Now, MineralListId = listId });
+                // PARTICLES.csv: one particle per line, MineralName=pixels pairs separated by ';'.
+                var byName = minerals.ToDictionary(m => m.MineralName);
+                var particles = File.ReadAllLines(args[4]).Where(l => l.Trim().Length > 0).Select(line => new Welteren.BulkInsert.Particle
+                {
+                    ImageLayers = line.Split(';').Select(pair => pair.Split('=')).Select(p => new ImageLayer
+                    {
+                        ImageType = ImageLayer.ImageTypeEnum.Mineral,
+                        LayerName = byName[p[0].Trim()].Id.ToString(),
+                        Intensities = new float[int.Parse(p[1]), 1]
+                    }).ToArray()
+                }).ToArray();
+                foreach (var layer in particles.SelectMany(p => p.ImageLayers))
+                {
+                    for (var i = 0; i < layer.Intensities.GetLength(0); i++)
+                    {
+                        layer.Intensities[i, 0] = 1;
+                    }
+                }
+                inserter.AddParticles(new AddParticlesRequest { ClassificationId = sampleId, Particles = particles });
+                Console.WriteLine($"mineral list {listId}: {inserter.LoadMineralList(listId).Minerals.Length} minerals");
+                Console.WriteLine($"sample {sampleId}: {particles.Length} particles");
+            }
+            return 0;
+        }
+    }
+}
