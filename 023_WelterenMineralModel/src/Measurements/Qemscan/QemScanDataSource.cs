@@ -1,8 +1,8 @@
 using System;
 using System.IO;
-using System.IO.Abstractions;
 using System.Linq;
 using System.Threading.Tasks;
+using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
@@ -37,7 +37,7 @@ namespace Welteren.Data.Import.Qemscan
         {
             return Task.Run(() =>
             {
-                if (!fileSystem.File.Exists(projectFile))
+                if (!fileSystem.FileExists(projectFile))
                 {
                     throw new InvalidDatasetException($"The QEMSCAN project {projectFile} does not exist", new FileNotFoundException(projectFile));
                 }
