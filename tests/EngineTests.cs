@@ -102,6 +102,34 @@ namespace Tests
         }
 
         [Fact]
+        public void MineralMatchVerbMatchesASpectrumFileAgainstEndMemberFiles()
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mineralmatch-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                var write = new Func<string, ISpectrum, string>((name, spectrum) =>
+                {
+                    var file = System.IO.Path.Combine(dir, name + ".msa");
+                    System.IO.File.WriteAllText(file, new EmsSpectrum(spectrum, null, name).GetSpectrumAsEmsFormat());
+                    return file;
+                });
+                var a = write("A", Peaks(1e5, 100));
+                var b = write("B", Peaks(1e5, 300));
+                var c = write("C", Peaks(1e5, 500, 200));
+                var measured = write("measured", Mix(1e5, Tuple.Create(0.6, (ISpectrumForClassification<long>)Peaks(1e5, 300)), Tuple.Create(0.4, (ISpectrumForClassification<long>)Peaks(1e5, 500, 200))));
+
+                var output = ReportsMeasurement.Run("mineral-match", measured, "First=" + a + "," + b, "Second=" + c, "--max", "1");
+
+                Assert.Equal(new[] { "First,Second: match 1.0000, error 0.00%, B 0.600, C 0.400" }, output.Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"error \d+\.\d+%", "error 0.00%")).ToArray());
+            }
+            finally
+            {
+                System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void SettingsAreACopyThatTakesEffectWhenSetBack()
         {
             var settings = _analyser.Settings;
