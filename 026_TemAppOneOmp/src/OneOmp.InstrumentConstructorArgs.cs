@@ -1,5 +1,7 @@
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp

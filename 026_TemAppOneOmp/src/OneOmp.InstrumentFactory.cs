@@ -4,10 +4,12 @@ using System.Linq;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Tasks;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Generic;
 using TemApp.OneOmp.Interfaces;
@@ -78,15 +80,15 @@ namespace TemApp.OneOmp
             try
             {
                 var connectResult = instrument.InstrumentConnectionItf.Connect();
-                if (!connectResult.Succeeded)
+                if (!connectResult.IsSuccess)
                 {
-                    return Result.Failed($"Can not connect to IOM4 Instrument ({connectResult.Message})");
+                    return Result.Fail($"Can not connect to IOM4 Instrument ({connectResult.Error})");
                 }
 
                 // Servers older than 6.15 are rejected before any real instrument is created.
                 if (instrument.InstrumentItf.Configuration.TemServerVersion < requiredVersion)
                 {
-                    return Result.Failed($"Current TEM server version ({instrument.InstrumentItf.Configuration.TemServerVersion}) is not supported by OneOMP (>= {requiredVersion}).");
+                    return Result.Fail($"Current TEM server version ({instrument.InstrumentItf.Configuration.TemServerVersion}) is not supported by OneOMP (>= {requiredVersion}).");
                 }
 
                 return Result.Ok();
@@ -116,7 +118,7 @@ namespace TemApp.OneOmp
                                  throw new ArgumentException($"{instrumentId} is not a valid Instrument");
                 var connectResult = instrument.InstrumentConnectionItf.Connect();
 
-                if (connectResult.Succeeded)
+                if (connectResult.IsSuccess)
                 {
                     // On success every other candidate is released, so only the chosen one stays
                     // live.
@@ -130,7 +132,7 @@ namespace TemApp.OneOmp
                     return Instrument = instrument;
                 }
                 else
-                    Log.Developer2.Information($"Instrument {instrument.InstrumentConnectionItf.Details.Id}, {instrument.InstrumentConnectionItf.Details.Description} can not connect.{Environment.NewLine}\t{connectResult.Message}");
+                    Log.Developer2.Information($"Instrument {instrument.InstrumentConnectionItf.Details.Id}, {instrument.InstrumentConnectionItf.Details.Description} can not connect.{Environment.NewLine}\t{connectResult.Error}");
 
                 // A candidate that fails to connect is disposed before the next one is tried.
                 DisposeStack.TryDispose(instrument);

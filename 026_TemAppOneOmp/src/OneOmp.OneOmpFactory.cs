@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Process;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Process;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp
@@ -45,10 +45,10 @@ namespace TemApp.OneOmp
             // An unsupported server disposes everything created so far and is reported as
             // NotSupportedException.
             var result = factory.IsSupported();
-            if (!result.Succeeded)
+            if (!result.IsSuccess)
             {
                 ((DisposableObjectBase)DisposeStack).Dispose();
-                throw new NotSupportedException(result.Message);
+                throw new NotSupportedException(result.Error);
             }
             try
             {

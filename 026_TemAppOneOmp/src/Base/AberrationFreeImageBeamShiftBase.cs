@@ -2,9 +2,11 @@ using System;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Models;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Models;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4;
 
@@ -66,7 +68,7 @@ namespace TemApp.OneOmp.Base
         {
             // Posted to the event dispatcher rather than invoked inline, so handlers run later and
             // not on the caller's thread; the value is captured at the time of the call.
-            PlatformAccess.EventDispatcher.Post(() => this.IsEnabledChanged?.Invoke(this, new Rendario.EventArgs<bool>(value)), TemApp.Core.Utilities.Dispatchers.DispatcherPriority.Normal);
+            PlatformAccess.EventDispatcher.Post(() => this.IsEnabledChanged?.Invoke(this, new Rendario.EventArgs<bool>(value)), Core.Shared.Utilities.Interfaces.Dispatcher.DispatcherPriority.Normal);
         }
 
         /// <summary>

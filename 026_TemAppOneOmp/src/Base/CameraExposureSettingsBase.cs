@@ -6,8 +6,8 @@ namespace TemApp.OneOmp.Base
     using Rendario.Applications.Common.Omp.Interface.Interface;
     using Rendario.Applications.Common.Types;
     using Rendario.Imaging.gen.Pipeline;
-    using TemApp.Core.Utilities.Dispose;
-    using TemApp.Core.Utilities.Extensions;
+    using Core.Shared.Utilities.Dispose;
+    using Core.Shared.Utilities.Extensions;
     using TemApp.OneOmp.IOM4;
 
     #endregion

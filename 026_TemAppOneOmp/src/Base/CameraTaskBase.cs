@@ -5,8 +5,10 @@ namespace TemApp.OneOmp.Base
     using System;
     using Rendario.Imaging.gen.Pipeline;
     using Rendario.Imaging.Pipeline;
-    using TemApp.Core.Utilities.Dispatchers;
-    using TemApp.Core.Utilities.Extensions;
+    using Core.Shared.Utilities.Dispatchers;
+    using Core.Shared.Utilities.Interfaces.Dispose;
+    using Core.Shared.Utilities.Interfaces.Dispatcher;
+    using Core.Shared.Utilities.Extensions;
     using TemApp.OneOmp.Interfaces;
     using TemApp.OneOmp.IOM4;
     using Rendario.Applications.Common.Omp.Interface;

@@ -1,7 +1,7 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Imaging.gen.Pipeline;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;

@@ -1,6 +1,6 @@
 using Rendario.Applications.Common.Omp.Interface.Interface;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Models;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Models;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 

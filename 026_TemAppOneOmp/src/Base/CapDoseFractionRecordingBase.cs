@@ -1,6 +1,6 @@
 using System.IO;
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.IOM4;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 

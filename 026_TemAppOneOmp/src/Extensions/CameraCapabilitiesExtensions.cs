@@ -1,7 +1,9 @@
 using CameraOffloadService.Interfaces.CameraOffloadJob;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using System;
 using System.Linq;

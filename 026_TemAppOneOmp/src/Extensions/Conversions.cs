@@ -1,6 +1,8 @@
 using System.Drawing;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Extensions;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Constants;
 using Rendario.Applications.Common.Types;
@@ -27,7 +29,7 @@ namespace TemApp.OneOmp.Extensions
         /// <summary>
         /// The returned wrapper owns the new COM object; dispose it once the device call is done.
         /// </summary>
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<Size2DInt> ToSize2DInt(this IResolution resolution)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<Size2DInt> ToSize2DInt(this IResolution resolution)
         {
             // X and Y are cast to int, which drops any fractional part, e.g. 1023.9 becomes 1023.
             return resolution.ToDisposableCOMInstance(source => new Size2DIntClass { width = (int)source.X, height = (int)source.Y });
@@ -38,7 +40,7 @@ namespace TemApp.OneOmp.Extensions
             return size.ReleaseCOMInstance(comInstance => new Size { Width = comInstance.width, Height = comInstance.height }, releaseCOMInstance);
         }
 
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<Size2DInt> ToSize2DInt(this Size size)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<Size2DInt> ToSize2DInt(this Size size)
         {
             return size.ToDisposableCOMInstance(source => new Size2DIntClass { width = source.Width, height = source.Height });
         }
@@ -50,7 +52,7 @@ namespace TemApp.OneOmp.Extensions
             return rectangle.ReleaseCOMInstance(comInstance => new Rectangle(comInstance.left, comInstance.top, comInstance.right - comInstance.left, comInstance.bottom - comInstance.top), releaseCOMInstance);
         }
 
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<RectangleInt> ToRectangleInt(this Rectangle rectangle)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<RectangleInt> ToRectangleInt(this Rectangle rectangle)
         {
             // Drawing's Right and Bottom are Left+Width and Top+Height, so the round trip through
             // ToRectangle keeps the same width and height.
@@ -87,22 +89,22 @@ namespace TemApp.OneOmp.Extensions
             return coordinate.ReleaseCOMInstance(comInstance => new SizeF((float)coordinate.x, (float)coordinate.y), releaseCOMInstance);
         }
 
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this IVector vector)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this IVector vector)
         {
             return vector.ToDisposableCOMInstance(source => new CoordinateFloatClass { x = source.X, y = source.Y });
         }
 
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this Vector vector)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this Vector vector)
         {
             return vector.ToDisposableCOMInstance(source => new CoordinateFloatClass { x = source.X, y = source.Y });
         }
 
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this SizeF sizeF)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this SizeF sizeF)
         {
             return sizeF.ToDisposableCOMInstance(source => new CoordinateFloatClass { x = source.Width, y = source.Height });
         }
 
-        public static TemApp.Core.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this PointD pointD)
+        public static Core.Shared.Utilities.Interfaces.IDisposable<CoordinateFloat> ToCoordinateFloat(this PointD pointD)
         {
             return pointD.ToDisposableCOMInstance(source => new CoordinateFloatClass { x = source.X, y = source.Y });
         }

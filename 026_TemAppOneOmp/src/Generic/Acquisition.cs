@@ -8,7 +8,7 @@ using Rendario.Imaging;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.Imaging.gen.Scanning;
 using Rendario.Imaging.Pipeline;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Generic.Pillar;
 using TemApp.OneOmp.Generic.Scanning;

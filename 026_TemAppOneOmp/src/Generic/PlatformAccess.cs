@@ -3,9 +3,11 @@ using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Types;
-using TemApp.Core.Utilities.Dispatchers;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Dispatchers;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Interfaces;
 using TemApp.OneOmp.Generic.Pillar;
 using TemApp.OneOmp.Interfaces;
 

@@ -6,8 +6,10 @@ using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
 using Rendario.Imaging.Pipeline;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.IOM4.Extensions;
 
 namespace TemApp.OneOmp.Generic

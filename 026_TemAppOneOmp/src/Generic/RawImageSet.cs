@@ -2,8 +2,8 @@ using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Imaging;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
 
 namespace TemApp.OneOmp.Generic
 {

@@ -1,8 +1,10 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using IomAcquisitionCameraRCW;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Generic.Ceta;
@@ -100,7 +102,7 @@ namespace TemApp.OneOmp.IOM4
             // The newer wrappers need both the IGatanDirectDetectionCamera3 interface and a camera
             // type the server supports: K3 always, K2 only from TEM76 on. Anything else falls back
             // to the K2 wrapper.
-            if (iomBioQuantumCameraDetector.Supports<IGatanDirectDetectionCamera3>().Succeeded
+            if (iomBioQuantumCameraDetector.Supports<IGatanDirectDetectionCamera3>().IsSuccess
                 && (bioQuantumCameraDetectorType == BioQuantumCameraDetectorType.K3
                     || (bioQuantumCameraDetectorType == BioQuantumCameraDetectorType.K2 && Instrument.Configuration.TemServerVersion >= Constants.TEM76)))
             {

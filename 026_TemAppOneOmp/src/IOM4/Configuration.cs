@@ -1,12 +1,14 @@
 using IomComercialInfoRCW;
 using Rendario.Applications.Common.Omp.Interface;
 using IomCoreRCW;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using Rendario.Types;
 using System;
 using System.Linq;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.IOM4.Extensions;
 
 namespace TemApp.OneOmp.IOM4

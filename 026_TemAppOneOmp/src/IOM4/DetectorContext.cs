@@ -3,7 +3,9 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.Types;
 using IomAcquisitionCoreRCW;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 
 namespace TemApp.OneOmp.IOM4

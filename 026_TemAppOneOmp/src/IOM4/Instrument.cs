@@ -10,7 +10,7 @@ using IomIvis = IomIVISRCW.IIVIS;
 using IomScan = IomAcquisitionScanRCW.IScan;
 using IomVacuum2 = IomVacuumRCW.IVacuum2;
 using IomConfiguration = IomComercialInfoRCW.IConfiguration;
-using TemApp.Core.Utilities;
+using Core.Shared.Utilities;
 using TemApp.OneOmp.Generic;
 using TemApp.OneOmp.Generic.SampleLoading;
 using TemApp.OneOmp.IOM4.CameraCapabilities;
@@ -26,10 +26,12 @@ using TemApp.OneOmp.Generic.Flucam;
 using TemApp.OneOmp.Generic.Gatan;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.SampleLoading;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Extensions;
-using TemApp.Core.Utilities.Dispatchers;
+using Core.Shared.Utilities.Dispatchers;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 namespace TemApp.OneOmp.IOM4
 {
   /// <summary>

@@ -1,13 +1,15 @@
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Types;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;
 using TemApp.OneOmp.Interfaces;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 namespace TemApp.OneOmp.IOM4
 {
   /// <summary>

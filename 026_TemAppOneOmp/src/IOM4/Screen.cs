@@ -7,8 +7,10 @@ using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;
 using TemApp.OneOmp.Interfaces;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using IomFluScreen = IomFluscreenRCW.IFluScreen2;
 
 namespace TemApp.OneOmp.IOM4

@@ -5,10 +5,12 @@ namespace TemApp.OneOmp.Misc
     using Rendario.Applications.Common.Logging;
     using Rendario.Applications.Common.Omp.Interface;
 
-    using TemApp.Core.Utilities.Dispose;
-    using TemApp.Core.Utilities.Extensions;
-    using TemApp.Core.Utilities.Interfaces;
+    using Core.Shared.Utilities.Dispose;
+    using Core.Shared.Utilities.Extensions;
+    using Core.Shared.Utilities.Interfaces;
 
+    using Core.Shared.Utilities.Interfaces.Dispose;
+    using Core.Shared.Utilities.Interfaces.Dispatcher;
     using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 
     using System.Linq;

@@ -2,9 +2,11 @@ using System;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Infra.InspectableData;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 namespace TemApp.OneOmp.Misc
 {
     /// <summary>

@@ -6,7 +6,7 @@ using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.Common.gen.ErrorHandling;
 using Rendario.SharedObjects;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Interfaces;
 

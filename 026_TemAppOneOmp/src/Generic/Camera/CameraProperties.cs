@@ -1,7 +1,7 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
 using Rendario.Applications.Common.Types;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera

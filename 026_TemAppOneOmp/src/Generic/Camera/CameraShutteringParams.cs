@@ -2,7 +2,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.Common.Types;
-using TemApp.Core.Utilities.Models;
+using Core.Shared.Utilities.Models;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera

@@ -4,7 +4,7 @@ using System.Drawing;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.SharedObjects;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera

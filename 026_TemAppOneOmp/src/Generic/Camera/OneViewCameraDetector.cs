@@ -5,8 +5,10 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Imaging;
 
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Interfaces;
 

@@ -2,7 +2,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 
 namespace TemApp.OneOmp.Generic.Camera

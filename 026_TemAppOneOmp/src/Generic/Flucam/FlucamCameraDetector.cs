@@ -6,7 +6,9 @@ using System.Diagnostics.CodeAnalysis;
 
 using Rendario.Applications.Common.Omp.Interface;
 
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;

@@ -6,7 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
 

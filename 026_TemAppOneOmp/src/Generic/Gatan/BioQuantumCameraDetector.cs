@@ -10,9 +10,11 @@ using Rendario.Applications.Common.Omp.Interface.Types;
 using Rendario.Applications.Common.Types;
 using Rendario.Imaging;
 
-using TemApp.Core.Utilities.CommonUtilities;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.CommonUtilities;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Interfaces;

@@ -1,7 +1,9 @@
 using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Interfaces;

@@ -20,8 +20,8 @@ using TemApp.Acquisition.Omp.Metadata;
 using TemApp.Acquisition.Omp.Metadata.ImageMetadata;
 using TemApp.Core;
 using TemApp.Core.Modeling;
-using TemApp.Core.Utilities;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities;
+using Core.Shared.Utilities.Tasks;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
@@ -86,8 +86,8 @@ namespace TemApp.OneOmp.Generic.Gatan
         /// </summary>
         public RawImageResult AcquireImage(IBioQuantumAcqParams acqParams, string rootStoragePath,
             Action<IBioQuantumAcqParams> prepareGenericAcquisitionSettings,
-            Func<CapAcquisitionMode, TemApp.Core.Utilities.Interfaces.IDisposable<ICapCameraAcquisitionMode>> createCameraAcquisitionMode,
-            Func<ICapCameraAcquisitionMode, IBioQuantumAcqParams, TemApp.Core.Utilities.Interfaces.IDisposable<IGatanDirectDetectionCameraContext>> prepareCameraContext,
+            Func<CapAcquisitionMode, Core.Shared.Utilities.Interfaces.IDisposable<ICapCameraAcquisitionMode>> createCameraAcquisitionMode,
+            Func<ICapCameraAcquisitionMode, IBioQuantumAcqParams, Core.Shared.Utilities.Interfaces.IDisposable<IGatanDirectDetectionCameraContext>> prepareCameraContext,
             Func<ICapCameraAcquisitionMode, IGatanDirectDetectionCameraContext, RawImageResult> doAcquireImage,
             Func<IBioQuantumCameraDetector, IBioQuantumAcqParams, bool> canDoAsync)
         {
@@ -165,8 +165,8 @@ namespace TemApp.OneOmp.Generic.Gatan
 
         private void AcquireImageAsync(IBioQuantumAcqParams acqParams, string rootStoragePath,
             Action<IBioQuantumAcqParams> prepareGenericAcquisitionSettings,
-            Func<CapAcquisitionMode, TemApp.Core.Utilities.Interfaces.IDisposable<ICapCameraAcquisitionMode>> createCameraAcquisitionMode,
-            Func<ICapCameraAcquisitionMode, IBioQuantumAcqParams, TemApp.Core.Utilities.Interfaces.IDisposable<IGatanDirectDetectionCameraContext>> prepareCameraContext,
+            Func<CapAcquisitionMode, Core.Shared.Utilities.Interfaces.IDisposable<ICapCameraAcquisitionMode>> createCameraAcquisitionMode,
+            Func<ICapCameraAcquisitionMode, IBioQuantumAcqParams, Core.Shared.Utilities.Interfaces.IDisposable<IGatanDirectDetectionCameraContext>> prepareCameraContext,
             Func<ICapCameraAcquisitionMode, IGatanDirectDetectionCameraContext, RawImageResult> doAcquireImage)
         {
             // The watcher is created and the folder exists before the acquisition task starts, so
@@ -200,8 +200,8 @@ namespace TemApp.OneOmp.Generic.Gatan
 
         private RawImageResult AcquireImageSync(IBioQuantumAcqParams acqParams, string rootStoragePath,
            Action<IBioQuantumAcqParams> prepareGenericAcquisitionSettings,
-            Func<CapAcquisitionMode, TemApp.Core.Utilities.Interfaces.IDisposable<ICapCameraAcquisitionMode>> createCameraAcquisitionMode,
-            Func<ICapCameraAcquisitionMode, IBioQuantumAcqParams, TemApp.Core.Utilities.Interfaces.IDisposable<IGatanDirectDetectionCameraContext>> prepareCameraContext,
+            Func<CapAcquisitionMode, Core.Shared.Utilities.Interfaces.IDisposable<ICapCameraAcquisitionMode>> createCameraAcquisitionMode,
+            Func<ICapCameraAcquisitionMode, IBioQuantumAcqParams, Core.Shared.Utilities.Interfaces.IDisposable<IGatanDirectDetectionCameraContext>> prepareCameraContext,
             Func<ICapCameraAcquisitionMode, IGatanDirectDetectionCameraContext, RawImageResult> doAcquireImage)
         {
             prepareGenericAcquisitionSettings(acqParams);
@@ -248,7 +248,7 @@ namespace TemApp.OneOmp.Generic.Gatan
                 if (BioQuantumRawImageSet.CanCreateBioQuantumRawImageSet(acqParams))
                 {
                     var imageSetCreationResult = BioQuantumRawImageSet.Create(rootStoragePath, acqParams, PlatformAccess.FileSystemProvider, BioQuantumCameraDetectorType.Direct);
-                    if (imageSetCreationResult.Succeeded)
+                    if (imageSetCreationResult.IsSuccess)
                     {
                         if (result != null)
                         {
@@ -264,7 +264,7 @@ namespace TemApp.OneOmp.Generic.Gatan
                     }
                     else
                     {
-                        Log.Developer1.Warning($"Can not create BioQuantumRawImageSet: {imageSetCreationResult.Message}.");
+                        Log.Developer1.Warning($"Can not create BioQuantumRawImageSet: {imageSetCreationResult.Error}.");
                     }
                 }
 

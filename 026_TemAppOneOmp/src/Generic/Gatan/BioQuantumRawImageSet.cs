@@ -11,7 +11,7 @@ using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities.Tasks;
 
 namespace TemApp.OneOmp.Generic.Gatan
 {
@@ -75,7 +75,7 @@ namespace TemApp.OneOmp.Generic.Gatan
             {
                 // Any failure, such as a missing folder, is returned as a failed result instead of
                 // being thrown.
-                return (Result<BioQuantumRawImageSet>)Result.Failed(e.Message);
+                return Result.Fail<BioQuantumRawImageSet>(e.Message);
             }
         }
 

@@ -4,7 +4,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.SharedObjects;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 
 namespace TemApp.OneOmp.Generic.Pillar
 {

@@ -8,10 +8,12 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.SharedObjects;
 
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 namespace TemApp.OneOmp.Generic.Pillar
 {
     /// <summary>

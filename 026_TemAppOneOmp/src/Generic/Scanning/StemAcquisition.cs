@@ -8,9 +8,11 @@ using Rendario.Applications.Common.Types;
 using Rendario.Common.gen;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.Imaging.gen.Scanning;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Interfaces;
 using Constants = TemApp.OneOmp.Generic.Constants;
 

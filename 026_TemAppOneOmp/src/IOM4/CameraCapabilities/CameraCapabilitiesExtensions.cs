@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using ICameraDetector2 = IomAcquisitionCameraRCW.ICameraDetector2;

@@ -1,6 +1,6 @@
-using TemApp.Core.Utilities.Formatters;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities.Formatters;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Tasks;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using IAcquisitionControl = Iom4AcquisitionRCW.IAcquisitionControl;

@@ -1,4 +1,4 @@
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using IAcquisitionOutput = Iom4AcquisitionRCW.IAcquisitionOutput;
 

@@ -4,7 +4,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
    using TemApp.OneOmp.Interfaces;
    using TemApp.OneOmp.Interfaces.CameraCapabilities;
    using Iom4AcquisitionRCW;
-   using TemApp.Core.Utilities.Extensions;
+   using Core.Shared.Utilities.Extensions;
    using System;
 
    using static TemApp.OneOmp.Extensions.CameraCapabilitiesExtensions;

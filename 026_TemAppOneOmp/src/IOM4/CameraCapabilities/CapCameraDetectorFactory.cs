@@ -1,7 +1,9 @@
 using Rendario.Applications.Common.Omp.Interface;
 using FlucamClientCLRWrapper;
 using Rendario.Applications.Common.Omp.Interface.Interface;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Ceta;
 using TemApp.OneOmp.Interfaces;

@@ -13,10 +13,12 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
 
    using System;
    using System.Linq;
-   using TemApp.Core.Utilities.Interfaces;
+   using Core.Shared.Utilities.Interfaces;
 
+   using Core.Shared.Utilities.Interfaces.Dispose;
+   using Core.Shared.Utilities.Interfaces.Dispatcher;
    using static TemApp.OneOmp.Extensions.CameraCapabilitiesExtensions;
-   using TemApp.Core.Utilities.Extensions;
+   using Core.Shared.Utilities.Extensions;
 
    public class CapCameraParameters : CapCameraParametersBase<ICameraParameters>
    {

@@ -1,6 +1,6 @@
 namespace TemApp.OneOmp.IOM4.CameraCapabilities
 {
-   using TemApp.Core.Utilities.Extensions;
+   using Core.Shared.Utilities.Extensions;
    using TemApp.OneOmp.Base;
    using TemApp.OneOmp.Interfaces;
    using TemApp.OneOmp.Interfaces.CameraCapabilities;

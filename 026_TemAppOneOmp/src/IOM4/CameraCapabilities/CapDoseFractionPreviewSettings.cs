@@ -1,4 +1,6 @@
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using IDoseFractionPreviewSettings = Iom4AcquisitionRCW.IDoseFractionPreviewSettings;
 

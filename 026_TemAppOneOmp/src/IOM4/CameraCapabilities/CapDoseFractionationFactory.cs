@@ -1,8 +1,10 @@
 namespace TemApp.OneOmp.IOM4.CameraCapabilities
 {
-    using TemApp.Core.Utilities.Dispatchers;
-    using TemApp.Core.Utilities.Dispose;
-    using TemApp.Core.Utilities.Interfaces;
+    using Core.Shared.Utilities.Dispatchers;
+    using Core.Shared.Utilities.Interfaces.Dispose;
+    using Core.Shared.Utilities.Interfaces.Dispatcher;
+    using Core.Shared.Utilities.Dispose;
+    using Core.Shared.Utilities.Interfaces;
     using TemApp.OneOmp.Base;
     using TemApp.OneOmp.Interfaces;
     using TemApp.OneOmp.Interfaces.CameraCapabilities;

@@ -1,5 +1,7 @@
-using TemApp.Core.Utilities.Dispatchers;
-using TemApp.Core.Utilities.Dispose;
+using Core.Shared.Utilities.Dispatchers;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Dispose;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;

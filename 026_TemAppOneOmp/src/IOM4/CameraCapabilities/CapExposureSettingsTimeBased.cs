@@ -7,7 +7,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
    using Iom4AcquisitionRCW;
 
    using System;
-   using TemApp.Core.Utilities.Extensions;
+   using Core.Shared.Utilities.Extensions;
    using TemApp.OneOmp.Interfaces;
    using static Rendario.Common.Metadata.MetadataQuantifiedConverters.FromComMetadata.RendarioComTypes;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using IDoseFractionRecordingFormat = Iom4AcquisitionRCW.IDoseFractionRecordingFormat;

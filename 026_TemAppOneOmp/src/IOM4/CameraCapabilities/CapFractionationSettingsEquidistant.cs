@@ -1,5 +1,5 @@
 using System;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using Rendario.Applications.Common.Omp.Interface;

@@ -9,9 +9,11 @@ using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4.Edx.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;
 using TemApp.OneOmp.IOM4.Pipeline;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 namespace TemApp.OneOmp.IOM4.Edx
 {
     /// <summary>

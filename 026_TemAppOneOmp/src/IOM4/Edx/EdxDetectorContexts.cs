@@ -1,8 +1,10 @@
 using Rendario.Applications.Common.Omp.Interface;
 using IomAcquisitionEdxRCW;
 using TemApp.OneOmp.Base;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 namespace TemApp.OneOmp.IOM4.Edx
 {
     /// <summary>

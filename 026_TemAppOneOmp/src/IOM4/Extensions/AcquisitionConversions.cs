@@ -1,7 +1,7 @@
 using System;
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 using Iom4AcquisitionRCW;
 using Rendario.Applications.Common.Omp.Interface.Interface;

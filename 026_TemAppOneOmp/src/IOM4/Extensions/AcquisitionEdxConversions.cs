@@ -1,8 +1,8 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using IomAcquisitionEdxRCW;
-using TemApp.Core.Utilities;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities;
+using Core.Shared.Utilities.Extensions;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {
@@ -16,7 +16,7 @@ namespace TemApp.OneOmp.IOM4.Extensions
         /// caller owns the COM instance and must dispose it once the IOM is done with it.
         /// </summary>
         public static
-            TemApp.Core.Utilities.Interfaces.IDisposable<IomAcquisitionEdxRCW.IEdxStopCriterion>
+            Core.Shared.Utilities.Interfaces.IDisposable<IomAcquisitionEdxRCW.IEdxStopCriterion>
             ToIomEdxStopCriterion(this Rendario.Applications.Common.Omp.Interface.IEdxStopCriterion edxStopCriterion)
         {
             // Matching is on runtime type, so a null criterion or any other criterion type throws.

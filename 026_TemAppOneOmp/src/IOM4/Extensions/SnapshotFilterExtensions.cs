@@ -3,9 +3,9 @@ using Rendario.Common.Metadata;
 using Rendario.Common.gen.Metadata;
 using Rendario.Common.gen.Metadata.Extensions;
 using Rendario.Imaging.Pipeline;
-using TemApp.Core.Utilities.Monads;
-using TemApp.Core.Utilities.Tasks;
-using TemApp.Core.Utilities.Types;
+using Core.Shared.Utilities.Monads;
+using Core.Shared.Utilities.Tasks;
+using Core.Shared.Utilities.Types;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {

@@ -1,12 +1,12 @@
 using System;
 using Rendario.Applications.Common.Omp.Interface;
 using IomGunRCW;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Monads;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Monads;
+using Core.Shared.Utilities.Tasks;
 using Constants = TemApp.OneOmp.Common.Constants;
-using IDisposable = TemApp.Core.Utilities.Interfaces.IDisposable;
+using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
 using StagePosition = Rendario.SharedObjects.StagePosition;
 using TargetPositions = Rendario.SharedObjects.TargetPositions;
 
@@ -22,17 +22,17 @@ namespace TemApp.OneOmp.IOM4.Extensions
         {
             if (!(iomSource is ISource2_1 iomISource2_1))
             {
-                return Result.Failed("IOMISource2_1 is not supported");
+                return Result.Fail<IFieldEmissionGunInfo>("IOMISource2_1 is not supported");
             }
 
             if (!(iomISource2_1.Gun is IFieldEmissionGun2 iomIFieldEmissionGun2))
             {
-                return Result.Failed("IOMIFieldEmissionGun2 is not supported");
+                return Result.Fail<IFieldEmissionGunInfo>("IOMIFieldEmissionGun2 is not supported");
             }
 
             if (!(iomIFieldEmissionGun2.GunInfo is IFieldEmissionGunInfo iomIFieldEmissionGunInfo))
             {
-                return Result.Failed("IOMIFieldEmissionGunInfo is not supported");
+                return Result.Fail<IFieldEmissionGunInfo>("IOMIFieldEmissionGunInfo is not supported");
             }
 
             return Result.Ok(iomIFieldEmissionGunInfo);
@@ -46,17 +46,17 @@ namespace TemApp.OneOmp.IOM4.Extensions
         {
             if (!(iomSource is ISource2 iomISource2))
             {
-                return Result.Failed("IOMISource2 is not supported");
+                return Result.Fail<IFieldEmissionGunInfo>("IOMISource2 is not supported");
             }
 
             if (!(iomISource2.Gun is IFieldEmissionGun iomIFieldEmissionGun))
             {
-                return Result.Failed("IOMIFieldEmissionGun is not supported");
+                return Result.Fail<IFieldEmissionGunInfo>("IOMIFieldEmissionGun is not supported");
             }
 
             if (!(iomIFieldEmissionGun.GunInfo is IFieldEmissionGunInfo iomIFieldEmissionGunInfo))
             {
-                return Result.Failed("IOMIFieldEmissionGunInfo is not supported");
+                return Result.Fail<IFieldEmissionGunInfo>("IOMIFieldEmissionGunInfo is not supported");
             }
 
             return Result.Ok(iomIFieldEmissionGunInfo);

@@ -2,8 +2,8 @@ using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.SharedObjects;
 using IomStageRCW;
-using TemApp.Core.Utilities.Extensions;
-using IDisposable = TemApp.Core.Utilities.Interfaces.IDisposable;
+using Core.Shared.Utilities.Extensions;
+using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
 using StagePosition = Rendario.SharedObjects.StagePosition;
 
 namespace TemApp.OneOmp.IOM4.Extensions

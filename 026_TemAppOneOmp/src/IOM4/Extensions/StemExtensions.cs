@@ -1,8 +1,8 @@
 using System;
 using System.Reactive;
 using IomOpticsRCW;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.IOM4.Stem;
 
 namespace TemApp.OneOmp.IOM4.MultiSegment

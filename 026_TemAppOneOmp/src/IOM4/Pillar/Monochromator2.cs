@@ -3,9 +3,11 @@ using Rendario.Applications.Common.Omp.Interface.Types;
 using Rendario.Applications.Common.Omp.Interface.Util;
 using IomMonochromatorRCW;
 
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Logging;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Logging;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4.Extensions;

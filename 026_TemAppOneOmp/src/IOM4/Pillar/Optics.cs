@@ -13,12 +13,14 @@ using IomOpticsRCW;
 
 using JetBrains.Annotations;
 
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Formatters;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Logging;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Formatters;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Logging;
+using Core.Shared.Utilities.Tasks;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Generic.Pillar;
 using TemApp.OneOmp.Interfaces;

@@ -3,9 +3,11 @@ using Rendario.Types;
 
 using IomOpticsRCW;
 
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Logging;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Logging;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Extensions;

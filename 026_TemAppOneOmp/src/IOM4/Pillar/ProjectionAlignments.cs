@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;
@@ -33,6 +33,6 @@ namespace TemApp.OneOmp.IOM4.Pillar {
             get => IOMAlignments.MagnificationDependentShiftCorrection.ToSizeF();
             set { using (var crdF = value.ToCoordinateFloat()) IOMAlignments.MagnificationDependentShiftCorrection = crdF.Object; }
         }
-        public ProjectionAlignments(TemApp.Core.Utilities.Interfaces.IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument, IOptics2 iomOptics) : base(disposeStack, platformAccess, instrument, iomOptics) { }
+        public ProjectionAlignments(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument, IOptics2 iomOptics) : base(disposeStack, platformAccess, instrument, iomOptics) { }
     }
 }

@@ -6,8 +6,8 @@ using IomGunRCW;
 
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Tasks;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Tasks;
 
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
@@ -136,7 +136,7 @@ namespace TemApp.OneOmp.IOM4.Pillar {
         /// <summary>
         /// Subscribes during construction, so an unsupported source type makes construction fail.
         /// </summary>
-        public Source(TemApp.Core.Utilities.Interfaces.IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument, ISource iomSource) : base(disposeStack, platformAccess, instrument, iomSource) {
+        public Source(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument, ISource iomSource) : base(disposeStack, platformAccess, instrument, iomSource) {
             SubscribeToEvents(iomSource);
         }
         #endregion
@@ -204,14 +204,14 @@ namespace TemApp.OneOmp.IOM4.Pillar {
                     // tip, the 2 gun info is still checked below.
                     if (Instrument.Configuration.TemServerVersion >= Constants.TEM76) {
                         var iomFEG_4 = IOMSource.ToSource2_1GunInfo();
-                        if (iomFEG_4.Succeeded && iomFEG_4.Value.TipType == enFieldEmissionGunTipType.enFieldEmissionGunTipType_ColdFieldEmission) {
+                        if (iomFEG_4.IsSuccess && iomFEG_4.Value.TipType == enFieldEmissionGunTipType.enFieldEmissionGunTipType_ColdFieldEmission) {
                             Log.Developer1.Information($"Using {typeof(FieldEmissionSource2_1).FullName} for CFEG support.");
                             return new FieldEmissionSource2_1(DisposeStack, PlatformAccess, Instrument, IOMSource2_1);
                         }
                     }
 
                     var iomFEG_2 = IOMSource.ToSource2GunInfo();
-                    if (iomFEG_2.Succeeded && iomFEG_2.Value.TipType == enFieldEmissionGunTipType.enFieldEmissionGunTipType_ColdFieldEmission) {
+                    if (iomFEG_2.IsSuccess && iomFEG_2.Value.TipType == enFieldEmissionGunTipType.enFieldEmissionGunTipType_ColdFieldEmission) {
                         Log.Developer1.Information($"Using {typeof(FieldEmissionSource2).FullName} for CFEG support.");
                         return new FieldEmissionSource2(DisposeStack, PlatformAccess, Instrument, IOMSource2);
                     }

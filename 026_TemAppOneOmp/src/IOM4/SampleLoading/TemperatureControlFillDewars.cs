@@ -5,7 +5,9 @@ using LoggingManager;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 

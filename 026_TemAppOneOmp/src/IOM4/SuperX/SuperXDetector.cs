@@ -4,7 +4,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.IOM4.Edx;
 using TemApp.OneOmp.IOM4.Extensions;

@@ -1,5 +1,5 @@
 using CameraOffloadService.Interfaces.CameraOffloadJob;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;

@@ -1,0 +1,469 @@
+// The TemApp utility classes that 026 uses and 027 (Core.Shared.Utilities) does not hold; written here in 027's namespaces.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Microsoft.Win32;
+
+namespace Core.Shared.Utilities.Interfaces
+{
+    /// <summary>A disposable wrapper around an object that is released when the wrapper is disposed.</summary>
+    public interface IDisposable<out T> : System.IDisposable
+    {
+        T Object { get; }
+    }
+
+    /// <summary>A disposable wrapper shared by several users; the object is released when the last share is disposed.</summary>
+    public interface ISharedDisposable<T> : IDisposable<T>
+    {
+        ISharedDisposable<T> Shared { get; }
+    }
+
+    public interface IConfigHelper
+    {
+        bool? GetBoolFromAppSettings(string key);
+        double? GetDoubleFromAppSettings(string key);
+        string GetStringFromAppSettings(string key);
+        bool? GetBoolFromConfig(string section, string key);
+    }
+
+    public interface IRegistryHelper
+    {
+        string GetStringValue(RegistryHive hive, RegistryView view, string keyPath, string valueName);
+    }
+
+    public interface IFileSystemProvider
+    {
+        bool FileExists(string path);
+        void DeleteFileSafe(string path);
+        string[] GetFilesFromDirectory(string path, string searchPattern);
+    }
+}
+
+namespace Core.Shared.Utilities.Dispose
+{
+    /// <summary>Wraps an object and an action that releases it.</summary>
+    public class Disposable<T> : DisposableObjectBase, IDisposable<T>
+    {
+        private readonly Action<T> release;
+
+        public Disposable(T obj, Action<T> release)
+        {
+            Object = obj;
+            this.release = release;
+        }
+
+        public T Object { get; }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            if (disposing) release?.Invoke(Object);
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>Shares one disposable among several users; the inner object is disposed with the last share.</summary>
+    public class SharedDisposable<T> : ISharedDisposable<T>
+    {
+        private readonly IDisposable<T> inner;
+        private readonly StrongBox<int> count;
+        private bool disposed;
+
+        public SharedDisposable(IDisposable<T> inner) : this(inner, new StrongBox<int>(1)) { }
+
+        private SharedDisposable(IDisposable<T> inner, StrongBox<int> count)
+        {
+            this.inner = inner;
+            this.count = count;
+        }
+
+        public T Object => inner.Object;
+
+        public ISharedDisposable<T> Shared
+        {
+            get
+            {
+                lock (count) count.Value++;
+                return new SharedDisposable<T>(inner, count);
+            }
+        }
+
+        public void Dispose()
+        {
+            lock (count)
+            {
+                if (disposed) return;
+                disposed = true;
+                if (--count.Value > 0) return;
+            }
+            inner.Dispose();
+        }
+    }
+
+    /// <summary>Keeps the creation stack traces of live disposables when asked, for a report at shutdown.</summary>
+    public static class AllDisposables
+    {
+        private static readonly ConcurrentDictionary<object, string> Live = new ConcurrentDictionary<object, string>();
+
+        public static bool RememberStackTraces { get; set; }
+
+        public static void Remember(object disposable)
+        {
+            if (RememberStackTraces) Live[disposable] = Environment.StackTrace;
+        }
+
+        public static void Forget(object disposable) => Live.TryRemove(disposable, out _);
+
+        public static void ShowStackTraces()
+        {
+            foreach (var item in Live)
+                Trace.WriteLine($"Not disposed: {item.Key.GetType().FullName}{Environment.NewLine}{item.Value}");
+        }
+    }
+
+    public static class DisposeStackExtensions
+    {
+        /// <summary>Disposes the item through the stack, swallowing errors; returns whether it went without error.</summary>
+        public static bool TryDispose(this IDisposeStack disposeStack, System.IDisposable disposable)
+        {
+            try
+            {
+                disposeStack.DisposeItem(disposable);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Trace.WriteLine(e.ToString());
+                return false;
+            }
+        }
+    }
+}
+
+namespace Core.Shared.Utilities.Extensions
+{
+    public static class COMUtils
+    {
+        public static T As<T>(this object instance) where T : class => instance as T;
+
+        public static TResult Let<T, TResult>(this T instance, Func<T, TResult> function) => function(instance);
+
+        public static T ThrowWhenNull<T>(this T instance, string name)
+        {
+            if (instance == null) throw new ArgumentNullException(name);
+            return instance;
+        }
+
+        public static T ThrowWhenNull<T>(object instance, string name) where T : class
+            => (instance as T).ThrowWhenNull(name);
+
+        public static T ThrowWhenOutOfRange<T>(this T value, T min, T max, string name) where T : IComparable<T>
+        {
+            if (value.CompareTo(min) < 0 || value.CompareTo(max) > 0) throw new ArgumentOutOfRangeException(name, value, $"Allowed range is [{min}, {max}].");
+            return value;
+        }
+
+        public static T ThrowWhenUnknownOrOutOfRange<T>(this T value, string name) where T : struct, Enum
+        {
+            if (!Enum.IsDefined(typeof(T), value) || Convert.ToInt32(value) == 0 && Enum.GetName(typeof(T), value) == "Unknown")
+                throw new ArgumentOutOfRangeException(name, value, "Unknown or out of range.");
+            return value;
+        }
+
+        /// <summary>Releases a COM object; a managed stand-in object is left to the collector.</summary>
+        public static void ReleaseCOMInstance(this object instance)
+        {
+            if (instance != null && Marshal.IsComObject(instance)) Marshal.ReleaseComObject(instance);
+        }
+
+        public static TResult ReleaseCOMInstance<T, TResult>(this T instance, Func<T, TResult> function, bool releaseCOMInstance = true)
+        {
+            try
+            {
+                return function(instance);
+            }
+            finally
+            {
+                if (releaseCOMInstance) ((object)instance).ReleaseCOMInstance();
+            }
+        }
+
+        public static IDisposable<TCom> ToDisposableCOMInstance<TSource, TCom>(this TSource source, Func<TSource, TCom> create)
+            => new Disposable<TCom>(create(source), x => ((object)x).ReleaseCOMInstance());
+
+        public static IDisposable<T> ToDisposable<T>(this T instance)
+            => new Disposable<T>(instance, x => (x as System.IDisposable)?.Dispose());
+
+        public static ISharedDisposable<T> ToSharedDisposable<T>(this IDisposable<T> disposable)
+            => new SharedDisposable<T>(disposable);
+    }
+}
+
+namespace Core.Shared.Utilities.Models
+{
+    /// <summary>A disposable model that builds each cached property once, on first access.</summary>
+    public abstract class CacheableModel : DisposableObjectBase
+    {
+        private readonly Dictionary<string, object> cache = new Dictionary<string, object>();
+
+        protected CacheableModel() { }
+
+        protected CacheableModel(IDisposeStack disposeStack) : base(disposeStack) { }
+
+        protected T CacheProperty<T>(Func<T> create, [CallerMemberName] string name = null)
+        {
+            lock (cache)
+            {
+                if (!cache.TryGetValue(name, out var value))
+                {
+                    value = create();
+                    cache[name] = value;
+                }
+                return (T)value;
+            }
+        }
+
+        protected void ClearCache()
+        {
+            lock (cache) cache.Clear();
+        }
+    }
+
+    /// <summary>A model whose values are read once by Initialize, on the first access through EnsureInitialized.</summary>
+    public abstract class InitializableModel
+    {
+        private readonly object sync = new object();
+        private bool initialized;
+
+        protected abstract void Initialize();
+
+        private void InitializeOnce()
+        {
+            lock (sync)
+            {
+                if (initialized) return;
+                Initialize();
+                initialized = true;
+            }
+        }
+
+        protected T EnsureInitialized<T>(Func<T> get)
+        {
+            InitializeOnce();
+            return get();
+        }
+
+        protected void EnsureInitialized(Action action)
+        {
+            InitializeOnce();
+            action();
+        }
+    }
+}
+
+namespace Core.Shared.Utilities.Events
+{
+    /// <summary>A named event whose handlers are kept in a list and raised through a dispatcher.</summary>
+    public sealed class Event<T>
+    {
+        private readonly List<EventHandler<Rendario.EventArgs<T>>> handlers = new List<EventHandler<Rendario.EventArgs<T>>>();
+
+        public Event(string name) { Name = name; }
+
+        public string Name { get; }
+
+        public static implicit operator Event<T>(string name) => new Event<T>(name);
+
+        public void Add(EventHandler<Rendario.EventArgs<T>> handler) { lock (handlers) handlers.Add(handler); }
+
+        public void Remove(EventHandler<Rendario.EventArgs<T>> handler) { lock (handlers) handlers.Remove(handler); }
+
+        public void Invoke(object sender, T value)
+        {
+            EventHandler<Rendario.EventArgs<T>>[] copy;
+            lock (handlers) copy = handlers.ToArray();
+            foreach (var handler in copy) handler(sender, new Rendario.EventArgs<T>(value));
+        }
+    }
+
+    public static class EventDispatcherExtensions
+    {
+        public static void Raise<T>(this IDispatcher dispatcher, Event<T> e, T value, object sender = null)
+            => dispatcher.Post(() => e.Invoke(sender, value));
+    }
+}
+
+namespace Core.Shared.Utilities.Dispatchers
+{
+    /// <summary>A worker thread that runs posted and invoked actions one after the other, highest priority first.</summary>
+    public sealed class Dispatcher : DisposableObjectBase, IDispatcher
+    {
+        private readonly List<(DispatcherPriority Priority, Action Action)> queue = new List<(DispatcherPriority, Action)>();
+        private readonly Thread thread;
+        private bool stopping;
+
+        public Dispatcher(IDisposeStack disposeStack, string name, string description, ApartmentState apartmentState) : base(disposeStack)
+        {
+            Name = name;
+            Description = description;
+            thread = new Thread(Run) { Name = name, IsBackground = true };
+            try { thread.SetApartmentState(apartmentState); } catch (PlatformNotSupportedException) { }
+            thread.Start();
+            ThreadId = thread.ManagedThreadId;
+        }
+
+        public string Name { get; }
+        public string Description { get; }
+        public int ThreadId { get; }
+
+        private void Run()
+        {
+            while (true)
+            {
+                Action next;
+                lock (queue)
+                {
+                    while (queue.Count == 0 && !stopping) Monitor.Wait(queue);
+                    if (queue.Count == 0) return;
+                    var item = queue.OrderByDescending(x => x.Priority).First();
+                    queue.Remove(item);
+                    next = item.Action;
+                }
+                try { next(); }
+                catch (Exception e) { Trace.WriteLine($"{Name}: {e}"); }
+            }
+        }
+
+        public void Post(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+        {
+            lock (queue)
+            {
+                queue.Add((priority, action));
+                Monitor.PulseAll(queue);
+            }
+        }
+
+        public void Invoke(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+            => Invoke<object>(() => { action(); return null; }, priority);
+
+        public T Invoke<T>(Func<T> function, DispatcherPriority priority = DispatcherPriority.Normal)
+        {
+            if (Thread.CurrentThread.ManagedThreadId == ThreadId) return function();
+            T result = default(T);
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Post(() =>
+                {
+                    try { result = function(); }
+                    catch (Exception e) { error = e; }
+                    finally { done.Set(); }
+                }, priority);
+                done.Wait();
+            }
+            if (error != null) throw new TargetInvocationException(error);
+            return result;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            lock (queue)
+            {
+                stopping = true;
+                Monitor.PulseAll(queue);
+            }
+            base.Dispose(disposing);
+        }
+    }
+}
+
+namespace Core.Shared.Utilities.Process
+{
+    /// <summary>Resolves assemblies from the given folders while it is alive.</summary>
+    public sealed class AssemblyResolver : DisposableObjectBase
+    {
+        private readonly string[] folders;
+
+        public AssemblyResolver(string[] folders)
+        {
+            this.folders = folders;
+            AppDomain.CurrentDomain.AssemblyResolve += Resolve;
+        }
+
+        private Assembly Resolve(object sender, ResolveEventArgs args)
+        {
+            var fileName = new AssemblyName(args.Name).Name + ".dll";
+            var path = folders.Select(f => Path.Combine(f, fileName)).FirstOrDefault(File.Exists);
+            return path == null ? null : Assembly.LoadFrom(path);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            AppDomain.CurrentDomain.AssemblyResolve -= Resolve;
+            base.Dispose(disposing);
+        }
+    }
+}
+
+namespace Core.Shared.Utilities
+{
+    public sealed class ConfigHelper : IConfigHelper
+    {
+        public bool? GetBoolFromAppSettings(string key)
+            => bool.TryParse(ConfigurationManager.AppSettings[key], out var value) ? value : (bool?)null;
+
+        public double? GetDoubleFromAppSettings(string key)
+            => double.TryParse(ConfigurationManager.AppSettings[key], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : (double?)null;
+
+        public string GetStringFromAppSettings(string key) => ConfigurationManager.AppSettings[key];
+
+        /// <summary>Reads a key of a NameValueSection in the configuration file.</summary>
+        public bool? GetBoolFromConfig(string section, string key)
+            => ConfigurationManager.GetSection(section) is System.Collections.Specialized.NameValueCollection values
+               && bool.TryParse(values[key], out var value) ? value : (bool?)null;
+    }
+
+    public sealed class RegistryHelper : IRegistryHelper
+    {
+        public string GetStringValue(RegistryHive hive, RegistryView view, string keyPath, string valueName)
+        {
+            try
+            {
+                using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
+                using (var key = baseKey.OpenSubKey(keyPath))
+                    return key?.GetValue(valueName) as string;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+
+    public sealed class FileSystemProvider : IFileSystemProvider
+    {
+        public bool FileExists(string path) => File.Exists(path);
+
+        public void DeleteFileSafe(string path)
+        {
+            try { File.Delete(path); } catch (Exception e) { Trace.WriteLine(e.Message); }
+        }
+
+        public string[] GetFilesFromDirectory(string path, string searchPattern)
+            => Directory.Exists(path) ? Directory.GetFiles(path, searchPattern) : new string[0];
+    }
+}
