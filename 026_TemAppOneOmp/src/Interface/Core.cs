@@ -196,7 +196,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     /// <summary>The root of the instrument: its configuration and subsystems.</summary>
     public interface IInstrument
     {
-        IConfiguration Configuration { get; }
+        TemApp.OneOmp.Interfaces.IConfiguration Configuration { get; }
         IOmpConfiguration OmpConfiguration { get; }
         IDetectors Detectors { get; }
         IAutoloader AutoLoader { get; }

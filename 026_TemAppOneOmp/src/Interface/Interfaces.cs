@@ -469,3 +469,420 @@ namespace TemApp.OneOmp.Interfaces.CameraCapabilities
     }
 }
 
+namespace Rendario.Applications.Common.Omp.Interface
+{
+    // AcquisitionBase
+    public interface IAcquisition
+    {
+        RawImageResult AcquireCcdImage(ICameraSetting camera);
+        RawImage AcquireCcdImage(IFluCamDetector cameraDetector, IFlucamAcqParams acqParams);
+        RawImage AcquireCcdImage(IFluCamDetector cameraDetector, double exposureTime, double gain);
+        RawImage AcquireImage(IScanningDetector scanningDetector, IRasterScanParams scanParams);
+        IEnumerable<KeyValuePair<string, RawImage>> AcquireImages(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams);
+        IEnumerable<KeyValuePair<string, RawImageResult>> AcquireImagesWithMetadata(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams);
+        RawImage AcquireNextSynchronizedFrame();
+        IEnumerable<KeyValuePair<string, RawImage>> AcquireNextSynchronizedFrames();
+        RawImage ActivateCcdAcquisition(IContinuousAcquisition detector, ICameraAcqParams acqParams, long integrationCount);
+        RawImage ActivateContinuousImaging(IScanningDetector scanningDetector, IRasterScanParams scanParams, long averageCount);
+        RawImage ActivateFlucamAcquisition(IFluCamDetector detector, IFlucamAcqParams acqParams, long integrationCount);
+        void ActivateSynchronizedImaging(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams);
+        IEnumerable<ICameraDetector> AvailableCameras { get; }
+        ICameraDetector CurrentCamera { get; set; }
+        void DeactivateAcquisition();
+        void DeactivateCcdAcquisition(IContinuousAcquisition detector);
+        void DeactivateFlucamAcquisition(IFluCamDetector detector);
+        IFluCamDetector FindFluCam();
+        ICameraSetting GetCameraSetting(string name);
+        RangeData<double> GetDwellTimeMinMax();
+        IEnumerable<IResolution> GetSupportedScanningResolutions();
+        bool IsFlucamOnAcquisitionServer { get; }
+    }
+
+    // CmosProtectorBase
+    public interface ICmosProtector
+    {
+        CmosProtectorState GetState();
+    }
+
+    // ColumnBufferCycleBase
+    public interface IColumnBufferCycle
+    {
+        BufferCycleState BufferCycleState { get; }
+        void StartBufferCycle();
+    }
+
+    // DetectorContextBase
+    public interface IDetectorContext
+    {
+        IPipelineSource Output { get; }
+        object Source { get; }
+    }
+
+    // EdxDetectorBase
+    public interface IEdxDetector
+    {
+        string CommercialName { get; }
+        IEdxTask CreateTask();
+        void Disable();
+        IEnumerable<double> Dispersions { get; }
+        void Enable();
+        Rendario.Applications.Common.Omp.Interface.Detector Id { get; }
+        void Insert();
+        DetectorInsertionState InsertionState { get; }
+        bool IsAvailable { get; }
+        bool IsEnabled { get; }
+        bool IsRetractable { get; }
+        string Name { get; }
+        void Retract();
+        IEnumerable<double> ShapingTimes { get; }
+        DetectorType Type { get; }
+    }
+
+    // EdxDetectorContextBase
+    public interface IEdxDetectorContext
+    {
+        int BinCount { get; set; }
+        double Dispersion { get; set; }
+        double OffSet { get; }
+        IPipelineSource Output { get; }
+        double ShapingTime { get; set; }
+        object Source { get; }
+    }
+
+    // EdxDetectorContextsBase
+    public interface IEdxDetectorContexts
+    {
+        void Add(Rendario.Applications.Common.Omp.Interface.IEdxDetectorContext edxDetectorContext);
+    }
+
+    // EnergyFilterBase
+    public interface IEnergyFilter
+    {
+        double AdjustVoltage { get; set; }
+        IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
+        double DriftTubeVoltage { get; set; }
+        RangeData<double> GetHighTensionOffsetRange();
+        RangeData<double> GetPrismEnergyShiftRange();
+        string GetSelectedApertureName();
+        RangeData<double> GetSlitWidthRange();
+        double HighTensionOffset { get; set; }
+        IOM.IEnergyFilterSlit IOMEnergyFilterSlit { get; }
+        void InsertSlit();
+        bool IsDriftTubeSupported { get; }
+        bool IsPropertySupported(EnergyFilterProperty prop);
+        bool IsSlitAvailable { get; }
+        bool IsSlitInserted { get; }
+        EnergyFilterMode Mode { get; set; }
+        string Name { get; }
+        double PrismEnergyShift { get; set; }
+        void RetractSlit();
+        void SelectAperture(string name);
+        double SlitWidth { get; set; }
+        EnergyFilterStatus Status { get; }
+        IEnumerable<string> SupportedApertures { get; }
+        IEnumerable<EnergyFilterMode> SupportedModes { get; }
+        EnergyFilterType Type { get; }
+    }
+
+    // GaugeBase
+    public interface IGauge
+    {
+        bool IsOverflow { get; }
+        bool IsUnderflow { get; }
+        string Name { get; }
+        double Pressure { get; }
+        GaugeState State { get; }
+        TripInterval TripInterval { get; }
+    }
+
+    // IlluminationBase
+    public interface IIllumination
+    {
+        Vector AlignGunShift { get; set; }
+        Vector AlignGunTilt { get; set; }
+        SizeF BeamAlignmentShift { get; set; }
+        SizeF BeamAlignmentTilt { get; set; }
+        double BeamConvergence { get; set; }
+        RangeData<double> BeamConvergenceRange { get; }
+        SizeF BeamDeflectionPerpendicularCorrection { get; set; }
+        SizeF BeamLowerCorrection { get; set; }
+        SizeF BeamShift { get; set; }
+        SizeF BeamShiftPivotPoint { get; set; }
+        SizeF BeamTiltPivotPoint { get; set; }
+        C2CrossoverMode C2Crossover { get; set; }
+        double C2LensPercentage { get; }
+        double C3ImageDistParallel { get; }
+        double C3ImageDistParallelOffset { get; set; }
+        double C3LensPercentage { get; }
+        void ChangeStemIntensity(double intensityChange);
+        double CondenserCalibration { get; }
+        CondenserMode CondenserMode { get; set; }
+        PointD CondenserStigmator { get; set; }
+        CondenserSubMode CondenserSubMode { get; set; }
+        string GetApertureName(ApertureMechanismId id);
+        double GetApertureSize(ApertureMechanismId id);
+        RangeData<int> GetSpotSizeRange();
+        double GetStemDeFocus();
+        double GetStemDeFocus(StemFocusMechanism mechanism);
+        double GetStemFocus();
+        PointD GunStigmator { get; set; }
+        Vector GunTiltPivotPoint { get; set; }
+        bool HasCondenserStigmator { get; }
+        bool HasGunStigmator { get; }
+        double IlluminatedAreaDiameter { get; set; }
+        double IlluminatedAreaDiameterMax { get; }
+        double IlluminatedAreaDiameterMin { get; }
+        IlluminationMode IlluminationMode { get; set; }
+        double Intensity { get; set; }
+        double IntensityDeFocus { get; set; }
+        double IntensityFocus { get; set; }
+        double IntensityForMinimalProbe { get; }
+        double IntensityListValue { get; set; }
+        bool IsIntensityDeFocusAvailable { get; }
+        bool IsIntensityFocusAvailable { get; }
+        bool IsIntensityZoomAllowed { get; }
+        bool IsIntensityZoomEnabled { get; set; }
+        double MiniCondenser { get; set; }
+        ProbeMode ProbeMode { get; set; }
+        void SetStemDeFocus(double value);
+        void SetStemDeFocus(double value, StemFocusMechanism mechanism);
+        void SetStemFocus(double value);
+        Vector SpotList { get; set; }
+        uint SpotSizeIndex { get; set; }
+        StemFocusMechanism StemFocusStrategy { get; set; }
+        double StemIntensity { get; set; }
+        double StemMagnification { get; }
+        uint StemMagnificationIndex { get; set; }
+    }
+
+    // IntegratedVibrationIsolationSystemBase
+    public interface IIntegratedVibrationIsolationSystem
+    {
+        IvisState State { get; }
+    }
+
+    // MetadataConverterHelperBase
+    public interface IMetadataConverterHelper
+    {
+    }
+
+    // MonochromatorBase
+    public interface IMonochromator
+    {
+        MonochromatorState State { get; }
+    }
+
+    // OpticsBase
+    public interface IOptics
+    {
+        IAberrationFreeImageBeamShift AberrationFreeImageBeamShift { get; }
+        bool AreCondenserDcDeflectorAlignmentsAvailable { get; }
+        bool AutoNormalizeEnabled { get; set; }
+        IBeamAcDeflectorAlignments BeamAcDeflectorAlignments { get; }
+        void BlankBeam();
+        double C3ImageDistanceParallelOffset { get; set; }
+        ICondenserDcDeflectorAlignments CondenserDcDeflectorAlignments { get; }
+        bool DeactivateDoseProtector(ICameraDetector doseSensitiveCamera);
+        IDistortionCorrection DistortionCorrection { get; }
+        IEnergyFilter EnergyFilter { get; }
+        string GetAlignmentsFolder();
+        ITransformationMatrix2D GetImageShiftToBeamShiftConversionMatrix();
+        IIllumination Illumination { get; }
+        double IntensityPreset { get; set; }
+        bool IsBeamBlanked();
+        void LoadAlignmentsFromFile(string fileName);
+        void NormalizeLenses(Lenses lenses);
+        IProbeCorrector ProbeCorrector { get; }
+        IProjection Projection { get; }
+        void SaveAlignments();
+        Uri SaveAlignmentsToFile(string fileName);
+        double SphericalAberrationCoefficient { get; }
+        void UnBlankBeam();
+    }
+
+    // ProjectionBase
+    public interface IProjection
+    {
+        IProjectionAlignments Alignments { get; }
+        double CameraLength { get; }
+        uint CameraLengthIndex { get; }
+        IEnumerable<ICameraLength> CameraLengths { get; }
+        void ChangeStemFocus(double deFocusChange);
+        double DeFocus { get; set; }
+        SizeF DiffractionShift { get; set; }
+        SizeF DiffractionStigmator { get; set; }
+        double Focus { get; set; }
+        IEnumerable<ICameraLength> GetCameraLengths(Rendario.SharedObjects.ProbeMode? probeMode);
+        IReadOnlyDictionary<uint, IMagnification> GetTemMagnifications(ObjectiveLensMode objectiveLensMode);
+        SizeF ImageBeamShift { get; set; }
+        SizeF ImageShift { get; set; }
+        bool IsObjectiveDeFocusAvailable { get; }
+        bool IsObjectiveFocusAvailable { get; }
+        double Magnification { get; set; }
+        uint MagnificationIndex { get; }
+        MagnificationSeries MagnificationSeries { get; set; }
+        ProjectionMode Mode { get; set; }
+        double ObjectiveDeFocus { get; set; }
+        double ObjectiveExcitation { get; }
+        double ObjectiveFocus { get; set; }
+        SizeF ObjectiveStigmator { get; set; }
+        OpticalMode OpticalMode { get; }
+        OpticalSubMode OpticalSubMode { get; }
+        double StemFocus { get; set; }
+    }
+
+    // ScreenBase
+    public interface IScreen
+    {
+        double MeasureScreenCurrent();
+        double ScreenCurrent { get; }
+        ScreenPosition ScreenPosition { get; }
+        void SetScreenPosition(ScreenPosition pos);
+        SmallScreenPosition SmallScreenPosition { get; }
+    }
+
+    // SourceBase
+    public interface ISource
+    {
+        ConditioningState Conditioning { get; set; }
+        bool Emission { get; set; }
+        IFieldEmissionSource FieldEmissionSource { get; }
+        double[] GetHighVoltageFixedFreeSteps();
+        double[] GetHighVoltageFixedValues();
+        RangeData<double> GetHighVoltageRange();
+        HighVoltageState HVState { get; }
+        double HighVoltage { get; set; }
+        void HighVoltageOff();
+        void HighVoltageOn();
+        bool IsHTEnabled { get; }
+        bool IsRecoveringFromFlashOver { get; }
+        double LastMeasuredEmissionCurrent { get; }
+        double LastMeasuredHighVoltage { get; }
+        double MeasureHighVoltage();
+        IMonochromator Monochromator { get; }
+        SourceType Type { get; }
+    }
+
+    // StemDetectorSegmentBase
+    public interface IStemDetectorSegment
+    {
+        double Gain { get; set; }
+        string Name { get; }
+        double Offset { get; set; }
+    }
+
+    // StemDetectorSegmentContextBase
+    public interface IStemDetectorSegmentContext
+    {
+        void Disable();
+        void Enable();
+        bool IsEnabled { get; }
+        string Name { get; }
+    }
+
+    // TemperatureControlBase
+    public interface ITemperatureControl
+    {
+        IFillDewars FillDewars { get; }
+        double GetRefrigerantLevel(RefrigerantLevels levelIndicator);
+        bool IsAvailable { get; }
+        bool IsDewarPresent(DewarId dewarId);
+        bool IsSystemAtNitrogenTemperature();
+    }
+
+    // TemperatureControlFillDewarsBase
+    public interface ITemperatureControlFillDewars
+    {
+        void CancelWait();
+        bool DewarsBusyFilling { get; }
+        bool IsAvailable { get; }
+        void Run();
+        void RunAsync();
+        bool ThreadIsRunning { get; }
+    }
+
+    // ColumnBase
+    public interface IColumn
+    {
+        IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
+        Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
+        SizeF FullScanFieldOfView { get; set; }
+        Vector FullScanFieldOfViewAsVector { get; set; }
+        FieldOfViewRange GetFullScanFieldOfViewRange(Rendario.SharedObjects.Optics optics);
+        FieldOfViewRange GetFullScanFieldOfViewRangeForCurrentMode();
+        ColumnMode Mode { get; set; }
+        Rendario.Applications.Common.Omp.Interface.IOptics Optics { get; }
+        double ScanRotation { get; set; }
+        void SetMode(Rendario.SharedObjects.Optics optics);
+        bool ShutterOverrideOn { get; set; }
+        ISource Source { get; }
+        IStage Stage { get; }
+    }
+
+    // CondenserDcDeflectorAlignmentsBase
+    public interface ICondenserDcDeflectorAlignments
+    {
+        IVector LowerCorrection { get; set; }
+        IVector Shift { get; set; }
+        IVector ShiftPivotPoint { get; set; }
+        IVector Tilt { get; set; }
+        IVector TiltOffset { get; set; }
+        IVector TiltPivotPoint { get; set; }
+    }
+
+    // CameraContextBase
+    public interface ICameraContext
+    {
+        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
+        CorrectionMode CorrectionMode { get; set; }
+        double ExposureTime { get; set; }
+        RangeData<double> ExposureTimeRange { get; }
+        CameraReadoutArea FixedReadoutArea { get; set; }
+        Rectangle MaximumReadOutArea { get; }
+        IPipelineSource Output { get; }
+        IResolution PixelBinning { get; set; }
+        Rectangle ReadoutArea { get; set; }
+        bool Revise();
+        BinningMode[] SupportedBinningModes { get; }
+        IResolution[] SupportedBinnings { get; }
+    }
+
+    // RevisorBase
+    public interface IRevisor
+    {
+        void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
+        void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
+        void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
+    }
+}
+
+namespace TemApp.OneOmp.Interfaces
+{
+    // ConfigurationBase
+    public interface IConfiguration
+    {
+        bool AutoloaderAvailable { get; }
+        bool AutomatedCryoBoxAvailable { get; }
+        bool AutomaticAperturesAvailable { get; }
+        CompuStagePiezoConfiguration CompuStagePiezoConfiguration { get; }
+        CondenserLensSystem CondenserLensSystem { get; }
+        bool EdxAvailable { get; }
+        FegType Feg { get; }
+        bool FlucamAvailable { get; }
+        bool HealthMonitoringAvailable { get; }
+        bool ImageCorrectorAvailable { get; }
+        string InstrumentSerial { get; }
+        bool IsIntegratedVibrationIsolationSystemConfigured { get; }
+        bool IsLorentzModeAvailable { get; }
+        bool IsMonochromatorAvailable { get; }
+        bool MonochromatorAvailable { get; }
+        ObjectiveLensType ObjectiveLensType { get; }
+        bool PhasePlateAvailable { get; }
+        bool ProbeCorrectorAvailable { get; }
+        MicroscopeType ProductFamily { get; }
+        string ProductId { get; }
+        string ProductVersion { get; }
+        bool StemAvailable { get; }
+        Version TemServerVersion { get; }
+    }
+}

@@ -1,0 +1,1077 @@
+// 026's own base classes that the first commit lacks: each holds what its subclass overrides and uses,
+// and implements its OMP interface by forwarding to the abstract members.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading.Tasks;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Models;
+using Rendario;
+using Rendario.Applications.Common.Logging;
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Omp.Interface.HelperClasses;
+using Rendario.Applications.Common.Omp.Interface.Interface;
+using Rendario.Applications.Common.Omp.Interface.Types;
+using Rendario.Applications.Common.Types;
+using Rendario.Imaging;
+using Rendario.SharedObjects;
+using Rendario.Types;
+using TemApp.OneOmp.Interfaces;
+using TemApp.OneOmp.Interfaces.CameraCapabilities;
+using TemApp.OneOmp.Interfaces.SampleLoading;
+
+namespace TemApp.OneOmp.Base
+{
+    public abstract class AcquisitionBase : CacheableModel, IAcquisition 
+    {
+        protected ILogMessage Log { get; set; }
+        protected AcquisitionBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument) : base(disposeStack)
+        {
+            Instrument = instrument;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected abstract RawImageResult AcquireCcdImage(ICameraSetting camera);
+        RawImageResult IAcquisition.AcquireCcdImage(ICameraSetting camera) => AcquireCcdImage(camera);
+        protected abstract RawImage AcquireCcdImage(IFluCamDetector cameraDetector, IFlucamAcqParams acqParams);
+        RawImage IAcquisition.AcquireCcdImage(IFluCamDetector cameraDetector, IFlucamAcqParams acqParams) => AcquireCcdImage(cameraDetector, acqParams);
+        protected abstract RawImage AcquireCcdImage(IFluCamDetector cameraDetector, double exposureTime, double gain);
+        RawImage IAcquisition.AcquireCcdImage(IFluCamDetector cameraDetector, double exposureTime, double gain) => AcquireCcdImage(cameraDetector, exposureTime, gain);
+        protected abstract RawImage AcquireImage(IScanningDetector scanningDetector, IRasterScanParams scanParams);
+        RawImage IAcquisition.AcquireImage(IScanningDetector scanningDetector, IRasterScanParams scanParams) => AcquireImage(scanningDetector, scanParams);
+        protected abstract IEnumerable<KeyValuePair<string, RawImage>> AcquireImages(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams);
+        IEnumerable<KeyValuePair<string, RawImage>> IAcquisition.AcquireImages(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams) => AcquireImages(scanningDetectors, scanParams);
+        protected abstract IEnumerable<KeyValuePair<string, RawImageResult>> AcquireImagesWithMetadata(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams);
+        IEnumerable<KeyValuePair<string, RawImageResult>> IAcquisition.AcquireImagesWithMetadata(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams) => AcquireImagesWithMetadata(scanningDetectors, scanParams);
+        protected abstract RawImage AcquireNextSynchronizedFrame();
+        RawImage IAcquisition.AcquireNextSynchronizedFrame() => AcquireNextSynchronizedFrame();
+        protected abstract IEnumerable<KeyValuePair<string, RawImage>> AcquireNextSynchronizedFrames();
+        IEnumerable<KeyValuePair<string, RawImage>> IAcquisition.AcquireNextSynchronizedFrames() => AcquireNextSynchronizedFrames();
+        protected abstract RawImage ActivateCcdAcquisition(IContinuousAcquisition detector, ICameraAcqParams acqParams, long integrationCount);
+        RawImage IAcquisition.ActivateCcdAcquisition(IContinuousAcquisition detector, ICameraAcqParams acqParams, long integrationCount) => ActivateCcdAcquisition(detector, acqParams, integrationCount);
+        protected abstract RawImage ActivateContinuousImaging(IScanningDetector scanningDetector, IRasterScanParams scanParams, long averageCount);
+        RawImage IAcquisition.ActivateContinuousImaging(IScanningDetector scanningDetector, IRasterScanParams scanParams, long averageCount) => ActivateContinuousImaging(scanningDetector, scanParams, averageCount);
+        protected abstract RawImage ActivateFlucamAcquisition(IFluCamDetector detector, IFlucamAcqParams acqParams, long integrationCount);
+        RawImage IAcquisition.ActivateFlucamAcquisition(IFluCamDetector detector, IFlucamAcqParams acqParams, long integrationCount) => ActivateFlucamAcquisition(detector, acqParams, integrationCount);
+        protected abstract void ActivateSynchronizedImaging(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams);
+        void IAcquisition.ActivateSynchronizedImaging(IList<IScanningDetector> scanningDetectors, IRasterScanParams scanParams) => ActivateSynchronizedImaging(scanningDetectors, scanParams);
+        protected abstract IEnumerable<ICameraDetector> AvailableCameras { get; }
+        IEnumerable<ICameraDetector> IAcquisition.AvailableCameras { get => AvailableCameras; }
+        protected abstract ICameraDetector CurrentCamera { get; set; }
+        ICameraDetector IAcquisition.CurrentCamera { get => CurrentCamera; set => CurrentCamera = value; }
+        protected abstract void DeactivateAcquisition();
+        void IAcquisition.DeactivateAcquisition() => DeactivateAcquisition();
+        protected abstract void DeactivateCcdAcquisition(IContinuousAcquisition detector);
+        void IAcquisition.DeactivateCcdAcquisition(IContinuousAcquisition detector) => DeactivateCcdAcquisition(detector);
+        protected abstract void DeactivateFlucamAcquisition(IFluCamDetector detector);
+        void IAcquisition.DeactivateFlucamAcquisition(IFluCamDetector detector) => DeactivateFlucamAcquisition(detector);
+        protected abstract IFluCamDetector FindFluCam();
+        IFluCamDetector IAcquisition.FindFluCam() => FindFluCam();
+        protected abstract ICameraSetting GetCameraSetting(string name);
+        ICameraSetting IAcquisition.GetCameraSetting(string name) => GetCameraSetting(name);
+        protected abstract RangeData<double> GetDwellTimeMinMax();
+        RangeData<double> IAcquisition.GetDwellTimeMinMax() => GetDwellTimeMinMax();
+        protected abstract IEnumerable<IResolution> GetSupportedScanningResolutions();
+        IEnumerable<IResolution> IAcquisition.GetSupportedScanningResolutions() => GetSupportedScanningResolutions();
+        protected abstract bool IsFlucamOnAcquisitionServer { get; }
+        bool IAcquisition.IsFlucamOnAcquisitionServer { get => IsFlucamOnAcquisitionServer; }
+    }
+
+    public abstract class CapParameterValidationBase<TIom> : CacheableModel, ICapParameterValidation where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected CapParameterValidationBase(TIom iomParameterValidation)
+        {
+            IOMParameterValidation = iomParameterValidation;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMParameterValidation { get; }
+        protected abstract bool Revise();
+        bool ICapParameterValidation.Revise() => Revise();
+    }
+
+    public abstract class CmosProtectorBase<TIom> : CacheableModel, ICmosProtector where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected CmosProtectorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomCmosProtector) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMCmosProtector = iomCmosProtector;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMCmosProtector { get; }
+        protected abstract CmosProtectorState GetState();
+        CmosProtectorState ICmosProtector.GetState() => GetState();
+    }
+
+    public abstract class ColumnBufferCycleBase<TIom> : CacheableModel, IColumnBufferCycle where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected ColumnBufferCycleBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomVacuum) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMVacuum = iomVacuum;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMVacuum { get; }
+        protected abstract BufferCycleState BufferCycleState { get; }
+        BufferCycleState IColumnBufferCycle.BufferCycleState { get => BufferCycleState; }
+        protected abstract void StartBufferCycle();
+        void IColumnBufferCycle.StartBufferCycle() => StartBufferCycle();
+    }
+
+    public abstract class ConfigurationBase<TIom> : CacheableModel, IConfiguration where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected ConfigurationBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomConfiguration) : base(disposeStack)
+        {
+            Instrument = instrument;
+            IOMConfiguration = iomConfiguration;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMConfiguration { get; }
+        protected abstract bool AutoloaderAvailable { get; }
+        bool IConfiguration.AutoloaderAvailable { get => AutoloaderAvailable; }
+        protected abstract bool AutomatedCryoBoxAvailable { get; }
+        bool IConfiguration.AutomatedCryoBoxAvailable { get => AutomatedCryoBoxAvailable; }
+        protected abstract bool AutomaticAperturesAvailable { get; }
+        bool IConfiguration.AutomaticAperturesAvailable { get => AutomaticAperturesAvailable; }
+        protected abstract CompuStagePiezoConfiguration CompuStagePiezoConfiguration { get; }
+        CompuStagePiezoConfiguration IConfiguration.CompuStagePiezoConfiguration { get => CompuStagePiezoConfiguration; }
+        protected abstract CondenserLensSystem CondenserLensSystem { get; }
+        CondenserLensSystem IConfiguration.CondenserLensSystem { get => CondenserLensSystem; }
+        protected abstract bool EdxAvailable { get; }
+        bool IConfiguration.EdxAvailable { get => EdxAvailable; }
+        protected abstract FegType Feg { get; }
+        FegType IConfiguration.Feg { get => Feg; }
+        protected abstract bool FlucamAvailable { get; }
+        bool IConfiguration.FlucamAvailable { get => FlucamAvailable; }
+        protected abstract bool HealthMonitoringAvailable { get; }
+        bool IConfiguration.HealthMonitoringAvailable { get => HealthMonitoringAvailable; }
+        protected abstract bool ImageCorrectorAvailable { get; }
+        bool IConfiguration.ImageCorrectorAvailable { get => ImageCorrectorAvailable; }
+        protected abstract string InstrumentSerial { get; }
+        string IConfiguration.InstrumentSerial { get => InstrumentSerial; }
+        protected abstract bool IsIntegratedVibrationIsolationSystemConfigured { get; }
+        bool IConfiguration.IsIntegratedVibrationIsolationSystemConfigured { get => IsIntegratedVibrationIsolationSystemConfigured; }
+        protected abstract bool IsLorentzModeAvailable { get; }
+        bool IConfiguration.IsLorentzModeAvailable { get => IsLorentzModeAvailable; }
+        protected abstract bool IsMonochromatorAvailable { get; }
+        bool IConfiguration.IsMonochromatorAvailable { get => IsMonochromatorAvailable; }
+        protected abstract bool MonochromatorAvailable { get; }
+        bool IConfiguration.MonochromatorAvailable { get => MonochromatorAvailable; }
+        protected abstract ObjectiveLensType ObjectiveLensType { get; }
+        ObjectiveLensType IConfiguration.ObjectiveLensType { get => ObjectiveLensType; }
+        protected abstract bool PhasePlateAvailable { get; }
+        bool IConfiguration.PhasePlateAvailable { get => PhasePlateAvailable; }
+        protected abstract bool ProbeCorrectorAvailable { get; }
+        bool IConfiguration.ProbeCorrectorAvailable { get => ProbeCorrectorAvailable; }
+        protected abstract MicroscopeType ProductFamily { get; }
+        MicroscopeType IConfiguration.ProductFamily { get => ProductFamily; }
+        protected abstract string ProductId { get; }
+        string IConfiguration.ProductId { get => ProductId; }
+        protected abstract string ProductVersion { get; }
+        string IConfiguration.ProductVersion { get => ProductVersion; }
+        protected abstract bool StemAvailable { get; }
+        bool IConfiguration.StemAvailable { get => StemAvailable; }
+        protected abstract Version TemServerVersion { get; }
+        Version IConfiguration.TemServerVersion { get => TemServerVersion; }
+    }
+
+    public abstract class DetectorContextBase<TIom> : CacheableModel, IDetectorContext where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMDetectorContext { get; }
+        protected abstract IPipelineSource Output { get; }
+        IPipelineSource IDetectorContext.Output { get => Output; }
+        protected abstract object Source { get; }
+        object IDetectorContext.Source { get => Source; }
+    }
+
+    public abstract class EdxDetectorBase<TIom> : CacheableModel, IEdxDetector where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected EdxDetectorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomEdxDetector) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMEdxDetector = iomEdxDetector;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMEdxDetector { get; }
+        protected abstract string CommercialName { get; }
+        string IEdxDetector.CommercialName { get => CommercialName; }
+        protected abstract IEdxTask CreateTask();
+        IEdxTask IEdxDetector.CreateTask() => CreateTask();
+        protected abstract void Disable();
+        void IEdxDetector.Disable() => Disable();
+        protected abstract IEnumerable<double> Dispersions { get; }
+        IEnumerable<double> IEdxDetector.Dispersions { get => Dispersions; }
+        protected abstract void Enable();
+        void IEdxDetector.Enable() => Enable();
+        protected abstract Rendario.Applications.Common.Omp.Interface.Detector Id { get; }
+        Rendario.Applications.Common.Omp.Interface.Detector IEdxDetector.Id { get => Id; }
+        protected abstract void Insert();
+        void IEdxDetector.Insert() => Insert();
+        protected abstract DetectorInsertionState InsertionState { get; }
+        DetectorInsertionState IEdxDetector.InsertionState { get => InsertionState; }
+        protected abstract bool IsAvailable { get; }
+        bool IEdxDetector.IsAvailable { get => IsAvailable; }
+        protected abstract bool IsEnabled { get; }
+        bool IEdxDetector.IsEnabled { get => IsEnabled; }
+        protected abstract bool IsRetractable { get; }
+        bool IEdxDetector.IsRetractable { get => IsRetractable; }
+        protected abstract string Name { get; }
+        string IEdxDetector.Name { get => Name; }
+        protected abstract void Retract();
+        void IEdxDetector.Retract() => Retract();
+        protected abstract IEnumerable<double> ShapingTimes { get; }
+        IEnumerable<double> IEdxDetector.ShapingTimes { get => ShapingTimes; }
+        protected abstract DetectorType Type { get; }
+        DetectorType IEdxDetector.Type { get => Type; }
+    }
+
+    public abstract class EdxDetectorContextBase<TIom> : CacheableModel, IEdxDetectorContext where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected EdxDetectorContextBase(TIom iomDetectorContext, bool releaseContext)
+        {
+            IOMDetectorContext = iomDetectorContext;
+            // releaseContext
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMDetectorContext { get; }
+        protected abstract int BinCount { get; set; }
+        int IEdxDetectorContext.BinCount { get => BinCount; set => BinCount = value; }
+        protected abstract double Dispersion { get; set; }
+        double IEdxDetectorContext.Dispersion { get => Dispersion; set => Dispersion = value; }
+        protected abstract double OffSet { get; }
+        double IEdxDetectorContext.OffSet { get => OffSet; }
+        protected abstract IPipelineSource Output { get; }
+        IPipelineSource IEdxDetectorContext.Output { get => Output; }
+        protected abstract double ShapingTime { get; set; }
+        double IEdxDetectorContext.ShapingTime { get => ShapingTime; set => ShapingTime = value; }
+        protected abstract object Source { get; }
+        object IEdxDetectorContext.Source { get => Source; }
+    }
+
+    public abstract class EdxDetectorContextsBase<TIom> : CacheableModel, IEdxDetectorContexts where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected EdxDetectorContextsBase(IDisposeStack disposeStack, TIom iomEdxDetectorContextCollection) : base(disposeStack)
+        {
+            IOMEdxDetectorContextCollection = iomEdxDetectorContextCollection;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMEdxDetectorContexts { get; }
+        protected TIom IOMSource { get; }
+        protected abstract void Add(Rendario.Applications.Common.Omp.Interface.IEdxDetectorContext edxDetectorContext);
+        void IEdxDetectorContexts.Add(Rendario.Applications.Common.Omp.Interface.IEdxDetectorContext edxDetectorContext) => Add(edxDetectorContext);
+    }
+
+    public abstract class EnergyFilterBase<TIom1, TIom2> : CacheableModel, IEnergyFilter where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected EnergyFilterBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomEnergyFilter) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMEnergyFilter = iomEnergyFilter;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom1 IOMEnergyFilter { get; }
+        protected TIom1 IOMSource { get; }
+        protected abstract double AdjustVoltage { get; set; }
+        double IEnergyFilter.AdjustVoltage { get => AdjustVoltage; set => AdjustVoltage = value; }
+        protected abstract IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
+        IEnumerable<IEnergyFilterDriftTubeSettings> IEnergyFilter.DriftTubeSettings { get => DriftTubeSettings; }
+        protected abstract double DriftTubeVoltage { get; set; }
+        double IEnergyFilter.DriftTubeVoltage { get => DriftTubeVoltage; set => DriftTubeVoltage = value; }
+        protected abstract RangeData<double> GetHighTensionOffsetRange();
+        RangeData<double> IEnergyFilter.GetHighTensionOffsetRange() => GetHighTensionOffsetRange();
+        protected abstract RangeData<double> GetPrismEnergyShiftRange();
+        RangeData<double> IEnergyFilter.GetPrismEnergyShiftRange() => GetPrismEnergyShiftRange();
+        protected abstract string GetSelectedApertureName();
+        string IEnergyFilter.GetSelectedApertureName() => GetSelectedApertureName();
+        protected abstract RangeData<double> GetSlitWidthRange();
+        RangeData<double> IEnergyFilter.GetSlitWidthRange() => GetSlitWidthRange();
+        protected abstract double HighTensionOffset { get; set; }
+        double IEnergyFilter.HighTensionOffset { get => HighTensionOffset; set => HighTensionOffset = value; }
+        protected abstract IOM.IEnergyFilterSlit IOMEnergyFilterSlit { get; }
+        IOM.IEnergyFilterSlit IEnergyFilter.IOMEnergyFilterSlit { get => IOMEnergyFilterSlit; }
+        protected abstract void InsertSlit();
+        void IEnergyFilter.InsertSlit() => InsertSlit();
+        protected abstract bool IsDriftTubeSupported { get; }
+        bool IEnergyFilter.IsDriftTubeSupported { get => IsDriftTubeSupported; }
+        protected abstract bool IsPropertySupported(EnergyFilterProperty prop);
+        bool IEnergyFilter.IsPropertySupported(EnergyFilterProperty prop) => IsPropertySupported(prop);
+        protected abstract bool IsSlitAvailable { get; }
+        bool IEnergyFilter.IsSlitAvailable { get => IsSlitAvailable; }
+        protected abstract bool IsSlitInserted { get; }
+        bool IEnergyFilter.IsSlitInserted { get => IsSlitInserted; }
+        protected abstract EnergyFilterMode Mode { get; set; }
+        EnergyFilterMode IEnergyFilter.Mode { get => Mode; set => Mode = value; }
+        protected abstract string Name { get; }
+        string IEnergyFilter.Name { get => Name; }
+        protected abstract double PrismEnergyShift { get; set; }
+        double IEnergyFilter.PrismEnergyShift { get => PrismEnergyShift; set => PrismEnergyShift = value; }
+        protected abstract void RetractSlit();
+        void IEnergyFilter.RetractSlit() => RetractSlit();
+        protected abstract void SelectAperture(string name);
+        void IEnergyFilter.SelectAperture(string name) => SelectAperture(name);
+        protected abstract double SlitWidth { get; set; }
+        double IEnergyFilter.SlitWidth { get => SlitWidth; set => SlitWidth = value; }
+        protected abstract EnergyFilterStatus Status { get; }
+        EnergyFilterStatus IEnergyFilter.Status { get => Status; }
+        protected abstract IEnumerable<string> SupportedApertures { get; }
+        IEnumerable<string> IEnergyFilter.SupportedApertures { get => SupportedApertures; }
+        protected abstract IEnumerable<EnergyFilterMode> SupportedModes { get; }
+        IEnumerable<EnergyFilterMode> IEnergyFilter.SupportedModes { get => SupportedModes; }
+        protected abstract EnergyFilterType Type { get; }
+        EnergyFilterType IEnergyFilter.Type { get => Type; }
+    }
+
+    public abstract class GaugeBase<TIom> : CacheableModel, IGauge where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected GaugeBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomGauge) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMGauge = iomGauge;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMGauge { get; }
+        protected abstract bool IsOverflow { get; }
+        bool IGauge.IsOverflow { get => IsOverflow; }
+        protected abstract bool IsUnderflow { get; }
+        bool IGauge.IsUnderflow { get => IsUnderflow; }
+        protected abstract string Name { get; }
+        string IGauge.Name { get => Name; }
+        protected abstract double Pressure { get; }
+        double IGauge.Pressure { get => Pressure; }
+        protected abstract GaugeState State { get; }
+        GaugeState IGauge.State { get => State; }
+        protected abstract TripInterval TripInterval { get; }
+        TripInterval IGauge.TripInterval { get => TripInterval; }
+    }
+
+    public abstract class IlluminationBase<TIom1, TIom2> : CacheableModel, IIllumination where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IlluminationBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomColumn, TIom2 iomOptics) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMColumn = iomColumn;
+            IOMOptics = iomOptics;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom1 IOMColumn { get; }
+        protected TIom1 IOMOptics { get; }
+        protected abstract Vector AlignGunShift { get; set; }
+        Vector IIllumination.AlignGunShift { get => AlignGunShift; set => AlignGunShift = value; }
+        protected abstract Vector AlignGunTilt { get; set; }
+        Vector IIllumination.AlignGunTilt { get => AlignGunTilt; set => AlignGunTilt = value; }
+        protected abstract SizeF BeamAlignmentShift { get; set; }
+        SizeF IIllumination.BeamAlignmentShift { get => BeamAlignmentShift; set => BeamAlignmentShift = value; }
+        protected abstract SizeF BeamAlignmentTilt { get; set; }
+        SizeF IIllumination.BeamAlignmentTilt { get => BeamAlignmentTilt; set => BeamAlignmentTilt = value; }
+        protected abstract double BeamConvergence { get; set; }
+        double IIllumination.BeamConvergence { get => BeamConvergence; set => BeamConvergence = value; }
+        protected abstract RangeData<double> BeamConvergenceRange { get; }
+        RangeData<double> IIllumination.BeamConvergenceRange { get => BeamConvergenceRange; }
+        protected abstract SizeF BeamDeflectionPerpendicularCorrection { get; set; }
+        SizeF IIllumination.BeamDeflectionPerpendicularCorrection { get => BeamDeflectionPerpendicularCorrection; set => BeamDeflectionPerpendicularCorrection = value; }
+        protected abstract SizeF BeamLowerCorrection { get; set; }
+        SizeF IIllumination.BeamLowerCorrection { get => BeamLowerCorrection; set => BeamLowerCorrection = value; }
+        protected abstract SizeF BeamShift { get; set; }
+        SizeF IIllumination.BeamShift { get => BeamShift; set => BeamShift = value; }
+        protected abstract SizeF BeamShiftPivotPoint { get; set; }
+        SizeF IIllumination.BeamShiftPivotPoint { get => BeamShiftPivotPoint; set => BeamShiftPivotPoint = value; }
+        protected abstract SizeF BeamTiltPivotPoint { get; set; }
+        SizeF IIllumination.BeamTiltPivotPoint { get => BeamTiltPivotPoint; set => BeamTiltPivotPoint = value; }
+        protected abstract C2CrossoverMode C2Crossover { get; set; }
+        C2CrossoverMode IIllumination.C2Crossover { get => C2Crossover; set => C2Crossover = value; }
+        protected abstract double C2LensPercentage { get; }
+        double IIllumination.C2LensPercentage { get => C2LensPercentage; }
+        protected abstract double C3ImageDistParallel { get; }
+        double IIllumination.C3ImageDistParallel { get => C3ImageDistParallel; }
+        protected abstract double C3ImageDistParallelOffset { get; set; }
+        double IIllumination.C3ImageDistParallelOffset { get => C3ImageDistParallelOffset; set => C3ImageDistParallelOffset = value; }
+        protected abstract double C3LensPercentage { get; }
+        double IIllumination.C3LensPercentage { get => C3LensPercentage; }
+        protected abstract void ChangeStemIntensity(double intensityChange);
+        void IIllumination.ChangeStemIntensity(double intensityChange) => ChangeStemIntensity(intensityChange);
+        protected abstract double CondenserCalibration { get; }
+        double IIllumination.CondenserCalibration { get => CondenserCalibration; }
+        protected abstract CondenserMode CondenserMode { get; set; }
+        CondenserMode IIllumination.CondenserMode { get => CondenserMode; set => CondenserMode = value; }
+        protected abstract PointD CondenserStigmator { get; set; }
+        PointD IIllumination.CondenserStigmator { get => CondenserStigmator; set => CondenserStigmator = value; }
+        protected abstract CondenserSubMode CondenserSubMode { get; set; }
+        CondenserSubMode IIllumination.CondenserSubMode { get => CondenserSubMode; set => CondenserSubMode = value; }
+        protected abstract string GetApertureName(ApertureMechanismId id);
+        string IIllumination.GetApertureName(ApertureMechanismId id) => GetApertureName(id);
+        protected abstract double GetApertureSize(ApertureMechanismId id);
+        double IIllumination.GetApertureSize(ApertureMechanismId id) => GetApertureSize(id);
+        protected abstract RangeData<int> GetSpotSizeRange();
+        RangeData<int> IIllumination.GetSpotSizeRange() => GetSpotSizeRange();
+        protected abstract double GetStemDeFocus();
+        double IIllumination.GetStemDeFocus() => GetStemDeFocus();
+        protected abstract double GetStemDeFocus(StemFocusMechanism mechanism);
+        double IIllumination.GetStemDeFocus(StemFocusMechanism mechanism) => GetStemDeFocus(mechanism);
+        protected abstract double GetStemFocus();
+        double IIllumination.GetStemFocus() => GetStemFocus();
+        protected abstract PointD GunStigmator { get; set; }
+        PointD IIllumination.GunStigmator { get => GunStigmator; set => GunStigmator = value; }
+        protected abstract Vector GunTiltPivotPoint { get; set; }
+        Vector IIllumination.GunTiltPivotPoint { get => GunTiltPivotPoint; set => GunTiltPivotPoint = value; }
+        protected abstract bool HasCondenserStigmator { get; }
+        bool IIllumination.HasCondenserStigmator { get => HasCondenserStigmator; }
+        protected abstract bool HasGunStigmator { get; }
+        bool IIllumination.HasGunStigmator { get => HasGunStigmator; }
+        protected abstract double IlluminatedAreaDiameter { get; set; }
+        double IIllumination.IlluminatedAreaDiameter { get => IlluminatedAreaDiameter; set => IlluminatedAreaDiameter = value; }
+        protected abstract double IlluminatedAreaDiameterMax { get; }
+        double IIllumination.IlluminatedAreaDiameterMax { get => IlluminatedAreaDiameterMax; }
+        protected abstract double IlluminatedAreaDiameterMin { get; }
+        double IIllumination.IlluminatedAreaDiameterMin { get => IlluminatedAreaDiameterMin; }
+        protected abstract IlluminationMode IlluminationMode { get; set; }
+        IlluminationMode IIllumination.IlluminationMode { get => IlluminationMode; set => IlluminationMode = value; }
+        protected abstract double Intensity { get; set; }
+        double IIllumination.Intensity { get => Intensity; set => Intensity = value; }
+        protected abstract double IntensityDeFocus { get; set; }
+        double IIllumination.IntensityDeFocus { get => IntensityDeFocus; set => IntensityDeFocus = value; }
+        protected abstract double IntensityFocus { get; set; }
+        double IIllumination.IntensityFocus { get => IntensityFocus; set => IntensityFocus = value; }
+        protected abstract double IntensityForMinimalProbe { get; }
+        double IIllumination.IntensityForMinimalProbe { get => IntensityForMinimalProbe; }
+        protected abstract double IntensityListValue { get; set; }
+        double IIllumination.IntensityListValue { get => IntensityListValue; set => IntensityListValue = value; }
+        protected abstract bool IsIntensityDeFocusAvailable { get; }
+        bool IIllumination.IsIntensityDeFocusAvailable { get => IsIntensityDeFocusAvailable; }
+        protected abstract bool IsIntensityFocusAvailable { get; }
+        bool IIllumination.IsIntensityFocusAvailable { get => IsIntensityFocusAvailable; }
+        protected abstract bool IsIntensityZoomAllowed { get; }
+        bool IIllumination.IsIntensityZoomAllowed { get => IsIntensityZoomAllowed; }
+        protected abstract bool IsIntensityZoomEnabled { get; set; }
+        bool IIllumination.IsIntensityZoomEnabled { get => IsIntensityZoomEnabled; set => IsIntensityZoomEnabled = value; }
+        protected abstract double MiniCondenser { get; set; }
+        double IIllumination.MiniCondenser { get => MiniCondenser; set => MiniCondenser = value; }
+        protected abstract ProbeMode ProbeMode { get; set; }
+        ProbeMode IIllumination.ProbeMode { get => ProbeMode; set => ProbeMode = value; }
+        protected abstract void SetStemDeFocus(double value);
+        void IIllumination.SetStemDeFocus(double value) => SetStemDeFocus(value);
+        protected abstract void SetStemDeFocus(double value, StemFocusMechanism mechanism);
+        void IIllumination.SetStemDeFocus(double value, StemFocusMechanism mechanism) => SetStemDeFocus(value, mechanism);
+        protected abstract void SetStemFocus(double value);
+        void IIllumination.SetStemFocus(double value) => SetStemFocus(value);
+        protected abstract Vector SpotList { get; set; }
+        Vector IIllumination.SpotList { get => SpotList; set => SpotList = value; }
+        protected abstract uint SpotSizeIndex { get; set; }
+        uint IIllumination.SpotSizeIndex { get => SpotSizeIndex; set => SpotSizeIndex = value; }
+        protected abstract StemFocusMechanism StemFocusStrategy { get; set; }
+        StemFocusMechanism IIllumination.StemFocusStrategy { get => StemFocusStrategy; set => StemFocusStrategy = value; }
+        protected abstract double StemIntensity { get; set; }
+        double IIllumination.StemIntensity { get => StemIntensity; set => StemIntensity = value; }
+        protected abstract double StemMagnification { get; }
+        double IIllumination.StemMagnification { get => StemMagnification; }
+        protected abstract uint StemMagnificationIndex { get; set; }
+        uint IIllumination.StemMagnificationIndex { get => StemMagnificationIndex; set => StemMagnificationIndex = value; }
+    }
+
+    public abstract class IntegratedVibrationIsolationSystemBase<TIom> : CacheableModel, IIntegratedVibrationIsolationSystem where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IntegratedVibrationIsolationSystemBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomIntegratedVibrationIsolationSystem) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMIntegratedVibrationIsolationSystem = iomIntegratedVibrationIsolationSystem;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMIntegratedVibrationIsolationSystem { get; }
+        protected abstract IvisState State { get; }
+        IvisState IIntegratedVibrationIsolationSystem.State { get => State; }
+    }
+
+    public abstract class IomAutoLoaderBase<TIom> : CacheableModel, IIomAutoLoader where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IomAutoLoaderBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomAutoLoader) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMAutoLoader = iomAutoLoader;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMAutoLoader { get; }
+        protected abstract string GetSlotDescription(int index);
+        string IIomAutoLoader.GetSlotDescription(int index) => GetSlotDescription(index);
+        protected abstract Rendario.Applications.Common.Omp.Interface.AutoloaderCassetteSlotState GetSlotState(int index);
+        Rendario.Applications.Common.Omp.Interface.AutoloaderCassetteSlotState IIomAutoLoader.GetSlotState(int index) => GetSlotState(index);
+        protected abstract void Initialize();
+        void IIomAutoLoader.Initialize() => Initialize();
+        protected abstract bool IsCassetteInDocker { get; }
+        bool IIomAutoLoader.IsCassetteInDocker { get => IsCassetteInDocker; }
+        protected abstract bool IsInitializeAvailable { get; }
+        bool IIomAutoLoader.IsInitializeAvailable { get => IsInitializeAvailable; }
+        protected abstract bool IsLoadingAvailable(int index);
+        bool IIomAutoLoader.IsLoadingAvailable(int index) => IsLoadingAvailable(index);
+        protected abstract void LoadCartridge(int index);
+        void IIomAutoLoader.LoadCartridge(int index) => LoadCartridge(index);
+        protected abstract int NumberOfCassetteSlots { get; }
+        int IIomAutoLoader.NumberOfCassetteSlots { get => NumberOfCassetteSlots; }
+        protected abstract int StageCartridgeOriginSlot { get; }
+        int IIomAutoLoader.StageCartridgeOriginSlot { get => StageCartridgeOriginSlot; }
+        protected abstract Rendario.Applications.Common.Omp.Interface.AutoloaderState State { get; }
+        Rendario.Applications.Common.Omp.Interface.AutoloaderState IIomAutoLoader.State { get => State; }
+        protected abstract void UnloadCartridge();
+        void IIomAutoLoader.UnloadCartridge() => UnloadCartridge();
+        protected abstract bool VacuumTurboAutoOff { set; get; }
+        bool IIomAutoLoader.VacuumTurboAutoOff { set => VacuumTurboAutoOff = value; get => VacuumTurboAutoOff; }
+        protected abstract double VibrationLevel { get; }
+        double IIomAutoLoader.VibrationLevel { get => VibrationLevel; }
+    }
+
+    public abstract class MetadataConverterHelperBase : CacheableModel, IMetadataConverterHelper 
+    {
+        protected ILogMessage Log { get; set; }
+        protected MetadataConverterHelperBase(Rendario.Applications.Common.Omp.Interface.IInstrument instrument)
+        {
+            Instrument = instrument;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+    }
+
+    public abstract class MonochromatorBase<TIom> : CacheableModel, IMonochromator where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected MonochromatorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomMonochromator) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMMonochromator = iomMonochromator;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMMonochromator { get; }
+        protected abstract MonochromatorState State { get; }
+        MonochromatorState IMonochromator.State { get => State; }
+    }
+
+    public abstract class OpticsBase<TIom1, TIom2> : CacheableModel, IOptics where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, TIom1 iomEnergyFilter) : base(disposeStack)
+        {
+            Instrument = instrument;
+            PlatformAccess = platformAccess;
+            IOMColumn = iomColumn;
+            IOMOptics = iomOptics;
+            IOMEnergyFilter = iomEnergyFilter;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom1 IOMColumn { get; }
+        protected TIom1 IOMEnergyFilter { get; }
+        protected TIom1 IOMOptics { get; }
+        protected abstract IAberrationFreeImageBeamShift AberrationFreeImageBeamShift { get; }
+        IAberrationFreeImageBeamShift IOptics.AberrationFreeImageBeamShift { get => AberrationFreeImageBeamShift; }
+        protected abstract bool AreCondenserDcDeflectorAlignmentsAvailable { get; }
+        bool IOptics.AreCondenserDcDeflectorAlignmentsAvailable { get => AreCondenserDcDeflectorAlignmentsAvailable; }
+        protected abstract bool AutoNormalizeEnabled { get; set; }
+        bool IOptics.AutoNormalizeEnabled { get => AutoNormalizeEnabled; set => AutoNormalizeEnabled = value; }
+        protected abstract IBeamAcDeflectorAlignments BeamAcDeflectorAlignments { get; }
+        IBeamAcDeflectorAlignments IOptics.BeamAcDeflectorAlignments { get => BeamAcDeflectorAlignments; }
+        protected abstract void BlankBeam();
+        void IOptics.BlankBeam() => BlankBeam();
+        protected abstract double C3ImageDistanceParallelOffset { get; set; }
+        double IOptics.C3ImageDistanceParallelOffset { get => C3ImageDistanceParallelOffset; set => C3ImageDistanceParallelOffset = value; }
+        protected abstract ICondenserDcDeflectorAlignments CondenserDcDeflectorAlignments { get; }
+        ICondenserDcDeflectorAlignments IOptics.CondenserDcDeflectorAlignments { get => CondenserDcDeflectorAlignments; }
+        protected abstract bool DeactivateDoseProtector(ICameraDetector doseSensitiveCamera);
+        bool IOptics.DeactivateDoseProtector(ICameraDetector doseSensitiveCamera) => DeactivateDoseProtector(doseSensitiveCamera);
+        protected abstract IDistortionCorrection DistortionCorrection { get; }
+        IDistortionCorrection IOptics.DistortionCorrection { get => DistortionCorrection; }
+        protected abstract IEnergyFilter EnergyFilter { get; }
+        IEnergyFilter IOptics.EnergyFilter { get => EnergyFilter; }
+        protected abstract string GetAlignmentsFolder();
+        string IOptics.GetAlignmentsFolder() => GetAlignmentsFolder();
+        protected abstract ITransformationMatrix2D GetImageShiftToBeamShiftConversionMatrix();
+        ITransformationMatrix2D IOptics.GetImageShiftToBeamShiftConversionMatrix() => GetImageShiftToBeamShiftConversionMatrix();
+        protected abstract IIllumination Illumination { get; }
+        IIllumination IOptics.Illumination { get => Illumination; }
+        protected abstract double IntensityPreset { get; set; }
+        double IOptics.IntensityPreset { get => IntensityPreset; set => IntensityPreset = value; }
+        protected abstract bool IsBeamBlanked();
+        bool IOptics.IsBeamBlanked() => IsBeamBlanked();
+        protected abstract void LoadAlignmentsFromFile(string fileName);
+        void IOptics.LoadAlignmentsFromFile(string fileName) => LoadAlignmentsFromFile(fileName);
+        protected abstract void NormalizeLenses(Lenses lenses);
+        void IOptics.NormalizeLenses(Lenses lenses) => NormalizeLenses(lenses);
+        protected abstract IProbeCorrector ProbeCorrector { get; }
+        IProbeCorrector IOptics.ProbeCorrector { get => ProbeCorrector; }
+        protected abstract IProjection Projection { get; }
+        IProjection IOptics.Projection { get => Projection; }
+        protected abstract void SaveAlignments();
+        void IOptics.SaveAlignments() => SaveAlignments();
+        protected abstract Uri SaveAlignmentsToFile(string fileName);
+        Uri IOptics.SaveAlignmentsToFile(string fileName) => SaveAlignmentsToFile(fileName);
+        protected abstract double SphericalAberrationCoefficient { get; }
+        double IOptics.SphericalAberrationCoefficient { get => SphericalAberrationCoefficient; }
+        protected abstract void UnBlankBeam();
+        void IOptics.UnBlankBeam() => UnBlankBeam();
+    }
+
+    public abstract class ProjectionBase<TIom1, TIom2> : CacheableModel, IProjection where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected ProjectionBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomColumn, TIom2 iomOptics) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMColumn = iomColumn;
+            IOMOptics = iomOptics;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom1 IOMColumn { get; }
+        protected TIom1 IOMOptics { get; }
+        protected TIom1 IOMSource { get; }
+        protected abstract IProjectionAlignments Alignments { get; }
+        IProjectionAlignments IProjection.Alignments { get => Alignments; }
+        protected abstract double CameraLength { get; }
+        double IProjection.CameraLength { get => CameraLength; }
+        protected abstract uint CameraLengthIndex { get; }
+        uint IProjection.CameraLengthIndex { get => CameraLengthIndex; }
+        protected abstract IEnumerable<ICameraLength> CameraLengths { get; }
+        IEnumerable<ICameraLength> IProjection.CameraLengths { get => CameraLengths; }
+        protected abstract void ChangeStemFocus(double deFocusChange);
+        void IProjection.ChangeStemFocus(double deFocusChange) => ChangeStemFocus(deFocusChange);
+        protected abstract double DeFocus { get; set; }
+        double IProjection.DeFocus { get => DeFocus; set => DeFocus = value; }
+        protected abstract SizeF DiffractionShift { get; set; }
+        SizeF IProjection.DiffractionShift { get => DiffractionShift; set => DiffractionShift = value; }
+        protected abstract SizeF DiffractionStigmator { get; set; }
+        SizeF IProjection.DiffractionStigmator { get => DiffractionStigmator; set => DiffractionStigmator = value; }
+        protected abstract double Focus { get; set; }
+        double IProjection.Focus { get => Focus; set => Focus = value; }
+        protected abstract IEnumerable<ICameraLength> GetCameraLengths(Rendario.SharedObjects.ProbeMode? probeMode);
+        IEnumerable<ICameraLength> IProjection.GetCameraLengths(Rendario.SharedObjects.ProbeMode? probeMode) => GetCameraLengths(probeMode);
+        protected abstract IReadOnlyDictionary<uint, IMagnification> GetTemMagnifications(ObjectiveLensMode objectiveLensMode);
+        IReadOnlyDictionary<uint, IMagnification> IProjection.GetTemMagnifications(ObjectiveLensMode objectiveLensMode) => GetTemMagnifications(objectiveLensMode);
+        protected abstract SizeF ImageBeamShift { get; set; }
+        SizeF IProjection.ImageBeamShift { get => ImageBeamShift; set => ImageBeamShift = value; }
+        protected abstract SizeF ImageShift { get; set; }
+        SizeF IProjection.ImageShift { get => ImageShift; set => ImageShift = value; }
+        protected abstract bool IsObjectiveDeFocusAvailable { get; }
+        bool IProjection.IsObjectiveDeFocusAvailable { get => IsObjectiveDeFocusAvailable; }
+        protected abstract bool IsObjectiveFocusAvailable { get; }
+        bool IProjection.IsObjectiveFocusAvailable { get => IsObjectiveFocusAvailable; }
+        protected abstract double Magnification { get; set; }
+        double IProjection.Magnification { get => Magnification; set => Magnification = value; }
+        protected abstract uint MagnificationIndex { get; }
+        uint IProjection.MagnificationIndex { get => MagnificationIndex; }
+        protected abstract MagnificationSeries MagnificationSeries { get; set; }
+        MagnificationSeries IProjection.MagnificationSeries { get => MagnificationSeries; set => MagnificationSeries = value; }
+        protected abstract ProjectionMode Mode { get; set; }
+        ProjectionMode IProjection.Mode { get => Mode; set => Mode = value; }
+        protected abstract double ObjectiveDeFocus { get; set; }
+        double IProjection.ObjectiveDeFocus { get => ObjectiveDeFocus; set => ObjectiveDeFocus = value; }
+        protected abstract double ObjectiveExcitation { get; }
+        double IProjection.ObjectiveExcitation { get => ObjectiveExcitation; }
+        protected abstract double ObjectiveFocus { get; set; }
+        double IProjection.ObjectiveFocus { get => ObjectiveFocus; set => ObjectiveFocus = value; }
+        protected abstract SizeF ObjectiveStigmator { get; set; }
+        SizeF IProjection.ObjectiveStigmator { get => ObjectiveStigmator; set => ObjectiveStigmator = value; }
+        protected abstract OpticalMode OpticalMode { get; }
+        OpticalMode IProjection.OpticalMode { get => OpticalMode; }
+        protected abstract OpticalSubMode OpticalSubMode { get; }
+        OpticalSubMode IProjection.OpticalSubMode { get => OpticalSubMode; }
+        protected abstract double StemFocus { get; set; }
+        double IProjection.StemFocus { get => StemFocus; set => StemFocus = value; }
+    }
+
+    public abstract class ScreenBase<TIom> : CacheableModel, IScreen where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected ScreenBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomScreen) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMScreen = iomScreen;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMScreen { get; }
+        protected abstract double MeasureScreenCurrent();
+        double IScreen.MeasureScreenCurrent() => MeasureScreenCurrent();
+        protected abstract double ScreenCurrent { get; }
+        double IScreen.ScreenCurrent { get => ScreenCurrent; }
+        protected abstract ScreenPosition ScreenPosition { get; }
+        ScreenPosition IScreen.ScreenPosition { get => ScreenPosition; }
+        protected abstract void SetScreenPosition(ScreenPosition pos);
+        void IScreen.SetScreenPosition(ScreenPosition pos) => SetScreenPosition(pos);
+        protected abstract SmallScreenPosition SmallScreenPosition { get; }
+        SmallScreenPosition IScreen.SmallScreenPosition { get => SmallScreenPosition; }
+    }
+
+    public abstract class SourceBase<TIom> : CacheableModel, ISource where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected SourceBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomSource) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMSource = iomSource;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMSource { get; }
+        protected abstract ConditioningState Conditioning { get; set; }
+        ConditioningState ISource.Conditioning { get => Conditioning; set => Conditioning = value; }
+        protected abstract bool Emission { get; set; }
+        bool ISource.Emission { get => Emission; set => Emission = value; }
+        protected abstract IFieldEmissionSource FieldEmissionSource { get; }
+        IFieldEmissionSource ISource.FieldEmissionSource { get => FieldEmissionSource; }
+        protected abstract double[] GetHighVoltageFixedFreeSteps();
+        double[] ISource.GetHighVoltageFixedFreeSteps() => GetHighVoltageFixedFreeSteps();
+        protected abstract double[] GetHighVoltageFixedValues();
+        double[] ISource.GetHighVoltageFixedValues() => GetHighVoltageFixedValues();
+        protected abstract RangeData<double> GetHighVoltageRange();
+        RangeData<double> ISource.GetHighVoltageRange() => GetHighVoltageRange();
+        protected abstract HighVoltageState HVState { get; }
+        HighVoltageState ISource.HVState { get => HVState; }
+        protected abstract double HighVoltage { get; set; }
+        double ISource.HighVoltage { get => HighVoltage; set => HighVoltage = value; }
+        protected abstract void HighVoltageOff();
+        void ISource.HighVoltageOff() => HighVoltageOff();
+        protected abstract void HighVoltageOn();
+        void ISource.HighVoltageOn() => HighVoltageOn();
+        protected abstract bool IsHTEnabled { get; }
+        bool ISource.IsHTEnabled { get => IsHTEnabled; }
+        protected abstract bool IsRecoveringFromFlashOver { get; }
+        bool ISource.IsRecoveringFromFlashOver { get => IsRecoveringFromFlashOver; }
+        protected abstract double LastMeasuredEmissionCurrent { get; }
+        double ISource.LastMeasuredEmissionCurrent { get => LastMeasuredEmissionCurrent; }
+        protected abstract double LastMeasuredHighVoltage { get; }
+        double ISource.LastMeasuredHighVoltage { get => LastMeasuredHighVoltage; }
+        protected abstract double MeasureHighVoltage();
+        double ISource.MeasureHighVoltage() => MeasureHighVoltage();
+        protected abstract IMonochromator Monochromator { get; }
+        IMonochromator ISource.Monochromator { get => Monochromator; }
+        protected abstract SourceType Type { get; }
+        SourceType ISource.Type { get => Type; }
+    }
+
+    public abstract class StemDetectorSegmentBase<TIom> : CacheableModel, IStemDetectorSegment where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected StemDetectorSegmentBase(TIom iomStemDetector, bool releaseSegment)
+        {
+            IOMStemDetector = iomStemDetector;
+            // releaseSegment
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMStemDetectorSegment { get; }
+        protected abstract double Gain { get; set; }
+        double IStemDetectorSegment.Gain { get => Gain; set => Gain = value; }
+        protected abstract string Name { get; }
+        string IStemDetectorSegment.Name { get => Name; }
+        protected abstract double Offset { get; set; }
+        double IStemDetectorSegment.Offset { get => Offset; set => Offset = value; }
+    }
+
+    public abstract class StemDetectorSegmentContextBase<TIom> : CacheableModel, IStemDetectorSegmentContext where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected StemDetectorSegmentContextBase(TIom iomSegmentContext, bool releaseContext)
+        {
+            IOMSegmentContext = iomSegmentContext;
+            // releaseContext
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMSegmentContext { get; }
+        protected abstract void Disable();
+        void IStemDetectorSegmentContext.Disable() => Disable();
+        protected abstract void Enable();
+        void IStemDetectorSegmentContext.Enable() => Enable();
+        protected abstract bool IsEnabled { get; }
+        bool IStemDetectorSegmentContext.IsEnabled { get => IsEnabled; }
+        protected abstract string Name { get; }
+        string IStemDetectorSegmentContext.Name { get => Name; }
+    }
+
+    public abstract class TemperatureControlBase<TIom> : CacheableModel, ITemperatureControl where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected TemperatureControlBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMTemperatureControl = iomTemperatureControl;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMTemperatureControl { get; }
+        protected abstract IFillDewars FillDewars { get; }
+        IFillDewars ITemperatureControl.FillDewars { get => FillDewars; }
+        protected abstract double GetRefrigerantLevel(RefrigerantLevels levelIndicator);
+        double ITemperatureControl.GetRefrigerantLevel(RefrigerantLevels levelIndicator) => GetRefrigerantLevel(levelIndicator);
+        protected abstract bool IsAvailable { get; }
+        bool ITemperatureControl.IsAvailable { get => IsAvailable; }
+        protected abstract bool IsDewarPresent(DewarId dewarId);
+        bool ITemperatureControl.IsDewarPresent(DewarId dewarId) => IsDewarPresent(dewarId);
+        protected abstract bool IsSystemAtNitrogenTemperature();
+        bool ITemperatureControl.IsSystemAtNitrogenTemperature() => IsSystemAtNitrogenTemperature();
+    }
+
+    public abstract class TemperatureControlFillDewarsBase<TIom> : CacheableModel, ITemperatureControlFillDewars where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected TemperatureControlFillDewarsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMTemperatureControl = iomTemperatureControl;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMTemperatureControl { get; }
+        protected abstract void CancelWait();
+        void ITemperatureControlFillDewars.CancelWait() => CancelWait();
+        protected abstract bool DewarsBusyFilling { get; }
+        bool ITemperatureControlFillDewars.DewarsBusyFilling { get => DewarsBusyFilling; }
+        protected abstract bool IsAvailable { get; }
+        bool ITemperatureControlFillDewars.IsAvailable { get => IsAvailable; }
+        protected abstract void Run();
+        void ITemperatureControlFillDewars.Run() => Run();
+        protected abstract void RunAsync();
+        void ITemperatureControlFillDewars.RunAsync() => RunAsync();
+        protected abstract bool ThreadIsRunning { get; }
+        bool ITemperatureControlFillDewars.ThreadIsRunning { get => ThreadIsRunning; }
+    }
+
+    public abstract class ColumnBase<TIom> : CacheableModel, IColumn where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, TIom iomEnergyFilter) : base(disposeStack)
+        {
+            Instrument = instrument;
+            PlatformAccess = platformAccess;
+            IOMColumn3 = iomColumn3;
+            IOMEnergyFilter = iomEnergyFilter;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMColumn { get; }
+        protected TIom IOMEnergyFilter { get; }
+        protected abstract IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
+        IEnumerable<IApertureMechanism> IColumn.ApertureMechanisms { get => ApertureMechanisms; }
+        protected abstract Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
+        Rendario.Applications.Common.Omp.Interface.IBeamStopper IColumn.BeamStopper { get => BeamStopper; }
+        protected abstract SizeF FullScanFieldOfView { get; set; }
+        SizeF IColumn.FullScanFieldOfView { get => FullScanFieldOfView; set => FullScanFieldOfView = value; }
+        protected abstract Vector FullScanFieldOfViewAsVector { get; set; }
+        Vector IColumn.FullScanFieldOfViewAsVector { get => FullScanFieldOfViewAsVector; set => FullScanFieldOfViewAsVector = value; }
+        protected abstract FieldOfViewRange GetFullScanFieldOfViewRange(Rendario.SharedObjects.Optics optics);
+        FieldOfViewRange IColumn.GetFullScanFieldOfViewRange(Rendario.SharedObjects.Optics optics) => GetFullScanFieldOfViewRange(optics);
+        protected abstract FieldOfViewRange GetFullScanFieldOfViewRangeForCurrentMode();
+        FieldOfViewRange IColumn.GetFullScanFieldOfViewRangeForCurrentMode() => GetFullScanFieldOfViewRangeForCurrentMode();
+        protected abstract ColumnMode Mode { get; set; }
+        ColumnMode IColumn.Mode { get => Mode; set => Mode = value; }
+        protected abstract Rendario.Applications.Common.Omp.Interface.IOptics Optics { get; }
+        Rendario.Applications.Common.Omp.Interface.IOptics IColumn.Optics { get => Optics; }
+        protected abstract double ScanRotation { get; set; }
+        double IColumn.ScanRotation { get => ScanRotation; set => ScanRotation = value; }
+        protected abstract void SetMode(Rendario.SharedObjects.Optics optics);
+        void IColumn.SetMode(Rendario.SharedObjects.Optics optics) => SetMode(optics);
+        protected abstract bool ShutterOverrideOn { get; set; }
+        bool IColumn.ShutterOverrideOn { get => ShutterOverrideOn; set => ShutterOverrideOn = value; }
+        protected abstract ISource Source { get; }
+        ISource IColumn.Source { get => Source; }
+        protected abstract IStage Stage { get; }
+        IStage IColumn.Stage { get => Stage; }
+    }
+
+    public abstract class CondenserDcDeflectorAlignmentsBase<TIom> : CacheableModel, ICondenserDcDeflectorAlignments where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected CondenserDcDeflectorAlignmentsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomCondenserDcDeflectorAlignments) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            IOMCondenserDcDeflectorAlignments = iomCondenserDcDeflectorAlignments;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom IOMCondenserDcDeflectorAlignments { get; }
+        protected abstract IVector LowerCorrection { get; set; }
+        IVector ICondenserDcDeflectorAlignments.LowerCorrection { get => LowerCorrection; set => LowerCorrection = value; }
+        protected abstract IVector Shift { get; set; }
+        IVector ICondenserDcDeflectorAlignments.Shift { get => Shift; set => Shift = value; }
+        protected abstract IVector ShiftPivotPoint { get; set; }
+        IVector ICondenserDcDeflectorAlignments.ShiftPivotPoint { get => ShiftPivotPoint; set => ShiftPivotPoint = value; }
+        protected abstract IVector Tilt { get; set; }
+        IVector ICondenserDcDeflectorAlignments.Tilt { get => Tilt; set => Tilt = value; }
+        protected abstract IVector TiltOffset { get; set; }
+        IVector ICondenserDcDeflectorAlignments.TiltOffset { get => TiltOffset; set => TiltOffset = value; }
+        protected abstract IVector TiltPivotPoint { get; set; }
+        IVector ICondenserDcDeflectorAlignments.TiltPivotPoint { get => TiltPivotPoint; set => TiltPivotPoint = value; }
+    }
+
+    public abstract class CapFractionationSettingsBase<TIom1, TIom2> : CacheableModel, ICapFractionationSettings where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom1 IOMDoseFractionRecordingFormat { get; }
+        protected TIom1 IOMDoseFractionTypeLimits { get; }
+        protected abstract OutputFileFormat FileFormat { get; set; }
+        OutputFileFormat ICapFractionationSettings.FileFormat { get => FileFormat; set => FileFormat = value; }
+        protected abstract int FractionIncrementSize { get; }
+        int ICapFractionationSettings.FractionIncrementSize { get => FractionIncrementSize; }
+        protected abstract int MaxNumberOfFractions { get; }
+        int ICapFractionationSettings.MaxNumberOfFractions { get => MaxNumberOfFractions; }
+        protected abstract int NumberOfFrames { get; }
+        int ICapFractionationSettings.NumberOfFrames { get => NumberOfFrames; }
+        protected abstract bool SaveCorrectedImages { get; set; }
+        bool ICapFractionationSettings.SaveCorrectedImages { get => SaveCorrectedImages; set => SaveCorrectedImages = value; }
+        protected abstract bool SaveReferenceImages { get; set; }
+        bool ICapFractionationSettings.SaveReferenceImages { get => SaveReferenceImages; set => SaveReferenceImages = value; }
+        protected abstract OutputFileFormat[] SupportedFileFormats { get; }
+        OutputFileFormat[] ICapFractionationSettings.SupportedFileFormats { get => SupportedFileFormats; }
+        protected abstract bool SupportsCorrectionChoice { get; }
+        bool ICapFractionationSettings.SupportsCorrectionChoice { get => SupportsCorrectionChoice; }
+        protected abstract bool SupportsSavingReferenceImages { get; }
+        bool ICapFractionationSettings.SupportsSavingReferenceImages { get => SupportsSavingReferenceImages; }
+    }
+
+    public abstract class CameraContextBase<TIom1, TIom2> : CacheableModel, ICameraContext where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected CameraContextBase(IPlatformAccess platformAccess, TIom1 iomCameraDetector, ICapCameraAcquisitionMode acquisitionMode)
+        {
+            PlatformAccess = platformAccess;
+            IOMCameraDetector = iomCameraDetector;
+            // acquisitionMode
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom1 IOMCameraContext { get; }
+        protected abstract Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
+        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode ICameraContext.AcquisitionMode { get => AcquisitionMode; set => AcquisitionMode = value; }
+        protected abstract CorrectionMode CorrectionMode { get; set; }
+        CorrectionMode ICameraContext.CorrectionMode { get => CorrectionMode; set => CorrectionMode = value; }
+        protected abstract double ExposureTime { get; set; }
+        double ICameraContext.ExposureTime { get => ExposureTime; set => ExposureTime = value; }
+        protected abstract RangeData<double> ExposureTimeRange { get; }
+        RangeData<double> ICameraContext.ExposureTimeRange { get => ExposureTimeRange; }
+        protected abstract CameraReadoutArea FixedReadoutArea { get; set; }
+        CameraReadoutArea ICameraContext.FixedReadoutArea { get => FixedReadoutArea; set => FixedReadoutArea = value; }
+        protected abstract Rectangle MaximumReadOutArea { get; }
+        Rectangle ICameraContext.MaximumReadOutArea { get => MaximumReadOutArea; }
+        protected abstract IPipelineSource Output { get; }
+        IPipelineSource ICameraContext.Output { get => Output; }
+        protected abstract IResolution PixelBinning { get; set; }
+        IResolution ICameraContext.PixelBinning { get => PixelBinning; set => PixelBinning = value; }
+        protected abstract Rectangle ReadoutArea { get; set; }
+        Rectangle ICameraContext.ReadoutArea { get => ReadoutArea; set => ReadoutArea = value; }
+        protected abstract bool Revise();
+        bool ICameraContext.Revise() => Revise();
+        protected abstract BinningMode[] SupportedBinningModes { get; }
+        BinningMode[] ICameraContext.SupportedBinningModes { get => SupportedBinningModes; }
+        protected abstract IResolution[] SupportedBinnings { get; }
+        IResolution[] ICameraContext.SupportedBinnings { get => SupportedBinnings; }
+    }
+
+    public abstract class DetectorFactoryBase<TIom> : CacheableModel where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected DetectorFactoryBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected abstract ICameraDetector CreateDetector(object iomDetector);
+    }
+
+    public abstract class ServerTaskBase<TIom> : CacheableModel where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected ServerTaskBase(IPlatformAccess platformAccess, TIom iomServerTask, bool releaseTask)
+        {
+            PlatformAccess = platformAccess;
+            IOMServerTask = iomServerTask;
+            // releaseTask
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+    }
+
+    public abstract class RevisorBase<TIom1, TIom2> : CacheableModel, IRevisor where TIom1 : class where TIom2 : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected abstract void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
+        void IRevisor.ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition) => ReviseParameters(acqParameters, context, isContinuousAcquisition);
+        protected abstract void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
+        void IRevisor.SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForContinuousAcquisition(acqParameters, context);
+        protected abstract void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
+        void IRevisor.SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForSingleAcquisition(acqParameters, context);
+    }
+}
