@@ -1,0 +1,168 @@
+// Stands in for the microscope and its server: one simulated instrument per process that keeps its state
+// (server version, configuration, stage position and holder) and serves the interop interfaces of the stand-in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using IomComercialInfoRCW;
+using IomCoreRCW;
+using IomStageRCW;
+
+namespace Microscope.Stub
+{
+    public sealed class SimulatedMicroscope : IInstrument4, IColumn3, IFluScreens, IConfiguration, IStage
+    {
+        public static SimulatedMicroscope Current { get; set; } = new SimulatedMicroscope();
+
+        /// <summary>False simulates a server that cannot be reached.</summary>
+        public bool ServerRunning { get; set; } = true;
+
+        // Configuration (commercial info)
+        public string ServerVersion { get; set; } = "7.2.0.0";
+        public enProductFamily ProductFamily { get; set; } = enProductFamily.ePFProSpot;
+        public string ProductId { get; set; } = "SIM-TEM";
+        public bool StemAvailable { get; set; } = true;
+        public bool ProbeCorrectorAvailable { get; set; }
+        public bool ImageCorrectorAvailable { get; set; }
+        public bool FluCamAvailable { get; set; }
+        public bool PhasePlateAvailable { get; set; }
+        public bool AutomaticAperturesAvailable { get; set; }
+        public string BuildVersion { get; set; } = "7.2.0.0";
+        public bool MonochromatorAvailable { get; set; }
+        public enFieldEmissionSourceType FieldEmissionSourceType { get; set; } = enFieldEmissionSourceType.eESTSchottky;
+        public enCondenserLensSystem CondenserLensSystem { get; set; } = enCondenserLensSystem.eCLS2;
+        public enCompuStagePiezoConfiguration CompuStagePiezoConfiguration { get; set; } = enCompuStagePiezoConfiguration.eCompuStagePiezoConfigAtXY;
+        public bool AutomatedCryoBoxAvailable { get; set; }
+        public bool AutoloaderAvailable { get; set; } = true;
+        public string InstrumentSerial { get; set; } = "0001";
+        public enLensType LensType { get; set; } = enLensType.eOLT_STD_ISOMETRIC;
+        public bool LorentzModeAvailable { get; set; }
+
+        // Instrument
+        IColumn3 IInstrument4.Column => this;
+        public object CommercialInfo => this;
+        public object AutoLoader { get; set; }
+        public object Vacuum { get; set; }
+        public object Detectors { get; set; }
+        public object EnergyFilter { get; set; }
+        public object Scan { get; set; }
+        public object CmosProtector { get; set; }
+        public object IntegratedVibrationIsolationSystem { get; set; }
+        public IFluScreens FluScreens => this;
+        public object FluScreen2 { get; set; }
+
+        // Column
+        object IColumn3.Column => ColumnObject;
+        public object ColumnObject { get; set; }
+        public object Optics { get; set; }
+        public object Source { get; set; }
+        object IColumn3.Stage => this;
+        public IEnumerable ApertureMechanisms { get; set; } = new object[0];
+
+        // Stage
+        private sealed class Holder : SpecimenHolder
+        {
+            public string Name { get; set; }
+            public enHolderType Type { get; set; }
+            public enHolderAxisType AxisType { get; set; }
+            public enHolderAxisMovement AxisMovement { get; set; } = enHolderAxisMovement.enHolderAxisMovement_Idle;
+        }
+
+        private sealed class AxisParams : IIStageAxisParams
+        {
+            private readonly double min, max;
+            public AxisParams(double min, double max) { this.min = min; this.max = max; }
+            public void GetPositionMinMax(out double min, out double max) { min = this.min; max = this.max; }
+        }
+
+        private readonly List<Holder> holders = new List<Holder>
+        {
+            new Holder { Name = "Single Tilt", Type = enHolderType.enHolderType_Single, AxisType = enHolderAxisType.enSingleTilt },
+            new Holder { Name = "Double Tilt", Type = enHolderType.enHolderType_DoubleTilt, AxisType = enHolderAxisType.enDoubleTilt },
+            new Holder { Name = "Autoloader", Type = enHolderType.enHolderType_Autoloader, AxisType = enHolderAxisType.enSingleTilt },
+        };
+
+        /// <summary>Axis limits: X, Y, Z in meters; alpha, beta in radians.</summary>
+        public Dictionary<enStageAxis, (double Min, double Max)> Limits { get; } = new Dictionary<enStageAxis, (double, double)>
+        {
+            [enStageAxis.enStageAxis_X] = (-1e-3, 1e-3),
+            [enStageAxis.enStageAxis_Y] = (-1e-3, 1e-3),
+            [enStageAxis.enStageAxis_Z] = (-0.375e-3, 0.375e-3),
+            [enStageAxis.enStageAxis_Alpha] = (-70 * Math.PI / 180, 70 * Math.PI / 180),
+            [enStageAxis.enStageAxis_Beta] = (-30 * Math.PI / 180, 30 * Math.PI / 180),
+        };
+
+        private readonly StagePositionClass position = new StagePositionClass();
+        private Holder selectedHolder;
+
+        public SimulatedMicroscope() { selectedHolder = holders[2]; }
+
+        public enStageState State { get; set; } = enStageState.enStageState_Ready;
+        public StagePosition Position => new StagePositionClass { x = position.x, y = position.y, z = position.z, a = position.a, b = position.b };
+        public StagePosition MeasurePosition() => Position;
+        public bool IsCableDetected { get; set; } = true;
+        public bool IsHolderDetected { get; set; } = true;
+        public bool InSelectHolderState { get; set; }
+        public bool CableConnected { set => IsCableDetected = value; }
+        public bool HolderInserted { set => IsHolderDetected = value; }
+        public IEnumerable AvailableSpecimenHolders => holders.ToArray();
+        public IEnumerable SelectableSpecimenHolders => holders.ToArray();
+        public SpecimenHolder SelectedSpecimenHolder => selectedHolder;
+        public object PiezoStage { get; set; }
+        public double AlphaWobblerAmplitude { get; private set; }
+        public Dictionary<enStageAxis, double> JoggingAxes { get; } = new Dictionary<enStageAxis, double>();
+
+        public IIStageAxisParams get_AxisParams(enStageAxis axis) => new AxisParams(Limits[axis].Min, Limits[axis].Max);
+
+        /// <summary>Moves the axes in the mask to the position; a target outside the limits is refused.</summary>
+        public void Move(StagePosition target, int axisMask)
+        {
+            foreach (enStageAxis axis in Enum.GetValues(typeof(enStageAxis)))
+            {
+                if ((axisMask & (int)axis) == 0) continue;
+                var value = Get(target, axis);
+                if (value < Limits[axis].Min || value > Limits[axis].Max)
+                    throw new ArgumentOutOfRangeException(nameof(target), value, $"{axis} outside [{Limits[axis].Min}, {Limits[axis].Max}]");
+            }
+            foreach (enStageAxis axis in Enum.GetValues(typeof(enStageAxis)))
+                if ((axisMask & (int)axis) != 0) Set(position, axis, Get(target, axis));
+        }
+
+        public void MoveWithSpeed(StagePosition target, enStageAxis axis, double speed) => Move(target, (int)axis);
+
+        public void SelectSpecimenHolder(SpecimenHolder holder)
+        {
+            selectedHolder = holders.First(h => h.Name == holder.Name);
+            InSelectHolderState = false;
+        }
+
+        public void StartAlphaWobbler(double amplitude) => AlphaWobblerAmplitude = amplitude;
+        public void StopAlphaWobbler() => AlphaWobblerAmplitude = 0;
+        public void StartJoggingAxis(enStageAxis axis, double speed) => JoggingAxes[axis] = speed;
+        public void StopJoggingAxis(enStageAxis axis) => JoggingAxes.Remove(axis);
+
+        private static double Get(StagePosition p, enStageAxis axis)
+        {
+            switch (axis)
+            {
+                case enStageAxis.enStageAxis_X: return p.x;
+                case enStageAxis.enStageAxis_Y: return p.y;
+                case enStageAxis.enStageAxis_Z: return p.z;
+                case enStageAxis.enStageAxis_Alpha: return p.a;
+                default: return p.b;
+            }
+        }
+
+        private static void Set(StagePosition p, enStageAxis axis, double value)
+        {
+            switch (axis)
+            {
+                case enStageAxis.enStageAxis_X: p.x = value; break;
+                case enStageAxis.enStageAxis_Y: p.y = value; break;
+                case enStageAxis.enStageAxis_Z: p.z = value; break;
+                case enStageAxis.enStageAxis_Alpha: p.a = value; break;
+                default: p.b = value; break;
+            }
+        }
+    }
+}
