@@ -37,7 +37,7 @@ namespace TemApp.OneOmp.Base
             // The event is posted to the dispatcher rather than invoked directly, so handlers run
             // there at Medium priority, not on the thread that saw the exposure finish.
             this.PlatformAccess.EventDispatcher.Post(() => this.ExposureFinished?.Invoke(),
-                                                     DispatcherPriority.Medium);
+                                                     DispatcherPriority.Normal);
         }
 
         #region ICameraTask Members

@@ -32,11 +32,11 @@ namespace TemApp.OneOmp.Generic
         {
             // COM calls are serialized through a dedicated thread in the multithreaded apartment.
             COMDispatcher = new Dispatcher(DisposeStack, "COMDispatcher", "COM Dispatcher", ApartmentState.MTA);
-            Log.Developer2.Information($"New Thread: '{COMDispatcher.Name}' with Id: {COMDispatcher.ThreadId}.");
+            Log.Developer2.Information($"New Thread: '{((Dispatcher)COMDispatcher).Name}' with Id: {((Dispatcher)COMDispatcher).ThreadId}.");
             // Events are raised on a separate thread so that handlers do not hold up the COM
             // thread.
             EventDispatcher = new Dispatcher(DisposeStack, "EventDispatcher", "Event Dispatcher", ApartmentState.MTA);
-            Log.Developer2.Information($"New Thread: '{EventDispatcher.Name}' with Id: {EventDispatcher.ThreadId}.");
+            Log.Developer2.Information($"New Thread: '{((Dispatcher)EventDispatcher).Name}' with Id: {((Dispatcher)EventDispatcher).ThreadId}.");
             FileSystemProvider = new FileSystemProvider();
 
             EnergyFilterSupportProvider = new EnergyFilterSupportProvider();

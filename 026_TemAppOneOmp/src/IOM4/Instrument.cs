@@ -128,7 +128,7 @@ namespace TemApp.OneOmp.IOM4
       {
         // The connection COM object is created on the COM dispatcher thread at high priority so it
         // lives in that thread's apartment.
-        Instrument4Connection = PlatformAccess.COMDispatcher.Invoke(() => new IomCoreRCW.Instrument4ConnectionClass(), DispatcherPriority.High);
+        Instrument4Connection = PlatformAccess.COMDispatcher.Invoke(() => new IomCoreRCW.Instrument4ConnectionClass(), DispatcherPriority.Send);
         Instrument4Connection.Connect();
         return Instrument4Connection.Instrument;
       }

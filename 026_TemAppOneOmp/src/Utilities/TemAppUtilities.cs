@@ -307,7 +307,8 @@ namespace Core.Shared.Utilities.Events
 
 namespace Core.Shared.Utilities.Dispatchers
 {
-    /// <summary>A worker thread that runs posted and invoked actions one after the other, highest priority first.</summary>
+    /// <summary>026's own thread dispatcher: a worker thread (in the given apartment) that runs posted and invoked actions
+    /// one after the other, highest priority first.</summary>
     public sealed class Dispatcher : DisposableObjectBase, IDispatcher
     {
         private readonly List<(DispatcherPriority Priority, Action Action)> queue = new List<(DispatcherPriority, Action)>();
@@ -346,7 +347,7 @@ namespace Core.Shared.Utilities.Dispatchers
             }
         }
 
-        public void Post(Action action, DispatcherPriority priority = DispatcherPriority.Normal)
+        public void Post(Action action, DispatcherPriority priority = DispatcherPriority.Normal, string context = null)
         {
             lock (queue)
             {

@@ -49,7 +49,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
          // Creation runs through the COM dispatcher at batch-processing priority instead of on the
          // calling thread.
          object iomFractionationSettings = PlatformAccess.COMDispatcher.Invoke( () => IOMDoseFractionation.CreateFractionType(input.ToIomInterfaceId()),
-            DispatcherPriority.INTERNAL_BATCH_PROCESSING );
+            DispatcherPriority.Background );
          return ( FractionationSettings = input.ToCapFractionationSettings( iomFractionationSettings ) );
       }
 
