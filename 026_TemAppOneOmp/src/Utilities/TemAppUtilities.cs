@@ -14,7 +14,6 @@ using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.Interfaces;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
 using Core.Shared.Utilities.Interfaces.Dispose;
-using Microsoft.Win32;
 
 namespace Core.Shared.Utilities.Interfaces
 {
@@ -30,25 +29,6 @@ namespace Core.Shared.Utilities.Interfaces
         ISharedDisposable<T> Shared { get; }
     }
 
-    public interface IConfigHelper
-    {
-        bool? GetBoolFromAppSettings(string key);
-        double? GetDoubleFromAppSettings(string key);
-        string GetStringFromAppSettings(string key);
-        bool? GetBoolFromConfig(string section, string key);
-    }
-
-    public interface IRegistryHelper
-    {
-        string GetStringValue(RegistryHive hive, RegistryView view, string keyPath, string valueName);
-    }
-
-    public interface IFileSystemProvider
-    {
-        bool FileExists(string path);
-        void DeleteFileSafe(string path);
-        string[] GetFilesFromDirectory(string path, string searchPattern);
-    }
 }
 
 namespace Core.Shared.Utilities.Dispose
@@ -420,51 +400,3 @@ namespace Core.Shared.Utilities.Process
     }
 }
 
-namespace Core.Shared.Utilities
-{
-    public sealed class ConfigHelper : IConfigHelper
-    {
-        public bool? GetBoolFromAppSettings(string key)
-            => bool.TryParse(ConfigurationManager.AppSettings[key], out var value) ? value : (bool?)null;
-
-        public double? GetDoubleFromAppSettings(string key)
-            => double.TryParse(ConfigurationManager.AppSettings[key], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : (double?)null;
-
-        public string GetStringFromAppSettings(string key) => ConfigurationManager.AppSettings[key];
-
-        /// <summary>Reads a key of a NameValueSection in the configuration file.</summary>
-        public bool? GetBoolFromConfig(string section, string key)
-            => ConfigurationManager.GetSection(section) is System.Collections.Specialized.NameValueCollection values
-               && bool.TryParse(values[key], out var value) ? value : (bool?)null;
-    }
-
-    public sealed class RegistryHelper : IRegistryHelper
-    {
-        public string GetStringValue(RegistryHive hive, RegistryView view, string keyPath, string valueName)
-        {
-            try
-            {
-                using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
-                using (var key = baseKey.OpenSubKey(keyPath))
-                    return key?.GetValue(valueName) as string;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-    }
-
-    public sealed class FileSystemProvider : IFileSystemProvider
-    {
-        public bool FileExists(string path) => File.Exists(path);
-
-        public void DeleteFileSafe(string path)
-        {
-            try { File.Delete(path); } catch (Exception e) { Trace.WriteLine(e.Message); }
-        }
-
-        public string[] GetFilesFromDirectory(string path, string searchPattern)
-            => Directory.Exists(path) ? Directory.GetFiles(path, searchPattern) : new string[0];
-    }
-}
