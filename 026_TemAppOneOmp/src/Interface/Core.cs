@@ -223,3 +223,27 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool IsServiceDonglePresent();
     }
 }
+
+namespace Rendario.Applications.Common.Omp.Interface
+{
+    /// <summary>An acquired image with its metadata, the image set it belongs to and its dose.</summary>
+    public class RawImageResult
+    {
+        public RawImageResult(Rendario.Imaging.RawImage rawImage, IRawImageSet rawImageSet, Rendario.Common.gen.Metadata.IMetadata rawMetadata,
+            IMetadataConverterHelper metadataConverterHelper, object acquisitionSettings)
+        {
+            RawImage = rawImage;
+            RawImageSet = rawImageSet;
+            RawMetadata = rawMetadata;
+            MetadataConverterHelper = metadataConverterHelper;
+            AcquisitionSettings = acquisitionSettings;
+        }
+
+        public Rendario.Imaging.RawImage RawImage { get; }
+        public IRawImageSet RawImageSet { get; set; }
+        public Rendario.Common.gen.Metadata.IMetadata RawMetadata { get; }
+        public IMetadataConverterHelper MetadataConverterHelper { get; }
+        public object AcquisitionSettings { get; }
+        public double? Dose { get; set; }
+    }
+}

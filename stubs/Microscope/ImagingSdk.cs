@@ -1,0 +1,72 @@
+// Stands in for the imaging SDK's raw image type (Rendario.Imaging.RawImage): an image held in memory with its
+// descriptor and pixel buffer, as the simulated cameras deliver it.
+using System;
+using System.Drawing;
+
+namespace Rendario.Imaging
+{
+    public sealed class RawImage : IDisposable
+    {
+        public enum Encoding { UNSIGNED, SIGNED, FLOAT }
+
+        public enum Access { READ, WRITE }
+
+        public sealed class DescriptorData
+        {
+            public DescriptorData(int width, int height, int bits, Encoding encoding)
+            {
+                Width = width; Height = height; Bits = bits; Encoding = encoding;
+            }
+
+            public int Width { get; }
+            public int Height { get; }
+            public int Bits { get; }
+            public Encoding Encoding { get; }
+            public Size Size => new Size(Width, Height);
+            public int StrideY => Width * ((Bits + 7) / 8);
+        }
+
+        public sealed class ImageUpdateEventArgs : EventArgs
+        {
+            public ImageUpdateEventArgs(RawImage image) { Image = image; }
+            public RawImage Image { get; }
+        }
+
+        public RawImage(DescriptorData descriptor, Access access)
+        {
+            Descriptor = descriptor;
+            Data = new byte[descriptor.StrideY * descriptor.Height];
+        }
+
+        public RawImage(Size size, Encoding encoding, int bits, Access access)
+            : this(new DescriptorData(size.Width, size.Height, bits, encoding), access)
+        {
+        }
+
+        public DescriptorData Descriptor { get; }
+
+        /// <summary>The pixel rows, StrideY bytes each.</summary>
+        public byte[] Data { get; }
+
+        public ushort GetPixel16(int x, int y) => BitConverter.ToUInt16(Data, y * Descriptor.StrideY + 2 * x);
+
+        public void SetPixel16(int x, int y, ushort value)
+        {
+            var bytes = BitConverter.GetBytes(value);
+            Data[y * Descriptor.StrideY + 2 * x] = bytes[0];
+            Data[y * Descriptor.StrideY + 2 * x + 1] = bytes[1];
+        }
+
+        public RawImage Clone()
+        {
+            var copy = new RawImage(Descriptor, Access.WRITE);
+            Buffer.BlockCopy(Data, 0, copy.Data, 0, Data.Length);
+            return copy;
+        }
+
+        /// <summary>Takes over an image the server delivered; the simulated server delivers RawImage itself.</summary>
+        public static RawImage FromIRawImage2(object serverImage, bool release = true) => (RawImage)serverImage;
+
+        public void Dispose() { }
+    }
+}
