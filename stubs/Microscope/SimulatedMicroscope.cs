@@ -53,8 +53,8 @@ namespace Microscope.Stub
 
         // Column
         object IColumn3.Column => ColumnObject;
-        public object ColumnObject { get; set; }
-        public object Optics { get; set; }
+        public object ColumnObject { get; set; } = new IomOpticsRCW.IColumn2_2();
+        public object Optics { get; set; } = new IomOpticsRCW.IOptics2();
         public object Source { get; set; }
         object IColumn3.Stage => this;
         public IEnumerable ApertureMechanisms { get; set; } = new object[0];

@@ -2,12 +2,12 @@ using System.Drawing;
 
 namespace TemApp.OneOmp.Base
 {
-    using Core.Utilities.Extensions;
+    using Core.Shared.Utilities.Extensions;
     using Rendario.Applications.Common.Omp.Interface;
     using IOM4;
-    using Core.Utilities.Dispose;
+    using Core.Shared.Utilities.Dispose;
     using Interfaces;
-    using Core.Utilities.Interfaces;
+    using Core.Shared.Utilities.Interfaces;
 
     /// <summary>
     /// Adapter base for projection alignments: each IProjectionAlignments property forwards to a

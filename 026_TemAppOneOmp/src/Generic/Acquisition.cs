@@ -45,7 +45,7 @@ namespace TemApp.OneOmp.Generic
         protected override bool IsFlucamOnAcquisitionServer => Instrument.Configuration.TemServerVersion >= Constants.TEM72;
 
 
-        public Acquisition(Core.Utilities.Interfaces.IDisposeStack disposeStack, IInstrument instrument) :
+        public Acquisition(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, IInstrument instrument) :
             base(disposeStack, instrument)
         {
         }

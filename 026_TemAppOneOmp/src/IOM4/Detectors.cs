@@ -32,7 +32,7 @@ namespace TemApp.OneOmp.IOM4
         protected override IEnumerable<ICameraDetector> Cameras => GetCameraDetectors();
         protected override IEnumerable<IEdxDetector> EdxDetectors => GetEdxDetectors();
 
-        public Detectors(Core.Utilities.Interfaces.IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument,
+        public Detectors(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument,
             IomCoreRCW.IDetectors4 iomDetectors, ICameraDetectorFactory cameraDetectorFactory, IStemDetectorFactory stemDetectorFactory, IEdxDetectorFactory edxDetectorFactory) : base(disposeStack, platformAccess, instrument, iomDetectors)
         {
             CameraDetectorFactory = cameraDetectorFactory;

@@ -1,9 +1,9 @@
 namespace TemApp.OneOmp.Generic.Ceta
 {
     using System.Linq;
-    using Core.Utilities;
-    using Core.Utilities.Extensions;
-    using Core.Utilities.Interfaces;
+    using Core.Shared.Utilities;
+    using Core.Shared.Utilities.Extensions;
+    using Core.Shared.Utilities.Interfaces;
     using Rendario.Applications.Common.Omp.Interface;
     using Rendario.Applications.Common.Omp.Interface.HelperClasses;
     using Rendario.Applications.Common.Omp.Interface.Interface;

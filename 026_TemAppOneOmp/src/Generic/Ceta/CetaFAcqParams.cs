@@ -1,7 +1,7 @@
 namespace TemApp.OneOmp.Generic.Ceta
 {
     using System;
-    using Core.Utilities.Extensions;
+    using Core.Shared.Utilities.Extensions;
     using Rendario.Applications.Common.Omp.Interface;
     using Rendario.Applications.Common.Omp.Interface.Interface;
     using Rendario.Applications.Common.Omp.Interface.Types;

@@ -17,7 +17,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
     {
         protected override ICapExposureSettings ExposureSettings { get; set; }
 
-        public CapExposureSettingsFactory(Core.Utilities.Interfaces.IDisposeStack disposeStack, Interfaces.IPlatformAccess platformAccess, IExposureSettings iomExposureSettings) :
+        public CapExposureSettingsFactory(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, Interfaces.IPlatformAccess platformAccess, IExposureSettings iomExposureSettings) :
             base(disposeStack, platformAccess, iomExposureSettings)
         {
             // Disposes whatever ExposureSettings holds at teardown time, not the value at

@@ -75,7 +75,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
                 value.ThrowWhenNull(nameof(DistortionCorrectionCollection));
                 // All converted coordinates must stay alive until the whole array has been
                 // assigned, so they are disposed together only after the assignment.
-                using (var disposeStack = new Core.Utilities.Dispose.DisposeStack())
+                using (var disposeStack = new Core.Shared.Utilities.Dispose.DisposeStack())
                 {
                     // The array length matches the input, so an empty collection writes an empty
                     // array.
