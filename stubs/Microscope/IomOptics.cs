@@ -188,7 +188,7 @@ namespace IomOpticsRCW
         public CoordinateFloat InputValue { get; set; } = new CoordinateFloatClass();
     }
 
-    public class IDistortionCorrection
+    public class IDistortionCorrectionAlignments
     {
         public CoordinateFloat Distortion { get; set; } = new CoordinateFloatClass();
         public CoordinateFloat DistortionCorrection { get; set; } = new CoordinateFloatClass();
@@ -199,7 +199,7 @@ namespace IomOpticsRCW
     public class IOpticsAlignments
     {
         public double CondenserCalibration { get; set; } = 1.0;
-        public IDistortionCorrection DistortionCorrection { get; } = new IDistortionCorrection();
+        public IDistortionCorrectionAlignments DistortionCorrection { get; } = new IDistortionCorrectionAlignments();
         public ITransformationMatrix2D ImageShiftToBeamShiftConversionMatrix { get; set; } = new TransformationMatrix2DClass();
         public object IntensityList { get; set; } = new double[0];
         public int IntensityPreset { get; set; }

@@ -5,6 +5,7 @@ using IomStageRCW;
 using Core.Shared.Utilities.Extensions;
 using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
 using StagePosition = Rendario.SharedObjects.StagePosition;
+using StageVelocity = Rendario.Applications.Common.Omp.Interface.StageVelocity;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {

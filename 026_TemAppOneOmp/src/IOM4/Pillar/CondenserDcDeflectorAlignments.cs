@@ -2,6 +2,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.SharedObjects;
 using IomOpticsRCW;
+using ICondenserDcDeflectorAlignments = IomOpticsRCW.ICondenserDcDeflectorAlignments;
 using System;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Interfaces;
