@@ -41,8 +41,8 @@ namespace Microscope.Stub
         // Instrument
         IColumn3 IInstrument4.Column => this;
         public object CommercialInfo => this;
-        public object AutoLoader { get; set; }
-        public object Vacuum { get; set; }
+        public object AutoLoader { get; set; } = new SimulatedAutoloader();
+        public object Vacuum { get; set; } = new Vacuum();
         public object Detectors { get; set; }
         public object EnergyFilter { get; set; }
         public object Scan { get; set; }

@@ -1,6 +1,7 @@
 using Rendario.Applications.Common.Omp.Interface;
 using IomAutoLoaderRCW;
 using IomVacuumRCW;
+using IDewar = IomVacuumRCW.IDewar;
 using LoggingManager;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Interfaces;
