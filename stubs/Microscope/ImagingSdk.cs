@@ -9,7 +9,7 @@ namespace Rendario.Imaging
     {
         public enum Encoding { UNSIGNED, SIGNED, FLOAT }
 
-        public enum Access { READ, WRITE }
+        public enum Access { READ, WRITE, ReleasableRead }
 
         public sealed class DescriptorData
         {
@@ -56,6 +56,8 @@ namespace Rendario.Imaging
             Data[y * Descriptor.StrideY + 2 * x] = bytes[0];
             Data[y * Descriptor.StrideY + 2 * x + 1] = bytes[1];
         }
+
+        public RawImage Clone(Access access) => Clone();
 
         public RawImage Clone()
         {

@@ -1,6 +1,7 @@
 // Stands in for the SDK's image metadata (Rendario.Common.gen.Metadata): the detectors that took part in an
 // acquisition, as the simulated server reports them.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Rendario.Common.gen.Metadata
 {
@@ -12,19 +13,46 @@ namespace Rendario.Common.gen.Metadata
         ImagingDetector_DarkGainCorrectionType DarkGainCorrectionType { get; set; }
     }
 
+    public sealed class CustomProperty
+    {
+        public CustomProperty(string name, object value) { Name = name; Value = value; }
+        public string Name { get; }
+        public object Value { get; set; }
+    }
+
+    public sealed class CustomProperties : List<CustomProperty>
+    {
+        public CustomProperty Find(string name) => this.FirstOrDefault(p => p.Name == name);
+        public void Set(string name, object value)
+        {
+            var property = Find(name);
+            if (property == null) Add(new CustomProperty(name, value)); else property.Value = value;
+        }
+    }
+
     public interface IMetadata
     {
         IList<object> Detectors { get; }
+        CustomProperties CustomProperties { get; }
     }
 
-    public sealed class Metadata : IMetadata
+    public class Metadata : IMetadata
     {
         public IList<object> Detectors { get; } = new List<object>();
+        public CustomProperties CustomProperties { get; } = new CustomProperties();
     }
 
     public sealed class ImagingDetector : IImagingDetector
     {
         public string DetectorName { get; set; }
         public ImagingDetector_DarkGainCorrectionType DarkGainCorrectionType { get; set; }
+    }
+}
+
+namespace Rendario.Common.Metadata
+{
+    /// <summary>Metadata with quantified values (value and unit), filled by the application before an acquisition.</summary>
+    public sealed class MetadataQuantified : Rendario.Common.gen.Metadata.Metadata
+    {
     }
 }

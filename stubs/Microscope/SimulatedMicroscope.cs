@@ -49,13 +49,13 @@ namespace Microscope.Stub
         public object CmosProtector { get; set; }
         public object IntegratedVibrationIsolationSystem { get; set; }
         public IFluScreens FluScreens => this;
-        public object FluScreen2 { get; set; }
+        public object FluScreen2 { get; set; } = new IomFluscreenRCW.IFluScreen2();
 
         // Column
         object IColumn3.Column => ColumnObject;
         public object ColumnObject { get; set; } = new IomOpticsRCW.IColumn2_2();
         public object Optics { get; set; } = new IomOpticsRCW.IOptics2();
-        public object Source { get; set; }
+        public object Source { get; set; } = new IomGunRCW.SimulatedSource();
         object IColumn3.Stage => this;
         public IEnumerable ApertureMechanisms { get; set; } = new object[0];
 
