@@ -18,6 +18,9 @@ namespace Rendario.Common.gen
     public interface RangeInt { int begin { get; set; } int end { get; set; } }
     public class RangeIntClass : RangeInt { public int begin { get; set; } public int end { get; set; } }
 
+    public interface RangeFloat { double begin { get; set; } double end { get; set; } }
+    public class RangeFloatClass : RangeFloat { public double begin { get; set; } public double end { get; set; } }
+
     public interface ITransformationMatrix2D
     {
         double A11 { get; set; }

@@ -10,7 +10,7 @@ using IomStageRCW;
 
 namespace Microscope.Stub
 {
-    public sealed class SimulatedMicroscope : IInstrument4, IColumn3, IFluScreens, IConfiguration, IStage
+    public sealed class SimulatedMicroscope : IInstrument4, IColumn3, IFluScreens, IConfiguration, IStage, IDetectors4
     {
         public static SimulatedMicroscope Current { get; set; } = new SimulatedMicroscope();
 
@@ -43,10 +43,20 @@ namespace Microscope.Stub
         public object CommercialInfo => this;
         public object AutoLoader { get; set; } = new SimulatedAutoloader();
         public object Vacuum { get; set; } = new Vacuum();
-        public object Detectors { get; set; }
+        public object Detectors => this;
+        public IEnumerable Cameras => CameraList.ToArray();
+        public IEnumerable Cameras2 => CameraList.ToArray();
+        public IEnumerable Stem => new object[0];
+        public IEnumerable Edx => new object[0];
+        public List<IomAcquisitionCameraRCW.ICameraDetector2> CameraList { get; } = new List<IomAcquisitionCameraRCW.ICameraDetector2>
+        {
+            new IomAcquisitionCameraRCW.ICeta("BM-Ceta"),
+            new IomAcquisitionCameraRCW.IFalconEC("BM-Falcon"),
+            new IomAcquisitionCameraRCW.ICameraDetector2("BM-Generic", "Generic camera", IomAcquisitionCameraRCW.enCameraLocation.BottomMount, 2048, 15e-6),
+        };
         public object EnergyFilter { get; set; }
         public object Scan { get; set; }
-        public object CmosProtector { get; set; }
+        public object CmosProtector { get; set; } = new IomAcquisitionCameraRCW.CmosProtector();
         public object IntegratedVibrationIsolationSystem { get; set; }
         public IFluScreens FluScreens => this;
         public object FluScreen2 { get; set; } = new IomFluscreenRCW.IFluScreen2();
@@ -108,7 +118,7 @@ namespace Microscope.Stub
         public IEnumerable AvailableSpecimenHolders => holders.ToArray();
         public IEnumerable SelectableSpecimenHolders => holders.ToArray();
         public SpecimenHolder SelectedSpecimenHolder => selectedHolder;
-        public object PiezoStage { get; set; }
+        public object PiezoStage { get; set; } = new SimulatedPiezoStage();
         public double AlphaWobblerAmplitude { get; private set; }
         public Dictionary<enStageAxis, double> JoggingAxes { get; } = new Dictionary<enStageAxis, double>();
 

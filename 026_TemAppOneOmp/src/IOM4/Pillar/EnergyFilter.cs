@@ -1,5 +1,6 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
+using IOM = IomEnergyFilterRCW;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -29,6 +29,7 @@ using TemApp.OneOmp.IOM4.Utilities;
 
 // it conflicts with COM Namespace IOM.
 using TypesExtensions = TemApp.OneOmp.Extensions;
+using IOM = IomEnergyFilterRCW;
 using ICondenserDcDeflectorAlignments = Rendario.Applications.Common.Omp.Interface.ICondenserDcDeflectorAlignments;
 
 namespace TemApp.OneOmp.IOM4.Pillar

@@ -1,0 +1,235 @@
+// Stands in for the rest of the microscope server's interop the instrument layer names: the detector collection
+// (IomCoreRCW.IDetectors4), the piezo stage (IomStageRCW.IPiezoStage), STEM detectors and scanning
+// (IomAcquisitionStemRCW, IomAcquisitionScanRCW), EDX detectors (IomAcquisitionEdxRCW), the energy filter
+// (IomEnergyFilterRCW) and the camera-capabilities acquisition objects (Iom4AcquisitionRCW). The simulated microscope
+// has no STEM, EDX or energy filter hardware; these types let the code that would drive them build and report so.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Rendario.Common.gen;
+using Rendario.Imaging.gen.Pipeline;
+
+namespace IomCoreRCW
+{
+    public interface IDetectors4
+    {
+        IEnumerable Cameras { get; }
+        IEnumerable Cameras2 { get; }
+        IEnumerable Stem { get; }
+        IEnumerable Edx { get; }
+    }
+}
+
+namespace IomStageRCW
+{
+    public interface IPiezoStage
+    {
+        bool IsEnabled();
+        StagePosition Setpoint { get; }
+        StageVelocity JogVelocity { get; }
+        void Enable();
+        void Disable();
+        void GetPositionRange(out StagePosition minPosition, out StagePosition maxPosition);
+        void StartGotoRel(int axisMask, StagePosition target, StageVelocity velocity);
+        void StartJog(int axisMask, StageVelocity velocity);
+        void Stop(int axisMask);
+        void WaitMoveCompleted(int axisMask, double timeout);
+        void ResetPosition(int axisMask, StagePosition position, StageVelocity velocity);
+    }
+
+    /// <summary>The simulated piezo stage: a setpoint within +-2 um on x and y, +-1 um on z.</summary>
+    public sealed class SimulatedPiezoStage : IPiezoStage
+    {
+        private bool enabled;
+        private readonly StagePositionClass setpoint = new StagePositionClass();
+
+        public bool IsEnabled() => enabled;
+        public StagePosition Setpoint => new StagePositionClass { x = setpoint.x, y = setpoint.y, z = setpoint.z };
+        public StageVelocity JogVelocity { get; private set; }
+        public void Enable() { enabled = true; JogVelocity = new StageVelocityClass(); }
+        public void Disable() { enabled = false; JogVelocity = null; }
+
+        public void GetPositionRange(out StagePosition minPosition, out StagePosition maxPosition)
+        {
+            minPosition = new StagePositionClass { x = -2e-6, y = -2e-6, z = -1e-6 };
+            maxPosition = new StagePositionClass { x = 2e-6, y = 2e-6, z = 1e-6 };
+        }
+
+        public void StartGotoRel(int axisMask, StagePosition target, StageVelocity velocity)
+        {
+            if (!enabled) throw new InvalidOperationException("Piezo stage is not enabled.");
+            GetPositionRange(out var min, out var max);
+            if ((axisMask & 1) != 0) setpoint.x = Math.Max(min.x, Math.Min(max.x, setpoint.x + target.x));
+            if ((axisMask & 2) != 0) setpoint.y = Math.Max(min.y, Math.Min(max.y, setpoint.y + target.y));
+            if ((axisMask & 4) != 0) setpoint.z = Math.Max(min.z, Math.Min(max.z, setpoint.z + target.z));
+        }
+
+        public void StartJog(int axisMask, StageVelocity velocity)
+        {
+            if (!enabled) throw new InvalidOperationException("Piezo stage is not enabled.");
+            JogVelocity = velocity;
+        }
+
+        public void Stop(int axisMask) => JogVelocity = new StageVelocityClass();
+        public void WaitMoveCompleted(int axisMask, double timeout) { }
+
+        public void ResetPosition(int axisMask, StagePosition position, StageVelocity velocity)
+        {
+            if ((axisMask & 1) != 0) setpoint.x = position.x;
+            if ((axisMask & 2) != 0) setpoint.y = position.y;
+            if ((axisMask & 4) != 0) setpoint.z = position.z;
+        }
+    }
+}
+
+namespace IomAcquisitionStemRCW
+{
+    public enum StemDetectorBitDepth { e8BitStemDetectorBitDepth, e16BitStemDetectorBitDepth }
+    public enum OffsetMode { eAutoOffsetMode, eUserOffsetMode }
+
+    public interface IStemDetector
+    {
+        string Name { get; }
+        bool IsAvailable();
+    }
+
+    public interface IStemDetectorSegment
+    {
+        string Name { get; }
+        double GetGain();
+        void SetGain(double value);
+        double GetOffset();
+        void SetOffset(double value);
+    }
+
+    public interface IStemDetectorSegmentContext
+    {
+        bool IsEnabled { get; }
+        void Enable();
+        void Disable();
+        IStemDetectorSegment Segment { get; }
+    }
+
+    public interface IMultiSegmentStemDetectorContext
+    {
+        IEnumerable SegmentContexts { get; }
+    }
+
+    public interface IMultiSegmentStemDetector : IStemDetector
+    {
+        IEnumerable Segments { get; }
+        IMultiSegmentStemDetectorContext CreateMultiSegmentContext();
+    }
+}
+
+namespace IomAcquisitionScanRCW
+{
+    public interface IScan
+    {
+        double DwellTime { get; set; }
+    }
+}
+
+namespace IomAcquisitionEdxRCW
+{
+    public interface IEdxStopCriterion { }
+
+    public interface IEdxDetectorContext
+    {
+        int GetBinCount();
+        void SetBinCount(int value);
+        double GetDispersion();
+        void SetDispersion(double value);
+        double GetShapingTime();
+        void SetShapingTime(double value);
+        double GetOffset();
+        IPipelineSource Output { get; }
+        IEnumerable SegmentContexts { get; }
+    }
+
+    public interface IEdxDetectorContextCollection
+    {
+        void Add(IEdxDetectorContext context);
+    }
+
+    public interface IEdxDetector2
+    {
+        string Name { get; }
+        bool IsAvailable();
+        bool IsEnabled();
+        bool IsRetractable();
+        void Enable();
+        void Disable();
+        void Insert();
+        void Retract();
+        IomAcquisitionCoreRCW.DetectorInsertionState GetInsertionState();
+        double[] Dispersions { get; }
+        double[] ShapingTimes { get; }
+        object Shutter { get; }
+        object Protector { get; }
+        IEdxDetectorContext CreateContext();
+        object CreateTask();
+    }
+
+    public interface ISuperXGunLensIntensityLimiter
+    {
+        bool IsEnabled { get; }
+        void Enable();
+        void Disable();
+    }
+
+    public interface ISuperXProtector
+    {
+        object GunLensIntensityLimiter { get; }
+    }
+
+    public interface ISuperXDetector : IEdxDetector2 { }
+}
+
+namespace IomEnergyFilterRCW
+{
+    using Rendario.Common.gen;
+
+    public enum EnergyFilterMode { EnergyFilterMode_Off, EnergyFilterMode_Imaging, EnergyFilterMode_Spectroscopy }
+
+
+    public class EnergyFilterDriftTubeSetting
+    {
+        public string Name { get; set; }
+        public double Value { get; set; }
+    }
+
+    public class ZeroLossPeakCalibration { public double Value { get; set; } }
+
+    public interface IEnergyFilterAperture { string Name { get; } }
+
+    public interface IEnergyFilterSlit
+    {
+        bool IsAvailable();
+        bool IsInserted();
+        void Insert();
+        void Retract();
+        double Width { get; set; }
+        RangeFloat WidthRange { get; }
+    }
+
+    public interface IEnergyFilter
+    {
+        string Name { get; }
+        bool IsAvailable();
+        EnergyFilterMode Mode { get; set; }
+        IEnumerable SupportedModes { get; }
+        EnergyFilterDriftTubeSetting ActiveDriftTubeSetting { get; set; }
+        IEnumerable DriftTubeSettings { get; }
+        ZeroLossPeakCalibration ZeroLossPeakCalibration { get; }
+        double HighTensionEnergyShift { get; set; }
+        RangeFloat HighTensionEnergyShiftRange { get; }
+        double PrismEnergyShift { get; set; }
+        RangeFloat PrismEnergyShiftRange { get; }
+        IEnergyFilterSlit Slit { get; }
+        IEnergyFilterAperture Aperture { get; set; }
+        IEnumerable SupportedApertures { get; }
+    }
+
+    public interface IEnergyFilter4 : IEnergyFilter { }
+}

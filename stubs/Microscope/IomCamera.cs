@@ -1,0 +1,263 @@
+// Stands in for the microscope server's camera interop (IomAcquisitionCoreRCW, IomAcquisitionCameraRCW): simulated
+// cameras (a Ceta, a Falcon, a BioQuantum, a Flucam and a generic one) that insert, retract and acquire 16-bit
+// images of the asked readout area and binning. The image shows a synthetic specimen that moves with the stage
+// (x, y), and with image shift and beam tilt times defocus, and blurs with defocus and stage height.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rendario.Common.gen;
+using Rendario.Common.gen.Metadata;
+using Rendario.Imaging;
+using Rendario.Imaging.gen.Pipeline;
+
+namespace IomAcquisitionCoreRCW
+{
+    public enum DetectorInsertionState { eRetracted, eMoving, eInserted, eEngaged, eFaulted }
+    public enum TaskState { eTaskStateIdle, eTaskStateRunning, eTaskStateCanceling }
+    public enum AcquisitionState { eIdle, eAcquiring, eAborting }
+}
+
+namespace IomAcquisitionCameraRCW
+{
+    using IomAcquisitionCoreRCW;
+
+    public enum CameraAcquisitionMode { Snapshot, ContinuousAcquisition }
+    public enum CameraCorrectionMode { None, Dark, DarkAndGain }
+    public enum CameraShutter { NoShutter, Electronic, Global, Rolling }
+    public enum GatanDoseFractionsDataFormat { Individual, Summed, Aligned }
+    public enum ImageFileFormat { Tiff, TiffCompression, Mrc, MrcStack, Emi }
+    public enum enCameraLocation { Unknown, Primary, BottomMount, LDC }
+    public enum enCmosProtectorState { Open, Opening, Closing, Closed }
+
+    public delegate void InsertionStateChangedHandler(DetectorInsertionState state);
+
+    public interface ICameraDetectorEvents_Event { event InsertionStateChangedHandler InsertionStateChanged; }
+
+    public interface ICmosProtector { enCmosProtectorState GetState(); }
+
+    public interface IFractionationType { }
+    public interface IEquidistantFractionation : IFractionationType { int NumberOfFractions { get; set; } }
+    public interface IVaridistantFractionation : IFractionationType { IList<RangeInt> Fractions { get; } }
+    public interface IEerFractionation : IFractionationType { }
+    public class EquidistantFractionation : IEquidistantFractionation { public int NumberOfFractions { get; set; } }
+    public class VaridistantFractionation : IVaridistantFractionation { public IList<RangeInt> Fractions { get; } = new List<RangeInt>(); }
+    public class EerFractionation : IEerFractionation { }
+
+    public interface IGatanDoseFractionsStorageParameters
+    {
+        string Path { get; set; }
+        string FileNamePrefix { get; set; }
+        ImageFileFormat FileFormat { get; set; }
+        GatanDoseFractionsDataFormat DataFormat { get; set; }
+        bool SaveReferenceImages { get; set; }
+    }
+
+    public class GatanDoseFractionsStorageParameters : IGatanDoseFractionsStorageParameters
+    {
+        public string Path { get; set; }
+        public string FileNamePrefix { get; set; }
+        public ImageFileFormat FileFormat { get; set; }
+        public GatanDoseFractionsDataFormat DataFormat { get; set; }
+        public bool SaveReferenceImages { get; set; }
+    }
+
+    public interface IReferenceImageSettings
+    {
+        bool AcquireDarkReferenceImage { get; set; }
+        bool AcquireGainReferenceImage { get; set; }
+        bool StoreDarkReferenceImage { get; set; }
+        bool StoreGainReferenceImage { get; set; }
+    }
+
+    public class ReferenceImageSettings : IReferenceImageSettings
+    {
+        public bool AcquireDarkReferenceImage { get; set; }
+        public bool AcquireGainReferenceImage { get; set; }
+        public bool StoreDarkReferenceImage { get; set; }
+        public bool StoreGainReferenceImage { get; set; }
+    }
+
+    /// <summary>The settings of one acquisition on a camera.</summary>
+    public class ICameraContext
+    {
+        public ICameraContext(ICameraDetector2 camera)
+        {
+            Camera = camera;
+            ReadoutArea = new RectangleIntClass { left = 0, top = 0, right = camera.SensorSize.width, bottom = camera.SensorSize.height };
+        }
+
+        public ICameraDetector2 Camera { get; }
+        public RectangleInt ReadoutArea { get; set; }
+        public Iom4AcquisitionRCW.FixedReadoutArea FixedReadoutArea { get; set; } = Iom4AcquisitionRCW.FixedReadoutArea.eFullSensor;
+        public Size2DInt Binning { get; set; } = new Size2DIntClass { width = 1, height = 1 };
+        public double ExposureTime { get; set; } = 1.0;
+        public CameraCorrectionMode CorrectionMode { get; set; } = CameraCorrectionMode.DarkAndGain;
+        public CameraAcquisitionMode AcquisitionMode { get; set; } = CameraAcquisitionMode.Snapshot;
+        public double Gain { get; set; } = 1.0;
+        public bool ElectronCounting { get; set; }
+        public bool AlignIntegratedImage { get; set; }
+        public bool RecordFinalImage { get; set; } = true;
+        public string RecordingLabel { get; set; } = string.Empty;
+        public int NumberOfCombinedSubFrames { get; set; } = 1;
+        public int StoredSuperResolutionFactor { get; set; } = 1;
+        public bool CloseShutterDuringReadout { get; set; }
+        public bool CorrelatedDoubleSampling { get; set; }
+        public bool PixelSkipping { get; set; }
+        public bool HdrExposure { get; set; }
+        public IFractionationType Fractionation { get; set; }
+        public IGatanDoseFractionsStorageParameters FractionStorageParameters { get; set; }
+        public string RootStoragePath { get; set; } = string.Empty;
+        public PipelineSourceClass Output { get; } = new PipelineSourceClass();
+
+        /// <summary>Brings the settings into the camera's limits; returns whether anything changed.</summary>
+        public bool Revise()
+        {
+            var changed = false;
+            var max = Camera.SensorSize;
+            var area = ReadoutArea;
+            var left = Math.Max(0, Math.Min(area.left, max.width - 1));
+            var top = Math.Max(0, Math.Min(area.top, max.height - 1));
+            var right = Math.Max(left + 1, Math.Min(area.right, max.width));
+            var bottom = Math.Max(top + 1, Math.Min(area.bottom, max.height));
+            if (left != area.left || top != area.top || right != area.right || bottom != area.bottom)
+            {
+                ReadoutArea = new RectangleIntClass { left = left, top = top, right = right, bottom = bottom };
+                changed = true;
+            }
+            var exposure = Math.Max(Camera.MinimumExposureTime, Math.Min(ExposureTime, Camera.MaximumExposureTime));
+            if (exposure != ExposureTime) { ExposureTime = exposure; changed = true; }
+            if (!Camera.SupportedBinnings.Contains(Binning.width) || Binning.width != Binning.height)
+            {
+                Binning = new Size2DIntClass { width = 1, height = 1 };
+                changed = true;
+            }
+            return changed;
+        }
+    }
+
+    /// <summary>A task that acquires one image (or, when continuous, images until stopped) into the context output.</summary>
+    public class ICameraTask
+    {
+        public ICameraTask(ICameraDetector2 camera) { Camera = camera; }
+
+        public ICameraDetector2 Camera { get; }
+        public ICameraContext Context { get; set; }
+        public TaskState State { get; private set; } = TaskState.eTaskStateIdle;
+        public event Action ExposureFinished;
+
+        public void Start()
+        {
+            if (Context == null) throw new InvalidOperationException("No camera context is set on the task.");
+            if (Camera.InsertionState != DetectorInsertionState.eInserted && Camera.Insertable)
+                throw new InvalidOperationException($"Camera {Camera.Name} is not inserted.");
+            State = TaskState.eTaskStateRunning;
+            var image = Camera.Acquire(Context);
+            ExposureFinished?.Invoke();
+            var metadata = new Metadata();
+            metadata.Detectors.Add(new ImagingDetector { DetectorName = Camera.Name, DarkGainCorrectionType = ImagingDetector_DarkGainCorrectionType.HW_CORRECT });
+            metadata.CustomProperties.Set("ExposureTime", Context.ExposureTime);
+            Context.Output.Push(image, metadata);
+            if (Context.AcquisitionMode == CameraAcquisitionMode.Snapshot) State = TaskState.eTaskStateIdle;
+        }
+
+        /// <summary>In continuous mode, acquires the next frame.</summary>
+        public void NextFrame()
+        {
+            if (State == TaskState.eTaskStateRunning) Context.Output.Push(Camera.Acquire(Context), new Metadata());
+        }
+
+        public void Wait() { }
+        public void Stop() => State = TaskState.eTaskStateIdle;
+    }
+
+    /// <summary>A simulated camera.</summary>
+    public class ICameraDetector2 : ICameraDetectorEvents_Event
+    {
+        private DetectorInsertionState insertionState = DetectorInsertionState.eRetracted;
+
+        public ICameraDetector2(string name, string commercialName, enCameraLocation location, int sensorSize, double pixelSize)
+        {
+            Name = name;
+            CommercialName = commercialName;
+            Location = location;
+            SensorSize = new Size2DIntClass { width = sensorSize, height = sensorSize };
+            PixelSize = new CoordinateFloatClass { x = pixelSize, y = pixelSize };
+        }
+
+        public event InsertionStateChangedHandler InsertionStateChanged;
+
+        public string Name { get; }
+        public string CommercialName { get; }
+        public enCameraLocation Location { get; }
+        public Size2DInt SensorSize { get; }
+        public CoordinateFloat PixelSize { get; }
+        public bool Insertable { get; set; } = true;
+        public bool DoseSensitive { get; set; }
+        public double InsertionDelay { get; set; } = 0.5;
+        public bool IsEnabled { get; private set; }
+        public CameraShutter Shutter { get; set; } = CameraShutter.Electronic;
+        public CameraShutter[] AvailableShutters { get; set; } = { CameraShutter.Electronic, CameraShutter.Global, CameraShutter.NoShutter };
+        public CameraCorrectionMode[] SupportedCorrectionModes { get; set; } = { CameraCorrectionMode.None, CameraCorrectionMode.Dark, CameraCorrectionMode.DarkAndGain };
+        public int[] SupportedBinnings { get; set; } = { 1, 2, 4, 8 };
+        public double MinimumExposureTime { get; set; } = 0.001;
+        public double MaximumExposureTime { get; set; } = 60;
+        public int ImagesAcquired { get; private set; }
+
+        public DetectorInsertionState InsertionState
+        {
+            get => insertionState;
+            private set { insertionState = value; InsertionStateChanged?.Invoke(value); }
+        }
+
+        public void Enable() => IsEnabled = true;
+        public void Insert() => InsertionState = DetectorInsertionState.eInserted;
+        public void Retract() => InsertionState = DetectorInsertionState.eRetracted;
+        public ICameraContext CreateContext() => new ICameraContext(this);
+        public ICameraTask CreateTask() => new ICameraTask(this);
+
+        /// <summary>Acquires an image of the context's readout area and binning from the simulated specimen.</summary>
+        public RawImage Acquire(ICameraContext context)
+        {
+            context.Revise();
+            var area = context.ReadoutArea;
+            var binning = context.Binning.width;
+            var width = (area.right - area.left) / binning;
+            var height = (area.bottom - area.top) / binning;
+            var image = new RawImage(new RawImage.DescriptorData(width, height, 16, RawImage.Encoding.UNSIGNED), RawImage.Access.WRITE);
+            Microscope.Stub.SimulatedSpecimen.Render(image, area.left, area.top, binning, PixelSize.x, context.ExposureTime);
+            ImagesAcquired++;
+            return image;
+        }
+    }
+
+    public class ICeta : ICameraDetector2
+    {
+        public ICeta(string name) : base(name, "Ceta", enCameraLocation.BottomMount, 4096, 14e-6) { }
+    }
+
+    public class IFalconEC : ICameraDetector2
+    {
+        public IFalconEC(string name) : base(name, "Falcon 4i", enCameraLocation.BottomMount, 4096, 14e-6) { DoseSensitive = true; }
+    }
+
+    public class IGatanDirectDetectionCamera : ICameraDetector2
+    {
+        public IGatanDirectDetectionCamera(string name) : base(name, "K3", enCameraLocation.BottomMount, 4096, 5e-6) { DoseSensitive = true; }
+    }
+
+    public class IGatanDirectDetectionCamera3 : IGatanDirectDetectionCamera
+    {
+        public IGatanDirectDetectionCamera3(string name) : base(name) { }
+    }
+
+    public class IFlucam : ICameraDetector2
+    {
+        public IFlucam(string name) : base(name, "Flucam", enCameraLocation.Primary, 1024, 20e-6) { Insertable = false; }
+    }
+
+    public sealed class CmosProtector : ICmosProtector
+    {
+        public enCmosProtectorState State { get; set; } = enCmosProtectorState.Open;
+        public enCmosProtectorState GetState() => State;
+    }
+}
