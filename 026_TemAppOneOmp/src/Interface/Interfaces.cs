@@ -442,7 +442,7 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
         ICetaFCameraDetector CetaFCameraDetector { get; }
     }
 
-    public interface IFractionatingCameraContext
+    public interface IFractionatingCameraContext : ICameraContext
     {
         bool AlignIntegratedImage { get; set; }
         IImageStorageParameters FractionStorageParameters { get; set; }
@@ -830,22 +830,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         IVector TiltPivotPoint { get; set; }
     }
 
-    // CameraContextBase
-    public interface ICameraContext
-    {
-        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
-        CorrectionMode CorrectionMode { get; set; }
-        double ExposureTime { get; set; }
-        RangeData<double> ExposureTimeRange { get; }
-        CameraReadoutArea FixedReadoutArea { get; set; }
-        Rectangle MaximumReadOutArea { get; }
-        IPipelineSource Output { get; }
-        IResolution PixelBinning { get; set; }
-        Rectangle ReadoutArea { get; set; }
-        bool Revise();
-        BinningMode[] SupportedBinningModes { get; }
-        IResolution[] SupportedBinnings { get; }
-    }
 
     // RevisorBase
     public interface IRevisor
@@ -884,5 +868,25 @@ namespace TemApp.OneOmp.Interfaces
         string ProductVersion { get; }
         bool StemAvailable { get; }
         Version TemServerVersion { get; }
+    }
+}
+
+namespace Rendario.Applications.Common.Omp.Interface.Interface
+{
+    // CameraContextBase
+    public interface ICameraContext
+    {
+        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
+        CorrectionMode CorrectionMode { get; set; }
+        double ExposureTime { get; set; }
+        RangeData<double> ExposureTimeRange { get; }
+        CameraReadoutArea FixedReadoutArea { get; set; }
+        Rectangle MaximumReadOutArea { get; }
+        IPipelineSource Output { get; }
+        IResolution PixelBinning { get; set; }
+        Rectangle ReadoutArea { get; set; }
+        bool Revise();
+        BinningMode[] SupportedBinningModes { get; }
+        IResolution[] SupportedBinnings { get; }
     }
 }

@@ -111,9 +111,26 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IMonochromatorEvents { }
     public interface IAutoLoaderBufferCycle { }
     public interface IGenericCameraDetector { }
-    public interface IFlucamCameraContext { }
-    public interface ICetaCameraContext { }
-    public interface IFalconECContext { }
+    public interface ICetaCameraContext : ICameraContext
+    {
+        bool CloseShutterDuringReadout { get; set; }
+        bool CorrelatedDoubleSampling { get; set; }
+        int NumberOfCombinedSubFrames { get; set; }
+        bool PixelSkipping { get; set; }
+    }
+
+    public interface IFalconECContext : IFractionatingCameraContext
+    {
+        bool ElectronCounting { get; set; }
+        bool RecordFinalImage { get; set; }
+        string RecordingLabel { get; set; }
+    }
+
+    public interface IFlucamCameraContext : ICameraContext
+    {
+        double Gain { get; set; }
+        void EnableHDRExposureSettings();
+    }
     public interface IStorageServerClient { }
     public enum Detector { Primary, Third, Ldc, BottomMount, Edx }
 }
@@ -123,7 +140,7 @@ namespace Rendario.Applications.Common.Omp.Interface.Types
     public enum MonochromatorState { Unknown, Off, On }
     public enum BinningMode { Normal, Software, Hardware }
     public enum Lenses { All, Condenser, Objective, Projector }
-    public enum CameraAcquisitionMode { SingleAcquisition, ContinuousAcquisition }
+    public enum CameraAcquisitionMode { SingleAcquisition, ContinuousAcquisition, ElectronCountingAlignedIntegrating }
 }
 
 namespace Rendario.Applications.Common.Omp.Interface.Interface
@@ -132,14 +149,20 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
     public interface IStemDetectorFactory { }
     public interface IMagnification { }
     public interface ICameraLength { }
-    public interface ICetaFCameraContext { }
+    public interface ICetaFCameraContext : ICetaCameraContext, IFractionatingCameraContext { }
+
+    public interface IGatanDirectDetectionCameraContext : IFractionatingCameraContext
+    {
+        bool ElectronCounting { get; set; }
+        string RootStoragePath { get; set; }
+        int StoredSuperResolutionFactor { get; set; }
+    }
 }
 
 namespace TemApp.OneOmp.Interfaces
 {
     public enum FractionationType { AllFramesFractionation, EquidistantFractionation, VaridistantFractionation }
-    public interface ICameraTypeProvider<T> { }
-}
+    }
 
 namespace TemApp.OneOmp.Interfaces.CameraCapabilities
 {
