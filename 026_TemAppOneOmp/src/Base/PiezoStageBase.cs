@@ -8,6 +8,7 @@ namespace TemApp.OneOmp.Base
     using Core.Shared.Utilities.Dispose;
     using Interfaces;
     using Core.Shared.Utilities.Interfaces;
+    using Core.Shared.Utilities.Interfaces.Dispose;
 
     /// <summary>
     /// Adapter base for a piezo stage: explicit IPiezoStage members wrap the protected abstract

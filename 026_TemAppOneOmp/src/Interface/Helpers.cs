@@ -77,6 +77,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 namespace TemApp.OneOmp.Interfaces
 {
     using Core.Shared.Utilities.Interfaces.Dispatcher;
+    using Rendario.Applications.Common.Omp.Interface;
 
     /// <summary>The shared worker threads and helpers every subsystem of the instrument uses.</summary>
     public interface IPlatformAccess : IDisposable

@@ -85,11 +85,34 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IColumnAlignments { }
     public interface IHealthMonitoring { }
     public interface IHealthMonitoringParameters { }
-    public interface IImageStorageParameters { }
-    public interface IDMPImageStorageParameters : IImageStorageParameters { }
+    public interface IImageStorageParameters
+    {
+        string Path { get; set; }
+        string FileNamePrefix { get; set; }
+        ImageFileFormat FileFormat { get; set; }
+        DoseFractionationOutputFormat DoseFractionationOutputFormat { get; set; }
+        bool StoreDarkReferenceImage { get; set; }
+        bool StoreGainReferenceImage { get; set; }
+    }
+
+    public interface IDMPImageStorageParameters : IImageStorageParameters
+    {
+        string AcquisitionRunId { get; set; }
+        bool RegisterAtDMP { get; set; }
+    }
+
     public interface IFractionationType { }
-    public interface IEquidistantFractionation : IFractionationType { }
-    public interface IVaridistantFractionation : IFractionationType { }
+
+    public interface IEquidistantFractionation : IFractionationType
+    {
+        int NumberOfFractions { get; }
+    }
+
+    public interface IVaridistantFractionation : IFractionationType
+    {
+        IEnumerable<IDoseFractionDefinition> DoseFractions { get; set; }
+        IVaridistantFractionation Clone();
+    }
     public interface IRasterScanParams { }
     public interface IScanningDetector { }
     public interface ICameraSetting { }

@@ -12,6 +12,7 @@ using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     public class CameraAcqParams<TIomCameraDetector, TCameraDetector> : ICameraAcqParams
         where TIomCameraDetector : class, IIomCameraDetector
         where TCameraDetector : class, ICameraDetector

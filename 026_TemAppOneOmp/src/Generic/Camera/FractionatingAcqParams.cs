@@ -9,6 +9,7 @@ using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     /// <summary>
     /// Abstract Camera Acquisition Params to be used with fractionating cameras, i.e Bio-Quantum.
     /// </summary>

@@ -9,6 +9,7 @@ using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     /// <summary>
     /// Abstract Camera Acquisition Params to be used with cameras that support fractionation and counting, i.e K2.
     /// </summary>

@@ -4,6 +4,7 @@ namespace TemApp.OneOmp.Generic.Ceta
     using Core.Shared.Utilities;
     using Core.Shared.Utilities.Extensions;
     using Core.Shared.Utilities.Interfaces;
+    using Core.Shared.Utilities.Interfaces.Dispose;
     using Rendario.Applications.Common.Omp.Interface;
     using Rendario.Applications.Common.Omp.Interface.HelperClasses;
     using Rendario.Applications.Common.Omp.Interface.Interface;

@@ -1,5 +1,6 @@
 namespace TemApp.OneOmp.Generic.Ceta
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     using System;
     using Core.Shared.Utilities.Extensions;
     using Rendario.Applications.Common.Omp.Interface;

@@ -1,5 +1,4 @@
 using IomAutoLoaderRCW;
-using LoggingManager;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Interfaces;
 using Core.Shared.Utilities.Interfaces.Dispose;

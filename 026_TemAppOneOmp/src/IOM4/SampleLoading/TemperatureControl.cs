@@ -2,7 +2,6 @@ using Rendario.Applications.Common.Omp.Interface;
 using IomAutoLoaderRCW;
 using IomVacuumRCW;
 using IDewar = IomVacuumRCW.IDewar;
-using LoggingManager;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Interfaces;
 using Core.Shared.Utilities.Interfaces.Dispose;

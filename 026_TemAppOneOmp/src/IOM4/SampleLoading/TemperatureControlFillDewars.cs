@@ -1,7 +1,6 @@
 using Rendario.Applications.Common.Omp.Interface;
 using IomAutoLoaderRCW;
 using IomVacuumRCW;
-using LoggingManager;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
