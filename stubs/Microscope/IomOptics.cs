@@ -153,7 +153,7 @@ namespace IomOpticsRCW
 
     public class ICondenserDcDeflectorAlignments : IDeflectorAlignments { }
     public class IImageDcDeflectorAlignments : IDeflectorAlignments { }
-    public class IBeamAcDeflectorAlignments : IDeflectorAlignments { }
+    public class IAcDeflectorAlignments : IDeflectorAlignments { }
 
     public class IBeamDcDeflector
     {
@@ -175,7 +175,7 @@ namespace IomOpticsRCW
 
     public class IBeamAcDeflector
     {
-        public IBeamAcDeflectorAlignments Alignments { get; } = new IBeamAcDeflectorAlignments();
+        public IAcDeflectorAlignments Alignments { get; } = new IAcDeflectorAlignments();
     }
 
     public class ICondenserDcDeflector

@@ -15,6 +15,8 @@ using Rendario.Imaging;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.SharedObjects;
 using Rendario.Types;
+using Rendario.Common.gen;
+using IOM = IomEnergyFilterRCW;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 
@@ -832,7 +834,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 
 
     // RevisorBase
-    public interface IRevisor
+    public interface IRevisor<in TCameraAcqParams, in TCameraContext>
     {
         void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
         void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
