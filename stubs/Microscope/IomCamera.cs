@@ -78,9 +78,9 @@ namespace IomAcquisitionCameraRCW
     }
 
     /// <summary>The settings of one acquisition on a camera.</summary>
-    public class ICameraContext
+    public class ICameraContext2
     {
-        public ICameraContext(ICameraDetector2 camera)
+        public ICameraContext2(ICameraDetector2 camera)
         {
             Camera = camera;
             ReadoutArea = new RectangleIntClass { left = 0, top = 0, right = camera.SensorSize.width, bottom = camera.SensorSize.height };
@@ -136,12 +136,12 @@ namespace IomAcquisitionCameraRCW
     }
 
     /// <summary>A task that acquires one image (or, when continuous, images until stopped) into the context output.</summary>
-    public class ICameraTask
+    public class ICameraTask2
     {
-        public ICameraTask(ICameraDetector2 camera) { Camera = camera; }
+        public ICameraTask2(ICameraDetector2 camera) { Camera = camera; }
 
         public ICameraDetector2 Camera { get; }
-        public ICameraContext Context { get; set; }
+        public ICameraContext2 Context { get; set; }
         public TaskState State { get; private set; } = TaskState.eTaskStateIdle;
         public event Action ExposureFinished;
 
@@ -212,11 +212,11 @@ namespace IomAcquisitionCameraRCW
         public void Enable() => IsEnabled = true;
         public void Insert() => InsertionState = DetectorInsertionState.eInserted;
         public void Retract() => InsertionState = DetectorInsertionState.eRetracted;
-        public ICameraContext CreateContext() => new ICameraContext(this);
-        public ICameraTask CreateTask() => new ICameraTask(this);
+        public ICameraContext2 CreateContext() => new ICameraContext2(this);
+        public ICameraTask2 CreateTask() => new ICameraTask2(this);
 
         /// <summary>Acquires an image of the context's readout area and binning from the simulated specimen.</summary>
-        public RawImage Acquire(ICameraContext context)
+        public RawImage Acquire(ICameraContext2 context)
         {
             context.Revise();
             var area = context.ReadoutArea;

@@ -6,6 +6,7 @@ using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.IOM4.Extensions;
 using TemApp.OneOmp.Interfaces;
+using ICmosProtector = IomAcquisitionCameraRCW.ICmosProtector;
 
 namespace TemApp.OneOmp.IOM4
 {

@@ -1,15 +1,6 @@
 // The OMP interface layer: value types the instrument code uses.
 namespace Rendario.Applications.Common.Omp.Interface
 {
-    public enum AcquisitionImageType
-    {
-        Unknown,
-        Source_TFS,
-        Source_TFS_EER,
-        GainReference,
-        DarkReference,
-    }
-
     public enum AirlockTMPState
     {
         Null,

@@ -45,7 +45,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         IBioQuantumCameraDetector BioQuantumCameraDetector { get; }
     }
 
-    public interface IBioQuantumCameraDetector
+    public interface IBioQuantumCameraDetector : ICameraDetector, ICounting, IFractionating
     {
         BioQuantumCameraDetectorType CameraType { get; }
         string FileNamePrefixForPreviewAcquisitions { get; }
@@ -76,7 +76,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         void WaitForPreview();
     }
 
-    public interface ICameraDetector
+    public interface ICameraDetector : IDetector
     {
         RawImageResult AcquireImage(ICameraAcqParams acqParams);
         CameraAcquisitionState AcquisitionState { get; }
@@ -172,12 +172,12 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool RollingShutter { get; set; }
     }
 
-    public interface ICetaCameraDetector
+    public interface ICetaCameraDetector : ICameraDetector
     {
         void ReviseParametersForContinuousAcquisition(ICetaAcqParams acqParameters);
     }
 
-    public interface ICetaFCameraDetector
+    public interface ICetaFCameraDetector : ICameraDetector, IFractionating, IPreview
     {
         int ReviseContextAndGetNumberOfFrames(ICetaFAcqParams acqParams);
     }
@@ -240,14 +240,14 @@ namespace Rendario.Applications.Common.Omp.Interface
         IFalconECCameraDetector FalconECCameraDetector { get; }
     }
 
-    public interface IFalconECCameraDetector
+    public interface IFalconECCameraDetector : ICameraDetector, ICounting, IFractionating, IPreview
     {
         FalconEcCameraDetectorType CameraType { get; }
         double OptimalECDoseRate { get; }
         int ReviseContextAndGetNumberOfFrames(IFalconECAcqParams acqParams);
     }
 
-    public interface IFluCamDetector
+    public interface IFluCamDetector : IFluCam
     {
         double ExposureTime { get; set; }
         double ExposureTimeMax { get; }
@@ -294,7 +294,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         int NumberOfFrames { get; }
     }
 
-    public interface IMultiSegmentStemDetector
+    public interface IMultiSegmentStemDetector : IStemDetector
     {
         IMultiSegmentStemDetectorContext CreateMultiSegmentContext();
         IEnumerable<IStemDetectorSegment> Segments { get; }

@@ -133,7 +133,8 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IApertureMechanism { }
     public interface IMonochromatorEvents { }
     public interface IAutoLoaderBufferCycle { }
-    public interface IGenericCameraDetector { }
+    public interface IGenericCameraDetector : ICameraDetector { }
+    public interface IFluCamCameraDetector : ICameraDetector, IFluCamDetector { }
     public interface ICetaCameraContext : ICameraContext
     {
         bool CloseShutterDuringReadout { get; set; }

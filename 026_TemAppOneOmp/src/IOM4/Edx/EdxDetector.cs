@@ -14,6 +14,7 @@ using Core.Shared.Utilities.Interfaces;
 
 using Core.Shared.Utilities.Interfaces.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
+using DetectorInsertionState = Rendario.Applications.Common.Omp.Interface.DetectorInsertionState;
 namespace TemApp.OneOmp.IOM4.Edx
 {
     /// <summary>

@@ -9,6 +9,7 @@ using Constants = TemApp.OneOmp.Common.Constants;
 using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
 using StagePosition = Rendario.SharedObjects.StagePosition;
 using TargetPositions = Rendario.SharedObjects.TargetPositions;
+using ISource = IomGunRCW.ISource;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {

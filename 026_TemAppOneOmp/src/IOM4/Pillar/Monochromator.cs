@@ -9,6 +9,7 @@ using Core.Shared.Utilities.Interfaces;
 
 using Core.Shared.Utilities.Interfaces.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
+using IMonochromator = IomMonochromatorRCW.IMonochromator;
 namespace TemApp.OneOmp.IOM4.Pillar
 {
     /// <summary>

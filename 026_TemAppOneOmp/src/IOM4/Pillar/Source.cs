@@ -12,6 +12,7 @@ using Core.Shared.Utilities.Tasks;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Generic.Pillar;
+using ISource = IomGunRCW.ISource;
 
 namespace TemApp.OneOmp.IOM4.Pillar {
     public class Source : SourceBase<ISource> {

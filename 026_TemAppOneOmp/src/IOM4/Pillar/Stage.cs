@@ -18,6 +18,7 @@ using StagePosition = Rendario.SharedObjects.StagePosition;
 using SpecimenHolder = Rendario.Applications.Common.Omp.Interface.SpecimenHolder;
 using ISpecimenHolder = Rendario.Applications.Common.Omp.Interface.ISpecimenHolder;
 using IStage = IomStageRCW.IStage;
+using IPiezoStage = Rendario.Applications.Common.Omp.Interface.IPiezoStage;
 
 namespace TemApp.OneOmp.IOM4.Pillar
 {

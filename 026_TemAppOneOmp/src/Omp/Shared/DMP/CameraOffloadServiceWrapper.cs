@@ -10,6 +10,7 @@ using Rendario.Applications.Common.Types;
 using Rendario.Common.gen.Metadata;
 using System.Collections.Generic;
 using System.IO;
+using IMetadata = Rendario.Common.gen.Metadata.IMetadata;
 
 namespace Omp.Shared.DMP
 {
