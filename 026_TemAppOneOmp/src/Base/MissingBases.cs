@@ -569,18 +569,6 @@ namespace TemApp.OneOmp.Base
         double IIomAutoLoader.VibrationLevel { get => VibrationLevel; }
     }
 
-    public abstract class MetadataConverterHelperBase : CacheableModel, IMetadataConverterHelper 
-    {
-        protected ILogMessage Log { get; set; }
-        protected MetadataConverterHelperBase(Rendario.Applications.Common.Omp.Interface.IInstrument instrument)
-        {
-            Instrument = instrument;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-    }
-
     public abstract class MonochromatorBase<TIom> : CacheableModel, IMonochromator where TIom : class
     {
         protected ILogMessage Log { get; set; }
@@ -998,83 +986,133 @@ namespace TemApp.OneOmp.Base
         bool ICapFractionationSettings.SupportsSavingReferenceImages { get => SupportsSavingReferenceImages; }
     }
 
-    public abstract class CameraContextBase<TIom1, TIom2> : CacheableModel, ICameraContext where TIom1 : class where TIom2 : class
+
+    /// <summary>A task of the server: start, stop, abort and wait, on the IOM task it wraps.</summary>
+    public abstract class ServerTaskBase<TIOMServerTask> : CacheableModel, IServerTask where TIOMServerTask : class
     {
-        protected ILogMessage Log { get; set; }
-        protected CameraContextBase(IPlatformAccess platformAccess, TIom1 iomCameraDetector, ICapCameraAcquisitionMode acquisitionMode)
+        protected ILogMessage Log { get; }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected TIOMServerTask IOMServerTask { get; }
+        private bool ReleaseTask { get; }
+
+        protected ServerTaskBase(IPlatformAccess platformAccess, TIOMServerTask iomServerTask, bool releaseTask = true)
         {
-            PlatformAccess = platformAccess;
-            IOMCameraDetector = iomCameraDetector;
-            // acquisitionMode
+            PlatformAccess = platformAccess.ThrowWhenNull(nameof(platformAccess));
+            IOMServerTask = iomServerTask.ThrowWhenNull(nameof(iomServerTask));
+            ReleaseTask = releaseTask;
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom1 IOMCameraContext { get; }
-        protected abstract Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
-        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode ICameraContext.AcquisitionMode { get => AcquisitionMode; set => AcquisitionMode = value; }
-        protected abstract CorrectionMode CorrectionMode { get; set; }
-        CorrectionMode ICameraContext.CorrectionMode { get => CorrectionMode; set => CorrectionMode = value; }
-        protected abstract double ExposureTime { get; set; }
-        double ICameraContext.ExposureTime { get => ExposureTime; set => ExposureTime = value; }
-        protected abstract RangeData<double> ExposureTimeRange { get; }
-        RangeData<double> ICameraContext.ExposureTimeRange { get => ExposureTimeRange; }
-        protected abstract CameraReadoutArea FixedReadoutArea { get; set; }
-        CameraReadoutArea ICameraContext.FixedReadoutArea { get => FixedReadoutArea; set => FixedReadoutArea = value; }
-        protected abstract Rectangle MaximumReadOutArea { get; }
-        Rectangle ICameraContext.MaximumReadOutArea { get => MaximumReadOutArea; }
-        protected abstract IPipelineSource Output { get; }
-        IPipelineSource ICameraContext.Output { get => Output; }
-        protected abstract IResolution PixelBinning { get; set; }
-        IResolution ICameraContext.PixelBinning { get => PixelBinning; set => PixelBinning = value; }
-        protected abstract Rectangle ReadoutArea { get; set; }
-        Rectangle ICameraContext.ReadoutArea { get => ReadoutArea; set => ReadoutArea = value; }
-        protected abstract bool Revise();
-        bool ICameraContext.Revise() => Revise();
-        protected abstract BinningMode[] SupportedBinningModes { get; }
-        BinningMode[] ICameraContext.SupportedBinningModes { get => SupportedBinningModes; }
-        protected abstract IResolution[] SupportedBinnings { get; }
-        IResolution[] ICameraContext.SupportedBinnings { get => SupportedBinnings; }
+
+        protected abstract void Start();
+        protected abstract void Abort();
+        protected abstract void Wait();
+
+        void IServerTask.Start() => Start();
+        void IServerTask.Abort() => Abort();
+        void IServerTask.Wait() => Wait();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            if (disposing && ReleaseTask) ((object)IOMServerTask).ReleaseCOMInstance();
+            base.Dispose(disposing);
+        }
     }
 
-    public abstract class DetectorFactoryBase<TIom> : CacheableModel where TIom : class
+    /// <summary>The settings of one acquisition on a camera, kept in the IOM context it wraps.</summary>
+    public abstract class CameraContextBase<TIomCameraDetector, TIOMCameraContext> : CacheableModel, ICameraContext
+        where TIomCameraDetector : class, IIomCameraDetector
+        where TIOMCameraContext : class
     {
-        protected ILogMessage Log { get; set; }
+        protected ILogMessage Log { get; }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected TIomCameraDetector IomCameraDetector { get; }
+        protected TIOMCameraContext IOMCameraContext { get; }
+        private bool ReleaseIOMCameraContext { get; }
+
+        protected CameraContextBase(IPlatformAccess platformAccess, TIomCameraDetector iomCameraDetector, TIOMCameraContext iomCameraContext, bool releaseIOMCameraContext = true)
+        {
+            PlatformAccess = platformAccess.ThrowWhenNull(nameof(platformAccess));
+            IomCameraDetector = iomCameraDetector.ThrowWhenNull(nameof(iomCameraDetector));
+            IOMCameraContext = iomCameraContext.ThrowWhenNull(nameof(iomCameraContext));
+            ReleaseIOMCameraContext = releaseIOMCameraContext;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+
+        protected abstract Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
+        protected abstract CorrectionMode CorrectionMode { get; set; }
+        protected abstract double ExposureTime { get; set; }
+        protected abstract RangeData<double> ExposureTimeRange { get; }
+        protected abstract CameraReadoutArea FixedReadoutArea { get; set; }
+        protected abstract Rectangle MaximumReadOutArea { get; }
+        protected abstract IPipelineSource Output { get; }
+        protected abstract IResolution PixelBinning { get; set; }
+        protected abstract Rectangle ReadoutArea { get; set; }
+        protected abstract BinningMode[] SupportedBinningModes { get; }
+        protected abstract IResolution[] SupportedBinnings { get; }
+        protected abstract bool Revise();
+
+        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode ICameraContext.AcquisitionMode { get => AcquisitionMode; set => AcquisitionMode = value; }
+        CorrectionMode ICameraContext.CorrectionMode { get => CorrectionMode; set => CorrectionMode = value; }
+        double ICameraContext.ExposureTime { get => ExposureTime; set => ExposureTime = value; }
+        RangeData<double> ICameraContext.ExposureTimeRange => ExposureTimeRange;
+        CameraReadoutArea ICameraContext.FixedReadoutArea { get => FixedReadoutArea; set => FixedReadoutArea = value; }
+        Rectangle ICameraContext.MaximumReadOutArea => MaximumReadOutArea;
+        IPipelineSource ICameraContext.Output => Output;
+        IResolution ICameraContext.PixelBinning { get => PixelBinning; set => PixelBinning = value; }
+        Rectangle ICameraContext.ReadoutArea { get => ReadoutArea; set => ReadoutArea = value; }
+        BinningMode[] ICameraContext.SupportedBinningModes => SupportedBinningModes;
+        IResolution[] ICameraContext.SupportedBinnings => SupportedBinnings;
+        bool ICameraContext.Revise() => Revise();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            if (disposing && ReleaseIOMCameraContext) ((object)IOMCameraContext).ReleaseCOMInstance();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>Creates the OMP detector for each IOM detector once and hands the same one out by name afterwards.</summary>
+    public abstract class DetectorFactoryBase<TDetector> : CacheableModel where TDetector : class
+    {
+        private readonly Dictionary<string, TDetector> detectors = new Dictionary<string, TDetector>();
+
+        protected ILogMessage Log { get; }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+
         protected DetectorFactoryBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument) : base(disposeStack)
         {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
+            PlatformAccess = platformAccess.ThrowWhenNull(nameof(platformAccess));
+            Instrument = instrument.ThrowWhenNull(nameof(instrument));
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected abstract ICameraDetector CreateDetector(object iomDetector);
-    }
 
-    public abstract class ServerTaskBase<TIom> : CacheableModel where TIom : class
-    {
-        protected ILogMessage Log { get; set; }
-        protected ServerTaskBase(IPlatformAccess platformAccess, TIom iomServerTask, bool releaseTask)
+        protected abstract TDetector CreateDetector(object iomDetector);
+
+        protected TDetector GetDetector(string name)
         {
-            PlatformAccess = platformAccess;
-            IOMServerTask = iomServerTask;
-            // releaseTask
-            Log = new LogMessage(Constants.LogOriginator, GetType());
+            lock (detectors) return detectors.TryGetValue(name, out var detector) ? detector : null;
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+
+        protected void AddDetector(string name, TDetector detector)
+        {
+            lock (detectors) detectors[name] = detector;
+        }
     }
 
-    public abstract class RevisorBase<TIom1, TIom2> : CacheableModel, IRevisor where TIom1 : class where TIom2 : class
+    /// <summary>Brings acquisition parameters and a camera context in line with each other.</summary>
+    public abstract class RevisorBase<TCameraAcqParams, TCameraContext> : IRevisor<TCameraAcqParams, TCameraContext>
+        where TCameraAcqParams : class, ICameraAcqParams
+        where TCameraContext : class, ICameraContext
     {
-        protected ILogMessage Log { get; set; }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected abstract void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
-        void IRevisor.ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition) => ReviseParameters(acqParameters, context, isContinuousAcquisition);
         protected abstract void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
-        void IRevisor.SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForContinuousAcquisition(acqParameters, context);
         protected abstract void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
-        void IRevisor.SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForSingleAcquisition(acqParameters, context);
+
+        void IRevisor<TCameraAcqParams, TCameraContext>.ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition) => ReviseParameters(acqParameters, context, isContinuousAcquisition);
+        void IRevisor<TCameraAcqParams, TCameraContext>.SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForContinuousAcquisition(acqParameters, context);
+        void IRevisor<TCameraAcqParams, TCameraContext>.SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForSingleAcquisition(acqParameters, context);
     }
 }

@@ -153,7 +153,14 @@ namespace Rendario.Applications.Common.Omp.Interface
         IList<ShutteringMode> SupportedShutteringModes { get; }
     }
 
-    public interface ICameraTask
+    public interface IServerTask
+    {
+        void Start();
+        void Abort();
+        void Wait();
+    }
+
+    public interface ICameraTask : IServerTask
     {
         ICameraContext Context { get; set; }
         event Action ExposureFinished;
@@ -666,6 +673,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     // MetadataConverterHelperBase
     public interface IMetadataConverterHelper
     {
+        void AddMissingParameters(Rendario.Common.gen.Metadata.IMetadata metadata);
     }
 
     // MonochromatorBase
@@ -835,6 +843,8 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     // RevisorBase
     public interface IRevisor<in TCameraAcqParams, in TCameraContext>
+        where TCameraAcqParams : class, ICameraAcqParams
+        where TCameraContext : class, ICameraContext
     {
         void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
         void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);

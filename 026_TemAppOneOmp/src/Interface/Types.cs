@@ -164,7 +164,7 @@ namespace Rendario.Applications.Common.Omp.Interface.Types
     public enum MonochromatorState { Unknown, Off, On }
     public enum BinningMode { Normal, Software, Hardware }
     public enum Lenses { All, Condenser, Objective, Projector }
-    public enum CameraAcquisitionMode { SingleAcquisition, ContinuousAcquisition, ElectronCountingAlignedIntegrating }
+    public enum CameraAcquisitionMode { SnapShot, Continuous, ElectronCountingAlignedIntegrating, SINGLE = SnapShot, CONTINUOUS = Continuous }
 }
 
 namespace Rendario.Applications.Common.Omp.Interface.Interface

@@ -20,7 +20,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
       /// The mode is not released by this task; the same mode may also back a context or preview.
       /// </summary>
       public CapCameraTask( IPlatformAccess platformAccess, ICapCameraAcquisitionMode acquisitionMode )
-         : base( platformAccess, acquisitionMode, releaseAcquisitionMode: false )
+         : base( platformAccess, acquisitionMode, releaseTask: false )
       {
       }
 
