@@ -2,6 +2,7 @@
 // and implements its OMP interface by forwarding to the abstract members.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Threading.Tasks;
 using Core.Shared.Utilities.Extensions;
@@ -310,7 +311,7 @@ namespace TemApp.OneOmp.Base
         protected abstract double AdjustVoltage { get; set; }
         double IEnergyFilter.AdjustVoltage { get => AdjustVoltage; set => AdjustVoltage = value; }
         protected abstract IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
-        IEnumerable<IEnergyFilterDriftTubeSettings> IEnergyFilter.DriftTubeSettings { get => DriftTubeSettings; }
+        IEnergyFilterDriftTubeSettings[] IEnergyFilter.DriftTubeSettings { get => DriftTubeSettings.ToArray(); }
         protected abstract double DriftTubeVoltage { get; set; }
         double IEnergyFilter.DriftTubeVoltage { get => DriftTubeVoltage; set => DriftTubeVoltage = value; }
         protected abstract RangeData<double> GetHighTensionOffsetRange();
@@ -324,7 +325,6 @@ namespace TemApp.OneOmp.Base
         protected abstract double HighTensionOffset { get; set; }
         double IEnergyFilter.HighTensionOffset { get => HighTensionOffset; set => HighTensionOffset = value; }
         protected abstract IOM.IEnergyFilterSlit IOMEnergyFilterSlit { get; }
-        IOM.IEnergyFilterSlit IEnergyFilter.IOMEnergyFilterSlit { get => IOMEnergyFilterSlit; }
         protected abstract void InsertSlit();
         void IEnergyFilter.InsertSlit() => InsertSlit();
         protected abstract bool IsDriftTubeSupported { get; }
@@ -350,11 +350,23 @@ namespace TemApp.OneOmp.Base
         protected abstract EnergyFilterStatus Status { get; }
         EnergyFilterStatus IEnergyFilter.Status { get => Status; }
         protected abstract IEnumerable<string> SupportedApertures { get; }
-        IEnumerable<string> IEnergyFilter.SupportedApertures { get => SupportedApertures; }
+        string[] IEnergyFilter.SupportedApertures { get => SupportedApertures.ToArray(); }
         protected abstract IEnumerable<EnergyFilterMode> SupportedModes { get; }
-        IEnumerable<EnergyFilterMode> IEnergyFilter.SupportedModes { get => SupportedModes; }
+        EnergyFilterMode[] IEnergyFilter.SupportedModes { get => SupportedModes.ToArray(); }
         protected abstract EnergyFilterType Type { get; }
         EnergyFilterType IEnergyFilter.Type { get => Type; }
+        void IEnergyFilter.GetHighTensionOffsetRange(out double min, out double max)
+        {
+            var range = GetHighTensionOffsetRange();
+            min = range.Minimum;
+            max = range.Maximum;
+        }
+        void IEnergyFilter.GetSlitWidthRange(out double min, out double max)
+        {
+            var range = GetSlitWidthRange();
+            min = range.Minimum;
+            max = range.Maximum;
+        }
     }
 
     public abstract class GaugeBase<TIom> : CacheableModel, IGauge where TIom : class
@@ -505,8 +517,8 @@ namespace TemApp.OneOmp.Base
         StemFocusMechanism IIllumination.StemFocusStrategy { get => StemFocusStrategy; set => StemFocusStrategy = value; }
         protected abstract double StemIntensity { get; set; }
         double IIllumination.StemIntensity { get => StemIntensity; set => StemIntensity = value; }
-        protected abstract double StemMagnification { get; }
-        double IIllumination.StemMagnification { get => StemMagnification; }
+        protected abstract double StemMagnification { get; set; }
+        double IIllumination.StemMagnification { get => StemMagnification; set => StemMagnification = value; }
         protected abstract uint StemMagnificationIndex { get; set; }
         uint IIllumination.StemMagnificationIndex { get => StemMagnificationIndex; set => StemMagnificationIndex = value; }
     }
@@ -528,7 +540,7 @@ namespace TemApp.OneOmp.Base
         IvisState IIntegratedVibrationIsolationSystem.State { get => State; }
     }
 
-    public abstract class IomAutoLoaderBase<TIom> : CacheableModel, IIomAutoLoader where TIom : class
+    public abstract class IomAutoLoaderBase<TIom> : CacheableModel, IIomAutoLoader, IIomAutoLoaderEvents where TIom : class
     {
         protected ILogMessage Log { get; set; }
         protected IomAutoLoaderBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomAutoLoader) : base(disposeStack)
@@ -567,6 +579,23 @@ namespace TemApp.OneOmp.Base
         bool IIomAutoLoader.VacuumTurboAutoOff { set => VacuumTurboAutoOff = value; get => VacuumTurboAutoOff; }
         protected abstract double VibrationLevel { get; }
         double IIomAutoLoader.VibrationLevel { get => VibrationLevel; }
+        private event Action<AutoloaderState> StateChanged;
+        private event Action<AutoLoaderStatusDetail> ProgressUpdate;
+        private event Action<bool> CassetteInDockerChanged;
+        private event Action<bool> VacuumTurboChanged;
+
+        event Action<AutoloaderState> IIomAutoLoaderEvents.StateChanged { add => StateChanged += value; remove => StateChanged -= value; }
+        event Action<AutoLoaderStatusDetail> IIomAutoLoaderEvents.ProgressUpdate { add => ProgressUpdate += value; remove => ProgressUpdate -= value; }
+        event Action<bool> IIomAutoLoaderEvents.CassetteInDockerChanged { add => CassetteInDockerChanged += value; remove => CassetteInDockerChanged -= value; }
+        event Action<bool> IIomAutoLoaderEvents.VacuumTurboChanged { add => VacuumTurboChanged += value; remove => VacuumTurboChanged -= value; }
+
+        IIomAutoLoaderEvents IIomAutoLoader.Events => this;
+
+        // Raised on the event thread, so the server thread that reports the change is not held up by handlers.
+        protected void RaiseStateChanged(AutoloaderState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
+        protected void RaiseProgressUpdate(AutoLoaderStatusDetail statusDetail) => PlatformAccess.EventDispatcher.Post(() => ProgressUpdate?.Invoke(statusDetail));
+        protected void RaiseCassetteInDockerChanged(bool isPresent) => PlatformAccess.EventDispatcher.Post(() => CassetteInDockerChanged?.Invoke(isPresent));
+        protected void RaiseVacuumTurboChanged(bool isTurboAutoOff) => PlatformAccess.EventDispatcher.Post(() => VacuumTurboChanged?.Invoke(isTurboAutoOff));
     }
 
     public abstract class MonochromatorBase<TIom> : CacheableModel, IMonochromator where TIom : class
@@ -671,8 +700,8 @@ namespace TemApp.OneOmp.Base
         IProjectionAlignments IProjection.Alignments { get => Alignments; }
         protected abstract double CameraLength { get; }
         double IProjection.CameraLength { get => CameraLength; }
-        protected abstract uint CameraLengthIndex { get; }
-        uint IProjection.CameraLengthIndex { get => CameraLengthIndex; }
+        protected abstract uint CameraLengthIndex { get; set; }
+        uint IProjection.CameraLengthIndex { get => CameraLengthIndex; set => CameraLengthIndex = value; }
         protected abstract IEnumerable<ICameraLength> CameraLengths { get; }
         IEnumerable<ICameraLength> IProjection.CameraLengths { get => CameraLengths; }
         protected abstract void ChangeStemFocus(double deFocusChange);
@@ -699,8 +728,8 @@ namespace TemApp.OneOmp.Base
         bool IProjection.IsObjectiveFocusAvailable { get => IsObjectiveFocusAvailable; }
         protected abstract double Magnification { get; set; }
         double IProjection.Magnification { get => Magnification; set => Magnification = value; }
-        protected abstract uint MagnificationIndex { get; }
-        uint IProjection.MagnificationIndex { get => MagnificationIndex; }
+        protected abstract uint MagnificationIndex { get; set; }
+        uint IProjection.MagnificationIndex { get => MagnificationIndex; set => MagnificationIndex = value; }
         protected abstract MagnificationSeries MagnificationSeries { get; set; }
         MagnificationSeries IProjection.MagnificationSeries { get => MagnificationSeries; set => MagnificationSeries = value; }
         protected abstract ProjectionMode Mode { get; set; }
@@ -959,31 +988,53 @@ namespace TemApp.OneOmp.Base
         IVector ICondenserDcDeflectorAlignments.TiltPivotPoint { get => TiltPivotPoint; set => TiltPivotPoint = value; }
     }
 
-    public abstract class CapFractionationSettingsBase<TIom1, TIom2> : CacheableModel, ICapFractionationSettings where TIom1 : class where TIom2 : class
+    public abstract class CapFractionationSettingsBase<TIOMDoseFractionTypeLimits, TIOMDoseFractionRecordingFormat> : CacheableModel, ICapFractionationSettings
+        where TIOMDoseFractionTypeLimits : class
+        where TIOMDoseFractionRecordingFormat : class
     {
-        protected ILogMessage Log { get; set; }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom1 IOMDoseFractionRecordingFormat { get; }
-        protected TIom1 IOMDoseFractionTypeLimits { get; }
+        private bool ReleaseDoseFractionType { get; }
+        protected TIOMDoseFractionTypeLimits IOMDoseFractionTypeLimits { get; }
+        protected TIOMDoseFractionRecordingFormat IOMDoseFractionRecordingFormat { get; }
+
+        protected CapFractionationSettingsBase(TIOMDoseFractionTypeLimits iomDoseFractionTypeLimits, TIOMDoseFractionRecordingFormat iomDoseFractionRecordingFormat, bool releaseDoseFractionType = true)
+        {
+            // The limits are absent for fractionation types that have none; members that need them throw.
+            IOMDoseFractionTypeLimits = iomDoseFractionTypeLimits;
+            IOMDoseFractionRecordingFormat = iomDoseFractionRecordingFormat.ThrowWhenNull(nameof(iomDoseFractionRecordingFormat));
+            ReleaseDoseFractionType = releaseDoseFractionType;
+        }
+
+        protected abstract FractionationType Type { get; }
         protected abstract OutputFileFormat FileFormat { get; set; }
-        OutputFileFormat ICapFractionationSettings.FileFormat { get => FileFormat; set => FileFormat = value; }
         protected abstract int FractionIncrementSize { get; }
-        int ICapFractionationSettings.FractionIncrementSize { get => FractionIncrementSize; }
         protected abstract int MaxNumberOfFractions { get; }
-        int ICapFractionationSettings.MaxNumberOfFractions { get => MaxNumberOfFractions; }
         protected abstract int NumberOfFrames { get; }
-        int ICapFractionationSettings.NumberOfFrames { get => NumberOfFrames; }
         protected abstract bool SaveCorrectedImages { get; set; }
-        bool ICapFractionationSettings.SaveCorrectedImages { get => SaveCorrectedImages; set => SaveCorrectedImages = value; }
         protected abstract bool SaveReferenceImages { get; set; }
-        bool ICapFractionationSettings.SaveReferenceImages { get => SaveReferenceImages; set => SaveReferenceImages = value; }
         protected abstract OutputFileFormat[] SupportedFileFormats { get; }
-        OutputFileFormat[] ICapFractionationSettings.SupportedFileFormats { get => SupportedFileFormats; }
         protected abstract bool SupportsCorrectionChoice { get; }
-        bool ICapFractionationSettings.SupportsCorrectionChoice { get => SupportsCorrectionChoice; }
         protected abstract bool SupportsSavingReferenceImages { get; }
-        bool ICapFractionationSettings.SupportsSavingReferenceImages { get => SupportsSavingReferenceImages; }
+
+        FractionationType ICapFractionationSettings.Type => Type;
+        OutputFileFormat ICapFractionationSettings.FileFormat { get => FileFormat; set => FileFormat = value; }
+        int ICapFractionationSettings.FractionIncrementSize => FractionIncrementSize;
+        int ICapFractionationSettings.MaxNumberOfFractions => MaxNumberOfFractions;
+        int ICapFractionationSettings.NumberOfFrames => NumberOfFrames;
+        bool ICapFractionationSettings.SaveCorrectedImages { get => SaveCorrectedImages; set => SaveCorrectedImages = value; }
+        bool ICapFractionationSettings.SaveReferenceImages { get => SaveReferenceImages; set => SaveReferenceImages = value; }
+        OutputFileFormat[] ICapFractionationSettings.SupportedFileFormats => SupportedFileFormats;
+        bool ICapFractionationSettings.SupportsCorrectionChoice => SupportsCorrectionChoice;
+        bool ICapFractionationSettings.SupportsSavingReferenceImages => SupportsSavingReferenceImages;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            if (disposing && ReleaseDoseFractionType)
+            {
+                ((object)IOMDoseFractionTypeLimits)?.ReleaseCOMInstance();
+            }
+            base.Dispose(disposing);
+        }
     }
 
 
@@ -1074,7 +1125,7 @@ namespace TemApp.OneOmp.Base
     }
 
     /// <summary>Creates the OMP detector for each IOM detector once and hands the same one out by name afterwards.</summary>
-    public abstract class DetectorFactoryBase<TDetector> : CacheableModel where TDetector : class
+    public abstract class DetectorFactoryBase<TDetector> : CacheableModel, IDetectorFactory<TDetector> where TDetector : class
     {
         private readonly Dictionary<string, TDetector> detectors = new Dictionary<string, TDetector>();
 
@@ -1090,6 +1141,8 @@ namespace TemApp.OneOmp.Base
         }
 
         protected abstract TDetector CreateDetector(object iomDetector);
+
+        TDetector IDetectorFactory<TDetector>.CreateDetector(object iomDetector) => CreateDetector(iomDetector);
 
         protected TDetector GetDetector(string name)
         {

@@ -125,10 +125,13 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
         bool StoreGainReferenceImage { get; set; }
     }
 
-    public interface ICameraDetectorFactory
+    /// <summary>Creates the OMP detector for a detector of the server; null for one it does not handle.</summary>
+    public interface IDetectorFactory<out TDetector>
     {
-        ICameraDetector CreateDetector(object iomDetector);
+        TDetector CreateDetector(object iomDetector);
     }
+
+    public interface ICameraDetectorFactory : IDetectorFactory<ICameraDetector> { }
 }
 
 namespace Rendario.Applications.Common.Omp.Interface.HelperClasses

@@ -22,6 +22,16 @@ using TemApp.OneOmp.Interfaces.CameraCapabilities;
 
 namespace Rendario.Applications.Common.Omp.Interface
 {
+    public interface IBioQuantumRevisor<in TCameraContext>
+    {
+        string RootStoragePath { get; set; }
+    }
+
+    public interface IFlucamAvailabilityProvider
+    {
+        bool IsAvailable { get; }
+    }
+
     public interface IAberrationFreeImageBeamShift
     {
         void Disable();
@@ -40,7 +50,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         BeamStopperState State { get; }
     }
 
-    public interface IBioQuantumAcqParams
+    public interface IBioQuantumAcqParams : ICameraAcqParams, IFractionatingParams, ICountingParams
     {
         IBioQuantumCameraDetector BioQuantumCameraDetector { get; }
     }
@@ -168,7 +178,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         void Stop();
     }
 
-    public interface ICetaAcqParams
+    public interface ICetaAcqParams : ICameraAcqParams
     {
         ICetaCameraDetector CetaCameraDetector { get; }
         int FramesSummed { get; set; }
@@ -242,7 +252,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         TransformationMatrix2D StigToStig { get; set; }
     }
 
-    public interface IFalconECAcqParams
+    public interface IFalconECAcqParams : ICameraAcqParams, IFractionatingParams, ICountingParams
     {
         IFalconECCameraDetector FalconECCameraDetector { get; }
     }
@@ -267,7 +277,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         IFluCamSettings[] SensitivityTable { get; }
     }
 
-    public interface IFlucamAcqParams
+    public interface IFlucamAcqParams : ICameraAcqParams
     {
         IResolution Binning { get; set; }
         FlucamCorrectionMode CorrectionMode { get; set; }
@@ -413,15 +423,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 
 namespace TemApp.OneOmp.Interfaces
 {
-    public interface IBioQuantumRevisor<IGatanDirectDetectionCameraContext>
-    {
-        string RootStoragePath { get; set; }
-    }
 
-    public interface IFlucamAvailabilityProvider
-    {
-        bool IsAvailable { get; }
-    }
 
     public interface IInstrumentFactory
     {
@@ -446,7 +448,7 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
         RangeData<double> SupportedExposureTimeRange { get; }
     }
 
-    public interface ICetaFAcqParams
+    public interface ICetaFAcqParams : ICameraAcqParams, IFractionatingParams
     {
         ICetaFCameraDetector CetaFCameraDetector { get; }
     }
@@ -568,14 +570,13 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IEnergyFilter
     {
         double AdjustVoltage { get; set; }
-        IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
+        IEnergyFilterDriftTubeSettings[] DriftTubeSettings { get; }
         double DriftTubeVoltage { get; set; }
         RangeData<double> GetHighTensionOffsetRange();
         RangeData<double> GetPrismEnergyShiftRange();
         string GetSelectedApertureName();
         RangeData<double> GetSlitWidthRange();
         double HighTensionOffset { get; set; }
-        IOM.IEnergyFilterSlit IOMEnergyFilterSlit { get; }
         void InsertSlit();
         bool IsDriftTubeSupported { get; }
         bool IsPropertySupported(EnergyFilterProperty prop);
@@ -588,9 +589,11 @@ namespace Rendario.Applications.Common.Omp.Interface
         void SelectAperture(string name);
         double SlitWidth { get; set; }
         EnergyFilterStatus Status { get; }
-        IEnumerable<string> SupportedApertures { get; }
-        IEnumerable<EnergyFilterMode> SupportedModes { get; }
+        string[] SupportedApertures { get; }
+        EnergyFilterMode[] SupportedModes { get; }
         EnergyFilterType Type { get; }
+        void GetHighTensionOffsetRange(out double min, out double max);
+        void GetSlitWidthRange(out double min, out double max);
     }
 
     // GaugeBase
@@ -660,7 +663,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         uint SpotSizeIndex { get; set; }
         StemFocusMechanism StemFocusStrategy { get; set; }
         double StemIntensity { get; set; }
-        double StemMagnification { get; }
+        double StemMagnification { get; set; }
         uint StemMagnificationIndex { get; set; }
     }
 
@@ -715,7 +718,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     {
         IProjectionAlignments Alignments { get; }
         double CameraLength { get; }
-        uint CameraLengthIndex { get; }
+        uint CameraLengthIndex { get; set; }
         IEnumerable<ICameraLength> CameraLengths { get; }
         void ChangeStemFocus(double deFocusChange);
         double DeFocus { get; set; }
@@ -729,7 +732,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool IsObjectiveDeFocusAvailable { get; }
         bool IsObjectiveFocusAvailable { get; }
         double Magnification { get; set; }
-        uint MagnificationIndex { get; }
+        uint MagnificationIndex { get; set; }
         MagnificationSeries MagnificationSeries { get; set; }
         ProjectionMode Mode { get; set; }
         double ObjectiveDeFocus { get; set; }

@@ -169,8 +169,8 @@ namespace Rendario.Applications.Common.Omp.Interface.Types
 
 namespace Rendario.Applications.Common.Omp.Interface.Interface
 {
-    public interface IEdxDetectorFactory { }
-    public interface IStemDetectorFactory { }
+    public interface IEdxDetectorFactory : IDetectorFactory<IEdxDetector> { }
+    public interface IStemDetectorFactory : IDetectorFactory<IStemDetector> { }
     public interface IMagnification { }
     public interface ICameraLength { }
     public interface ICetaFCameraContext : ICetaCameraContext, IFractionatingCameraContext { }

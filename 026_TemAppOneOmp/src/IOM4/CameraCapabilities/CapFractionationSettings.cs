@@ -18,6 +18,13 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
     {
         protected TIOMIFractionationType IOMFractionationType { get; }
 
+        protected CapFractionationSettings(TIOMIFractionationType iomFractionationType, IDoseFractionTypeLimits iomDoseFractionTypeLimits,
+            IDoseFractionRecordingFormat iomDoseFractionRecordingFormat, bool releaseDoseFractionType = true)
+            : base(iomDoseFractionTypeLimits, iomDoseFractionRecordingFormat, releaseDoseFractionType)
+        {
+            IOMFractionationType = iomFractionationType.ThrowWhenNull(nameof(iomFractionationType));
+        }
+
         private string NotRelevant => $"Not relevant for {Type}.";
 
         /// <summary>

@@ -6,7 +6,7 @@ using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Monads;
 using Core.Shared.Utilities.Tasks;
 using Constants = TemApp.OneOmp.Common.Constants;
-using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
+using Core.Shared.Utilities.Interfaces;
 using StagePosition = Rendario.SharedObjects.StagePosition;
 using TargetPositions = Rendario.SharedObjects.TargetPositions;
 using ISource = IomGunRCW.ISource;

@@ -3,7 +3,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.SharedObjects;
 using IomStageRCW;
 using Core.Shared.Utilities.Extensions;
-using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
+using Core.Shared.Utilities.Interfaces;
 using StagePosition = Rendario.SharedObjects.StagePosition;
 using StageVelocity = Rendario.Applications.Common.Omp.Interface.StageVelocity;
 

@@ -125,6 +125,20 @@ namespace TemApp.OneOmp.IOM4.Pillar
         }
 
         /// <inheritdoc />
+        protected override void StartGotoAbs(
+            StageAxisMask movementMask,
+            StagePosition targetPosition,
+            StageVelocity maxVelocity)
+        {
+            // The server moves the piezo stage relative to its setpoint only, so the absolute target
+            // is turned into the displacement from the current setpoint.
+            var current = Position;
+            StartGotoRel(movementMask,
+                new StagePosition(targetPosition.X - current.X, targetPosition.Y - current.Y, targetPosition.Z - current.Z, targetPosition.A - current.A, targetPosition.B - current.B),
+                maxVelocity);
+        }
+
+        /// <inheritdoc />
         protected override void StartJog(
             StageAxisMask movementMask,
             StageVelocity targetVelocity)
