@@ -57,6 +57,27 @@ namespace Rendario.Imaging
             Data[y * Descriptor.StrideY + 2 * x + 1] = bytes[1];
         }
 
+        /// <summary>The pixel value at (x, y): 8 and 16 bit unsigned, 32 bit float.</summary>
+        public double GetValue(int x, int y)
+        {
+            switch (Descriptor.Bits)
+            {
+                case 8: return Data[y * Descriptor.StrideY + x];
+                case 32: return BitConverter.ToSingle(Data, y * Descriptor.StrideY + 4 * x);
+                default: return GetPixel16(x, y);
+            }
+        }
+
+        public void SetValue(int x, int y, double value)
+        {
+            switch (Descriptor.Bits)
+            {
+                case 8: Data[y * Descriptor.StrideY + x] = (byte)Math.Max(0, Math.Min(255, Math.Round(value))); break;
+                case 32: Buffer.BlockCopy(BitConverter.GetBytes((float)value), 0, Data, y * Descriptor.StrideY + 4 * x, 4); break;
+                default: SetPixel16(x, y, (ushort)Math.Max(0, Math.Min(ushort.MaxValue, Math.Round(value)))); break;
+            }
+        }
+
         public RawImage Clone(Access access) => Clone();
 
         public RawImage Clone()

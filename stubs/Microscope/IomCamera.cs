@@ -170,12 +170,45 @@ namespace IomAcquisitionCameraRCW
         public void Stop() => State = TaskState.eTaskStateIdle;
     }
 
+    public interface ICameraDetector2 : ICameraDetectorEvents_Event
+    {
+        string Name { get; }
+        string CommercialName { get; }
+        enCameraLocation Location { get; }
+        Size2DInt SensorSize { get; }
+        CoordinateFloat PixelSize { get; }
+        bool Insertable { get; }
+        bool DoseSensitive { get; }
+        double InsertionDelay { get; }
+        bool IsEnabled { get; }
+        bool IsAvailable();
+        CameraShutter Shutter { get; set; }
+        CameraShutter[] AvailableShutters { get; }
+        CameraCorrectionMode[] SupportedCorrectionModes { get; }
+        int[] SupportedBinnings { get; }
+        double MinimumExposureTime { get; }
+        double MaximumExposureTime { get; }
+        DetectorInsertionState InsertionState { get; }
+        void Enable();
+        void Insert();
+        void Retract();
+        ICameraContext2 CreateContext();
+        ICameraTask2 CreateTask();
+        RawImage Acquire(ICameraContext2 context);
+    }
+
+    public interface ICeta : ICameraDetector2 { }
+    public interface IFalconEC : ICameraDetector2 { }
+    public interface IGatanDirectDetectionCamera : ICameraDetector2 { }
+    public interface IGatanDirectDetectionCamera3 : IGatanDirectDetectionCamera { }
+    public interface IFlucam : ICameraDetector2 { }
+
     /// <summary>A simulated camera.</summary>
-    public class ICameraDetector2 : ICameraDetectorEvents_Event
+    public class SimulatedCamera : ICameraDetector2
     {
         private DetectorInsertionState insertionState = DetectorInsertionState.eRetracted;
 
-        public ICameraDetector2(string name, string commercialName, enCameraLocation location, int sensorSize, double pixelSize)
+        public SimulatedCamera(string name, string commercialName, enCameraLocation location, int sensorSize, double pixelSize)
         {
             Name = name;
             CommercialName = commercialName;
@@ -209,6 +242,7 @@ namespace IomAcquisitionCameraRCW
             private set { insertionState = value; InsertionStateChanged?.Invoke(value); }
         }
 
+        public bool IsAvailable() => true;
         public void Enable() => IsEnabled = true;
         public void Insert() => InsertionState = DetectorInsertionState.eInserted;
         public void Retract() => InsertionState = DetectorInsertionState.eRetracted;
@@ -230,29 +264,24 @@ namespace IomAcquisitionCameraRCW
         }
     }
 
-    public class ICeta : ICameraDetector2
+    public class SimulatedCeta : SimulatedCamera, ICeta
     {
-        public ICeta(string name) : base(name, "Ceta", enCameraLocation.BottomMount, 4096, 14e-6) { }
+        public SimulatedCeta(string name) : base(name, "Ceta", enCameraLocation.BottomMount, 4096, 14e-6) { }
     }
 
-    public class IFalconEC : ICameraDetector2
+    public class SimulatedFalcon : SimulatedCamera, IFalconEC
     {
-        public IFalconEC(string name) : base(name, "Falcon 4i", enCameraLocation.BottomMount, 4096, 14e-6) { DoseSensitive = true; }
+        public SimulatedFalcon(string name) : base(name, "Falcon 4i", enCameraLocation.BottomMount, 4096, 14e-6) { DoseSensitive = true; }
     }
 
-    public class IGatanDirectDetectionCamera : ICameraDetector2
+    public class SimulatedBioQuantum : SimulatedCamera, IGatanDirectDetectionCamera3
     {
-        public IGatanDirectDetectionCamera(string name) : base(name, "K3", enCameraLocation.BottomMount, 4096, 5e-6) { DoseSensitive = true; }
+        public SimulatedBioQuantum(string name) : base(name, "K3", enCameraLocation.BottomMount, 4096, 5e-6) { DoseSensitive = true; }
     }
 
-    public class IGatanDirectDetectionCamera3 : IGatanDirectDetectionCamera
+    public class SimulatedFlucam : SimulatedCamera, IFlucam
     {
-        public IGatanDirectDetectionCamera3(string name) : base(name) { }
-    }
-
-    public class IFlucam : ICameraDetector2
-    {
-        public IFlucam(string name) : base(name, "Flucam", enCameraLocation.Primary, 1024, 20e-6) { Insertable = false; }
+        public SimulatedFlucam(string name) : base(name, "Flucam", enCameraLocation.Primary, 1024, 20e-6) { Insertable = false; }
     }
 
     public sealed class CmosProtector : ICmosProtector

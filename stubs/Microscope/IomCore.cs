@@ -140,6 +140,13 @@ namespace IomStageRCW
         enHolderAxisMovement AxisMovement { get; }
     }
 
+    public delegate void StageStateChangedHandler(enStageState state);
+
+    public interface IStageEvents_Event
+    {
+        event StageStateChangedHandler StateChanged;
+    }
+
     public interface IIStageAxisParams
     {
         void GetPositionMinMax(out double min, out double max);

@@ -56,7 +56,16 @@ namespace IomOpticsRCW
 
     public interface IColumn2Events_Event
     {
-        event ModeChangedHandler ModeChanged;
+        event ModeChangedHandler ColumnModeChanged;
+    }
+
+    public delegate void MagnificationChangedHandler(IMagnification magnification);
+    public delegate void FieldOfViewChangedHandler(CoordinateFloat fieldOfView);
+
+    public interface IOptics2Events_Event
+    {
+        event MagnificationChangedHandler MagnificationChanged;
+        event FieldOfViewChangedHandler FullScanFieldOfViewChanged;
     }
 
     public class IBeamStopper
@@ -69,14 +78,14 @@ namespace IomOpticsRCW
     {
         private IColumnMode2 mode = new IColumnMode2();
 
-        public event ModeChangedHandler ModeChanged;
+        public event ModeChangedHandler ColumnModeChanged;
 
         public IColumnMode2 GetMode() => mode.Clone();
 
         public void SetMode(IColumnMode2 value)
         {
             mode = value.Clone();
-            ModeChanged?.Invoke(GetMode());
+            ColumnModeChanged?.Invoke(GetMode());
         }
 
         public double ScanRotation { get; set; }
@@ -223,8 +232,11 @@ namespace IomOpticsRCW
     }
 
     /// <summary>The optics: focus, intensity, spot size, deflectors, lenses, magnification and camera length.</summary>
-    public class IOptics2
+    public class IOptics2 : IOptics2Events_Event
     {
+        public event MagnificationChangedHandler MagnificationChanged;
+        public event FieldOfViewChangedHandler FullScanFieldOfViewChanged;
+
         public IOptics2()
         {
             foreach (var objectiveMode in new[] { enObjectiveMode.Tem, enObjectiveMode.LowMagMode })
@@ -287,14 +299,22 @@ namespace IomOpticsRCW
         public Dictionary<enStigmator, IStigmator> Stigmators { get; } = Enum.GetValues(typeof(enStigmator)).Cast<enStigmator>().ToDictionary(s => s, s => new IStigmator());
 
         public IMagnification GetMagnification() => magnification;
-        public void SetMagnification(IMagnification value) => magnification = magnifications.First(m => m.DisplayValue == value.DisplayValue && m.ObjectiveMode == value.ObjectiveMode);
+        public void SetMagnification(IMagnification value)
+        {
+            magnification = magnifications.First(m => m.DisplayValue == value.DisplayValue && m.ObjectiveMode == value.ObjectiveMode);
+            MagnificationChanged?.Invoke(magnification);
+        }
         public IEnumerable GetMagnifications(IColumnMode2 mode) => magnifications.Where(m => m.ObjectiveMode == mode.ObjectiveMode).ToArray();
         public ICameraLength GetCameraLength() => cameraLength;
         public void SetCameraLength(ICameraLength value) => cameraLength = cameraLengths.First(c => c.DisplayValue == value.DisplayValue && c.ObjectiveMode == value.ObjectiveMode);
         public IEnumerable GetCameraLengths(IColumnMode2 mode) => cameraLengths.Where(c => c.ObjectiveMode == mode.ObjectiveMode).ToArray();
 
         public CoordinateFloat GetFullScanFieldOfView() => new CoordinateFloatClass { x = fullScanFieldOfView.x, y = fullScanFieldOfView.y };
-        public void SetFullScanFieldOfView(CoordinateFloat value) => fullScanFieldOfView = new CoordinateFloatClass { x = value.x, y = value.y };
+        public void SetFullScanFieldOfView(CoordinateFloat value)
+        {
+            fullScanFieldOfView = new CoordinateFloatClass { x = value.x, y = value.y };
+            FullScanFieldOfViewChanged?.Invoke(GetFullScanFieldOfView());
+        }
 
         public void GetFullScanFieldOfViewRange(IColumnMode2 mode, out CoordinateFloat min, out CoordinateFloat max, out bool requestFulfilled)
         {

@@ -117,16 +117,88 @@ namespace Rendario.Imaging.Pipeline
     }
 }
 
-namespace Rendario.Imaging.RIPL
+namespace Rendario.Imaging
 {
-    public static class Basic
+    /// <summary>The imaging library: per-pixel arithmetic, conversions, statistics and filters on raw images.</summary>
+    public sealed class RIPL : IDisposable
     {
-        /// <summary>Multiplies every 16-bit pixel of the source by the factor into the destination, saturating.</summary>
-        public static void Multiply(Rendario.Imaging.RawImage source, double factor, Rendario.Imaging.RawImage destination)
+        public RIPLBasic Basic { get; } = new RIPLBasic();
+        public RIPLConversions Conversions { get; } = new RIPLConversions();
+        public RIPLStatistics Statistics { get; } = new RIPLStatistics();
+        public RIPLFilters Filters { get; } = new RIPLFilters();
+        public void Dispose() { }
+    }
+
+    public sealed class RIPLBasic
+    {
+        private static void Apply(RawImage source, RawImage destination, Func<double, double> f)
         {
             for (var y = 0; y < source.Descriptor.Height; y++)
                 for (var x = 0; x < source.Descriptor.Width; x++)
-                    destination.SetPixel16(x, y, (ushort)Math.Min(ushort.MaxValue, Math.Round(source.GetPixel16(x, y) * factor)));
+                    destination.SetValue(x, y, f(source.GetValue(x, y)));
+        }
+
+        public void Multiply(RawImage source, double factor, RawImage destination) => Apply(source, destination, v => v * factor);
+        public void Add(RawImage source, double value, RawImage destination) => Apply(source, destination, v => v + value);
+
+        /// <summary>Values below low become lowValue, above high become highValue.</summary>
+        public void Threshold(RawImage source, double low, double lowValue, double high, double highValue, RawImage destination)
+            => Apply(source, destination, v => v < low ? lowValue : v > high ? highValue : v);
+    }
+
+    public sealed class RIPLConversions
+    {
+        /// <summary>Copies the values of the source into the destination's pixel type.</summary>
+        public void Cast(RawImage source, RawImage destination)
+        {
+            for (var y = 0; y < source.Descriptor.Height; y++)
+                for (var x = 0; x < source.Descriptor.Width; x++)
+                    destination.SetValue(x, y, source.GetValue(x, y));
+        }
+
+        public RawImage Copy(RawImage source, System.Drawing.Rectangle area)
+        {
+            var copy = new RawImage(new RawImage.DescriptorData(area.Width, area.Height, source.Descriptor.Bits, source.Descriptor.Encoding), RawImage.Access.WRITE);
+            for (var y = 0; y < area.Height; y++)
+                for (var x = 0; x < area.Width; x++)
+                    copy.SetValue(x, y, source.GetValue(area.Left + x, area.Top + y));
+            return copy;
+        }
+    }
+
+    public sealed class RIPLStatistics
+    {
+        public double Maximum(RawImage image)
+        {
+            var max = double.MinValue;
+            for (var y = 0; y < image.Descriptor.Height; y++)
+                for (var x = 0; x < image.Descriptor.Width; x++)
+                    max = Math.Max(max, image.GetValue(x, y));
+            return max;
+        }
+    }
+
+    public sealed class RIPLFilters
+    {
+        /// <summary>Median over the kernel size; edge pixels use the part of the kernel inside the image.</summary>
+        public RawImage Median(RawImage image, System.Drawing.Size kernel)
+        {
+            var result = image.Clone();
+            var values = new System.Collections.Generic.List<double>();
+            for (var y = 0; y < image.Descriptor.Height; y++)
+                for (var x = 0; x < image.Descriptor.Width; x++)
+                {
+                    values.Clear();
+                    for (var dy = -kernel.Height / 2; dy <= kernel.Height / 2; dy++)
+                        for (var dx = -kernel.Width / 2; dx <= kernel.Width / 2; dx++)
+                        {
+                            int px = x + dx, py = y + dy;
+                            if (px >= 0 && py >= 0 && px < image.Descriptor.Width && py < image.Descriptor.Height) values.Add(image.GetValue(px, py));
+                        }
+                    values.Sort();
+                    result.SetValue(x, y, values[values.Count / 2]);
+                }
+            return result;
         }
     }
 }

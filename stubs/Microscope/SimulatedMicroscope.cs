@@ -10,7 +10,7 @@ using IomStageRCW;
 
 namespace Microscope.Stub
 {
-    public sealed class SimulatedMicroscope : IInstrument4, IColumn3, IFluScreens, IConfiguration, IStage, IDetectors4
+    public sealed class SimulatedMicroscope : IInstrument4, IColumn3, IFluScreens, IConfiguration, IStage, IStageEvents_Event, IDetectors4
     {
         public static SimulatedMicroscope Current { get; set; } = new SimulatedMicroscope();
 
@@ -50,9 +50,9 @@ namespace Microscope.Stub
         public IEnumerable Edx => new object[0];
         public List<IomAcquisitionCameraRCW.ICameraDetector2> CameraList { get; } = new List<IomAcquisitionCameraRCW.ICameraDetector2>
         {
-            new IomAcquisitionCameraRCW.ICeta("BM-Ceta"),
-            new IomAcquisitionCameraRCW.IFalconEC("BM-Falcon"),
-            new IomAcquisitionCameraRCW.ICameraDetector2("BM-Generic", "Generic camera", IomAcquisitionCameraRCW.enCameraLocation.BottomMount, 2048, 15e-6),
+            new IomAcquisitionCameraRCW.SimulatedCeta("BM-Ceta"),
+            new IomAcquisitionCameraRCW.SimulatedFalcon("BM-Falcon"),
+            new IomAcquisitionCameraRCW.SimulatedCamera("BM-Generic", "Generic camera", IomAcquisitionCameraRCW.enCameraLocation.BottomMount, 2048, 15e-6),
         };
         public object EnergyFilter { get; set; }
         public object Scan { get; set; }
@@ -107,7 +107,15 @@ namespace Microscope.Stub
 
         public SimulatedMicroscope() { selectedHolder = holders[2]; }
 
-        public enStageState State { get; set; } = enStageState.enStageState_Ready;
+        private enStageState state = enStageState.enStageState_Ready;
+
+        public event StageStateChangedHandler StateChanged;
+
+        public enStageState State
+        {
+            get => state;
+            set { state = value; StateChanged?.Invoke(value); }
+        }
         public StagePosition Position => new StagePositionClass { x = position.x, y = position.y, z = position.z, a = position.a, b = position.b };
         public StagePosition MeasurePosition() => Position;
         public bool IsCableDetected { get; set; } = true;

@@ -362,12 +362,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         StemDetectorBitDepth16Bit,
     }
 
-    public enum SynchronizationSourceType
-    {
-        Software,
-        VGUN,
-    }
-
     public enum TripInterval
     {
         Manual,
