@@ -9,6 +9,7 @@ using Rendario.Common.gen;
 
 namespace Iom4AcquisitionRCW
 {
+    public enum AcquisitionState { eIdle, eAcquiring, eAborting }
     public enum JobState { JobStateIdle, JobStateRunning, JobStateCompleted, JobStateCanceled, JobStateError }
     public enum OutputFileFormat { eTiffUncompressed, eTiffLzw, eTiffEer, eMrcUncompressed, eMrcPacked, eDm4 }
     public enum FixedReadoutArea { eFullSensor, eQuarterSensor, eEighthSensor, eUserDefined }

@@ -14,7 +14,6 @@ namespace IomAcquisitionCoreRCW
 {
     public enum DetectorInsertionState { eRetracted, eMoving, eInserted, eEngaged, eFaulted }
     public enum TaskState { eTaskStateIdle, eTaskStateRunning, eTaskStateCanceling }
-    public enum AcquisitionState { eIdle, eAcquiring, eAborting }
 }
 
 namespace IomAcquisitionCameraRCW
@@ -188,6 +187,7 @@ namespace IomAcquisitionCameraRCW
         int[] SupportedBinnings { get; }
         double MinimumExposureTime { get; }
         double MaximumExposureTime { get; }
+        double FrameTime { get; }
         DetectorInsertionState InsertionState { get; }
         void Enable();
         void Insert();
@@ -197,11 +197,17 @@ namespace IomAcquisitionCameraRCW
         RawImage Acquire(ICameraContext2 context);
     }
 
-    public interface ICeta : ICameraDetector2 { }
+    public interface ICeta : ICameraDetector2
+    {
+        RangeInt SupportedNumberOfCombinedSubFramesRange { get; }
+    }
     public interface IFalconEC : ICameraDetector2 { }
     public interface IGatanDirectDetectionCamera : ICameraDetector2 { }
     public interface IGatanDirectDetectionCamera3 : IGatanDirectDetectionCamera { }
-    public interface IFlucam : ICameraDetector2 { }
+    public interface IFlucam : ICameraDetector2
+    {
+        RangeFloat GainRange { get; }
+    }
 
     /// <summary>A simulated camera.</summary>
     public class SimulatedCamera : ICameraDetector2
@@ -234,6 +240,8 @@ namespace IomAcquisitionCameraRCW
         public int[] SupportedBinnings { get; set; } = { 1, 2, 4, 8 };
         public double MinimumExposureTime { get; set; } = 0.001;
         public double MaximumExposureTime { get; set; } = 60;
+        /// <summary>Seconds per read-out frame.</summary>
+        public double FrameTime { get; set; } = 0.004;
         public int ImagesAcquired { get; private set; }
 
         public DetectorInsertionState InsertionState
@@ -266,6 +274,8 @@ namespace IomAcquisitionCameraRCW
 
     public class SimulatedCeta : SimulatedCamera, ICeta
     {
+        public RangeInt SupportedNumberOfCombinedSubFramesRange { get; } = new RangeIntClass { begin = 1, end = 40 };
+
         public SimulatedCeta(string name) : base(name, "Ceta", enCameraLocation.BottomMount, 4096, 14e-6) { }
     }
 
@@ -281,6 +291,8 @@ namespace IomAcquisitionCameraRCW
 
     public class SimulatedFlucam : SimulatedCamera, IFlucam
     {
+        public RangeFloat GainRange { get; } = new RangeFloatClass { begin = 1, end = 16 };
+
         public SimulatedFlucam(string name) : base(name, "Flucam", enCameraLocation.Primary, 1024, 20e-6) { Insertable = false; }
     }
 

@@ -23,7 +23,7 @@ using TemApp.OneOmp.Generic.Processors;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using TemApp.OneOmp.IOM4.Extensions;
-using TemApp.OneOmp.Omp.Shared.DMP;
+using Omp.Shared.DMP;
 
 namespace TemApp.OneOmp.Generic.Falcon
 {

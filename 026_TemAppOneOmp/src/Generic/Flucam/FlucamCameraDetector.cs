@@ -12,6 +12,7 @@ using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
+using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using TemApp.OneOmp.Proxies;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 

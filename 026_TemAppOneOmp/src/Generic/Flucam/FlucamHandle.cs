@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 
 using Rendario.Applications.Common.Omp.Interface;
+using FlucamClientCLRWrapper;
 
 
 namespace TemApp.OneOmp.Generic.Flucam

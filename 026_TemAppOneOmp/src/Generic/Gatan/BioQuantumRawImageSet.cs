@@ -12,6 +12,7 @@ using Rendario.Applications.Common.Types;
 using Rendario.Imaging;
 using Rendario.Imaging.IO;
 using Core.Shared.Utilities.Tasks;
+using Core.Shared.Utilities.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Gatan
 {
