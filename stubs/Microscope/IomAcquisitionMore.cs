@@ -87,10 +87,45 @@ namespace IomAcquisitionStemRCW
     public enum StemDetectorBitDepth { e8BitStemDetectorBitDepth, e16BitStemDetectorBitDepth }
     public enum OffsetMode { eAutoOffsetMode, eUserOffsetMode }
 
+    public interface IStemDetectorContext
+    {
+        StemDetectorBitDepth BitDepth { get; set; }
+        IPipelineSource Output { get; }
+        void RenderFrame(Rendario.Imaging.gen.Scanning.IRasterScan pattern);
+    }
+
     public interface IStemDetector
     {
         string Name { get; }
         bool IsAvailable();
+        void Enable();
+        IStemDetectorContext CreateContext();
+    }
+
+    /// <summary>A simulated STEM detector (annular dark field): a frame shows the simulated specimen over the scanned area.</summary>
+    public sealed class SimulatedStemDetector : IStemDetector
+    {
+        public SimulatedStemDetector(string name) { Name = name; }
+        public string Name { get; }
+        public bool IsEnabled { get; private set; }
+        public bool IsAvailable() => true;
+        public void Enable() => IsEnabled = true;
+        public IStemDetectorContext CreateContext() => new SimulatedStemDetectorContext();
+    }
+
+    public sealed class SimulatedStemDetectorContext : IStemDetectorContext
+    {
+        private readonly PipelineSourceClass output = new PipelineSourceClass();
+        public StemDetectorBitDepth BitDepth { get; set; } = StemDetectorBitDepth.e16BitStemDetectorBitDepth;
+        public IPipelineSource Output => output;
+
+        public void RenderFrame(Rendario.Imaging.gen.Scanning.IRasterScan pattern)
+        {
+            var bits = BitDepth == StemDetectorBitDepth.e8BitStemDetectorBitDepth ? 8 : 16;
+            var image = new Rendario.Imaging.RawImage(new Rendario.Imaging.RawImage.DescriptorData(pattern.Size.width, pattern.Size.height, bits, Rendario.Imaging.RawImage.Encoding.UNSIGNED), Rendario.Imaging.RawImage.Access.WRITE);
+            Microscope.Stub.SimulatedSpecimen.RenderScan(image, pattern.DwellTime);
+            output.Push(image, new Rendario.Common.gen.Metadata.Metadata());
+        }
     }
 
     public interface IStemDetectorSegment
@@ -110,7 +145,7 @@ namespace IomAcquisitionStemRCW
         IStemDetectorSegment Segment { get; }
     }
 
-    public interface IMultiSegmentStemDetectorContext
+    public interface IMultiSegmentStemDetectorContext : IStemDetectorContext
     {
         IEnumerable SegmentContexts { get; }
     }
@@ -126,7 +161,23 @@ namespace IomAcquisitionScanRCW
 {
     public interface IScan
     {
-        double DwellTime { get; set; }
+        Size2DInt[] SupportedResolutions { get; }
+        RangeFloat DwellTimeRange { get; }
+        Rendario.Imaging.gen.Scanning.IScanTask CreateTask();
+    }
+
+    /// <summary>The simulated scan generator.</summary>
+    public sealed class SimulatedScan : IScan
+    {
+        public Size2DInt[] SupportedResolutions { get; } =
+        {
+            new Size2DIntClass { width = 512, height = 512 },
+            new Size2DIntClass { width = 1024, height = 1024 },
+            new Size2DIntClass { width = 2048, height = 2048 },
+        };
+
+        public RangeFloat DwellTimeRange { get; } = new RangeFloatClass { begin = 1e-7, end = 1e-3 };
+        public Rendario.Imaging.gen.Scanning.IScanTask CreateTask() => new Rendario.Imaging.gen.Scanning.SimulatedScanTask();
     }
 }
 

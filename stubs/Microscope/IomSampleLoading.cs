@@ -108,6 +108,12 @@ namespace IomAutoLoaderRCW
         string GetProgressString(enStatusDetails statusDetail);
     }
 
+    /// <summary>The buffer cycle of the autoloader's airlock.</summary>
+    public interface IAutoloaderBufferCycle
+    {
+        IomVacuumRCW.IBufferCycle BufferCycle { get; }
+    }
+
     public interface IAutoloader2
     {
         ISampleManager SampleManager { get; }
@@ -212,8 +218,10 @@ namespace Microscope.Stub
 
     /// <summary>The simulated autoloader: a cassette of slots, one of which may be on the stage.</summary>
     public sealed class SimulatedAutoloader : IAutoloader_1, IAutoloader3_1, IAutoloaderEvents_Event, ISampleManager2, ISampleManagerEvents_Event,
-        IAutoloaderVacuum, IAutoloaderVacuumEvents_Event, IAutoloaderMeasurements
+        IAutoloaderVacuum, IAutoloaderVacuumEvents_Event, IAutoloaderMeasurements, IAutoloaderBufferCycle
     {
+        public IBufferCycle BufferCycle { get; } = new Vacuum();
+
         private readonly enCassetteSlotState[] slots;
         private bool turboAutoOff;
 

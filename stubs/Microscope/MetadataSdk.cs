@@ -1,5 +1,6 @@
 // Stands in for the SDK's image metadata (Rendario.Common.gen.Metadata): the detectors that took part in an
 // acquisition, as the simulated server reports them.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -54,5 +55,16 @@ namespace Rendario.Common.Metadata
     /// <summary>Metadata with quantified values (value and unit), filled by the application before an acquisition.</summary>
     public sealed class MetadataQuantified : Rendario.Common.gen.Metadata.Metadata
     {
+    }
+}
+
+namespace Rendario.Common.Metadata.MetadataQuantifiedConverters.FromComMetadata
+{
+    /// <summary>Conversions of the server's values (VARIANTs) to .NET types.</summary>
+    public static class RendarioComTypes
+    {
+        /// <summary>A number as double; null for an empty or non-numeric value.</summary>
+        public static double? ToNullableDouble(this object value)
+            => value == null || value is DBNull ? (double?)null : value is IConvertible convertible && !(value is string) ? convertible.ToDouble(null) : (double?)null;
     }
 }

@@ -46,7 +46,8 @@ namespace Microscope.Stub
         public object Detectors => this;
         public IEnumerable Cameras => CameraList.ToArray();
         public IEnumerable Cameras2 => CameraList.ToArray();
-        public IEnumerable Stem => new object[0];
+        public IEnumerable Stem => StemDetectorList.ToArray();
+        public List<IomAcquisitionStemRCW.IStemDetector> StemDetectorList { get; } = new List<IomAcquisitionStemRCW.IStemDetector> { new IomAcquisitionStemRCW.SimulatedStemDetector("HAADF") };
         public IEnumerable Edx => new object[0];
         public List<IomAcquisitionCameraRCW.ICameraDetector2> CameraList { get; } = new List<IomAcquisitionCameraRCW.ICameraDetector2>
         {
@@ -55,7 +56,7 @@ namespace Microscope.Stub
             new IomAcquisitionCameraRCW.SimulatedCamera("BM-Generic", "Generic camera", IomAcquisitionCameraRCW.enCameraLocation.BottomMount, 2048, 15e-6),
         };
         public object EnergyFilter { get; set; }
-        public object Scan { get; set; }
+        public object Scan { get; set; } = new IomAcquisitionScanRCW.SimulatedScan();
         public object CmosProtector { get; set; } = new IomAcquisitionCameraRCW.CmosProtector();
         public object IntegratedVibrationIsolationSystem { get; set; }
         public IFluScreens FluScreens => this;
@@ -140,7 +141,7 @@ namespace Microscope.Stub
                 if ((axisMask & (int)axis) == 0) continue;
                 var value = Get(target, axis);
                 if (value < Limits[axis].Min || value > Limits[axis].Max)
-                    throw new ArgumentOutOfRangeException(nameof(target), value, $"{axis} outside [{Limits[axis].Min}, {Limits[axis].Max}]");
+                    throw new ArgumentException($"{axis} outside [{Limits[axis].Min}, {Limits[axis].Max}]", nameof(target));
             }
             foreach (enStageAxis axis in Enum.GetValues(typeof(enStageAxis)))
                 if ((axisMask & (int)axis) != 0) Set(position, axis, Get(target, axis));

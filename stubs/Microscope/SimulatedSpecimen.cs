@@ -42,6 +42,31 @@ namespace Microscope.Stub
             return 20e-9 + Math.Abs(defocus) * 0.01;
         }
 
+        /// <summary>Field of view of a STEM scan, in meters at the specimen.</summary>
+        public static double ScanFieldOfView()
+            => ((SimulatedMicroscope.Current.Optics as IomOpticsRCW.IOptics2)?.GetFullScanFieldOfView().x) ?? 1e-6;
+
+        /// <summary>Renders a STEM frame of the whole scan field of view.</summary>
+        public static void RenderScan(RawImage image, double dwellTime)
+        {
+            var pixelSize = ScanFieldOfView() / image.Descriptor.Width;
+            var max = image.Descriptor.Bits == 8 ? 255 : 60000;
+            var (offsetX, offsetY) = Offset();
+            var blur = Blur();
+            for (var y = 0; y < image.Descriptor.Height; y++)
+                for (var x = 0; x < image.Descriptor.Width; x++)
+                    image.SetValue(x, y, Math.Min(max, max * Intensity(x * pixelSize + offsetX, y * pixelSize + offsetY, blur)));
+        }
+
+        /// <summary>Particle density at a specimen point: 1 at a particle center, falling off with the blur.</summary>
+        private static double Intensity(double sx, double sy, double blur)
+        {
+            var dx = sx - Math.Round(sx / Pitch) * Pitch;
+            var dy = sy - Math.Round(sy / Pitch) * Pitch;
+            var r2 = (dx * dx + dy * dy) / (2 * (40e-9 * 40e-9 + blur * blur));
+            return Math.Exp(-r2) * (40e-9 / Math.Sqrt(40e-9 * 40e-9 + blur * blur));
+        }
+
         /// <summary>Renders the specimen into a 16-bit image; pixel (0,0) lies at sensor pixel (left, top).</summary>
         public static void Render(RawImage image, int left, int top, int binning, double pixelSize, double exposureTime)
         {

@@ -891,7 +891,7 @@ namespace TemApp.OneOmp.Base
         bool ITemperatureControl.IsSystemAtNitrogenTemperature() => IsSystemAtNitrogenTemperature();
     }
 
-    public abstract class TemperatureControlFillDewarsBase<TIom> : CacheableModel, ITemperatureControlFillDewars where TIom : class
+    public abstract class TemperatureControlFillDewarsBase<TIom> : CacheableModel, IFillDewars where TIom : class
     {
         protected ILogMessage Log { get; set; }
         protected TemperatureControlFillDewarsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack)
@@ -905,17 +905,17 @@ namespace TemApp.OneOmp.Base
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom IOMTemperatureControl { get; }
         protected abstract void CancelWait();
-        void ITemperatureControlFillDewars.CancelWait() => CancelWait();
+        void IFillDewars.CancelWait() => CancelWait();
         protected abstract bool DewarsBusyFilling { get; }
-        bool ITemperatureControlFillDewars.DewarsBusyFilling { get => DewarsBusyFilling; }
+        bool IFillDewars.DewarsBusyFilling { get => DewarsBusyFilling; }
         protected abstract bool IsAvailable { get; }
-        bool ITemperatureControlFillDewars.IsAvailable { get => IsAvailable; }
+        bool IFillDewars.IsAvailable { get => IsAvailable; }
         protected abstract void Run();
-        void ITemperatureControlFillDewars.Run() => Run();
+        void IFillDewars.Run() => Run();
         protected abstract void RunAsync();
-        void ITemperatureControlFillDewars.RunAsync() => RunAsync();
+        void IFillDewars.RunAsync() => RunAsync();
         protected abstract bool ThreadIsRunning { get; }
-        bool ITemperatureControlFillDewars.ThreadIsRunning { get => ThreadIsRunning; }
+        bool IFillDewars.ThreadIsRunning { get => ThreadIsRunning; }
     }
 
     public abstract class ColumnBase<TIom> : CacheableModel, IColumn where TIom : class

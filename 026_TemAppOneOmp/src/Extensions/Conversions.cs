@@ -4,7 +4,6 @@ using Core.Shared.Utilities.Interfaces.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
 using Core.Shared.Utilities.Extensions;
 using Rendario.Applications.Common.Omp.Interface;
-using Rendario.Applications.Common.Omp.Interface.Constants;
 using Rendario.Applications.Common.Types;
 using Rendario.Common.gen;
 using Rendario.Imaging.gen.Pipeline;

@@ -1,4 +1,3 @@
-using Rendario.Applications.Common.Automation.Types;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.Types;

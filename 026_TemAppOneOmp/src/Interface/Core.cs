@@ -155,17 +155,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         void Save();
     }
 
-    public class OmpConfigurationBase : IOmpConfiguration
-    {
-        public double BeamBlankerUnblankSettingTime { get; set; } = ReadDouble(nameof(BeamBlankerUnblankSettingTime), 0.0);
-        public string BioQuantumCameraDetectorRootStoragePath { get; set; } = ConfigurationManager.AppSettings[nameof(BioQuantumCameraDetectorRootStoragePath)] ?? string.Empty;
-        public double FalconStorageServerConnectionTimeout { get; set; } = ReadDouble(nameof(FalconStorageServerConnectionTimeout), 30.0);
-
-        private static double ReadDouble(string key, double defaultValue)
-            => double.TryParse(ConfigurationManager.AppSettings[key], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
-
-        public virtual void Save() { }
-    }
 
     /// <summary>Holds the instrument the application works with.</summary>
     public static class OmpFactory
@@ -186,12 +175,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         public static void SetInstrument(IInstrument value) => instrument = value;
     }
 
-    public static class SimulationMode
-    {
-        /// <summary>True when the application configuration asks for simulation (appSetting "SimulationMode").</summary>
-        public static bool IsApplicationInSimulation()
-            => bool.TryParse(ConfigurationManager.AppSettings["SimulationMode"], out var value) && value;
-    }
 
     /// <summary>The root of the instrument: its configuration and subsystems.</summary>
     public interface IInstrument
@@ -245,5 +228,23 @@ namespace Rendario.Applications.Common.Omp.Interface
         public IMetadataConverterHelper MetadataConverterHelper { get; }
         public object AcquisitionSettings { get; }
         public double? Dose { get; set; }
+    }
+}
+
+namespace Rendario.Applications.Common.Omp.Base
+{
+    using System.Configuration;
+    using Rendario.Applications.Common.Omp.Interface;
+
+    public class OmpConfigurationBase : IOmpConfiguration
+    {
+        public double BeamBlankerUnblankSettingTime { get; set; } = ReadDouble(nameof(BeamBlankerUnblankSettingTime), 0.0);
+        public string BioQuantumCameraDetectorRootStoragePath { get; set; } = ConfigurationManager.AppSettings[nameof(BioQuantumCameraDetectorRootStoragePath)] ?? string.Empty;
+        public double FalconStorageServerConnectionTimeout { get; set; } = ReadDouble(nameof(FalconStorageServerConnectionTimeout), 30.0);
+
+        private static double ReadDouble(string key, double defaultValue)
+            => double.TryParse(ConfigurationManager.AppSettings[key], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
+
+        public virtual void Save() { }
     }
 }

@@ -150,6 +150,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public enum DetectorType
     {
+        Stem,
         CAMERA,
         EnergyDispersive,
     }

@@ -317,7 +317,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         IEnumerable<IStemDetectorSegment> Segments { get; }
     }
 
-    public interface IMultiSegmentStemDetectorContext
+    public interface IMultiSegmentStemDetectorContext : IStemDetectorContext
     {
         IEnumerable<IStemDetectorSegmentContext> SegmentContexts { get; }
     }
@@ -385,6 +385,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         StagePosition MeasurePosition();
         double MeasurementReadoutInterval { get; }
         void Move(StagePosition newPos, StageAxisMask movementMask, double speed);
+        void Move(StagePosition newPos, bool isRelative, StageAxisMask movementMask);
         event EventHandler<EventArgs<DateTime>> MoveFinished;
         IPiezoStage PiezoStage { get; }
         StagePosition Position { get; }
@@ -404,8 +405,9 @@ namespace Rendario.Applications.Common.Omp.Interface
         void StopJogging(StageAxisMask axisThatIsJogging);
     }
 
-    public interface IStemDetector
+    public interface IStemDetector : IDetector
     {
+        void Enable();
         IStemDetectorContext CreateContext();
     }
 
@@ -804,7 +806,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     }
 
     // TemperatureControlFillDewarsBase
-    public interface ITemperatureControlFillDewars
+    public interface IFillDewars
     {
         void CancelWait();
         bool DewarsBusyFilling { get; }

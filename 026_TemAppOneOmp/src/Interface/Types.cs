@@ -79,9 +79,43 @@ namespace Rendario.Applications.Common.Omp.Interface
         public override string ToString() => Name;
     }
 
-    public interface IAutoloader { }
-    public interface IScan { }
-    public interface IVacuum { }
+    /// <summary>The autoloader: cassette inventory, and loading a cartridge onto the stage and back.</summary>
+    public interface IAutoloader
+    {
+        event Action<AutoloaderState> StateChanged;
+        event Action<TemApp.OneOmp.Interfaces.SampleLoading.AutoLoaderStatusDetail> ProgressUpdate;
+        bool IsAvailable { get; }
+        AutoloaderState State { get; }
+        int NumberOfCassetteSlots { get; }
+        bool IsCassetteInDocker { get; }
+        int StageCartridgeOriginSlot { get; }
+        IDictionary<int, AutoloaderCassetteSlotState> GetCassetteInventory();
+        AutoloaderCassetteSlotState GetSlotState(int index);
+        string GetSlotDescription(int index);
+        void Initialize();
+        void LoadCartridge(int index);
+        void UnloadCartridge();
+    }
+
+    /// <summary>The scan generator: resolutions, dwell times and scan tasks.</summary>
+    public interface IScan
+    {
+        IEnumerable<IResolution> GetSupportedScanningResolutions();
+        RangeData<double> GetDwellTimeRange();
+        double GetFrameTime(Rendario.Imaging.gen.Scanning.IRasterScan rasterScan);
+        Rendario.Imaging.gen.Scanning.IScanTask CreateTask();
+    }
+
+    /// <summary>The vacuum system of the column.</summary>
+    public interface IVacuum
+    {
+        VacuumStatus Status { get; }
+        ValveState ColumnValves { get; set; }
+        AirlockTMPState AirlockTMPState { get; }
+        IEnumerable<IGauge> Gauges { get; }
+        IColumnBufferCycle ColumnBufferCycle { get; }
+        IAutoLoaderBufferCycle AutoLoaderBufferCycle { get; }
+    }
     public interface IColumnAlignments { }
     public interface IHealthMonitoring { }
     public interface IHealthMonitoringParameters { }
@@ -124,15 +158,58 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface ISuperXSegment { }
     public interface ISuperXShutter { }
     public interface IFluCam { }
-    public interface IFluCamSettings { }
-    public interface IStemAcquisition { }
+    public interface IFluCamSettings
+    {
+        double ExposureTime { get; }
+        double Gain { get; }
+        double LowerLimit { get; }
+        double UpperLimit { get; }
+    }
+
+    /// <summary>One row of a Flucam sensitivity table: exposure time, gain and the intensity limits for them.</summary>
+    public sealed class FluCamSettings : IFluCamSettings
+    {
+        public double ExposureTime { get; set; }
+        public double Gain { get; set; }
+        public double LowerLimit { get; set; }
+        public double UpperLimit { get; set; }
+
+        public static implicit operator FluCamSettings((double ExposureTime, double Gain, double LowerLimit, double UpperLimit) row)
+            => new FluCamSettings { ExposureTime = row.ExposureTime, Gain = row.Gain, LowerLimit = row.LowerLimit, UpperLimit = row.UpperLimit };
+    }
+
+    public interface IBeamAcDeflectorAlignments
+    {
+        IVector Tilt { get; set; }
+        IVector Shift { get; set; }
+    }
+    /// <summary>A STEM acquisition: the chosen detectors scanned with one raster pattern, each output taken by a filter.</summary>
+    public interface IStemAcquisition<TOutputFilter, TImage> : IDisposable
+    {
+        string Id { get; }
+        bool IsIdle { get; }
+        double FrameTime { get; }
+        void Prepare(IEnumerable<string> detectorNames, IRasterScanParams rasterScanParams, uint patternRepeatCycle, StemDetectorBitDepth stemDetectorBitDepth, Action<Rendario.Imaging.gen.Scanning.IRasterScan> rasterScanOverride = null);
+        void Start();
+        void Continue();
+        void Wait();
+        void Synchronize();
+        void Abort();
+        IDictionary<string, TImage> CollectImages(Func<string, TOutputFilter, TImage> collector);
+    }
     public interface IEdxTask { }
-    public interface IFillDewars { }
-    public interface IStemDetectorContext { }
+    public interface IStemDetectorContext : Rendario.Imaging.gen.Scanning.IScanningDetectorContext
+    {
+        StemDetectorBitDepth BitDepth { get; set; }
+    }
     public interface IRawImageResult { }
     public interface IApertureMechanism { }
     public interface IMonochromatorEvents { }
-    public interface IAutoLoaderBufferCycle { }
+    public interface IAutoLoaderBufferCycle
+    {
+        BufferCycleState BufferCycleState { get; }
+        void StartBufferCycle();
+    }
     public interface IGenericCameraDetector : ICameraDetector { }
     public interface IFluCamCameraDetector : ICameraDetector, IFluCamDetector { }
     public interface ICetaCameraContext : ICameraContext
@@ -155,7 +232,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         double Gain { get; set; }
         void EnableHDRExposureSettings();
     }
-    public interface IStorageServerClient { }
     public enum Detector { Primary, Third, Ldc, BottomMount, Edx }
 }
 

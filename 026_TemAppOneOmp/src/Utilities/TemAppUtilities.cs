@@ -188,6 +188,47 @@ namespace Core.Shared.Utilities.Extensions
 
         public static ISharedDisposable<T> ToSharedDisposable<T>(this IDisposable<T> disposable)
             => new SharedDisposable<T>(disposable);
+
+        /// <summary>
+        /// Runs a call on a device object. A failure is first offered to handleException (true: handled, the
+        /// default value is returned); otherwise it is thrown as exCatchType (when given and not already of that
+        /// type), with the message from exCatchMessageGenerator and the failure as inner exception.
+        /// </summary>
+        public static T Try<T>(Func<T> function, Type exCatchType = null, Func<Exception, string> exCatchMessageGenerator = null, Func<Exception, bool> handleException = null)
+        {
+            try
+            {
+                return function();
+            }
+            catch (Exception e)
+            {
+                if (handleException != null && handleException(e)) return default(T);
+                if (exCatchType == null || exCatchType.IsInstanceOfType(e)) throw;
+                var message = exCatchMessageGenerator?.Invoke(e) ?? e.Message;
+                throw (Exception)Activator.CreateInstance(exCatchType, message, e);
+            }
+        }
+
+        public static void Try(Action action, Type exCatchType = null, Func<Exception, string> exCatchMessageGenerator = null, Func<Exception, bool> handleException = null)
+            => Try<object>(() => { action(); return null; }, exCatchType, exCatchMessageGenerator, handleException);
+    }
+}
+
+namespace Core.Shared.Utilities.Tasks
+{
+    public static class Retry
+    {
+        /// <summary>Calls the predicate every interval until it is true or the timeout passes; returns its last result.</summary>
+        public static bool RetryUntil<TContainer>(TContainer container, Func<TContainer, bool> predicate, TimeSpan timeout, TimeSpan interval)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                if (predicate(container)) return true;
+                if (watch.Elapsed > timeout) return false;
+                Thread.Sleep(interval);
+            }
+        }
     }
 }
 

@@ -4,7 +4,6 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
-using Rendario.Common.gen.ErrorHandling;
 using Rendario.SharedObjects;
 using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Extensions;

@@ -3,7 +3,6 @@ using Rendario.Applications.Common.Omp.Interface.Interface;
 
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
-using TemApp.OneOmp.Proxies;
 
 namespace TemApp.OneOmp.Generic.Falcon
 {

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
-using TemApp.OneOmp.Proxies;
 
 namespace TemApp.OneOmp.Generic.Flucam
 {

@@ -13,7 +13,6 @@ using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
-using TemApp.OneOmp.Proxies;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 
 namespace TemApp.OneOmp.Generic.Flucam

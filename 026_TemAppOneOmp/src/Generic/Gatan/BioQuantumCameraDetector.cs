@@ -10,7 +10,6 @@ using Rendario.Applications.Common.Omp.Interface.Types;
 using Rendario.Applications.Common.Types;
 using Rendario.Imaging;
 
-using Core.Shared.Utilities.CommonUtilities;
 using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.Interfaces;
 using Core.Shared.Utilities.Interfaces.Dispose;

@@ -14,19 +14,13 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
-using Rendario.Imaging.IO;
 using Omp.Shared.DMP;
-using TemApp.Acquisition.Omp.Metadata;
-using TemApp.Acquisition.Omp.Metadata.ImageMetadata;
-using TemApp.Core;
-using TemApp.Core.Modeling;
 using Core.Shared.Utilities;
 using Core.Shared.Utilities.Tasks;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
-using TemApp.OneOmp.Interfaces.GridTypes;
 
 namespace TemApp.OneOmp.Generic.Gatan
 {

@@ -1,7 +1,6 @@
 using System;
 
 using Rendario.Applications.Common.Omp.Interface;
-using Rendario.Applications.Common.Omp.Interface.Exceptions;
 using Rendario.Applications.Common.Omp.Interface.Types;
 
 namespace TemApp.OneOmp.Generic.Pillar

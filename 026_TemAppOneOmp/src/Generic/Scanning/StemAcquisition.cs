@@ -14,7 +14,7 @@ using Core.Shared.Utilities.Interfaces;
 using Core.Shared.Utilities.Interfaces.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Interfaces;
-using Constants = TemApp.OneOmp.Generic.Constants;
+using Constants = TemApp.OneOmp.Constants;
 
 namespace TemApp.OneOmp.Generic.Scanning
 {

@@ -8,9 +8,6 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
    using TemApp.OneOmp.Interfaces;
    using TemApp.OneOmp.Interfaces.CameraCapabilities;
    using Rendario.Applications.Common.Omp.Interface;
-   using Rendario.Applications.Common.Omp.Interface.Bindings;
-   using Rendario.Applications.Common.Omp.Interface.DoseFractionation;
-   using Rendario.Applications.Common.Omp.Types;
    using Rendario.Applications.Common.Types;
    using Rendario.Common.gen;
    using Rendario.Imaging.gen.Pipeline;

@@ -10,7 +10,6 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
     using TemApp.OneOmp.Interfaces.CameraCapabilities;
     using TemApp.OneOmp.IOM4.Extensions;
     using Rendario.Applications.Common.Omp.Interface;
-    using Rendario.Applications.Common.Omp.Types;
     using Iom4AcquisitionRCW;
 
 

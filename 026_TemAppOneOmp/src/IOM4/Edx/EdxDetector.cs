@@ -6,9 +6,7 @@ using IomAcquisitionCoreRCW;
 using IomAcquisitionEdxRCW;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
-using TemApp.OneOmp.IOM4.Edx.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;
-using TemApp.OneOmp.IOM4.Pipeline;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Interfaces;
 

@@ -1,11 +1,8 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Common.Metadata;
 using Rendario.Common.gen.Metadata;
-using Rendario.Common.gen.Metadata.Extensions;
 using Rendario.Imaging.Pipeline;
-using Core.Shared.Utilities.Monads;
 using Core.Shared.Utilities.Tasks;
-using Core.Shared.Utilities.Types;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {

@@ -1,6 +1,5 @@
 using System;
 using Rendario.Applications.Common.Omp.Interface;
-using Rendario.Applications.Common.Omp.Interface.Extensions;
 using IomVacuumRCW;
 
 namespace TemApp.OneOmp.IOM4.Extensions

@@ -1,6 +1,5 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
-using Rendario.Applications.Common.Omp.Interface.Util;
 using IomMonochromatorRCW;
 
 using Core.Shared.Utilities.Extensions;
@@ -11,7 +10,6 @@ using Core.Shared.Utilities.Logging;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4.Extensions;
-using TemApp.OneOmp.IOM4.Utilities;
 
 namespace TemApp.OneOmp.IOM4.Pillar
 {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
-using Rendario.Applications.Common.Omp.Interface.Util;
 using Rendario.Common.gen;
 
 using IomOpticsRCW;
@@ -25,7 +24,6 @@ using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Generic.Pillar;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4.Extensions;
-using TemApp.OneOmp.IOM4.Utilities;
 
 // it conflicts with COM Namespace IOM.
 using TypesExtensions = TemApp.OneOmp.Extensions;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
-using Rendario.Applications.Common.Omp.Interface.Util;
 using Rendario.SharedObjects;
 
 using Core.Shared.Utilities.Dispose;
@@ -63,7 +62,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
         /// The range is recomputed per axis, so min holds the smaller and max the larger value on
         /// each axis whatever order IOM returns them in.
         /// </summary>
-        protected override (StagePosition minPosition, StagePosition maxPosition) GetPositionRange()
+        protected override (StagePosition Min, StagePosition Max) GetPositionRange()
         {
             IOMPiezoStage.GetPositionRange(out var minPosition, out var maxPosition);
             var minPos = minPosition.ToOmpStagePosition();
