@@ -184,7 +184,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         IVector Shift { get; set; }
     }
     /// <summary>A STEM acquisition: the chosen detectors scanned with one raster pattern, each output taken by a filter.</summary>
-    public interface IStemAcquisition<TOutputFilter, TImage> : IDisposable
+    public interface IStemAcquisition : IDisposable
     {
         string Id { get; }
         bool IsIdle { get; }
@@ -195,8 +195,14 @@ namespace Rendario.Applications.Common.Omp.Interface
         void Wait();
         void Synchronize();
         void Abort();
+    }
+
+    public interface IStemAcquisition<TOutputFilter, TImage> : IStemAcquisition
+    {
         IDictionary<string, TImage> CollectImages(Func<string, TOutputFilter, TImage> collector);
     }
+
+    public enum OffsetMode { UserOffsetMode, AutoOffsetMode }
     public interface IEdxTask { }
     public interface IStemDetectorContext : Rendario.Imaging.gen.Scanning.IScanningDetectorContext
     {
