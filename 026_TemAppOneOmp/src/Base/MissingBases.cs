@@ -307,7 +307,6 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMEnergyFilter { get; }
-        protected TIom1 IOMSource { get; }
         protected abstract double AdjustVoltage { get; set; }
         double IEnergyFilter.AdjustVoltage { get => AdjustVoltage; set => AdjustVoltage = value; }
         protected abstract IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
@@ -410,7 +409,7 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMColumn { get; }
-        protected TIom1 IOMOptics { get; }
+        protected TIom2 IOMOptics { get; }
         protected abstract Vector AlignGunShift { get; set; }
         Vector IIllumination.AlignGunShift { get => AlignGunShift; set => AlignGunShift = value; }
         protected abstract Vector AlignGunTilt { get; set; }
@@ -618,7 +617,7 @@ namespace TemApp.OneOmp.Base
     public abstract class OpticsBase<TIom1, TIom2> : CacheableModel, IOptics where TIom1 : class where TIom2 : class
     {
         protected ILogMessage Log { get; set; }
-        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, TIom1 iomEnergyFilter) : base(disposeStack)
+        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, object iomEnergyFilter) : base(disposeStack)
         {
             Instrument = instrument;
             PlatformAccess = platformAccess;
@@ -630,8 +629,8 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMColumn { get; }
-        protected TIom1 IOMEnergyFilter { get; }
-        protected TIom1 IOMOptics { get; }
+        protected object IOMEnergyFilter { get; }
+        protected TIom2 IOMOptics { get; }
         protected abstract IAberrationFreeImageBeamShift AberrationFreeImageBeamShift { get; }
         IAberrationFreeImageBeamShift IOptics.AberrationFreeImageBeamShift { get => AberrationFreeImageBeamShift; }
         protected abstract bool AreCondenserDcDeflectorAlignmentsAvailable { get; }
@@ -694,8 +693,7 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMColumn { get; }
-        protected TIom1 IOMOptics { get; }
-        protected TIom1 IOMSource { get; }
+        protected TIom2 IOMOptics { get; }
         protected abstract IProjectionAlignments Alignments { get; }
         IProjectionAlignments IProjection.Alignments { get => Alignments; }
         protected abstract double CameraLength { get; }

@@ -201,7 +201,7 @@ namespace TemApp.OneOmp.IOM4.SampleLoading
         /// Converts a zero-based slot index to the device's one-based slot enum: index 0 gives
         /// value 1. Indices outside 0 through MaxCartridgeIndex throw before the cast.
         /// </summary>
-        public static enAutoloaderSlotInfo ToIomAutoLoaderSlotInfo(int index)
+        public static enAutoloaderSlotInfo ToIomAutoLoaderSlotInfo(this int index)
         {
             index.ThrowWhenOutOfRange(0, Constants.MaxCartridgeIndex, nameof(index));
             return (enAutoloaderSlotInfo)(index + 1);
