@@ -45,6 +45,52 @@ namespace Rendario.Imaging
 
         public DescriptorData Descriptor { get; }
 
+        /// <summary>Raised when the pixels of a live image were updated.</summary>
+        public event EventHandler<ImageUpdateEventArgs> ImageUpdate;
+
+        public void RaiseImageUpdate() => ImageUpdate?.Invoke(this, new ImageUpdateEventArgs(this));
+
+        /// <summary>Pinned access to the pixel memory.</summary>
+        public sealed class Accessor<T> : IDisposable where T : struct
+        {
+            private readonly RawImage image;
+            private System.Runtime.InteropServices.GCHandle handle;
+
+            internal Accessor(RawImage image)
+            {
+                this.image = image;
+                handle = System.Runtime.InteropServices.GCHandle.Alloc(image.Data, System.Runtime.InteropServices.GCHandleType.Pinned);
+            }
+
+            /// <summary>Address of the pixel row y.</summary>
+            public IntPtr Ptr(int y) => handle.AddrOfPinnedObject() + y * image.Descriptor.StrideY;
+
+            /// <summary>Tells listeners that the pixels changed.</summary>
+            public void Invalidate() => image.RaiseImageUpdate();
+
+            public void Dispose()
+            {
+                if (handle.IsAllocated) handle.Free();
+            }
+        }
+
+        public Accessor<T> GetReadAccess<T>() where T : struct => new Accessor<T>(this);
+
+        public Accessor<T> GetWriteAccess<T>() where T : struct => new Accessor<T>(this);
+
+        /// <summary>A 16-bit copy of a 32-bit unsigned image; values above 65535 saturate.</summary>
+        public RawImage ConvertUnsignedIntToUnsignedShort()
+        {
+            var result = new RawImage(new DescriptorData(Descriptor.Width, Descriptor.Height, 16, Encoding.UNSIGNED), Access.WRITE);
+            for (var y = 0; y < Descriptor.Height; y++)
+                for (var x = 0; x < Descriptor.Width; x++)
+                {
+                    var value = Descriptor.Bits == 32 ? BitConverter.ToUInt32(Data, y * Descriptor.StrideY + 4 * x) : GetValue(x, y);
+                    result.SetPixel16(x, y, (ushort)Math.Min(ushort.MaxValue, value));
+                }
+            return result;
+        }
+
         /// <summary>The pixel rows, StrideY bytes each.</summary>
         public byte[] Data { get; }
 
@@ -91,5 +137,44 @@ namespace Rendario.Imaging
         public static RawImage FromIRawImage2(object serverImage, bool release = true) => (RawImage)serverImage;
 
         public void Dispose() { }
+    }
+}
+
+namespace Rendario.Imaging.IO
+{
+    using System.IO;
+
+    /// <summary>Writes raw images to files: a small header (width, height, bits, encoding) and the pixel rows.</summary>
+    public static class ImageFileWriter
+    {
+        public static void Save(string fileName, RawImage image)
+        {
+            using (var writer = new BinaryWriter(File.Create(fileName)))
+            {
+                writer.Write(image.Descriptor.Width);
+                writer.Write(image.Descriptor.Height);
+                writer.Write(image.Descriptor.Bits);
+                writer.Write((int)image.Descriptor.Encoding);
+                writer.Write(image.Data);
+            }
+        }
+    }
+
+    public static class ImageFileReader
+    {
+        public static RawImage Load(string fileName)
+        {
+            using (var reader = new BinaryReader(File.OpenRead(fileName)))
+            {
+                var width = reader.ReadInt32();
+                var height = reader.ReadInt32();
+                var bits = reader.ReadInt32();
+                var encoding = (RawImage.Encoding)reader.ReadInt32();
+                var image = new RawImage(new RawImage.DescriptorData(width, height, bits, encoding), RawImage.Access.WRITE);
+                var data = reader.ReadBytes(image.Data.Length);
+                Buffer.BlockCopy(data, 0, image.Data, 0, data.Length);
+                return image;
+            }
+        }
     }
 }

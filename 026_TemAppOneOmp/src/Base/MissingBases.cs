@@ -82,6 +82,13 @@ namespace TemApp.OneOmp.Base
         IEnumerable<IResolution> IAcquisition.GetSupportedScanningResolutions() => GetSupportedScanningResolutions();
         protected abstract bool IsFlucamOnAcquisitionServer { get; }
         bool IAcquisition.IsFlucamOnAcquisitionServer { get => IsFlucamOnAcquisitionServer; }
+        private event EventHandler<EventArgs<double>> AcquisitionStarted;
+        private event EventHandler AcquisitionFinished;
+        event EventHandler<EventArgs<double>> IAcquisition.AcquisitionStarted { add => AcquisitionStarted += value; remove => AcquisitionStarted -= value; }
+        event EventHandler IAcquisition.AcquisitionFinished { add => AcquisitionFinished += value; remove => AcquisitionFinished -= value; }
+        /// <summary>Raised with the frame time of the scan that started.</summary>
+        protected void RaiseAcquisitionStarted(double frameTime) => AcquisitionStarted?.Invoke(this, new EventArgs<double>(frameTime));
+        protected void RaiseAcquisitionFinished() => AcquisitionFinished?.Invoke(this, System.EventArgs.Empty);
     }
 
     public abstract class CapParameterValidationBase<TIom> : CacheableModel, ICapParameterValidation where TIom : class
@@ -537,6 +544,9 @@ namespace TemApp.OneOmp.Base
         protected TIom IOMIntegratedVibrationIsolationSystem { get; }
         protected abstract IvisState State { get; }
         IvisState IIntegratedVibrationIsolationSystem.State { get => State; }
+        private event Action<IvisState> StateChanged;
+        event Action<IvisState> IIntegratedVibrationIsolationSystem.StateChanged { add => StateChanged += value; remove => StateChanged -= value; }
+        protected void RaiseStateChanged(IvisState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
     }
 
     public abstract class IomAutoLoaderBase<TIom> : CacheableModel, IIomAutoLoader, IIomAutoLoaderEvents where TIom : class
@@ -612,6 +622,9 @@ namespace TemApp.OneOmp.Base
         protected TIom IOMMonochromator { get; }
         protected abstract MonochromatorState State { get; }
         MonochromatorState IMonochromator.State { get => State; }
+        private event Action<MonochromatorState> StateChanged;
+        event Action<MonochromatorState> IMonochromator.StateChanged { add => StateChanged += value; remove => StateChanged -= value; }
+        protected void RaiseStateChanged(MonochromatorState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
     }
 
     public abstract class OpticsBase<TIom1, TIom2> : CacheableModel, IOptics where TIom1 : class where TIom2 : class
@@ -746,6 +759,12 @@ namespace TemApp.OneOmp.Base
         OpticalSubMode IProjection.OpticalSubMode { get => OpticalSubMode; }
         protected abstract double StemFocus { get; set; }
         double IProjection.StemFocus { get => StemFocus; set => StemFocus = value; }
+        private event EventHandler MagnificationChanged;
+        private event EventHandler FullScanFieldOfViewChanged;
+        event EventHandler IProjection.MagnificationChanged { add => MagnificationChanged += value; remove => MagnificationChanged -= value; }
+        event EventHandler IProjection.FullScanFieldOfViewChanged { add => FullScanFieldOfViewChanged += value; remove => FullScanFieldOfViewChanged -= value; }
+        protected void RaiseMagnificationChanged() => PlatformAccess.EventDispatcher.Post(() => MagnificationChanged?.Invoke(this, System.EventArgs.Empty));
+        protected void RaiseFullScanFieldOfViewChanged() => PlatformAccess.EventDispatcher.Post(() => FullScanFieldOfViewChanged?.Invoke(this, System.EventArgs.Empty));
     }
 
     public abstract class ScreenBase<TIom> : CacheableModel, IScreen where TIom : class
@@ -820,6 +839,15 @@ namespace TemApp.OneOmp.Base
         IMonochromator ISource.Monochromator { get => Monochromator; }
         protected abstract SourceType Type { get; }
         SourceType ISource.Type { get => Type; }
+        private event EventHandler HighVoltageChanged;
+        private event EventHandler HighVoltageStateChanged;
+        private event EventHandler RecoveringFromFlashOverChanged;
+        event EventHandler ISource.HighVoltageChanged { add => HighVoltageChanged += value; remove => HighVoltageChanged -= value; }
+        event EventHandler ISource.HighVoltageStateChanged { add => HighVoltageStateChanged += value; remove => HighVoltageStateChanged -= value; }
+        event EventHandler ISource.RecoveringFromFlashOverChanged { add => RecoveringFromFlashOverChanged += value; remove => RecoveringFromFlashOverChanged -= value; }
+        protected void RaiseHighVoltageChanged() => PlatformAccess.EventDispatcher.Post(() => HighVoltageChanged?.Invoke(this, System.EventArgs.Empty));
+        protected void RaiseHighVoltageStateChanged() => PlatformAccess.EventDispatcher.Post(() => HighVoltageStateChanged?.Invoke(this, System.EventArgs.Empty));
+        protected void RaiseRecoveringFromFlashOverChanged() => PlatformAccess.EventDispatcher.Post(() => RecoveringFromFlashOverChanged?.Invoke(this, System.EventArgs.Empty));
     }
 
     public abstract class StemDetectorSegmentBase<TIom> : CacheableModel, IStemDetectorSegment where TIom : class
@@ -957,6 +985,10 @@ namespace TemApp.OneOmp.Base
         ISource IColumn.Source { get => Source; }
         protected abstract IStage Stage { get; }
         IStage IColumn.Stage { get => Stage; }
+        private event EventHandler<EventArgs<Rendario.SharedObjects.ColumnMode>> ColumnModeChanged;
+        event EventHandler<EventArgs<Rendario.SharedObjects.ColumnMode>> IColumn.ColumnModeChanged { add => ColumnModeChanged += value; remove => ColumnModeChanged -= value; }
+        /// <summary>Raised on the event thread, so the server's event thread is not held up by handlers.</summary>
+        protected void RaiseColumnModeChanged(Rendario.SharedObjects.ColumnMode mode) => PlatformAccess.EventDispatcher.Post(() => ColumnModeChanged?.Invoke(this, new EventArgs<Rendario.SharedObjects.ColumnMode>(mode)));
     }
 
     public abstract class CondenserDcDeflectorAlignmentsBase<TIom> : CacheableModel, ICondenserDcDeflectorAlignments where TIom : class

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Omp.Interface.Attributes;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
 using TemApp.OneOmp.Base;

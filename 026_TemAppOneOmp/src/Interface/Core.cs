@@ -24,6 +24,11 @@ namespace Rendario.Applications.Common.Logging
         void Information(string message);
         void Warning(string message);
         void Error(string message);
+
+        /// <summary>A message about a member (context), formatted with the arguments when there are any.</summary>
+        void Information(string context, string message, params object[] args);
+        void Warning(string context, string message, params object[] args);
+        void Error(string context, string message, params object[] args);
     }
 
     public interface ILogMessage
@@ -43,6 +48,10 @@ namespace Rendario.Applications.Common.Logging
             public void Information(string message) => Trace.TraceInformation($"{prefix} {message}");
             public void Warning(string message) => Trace.TraceWarning($"{prefix} {message}");
             public void Error(string message) => Trace.TraceError($"{prefix} {message}");
+            public void Information(string context, string message, params object[] args) => Information($"{context}: {Format(message, args)}");
+            public void Warning(string context, string message, params object[] args) => Warning($"{context}: {Format(message, args)}");
+            public void Error(string context, string message, params object[] args) => Error($"{context}: {Format(message, args)}");
+            private static string Format(string message, object[] args) => args == null || args.Length == 0 ? message : string.Format(message, args);
         }
 
         public LogMessage(string originator, Type source)

@@ -509,6 +509,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         RangeData<double> GetDwellTimeMinMax();
         IEnumerable<IResolution> GetSupportedScanningResolutions();
         bool IsFlucamOnAcquisitionServer { get; }
+        event EventHandler<EventArgs<double>> AcquisitionStarted;
+        event EventHandler AcquisitionFinished;
     }
 
     // CmosProtectorBase
@@ -673,6 +675,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IIntegratedVibrationIsolationSystem
     {
         IvisState State { get; }
+        event Action<IvisState> StateChanged;
     }
 
     // MetadataConverterHelperBase
@@ -685,6 +688,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IMonochromator
     {
         MonochromatorState State { get; }
+        event Action<MonochromatorState> StateChanged;
     }
 
     // OpticsBase
@@ -744,6 +748,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         OpticalMode OpticalMode { get; }
         OpticalSubMode OpticalSubMode { get; }
         double StemFocus { get; set; }
+        event EventHandler MagnificationChanged;
+        event EventHandler FullScanFieldOfViewChanged;
     }
 
     // ScreenBase
@@ -776,6 +782,9 @@ namespace Rendario.Applications.Common.Omp.Interface
         double MeasureHighVoltage();
         IMonochromator Monochromator { get; }
         SourceType Type { get; }
+        event EventHandler HighVoltageChanged;
+        event EventHandler HighVoltageStateChanged;
+        event EventHandler RecoveringFromFlashOverChanged;
     }
 
     // StemDetectorSegmentBase
@@ -832,6 +841,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool ShutterOverrideOn { get; set; }
         ISource Source { get; }
         IStage Stage { get; }
+        event EventHandler<EventArgs<Rendario.SharedObjects.ColumnMode>> ColumnModeChanged;
     }
 
     // CondenserDcDeflectorAlignmentsBase

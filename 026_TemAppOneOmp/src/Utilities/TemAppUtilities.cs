@@ -232,6 +232,26 @@ namespace Core.Shared.Utilities.Tasks
     }
 }
 
+namespace Core.Shared.Utilities.Extensions
+{
+    public static class GenericsUtils
+    {
+        /// <summary>The instance as <typeparamref name="T"/>; throws ArgumentNullException naming it when it is null (or not a <typeparamref name="T"/>).</summary>
+        public static T ThrowWhenNull<T>(T instance, string name) where T : class
+            => instance ?? throw new ArgumentNullException(name);
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static IList<T> ToReadOnlyCopy<T>(this IEnumerable<T> source) => source.ToList().AsReadOnly();
+
+        /// <summary>The text of the Description attribute of an enumeration member; the member name without one.</summary>
+        public static string ToDescriptionString(this Enum value)
+            => (value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false)
+                    .FirstOrDefault() as System.ComponentModel.DescriptionAttribute)?.Description ?? value.ToString();
+    }
+}
+
 namespace Core.Shared.Utilities.Models
 {
     /// <summary>A disposable model that builds each cached property once, on first access.</summary>
@@ -253,6 +273,23 @@ namespace Core.Shared.Utilities.Models
                     cache[name] = value;
                 }
                 return (T)value;
+            }
+        }
+
+        protected bool IsCached(string name)
+        {
+            lock (cache) return cache.ContainsKey(name);
+        }
+
+        protected void InvalidateCacheProperty(string name)
+        {
+            lock (cache)
+            {
+                if (cache.TryGetValue(name, out var value))
+                {
+                    cache.Remove(name);
+                    (value as IDisposable)?.Dispose();
+                }
             }
         }
 
@@ -307,9 +344,22 @@ namespace Core.Shared.Utilities.Events
 
         public static implicit operator Event<T>(string name) => new Event<T>(name);
 
-        public void Add(EventHandler<Rendario.EventArgs<T>> handler) { lock (handlers) handlers.Add(handler); }
+        /// <summary>Raised with the new number of handlers after one is added or removed.</summary>
+        public event Action<int> HandlersCountChanged;
 
-        public void Remove(EventHandler<Rendario.EventArgs<T>> handler) { lock (handlers) handlers.Remove(handler); }
+        public void Add(EventHandler<Rendario.EventArgs<T>> handler)
+        {
+            int count;
+            lock (handlers) { handlers.Add(handler); count = handlers.Count; }
+            HandlersCountChanged?.Invoke(count);
+        }
+
+        public void Remove(EventHandler<Rendario.EventArgs<T>> handler)
+        {
+            int count;
+            lock (handlers) { handlers.Remove(handler); count = handlers.Count; }
+            HandlersCountChanged?.Invoke(count);
+        }
 
         public void Invoke(object sender, T value)
         {
