@@ -134,7 +134,7 @@ namespace Rendario.Imaging
         }
 
         /// <summary>Takes over an image the server delivered; the simulated server delivers RawImage itself.</summary>
-        public static RawImage FromIRawImage2(object serverImage, bool release = true) => (RawImage)serverImage;
+        public static RawImage FromIRawImage2(RawImage serverImage, bool release = true) => serverImage;
 
         public void Dispose() { }
     }

@@ -198,6 +198,19 @@ namespace IomAcquisitionEdxRCW
         IEnumerable SegmentContexts { get; }
     }
 
+    /// <summary>Identification of a detector: its commercial name.</summary>
+    public interface IDetectorIdentification
+    {
+        string CommercialName { get; }
+    }
+
+    public interface IEdxTask
+    {
+        void Start();
+        void Stop();
+        void Wait();
+    }
+
     public interface IEdxDetectorContextCollection
     {
         void Add(IEdxDetectorContext context);
@@ -219,7 +232,7 @@ namespace IomAcquisitionEdxRCW
         object Shutter { get; }
         object Protector { get; }
         IEdxDetectorContext CreateContext();
-        object CreateTask();
+        IEdxTask CreateTask();
     }
 
     public interface ISuperXGunLensIntensityLimiter
@@ -283,4 +296,13 @@ namespace IomEnergyFilterRCW
     }
 
     public interface IEnergyFilter4 : IEnergyFilter { }
+}
+
+namespace IomLegacyRCW
+{
+    /// <summary>A camera as the legacy camera list of the server offers it.</summary>
+    public interface ICameraDetector
+    {
+        string Name { get; }
+    }
 }

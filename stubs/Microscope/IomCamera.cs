@@ -107,6 +107,22 @@ namespace IomAcquisitionCameraRCW
         public IGatanDoseFractionsStorageParameters FractionStorageParameters { get; set; }
         public string RootStoragePath { get; set; } = string.Empty;
         public PipelineSourceClass Output { get; } = new PipelineSourceClass();
+        public IReferenceImageSettings ReferenceImageSettings { get; set; } = new ReferenceImageSettings();
+
+        /// <summary>Raised with the name of each fraction file the camera writes.</summary>
+        public event Action<string> DataAvailable;
+
+        /// <summary>Writes the image as the fraction file the storage parameters ask for, and reports it.</summary>
+        public string StoreFraction(RawImage image)
+        {
+            if (FractionStorageParameters == null) return null;
+            var folder = System.IO.Path.Combine(RootStoragePath ?? string.Empty, FractionStorageParameters.Path ?? string.Empty);
+            System.IO.Directory.CreateDirectory(folder);
+            var fileName = System.IO.Path.Combine(folder, (FractionStorageParameters.FileNamePrefix ?? "fractions") + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff") + ".raw");
+            Rendario.Imaging.IO.ImageFileWriter.Save(fileName, image);
+            DataAvailable?.Invoke(fileName);
+            return fileName;
+        }
 
         /// <summary>Brings the settings into the camera's limits; returns whether anything changed.</summary>
         public bool Revise()
@@ -155,6 +171,7 @@ namespace IomAcquisitionCameraRCW
             var metadata = new Metadata();
             metadata.Detectors.Add(new ImagingDetector { DetectorName = Camera.Name, DarkGainCorrectionType = ImagingDetector_DarkGainCorrectionType.HW_CORRECT });
             metadata.CustomProperties.Set("ExposureTime", Context.ExposureTime);
+            Context.StoreFraction(image);
             Context.Output.Push(image, metadata);
             if (Context.AcquisitionMode == CameraAcquisitionMode.Snapshot) State = TaskState.eTaskStateIdle;
         }
@@ -169,9 +186,9 @@ namespace IomAcquisitionCameraRCW
         public void Stop() => State = TaskState.eTaskStateIdle;
     }
 
-    public interface ICameraDetector2 : ICameraDetectorEvents_Event
+    public interface ICameraDetector2 : ICameraDetectorEvents_Event, IomLegacyRCW.ICameraDetector
     {
-        string Name { get; }
+        new string Name { get; }
         string CommercialName { get; }
         enCameraLocation Location { get; }
         Size2DInt SensorSize { get; }

@@ -23,7 +23,7 @@ namespace IomCoreRCW
         object CommercialInfo { get; }
         object AutoLoader { get; }
         object Vacuum { get; }
-        object Detectors { get; }
+        IDetectors4 Detectors { get; }
         object EnergyFilter { get; }
         object Scan { get; }
         object CmosProtector { get; }

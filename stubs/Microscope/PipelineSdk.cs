@@ -38,14 +38,14 @@ namespace Rendario.Imaging.gen.Pipeline
     public interface PipelineBufferExtractor
     {
         PipelineInput Input { get; }
-        object GetImageBuffer();
+        Rendario.Imaging.RawImage GetImageBuffer();
     }
 
     /// <summary>Hands out the latest image of the connected source.</summary>
     public class PipelineBufferExtractorClass : PipelineBufferExtractor
     {
         public PipelineInput Input { get; } = new PipelineInput();
-        public object GetImageBuffer() => Input.Source?.LatestImage?.Clone();
+        public Rendario.Imaging.RawImage GetImageBuffer() => Input.Source?.LatestImage?.Clone();
     }
 }
 
@@ -107,7 +107,7 @@ namespace Rendario.Imaging.Pipeline
             return image.Clone();
         }
 
-        public object GetImageBuffer() => GetImage();
+        public Rendario.Imaging.RawImage GetImageBuffer() => GetImage();
 
         public IMetadata GetImageMetadata() => Input.Source?.LatestMetadata ?? new Metadata();
 

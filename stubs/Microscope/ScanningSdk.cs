@@ -15,7 +15,11 @@ namespace Rendario.Common.gen
 namespace Rendario.Imaging.gen.Scanning
 {
     public enum SynchronizationSourceType { Software, VGUN }
-    public enum ScanSynchronizationType { None, Ac }
+    public enum ScanSynchronizationType { None, Ac, AllFrames }
+
+    /// <summary>Where the beam is left when a scan ends.</summary>
+    public interface ScanPosition { uint PatternRepeatCycle { get; set; } }
+    public class ScanPositionClass : ScanPosition { public uint PatternRepeatCycle { get; set; } }
 
     public interface IRasterScan
     {
@@ -37,7 +41,12 @@ namespace Rendario.Imaging.gen.Scanning
         public RectangleFloat SelectedArea { get; set; }
     }
 
-    public class PatternFactoryClass
+    public interface PatternFactory
+    {
+        RasterScan CreateRaster(Size2DInt size, double dwellTime);
+    }
+
+    public class PatternFactoryClass : PatternFactory
     {
         public RasterScan CreateRaster(Size2DInt size, double dwellTime)
             => new RasterScanClass { Size = new Size2DIntClass { width = size.width, height = size.height }, DwellTime = dwellTime };
@@ -54,7 +63,7 @@ namespace Rendario.Imaging.gen.Scanning
     {
         IList<IScanningDetectorContext> ScanningDetectorContexts { get; }
         void SetScanPattern(IRasterScan pattern);
-        void SetEndPosition(object endPosition);
+        void SetEndPosition(ScanPosition endPosition);
         void Start();
         void Continue();
         void Wait();
@@ -71,11 +80,11 @@ namespace Rendario.Imaging.gen.Scanning
         private bool running;
 
         public IList<IScanningDetectorContext> ScanningDetectorContexts { get; } = new List<IScanningDetectorContext>();
-        public object EndPosition { get; private set; }
+        public ScanPosition EndPosition { get; private set; }
         public int FramesScanned { get; private set; }
 
         public void SetScanPattern(IRasterScan pattern) => this.pattern = pattern;
-        public void SetEndPosition(object endPosition) => EndPosition = endPosition;
+        public void SetEndPosition(ScanPosition endPosition) => EndPosition = endPosition;
 
         public void Start()
         {

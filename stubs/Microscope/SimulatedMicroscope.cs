@@ -43,7 +43,7 @@ namespace Microscope.Stub
         public object CommercialInfo => this;
         public object AutoLoader { get; set; } = new SimulatedAutoloader();
         public object Vacuum { get; set; } = new Vacuum();
-        public object Detectors => this;
+        public IDetectors4 Detectors => this;
         public IEnumerable Cameras => CameraList.ToArray();
         public IEnumerable Cameras2 => CameraList.ToArray();
         public IEnumerable Stem => StemDetectorList.ToArray();

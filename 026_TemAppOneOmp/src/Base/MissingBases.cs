@@ -290,7 +290,7 @@ namespace TemApp.OneOmp.Base
         protected ILogMessage Log { get; set; }
         protected EdxDetectorContextsBase(IDisposeStack disposeStack, TIom iomEdxDetectorContextCollection) : base(disposeStack)
         {
-            IOMEdxDetectorContextCollection = iomEdxDetectorContextCollection;
+            IOMEdxDetectorContexts = iomEdxDetectorContextCollection;
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
         protected IPlatformAccess PlatformAccess { get; }
@@ -855,7 +855,7 @@ namespace TemApp.OneOmp.Base
         protected ILogMessage Log { get; set; }
         protected StemDetectorSegmentBase(TIom iomStemDetector, bool releaseSegment)
         {
-            IOMStemDetector = iomStemDetector;
+            IOMStemDetectorSegment = iomStemDetector;
             // releaseSegment
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
@@ -947,18 +947,18 @@ namespace TemApp.OneOmp.Base
     public abstract class ColumnBase<TIom> : CacheableModel, IColumn where TIom : class
     {
         protected ILogMessage Log { get; set; }
-        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, TIom iomEnergyFilter) : base(disposeStack)
+        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, object iomEnergyFilter) : base(disposeStack)
         {
             Instrument = instrument;
             PlatformAccess = platformAccess;
-            IOMColumn3 = iomColumn3;
+            IOMColumn = iomColumn3;
             IOMEnergyFilter = iomEnergyFilter;
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom IOMColumn { get; }
-        protected TIom IOMEnergyFilter { get; }
+        protected object IOMEnergyFilter { get; }
         protected abstract IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
         IEnumerable<IApertureMechanism> IColumn.ApertureMechanisms { get => ApertureMechanisms; }
         protected abstract Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
@@ -1190,6 +1190,24 @@ namespace TemApp.OneOmp.Base
         where TCameraAcqParams : class, ICameraAcqParams
         where TCameraContext : class, ICameraContext
     {
+        protected ILogMessage Log { get; }
+
+        protected RevisorBase()
+        {
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+
+        /// <summary>Throws when the camera does not support the kind of fractionation asked for.</summary>
+        protected virtual void VerifyFractionationType(IFractionating fractionating, IFractionationType fractionationType, string cameraType)
+        {
+            var supported = fractionationType == null
+                            || fractionationType is IEquidistantFractionation && fractionating.SupportsEquidistantFractionation
+                            || fractionationType is IVaridistantFractionation && fractionating.SupportsVaridistantFractionation
+                            || fractionationType is IEerFractionation && fractionating.SupportsEerFractionation;
+            if (!supported)
+                throw new CameraAcqParamsException($"{fractionationType.GetType().Name} is not supported{(cameraType == null ? string.Empty : " by " + cameraType)}.");
+        }
+
         protected abstract void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
         protected abstract void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
         protected abstract void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);

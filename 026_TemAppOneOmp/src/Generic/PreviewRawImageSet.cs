@@ -4,6 +4,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Imaging;
+using Rendario.Imaging.IO;
 using Rendario.Imaging.Pipeline;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.Interfaces;

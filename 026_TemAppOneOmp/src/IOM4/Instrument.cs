@@ -310,7 +310,7 @@ namespace TemApp.OneOmp.IOM4
       var flucamAvailabilityProvider = new FlucamAvailabilityProvider(PlatformAccess.ConfigHelper);
       var falconServiceAvailabilityProvider = new EfFalconServiceAvailabilityProvider();
 
-      if (!CameraCapabilitiesExtensions.IsCapFeatureEnabled(PlatformAccess.ConfigHelper))
+      if (!TemApp.OneOmp.Extensions.CameraCapabilitiesExtensions.IsCapFeatureEnabled(PlatformAccess.ConfigHelper))
       {
         return new CameraDetectorFactory(DisposeStack, PlatformAccess, this, falconType, gatanType, flucamAvailabilityProvider, falconServiceAvailabilityProvider);
       }

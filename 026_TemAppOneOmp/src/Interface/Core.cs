@@ -143,15 +143,15 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public interface IResolution
     {
-        double X { get; }
-        double Y { get; }
+        double X { get; set; }
+        double Y { get; set; }
     }
 
     public class Resolution : IResolution
     {
         public Resolution(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
+        public double X { get; set; }
+        public double Y { get; set; }
         public override string ToString() => $"{X}x{Y}";
     }
 
@@ -219,7 +219,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 namespace Rendario.Applications.Common.Omp.Interface
 {
     /// <summary>An acquired image with its metadata, the image set it belongs to and its dose.</summary>
-    public class RawImageResult
+    public class RawImageResult : IRawImageResult
     {
         public RawImageResult(Rendario.Imaging.RawImage rawImage, IRawImageSet rawImageSet, Rendario.Common.gen.Metadata.IMetadata rawMetadata,
             IMetadataConverterHelper metadataConverterHelper, object acquisitionSettings)
@@ -231,7 +231,7 @@ namespace Rendario.Applications.Common.Omp.Interface
             AcquisitionSettings = acquisitionSettings;
         }
 
-        public Rendario.Imaging.RawImage RawImage { get; }
+        public Rendario.Imaging.RawImage RawImage { get; set; }
         public IRawImageSet RawImageSet { get; set; }
         public Rendario.Common.gen.Metadata.IMetadata RawMetadata { get; }
         public IMetadataConverterHelper MetadataConverterHelper { get; }

@@ -361,6 +361,8 @@ namespace Rendario.Applications.Common.Omp.Interface
     {
         StemDetectorBitDepth8Bit,
         StemDetectorBitDepth16Bit,
+        Bits8 = StemDetectorBitDepth8Bit,
+        Bits16 = StemDetectorBitDepth16Bit,
     }
 
     public enum TripInterval

@@ -94,6 +94,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         public DoseFractionationOutputFormat DoseFractionationOutputFormat { get; set; }
         public bool StoreDarkReferenceImage { get; set; }
         public bool StoreGainReferenceImage { get; set; }
+        public bool AcquireDarkReferenceImage { get; set; }
+        public bool AcquireGainReferenceImage { get; set; }
     }
 
     /// <summary>Storage parameters of files that go to the data management platform through the camera offload service.</summary>
@@ -191,5 +193,14 @@ namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
         public static string GetOffloadJobFileName(IFractionatingParams fracAcqParams, string acquisitionId)
             => System.IO.Path.Combine(fracAcqParams.FractionStorageParameters?.Path ?? string.Empty,
                                       (fracAcqParams.FractionStorageParameters?.FileNamePrefix ?? string.Empty) + acquisitionId);
+    }
+}
+
+namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
+{
+    public static class MultiSegmentUtils
+    {
+        /// <summary>The id of the scan output of one segment of a multi-segment detector.</summary>
+        public static string GenerateContextId(string detectorName, string segmentName) => $"{detectorName}-{segmentName}";
     }
 }

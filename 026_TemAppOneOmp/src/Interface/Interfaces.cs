@@ -22,7 +22,7 @@ using TemApp.OneOmp.Interfaces.CameraCapabilities;
 
 namespace Rendario.Applications.Common.Omp.Interface
 {
-    public interface IBioQuantumRevisor<in TCameraContext>
+    public interface IBioQuantumRevisor<in TCameraContext> : IRevisor<IBioQuantumAcqParams, TCameraContext> where TCameraContext : class, Rendario.Applications.Common.Omp.Interface.Interface.ICameraContext
     {
         string RootStoragePath { get; set; }
     }
@@ -79,7 +79,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         Acquisition ToSharedAcquisition();
     }
 
-    public interface ICameraAcquisitionAndPreviewTask
+    public interface ICameraAcquisitionAndPreviewTask : ICameraTask
     {
         IDisposable<ICameraPreviewContext> PreviewContext { get; set; }
         void ViewSingle(int frameNo);
@@ -264,7 +264,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         int ReviseContextAndGetNumberOfFrames(IFalconECAcqParams acqParams);
     }
 
-    public interface IFluCamDetector : IFluCam
+    public interface IFluCamDetector : IFluCam, ICameraDetector, IContinuousAcquisition
     {
         double ExposureTime { get; set; }
         double ExposureTimeMax { get; }
@@ -556,6 +556,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     // EdxDetectorContextBase
     public interface IEdxDetectorContext
     {
+        object IOMSource { get; }
         int BinCount { get; set; }
         double Dispersion { get; set; }
         double OffSet { get; }

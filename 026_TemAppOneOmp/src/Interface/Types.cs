@@ -127,6 +127,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         DoseFractionationOutputFormat DoseFractionationOutputFormat { get; set; }
         bool StoreDarkReferenceImage { get; set; }
         bool StoreGainReferenceImage { get; set; }
+        bool AcquireDarkReferenceImage { get; set; }
+        bool AcquireGainReferenceImage { get; set; }
     }
 
     public interface IDMPImageStorageParameters : IImageStorageParameters
@@ -147,9 +149,39 @@ namespace Rendario.Applications.Common.Omp.Interface
         IEnumerable<IDoseFractionDefinition> DoseFractions { get; set; }
         IVaridistantFractionation Clone();
     }
-    public interface IRasterScanParams { }
-    public interface IScanningDetector { }
-    public interface ICameraSetting { }
+    public enum RasterScanImageSize { Full, Half, Quarter }
+
+    /// <summary>The parameters of a STEM raster scan.</summary>
+    public interface IRasterScanParams
+    {
+        double DwellTime { get; set; }
+        int Binning { get; set; }
+        RasterScanImageSize Size { get; set; }
+        System.Drawing.RectangleF? SelectedScanArea { get; set; }
+        Rendario.Imaging.gen.Scanning.SynchronizationSourceType SelectedScanSyncMethod { get; set; }
+        IDictionary<string, IEnumerable<string>> EnabledSegmentNames { get; set; }
+    }
+
+    public interface IScanningDetector : IDetector { }
+
+    /// <summary>A camera and the acquisition parameters to use it with.</summary>
+    public interface ICameraSetting
+    {
+        ICameraDetector Detector { get; }
+        ICameraAcqParams AcqParams { get; }
+    }
+
+    public class CameraSetting : ICameraSetting
+    {
+        public CameraSetting(ICameraDetector detector, ICameraAcqParams acqParams)
+        {
+            Detector = detector;
+            AcqParams = acqParams;
+        }
+
+        public ICameraDetector Detector { get; }
+        public ICameraAcqParams AcqParams { get; }
+    }
     public interface ISubFrameParams { }
     public interface IFieldEmissionSource { }
     public interface IEnergyFilterDriftTubeSettings { }
@@ -157,7 +189,10 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface ISuperXDetectorContext { }
     public interface ISuperXSegment { }
     public interface ISuperXShutter { }
-    public interface IFluCam { }
+    public interface IFluCam
+    {
+        string Name { get; }
+    }
     public interface IFluCamSettings
     {
         double ExposureTime { get; }
@@ -203,12 +238,19 @@ namespace Rendario.Applications.Common.Omp.Interface
     }
 
     public enum OffsetMode { UserOffsetMode, AutoOffsetMode }
-    public interface IEdxTask { }
+    public interface IEdxTask : IServerTask
+    {
+        void Stop();
+    }
     public interface IStemDetectorContext : Rendario.Imaging.gen.Scanning.IScanningDetectorContext
     {
         StemDetectorBitDepth BitDepth { get; set; }
     }
-    public interface IRawImageResult { }
+    public interface IRawImageResult
+    {
+        Rendario.Imaging.RawImage RawImage { get; }
+        double? Dose { get; set; }
+    }
     public interface IApertureMechanism { }
     public interface IMonochromatorEvents { }
     public interface IAutoLoaderBufferCycle
@@ -246,7 +288,7 @@ namespace Rendario.Applications.Common.Omp.Interface.Types
     public enum MonochromatorState { Unknown, Off, On }
     public enum BinningMode { Normal, Software, Hardware }
     public enum Lenses { All, Condenser, Objective, Projector }
-    public enum CameraAcquisitionMode { SnapShot, Continuous, ElectronCountingAlignedIntegrating, SINGLE = SnapShot, CONTINUOUS = Continuous }
+    public enum CameraAcquisitionMode { SnapShot, Continuous, ElectronCountingAlignedIntegrating, SINGLE = SnapShot, CONTINUOUS = Continuous, Single = SnapShot }
 }
 
 namespace Rendario.Applications.Common.Omp.Interface.Interface
@@ -259,6 +301,9 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
 
     public interface IGatanDirectDetectionCameraContext : IFractionatingCameraContext
     {
+        /// <summary>Raised with the name of each file the camera has written.</summary>
+        event Action<string> DataAvailable;
+        IReferenceImageSettings ReferenceImageSettings { get; set; }
         bool ElectronCounting { get; set; }
         string RootStoragePath { get; set; }
         int StoredSuperResolutionFactor { get; set; }

@@ -26,7 +26,9 @@ namespace Core.Shared.Utilities.Interfaces
     /// <summary>A disposable wrapper shared by several users; the object is released when the last share is disposed.</summary>
     public interface ISharedDisposable<T> : IDisposable<T>
     {
-        ISharedDisposable<T> Shared { get; }
+        event Action<ISharedDisposable<T>> Disposed;
+        bool IsDisposed { get; }
+        void AddMe();
     }
 
 }
@@ -54,41 +56,54 @@ namespace Core.Shared.Utilities.Dispose
         }
     }
 
-    /// <summary>Shares one disposable among several users; the inner object is disposed with the last share.</summary>
+    /// <summary>
+    /// One disposable object shared by several users: each user that takes it calls AddMe, each Dispose gives one
+    /// back, and the object is disposed with the last one (or at once by ForceDispose).
+    /// </summary>
     public class SharedDisposable<T> : ISharedDisposable<T>
     {
         private readonly IDisposable<T> inner;
-        private readonly StrongBox<int> count;
-        private bool disposed;
+        private int count = 1;
 
-        public SharedDisposable(IDisposable<T> inner) : this(inner, new StrongBox<int>(1)) { }
-
-        private SharedDisposable(IDisposable<T> inner, StrongBox<int> count)
+        public SharedDisposable(IDisposable<T> inner)
         {
             this.inner = inner;
-            this.count = count;
         }
+
+        public event Action<ISharedDisposable<T>> Disposed;
 
         public T Object => inner.Object;
 
-        public ISharedDisposable<T> Shared
+        public bool IsDisposed { get; private set; }
+
+        public void AddMe()
         {
-            get
+            lock (inner)
             {
-                lock (count) count.Value++;
-                return new SharedDisposable<T>(inner, count);
+                if (IsDisposed) throw new ObjectDisposedException(typeof(T).Name);
+                count++;
             }
         }
 
         public void Dispose()
         {
-            lock (count)
+            lock (inner)
             {
-                if (disposed) return;
-                disposed = true;
-                if (--count.Value > 0) return;
+                if (IsDisposed || --count > 0) return;
+            }
+            ForceDispose();
+        }
+
+        public void ForceDispose()
+        {
+            lock (inner)
+            {
+                if (IsDisposed) return;
+                IsDisposed = true;
+                count = 0;
             }
             inner.Dispose();
+            Disposed?.Invoke(this);
         }
     }
 
@@ -211,6 +226,21 @@ namespace Core.Shared.Utilities.Extensions
 
         public static void Try(Action action, Type exCatchType = null, Func<Exception, string> exCatchMessageGenerator = null, Func<Exception, bool> handleException = null)
             => Try<object>(() => { action(); return null; }, exCatchType, exCatchMessageGenerator, handleException);
+
+        /// <summary>As Try, and afterwards (also after a failure, when runFinally is set) runs finallyAction.</summary>
+        public static void Try(Action action, Type exCatchType, Func<Exception, string> exCatchMessageGenerator, Func<Exception, bool> handleException, bool runFinally, Action finallyAction)
+        {
+            var succeeded = false;
+            try
+            {
+                Try(action, exCatchType, exCatchMessageGenerator, handleException);
+                succeeded = true;
+            }
+            finally
+            {
+                if (succeeded || runFinally) finallyAction?.Invoke();
+            }
+        }
     }
 }
 

@@ -14,6 +14,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
+using Rendario.Imaging.IO;
 using Omp.Shared.DMP;
 using Core.Shared.Utilities;
 using Core.Shared.Utilities.Tasks;

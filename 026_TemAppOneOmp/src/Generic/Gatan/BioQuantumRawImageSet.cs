@@ -10,6 +10,7 @@ using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.Imaging;
+using Rendario.Imaging.IO;
 using Core.Shared.Utilities.Tasks;
 using Core.Shared.Utilities.Interfaces;
 

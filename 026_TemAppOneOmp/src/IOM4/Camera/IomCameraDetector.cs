@@ -292,6 +292,18 @@ namespace TemApp.OneOmp.IOM4.Camera
         string Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.RootStoragePath { get => IOMCameraContext.RootStoragePath; set => IOMCameraContext.RootStoragePath = value; }
         int Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.StoredSuperResolutionFactor { get => IOMCameraContext.StoredSuperResolutionFactor; set => IOMCameraContext.StoredSuperResolutionFactor = value; }
 
+        event Action<string> Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.DataAvailable
+        {
+            add => IOMCameraContext.DataAvailable += value;
+            remove => IOMCameraContext.DataAvailable -= value;
+        }
+
+        Rendario.Applications.Common.Omp.Interface.Interface.IReferenceImageSettings Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.ReferenceImageSettings
+        {
+            get => IOMCameraContext.ReferenceImageSettings.ToOmpReferenceImageSettings();
+            set => IOMCameraContext.ReferenceImageSettings = value.ToIomReferenceImageSettings();
+        }
+
         // Flucam
         double Rendario.Applications.Common.Omp.Interface.IFlucamCameraContext.Gain { get => IOMCameraContext.Gain; set => IOMCameraContext.Gain = value; }
         void Rendario.Applications.Common.Omp.Interface.IFlucamCameraContext.EnableHDRExposureSettings() => IOMCameraContext.HdrExposure = true;

@@ -2,12 +2,11 @@ using Core.Shared.Utilities.Interfaces.Dispose;
 using Rendario.Applications.Common.Omp.Interface;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
-using TemApp.OneOmp.IOM4.SuperX;
 
 namespace TemApp.OneOmp.IOM4.Edx
 {
     /// <summary>
-    /// Creates the OMP detector for each EDX detector of the server: a Super-X detector, or a single EDX detector.
+    /// Creates the OMP detector for each EDX detector of the server.
     /// </summary>
     public class EdxDetectorFactory : DetectorFactoryBase<IEdxDetector>, Rendario.Applications.Common.Omp.Interface.Interface.IEdxDetectorFactory
     {
@@ -33,9 +32,8 @@ namespace TemApp.OneOmp.IOM4.Edx
             if (detector != null)
                 return detector;
 
-            detector = iomDetector is IomAcquisitionEdxRCW.ISuperXDetector iomSuperXDetector
-                ? (IEdxDetector)new SuperXDetector(DisposeStack, PlatformAccess, Instrument, iomSuperXDetector)
-                : new EdxDetector(DisposeStack, PlatformAccess, Instrument, (IomAcquisitionEdxRCW.IEdxDetector2)iomDetector);
+            // Super-X detectors are taken as EDX detectors: the Super-X wrapper is not in the build (see the part's notes).
+            detector = new EdxDetector(DisposeStack, PlatformAccess, Instrument, (IomAcquisitionEdxRCW.IEdxDetector2)iomDetector);
             AddDetector(name, detector);
             return detector;
         }
