@@ -7,7 +7,7 @@ namespace Rendario.Imaging
 {
     public sealed class RawImage : IDisposable
     {
-        public enum Encoding { UNSIGNED, SIGNED, FLOAT }
+        public enum Encoding { UNSIGNED, SIGNED, FLOAT, Unsigned = UNSIGNED, Signed = SIGNED, Float = FLOAT }
 
         public enum Access { READ, WRITE, ReleasableRead }
 

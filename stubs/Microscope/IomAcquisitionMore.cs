@@ -204,7 +204,7 @@ namespace IomAcquisitionEdxRCW
         string CommercialName { get; }
     }
 
-    public interface IEdxTask
+    public interface IEdxTask2
     {
         void Start();
         void Stop();
@@ -232,7 +232,7 @@ namespace IomAcquisitionEdxRCW
         object Shutter { get; }
         object Protector { get; }
         IEdxDetectorContext CreateContext();
-        IEdxTask CreateTask();
+        IEdxTask2 CreateTask();
     }
 
     public interface ISuperXGunLensIntensityLimiter

@@ -101,7 +101,7 @@ namespace IomAcquisitionCameraRCW
         public int StoredSuperResolutionFactor { get; set; } = 1;
         public bool CloseShutterDuringReadout { get; set; }
         public bool CorrelatedDoubleSampling { get; set; }
-        public bool PixelSkipping { get; set; }
+        public System.Drawing.Size PixelSkipping { get; set; }
         public bool HdrExposure { get; set; }
         public IFractionationType Fractionation { get; set; }
         public IGatanDoseFractionsStorageParameters FractionStorageParameters { get; set; }

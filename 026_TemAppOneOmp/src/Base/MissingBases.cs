@@ -283,6 +283,7 @@ namespace TemApp.OneOmp.Base
         double IEdxDetectorContext.ShapingTime { get => ShapingTime; set => ShapingTime = value; }
         protected abstract object Source { get; }
         object IEdxDetectorContext.Source { get => Source; }
+        object IEdxDetectorContext.IOMSource => IOMDetectorContext;
     }
 
     public abstract class EdxDetectorContextsBase<TIom> : CacheableModel, IEdxDetectorContexts where TIom : class
@@ -1213,6 +1214,7 @@ namespace TemApp.OneOmp.Base
         protected abstract void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
 
         void IRevisor<TCameraAcqParams, TCameraContext>.ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition) => ReviseParameters(acqParameters, context, isContinuousAcquisition);
+        void IRevisor<TCameraAcqParams, TCameraContext>.VerifyFractionationType(IFractionating fractionating, IFractionationType fractionationType, string cameraType) => VerifyFractionationType(fractionating, fractionationType, cameraType);
         void IRevisor<TCameraAcqParams, TCameraContext>.SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForContinuousAcquisition(acqParameters, context);
         void IRevisor<TCameraAcqParams, TCameraContext>.SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForSingleAcquisition(acqParameters, context);
     }

@@ -63,6 +63,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public class EquidistantFractionation : IEquidistantFractionation
     {
+        public bool Enabled => NumberOfFractions > 0;
         public int NumberOfFractions { get; private set; }
         public void SetNumberOfFractions(int numberOfFractions) => NumberOfFractions = numberOfFractions;
     }
@@ -70,11 +71,18 @@ namespace Rendario.Applications.Common.Omp.Interface
     public class VaridistantFractionation : IVaridistantFractionation
     {
         public IEnumerable<IDoseFractionDefinition> DoseFractions { get; set; } = new List<IDoseFractionDefinition>();
+        public bool Enabled => DoseFractions.Any();
+        public int NumberOfFractions => DoseFractions.Count();
 
         public IVaridistantFractionation Clone() => new VaridistantFractionation { DoseFractions = DoseFractions.ToList() };
     }
 
-    public class EerFractionation : IEerFractionation { }
+    /// <summary>Electron event recording: the camera stores every event; the fractions are made when the file is read.</summary>
+    public class EerFractionation : IEerFractionation
+    {
+        public bool Enabled => true;
+        public int NumberOfFractions => 0;
+    }
 
     public class ImageStorageParameters : IImageStorageParameters
     {
@@ -180,17 +188,17 @@ namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
     public static class FractionatingUtil
     {
         /// <summary>Bytes the fractions of an acquisition take: frames x readout pixels x bytes per pixel.</summary>
-        public static ulong NeededStorageSpace(ICameraAcqParams acqParams, int bytesPerPixel)
+        public static long NeededStorageSpace(ICameraAcqParams acqParams, int bytesPerPixel)
         {
             var area = acqParams.Readout.Area;
             var binning = acqParams.Readout.Binning;
-            var pixels = (ulong)(area.Width / Math.Max(1, binning.X)) * (ulong)(area.Height / Math.Max(1, binning.Y));
-            var frames = acqParams is IFractionatingParams fractionating ? (ulong)Math.Max(1, fractionating.NumberOfFrames) : 1UL;
-            return frames * pixels * (ulong)bytesPerPixel;
+            var pixels = (long)(area.Width / Math.Max(1, binning.X)) * (long)(area.Height / Math.Max(1, binning.Y));
+            var frames = acqParams is IFractionatingParams fractionating ? Math.Max(1, fractionating.NumberOfFrames) : 1L;
+            return frames * pixels * bytesPerPixel;
         }
 
         /// <summary>The file the offload job writes: the acquisition id under the fraction storage path.</summary>
-        public static string GetOffloadJobFileName(IFractionatingParams fracAcqParams, string acquisitionId)
+        public static string GetOffloadJobFileName(this IFractionatingParams fracAcqParams, string acquisitionId)
             => System.IO.Path.Combine(fracAcqParams.FractionStorageParameters?.Path ?? string.Empty,
                                       (fracAcqParams.FractionStorageParameters?.FileNamePrefix ?? string.Empty) + acquisitionId);
     }

@@ -862,7 +862,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         where TCameraAcqParams : class, ICameraAcqParams
         where TCameraContext : class, ICameraContext
     {
-        void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
+        void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition = false);
+        void VerifyFractionationType(IFractionating fractionating, IFractionationType fractionationType, string cameraType);
         void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
         void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
     }

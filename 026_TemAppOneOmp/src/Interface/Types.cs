@@ -137,12 +137,14 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool RegisterAtDMP { get; set; }
     }
 
-    public interface IFractionationType { }
-
-    public interface IEquidistantFractionation : IFractionationType
+    public interface IFractionationType
     {
+        /// <summary>Whether the acquisition is to be fractionated.</summary>
+        bool Enabled { get; }
         int NumberOfFractions { get; }
     }
+
+    public interface IEquidistantFractionation : IFractionationType { }
 
     public interface IVaridistantFractionation : IFractionationType
     {
@@ -158,7 +160,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         int Binning { get; set; }
         RasterScanImageSize Size { get; set; }
         System.Drawing.RectangleF? SelectedScanArea { get; set; }
-        Rendario.Imaging.gen.Scanning.SynchronizationSourceType SelectedScanSyncMethod { get; set; }
+        Rendario.Imaging.gen.Scanning.SynchronizationSourceType? SelectedScanSyncMethod { get; set; }
         IDictionary<string, IEnumerable<string>> EnabledSegmentNames { get; set; }
     }
 
@@ -189,10 +191,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface ISuperXDetectorContext { }
     public interface ISuperXSegment { }
     public interface ISuperXShutter { }
-    public interface IFluCam
-    {
-        string Name { get; }
-    }
+    public interface IFluCam { }
     public interface IFluCamSettings
     {
         double ExposureTime { get; }
@@ -265,7 +264,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool CloseShutterDuringReadout { get; set; }
         bool CorrelatedDoubleSampling { get; set; }
         int NumberOfCombinedSubFrames { get; set; }
-        bool PixelSkipping { get; set; }
+        System.Drawing.Size PixelSkipping { get; set; }
     }
 
     public interface IFalconECContext : IFractionatingCameraContext
@@ -320,4 +319,42 @@ namespace TemApp.OneOmp.Interfaces.CameraCapabilities
     public enum CapAcquisitionMode { SingleAcquisition, ContinuousAcquisition, DoseFractionPreview, DoseFractionRecording }
     public enum ExposureSettingsType { TimeBased }
     public interface ICapDoseFractionPreviewSettings { }
+}
+
+namespace Rendario.Applications.Common.Types
+{
+    using Rendario.Imaging;
+
+    public static class ImageFileFormatExtensions
+    {
+        /// <summary>The file name extension of the format, with the dot.</summary>
+        public static string ToFileExtension(this ImageFileFormat format)
+        {
+            switch (format)
+            {
+                case ImageFileFormat.Tiff:
+                case ImageFileFormat.TIF: return ".tiff";
+                case ImageFileFormat.Mrc:
+                case ImageFileFormat.MRC: return ".mrc";
+                case ImageFileFormat.Mrce: return ".mrcs";
+                case ImageFileFormat.Dm4: return ".dm4";
+                case ImageFileFormat.EMI: return ".emi";
+                default: throw new System.ArgumentOutOfRangeException(nameof(format), format, null);
+            }
+        }
+    }
+
+    /// <summary>Recoding of camera images to 16-bit unsigned ones.</summary>
+    public sealed class RawImageUtilities
+    {
+        /// <summary>A 16-bit unsigned copy; float and 32-bit values are clamped to 0..65535.</summary>
+        public RawImage RecodeImage(RawImage image)
+        {
+            var result = new RawImage(new RawImage.DescriptorData(image.Descriptor.Width, image.Descriptor.Height, 16, RawImage.Encoding.UNSIGNED), RawImage.Access.WRITE);
+            for (var y = 0; y < image.Descriptor.Height; y++)
+                for (var x = 0; x < image.Descriptor.Width; x++)
+                    result.SetValue(x, y, image.GetValue(x, y));
+            return result;
+        }
+    }
 }

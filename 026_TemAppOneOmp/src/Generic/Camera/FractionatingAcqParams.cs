@@ -24,7 +24,7 @@ namespace TemApp.OneOmp.Generic.Camera
         protected abstract Int32 NumberOfFrames { get; set; }
         protected abstract Int32 GetNumberOfFrames();
         protected virtual Boolean AlignIntegratedImage { get; set; }
-        protected virtual Int32 StoredSuperResolutionFactor { get; set; }
+        public virtual Int32 StoredSuperResolutionFactor { get; set; }
         protected virtual IFractionationType FractionationType { get; set; }
         protected virtual IImageStorageParameters FractionStorageParameters { get; set; }
         protected virtual IImageStorageParameters IntegratedImageStorageParameters { get; set; }

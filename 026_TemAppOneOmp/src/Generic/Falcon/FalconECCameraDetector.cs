@@ -427,7 +427,7 @@ namespace TemApp.OneOmp.Generic.Falcon
             // The space requested is the size computed for the fractions with a factor of 2 passed
             // to NeededStorageSpace, and the EER flag tells the service which file format to
             // expect.
-            return CameraOffloadServiceWrapper.ScheduleZENVETOOffloadJob(dmpImageStorageParameters,
+            return CameraOffloadServiceWrapper.ScheduleTFSOffloadJob(dmpImageStorageParameters,
                 acqParams.CameraDetector.Name, recordingLabel,
                 FractionatingUtil.NeededStorageSpace(acqParams, 2), fileName,
                 fractionatingParams.FractionationType is IEerFractionation, retryTimeout);

@@ -258,7 +258,7 @@ namespace TemApp.OneOmp.IOM4.Camera
         bool Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.CloseShutterDuringReadout { get => IOMCameraContext.CloseShutterDuringReadout; set => IOMCameraContext.CloseShutterDuringReadout = value; }
         bool Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.CorrelatedDoubleSampling { get => IOMCameraContext.CorrelatedDoubleSampling; set => IOMCameraContext.CorrelatedDoubleSampling = value; }
         int Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.NumberOfCombinedSubFrames { get => IOMCameraContext.NumberOfCombinedSubFrames; set => IOMCameraContext.NumberOfCombinedSubFrames = value; }
-        bool Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.PixelSkipping { get => IOMCameraContext.PixelSkipping; set => IOMCameraContext.PixelSkipping = value; }
+        Size Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.PixelSkipping { get => IOMCameraContext.PixelSkipping; set => IOMCameraContext.PixelSkipping = value; }
 
         // Fractionating cameras
         bool Rendario.Applications.Common.Omp.Interface.Interface.IFractionatingCameraContext.AlignIntegratedImage { get => IOMCameraContext.AlignIntegratedImage; set => IOMCameraContext.AlignIntegratedImage = value; }

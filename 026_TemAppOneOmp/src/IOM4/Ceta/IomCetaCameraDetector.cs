@@ -84,6 +84,6 @@ namespace TemApp.OneOmp.IOM4.Ceta
         bool ICetaCameraContext.CloseShutterDuringReadout { get; set; }
         bool ICetaCameraContext.CorrelatedDoubleSampling { get; set; }
         int ICetaCameraContext.NumberOfCombinedSubFrames { get; set; } = 1;
-        bool ICetaCameraContext.PixelSkipping { get; set; }
+        System.Drawing.Size ICetaCameraContext.PixelSkipping { get; set; }
     }
 }

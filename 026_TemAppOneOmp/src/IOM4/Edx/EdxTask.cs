@@ -7,9 +7,9 @@ namespace TemApp.OneOmp.IOM4.Edx
     /// <summary>
     /// An EDX acquisition task of the server.
     /// </summary>
-    public class EdxTask : ServerTaskBase<IomAcquisitionEdxRCW.IEdxTask>, IEdxTask
+    public class EdxTask : ServerTaskBase<IomAcquisitionEdxRCW.IEdxTask2>, IEdxTask
     {
-        public EdxTask(IPlatformAccess platformAccess, IomAcquisitionEdxRCW.IEdxTask iomTask, bool releaseTask = true)
+        public EdxTask(IPlatformAccess platformAccess, IomAcquisitionEdxRCW.IEdxTask2 iomTask, bool releaseTask = true)
             : base(platformAccess, iomTask, releaseTask)
         {
         }
