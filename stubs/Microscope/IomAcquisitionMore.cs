@@ -284,7 +284,7 @@ namespace IomEnergyFilterRCW
         EnergyFilterMode Mode { get; set; }
         IEnumerable SupportedModes { get; }
         EnergyFilterDriftTubeSetting ActiveDriftTubeSetting { get; set; }
-        IEnumerable DriftTubeSettings { get; }
+        ICollection DriftTubeSettings { get; }
         ZeroLossPeakCalibration ZeroLossPeakCalibration { get; }
         double HighTensionEnergyShift { get; set; }
         RangeFloat HighTensionEnergyShiftRange { get; }

@@ -71,6 +71,9 @@ namespace IomOpticsRCW
     public class IBeamStopper
     {
         public bool IsInserted { get; set; }
+        public bool IsAvailable { get; set; } = true;
+        public void Insert() => IsInserted = true;
+        public void Retract() => IsInserted = false;
     }
 
     /// <summary>The column: its mode, scan rotation, blanker and focus strategy.</summary>
@@ -95,7 +98,7 @@ namespace IomOpticsRCW
         public object BeamStopper { get; set; }
         public bool ZoomModeAvailable { get; set; } = true;
         public enStemFocusStrategy StemFocusStrategy { get; set; }
-        public object Normalization { get; } = new Normalization();
+        public INormalization Normalization { get; } = new Normalization();
         public bool BeamBlanked { get; private set; }
         public void BlankBeam() => BeamBlanked = true;
         public void UnblankBeam() => BeamBlanked = false;
@@ -210,7 +213,7 @@ namespace IomOpticsRCW
         public double CondenserCalibration { get; set; } = 1.0;
         public IDistortionCorrectionAlignments DistortionCorrection { get; } = new IDistortionCorrectionAlignments();
         public ITransformationMatrix2D ImageShiftToBeamShiftConversionMatrix { get; set; } = new TransformationMatrix2DClass();
-        public object IntensityList { get; set; } = new double[0];
+        public double IntensityList { get; set; }
         public int IntensityPreset { get; set; }
         public string LastFile { get; private set; }
         public void SaveToFile(string fileName) { System.IO.File.WriteAllText(fileName, "alignments"); LastFile = fileName; }
@@ -236,6 +239,10 @@ namespace IomOpticsRCW
     {
         public event MagnificationChangedHandler MagnificationChanged;
         public event FieldOfViewChangedHandler FullScanFieldOfViewChanged;
+
+        /// <summary>Aberration-free image beam shift: calibrated on this instrument, off until switched on.</summary>
+        public bool AberrationFreeImageBeamShiftCalibrated { get; set; } = true;
+        public bool AberrationFreeImageBeamShiftEnabled { get; set; }
 
         public IOptics2()
         {
@@ -271,7 +278,7 @@ namespace IomOpticsRCW
         public double MinimumIlluminatedAreaDiameterForParallelBeam { get; set; } = 1e-8;
         public double MaximumIlluminatedAreaDiameterForParallelBeam { get; set; } = 1e-4;
         public double ProbeConvergenceSemiAngle { get; set; } = 0.01;
-        public RangeInt ProbeConvergenceSemiAngleRange { get; set; } = new RangeIntClass { begin = 0, end = 1 };
+        public RangeFloat ProbeConvergenceSemiAngleRange { get; set; } = new RangeFloatClass { begin = 0, end = 0.05f };
         public double IntensityForMinimalProbe { get; set; } = 0.3;
         public CoordinateFloat NominalFullScanFieldOfView { get; set; } = new CoordinateFloatClass { x = 1e-6, y = 1e-6 };
         public CoordinateFloat RawImageBeamShift { get; set; } = new CoordinateFloatClass();

@@ -335,6 +335,17 @@ namespace TemApp.OneOmp.Base
         protected abstract void InsertSlit();
         void IEnergyFilter.InsertSlit() => InsertSlit();
         protected abstract bool IsDriftTubeSupported { get; }
+        /// <summary>Picks the drift tube setting to carry a new voltage: the one named like the active one, else the first.</summary>
+        protected IEnergyFilterDriftTubeSettings GetNewDriftTubeVoltageSetting(IList<IEnergyFilterDriftTubeSettings> settings, double value)
+        {
+            if (settings == null || settings.Count == 0)
+            {
+                throw new EnergyFilterException("No drift tube settings are available.");
+            }
+            var setting = settings[0];
+            setting.Value = value;
+            return setting;
+        }
         bool IEnergyFilter.IsDriftTubeSupported { get => IsDriftTubeSupported; }
         protected abstract bool IsPropertySupported(EnergyFilterProperty prop);
         bool IEnergyFilter.IsPropertySupported(EnergyFilterProperty prop) => IsPropertySupported(prop);

@@ -12,8 +12,8 @@ namespace Rendario
     /// <summary>Event arguments that carry one value.</summary>
     public class EventArgs<T> : System.EventArgs
     {
-        public EventArgs(T value) { Value = value; }
-        public T Value { get; }
+        public EventArgs(T data) { Data = data; }
+        public T Data { get; }
     }
 }
 

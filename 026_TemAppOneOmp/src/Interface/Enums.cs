@@ -27,6 +27,8 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public enum ApertureMechanismState
     {
+        Unknown,
+        Ready,
         Moving,
         Switching,
     }
@@ -124,6 +126,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public enum CondenserSubMode
     {
         C3Active,
+        C2Active,
     }
 
     public enum ConditioningState

@@ -16,33 +16,48 @@ namespace Rendario.Applications.Common.Types
 
 namespace Rendario.SharedObjects
 {
-    public enum ProbeMode { Parallel, Convergent }
+    public enum ProbeMode { Parallel, Convergent, Nano }
     public enum ProjectorMode { ImagingMode, DiffractionMode }
     public enum C2CrossoverMode { Free, Probe }
     public enum StemFocusMechanism { Default, Intensity, Objective, BeamSetup }
     public enum ReadoutMode { Normal, Fast }
     public enum IlluminationMode { Parallel, Probe }
 
+    /// <summary>The operating mode of the column.</summary>
     public class ColumnMode
     {
         public Rendario.Applications.Common.Omp.Interface.InstrumentMode InstrumentMode { get; set; }
         public ProjectorMode ProjectorMode { get; set; }
         public ProbeMode ProbeMode { get; set; }
         public Rendario.Applications.Common.Omp.Interface.ObjectiveLensMode ObjectiveLensMode { get; set; }
+        public bool Eftem { get; set; }
+        public override string ToString() => $"{InstrumentMode} {ProjectorMode} {ProbeMode} {ObjectiveLensMode}{(Eftem ? " EFTEM" : string.Empty)}";
     }
 
+    /// <summary>The smallest and largest full scan field of view of a mode, and whether the server could give them.</summary>
     public class FieldOfViewRange
     {
-        public FieldOfViewRange(SizeF minimum, SizeF maximum) { Minimum = minimum; Maximum = maximum; }
+        public FieldOfViewRange(SizeF minimum, SizeF maximum, bool requestFulfilled)
+        {
+            Minimum = minimum;
+            Maximum = maximum;
+            RequestFulfilled = requestFulfilled;
+        }
+
+        public FieldOfViewRange(Rendario.Applications.Common.Types.Vector minimum, Rendario.Applications.Common.Types.Vector maximum, bool requestFulfilled)
+            : this(new SizeF((float)minimum.X, (float)minimum.Y), new SizeF((float)maximum.X, (float)maximum.Y), requestFulfilled)
+        {
+        }
+
         public SizeF Minimum { get; }
         public SizeF Maximum { get; }
+        public bool RequestFulfilled { get; }
     }
 
-    /// <summary>Optical settings a field of view range is asked for.</summary>
+    /// <summary>Optical settings a field of view range is asked for, or the column set to.</summary>
     public class Optics
     {
         public ColumnMode ColumnMode { get; set; }
-        public double Magnification { get; set; }
     }
 
     public class TargetPositions : List<StagePosition> { }
@@ -185,8 +200,26 @@ namespace Rendario.Applications.Common.Omp.Interface
         public ICameraAcqParams AcqParams { get; }
     }
     public interface ISubFrameParams { }
-    public interface IFieldEmissionSource { }
-    public interface IEnergyFilterDriftTubeSettings { }
+    public interface IFieldEmissionSource { Rendario.Applications.Common.Types.SourceType Type { get; } }
+    public interface IEnergyFilterDriftTubeSettings
+    {
+        object IOMSource { get; }
+        string Name { get; }
+        double Value { get; set; }
+    }
+
+    public class EnergyFilterDriftTubeSettings : IEnergyFilterDriftTubeSettings
+    {
+        public EnergyFilterDriftTubeSettings(object iomSource, string name, double value)
+        {
+            IOMSource = iomSource;
+            Name = name;
+            Value = value;
+        }
+        public object IOMSource { get; }
+        public string Name { get; }
+        public double Value { get; set; }
+    }
     public interface IOffloading { }
     public interface ISuperXDetectorContext { }
     public interface ISuperXSegment { }
@@ -250,7 +283,18 @@ namespace Rendario.Applications.Common.Omp.Interface
         Rendario.Imaging.RawImage RawImage { get; }
         double? Dose { get; set; }
     }
-    public interface IApertureMechanism { }
+    public interface IApertureMechanism
+    {
+        ApertureMechanismId Id { get; }
+        ApertureMechanismType Type { get; }
+        ApertureMechanismState State { get; }
+        IAperture SelectedAperture { get; }
+    }
+    public interface IAperture
+    {
+        string Name { get; }
+        double Diameter { get; }
+    }
     public interface IMonochromatorEvents { }
     public interface IAutoLoaderBufferCycle
     {

@@ -177,6 +177,8 @@ namespace Core.Shared.Utilities.Extensions
             return value;
         }
 
+        public static void ReleaseComObject(this object instance) => instance.ReleaseCOMInstance();
+
         /// <summary>Releases a COM object; a managed stand-in object is left to the collector.</summary>
         public static void ReleaseCOMInstance(this object instance)
         {
@@ -274,7 +276,16 @@ namespace Core.Shared.Utilities.Extensions
     public static class EnumerableExtensions
     {
         public static IList<T> ToReadOnlyCopy<T>(this IEnumerable<T> source) => source.ToList().AsReadOnly();
+    }
+}
 
+namespace Core.Shared.Utilities.Generics
+{
+    using System;
+    using System.Linq;
+
+    public static class EnumDescriptionExtensions
+    {
         /// <summary>The text of the Description attribute of an enumeration member; the member name without one.</summary>
         public static string ToDescriptionString(this Enum value)
             => (value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false)
