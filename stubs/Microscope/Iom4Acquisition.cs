@@ -38,7 +38,7 @@ namespace Iom4AcquisitionRCW
 
     public interface IAcquisitionControl
     {
-        IomAcquisitionCoreRCW.TaskState State { get; }
+        AcquisitionState State { get; }
         object Start();
         void Stop();
         void Abort();

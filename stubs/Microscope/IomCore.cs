@@ -90,7 +90,7 @@ namespace IomComercialInfoRCW
 
 namespace IomStageRCW
 {
-    public enum enStageAxis { enStageAxis_X = 1, enStageAxis_Y = 2, enStageAxis_Z = 4, enStageAxis_Alpha = 8, enStageAxis_Beta = 16 }
+    public enum enStageAxis { enStageAxis_X = 1, enStageAxis_Y = 2, enStageAxis_Z = 4, enStageAxis_Alpha = 8, enStageAxis_Beta = 16, enStageAxisX = 1, enStageAxisY = 2, enStageAxisZ = 4, enStageAxisA = 8, enStageAxisB = 16 }
     public enum enStageState { enStageState_Ready, enStageState_NotReady, enStageState_NoTemp, enStageState_HeatingExternal, enStageState_Cooling }
     public enum enHolderType { enHolderType_Single, enHolderType_DoubleTilt, enHolderType_HighLowTension, enHolderType_QuadHolder, enHolderType_Cartridge, enHolderType_Autoloader }
     public enum enHolderAxisType { enSingleTilt, enDoubleTilt, enRotation, enPlate, enHolderAxisType_EucentricTiltRotation }
@@ -142,9 +142,12 @@ namespace IomStageRCW
 
     public delegate void StageStateChangedHandler(enStageState state);
 
+    public delegate void StagePositionChangedHandler(StagePosition position);
+
     public interface IStageEvents_Event
     {
         event StageStateChangedHandler StateChanged;
+        event StagePositionChangedHandler PositionChanged;
     }
 
     public interface IIStageAxisParams
@@ -165,7 +168,7 @@ namespace IomStageRCW
         IEnumerable AvailableSpecimenHolders { get; }
         IEnumerable SelectableSpecimenHolders { get; }
         SpecimenHolder SelectedSpecimenHolder { get; }
-        object PiezoStage { get; }
+        IPiezoStage PiezoStage { get; }
         IIStageAxisParams get_AxisParams(enStageAxis axis);
         void Move(StagePosition position, int axisMask);
         void MoveWithSpeed(StagePosition position, enStageAxis axis, double speed);

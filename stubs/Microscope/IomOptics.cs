@@ -214,7 +214,7 @@ namespace IomOpticsRCW
         public IDistortionCorrectionAlignments DistortionCorrection { get; } = new IDistortionCorrectionAlignments();
         public ITransformationMatrix2D ImageShiftToBeamShiftConversionMatrix { get; set; } = new TransformationMatrix2DClass();
         public double IntensityList { get; set; }
-        public int IntensityPreset { get; set; }
+        public double IntensityPreset { get; set; }
         public string LastFile { get; private set; }
         public void SaveToFile(string fileName) { System.IO.File.WriteAllText(fileName, "alignments"); LastFile = fileName; }
         public void LoadFromFile(string fileName) { if (!System.IO.File.Exists(fileName)) throw new System.IO.FileNotFoundException(fileName); LastFile = fileName; }

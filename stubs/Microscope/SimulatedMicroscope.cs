@@ -111,6 +111,7 @@ namespace Microscope.Stub
         private enStageState state = enStageState.enStageState_Ready;
 
         public event StageStateChangedHandler StateChanged;
+        public event StagePositionChangedHandler PositionChanged;
 
         public enStageState State
         {
@@ -127,7 +128,7 @@ namespace Microscope.Stub
         public IEnumerable AvailableSpecimenHolders => holders.ToArray();
         public IEnumerable SelectableSpecimenHolders => holders.ToArray();
         public SpecimenHolder SelectedSpecimenHolder => selectedHolder;
-        public object PiezoStage { get; set; } = new SimulatedPiezoStage();
+        public IPiezoStage PiezoStage { get; set; } = new SimulatedPiezoStage();
         public double AlphaWobblerAmplitude { get; private set; }
         public Dictionary<enStageAxis, double> JoggingAxes { get; } = new Dictionary<enStageAxis, double>();
 
@@ -145,6 +146,7 @@ namespace Microscope.Stub
             }
             foreach (enStageAxis axis in Enum.GetValues(typeof(enStageAxis)))
                 if ((axisMask & (int)axis) != 0) Set(position, axis, Get(target, axis));
+            PositionChanged?.Invoke(Position);
         }
 
         public void MoveWithSpeed(StagePosition target, enStageAxis axis, double speed) => Move(target, (int)axis);

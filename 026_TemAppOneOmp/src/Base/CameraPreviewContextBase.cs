@@ -20,6 +20,24 @@ namespace TemApp.OneOmp.Base
     {
         protected TIOMICameraPreviewContext IOMCameraPreviewContext { get; }
 
+        private bool ReleasePreviewContext { get; }
+
+        protected CameraPreviewContextBase(TIOMICameraPreviewContext iomCameraPreviewContext, bool releasePreviewContext = true)
+        {
+            IOMCameraPreviewContext = iomCameraPreviewContext.ThrowWhenNull(nameof(iomCameraPreviewContext));
+            ReleasePreviewContext = releasePreviewContext;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            if (disposing && ReleasePreviewContext)
+            {
+                ((object)IOMCameraPreviewContext).ReleaseCOMInstance();
+            }
+            base.Dispose(disposing);
+        }
+
         #region ICameraPreviewContext Members
 
         object ICameraPreviewContext.IOMSource => this.IOMCameraPreviewContext;

@@ -68,6 +68,27 @@ namespace TemApp.OneOmp.Base
 
     #endregion
 
+    private bool ReleaseAcquisitionMode { get; }
+
+    protected CapCameraAcquisitionModeBase( IPlatformAccess platformAccess, string cameraName, CapAcquisitionMode acquisitionMode, object iomAcquisitionMode, bool releaseAcquisitionMode = true )
+    {
+      PlatformAccess = platformAccess.ThrowWhenNull( nameof( platformAccess ) );
+      CameraName = cameraName;
+      AcquisitionMode = acquisitionMode;
+      IOMAcquisitionMode = iomAcquisitionMode.ThrowWhenNull( nameof( iomAcquisitionMode ) );
+      ReleaseAcquisitionMode = releaseAcquisitionMode;
+    }
+
+    protected override void Dispose( bool disposing )
+    {
+      if( IsDisposed ) return;
+      if( disposing && ReleaseAcquisitionMode )
+      {
+        IOMAcquisitionMode.ReleaseCOMInstance();
+      }
+      base.Dispose( disposing );
+    }
+
     #region "ICapCameraAcquisitionMode implementation"
 
     /// <summary>

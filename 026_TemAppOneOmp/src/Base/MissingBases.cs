@@ -335,6 +335,17 @@ namespace TemApp.OneOmp.Base
         protected abstract void InsertSlit();
         void IEnergyFilter.InsertSlit() => InsertSlit();
         protected abstract bool IsDriftTubeSupported { get; }
+        /// <summary>The filter type from the name the server gives it (e.g. "Selectris X", "GIF Continuum").</summary>
+        protected static EnergyFilterType ToEnergyFilterType(string name)
+        {
+            var key = (name ?? string.Empty).Replace(" ", string.Empty).ToUpperInvariant();
+            if (key.Length == 0) return EnergyFilterType.NoEnergyFilter;
+            if (key.StartsWith("SELECTRISX")) return EnergyFilterType.SelectrisX;
+            if (key.StartsWith("SELECTRIS")) return EnergyFilterType.Selectris;
+            if (key.Contains("GIF")) return EnergyFilterType.Gif;
+            return EnergyFilterType.Unknown;
+        }
+
         /// <summary>Picks the drift tube setting to carry a new voltage: the one named like the active one, else the first.</summary>
         protected IEnergyFilterDriftTubeSettings GetNewDriftTubeVoltageSetting(IList<IEnergyFilterDriftTubeSettings> settings, double value)
         {
@@ -972,7 +983,7 @@ namespace TemApp.OneOmp.Base
         protected TIom IOMColumn { get; }
         protected object IOMEnergyFilter { get; }
         protected abstract IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
-        IEnumerable<IApertureMechanism> IColumn.ApertureMechanisms { get => ApertureMechanisms; }
+        IList<IApertureMechanism> IColumn.ApertureMechanisms { get => ApertureMechanisms.ToList(); }
         protected abstract Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
         Rendario.Applications.Common.Omp.Interface.IBeamStopper IColumn.BeamStopper { get => BeamStopper; }
         protected abstract SizeF FullScanFieldOfView { get; set; }

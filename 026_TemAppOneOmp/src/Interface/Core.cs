@@ -25,6 +25,11 @@ namespace Rendario.Applications.Common.Logging
         void Warning(string message);
         void Error(string message);
 
+        /// <summary>A message formatted with the arguments.</summary>
+        void Information(string format, object arg0, params object[] args);
+        void Warning(string format, object arg0, params object[] args);
+        void Error(string format, object arg0, params object[] args);
+
         /// <summary>A message about a member (context), formatted with the arguments when there are any.</summary>
         void Information(string context, string message, params object[] args);
         void Warning(string context, string message, params object[] args);
@@ -51,6 +56,16 @@ namespace Rendario.Applications.Common.Logging
             public void Information(string context, string message, params object[] args) => Information($"{context}: {Format(message, args)}");
             public void Warning(string context, string message, params object[] args) => Warning($"{context}: {Format(message, args)}");
             public void Error(string context, string message, params object[] args) => Error($"{context}: {Format(message, args)}");
+            public void Information(string format, object arg0, params object[] args) => Information(Format(format, Prepend(arg0, args)));
+            public void Warning(string format, object arg0, params object[] args) => Warning(Format(format, Prepend(arg0, args)));
+            public void Error(string format, object arg0, params object[] args) => Error(Format(format, Prepend(arg0, args)));
+            private static object[] Prepend(object arg0, object[] args)
+            {
+                var all = new object[(args?.Length ?? 0) + 1];
+                all[0] = arg0;
+                args?.CopyTo(all, 1);
+                return all;
+            }
             private static string Format(string message, object[] args) => args == null || args.Length == 0 ? message : string.Format(message, args);
         }
 
@@ -113,6 +128,7 @@ namespace Rendario.SharedObjects
     {
         public StagePosition() { }
         public StagePosition(double x, double y, double z, double a, double b) { X = x; Y = y; Z = z; A = a; B = b; }
+        public StagePosition(double x, double y, double z) : this(x, y, z, 0, 0) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }

@@ -200,6 +200,10 @@ namespace Rendario.Applications.Common.Omp.Interface
     public enum EnergyFilterType
     {
         NoEnergyFilter,
+        Selectris,
+        SelectrisX,
+        Gif,
+        Unknown,
     }
 
     public enum ExposureMode

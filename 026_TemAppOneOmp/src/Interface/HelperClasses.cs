@@ -212,3 +212,23 @@ namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
         public static string GenerateContextId(string detectorName, string segmentName) => $"{detectorName}-{segmentName}";
     }
 }
+
+namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
+{
+    /// <summary>Comparison of measured values with a relative tolerance.</summary>
+    public static class Compare
+    {
+        public const double RelativeTolerance = 1e-9;
+
+        /// <summary>0 when a and b are equal within the tolerance, otherwise -1 or 1 as a is smaller or larger.</summary>
+        public static int Double(double a, double b)
+        {
+            var scale = System.Math.Max(System.Math.Abs(a), System.Math.Abs(b));
+            if (System.Math.Abs(a - b) <= RelativeTolerance * System.Math.Max(scale, 1e-300))
+            {
+                return 0;
+            }
+            return a < b ? -1 : 1;
+        }
+    }
+}

@@ -829,7 +829,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     // ColumnBase
     public interface IColumn
     {
-        IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
+        IList<IApertureMechanism> ApertureMechanisms { get; }
         Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
         SizeF FullScanFieldOfView { get; set; }
         Vector FullScanFieldOfViewAsVector { get; set; }

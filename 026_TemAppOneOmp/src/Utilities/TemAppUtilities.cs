@@ -131,8 +131,12 @@ namespace Core.Shared.Utilities.Dispose
     public static class DisposeStackExtensions
     {
         /// <summary>Disposes the item through the stack, swallowing errors; returns whether it went without error.</summary>
-        public static bool TryDispose(this IDisposeStack disposeStack, System.IDisposable disposable)
+        public static bool TryDispose(this IDisposeStack disposeStack, object item)
         {
+            if (!(item is System.IDisposable disposable))
+            {
+                return true;
+            }
             try
             {
                 disposeStack.DisposeItem(disposable);

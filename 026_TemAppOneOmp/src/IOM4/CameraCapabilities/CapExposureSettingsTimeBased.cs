@@ -16,6 +16,11 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
    /// </summary>
    public class CapExposureSettingsTimeBased : CameraExposureSettingsBase<IExposureSettingsTimeBased>, ICapExposureSettingsTimeBased
    {
+      public CapExposureSettingsTimeBased( IExposureSettingsTimeBased iomExposureSettings, bool releaseCOMInstance = true )
+         : base( iomExposureSettings )
+      {
+      }
+
       protected override RangeData<double> SupportedExposureTimeRange => IOMCameraExposureSettings.SupportedExposureTimeRange.ToRangeData();
       protected override double ExposureTime { get => IOMCameraExposureSettings.ExposureTime; set => IOMCameraExposureSettings.ExposureTime = value; }
       /// <summary>

@@ -25,6 +25,13 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
             IOMFractionationType = iomFractionationType.ThrowWhenNull(nameof(iomFractionationType));
         }
 
+        /// <summary>For fractionation types without limits (all frames): the limits stay null.</summary>
+        protected CapFractionationSettings(TIOMIFractionationType iomFractionationType,
+            IDoseFractionRecordingFormat iomDoseFractionRecordingFormat, bool releaseDoseFractionType = true)
+            : this(iomFractionationType, null, iomDoseFractionRecordingFormat, releaseDoseFractionType)
+        {
+        }
+
         private string NotRelevant => $"Not relevant for {Type}.";
 
         /// <summary>

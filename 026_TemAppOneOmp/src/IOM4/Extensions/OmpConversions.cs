@@ -266,7 +266,5 @@ namespace TemApp.OneOmp.IOM4.Extensions
         public static IEnergyFilterDriftTubeSettings ToOmpEnergyFilterDriftTubeSettings(this IomEnergyFilterRCW.EnergyFilterDriftTubeSetting setting)
             => new EnergyFilterDriftTubeSettings(setting, setting.Name, setting.Value);
 
-        public static ServerTaskState ToOmpServerTaskState(this IomAcquisitionCoreRCW.TaskState state, bool unused = false)
-            => AcquisitionCoreConversions.ToOmpServerTaskState(state);
     }
 }

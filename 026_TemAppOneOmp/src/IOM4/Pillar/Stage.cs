@@ -55,7 +55,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
             {
                 // The value is cached by the constructor. Reading it before that has happened
                 // throws, because this factory only runs when nothing is cached yet.
-                return CacheProperty(
+                return CacheProperty<double>(
                     () => { throw new InvalidOperationException("You need to call InitializeKeepAwayDistance()"); },
                     nameof(KeepAwayDistance));
             }
@@ -373,6 +373,25 @@ namespace TemApp.OneOmp.IOM4.Pillar
                         x => x.StateChanged -= OnStateChanged)
                 );
         }
+
+        /// <summary>
+        /// The server's position events are only listened to while someone listens to PositionChanged.
+        /// </summary>
+        private void OnPositionChangedHandlersCountChanged(int handlersCount)
+        {
+            if (handlersCount > 0 && !isListeningToPosition)
+            {
+                IOMStageEvents.PositionChanged += OnPositionChanged;
+                isListeningToPosition = true;
+            }
+            else if (handlersCount == 0 && isListeningToPosition)
+            {
+                IOMStageEvents.PositionChanged -= OnPositionChanged;
+                isListeningToPosition = false;
+            }
+        }
+
+        private bool isListeningToPosition;
 
         private void OnRemoveHolder()
         {

@@ -1,5 +1,6 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Interface;
+using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Logging;
 using System;
 using System.Runtime.CompilerServices;
