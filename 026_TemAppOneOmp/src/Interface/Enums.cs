@@ -107,12 +107,13 @@ namespace Rendario.Applications.Common.Omp.Interface
         CompuStageSymmetrical,
     }
 
+    /// <summary>The server's lens system 1 is the two-condenser Lens123 system, lens system 2 the three-condenser C1C2C3 one.</summary>
     public enum CondenserLensSystem
     {
         Lens123,
         C1C2C3,
-        Cls1,
-        Cls2,
+        Cls1 = Lens123,
+        Cls2 = C1C2C3,
         OneCondenserLens,
         TwoCondenserLens,
     }

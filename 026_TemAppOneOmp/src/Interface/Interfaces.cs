@@ -405,7 +405,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         void StopJogging(StageAxisMask axisThatIsJogging);
     }
 
-    public interface IStemDetector : IDetector
+    public interface IStemDetector : IScanningDetector
     {
         void Enable();
         IStemDetectorContext CreateContext();

@@ -179,6 +179,17 @@ namespace Rendario.Applications.Common.Omp.Interface
         IDictionary<string, IEnumerable<string>> EnabledSegmentNames { get; set; }
     }
 
+    /// <summary>Raster scan parameters as a caller fills them in.</summary>
+    public class RasterScanParams : IRasterScanParams
+    {
+        public double DwellTime { get; set; }
+        public int Binning { get; set; } = 1;
+        public RasterScanImageSize Size { get; set; } = RasterScanImageSize.Full;
+        public System.Drawing.RectangleF? SelectedScanArea { get; set; }
+        public Rendario.Imaging.gen.Scanning.SynchronizationSourceType? SelectedScanSyncMethod { get; set; }
+        public IDictionary<string, IEnumerable<string>> EnabledSegmentNames { get; set; }
+    }
+
     public interface IScanningDetector : IDetector { }
 
     /// <summary>A camera and the acquisition parameters to use it with.</summary>

@@ -1,0 +1,335 @@
+// Jobs of part 026 (TemApp.OneOmp, the microscope driver layer), run on the simulated microscope of stubs/Microscope.
+// Each verb creates the instrument as the host application does (OneOmpFactory.CreateOneOMP), runs its job through
+// the OMP interface, prints what the driver returns and destroys the instrument again.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Rendario.Applications.Common.Omp.Base;
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Types;
+using Rendario.SharedObjects;
+using TemApp.OneOmp;
+using TemApp.OneOmp.Misc;
+
+namespace Host
+{
+    public static class VerbsMicroscope
+    {
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        private static double D(string s) => double.Parse(s, NumberStyles.Float, Inv);
+        private static string F(double v) => v.ToString("G6", Inv);
+
+        /// <summary>Creates the instrument, runs the job, destroys it again; driver errors are printed.</summary>
+        internal static int WithInstrument(Func<IInstrument, int> job)
+        {
+            IInstrument instrument;
+            try
+            {
+                instrument = OneOmpFactory.CreateOneOMP(new OmpConfigurationBase());
+            }
+            catch (NotSupportedException e)
+            {
+                Console.WriteLine($"not supported: {e.Message}{(e.InnerException != null ? " (" + e.InnerException.Message + ")" : "")}");
+                return 1;
+            }
+            try
+            {
+                return job(instrument);
+            }
+            catch (OmpException e)
+            {
+                Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+                return 1;
+            }
+            finally
+            {
+                OneOmpFactory.DestroyOneOMP();
+            }
+        }
+
+        [Verb("tem-create", "[SERVER_VERSION]  create the instrument (stand-in server version, default 7.2.0.0; below 6.15 is refused), print it, destroy it")]
+        static int TemCreate(string[] args)
+        {
+            if (args.Length > 0)
+            {
+                Microscope.Stub.SimulatedMicroscope.Current.ServerVersion = args[0];
+            }
+            return WithInstrument(instrument =>
+            {
+                Console.WriteLine($"server version: {instrument.Configuration.TemServerVersion}");
+                Console.WriteLine($"mode: {instrument.Mode}");
+                Console.WriteLine($"cameras: {string.Join(", ", instrument.Detectors.Cameras.Select(c => c.Name))}");
+                Console.WriteLine($"stem detectors: {string.Join(", ", instrument.Detectors.StemDetectors.Select(c => c.Name))}");
+                Console.WriteLine("destroyed: yes");
+                return 0;
+            });
+        }
+
+        [Verb("tem-optics", "[mode=TEM|STEM] [mag=X] [focus=X] [defocus=X] [intensity=X] [spot=N] [beamshift=X,Y] [beamtilt=X,Y] [ht=VOLT]  set the given column and optics values, then print them")]
+        static int TemOptics(string[] args)
+        {
+            return WithInstrument(instrument =>
+            {
+                var column = instrument.Column;
+                var optics = column.Optics;
+                foreach (var arg in args)
+                {
+                    var kv = arg.Split(new[] { '=' }, 2);
+                    if (kv.Length != 2)
+                    {
+                        Console.WriteLine($"not key=value: {arg}");
+                        return 2;
+                    }
+                    var v = kv[1];
+                    switch (kv[0].ToLowerInvariant())
+                    {
+                        case "mode": instrument.Mode = (InstrumentMode)Enum.Parse(typeof(InstrumentMode), v, true); break;
+                        case "mag": optics.Projection.Magnification = D(v); break;
+                        case "focus": optics.Projection.Focus = D(v); break;
+                        case "defocus": optics.Projection.DeFocus = D(v); break;
+                        case "intensity": optics.Illumination.Intensity = D(v); break;
+                        case "spot": optics.Illumination.SpotSizeIndex = uint.Parse(v, Inv); break;
+                        case "beamshift": optics.Illumination.BeamShift = Size(v); break;
+                        case "beamtilt": optics.Illumination.BeamAlignmentTilt = Size(v); break;
+                        case "ht": column.Source.HighVoltage = D(v); break;
+                        default: Console.WriteLine($"unknown key: {kv[0]}"); return 2;
+                    }
+                }
+                var mode = column.Mode;
+                Console.WriteLine($"instrument mode: {instrument.Mode}");
+                Console.WriteLine($"column mode: {mode.InstrumentMode} {mode.ProjectorMode} {mode.ProbeMode} {mode.ObjectiveLensMode}");
+                Console.WriteLine($"magnification: {F(optics.Projection.Magnification)} (index {optics.Projection.MagnificationIndex})");
+                Console.WriteLine($"focus: {F(optics.Projection.Focus)}  defocus: {F(optics.Projection.DeFocus)}");
+                Console.WriteLine($"intensity: {F(optics.Illumination.Intensity)}  spot size: {optics.Illumination.SpotSizeIndex}");
+                Console.WriteLine($"beam shift: {F(optics.Illumination.BeamShift.Width)},{F(optics.Illumination.BeamShift.Height)}  beam tilt: {F(optics.Illumination.BeamAlignmentTilt.Width)},{F(optics.Illumination.BeamAlignmentTilt.Height)}");
+                Console.WriteLine($"high tension: {F(column.Source.HighVoltage)} V ({column.Source.HVState})");
+                return 0;
+            });
+        }
+
+        private static System.Drawing.SizeF Size(string v)
+        {
+            var p = v.Split(',');
+            return new System.Drawing.SizeF((float)D(p[0]), (float)D(p[1]));
+        }
+
+        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] [--piezo]  move the stage (metres, radians; MASK e.g. XY, XYZ, A; default all) or the piezo stage, print position and limits")]
+        static int TemStage(string[] args)
+        {
+            var relative = args.Contains("--relative");
+            var piezo = args.Contains("--piezo");
+            var rest = args.Where(a => !a.StartsWith("--")).ToArray();
+            return WithInstrument(instrument =>
+            {
+                var stage = instrument.Column.Stage;
+                if (piezo)
+                {
+                    var piezoStage = stage.PiezoStage;
+                    piezoStage.GetPositionRange(out var min, out var max);
+                    Console.WriteLine($"piezo range: {Pos(min)} .. {Pos(max)}");
+                    if (rest.Length >= 3)
+                    {
+                        var mask = rest.Length > 3 ? (StageAxisMask)Enum.Parse(typeof(StageAxisMask), rest[3], true) : StageAxisMask.XYZ;
+                        var target = new StagePosition(D(rest[0]), D(rest[1]), D(rest[2]));
+                        if (!piezoStage.IsEnabled) piezoStage.Enable();
+                        if (relative) piezoStage.StartGotoRel(mask, target, piezoStage.JogVelocity);
+                        else piezoStage.StartGotoAbs(mask, target, piezoStage.JogVelocity);
+                        piezoStage.WaitMoveCompleted(mask, 10);
+                    }
+                    Console.WriteLine($"piezo position: {Pos(piezoStage.Position)}");
+                    return 0;
+                }
+                var axes = StageAxisMask.None;
+                foreach (var axis in new[] { StageAxisMask.X, StageAxisMask.Y, StageAxisMask.Z, StageAxisMask.A, StageAxisMask.B })
+                {
+                    try
+                    {
+                        var limits = stage.GetAxesLimits(axis);
+                        Console.WriteLine($"limits {Axis(axis)}: {F(limits.Minimum)} .. {F(limits.Maximum)}");
+                        axes |= axis;
+                    }
+                    catch (StageException e)
+                    {
+                        Console.WriteLine($"limits {Axis(axis)}: {e.Message}");
+                    }
+                }
+                if (rest.Length >= 5)
+                {
+                    var mask = rest.Length > 5 ? (StageAxisMask)Enum.Parse(typeof(StageAxisMask), rest[5], true) : axes;
+                    stage.Move(new StagePosition(D(rest[0]), D(rest[1]), D(rest[2]), D(rest[3]), D(rest[4])), relative, mask);
+                }
+                Console.WriteLine($"holder: {stage.SelectedSpecimenHolder?.Name}  state: {stage.State}");
+                Console.WriteLine($"position: {Pos(stage.Position)}");
+                return 0;
+            });
+        }
+
+        private static string Axis(StageAxisMask axis) => axis.ToString().Substring(0, 1);
+
+        private static string Pos(StagePosition p) => $"x={F(p.X)} y={F(p.Y)} z={F(p.Z)} a={F(p.A)} b={F(p.B)}";
+
+        [Verb("tem-camera", "[NAME] [WIDTH HEIGHT] [EXPOSURE_S] [BINNING]  acquire an image with a camera detector (default: the first), print its size and statistics")]
+        static int TemCamera(string[] args)
+        {
+            return WithInstrument(instrument =>
+            {
+                var cameras = instrument.Detectors.Cameras;
+                var camera = args.Length > 0 ? cameras.FirstOrDefault(c => string.Equals(c.Name, args[0], StringComparison.OrdinalIgnoreCase)) : cameras.FirstOrDefault();
+                if (camera == null)
+                {
+                    Console.WriteLine($"no camera '{(args.Length > 0 ? args[0] : "")}'; cameras: {string.Join(", ", cameras.Select(c => c.Name))}");
+                    return 1;
+                }
+                var acqParams = camera.GetDefaultAcqParams();
+                if (args.Length > 2)
+                {
+                    acqParams.Readout.Area = new System.Drawing.Rectangle(0, 0, int.Parse(args[1], Inv), int.Parse(args[2], Inv));
+                }
+                if (args.Length > 3)
+                {
+                    acqParams.Exposure.ExposureTime = D(args[3]);
+                }
+                if (args.Length > 4)
+                {
+                    var binning = int.Parse(args[4], Inv);
+                    acqParams.Readout.Binning = acqParams.Readout.SupportedBinnings.First(b => (int)b.X == binning);
+                }
+                if (camera.InsertionState != DetectorInsertionState.Inserted)
+                {
+                    camera.Insert();
+                }
+                var result = camera.AcquireImage(acqParams);
+                PrintImage($"{camera.Name} ({camera.Type})", result.RawImage);
+                return 0;
+            });
+        }
+
+        [Verb("tem-stem", "[DETECTOR] [full|half|quarter] [DWELL_S] [BINNING]  acquire a STEM image by scanning (default: first detector, full, 1e-6 s), print its size and statistics")]
+        static int TemStem(string[] args)
+        {
+            return WithInstrument(instrument =>
+            {
+                instrument.Mode = InstrumentMode.STEM;
+                var detectors = instrument.Detectors.StemDetectors;
+                var detector = args.Length > 0 ? detectors.FirstOrDefault(d => string.Equals(d.Name, args[0], StringComparison.OrdinalIgnoreCase)) : detectors.FirstOrDefault();
+                if (detector == null)
+                {
+                    Console.WriteLine($"no STEM detector '{(args.Length > 0 ? args[0] : "")}'; detectors: {string.Join(", ", detectors.Select(d => d.Name))}");
+                    return 1;
+                }
+                var scanParams = new RasterScanParams
+                {
+                    Size = args.Length > 1 ? (RasterScanImageSize)Enum.Parse(typeof(RasterScanImageSize), args[1], true) : RasterScanImageSize.Full,
+                    DwellTime = args.Length > 2 ? D(args[2]) : 1e-6,
+                    Binning = args.Length > 3 ? int.Parse(args[3], Inv) : 1,
+                };
+                var image = instrument.Acquisition.AcquireImage(detector, scanParams);
+                PrintImage(detector.Name, image);
+                return 0;
+            });
+        }
+
+        private static void PrintImage(string source, Rendario.Imaging.RawImage image)
+        {
+            double sum = 0, min = double.MaxValue, max = double.MinValue;
+            int width = image.Descriptor.Width, height = image.Descriptor.Height;
+            for (var y = 0; y < height; y++)
+            {
+                for (var x = 0; x < width; x++)
+                {
+                    var v = image.GetValue(x, y);
+                    sum += v;
+                    min = Math.Min(min, v);
+                    max = Math.Max(max, v);
+                }
+            }
+            Console.WriteLine($"image from {source}: {width} x {height}, {image.Descriptor.Bits} bits, mean {F(sum / (width * (double)height))}, min {F(min)}, max {F(max)}");
+        }
+
+        [Verb("tem-autoloader", "[load SLOT | unload]...  print the cassette inventory, run the given loads and unloads in order, print it again")]
+        static int TemAutoloader(string[] args)
+        {
+            return WithInstrument(instrument =>
+            {
+                var autoloader = instrument.AutoLoader;
+                Console.WriteLine($"autoloader available: {autoloader.IsAvailable}  state: {autoloader.State}  slots: {autoloader.NumberOfCassetteSlots}");
+                if (!autoloader.IsAvailable)
+                {
+                    return 1;
+                }
+                PrintInventory(autoloader);
+                for (var i = 0; i < args.Length; i++)
+                {
+                    switch (args[i].ToLowerInvariant())
+                    {
+                        case "load":
+                            var slot = int.Parse(args[++i], Inv);
+                            autoloader.LoadCartridge(slot);
+                            Console.WriteLine($"loaded slot {slot}");
+                            break;
+                        case "unload":
+                            autoloader.UnloadCartridge();
+                            Console.WriteLine("unloaded");
+                            break;
+                        default:
+                            Console.WriteLine($"unknown step: {args[i]}");
+                            return 2;
+                    }
+                }
+                if (args.Length > 0)
+                {
+                    PrintInventory(autoloader);
+                }
+                return 0;
+            });
+        }
+
+        private static void PrintInventory(IAutoloader autoloader)
+        {
+            foreach (var slot in autoloader.GetCassetteInventory().OrderBy(s => s.Key))
+            {
+                Console.WriteLine($"  slot {slot.Key}: {slot.Value}");
+            }
+            Console.WriteLine($"  on stage: {(autoloader.StageCartridgeOriginSlot > 0 ? "cartridge from slot " + autoloader.StageCartridgeOriginSlot : "none")}");
+        }
+
+        [Verb("tem-temperature", "  print the temperature control: dewars, refrigerant levels, nitrogen temperature")]
+        static int TemTemperature(string[] args)
+        {
+            return WithInstrument(instrument =>
+            {
+                var temperature = instrument.TemperatureControl;
+                Console.WriteLine($"temperature control available: {temperature.IsAvailable}");
+                if (!temperature.IsAvailable)
+                {
+                    return 1;
+                }
+                foreach (DewarId dewar in Enum.GetValues(typeof(DewarId)))
+                {
+                    Console.WriteLine($"dewar {dewar}: {(temperature.IsDewarPresent(dewar) ? "present" : "absent")}");
+                }
+                foreach (RefrigerantLevels level in Enum.GetValues(typeof(RefrigerantLevels)))
+                {
+                    Console.WriteLine($"level {level}: {F(temperature.GetRefrigerantLevel(level))}");
+                }
+                Console.WriteLine($"at nitrogen temperature: {temperature.IsSystemAtNitrogenTemperature()}");
+                return 0;
+            });
+        }
+
+        [Verb("tem-licence", "  the service-mode licence check (dongle features through Rendario.Licensing.TEM): prints granted or refused")]
+        static int TemLicence(string[] args)
+        {
+            return WithInstrument(instrument =>
+            {
+                var service = instrument.Dongle.IsServiceDonglePresent();
+                var factory = instrument.Dongle.IsFactoryDonglePresent();
+                Console.WriteLine($"service mode: {(service ? "granted" : "refused")}");
+                Console.WriteLine($"factory mode: {(factory ? "granted" : "refused")}");
+                return service ? 0 : 1;
+            });
+        }
+    }
+}
