@@ -41,6 +41,7 @@ namespace Host
             catch (OmpException e)
             {
                 Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+                if (Environment.GetEnvironmentVariable("TEM_TRACE") == "1") Console.WriteLine(e);
                 return 1;
             }
             finally

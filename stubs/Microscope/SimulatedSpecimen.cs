@@ -67,12 +67,14 @@ namespace Microscope.Stub
             return Math.Exp(-r2) * (40e-9 / Math.Sqrt(40e-9 * 40e-9 + blur * blur));
         }
 
-        /// <summary>Renders the specimen into a 16-bit image; pixel (0,0) lies at sensor pixel (left, top).</summary>
+        /// <summary>Renders the specimen into a 16-bit image; pixel (0,0) lies at sensor pixel (left, top) of a sensor with the given pixel size.</summary>
         public static void Render(RawImage image, int left, int top, int binning, double pixelSize, double exposureTime)
         {
             var (offsetX, offsetY) = Offset();
             var blur = Blur();
-            var size = pixelSize * binning;
+            // The camera's pixel size is at the sensor: at the specimen it is divided by the magnification.
+            var magnification = (SimulatedMicroscope.Current.Optics as IomOpticsRCW.IOptics2)?.GetMagnification()?.NominalValue ?? 1;
+            var size = pixelSize * binning / Math.Max(1, magnification);
             var counts = Math.Min(60000, 20000 * exposureTime + 500);
             for (var y = 0; y < image.Descriptor.Height; y++)
                 for (var x = 0; x < image.Descriptor.Width; x++)

@@ -136,20 +136,25 @@ namespace Rendario.Applications.Common.Omp.Interface
         On,
     }
 
+    /// <summary>
+    /// Image correction. The names the camera families use for the same correction stand for one value:
+    /// no correction; dark subtraction; dark and gain (flat field), which is the full correction the
+    /// server applies on its own (INTERNAL).
+    /// </summary>
     public enum CorrectionMode
     {
         None,
-        NoCorrection,
         Dark,
         DarkAndGain,
-        Full,
         Both,
         ColumnByColumn,
         Incomplete,
-        INTERNAL,
-        CorrectionNone,
-        CorrectionDarkImageSubtraction,
-        CorrectionFlatField,
+        NoCorrection = None,
+        CorrectionNone = None,
+        CorrectionDarkImageSubtraction = Dark,
+        Full = DarkAndGain,
+        INTERNAL = DarkAndGain,
+        CorrectionFlatField = DarkAndGain,
     }
 
     public enum DetectorType
