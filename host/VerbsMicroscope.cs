@@ -38,7 +38,7 @@ namespace Host
             {
                 return job(instrument);
             }
-            catch (OmpException e)
+            catch (Exception e) when (e is OmpException || e is ArgumentException || e is InvalidOperationException)
             {
                 Console.WriteLine($"{e.GetType().Name}: {e.Message}");
                 if (Environment.GetEnvironmentVariable("TEM_TRACE") == "1") Console.WriteLine(e);
@@ -249,7 +249,7 @@ namespace Host
             Console.WriteLine($"image from {source}: {width} x {height}, {image.Descriptor.Bits} bits, mean {F(sum / (width * (double)height))}, min {F(min)}, max {F(max)}");
         }
 
-        [Verb("tem-autoloader", "[load SLOT | unload]...  print the cassette inventory, run the given loads and unloads in order, print it again")]
+        [Verb("tem-autoloader", "[load SLOT | unload]...  initialize the autoloader when locked out, print the cassette inventory (slots from 0), run the given loads and unloads in order, print it again")]
         static int TemAutoloader(string[] args)
         {
             return WithInstrument(instrument =>
@@ -259,6 +259,11 @@ namespace Host
                 if (!autoloader.IsAvailable)
                 {
                     return 1;
+                }
+                if (autoloader.State == AutoloaderState.Lockedout)
+                {
+                    autoloader.Initialize();
+                    Console.WriteLine($"initialized: state {autoloader.State}");
                 }
                 PrintInventory(autoloader);
                 for (var i = 0; i < args.Length; i++)
@@ -313,7 +318,14 @@ namespace Host
                 }
                 foreach (RefrigerantLevels level in Enum.GetValues(typeof(RefrigerantLevels)))
                 {
-                    Console.WriteLine($"level {level}: {F(temperature.GetRefrigerantLevel(level))}");
+                    try
+                    {
+                        Console.WriteLine($"level {level}: {F(temperature.GetRefrigerantLevel(level))}");
+                    }
+                    catch (TemperatureControlException e)
+                    {
+                        Console.WriteLine($"level {level}: {e.Message}");
+                    }
                 }
                 Console.WriteLine($"at nitrogen temperature: {temperature.IsSystemAtNitrogenTemperature()}");
                 return 0;

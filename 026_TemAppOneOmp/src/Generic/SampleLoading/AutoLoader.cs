@@ -66,6 +66,10 @@ namespace TemApp.OneOmp.Generic.SampleLoading
 
         public void LoadCartridge(int index)
         {
+            if (index < 0 || index >= NumberOfCassetteSlots)
+                throw new AutoloaderException($"Cartridge {index} does not exist; the cassette has slots 0 to {NumberOfCassetteSlots - 1}.");
+            if (GetSlotState(index) != AutoloaderCassetteSlotState.Present)
+                throw new AutoloaderException($"Cartridge {index} can not be loaded: the slot is {GetSlotState(index)}.");
             if (!IomAutoLoader.IsLoadingAvailable(index))
                 throw new AutoloaderException($"Cartridge {index} can not be loaded in the current state ({State}, slot {GetSlotState(index)}).");
             IomAutoLoader.LoadCartridge(index);
