@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml.Serialization;
 
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common.System;
 
 namespace WelterenMineralModel
 {

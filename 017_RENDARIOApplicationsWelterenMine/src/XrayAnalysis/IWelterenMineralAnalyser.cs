@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
-using Rendario.Applications.WelterenMineral.BasicTypes.CalibratedStandards;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification.Pyramids.RawAccess;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
@@ -67,6 +66,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
         IEnumerable<SolidSolutionName> SolidSolutionNames { get; }
 
         WelterenMineralSettings Settings { get; set; }
+
+        /// <summary>
+        /// The detector's peak alignment and resolution; null when none was worked out.
+        /// </summary>
+        EdsCalibration.IEdsDetectorCalibration EdsXraySkywalkerCalibration { get; set; }
 
         [Obsolete]
         void DumpAllReferenceSpectraToFolder(string folder);

@@ -8,8 +8,7 @@ namespace WelterenMineralModel.Measurements
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
     using WelterenMineralModel.Classification;
 
-    using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-    using Welteren.Data.Import;
+    using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
     using Welteren.Math.CurveFitting;
     using Welteren.SpectrumProcessing.Types;
 

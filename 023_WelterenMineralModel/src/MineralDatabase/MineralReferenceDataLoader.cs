@@ -16,14 +16,11 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common;
-using Welteren.BasicTypes.EdsCalibration;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.ColorHelpers;
-using Welteren.Utils.Common.MathHelpers;
-using Welteren.Utils.Common.QSUtils;
-using Welteren.Utils.Common.Validation;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using Color = System.Drawing.Color;
 
 namespace WelterenMineralModel.MineralDatabase
@@ -228,7 +225,7 @@ namespace WelterenMineralModel.MineralDatabase
 						var isTrace = solidSolution.Value.IsTrace;
 						// Every recipe solid solution starts switched on and is not marked as a
 						// trace mineral at the database level. The trace state comes from isTrace.
-						var solidSolutionDefaultState = SolidSolutionEntry.SolidSolutionDefaultState.On;
+						var solidSolutionDefaultState = SolidSolutionEntry.SolidSolutionDefaultState.Enabled;
 						return new
 						{
 							SolidSolutionEntry = new SolidSolutionEntry(solidSolution.Value.SolidSolution.Id, solidSolution.Key, mineralDatabaseEntries, traceMineral, isTrace, solidSolutionDefaultState), 
@@ -283,8 +280,8 @@ namespace WelterenMineralModel.MineralDatabase
 					
 					// Value throws if a numeric mineral property has no MaxRange. Duplicate
 					// descriptor names throw in ToDictionary.
-					var maxCustomPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Double).ToDictionary(pd => pd.Name, pd=> pd.MaxRange.Value);
-					var booleanPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Boolean).ToDictionary(pd => pd.Name, pd => 1.0);
+					var maxCustomPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Numeric).ToDictionary(pd => pd.Name, pd=> pd.MaxRange.Value);
+					var booleanPropertyValues = context.PropertyDescriptorsList.Where(pd => pd.ParentType == ParentTypeEnum.Mineral && pd.DataType == TypeEnum.Bool).ToDictionary(pd => pd.Name, pd => 1.0);
 
 					// Union on key/value pairs removes exact duplicates only. A name that is both
 					// Double and Boolean would make ToDictionary throw.
@@ -475,7 +472,7 @@ namespace WelterenMineralModel.MineralDatabase
 				var solidSolutionEntry = ss.Key;
 				var endMembers = ss.Value;
 
-				bool isOn = solidSolutionEntry.DefaultState == SolidSolutionEntry.SolidSolutionDefaultState.On;
+				bool isOn = solidSolutionEntry.DefaultState == SolidSolutionEntry.SolidSolutionDefaultState.Enabled;
 				bool isTrace = solidSolutionEntry.IsTrace;
 
 				var missingStandardMinerals = endMembers.Where(m => !standardMineralsByMineral.ContainsKey(m)).ToList();
@@ -934,10 +931,10 @@ namespace WelterenMineralModel.MineralDatabase
 					CustomMineralProperty newProperty = null;
 					switch(mp.PropertyDescriptor.DataType)
 					{
-						case TypeEnum.Double:
+						case TypeEnum.Numeric:
 							newProperty = new CustomNumericMineralProperty(mp.PropertyDescriptor.Name, mp.ValueDouble, mp.PropertyDescriptor.Unit);
 							break;
-						case TypeEnum.Boolean:
+						case TypeEnum.Bool:
 							newProperty = new CustomBooleanMineralProperty(mp.PropertyDescriptor.Name, mp.ValueBoolean, mp.PropertyDescriptor.Unit);
 							break;
 						case TypeEnum.String:

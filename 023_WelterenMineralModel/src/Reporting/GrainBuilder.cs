@@ -18,10 +18,10 @@ using ImageProcessing.GrainProcessing;
 using ImageProcessing.MaskProcessing;
 using ImageProcessing.ParticleProcessing;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -1,9 +1,9 @@
 using System;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Rendario.Applications.WelterenMineral.ImageProcessing.GrainProcessing;
-using Rendario.Applications.WelterenMineral.ImageProcessing.ParticleProcessing;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using ImageProcessing.GrainProcessing;
+using ImageProcessing.ParticleProcessing;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -1,8 +1,6 @@
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
-using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.DataSource;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Welteren.Utils.Common.IO;
+using static Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabaseHierarchy;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using System.Drawing;
 
 namespace WelterenMineralModel.Reporting

@@ -7,16 +7,16 @@ namespace WelterenMineralModel.Reporting
     using System.IO;
     using System.Linq;
     using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-    using Rendario.Applications.WelterenMineral.BasicTypes.TextureLayer;
+    using Rendario.Applications.WelterenMineral.BasicTypes;
     using Rendario.Applications.WelterenMineral.Database;
     using Rendario.Applications.WelterenMineral.ProcessingTypes;
     using Rendario.Applications.WelterenMineral.Utils;
-    using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+    using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
     using WelterenMineralModel.Classification.Pyramids;
     using WelterenMineralModel.Classification.Pyramids.RawAccess;
-    using Welteren.BasicTypes.Classification;
-    using Welteren.Report.Types;
-    using Welteren.Utils.Common.Geometry;
+    using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
+    using Rendario.Applications.WelterenMineral.Utils.Geometry;
 
     /// <summary>
     /// Service providing functions relating to porosity measurements.

@@ -7,13 +7,13 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using ImageProcessing.Extensions;
 using ImageProcessing.ParticleProcessing;
-using Welteren.BasicTypes.Classification;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Disposable;
-using Welteren.Utils.Common.Geometry;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
+using Rendario.Applications.WelterenMineral.Utils.Geometry;
 
 namespace WelterenMineralModel.Reporting
 {

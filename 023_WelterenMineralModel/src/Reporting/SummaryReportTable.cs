@@ -1,8 +1,8 @@
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Welteren.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -1,5 +1,6 @@
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
-using Welteren.Utils.Common.Disposable;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Disposable;
 using System;
 
 namespace WelterenMineralModel.Classification.Pyramids
