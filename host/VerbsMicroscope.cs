@@ -55,7 +55,7 @@ namespace Host
         {
             if (args.Length > 0)
             {
-                Microscope.Stub.SimulatedMicroscope.Current.ServerVersion = args[0];
+                MicroscopeStub.SimulatedMicroscope.Current.ServerVersion = args[0];
             }
             return WithInstrument(instrument =>
             {

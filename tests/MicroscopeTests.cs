@@ -1,7 +1,7 @@
 // Tests of part 026 (TemApp.OneOmp): the jobs of the host's tem-* verbs, run on the simulated microscope of stubs/Microscope.
 using System;
 using System.Linq;
-using Microscope.Stub;
+using MicroscopeStub;
 using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.SharedObjects;

@@ -123,7 +123,7 @@ namespace IomAcquisitionStemRCW
         {
             var bits = BitDepth == StemDetectorBitDepth.e8BitStemDetectorBitDepth ? 8 : 16;
             var image = new Rendario.Imaging.RawImage(new Rendario.Imaging.RawImage.DescriptorData(pattern.Size.width, pattern.Size.height, bits, Rendario.Imaging.RawImage.Encoding.UNSIGNED), Rendario.Imaging.RawImage.Access.WRITE);
-            Microscope.Stub.SimulatedSpecimen.RenderScan(image, pattern.DwellTime);
+            MicroscopeStub.SimulatedSpecimen.RenderScan(image, pattern.DwellTime);
             output.Push(image, new Rendario.Common.gen.Metadata.Metadata());
         }
     }

@@ -283,7 +283,7 @@ namespace IomAcquisitionCameraRCW
             var width = (area.right - area.left) / binning;
             var height = (area.bottom - area.top) / binning;
             var image = new RawImage(new RawImage.DescriptorData(width, height, 16, RawImage.Encoding.UNSIGNED), RawImage.Access.WRITE);
-            Microscope.Stub.SimulatedSpecimen.Render(image, area.left, area.top, binning, PixelSize.x, context.ExposureTime);
+            MicroscopeStub.SimulatedSpecimen.Render(image, area.left, area.top, binning, PixelSize.x, context.ExposureTime);
             ImagesAcquired++;
             return image;
         }

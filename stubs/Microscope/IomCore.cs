@@ -49,7 +49,7 @@ namespace IomCoreRCW
 
         public void Connect()
         {
-            var microscope = Microscope.Stub.SimulatedMicroscope.Current;
+            var microscope = MicroscopeStub.SimulatedMicroscope.Current;
             if (!microscope.ServerRunning) throw new InvalidOperationException("The microscope server is not running.");
             Instrument = microscope;
         }

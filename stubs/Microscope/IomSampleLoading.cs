@@ -211,7 +211,7 @@ namespace IomVacuumRCW
     }
 }
 
-namespace Microscope.Stub
+namespace MicroscopeStub
 {
     using IomAutoLoaderRCW;
     using IomVacuumRCW;

@@ -50,13 +50,6 @@ namespace Rendario.Common.gen.Metadata
     }
 }
 
-namespace Rendario.Common.Metadata
-{
-    /// <summary>Metadata with quantified values (value and unit), filled by the application before an acquisition.</summary>
-    public sealed class MetadataQuantified : Rendario.Common.gen.Metadata.Metadata
-    {
-    }
-}
 
 namespace Rendario.Common.Metadata.MetadataQuantifiedConverters.FromComMetadata
 {

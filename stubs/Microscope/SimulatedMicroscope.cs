@@ -8,7 +8,7 @@ using IomComercialInfoRCW;
 using IomCoreRCW;
 using IomStageRCW;
 
-namespace Microscope.Stub
+namespace MicroscopeStub
 {
     public sealed class SimulatedMicroscope : IInstrument4, IColumn3, IFluScreens, IConfiguration, IStage, IStageEvents_Event, IDetectors4
     {

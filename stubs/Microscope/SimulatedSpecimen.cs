@@ -4,7 +4,7 @@
 using System;
 using Rendario.Imaging;
 
-namespace Microscope.Stub
+namespace MicroscopeStub
 {
     public static class SimulatedSpecimen
     {

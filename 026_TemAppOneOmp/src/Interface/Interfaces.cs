@@ -682,7 +682,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     // MetadataConverterHelperBase
     public interface IMetadataConverterHelper
     {
-        void AddMissingParameters(Rendario.Common.gen.Metadata.IMetadata metadata);
+        void AddMissingParameters(Rendario.Common.Metadata.MetadataQuantified metadata);
     }
 
     // MonochromatorBase

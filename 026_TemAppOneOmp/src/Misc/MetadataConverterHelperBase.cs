@@ -1,10 +1,10 @@
 using Core.Shared.Utilities.Extensions;
-using Rendario.Common.gen.Metadata;
+using Rendario.Common.Metadata;
 
 namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
 {
     /// <summary>
-    /// Adds to acquisition metadata the instrument values it does not hold yet: the instrument mode and the stage
+    /// Adds to acquisition metadata the instrument values it does not hold yet: the acquisition time and the stage
     /// position. Values already present are kept.
     /// </summary>
     public abstract class MetadataConverterHelperBase : IMetadataConverterHelper
@@ -16,22 +16,19 @@ namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
             Instrument = instrument.ThrowWhenNull(nameof(instrument));
         }
 
-        protected virtual void AddMissingParameters(IMetadata metadata)
+        protected virtual void AddMissingParameters(MetadataQuantified metadata)
         {
-            AddIfMissing(metadata, "InstrumentMode", () => Instrument.Column.Mode.ToString());
-            var position = Instrument.Column.Stage.Position;
-            AddIfMissing(metadata, "StagePositionX", () => position.X);
-            AddIfMissing(metadata, "StagePositionY", () => position.Y);
-            AddIfMissing(metadata, "StagePositionZ", () => position.Z);
-            AddIfMissing(metadata, "StageAlpha", () => position.A);
-            AddIfMissing(metadata, "StageBeta", () => position.B);
+            metadata.ThrowWhenNull(nameof(metadata));
+            if (metadata.Acquisition == null) metadata.Acquisition = new Acquisition();
+            if (metadata.Acquisition.AcquisitionDatetime == null) metadata.Acquisition.AcquisitionDatetime = System.DateTime.Now;
+            if (metadata.StagePosition == null)
+            {
+                // The OMP stage position holds alpha and beta tilt; a rotation axis the stage does not report.
+                var position = Instrument.Column.Stage.Position;
+                metadata.StagePosition = new StagePosition(position.X, position.Y, position.Z, 0, position.A, position.B);
+            }
         }
 
-        private static void AddIfMissing(IMetadata metadata, string name, System.Func<object> value)
-        {
-            if (metadata.CustomProperties.Find(name) == null) metadata.CustomProperties.Set(name, value());
-        }
-
-        void IMetadataConverterHelper.AddMissingParameters(IMetadata metadata) => AddMissingParameters(metadata);
+        void IMetadataConverterHelper.AddMissingParameters(MetadataQuantified metadata) => AddMissingParameters(metadata);
     }
 }
