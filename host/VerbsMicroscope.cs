@@ -4,7 +4,16 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using CameraOffloadService.Interfaces;
+using CameraOffloadService.Interfaces.AcquisitionRun;
+using CameraOffloadService.Interfaces.CameraOffloadJob;
+using CameraOffloadService.Interfaces.Proxies;
+using CameraOffloadService.Proxies;
+using CameraOffloadService.Proxies.Helpers;
+using Core.Shared.Utilities.Generics;
+using Omp.Shared.DMP;
 using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
@@ -343,6 +352,85 @@ namespace Host
                 Console.WriteLine($"factory mode: {(factory ? "granted" : "refused")}");
                 return service ? 0 : 1;
             });
+        }
+
+        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [--missing]  acquire a camera image into the offload service's storage and register it through the camera offload service (--missing: register a file that is not there)")]
+        static int TemOffload(string[] args)
+        {
+            var missing = args.Contains("--missing");
+            args = args.Where(a => !a.StartsWith("--")).ToArray();
+            if (args.Length < 3)
+            {
+                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [--missing]");
+                return 2;
+            }
+            var factory = new ProxyFactory();
+            var host = args[0];
+            var port = uint.Parse(args[1], Inv);
+            var cameraOffload = factory.Get<CameraOffloadProxy>(host, port);
+            using (var updates = factory.Get<CameraOffloadUpdatesProxy>(host, port))
+            using (var scheduler = new CameraOffloadJobScheduler(cameraOffload, updates))
+            {
+                // The application's bootstrapper provides the scheduler the driver's offload wrapper uses.
+                AccessPoint<ICameraOffloadJobScheduler>.Instance = scheduler;
+                var run = cameraOffload.StartAcquisitionRun(new StartAcquisitionRunParameters2 { ProviderId = "host", SessionId = Guid.NewGuid().ToString() }, TimeSpan.FromSeconds(10));
+                Console.WriteLine($"acquisition run {run.AcquisitionRunId} started");
+                try
+                {
+                    return WithInstrument(instrument =>
+                    {
+                        var cameras = instrument.Detectors.Cameras;
+                        var camera = args.Length > 3 ? cameras.FirstOrDefault(c => string.Equals(c.Name, args[3], StringComparison.OrdinalIgnoreCase)) : cameras.FirstOrDefault();
+                        if (camera == null)
+                        {
+                            Console.WriteLine($"no camera; cameras: {string.Join(", ", cameras.Select(c => c.Name))}");
+                            return 1;
+                        }
+                        var acqParams = camera.GetDefaultAcqParams();
+                        acqParams.Readout.Area = new System.Drawing.Rectangle(0, 0, 512, 512);
+                        var image = camera.AcquireImage(acqParams).RawImage;
+                        PrintImage(camera.Name, image);
+
+                        // The camera writes its file into the shared storage; the offload service registers it there.
+                        var acquisitionId = CameraOffloadServiceWrapper.GetAcquisitionId(DateTime.Now);
+                        var relative = Path.Combine(run.AcquisitionRunId, acquisitionId + ".raw");
+                        var absolute = Path.Combine(Path.GetFullPath(args[2]), relative);
+                        if (!missing)
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(absolute));
+                            Rendario.Imaging.IO.ImageFileWriter.Save(absolute, image);
+                        }
+
+                        var wrapper = new CameraOffloadServiceWrapper();
+                        var storage = new DMPImageStorageParameters { AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = false };
+                        var job = wrapper.RegisterFile(storage, camera.Name, acquisitionId, AcquisitionImageType.IntegratedImage, relative, absolute);
+                        if (!job.Wait(TimeSpan.FromSeconds(30)))
+                        {
+                            Console.WriteLine("offload job did not end within 30 s");
+                            return 1;
+                        }
+                        var model = job.Result;
+                        Console.WriteLine(model == null
+                            ? "offload job failed"
+                            : $"offload job {model.CameraOffloadJobId} {model.Status}: {model.BytesOffloaded} bytes at {model.AbsoluteAcquisitionFileLocation}");
+                        try
+                        {
+                            wrapper.ThrowWhenPreviousOffloadJobFailed(run.AcquisitionRunId);
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+                            return 1;
+                        }
+                        return 0;
+                    });
+                }
+                finally
+                {
+                    cameraOffload.StopAcquisitionRun(run.AcquisitionRunId, TimeSpan.FromSeconds(10));
+                    AccessPoint<ICameraOffloadJobScheduler>.Instance = null;
+                }
+            }
         }
     }
 }
