@@ -233,4 +233,28 @@ namespace Tests
             Assert.Equal(1, Host.Program.Main(new[] { "tem-create", "6.0" }));
         }
     }
+
+    /// <summary>The offload job: a camera image registered through the camera offload service stand-in (part 003's server).</summary>
+    [Collection("Microscope")]
+    public class MicroscopeOffloadTests : IClassFixture<CameraOffloadServerFixture>
+    {
+        private readonly CameraOffloadServerFixture server;
+
+        public MicroscopeOffloadTests(CameraOffloadServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void OffloadsAnAcquiredImageAndReportsAFailedOne()
+        {
+            SimulatedMicroscope.Current = new SimulatedMicroscope();
+            var port = server.Port.ToString();
+            Assert.Equal(0, Host.Program.Main(new[] { "tem-offload", "127.0.0.1", port, server.Storage, "BM-Falcon" }));
+            var file = System.IO.Directory.GetFiles(server.Storage, "*.raw", System.IO.SearchOption.AllDirectories).Single();
+            Assert.True(new System.IO.FileInfo(file).Length >= 512 * 512 * 2);
+
+            Assert.Equal(1, Host.Program.Main(new[] { "tem-offload", "127.0.0.1", port, server.Storage, "--missing" }));
+        }
+    }
 }
