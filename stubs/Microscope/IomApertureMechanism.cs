@@ -5,7 +5,8 @@ namespace IomApertureMechanismRCW
 {
     public enum enApertureMechanism { eAM1, eAM2, eAM3, eAM4, eAM5, eAM6 }
     public enum enApertureMechanismType { eCondenser, eObjective, eSwitchingSelectedAreaDiffraction }
-    public enum enApertureMechanismState { eApertureUnknown, eApertureFaulted, eApertureInCoarsePosition, eApertureInFinePosition, eApertureInManualMode, eApertureMoving, eApertureOut, eApertureSwitching }
+    public enum enApertureMechanismState { eApertureUnknown, eApertureFaulted, eApertureInCoarsePosition, eApertureInFinePosition, eApertureInManualMode, eApertureMoving, eApertureOut, eApertureApertureRemovalInProgress }
+    public enum enApertureType { eAperturePosition, eApertureSelArea, eApertureDetectorInner, eApertureDetectorOuter, eApertureDetectorSDD, eApertureDetectorDF4 }
 
     public class Aperture
     {

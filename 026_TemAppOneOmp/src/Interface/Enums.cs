@@ -25,12 +25,19 @@ namespace Rendario.Applications.Common.Omp.Interface
         SelectedArea,
     }
 
+    /// <summary>The server's aperture mechanism states; Moving is the server's moving state, Switching an aperture change in progress.</summary>
     public enum ApertureMechanismState
     {
-        Unknown,
-        Ready,
-        Moving,
+        eApertureUnknown,
+        eApertureFaulted,
+        eApertureInCoarsePosition,
+        eApertureInFinePosition,
+        eApertureInManualMode,
+        eApertureMoving,
+        eApertureOut,
+        eApertureApertureRemovalInProgress,
         Switching,
+        Moving = eApertureMoving,
     }
 
     public enum ApertureMechanismType

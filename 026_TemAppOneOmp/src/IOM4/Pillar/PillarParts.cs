@@ -6,6 +6,7 @@ using Core.Shared.Utilities.Interfaces.Dispose;
 using Rendario.Applications.Common.Omp.Interface;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
+using TemApp.OneOmp.IOM4.Extensions;
 using IomGunRCW;
 using ISource = IomGunRCW.ISource;
 using IOM = IomEnergyFilterRCW;
@@ -123,40 +124,14 @@ namespace TemApp.OneOmp.IOM4.Pillar
         protected IInstrument Instrument { get; }
         protected IomAm.IApertureMechanism IOMApertureMechanism { get; }
 
-        public ApertureMechanismId Id => (ApertureMechanismId)(int)IOMApertureMechanism.Id;
+        public ApertureMechanismId Id => IOMApertureMechanism.Id.ToOmpApertureMechanismId();
 
-        public ApertureMechanismType Type
-        {
-            get
-            {
-                if (IOMApertureMechanism.IsC2Aperture)
-                {
-                    return ApertureMechanismType.C2Aperture;
-                }
-                switch (IOMApertureMechanism.Type)
-                {
-                    case IomAm.enApertureMechanismType.eCondenser: return ApertureMechanismType.Condenser;
-                    case IomAm.enApertureMechanismType.eObjective: return ApertureMechanismType.objective;
-                    case IomAm.enApertureMechanismType.eSwitchingSelectedAreaDiffraction: return ApertureMechanismType.SwitchingSelectedAreaDiffraction;
-                    default: throw new ApertureMechanismException($"Unknown aperture mechanism type '{IOMApertureMechanism.Type}'.");
-                }
-            }
-        }
+        /// <summary>The server marks the C2 strip apart from its (condenser) type.</summary>
+        public ApertureMechanismType Type => IOMApertureMechanism.IsC2Aperture
+            ? ApertureMechanismType.C2Aperture
+            : IOMApertureMechanism.Type.ToOmpApertureMechanismType();
 
-        public ApertureMechanismState State
-        {
-            get
-            {
-                switch (IOMApertureMechanism.State)
-                {
-                    case IomAm.enApertureMechanismState.eApertureMoving: return ApertureMechanismState.Moving;
-                    case IomAm.enApertureMechanismState.eApertureSwitching: return ApertureMechanismState.Switching;
-                    case IomAm.enApertureMechanismState.eApertureUnknown:
-                    case IomAm.enApertureMechanismState.eApertureFaulted: return ApertureMechanismState.Unknown;
-                    default: return ApertureMechanismState.Ready;
-                }
-            }
-        }
+        public ApertureMechanismState State => IOMApertureMechanism.State.ToOmpApertureMechanismState();
 
         public IAperture SelectedAperture
         {
