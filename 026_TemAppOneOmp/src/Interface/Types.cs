@@ -211,6 +211,22 @@ namespace Rendario.Applications.Common.Omp.Interface
         public ICameraAcqParams AcqParams { get; }
     }
     public interface ISubFrameParams { }
+    /// <summary>Flashing of a cold field emission tip.</summary>
+    public interface IFegFlashing
+    {
+        IFegFlashingEvents Events { get; }
+        FegFlashingType AdvisedFlashing { get; }
+        void StartHighTemperatureFlashing();
+        void StartLowTemperatureFlashing();
+        void WaitForFlashingCompleted();
+    }
+
+    public interface IFegFlashingEvents
+    {
+        event Action<FegFlashingType> AdvisedFlashingChanged;
+        event Action<bool> FlashingCompleted;
+    }
+
     public interface IFieldEmissionSource { Rendario.Applications.Common.Types.SourceType Type { get; } }
     public interface IEnergyFilterDriftTubeSettings
     {
