@@ -125,7 +125,7 @@ namespace Host
             return new System.Drawing.SizeF((float)D(p[0]), (float)D(p[1]));
         }
 
-        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] [--piezo]  move the stage (metres, radians; MASK e.g. XY, XYZ, A; default all) or the piezo stage, print position and limits")]
+        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] | --piezo [X Y Z [MASK]]  move the stage (metres, radians; MASK e.g. XY, XYZ, A; default: all axes the holder has) or the piezo stage, print limits and position")]
         static int TemStage(string[] args)
         {
             var relative = args.Contains("--relative");
