@@ -5,8 +5,8 @@ namespace TemApp.OneOmp.Base
     using Rendario.Applications.Common.Omp.Interface;
     using Rendario.Applications.Common.Omp.Interface.Interface;
     using Rendario.Imaging.gen.Pipeline;
-    using TemApp.Core.Utilities.Dispose;
-    using TemApp.Core.Utilities.Extensions;
+    using Core.Shared.Utilities.Dispose;
+    using Core.Shared.Utilities.Extensions;
     using TemApp.OneOmp.IOM4;
 
     #endregion
@@ -19,6 +19,24 @@ namespace TemApp.OneOmp.Base
         where TIOMICameraPreviewContext : class
     {
         protected TIOMICameraPreviewContext IOMCameraPreviewContext { get; }
+
+        private bool ReleasePreviewContext { get; }
+
+        protected CameraPreviewContextBase(TIOMICameraPreviewContext iomCameraPreviewContext, bool releasePreviewContext = true)
+        {
+            IOMCameraPreviewContext = iomCameraPreviewContext.ThrowWhenNull(nameof(iomCameraPreviewContext));
+            ReleasePreviewContext = releasePreviewContext;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (IsDisposed) return;
+            if (disposing && ReleasePreviewContext)
+            {
+                ((object)IOMCameraPreviewContext).ReleaseCOMInstance();
+            }
+            base.Dispose(disposing);
+        }
 
         #region ICameraPreviewContext Members
 

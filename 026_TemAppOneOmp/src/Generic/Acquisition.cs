@@ -8,7 +8,7 @@ using Rendario.Imaging;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.Imaging.gen.Scanning;
 using Rendario.Imaging.Pipeline;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Generic.Pillar;
 using TemApp.OneOmp.Generic.Scanning;
@@ -45,7 +45,7 @@ namespace TemApp.OneOmp.Generic
         protected override bool IsFlucamOnAcquisitionServer => Instrument.Configuration.TemServerVersion >= Constants.TEM72;
 
 
-        public Acquisition(Core.Utilities.Interfaces.IDisposeStack disposeStack, IInstrument instrument) :
+        public Acquisition(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, IInstrument instrument) :
             base(disposeStack, instrument)
         {
         }

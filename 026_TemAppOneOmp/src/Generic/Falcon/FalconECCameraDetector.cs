@@ -7,21 +7,21 @@ using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Common.gen.Metadata;
 using Rendario.Imaging;
-using Rendario.Imaging.gen.PipelineBufferExtractor;
 using Rendario.Imaging.Pipeline;
 using StorageServerWrapper.Shared;
 using StorageServerWrapper.Shared.Utilities;
-using TemApp.Core.Utilities;
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
-using TemApp.OneOmp.Generic.Processors;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using TemApp.OneOmp.IOM4.Extensions;
-using TemApp.OneOmp.Omp.Shared.DMP;
+using Omp.Shared.DMP;
 
 namespace TemApp.OneOmp.Generic.Falcon
 {
@@ -427,7 +427,7 @@ namespace TemApp.OneOmp.Generic.Falcon
             // The space requested is the size computed for the fractions with a factor of 2 passed
             // to NeededStorageSpace, and the EER flag tells the service which file format to
             // expect.
-            return CameraOffloadServiceWrapper.ScheduleZENVETOOffloadJob(dmpImageStorageParameters,
+            return CameraOffloadServiceWrapper.ScheduleTFSOffloadJob(dmpImageStorageParameters,
                 acqParams.CameraDetector.Name, recordingLabel,
                 FractionatingUtil.NeededStorageSpace(acqParams, 2), fileName,
                 fractionatingParams.FractionationType is IEerFractionation, retryTimeout);

@@ -6,12 +6,13 @@ using IomAcquisitionCoreRCW;
 using IomAcquisitionEdxRCW;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
-using TemApp.OneOmp.IOM4.Edx.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;
-using TemApp.OneOmp.IOM4.Pipeline;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
 
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using DetectorInsertionState = Rendario.Applications.Common.Omp.Interface.DetectorInsertionState;
 namespace TemApp.OneOmp.IOM4.Edx
 {
     /// <summary>

@@ -1,9 +1,12 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
+using IOM = IomEnergyFilterRCW;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.IOM4.Extensions;

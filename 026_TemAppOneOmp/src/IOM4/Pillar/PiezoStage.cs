@@ -2,12 +2,13 @@ using System;
 using System.Threading.Tasks;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
-using Rendario.Applications.Common.Omp.Interface.Util;
 using Rendario.SharedObjects;
 
-using TemApp.Core.Utilities.Dispose;
-using TemApp.Core.Utilities.Interfaces;
-using TemApp.Core.Utilities.Logging;
+using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Logging;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4.Extensions;
@@ -61,7 +62,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
         /// The range is recomputed per axis, so min holds the smaller and max the larger value on
         /// each axis whatever order IOM returns them in.
         /// </summary>
-        protected override (StagePosition minPosition, StagePosition maxPosition) GetPositionRange()
+        protected override (StagePosition Min, StagePosition Max) GetPositionRange()
         {
             IOMPiezoStage.GetPositionRange(out var minPosition, out var maxPosition);
             var minPos = minPosition.ToOmpStagePosition();
@@ -120,6 +121,20 @@ namespace TemApp.OneOmp.IOM4.Pillar
             velocity.Object.ToAbsoluteStageVelocity();
 
             IOMPiezoStage.StartGotoRel((int)movementMask, targetRel.Object, velocity.Object);
+        }
+
+        /// <inheritdoc />
+        protected override void StartGotoAbs(
+            StageAxisMask movementMask,
+            StagePosition targetPosition,
+            StageVelocity maxVelocity)
+        {
+            // The server moves the piezo stage relative to its setpoint only, so the absolute target
+            // is turned into the displacement from the current setpoint.
+            var current = Position;
+            StartGotoRel(movementMask,
+                new StagePosition(targetPosition.X - current.X, targetPosition.Y - current.Y, targetPosition.Z - current.Z, targetPosition.A - current.A, targetPosition.B - current.B),
+                maxVelocity);
         }
 
         /// <inheritdoc />

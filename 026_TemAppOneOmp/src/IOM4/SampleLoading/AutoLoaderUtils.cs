@@ -2,8 +2,10 @@ using System;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Omp.Interface;
 using IomAutoLoaderRCW;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Generic.SampleLoading;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.SampleLoading;
@@ -199,7 +201,7 @@ namespace TemApp.OneOmp.IOM4.SampleLoading
         /// Converts a zero-based slot index to the device's one-based slot enum: index 0 gives
         /// value 1. Indices outside 0 through MaxCartridgeIndex throw before the cast.
         /// </summary>
-        public static enAutoloaderSlotInfo ToIomAutoLoaderSlotInfo(int index)
+        public static enAutoloaderSlotInfo ToIomAutoLoaderSlotInfo(this int index)
         {
             index.ThrowWhenOutOfRange(0, Constants.MaxCartridgeIndex, nameof(index));
             return (enAutoloaderSlotInfo)(index + 1);
