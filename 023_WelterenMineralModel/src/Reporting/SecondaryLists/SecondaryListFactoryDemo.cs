@@ -122,10 +122,10 @@ order by rs.DisplayName,rg.DisplayName";
 
                 var reportingGroup =
                     ReportingGroup.CreateFromAutomatedProcess(
-                        guidFactory.GenerateGuidWithoutCollision(secondaryListEntryDisplayName),
+                        guidFactory.GenerateGuidWithoutCollission(secondaryListEntryDisplayName),
                         secondaryListEntryDisplayName,
                         colour,
-                        allRangesForSecondaryListEntry,
+                        allRangesForSecondaryListEntry.ToList(),
                         secondaryList);
 
                 reportingGroups.Add(reportingGroup);
@@ -180,7 +180,7 @@ order by rs.DisplayName,rg.DisplayName";
         /// The colour is averaged in HSV over all ranges of the entry. For an empty entry, the
         /// result is whatever GetAverageColorHSV returns for an empty list.
         /// </summary>
-        private static ColorHelpers.Color BuildColourFromEntries(IEnumerable<CompositionalRange> mineralRanges)
+        private static System.Drawing.Color BuildColourFromEntries(IEnumerable<CompositionalRange> mineralRanges)
         {
             return mineralRanges.Select(cr => cr.Colour).ToList().GetAverageColorHSV();
         }
