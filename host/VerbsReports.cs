@@ -16,6 +16,9 @@ using Welteren.Report.Query.Common.ReportingTypes;
 using WelterenMineralModel.ExcelIO;
 using WelterenMineralModel.Reporting;
 using WelterenMineralModel.Reporting.ExcelExport;
+using WelterenMineralModel.SampleProperties;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Welteren.Report.Calculations;
 
 namespace Host
 {
@@ -292,6 +295,45 @@ namespace Host
                     Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 excel.ActiveWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
             }
+            return 0;
+        }
+
+        /// <summary>
+        /// The report tables of one sample's mineralogy, built as the calculation set builds them:
+        /// modal mineralogy by area and by weight, the element assay, the element deportment (for
+        /// the selected element) and the sample properties, from the measured area of each
+        /// compositional range (what the sample's modal mineral records sum to) and the mineral
+        /// database of MINERALS.json.
+        /// </summary>
+        [Verb("reports-modal", "MINERALS.json RANGE=AREA...  modal mineralogy by area and weight, element assay, element deportment and sample properties tables")]
+        static int ReportsModal(string[] args)
+        {
+            var db = MineralReferenceFile.Load(args[0]).Database;
+            var ranges = db.CompositionalRangesById.Values.ToDictionary(r => r.Name[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange]);
+            var area = new BulkMineralArea(args.Skip(1).Select(a => a.Split('='))
+                .ToDictionary(a => ranges[a[0]], a => double.Parse(a[1], CultureInfo.InvariantCulture)));
+            var weight = new BulkMineralWeight(area, db);
+            var deportment = new DeportmentFactory().CalculateFullDeportment(weight).ToDictionary(o => o.Element, o => o);
+            var level = MineralDatabaseHierarchy.ReportingLevel.SolidSolution;
+            var tables = new IDataGridColumnSource[]
+            {
+                new MineralsDataGridColumnSource(area, db, level, "sample (Area%)", true),
+                new MineralsDataGridColumnSource(weight, db, level, "sample (Wt%)", true),
+                new ElementsDataGridColumnSource(new DynamicElementAssay(weight), db.AllAvailableElements, "sample (Wt%)"),
+                new PropertiesDataGridColumnSource(area, db, "sample"),
+            };
+            foreach (var table in tables)
+            {
+                Console.WriteLine($"{table.GetDataHeader()}:");
+                var data = table.GetData();
+                var titles = table.GetRowTitles();
+                for (var i = 0; i < titles.Count; i++)
+                    Console.WriteLine($"  {titles[i]}: {(table.IsDataPercentage ? 100 * data[i] : data[i]).ToString("0.##", CultureInfo.InvariantCulture)}");
+            }
+            var deportmentTable = new ElementalDeportmentDataGridColumnSource(weight, deportment, level, "sample", true);
+            Console.WriteLine($"{deportmentTable.ReportValueDescription} ({deportmentTable.SelectionDescription}):");
+            foreach (var row in deportmentTable.GetAllRows("project", "tileset", null, false))
+                Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
             return 0;
         }
     }

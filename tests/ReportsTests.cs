@@ -139,6 +139,29 @@ contact g6 background 16
             }
         }
 
+        [Fact]
+        public void ModalMineralogyTablesGiveAreaWeightAssayAndDeportment()
+        {
+            var minerals = Path.Combine(_measurement.Folder, "minerals.json");
+            File.WriteAllText(minerals, @"{ 'unclassifiedColour': '#FFC000', 'unclassifiedDensity': 1.0,
+  'minerals': [
+    { 'name': 'Quartz', 'class': 'Silicates', 'group': 'Silica', 'formula': 'SiO2', 'colour': '#C0C0FF', 'density': 2.65 },
+    { 'name': 'Pyrite', 'class': 'Sulphides', 'group': 'Pyrite group', 'formula': 'FeS2', 'colour': '#FFD700', 'density': 5.0 },
+    { 'name': 'Chalcopyrite', 'class': 'Sulphides', 'group': 'Chalcopyrite group', 'formula': 'CuFeS2', 'colour': '#FF8000', 'density': 4.2 } ],
+  'solidSolutions': [
+    { 'name': 'Quartz', 'endMembers': [ 'Quartz' ], 'colour': '#C0C0FF', 'formula': 'SiO2' },
+    { 'name': 'Pyrite', 'endMembers': [ 'Pyrite' ], 'colour': '#FFD700', 'formula': 'FeS2' },
+    { 'name': 'Chalcopyrite', 'endMembers': [ 'Chalcopyrite' ], 'colour': '#FF8000', 'formula': 'CuFeS2' } ] }");
+
+            var lines = ReportsMeasurement.Run("reports-modal", minerals, "Quartz=50", "Pyrite=30", "Chalcopyrite=20");
+
+            // Weights 132.5 + 150 + 84 = 366.5 (area times density).
+            Assert.Equal("  Pyrite*: 40.93", lines[Array.IndexOf(lines, "sample (Wt%):") + 2]);
+            Assert.Contains("  Cu: 7.94", lines); // 22.92% chalcopyrite, 34.6% of it copper
+            Assert.Contains("  Sample Density: 3.67", lines);
+            Assert.Contains("  Pyrite* Fe 0.732", lines);
+        }
+
         private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));
 
         [Fact]
