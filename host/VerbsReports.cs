@@ -28,42 +28,28 @@ namespace Host
     /// </summary>
     public static class VerbsReports
     {
-        private sealed class NoLogicMigration : ILogicMigration
-        {
-            public void RunMigration(IXRayDbContext dbContext) { }
-        }
-
         public static IXRayDbContextFactory MeasurementDb(string folder, bool create = false)
         {
             VerbsDatabase.UseSQLite();
-            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new NoLogicMigration());
+            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
             if (create)
             {
                 // A new measurement starts from the reference database compiled into the program, then migrates.
-                var factory = new XRayDbContextFactory(Path.Combine(Path.GetFullPath(folder), factories.DefaultDatabaseFilename),
-                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData, new NoLogicMigration(),
-                    new ReaderWriterLockSlimTrace(new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion)),
-                    new MigratedDatabaseCacheManager());
-                factory.MigrateToLatest();
+                VerbsDatabase.MeasurementFactory(Path.Combine(folder, factories.DefaultDatabaseFilename),
+                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
             }
             return factories.CreateFactoryForMeasurementDb(Path.GetFullPath(folder));
         }
 
         /// <summary>
-        /// The results tables the classification writes and the report queries read, where the
-        /// migrations in the repository do not make them (they end at 2021-02; the later ones are
-        /// not in the repository). Columns as 017's entities map them.
+        /// The two results tables the classification writes and the report queries read, which no
+        /// migration in the repository makes (the shipped ones end at 2021-02). Columns as 017's
+        /// entities map them.
         /// </summary>
         private static void EnsureResultsTables(DbConnection db)
         {
             Execute(db, "CREATE TABLE IF NOT EXISTS SumSpectrumMetadata (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, CompositionalRangeId UNIQUEIDENTIFIER NOT NULL, TileSet_Id UNIQUEIDENTIFIER NOT NULL, Spectrum BLOB, TotalCounts INTEGER NOT NULL, Density NUMERIC NOT NULL)");
             Execute(db, "CREATE TABLE IF NOT EXISTS ParticleCompositionProperty (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, PixelArea NUMERIC NOT NULL, Density NUMERIC NOT NULL, Weight NUMERIC NOT NULL)");
-            using (var command = db.CreateCommand())
-            {
-                command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('Grains') WHERE name = 'CompositionalRangeId'";
-                if (Convert.ToInt64(command.ExecuteScalar()) == 0)
-                    Execute(db, "ALTER TABLE Grains ADD COLUMN CompositionalRangeId UNIQUEIDENTIFIER");
-            }
         }
 
         private static void Execute(DbConnection db, string sql, params object[] values)
