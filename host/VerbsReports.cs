@@ -16,6 +16,9 @@ using Welteren.Report.Query.Common.ReportingTypes;
 using WelterenMineralModel.ExcelIO;
 using WelterenMineralModel.Reporting;
 using WelterenMineralModel.Reporting.ExcelExport;
+using WelterenMineralModel.SampleProperties;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Welteren.Report.Calculations;
 
 namespace Host
 {
@@ -25,42 +28,28 @@ namespace Host
     /// </summary>
     public static class VerbsReports
     {
-        private sealed class NoLogicMigration : ILogicMigration
-        {
-            public void RunMigration(IXRayDbContext dbContext) { }
-        }
-
         public static IXRayDbContextFactory MeasurementDb(string folder, bool create = false)
         {
             VerbsDatabase.UseSQLite();
-            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new NoLogicMigration());
+            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
             if (create)
             {
                 // A new measurement starts from the reference database compiled into the program, then migrates.
-                var factory = new XRayDbContextFactory(Path.Combine(Path.GetFullPath(folder), factories.DefaultDatabaseFilename),
-                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData, new NoLogicMigration(),
-                    new ReaderWriterLockSlimTrace(new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion)),
-                    new MigratedDatabaseCacheManager());
-                factory.MigrateToLatest();
+                VerbsDatabase.MeasurementFactory(Path.Combine(folder, factories.DefaultDatabaseFilename),
+                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
             }
             return factories.CreateFactoryForMeasurementDb(Path.GetFullPath(folder));
         }
 
         /// <summary>
-        /// The results tables the classification writes and the report queries read, where the
-        /// migrations in the repository do not make them (they end at 2021-02; the later ones are
-        /// not in the repository). Columns as 017's entities map them.
+        /// The two results tables the classification writes and the report queries read, which no
+        /// migration in the repository makes (the shipped ones end at 2021-02). Columns as 017's
+        /// entities map them.
         /// </summary>
         private static void EnsureResultsTables(DbConnection db)
         {
             Execute(db, "CREATE TABLE IF NOT EXISTS SumSpectrumMetadata (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, CompositionalRangeId UNIQUEIDENTIFIER NOT NULL, TileSet_Id UNIQUEIDENTIFIER NOT NULL, Spectrum BLOB, TotalCounts INTEGER NOT NULL, Density NUMERIC NOT NULL)");
             Execute(db, "CREATE TABLE IF NOT EXISTS ParticleCompositionProperty (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, PixelArea NUMERIC NOT NULL, Density NUMERIC NOT NULL, Weight NUMERIC NOT NULL)");
-            using (var command = db.CreateCommand())
-            {
-                command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('Grains') WHERE name = 'CompositionalRangeId'";
-                if (Convert.ToInt64(command.ExecuteScalar()) == 0)
-                    Execute(db, "ALTER TABLE Grains ADD COLUMN CompositionalRangeId UNIQUEIDENTIFIER");
-            }
         }
 
         private static void Execute(DbConnection db, string sql, params object[] values)
@@ -292,6 +281,45 @@ namespace Host
                     Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 excel.ActiveWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
             }
+            return 0;
+        }
+
+        /// <summary>
+        /// The report tables of one sample's mineralogy, built as the calculation set builds them:
+        /// modal mineralogy by area and by weight, the element assay, the element deportment (for
+        /// the selected element) and the sample properties, from the measured area of each
+        /// compositional range (what the sample's modal mineral records sum to) and the mineral
+        /// database of MINERALS.json.
+        /// </summary>
+        [Verb("reports-modal", "MINERALS.json RANGE=AREA...  modal mineralogy by area and weight, element assay, element deportment and sample properties tables")]
+        static int ReportsModal(string[] args)
+        {
+            var db = MineralReferenceFile.Load(args[0]).Database;
+            var ranges = db.CompositionalRangesById.Values.ToDictionary(r => r.Name[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange]);
+            var area = new BulkMineralArea(args.Skip(1).Select(a => a.Split('='))
+                .ToDictionary(a => ranges[a[0]], a => double.Parse(a[1], CultureInfo.InvariantCulture)));
+            var weight = new BulkMineralWeight(area, db);
+            var deportment = new DeportmentFactory().CalculateFullDeportment(weight).ToDictionary(o => o.Element, o => o);
+            var level = MineralDatabaseHierarchy.ReportingLevel.SolidSolution;
+            var tables = new IDataGridColumnSource[]
+            {
+                new MineralsDataGridColumnSource(area, db, level, "sample (Area%)", true),
+                new MineralsDataGridColumnSource(weight, db, level, "sample (Wt%)", true),
+                new ElementsDataGridColumnSource(new DynamicElementAssay(weight), db.AllAvailableElements, "sample (Wt%)"),
+                new PropertiesDataGridColumnSource(area, db, "sample"),
+            };
+            foreach (var table in tables)
+            {
+                Console.WriteLine($"{table.GetDataHeader()}:");
+                var data = table.GetData();
+                var titles = table.GetRowTitles();
+                for (var i = 0; i < titles.Count; i++)
+                    Console.WriteLine($"  {titles[i]}: {(table.IsDataPercentage ? 100 * data[i] : data[i]).ToString("0.##", CultureInfo.InvariantCulture)}");
+            }
+            var deportmentTable = new ElementalDeportmentDataGridColumnSource(weight, deportment, level, "sample", true);
+            Console.WriteLine($"{deportmentTable.ReportValueDescription} ({deportmentTable.SelectionDescription}):");
+            foreach (var row in deportmentTable.GetAllRows("project", "tileset", null, false))
+                Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
             return 0;
         }
     }
