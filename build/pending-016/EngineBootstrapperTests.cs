@@ -1,6 +1,13 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using Host;
+using QemScan.SampleMeasurement;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using WelterenMineralModel.Measurements.Maps;
 using Xunit;
 
 namespace Tests
@@ -9,6 +16,7 @@ namespace Tests
     /// The engine's composition root (016 Bootstrapper) as the host builds it, run in a child
     /// process: it sets the process's Entity Framework and AutoMapper configuration once.
     /// </summary>
+    [Collection("Test collection for Tests.DatabaseTests")]
     public class EngineBootstrapperTests
     {
         [Fact]
@@ -36,6 +44,52 @@ namespace Tests
                 Assert.Contains(output, l => l.StartsWith("mineral list ") && l.EndsWith(": 2 minerals"));
                 Assert.Contains(output, l => l.EndsWith(": 2 particles"));
                 Assert.True(File.Exists(Path.Combine(dir, "S1.db")));
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void EdsLayersOfAMapsProjectAreMigratedAndListed()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "edslayers-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var project = Path.Combine(dir, "project.xml");
+            var withTileSet = Guid.NewGuid();
+            var empty = Guid.NewGuid();
+            try
+            {
+                // The acquisition's part: a measurement database holding the layer's tile set, and its X-ray file.
+                VerbsDatabase.UseSQLite();
+                var factoryFactory = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+                var folder = MapsDataSource.GetDataFolder(project, withTileSet.ToString(), factoryFactory);
+                var factory = VerbsDatabase.MeasurementFactory(Path.Combine(folder, factoryFactory.DefaultDatabaseFilename), XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData);
+                factory.MigrateToLatest();
+                var tileSetId = Guid.NewGuid();
+                using (var context = factory.Connect(DbConnectMode.ReadWrite))
+                {
+                    var tileSet = new TileSet(tileSetId, new SystemConfiguration("SEM", "EDS", 15), 1, 0.13, 2, 10, 1, 5, 100, 80, 512, 300, 160);
+                    tileSet.MeasurementMode = TileSet.MeasurementModes.Grid;
+                    context.TileSets.Add(tileSet);
+                    context.TileSetIdLookup.Add(new TileSetIdLookup(withTileSet, tileSetId));
+                    context.SaveChanges();
+                }
+                using (var xrayIo = new XrayIO())
+                {
+                    xrayIo.OpenForWriting(Path.Combine(folder, "XRayData.isdx"));
+                    xrayIo.AppendSpectra(new long[] { 1, 2, 3 });
+                }
+                // A layer whose database holds no tile set for it is left out.
+                VerbsDatabase.MeasurementFactory(Path.Combine(MapsDataSource.GetDataFolder(project, empty.ToString(), factoryFactory), factoryFactory.DefaultDatabaseFilename),
+                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
+                XRayDbContextFactory.ReleaseXrayDatabaseLocks();
+                SQLiteConnection.ClearAllPools();
+
+                var output = ReportsMeasurement.Run("engine-eds-layers", project, withTileSet + "=Layer 1", empty + "=Layer 2");
+
+                Assert.Equal(new[] { "Layer 1: recipe Unclassified, classified no, stitched False, x-rays True, 300 x 160 um", "1 of 2 layers have a tile set" }, output);
             }
             finally
             {

@@ -5,12 +5,15 @@ using Autofac;
 using Autofac.Core;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Classification;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.Copying;
 using Rendario.Applications.WelterenMineral.Utils;
 using Welteren.BulkInsert;
+using WelterenAppLib;
+using WelterenMineralModel;
 
 namespace Host
 {
@@ -100,6 +103,29 @@ namespace Host
                 inserter.AddParticles(new AddParticlesRequest { ClassificationId = sampleId, Particles = particles });
                 Console.WriteLine($"mineral list {listId}: {inserter.LoadMineralList(listId).Minerals.Length} minerals");
                 Console.WriteLine($"sample {sampleId}: {particles.Length} particles");
+            }
+            return 0;
+        }
+
+        [Verb("engine-eds-layers", "MAPSPROJECT LAYERGUID[=NAME]...  open EDS layers of a Maps project as the application does: migrate each layer's X-ray database in the background, then list its tile set (recipe, classification date, stitching, X-rays, size)")]
+        static int EngineEdsLayers(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper())
+            {
+                var opener = new TileSetOpenerFactory(null, () => bootstrapper.Container.GetInstance<IXrayIO>(), null, new ConsoleMessageDisplayer());
+                var layers = args.Skip(1).Select(a => a.Split('='))
+                    .Select(p => new TileLayer { Guid = Guid.Parse(p[0]), DisplayName = p.Length > 1 ? p[1] : p[0] }).ToList();
+                var result = opener.ReadEdsLayersAndMigrate(Path.GetFullPath(args[0]), layers, null).Result;
+                if (result == null)
+                {
+                    Console.WriteLine("migration declined");
+                    return 1;
+                }
+                foreach (var info in result.ExistingEdsLayers.OrderBy(i => i.MapsTileLayer.DisplayName))
+                {
+                    Console.WriteLine($"{info.MapsTileLayer.DisplayName}: recipe {info.RecipeName}, classified {(info.ClassificationDate.HasValue ? "yes" : "no")}, stitched {info.IsStitched}, x-rays {info.XraysAvailable}, {info.Width} x {info.Height} um");
+                }
+                Console.WriteLine($"{result.ExistingEdsLayers.Count} of {layers.Count} layers have a tile set");
             }
             return 0;
         }

@@ -19,24 +19,12 @@ namespace Rendario.Applications.WelterenMineral.Database.Copying
     }
 
     /// <summary>
-    /// Both databases have the same schema once migrated, so the reference tables of the
-    /// destination are replaced row for row by those of the reference database (attached to the
-    /// destination's connection), in one transaction.
+    /// Both databases have the same schema once migrated, so the recipe tables of the destination
+    /// (XRayDbContextFactory.RecipeTables) are replaced row for row by those of the reference
+    /// database (attached to the destination's connection), in one transaction.
     /// </summary>
     public class RecipeCopier : IRecipeCopier
     {
-        private static readonly string[] ReferenceTables =
-        {
-            MREDatabaseConstants.Palette, MREDatabaseConstants.ElementPalette, "ElementColours", MREDatabaseConstants.Category,
-            MREDatabaseConstants.ColorPaletteCategoryAssociation, MREDatabaseConstants.GroupingLevel, MREDatabaseConstants.MineralGrouping,
-            MREDatabaseConstants.MineralCategoriesTableName, MREDatabaseConstants.PropertyDescriptor, MREDatabaseConstants.Mineral,
-            MREDatabaseConstants.MineralProperty, MREDatabaseConstants.MineralComponent, MREDatabaseConstants.ElementalVariation,
-            MREDatabaseConstants.MineralReferenceSpectra, "ElementReferenceSpectra", MREDatabaseConstants.SpectrumProperty,
-            MREDatabaseConstants.SolidSolutionTable, "SolidSolutionMinerals", "SolidSolutionCompositionalRange",
-            "SolidSolutionCompositionalRangeDefinition", MREDatabaseConstants.Recipe, MREDatabaseConstants.RuleSetTable,
-            "RuleSetElementalVariations", MREDatabaseConstants.SolidSolutionsRulesTable_LEGACY
-        };
-
         private readonly IMineralReferenceDbContextFactory _mreDbContextFactory;
 
         public RecipeCopier(IMineralReferenceDbContextFactory mreDbContextFactory)
@@ -72,7 +60,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Copying
                 {
                     using (var transaction = connection.BeginTransaction())
                     {
-                        foreach (var table in ReferenceTables)
+                        foreach (var table in XRayDbContextFactory.RecipeTables)
                         {
                             var columns = Columns(connection, "main", table).Intersect(Columns(connection, "mre", table)).Select(c => $"\"{c}\"").ToList();
                             if (columns.Count == 0)
