@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace WelterenMineralModel.Reporting
 {

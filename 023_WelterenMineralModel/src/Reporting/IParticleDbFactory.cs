@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Welteren.Report.Query.Common.BasicTypes.Models;
 using ClassifiedResult.Interface.DataSource;
-using ClassifiedResult.Interface.Math;
 using ClassifiedResult.Interface.Particles;
-using ClassifiedResult.Interface.Tiles;
 
 namespace WelterenMineralModel.Reporting
 {

@@ -1,59 +1,73 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 
 namespace Rendario.XrayAnalysis.WelterenMineralAnalysis
 {
     /// <summary>
-    /// Classifies a measured spectrum as a mix of the recipe's minerals: the spectrum is fitted by a
-    /// non-negative least-squares sum of the mineral reference spectra (each scaled to unit total
-    /// counts), over the solid solutions that are enabled and not barred. Solid solutions are added
-    /// one at a time, each time the one that lowers the misfit most, up to the settings' maximum
-    /// number of minerals; a match with more minerals must beat the one with fewer by the
-    /// settings' fewer-minerals factor. The spectral match is one less the relative absolute
-    /// misfit (or the correlation of measured and fitted spectra).
+    /// Matches a measured spectrum against the reference spectra of the end members of the enabled
+    /// solid solutions (and their element-exchange variations): each combination of up to
+    /// MaxNumMineralsPerSpectrum references is fitted to the spectrum by non-negative least squares;
+    /// its spectral match is the cosine similarity of the fit and the spectrum. Combinations are
+    /// ranked by their mismatch (1 - match), divided by AllowFewerMineralsPerSpectrumFactor once
+    /// per mineral beyond the first, so more minerals have to leave less unexplained.
     /// </summary>
-    public sealed class WelterenMineralAnalyser : IWelterenMineralAnalyser
+    public class WelterenMineralAnalyser : IWelterenMineralAnalyser
     {
-        private const int FitIterations = 200;
+        private const double ZeroPeakCutoffEnergyKv = 0.26;
+        private const int CandidatePoolSize = 8;
+        private const int FitIterations = 100;
         private const double DefaultMnFwhmKv = 0.13;
 
-        private Dictionary<MineralVariationIdStandard, double[]> _mineralReferences = new Dictionary<MineralVariationIdStandard, double[]>();
-        private Dictionary<MineralVariationIdStandard, ISpectrumForClassification<long>> _mineralSpectra = new Dictionary<MineralVariationIdStandard, ISpectrumForClassification<long>>();
-        private List<SolidSolutionSpecification> _solidSolutions = new List<SolidSolutionSpecification>();
-        private HashSet<SolidSolutionName> _enabled = new HashSet<SolidSolutionName>();
-        private List<ElementExchangeGroupVariation> _elementExchangeGroups = new List<ElementExchangeGroupVariation>();
-
-        public WelterenMineralAnalyser()
+        private sealed class Reference
         {
-            ResetToDefault();
+            public MineralVariationId Id;
+            public SolidSolutionName SolidSolution;
+            public double[] Points;
         }
+
+        private List<Reference> _references = new List<Reference>();
+        private Dictionary<int, ISpectrumForClassification<long>> _elementSpectra = new Dictionary<int, ISpectrumForClassification<long>>();
+        private List<SolidSolutionSpecification> _solidSolutions = new List<SolidSolutionSpecification>();
+        private HashSet<SolidSolutionName> _enabledSolidSolutions = new HashSet<SolidSolutionName>();
+        private ISpectrumForClassification<long> _template;
+        private WelterenMineralSettings _settings = DefaultSettings();
 
         public IEdsSystemCalibration EdsXrayDetectorCalibration { get; set; }
 
-        public IEdsDetectorCalibration EdsXraySkywalkerCalibration { get; set; }
-
         public ISemConfiguration SemConfiguration { get; private set; }
 
-        public WelterenMineralSettings Settings { get; set; }
+        public IEdsDetectorCalibration EdsXraySkywalkerCalibration { get; set; }
 
-        public double BeamVoltageKV => SemConfiguration?.BeamVoltageKV ?? double.NaN;
+        public double BeamVoltageKV => SemConfiguration?.BeamVoltageKV ?? 0;
 
         public double MnFWHM => EdsXraySkywalkerCalibration?.PeakSpreadModel.MnFwhm
                                 ?? EdsXrayDetectorCalibration?.CurrentMnFwhmKv
-                                ?? _mineralSpectra.Values.Select(s => s.MnFWHMKv).FirstOrDefault(v => v != null)
+                                ?? _template?.MnFWHMKv
                                 ?? DefaultMnFwhmKv;
 
         public IEnumerable<SolidSolutionName> SolidSolutionNames => _solidSolutions.Select(s => s.Name).ToList();
 
         public IEnumerable<SolidSolutionName> EnabledSolidSolutions
         {
-            get => _solidSolutions.Select(s => s.Name).Where(_enabled.Contains).ToList();
-            set => _enabled = new HashSet<SolidSolutionName>(value ?? Enumerable.Empty<SolidSolutionName>());
+            get => _enabledSolidSolutions.ToList();
+            set => _enabledSolidSolutions = new HashSet<SolidSolutionName>(value);
+        }
+
+        /// <summary>
+        /// A copy: changing the returned settings takes effect only when they are set back.
+        /// </summary>
+        public WelterenMineralSettings Settings
+        {
+            get => Copy(_settings);
+            set => _settings = Copy(value);
         }
 
         public void SetReferencesForConfiguration(ISemConfiguration configuration,
@@ -63,169 +77,105 @@ namespace Rendario.XrayAnalysis.WelterenMineralAnalysis
             IEnumerable<ElementExchangeGroupVariation> elementExchangeGroups)
         {
             SemConfiguration = configuration;
-            _mineralSpectra = mineralSpectra.ToDictionary(m => m.Key, m => m.Value);
-            _mineralReferences = _mineralSpectra
-                .Where(m => m.Value.Points.Sum() > 0)
-                .ToDictionary(m => m.Key, m =>
+            _elementSpectra = elementSpectra.ToDictionary(e => e.Key, e => e.Value);
+            var mineralSpectraById = mineralSpectra.ToDictionary(m => (MineralVariationId)m.Key, m => m.Value);
+            _template = mineralSpectraById.Values.Concat(_elementSpectra.Values).FirstOrDefault();
+            _solidSolutions = solidSolutions.ToList();
+
+            var references = new List<Reference>();
+            foreach (var solidSolution in _solidSolutions)
+            {
+                foreach (var endMember in solidSolution.EndMembers)
                 {
-                    var total = (double)m.Value.Points.Sum();
-                    return m.Value.Points.Select(p => p / total).ToArray();
-                });
-            _solidSolutions = (solidSolutions ?? Enumerable.Empty<SolidSolutionSpecification>()).ToList();
-            _enabled = new HashSet<SolidSolutionName>(_solidSolutions.Where(s => s.Enabled).Select(s => s.Name));
-            _elementExchangeGroups = (elementExchangeGroups ?? Enumerable.Empty<ElementExchangeGroupVariation>()).ToList();
+                    if (!mineralSpectraById.TryGetValue(endMember, out var spectrum))
+                    {
+                        continue;
+                    }
+
+                    references.Add(new Reference { Id = endMember, SolidSolution = solidSolution.Name, Points = spectrum.Points.Select(p => (double)p).ToArray() });
+                    foreach (var variation in elementExchangeGroups.Where(v => Equals(v.ReferenceMineralVariationId, endMember)))
+                    {
+                        var points = VariationSpectrum(spectrum, variation);
+                        if (points != null)
+                        {
+                            references.Add(new Reference { Id = variation.VariationId, SolidSolution = solidSolution.Name, Points = points });
+                        }
+                    }
+                }
+            }
+
+            _references = references;
+            _enabledSolidSolutions = new HashSet<SolidSolutionName>(_solidSolutions.Where(s => s.Enabled).Select(s => s.Name));
         }
 
         public IMineralCombinationMatch AnalyseSpectrum(ISpectrumForClassification<long> spectrum)
         {
-            return AnalyseSpectrumWithMineralConstraint(spectrum, Enumerable.Empty<SolidSolutionName>(), true);
+            return Matches(spectrum, Enumerable.Empty<SolidSolutionName>(), true).FirstOrDefault();
         }
 
-        /// <summary>
-        /// The best match, or null when nothing can be fitted or (with the unknown filter) the best
-        /// match is below the unclassified spectral match threshold.
-        /// </summary>
         public IMineralCombinationMatch AnalyseSpectrumWithMineralConstraint(ISpectrumForClassification<long> spectrum,
             IEnumerable<SolidSolutionName> disallowedSolidSolutions, bool applyUnknownFilter)
         {
-            return GetPossibleMatches(spectrum, 1, applyUnknownFilter, disallowedSolidSolutions).FirstOrDefault();
+            return Matches(spectrum, disallowedSolidSolutions, applyUnknownFilter).FirstOrDefault();
         }
 
         public IList<IMineralCombinationMatch> GetPossibleMatches(ISpectrumForClassification<long> spectrum, int maxResults,
             bool discardUnknownSolutions, IEnumerable<SolidSolutionName> disallowedSolidSolutions)
         {
-            var measured = spectrum.Points.Select(p => (double)p).ToArray();
-            var measuredTotal = measured.Sum();
-            var barred = new HashSet<SolidSolutionName>(disallowedSolidSolutions ?? Enumerable.Empty<SolidSolutionName>());
-            var candidates = _solidSolutions
-                .Where(s => _enabled.Contains(s.Name) && !barred.Contains(s.Name))
-                .Select(s => new { s.Name, EndMembers = s.EndMembers.Where(e => _mineralReferences.TryGetValue(e, out var r) && r.Length == measured.Length).ToList() })
-                .Where(s => s.EndMembers.Any())
-                .ToList();
-            if (measuredTotal <= 0 || candidates.Count == 0)
-            {
-                return new List<IMineralCombinationMatch>();
-            }
-
-            var maxMinerals = Math.Max(1, Settings.MaxNumMineralsPerSpectrum);
-            var fewerFactor = Settings.AllowFewerMineralsPerSpectrumFactor <= 0 ? 1.0 : Settings.AllowFewerMineralsPerSpectrumFactor;
-
-            var matches = new List<Fit>();
-            var chosen = new List<int>();
-            Fit best = null;
-            while (chosen.Count < Math.Min(maxMinerals, candidates.Count))
-            {
-                Fit bestStep = null;
-                for (var c = 0; c < candidates.Count; c++)
-                {
-                    if (chosen.Contains(c))
-                    {
-                        continue;
-                    }
-
-                    var set = chosen.Concat(new[] { c }).ToList();
-                    var fit = FitSpectrum(measured, set.Select(i => candidates[i].Name).ToList(),
-                        set.SelectMany(i => candidates[i].EndMembers).Distinct().ToList());
-                    matches.Add(fit);
-                    if (bestStep == null || fit.Error < bestStep.Error)
-                    {
-                        bestStep = fit;
-                    }
-                }
-
-                // One more solid solution has to lower the misfit by the fewer-minerals factor.
-                if (best != null && bestStep.Error * fewerFactor >= best.Error)
-                {
-                    break;
-                }
-
-                best = bestStep;
-                chosen = candidates.Select((s, i) => new { s, i }).Where(x => bestStep.SolidSolutions.Contains(x.s.Name)).Select(x => x.i).ToList();
-            }
-
-            // A solid solution whose end members all fell below the minimum concentration is not
-            // part of the match; fits that come to the same solid solutions are one match.
-            foreach (var m in matches)
-            {
-                m.SolidSolutions = m.SolidSolutions
-                    .Where(n => _solidSolutions.First(ss => ss.Name == n).EndMembers.Any(e => m.Compositions.ContainsKey(e))).ToList();
-            }
-
-            var ranked = matches
-                .Where(m => m.Compositions.Values.Sum() > 0)
-                .GroupBy(m => string.Join(",", m.SolidSolutions.Select(n => n.Id).OrderBy(g => g)))
-                .Select(g => g.Contains(best) ? best : g.OrderBy(m => m.Error).First())
-                .OrderByDescending(m => m == best)
-                .ThenBy(m => m.Error * Math.Pow(fewerFactor, m.SolidSolutions.Count - 1))
-                .Where(m => !discardUnknownSolutions || m.SpectralMatch >= Settings.UnclassifiedSpectralMatchThreshold)
-                .Take(Math.Max(1, maxResults))
-                .Select(m => (IMineralCombinationMatch)new MineralCombinationMatch(m.Compositions, m.SpectralMatch, m.Error,
-                    m.Compositions.Count, m.SolidSolutions.Select(s => s.AsString).ToList(), (int)Math.Min(int.MaxValue, Math.Max(1, measuredTotal))))
-                .ToList();
-            return ranked;
+            return Matches(spectrum, disallowedSolidSolutions ?? Enumerable.Empty<SolidSolutionName>(), discardUnknownSolutions)
+                .Take(maxResults).ToList();
         }
 
         public ISpectrumForClassification<long> GenerateSyntheticSpectrum(IReadOnlyDictionary<MineralVariationId, double> composition, double spectrumScale)
         {
-            var template = _mineralSpectra.Values.FirstOrDefault();
-            if (template == null)
-            {
-                return null;
-            }
-
-            var points = new double[template.Points.Length];
+            var channels = _template?.Points.Length ?? 0;
+            var points = new double[channels];
             foreach (var part in composition)
             {
-                if (part.Key is MineralVariationIdStandard id && _mineralReferences.TryGetValue(id, out var reference))
+                var reference = _references.FirstOrDefault(r => ReferenceEquals(r.Id, part.Key) || r.Id.AsUniqueString == part.Key.AsUniqueString);
+                if (reference == null)
                 {
-                    for (var c = 0; c < points.Length && c < reference.Length; c++)
-                    {
-                        points[c] += part.Value * reference[c] * spectrumScale;
-                    }
+                    continue;
+                }
+
+                var total = reference.Points.Sum();
+                for (var c = 0; c < channels && c < reference.Points.Length && total > 0; c++)
+                {
+                    points[c] += part.Value * spectrumScale * reference.Points[c] / total;
                 }
             }
 
-            return new Spectrum(points.Select(p => (long)Math.Round(p)), template.BeamKeV, template.EnergyPerChannelKeV, template.MnFWHMKv,
-                (int)template.ZeroPeakChannelOffset, null, null, 0).SpectrumForClassification;
+            return new Spectrum(points.Select(p => (long)Math.Round(Math.Max(0, p))), _template?.BeamKeV ?? BeamVoltageKV,
+                _template?.EnergyPerChannelKeV ?? 0.02, _template?.MnFWHMKv, (int)(_template?.ZeroPeakChannelOffset ?? 0), null, null, 0);
         }
 
         public void ResetToDefault()
         {
-            Settings = new WelterenMineralSettings
-            {
-                AllowFewerMineralsPerSpectrumFactor = 1.0,
-                MaximumOvervoltageRatio = 1.0,
-                QuantificationMethod = QuantificationStep.WeightedLeastSquares,
-                ErrorCalculations = ErrorCalculator.AbsoluteError,
-                MinimumMineralConcentrationPerSpectrum = 0.05,
-                UnclassifiedSpectralMatchThreshold = 0.5,
-                MaxNumMineralsPerSpectrum = 3
-            };
-            _enabled = new HashSet<SolidSolutionName>(_solidSolutions.Where(s => s.Enabled).Select(s => s.Name));
+            _settings = DefaultSettings();
+            _enabledSolidSolutions = new HashSet<SolidSolutionName>(_solidSolutions.Where(s => s.Enabled).Select(s => s.Name));
         }
 
         public void SetAllSolidSolutionsEnabled(bool enabled)
         {
-            _enabled = enabled ? new HashSet<SolidSolutionName>(_solidSolutions.Select(s => s.Name)) : new HashSet<SolidSolutionName>();
+            _enabledSolidSolutions = enabled
+                ? new HashSet<SolidSolutionName>(_solidSolutions.Select(s => s.Name))
+                : new HashSet<SolidSolutionName>();
         }
 
-        /// <summary>
-        /// False when the recipe has no such solid solution.
-        /// </summary>
         public bool SetSolidSolutionEnabled(SolidSolutionName solidSolutionName, bool enabled)
         {
-            if (_solidSolutions.All(s => s.Name != solidSolutionName))
+            if (!_solidSolutions.Any(s => s.Name.Equals(solidSolutionName)))
             {
                 return false;
             }
 
             if (enabled)
             {
-                _enabled.Add(solidSolutionName);
+                _enabledSolidSolutions.Add(solidSolutionName);
             }
             else
             {
-                _enabled.Remove(solidSolutionName);
+                _enabledSolidSolutions.Remove(solidSolutionName);
             }
 
             return true;
@@ -233,113 +183,154 @@ namespace Rendario.XrayAnalysis.WelterenMineralAnalysis
 
         public bool GetSolidSolutionEnabled(SolidSolutionName solidSolutionName)
         {
-            return _enabled.Contains(solidSolutionName);
+            return _enabledSolidSolutions.Contains(solidSolutionName);
         }
 
         [Obsolete]
         public void DumpAllReferenceSpectraToFolder(string folder)
         {
             Directory.CreateDirectory(folder);
-            foreach (var reference in _mineralSpectra)
+            foreach (var reference in _references)
             {
-                File.WriteAllLines(Path.Combine(folder, reference.Key.AsGuid + ".txt"), reference.Value.Points.Select(p => p.ToString()));
+                File.WriteAllLines(Path.Combine(folder, $"{reference.SolidSolution.AsString}-{reference.Id.AsUniqueString}.txt".Replace('*', '+')),
+                    reference.Points.Select(p => p.ToString(CultureInfo.InvariantCulture)));
             }
         }
 
         public void Dispose()
         {
-            _mineralReferences = new Dictionary<MineralVariationIdStandard, double[]>();
-            _mineralSpectra = new Dictionary<MineralVariationIdStandard, ISpectrumForClassification<long>>();
-        }
-
-        private sealed class Fit
-        {
-            public List<SolidSolutionName> SolidSolutions;
-            public Dictionary<MineralVariationId, double> Compositions;
-            public double Error;
-            public double SpectralMatch;
+            _references = new List<Reference>();
+            _elementSpectra = new Dictionary<int, ISpectrumForClassification<long>>();
         }
 
         /// <summary>
-        /// Fits the measured spectrum by the end members; end members below the minimum
-        /// concentration are dropped and the rest fitted again.
+        /// The combinations that fit the spectrum, best first. With the unknown filter, those whose
+        /// spectral match is below the unclassified threshold are left out.
         /// </summary>
-        private Fit FitSpectrum(double[] measured, List<SolidSolutionName> solidSolutions, List<MineralVariationIdStandard> endMembers)
+        private IEnumerable<IMineralCombinationMatch> Matches(ISpectrumForClassification<long> spectrum,
+            IEnumerable<SolidSolutionName> disallowedSolidSolutions, bool applyUnknownFilter)
         {
-            var total = measured.Sum();
-            while (true)
+            var settings = _settings;
+            var measured = spectrum.Points.Select(p => (double)p).ToArray();
+            var firstChannel = Math.Max(0, (int)Math.Ceiling(ZeroPeakCutoffEnergyKv / spectrum.EnergyPerChannelKeV) + (int)spectrum.ZeroPeakChannelOffset);
+            var measuredTotal = measured.Skip(firstChannel).Sum();
+            var disallowed = new HashSet<SolidSolutionName>(disallowedSolidSolutions);
+            var candidates = _references
+                .Where(r => _enabledSolidSolutions.Contains(r.SolidSolution) && !disallowed.Contains(r.SolidSolution))
+                .Where(r => r.Points.Length == measured.Length && r.Points.Skip(firstChannel).Sum() > 0)
+                .ToList();
+            if (candidates.Count == 0 || measuredTotal <= 0)
             {
-                var shares = NonNegativeLeastSquares(endMembers.Select(e => _mineralReferences[e]).ToArray(), measured);
-                var weak = endMembers.Where((e, j) => shares[j] / total < Settings.MinimumMineralConcentrationPerSpectrum).ToList();
-                if (weak.Count > 0 && weak.Count < endMembers.Count)
+                return Enumerable.Empty<IMineralCombinationMatch>();
+            }
+
+            // Each reference scaled to unit counts over the fitted channels, so a fitted amount is
+            // the number of counts the reference explains.
+            var basis = candidates.Select(r =>
+            {
+                var total = r.Points.Skip(firstChannel).Sum();
+                return r.Points.Select((p, c) => c < firstChannel ? 0.0 : p / total).ToArray();
+            }).ToArray();
+            var gram = new double[basis.Length, basis.Length];
+            var projections = new double[basis.Length];
+            for (var i = 0; i < basis.Length; i++)
+            {
+                projections[i] = Dot(basis[i], measured, firstChannel);
+                for (var j = 0; j <= i; j++)
                 {
-                    endMembers = endMembers.Except(weak).ToList();
+                    gram[i, j] = gram[j, i] = Dot(basis[i], basis[j], firstChannel);
+                }
+            }
+
+            var measuredNormSquared = Dot(measured, measured, firstChannel);
+
+            // The pool: the references the fit over all candidates uses most, then those that
+            // alone match best.
+            var all = Enumerable.Range(0, basis.Length).ToArray();
+            var allAmounts = FitAmounts(gram, projections, all);
+            var pool = all.Where(i => allAmounts[i] > 0).OrderByDescending(i => allAmounts[i])
+                .Concat(all.OrderByDescending(i => projections[i] / Math.Sqrt(gram[i, i])))
+                .Distinct().Take(CandidatePoolSize).ToArray();
+
+            var maxMinerals = Math.Max(1, settings.MaxNumMineralsPerSpectrum);
+            var fewerFactor = settings.AllowFewerMineralsPerSpectrumFactor > 0 ? Math.Min(1.0, settings.AllowFewerMineralsPerSpectrumFactor) : 1.0;
+            var fits = new List<Tuple<double, IMineralCombinationMatch>>();
+            foreach (var combination in Combinations(pool, maxMinerals))
+            {
+                var amounts = FitAmounts(gram, projections, combination);
+                var concentrations = combination.Select(i => amounts[i] / measuredTotal).ToArray();
+                if (concentrations.Any(c => c <= 0 || c < settings.MinimumMineralConcentrationPerSpectrum))
+                {
                     continue;
                 }
 
-                var fitted = new double[measured.Length];
-                for (var j = 0; j < endMembers.Count; j++)
+                double explained = 0, fittedNormSquared = 0;
+                foreach (var i in combination)
                 {
-                    var reference = _mineralReferences[endMembers[j]];
-                    for (var c = 0; c < fitted.Length; c++)
+                    explained += amounts[i] * projections[i];
+                    foreach (var j in combination)
                     {
-                        fitted[c] += shares[j] * reference[c];
+                        fittedNormSquared += amounts[i] * amounts[j] * gram[i, j];
                     }
                 }
 
-                var error = measured.Zip(fitted, (m, f) => Math.Abs(m - f)).Sum();
-                var match = Settings.ErrorCalculations == ErrorCalculator.CorrelationError
-                    ? Correlation(measured, fitted)
-                    : Math.Max(0, 1 - error / total);
-                return new Fit
+                var spectralMatch = measuredNormSquared <= 0 || fittedNormSquared <= 0 ? 0 : explained / Math.Sqrt(measuredNormSquared * fittedNormSquared);
+                if (applyUnknownFilter && spectralMatch < settings.UnclassifiedSpectralMatchThreshold)
                 {
-                    SolidSolutions = solidSolutions,
-                    Compositions = endMembers.Select((e, j) => new { e, share = shares[j] / total })
-                        .Where(x => x.share > 0).ToDictionary(x => (MineralVariationId)x.e, x => x.share),
-                    Error = error,
-                    SpectralMatch = match
-                };
+                    continue;
+                }
+
+                var rawError = 0.0;
+                for (var c = firstChannel; c < measured.Length; c++)
+                {
+                    var fitted = combination.Sum(i => amounts[i] * basis[i][c]);
+                    rawError += Math.Abs(measured[c] - fitted);
+                }
+
+                var compositions = new Dictionary<MineralVariationId, double>();
+                for (var k = 0; k < combination.Length; k++)
+                {
+                    var id = candidates[combination[k]].Id;
+                    compositions[id] = (compositions.TryGetValue(id, out var earlier) ? earlier : 0) + concentrations[k];
+                }
+
+                var names = combination.Select(i => candidates[i].SolidSolution.AsString).Distinct().ToList();
+                var match = new MineralCombinationMatch(compositions, spectralMatch, rawError, concentrations.Sum(), combination.Length, names, (long)measuredTotal);
+                fits.Add(Tuple.Create((1 - spectralMatch) / Math.Pow(fewerFactor, combination.Length - 1), (IMineralCombinationMatch)match));
             }
+
+            return fits.OrderBy(f => f.Item1).Select(f => f.Item2).ToList();
         }
 
-        private static double[] NonNegativeLeastSquares(double[][] basis, double[] measured)
+        /// <summary>
+        /// Coordinate descent on min |B x - y|^2 with x >= 0 over the chosen references, from their
+        /// Gram matrix and projections of the spectrum.
+        /// </summary>
+        private static double[] FitAmounts(double[,] gram, double[] projections, int[] chosen)
         {
-            var x = new double[basis.Length];
-            var residual = measured.ToArray();
-            var norms = basis.Select(b => b.Sum(v => v * v)).ToArray();
+            var x = new double[projections.Length];
             for (var iteration = 0; iteration < FitIterations; iteration++)
             {
                 var change = 0.0;
-                for (var j = 0; j < basis.Length; j++)
+                foreach (var j in chosen)
                 {
-                    if (norms[j] <= 0)
+                    if (gram[j, j] <= 0)
                     {
                         continue;
                     }
 
-                    double gradient = 0;
-                    for (var c = 0; c < residual.Length; c++)
+                    var gradient = projections[j];
+                    foreach (var k in chosen)
                     {
-                        gradient += basis[j][c] * residual[c];
+                        gradient -= gram[j, k] * x[k];
                     }
 
-                    var updated = Math.Max(0, x[j] + gradient / norms[j]);
-                    var step = updated - x[j];
-                    if (step == 0)
-                    {
-                        continue;
-                    }
-
-                    for (var c = 0; c < residual.Length; c++)
-                    {
-                        residual[c] -= step * basis[j][c];
-                    }
-
+                    var updated = Math.Max(0, x[j] + gradient / gram[j, j]);
+                    change = Math.Max(change, Math.Abs(updated - x[j]));
                     x[j] = updated;
-                    change = Math.Max(change, Math.Abs(step));
                 }
 
-                if (change < 1e-9 * Math.Max(1, x.Sum()))
+                if (change < 1e-9 * Math.Max(1, chosen.Sum(j => x[j])))
                 {
                     break;
                 }
@@ -348,17 +339,90 @@ namespace Rendario.XrayAnalysis.WelterenMineralAnalysis
             return x;
         }
 
-        private static double Correlation(double[] a, double[] b)
+        private static IEnumerable<int[]> Combinations(int[] pool, int maxSize)
         {
-            double dot = 0, aa = 0, bb = 0;
-            for (var c = 0; c < a.Length; c++)
+            for (var size = 1; size <= Math.Min(maxSize, pool.Length); size++)
             {
-                dot += a[c] * b[c];
-                aa += a[c] * a[c];
-                bb += b[c] * b[c];
+                foreach (var combination in Combinations(pool, size, 0))
+                {
+                    yield return combination;
+                }
+            }
+        }
+
+        private static IEnumerable<int[]> Combinations(int[] pool, int size, int start)
+        {
+            if (size == 0)
+            {
+                yield return new int[0];
+                yield break;
             }
 
-            return aa <= 0 || bb <= 0 ? 0 : dot / Math.Sqrt(aa * bb);
+            for (var i = start; i <= pool.Length - size; i++)
+            {
+                foreach (var rest in Combinations(pool, size - 1, i + 1))
+                {
+                    yield return new[] { pool[i] }.Concat(rest).ToArray();
+                }
+            }
+        }
+
+        private static double Dot(double[] a, double[] b, int firstChannel)
+        {
+            var sum = 0.0;
+            for (var c = firstChannel; c < a.Length && c < b.Length; c++)
+            {
+                sum += a[c] * b[c];
+            }
+
+            return sum;
+        }
+
+        /// <summary>
+        /// The reference spectrum with each changed element's reference spectrum added (or taken
+        /// away) in proportion to the change of its weight fraction; null when an element has no
+        /// reference spectrum.
+        /// </summary>
+        private double[] VariationSpectrum(ISpectrumForClassification<long> referenceSpectrum, ElementExchangeGroupVariation variation)
+        {
+            var points = referenceSpectrum.Points.Select(p => (double)p).ToArray();
+            var total = points.Sum();
+            foreach (var change in variation.AssayChanges)
+            {
+                var element = QSPeriodicTable.GetElement(change.Key.AsString);
+                if (element == null || !_elementSpectra.TryGetValue(element.AtomicNumber, out var elementSpectrum)
+                    || elementSpectrum.Points.Length != points.Length)
+                {
+                    return null;
+                }
+
+                var elementTotal = (double)elementSpectrum.Points.Sum();
+                var fraction = (change.Value.FinalValue - change.Value.InitialValue) / 100.0;
+                for (var c = 0; c < points.Length && elementTotal > 0; c++)
+                {
+                    points[c] += fraction * total * elementSpectrum.Points[c] / elementTotal;
+                }
+            }
+
+            return points.Select(p => Math.Max(0, p)).ToArray();
+        }
+
+        private static WelterenMineralSettings DefaultSettings()
+        {
+            return new WelterenMineralSettings
+            {
+                AllowFewerMineralsPerSpectrumFactor = 0.9,
+                MaxNumMineralsPerSpectrum = 3,
+                MinimumMineralConcentrationPerSpectrum = 0.1,
+                UnclassifiedSpectralMatchThreshold = 0.9,
+                MaximumOvervoltageRatio = 1.0,
+                NonUniformProcessingReferenceEnergyKv = 1.0
+            };
+        }
+
+        private static WelterenMineralSettings Copy(WelterenMineralSettings settings)
+        {
+            return JsonConvert.DeserializeObject<WelterenMineralSettings>(JsonConvert.SerializeObject(settings));
         }
     }
 }

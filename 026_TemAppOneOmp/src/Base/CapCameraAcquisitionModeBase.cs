@@ -1,6 +1,6 @@
 using Rendario.Applications.Common.Omp.Interface.Interface;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Models;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Models;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 
@@ -67,6 +67,27 @@ namespace TemApp.OneOmp.Base
     protected CapAcquisitionMode AcquisitionMode { get; }
 
     #endregion
+
+    private bool ReleaseAcquisitionMode { get; }
+
+    protected CapCameraAcquisitionModeBase( IPlatformAccess platformAccess, string cameraName, CapAcquisitionMode acquisitionMode, object iomAcquisitionMode, bool releaseAcquisitionMode = true )
+    {
+      PlatformAccess = platformAccess.ThrowWhenNull( nameof( platformAccess ) );
+      CameraName = cameraName;
+      AcquisitionMode = acquisitionMode;
+      IOMAcquisitionMode = iomAcquisitionMode.ThrowWhenNull( nameof( iomAcquisitionMode ) );
+      ReleaseAcquisitionMode = releaseAcquisitionMode;
+    }
+
+    protected override void Dispose( bool disposing )
+    {
+      if( IsDisposed ) return;
+      if( disposing && ReleaseAcquisitionMode )
+      {
+        IOMAcquisitionMode.ReleaseCOMInstance();
+      }
+      base.Dispose( disposing );
+    }
 
     #region "ICapCameraAcquisitionMode implementation"
 

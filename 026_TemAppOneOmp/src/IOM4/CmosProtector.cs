@@ -1,9 +1,12 @@
 using IomAcquisitionCameraRCW;
 using Rendario.Applications.Common.Omp.Interface;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.IOM4.Extensions;
 using TemApp.OneOmp.Interfaces;
+using ICmosProtector = IomAcquisitionCameraRCW.ICmosProtector;
 
 namespace TemApp.OneOmp.IOM4
 {

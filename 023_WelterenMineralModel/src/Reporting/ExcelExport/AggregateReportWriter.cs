@@ -6,12 +6,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Rendario.Applications.WelterenMineral.Report.Export;
+using WelterenMineralModel.ExcelIO;
 using Rendario.Applications.WelterenMineral.Utilities;
 using Microsoft.Office.Interop.Excel;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Rendario.Applications.WelterenMineral.BasicTypes.Histograms;
 using Rendario.Applications.WelterenMineral.BasicTypes.MLA;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 
@@ -1301,7 +1301,7 @@ namespace WelterenMineralModel.Reporting.ExcelExport
                 return;
             }
 
-            this.WriteReportTableToSheet(excelApplication, worksheet, reportData);
+            WriteReportTableToSheet(excelApplication, worksheet, reportData);
             if (generateStackedBarChart)
             {
                 AddStackBarChart(excelApplication, worksheet, reportData, workbookName);

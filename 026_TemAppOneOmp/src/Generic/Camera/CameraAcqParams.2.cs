@@ -4,14 +4,14 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Applications.Common.Types;
-using Rendario.Common.gen.ErrorHandling;
 using Rendario.SharedObjects;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     public class CameraAcqParams<TIomCameraDetector, TCameraDetector> : ICameraAcqParams
         where TIomCameraDetector : class, IIomCameraDetector
         where TCameraDetector : class, ICameraDetector

@@ -4,11 +4,12 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Omp.Interface.Types;
 using Rendario.SharedObjects;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     /// <summary>
     /// Abstract Camera Acquisition Params to be used with fractionating cameras, i.e Bio-Quantum.
     /// </summary>
@@ -23,7 +24,7 @@ namespace TemApp.OneOmp.Generic.Camera
         protected abstract Int32 NumberOfFrames { get; set; }
         protected abstract Int32 GetNumberOfFrames();
         protected virtual Boolean AlignIntegratedImage { get; set; }
-        protected virtual Int32 StoredSuperResolutionFactor { get; set; }
+        public virtual Int32 StoredSuperResolutionFactor { get; set; }
         protected virtual IFractionationType FractionationType { get; set; }
         protected virtual IImageStorageParameters FractionStorageParameters { get; set; }
         protected virtual IImageStorageParameters IntegratedImageStorageParameters { get; set; }

@@ -4,11 +4,12 @@ using System.Drawing;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.SharedObjects;
 
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Interfaces;
 
 namespace TemApp.OneOmp.Generic.Camera
 {
+    using Acquisition = Rendario.SharedObjects.Acquisition;
     /// <summary>
     /// Abstract Camera Acquisition Params to be used with cameras that support fractionation and counting, i.e K2.
     /// </summary>

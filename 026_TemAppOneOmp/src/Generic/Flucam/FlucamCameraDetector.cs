@@ -6,11 +6,13 @@ using System.Diagnostics.CodeAnalysis;
 
 using Rendario.Applications.Common.Omp.Interface;
 
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Generic.Camera;
 using TemApp.OneOmp.Interfaces;
-using TemApp.OneOmp.Proxies;
+using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 
 namespace TemApp.OneOmp.Generic.Flucam

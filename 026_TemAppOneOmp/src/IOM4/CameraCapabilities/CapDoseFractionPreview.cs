@@ -1,14 +1,13 @@
 namespace TemApp.OneOmp.IOM4.CameraCapabilities
 {
-   using TemApp.Core.Utilities.Extensions;
-   using TemApp.Core.Utilities.Interfaces;
+   using Core.Shared.Utilities.Extensions;
+   using Core.Shared.Utilities.Interfaces;
+   using Core.Shared.Utilities.Interfaces.Dispose;
+   using Core.Shared.Utilities.Interfaces.Dispatcher;
    using TemApp.OneOmp.Base;
    using TemApp.OneOmp.Interfaces;
    using TemApp.OneOmp.Interfaces.CameraCapabilities;
    using Rendario.Applications.Common.Omp.Interface;
-   using Rendario.Applications.Common.Omp.Interface.Bindings;
-   using Rendario.Applications.Common.Omp.Interface.DoseFractionation;
-   using Rendario.Applications.Common.Omp.Types;
    using Rendario.Applications.Common.Types;
    using Rendario.Common.gen;
    using Rendario.Imaging.gen.Pipeline;

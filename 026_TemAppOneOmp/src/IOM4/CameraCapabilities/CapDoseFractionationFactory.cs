@@ -1,14 +1,15 @@
 namespace TemApp.OneOmp.IOM4.CameraCapabilities
 {
-    using TemApp.Core.Utilities.Dispatchers;
-    using TemApp.Core.Utilities.Dispose;
-    using TemApp.Core.Utilities.Interfaces;
+    using Core.Shared.Utilities.Dispatchers;
+    using Core.Shared.Utilities.Interfaces.Dispose;
+    using Core.Shared.Utilities.Interfaces.Dispatcher;
+    using Core.Shared.Utilities.Dispose;
+    using Core.Shared.Utilities.Interfaces;
     using TemApp.OneOmp.Base;
     using TemApp.OneOmp.Interfaces;
     using TemApp.OneOmp.Interfaces.CameraCapabilities;
     using TemApp.OneOmp.IOM4.Extensions;
     using Rendario.Applications.Common.Omp.Interface;
-    using Rendario.Applications.Common.Omp.Types;
     using Iom4AcquisitionRCW;
 
 
@@ -47,7 +48,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
          // Creation runs through the COM dispatcher at batch-processing priority instead of on the
          // calling thread.
          object iomFractionationSettings = PlatformAccess.COMDispatcher.Invoke( () => IOMDoseFractionation.CreateFractionType(input.ToIomInterfaceId()),
-            DispatcherPriority.INTERNAL_BATCH_PROCESSING );
+            DispatcherPriority.Background );
          return ( FractionationSettings = input.ToCapFractionationSettings( iomFractionationSettings ) );
       }
 

@@ -1,5 +1,7 @@
-using TemApp.Core.Utilities.Dispatchers;
-using TemApp.Core.Utilities.Dispose;
+using Core.Shared.Utilities.Dispatchers;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
+using Core.Shared.Utilities.Dispose;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
@@ -15,7 +17,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
     {
         protected override ICapExposureSettings ExposureSettings { get; set; }
 
-        public CapExposureSettingsFactory(Core.Utilities.Interfaces.IDisposeStack disposeStack, Interfaces.IPlatformAccess platformAccess, IExposureSettings iomExposureSettings) :
+        public CapExposureSettingsFactory(Core.Shared.Utilities.Interfaces.Dispose.IDisposeStack disposeStack, Interfaces.IPlatformAccess platformAccess, IExposureSettings iomExposureSettings) :
             base(disposeStack, platformAccess, iomExposureSettings)
         {
             // Disposes whatever ExposureSettings holds at teardown time, not the value at

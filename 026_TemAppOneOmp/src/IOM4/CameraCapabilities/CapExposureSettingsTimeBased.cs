@@ -7,7 +7,7 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
    using Iom4AcquisitionRCW;
 
    using System;
-   using TemApp.Core.Utilities.Extensions;
+   using Core.Shared.Utilities.Extensions;
    using TemApp.OneOmp.Interfaces;
    using static Rendario.Common.Metadata.MetadataQuantifiedConverters.FromComMetadata.RendarioComTypes;
 
@@ -16,6 +16,11 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
    /// </summary>
    public class CapExposureSettingsTimeBased : CameraExposureSettingsBase<IExposureSettingsTimeBased>, ICapExposureSettingsTimeBased
    {
+      public CapExposureSettingsTimeBased( IExposureSettingsTimeBased iomExposureSettings, bool releaseCOMInstance = true )
+         : base( iomExposureSettings )
+      {
+      }
+
       protected override RangeData<double> SupportedExposureTimeRange => IOMCameraExposureSettings.SupportedExposureTimeRange.ToRangeData();
       protected override double ExposureTime { get => IOMCameraExposureSettings.ExposureTime; set => IOMCameraExposureSettings.ExposureTime = value; }
       /// <summary>

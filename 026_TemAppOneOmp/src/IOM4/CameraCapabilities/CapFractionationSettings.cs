@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using TemApp.Core.Utilities.Extensions;
+using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using IDoseFractionRecordingFormat = Iom4AcquisitionRCW.IDoseFractionRecordingFormat;
@@ -17,6 +17,20 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
     public abstract class CapFractionationSettings<TIOMIFractionationType> : CapFractionationSettingsBase<IDoseFractionTypeLimits, IDoseFractionRecordingFormat> where TIOMIFractionationType : class
     {
         protected TIOMIFractionationType IOMFractionationType { get; }
+
+        protected CapFractionationSettings(TIOMIFractionationType iomFractionationType, IDoseFractionTypeLimits iomDoseFractionTypeLimits,
+            IDoseFractionRecordingFormat iomDoseFractionRecordingFormat, bool releaseDoseFractionType = true)
+            : base(iomDoseFractionTypeLimits, iomDoseFractionRecordingFormat, releaseDoseFractionType)
+        {
+            IOMFractionationType = iomFractionationType.ThrowWhenNull(nameof(iomFractionationType));
+        }
+
+        /// <summary>For fractionation types without limits (all frames): the limits stay null.</summary>
+        protected CapFractionationSettings(TIOMIFractionationType iomFractionationType,
+            IDoseFractionRecordingFormat iomDoseFractionRecordingFormat, bool releaseDoseFractionType = true)
+            : this(iomFractionationType, null, iomDoseFractionRecordingFormat, releaseDoseFractionType)
+        {
+        }
 
         private string NotRelevant => $"Not relevant for {Type}.";
 

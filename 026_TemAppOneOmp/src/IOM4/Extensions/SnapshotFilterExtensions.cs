@@ -1,11 +1,8 @@
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Common.Metadata;
 using Rendario.Common.gen.Metadata;
-using Rendario.Common.gen.Metadata.Extensions;
 using Rendario.Imaging.Pipeline;
-using TemApp.Core.Utilities.Monads;
-using TemApp.Core.Utilities.Tasks;
-using TemApp.Core.Utilities.Types;
+using Core.Shared.Utilities.Tasks;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {

@@ -4,8 +4,10 @@ using IomOpticsRCW;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Extensions;
 using TemApp.OneOmp.Interfaces;
 
@@ -73,7 +75,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
                 value.ThrowWhenNull(nameof(DistortionCorrectionCollection));
                 // All converted coordinates must stay alive until the whole array has been
                 // assigned, so they are disposed together only after the assignment.
-                using (var disposeStack = new Core.Utilities.Dispose.DisposeStack())
+                using (var disposeStack = new Core.Shared.Utilities.Dispose.DisposeStack())
                 {
                     // The array length matches the input, so an empty collection writes an empty
                     // array.

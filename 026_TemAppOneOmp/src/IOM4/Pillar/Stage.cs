@@ -5,9 +5,11 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.SharedObjects;
 using IomStageRCW;
-using TemApp.Core.Utilities.Events;
-using TemApp.Core.Utilities.Extensions;
-using TemApp.Core.Utilities.Interfaces;
+using Core.Shared.Utilities.Events;
+using Core.Shared.Utilities.Extensions;
+using Core.Shared.Utilities.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
+using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.IOM4.Extensions;
@@ -16,6 +18,7 @@ using StagePosition = Rendario.SharedObjects.StagePosition;
 using SpecimenHolder = Rendario.Applications.Common.Omp.Interface.SpecimenHolder;
 using ISpecimenHolder = Rendario.Applications.Common.Omp.Interface.ISpecimenHolder;
 using IStage = IomStageRCW.IStage;
+using IPiezoStage = Rendario.Applications.Common.Omp.Interface.IPiezoStage;
 
 namespace TemApp.OneOmp.IOM4.Pillar
 {
@@ -52,7 +55,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
             {
                 // The value is cached by the constructor. Reading it before that has happened
                 // throws, because this factory only runs when nothing is cached yet.
-                return CacheProperty(
+                return CacheProperty<double>(
                     () => { throw new InvalidOperationException("You need to call InitializeKeepAwayDistance()"); },
                     nameof(KeepAwayDistance));
             }
@@ -370,6 +373,25 @@ namespace TemApp.OneOmp.IOM4.Pillar
                         x => x.StateChanged -= OnStateChanged)
                 );
         }
+
+        /// <summary>
+        /// The server's position events are only listened to while someone listens to PositionChanged.
+        /// </summary>
+        private void OnPositionChangedHandlersCountChanged(int handlersCount)
+        {
+            if (handlersCount > 0 && !isListeningToPosition)
+            {
+                IOMStageEvents.PositionChanged += OnPositionChanged;
+                isListeningToPosition = true;
+            }
+            else if (handlersCount == 0 && isListeningToPosition)
+            {
+                IOMStageEvents.PositionChanged -= OnPositionChanged;
+                isListeningToPosition = false;
+            }
+        }
+
+        private bool isListeningToPosition;
 
         private void OnRemoveHolder()
         {

@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Welteren.Report.Query.Common.GroupFilteringHelpers;
+using Welteren.Report.Query.Common.ReportingTypes;
+using PropertyCalculation;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using Xunit;
+using Models = Rendario.Applications.WelterenMineral.BasicTypes.Models;
+
+namespace Tests
+{
+    /// <summary>A measurement database filled by the host's reports-fill, shared by the report tests.</summary>
+    public sealed class ReportsMeasurement : IDisposable
+    {
+        public const string Data = @"
+mineral Chalcopyrite 4.2
+mineral Pyrite 5.0
+mineral Quartz 2.65
+list Sulphides Cu-Fe-Sulphides Chalcopyrite Pyrite
+list Sulphides Gangue Quartz
+particle p1 100 40 3.4 340
+grain p1 g1 Chalcopyrite 60 30
+grain p1 g2 Quartz 40 25
+contact g1 g2 10
+contact g1 background 20
+contact g2 background 15
+particle p2 50 28 5.0 250
+grain p2 g3 Pyrite 50 28
+contact g3 background 28
+particle p3 90 38 3.9 351
+grain p3 g4 Chalcopyrite 30 20
+grain p3 g5 Pyrite 30 20
+grain p3 g6 Quartz 30 22
+contact g4 g5 6
+contact g5 g6 6
+contact g4 background 14
+contact g5 background 8
+contact g6 background 16
+";
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "reportstests-" + Guid.NewGuid().ToString("N"));
+
+        public ReportsMeasurement()
+        {
+            Directory.CreateDirectory(Folder);
+            var file = Path.Combine(Folder, "measurement.txt");
+            File.WriteAllText(file, Data);
+            Run("reports-fill", Folder, file);
+        }
+
+        /// <summary>
+        /// Runs a host verb in a child process (the database layer's one-per-process set-up stays
+        /// out of the test process) and gives its output lines.
+        /// </summary>
+        public static string[] Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, output + error.Result);
+                return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
+            }
+        }
+
+        public void Dispose() => Directory.Delete(Folder, true);
+    }
+
+    /// <summary>Jobs of 006 (liberation, locking, secondary lists) on a measurement database.</summary>
+    public class ReportsTests : IClassFixture<ReportsMeasurement>
+    {
+        private readonly ReportsMeasurement _measurement;
+
+        public ReportsTests(ReportsMeasurement measurement) => _measurement = measurement;
+
+        [Fact]
+        public void LiberationByAreaAndPerimeterPerSecondaryListEntry()
+        {
+            var lines = ReportsMeasurement.Run("reports-liberation", _measurement.Folder, "Sulphides", "10");
+
+            // 378 g of Cu-Fe sulphide are 60% of p1's area, 400 g 2/3 of p3's, 250 g all of p2.
+            Assert.Contains("Area Cu-Fe-Sulphides: 0 0 0 0 0 0 67.9 0 0 32.1", lines);
+            // Free surface: 20 of p1's 35, 22 of p3's 38, all of p2's 28.
+            Assert.Contains("Perimeter Cu-Fe-Sulphides: 0 0 0 0 0 67.9 0 0 0 32.1", lines);
+            Assert.StartsWith("particles 3,", lines[0]);
+        }
+
+        [Fact]
+        public void LockingSplitsLiberatedBinaryTernaryAndAssociations()
+        {
+            var lines = ReportsMeasurement.Run("reports-locking", _measurement.Folder);
+
+            Assert.Contains("Area Pyrite: Liberated=62.5 BinaryLocked=0 TernaryLocked=37.5 ComplexLocked=0", lines);
+            Assert.Contains("Area Chalcopyrite: Liberated=0 BinaryLocked=66.7 TernaryLocked=33.3 ComplexLocked=0", lines);
+            Assert.Contains("Area Chalcopyrite with Quartz: Liberated=0 BinaryLocked=66.7 TernaryLocked=11.5 ComplexLocked=0", lines);
+        }
+
+        [Fact]
+        public void SecondaryListMergesTouchingGrainsOfOneEntry()
+        {
+            var lines = ReportsMeasurement.Run("reports-secondary-lists", _measurement.Folder, "Sulphides");
+
+            Assert.Contains("list Sulphides: Cu-Fe-Sulphides (Chalcopyrite Pyrite), Gangue (Quartz)", lines);
+            // In p3 chalcopyrite and pyrite touch: one merged grain, 20 + 20 less the 6 they share.
+            Assert.Contains(lines, l => l.StartsWith("particle 90 um^2: Cu-Fe-Sulphides 2 grain(s) 60 um^2, perimeter 34 um, free surface 22 um"));
+            Assert.Contains("total Cu-Fe-Sulphides: 170 um^2, 778 g", lines);
+        }
+
+        [Fact]
+        public void ExcelStandInSavesTheLiberationAndLockingSheets()
+        {
+            var file = Path.Combine(_measurement.Folder, "report.xlsx");
+            ReportsMeasurement.Run("reports-excel", _measurement.Folder, file, "Sulphides");
+
+            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            {
+                var summary = book.Worksheet("Locking Summary Area%");
+                Assert.Equal("BinaryLocked", summary.Cell(1, 5).GetString());
+                Assert.Equal("Gangue", summary.Cell(3, 3).GetString());
+                Assert.Equal(1.0, summary.Cell(3, 5).GetDouble(), 6);
+                Assert.Equal("0.00%", summary.Cell(3, 5).Style.NumberFormat.Format);
+                Assert.Equal("Cu-Fe-Sulphides", book.Worksheet("Locking Details Free Surface%").Cell(3, 4).GetString());
+                var liberation = book.Worksheet("Liberation Free Surface%");
+                Assert.Equal("Mineral", liberation.Cell(1, 3).GetString());
+                Assert.Equal("Gangue", liberation.Cell(3, 3).GetString());
+                Assert.Equal(1.0, liberation.Cell(3, 3 + 9).GetDouble(), 6); // all the quartz in the 0.40-0.45 bin
+            }
+        }
+
+        [Fact]
+        public void ModalMineralogyTablesGiveAreaWeightAssayAndDeportment()
+        {
+            var minerals = Path.Combine(_measurement.Folder, "minerals.json");
+            File.WriteAllText(minerals, @"{ 'unclassifiedColour': '#FFC000', 'unclassifiedDensity': 1.0,
+  'minerals': [
+    { 'name': 'Quartz', 'class': 'Silicates', 'group': 'Silica', 'formula': 'SiO2', 'colour': '#C0C0FF', 'density': 2.65 },
+    { 'name': 'Pyrite', 'class': 'Sulphides', 'group': 'Pyrite group', 'formula': 'FeS2', 'colour': '#FFD700', 'density': 5.0 },
+    { 'name': 'Chalcopyrite', 'class': 'Sulphides', 'group': 'Chalcopyrite group', 'formula': 'CuFeS2', 'colour': '#FF8000', 'density': 4.2 } ],
+  'solidSolutions': [
+    { 'name': 'Quartz', 'endMembers': [ 'Quartz' ], 'colour': '#C0C0FF', 'formula': 'SiO2' },
+    { 'name': 'Pyrite', 'endMembers': [ 'Pyrite' ], 'colour': '#FFD700', 'formula': 'FeS2' },
+    { 'name': 'Chalcopyrite', 'endMembers': [ 'Chalcopyrite' ], 'colour': '#FF8000', 'formula': 'CuFeS2' } ] }");
+
+            var lines = ReportsMeasurement.Run("reports-modal", minerals, "Quartz=50", "Pyrite=30", "Chalcopyrite=20");
+
+            // Weights 132.5 + 150 + 84 = 366.5 (area times density).
+            Assert.Equal("  Pyrite*: 40.93", lines[Array.IndexOf(lines, "sample (Wt%):") + 2]);
+            Assert.Contains("  Cu: 7.94", lines); // 22.92% chalcopyrite, 34.6% of it copper
+            Assert.Contains("  Sample Density: 3.67", lines);
+            Assert.Contains("  Pyrite* Fe 0.732", lines);
+        }
+
+        private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));
+
+        [Fact]
+        public void SecondaryListRejectsAMineralInTwoEntries()
+        {
+            var quartz = Mineral("Quartz");
+            var list = new SecondaryList(SecondaryListId.CreateAnonymous(), "list");
+            foreach (var name in new[] { "a", "b" })
+            {
+                var entry = new SecondaryListEntry(SecondaryListEntryId.CreateAnonymous(), name);
+                entry.CompositionalRangesInEntry.Add(quartz.Id, quartz);
+                list.ReportingGroups[entry.Id] = entry;
+            }
+
+            Assert.Throws<Exception>(() => { new SecondaryListResultFactory().CreateSecondaryListResult(list, new List<IParticleInfo>(), new ReportingParticleFactory()); });
+        }
+
+        [Fact]
+        public void MergedGrainsNeedEveryMineralInTheList()
+        {
+            var grain = new GrainInfo(GrainId.CreateAnonymous(), Mineral("Pyrite"), AreaMicronsSquared.Create(1), LengthMicrons.Create(1));
+
+            Assert.Throws<KeyNotFoundException>(() => new MergedGrainCalculator().FindMergedGrains(
+                new Dictionary<CompositionalRangeId, ISecondaryListEntry>(), new Dictionary<GrainId, IClassificationGrain> { { grain.Id, grain } }));
+        }
+
+#pragma warning disable 612, 618 // entities built as the database loads them
+        private static Models.CompositionalRange Range(string name)
+        {
+            var solidSolution = new Models.SolidSolution(name,
+                new Models.Category(name, null, new Models.GroupingLevel { Name = "Group" }));
+            var range = Models.CompositionalRange.CreateFullRange(name, System.Drawing.Color.Gray);
+            range.SetSolidCompositionalRangeForTests(new Models.SolidSolutionCompositionalRangeDefinition(
+                solidSolution, new List<Models.CompositionalRange> { range }));
+            return range;
+        }
+
+        [Fact]
+        public void LiberationServicesShareAreaAndFreeSurfaceButNotBordersWithinAMineral()
+        {
+            var background = Range("Background");
+            var a = Range("A");
+            var b = Range("B");
+            var database = new MineralDatabase(
+                new List<Models.ISolidSolution>(), new List<Models.SolidSolutionCompositionalRangeDefinition>(),
+                new List<MineralDatabaseVariation>(), new Dictionary<string, double>(), System.Drawing.Color.Orange, 1.0,
+                Rendario.Applications.WelterenMineral.BasicTypes.MineralId.Unclassified, background.SolidSolutionCompositionalRangeDefinition,
+                Models.RecipeId.EmptyRecipeId,
+                new List<Models.CompositionalRangeAssay>(), new List<Models.SumSpectrumMetadata>());
+            LiberationData Grain(Models.CompositionalRange range, double area, params (Models.CompositionalRange, double)[] contacts) =>
+                new LiberationData(new Models.Grain(), range, area,
+                    contacts.Select(c => new AssociationData(c.Item1.GetTypeSafeId, c.Item2)).ToList());
+            var grains = new List<LiberationData>
+            {
+                Grain(a, 20, (background, 12), (b, 6), (a, 4)),
+                Grain(a, 10, (background, 8), (b, 4), (a, 4)),
+                Grain(b, 10, (background, 10), (a, 10)),
+            };
+
+            var byArea = new LiberationByAreaCalculationService().Calculate(database, grains);
+            var byPerimeter = new LiberationByPerimeterCalculationService().Calculate(database, grains);
+
+            Assert.Equal(0.75, byArea[a.GetTypeSafeId], 9);
+            Assert.Equal(2 / 3.0, byPerimeter[a.GetTypeSafeId], 9); // 20 free of 30; the 8 between the A grains is inside A
+            Assert.Equal(0.5, byPerimeter[b.GetTypeSafeId], 9);
+        }
+#pragma warning restore 612, 618
+
+        [Fact]
+        public void EsdOfACircleIsItsDiameter()
+        {
+            Assert.Equal(6.0, new ESDCalculationService().Calculate(Math.PI * 9, 2 * Math.PI * 3), 9);
+        }
+    }
+}
