@@ -20,7 +20,7 @@ namespace Autofac.Extras.DynamicProxy2
         public static IRegistrationBuilder<TLimit, TActivatorData, TSingleRegistrationStyle> EnableInterfaceInterceptors<TLimit, TActivatorData, TSingleRegistrationStyle>(
             this IRegistrationBuilder<TLimit, TActivatorData, TSingleRegistrationStyle> registration)
         {
-            registration.OnActivating(e =>
+            registration.RegistrationData.ActivatingHandlers.Add((sender, e) =>
             {
                 var interfaces = e.Component.Services.OfType<IServiceWithType>()
                     .Select(s => s.ServiceType).Where(t => t.IsInterface && ProxyUtil.IsAccessible(t)).Distinct().ToArray();
