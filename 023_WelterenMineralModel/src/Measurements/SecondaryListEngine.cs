@@ -5,7 +5,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils;
-using Rendario.Applications.WelterenMineral.Utils.SharedCommands;
+using Rendario.Applications.WelterenMineral.Database.SharedCommands;
 using WelterenMineralModel.Reporting.SecondaryLists;
 
 namespace WelterenMineralModel.Measurements

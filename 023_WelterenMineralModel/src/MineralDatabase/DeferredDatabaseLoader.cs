@@ -10,8 +10,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils;
-using WelterenMineralModel.Reporting.ExcelExport.GrainMorphologyDenormalisedSource;
-using WelterenMineralModel.Reporting.ExcelExport.ParticleMorphologyDenormalisedSource;
+using static WelterenMineralModel.Reporting.ExcelExport.GrainMorphologyDenormalisedSource;
+using static WelterenMineralModel.Reporting.ExcelExport.ParticleMorphologyDenormalisedSource;
 using Welteren.Database;
 
 using Rendario.Applications.WelterenMineral.Utils.Disposable;

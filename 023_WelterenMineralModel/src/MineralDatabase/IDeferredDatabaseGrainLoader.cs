@@ -1,4 +1,4 @@
-using WelterenMineralModel.Reporting.ExcelExport.GrainMorphologyDenormalisedSource;
+using static WelterenMineralModel.Reporting.ExcelExport.GrainMorphologyDenormalisedSource;
 
 namespace WelterenMineralModel.MineralDatabase
 {

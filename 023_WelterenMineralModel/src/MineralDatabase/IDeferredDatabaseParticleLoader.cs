@@ -1,4 +1,4 @@
-using WelterenMineralModel.Reporting.ExcelExport.ParticleMorphologyDenormalisedSource;
+using static WelterenMineralModel.Reporting.ExcelExport.ParticleMorphologyDenormalisedSource;
 
 namespace WelterenMineralModel.MineralDatabase
 {

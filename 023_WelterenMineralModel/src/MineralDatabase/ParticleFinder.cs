@@ -1,3 +1,4 @@
+using Welteren.Math;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using System;
