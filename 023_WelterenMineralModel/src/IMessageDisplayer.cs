@@ -10,7 +10,7 @@ namespace Rendario.Applications.WelterenMineral.ProcessingTypes
 
         void ShowMessage(string text, string caption = null);
 
-        void ShowBusyMessage(string caption, string text, bool useProgress, CancellationTokenSource cts = null);
+        void ShowBusyMessage(string caption, string text, bool useProgress = false, CancellationTokenSource cts = null);
 
         void SetBusyProgress(int percentage);
 

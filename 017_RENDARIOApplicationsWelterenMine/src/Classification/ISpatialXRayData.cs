@@ -13,6 +13,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
     {
         long TotalSpectraStored { get; }
         /// <summary>
+        /// The SEM the X-ray data was measured on.
+        /// </summary>
+        string SemType { get; }
+        /// <summary>
         /// Returns the spectrum measured at exactly this point.
         /// </summary>
         ISpectrum GetSpectrumAtExactPoint(Point point);

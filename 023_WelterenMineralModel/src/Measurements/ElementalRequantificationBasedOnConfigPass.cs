@@ -157,7 +157,7 @@ namespace WelterenMineralModel.Measurements
         /// </summary>
         private static T GetConfigValueOrDefault<T>(string key, System.Func<ElementalQuantificationParameters, T> valueSelector, Dictionary<string, string> settings)
         {
-            using (Rendario.Applications.WelterenMineral.Utils.System.CultureScope.SetInvariantCulture())
+            using (CultureBlock.UseInvariantCulture())
             {
                 if (settings.TryGetValue(key, out string value))
                 {

@@ -135,8 +135,8 @@ namespace WelterenMineralModel.Measurements
             _edsDwellTimeMs = mainClassificationPassParams.EdsDwellTimeMs;
             // MicronsPerPixel is a side length, so squaring it gives the pixel area; for example
             // 0.5 µm per pixel is 0.25 µm² per pixel.
-            MicronsSquaredPerPixel = mainClassificationPassParams.MicronsPerPixel *
-                                     mainClassificationPassParams.MicronsPerPixel;
+            MicronsSquaredPerPixel = AreaMicronsSquared.Create(mainClassificationPassParams.MicronsPerPixel.Value *
+                                     mainClassificationPassParams.MicronsPerPixel.Value);
             _isGlobalMineralListReductionEnabled = mainClassificationPassParams.GlobalMineralReductionSettings.Enabled;
 
             _allPhasesDetected = new ConcurrentDictionary<SolidSolutionCompositionalRangeId, bool>();

@@ -60,7 +60,7 @@ namespace WelterenMineralModel.RecipeHelpers
             try
             {
                 // The context is disposed even when func throws.
-                using (var db = _mreDbContextFactory.Connect(DbConnectMode.Standard))
+                using (var db = _mreDbContextFactory.Connect(DbConnectMode.ReadWrite))
                 {
                     return func(db);
                 }
