@@ -17,6 +17,7 @@ using WelterenMineralModel.ExcelIO;
 using WelterenMineralModel.Reporting;
 using WelterenMineralModel.Reporting.ExcelExport;
 using WelterenMineralModel.SampleProperties;
+using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Welteren.Report.Calculations;
 
@@ -71,6 +72,10 @@ namespace Host
         ///   particle NAME AREA PERIMETER DENSITY WEIGHT
         ///   grain PARTICLE NAME MINERAL AREA PERIMETER
         ///   contact GRAIN GRAIN|background LENGTH
+        ///   roi NUMBER NAME
+        ///   modal ROI MINERAL AREA
+        /// Minerals get the ids the mineral reference data gives a solid solution of that name with
+        /// its full compositional range.
         /// </summary>
         [Verb("reports-fill", "FOLDER FILE  create FOLDER/XRayData.db and write the minerals, particles, grains, contacts and secondary lists of FILE")]
         static int ReportsFill(string[] args)
@@ -99,6 +104,8 @@ namespace Host
                     switch (f[0])
                     {
                         case "mineral":
+                            ids["ss:" + f[1]] = GuidUtility.CreateSolidSolutionGuid(f[1]);
+                            ids[f[1]] = GuidUtility.CreateSolidSolutionCompositionalRangeGuid(f[1]);
                             Execute(db, "INSERT INTO SolidSolution (Id, Name) VALUES (@p0, @p1)", Id("ss:" + f[1]), f[1]);
                             Execute(db, "INSERT INTO SolidSolutionCompositionalRangeDefinition (Id, SolidSolutionId) VALUES (@p0, @p1)", Id("def:" + f[1]), Id("ss:" + f[1]));
                             Execute(db, "INSERT INTO SolidSolutionCompositionalRange (Id, SolidSolutionCompositionalRangeDefinitionId, Name, Colour, EntireRangeFlag) VALUES (@p0, @p1, 'All', '#808080', 1)", Id(f[1]), Id("def:" + f[1]));
@@ -122,6 +129,14 @@ namespace Host
                             break;
                         case "contact":
                             Execute(db, "INSERT INTO GrainAssociations (Id, GrainId, AssociatedGrainId, AssociationLength) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid(), Id(f[1]), Id(f[2]), D(f[3]));
+                            break;
+                        case "roi":
+                            Execute(db, "INSERT INTO RegionsOfInterest (Id, TileSetId, RoiNumber, Name, PositionX, PositionY, Width, Height) VALUES (@p0, @p1, @p2, @p3, 0, 0, 0, 0)",
+                                Id("roi:" + f[1]), tileSetId, int.Parse(f[1], CultureInfo.InvariantCulture), f[2]);
+                            break;
+                        case "modal":
+                            Execute(db, "INSERT INTO ModalMinRoiRecords (Id, RegionOfInterestId, CompositionalRangeId, TileSetId, PixelArea) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                                Guid.NewGuid(), Id("roi:" + f[1]), Id(f[2]), tileSetId, D(f[3]));
                             break;
                         default:
                             throw new InvalidDataException("unknown record: " + line);
@@ -285,41 +300,35 @@ namespace Host
         }
 
         /// <summary>
-        /// The report tables of one sample's mineralogy, built as the calculation set builds them:
-        /// modal mineralogy by area and by weight, the element assay, the element deportment (for
-        /// the selected element) and the sample properties, from the measured area of each
-        /// compositional range (what the sample's modal mineral records sum to) and the mineral
-        /// database of MINERALS.json.
+        /// The mineralogy of each region of interest of the measurement, loaded as the reporting
+        /// screens load it (MineralogyLoader, with 029's deportment) against the mineral database
+        /// of MINERALS.json: modal mineralogy by area and by weight, the element assay, the sample
+        /// properties and the element deportment tables of each calculation set.
         /// </summary>
-        [Verb("reports-modal", "MINERALS.json RANGE=AREA...  modal mineralogy by area and weight, element assay, element deportment and sample properties tables")]
-        static int ReportsModal(string[] args)
+        [Verb("reports-mineralogy", "FOLDER MINERALS.json  modal mineralogy by area and weight, element assay, sample properties and element deportment of each region of interest")]
+        static int ReportsMineralogy(string[] args)
         {
-            var db = MineralReferenceFile.Load(args[0]).Database;
-            var ranges = db.CompositionalRangesById.Values.ToDictionary(r => r.Name[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange]);
-            var area = new BulkMineralArea(args.Skip(1).Select(a => a.Split('='))
-                .ToDictionary(a => ranges[a[0]], a => double.Parse(a[1], CultureInfo.InvariantCulture)));
-            var weight = new BulkMineralWeight(area, db);
-            var deportment = new DeportmentFactory().CalculateFullDeportment(weight).ToDictionary(o => o.Element, o => o);
-            var level = MineralDatabaseHierarchy.ReportingLevel.SolidSolution;
-            var tables = new IDataGridColumnSource[]
+            var factory = MeasurementDb(args[0]);
+            var db = MineralReferenceFile.Load(args[1]).Database;
+            var folder = Path.GetFullPath(args[0]).TrimEnd(Path.DirectorySeparatorChar);
+            var dataSource = new MapsMineralogyDataSource(folder + MapsMineralogyData.FileExtension,
+                new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(folder), TileSetId = TileSetId(factory), TileSetName = "tileset" });
+            var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
+                new DbReadWriteSynchroniser(), new DeportmentFactory());
+            foreach (var set in loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true))
             {
-                new MineralsDataGridColumnSource(area, db, level, "sample (Area%)", true),
-                new MineralsDataGridColumnSource(weight, db, level, "sample (Wt%)", true),
-                new ElementsDataGridColumnSource(new DynamicElementAssay(weight), db.AllAvailableElements, "sample (Wt%)"),
-                new PropertiesDataGridColumnSource(area, db, "sample"),
-            };
-            foreach (var table in tables)
-            {
-                Console.WriteLine($"{table.GetDataHeader()}:");
-                var data = table.GetData();
-                var titles = table.GetRowTitles();
-                for (var i = 0; i < titles.Count; i++)
-                    Console.WriteLine($"  {titles[i]}: {(table.IsDataPercentage ? 100 * data[i] : data[i]).ToString("0.##", CultureInfo.InvariantCulture)}");
+                foreach (var table in new IDataGridColumnSource[] { set.ModalArea, set.ModalWeight, set.Assay, set.Properties })
+                {
+                    Console.WriteLine($"{table.GetDataHeader()}:");
+                    var data = table.GetData();
+                    var titles = table.GetRowTitles();
+                    for (var i = 0; i < titles.Count; i++)
+                        Console.WriteLine($"  {titles[i]}: {(table.IsDataPercentage ? 100 * data[i] : data[i]).ToString("0.##", CultureInfo.InvariantCulture)}");
+                }
+                Console.WriteLine($"{set.Name} {set.ElementalDeportment.ReportValueDescription} ({set.ElementalDeportment.SelectionDescription}):");
+                foreach (var row in set.ElementalDeportment.GetAllRows("project", "tileset", null, false))
+                    Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
             }
-            var deportmentTable = new ElementalDeportmentDataGridColumnSource(weight, deportment, level, "sample", true);
-            Console.WriteLine($"{deportmentTable.ReportValueDescription} ({deportmentTable.SelectionDescription}):");
-            foreach (var row in deportmentTable.GetAllRows("project", "tileset", null, false))
-                Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
             return 0;
         }
     }

@@ -42,6 +42,10 @@ contact g5 g6 6
 contact g4 background 14
 contact g5 background 8
 contact g6 background 16
+roi 1 Whole
+modal 1 Chalcopyrite 90
+modal 1 Pyrite 80
+modal 1 Quartz 70
 ";
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "reportstests-" + Guid.NewGuid().ToString("N"));
 
@@ -140,7 +144,7 @@ contact g6 background 16
         }
 
         [Fact]
-        public void ModalMineralogyTablesGiveAreaWeightAssayAndDeportment()
+        public void MineralogyOfARegionGivesAreaWeightAssayAndDeportment()
         {
             var minerals = Path.Combine(_measurement.Folder, "minerals.json");
             File.WriteAllText(minerals, @"{ 'unclassifiedColour': '#FFC000', 'unclassifiedDensity': 1.0,
@@ -153,13 +157,14 @@ contact g6 background 16
     { 'name': 'Pyrite', 'endMembers': [ 'Pyrite' ], 'colour': '#FFD700', 'formula': 'FeS2' },
     { 'name': 'Chalcopyrite', 'endMembers': [ 'Chalcopyrite' ], 'colour': '#FF8000', 'formula': 'CuFeS2' } ] }");
 
-            var lines = ReportsMeasurement.Run("reports-modal", minerals, "Quartz=50", "Pyrite=30", "Chalcopyrite=20");
+            var lines = ReportsMeasurement.Run("reports-mineralogy", _measurement.Folder, minerals);
 
-            // Weights 132.5 + 150 + 84 = 366.5 (area times density).
-            Assert.Equal("  Pyrite*: 40.93", lines[Array.IndexOf(lines, "sample (Wt%):") + 2]);
-            Assert.Contains("  Cu: 7.94", lines); // 22.92% chalcopyrite, 34.6% of it copper
-            Assert.Contains("  Sample Density: 3.67", lines);
-            Assert.Contains("  Pyrite* Fe 0.732", lines);
+            // Region 'Whole': 90, 80, 70 of chalcopyrite, pyrite, quartz; weights 378 + 400 + 185.5 = 963.5.
+            Assert.Equal("  Quartz*: 29.17", lines[Array.IndexOf(lines, "Whole (Area%):") + 1]);
+            Assert.Equal("  Pyrite*: 41.52", lines[Array.IndexOf(lines, "Whole (Wt%):") + 2]);
+            Assert.Contains("  Cu: 13.59", lines); // 39.23% chalcopyrite, 34.6% of it copper
+            Assert.Contains("  Sample Density: 4.01", lines);
+            Assert.Contains("  Pyrite* Fe 0.618", lines);
         }
 
         private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));
