@@ -14,6 +14,7 @@ using Welteren.Report.Query;
 using Welteren.Report.Query.Common.GroupFilteringHelpers;
 using Welteren.Report.Query.Common.ReportingTypes;
 using WelterenMineralModel.ExcelIO;
+using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Reporting;
 using WelterenMineralModel.Reporting.ExcelExport;
 using WelterenMineralModel.SampleProperties;
@@ -153,6 +154,15 @@ namespace Host
                 return context.TileSets.Select(t => t.Id).First();
         }
 
+        private static SecondaryListId SecondaryList(IXRayDbContextFactory factory, string listName)
+        {
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+            {
+                return new ReportingDatabaseFactory(context).SecondaryLists
+                    .First(l => string.Equals(l.Name, string.IsNullOrEmpty(listName) ? SecondaryListId.DefaultNameForUngroupedSecondaryList : listName, StringComparison.OrdinalIgnoreCase)).Id;
+            }
+        }
+
         /// <summary>
         /// Reads the particles of the measurement's tile set for the secondary list named (the
         /// per-mineral list "None" when no name is given), as the report loader does.
@@ -161,12 +171,21 @@ namespace Host
         {
             var factory = MeasurementDb(folder);
             var tileSetId = TileSetId(factory);
+            var listId = SecondaryList(factory, listName);
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
-                var list = new ReportingDatabaseFactory(context).SecondaryLists
-                    .First(l => string.Equals(l.Name, string.IsNullOrEmpty(listName) ? SecondaryListId.DefaultNameForUngroupedSecondaryList : listName, StringComparison.OrdinalIgnoreCase));
-                return new SecondaryReportFactoryFactory(context, tileSetId, list.Id);
+                return new SecondaryReportFactoryFactory(context, tileSetId, listId);
             }
+        }
+
+        /// <summary>
+        /// The liberation and locking reports of the measurement for the secondary list named, as
+        /// the reporting screens load them.
+        /// </summary>
+        private static LockingAndLiberationLoader Reports(string folder, string listName, int histogramBins = 20)
+        {
+            var factory = MeasurementDb(folder);
+            return new LockingAndLiberationLoader(factory, TileSetId(factory), histogramBins, SecondaryList(factory, listName));
         }
 
         private static string Name(ISecondaryParticles particles, SecondaryListEntryId id) => particles.SecondaryList.ReportingGroups[id].Name;
@@ -174,12 +193,8 @@ namespace Host
         [Verb("reports-liberation", "FOLDER [LIST] [BINS]  liberation by area and by perimeter per secondary list entry (weight% per liberation bin)")]
         static int ReportsLiberation(string[] args)
         {
-            var reports = Load(args[0], args.ElementAtOrDefault(1));
-            var factory = reports.LiberationFactory;
-            if (args.Length > 2)
-                factory.NumHistogramBins = int.Parse(args[2], CultureInfo.InvariantCulture);
-            var report = factory.CalculateLiberation();
-            Console.WriteLine($"particles {report.ProcessedParticles.Count}, bins from {string.Join(" ", factory.HistogramBins.Select(b => b.ToString("0.##", CultureInfo.InvariantCulture)))}");
+            var report = Reports(args[0], args.ElementAtOrDefault(1), args.Length > 2 ? int.Parse(args[2], CultureInfo.InvariantCulture) : 20).LoadLiberationReport();
+            Console.WriteLine($"particles {report.SourceData.Particles.Length}, bins from {string.Join(" ", report.EmptyLiberationHistogram.X.Select(b => b.ToString("0.##", CultureInfo.InvariantCulture)))}");
             foreach (var type in report.Results)
                 foreach (var entry in type.Value.OrderBy(e => Name(report.SourceData, e.Key)))
                 {
@@ -192,10 +207,10 @@ namespace Host
         [Verb("reports-locking", "FOLDER [LIST]  locking per secondary list entry: liberated, binary, ternary, complex (%), and the associations")]
         static int ReportsLocking(string[] args)
         {
-            var report = Load(args[0], args.ElementAtOrDefault(1)).LockingFactory.CalculateLocking();
+            var report = Reports(args[0], args.ElementAtOrDefault(1)).LoadLockingReport();
             string Split(LockingDetailEntry e) => string.Join(" ", e.Liberation.OrderBy(l => l.Key)
                 .Select(l => $"{l.Key}={(100 * l.Value.Value).ToString("0.#", CultureInfo.InvariantCulture)}"));
-            Console.WriteLine($"particles {report.ProcessedParticles.Count}, threshold {report.LockingPercentThreshold}");
+            Console.WriteLine($"particles {report.SourceData.Particles.Length}, threshold {report.LockingPercentThreshold}");
             foreach (var type in report.Results)
             {
                 foreach (var entry in type.Value.Summary.OrderBy(e => Name(report.SourceData, e.Key)))
@@ -233,9 +248,9 @@ namespace Host
         [Verb("reports-excel", "FOLDER FILE [LIST]  liberation, locking summary and locking details, by area and by free surface, as workbook sheets (Excel stand-in) saved as FILE (.xlsx)")]
         static int ReportsExcel(string[] args)
         {
-            var reports = Load(args[0], args.ElementAtOrDefault(2));
-            var liberation = reports.LiberationFactory.CalculateLiberation();
-            var report = reports.LockingFactory.CalculateLocking();
+            var reports = Reports(args[0], args.ElementAtOrDefault(2));
+            var liberation = reports.LoadLiberationReport();
+            var report = reports.LoadLockingReport();
             var sources = new Dictionary<string, IDataGridDenormalisedSource>
             {
                 { "Locking Summary Area%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Area) },
