@@ -5,6 +5,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Geometry;
 using System.Collections.Generic;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 
 namespace WelterenMineralModel.Measurements
 {
@@ -14,6 +15,11 @@ namespace WelterenMineralModel.Measurements
     /// </summary>
     public interface ISolidSolutionCalculationService
     {
+        /// <summary>
+        /// The detector calibration the calculated reference spectra are put through; none when null.
+        /// </summary>
+        IEdsDetectorCalibration EdsSkywalkerCalibration { get; set; }
+
         double SolidSolutionDensity(IMineralDatabase mineralDatabase, SolidSolutionCompositionalRangeId compositionalRangeId, PointSingle speciesPosition);
 
         MineralReferenceSpectrum CalculateReferenceSpectrum(

@@ -10,6 +10,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions.CompositionalFlattener;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.Geometry;
@@ -96,7 +97,7 @@ namespace WelterenMineralModel.Measurements
                 if (energyPerChannelKev == 0)
                 {
                     energyPerChannelKev = singleSpectrum.EnergyPerChannelKeV;
-                    zeroPeakChannelOffset = singleSpectrum.ZeroPeakChannelOffset;
+                    zeroPeakChannelOffset = (int)singleSpectrum.ZeroPeakChannelOffset;
                 }
 
                 // Counts are divided by live time so that spectra acquired for different durations
@@ -243,12 +244,12 @@ namespace WelterenMineralModel.Measurements
             {
                 var mineralId = pair.Item1;
                 //zero to one by distance. 
-                var relativeDistance = pair.Item2 / _compositionalFlattenEngine.MaximumExtent;
+                var relativeDistance = pair.Item2 / CompositionalFlattenFactory.MaximumExtent;
 
                 // Closeness is 1 minus the relative distance, clamped to [0,1]. A distance of 2 of
                 // 10 gives weight 0.8, and anything beyond the extent gives weight 0 rather than a
                 // negative value.
-                var diffInWeightedCounts = (1 - relativeDistance).Clamp(0, 1);
+                var diffInWeightedCounts = MathEx.Clamp(1 - relativeDistance, 0, 1);
 
                 distanceWeightedPairs.Add(Tuple.Create(mineralId, diffInWeightedCounts));
                 // This sum is the divisor used by every caller to turn weights into proportions.
