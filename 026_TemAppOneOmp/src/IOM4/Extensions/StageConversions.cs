@@ -2,9 +2,10 @@ using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.SharedObjects;
 using IomStageRCW;
-using TemApp.Core.Utilities.Extensions;
-using IDisposable = TemApp.Core.Utilities.Interfaces.IDisposable;
+using Core.Shared.Utilities.Extensions;
+using IDisposable = Core.Shared.Utilities.Interfaces.IDisposable;
 using StagePosition = Rendario.SharedObjects.StagePosition;
+using StageVelocity = Rendario.Applications.Common.Omp.Interface.StageVelocity;
 
 namespace TemApp.OneOmp.IOM4.Extensions
 {
