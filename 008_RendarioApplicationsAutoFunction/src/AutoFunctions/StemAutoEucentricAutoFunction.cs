@@ -9,7 +9,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
     /// <summary>
     /// Eucentric height alignment by stage tilt in scanning mode.
     /// </summary>
-    internal class StemAutoEucentricAutoFunction : AutoFunctionBase
+    internal class StemAutoEucentricAutoFunction : AutoFunctionBase, IAutoFunction
     {
         #region fields
         private AcquireStemImageTask acquireStemImageTask;

@@ -9,7 +9,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
     /// <summary>
     /// Auto focus in scanning mode, using a scanning image acquisition.
     /// </summary>
-    internal class StemAutoFocusAutoFunction : AutoFunctionBase
+    internal class StemAutoFocusAutoFunction : AutoFunctionBase, IAutoFunction
     {
         #region fields
         private AcquireStemImageTask acquireStemImageTask;

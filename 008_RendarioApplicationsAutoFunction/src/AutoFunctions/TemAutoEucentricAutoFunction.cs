@@ -10,7 +10,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
     /// <summary>
     /// Eucentric height alignment by stage tilt in camera imaging mode.
     /// </summary>
-    internal class TemAutoEucentricAutoFunction : AutoFunctionBase
+    internal class TemAutoEucentricAutoFunction : AutoFunctionBase, IAutoFunction
     {
         #region fields
         private IImagingTask acquireImageTask;

@@ -2,6 +2,7 @@ using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.AutoTools.BusinessLogic;
 using Rendario.Applications.Common.Logging;
 using Rendario.Applications.Common.Tasks;
+using Rendario.Applications.Common.Services;
 using Rendario.Applications.Functions.Autofunctions;
 
 namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctions
@@ -9,7 +10,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
     /// <summary>
     /// Beam-tilt auto focus in camera imaging mode.
     /// </summary>
-    internal class TemAutoFocusAutoFunction : AutoFunctionBase
+    internal class TemAutoFocusAutoFunction : AutoFunctionBase, IAutoFunction
     {
         #region fields
         private TemAcquisitionSettings acquisitionSettings;

@@ -33,14 +33,6 @@ namespace Rendario.Applications.Functions.Autofunctions
     Precise
   }
 
-  public enum AccuracyLevel
-  {
-    Default,
-    Rough,
-    Normal,
-    Precise
-  }
-
   public class ExecutionStateChangedEventArgs : EventArgs
   {
     public ExecutionStateChangedEventArgs(AutofunctionId autofunctionId, ExecutionState executionState, double? progress = null, string message = null)

@@ -23,7 +23,7 @@ namespace Rendario.Applications.Common.Omp.Interface.HelperClasses
 
             var maxX = supportedResolutions.Max(r => r.X);
             var maxY = supportedResolutions.Max(r => r.Y);
-            return new Size((int)Math.Round(maxX / resolution.X), (int)Math.Round(maxY / resolution.Y));
+            return new Size((int)Math.Round((double)maxX / resolution.X), (int)Math.Round((double)maxY / resolution.Y));
         }
     }
 }
