@@ -15,6 +15,8 @@ using Rendario.Imaging;
 using Rendario.Imaging.gen.Pipeline;
 using Rendario.SharedObjects;
 using Rendario.Types;
+using Rendario.Common.gen;
+using IOM = IomEnergyFilterRCW;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 
@@ -442,7 +444,7 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
         ICetaFCameraDetector CetaFCameraDetector { get; }
     }
 
-    public interface IFractionatingCameraContext
+    public interface IFractionatingCameraContext : ICameraContext
     {
         bool AlignIntegratedImage { get; set; }
         IImageStorageParameters FractionStorageParameters { get; set; }
@@ -830,25 +832,9 @@ namespace Rendario.Applications.Common.Omp.Interface
         IVector TiltPivotPoint { get; set; }
     }
 
-    // CameraContextBase
-    public interface ICameraContext
-    {
-        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
-        CorrectionMode CorrectionMode { get; set; }
-        double ExposureTime { get; set; }
-        RangeData<double> ExposureTimeRange { get; }
-        CameraReadoutArea FixedReadoutArea { get; set; }
-        Rectangle MaximumReadOutArea { get; }
-        IPipelineSource Output { get; }
-        IResolution PixelBinning { get; set; }
-        Rectangle ReadoutArea { get; set; }
-        bool Revise();
-        BinningMode[] SupportedBinningModes { get; }
-        IResolution[] SupportedBinnings { get; }
-    }
 
     // RevisorBase
-    public interface IRevisor
+    public interface IRevisor<in TCameraAcqParams, in TCameraContext>
     {
         void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
         void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
@@ -884,5 +870,25 @@ namespace TemApp.OneOmp.Interfaces
         string ProductVersion { get; }
         bool StemAvailable { get; }
         Version TemServerVersion { get; }
+    }
+}
+
+namespace Rendario.Applications.Common.Omp.Interface.Interface
+{
+    // CameraContextBase
+    public interface ICameraContext
+    {
+        Rendario.Applications.Common.Omp.Interface.Types.CameraAcquisitionMode AcquisitionMode { get; set; }
+        CorrectionMode CorrectionMode { get; set; }
+        double ExposureTime { get; set; }
+        RangeData<double> ExposureTimeRange { get; }
+        CameraReadoutArea FixedReadoutArea { get; set; }
+        Rectangle MaximumReadOutArea { get; }
+        IPipelineSource Output { get; }
+        IResolution PixelBinning { get; set; }
+        Rectangle ReadoutArea { get; set; }
+        bool Revise();
+        BinningMode[] SupportedBinningModes { get; }
+        IResolution[] SupportedBinnings { get; }
     }
 }
