@@ -1,5 +1,4 @@
 using TemApp.OneOmp;
-using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Interface;
 
 namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic
