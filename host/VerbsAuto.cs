@@ -1,0 +1,211 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Rendario.Applications.AutoFunctionsInterface.BusinessLogic;
+using Rendario.Applications.Common.CalibrationsAccess;
+using Rendario.Applications.Common.CalibrationsAccess.Offline;
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Functions.Autofunctions;
+
+namespace Host
+{
+    /// <summary>
+    /// Parts 008 and 015: the autofunctions (TEM/STEM autofocus and auto-eucentric height) on the instrument
+    /// OneOMP creates (the simulated microscope in stubs/Microscope), and the offline calibrations.
+    /// </summary>
+    static class VerbsAuto
+    {
+        static double Number(string[] args, int index, double defaultValue) =>
+            args.Length > index ? double.Parse(args[index], CultureInfo.InvariantCulture) : defaultValue;
+
+        /// <summary>
+        /// Runs one autofunction through the project's AutofunctionsInterface, prints every execution state
+        /// it sends, and returns the final state. abortAfterRunning aborts at the first Running state.
+        /// </summary>
+        static ExecutionState Run(AutofunctionsInterface autofunctions, Action start, bool abortAfterRunning = false)
+        {
+            var done = new ManualResetEventSlim();
+            var final = ExecutionState.Running;
+            var aborted = false;
+            autofunctions.ExecutionStateChanged += (sender, e) =>
+            {
+                Console.WriteLine($"{e.AutofunctionId}: {e.ExecutionState}" +
+                                  (e.Progress.HasValue ? $" progress {e.Progress.Value:0.00}" : "") +
+                                  (string.IsNullOrEmpty(e.Message) ? "" : $" {e.Message}"));
+                if (abortAfterRunning && !aborted && e.ExecutionState == ExecutionState.Running)
+                {
+                    aborted = true;
+                    autofunctions.AbortRunningAutofunction();
+                }
+
+                if (e.ExecutionState == ExecutionState.Succeeded || e.ExecutionState == ExecutionState.Failed || e.ExecutionState == ExecutionState.Aborted)
+                {
+                    final = e.ExecutionState;
+                    done.Set();
+                }
+            };
+            start();
+            done.Wait(TimeSpan.FromMinutes(5));
+            return final;
+        }
+
+        /// <summary>The instrument, created by the autofunctions on first request, in the given mode.</summary>
+        static IInstrument Instrument(InstrumentMode mode)
+        {
+            var instrument = OmpFactory.Instrument;
+            instrument.Mode = mode;
+            return instrument;
+        }
+
+        static TemAcquisitionSettings TemSettings(IInstrument instrument, string camera) => new TemAcquisitionSettings
+        {
+            Camera = camera ?? instrument.Acquisition.AvailableCameras.First().Name,
+            Binning = 8,
+            ExposureTime = 0.1,
+            ReadOutArea = new Rectangle(0, 0, 4096, 4096)
+        };
+
+        static StemAcquisitionSettings StemSettings(IInstrument instrument, string detector) => new StemAcquisitionSettings
+        {
+            ScanningDetector = detector ?? instrument.Detectors.StemDetectors.First().Name,
+            Resolution = new Point(512, 512),
+            DwellTime = 1e-6
+        };
+
+        static int Result(ExecutionState state, string what, double value)
+        {
+            Console.WriteLine($"{what}: {value.ToString("0.###e+0", CultureInfo.InvariantCulture)} m");
+            return state == ExecutionState.Succeeded ? 0 : 1;
+        }
+
+        [Verb("auto-tem-focus", "[DEFOCUS_M] [CAMERA]   TEM autofocus by beam tilt from the given starting defocus (default 1e-6); prints the states and the defocus set")]
+        static int TemFocus(string[] args)
+        {
+            using (var autofunctions = new AutofunctionsInterface())
+            {
+                var instrument = Instrument(InstrumentMode.TEM);
+                instrument.Column.Optics.Projection.DeFocus = Number(args, 0, 1e-6);
+                var settings = TemSettings(instrument, args.Length > 1 ? args[1] : null);
+                var state = Run(autofunctions, () => autofunctions.StartTemAutoFocus(settings));
+                return Result(state, "defocus", instrument.Column.Optics.Projection.DeFocus);
+            }
+        }
+
+        [Verb("auto-tem-eucentric", "[Z_M] [CAMERA]   TEM auto-eucentric height by stage tilt from the given starting height (default 4e-6); prints the states and the height set")]
+        static int TemEucentric(string[] args)
+        {
+            using (var autofunctions = new AutofunctionsInterface())
+            {
+                var instrument = Instrument(InstrumentMode.TEM);
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 4e-6) }, StageAxisMask.Z, 1.0);
+                var settings = TemSettings(instrument, args.Length > 1 ? args[1] : null);
+                var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, 15 * Math.PI / 180));
+                return Result(state, "height (stage Z)", instrument.Column.Stage.Position.Z);
+            }
+        }
+
+        [Verb("auto-stem-focus", "[DEFOCUS_M] [rough|precise] [DETECTOR]   STEM autofocus from the given starting defocus (default 1e-6); prints the states and the focus set")]
+        static int StemFocus(string[] args)
+        {
+            using (var autofunctions = new AutofunctionsInterface())
+            {
+                var instrument = Instrument(InstrumentMode.STEM);
+                instrument.Column.Optics.Projection.StemFocus = Number(args, 0, 1e-6);
+                var method = args.Length > 1 && args[1].Equals("precise", StringComparison.OrdinalIgnoreCase) ? FocusMethod.Precise : FocusMethod.Rough;
+                var settings = StemSettings(instrument, args.Length > 2 ? args[2] : null);
+                var state = Run(autofunctions, () => autofunctions.StartStemAutoFocus(settings, method));
+                return Result(state, "STEM defocus", instrument.Column.Optics.Projection.StemFocus);
+            }
+        }
+
+        [Verb("auto-stem-eucentric", "[Z_M] [DETECTOR]   STEM auto-eucentric height by stage tilt from the given starting height (default 4e-6); prints the states and the height set")]
+        static int StemEucentric(string[] args)
+        {
+            using (var autofunctions = new AutofunctionsInterface())
+            {
+                var instrument = Instrument(InstrumentMode.STEM);
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 4e-6) }, StageAxisMask.Z, 1.0);
+                var settings = StemSettings(instrument, args.Length > 1 ? args[1] : null);
+                var state = Run(autofunctions, () => autofunctions.StartStemAutoEucentric(settings, 15 * Math.PI / 180));
+                return Result(state, "height (stage Z)", instrument.Column.Stage.Position.Z);
+            }
+        }
+
+        [Verb("auto-abort", "[Z_M]   start the TEM auto-eucentric height and abort it at its first running state; prints the states (ends Aborted) and the height")]
+        static int Abort(string[] args)
+        {
+            using (var autofunctions = new AutofunctionsInterface())
+            {
+                var instrument = Instrument(InstrumentMode.TEM);
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 4e-6) }, StageAxisMask.Z, 1.0);
+                var settings = TemSettings(instrument, null);
+                var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, 15 * Math.PI / 180), abortAfterRunning: true);
+                autofunctions.GetRunningAutofunction(out var running, out _);
+                Console.WriteLine($"running afterwards: {running}");
+                Console.WriteLine($"height (stage Z): {instrument.Column.Stage.Position.Z.ToString("0.###e+0", CultureInfo.InvariantCulture)} m");
+                return state == ExecutionState.Aborted ? 0 : 1;
+            }
+        }
+
+        [Verb("offline-calibrations", "[CAMERA] [MAG_INDEX]   the offline calibrations (magnifications, camera, beam radius, autofocus, STEM) of a camera (default Default) at a magnification index (default 4)")]
+        static int OfflineCalibrations(string[] args)
+        {
+            ICalibrationService calibrations = new OfflineCalibrations();
+            var context = new MicroscopeImagingContext
+            {
+                CameraName = args.Length > 0 ? args[0] : "Default",
+                MagnificationIndex = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 4,
+                InstrumentMode = InstrumentMode.TEM,
+                ProjectorMode = ProjectionMode.Imaging
+            };
+            Console.WriteLine($"context: {context}");
+
+            Console.WriteLine("magnifications:");
+            foreach (var magnification in calibrations.CameraCalibration.GetCalibratedMagnifications(context))
+            {
+                Console.WriteLine($"  {magnification}");
+            }
+
+            var camera = calibrations.CameraCalibration;
+            Console.WriteLine($"calibrated magnification: {camera.GetCalibratedMagnification(context)}");
+            Console.WriteLine($"nearest calibrated magnification to 3000: {camera.GetNearestCalibratedMagnification(context, 3000)}");
+            Console.WriteLine($"camera pixel size: {camera.GetCameraPixelSize(context.CameraName)}");
+            Console.WriteLine($"physical pixel size: {camera.GetPhysicalPixelSize(context)}");
+            Console.WriteLine($"calibrated: {calibrations.BasicCalibration.IsCalibrated(context)}");
+
+            var basic = calibrations.BasicCalibration;
+            Console.WriteLine($"reference matrix: {basic.GetReferenceMatrix(context).Matrix}");
+            Console.WriteLine($"(100, 50) px in specimen: {basic.ConvertVector(context, null, CoordinateSystem.Pixel, CoordinateSystem.Specimen, new SizeF(100, 50))}");
+            Console.WriteLine($"tilt axis orientation: {basic.GetTiltAxisOrientation(context, null)}");
+            var polar = basic.ConvertCartesianToPolar(new Rendario.SharedObjects.StagePosition(1e-4, 2e-3, 0, 0, 0));
+            Console.WriteLine($"stage (1e-4, 2e-3) in polar: {polar}; back: {basic.ConvertPolarToCartesian(polar)}");
+
+            var autofocus = calibrations.AutofocusCalibration;
+            autofocus.GetBeamTiltVectors(context, out var tilt1, out var tilt2);
+            Console.WriteLine($"autofocus beam tilt vectors: {tilt1} {tilt2}; defocus of shift (3, 4): {autofocus.ImageShiftToDefocus(context, new SizeF(3, 4), out _)}");
+            Console.WriteLine($"STEM calibrated: {calibrations.STEMCalibration.IsCalibrated(context)}, certified: {calibrations.STEMCalibration.IsCertified(context)}, beam shift (1, 2) as image shift: {calibrations.STEMCalibration.ConvertBeamShiftToImageShift(context, new SizeF(1, 2))}");
+
+            try
+            {
+                // The beam radius reads the illumination of the instrument (the simulated microscope), which the
+                // host application creates through OneOMP.
+                if (!OmpFactory.IsInstrumentCreated)
+                {
+                    TemApp.OneOmp.OneOmpFactory.CreateOneOMP(new OmpConfigurationBase());
+                }
+
+                var optics = calibrations.BeamRadiusCalibration.GetCurrentContext();
+                Console.WriteLine($"illumination: intensity {optics.Intensity}, spot {optics.SpotIndex}, probe {optics.ProbeMode}, beam diameter {optics.BeamDiameter}");
+                Console.WriteLine($"beam radius: {calibrations.BeamRadiusCalibration.GetBeamRadius()}");
+            }
+            catch (CalibrationsAccessException e)
+            {
+                Console.WriteLine($"beam radius: {e.Message}: {e.InnerException?.Message}");
+            }
+
+            return 0;
+        }
+    }
+}
