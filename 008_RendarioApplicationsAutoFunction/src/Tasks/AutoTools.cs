@@ -96,8 +96,15 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
         /// </summary>
         public void Run()
         {
-            abortRequested = false;
             Execute();
+        }
+
+        /// <summary>
+        /// Clears an abort request of an earlier run, before the task is started again.
+        /// </summary>
+        public void ClearAbortRequest()
+        {
+            abortRequested = false;
         }
 
         public void Abort()
@@ -187,6 +194,7 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
         /// </summary>
         public virtual void Start()
         {
+            Task.ClearAbortRequest();
             Started?.Invoke(this, EventArgs.Empty);
 
             thread = new Thread(RunTask) { IsBackground = true, Name = Id.ToString() };
