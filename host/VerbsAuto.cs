@@ -191,7 +191,7 @@ namespace Host
             {
                 // The beam radius reads the illumination of the instrument (the simulated microscope), which the
                 // host application creates through OneOMP.
-                if (!OmpFactory.IsInstrumentCreated)
+                if (TemApp.OneOmp.OneOmpFactory.Instrument == null)
                 {
                     TemApp.OneOmp.OneOmpFactory.CreateOneOMP(new OmpConfigurationBase());
                 }

@@ -11,7 +11,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic
     /// The lock and the self-unsubscription make concurrent or repeated requests create the
     /// instrument at most once per subscription.
     /// </summary>
-    protected void OnInstrumentRequested()
+    protected void OnInstrumentRequested(object sender, System.EventArgs e)
     {
       lock (onInstrumentRequestedLock)
       {
@@ -19,7 +19,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic
 
         // The instrument may already have been created by another component, and creating a second
         // one must be avoided.
-        if (!OmpFactory.IsInstrumentCreated)
+        if (OneOmpFactory.Instrument == null)
         {
           OneOmpFactory.CreateOneOMP(new OmpConfigurationBase(), true);
         }
@@ -28,7 +28,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic
 
     protected void DestroyOneOmp()
     {
-      if (OmpFactory.IsInstrumentCreated)
+      if (OneOmpFactory.Instrument != null)
       {
         OneOmpFactory.DestroyOneOMP();
       }

@@ -136,7 +136,7 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
 
         private static void SimulateStemOrientationIfStem(MicroscopeImagingContext context, ref double convertedAngle)
         {
-            if (context.InstrumentMode == InstrumentMode.Stem)
+            if (context.InstrumentMode == InstrumentMode.STEM)
             {
                 // STEM adds minus the live scan rotation plus a fixed mode-dependent offset of 0.1
                 // (diffraction) or -0.2 (other modes).

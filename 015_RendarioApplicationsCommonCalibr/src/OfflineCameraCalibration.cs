@@ -23,7 +23,7 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
             double calibratedMag;
             // Magnification lookup applies only to TEM; every other mode gets a calibrated
             // magnification of 1.
-            if (context.InstrumentMode == InstrumentMode.Tem)
+            if (context.InstrumentMode == InstrumentMode.TEM)
             {
                 calibratedMag = OfflineNominalAndCalibratedMagnifications.GetCalibratedMagnification(context.CameraName, context.MagnificationIndex);
             }
@@ -38,7 +38,7 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
 
         public List<CalibratedMagnification> GetCalibratedMagnifications(IMicroscopeImagingContext context, OpticalModeFilter filter, MagnificationSelectionFilter magFilter)
         {
-            if (context.InstrumentMode == InstrumentMode.Tem)
+            if (context.InstrumentMode == InstrumentMode.TEM)
             {
                 // The filters are ignored; the full list for the camera is returned.
                 return OfflineNominalAndCalibratedMagnifications.GetCalibratedMagnifications(context.CameraName) ;

@@ -50,7 +50,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             {
                 if (res.X > maxResolution)
                 {
-                    maxResolution = res.X;
+                    maxResolution = (long)res.X;
                 }
             }
 

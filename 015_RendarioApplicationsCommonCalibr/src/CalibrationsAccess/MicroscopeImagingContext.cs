@@ -49,7 +49,7 @@ namespace Rendario.Applications.Common.CalibrationsAccess
                 ProjectorMode = projection.Mode
             };
 
-            if (context.InstrumentMode == InstrumentMode.Stem)
+            if (context.InstrumentMode == InstrumentMode.STEM)
             {
                 context.CameraName = StemCameraName;
             }
