@@ -23,8 +23,8 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     /// The alignment loop both alignment kinds share: a tilt (of the beam or of the stage) makes
     /// the image shift in proportion to the error (defocus or height). The task measures that
     /// shift between an image at each of two tilts, learns how the shift follows the corrected
-    /// quantity from one known step, then corrects until the correction falls below the
-    /// convergence limit.
+    /// quantity from one known step (and again from each larger correction), then corrects until
+    /// the correction falls below the convergence limit.
     /// </summary>
     public abstract class TiltShiftAlignmentTask : AutoFunctionTask
     {
@@ -99,7 +99,22 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                         return;
                     }
 
+                    var previousShift = shift;
                     shift = MeasureTiltShift();
+
+                    // A correction at least as large as the known step measures the shift per
+                    // unit anew, and more closely.
+                    if (Math.Abs(correction) >= ProbeStep)
+                    {
+                        var updated = new SizeF(
+                            (float)((shift.Width - previousShift.Width) / correction),
+                            (float)((shift.Height - previousShift.Height) / correction));
+                        if (Dot(updated, updated) > 0)
+                        {
+                            shiftPerUnit = updated;
+                            sensitivity = Dot(updated, updated);
+                        }
+                    }
                 }
 
                 throw new InvalidOperationException($"The {QuantityName} did not converge within {MaximumIterations} iterations.");

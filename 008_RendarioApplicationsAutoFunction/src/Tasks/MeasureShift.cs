@@ -43,11 +43,14 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
 
     /// <summary>
     /// Measures image shifts by phase correlation: the normalized cross-power spectrum of the two
-    /// images transforms back to a peak at their relative shift. The peak is refined to sub-pixel
-    /// precision by a parabola through its neighbours.
+    /// images transforms back to a peak at their relative shift. The spectrum is weighted with a
+    /// Gaussian, which makes the peak a Gaussian of PeakWidth pixels, so that a Gaussian through
+    /// the peak and its neighbours gives its sub-pixel position.
     /// </summary>
     public static class ImageShift
     {
+        private const double PeakWidth = 1.0;
+
         public static ShiftMeasurement Measure(RawImage first, RawImage second, MeasureShiftSettings settings)
         {
             return Measure(ToArray(first), ToArray(second), settings ?? new MeasureShiftSettings());
@@ -72,18 +75,23 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
             Fft2(re1, im1, false);
             Fft2(re2, im2, false);
 
-            // Cross-power spectrum F2 * conj(F1), normalized to unit magnitude.
+            // Cross-power spectrum F2 * conj(F1), normalized to unit magnitude and weighted.
+            double weightSum = 0;
             for (int y = 0; y < n; y++)
             {
+                double v = (y <= n / 2 ? y : y - n) / (double)n;
                 for (int x = 0; x < n; x++)
                 {
+                    double u = (x <= n / 2 ? x : x - n) / (double)n;
+                    double weight = Math.Exp(-2 * Math.PI * Math.PI * PeakWidth * PeakWidth * (u * u + v * v));
+                    weightSum += weight;
                     double re = re2[y, x] * re1[y, x] + im2[y, x] * im1[y, x];
                     double im = im2[y, x] * re1[y, x] - re2[y, x] * im1[y, x];
                     double magnitude = Math.Sqrt(re * re + im * im);
                     if (magnitude > 1e-12)
                     {
-                        re /= magnitude;
-                        im /= magnitude;
+                        re *= weight / magnitude;
+                        im *= weight / magnitude;
                     }
                     else
                     {
@@ -121,7 +129,8 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
                 throw new InvalidOperationException($"The measured image shift ({dx:0.0}, {dy:0.0}) px exceeds {settings.MaximumShiftFraction:P0} of the image.");
             }
 
-            return new ShiftMeasurement(new SizeF((float)dx, (float)dy), peak);
+            // Identical images give a peak of the mean weight.
+            return new ShiftMeasurement(new SizeF((float)dx, (float)dy), peak / (weightSum / ((double)n * n)));
         }
 
         /// <summary>
@@ -200,6 +209,11 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
 
         private static double SubPixel(double left, double centre, double right)
         {
+            // A parabola through the logarithms: exact for a Gaussian peak.
+            const double floor = 1e-12;
+            left = Math.Log(Math.Max(left, floor));
+            right = Math.Log(Math.Max(right, floor));
+            centre = Math.Log(Math.Max(centre, floor));
             double denominator = left - 2 * centre + right;
             if (Math.Abs(denominator) < 1e-12)
             {
