@@ -6,15 +6,16 @@ using Rendario.Applications.Common.Omp.Interface;
 namespace Rendario.Applications.Common.Omp.Interface
 {
     /// <summary>
-    /// The image size of a raster scan: a fraction of the largest scanning resolution, or the
-    /// fixed 4K raster that the binning is applied to.
+    /// The image size of a raster scan, as a fraction of the largest scanning resolution (4K),
+    /// which the binning then divides. ImageSizeFourK, the name the autofunctions use, is the
+    /// full 4K raster.
     /// </summary>
     public enum RasterScanImageSize
     {
         Full,
         Half,
         Quarter,
-        ImageSizeFourK
+        ImageSizeFourK = Full
     }
 
     /// <summary>
