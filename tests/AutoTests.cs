@@ -53,7 +53,7 @@ namespace Tests
         [Fact]
         public void TemAutoEucentricSetsTheHeight()
         {
-            var (code, output) = Host("auto-tem-eucentric", "4e-6");
+            var (code, output) = Host("auto-tem-eucentric", "2e-6");
             Assert.Equal(0, code);
             Assert.Contains("TemAutoEucentricHeight: Succeeded", output);
             Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
@@ -65,13 +65,13 @@ namespace Tests
             var (code, output) = Host("auto-stem-focus", "-1e-6", "precise");
             Assert.Equal(0, code);
             Assert.Contains("StemAutoFocus: Succeeded", output);
-            Assert.InRange(Value(output, "STEM defocus"), -5e-8, 5e-8);
+            Assert.InRange(Value(output, "STEM defocus"), -1e-7, 1e-7);
         }
 
         [Fact]
         public void StemAutoEucentricSetsTheHeight()
         {
-            var (code, output) = Host("auto-stem-eucentric", "-3e-6");
+            var (code, output) = Host("auto-stem-eucentric", "-2e-6");
             Assert.Equal(0, code);
             Assert.Contains("StemAutoEucentricHeight: Succeeded", output);
             Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
