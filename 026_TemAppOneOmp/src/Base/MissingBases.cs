@@ -82,6 +82,13 @@ namespace TemApp.OneOmp.Base
         IEnumerable<IResolution> IAcquisition.GetSupportedScanningResolutions() => GetSupportedScanningResolutions();
         protected abstract bool IsFlucamOnAcquisitionServer { get; }
         bool IAcquisition.IsFlucamOnAcquisitionServer { get => IsFlucamOnAcquisitionServer; }
+        private event EventHandler<EventArgs<double>> AcquisitionStarted;
+        private event EventHandler AcquisitionFinished;
+        event EventHandler<EventArgs<double>> IAcquisition.AcquisitionStarted { add => AcquisitionStarted += value; remove => AcquisitionStarted -= value; }
+        event EventHandler IAcquisition.AcquisitionFinished { add => AcquisitionFinished += value; remove => AcquisitionFinished -= value; }
+        /// <summary>Raised with the frame time of the scan that started.</summary>
+        protected void RaiseAcquisitionStarted(double frameTime) => AcquisitionStarted?.Invoke(this, new EventArgs<double>(frameTime));
+        protected void RaiseAcquisitionFinished() => AcquisitionFinished?.Invoke(this, System.EventArgs.Empty);
     }
 
     public abstract class CapParameterValidationBase<TIom> : CacheableModel, ICapParameterValidation where TIom : class
@@ -276,6 +283,7 @@ namespace TemApp.OneOmp.Base
         double IEdxDetectorContext.ShapingTime { get => ShapingTime; set => ShapingTime = value; }
         protected abstract object Source { get; }
         object IEdxDetectorContext.Source { get => Source; }
+        object IEdxDetectorContext.IOMSource => IOMDetectorContext;
     }
 
     public abstract class EdxDetectorContextsBase<TIom> : CacheableModel, IEdxDetectorContexts where TIom : class
@@ -283,7 +291,7 @@ namespace TemApp.OneOmp.Base
         protected ILogMessage Log { get; set; }
         protected EdxDetectorContextsBase(IDisposeStack disposeStack, TIom iomEdxDetectorContextCollection) : base(disposeStack)
         {
-            IOMEdxDetectorContextCollection = iomEdxDetectorContextCollection;
+            IOMEdxDetectorContexts = iomEdxDetectorContextCollection;
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
         protected IPlatformAccess PlatformAccess { get; }
@@ -307,7 +315,6 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMEnergyFilter { get; }
-        protected TIom1 IOMSource { get; }
         protected abstract double AdjustVoltage { get; set; }
         double IEnergyFilter.AdjustVoltage { get => AdjustVoltage; set => AdjustVoltage = value; }
         protected abstract IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
@@ -328,6 +335,17 @@ namespace TemApp.OneOmp.Base
         protected abstract void InsertSlit();
         void IEnergyFilter.InsertSlit() => InsertSlit();
         protected abstract bool IsDriftTubeSupported { get; }
+        /// <summary>Picks the drift tube setting to carry a new voltage: the one named like the active one, else the first.</summary>
+        protected IEnergyFilterDriftTubeSettings GetNewDriftTubeVoltageSetting(IList<IEnergyFilterDriftTubeSettings> settings, double value)
+        {
+            if (settings == null || settings.Count == 0)
+            {
+                throw new EnergyFilterException("No drift tube settings are available.");
+            }
+            var setting = settings[0];
+            setting.Value = value;
+            return setting;
+        }
         bool IEnergyFilter.IsDriftTubeSupported { get => IsDriftTubeSupported; }
         protected abstract bool IsPropertySupported(EnergyFilterProperty prop);
         bool IEnergyFilter.IsPropertySupported(EnergyFilterProperty prop) => IsPropertySupported(prop);
@@ -410,7 +428,7 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMColumn { get; }
-        protected TIom1 IOMOptics { get; }
+        protected TIom2 IOMOptics { get; }
         protected abstract Vector AlignGunShift { get; set; }
         Vector IIllumination.AlignGunShift { get => AlignGunShift; set => AlignGunShift = value; }
         protected abstract Vector AlignGunTilt { get; set; }
@@ -538,6 +556,9 @@ namespace TemApp.OneOmp.Base
         protected TIom IOMIntegratedVibrationIsolationSystem { get; }
         protected abstract IvisState State { get; }
         IvisState IIntegratedVibrationIsolationSystem.State { get => State; }
+        private event Action<IvisState> StateChanged;
+        event Action<IvisState> IIntegratedVibrationIsolationSystem.StateChanged { add => StateChanged += value; remove => StateChanged -= value; }
+        protected void RaiseStateChanged(IvisState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
     }
 
     public abstract class IomAutoLoaderBase<TIom> : CacheableModel, IIomAutoLoader, IIomAutoLoaderEvents where TIom : class
@@ -613,12 +634,15 @@ namespace TemApp.OneOmp.Base
         protected TIom IOMMonochromator { get; }
         protected abstract MonochromatorState State { get; }
         MonochromatorState IMonochromator.State { get => State; }
+        private event Action<MonochromatorState> StateChanged;
+        event Action<MonochromatorState> IMonochromator.StateChanged { add => StateChanged += value; remove => StateChanged -= value; }
+        protected void RaiseStateChanged(MonochromatorState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
     }
 
     public abstract class OpticsBase<TIom1, TIom2> : CacheableModel, IOptics where TIom1 : class where TIom2 : class
     {
         protected ILogMessage Log { get; set; }
-        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, TIom1 iomEnergyFilter) : base(disposeStack)
+        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, object iomEnergyFilter) : base(disposeStack)
         {
             Instrument = instrument;
             PlatformAccess = platformAccess;
@@ -630,8 +654,8 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMColumn { get; }
-        protected TIom1 IOMEnergyFilter { get; }
-        protected TIom1 IOMOptics { get; }
+        protected object IOMEnergyFilter { get; }
+        protected TIom2 IOMOptics { get; }
         protected abstract IAberrationFreeImageBeamShift AberrationFreeImageBeamShift { get; }
         IAberrationFreeImageBeamShift IOptics.AberrationFreeImageBeamShift { get => AberrationFreeImageBeamShift; }
         protected abstract bool AreCondenserDcDeflectorAlignmentsAvailable { get; }
@@ -694,8 +718,7 @@ namespace TemApp.OneOmp.Base
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom1 IOMColumn { get; }
-        protected TIom1 IOMOptics { get; }
-        protected TIom1 IOMSource { get; }
+        protected TIom2 IOMOptics { get; }
         protected abstract IProjectionAlignments Alignments { get; }
         IProjectionAlignments IProjection.Alignments { get => Alignments; }
         protected abstract double CameraLength { get; }
@@ -748,6 +771,12 @@ namespace TemApp.OneOmp.Base
         OpticalSubMode IProjection.OpticalSubMode { get => OpticalSubMode; }
         protected abstract double StemFocus { get; set; }
         double IProjection.StemFocus { get => StemFocus; set => StemFocus = value; }
+        private event EventHandler MagnificationChanged;
+        private event EventHandler FullScanFieldOfViewChanged;
+        event EventHandler IProjection.MagnificationChanged { add => MagnificationChanged += value; remove => MagnificationChanged -= value; }
+        event EventHandler IProjection.FullScanFieldOfViewChanged { add => FullScanFieldOfViewChanged += value; remove => FullScanFieldOfViewChanged -= value; }
+        protected void RaiseMagnificationChanged() => PlatformAccess.EventDispatcher.Post(() => MagnificationChanged?.Invoke(this, System.EventArgs.Empty));
+        protected void RaiseFullScanFieldOfViewChanged() => PlatformAccess.EventDispatcher.Post(() => FullScanFieldOfViewChanged?.Invoke(this, System.EventArgs.Empty));
     }
 
     public abstract class ScreenBase<TIom> : CacheableModel, IScreen where TIom : class
@@ -822,6 +851,15 @@ namespace TemApp.OneOmp.Base
         IMonochromator ISource.Monochromator { get => Monochromator; }
         protected abstract SourceType Type { get; }
         SourceType ISource.Type { get => Type; }
+        private event EventHandler HighVoltageChanged;
+        private event EventHandler HighVoltageStateChanged;
+        private event EventHandler RecoveringFromFlashOverChanged;
+        event EventHandler ISource.HighVoltageChanged { add => HighVoltageChanged += value; remove => HighVoltageChanged -= value; }
+        event EventHandler ISource.HighVoltageStateChanged { add => HighVoltageStateChanged += value; remove => HighVoltageStateChanged -= value; }
+        event EventHandler ISource.RecoveringFromFlashOverChanged { add => RecoveringFromFlashOverChanged += value; remove => RecoveringFromFlashOverChanged -= value; }
+        protected void RaiseHighVoltageChanged() => PlatformAccess.EventDispatcher.Post(() => HighVoltageChanged?.Invoke(this, System.EventArgs.Empty));
+        protected void RaiseHighVoltageStateChanged() => PlatformAccess.EventDispatcher.Post(() => HighVoltageStateChanged?.Invoke(this, System.EventArgs.Empty));
+        protected void RaiseRecoveringFromFlashOverChanged() => PlatformAccess.EventDispatcher.Post(() => RecoveringFromFlashOverChanged?.Invoke(this, System.EventArgs.Empty));
     }
 
     public abstract class StemDetectorSegmentBase<TIom> : CacheableModel, IStemDetectorSegment where TIom : class
@@ -829,7 +867,7 @@ namespace TemApp.OneOmp.Base
         protected ILogMessage Log { get; set; }
         protected StemDetectorSegmentBase(TIom iomStemDetector, bool releaseSegment)
         {
-            IOMStemDetector = iomStemDetector;
+            IOMStemDetectorSegment = iomStemDetector;
             // releaseSegment
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
@@ -891,7 +929,7 @@ namespace TemApp.OneOmp.Base
         bool ITemperatureControl.IsSystemAtNitrogenTemperature() => IsSystemAtNitrogenTemperature();
     }
 
-    public abstract class TemperatureControlFillDewarsBase<TIom> : CacheableModel, ITemperatureControlFillDewars where TIom : class
+    public abstract class TemperatureControlFillDewarsBase<TIom> : CacheableModel, IFillDewars where TIom : class
     {
         protected ILogMessage Log { get; set; }
         protected TemperatureControlFillDewarsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack)
@@ -905,34 +943,34 @@ namespace TemApp.OneOmp.Base
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom IOMTemperatureControl { get; }
         protected abstract void CancelWait();
-        void ITemperatureControlFillDewars.CancelWait() => CancelWait();
+        void IFillDewars.CancelWait() => CancelWait();
         protected abstract bool DewarsBusyFilling { get; }
-        bool ITemperatureControlFillDewars.DewarsBusyFilling { get => DewarsBusyFilling; }
+        bool IFillDewars.DewarsBusyFilling { get => DewarsBusyFilling; }
         protected abstract bool IsAvailable { get; }
-        bool ITemperatureControlFillDewars.IsAvailable { get => IsAvailable; }
+        bool IFillDewars.IsAvailable { get => IsAvailable; }
         protected abstract void Run();
-        void ITemperatureControlFillDewars.Run() => Run();
+        void IFillDewars.Run() => Run();
         protected abstract void RunAsync();
-        void ITemperatureControlFillDewars.RunAsync() => RunAsync();
+        void IFillDewars.RunAsync() => RunAsync();
         protected abstract bool ThreadIsRunning { get; }
-        bool ITemperatureControlFillDewars.ThreadIsRunning { get => ThreadIsRunning; }
+        bool IFillDewars.ThreadIsRunning { get => ThreadIsRunning; }
     }
 
     public abstract class ColumnBase<TIom> : CacheableModel, IColumn where TIom : class
     {
         protected ILogMessage Log { get; set; }
-        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, TIom iomEnergyFilter) : base(disposeStack)
+        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, object iomEnergyFilter) : base(disposeStack)
         {
             Instrument = instrument;
             PlatformAccess = platformAccess;
-            IOMColumn3 = iomColumn3;
+            IOMColumn = iomColumn3;
             IOMEnergyFilter = iomEnergyFilter;
             Log = new LogMessage(Constants.LogOriginator, GetType());
         }
         protected IPlatformAccess PlatformAccess { get; }
         protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
         protected TIom IOMColumn { get; }
-        protected TIom IOMEnergyFilter { get; }
+        protected object IOMEnergyFilter { get; }
         protected abstract IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
         IEnumerable<IApertureMechanism> IColumn.ApertureMechanisms { get => ApertureMechanisms; }
         protected abstract Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
@@ -959,6 +997,10 @@ namespace TemApp.OneOmp.Base
         ISource IColumn.Source { get => Source; }
         protected abstract IStage Stage { get; }
         IStage IColumn.Stage { get => Stage; }
+        private event EventHandler<EventArgs<Rendario.SharedObjects.ColumnMode>> ColumnModeChanged;
+        event EventHandler<EventArgs<Rendario.SharedObjects.ColumnMode>> IColumn.ColumnModeChanged { add => ColumnModeChanged += value; remove => ColumnModeChanged -= value; }
+        /// <summary>Raised on the event thread, so the server's event thread is not held up by handlers.</summary>
+        protected void RaiseColumnModeChanged(Rendario.SharedObjects.ColumnMode mode) => PlatformAccess.EventDispatcher.Post(() => ColumnModeChanged?.Invoke(this, new EventArgs<Rendario.SharedObjects.ColumnMode>(mode)));
     }
 
     public abstract class CondenserDcDeflectorAlignmentsBase<TIom> : CacheableModel, ICondenserDcDeflectorAlignments where TIom : class
@@ -1160,11 +1202,30 @@ namespace TemApp.OneOmp.Base
         where TCameraAcqParams : class, ICameraAcqParams
         where TCameraContext : class, ICameraContext
     {
+        protected ILogMessage Log { get; }
+
+        protected RevisorBase()
+        {
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+
+        /// <summary>Throws when the camera does not support the kind of fractionation asked for.</summary>
+        protected virtual void VerifyFractionationType(IFractionating fractionating, IFractionationType fractionationType, string cameraType)
+        {
+            var supported = fractionationType == null
+                            || fractionationType is IEquidistantFractionation && fractionating.SupportsEquidistantFractionation
+                            || fractionationType is IVaridistantFractionation && fractionating.SupportsVaridistantFractionation
+                            || fractionationType is IEerFractionation && fractionating.SupportsEerFractionation;
+            if (!supported)
+                throw new CameraAcqParamsException($"{fractionationType.GetType().Name} is not supported{(cameraType == null ? string.Empty : " by " + cameraType)}.");
+        }
+
         protected abstract void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
         protected abstract void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
         protected abstract void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
 
         void IRevisor<TCameraAcqParams, TCameraContext>.ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition) => ReviseParameters(acqParameters, context, isContinuousAcquisition);
+        void IRevisor<TCameraAcqParams, TCameraContext>.VerifyFractionationType(IFractionating fractionating, IFractionationType fractionationType, string cameraType) => VerifyFractionationType(fractionating, fractionationType, cameraType);
         void IRevisor<TCameraAcqParams, TCameraContext>.SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForContinuousAcquisition(acqParameters, context);
         void IRevisor<TCameraAcqParams, TCameraContext>.SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context) => SetParametersAndReviseContextForSingleAcquisition(acqParameters, context);
     }

@@ -12,8 +12,8 @@ namespace Rendario
     /// <summary>Event arguments that carry one value.</summary>
     public class EventArgs<T> : System.EventArgs
     {
-        public EventArgs(T value) { Value = value; }
-        public T Value { get; }
+        public EventArgs(T data) { Data = data; }
+        public T Data { get; }
     }
 }
 
@@ -24,6 +24,11 @@ namespace Rendario.Applications.Common.Logging
         void Information(string message);
         void Warning(string message);
         void Error(string message);
+
+        /// <summary>A message about a member (context), formatted with the arguments when there are any.</summary>
+        void Information(string context, string message, params object[] args);
+        void Warning(string context, string message, params object[] args);
+        void Error(string context, string message, params object[] args);
     }
 
     public interface ILogMessage
@@ -43,6 +48,10 @@ namespace Rendario.Applications.Common.Logging
             public void Information(string message) => Trace.TraceInformation($"{prefix} {message}");
             public void Warning(string message) => Trace.TraceWarning($"{prefix} {message}");
             public void Error(string message) => Trace.TraceError($"{prefix} {message}");
+            public void Information(string context, string message, params object[] args) => Information($"{context}: {Format(message, args)}");
+            public void Warning(string context, string message, params object[] args) => Warning($"{context}: {Format(message, args)}");
+            public void Error(string context, string message, params object[] args) => Error($"{context}: {Format(message, args)}");
+            private static string Format(string message, object[] args) => args == null || args.Length == 0 ? message : string.Format(message, args);
         }
 
         public LogMessage(string originator, Type source)
@@ -134,15 +143,15 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public interface IResolution
     {
-        double X { get; }
-        double Y { get; }
+        double X { get; set; }
+        double Y { get; set; }
     }
 
     public class Resolution : IResolution
     {
         public Resolution(double x, double y) { X = x; Y = y; }
-        public double X { get; }
-        public double Y { get; }
+        public double X { get; set; }
+        public double Y { get; set; }
         public override string ToString() => $"{X}x{Y}";
     }
 
@@ -155,17 +164,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         void Save();
     }
 
-    public class OmpConfigurationBase : IOmpConfiguration
-    {
-        public double BeamBlankerUnblankSettingTime { get; set; } = ReadDouble(nameof(BeamBlankerUnblankSettingTime), 0.0);
-        public string BioQuantumCameraDetectorRootStoragePath { get; set; } = ConfigurationManager.AppSettings[nameof(BioQuantumCameraDetectorRootStoragePath)] ?? string.Empty;
-        public double FalconStorageServerConnectionTimeout { get; set; } = ReadDouble(nameof(FalconStorageServerConnectionTimeout), 30.0);
-
-        private static double ReadDouble(string key, double defaultValue)
-            => double.TryParse(ConfigurationManager.AppSettings[key], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
-
-        public virtual void Save() { }
-    }
 
     /// <summary>Holds the instrument the application works with.</summary>
     public static class OmpFactory
@@ -186,12 +184,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         public static void SetInstrument(IInstrument value) => instrument = value;
     }
 
-    public static class SimulationMode
-    {
-        /// <summary>True when the application configuration asks for simulation (appSetting "SimulationMode").</summary>
-        public static bool IsApplicationInSimulation()
-            => bool.TryParse(ConfigurationManager.AppSettings["SimulationMode"], out var value) && value;
-    }
 
     /// <summary>The root of the instrument: its configuration and subsystems.</summary>
     public interface IInstrument
@@ -227,7 +219,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 namespace Rendario.Applications.Common.Omp.Interface
 {
     /// <summary>An acquired image with its metadata, the image set it belongs to and its dose.</summary>
-    public class RawImageResult
+    public class RawImageResult : IRawImageResult
     {
         public RawImageResult(Rendario.Imaging.RawImage rawImage, IRawImageSet rawImageSet, Rendario.Common.gen.Metadata.IMetadata rawMetadata,
             IMetadataConverterHelper metadataConverterHelper, object acquisitionSettings)
@@ -239,11 +231,29 @@ namespace Rendario.Applications.Common.Omp.Interface
             AcquisitionSettings = acquisitionSettings;
         }
 
-        public Rendario.Imaging.RawImage RawImage { get; }
+        public Rendario.Imaging.RawImage RawImage { get; set; }
         public IRawImageSet RawImageSet { get; set; }
         public Rendario.Common.gen.Metadata.IMetadata RawMetadata { get; }
         public IMetadataConverterHelper MetadataConverterHelper { get; }
         public object AcquisitionSettings { get; }
         public double? Dose { get; set; }
+    }
+}
+
+namespace Rendario.Applications.Common.Omp.Base
+{
+    using System.Configuration;
+    using Rendario.Applications.Common.Omp.Interface;
+
+    public class OmpConfigurationBase : IOmpConfiguration
+    {
+        public double BeamBlankerUnblankSettingTime { get; set; } = ReadDouble(nameof(BeamBlankerUnblankSettingTime), 0.0);
+        public string BioQuantumCameraDetectorRootStoragePath { get; set; } = ConfigurationManager.AppSettings[nameof(BioQuantumCameraDetectorRootStoragePath)] ?? string.Empty;
+        public double FalconStorageServerConnectionTimeout { get; set; } = ReadDouble(nameof(FalconStorageServerConnectionTimeout), 30.0);
+
+        private static double ReadDouble(string key, double defaultValue)
+            => double.TryParse(ConfigurationManager.AppSettings[key], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
+
+        public virtual void Save() { }
     }
 }

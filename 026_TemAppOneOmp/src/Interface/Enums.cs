@@ -27,6 +27,8 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public enum ApertureMechanismState
     {
+        Unknown,
+        Ready,
         Moving,
         Switching,
     }
@@ -124,6 +126,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public enum CondenserSubMode
     {
         C3Active,
+        C2Active,
     }
 
     public enum ConditioningState
@@ -150,6 +153,7 @@ namespace Rendario.Applications.Common.Omp.Interface
 
     public enum DetectorType
     {
+        Stem,
         CAMERA,
         EnergyDispersive,
     }
@@ -360,6 +364,8 @@ namespace Rendario.Applications.Common.Omp.Interface
     {
         StemDetectorBitDepth8Bit,
         StemDetectorBitDepth16Bit,
+        Bits8 = StemDetectorBitDepth8Bit,
+        Bits16 = StemDetectorBitDepth16Bit,
     }
 
     public enum TripInterval

@@ -22,7 +22,7 @@ using TemApp.OneOmp.Interfaces.CameraCapabilities;
 
 namespace Rendario.Applications.Common.Omp.Interface
 {
-    public interface IBioQuantumRevisor<in TCameraContext>
+    public interface IBioQuantumRevisor<in TCameraContext> : IRevisor<IBioQuantumAcqParams, TCameraContext> where TCameraContext : class, Rendario.Applications.Common.Omp.Interface.Interface.ICameraContext
     {
         string RootStoragePath { get; set; }
     }
@@ -79,7 +79,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         Acquisition ToSharedAcquisition();
     }
 
-    public interface ICameraAcquisitionAndPreviewTask
+    public interface ICameraAcquisitionAndPreviewTask : ICameraTask
     {
         IDisposable<ICameraPreviewContext> PreviewContext { get; set; }
         void ViewSingle(int frameNo);
@@ -264,7 +264,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         int ReviseContextAndGetNumberOfFrames(IFalconECAcqParams acqParams);
     }
 
-    public interface IFluCamDetector : IFluCam
+    public interface IFluCamDetector : IFluCam, ICameraDetector, IContinuousAcquisition
     {
         double ExposureTime { get; set; }
         double ExposureTimeMax { get; }
@@ -317,7 +317,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         IEnumerable<IStemDetectorSegment> Segments { get; }
     }
 
-    public interface IMultiSegmentStemDetectorContext
+    public interface IMultiSegmentStemDetectorContext : IStemDetectorContext
     {
         IEnumerable<IStemDetectorSegmentContext> SegmentContexts { get; }
     }
@@ -385,6 +385,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         StagePosition MeasurePosition();
         double MeasurementReadoutInterval { get; }
         void Move(StagePosition newPos, StageAxisMask movementMask, double speed);
+        void Move(StagePosition newPos, bool isRelative, StageAxisMask movementMask);
         event EventHandler<EventArgs<DateTime>> MoveFinished;
         IPiezoStage PiezoStage { get; }
         StagePosition Position { get; }
@@ -404,8 +405,9 @@ namespace Rendario.Applications.Common.Omp.Interface
         void StopJogging(StageAxisMask axisThatIsJogging);
     }
 
-    public interface IStemDetector
+    public interface IStemDetector : IDetector
     {
+        void Enable();
         IStemDetectorContext CreateContext();
     }
 
@@ -507,6 +509,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         RangeData<double> GetDwellTimeMinMax();
         IEnumerable<IResolution> GetSupportedScanningResolutions();
         bool IsFlucamOnAcquisitionServer { get; }
+        event EventHandler<EventArgs<double>> AcquisitionStarted;
+        event EventHandler AcquisitionFinished;
     }
 
     // CmosProtectorBase
@@ -552,6 +556,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     // EdxDetectorContextBase
     public interface IEdxDetectorContext
     {
+        object IOMSource { get; }
         int BinCount { get; set; }
         double Dispersion { get; set; }
         double OffSet { get; }
@@ -671,6 +676,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IIntegratedVibrationIsolationSystem
     {
         IvisState State { get; }
+        event Action<IvisState> StateChanged;
     }
 
     // MetadataConverterHelperBase
@@ -683,6 +689,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     public interface IMonochromator
     {
         MonochromatorState State { get; }
+        event Action<MonochromatorState> StateChanged;
     }
 
     // OpticsBase
@@ -742,6 +749,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         OpticalMode OpticalMode { get; }
         OpticalSubMode OpticalSubMode { get; }
         double StemFocus { get; set; }
+        event EventHandler MagnificationChanged;
+        event EventHandler FullScanFieldOfViewChanged;
     }
 
     // ScreenBase
@@ -774,6 +783,9 @@ namespace Rendario.Applications.Common.Omp.Interface
         double MeasureHighVoltage();
         IMonochromator Monochromator { get; }
         SourceType Type { get; }
+        event EventHandler HighVoltageChanged;
+        event EventHandler HighVoltageStateChanged;
+        event EventHandler RecoveringFromFlashOverChanged;
     }
 
     // StemDetectorSegmentBase
@@ -804,7 +816,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     }
 
     // TemperatureControlFillDewarsBase
-    public interface ITemperatureControlFillDewars
+    public interface IFillDewars
     {
         void CancelWait();
         bool DewarsBusyFilling { get; }
@@ -830,6 +842,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         bool ShutterOverrideOn { get; set; }
         ISource Source { get; }
         IStage Stage { get; }
+        event EventHandler<EventArgs<Rendario.SharedObjects.ColumnMode>> ColumnModeChanged;
     }
 
     // CondenserDcDeflectorAlignmentsBase
@@ -849,7 +862,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         where TCameraAcqParams : class, ICameraAcqParams
         where TCameraContext : class, ICameraContext
     {
-        void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition);
+        void ReviseParameters(TCameraAcqParams acqParameters, TCameraContext context, bool isContinuousAcquisition = false);
+        void VerifyFractionationType(IFractionating fractionating, IFractionationType fractionationType, string cameraType);
         void SetParametersAndReviseContextForContinuousAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
         void SetParametersAndReviseContextForSingleAcquisition(TCameraAcqParams acqParameters, TCameraContext context);
     }

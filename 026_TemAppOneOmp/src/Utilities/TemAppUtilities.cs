@@ -26,7 +26,9 @@ namespace Core.Shared.Utilities.Interfaces
     /// <summary>A disposable wrapper shared by several users; the object is released when the last share is disposed.</summary>
     public interface ISharedDisposable<T> : IDisposable<T>
     {
-        ISharedDisposable<T> Shared { get; }
+        event Action<ISharedDisposable<T>> Disposed;
+        bool IsDisposed { get; }
+        void AddMe();
     }
 
 }
@@ -54,41 +56,54 @@ namespace Core.Shared.Utilities.Dispose
         }
     }
 
-    /// <summary>Shares one disposable among several users; the inner object is disposed with the last share.</summary>
+    /// <summary>
+    /// One disposable object shared by several users: each user that takes it calls AddMe, each Dispose gives one
+    /// back, and the object is disposed with the last one (or at once by ForceDispose).
+    /// </summary>
     public class SharedDisposable<T> : ISharedDisposable<T>
     {
         private readonly IDisposable<T> inner;
-        private readonly StrongBox<int> count;
-        private bool disposed;
+        private int count = 1;
 
-        public SharedDisposable(IDisposable<T> inner) : this(inner, new StrongBox<int>(1)) { }
-
-        private SharedDisposable(IDisposable<T> inner, StrongBox<int> count)
+        public SharedDisposable(IDisposable<T> inner)
         {
             this.inner = inner;
-            this.count = count;
         }
+
+        public event Action<ISharedDisposable<T>> Disposed;
 
         public T Object => inner.Object;
 
-        public ISharedDisposable<T> Shared
+        public bool IsDisposed { get; private set; }
+
+        public void AddMe()
         {
-            get
+            lock (inner)
             {
-                lock (count) count.Value++;
-                return new SharedDisposable<T>(inner, count);
+                if (IsDisposed) throw new ObjectDisposedException(typeof(T).Name);
+                count++;
             }
         }
 
         public void Dispose()
         {
-            lock (count)
+            lock (inner)
             {
-                if (disposed) return;
-                disposed = true;
-                if (--count.Value > 0) return;
+                if (IsDisposed || --count > 0) return;
+            }
+            ForceDispose();
+        }
+
+        public void ForceDispose()
+        {
+            lock (inner)
+            {
+                if (IsDisposed) return;
+                IsDisposed = true;
+                count = 0;
             }
             inner.Dispose();
+            Disposed?.Invoke(this);
         }
     }
 
@@ -162,6 +177,8 @@ namespace Core.Shared.Utilities.Extensions
             return value;
         }
 
+        public static void ReleaseComObject(this object instance) => instance.ReleaseCOMInstance();
+
         /// <summary>Releases a COM object; a managed stand-in object is left to the collector.</summary>
         public static void ReleaseCOMInstance(this object instance)
         {
@@ -188,6 +205,91 @@ namespace Core.Shared.Utilities.Extensions
 
         public static ISharedDisposable<T> ToSharedDisposable<T>(this IDisposable<T> disposable)
             => new SharedDisposable<T>(disposable);
+
+        /// <summary>
+        /// Runs a call on a device object. A failure is first offered to handleException (true: handled, the
+        /// default value is returned); otherwise it is thrown as exCatchType (when given and not already of that
+        /// type), with the message from exCatchMessageGenerator and the failure as inner exception.
+        /// </summary>
+        public static T Try<T>(Func<T> function, Type exCatchType = null, Func<Exception, string> exCatchMessageGenerator = null, Func<Exception, bool> handleException = null)
+        {
+            try
+            {
+                return function();
+            }
+            catch (Exception e)
+            {
+                if (handleException != null && handleException(e)) return default(T);
+                if (exCatchType == null || exCatchType.IsInstanceOfType(e)) throw;
+                var message = exCatchMessageGenerator?.Invoke(e) ?? e.Message;
+                throw (Exception)Activator.CreateInstance(exCatchType, message, e);
+            }
+        }
+
+        public static void Try(Action action, Type exCatchType = null, Func<Exception, string> exCatchMessageGenerator = null, Func<Exception, bool> handleException = null)
+            => Try<object>(() => { action(); return null; }, exCatchType, exCatchMessageGenerator, handleException);
+
+        /// <summary>As Try, and afterwards (also after a failure, when runFinally is set) runs finallyAction.</summary>
+        public static void Try(Action action, Type exCatchType, Func<Exception, string> exCatchMessageGenerator, Func<Exception, bool> handleException, bool runFinally, Action finallyAction)
+        {
+            var succeeded = false;
+            try
+            {
+                Try(action, exCatchType, exCatchMessageGenerator, handleException);
+                succeeded = true;
+            }
+            finally
+            {
+                if (succeeded || runFinally) finallyAction?.Invoke();
+            }
+        }
+    }
+}
+
+namespace Core.Shared.Utilities.Tasks
+{
+    public static class Retry
+    {
+        /// <summary>Calls the predicate every interval until it is true or the timeout passes; returns its last result.</summary>
+        public static bool RetryUntil<TContainer>(TContainer container, Func<TContainer, bool> predicate, TimeSpan timeout, TimeSpan interval)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                if (predicate(container)) return true;
+                if (watch.Elapsed > timeout) return false;
+                Thread.Sleep(interval);
+            }
+        }
+    }
+}
+
+namespace Core.Shared.Utilities.Extensions
+{
+    public static class GenericsUtils
+    {
+        /// <summary>The instance as <typeparamref name="T"/>; throws ArgumentNullException naming it when it is null (or not a <typeparamref name="T"/>).</summary>
+        public static T ThrowWhenNull<T>(T instance, string name) where T : class
+            => instance ?? throw new ArgumentNullException(name);
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static IList<T> ToReadOnlyCopy<T>(this IEnumerable<T> source) => source.ToList().AsReadOnly();
+    }
+}
+
+namespace Core.Shared.Utilities.Generics
+{
+    using System;
+    using System.Linq;
+
+    public static class EnumDescriptionExtensions
+    {
+        /// <summary>The text of the Description attribute of an enumeration member; the member name without one.</summary>
+        public static string ToDescriptionString(this Enum value)
+            => (value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false)
+                    .FirstOrDefault() as System.ComponentModel.DescriptionAttribute)?.Description ?? value.ToString();
     }
 }
 
@@ -212,6 +314,23 @@ namespace Core.Shared.Utilities.Models
                     cache[name] = value;
                 }
                 return (T)value;
+            }
+        }
+
+        protected bool IsCached(string name)
+        {
+            lock (cache) return cache.ContainsKey(name);
+        }
+
+        protected void InvalidateCacheProperty(string name)
+        {
+            lock (cache)
+            {
+                if (cache.TryGetValue(name, out var value))
+                {
+                    cache.Remove(name);
+                    (value as IDisposable)?.Dispose();
+                }
             }
         }
 
@@ -266,9 +385,22 @@ namespace Core.Shared.Utilities.Events
 
         public static implicit operator Event<T>(string name) => new Event<T>(name);
 
-        public void Add(EventHandler<Rendario.EventArgs<T>> handler) { lock (handlers) handlers.Add(handler); }
+        /// <summary>Raised with the new number of handlers after one is added or removed.</summary>
+        public event Action<int> HandlersCountChanged;
 
-        public void Remove(EventHandler<Rendario.EventArgs<T>> handler) { lock (handlers) handlers.Remove(handler); }
+        public void Add(EventHandler<Rendario.EventArgs<T>> handler)
+        {
+            int count;
+            lock (handlers) { handlers.Add(handler); count = handlers.Count; }
+            HandlersCountChanged?.Invoke(count);
+        }
+
+        public void Remove(EventHandler<Rendario.EventArgs<T>> handler)
+        {
+            int count;
+            lock (handlers) { handlers.Remove(handler); count = handlers.Count; }
+            HandlersCountChanged?.Invoke(count);
+        }
 
         public void Invoke(object sender, T value)
         {

@@ -7,7 +7,6 @@ using Rendario.Applications.Common.Omp.Interface.HelperClasses;
 using Rendario.Applications.Common.Omp.Interface.Interface;
 using Rendario.Common.gen.Metadata;
 using Rendario.Imaging;
-using Rendario.Imaging.gen.PipelineBufferExtractor;
 using Rendario.Imaging.Pipeline;
 using StorageServerWrapper.Shared;
 using StorageServerWrapper.Shared.Utilities;
@@ -19,7 +18,6 @@ using Core.Shared.Utilities.Interfaces.Dispose;
 using Core.Shared.Utilities.Interfaces.Dispatcher;
 using TemApp.OneOmp.Base;
 using TemApp.OneOmp.Extensions;
-using TemApp.OneOmp.Generic.Processors;
 using TemApp.OneOmp.Interfaces;
 using TemApp.OneOmp.Interfaces.CameraCapabilities;
 using TemApp.OneOmp.IOM4.Extensions;
@@ -429,7 +427,7 @@ namespace TemApp.OneOmp.Generic.Falcon
             // The space requested is the size computed for the fractions with a factor of 2 passed
             // to NeededStorageSpace, and the EER flag tells the service which file format to
             // expect.
-            return CameraOffloadServiceWrapper.ScheduleZENVETOOffloadJob(dmpImageStorageParameters,
+            return CameraOffloadServiceWrapper.ScheduleTFSOffloadJob(dmpImageStorageParameters,
                 acqParams.CameraDetector.Name, recordingLabel,
                 FractionatingUtil.NeededStorageSpace(acqParams, 2), fileName,
                 fractionatingParams.FractionationType is IEerFractionation, retryTimeout);

@@ -258,7 +258,7 @@ namespace TemApp.OneOmp.IOM4.Camera
         bool Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.CloseShutterDuringReadout { get => IOMCameraContext.CloseShutterDuringReadout; set => IOMCameraContext.CloseShutterDuringReadout = value; }
         bool Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.CorrelatedDoubleSampling { get => IOMCameraContext.CorrelatedDoubleSampling; set => IOMCameraContext.CorrelatedDoubleSampling = value; }
         int Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.NumberOfCombinedSubFrames { get => IOMCameraContext.NumberOfCombinedSubFrames; set => IOMCameraContext.NumberOfCombinedSubFrames = value; }
-        bool Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.PixelSkipping { get => IOMCameraContext.PixelSkipping; set => IOMCameraContext.PixelSkipping = value; }
+        Size Rendario.Applications.Common.Omp.Interface.ICetaCameraContext.PixelSkipping { get => IOMCameraContext.PixelSkipping; set => IOMCameraContext.PixelSkipping = value; }
 
         // Fractionating cameras
         bool Rendario.Applications.Common.Omp.Interface.Interface.IFractionatingCameraContext.AlignIntegratedImage { get => IOMCameraContext.AlignIntegratedImage; set => IOMCameraContext.AlignIntegratedImage = value; }
@@ -291,6 +291,18 @@ namespace TemApp.OneOmp.IOM4.Camera
         bool Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.ElectronCounting { get => IOMCameraContext.ElectronCounting; set => IOMCameraContext.ElectronCounting = value; }
         string Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.RootStoragePath { get => IOMCameraContext.RootStoragePath; set => IOMCameraContext.RootStoragePath = value; }
         int Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.StoredSuperResolutionFactor { get => IOMCameraContext.StoredSuperResolutionFactor; set => IOMCameraContext.StoredSuperResolutionFactor = value; }
+
+        event Action<string> Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.DataAvailable
+        {
+            add => IOMCameraContext.DataAvailable += value;
+            remove => IOMCameraContext.DataAvailable -= value;
+        }
+
+        Rendario.Applications.Common.Omp.Interface.Interface.IReferenceImageSettings Rendario.Applications.Common.Omp.Interface.Interface.IGatanDirectDetectionCameraContext.ReferenceImageSettings
+        {
+            get => IOMCameraContext.ReferenceImageSettings.ToOmpReferenceImageSettings();
+            set => IOMCameraContext.ReferenceImageSettings = value.ToIomReferenceImageSettings();
+        }
 
         // Flucam
         double Rendario.Applications.Common.Omp.Interface.IFlucamCameraContext.Gain { get => IOMCameraContext.Gain; set => IOMCameraContext.Gain = value; }
