@@ -1,4 +1,5 @@
 using TemApp.OneOmp;
+using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Interface;
 
 namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic

@@ -278,7 +278,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic
     {
       var autoFunctionId = autoFunction.Id;
       ClearAutoFunction();
-      SendExecutionStateChangedEvent(new ExecutionStateChangedEventArgs(autoFunctionId, ExecutionState.Failed, message: e.Value));
+      SendExecutionStateChangedEvent(new ExecutionStateChangedEventArgs(autoFunctionId, ExecutionState.Failed, message: e.Data));
     }
 
     private void OnAutoFunctionSucceeded(object sender, EventArgs e)

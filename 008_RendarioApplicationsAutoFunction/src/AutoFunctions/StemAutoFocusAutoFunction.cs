@@ -92,7 +92,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
                 Common.Omp.Interface.RasterScanParams(
                 acquisitionSettings.DwellTime,
                 binning,
-                Common.Omp.Interface.RasterScanImageSize.ImageSizeFourK);
+                Common.Omp.Interface.RasterScanImageSize.Full);
 
             Log.Developer2.Information(
                 "Start",

@@ -1,23 +1,11 @@
-// Scan settings the STEM autofunctions hand to the instrument layer. Listed for joining with the
-// OMP interface layer (026) should it define the same names.
+// Scan settings the STEM autofunctions hand to the instrument layer (026), which defines their
+// interfaces.
+using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Applications.Common.Omp.Interface;
 
 namespace Rendario.Applications.Common.Omp.Interface
 {
-    /// <summary>
-    /// The image size of a raster scan, as a fraction of the largest scanning resolution (4K),
-    /// which the binning then divides. ImageSizeFourK, the name the autofunctions use, is the
-    /// full 4K raster.
-    /// </summary>
-    public enum RasterScanImageSize
-    {
-        Full,
-        Half,
-        Quarter,
-        ImageSizeFourK = Full
-    }
-
     /// <summary>
     /// One raster scan: dwell time per pixel in seconds, binning, image size and an optional
     /// sub-area.
@@ -37,7 +25,11 @@ namespace Rendario.Applications.Common.Omp.Interface
 
         public RasterScanImageSize Size { get; set; }
 
-        public Rectangle? SelectedScanArea { get; set; }
+        public RectangleF? SelectedScanArea { get; set; }
+
+        public Rendario.Imaging.gen.Scanning.SynchronizationSourceType? SelectedScanSyncMethod { get; set; }
+
+        public IDictionary<string, IEnumerable<string>> EnabledSegmentNames { get; set; }
     }
 }
 
@@ -49,6 +41,12 @@ namespace Rendario.SharedObjects
     public class ScanningDetector : IScanningDetector
     {
         public string Name { get; set; }
+
+        public string CommercialName => Name;
+
+        public Detector Id { get; set; }
+
+        public DetectorType Type => DetectorType.Stem;
     }
 }
 
