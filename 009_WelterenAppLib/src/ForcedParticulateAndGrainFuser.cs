@@ -5,8 +5,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
-using RENDARIO.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
-using Microsoft.Practices.ServiceLocation;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using CommonServiceLocator;
 
 namespace WelterenAppLib
 {

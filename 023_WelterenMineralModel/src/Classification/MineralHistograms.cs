@@ -6,9 +6,9 @@ using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Mre.Business;
 using WelterenMineralModel.MineralDatabase;
-using Welteren.Utils.Common.Collections;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
 
 namespace WelterenMineralModel.Classification
 {

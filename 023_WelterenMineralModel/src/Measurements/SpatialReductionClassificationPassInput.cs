@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using System.Diagnostics;
 using System.Linq;
 using System.Drawing;

@@ -1,9 +1,9 @@
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
-using Rendario.Applications.WelterenMineral.Report.Types;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using JetBrains.Annotations;
-using Welteren.BasicTypes.EdsCalibration.PeakAlignment;
-using Welteren.Utils.Common;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
+using Rendario.Applications.WelterenMineral.Utils;
 
  namespace WelterenMineralModel.MineralDatabase
 {

@@ -6,8 +6,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.TileSetInformation;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MigratorService.Interfaces;
-using Welteren.Report.Types;
-using Welteren.Utils.Common.Databases;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 
 namespace WelterenMineralModel.Reporting
 {

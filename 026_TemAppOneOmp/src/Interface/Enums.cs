@@ -107,12 +107,13 @@ namespace Rendario.Applications.Common.Omp.Interface
         CompuStageSymmetrical,
     }
 
+    /// <summary>The server's lens system 1 is the two-condenser Lens123 system, lens system 2 the three-condenser C1C2C3 one.</summary>
     public enum CondenserLensSystem
     {
         Lens123,
         C1C2C3,
-        Cls1,
-        Cls2,
+        Cls1 = Lens123,
+        Cls2 = C1C2C3,
         OneCondenserLens,
         TwoCondenserLens,
     }
@@ -135,20 +136,25 @@ namespace Rendario.Applications.Common.Omp.Interface
         On,
     }
 
+    /// <summary>
+    /// Image correction. The names the camera families use for the same correction stand for one value:
+    /// no correction; dark subtraction; dark and gain (flat field), which is the full correction the
+    /// server applies on its own (INTERNAL).
+    /// </summary>
     public enum CorrectionMode
     {
         None,
-        NoCorrection,
         Dark,
         DarkAndGain,
-        Full,
         Both,
         ColumnByColumn,
         Incomplete,
-        INTERNAL,
-        CorrectionNone,
-        CorrectionDarkImageSubtraction,
-        CorrectionFlatField,
+        NoCorrection = None,
+        CorrectionNone = None,
+        CorrectionDarkImageSubtraction = Dark,
+        Full = DarkAndGain,
+        INTERNAL = DarkAndGain,
+        CorrectionFlatField = DarkAndGain,
     }
 
     public enum DetectorType
@@ -200,6 +206,10 @@ namespace Rendario.Applications.Common.Omp.Interface
     public enum EnergyFilterType
     {
         NoEnergyFilter,
+        Selectris,
+        SelectrisX,
+        Gif,
+        Unknown,
     }
 
     public enum ExposureMode

@@ -405,7 +405,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         void StopJogging(StageAxisMask axisThatIsJogging);
     }
 
-    public interface IStemDetector : IDetector
+    public interface IStemDetector : IScanningDetector
     {
         void Enable();
         IStemDetectorContext CreateContext();
@@ -829,7 +829,7 @@ namespace Rendario.Applications.Common.Omp.Interface
     // ColumnBase
     public interface IColumn
     {
-        IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
+        IList<IApertureMechanism> ApertureMechanisms { get; }
         Rendario.Applications.Common.Omp.Interface.IBeamStopper BeamStopper { get; }
         SizeF FullScanFieldOfView { get; set; }
         Vector FullScanFieldOfViewAsVector { get; set; }

@@ -7,8 +7,7 @@ using System.Linq;
 using System.IO;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
-using Welteren.Utils.Common.Databases;
-using WelterenMineralModel.Reporting.Morphology;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 
 namespace WelterenMineralModel.Reporting.ExcelExport
 {

@@ -5,9 +5,9 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Types;
-using Welteren.Utils.Common;
-using Welteren.Utils.Common.Collections;
-using Welteren.Utils.Common.QSUtils;
+using Rendario.Applications.WelterenMineral.Utils;
+using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utils.QSUtils;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -55,7 +55,7 @@ order by rs.DisplayName,rg.DisplayName";
                 throw new ArgumentException(@"The context must be in write mode", nameof(context));
         }
 
-        public ReportingSecondaryList SaveCuSulphideSecondaryListToContext(RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions, IMineralDatabase mineralDatabase)
+        public SecondaryList SaveCuSulphideSecondaryListToContext(RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions, IMineralDatabase mineralDatabase)
         {
             // The list is built without throwing on missing minerals, so unmatched codes are
             // dropped silently before saving.
@@ -67,7 +67,7 @@ order by rs.DisplayName,rg.DisplayName";
             return secondaryList;
         }
 
-        public ReportingSecondaryList BuildSecondaryList(
+        public SecondaryList BuildSecondaryList(
             RecipeId id, ISecondaryListReportingGroupDefinition secondaryListDefinitions,
             IMineralDatabase mineralDatabase, bool throwOnMissingMinerals = false
             )
@@ -82,7 +82,7 @@ order by rs.DisplayName,rg.DisplayName";
                 throw new DataLoadException($"Missing {missingRanges.Count} minerals: {string.Join(",", missingRanges.ToArray())} (Found {lookup.Count} successfully)");
             }
 
-            var secondaryList = new ReportingSecondaryList(
+            var secondaryList = new SecondaryList(
                 GuidUtility.CreateSecondaryListGuid(secondaryListDefinitions.SecondaryListName),
                 secondaryListDefinitions.SecondaryListName);
 
@@ -93,7 +93,7 @@ order by rs.DisplayName,rg.DisplayName";
         }
 
         private List<ReportingGroup> BuildSecondaryListEntries<T>(string secondaryListName,
-            Dictionary<string, T> compositionalRangeFromStringLookup, ReportingSecondaryList secondaryList
+            Dictionary<string, T> compositionalRangeFromStringLookup, SecondaryList secondaryList
             ) where T : IEnumerable<CompositionalRange>
         {
             var compositionalRangesAlreadyProcessed = new Dictionary<Guid, string>();
