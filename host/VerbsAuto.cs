@@ -6,6 +6,7 @@ using System.Threading;
 using Rendario.Applications.AutoFunctionsInterface.BusinessLogic;
 using Rendario.Applications.Common.CalibrationsAccess;
 using Rendario.Applications.Common.CalibrationsAccess.Offline;
+using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Functions.Autofunctions;
 
@@ -93,15 +94,16 @@ namespace Host
             }
         }
 
-        [Verb("auto-tem-eucentric", "[Z_M] [CAMERA]   TEM auto-eucentric height by stage tilt from the given starting height (default 4e-6); prints the states and the height set")]
+        [Verb("auto-tem-eucentric", "[Z_M] [TILT_DEG] [CAMERA]   TEM auto-eucentric height by stage tilt (default 2 degrees) from the given starting height (default 2e-6); prints the states and the height set")]
         static int TemEucentric(string[] args)
         {
             using (var autofunctions = new AutofunctionsInterface())
             {
                 var instrument = Instrument(InstrumentMode.TEM);
-                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 4e-6) }, StageAxisMask.Z, 1.0);
-                var settings = TemSettings(instrument, args.Length > 1 ? args[1] : null);
-                var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, 15 * Math.PI / 180));
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 2e-6) }, StageAxisMask.Z, 1.0);
+                var settings = TemSettings(instrument, args.Length > 2 ? args[2] : null);
+                var tilt = Number(args, 1, 2) * Math.PI / 180;
+                var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, tilt));
                 return Result(state, "height (stage Z)", instrument.Column.Stage.Position.Z);
             }
         }
@@ -120,15 +122,16 @@ namespace Host
             }
         }
 
-        [Verb("auto-stem-eucentric", "[Z_M] [DETECTOR]   STEM auto-eucentric height by stage tilt from the given starting height (default 4e-6); prints the states and the height set")]
+        [Verb("auto-stem-eucentric", "[Z_M] [TILT_DEG] [DETECTOR]   STEM auto-eucentric height by stage tilt (default 2 degrees) from the given starting height (default 2e-6); prints the states and the height set")]
         static int StemEucentric(string[] args)
         {
             using (var autofunctions = new AutofunctionsInterface())
             {
                 var instrument = Instrument(InstrumentMode.STEM);
-                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 4e-6) }, StageAxisMask.Z, 1.0);
-                var settings = StemSettings(instrument, args.Length > 1 ? args[1] : null);
-                var state = Run(autofunctions, () => autofunctions.StartStemAutoEucentric(settings, 15 * Math.PI / 180));
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 2e-6) }, StageAxisMask.Z, 1.0);
+                var settings = StemSettings(instrument, args.Length > 2 ? args[2] : null);
+                var tilt = Number(args, 1, 2) * Math.PI / 180;
+                var state = Run(autofunctions, () => autofunctions.StartStemAutoEucentric(settings, tilt));
                 return Result(state, "height (stage Z)", instrument.Column.Stage.Position.Z);
             }
         }
@@ -139,9 +142,9 @@ namespace Host
             using (var autofunctions = new AutofunctionsInterface())
             {
                 var instrument = Instrument(InstrumentMode.TEM);
-                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 4e-6) }, StageAxisMask.Z, 1.0);
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 2e-6) }, StageAxisMask.Z, 1.0);
                 var settings = TemSettings(instrument, null);
-                var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, 15 * Math.PI / 180), abortAfterRunning: true);
+                var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, 2 * Math.PI / 180), abortAfterRunning: true);
                 autofunctions.GetRunningAutofunction(out var running, out _);
                 Console.WriteLine($"running afterwards: {running}");
                 Console.WriteLine($"height (stage Z): {instrument.Column.Stage.Position.Z.ToString("0.###e+0", CultureInfo.InvariantCulture)} m");

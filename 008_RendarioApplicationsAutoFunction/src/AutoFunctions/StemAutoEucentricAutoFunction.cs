@@ -95,10 +95,10 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             // 2048 gives 2.
             int binning = Conversions.GetBinningByResolution(new System.Drawing.Size(acquisitionSettings.Resolution.X, acquisitionSettings.Resolution.Y));
             acquireStemImageTask.RasterScanParams = new
-                Common.Omp.Interface.RasterScanParams(
-                acquisitionSettings.DwellTime,
-                binning,
-                Common.Omp.Interface.RasterScanImageSize.Full);
+                Common.Omp.Interface.RasterScanParams {
+                DwellTime = acquisitionSettings.DwellTime,
+                Binning = binning,
+                Size = Common.Omp.Interface.RasterScanImageSize.Full };
 
             Log.Developer2.Information(
                 "Start",

@@ -89,10 +89,10 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             int binning = Conversions.GetBinningByResolution(new System.Drawing.Size(acquisitionSettings.Resolution.X, acquisitionSettings.Resolution.Y));
             // Binning is applied relative to the fixed 4K image size.
             acquireStemImageTask.RasterScanParams = new
-                Common.Omp.Interface.RasterScanParams(
-                acquisitionSettings.DwellTime,
-                binning,
-                Common.Omp.Interface.RasterScanImageSize.Full);
+                Common.Omp.Interface.RasterScanParams {
+                DwellTime = acquisitionSettings.DwellTime,
+                Binning = binning,
+                Size = Common.Omp.Interface.RasterScanImageSize.Full };
 
             Log.Developer2.Information(
                 "Start",

@@ -42,10 +42,11 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
     }
 
     /// <summary>
-    /// Measures image shifts by phase correlation: the normalized cross-power spectrum of the two
-    /// images transforms back to a peak at their relative shift. The spectrum is weighted with a
-    /// Gaussian, which makes the peak a Gaussian of PeakWidth pixels, so that a Gaussian through
-    /// the peak and its neighbours gives its sub-pixel position.
+    /// Measures image shifts by cross-correlation, computed through the Fourier transforms: the
+    /// cross-power spectrum of the two images transforms back to a peak at their relative shift.
+    /// The spectrum is weighted with a Gaussian of PeakWidth pixels, so that a Gaussian through the
+    /// peak and its neighbours gives its sub-pixel position. The peak height, divided by the
+    /// images' weighted energies, is the correlation coefficient (1 for identical content).
     /// </summary>
     public static class ImageShift
     {
@@ -75,8 +76,8 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
             Fft2(re1, im1, false);
             Fft2(re2, im2, false);
 
-            // Cross-power spectrum F2 * conj(F1), normalized to unit magnitude and weighted.
-            double weightSum = 0;
+            // Cross-power spectrum F2 * conj(F1), weighted.
+            double energy1 = 0, energy2 = 0;
             for (int y = 0; y < n; y++)
             {
                 double v = (y <= n / 2 ? y : y - n) / (double)n;
@@ -84,23 +85,12 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
                 {
                     double u = (x <= n / 2 ? x : x - n) / (double)n;
                     double weight = Math.Exp(-2 * Math.PI * Math.PI * PeakWidth * PeakWidth * (u * u + v * v));
-                    weightSum += weight;
+                    energy1 += weight * (re1[y, x] * re1[y, x] + im1[y, x] * im1[y, x]);
+                    energy2 += weight * (re2[y, x] * re2[y, x] + im2[y, x] * im2[y, x]);
                     double re = re2[y, x] * re1[y, x] + im2[y, x] * im1[y, x];
                     double im = im2[y, x] * re1[y, x] - re2[y, x] * im1[y, x];
-                    double magnitude = Math.Sqrt(re * re + im * im);
-                    if (magnitude > 1e-12)
-                    {
-                        re *= weight / magnitude;
-                        im *= weight / magnitude;
-                    }
-                    else
-                    {
-                        re = 0;
-                        im = 0;
-                    }
-
-                    re1[y, x] = re;
-                    im1[y, x] = im;
+                    re1[y, x] = re * weight;
+                    im1[y, x] = im * weight;
                 }
             }
 
@@ -129,8 +119,9 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
                 throw new InvalidOperationException($"The measured image shift ({dx:0.0}, {dy:0.0}) px exceeds {settings.MaximumShiftFraction:P0} of the image.");
             }
 
-            // Identical images give a peak of the mean weight.
-            return new ShiftMeasurement(new SizeF((float)dx, (float)dy), peak / (weightSum / ((double)n * n)));
+            // The inverse transform divides by n * n; identical images give a peak of energy / (n * n).
+            double norm = Math.Sqrt(energy1 * energy2) / ((double)n * n);
+            return new ShiftMeasurement(new SizeF((float)dx, (float)dy), norm > 0 ? peak / norm : 0);
         }
 
         /// <summary>

@@ -1,37 +1,6 @@
 // Scan settings the STEM autofunctions hand to the instrument layer (026), which defines their
 // interfaces.
-using System.Collections.Generic;
-using System.Drawing;
 using Rendario.Applications.Common.Omp.Interface;
-
-namespace Rendario.Applications.Common.Omp.Interface
-{
-    /// <summary>
-    /// One raster scan: dwell time per pixel in seconds, binning, image size and an optional
-    /// sub-area.
-    /// </summary>
-    public class RasterScanParams : IRasterScanParams
-    {
-        public RasterScanParams(double dwellTime, int binning, RasterScanImageSize size)
-        {
-            DwellTime = dwellTime;
-            Binning = binning;
-            Size = size;
-        }
-
-        public double DwellTime { get; set; }
-
-        public int Binning { get; set; }
-
-        public RasterScanImageSize Size { get; set; }
-
-        public RectangleF? SelectedScanArea { get; set; }
-
-        public Rendario.Imaging.gen.Scanning.SynchronizationSourceType? SelectedScanSyncMethod { get; set; }
-
-        public IDictionary<string, IEnumerable<string>> EnabledSegmentNames { get; set; }
-    }
-}
 
 namespace Rendario.SharedObjects
 {
