@@ -105,6 +105,15 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedRunReportsTheReasonAndLeavesTheFocus()
+        {
+            var (code, output) = Host("auto-stem-focus", "1e-6", "rough", "NoSuchDetector");
+            Assert.Equal(1, code);
+            Assert.Contains("StemAutoFocus: Failed No detectors", output);
+            Assert.Equal(1e-6, Value(output, "STEM defocus"), 12);
+        }
+
+        [Fact]
         public void ASecondAutofunctionCannotStartWhileOneRuns()
         {
             using (var autofunctions = new AutofunctionsInterface())
