@@ -199,6 +199,8 @@ namespace Host
                     TemApp.OneOmp.OneOmpFactory.CreateOneOMP(new OmpConfigurationBase());
                 }
 
+                var current = MicroscopeImagingContext.GetCurrentContext(false);
+                Console.WriteLine($"instrument context: {current}, physical pixel size {calibrations.CameraCalibration.GetPhysicalPixelSize(current)}");
                 var optics = calibrations.BeamRadiusCalibration.GetCurrentContext();
                 Console.WriteLine($"illumination: intensity {optics.Intensity}, spot {optics.SpotIndex}, probe {optics.ProbeMode}, beam diameter {optics.BeamDiameter}");
                 Console.WriteLine($"beam radius: {calibrations.BeamRadiusCalibration.GetBeamRadius()}");
