@@ -41,7 +41,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         protected IImagingTask ImagingTask { get; }
 
         /// <summary>
-        /// Name and unit of the corrected quantity, for the messages.
+        /// Name of the corrected quantity (in metres), for the messages.
         /// </summary>
         protected abstract string QuantityName { get; }
 
