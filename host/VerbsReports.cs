@@ -16,6 +16,10 @@ using Welteren.Report.Query.Common.ReportingTypes;
 using WelterenMineralModel.ExcelIO;
 using WelterenMineralModel.Reporting;
 using WelterenMineralModel.Reporting.ExcelExport;
+using WelterenMineralModel.SampleProperties;
+using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
+using Welteren.Report.Calculations;
 
 namespace Host
 {
@@ -25,42 +29,28 @@ namespace Host
     /// </summary>
     public static class VerbsReports
     {
-        private sealed class NoLogicMigration : ILogicMigration
-        {
-            public void RunMigration(IXRayDbContext dbContext) { }
-        }
-
         public static IXRayDbContextFactory MeasurementDb(string folder, bool create = false)
         {
             VerbsDatabase.UseSQLite();
-            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new NoLogicMigration());
+            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
             if (create)
             {
                 // A new measurement starts from the reference database compiled into the program, then migrates.
-                var factory = new XRayDbContextFactory(Path.Combine(Path.GetFullPath(folder), factories.DefaultDatabaseFilename),
-                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData, new NoLogicMigration(),
-                    new ReaderWriterLockSlimTrace(new System.Threading.ReaderWriterLockSlim(System.Threading.LockRecursionPolicy.SupportsRecursion)),
-                    new MigratedDatabaseCacheManager());
-                factory.MigrateToLatest();
+                VerbsDatabase.MeasurementFactory(Path.Combine(folder, factories.DefaultDatabaseFilename),
+                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
             }
             return factories.CreateFactoryForMeasurementDb(Path.GetFullPath(folder));
         }
 
         /// <summary>
-        /// The results tables the classification writes and the report queries read, where the
-        /// migrations in the repository do not make them (they end at 2021-02; the later ones are
-        /// not in the repository). Columns as 017's entities map them.
+        /// The two results tables the classification writes and the report queries read, which no
+        /// migration in the repository makes (the shipped ones end at 2021-02). Columns as 017's
+        /// entities map them.
         /// </summary>
         private static void EnsureResultsTables(DbConnection db)
         {
             Execute(db, "CREATE TABLE IF NOT EXISTS SumSpectrumMetadata (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, CompositionalRangeId UNIQUEIDENTIFIER NOT NULL, TileSet_Id UNIQUEIDENTIFIER NOT NULL, Spectrum BLOB, TotalCounts INTEGER NOT NULL, Density NUMERIC NOT NULL)");
             Execute(db, "CREATE TABLE IF NOT EXISTS ParticleCompositionProperty (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, PixelArea NUMERIC NOT NULL, Density NUMERIC NOT NULL, Weight NUMERIC NOT NULL)");
-            using (var command = db.CreateCommand())
-            {
-                command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('Grains') WHERE name = 'CompositionalRangeId'";
-                if (Convert.ToInt64(command.ExecuteScalar()) == 0)
-                    Execute(db, "ALTER TABLE Grains ADD COLUMN CompositionalRangeId UNIQUEIDENTIFIER");
-            }
         }
 
         private static void Execute(DbConnection db, string sql, params object[] values)
@@ -82,6 +72,10 @@ namespace Host
         ///   particle NAME AREA PERIMETER DENSITY WEIGHT
         ///   grain PARTICLE NAME MINERAL AREA PERIMETER
         ///   contact GRAIN GRAIN|background LENGTH
+        ///   roi NUMBER NAME
+        ///   modal ROI MINERAL AREA
+        /// Minerals get the ids the mineral reference data gives a solid solution of that name with
+        /// its full compositional range.
         /// </summary>
         [Verb("reports-fill", "FOLDER FILE  create FOLDER/XRayData.db and write the minerals, particles, grains, contacts and secondary lists of FILE")]
         static int ReportsFill(string[] args)
@@ -110,6 +104,8 @@ namespace Host
                     switch (f[0])
                     {
                         case "mineral":
+                            ids["ss:" + f[1]] = GuidUtility.CreateSolidSolutionGuid(f[1]);
+                            ids[f[1]] = GuidUtility.CreateSolidSolutionCompositionalRangeGuid(f[1]);
                             Execute(db, "INSERT INTO SolidSolution (Id, Name) VALUES (@p0, @p1)", Id("ss:" + f[1]), f[1]);
                             Execute(db, "INSERT INTO SolidSolutionCompositionalRangeDefinition (Id, SolidSolutionId) VALUES (@p0, @p1)", Id("def:" + f[1]), Id("ss:" + f[1]));
                             Execute(db, "INSERT INTO SolidSolutionCompositionalRange (Id, SolidSolutionCompositionalRangeDefinitionId, Name, Colour, EntireRangeFlag) VALUES (@p0, @p1, 'All', '#808080', 1)", Id(f[1]), Id("def:" + f[1]));
@@ -133,6 +129,14 @@ namespace Host
                             break;
                         case "contact":
                             Execute(db, "INSERT INTO GrainAssociations (Id, GrainId, AssociatedGrainId, AssociationLength) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid(), Id(f[1]), Id(f[2]), D(f[3]));
+                            break;
+                        case "roi":
+                            Execute(db, "INSERT INTO RegionsOfInterest (Id, TileSetId, RoiNumber, Name, PositionX, PositionY, Width, Height) VALUES (@p0, @p1, @p2, @p3, 0, 0, 0, 0)",
+                                Id("roi:" + f[1]), tileSetId, int.Parse(f[1], CultureInfo.InvariantCulture), f[2]);
+                            break;
+                        case "modal":
+                            Execute(db, "INSERT INTO ModalMinRoiRecords (Id, RegionOfInterestId, CompositionalRangeId, TileSetId, PixelArea) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                                Guid.NewGuid(), Id("roi:" + f[1]), Id(f[2]), tileSetId, D(f[3]));
                             break;
                         default:
                             throw new InvalidDataException("unknown record: " + line);
@@ -214,21 +218,24 @@ namespace Host
             }
             var result = Load(args[0], args.ElementAtOrDefault(1)).SecondaryListResult;
             foreach (ReportingParticle particle in result.Particles.OrderByDescending(p => ((ReportingParticle)p).SourceParticle.AreaMicronsSquaredIncludingInternalVoids.Value))
-                Console.WriteLine($"particle {particle.SourceParticle.AreaMicronsSquaredIncludingInternalVoids}: {string.Join(", ", particle.MergedGrains.Select(g => $"{g.ReportingGroupInfo.Name} {g.Grains.Count} grain(s) {g.Area}, free surface {g.FreeSurfacePerimeter}"))}");
+                Console.WriteLine($"particle {particle.SourceParticle.AreaMicronsSquaredIncludingInternalVoids}: {string.Join(", ", particle.MergedGrains.Select(g => $"{g.ReportingGroupInfo.Name} {g.Grains.Count} grain(s) {g.Area}, perimeter {g.MergedPerimeter}, free surface {g.FreeSurfacePerimeter}"))}");
             foreach (var total in result.TotalWeightByMineral.OrderBy(t => Name(result, t.Key)))
                 Console.WriteLine($"total {Name(result, total.Key)}: {result.TotalAreaByMineral[total.Key]}, {total.Value}");
             return 0;
         }
 
         /// <summary>
-        /// The locking summaries and details (by area and by free surface) of the measurement as
-        /// sheets of a workbook, through the Excel stand-in, saved as FILE (.xlsx). The project's
-        /// aggregate report writer does this for all its reports once the rest of 023 builds.
+        /// The liberation histograms and the locking summaries and details (by area and by free
+        /// surface) of the measurement as sheets of a workbook, through the Excel stand-in, saved as
+        /// FILE (.xlsx). The project's aggregate report writer does this for all its reports once
+        /// the rest of 023 builds.
         /// </summary>
-        [Verb("reports-excel", "FOLDER FILE [LIST]  locking summary and details by area and by free surface as workbook sheets (Excel stand-in), saved as FILE (.xlsx)")]
+        [Verb("reports-excel", "FOLDER FILE [LIST]  liberation, locking summary and locking details, by area and by free surface, as workbook sheets (Excel stand-in) saved as FILE (.xlsx)")]
         static int ReportsExcel(string[] args)
         {
-            var report = Load(args[0], args.ElementAtOrDefault(2)).LockingFactory.CalculateLocking();
+            var reports = Load(args[0], args.ElementAtOrDefault(2));
+            var liberation = reports.LiberationFactory.CalculateLiberation();
+            var report = reports.LockingFactory.CalculateLocking();
             var sources = new Dictionary<string, IDataGridDenormalisedSource>
             {
                 { "Locking Summary Area%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Area) },
@@ -236,8 +243,32 @@ namespace Host
                 { "Locking Summary Free Surface%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Perimeter) },
                 { "Locking Details Free Surface%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Perimeter) },
             };
+            var histograms = new Dictionary<string, IDataHistogramSource>
+            {
+                { "Liberation Area%", new LiberationDenormalisedSource(liberation, LiberationReportType.Area) },
+                { "Liberation Free Surface%", new LiberationDenormalisedSource(liberation, LiberationReportType.Perimeter) },
+            };
+            var project = Path.GetFileName(Path.GetFullPath(args[0]));
             using (var excel = new ExcelApplication())
             {
+                foreach (var source in histograms)
+                {
+                    var sheet = excel.AddWorkSheet();
+                    sheet.Name = source.Key;
+                    var writer = excel.GetWorksheetWriter(sheet);
+                    source.Value.HeaderRow.ForEach(writer.WriteFieldBold);
+                    writer.WriteLine();
+                    foreach (var row in source.Value.GetHistogramRows(project, "tileset"))
+                    {
+                        foreach (var h in row.HeaderColumns)
+                            writer.WriteField(h);
+                        foreach (var y in row.Data.Y)
+                            writer.WritePercentage(y);
+                        writer.WriteLine();
+                    }
+                    writer.FlushToExcel();
+                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
+                }
                 foreach (var source in sources)
                 {
                     var sheet = excel.AddWorkSheet();
@@ -246,7 +277,7 @@ namespace Host
                     foreach (var header in source.Value.ColumnHeaders)
                         writer.WriteFieldBold(header.Name);
                     writer.WriteLine();
-                    foreach (var row in source.Value.GetAllRows(Path.GetFileName(Path.GetFullPath(args[0])), "tileset", args[1], false))
+                    foreach (var row in source.Value.GetAllRows(project, "tileset", args[1], false))
                     {
                         for (var i = 0; i < row.Columns.Count; i++)
                         {
@@ -264,6 +295,39 @@ namespace Host
                 excel.ActiveWorkbook.SaveAs(Path.GetFullPath(args[1]), Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                     Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 excel.ActiveWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The mineralogy of each region of interest of the measurement, loaded as the reporting
+        /// screens load it (MineralogyLoader, with 029's deportment) against the mineral database
+        /// of MINERALS.json: modal mineralogy by area and by weight, the element assay, the sample
+        /// properties and the element deportment tables of each calculation set.
+        /// </summary>
+        [Verb("reports-mineralogy", "FOLDER MINERALS.json  modal mineralogy by area and weight, element assay, sample properties and element deportment of each region of interest")]
+        static int ReportsMineralogy(string[] args)
+        {
+            var factory = MeasurementDb(args[0]);
+            var db = MineralReferenceFile.Load(args[1]).Database;
+            var folder = Path.GetFullPath(args[0]).TrimEnd(Path.DirectorySeparatorChar);
+            var dataSource = new MapsMineralogyDataSource(folder + MapsMineralogyData.FileExtension,
+                new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(folder), TileSetId = TileSetId(factory), TileSetName = "tileset" });
+            var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
+                new DbReadWriteSynchroniser(), new DeportmentFactory());
+            foreach (var set in loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true))
+            {
+                foreach (var table in new IDataGridColumnSource[] { set.ModalArea, set.ModalWeight, set.Assay, set.Properties })
+                {
+                    Console.WriteLine($"{table.GetDataHeader()}:");
+                    var data = table.GetData();
+                    var titles = table.GetRowTitles();
+                    for (var i = 0; i < titles.Count; i++)
+                        Console.WriteLine($"  {titles[i]}: {(table.IsDataPercentage ? 100 * data[i] : data[i]).ToString("0.##", CultureInfo.InvariantCulture)}");
+                }
+                Console.WriteLine($"{set.Name} {set.ElementalDeportment.ReportValueDescription} ({set.ElementalDeportment.SelectionDescription}):");
+                foreach (var row in set.ElementalDeportment.GetAllRows("project", "tileset", null, false))
+                    Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
             }
             return 0;
         }
