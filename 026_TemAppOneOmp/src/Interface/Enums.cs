@@ -129,6 +129,8 @@ namespace Rendario.Applications.Common.Omp.Interface
     {
         Parallel,
         Spot,
+        OneLens,
+        TwoLens,
     }
 
     public enum CondenserSubMode
@@ -344,12 +346,18 @@ namespace Rendario.Applications.Common.Omp.Interface
     {
         Tem,
         Stem,
+        LOWMAG,
+        SA,
+        Diffraction,
     }
 
     public enum OpticalSubMode
     {
         TemNormalMag,
         Stem,
+        HIGHRES,
+        LOWRES,
+        DIFFR,
     }
 
     public enum ProjectionMode

@@ -13,9 +13,12 @@ namespace Rendario.SharedObjects
     public class Acquisition
     {
         public CameraSettings Camera { get; } = new CameraSettings();
+        public ScanSettingsData ScanSettings { get; set; } = new ScanSettingsData();
+        public class ScanSettingsData { public Rendario.Applications.Common.Omp.Interface.IResolution Resolution { get; set; } }
 
         public class CameraSettings
         {
+            public string Name { get; set; }
             public Point Binning { get; set; } = new Point(1, 1);
             public Rectangle ReadoutArea { get; set; }
             public double ExposureTime { get; set; }

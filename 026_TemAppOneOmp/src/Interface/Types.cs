@@ -55,7 +55,7 @@ namespace Rendario.SharedObjects
     }
 
     /// <summary>Optical settings a field of view range is asked for, or the column set to.</summary>
-    public class Optics
+    public partial class Optics
     {
         public ColumnMode ColumnMode { get; set; }
     }
