@@ -9,7 +9,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
     /// <summary>
     /// Auto focus in scanning mode, using a scanning image acquisition.
     /// </summary>
-    internal class StemAutoFocusAutoFunction : AutoFunctionBase
+    internal class StemAutoFocusAutoFunction : AutoFunctionBase, IAutoFunction
     {
         #region fields
         private AcquireStemImageTask acquireStemImageTask;
@@ -89,10 +89,10 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             int binning = Conversions.GetBinningByResolution(new System.Drawing.Size(acquisitionSettings.Resolution.X, acquisitionSettings.Resolution.Y));
             // Binning is applied relative to the fixed 4K image size.
             acquireStemImageTask.RasterScanParams = new
-                Common.Omp.Interface.RasterScanParams(
-                acquisitionSettings.DwellTime,
-                binning,
-                Common.Omp.Interface.RasterScanImageSize.ImageSizeFourK);
+                Common.Omp.Interface.RasterScanParams {
+                DwellTime = acquisitionSettings.DwellTime,
+                Binning = binning,
+                Size = Common.Omp.Interface.RasterScanImageSize.Full };
 
             Log.Developer2.Information(
                 "Start",
