@@ -73,6 +73,10 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		System.Data.Entity.IDbSet<CompositionalRange> CompositionalRanges { get; }
 
+		DbSet<SumSpectrumMetadata> SumSpectrumMetadata { get; }
+
+		DbSet<CompositionalRangeAssay> CompositionalRangeAssays { get; }
+
 		int SaveChanges();
 
 		bool HasChanges();
@@ -112,10 +116,6 @@ namespace Rendario.Applications.WelterenMineral.Database
 		DbSet<ReportingGroup> ReportingGroups { get; }
 
 		DbSet<ReportingGroupEntry> ReportingGroupEntries { get; }
-
-		DbSet<SumSpectrumMetadata> SumSpectrumMetadata { get; }
-
-		DbSet<CompositionalRangeAssay> CompositionalRangeAssays { get; }
 
 		DbSet<CompositionalRangeDeportment> CompositionalRangeDeportment { get; }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 
 namespace Rendario.Applications.WelterenMineral.Database
@@ -10,6 +11,17 @@ namespace Rendario.Applications.WelterenMineral.Database
     /// </summary>
     public static class IXRayDbContextExtensions
     {
+        /// <summary>
+        /// The element reference spectra measured at the given configuration, by atomic number.
+        /// </summary>
+        public static Dictionary<int, ElementReferenceSpectrum> GetElementsForConfiguration(this IMreDbContext context, ISemConfiguration configuration)
+        {
+            return context.ElementReferenceSpectra
+                .ToList()
+                .Where(ers => ((XRaySpectrum)ers).SystemConfig.IsIdenticalTo(configuration))
+                .ToDictionary(s => s.AtomicNumber, s => s);
+        }
+
         public static IEnumerable<Particle> Particles(this IXRayDbContext context)
         {
             return context.ParticlesWithBackground.Where(p => p.Id != System.Guid.Empty);

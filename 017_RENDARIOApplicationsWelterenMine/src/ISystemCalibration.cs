@@ -35,6 +35,14 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         {
         }
 
+        /// <summary>
+        /// A calibration that changes nothing: unit count rate and an uncalibrated (bypass) spectral engine.
+        /// </summary>
+        public static SystemCalibrationLegacy CreateNoOpCalibration()
+        {
+            return new SystemCalibrationLegacy(1.0, new SystemLegacyConfiguration());
+        }
+
         public double CountRateCalibration => ((IEdsSystemCalibration)this).CountRateCalibration;
         public ISystemLegacyConfiguration SpectralEngineCalibration => ((IEdsSystemCalibration)this).SpectralEngineCalibration;
     }

@@ -51,6 +51,11 @@ namespace Rendario.Applications.WelterenMineral.Utils
         /// <summary>
         /// "a", "a and b", "a, b and c".
         /// </summary>
+        public static string Join<T>(this IEnumerable<T> source, string separator)
+        {
+            return string.Join(separator, source);
+        }
+
         public static string MakeHumanReadableList(this IEnumerable<string> items)
         {
             var list = items.ToList();

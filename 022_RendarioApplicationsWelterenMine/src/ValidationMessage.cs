@@ -27,6 +27,17 @@ namespace Rendario.Applications.WelterenMineral.Utils
 
         public string Message { get; }
 
+        /// <summary>
+        /// The findings this message holds: none for Success, else the message itself.
+        /// </summary>
+        public System.Collections.Generic.IEnumerable<ValidationMessage> GetAllMessages()
+        {
+            if (!ReferenceEquals(this, Success))
+            {
+                yield return this;
+            }
+        }
+
         public override string ToString() => Message;
     }
 }

@@ -33,6 +33,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         /// Porosity and Organics name the two BSE threshold ranges held in TileSetProperties.
         /// </summary>
         public const string Porosity = "Porosity";
+
+        /// <summary>
+        /// The id of the porosity mineral: a recipe holds porosity through a rule set on this mineral.
+        /// </summary>
+        public static readonly System.Guid PorosityMineralId = new System.Guid("0b0c0e11-7e2a-4c5f-9a31-5f0a70e5e001");
         public const string Organics = "Organics";
         public const string Unclassified = "Unclassified";
         public const string Unmeasured = "Unmeasured";

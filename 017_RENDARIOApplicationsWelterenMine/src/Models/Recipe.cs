@@ -393,6 +393,42 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double? Range1Density { get => this.range1Density; set { if (Nullable.Equals(this.range1Density, value)) { return; } this.range1Density = value; RaisePropertyChanged(nameof(Range1Density)); } }
         #endregion
 
+        /// <summary>
+        /// Whether pixels whose X-ray spectrum holds fewer photons than LowCountPhotonThreshold are
+        /// left unclassified. No column holds it: off unless set.
+        /// </summary>
+        [NotMapped]
+        public bool RemoveLowCountXrays
+        {
+            get => this.removeLowCountXrays;
+            set
+            {
+                if (this.removeLowCountXrays == value)
+                {
+                    return;
+                }
+                this.removeLowCountXrays = value;
+                RaisePropertyChanged(nameof(RemoveLowCountXrays));
+            }
+        }
+        private bool removeLowCountXrays;
+
+        [NotMapped]
+        public double LowCountPhotonThreshold
+        {
+            get => this.lowCountPhotonThreshold;
+            set
+            {
+                if (this.lowCountPhotonThreshold.Equals(value))
+                {
+                    return;
+                }
+                this.lowCountPhotonThreshold = value;
+                RaisePropertyChanged(nameof(LowCountPhotonThreshold));
+            }
+        }
+        private double lowCountPhotonThreshold;
+
         #region Range Colours
 
         [NotMapped]

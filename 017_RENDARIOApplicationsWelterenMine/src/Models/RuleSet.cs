@@ -88,10 +88,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         }
 
         [Column("Mineral_Id")]
-        protected virtual Guid MineralId
+        public virtual Guid MineralId
         {
             get => mineralId;
-            set
+            protected set
             {
                 if (mineralId == value) return;
                 mineralId = value;

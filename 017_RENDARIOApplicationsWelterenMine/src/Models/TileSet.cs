@@ -150,7 +150,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             Grid,
             Centroid,
             Hybrid,
-            Unknown
+            Unknown,
+            CX
         }
 
         /// <summary>
@@ -284,6 +285,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
                 StitchInformationStore = value == null ? null : JsonConvert.SerializeObject(value);
             }
         }
+
+        /// <summary>
+        /// A tile set that has not been stitched holds no stitch information.
+        /// </summary>
+        [NotMapped]
+        public bool IsUnStitched => StitchInformation == null;
 
         [Column("StitchInformation")]
         public virtual string StitchInformationStore

@@ -386,6 +386,34 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         }
 
 
+        /// <summary>
+        /// Half width of the window around the zero peak whose counts make up the zero peak.
+        /// </summary>
+        private const double ZeroPeakHalfWidthKeV = 0.1;
+
+        /// <summary>
+        /// Counts in the zero peak per second of live time; 0 without a live time.
+        /// </summary>
+        public double ZeroPeakPhotonCountPerSecond()
+        {
+            if (!(this.LiveTime > 0))
+            {
+                return 0.0;
+            }
+
+            var counts = this.ChannelCounts;
+            long zeroPeakCounts = 0;
+            for (var channel = 0; channel < counts.Count; channel++)
+            {
+                if (System.Math.Abs(channel - this.ZeroPeakChannelOffset) * this.EnergyPerChannelKeV <= ZeroPeakHalfWidthKeV)
+                {
+                    zeroPeakCounts += counts[channel];
+                }
+            }
+
+            return zeroPeakCounts / this.LiveTime.Value;
+        }
+
         public ISpectrumForClassification<long> SpectrumForClassification
         {
             // A new wrapper is created on every read.

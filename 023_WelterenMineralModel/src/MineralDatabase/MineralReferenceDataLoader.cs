@@ -21,6 +21,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration;
 using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using Rendario.Applications.WelterenMineral.Utils.QSUtils;
+using MathNet.Numerics.Statistics;
 using Color = System.Drawing.Color;
 
 namespace WelterenMineralModel.MineralDatabase
