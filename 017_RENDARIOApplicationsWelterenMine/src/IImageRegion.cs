@@ -24,6 +24,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         IEnumerable<RegionSegment> IncludedAreas { get; }
 
         /// <summary>
+        /// True when at least one pixel is included in the region.
+        /// </summary>
+        bool HasPixels { get; }
+
+        /// <summary>
         /// Checks if a specific pixel position is included in the region.
         /// </summary>
         /// <param name="position">The position.</param>

@@ -35,6 +35,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
 
         public int PixelCount => IncludedPixels.Count();
 
+        public bool HasPixels => IncludedPixels.Any();
+
         public ImageRegion(Point coords)
         {
             Bounds = new Rectangle(coords, new Size(1, 1));

@@ -51,6 +51,14 @@ namespace Rendario.Applications.WelterenMineral.Utils
         /// <summary>
         /// "a", "a and b", "a, b and c".
         /// </summary>
+        /// <summary>
+        /// The elements with the smallest key (MoreLinq's MinBy under a name that does not clash with the framework's).
+        /// </summary>
+        public static IEnumerable<T> MinByReplacement<T, TKey>(this IEnumerable<T> source, Func<T, TKey> selector)
+        {
+            return MoreLinq.MoreEnumerable.MinBy(source, selector);
+        }
+
         public static string Join<T>(this IEnumerable<T> source, string separator)
         {
             return string.Join(separator, source);

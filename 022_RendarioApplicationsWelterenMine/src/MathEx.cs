@@ -33,5 +33,15 @@ namespace Rendario.Applications.WelterenMineral.Utils
             var dy = point.Y - other.Y;
             return Math.Sqrt(dx * dx + dy * dy);
         }
+
+        /// <summary>
+        /// Squared Euclidean distance between two pixel positions.
+        /// </summary>
+        public static long DistanceFromSquared(this System.Drawing.Point point, System.Drawing.Point other)
+        {
+            long dx = point.X - other.X;
+            long dy = point.Y - other.Y;
+            return dx * dx + dy * dy;
+        }
     }
 }

@@ -417,6 +417,29 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             }
         }
 
+        /// <summary>
+        /// The mask of the visible region's bounds: a pixel is set where the region includes it and
+        /// this point's mask, placed at the given global bounds, covers it.
+        /// </summary>
+        public byte[,,] CreateRepresentedRegionMaskClippedByVisibleTiles(IImageRegion visibleRegion, Rectangle globalBounds)
+        {
+            var bounds = visibleRegion.Bounds;
+            var mask = new byte[bounds.Height, bounds.Width, 1];
+            foreach (var pixel in visibleRegion.IncludedPixels)
+            {
+                var local = new Point(pixel.X - globalBounds.X, pixel.Y - globalBounds.Y);
+                if (this.RepresentedRegionMask == null
+                    || (local.X >= 0 && local.X < this.RepresentedRegionMask.GetLength(1)
+                        && local.Y >= 0 && local.Y < this.RepresentedRegionMask.GetLength(0)
+                        && this.RepresentedRegionMask[local.Y, local.X, 0] != 0))
+                {
+                    mask[pixel.Y - bounds.Y, pixel.X - bounds.X, 0] = 255;
+                }
+            }
+            return mask;
+        }
+
+
         /// <inheritdoc />
         public override string ToString()
         {

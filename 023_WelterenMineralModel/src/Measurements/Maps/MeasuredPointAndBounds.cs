@@ -88,9 +88,9 @@ namespace WelterenMineralModel.Measurements.Maps
         {
             // Fast path: with one visible area and no mask, the bounds alone describe the region,
             // and the segment carries that null mask.
-            if (xrayRegion.IncludedAreas.Count == 1 && mp.Mask.RepresentedRegionMask == null)
+            if (xrayRegion.IncludedAreas.Count() == 1 && mp.RepresentedRegionMask == null)
             {
-                return new[] { new RegionSegment(xrayRegion.Bounds, mp.Mask.RepresentedRegionMask) };
+                return new[] { new RegionSegment(xrayRegion.Bounds, mp.RepresentedRegionMask) };
             }
 
             // Otherwise the point's mask is clipped to the visible tiles.

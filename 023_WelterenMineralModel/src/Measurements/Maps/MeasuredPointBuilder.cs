@@ -189,7 +189,8 @@ order by mp.rowid
             var boundsLocation = new Point(boundsMinX, boundsMinY);
             // Size is max minus min. Example: MinX 10 and MaxX 20 give a width of 10.
             var boundsSize = new Size(boundsMaxX - boundsMinX, boundsMaxY - boundsMinY);
-            var measuredPoint = MeasuredPoint.CreateExistingWithEncodedMask(id, new Point(positionX, positionY), new Point(tileX, tileY),
+            // The query selects no tile set: the points are those of the measurement the connection is on.
+            var measuredPoint = MeasuredPoint.CreateExistingWithEncodedMask(id, Guid.Empty, new Point(positionX, positionY), new Point(tileX, tileY),
                 new Rectangle(boundsLocation, boundsSize),
                 mask,
                 null, emsSpectrumId, liveTime, realTime, isLongAcquisition);
