@@ -56,6 +56,14 @@ namespace Rendario.Applications.WelterenMineral.Utils
                 );
         }
 
+        /// <summary>
+        /// Runs the action for 0 to upperBound - 1 on the worker threads, as the loop above does.
+        /// </summary>
+        public static void RunForLoopInParallelUsingThreads(this int upperBound, Action<int> action)
+        {
+            RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(upperBound, action);
+        }
+
         public static void RunForEachInParallelInReleaseModeButSequentiallyInDebugMode<T>(this IEnumerable<T> enumeration,
             Action<T> action, CancellationToken? cancellationToken = null)
         {

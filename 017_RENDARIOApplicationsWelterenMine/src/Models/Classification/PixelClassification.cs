@@ -81,6 +81,27 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
             AreaMicronSq = areaMicronSq;
         }
 
+        /// <summary>
+        /// As above, with the mask of the pixels the point represents (no column holds it).
+        /// </summary>
+        public PixelClassification(
+            Guid measuredPointId,
+            double countRate,
+            double analysisConfidence,
+            IReadOnlyDictionary<SolidSolutionCompositionalRangeId, CompositionResult> composition,
+            ICompositionalRange dominantCompositionalRange,
+            Point globalPosition,
+            Rectangle globalRepresentedRegion,
+            double areaMicronSq,
+            byte[,,] mask)
+            : this(measuredPointId, countRate, analysisConfidence, composition, dominantCompositionalRange, globalPosition, globalRepresentedRegion, areaMicronSq)
+        {
+            Mask = mask;
+        }
+
+        [NotMapped]
+        public byte[,,] Mask { get; }
+
         [SuppressMessage("ReSharper", "ArrangeAccessorOwnerBody")]
         protected PixelClassification()
         {
