@@ -38,4 +38,27 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         IEnumerable<string> EnumerateDirectories(string folder);
         IEnumerable<string> EnumerateFiles(string folder);
     }
+
+    public static class FileSystemExtensions
+    {
+        /// <summary>
+        /// Deletes the folder and its contents, trying again up to attempts times, waiting
+        /// delayMilliseconds between tries, while the files are still held open.
+        /// </summary>
+        public static void DeleteDirectoryRecursiveEx(this IFileSystem fileSystem, string directory, int attempts, int delayMilliseconds)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    fileSystem.DeleteDirectory(directory, true);
+                    return;
+                }
+                catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < attempts)
+                {
+                    System.Threading.Thread.Sleep(delayMilliseconds);
+                }
+            }
+        }
+    }
 }

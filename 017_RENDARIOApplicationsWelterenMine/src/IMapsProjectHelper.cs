@@ -48,7 +48,21 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         CannotCreateBecauseDataIsUnavailable,
         CannotCreateBecauseDataIsCorrupt,
         CannotCreateBecauseMineralDataIsMissing,
-        CannotCreateBecauseMineralFolderFileStructureHasChanged
+        CannotCreateBecauseMineralFolderFileStructureHasChanged,
+        // The state of results already on disk, and what to do with them.
+        Unprocessed,
+        Partial,
+        PartialSpectralMatchOnly,
+        PartialMineralMapOnly,
+        Complete,
+        NeverClassified,
+        Corrupt,
+        NoClassifiedConstituentsPresent,
+        Incompatible,
+        Incomplete,
+        DeletePreviousAndCreate,
+        SkipIfResultsExist,
+        SkipAndContinue
     }
 
     /// <summary>

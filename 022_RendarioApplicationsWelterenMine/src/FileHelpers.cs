@@ -130,5 +130,29 @@ namespace Rendario.Applications.WelterenMineral.Utils
             // Bring back destinationFile's file attributes
             File.SetAttributes(destinationFile, originalAttributes);
         }
+
+        /// <summary>
+        /// Path helpers.
+        /// </summary>
+        public static class PathEx
+        {
+            /// <summary>
+            /// The name with every character that a file name may not hold, and every space, replaced.
+            /// </summary>
+            public static FileInfo SanitizeStringForFileName(string name, string replacement)
+            {
+                var invalid = Path.GetInvalidFileNameChars().Concat(new[] { ' ', '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).ToArray();
+                return new FileInfo(string.Concat(name.Select(c => invalid.Contains(c) ? replacement : c.ToString())));
+            }
+
+            public static void CreateDirectoryAndAllRequiredParentDirectoriesForFile(string fileName)
+            {
+                var directory = Path.GetDirectoryName(Path.GetFullPath(fileName));
+                if (!string.IsNullOrEmpty(directory))
+                {
+                    Directory.CreateDirectory(directory);
+                }
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Rendario.Applications.WelterenMineral.Utils.Disposable;
@@ -62,6 +63,38 @@ namespace Rendario.Applications.WelterenMineral.Utils
         public static void RunForLoopInParallelUsingThreads(this int upperBound, Action<int> action)
         {
             RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(upperBound, action);
+        }
+
+        /// <summary>
+        /// Runs the action for 0 to upperBound - 1 on threads of its own, named threadName and a
+        /// number; threadCount 0 or less takes one per processor. The first exception is rethrown
+        /// once every thread has ended.
+        /// </summary>
+        public static void RunForLoopInParallelUsingThreads(int upperBound, Action<int> action, string threadName, int threadCount)
+        {
+            var count = Math.Min(upperBound, threadCount > 0 ? threadCount : Environment.ProcessorCount);
+            var next = -1;
+            Exception firstError = null;
+            var threads = Enumerable.Range(0, count).Select(t => new Thread(() =>
+            {
+                try
+                {
+                    for (var i = Interlocked.Increment(ref next); i < upperBound; i = Interlocked.Increment(ref next))
+                    {
+                        action(i);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Interlocked.CompareExchange(ref firstError, ex, null);
+                }
+            }) { Name = threadName + t, IsBackground = true }).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            if (firstError != null)
+            {
+                throw new AggregateException(firstError);
+            }
         }
 
         public static void RunForEachInParallelInReleaseModeButSequentiallyInDebugMode<T>(this IEnumerable<T> enumeration,

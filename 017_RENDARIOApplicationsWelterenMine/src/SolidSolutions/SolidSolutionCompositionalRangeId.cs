@@ -19,6 +19,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions
         /// </summary>
         private static readonly SolidSolutionCompositionalRangeId UnclassifiedInstance = new SolidSolutionCompositionalRangeId(SolidSolutionName.Unclassified, Models.CompositionalRange.CreateFullRange(SolidSolutionName.Unclassified.AsString, Color.Orange));
         private static readonly SolidSolutionCompositionalRangeId UnmeasuredInstance = new SolidSolutionCompositionalRangeId(SolidSolutionName.Unmeasured, Models.CompositionalRange.CreateFullRange(SolidSolutionName.Unmeasured.AsString, Color.Orange));
+        private static readonly SolidSolutionCompositionalRangeId PorosityInstance = new SolidSolutionCompositionalRangeId(SolidSolutionName.Porosity, Models.CompositionalRange.CreateFullRange(SolidSolutionName.Porosity.AsString, Color.Black));
 
         public SolidSolutionCompositionalRangeId(SolidSolutionName solidSolutionName, Models.CompositionalRange compositionalRange)
         {
@@ -29,6 +30,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions
         public static SolidSolutionCompositionalRangeId Unclassified => UnclassifiedInstance;
 
         public static SolidSolutionCompositionalRangeId Unmeasured => UnmeasuredInstance;
+
+        public static SolidSolutionCompositionalRangeId Porosity => PorosityInstance;
 
         public string AsUniqueString()
         {

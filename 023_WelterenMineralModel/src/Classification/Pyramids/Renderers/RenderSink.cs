@@ -36,7 +36,7 @@ namespace WelterenMineralModel.Classification.Pyramids.Renderers {
             // limited by its mask, not for a single image pixel.
             var regionSegment = new RegionSegment(
                 pixel.GlobalRepresentedRegion,
-                pixel.Mask.RepresentedRegionMask);
+                pixel.Mask);
 
             IImageRegion pixelImageRegion = new ImageRegion(
                 pixel.GlobalRepresentedRegion,
