@@ -1,0 +1,68 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using Host;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using WelterenMineralModel;
+using WelterenMineralModel.MineralDatabase;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The recipe loader the Bootstrapper registers (MineralReferenceDataLoaderFactory), on a
+    /// mineral reference database made by the project's migrations.
+    /// </summary>
+    [Collection("Test collection for Tests.DatabaseTests")]
+    public class ClassificationTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "classification-" + Guid.NewGuid().ToString("N"));
+
+        public ClassificationTests()
+        {
+            Directory.CreateDirectory(_dir);
+            VerbsDatabase.UseSQLite();
+        }
+
+        public void Dispose()
+        {
+            XRayDbContextFactory.ReleaseXrayDatabaseLocks();
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void RecipeLoadStopsAtAMissingRecipeAndAtAConfigurationWithoutCarbon()
+        {
+            var reference = new MineralReferenceDbContextFactory(Path.Combine(_dir, "reference.db"), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            reference.MigrateToLatest();
+            RecipeId recipeId;
+            using (var context = reference.Connect(DbConnectMode.Write))
+            {
+                var recipe = new Recipe("Loaded recipe", context.PalettesList.FirstOrDefault() ?? new Palette { Name = "Palette" },
+                    context.ElementPalettes.FirstOrDefault() ?? new ElementPalette("Elements"));
+                recipe.RuleSets.Add(new RuleSet(recipe, context.MineralsList.First()));
+                context.RecipesList.Add(recipe);
+                context.SaveChanges();
+                recipeId = recipe.Id;
+            }
+
+            var loader = new MineralReferenceDataLoaderFactory(new ElementSpectraService(), new MineralService(new NearbyMineralFinderService()).MineralCalculationService,
+                new NearbyMineralFinderService(), null).CreateFromMineralReferenceDatabase();
+            var config = new SystemConfiguration("Teneo", "XFlash 6 Series", 15);
+            using (var context = reference.Connect(DbConnectMode.ReadOnly))
+            {
+                Assert.Contains("cannot be loaded", loader.LoadRecipeAndComputeVariations(context, RecipeId.EmptyRecipeId, config).ValidationError);
+                // The reference data holds element spectra for O, Mg, Al, Si, Ca and Fe only: the loader requires carbon.
+                var loaded = loader.LoadRecipeAndComputeVariations(context, recipeId, config);
+                Assert.Equal("Loaded recipe", loaded.RecipeName);
+                Assert.StartsWith("Unable to find carbon", loaded.ValidationError);
+                Assert.Contains("no element spectra", loader.LoadRecipeAndComputeVariations(context, recipeId, new SystemConfiguration("Teneo", "XFlash 6 Series", 5)).ValidationError);
+            }
+        }
+    }
+}
