@@ -80,6 +80,14 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         /// </summary>
         /// <param name="filename">A <see cref="String" /> containing the full path of the spectrum to load from.</param>
         /// <returns>A <see cref="EmsSpectrum" /> containing the fully represented spectrum.</returns>
+        /// <summary>
+        /// Replaces the spectrum's Mn resolution (FWHM in kV) with the given one.
+        /// </summary>
+        public void OverwriteMnResolution(double mnFwhmKv)
+        {
+            MnFWHMKv = mnFwhmKv;
+        }
+
         public static EmsSpectrum LoadFromFile(String filename, bool removeZeroPeakOffset)
         {
             using (var sr = new StreamReader(filename))

@@ -166,7 +166,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         /// be-doped spectrum). You can also use the Min Channel and Max Channel to ROI within the downsampled data. 
         /// </summary>
         public ISpectrumForClassification<long> SpectrumForClassification => _spectrumForClassification.Value;
-        public double? MnFWHMKv { get;}
+        public double? MnFWHMKv { get; protected set; }
 
         #region Object Lifecycle
 

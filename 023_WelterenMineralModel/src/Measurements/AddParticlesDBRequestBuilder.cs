@@ -92,7 +92,7 @@ namespace WelterenMineralModel.Measurements
                 // layer is stored.
                 var layer = new ImageLayer
                 {
-                    ImageType = ImageLayer.ImageTypeEnum.Composition,
+                    ImageType = ImageLayer.ImageTypeEnum.Mineral,
                     LayerName = key.AsUniqueString(),
                     LayerId = key // Store for mapping back to db later
                 };
