@@ -14,5 +14,17 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.QemScan
             if (xrayIO == null) return double.NaN;
             return -xrayIO.ChannelEnergyKeV * xrayIO.ZeroPeakChannelOffset;
         }
+
+        /// <summary>
+        /// The spectrum at idx with the file's acquisition values and the given times; read into
+        /// buffer when one is given. Null when nothing could be read.
+        /// </summary>
+        public static Spectrum GetSpectrum(this IXrayIO xrayIO, uint idx, double? liveTime, double? realTime, long[] buffer)
+        {
+            var counts = buffer == null ? xrayIO.GetSpectrumAsLong(idx) : xrayIO.GetSpectrumAsLong(idx, buffer);
+            if (counts == null) return null;
+            return new Spectrum(counts, xrayIO.BeamVoltageKeV, xrayIO.ChannelEnergyKeV, xrayIO.MnFwHmKv > 0 ? xrayIO.MnFwHmKv : (double?)null,
+                xrayIO.ZeroPeakChannelOffset, liveTime, realTime, xrayIO.ZeroPeakEnergyOffsetKv());
+        }
     }
 }
