@@ -8,6 +8,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel;
 using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.RecipeHelpers;
 
 namespace Host
 {
@@ -72,6 +73,32 @@ namespace Host
             }
 
             return 0;
+        }
+
+        [Verb("recipe-select", "REFDB [SEM DETECTOR KV] [--cx]  list the recipes valid for each SEM configuration with element references (RecipeValidator), then show the recipe selection for the configuration (a window: needs DISPLAY) and print the choice")]
+        static int RecipeSelect(string[] args)
+        {
+            var names = args.Where(a => a != "--cx").ToArray();
+            var config = names.Length >= 4
+                ? new SystemConfiguration(names[1], names[2], double.Parse(names[3], CultureInfo.InvariantCulture))
+                : new SystemConfiguration("Teneo", "XFlash 6 Series", 15);
+
+            VerbsDatabase.UseSQLite();
+            var factory = new MineralReferenceDbContextFactory(Path.GetFullPath(names[0]), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            new XRayDbContextWarmup(factory).Initialize();
+            var mineralService = new MineralService(new NearbyMineralFinderService());
+            var validator = new RecipeValidator(factory,
+                new MineralReferenceDataLoaderFactory(new ElementSpectraService(), mineralService.MineralCalculationService, new NearbyMineralFinderService(), null), null);
+
+            foreach (var entry in validator.GetValidRecipesForAllSemConfigurations())
+            {
+                Console.WriteLine($"{entry.Key.SemType} / {entry.Key.XrayDetector} / {entry.Key.BeamVoltageKV.ToString(CultureInfo.InvariantCulture)} kV: {string.Join(", ", entry.Value.Select(r => r.Name))}");
+            }
+
+            var choice = validator.GetRecipeFromUserSelection<System.Windows.Forms.IWin32Window>(config, names[0],
+                args.Contains("--cx") ? TileSet.MeasurementModes.CX : TileSet.MeasurementModes.Grid, false);
+            Console.WriteLine(choice == null ? "no recipe selected" : $"selected recipe {choice.Item1.AsGuid}, include edge particles {choice.Item2}");
+            return choice == null ? 1 : 0;
         }
     }
 }

@@ -9,6 +9,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel;
 using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.RecipeHelpers;
 using Xunit;
 
 namespace Tests
@@ -63,6 +64,43 @@ namespace Tests
                 Assert.StartsWith("Unable to find carbon", loaded.ValidationError);
                 Assert.Contains("no element spectra", loader.LoadRecipeAndComputeVariations(context, recipeId, new SystemConfiguration("Teneo", "XFlash 6 Series", 5)).ValidationError);
             }
+        }
+
+        [Fact]
+        public void RecipeValidatorOffersTheRecipesOnlyForConfigurationsWithElementReferences()
+        {
+            var reference = new MineralReferenceDbContextFactory(Path.Combine(_dir, "reference.db"), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            reference.MigrateToLatest();
+            using (var context = reference.Connect(DbConnectMode.Write))
+            {
+                context.RecipesList.Add(new Recipe("Offered recipe", context.PalettesList.FirstOrDefault() ?? new Palette { Name = "Palette" },
+                    context.ElementPalettes.FirstOrDefault() ?? new ElementPalette("Elements")));
+                context.SaveChanges();
+            }
+
+            var validator = new RecipeValidator(reference, new MineralReferenceDataLoaderFactory(new ElementSpectraService(),
+                new MineralService(new NearbyMineralFinderService()).MineralCalculationService, new NearbyMineralFinderService(), null), null);
+            var valid = validator.GetValidRecipesForAllSemConfigurations();
+            Assert.Contains(valid, e => e.Key.IsIdenticalTo(new SystemConfiguration("Teneo", "XFlash 6 Series", 15)));
+            Assert.All(valid.Values, recipes => Assert.Equal("Offered recipe", recipes.Single().Name));
+
+            // A configuration without element references gets the "no valid recipes" message (closed here) and no recipe.
+            var closer = new System.Threading.Thread(() =>
+            {
+                for (var i = 0; i < 200; i++)
+                {
+                    var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault();
+                    if (form != null)
+                    {
+                        form.BeginInvoke((Action)form.Close);
+                        return;
+                    }
+                    System.Threading.Thread.Sleep(50);
+                }
+            }) { IsBackground = true };
+            closer.Start();
+            Assert.Null(validator.GetRecipeFromUserSelection<System.Windows.Forms.IWin32Window>(new SystemConfiguration("Teneo", "XFlash 6 Series", 5), "sample",
+                TileSet.MeasurementModes.Grid, false));
         }
     }
 }
