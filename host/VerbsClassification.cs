@@ -1,12 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using QemScan.SampleMeasurement;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel;
+using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.RecipeHelpers;
 
@@ -70,6 +76,92 @@ namespace Host
                 {
                     Console.WriteLine($"  {variation}");
                 }
+            }
+
+            return 0;
+        }
+
+        private static XRayDbContextFactoryFactory MeasurementFactories()
+        {
+            VerbsDatabase.UseSQLite();
+            return new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+        }
+
+        [Verb("measurement-make", "PROJECT SPECTRUM.msa...  make a measurement (tile set) of the Maps project file PROJECT: its database with one stitched tile of one measured point per spectrum in a row, its X-ray data file and its BSE pyramid (each point's grey level its counts against the highest); prints the tile set id")]
+        static int MeasurementMake(string[] args)
+        {
+            var spectra = args.Skip(1).Select(f => EmsSpectrum.LoadFromFile(f, false)).ToList();
+            var config = new SystemConfiguration(string.IsNullOrEmpty(spectra[0].AcquisitionSystem) ? "Teneo" : spectra[0].AcquisitionSystem,
+                string.IsNullOrEmpty(spectra[0].RtDet) ? "XFlash 6 Series" : spectra[0].RtDet, spectra[0].BeamKeV);
+            var mnFwhm = spectra[0].MnFWHMKv ?? 0.13;
+            var factories = MeasurementFactories();
+            var tileSetId = Guid.NewGuid();
+            var source = new MapsDataSource(Path.GetFullPath(args[0]), tileSetId, Path.GetFileNameWithoutExtension(args[0]), "Tile set", factories);
+            Directory.CreateDirectory(source.DataFolder);
+
+            // Created from the reference database (as db-migrate does), migrated, then opened as the classification opens it.
+            VerbsDatabase.MeasurementFactory(Path.Combine(source.DataFolder, factories.DefaultDatabaseFilename), XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
+            var factory = factories.CreateFactoryForMeasurementDb(source.DataFolder);
+            var size = new Size(spectra.Count, 1);
+            using (var context = factory.Connect(DbConnectMode.Write))
+            {
+                var tileSet = new TileSet(tileSetId, config, 1.0, mnFwhm, 1.0, 0, 1, 1, size.Width, size.Height, size.Width, size.Width, size.Height);
+                tileSet.MeasurementMode = TileSet.MeasurementModes.Grid;
+                tileSet.StitchInformation = new StitchInformation(size, new[] { new StitchInformation.Tile(Point.Empty, Point.Empty, size) });
+                context.TileSets.Add(tileSet);
+                for (var i = 0; i < spectra.Count; i++)
+                {
+                    context.MeasuredPoints.Add(MeasuredPoint.CreateNew(tileSetId, Point.Empty, new Point(i, 0), new Rectangle(i, 0, 1, 1), null, null, i,
+                        spectra[i].LiveTime ?? 1.0, spectra[i].RealTime ?? 1.0));
+                }
+
+                context.SaveChanges();
+            }
+
+            using (var writer = new XrayIO())
+            {
+                writer.OpenForWriting(source.XRayFile);
+                writer.SemConfiguration = config;
+                writer.ChannelEnergyKeV = spectra[0].EnergyPerChannelKeV;
+                writer.ZeroPeakChannelOffset = (ushort)spectra[0].ZeroPeakChannelOffset;
+                writer.MnFwHmKv = (float)mnFwhm;
+                foreach (var spectrum in spectra)
+                {
+                    writer.AppendSpectra(spectrum.ChannelCounts.ToArray());
+                }
+            }
+
+            var highest = spectra.Max(s => s.TotalCounts);
+            using (var pyramid = new GrayScalePyramid(Path.Combine(source.DataFolder, MapsBsePyramidInfo.BsePyramidFolder), size, new PyramidImageCache()))
+            {
+                pyramid.Update(spectra.Select((s, i) => Tuple.Create((IImageRegion)new ImageRegion(new Point(i, 0)), (double)s.TotalCounts / highest)).ToList());
+            }
+
+            Console.WriteLine($"tile set {tileSetId} in {source.DataFolder}");
+            return 0;
+        }
+
+        [Verb("measurement-read", "PROJECT TILESET  read a tile set's measurement as the classification does (MapsMeasurementData): its checks, SEM configuration, calibration, size, and its X-ray data through the measurement's X-ray reader")]
+        static int MeasurementRead(string[] args)
+        {
+            var factories = MeasurementFactories();
+            var source = new MapsDataSource(Path.GetFullPath(args[0]), Guid.Parse(args[1]), Path.GetFileNameWithoutExtension(args[0]), "Tile set", factories);
+            var data = new MapsMeasurementData(source, factories);
+            if (!data.VerifyFilesExistAndHaveValidData(out var error))
+            {
+                Console.WriteLine($"not usable: {error}");
+                return 1;
+            }
+
+            var config = data.MeasurementSemConfiguration;
+            var calibration = (IEdsSystemCalibration)data.MeasurementCalibrationInfo;
+            var properties = data.MeasurementProperties;
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} / {1} / {2} kV, Mn FWHM {3} keV, {4} x {5} pixels of {6} um",
+                config.SemType, config.XrayDetector, config.BeamVoltageKV, calibration.CurrentMnFwhmKv, properties.ImageSizePixels.Width, properties.ImageSizePixels.Height, properties.MicronsPerPixel));
+            using (var reader = data.GetXRayReaderFactory(null))
+            {
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "X-ray data: {0} spectra of {1} channels, {2:F4} keV/channel; first spectrum {3} counts",
+                    reader.XrayCount, reader.NumChannelsForAllSpectra, reader.ChannelEnergyKeV, reader.GetSampleSpectrum().TotalCounts));
             }
 
             return 0;

@@ -8,6 +8,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel;
+using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.RecipeHelpers;
 using Xunit;
@@ -64,6 +65,50 @@ namespace Tests
                 Assert.StartsWith("Unable to find carbon", loaded.ValidationError);
                 Assert.Contains("no element spectra", loader.LoadRecipeAndComputeVariations(context, recipeId, new SystemConfiguration("Teneo", "XFlash 6 Series", 5)).ValidationError);
             }
+        }
+
+        private static string Run(params string[] args)
+        {
+            var previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, Program.Main(args));
+                return output.ToString();
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+        }
+
+        [Fact]
+        public void MeasurementMadeByTheWritersIsReadAsTheClassificationReadsItUntilItsBseImageIsGone()
+        {
+            var reference = Path.Combine(_dir, "reference.db");
+            var quartz = Path.Combine(_dir, "quartz.msa");
+            var haematite = Path.Combine(_dir, "haematite.msa");
+            Run("mineral-synthesize", reference, "Si=46.74,O=53.26", quartz);
+            Run("mineral-synthesize", reference, "Fe=69.94,O=30.06", haematite);
+            var project = Path.Combine(_dir, "sample.mapsproj");
+            var tileSetId = Guid.Parse(Run("measurement-make", project, quartz, haematite).Split(' ')[2]);
+
+            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            var source = new MapsDataSource(project, tileSetId, "sample", "Tile set", factories);
+            var data = new MapsMeasurementData(source, factories);
+            Assert.True(data.VerifyFilesExistAndHaveValidData(out var error), error);
+            Assert.True(data.MeasurementSemConfiguration.IsIdenticalTo(new SystemConfiguration("Teneo", "XFlash 6 Series", 15)));
+            Assert.Equal(new System.Drawing.Size(2, 1), data.MeasurementProperties.ImageSizePixels);
+            using (var reader = data.GetXRayReaderFactory(null))
+            {
+                Assert.Equal(2, (int)reader.XrayCount);
+                Assert.Equal(EmsSpectrum.LoadFromFile(quartz, false).TotalCounts, reader.GetSampleSpectrum().TotalCounts);
+            }
+
+            Directory.Delete(Path.Combine(source.DataFolder, MapsBsePyramidInfo.BsePyramidFolder), true);
+            Assert.False(data.VerifyFilesExistAndHaveValidData(out error));
+            Assert.StartsWith("BSE image is not available", error);
         }
 
         [Fact]
