@@ -35,6 +35,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public const string Porosity = "Porosity";
 
         /// <summary>
+        /// The id of porosity's full compositional range (the range every full range of the solid solution Porosity has).
+        /// </summary>
+        public static readonly System.Guid Porosity_CompositionalRangeId = Utils.GuidUtility.CreateSolidSolutionCompositionalRangeGuid(Porosity);
+
+        /// <summary>
         /// The id of the porosity mineral: a recipe holds porosity through a rule set on this mineral.
         /// </summary>
         public static readonly System.Guid PorosityMineralId = new System.Guid("0b0c0e11-7e2a-4c5f-9a31-5f0a70e5e001");
