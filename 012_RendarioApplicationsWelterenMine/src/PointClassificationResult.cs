@@ -54,7 +54,7 @@ namespace Rendario.Applications.WelterenMineral.ProcessingTypes
 
         public static IClassifiedPoint Create(ICompositionalFlattenEngine compositionalFlattenEngine,
             IXRayPosition pixel, IList<IMineralCombinationMatch> mineralMatchCombinations, SpectralPoint spectrum,
-            double edsDwellTimeMs, double areaMicronsSq)
+            double edsDwellTimeMs = 0, double areaMicronsSq = 0)
         {
             IReadOnlyDictionary<MineralVariationId, double> mineralCompositionsNormalized;
 

@@ -7,6 +7,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
     {
         AbsoluteError,
         CorrelationError,
-        Chi2Error
+        Chi2Error,
+        // Error over the whole spectrum.
+        Spectum
     }
 }

@@ -28,7 +28,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
         /// <summary>
         /// Returns at most maxResults candidates, and can leave out unknown solutions.
         /// </summary>
-        IList<IMineralCombinationMatch> GetPossibleMatches(ISpectrumForClassification<long> spectrum, int maxResults, bool discardUnknownSolutions, IEnumerable<SolidSolutionName> disallowedSolidSolutions);
+        IList<IMineralCombinationMatch> GetPossibleMatches(ISpectrumForClassification<long> spectrum, int maxResults, bool discardUnknownSolutions, IEnumerable<SolidSolutionName> disallowedSolidSolutions = null);
 
         /// <summary>
         /// Generates a synthetic spectrum according to the composition of reference spectra provided by 'minerals'.
