@@ -240,77 +240,41 @@ namespace Host
         }
 
         /// <summary>
-        /// The liberation histograms and the locking summaries and details (by area and by free
-        /// surface) of the measurement as sheets of a workbook, through the Excel stand-in, saved as
-        /// FILE (.xlsx). The project's aggregate report writer does this for all its reports once
-        /// the rest of 023 builds.
+        /// The measurement's data loaded as the reporting screens load it: the mineralogy of each
+        /// region of interest (MineralogyLoader) and, for the whole measurement, its liberation and
+        /// locking loaded when asked for (LockingAndLiberationLoader).
         /// </summary>
-        [Verb("reports-excel", "FOLDER FILE [LIST]  liberation, locking summary and locking details, by area and by free surface, as workbook sheets (Excel stand-in) saved as FILE (.xlsx)")]
+        private static ProjectReport Project(string folder, string minerals, string listName)
+        {
+            var factory = MeasurementDb(folder);
+            var db = MineralReferenceFile.Load(minerals).Database;
+            var path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+            var tileSetId = TileSetId(factory);
+            var dataSource = new MapsMineralogyDataSource(path + MapsMineralogyData.FileExtension,
+                new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(path), TileSetId = tileSetId, TileSetName = "tileset" });
+            var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
+                new DbReadWriteSynchroniser(), new DeportmentFactory());
+            var sets = loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true);
+            var area = sets.First().ModalArea.RawData;
+            var deportment = new DeportmentFactory().CalculateFullDeportment(new BulkMineralWeight(area, db)).ToDictionary(o => o.Element, o => o);
+            sets.AddCalculationSet(new CalculationSet(area, db, deportment, null, null,
+                new LockingAndLiberationLoader(factory, tileSetId, 20, SecondaryList(factory, listName)),
+                new List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial>(), null, true, ExportSizeDistributionMetric.EquivalentCircle));
+            var project = new ProjectInfo(path, null, tileSetId, Path.GetFileName(path), "tileset", "", "", "", "", "", null, "", null, null,
+                dataSource, null, false, false, new Dictionary<SecondaryListId, string>(), "", true, false);
+            return new ProjectReport(db, project, sets);
+        }
+
+        /// <summary>
+        /// The aggregate report of the measurement (modal mineralogy, assay, deportment, sample
+        /// properties, liberation and locking by area and by free surface) written by the
+        /// project's AggregateReportWriter to the Excel stand-in, saved as FILE (.xlsx) and opened.
+        /// </summary>
+        [Verb("reports-excel", "FOLDER MINERALS.json FILE [LIST]  the aggregate report (AggregateReportWriter) as an Excel workbook FILE (.xlsx, Excel stand-in)")]
         static int ReportsExcel(string[] args)
         {
-            var reports = Reports(args[0], args.ElementAtOrDefault(2));
-            var liberation = reports.LoadLiberationReport();
-            var report = reports.LoadLockingReport();
-            var sources = new Dictionary<string, IDataGridDenormalisedSource>
-            {
-                { "Locking Summary Area%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Area) },
-                { "Locking Details Area%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Area) },
-                { "Locking Summary Free Surface%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Perimeter) },
-                { "Locking Details Free Surface%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Perimeter) },
-            };
-            var histograms = new Dictionary<string, IDataHistogramSource>
-            {
-                { "Liberation Area%", new LiberationDenormalisedSource(liberation, LiberationReportType.Area) },
-                { "Liberation Free Surface%", new LiberationDenormalisedSource(liberation, LiberationReportType.Perimeter) },
-            };
-            var project = Path.GetFileName(Path.GetFullPath(args[0]));
-            using (var excel = new ExcelApplication())
-            {
-                foreach (var source in histograms)
-                {
-                    var sheet = excel.AddWorkSheet();
-                    sheet.Name = source.Key;
-                    var writer = excel.GetWorksheetWriter(sheet);
-                    source.Value.HeaderRow.ForEach(writer.WriteFieldBold);
-                    writer.WriteLine();
-                    foreach (var row in source.Value.GetHistogramRows(project, "tileset"))
-                    {
-                        foreach (var h in row.HeaderColumns)
-                            writer.WriteField(h);
-                        foreach (var y in row.Data.Y)
-                            writer.WritePercentage(y);
-                        writer.WriteLine();
-                    }
-                    writer.FlushToExcel();
-                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
-                }
-                foreach (var source in sources)
-                {
-                    var sheet = excel.AddWorkSheet();
-                    sheet.Name = source.Key;
-                    var writer = excel.GetWorksheetWriter(sheet);
-                    foreach (var header in source.Value.ColumnHeaders)
-                        writer.WriteFieldBold(header.Name);
-                    writer.WriteLine();
-                    foreach (var row in source.Value.GetAllRows(project, "tileset", args[1], false))
-                    {
-                        for (var i = 0; i < row.Columns.Count; i++)
-                        {
-                            if (source.Value.ColumnHeaders[i].Type == ColumnType.Percentage)
-                                writer.WritePercentage((double)row.Columns[i]);
-                            else
-                                writer.WriteField(row.Columns[i]);
-                        }
-                        writer.WriteLine();
-                    }
-                    writer.FlushToExcel();
-                    writer.AddWorksheetSortFilter();
-                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
-                }
-                excel.ActiveWorkbook.SaveAs(Path.GetFullPath(args[1]), Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                excel.ActiveWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
-            }
+            var writer = new AggregateReportWriter(new[] { Project(args[0], args[1], args.ElementAtOrDefault(3)) }, false) { ExportLiberationByArea = true };
+            writer.Save(Path.GetFullPath(args[2]), p => Console.WriteLine($"progress {p}"));
             return 0;
         }
 

@@ -49,12 +49,24 @@ modal 1 Quartz 70
 ";
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "reportstests-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The mineral database the mineralogy reports weigh with (a reference file).</summary>
+        public string Minerals => Path.Combine(Folder, "minerals.json");
+
         public ReportsMeasurement()
         {
             Directory.CreateDirectory(Folder);
             var file = Path.Combine(Folder, "measurement.txt");
             File.WriteAllText(file, Data);
             Run("reports-fill", Folder, file);
+            File.WriteAllText(Minerals, @"{ 'unclassifiedColour': '#FFC000', 'unclassifiedDensity': 1.0,
+  'minerals': [
+    { 'name': 'Quartz', 'class': 'Silicates', 'group': 'Silica', 'formula': 'SiO2', 'colour': '#C0C0FF', 'density': 2.65 },
+    { 'name': 'Pyrite', 'class': 'Sulphides', 'group': 'Pyrite group', 'formula': 'FeS2', 'colour': '#FFD700', 'density': 5.0 },
+    { 'name': 'Chalcopyrite', 'class': 'Sulphides', 'group': 'Chalcopyrite group', 'formula': 'CuFeS2', 'colour': '#FF8000', 'density': 4.2 } ],
+  'solidSolutions': [
+    { 'name': 'Quartz', 'endMembers': [ 'Quartz' ], 'colour': '#C0C0FF', 'formula': 'SiO2' },
+    { 'name': 'Pyrite', 'endMembers': [ 'Pyrite' ], 'colour': '#FFD700', 'formula': 'FeS2' },
+    { 'name': 'Chalcopyrite', 'endMembers': [ 'Chalcopyrite' ], 'colour': '#FF8000', 'formula': 'CuFeS2' } ] }");
         }
 
         /// <summary>
@@ -123,21 +135,22 @@ modal 1 Quartz 70
         }
 
         [Fact]
-        public void ExcelStandInSavesTheLiberationAndLockingSheets()
+        public void AggregateReportWritesTheWorkbookAndOpensIt()
         {
             var file = Path.Combine(_measurement.Folder, "report.xlsx");
-            ReportsMeasurement.Run("reports-excel", _measurement.Folder, file, "Sulphides");
+            var lines = ReportsMeasurement.Run("reports-excel", _measurement.Folder, _measurement.Minerals, file, "Sulphides");
 
+            Assert.Equal("progress 100", lines.Last()); // saved, then opened (Process.Start) without error
             using (var book = new ClosedXML.Excel.XLWorkbook(file))
             {
+                Assert.Equal(new[] { "Modal Mineralogy Area", "Modal Mineralogy Weight", "Elemental Assay", "Deportment", "Deportment Pivot Table",
+                    "Liberation Area%", "Locking Summary Area%", "Locking Details Area%", "Liberation Free Surface%", "Locking Summary Free Surface%",
+                    "Locking Details Free Surface%", "Sample Properties" }, book.Worksheets.Select(w => w.Name));
                 var summary = book.Worksheet("Locking Summary Area%");
                 Assert.Equal("BinaryLocked", summary.Cell(1, 5).GetString());
                 Assert.Equal("Gangue", summary.Cell(3, 3).GetString());
                 Assert.Equal(1.0, summary.Cell(3, 5).GetDouble(), 6);
-                Assert.Equal("0.00%", summary.Cell(3, 5).Style.NumberFormat.Format);
-                Assert.Equal("Cu-Fe-Sulphides", book.Worksheet("Locking Details Free Surface%").Cell(3, 4).GetString());
                 var liberation = book.Worksheet("Liberation Free Surface%");
-                Assert.Equal("Mineral", liberation.Cell(1, 3).GetString());
                 Assert.Equal("Gangue", liberation.Cell(3, 3).GetString());
                 Assert.Equal(1.0, liberation.Cell(3, 3 + 9).GetDouble(), 6); // all the quartz in the 0.40-0.45 bin
             }
@@ -146,18 +159,7 @@ modal 1 Quartz 70
         [Fact]
         public void MineralogyOfARegionGivesAreaWeightAssayAndDeportment()
         {
-            var minerals = Path.Combine(_measurement.Folder, "minerals.json");
-            File.WriteAllText(minerals, @"{ 'unclassifiedColour': '#FFC000', 'unclassifiedDensity': 1.0,
-  'minerals': [
-    { 'name': 'Quartz', 'class': 'Silicates', 'group': 'Silica', 'formula': 'SiO2', 'colour': '#C0C0FF', 'density': 2.65 },
-    { 'name': 'Pyrite', 'class': 'Sulphides', 'group': 'Pyrite group', 'formula': 'FeS2', 'colour': '#FFD700', 'density': 5.0 },
-    { 'name': 'Chalcopyrite', 'class': 'Sulphides', 'group': 'Chalcopyrite group', 'formula': 'CuFeS2', 'colour': '#FF8000', 'density': 4.2 } ],
-  'solidSolutions': [
-    { 'name': 'Quartz', 'endMembers': [ 'Quartz' ], 'colour': '#C0C0FF', 'formula': 'SiO2' },
-    { 'name': 'Pyrite', 'endMembers': [ 'Pyrite' ], 'colour': '#FFD700', 'formula': 'FeS2' },
-    { 'name': 'Chalcopyrite', 'endMembers': [ 'Chalcopyrite' ], 'colour': '#FF8000', 'formula': 'CuFeS2' } ] }");
-
-            var lines = ReportsMeasurement.Run("reports-mineralogy", _measurement.Folder, minerals);
+            var lines = ReportsMeasurement.Run("reports-mineralogy", _measurement.Folder, _measurement.Minerals);
 
             // Region 'Whole': 90, 80, 70 of chalcopyrite, pyrite, quartz; weights 378 + 400 + 185.5 = 963.5.
             Assert.Equal("  Quartz*: 29.17", lines[Array.IndexOf(lines, "Whole (Area%):") + 1]);

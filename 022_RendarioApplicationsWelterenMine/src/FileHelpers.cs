@@ -130,5 +130,13 @@ namespace Rendario.Applications.WelterenMineral.Utils
             // Bring back destinationFile's file attributes
             File.SetAttributes(destinationFile, originalAttributes);
         }
+
+        public static class PathEx
+        {
+            public static void CreateDirectoryAndAllRequiredParentDirectoriesForFile(string filename)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)));
+            }
+        }
     }
 }

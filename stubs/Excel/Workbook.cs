@@ -63,6 +63,22 @@ namespace Microsoft.Office.Interop.Excel
                 }
                 book.SaveAs((string)Filename);
             }
+            MarkOpenable((string)Filename);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+        private static extern int chmod(string path, int mode);
+
+        /// <summary>
+        /// Excel registers its workbooks with the system, so that starting a saved workbook
+        /// (Process.Start(file), shell-execute) succeeds. Mono 6.8 starts a shell-executed file itself
+        /// only when it is marked executable (its fallback to an opener such as xdg-open returns
+        /// before running it), so the stand-in marks the workbook so; the start opens no window.
+        /// </summary>
+        private static void MarkOpenable(string filename)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                chmod(filename, 0x1ED); // 0755
         }
 
         public void Close(object SaveChanges, object Filename, object RouteWorkbook)
