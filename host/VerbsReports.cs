@@ -43,17 +43,6 @@ namespace Host
             return factories.CreateFactoryForMeasurementDb(Path.GetFullPath(folder));
         }
 
-        /// <summary>
-        /// The two results tables the classification writes and the report queries read, which no
-        /// migration in the repository makes (the shipped ones end at 2021-02). Columns as 017's
-        /// entities map them.
-        /// </summary>
-        private static void EnsureResultsTables(DbConnection db)
-        {
-            Execute(db, "CREATE TABLE IF NOT EXISTS SumSpectrumMetadata (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, CompositionalRangeId UNIQUEIDENTIFIER NOT NULL, TileSet_Id UNIQUEIDENTIFIER NOT NULL, Spectrum BLOB, TotalCounts INTEGER NOT NULL, Density NUMERIC NOT NULL)");
-            Execute(db, "CREATE TABLE IF NOT EXISTS ParticleCompositionProperty (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, PixelArea NUMERIC NOT NULL, Density NUMERIC NOT NULL, Weight NUMERIC NOT NULL)");
-        }
-
         private static void Execute(DbConnection db, string sql, params object[] values)
         {
             using (var command = db.CreateCommand())
@@ -91,7 +80,6 @@ namespace Host
                 var db = (DbConnection)context.DbConnection;
                 if (db.State != ConnectionState.Open)
                     db.Open();
-                EnsureResultsTables(db);
                 Execute(db, "INSERT INTO TileSets (Id, SemType, BeamVoltageKeV, XRayDetectorModel, PixelSizeMicrons) VALUES (@p0, @p1, @p2, @p3, @p4)",
                     tileSetId, "SEM", 20.0, "EDS", 1.0);
                 // Contacts with "background" are the grains' free surface.

@@ -23,6 +23,19 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
                 .AddColumn("UpperThreshold").AsInt32().NotNullable().WithDefaultValue(0)
                 .AddColumn("LowerThreshold").AsInt32().NotNullable().WithDefaultValue(0)
                 .AddColumn("ExtraParams").AsString().Nullable();
+            // The results tables the classification writes and the reports read.
+            Create.Table("SumSpectrumMetadata")
+                .WithColumn("Id").AsGuid().NotNullable().PrimaryKey()
+                .WithColumn("CompositionalRangeId").AsGuid().NotNullable()
+                .WithColumn("TileSet_Id").AsGuid().NotNullable()
+                .WithColumn("Spectrum").AsBinary().Nullable()
+                .WithColumn("TotalCounts").AsInt64().NotNullable()
+                .WithColumn("Density").AsDouble().NotNullable();
+            Create.Table("ParticleCompositionProperty")
+                .WithColumn("Id").AsGuid().NotNullable().PrimaryKey()
+                .WithColumn("PixelArea").AsDouble().NotNullable()
+                .WithColumn("Density").AsDouble().NotNullable()
+                .WithColumn("Weight").AsDouble().NotNullable();
         }
 
         public override void Down()
