@@ -40,6 +40,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         void UpdateStateText(string value);
 
         /// <summary>
+        /// The state text shown now.
+        /// </summary>
+        string CurrentStateText { get; set; }
+
+        /// <summary>
         /// Determines the cancel is still pending.
         /// 
         /// When detected it should cause a UserCancelledException 

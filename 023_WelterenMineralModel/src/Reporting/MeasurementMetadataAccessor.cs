@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
-using Rendario.Applications.WelterenMineral.BasicTypes.TileSetInformation;
+//X
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.MigratorService.Interfaces;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
@@ -36,7 +36,7 @@ namespace WelterenMineralModel.Reporting
         {
             try
             {
-                using (SQLiteConnection sqlConnection = _dbContextFactoryFactory.CreateFactoryForEmptyMeasurementDb(dataFolder).ConnectRaw())
+                using (SQLiteConnection sqlConnection = _dbContextFactoryFactory.CreateFactoryForEmptyMeasurementDb(dataFolder).ConnectRaw(DbConnectMode.ReadOnly))
                 {
                     ProjectSearchItem item = QueryProjectDetails(sqlConnection, tilesetGuid, reportingData);
 
@@ -139,7 +139,7 @@ namespace WelterenMineralModel.Reporting
                         {
                             // A NULL Id or Displayname throws here, and the catch below then
                             // returns whatever was read so far.
-                            var id = Rendario.Applications.WelterenMineral.Report.Types.StronglyTypedGuid<Welteren.Report.Query.Common.ReportingTypes.SecondaryListId>.Create(reader.GetGuid(0));
+                            var id = Rendario.Applications.WelterenMineral.Report.Query.Common.StronglyTypedGuid<Welteren.Report.Query.Common.ReportingTypes.SecondaryListId>.Create(reader.GetGuid(0));
                             string displayName = reader.GetString(1);
                             ret[id] = displayName;
                         }
