@@ -144,7 +144,11 @@ namespace Host
             var perimeter = FindOuterPerimeter(mask);
             var fragment = new ParticleFragment(bounds, mask, mask, perimeter);
             var candidates = args.Skip(2).Select(a => (IClassifiedGrainPoint)new ClassifiedRegion(ParseRectangle(a))).ToList();
-            var propertyCalculator = new PixelSizePropertyCalculator(micronsPerPixel);
+            // The model's property calculator for this pixel size (no mineral database and no stage
+            // transform: the fitting uses only its length and area conversions).
+            var propertyCalculator = new WelterenMineralModel.Reporting.PropertyCalculatorFactory().Create(null,
+                new PropertyCalculation.LiberationByAreaCalculationService(), new PropertyCalculation.LiberationByPerimeterCalculationService(),
+                new PropertyCalculation.ESDCalculationService(), null, micronsPerPixel);
 
             var grainFusing = new GrainFusing();
             var grains = grainFusing.FitGrainsToMask(null, fragment, candidates, propertyCalculator, true);
@@ -234,33 +238,6 @@ namespace Host
             public Point GlobalPosition { get; }
             public Rectangle GlobalRepresentedRegion { get; }
             public byte[,,] RepresentedRegionMask => null;
-        }
-
-        /// <summary>
-        /// The length and area conversions of the model's property calculator (part 023, not in the build yet), from the
-        /// pixel size.
-        /// </summary>
-        private class PixelSizePropertyCalculator : IPropertyCalculator
-        {
-            private readonly double _micronsPerPixel;
-
-            public PixelSizePropertyCalculator(double micronsPerPixel)
-            {
-                _micronsPerPixel = micronsPerPixel;
-            }
-
-            public double CalculateAreaInMicronsSquared(double areaPixelCount) => areaPixelCount * _micronsPerPixel * _micronsPerPixel;
-
-            public double CalculateLengthInMicrons(double linearPixelCount) => linearPixelCount * _micronsPerPixel;
-
-            public void Calculate(Particle particle, long particlePixelCountIncludingInternalPorosity, double particleGreensCount) =>
-                throw new NotSupportedException("Particle properties are the model's (part 023)");
-
-            public void CalculateGrainData(Particle particle, List<Grain> grains) =>
-                throw new NotSupportedException("Grain properties are the model's (part 023)");
-
-            public void Calculate(Grain grain, long pixelCount, double greensCount, List<Point[]> perimeters, bool isLongAcquision, double weight) =>
-                throw new NotSupportedException("Grain properties are the model's (part 023)");
         }
     }
 }

@@ -176,15 +176,6 @@ namespace Tests
             public byte[,,] RepresentedRegionMask => null;
         }
 
-        private class HalfMicronPerPixel : IPropertyCalculator
-        {
-            public double CalculateAreaInMicronsSquared(double areaPixelCount) => areaPixelCount * 0.25;
-            public double CalculateLengthInMicrons(double linearPixelCount) => linearPixelCount * 0.5;
-            public void Calculate(Particle particle, long particlePixelCountIncludingInternalPorosity, double particleGreensCount) => throw new NotSupportedException();
-            public void CalculateGrainData(Particle particle, List<Grain> grains) => throw new NotSupportedException();
-            public void Calculate(Grain grain, long pixelCount, double greensCount, List<Point[]> perimeters, bool isLongAcquision, double weight) => throw new NotSupportedException();
-        }
-
         [Fact]
         public void FitsGrainsIntoAFragmentMaskAndMeasuresTheirBorders()
         {
@@ -198,7 +189,8 @@ namespace Tests
                 new ClassifiedRegion(new Rectangle(110, 50, 30, 10)),
                 new ClassifiedRegion(new Rectangle(300, 300, 5, 5))
             };
-            var calculator = new HalfMicronPerPixel();
+            var calculator = new WelterenMineralModel.Reporting.PropertyCalculatorFactory().Create(null, new PropertyCalculation.LiberationByAreaCalculationService(),
+                new PropertyCalculation.LiberationByPerimeterCalculationService(), new PropertyCalculation.ESDCalculationService(), null, 0.5);
             var grainFusing = new GrainFusing();
 
             var grains = grainFusing.FitGrainsToMask(null, fragment, regions, calculator, true);

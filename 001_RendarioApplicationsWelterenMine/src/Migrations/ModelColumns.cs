@@ -23,6 +23,21 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
                 .AddColumn("UpperThreshold").AsInt32().NotNullable().WithDefaultValue(0)
                 .AddColumn("LowerThreshold").AsInt32().NotNullable().WithDefaultValue(0)
                 .AddColumn("ExtraParams").AsString().Nullable();
+            // The size and position measures the property calculator stores.
+            Alter.Table("ParticleProperty")
+                .AddColumn("ConvexHull").AsString().Nullable()
+                .AddColumn("StageCentroidX").AsDouble().Nullable()
+                .AddColumn("StageCentroidY").AsDouble().Nullable()
+                .AddColumn("MaximumInscribedCircleDiameterMicrons").AsDouble().Nullable();
+            Alter.Table("GrainProperty")
+                .AddColumn("StageCentroidX").AsDouble().Nullable()
+                .AddColumn("StageCentroidY").AsDouble().Nullable()
+                .AddColumn("MaximumInscribedCircleDiameterMicrons").AsDouble().Nullable()
+                .AddColumn("MaximumInscribedCircleStageX").AsDouble().Nullable()
+                .AddColumn("MaximumInscribedCircleStageY").AsDouble().Nullable()
+                .AddColumn("EquivalentCircleDiameterMicrons").AsDouble().Nullable()
+                .AddColumn("EquivalentEllipseSizeMicrons").AsDouble().Nullable()
+                .AddColumn("LongAxisMicrons").AsDouble().Nullable();
             // The results tables the classification writes and the reports read.
             Create.Table("SumSpectrumMetadata")
                 .WithColumn("Id").AsGuid().NotNullable().PrimaryKey()

@@ -174,7 +174,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
                 // Example: a value of 0.25 over 400 pixels gives 100, which is then converted to
                 // square microns.
                 var massPercentage = value * pixelCount;
-                var areaInMicrons = propertyCalculator.CalculateAreaInMicronsSquared(massPercentage);
+                var areaInMicrons = propertyCalculator.CalculateAreaInMicronsSquared(massPercentage).Value;
                 // Area times density; with area 10 and density 2.7 this gives 27.
                 var volumeInMicronCubes = areaInMicrons * density;
 

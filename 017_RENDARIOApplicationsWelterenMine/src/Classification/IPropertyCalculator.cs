@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
 {
@@ -9,9 +10,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// <summary>
         /// Turns pixel counts into micrometres using the pixel size given to the factory.
         /// </summary>
-        double CalculateAreaInMicronsSquared(double areaPixelCount);
+        AreaMicronsSquared CalculateAreaInMicronsSquared(double areaPixelCount);
 
-        double CalculateLengthInMicrons(double linearPixelCount);
+        LengthMicrons CalculateLengthInMicrons(double linearPixelCount);
 
         /// <summary>
         /// Fills in the particle's properties. The pixel count includes internal porosity.
@@ -25,6 +26,6 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// Fills in the grain's properties from its pixel count, its perimeters and its weight.
         /// </summary>
         void Calculate(Grain grain, long pixelCount, double greensCount, List<Point[]> perimeters, bool isLongAcquision,
-            double weight);
+            WeightGrams weight, out Point[] denseGrainPerimeter);
     }
 }

@@ -10,6 +10,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         IPropertyCalculator Create(IMineralDatabase mineralDatabase,
             ILiberationAreaCalculationService liberationAreaCalculationService,
             ILiberationPerimeterCalculationService liberationPerimeterCalculationService,
-            IESDCalculationService esdCalculationService, double pixelSizeMicrons);
+            IESDCalculationService esdCalculationService,
+            IPixelPereimeterStageCoordinateCalculator centroidFromPerimeterService, double pixelSizeMicrons);
     }
 }

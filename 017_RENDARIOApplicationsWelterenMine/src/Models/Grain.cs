@@ -7,6 +7,8 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Welteren.Math;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 {
@@ -61,17 +63,24 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             CompositionalRange = compositionalRange;
         }
 
-        public void SetProperties(double pixelArea, double greensArea, Point[] perimeter, double perimeterLengthMicrons, double esd,
-            bool isLongAcquisition, double weight)
+        public void SetProperties(AreaMicronsSquared pixelArea, AreaMicronsSquared greensArea, Point[] perimeter, LengthMicrons perimeterLengthMicrons, double esd,
+            bool isLongAcquisition, WeightGrams weight, PointDouble stageCentroid, LengthMicrons maximumInscribedCircleDiameter,
+            PointDouble maximumInscribedCircleStageCoordinates, LengthMicrons equivalentCircleDiameter, LengthMicrons equivalentEllipseMinorAxis, LengthMicrons longAxis)
         {
-            PropertyData.PixelArea = pixelArea;
-            PropertyData.GreensArea = greensArea;
+            PropertyData.PixelArea = pixelArea.Value;
+            PropertyData.GreensArea = greensArea.Value;
             PropertyData.Perimeter = perimeter;
-            PropertyData.PerimeterLengthMicrons = perimeterLengthMicrons;
+            PropertyData.PerimeterLengthMicrons = perimeterLengthMicrons.Value;
             PropertyData.ESD = esd;
             PropertyData.IsLongAcquisition = isLongAcquisition;
-            PropertyData.Weight = weight;
-
+            PropertyData.Weight = weight.Value;
+            PropertyData.StageCentroidX = stageCentroid?.X;
+            PropertyData.StageCentroidY = stageCentroid?.Y;
+            PropertyData.MaximumInscribedCircleDiameterMicrons = maximumInscribedCircleDiameter.Value;
+            PropertyData.MaxInscribedCircleStageCoordinates = maximumInscribedCircleStageCoordinates;
+            PropertyData.EquivalentCircleDiameterMicrons = equivalentCircleDiameter.Value;
+            PropertyData.EquivalentEllipseSizeMicrons = equivalentEllipseMinorAxis.Value;
+            PropertyData.LongAxisMicrons = longAxis.Value;
         }
 
         /// <summary>

@@ -107,6 +107,33 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public virtual bool IsLongAcquisition { get; internal set; }
 
+        public virtual double? StageCentroidX { get; internal set; }
+
+        public virtual double? StageCentroidY { get; internal set; }
+
+        /// <summary>The centroid's stage position; null when none was stored.</summary>
+        [NotMapped]
+        public Welteren.Math.PointDouble StageCentroid => StageCentroidX is double x && StageCentroidY is double y ? new Welteren.Math.PointDouble { X = x, Y = y } : null;
+
+        public virtual double? MaximumInscribedCircleDiameterMicrons { get; internal set; }
+
+        public virtual double? MaximumInscribedCircleStageX { get; internal set; }
+
+        public virtual double? MaximumInscribedCircleStageY { get; internal set; }
+
+        [NotMapped]
+        public Welteren.Math.PointDouble MaxInscribedCircleStageCoordinates
+        {
+            get { return MaximumInscribedCircleStageX is double x && MaximumInscribedCircleStageY is double y ? new Welteren.Math.PointDouble { X = x, Y = y } : null; }
+            set { MaximumInscribedCircleStageX = value?.X; MaximumInscribedCircleStageY = value?.Y; }
+        }
+
+        public virtual double? EquivalentCircleDiameterMicrons { get; internal set; }
+
+        public virtual double? EquivalentEllipseSizeMicrons { get; internal set; }
+
+        public virtual double? LongAxisMicrons { get; internal set; }
+
         #endregion
     }
 }

@@ -6,6 +6,8 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
+using Welteren.Math;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 {
@@ -56,12 +58,17 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             return particle;
         }
 
-        public void SetProperties(double pixelAreaIncludingInternalPorosity, double greensArea, Point[] perimeter, double perimeterLength, double esd) {
-            PropertyData.PixelAreaIncludingInternalPorosity = pixelAreaIncludingInternalPorosity;
-            PropertyData.GreensArea = greensArea;
+        public void SetProperties(AreaMicronsSquared pixelAreaIncludingInternalPorosity, AreaMicronsSquared greensArea, Point[] perimeter, LengthMicrons perimeterLength, Point[] convexHull,
+            double esd, PointDouble stageCentroid, LengthMicrons maximumInscribedCircleDiameter) {
+            PropertyData.PixelAreaIncludingInternalPorosity = pixelAreaIncludingInternalPorosity.Value;
+            PropertyData.GreensArea = greensArea.Value;
             PropertyData.Perimeter = perimeter;
-            PropertyData.PerimeterLength = perimeterLength;
+            PropertyData.PerimeterLength = perimeterLength.Value;
+            PropertyData.ConvexHull = convexHull;
             PropertyData.ESD = esd;
+            PropertyData.StageCentroidX = stageCentroid?.X;
+            PropertyData.StageCentroidY = stageCentroid?.Y;
+            PropertyData.MaximumInscribedCircleDiameterMicrons = maximumInscribedCircleDiameter.Value;
         }
 
         public void SetMineralProperty(List<ParticleMineralProperty> data)

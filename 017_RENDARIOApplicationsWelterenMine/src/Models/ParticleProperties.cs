@@ -13,6 +13,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
     [Table("ParticleProperty")]
     public class ParticleProperties {
         [NotMapped] private readonly EncodedPointArray _perimeterEncodedField;
+        [NotMapped] private readonly EncodedPointArray _convexHullEncodedField;
         
         /// <summary>
         /// The perimeter is set to an empty array so the encoded column is never left unset for new
@@ -30,6 +31,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             // Perimeter and _rawPerimeterData stay in sync.
             _perimeterEncodedField = new EncodedPointArray(() => _rawPerimeterData,
                 value => { _rawPerimeterData = value; });
+            _convexHullEncodedField = new EncodedPointArray(() => _rawConvexHullData,
+                value => { _rawConvexHullData = value; });
         }
 
         [ForeignKey(nameof(Particle)), Key]
@@ -53,6 +56,26 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double PerimeterLength { get; internal set; }
 
         public virtual double ESD { get; internal set; }
+
+        [Column(nameof(ConvexHull))]
+        protected virtual string _rawConvexHullData { get; set; }
+
+        [NotMapped]
+        public Point[] ConvexHull
+        {
+            get { return (Point[])_convexHullEncodedField; }
+            set { _convexHullEncodedField.SetValue(value); }
+        }
+
+        public virtual double? StageCentroidX { get; internal set; }
+
+        public virtual double? StageCentroidY { get; internal set; }
+
+        /// <summary>The centroid's stage position; null when none was stored.</summary>
+        [NotMapped]
+        public Welteren.Math.PointDouble StageCentroid => StageCentroidX is double x && StageCentroidY is double y ? new Welteren.Math.PointDouble { X = x, Y = y } : null;
+
+        public virtual double? MaximumInscribedCircleDiameterMicrons { get; internal set; }
 
         [Obsolete]
         public string GetRawEncodedPerimeterForBulkInsertAndYouShouldNotUseThisElsewhereWithoutCarefullyThinkingAboutItNumNuts() => _rawPerimeterData;

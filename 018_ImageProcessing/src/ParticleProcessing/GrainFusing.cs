@@ -189,7 +189,7 @@ namespace ImageProcessing.ParticleProcessing
             // Pixel counts of shared edge become lengths through the property calculator; the
             // dictionary replaces any earlier associations on testRegion.
             testRegion.Associations = perimeterDictionary.ToDictionary(kvp => kvp.Key,
-                                                                       kvp => propertyCalculator.CalculateLengthInMicrons(kvp.Value));
+                                                                       kvp => propertyCalculator.CalculateLengthInMicrons(kvp.Value).Value);
 
             return testRegion;
         }

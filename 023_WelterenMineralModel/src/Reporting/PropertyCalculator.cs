@@ -14,6 +14,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Disposable;
 using Rendario.Applications.WelterenMineral.Utils.Geometry;
+using Welteren.Math;
 
 namespace WelterenMineralModel.Reporting
 {
@@ -228,7 +229,7 @@ namespace WelterenMineralModel.Reporting
             /// <summary>
             /// Spherical diameter uses the greens count, not the full pixel count.
             /// </summary>
-            public double EquivalentSphericalDiameter => _esdCalculationService.Calculate(_greensCount, PerimeterLengthMicrons);
+            public double EquivalentSphericalDiameter => _esdCalculationService.Calculate(_greensCount, PerimeterLengthMicrons.Value);
             public PointDouble GrainCentroid => _grainCentroid.Value.CentroidStageCoordinates;
             public LengthMicrons MaximumInscribedCircleDiameter
             {

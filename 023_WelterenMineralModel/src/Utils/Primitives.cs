@@ -27,5 +27,11 @@ namespace Rendario.Applications.WelterenMineral.Report.Query.Common
         {
             return $"{Math.Round(Value, 4)} um/px";
         }
+
+        /// <summary>A length in pixels as microns.</summary>
+        public static LengthMicrons operator *(double pixels, MicronsPerPixel micronsPerPixel)
+        {
+            return LengthMicrons.Create(pixels * micronsPerPixel.Value);
+        }
     }
 }
