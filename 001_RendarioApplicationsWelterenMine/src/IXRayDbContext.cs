@@ -97,6 +97,8 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<TileSetResults> TileSetsResults { get; }
 
+		IDbSet<MeasurementDuration> MeasurementDurationData { get; }
+
 		IDbSet<MeasuredPoint> MeasuredPoints { get; }
 
 		IDbSet<MeasuredPointSpatialLookup> MeasuredPointsLookup { get; }

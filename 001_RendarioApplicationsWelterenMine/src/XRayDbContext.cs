@@ -52,6 +52,8 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		public IDbSet<TileSetResults> TileSetsResults => Set<TileSetResults>();
 
+		public IDbSet<MeasurementDuration> MeasurementDurationData => Set<MeasurementDuration>();
+
 		public IDbSet<MeasuredPoint> MeasuredPoints => Set<MeasuredPoint>();
 
 		public IDbSet<MineralProperty> MineralPropertyList => Set<MineralProperty>();

@@ -38,6 +38,13 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
                 .AddColumn("EquivalentCircleDiameterMicrons").AsDouble().Nullable()
                 .AddColumn("EquivalentEllipseSizeMicrons").AsDouble().Nullable()
                 .AddColumn("LongAxisMicrons").AsDouble().Nullable();
+            Alter.Table("TileSets")
+                .AddColumn("TileHeightPixels").AsInt32().Nullable()
+                .AddColumn("LastModified").AsDateTime().Nullable()
+                .AddColumn("SkipEdgeParticles").AsBoolean().Nullable();
+            Create.Table("MeasurementDuration")
+                .WithColumn("Id").AsGuid().NotNullable().PrimaryKey()
+                .WithColumn("AcquisitionDurationSeconds").AsDouble().Nullable();
             // The results tables the classification writes and the reports read.
             Create.Table("SumSpectrumMetadata")
                 .WithColumn("Id").AsGuid().NotNullable().PrimaryKey()

@@ -71,10 +71,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         /// </summary>
         public enum CornerPosition
         {
-            TopLeft,
-            TopRight,
-            BottomRight,
-            BottomLeft,
+            None,
+            Left_top,
+            Right_top,
+            Right_bottom,
+            Left_bottom,
             Unknown
         }
     }

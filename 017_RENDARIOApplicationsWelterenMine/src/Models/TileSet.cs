@@ -110,6 +110,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public virtual int? TileWidthPixels { get; protected set; }
 
+        public virtual int? TileHeightPixels { get; protected set; }
+
+        public virtual DateTime? LastModified { get; set; }
+
+        public virtual bool? SkipEdgeParticles { get; set; }
+
         public virtual double? TotalHorizontalMicrons { get; protected set; }
 
         public virtual double? TotalVerticalMicrons { get; protected set; }

@@ -7,6 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils;
+using static Rendario.Applications.WelterenMineral.BasicTypes.Models.StagePosition;
 
 namespace WelterenMineralModel.Reporting
 {
