@@ -64,6 +64,8 @@ namespace Host
         ///   contact GRAIN GRAIN|background LENGTH
         ///   roi NUMBER NAME
         ///   modal ROI MINERAL AREA
+        ///   recipe NAME DENSITY             (the recipe the measurement was classified with; DENSITY of unclassified)
+        ///   stitch WIDTH HEIGHT             (the stitched image's size in pixels)
         /// Minerals get the ids the mineral reference data gives a solid solution of that name with
         /// its full compositional range.
         /// </summary>
@@ -80,8 +82,10 @@ namespace Host
                 var db = (DbConnection)context.DbConnection;
                 if (db.State != ConnectionState.Open)
                     db.Open();
-                Execute(db, "INSERT INTO TileSets (Id, SemType, BeamVoltageKeV, XRayDetectorModel, PixelSizeMicrons) VALUES (@p0, @p1, @p2, @p3, @p4)",
-                    tileSetId, "SEM", 20.0, "EDS", 1.0);
+                Execute(db, "INSERT INTO TileSets (Id, SemType, BeamVoltageKeV, XRayDetectorModel, PixelSizeMicrons, SampleType) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                    tileSetId, "SEM", 20.0, "EDS", 1.0, SampleType.Mineral.ToString());
+                // The acquisition's (external) id of the tile set, as the project search looks it up.
+                Execute(db, "INSERT INTO TileSetIdLookup (ExternalId, TileSet_Id) VALUES (@p0, @p0)", tileSetId);
                 // Contacts with "background" are the grains' free surface.
                 ids["background"] = Rendario.Applications.WelterenMineral.BasicTypes.Models.Grain.BackgroundGrainId;
                 Execute(db, "INSERT INTO Grains (Id, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, 0, 0, 0, 0)", ids["background"]);
@@ -126,6 +130,18 @@ namespace Host
                         case "modal":
                             Execute(db, "INSERT INTO ModalMinRoiRecords (Id, RegionOfInterestId, CompositionalRangeId, TileSetId, PixelArea) VALUES (@p0, @p1, @p2, @p3, @p4)",
                                 Guid.NewGuid(), Id("roi:" + f[1]), Id(f[2]), tileSetId, D(f[3]));
+                            break;
+                        case "recipe":
+                            Execute(db, "INSERT INTO ElementPalette (Id, Name) VALUES (@p0, @p1)", Id("elements:" + f[1]), f[1]);
+                            Execute(db, "INSERT INTO Palette (Id, Name) VALUES (@p0, @p1)", Id("categories:" + f[1]), f[1]);
+                            Execute(db, "INSERT INTO Recipe (Id, Name, ElementPalette_Id, CategoryPalette_Id, UnclassifiedDensity) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                                Id("recipe:" + f[1]), f[1], Id("elements:" + f[1]), Id("categories:" + f[1]), D(f[2]));
+                            Execute(db, "UPDATE TileSets SET ClassifiedRecipeId = @p0 WHERE Id = @p1", Id("recipe:" + f[1]), tileSetId);
+                            break;
+                        case "stitch":
+                            Execute(db, "UPDATE TileSets SET StitchInformation = @p0 WHERE Id = @p1", Newtonsoft.Json.JsonConvert.SerializeObject(
+                                new Rendario.Applications.WelterenMineral.BasicTypes.Models.StitchInformation(new System.Drawing.Size(int.Parse(f[1]), int.Parse(f[2])),
+                                    new Rendario.Applications.WelterenMineral.BasicTypes.Models.StitchInformation.Tile[0])), tileSetId);
                             break;
                         default:
                             throw new InvalidDataException("unknown record: " + line);
@@ -247,7 +263,7 @@ namespace Host
             var deportment = new DeportmentFactory().CalculateFullDeportment(new BulkMineralWeight(area, db)).ToDictionary(o => o.Element, o => o);
             sets.AddCalculationSet(new CalculationSet(area, db, deportment, null, null,
                 new LockingAndLiberationLoader(factory, tileSetId, 20, SecondaryList(factory, listName)),
-                new List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial>(), null, true, ExportSizeDistributionMetric.EquivalentCircle));
+                new List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial>(), Summary(factory), true, ExportSizeDistributionMetric.EquivalentCircle));
             var project = new ProjectInfo(path, null, tileSetId, Path.GetFileName(path), "tileset", "", "", "", "", "", null, "", null, null,
                 dataSource, null, false, false, new Dictionary<SecondaryListId, string>(), "", true, false);
             return new ProjectReport(db, project, sets);
@@ -263,6 +279,42 @@ namespace Host
         {
             var writer = new AggregateReportWriter(new[] { Project(args[0], args[1], args.ElementAtOrDefault(3)) }, false) { ExportLiberationByArea = true };
             writer.Save(Path.GetFullPath(args[2]), p => Console.WriteLine($"progress {p}"));
+            return 0;
+        }
+
+        private static MeasurementSummary Summary(IXRayDbContextFactory factory)
+        {
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+                return new MeasurementSummary(context);
+        }
+
+        [Verb("reports-summary", "FOLDER  the measurement summary (MeasurementSummary): tile set, times, pixel spacing, thresholds, stage corners")]
+        static int ReportsSummary(string[] args)
+        {
+            var summary = Summary(MeasurementDb(args[0]));
+            Console.WriteLine($"tileset {summary.TileSetName}");
+            foreach (var row in summary.Details)
+                Console.WriteLine($"{row.Key}: {row.Value}");
+            return 0;
+        }
+
+        /// <summary>
+        /// What the project search reads of a measurement database (MeasurementMetadataAccessor),
+        /// with the database's migrations checked against the program's.
+        /// </summary>
+        [Verb("reports-metadata", "FOLDER  the project details the project search reads (MeasurementMetadataAccessor): result, tile set, recipe, secondary lists")]
+        static int ReportsMetadata(string[] args)
+        {
+            var folder = Path.GetFullPath(args[0]);
+            var tileSetId = TileSetId(MeasurementDb(folder));
+            var accessor = new MeasurementMetadataAccessor(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
+                new Rendario.Applications.WelterenMineral.Database.MigratorService.MeasurementMigratorService());
+            var result = accessor.GetProjectInfo(folder, tileSetId, true, out var item, out var lists);
+            Console.WriteLine($"result {result}");
+            if (item != null)
+                Console.WriteLine($"tileset {item.TilesetId}: {item.SemType} {item.BeamVoltage.ToString(CultureInfo.InvariantCulture)} kV {item.XrayDetectorModel}, recipe {item.RecipeName ?? "-"}, modal records {item.ModalMinRecordCount}");
+            foreach (var list in lists ?? new Dictionary<SecondaryListId, string>())
+                Console.WriteLine($"list {list.Value}");
             return 0;
         }
 

@@ -19,6 +19,8 @@ namespace Tests
     public sealed class ReportsMeasurement : IDisposable
     {
         public const string Data = @"
+recipe SulphideOre 1.0
+stitch 400 300
 mineral Chalcopyrite 4.2
 mineral Pyrite 5.0
 mineral Quartz 2.65
@@ -145,7 +147,7 @@ modal 1 Quartz 70
             {
                 Assert.Equal(new[] { "Modal Mineralogy Area", "Modal Mineralogy Weight", "Elemental Assay", "Deportment", "Deportment Pivot Table",
                     "Liberation Area%", "Locking Summary Area%", "Locking Details Area%", "Liberation Free Surface%", "Locking Summary Free Surface%",
-                    "Locking Details Free Surface%", "Sample Properties" }, book.Worksheets.Select(w => w.Name));
+                    "Locking Details Free Surface%", "Sample Properties", "Measurement Summary" }, book.Worksheets.Select(w => w.Name));
                 var summary = book.Worksheet("Locking Summary Area%");
                 Assert.Equal("BinaryLocked", summary.Cell(1, 5).GetString());
                 Assert.Equal("Gangue", summary.Cell(3, 3).GetString());
@@ -154,6 +156,28 @@ modal 1 Quartz 70
                 Assert.Equal("Gangue", liberation.Cell(3, 3).GetString());
                 Assert.Equal(1.0, liberation.Cell(3, 3 + 9).GetDouble(), 6); // all the quartz in the 0.40-0.45 bin
             }
+        }
+
+        [Fact]
+        public void SummaryReadsTheTileSetRecipeAndCounts()
+        {
+            var lines = ReportsMeasurement.Run("reports-summary", _measurement.Folder);
+
+            Assert.Contains("Recipe Name: SulphideOre", lines);
+            Assert.Contains("Width (pixels): 400", lines);
+            Assert.Contains("# Classified Particles: 3", lines);
+            Assert.Contains("# Grains: 7", lines); // six and the background grain
+            Assert.Contains("Stage X Left_top: 0", lines); // no stage positions stored
+        }
+
+        [Fact]
+        public void MetadataFlagsAMeasurementWhoseGrainsHaveNoSvgData()
+        {
+            var lines = ReportsMeasurement.Run("reports-metadata", _measurement.Folder);
+
+            Assert.Equal("result ProjectIsMissingSvgData", lines[0]);
+            Assert.EndsWith(": SEM 20 kV EDS, recipe SulphideOre, modal records 0", lines[1]);
+            Assert.Equal(new[] { "list None", "list standard", "list Sulphides" }, lines.Skip(2).OrderBy(l => l));
         }
 
         [Fact]
