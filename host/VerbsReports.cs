@@ -113,12 +113,14 @@ namespace Host
                             break;
                         case "particle":
                             Execute(db, "INSERT INTO Particles (Id, TileSetId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, 0, 0, 0, 0)", Id(f[1]), tileSetId);
-                            Execute(db, "INSERT INTO ParticleProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength) VALUES (@p0, @p1, @p1, '', @p2)", Id(f[1]), D(f[2]), D(f[3]));
+                            Execute(db, "INSERT INTO ParticleProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength, ESD) VALUES (@p0, @p1, @p1, '', @p2, @p3)", Id(f[1]), D(f[2]), D(f[3]),
+                                new PropertyCalculation.ESDCalculationService().Calculate(D(f[2]), D(f[3])));
                             Execute(db, "INSERT INTO ParticleCompositionProperty (Id, PixelArea, Density, Weight) VALUES (@p0, @p1, @p2, @p3)", Id(f[1]), D(f[2]), D(f[4]), D(f[5]));
                             break;
                         case "grain":
                             Execute(db, "INSERT INTO Grains (Id, ParticleId, SolidSolutionId, CompositionalRangeId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, @p2, @p3, 0, 0, 0, 0)", Id(f[2]), Id(f[1]), Id("ss:" + f[3]), Id(f[3]));
-                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength) VALUES (@p0, @p1, @p1, '', @p2)", Id(f[2]), D(f[4]), D(f[5]));
+                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength, ESD) VALUES (@p0, @p1, @p1, '', @p2, @p3)", Id(f[2]), D(f[4]), D(f[5]),
+                                new PropertyCalculation.ESDCalculationService().Calculate(D(f[4]), D(f[5])));
                             break;
                         case "contact":
                             Execute(db, "INSERT INTO GrainAssociations (Id, GrainId, AssociatedGrainId, AssociationLength) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid(), Id(f[1]), Id(f[2]), D(f[3]));
