@@ -16,6 +16,9 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 export MONO_IOMAP=all
+# Mono's WinForms reads the desktop colours through GTK+ 2 unless the desktop is KDE; OpenCV (the Emgu.CV stand-in)
+# loads GTK+ 3, and the two cannot share a process.
+export DESKTOP_SESSION=kde
 nuget=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 log=$(mktemp)
 set +e
