@@ -284,6 +284,30 @@ namespace Host
             return 0;
         }
 
+        /// <summary>
+        /// The size measures the model's property calculator gives an outline (a grain's or a
+        /// particle's joined perimeter) of PIXELS pixels at the pixel size given: area, perimeter
+        /// length, equivalent spherical diameter, equivalent circle diameter, equivalent ellipse
+        /// minor axis and long axis.
+        /// </summary>
+        [Verb("reports-sizes", "MICRONS-PER-PIXEL PIXELS X,Y X,Y ...  size metrics and ESD of an outline (PropertyCalculator, ESDCalculationService)")]
+        static int ReportsSizes(string[] args)
+        {
+            var micronsPerPixel = double.Parse(args[0], CultureInfo.InvariantCulture);
+            var pixels = long.Parse(args[1], CultureInfo.InvariantCulture);
+            var perimeter = args.Skip(2).Select(a => a.Split(',')).Select(xy => new System.Drawing.Point(int.Parse(xy[0]), int.Parse(xy[1]))).ToArray();
+            var calculator = (PropertyCalculator)new PropertyCalculatorFactory().Create(null, new PropertyCalculation.LiberationByAreaCalculationService(),
+                new PropertyCalculation.LiberationByPerimeterCalculationService(), new PropertyCalculation.ESDCalculationService(), null, micronsPerPixel);
+            var metrics = new PropertyCalculator.SizeMetricCalculatorInternal(new ImageProcessing.ParticleProcessing.PerimeterMerge(), new PropertyCalculation.ESDCalculationService(),
+                null, Rendario.Applications.WelterenMineral.Report.Query.Common.MicronsPerPixel.Create(micronsPerPixel), new List<System.Drawing.Point[]> { perimeter }, pixels, pixels,
+                calculator.CalculateLengthInMicrons, calculator.CalculateAreaInMicronsSquared);
+            string F(double d) => d.ToString("0.###", CultureInfo.InvariantCulture);
+            Console.WriteLine($"area {F(metrics.PixelAreaMicronsSquared.Value)} um^2, perimeter {F(metrics.PerimeterLengthMicrons.Value)} um, ESD {F(metrics.EquivalentSphericalDiameter)}");
+            Console.WriteLine($"equivalent circle {F(metrics.EquivalentCircleDiameter.Value)} um, equivalent ellipse minor axis {F(metrics.EquivalentEllipseMinorAxis.Value)} um, long axis {F(metrics.LongAxis.Value)} um");
+            Console.WriteLine($"convex hull {string.Join(" ", metrics.ConvexHull.Select(p => $"{p.X},{p.Y}"))}");
+            return 0;
+        }
+
         private static MeasurementSummary Summary(IXRayDbContextFactory factory)
         {
             using (var context = factory.Connect(DbConnectMode.ReadOnly))

@@ -159,6 +159,18 @@ modal 1 Quartz 70
         }
 
         [Fact]
+        public void SizesOfASquareOutline()
+        {
+            // A 10x10-pixel square at 0.5 um per pixel, its outline with two extra points on its sides.
+            var lines = ReportsMeasurement.Run("reports-sizes", "0.5", "100", "0,0", "5,0", "9,0", "9,9", "0,9", "0,4");
+
+            Assert.Equal("area 25 um^2, perimeter 18 um, ESD 22.222", lines[0]);
+            // Circle of 25 um^2; the long axis is the diagonal (9 * sqrt 2 pixels); ellipse of that axis and area.
+            Assert.Equal("equivalent circle 5.642 um, equivalent ellipse minor axis 5.002 um, long axis 6.364 um", lines[1]);
+            Assert.Equal("convex hull 0,0 9,0 9,9 0,9", lines[2]);
+        }
+
+        [Fact]
         public void SummaryReadsTheTileSetRecipeAndCounts()
         {
             var lines = ReportsMeasurement.Run("reports-summary", _measurement.Folder);
