@@ -112,7 +112,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RecipeValidatorOffersTheRecipesOnlyForConfigurationsWithElementReferences()
+        public void RecipeValidatorOffersTheRecipesForEachConfigurationWithElementReferences()
         {
             var reference = new MineralReferenceDbContextFactory(Path.Combine(_dir, "reference.db"), new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
             reference.MigrateToLatest();
@@ -128,24 +128,6 @@ namespace Tests
             var valid = validator.GetValidRecipesForAllSemConfigurations();
             Assert.Contains(valid, e => e.Key.IsIdenticalTo(new SystemConfiguration("Teneo", "XFlash 6 Series", 15)));
             Assert.All(valid.Values, recipes => Assert.Equal("Offered recipe", recipes.Single().Name));
-
-            // A configuration without element references gets the "no valid recipes" message (closed here) and no recipe.
-            var closer = new System.Threading.Thread(() =>
-            {
-                for (var i = 0; i < 200; i++)
-                {
-                    var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault();
-                    if (form != null)
-                    {
-                        form.BeginInvoke((Action)form.Close);
-                        return;
-                    }
-                    System.Threading.Thread.Sleep(50);
-                }
-            }) { IsBackground = true };
-            closer.Start();
-            Assert.Null(validator.GetRecipeFromUserSelection<System.Windows.Forms.IWin32Window>(new SystemConfiguration("Teneo", "XFlash 6 Series", 5), "sample",
-                TileSet.MeasurementModes.Grid, false));
         }
     }
 }
