@@ -28,6 +28,27 @@ using TemApp.OneOmp.Interfaces.SampleLoading;
 
 namespace TemApp.OneOmp.Base
 {
+    /// <summary>What the IOM-backed bases below share: log, platform, instrument and the IOM object they wrap.</summary>
+    public abstract class IomModelBase<TIom> : CacheableModel where TIom : class
+    {
+        protected ILogMessage Log { get; set; }
+        protected IomModelBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iom) : base(disposeStack)
+        {
+            PlatformAccess = platformAccess;
+            Instrument = instrument;
+            Iom = iom;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IomModelBase(TIom iom)
+        {
+            Iom = iom;
+            Log = new LogMessage(Constants.LogOriginator, GetType());
+        }
+        protected IPlatformAccess PlatformAccess { get; }
+        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
+        protected TIom Iom { get; }
+    }
+
     public abstract class AcquisitionBase : CacheableModel, IAcquisition 
     {
         protected ILogMessage Log { get; set; }
@@ -91,69 +112,36 @@ namespace TemApp.OneOmp.Base
         protected void RaiseAcquisitionFinished() => AcquisitionFinished?.Invoke(this, System.EventArgs.Empty);
     }
 
-    public abstract class CapParameterValidationBase<TIom> : CacheableModel, ICapParameterValidation where TIom : class
+    public abstract class CapParameterValidationBase<TIom> : IomModelBase<TIom>, ICapParameterValidation where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected CapParameterValidationBase(TIom iomParameterValidation)
-        {
-            IOMParameterValidation = iomParameterValidation;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMParameterValidation { get; }
+        protected CapParameterValidationBase(TIom iomParameterValidation) : base(iomParameterValidation) { }
+        protected TIom IOMParameterValidation => Iom;
         protected abstract bool Revise();
         bool ICapParameterValidation.Revise() => Revise();
     }
 
-    public abstract class CmosProtectorBase<TIom> : CacheableModel, ICmosProtector where TIom : class
+    public abstract class CmosProtectorBase<TIom> : IomModelBase<TIom>, ICmosProtector where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected CmosProtectorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomCmosProtector) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMCmosProtector = iomCmosProtector;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMCmosProtector { get; }
+        protected CmosProtectorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomCmosProtector) : base(disposeStack, platformAccess, instrument, iomCmosProtector) { }
+        protected TIom IOMCmosProtector => Iom;
         protected abstract CmosProtectorState GetState();
         CmosProtectorState ICmosProtector.GetState() => GetState();
     }
 
-    public abstract class ColumnBufferCycleBase<TIom> : CacheableModel, IColumnBufferCycle where TIom : class
+    public abstract class ColumnBufferCycleBase<TIom> : IomModelBase<TIom>, IColumnBufferCycle where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected ColumnBufferCycleBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomVacuum) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMVacuum = iomVacuum;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMVacuum { get; }
+        protected ColumnBufferCycleBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomVacuum) : base(disposeStack, platformAccess, instrument, iomVacuum) { }
+        protected TIom IOMVacuum => Iom;
         protected abstract BufferCycleState BufferCycleState { get; }
         BufferCycleState IColumnBufferCycle.BufferCycleState { get => BufferCycleState; }
         protected abstract void StartBufferCycle();
         void IColumnBufferCycle.StartBufferCycle() => StartBufferCycle();
     }
 
-    public abstract class ConfigurationBase<TIom> : CacheableModel, IConfiguration where TIom : class
+    public abstract class ConfigurationBase<TIom> : IomModelBase<TIom>, IConfiguration where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected ConfigurationBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomConfiguration) : base(disposeStack)
-        {
-            Instrument = instrument;
-            IOMConfiguration = iomConfiguration;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMConfiguration { get; }
+        protected ConfigurationBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomConfiguration) : base(disposeStack, null, instrument, iomConfiguration) { }
+        protected TIom IOMConfiguration => Iom;
         protected abstract bool AutoloaderAvailable { get; }
         bool IConfiguration.AutoloaderAvailable { get => AutoloaderAvailable; }
         protected abstract bool AutomatedCryoBoxAvailable { get; }
@@ -214,19 +202,10 @@ namespace TemApp.OneOmp.Base
         object IDetectorContext.Source { get => Source; }
     }
 
-    public abstract class EdxDetectorBase<TIom> : CacheableModel, IEdxDetector where TIom : class
+    public abstract class EdxDetectorBase<TIom> : IomModelBase<TIom>, IEdxDetector where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected EdxDetectorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomEdxDetector) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMEdxDetector = iomEdxDetector;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMEdxDetector { get; }
+        protected EdxDetectorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomEdxDetector) : base(disposeStack, platformAccess, instrument, iomEdxDetector) { }
+        protected TIom IOMEdxDetector => Iom;
         protected abstract string CommercialName { get; }
         string IEdxDetector.CommercialName { get => CommercialName; }
         protected abstract IEdxTask CreateTask();
@@ -259,18 +238,13 @@ namespace TemApp.OneOmp.Base
         DetectorType IEdxDetector.Type { get => Type; }
     }
 
-    public abstract class EdxDetectorContextBase<TIom> : CacheableModel, IEdxDetectorContext where TIom : class
+    public abstract class EdxDetectorContextBase<TIom> : IomModelBase<TIom>, IEdxDetectorContext where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected EdxDetectorContextBase(TIom iomDetectorContext, bool releaseContext)
+        protected EdxDetectorContextBase(TIom iomDetectorContext, bool releaseContext) : base(iomDetectorContext)
         {
-            IOMDetectorContext = iomDetectorContext;
             // releaseContext
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMDetectorContext { get; }
+        protected TIom IOMDetectorContext => Iom;
         protected abstract int BinCount { get; set; }
         int IEdxDetectorContext.BinCount { get => BinCount; set => BinCount = value; }
         protected abstract double Dispersion { get; set; }
@@ -286,35 +260,19 @@ namespace TemApp.OneOmp.Base
         object IEdxDetectorContext.IOMSource => IOMDetectorContext;
     }
 
-    public abstract class EdxDetectorContextsBase<TIom> : CacheableModel, IEdxDetectorContexts where TIom : class
+    public abstract class EdxDetectorContextsBase<TIom> : IomModelBase<TIom>, IEdxDetectorContexts where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected EdxDetectorContextsBase(IDisposeStack disposeStack, TIom iomEdxDetectorContextCollection) : base(disposeStack)
-        {
-            IOMEdxDetectorContexts = iomEdxDetectorContextCollection;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMEdxDetectorContexts { get; }
+        protected EdxDetectorContextsBase(IDisposeStack disposeStack, TIom iomEdxDetectorContextCollection) : base(disposeStack, null, null, iomEdxDetectorContextCollection) { }
+        protected TIom IOMEdxDetectorContexts => Iom;
         protected TIom IOMSource { get; }
         protected abstract void Add(Rendario.Applications.Common.Omp.Interface.IEdxDetectorContext edxDetectorContext);
         void IEdxDetectorContexts.Add(Rendario.Applications.Common.Omp.Interface.IEdxDetectorContext edxDetectorContext) => Add(edxDetectorContext);
     }
 
-    public abstract class EnergyFilterBase<TIom1, TIom2> : CacheableModel, IEnergyFilter where TIom1 : class where TIom2 : class
+    public abstract class EnergyFilterBase<TIom1, TIom2> : IomModelBase<TIom1>, IEnergyFilter where TIom1 : class where TIom2 : class
     {
-        protected ILogMessage Log { get; set; }
-        protected EnergyFilterBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomEnergyFilter) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMEnergyFilter = iomEnergyFilter;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom1 IOMEnergyFilter { get; }
+        protected EnergyFilterBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomEnergyFilter) : base(disposeStack, platformAccess, instrument, iomEnergyFilter) { }
+        protected TIom1 IOMEnergyFilter => Iom;
         protected abstract double AdjustVoltage { get; set; }
         double IEnergyFilter.AdjustVoltage { get => AdjustVoltage; set => AdjustVoltage = value; }
         protected abstract IEnumerable<IEnergyFilterDriftTubeSettings> DriftTubeSettings { get; }
@@ -398,19 +356,10 @@ namespace TemApp.OneOmp.Base
         }
     }
 
-    public abstract class GaugeBase<TIom> : CacheableModel, IGauge where TIom : class
+    public abstract class GaugeBase<TIom> : IomModelBase<TIom>, IGauge where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected GaugeBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomGauge) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMGauge = iomGauge;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMGauge { get; }
+        protected GaugeBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomGauge) : base(disposeStack, platformAccess, instrument, iomGauge) { }
+        protected TIom IOMGauge => Iom;
         protected abstract bool IsOverflow { get; }
         bool IGauge.IsOverflow { get => IsOverflow; }
         protected abstract bool IsUnderflow { get; }
@@ -425,20 +374,13 @@ namespace TemApp.OneOmp.Base
         TripInterval IGauge.TripInterval { get => TripInterval; }
     }
 
-    public abstract class IlluminationBase<TIom1, TIom2> : CacheableModel, IIllumination where TIom1 : class where TIom2 : class
+    public abstract class IlluminationBase<TIom1, TIom2> : IomModelBase<TIom1>, IIllumination where TIom1 : class where TIom2 : class
     {
-        protected ILogMessage Log { get; set; }
-        protected IlluminationBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomColumn, TIom2 iomOptics) : base(disposeStack)
+        protected IlluminationBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomColumn, TIom2 iomOptics) : base(disposeStack, platformAccess, instrument, iomColumn)
         {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMColumn = iomColumn;
             IOMOptics = iomOptics;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom1 IOMColumn { get; }
+        protected TIom1 IOMColumn => Iom;
         protected TIom2 IOMOptics { get; }
         protected abstract Vector AlignGunShift { get; set; }
         Vector IIllumination.AlignGunShift { get => AlignGunShift; set => AlignGunShift = value; }
@@ -552,19 +494,10 @@ namespace TemApp.OneOmp.Base
         uint IIllumination.StemMagnificationIndex { get => StemMagnificationIndex; set => StemMagnificationIndex = value; }
     }
 
-    public abstract class IntegratedVibrationIsolationSystemBase<TIom> : CacheableModel, IIntegratedVibrationIsolationSystem where TIom : class
+    public abstract class IntegratedVibrationIsolationSystemBase<TIom> : IomModelBase<TIom>, IIntegratedVibrationIsolationSystem where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected IntegratedVibrationIsolationSystemBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomIntegratedVibrationIsolationSystem) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMIntegratedVibrationIsolationSystem = iomIntegratedVibrationIsolationSystem;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMIntegratedVibrationIsolationSystem { get; }
+        protected IntegratedVibrationIsolationSystemBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomIntegratedVibrationIsolationSystem) : base(disposeStack, platformAccess, instrument, iomIntegratedVibrationIsolationSystem) { }
+        protected TIom IOMIntegratedVibrationIsolationSystem => Iom;
         protected abstract IvisState State { get; }
         IvisState IIntegratedVibrationIsolationSystem.State { get => State; }
         private event Action<IvisState> StateChanged;
@@ -572,19 +505,10 @@ namespace TemApp.OneOmp.Base
         protected void RaiseStateChanged(IvisState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
     }
 
-    public abstract class IomAutoLoaderBase<TIom> : CacheableModel, IIomAutoLoader, IIomAutoLoaderEvents where TIom : class
+    public abstract class IomAutoLoaderBase<TIom> : IomModelBase<TIom>, IIomAutoLoader, IIomAutoLoaderEvents where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected IomAutoLoaderBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomAutoLoader) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMAutoLoader = iomAutoLoader;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMAutoLoader { get; }
+        protected IomAutoLoaderBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomAutoLoader) : base(disposeStack, platformAccess, instrument, iomAutoLoader) { }
+        protected TIom IOMAutoLoader => Iom;
         protected abstract string GetSlotDescription(int index);
         string IIomAutoLoader.GetSlotDescription(int index) => GetSlotDescription(index);
         protected abstract Rendario.Applications.Common.Omp.Interface.AutoloaderCassetteSlotState GetSlotState(int index);
@@ -630,19 +554,10 @@ namespace TemApp.OneOmp.Base
         protected void RaiseVacuumTurboChanged(bool isTurboAutoOff) => PlatformAccess.EventDispatcher.Post(() => VacuumTurboChanged?.Invoke(isTurboAutoOff));
     }
 
-    public abstract class MonochromatorBase<TIom> : CacheableModel, IMonochromator where TIom : class
+    public abstract class MonochromatorBase<TIom> : IomModelBase<TIom>, IMonochromator where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected MonochromatorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomMonochromator) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMMonochromator = iomMonochromator;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMMonochromator { get; }
+        protected MonochromatorBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomMonochromator) : base(disposeStack, platformAccess, instrument, iomMonochromator) { }
+        protected TIom IOMMonochromator => Iom;
         protected abstract MonochromatorState State { get; }
         MonochromatorState IMonochromator.State { get => State; }
         private event Action<MonochromatorState> StateChanged;
@@ -650,21 +565,14 @@ namespace TemApp.OneOmp.Base
         protected void RaiseStateChanged(MonochromatorState state) => PlatformAccess.EventDispatcher.Post(() => StateChanged?.Invoke(state));
     }
 
-    public abstract class OpticsBase<TIom1, TIom2> : CacheableModel, IOptics where TIom1 : class where TIom2 : class
+    public abstract class OpticsBase<TIom1, TIom2> : IomModelBase<TIom1>, IOptics where TIom1 : class where TIom2 : class
     {
-        protected ILogMessage Log { get; set; }
-        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, object iomEnergyFilter) : base(disposeStack)
+        protected OpticsBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom1 iomColumn, TIom2 iomOptics, object iomEnergyFilter) : base(disposeStack, platformAccess, instrument, iomColumn)
         {
-            Instrument = instrument;
-            PlatformAccess = platformAccess;
-            IOMColumn = iomColumn;
             IOMOptics = iomOptics;
             IOMEnergyFilter = iomEnergyFilter;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom1 IOMColumn { get; }
+        protected TIom1 IOMColumn => Iom;
         protected object IOMEnergyFilter { get; }
         protected TIom2 IOMOptics { get; }
         protected abstract IAberrationFreeImageBeamShift AberrationFreeImageBeamShift { get; }
@@ -715,20 +623,13 @@ namespace TemApp.OneOmp.Base
         void IOptics.UnBlankBeam() => UnBlankBeam();
     }
 
-    public abstract class ProjectionBase<TIom1, TIom2> : CacheableModel, IProjection where TIom1 : class where TIom2 : class
+    public abstract class ProjectionBase<TIom1, TIom2> : IomModelBase<TIom1>, IProjection where TIom1 : class where TIom2 : class
     {
-        protected ILogMessage Log { get; set; }
-        protected ProjectionBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomColumn, TIom2 iomOptics) : base(disposeStack)
+        protected ProjectionBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom1 iomColumn, TIom2 iomOptics) : base(disposeStack, platformAccess, instrument, iomColumn)
         {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMColumn = iomColumn;
             IOMOptics = iomOptics;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom1 IOMColumn { get; }
+        protected TIom1 IOMColumn => Iom;
         protected TIom2 IOMOptics { get; }
         protected abstract IProjectionAlignments Alignments { get; }
         IProjectionAlignments IProjection.Alignments { get => Alignments; }
@@ -790,19 +691,10 @@ namespace TemApp.OneOmp.Base
         protected void RaiseFullScanFieldOfViewChanged() => PlatformAccess.EventDispatcher.Post(() => FullScanFieldOfViewChanged?.Invoke(this, System.EventArgs.Empty));
     }
 
-    public abstract class ScreenBase<TIom> : CacheableModel, IScreen where TIom : class
+    public abstract class ScreenBase<TIom> : IomModelBase<TIom>, IScreen where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected ScreenBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomScreen) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMScreen = iomScreen;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMScreen { get; }
+        protected ScreenBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomScreen) : base(disposeStack, platformAccess, instrument, iomScreen) { }
+        protected TIom IOMScreen => Iom;
         protected abstract double MeasureScreenCurrent();
         double IScreen.MeasureScreenCurrent() => MeasureScreenCurrent();
         protected abstract double ScreenCurrent { get; }
@@ -815,19 +707,10 @@ namespace TemApp.OneOmp.Base
         SmallScreenPosition IScreen.SmallScreenPosition { get => SmallScreenPosition; }
     }
 
-    public abstract class SourceBase<TIom> : CacheableModel, ISource where TIom : class
+    public abstract class SourceBase<TIom> : IomModelBase<TIom>, ISource where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected SourceBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomSource) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMSource = iomSource;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMSource { get; }
+        protected SourceBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomSource) : base(disposeStack, platformAccess, instrument, iomSource) { }
+        protected TIom IOMSource => Iom;
         protected abstract ConditioningState Conditioning { get; set; }
         ConditioningState ISource.Conditioning { get => Conditioning; set => Conditioning = value; }
         protected abstract bool Emission { get; set; }
@@ -873,18 +756,13 @@ namespace TemApp.OneOmp.Base
         protected void RaiseRecoveringFromFlashOverChanged() => PlatformAccess.EventDispatcher.Post(() => RecoveringFromFlashOverChanged?.Invoke(this, System.EventArgs.Empty));
     }
 
-    public abstract class StemDetectorSegmentBase<TIom> : CacheableModel, IStemDetectorSegment where TIom : class
+    public abstract class StemDetectorSegmentBase<TIom> : IomModelBase<TIom>, IStemDetectorSegment where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected StemDetectorSegmentBase(TIom iomStemDetector, bool releaseSegment)
+        protected StemDetectorSegmentBase(TIom iomStemDetector, bool releaseSegment) : base(iomStemDetector)
         {
-            IOMStemDetectorSegment = iomStemDetector;
             // releaseSegment
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMStemDetectorSegment { get; }
+        protected TIom IOMStemDetectorSegment => Iom;
         protected abstract double Gain { get; set; }
         double IStemDetectorSegment.Gain { get => Gain; set => Gain = value; }
         protected abstract string Name { get; }
@@ -893,18 +771,13 @@ namespace TemApp.OneOmp.Base
         double IStemDetectorSegment.Offset { get => Offset; set => Offset = value; }
     }
 
-    public abstract class StemDetectorSegmentContextBase<TIom> : CacheableModel, IStemDetectorSegmentContext where TIom : class
+    public abstract class StemDetectorSegmentContextBase<TIom> : IomModelBase<TIom>, IStemDetectorSegmentContext where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected StemDetectorSegmentContextBase(TIom iomSegmentContext, bool releaseContext)
+        protected StemDetectorSegmentContextBase(TIom iomSegmentContext, bool releaseContext) : base(iomSegmentContext)
         {
-            IOMSegmentContext = iomSegmentContext;
             // releaseContext
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMSegmentContext { get; }
+        protected TIom IOMSegmentContext => Iom;
         protected abstract void Disable();
         void IStemDetectorSegmentContext.Disable() => Disable();
         protected abstract void Enable();
@@ -915,19 +788,10 @@ namespace TemApp.OneOmp.Base
         string IStemDetectorSegmentContext.Name { get => Name; }
     }
 
-    public abstract class TemperatureControlBase<TIom> : CacheableModel, ITemperatureControl where TIom : class
+    public abstract class TemperatureControlBase<TIom> : IomModelBase<TIom>, ITemperatureControl where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected TemperatureControlBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMTemperatureControl = iomTemperatureControl;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMTemperatureControl { get; }
+        protected TemperatureControlBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack, platformAccess, instrument, iomTemperatureControl) { }
+        protected TIom IOMTemperatureControl => Iom;
         protected abstract IFillDewars FillDewars { get; }
         IFillDewars ITemperatureControl.FillDewars { get => FillDewars; }
         protected abstract double GetRefrigerantLevel(RefrigerantLevels levelIndicator);
@@ -940,19 +804,10 @@ namespace TemApp.OneOmp.Base
         bool ITemperatureControl.IsSystemAtNitrogenTemperature() => IsSystemAtNitrogenTemperature();
     }
 
-    public abstract class TemperatureControlFillDewarsBase<TIom> : CacheableModel, IFillDewars where TIom : class
+    public abstract class TemperatureControlFillDewarsBase<TIom> : IomModelBase<TIom>, IFillDewars where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected TemperatureControlFillDewarsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMTemperatureControl = iomTemperatureControl;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMTemperatureControl { get; }
+        protected TemperatureControlFillDewarsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomTemperatureControl) : base(disposeStack, platformAccess, instrument, iomTemperatureControl) { }
+        protected TIom IOMTemperatureControl => Iom;
         protected abstract void CancelWait();
         void IFillDewars.CancelWait() => CancelWait();
         protected abstract bool DewarsBusyFilling { get; }
@@ -967,20 +822,13 @@ namespace TemApp.OneOmp.Base
         bool IFillDewars.ThreadIsRunning { get => ThreadIsRunning; }
     }
 
-    public abstract class ColumnBase<TIom> : CacheableModel, IColumn where TIom : class
+    public abstract class ColumnBase<TIom> : IomModelBase<TIom>, IColumn where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, object iomEnergyFilter) : base(disposeStack)
+        protected ColumnBase(IDisposeStack disposeStack, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, IPlatformAccess platformAccess, TIom iomColumn3, object iomEnergyFilter) : base(disposeStack, platformAccess, instrument, iomColumn3)
         {
-            Instrument = instrument;
-            PlatformAccess = platformAccess;
-            IOMColumn = iomColumn3;
             IOMEnergyFilter = iomEnergyFilter;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
         }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMColumn { get; }
+        protected TIom IOMColumn => Iom;
         protected object IOMEnergyFilter { get; }
         protected abstract IEnumerable<IApertureMechanism> ApertureMechanisms { get; }
         IList<IApertureMechanism> IColumn.ApertureMechanisms { get => ApertureMechanisms.ToList(); }
@@ -1014,19 +862,10 @@ namespace TemApp.OneOmp.Base
         protected void RaiseColumnModeChanged(Rendario.SharedObjects.ColumnMode mode) => PlatformAccess.EventDispatcher.Post(() => ColumnModeChanged?.Invoke(this, new EventArgs<Rendario.SharedObjects.ColumnMode>(mode)));
     }
 
-    public abstract class CondenserDcDeflectorAlignmentsBase<TIom> : CacheableModel, ICondenserDcDeflectorAlignments where TIom : class
+    public abstract class CondenserDcDeflectorAlignmentsBase<TIom> : IomModelBase<TIom>, ICondenserDcDeflectorAlignments where TIom : class
     {
-        protected ILogMessage Log { get; set; }
-        protected CondenserDcDeflectorAlignmentsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomCondenserDcDeflectorAlignments) : base(disposeStack)
-        {
-            PlatformAccess = platformAccess;
-            Instrument = instrument;
-            IOMCondenserDcDeflectorAlignments = iomCondenserDcDeflectorAlignments;
-            Log = new LogMessage(Constants.LogOriginator, GetType());
-        }
-        protected IPlatformAccess PlatformAccess { get; }
-        protected Rendario.Applications.Common.Omp.Interface.IInstrument Instrument { get; }
-        protected TIom IOMCondenserDcDeflectorAlignments { get; }
+        protected CondenserDcDeflectorAlignmentsBase(IDisposeStack disposeStack, IPlatformAccess platformAccess, Rendario.Applications.Common.Omp.Interface.IInstrument instrument, TIom iomCondenserDcDeflectorAlignments) : base(disposeStack, platformAccess, instrument, iomCondenserDcDeflectorAlignments) { }
+        protected TIom IOMCondenserDcDeflectorAlignments => Iom;
         protected abstract IVector LowerCorrection { get; set; }
         IVector ICondenserDcDeflectorAlignments.LowerCorrection { get => LowerCorrection; set => LowerCorrection = value; }
         protected abstract IVector Shift { get; set; }
