@@ -125,8 +125,7 @@ namespace Host
             }
         }
 
-        [Verb("dmp-browse", "HOST PORT_BASE USER PASSWORD  walks projects > experiments > workflows > steps > datasets > files and a thumbnail")]
-        static int DmpBrowse(string[] args)
+        static int WithDmp(string[] args, Func<string, IDMPEntities, DMPHttpClient, int> job)
         {
             var (authentication, entities, httpClient) = DmpLogin(args).GetAwaiter().GetResult();
             if (authentication == null)
@@ -137,101 +136,69 @@ namespace Host
 
             using (authentication)
             using (httpClient)
-            {
-                var token = authentication.AccessToken;
-                var projects = entities.Projects.GetAllAsync(token).GetAwaiter().GetResult().ToList();
-                Console.WriteLine($"projects: {projects.Count}");
-                var project = projects.First();
-                var experiment = entities.Experiments.GetByParentAsync(token, project.Id).GetAwaiter().GetResult().First();
-                var workflow = entities.Workflows.GetByParentAsync(token, experiment.Id).GetAwaiter().GetResult().First();
-                var step = entities.Steps.GetByParentAsync(token, workflow.Id).GetAwaiter().GetResult().First();
-                var datasets = entities.Datasets.GetByParentAsync(token, step.Id).GetAwaiter().GetResult().ToList();
-                Console.WriteLine($"project {project.Name} > experiment {experiment.Name} > workflow {workflow.Name} ({workflow.Type}) > step {step.Name} ({step.Id}): {datasets.Count} datasets");
-                foreach (var dataset in datasets)
-                {
-                    var files = entities.Files.GetByParentAsync(token, dataset.Id).GetAwaiter().GetResult().ToList();
-                    Console.WriteLine($"  dataset {dataset.Id} {dataset.Name} ({dataset.Status}): {files.Count} files{string.Concat(files.Select(f => $" {Path.Combine(f.Location, f.LocationName)}"))}");
-                }
-
-                var thumbnail = entities.Thumbnails.GetAsync(token, datasets.First().Thumbnail).GetAwaiter().GetResult();
-                Console.WriteLine(thumbnail == null ? "thumbnail: none" : $"thumbnail {thumbnail.Id}: {thumbnail.FileFormat}, {thumbnail.Bytes.Length} bytes");
-                return 0;
-            }
+                return job(authentication.AccessToken, entities, httpClient);
         }
+
+        [Verb("dmp-browse", "HOST PORT_BASE USER PASSWORD  walks projects > experiments > workflows > steps > datasets > files and a thumbnail")]
+        static int DmpBrowse(string[] args) => WithDmp(args, (token, entities, httpClient) =>
+        {
+            var projects = entities.Projects.GetAllAsync(token).GetAwaiter().GetResult().ToList();
+            Console.WriteLine($"projects: {projects.Count}");
+            var project = projects.First();
+            var experiment = entities.Experiments.GetByParentAsync(token, project.Id).GetAwaiter().GetResult().First();
+            var workflow = entities.Workflows.GetByParentAsync(token, experiment.Id).GetAwaiter().GetResult().First();
+            var step = entities.Steps.GetByParentAsync(token, workflow.Id).GetAwaiter().GetResult().First();
+            var datasets = entities.Datasets.GetByParentAsync(token, step.Id).GetAwaiter().GetResult().ToList();
+            Console.WriteLine($"project {project.Name} > experiment {experiment.Name} > workflow {workflow.Name} ({workflow.Type}) > step {step.Name} ({step.Id}): {datasets.Count} datasets");
+            foreach (var dataset in datasets)
+            {
+                var files = entities.Files.GetByParentAsync(token, dataset.Id).GetAwaiter().GetResult().ToList();
+                Console.WriteLine($"  dataset {dataset.Id} {dataset.Name} ({dataset.Status}): {files.Count} files{string.Concat(files.Select(f => $" {Path.Combine(f.Location, f.LocationName)}"))}");
+            }
+
+            var thumbnail = entities.Thumbnails.GetAsync(token, datasets.First().Thumbnail).GetAwaiter().GetResult();
+            Console.WriteLine(thumbnail == null ? "thumbnail: none" : $"thumbnail {thumbnail.Id}: {thumbnail.FileFormat}, {thumbnail.Bytes.Length} bytes");
+            return 0;
+        });
 
         [Verb("dmp-dataset", "HOST PORT_BASE USER PASSWORD STEP_ID NAME  creates a dataset under a step, updates its description and reads it back")]
-        static int DmpDataset(string[] args)
+        static int DmpDataset(string[] args) => WithDmp(args, (token, entities, httpClient) =>
         {
-            var (authentication, entities, httpClient) = DmpLogin(args).GetAwaiter().GetResult();
-            if (authentication == null)
-            {
-                Console.WriteLine("login refused");
-                return 1;
-            }
-
-            using (authentication)
-            using (httpClient)
-            {
-                var token = authentication.AccessToken;
-                var created = entities.Datasets.CreateDatasetAsync(token, args[4], new DatasetModel { Name = args[5], Description = "created by host" }).GetAwaiter().GetResult();
-                Console.WriteLine($"created dataset {created.Id} {created.Name} under step {created.ParentId}");
-                var sample = entities.Samples.GetAllAsync(token).GetAwaiter().GetResult().First();
-                created.SampleId = sample.Id;
-                created.GridId = entities.Grids.GetByParentAsync(token, sample.Id).GetAwaiter().GetResult().First().Id;
-                entities.Datasets.UpdateDatasetAsync(token, created).GetAwaiter().GetResult();
-                var read = entities.Datasets.GetAsync(token, created.Id).GetAwaiter().GetResult();
-                Console.WriteLine($"read back: {read.Name}: {read.Description}, sample {read.SampleId}, grid {read.GridId}, updated {read.UpdateDate:O}");
-                return 0;
-            }
-        }
+            var created = entities.Datasets.CreateDatasetAsync(token, args[4], new DatasetModel { Name = args[5], Description = "created by host" }).GetAwaiter().GetResult();
+            Console.WriteLine($"created dataset {created.Id} {created.Name} under step {created.ParentId}");
+            var sample = entities.Samples.GetAllAsync(token).GetAwaiter().GetResult().First();
+            created.SampleId = sample.Id;
+            created.GridId = entities.Grids.GetByParentAsync(token, sample.Id).GetAwaiter().GetResult().First().Id;
+            entities.Datasets.UpdateDatasetAsync(token, created).GetAwaiter().GetResult();
+            var read = entities.Datasets.GetAsync(token, created.Id).GetAwaiter().GetResult();
+            Console.WriteLine($"read back: {read.Name}: {read.Description}, sample {read.SampleId}, grid {read.GridId}, updated {read.UpdateDate:O}");
+            return 0;
+        });
 
         [Verb("dmp-get-dataset", "HOST PORT_BASE USER PASSWORD DATASET_ID  reads one dataset")]
-        static int DmpGetDataset(string[] args)
+        static int DmpGetDataset(string[] args) => WithDmp(args, (token, entities, httpClient) =>
         {
-            var (authentication, entities, httpClient) = DmpLogin(args).GetAwaiter().GetResult();
-            if (authentication == null)
-            {
-                Console.WriteLine("login refused");
-                return 1;
-            }
-
-            using (authentication)
-            using (httpClient)
-            {
-                var dataset = entities.Datasets.GetAsync(authentication.AccessToken, args[4]).GetAwaiter().GetResult();
-                Console.WriteLine(dataset == null ? $"dataset {args[4]} not found" : $"dataset {dataset.Id} {dataset.Name} ({dataset.Status}) under step {dataset.ParentId}");
-                return dataset == null ? 1 : 0;
-            }
-        }
+            var dataset = entities.Datasets.GetAsync(token, args[4]).GetAwaiter().GetResult();
+            Console.WriteLine(dataset == null ? $"dataset {args[4]} not found" : $"dataset {dataset.Id} {dataset.Name} ({dataset.Status}) under step {dataset.ParentId}");
+            return dataset == null ? 1 : 0;
+        });
 
         [Verb("dmp-import", "HOST PORT_BASE USER PASSWORD DATASET_ID FILE...  starts an import job, registers the files, stops the job")]
-        static int DmpImport(string[] args)
+        static int DmpImport(string[] args) => WithDmp(args, (token, entities, httpClient) =>
         {
-            var (authentication, entities, httpClient) = DmpLogin(args).GetAwaiter().GetResult();
-            if (authentication == null)
+            var offload = new DMPOffloadProxy(new DmpUrls(args[0], int.Parse(args[1])).Import, httpClient);
+            var jobId = offload.StartJobAsync(int.Parse(args[4]), true, token).GetAwaiter().GetResult();
+            Console.WriteLine($"import job {jobId} started");
+            foreach (var file in args.Skip(5))
             {
-                Console.WriteLine("login refused");
-                return 1;
+                var id = offload.RegisterFileAsync(jobId, file, token).GetAwaiter().GetResult();
+                Console.WriteLine($"registered {file}: {id}");
             }
 
-            using (authentication)
-            using (httpClient)
-            {
-                var offload = new DMPOffloadProxy(new DmpUrls(args[0], int.Parse(args[1])).Import, httpClient);
-                var token = authentication.AccessToken;
-                var jobId = offload.StartJobAsync(int.Parse(args[4]), true, token).GetAwaiter().GetResult();
-                Console.WriteLine($"import job {jobId} started");
-                foreach (var file in args.Skip(5))
-                {
-                    var id = offload.RegisterFileAsync(jobId, file, token).GetAwaiter().GetResult();
-                    Console.WriteLine($"registered {file}: {id}");
-                }
-
-                offload.StopJobAsync(jobId, token).GetAwaiter().GetResult();
-                Console.WriteLine($"import job {jobId} stopped");
-                return 0;
-            }
-        }
+            offload.StopJobAsync(jobId, token).GetAwaiter().GetResult();
+            Console.WriteLine($"import job {jobId} stopped");
+            return 0;
+        });
 
         [Verb("dmp-offline", "[SEED]  browses the offline DMP entities")]
         static int DmpOffline(string[] args)
