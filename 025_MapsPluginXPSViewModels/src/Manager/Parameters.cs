@@ -20,48 +20,38 @@ namespace MapsPlugin.XPS.Manager
     /// An XPS point measurement attached to its annotation layer.
     /// </summary>
     [DataContract]
-    public class XpsDataParameters
+    public class XpsDataParameters : XpsParameters
     {
-        [DataMember]
-        public string Technique { get; set; }
-
         [DataMember]
         public List<XpsImageReference> Spectra { get; set; } = new List<XpsImageReference>();
 
         [DataMember]
         public string PeaksPathInProject { get; set; }
-
-        [DataMember]
-        public string VgpPathInProject { get; set; }
     }
 
     /// <summary>
     /// An XPS line scan attached to its annotation layer.
     /// </summary>
     [DataContract]
-    public class LineScanParameters
+    public class LineScanParameters : XpsDataParameters
     {
         [DataMember]
-        public string Technique { get; set; }
-
-        [DataMember]
         public List<XpsImageReference> Profiles { get; set; } = new List<XpsImageReference>();
-
-        [DataMember]
-        public List<XpsImageReference> Spectra { get; set; } = new List<XpsImageReference>();
-
-        [DataMember]
-        public string PeaksPathInProject { get; set; }
-
-        [DataMember]
-        public string VgpPathInProject { get; set; }
     }
 
     /// <summary>
     /// An XPS snap map attached to its image layer.
     /// </summary>
     [DataContract]
-    public class SnapMapParameters
+    public class SnapMapParameters : XpsParameters
+    {
+    }
+
+    /// <summary>
+    /// What every XPS measurement's parameters hold.
+    /// </summary>
+    [DataContract]
+    public abstract class XpsParameters
     {
         [DataMember]
         public string Technique { get; set; }
