@@ -48,7 +48,13 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         CannotCreateBecauseDataIsUnavailable,
         CannotCreateBecauseDataIsCorrupt,
         CannotCreateBecauseMineralDataIsMissing,
-        CannotCreateBecauseMineralFolderFileStructureHasChanged
+        CannotCreateBecauseMineralFolderFileStructureHasChanged,
+        // The state of the pyramid files of a results folder (ProcessedResultsPyramidFileUtils).
+        Unprocessed,
+        Partial,
+        PartialSpectralMatchOnly,
+        PartialMineralMapOnly,
+        Complete
     }
 
     /// <summary>

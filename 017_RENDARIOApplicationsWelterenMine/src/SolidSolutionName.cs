@@ -72,6 +72,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
 
         public static SolidSolutionName Background => new SolidSolutionName("Background");
 
+        public static SolidSolutionName Porosity => new SolidSolutionName("Porosity");
+
         /// <summary>
         /// Both operands are dereferenced, so comparing against null throws instead of returning
         /// false.

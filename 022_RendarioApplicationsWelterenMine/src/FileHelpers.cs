@@ -130,5 +130,22 @@ namespace Rendario.Applications.WelterenMineral.Utils
             // Bring back destinationFile's file attributes
             File.SetAttributes(destinationFile, originalAttributes);
         }
+
+        public static class PathEx
+        {
+            public static void CreateDirectoryAndAllRequiredParentDirectoriesForFile(string filename)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)));
+            }
+
+            /// <summary>
+            /// Replaces spaces and the characters not allowed in a Windows file name with replacement.
+            /// </summary>
+            public static FileInfo SanitizeStringForFileName(string name, string replacement)
+            {
+                var invalid = new HashSet<char>(Path.GetInvalidFileNameChars().Concat(" <>:\"/\\|?*"));
+                return new FileInfo(string.Concat(name.Select(c => invalid.Contains(c) ? replacement : c.ToString())));
+            }
+        }
     }
 }

@@ -83,5 +83,54 @@ namespace Rendario.Applications.WelterenMineral.Utils
                 }
                 );
         }
+
+        /// <summary>
+        /// Runs the loop from lowerBound (inclusive) to upperBound (exclusive) on dedicated threads
+        /// rather than the thread pool (named threadName), one per processor unless maxThreads
+        /// (above 0) caps them. The first exception thrown by a body stops the loop and is rethrown
+        /// wrapped in an AggregateException.
+        /// </summary>
+        public static void RunForLoopInParallelUsingThreads(this int upperBound, Action<int> action,
+            string threadName = null, int lowerBound = 0, int maxThreads = 0)
+        {
+            var threadCount = Math.Min(Environment.ProcessorCount, upperBound - lowerBound);
+            if (maxThreads > 0)
+            {
+                threadCount = Math.Min(threadCount, maxThreads);
+            }
+            var next = lowerBound - 1;
+            var errors = new List<Exception>();
+            var threads = new List<Thread>();
+            for (var t = 0; t < threadCount; t++)
+            {
+                var thread = new Thread(() =>
+                {
+                    int i;
+                    while ((i = Interlocked.Increment(ref next)) < upperBound)
+                    {
+                        try
+                        {
+                            action(i);
+                        }
+                        catch (Exception e)
+                        {
+                            lock (errors)
+                            {
+                                errors.Add(e);
+                            }
+                            Interlocked.Exchange(ref next, upperBound);
+                            return;
+                        }
+                    }
+                }) { IsBackground = true, Priority = ThreadPriority.Lowest, Name = threadName };
+                threads.Add(thread);
+                thread.Start();
+            }
+            threads.ForEach(t => t.Join());
+            if (errors.Count > 0)
+            {
+                throw new AggregateException(errors);
+            }
+        }
     }
 }

@@ -101,6 +101,16 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             return MaskData.Mask[maskPoint.Y, maskPoint.X, 0] != 0;
         }
         
+        /// <summary>
+        /// The porosity found in this fragment, or null when none was found.
+        /// </summary>
+        [NotMapped]
+        public ParticleFragmentPorosity Porosity { get; private set; }
+
+        public void SetPorosity(ParticleFragmentPorosity porosity) {
+            Porosity = porosity;
+        }
+
         [NotMapped]
         public System.Drawing.Rectangle RegionBounds => new System.Drawing.Rectangle(RegionBounds_MinX, RegionBounds_MinY,
             RegionBounds_MaxX - RegionBounds_MinX, RegionBounds_MaxY - RegionBounds_MinY);

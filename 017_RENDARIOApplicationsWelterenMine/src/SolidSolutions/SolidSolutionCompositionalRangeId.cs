@@ -30,6 +30,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions
 
         public static SolidSolutionCompositionalRangeId Unmeasured => UnmeasuredInstance;
 
+        public static SolidSolutionCompositionalRangeId Porosity { get; } = new SolidSolutionCompositionalRangeId(SolidSolutionName.Porosity, Models.CompositionalRange.CreateFullRange(BusinessConstants.Porosity, Color.Orange));
+
         public string AsUniqueString()
         {
             return $"{SolidSolutionName.AsString}-{CompositionalRange.Name}";

@@ -9,6 +9,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using WelterenMineralModel.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Mre.Business;
 
 namespace WelterenMineralModel.Classification
 {
@@ -38,7 +39,7 @@ namespace WelterenMineralModel.Classification
                 var measuredProperties = pdBusiness.GetMeasuredItemPropertyDescriptors();
 
                 var desiredGuid = recipeId.AsGuid;
-                var recipes = context.RecipesList;
+                IQueryable<Recipe> recipes = context.RecipesList;
 
                 // Eager loading and no-tracking are applied only for the concrete EF context, so
                 // other context types get the plain recipe list.
@@ -136,7 +137,7 @@ namespace WelterenMineralModel.Classification
 
         private static Dictionary<PropertyDescriptorId, Histogram> CreateMeasuredPropertyHistograms(IEnumerable<PropertyDescriptor> mineralProperties)
         {
-            return CreateTexturalHistogramsImpl(mineralProperties, ParentTypeEnum.MeasuredXraysItem);
+            return CreateTexturalHistogramsImpl(mineralProperties, ParentTypeEnum.MeasuredItem);
         }
 
         /// <summary>
@@ -157,7 +158,7 @@ namespace WelterenMineralModel.Classification
                         $"Property {mineralProperty.Name} should be custom but wasn't");
                 }
 
-                if (mineralProperty.DataType == TypeEnum.Single)
+                if (mineralProperty.DataType == TypeEnum.Numeric)
                 {
                     var minRange = mineralProperty.MinRange.HasValue ? (float)mineralProperty.MinRange : 0;
                     var maxRange = mineralProperty.MaxRange.HasValue ? (float)mineralProperty.MaxRange : 0;

@@ -10,6 +10,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
     using BasicTypes.Classification;
     using Rendario.Applications.WelterenMineral.BasicTypes.Annotations;
     using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+    using Rendario.Applications.WelterenMineral.Utils;
     using Rendario.Applications.WelterenMineral.Utils.Databases;
     using Newtonsoft.Json;
 
@@ -84,6 +85,48 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
         [SuppressMessage("ReSharper", "ArrangeAccessorOwnerBody")]
         protected PixelClassification()
         {
+        }
+
+        /// <summary>
+        /// A classification read back by a raw query; the mask is the measured point's encoded
+        /// represented-region mask (null when the whole represented region counts).
+        /// </summary>
+        public static PixelClassification CreateFromDatabase(Guid id, double? analysisConfidence, double countRate,
+            string compositionStore, Guid dominantCompositionalRangeId, int globalX, int globalY, double areaMicronSq,
+            byte[] encodedMask, int minX, int minY, int maxX, int maxY)
+        {
+            return new PixelClassification
+            {
+                MeasuredPointId = id,
+                AnalysisConfidence = analysisConfidence,
+                CountRate = countRate,
+                CompositionStore = compositionStore,
+                DominantCompositionalRangeId = dominantCompositionalRangeId,
+                GlobalPositionX = globalX,
+                GlobalPositionY = globalY,
+                AreaMicronSq = areaMicronSq,
+                GlobalRepresentedRegionBounds = new GlobalBounds { MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY },
+                Mask = new RegionMask(encodedMask)
+            };
+        }
+
+        /// <summary>
+        /// The mask of the represented region; its RepresentedRegionMask is null when the whole
+        /// region counts.
+        /// </summary>
+        [NotMapped]
+        public RegionMask Mask { get; private set; } = new RegionMask(null);
+
+        public sealed class RegionMask
+        {
+            private readonly Lazy<byte[,,]> _mask;
+
+            public RegionMask(byte[] encodedMask)
+            {
+                _mask = new Lazy<byte[,,]>(() => encodedMask?.DeserialseToMultiDimensionalArray());
+            }
+
+            public byte[,,] RepresentedRegionMask => _mask.Value;
         }
 
         /// <summary>

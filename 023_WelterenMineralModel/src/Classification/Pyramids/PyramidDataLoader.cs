@@ -26,7 +26,7 @@ SELECT
     pc.GlobalRepresentedRegionBounds_MinY,
     pc.GlobalRepresentedRegionBounds_MaxX,
     pc.GlobalRepresentedRegionBounds_MaxY,
-    pc.{0}
+    mp.{0}
 FROM PixelClassifications pc
 JOIN MeasuredPoints mp on pc.id = mp.id
 ORDER BY mp.rowid
@@ -104,7 +104,7 @@ LIMIT {1} OFFSET {2}";
         {
             // With pageSize 500 and pageNumber 3, the offset is 1500. The values are put into the
             // query text directly, not passed as parameters.
-            return string.Format(_sql, @"RepresentedRegionMaskBitfieldLZ4", pageSize, pageSize * pageNumber);
+            return string.Format(_sql, @"RepresentedRegionMask", pageSize, pageSize * pageNumber);
         }
     }
 }
