@@ -18,6 +18,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
     /// Classification result for one measured point, with its composition stored as JSON text.
     /// </summary>
     [SuppressMessage("ReSharper", "VirtualMemberCallInConstructor")]
+    [Table("PixelClassifications")]
     public class PixelClassification
     {
         private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented}    ;
