@@ -43,17 +43,6 @@ namespace Host
             return factories.CreateFactoryForMeasurementDb(Path.GetFullPath(folder));
         }
 
-        /// <summary>
-        /// The two results tables the classification writes and the report queries read, which no
-        /// migration in the repository makes (the shipped ones end at 2021-02). Columns as 017's
-        /// entities map them.
-        /// </summary>
-        private static void EnsureResultsTables(DbConnection db)
-        {
-            Execute(db, "CREATE TABLE IF NOT EXISTS SumSpectrumMetadata (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, CompositionalRangeId UNIQUEIDENTIFIER NOT NULL, TileSet_Id UNIQUEIDENTIFIER NOT NULL, Spectrum BLOB, TotalCounts INTEGER NOT NULL, Density NUMERIC NOT NULL)");
-            Execute(db, "CREATE TABLE IF NOT EXISTS ParticleCompositionProperty (Id UNIQUEIDENTIFIER NOT NULL PRIMARY KEY, PixelArea NUMERIC NOT NULL, Density NUMERIC NOT NULL, Weight NUMERIC NOT NULL)");
-        }
-
         private static void Execute(DbConnection db, string sql, params object[] values)
         {
             using (var command = db.CreateCommand())
@@ -75,6 +64,8 @@ namespace Host
         ///   contact GRAIN GRAIN|background LENGTH
         ///   roi NUMBER NAME
         ///   modal ROI MINERAL AREA
+        ///   recipe NAME DENSITY             (the recipe the measurement was classified with; DENSITY of unclassified)
+        ///   stitch WIDTH HEIGHT             (the stitched image's size in pixels)
         /// Minerals get the ids the mineral reference data gives a solid solution of that name with
         /// its full compositional range.
         /// </summary>
@@ -91,9 +82,10 @@ namespace Host
                 var db = (DbConnection)context.DbConnection;
                 if (db.State != ConnectionState.Open)
                     db.Open();
-                EnsureResultsTables(db);
-                Execute(db, "INSERT INTO TileSets (Id, SemType, BeamVoltageKeV, XRayDetectorModel, PixelSizeMicrons) VALUES (@p0, @p1, @p2, @p3, @p4)",
-                    tileSetId, "SEM", 20.0, "EDS", 1.0);
+                Execute(db, "INSERT INTO TileSets (Id, SemType, BeamVoltageKeV, XRayDetectorModel, PixelSizeMicrons, SampleType) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                    tileSetId, "SEM", 20.0, "EDS", 1.0, SampleType.Mineral.ToString());
+                // The acquisition's (external) id of the tile set, as the project search looks it up.
+                Execute(db, "INSERT INTO TileSetIdLookup (ExternalId, TileSet_Id) VALUES (@p0, @p0)", tileSetId);
                 // Contacts with "background" are the grains' free surface.
                 ids["background"] = Rendario.Applications.WelterenMineral.BasicTypes.Models.Grain.BackgroundGrainId;
                 Execute(db, "INSERT INTO Grains (Id, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, 0, 0, 0, 0)", ids["background"]);
@@ -121,12 +113,14 @@ namespace Host
                             break;
                         case "particle":
                             Execute(db, "INSERT INTO Particles (Id, TileSetId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, 0, 0, 0, 0)", Id(f[1]), tileSetId);
-                            Execute(db, "INSERT INTO ParticleProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength) VALUES (@p0, @p1, @p1, '', @p2)", Id(f[1]), D(f[2]), D(f[3]));
+                            Execute(db, "INSERT INTO ParticleProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength, ESD) VALUES (@p0, @p1, @p1, '', @p2, @p3)", Id(f[1]), D(f[2]), D(f[3]),
+                                new PropertyCalculation.ESDCalculationService().Calculate(D(f[2]), D(f[3])));
                             Execute(db, "INSERT INTO ParticleCompositionProperty (Id, PixelArea, Density, Weight) VALUES (@p0, @p1, @p2, @p3)", Id(f[1]), D(f[2]), D(f[4]), D(f[5]));
                             break;
                         case "grain":
                             Execute(db, "INSERT INTO Grains (Id, ParticleId, SolidSolutionId, CompositionalRangeId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, @p2, @p3, 0, 0, 0, 0)", Id(f[2]), Id(f[1]), Id("ss:" + f[3]), Id(f[3]));
-                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength) VALUES (@p0, @p1, @p1, '', @p2)", Id(f[2]), D(f[4]), D(f[5]));
+                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength, ESD) VALUES (@p0, @p1, @p1, '', @p2, @p3)", Id(f[2]), D(f[4]), D(f[5]),
+                                new PropertyCalculation.ESDCalculationService().Calculate(D(f[4]), D(f[5])));
                             break;
                         case "contact":
                             Execute(db, "INSERT INTO GrainAssociations (Id, GrainId, AssociatedGrainId, AssociationLength) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid(), Id(f[1]), Id(f[2]), D(f[3]));
@@ -138,6 +132,18 @@ namespace Host
                         case "modal":
                             Execute(db, "INSERT INTO ModalMinRoiRecords (Id, RegionOfInterestId, CompositionalRangeId, TileSetId, PixelArea) VALUES (@p0, @p1, @p2, @p3, @p4)",
                                 Guid.NewGuid(), Id("roi:" + f[1]), Id(f[2]), tileSetId, D(f[3]));
+                            break;
+                        case "recipe":
+                            Execute(db, "INSERT INTO ElementPalette (Id, Name) VALUES (@p0, @p1)", Id("elements:" + f[1]), f[1]);
+                            Execute(db, "INSERT INTO Palette (Id, Name) VALUES (@p0, @p1)", Id("categories:" + f[1]), f[1]);
+                            Execute(db, "INSERT INTO Recipe (Id, Name, ElementPalette_Id, CategoryPalette_Id, UnclassifiedDensity) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                                Id("recipe:" + f[1]), f[1], Id("elements:" + f[1]), Id("categories:" + f[1]), D(f[2]));
+                            Execute(db, "UPDATE TileSets SET ClassifiedRecipeId = @p0 WHERE Id = @p1", Id("recipe:" + f[1]), tileSetId);
+                            break;
+                        case "stitch":
+                            Execute(db, "UPDATE TileSets SET StitchInformation = @p0 WHERE Id = @p1", Newtonsoft.Json.JsonConvert.SerializeObject(
+                                new Rendario.Applications.WelterenMineral.BasicTypes.Models.StitchInformation(new System.Drawing.Size(int.Parse(f[1]), int.Parse(f[2])),
+                                    new Rendario.Applications.WelterenMineral.BasicTypes.Models.StitchInformation.Tile[0])), tileSetId);
                             break;
                         default:
                             throw new InvalidDataException("unknown record: " + line);
@@ -240,77 +246,101 @@ namespace Host
         }
 
         /// <summary>
-        /// The liberation histograms and the locking summaries and details (by area and by free
-        /// surface) of the measurement as sheets of a workbook, through the Excel stand-in, saved as
-        /// FILE (.xlsx). The project's aggregate report writer does this for all its reports once
-        /// the rest of 023 builds.
+        /// The measurement's data loaded as the reporting screens load it: the mineralogy of each
+        /// region of interest (MineralogyLoader) and, for the whole measurement, its liberation and
+        /// locking loaded when asked for (LockingAndLiberationLoader).
         /// </summary>
-        [Verb("reports-excel", "FOLDER FILE [LIST]  liberation, locking summary and locking details, by area and by free surface, as workbook sheets (Excel stand-in) saved as FILE (.xlsx)")]
+        private static ProjectReport Project(string folder, string minerals, string listName)
+        {
+            var factory = MeasurementDb(folder);
+            var db = MineralReferenceFile.Load(minerals).Database;
+            var path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+            var tileSetId = TileSetId(factory);
+            var dataSource = new MapsMineralogyDataSource(path + MapsMineralogyData.FileExtension,
+                new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(path), TileSetId = tileSetId, TileSetName = "tileset" });
+            var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
+                new DbReadWriteSynchroniser(), new DeportmentFactory());
+            var sets = loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true);
+            var area = sets.First().ModalArea.RawData;
+            var deportment = new DeportmentFactory().CalculateFullDeportment(new BulkMineralWeight(area, db)).ToDictionary(o => o.Element, o => o);
+            sets.AddCalculationSet(new CalculationSet(area, db, deportment, null, null,
+                new LockingAndLiberationLoader(factory, tileSetId, 20, SecondaryList(factory, listName)),
+                new List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial>(), Summary(factory), true, ExportSizeDistributionMetric.EquivalentCircle));
+            var project = new ProjectInfo(path, null, tileSetId, Path.GetFileName(path), "tileset", "", "", "", "", "", null, "", null, null,
+                dataSource, null, false, false, new Dictionary<SecondaryListId, string>(), "", true, false);
+            return new ProjectReport(db, project, sets);
+        }
+
+        /// <summary>
+        /// The aggregate report of the measurement (modal mineralogy, assay, deportment, sample
+        /// properties, liberation and locking by area and by free surface) written by the
+        /// project's AggregateReportWriter to the Excel stand-in, saved as FILE (.xlsx) and opened.
+        /// </summary>
+        [Verb("reports-excel", "FOLDER MINERALS.json FILE [LIST]  the aggregate report (AggregateReportWriter) as an Excel workbook FILE (.xlsx, Excel stand-in)")]
         static int ReportsExcel(string[] args)
         {
-            var reports = Reports(args[0], args.ElementAtOrDefault(2));
-            var liberation = reports.LoadLiberationReport();
-            var report = reports.LoadLockingReport();
-            var sources = new Dictionary<string, IDataGridDenormalisedSource>
-            {
-                { "Locking Summary Area%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Area) },
-                { "Locking Details Area%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Area) },
-                { "Locking Summary Free Surface%", new LockingSummaryDenormalisedSource(report, LiberationReportType.Perimeter) },
-                { "Locking Details Free Surface%", new LockingDetailsDenormalisedSource(report, LiberationReportType.Perimeter) },
-            };
-            var histograms = new Dictionary<string, IDataHistogramSource>
-            {
-                { "Liberation Area%", new LiberationDenormalisedSource(liberation, LiberationReportType.Area) },
-                { "Liberation Free Surface%", new LiberationDenormalisedSource(liberation, LiberationReportType.Perimeter) },
-            };
-            var project = Path.GetFileName(Path.GetFullPath(args[0]));
-            using (var excel = new ExcelApplication())
-            {
-                foreach (var source in histograms)
-                {
-                    var sheet = excel.AddWorkSheet();
-                    sheet.Name = source.Key;
-                    var writer = excel.GetWorksheetWriter(sheet);
-                    source.Value.HeaderRow.ForEach(writer.WriteFieldBold);
-                    writer.WriteLine();
-                    foreach (var row in source.Value.GetHistogramRows(project, "tileset"))
-                    {
-                        foreach (var h in row.HeaderColumns)
-                            writer.WriteField(h);
-                        foreach (var y in row.Data.Y)
-                            writer.WritePercentage(y);
-                        writer.WriteLine();
-                    }
-                    writer.FlushToExcel();
-                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
-                }
-                foreach (var source in sources)
-                {
-                    var sheet = excel.AddWorkSheet();
-                    sheet.Name = source.Key;
-                    var writer = excel.GetWorksheetWriter(sheet);
-                    foreach (var header in source.Value.ColumnHeaders)
-                        writer.WriteFieldBold(header.Name);
-                    writer.WriteLine();
-                    foreach (var row in source.Value.GetAllRows(project, "tileset", args[1], false))
-                    {
-                        for (var i = 0; i < row.Columns.Count; i++)
-                        {
-                            if (source.Value.ColumnHeaders[i].Type == ColumnType.Percentage)
-                                writer.WritePercentage((double)row.Columns[i]);
-                            else
-                                writer.WriteField(row.Columns[i]);
-                        }
-                        writer.WriteLine();
-                    }
-                    writer.FlushToExcel();
-                    writer.AddWorksheetSortFilter();
-                    Console.WriteLine($"{sheet.Name}: {writer.StoredRows - 1} row(s)");
-                }
-                excel.ActiveWorkbook.SaveAs(Path.GetFullPath(args[1]), Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                    Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                excel.ActiveWorkbook.Close(Type.Missing, Type.Missing, Type.Missing);
-            }
+            var writer = new AggregateReportWriter(new[] { Project(args[0], args[1], args.ElementAtOrDefault(3)) }, false) { ExportLiberationByArea = true };
+            writer.Save(Path.GetFullPath(args[2]), p => Console.WriteLine($"progress {p}"));
+            return 0;
+        }
+
+        /// <summary>
+        /// The size measures the model's property calculator gives an outline (a grain's or a
+        /// particle's joined perimeter) of PIXELS pixels at the pixel size given: area, perimeter
+        /// length, equivalent spherical diameter, equivalent circle diameter, equivalent ellipse
+        /// minor axis and long axis.
+        /// </summary>
+        [Verb("reports-sizes", "MICRONS-PER-PIXEL PIXELS X,Y X,Y ...  size metrics and ESD of an outline (PropertyCalculator, ESDCalculationService)")]
+        static int ReportsSizes(string[] args)
+        {
+            var micronsPerPixel = double.Parse(args[0], CultureInfo.InvariantCulture);
+            var pixels = long.Parse(args[1], CultureInfo.InvariantCulture);
+            var perimeter = args.Skip(2).Select(a => a.Split(',')).Select(xy => new System.Drawing.Point(int.Parse(xy[0]), int.Parse(xy[1]))).ToArray();
+            var calculator = (PropertyCalculator)new PropertyCalculatorFactory().Create(null, new PropertyCalculation.LiberationByAreaCalculationService(),
+                new PropertyCalculation.LiberationByPerimeterCalculationService(), new PropertyCalculation.ESDCalculationService(), null, micronsPerPixel);
+            var metrics = new PropertyCalculator.SizeMetricCalculatorInternal(new ImageProcessing.ParticleProcessing.PerimeterMerge(), new PropertyCalculation.ESDCalculationService(),
+                null, Rendario.Applications.WelterenMineral.Report.Query.Common.MicronsPerPixel.Create(micronsPerPixel), new List<System.Drawing.Point[]> { perimeter }, pixels, pixels,
+                calculator.CalculateLengthInMicrons, calculator.CalculateAreaInMicronsSquared);
+            string F(double d) => d.ToString("0.###", CultureInfo.InvariantCulture);
+            Console.WriteLine($"area {F(metrics.PixelAreaMicronsSquared.Value)} um^2, perimeter {F(metrics.PerimeterLengthMicrons.Value)} um, ESD {F(metrics.EquivalentSphericalDiameter)}");
+            Console.WriteLine($"equivalent circle {F(metrics.EquivalentCircleDiameter.Value)} um, equivalent ellipse minor axis {F(metrics.EquivalentEllipseMinorAxis.Value)} um, long axis {F(metrics.LongAxis.Value)} um");
+            Console.WriteLine($"convex hull {string.Join(" ", metrics.ConvexHull.Select(p => $"{p.X},{p.Y}"))}");
+            return 0;
+        }
+
+        private static MeasurementSummary Summary(IXRayDbContextFactory factory)
+        {
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+                return new MeasurementSummary(context);
+        }
+
+        [Verb("reports-summary", "FOLDER  the measurement summary (MeasurementSummary): tile set, times, pixel spacing, thresholds, stage corners")]
+        static int ReportsSummary(string[] args)
+        {
+            var summary = Summary(MeasurementDb(args[0]));
+            Console.WriteLine($"tileset {summary.TileSetName}");
+            foreach (var row in summary.Details)
+                Console.WriteLine($"{row.Key}: {row.Value}");
+            return 0;
+        }
+
+        /// <summary>
+        /// What the project search reads of a measurement database (MeasurementMetadataAccessor),
+        /// with the database's migrations checked against the program's.
+        /// </summary>
+        [Verb("reports-metadata", "FOLDER  the project details the project search reads (MeasurementMetadataAccessor): result, tile set, recipe, secondary lists")]
+        static int ReportsMetadata(string[] args)
+        {
+            var folder = Path.GetFullPath(args[0]);
+            var tileSetId = TileSetId(MeasurementDb(folder));
+            var accessor = new MeasurementMetadataAccessor(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
+                new Rendario.Applications.WelterenMineral.Database.MigratorService.MeasurementMigratorService());
+            var result = accessor.GetProjectInfo(folder, tileSetId, true, out var item, out var lists);
+            Console.WriteLine($"result {result}");
+            if (item != null)
+                Console.WriteLine($"tileset {item.TilesetId}: {item.SemType} {item.BeamVoltage.ToString(CultureInfo.InvariantCulture)} kV {item.XrayDetectorModel}, recipe {item.RecipeName ?? "-"}, modal records {item.ModalMinRecordCount}");
+            foreach (var list in lists ?? new Dictionary<SecondaryListId, string>())
+                Console.WriteLine($"list {list.Value}");
             return 0;
         }
 

@@ -49,12 +49,20 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         CannotCreateBecauseDataIsCorrupt,
         CannotCreateBecauseMineralDataIsMissing,
         CannotCreateBecauseMineralFolderFileStructureHasChanged,
-        // The state of the pyramid files of a results folder (ProcessedResultsPyramidFileUtils).
+        // The state of results already on disk, and what to do with them.
         Unprocessed,
         Partial,
         PartialSpectralMatchOnly,
         PartialMineralMapOnly,
-        Complete
+        Complete,
+        NeverClassified,
+        Corrupt,
+        NoClassifiedConstituentsPresent,
+        Incompatible,
+        Incomplete,
+        DeletePreviousAndCreate,
+        SkipIfResultsExist,
+        SkipAndContinue
     }
 
     /// <summary>

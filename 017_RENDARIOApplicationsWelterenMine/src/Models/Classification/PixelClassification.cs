@@ -83,13 +83,34 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
             AreaMicronSq = areaMicronSq;
         }
 
+        /// <summary>
+        /// As above, with the mask of the pixels the point represents (no column holds it).
+        /// </summary>
+        public PixelClassification(
+            Guid measuredPointId,
+            double countRate,
+            double analysisConfidence,
+            IReadOnlyDictionary<SolidSolutionCompositionalRangeId, CompositionResult> composition,
+            ICompositionalRange dominantCompositionalRange,
+            Point globalPosition,
+            Rectangle globalRepresentedRegion,
+            double areaMicronSq,
+            byte[,,] mask)
+            : this(measuredPointId, countRate, analysisConfidence, composition, dominantCompositionalRange, globalPosition, globalRepresentedRegion, areaMicronSq)
+        {
+            Mask = mask;
+        }
+
+        [NotMapped]
+        public byte[,,] Mask { get; private set; }
+
         [SuppressMessage("ReSharper", "ArrangeAccessorOwnerBody")]
         protected PixelClassification()
         {
         }
 
         /// <summary>
-        /// A classification read back by a raw query; the mask is the measured point's encoded
+        /// A classification read back by a raw query; the mask is decoded from the measured point's
         /// represented-region mask (null when the whole represented region counts).
         /// </summary>
         public static PixelClassification CreateFromDatabase(Guid id, double? analysisConfidence, double countRate,
@@ -107,28 +128,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
                 GlobalPositionY = globalY,
                 AreaMicronSq = areaMicronSq,
                 GlobalRepresentedRegionBounds = new GlobalBounds { MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY },
-                Mask = new RegionMask(encodedMask)
+                Mask = encodedMask?.DeserialseToMultiDimensionalArray()
             };
         }
 
-        /// <summary>
-        /// The mask of the represented region; its RepresentedRegionMask is null when the whole
-        /// region counts.
-        /// </summary>
-        [NotMapped]
-        public RegionMask Mask { get; private set; } = new RegionMask(null);
-
-        public sealed class RegionMask
-        {
-            private readonly Lazy<byte[,,]> _mask;
-
-            public RegionMask(byte[] encodedMask)
-            {
-                _mask = new Lazy<byte[,,]>(() => encodedMask?.DeserialseToMultiDimensionalArray());
-            }
-
-            public byte[,,] RepresentedRegionMask => _mask.Value;
-        }
 
         /// <summary>
         /// Shares its key with the measured point, so there is at most one classification per
