@@ -10,6 +10,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
     using BasicTypes.Classification;
     using Rendario.Applications.WelterenMineral.BasicTypes.Annotations;
     using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+    using Rendario.Applications.WelterenMineral.Utils;
     using Rendario.Applications.WelterenMineral.Utils.Databases;
     using Newtonsoft.Json;
 
@@ -17,6 +18,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
     /// Classification result for one measured point, with its composition stored as JSON text.
     /// </summary>
     [SuppressMessage("ReSharper", "VirtualMemberCallInConstructor")]
+    [Table("PixelClassifications")]
     public class PixelClassification
     {
         private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented}    ;
@@ -100,12 +102,36 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification
         }
 
         [NotMapped]
-        public byte[,,] Mask { get; }
+        public byte[,,] Mask { get; private set; }
 
         [SuppressMessage("ReSharper", "ArrangeAccessorOwnerBody")]
         protected PixelClassification()
         {
         }
+
+        /// <summary>
+        /// A classification read back by a raw query; the mask is decoded from the measured point's
+        /// represented-region mask (null when the whole represented region counts).
+        /// </summary>
+        public static PixelClassification CreateFromDatabase(Guid id, double? analysisConfidence, double countRate,
+            string compositionStore, Guid dominantCompositionalRangeId, int globalX, int globalY, double areaMicronSq,
+            byte[] encodedMask, int minX, int minY, int maxX, int maxY)
+        {
+            return new PixelClassification
+            {
+                MeasuredPointId = id,
+                AnalysisConfidence = analysisConfidence,
+                CountRate = countRate,
+                CompositionStore = compositionStore,
+                DominantCompositionalRangeId = dominantCompositionalRangeId,
+                GlobalPositionX = globalX,
+                GlobalPositionY = globalY,
+                AreaMicronSq = areaMicronSq,
+                GlobalRepresentedRegionBounds = new GlobalBounds { MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY },
+                Mask = encodedMask?.DeserialseToMultiDimensionalArray()
+            };
+        }
+
 
         /// <summary>
         /// Shares its key with the measured point, so there is at most one classification per
