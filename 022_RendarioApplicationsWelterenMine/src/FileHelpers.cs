@@ -132,6 +132,30 @@ namespace Rendario.Applications.WelterenMineral.Utils
         }
 
         /// <summary>
+        /// Lazily yields the files of the folder that match any of the patterns, then those of each
+        /// subfolder in turn; a folder where a file was found is still searched below.
+        /// </summary>
+        public static IEnumerable<string> EnumerateFilesWithSearchingSubFoldersWhenFound(this string directory,
+            IEnumerable<string> searchPatterns)
+        {
+            foreach (var pattern in searchPatterns)
+            {
+                foreach (var file in Directory.EnumerateFiles(directory, pattern))
+                {
+                    yield return file;
+                }
+            }
+
+            foreach (var subFolder in Directory.EnumerateDirectories(directory))
+            {
+                foreach (var file in subFolder.EnumerateFilesWithSearchingSubFoldersWhenFound(searchPatterns))
+                {
+                    yield return file;
+                }
+            }
+        }
+
+        /// <summary>
         /// Path helpers.
         /// </summary>
         public static class PathEx

@@ -11,7 +11,6 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.Database;
-using Rendario.Applications.WelterenMineral.Database.ReportQuery;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Welteren.Data.Import.Qemscan;
 using Welteren.Report.Query.Common.ReportingTypes;
