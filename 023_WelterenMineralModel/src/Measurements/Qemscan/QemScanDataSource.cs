@@ -64,6 +64,10 @@ namespace Welteren.Data.Import.Qemscan
         public void Initialize()
         {
             var factory = _dbContextFactoryFactory.CreateFactoryForEmptyMeasurementDb(DataFolder);
+            if (!factory.DatabaseFileExists)
+            {
+                throw new InvalidDatasetException($"The QEMSCAN project {_projectFile} has no measurement database", null);
+            }
             factory.OnStartDataMigration += () => _ui?.ShowBusyMessage("Migrating", $"Migrating {Title} to the current version", false);
             factory.OnEndDataMigration += () => _ui?.CloseBusyMessage();
             factory.MigrateToLatest();
