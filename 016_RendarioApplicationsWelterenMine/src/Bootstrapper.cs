@@ -174,6 +174,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          // data-source lookup.
          configuration.Register((c, p) => c.Resolve<MeasurementTypeDependentFactory<IMeasurementData>>().Create(p)).OnPreparing(AutofacExtensions.ForwardFactoryParameters);
 
+         configuration.RegisterType<ProcessedResultsFactory>().AsImplementedInterfaces();
          configuration.RegisterGeneratedFactory<ProcessedResultsFactoryFactory>();
 
          configuration.RegisterType<SystemConfigurationBusiness>().AsImplementedInterfaces();
