@@ -58,6 +58,23 @@ namespace Rendario.Applications.WelterenMineral.Utils
         }
 
         /// <summary>
+        /// As above, with at most maxDegreeOfParallelism bodies running at once.
+        /// </summary>
+        public static void RunForLoopInParallelInReleaseModeButSequentiallyInDebugMode(int upperBound, Action<int> action, int maxDegreeOfParallelism)
+        {
+            Parallel.For(0,
+                upperBound,
+                new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism },
+                () => new ThreadPriorityIdle(ThreadPriority.Lowest),
+                (i, loopState, tpi) =>
+                {
+                    action(i);
+                    return tpi;
+                },
+                tp => tp.Dispose());
+        }
+
+        /// <summary>
         /// Runs the action for 0 to upperBound - 1 on the worker threads, as the loop above does.
         /// </summary>
         public static void RunForLoopInParallelUsingThreads(this int upperBound, Action<int> action)

@@ -7,6 +7,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
     using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
     using Rendario.Applications.WelterenMineral.BasicTypes.Models;
     using Rendario.Applications.WelterenMineral.Utils.Databases;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
     /// <summary>
     /// A grain together with its regions and how strongly each region is linked to others.
@@ -14,14 +15,15 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
     public struct NewGrain
     {
         public Grain Grain { get; set; }
-        public List<DominantPoint> Regions { get; set; }
-        public Dictionary<DominantPoint, double> Associations { get; set; }
+        public ICollection<IDominantPoint> Regions { get; set; }
+        public Dictionary<IDominantPoint, LengthMicrons> Associations { get; set; }
+        public Point[] DenseGrainPerimeter { get; set; }
     }
 
     /// <summary>
     /// A classified grain region; two regions are equal only if their ids match.
     /// </summary>
-    public class DominantPoint : IEquatable<DominantPoint>
+    public class DominantPoint : IEquatable<DominantPoint>, IDominantPoint
     {
         public IReadOnlyDictionary<DominantPoint, double> Associations;
 
@@ -100,6 +102,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         public bool IsLongAcquisition { get; private set; }
 
         public IReadOnlyDictionary<SolidSolutions.SolidSolutionCompositionalRangeId, Models.Classification.VolumeWeight> ModalMineralogy { get; private set; }
+
+        IReadOnlyDictionary<IDominantPoint, LengthMicrons> IDominantPoint.Associations =>
+            Associations.ToDictionary(a => (IDominantPoint)a.Key, a => LengthMicrons.Create(a.Value));
+
+        public byte[,,] MaskCopy() => (byte[,,])MaskData.Clone();
 
         public bool Equals(DominantPoint other)
         {

@@ -4,6 +4,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
@@ -18,9 +19,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// merged grains keyed by id.
         /// </summary>
         Dictionary<Guid, NewGrain> MergeGrains(IPropertyCalculator propertyCalculator, 
-            Particle particle, DominantPoint backgroundRegion, 
-            Grain backgroundGrain, List<DominantPoint> candidateRegions, 
-            out Dictionary<DominantPoint, Grain> grainMapping);
+            Particle particle, IDominantPoint backgroundRegion, 
+            Grain backgroundGrain, ImageProcessing.GrainProcessing.ClassifiedParticlePoints classifiedParticlePoints, 
+            System.Threading.CancellationToken cancellationToken, out Dictionary<IDominantPoint, Grain> grainMapping);
 
         /// <summary>
         /// Builds grains for every particle and returns the volume weight of each compositional
@@ -29,7 +30,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         Dictionary<SolidSolutionCompositionalRangeId, Models.Classification.VolumeWeight> CreateGrainsFromParticles(
             IPropertyCalculator propertyCalculator, IGrainSource grainSource,
             IMineralDatabase mineralDatabase, IProgressDisplay progressDisplay, Guid tileSetId,
-            IList<Particle> particles, double backgroundThreshold);
+            Particle[] particles, double backgroundThreshold, Densitygcm3 porosityDensity);
     }
     
     /// <summary>
@@ -38,5 +39,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
     public interface IGrainBuilderFactory
     {
         IGrainBuilder Create(Guid tilesetId, IMineralDatabase mineralDatabase);
+
+        IGrainBuilder Create(Guid tilesetId, IStitchInformation stitchInformation, double backgroundBseThreshold, MicronsPerPixel pixelResolution);
     }
 }

@@ -17,6 +17,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// </summary>
         Task<List<Grain>> Run(IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay);
         /// <summary>
+        /// The same on particles already found.
+        /// </summary>
+        Task<List<Grain>> RunWithParticles(Particle[] particles, IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay);
+        /// <summary>
         /// Requests that the run stop; the returned task completes when the request has been
         /// handled.
         /// </summary>

@@ -14,7 +14,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
     public enum GrainSourceXrayLoad
     {
         AllXrays,
-        OnlyLongCountXrays
+        OnlyLongCountXrays,
+        /// <summary>
+        /// Every point with its classification, without the multi-EDX data.
+        /// </summary>
+        Shallow
     }
 
     public interface IGrainSource
@@ -24,13 +28,14 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// and may be used by several threads at once. When populateGlobalPositionOnly is true,
         /// only GlobalPosition is filled in.
         /// </summary>
-        IReadOnlyList<IClassifiedGrainPoint> GetClassifiedPointsInBounds(Guid tilesetId, Rectangle fragmentBounds,
-            ConcurrentDictionary<Guid, SolidSolutionCompositionalRangeId> lookupCache, GrainSourceXrayLoad requiredXrayTypes, bool populateGlobalPositionOnly);
+        IReadOnlyList<IClassifiedGrainPoint> GetClassifiedPointsOverlappingBounds(Guid particleId, Rectangle fragmentBounds,
+            ConcurrentDictionary<Guid, SolidSolutionCompositionalRangeId> lookupCache, GrainSourceXrayLoad xrayType, bool checkExtendedAttributes,
+            IStitchInformation stitchInformation, System.Threading.CancellationToken cancellationToken);
 
         /// <summary>
         /// Grains may be buffered; call Flush to make sure they are written out.
         /// </summary>
-        void WriteGrains(IList<Grain> grains,IList<ParticleMineralProperty> mineralProperties);
+        void WriteGrains(IList<Grain> grains,IList<ParticleMineralProperty> mineralProperties, ParticleSizeMetrics newParticleSizeMetrics);
         void Flush();
     }
 }

@@ -87,9 +87,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         /// This replaces any earlier associations instead of merging with them. Each key grain
         /// becomes one association row that carries its weight.
         /// </summary>
-        public void SetAssociations(System.Collections.Generic.Dictionary<Grain, double> associations) {
+        public void SetAssociations(System.Collections.Generic.Dictionary<Grain, LengthMicrons> associations) {
             Associations = associations
-                .Select(a => new GrainAssociation(Id, a.Key, a.Value)).ToList();
+                .Select(a => new GrainAssociation(Id, a.Key, a.Value.Value)).ToList();
         }
 
         public static Guid BackgroundGrainId => Guid.Empty;

@@ -134,6 +134,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public virtual double? LongAxisMicrons { get; internal set; }
 
+        /// <summary>
+        /// SVG path of the grain's outline, relative to its particle's top-left corner.
+        /// </summary>
+        public virtual string RenderPath { get; internal set; }
+
         #endregion
     }
 }

@@ -13,6 +13,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Utils;
+using ImageProcessing.GrainProcessing;
 
 namespace ImageProcessing.ParticleProcessing
 {
@@ -311,6 +312,32 @@ namespace ImageProcessing.ParticleProcessing
                 // Tuples carry candidate index and contour index so a fixed order can be rebuilt
                 // from the unordered ConcurrentBag.
                 return retainFixedOrder ? dominantPoints.OrderBy(n => n.Item1).ThenBy(n => n.Item2).Select(o => o.Item3).ToList() : dominantPoints.Select(o => o.Item3).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The form the grain builder calls: every classified point, porosity included, is fitted
+        /// as its own range; no point is force-assigned and the order is not kept.
+        /// </summary>
+        public ICollection<IDominantPoint> FitGrainsToMask(IMineralDatabase mineralDatabase, ParticleFragment fragment,
+                                                           IReadOnlyList<IClassifiedGrainPoint> candidatePoints, IPropertyCalculator propertyCalculator,
+                                                           double backgroundBseThreshold, CompositionalRange porosity,
+                                                           Rendario.Applications.WelterenMineral.Report.Query.Common.Densitygcm3 porosityDensity, bool forceAssignAllPoints)
+        {
+            return FitGrainsToMask(mineralDatabase, fragment, candidatePoints.ToList(), propertyCalculator, false).Cast<IDominantPoint>().ToList();
+        }
+
+        /// <summary>
+        /// Works out every region's neighbours (as CalculateGrainRegionMetadata) and groups the
+        /// regions by dominant range.
+        /// </summary>
+        public ClassifiedParticlePoints GenerateNeighbouringAssociationLookup(IPropertyCalculator propertyCalculator, IDominantPoint backgroundDominantPoint,
+                                                                              ISet<Point> particlePerimeter, IReadOnlyCollection<IDominantPoint> dominantPoints)
+        {
+            using (var semaphore = new Semaphore(_maxProcessingThreads, _maxProcessingThreads))
+            {
+                return new ClassifiedParticlePoints(CalculateGrainRegionMetadata(propertyCalculator, (DominantPoint)backgroundDominantPoint, particlePerimeter,
+                                                                                 dominantPoints.Cast<DominantPoint>().ToList(), semaphore));
             }
         }
 

@@ -9,6 +9,7 @@ using Emgu.CV.Structure;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using ImageProcessing.GrainProcessing;
 
 namespace ImageProcessing.ParticleProcessing
 {
@@ -65,6 +66,14 @@ namespace ImageProcessing.ParticleProcessing
         IList<DominantPoint> FitGrainsToMask(IMineralDatabase mineralDatabase, ParticleFragment fragment,
                                              IList<IClassifiedGrainPoint> candidatePoints, IPropertyCalculator propertyCalculator,
                                              bool retainFixedOrder);
+
+        ICollection<IDominantPoint> FitGrainsToMask(IMineralDatabase mineralDatabase, ParticleFragment fragment,
+                                                    IReadOnlyList<IClassifiedGrainPoint> candidatePoints, IPropertyCalculator propertyCalculator,
+                                                    double backgroundBseThreshold, CompositionalRange porosity,
+                                                    Rendario.Applications.WelterenMineral.Report.Query.Common.Densitygcm3 porosityDensity, bool forceAssignAllPoints);
+
+        ClassifiedParticlePoints GenerateNeighbouringAssociationLookup(IPropertyCalculator propertyCalculator, IDominantPoint backgroundDominantPoint,
+                                                                       ISet<Point> particlePerimeter, IReadOnlyCollection<IDominantPoint> dominantPoints);
     }
 
     /// <summary>

@@ -200,7 +200,7 @@ namespace WelterenMineralModel.Reporting
             // This is the weight summed over every mineral in the grain, not only the dominant
             // one.
             var weightSum2 = associations.Values.Select(o => o.Weight).Sum();
-            propertyCalculator.Calculate(grain, regionPixelSum, lrGreensSum, dominantRegionPerimeters, isLongDwellAcquisition, weightSum2, out mergedGrainPerimeter);
+            propertyCalculator.Calculate(grain, regionPixelSum, lrGreensSum, dominantRegionPerimeters, isLongDwellAcquisition, WeightGrams.Create(weightSum2), out mergedGrainPerimeter);
 
             return grain;
         }

@@ -1,5 +1,6 @@
 using System;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using ImageProcessing.GrainProcessing;
 using ImageProcessing.ParticleProcessing;
@@ -23,6 +24,15 @@ namespace WelterenMineralModel.Reporting
             // Each call builds a new builder for one tileset, with shared fusing and path
             // services.
             return new GrainBuilder(tilesetId, stitchInformation, _grainFusing, _grainPathCalculator, backgroundBseThreshold, pixelResolution);
+        }
+
+        /// <summary>
+        /// Without the tile set's stitching, background threshold and pixel size: GrainSegmentationRunner.Run
+        /// builds its builder from the tile set instead.
+        /// </summary>
+        public IGrainBuilder Create(Guid tilesetId, IMineralDatabase mineralDatabase)
+        {
+            return Create(tilesetId, null, 0, null);
         }
     }
 }

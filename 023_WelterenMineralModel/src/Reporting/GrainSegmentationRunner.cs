@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,6 +14,7 @@ using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using Rendario.Applications.WelterenMineral.Report.Query.Common;
 using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.Measurements;
 using Welteren.Database;
 
 namespace WelterenMineralModel.Reporting
@@ -26,9 +28,11 @@ namespace WelterenMineralModel.Reporting
         private readonly ILiberationAreaCalculationService _liberationAreaCalculationService;
         private readonly ILiberationPerimeterCalculationService _liberationPerimeterCalculationService;
         private readonly IESDCalculationService _esdCalculationService;
+        private readonly IGrainBuilderFactory _grainBuilderFactory;
 
-        public GrainSegmentationRunner(IXRayDbContextFactoryFactory xrayDbFactoryFactory, IPropertyCalculatorFactory propertyCalculatorFactory, ILiberationAreaCalculationService liberationAreaCalculationService, ILiberationPerimeterCalculationService liberationPerimeterCalculationService, IESDCalculationService esdCalculationService)
+        public GrainSegmentationRunner(IXRayDbContextFactoryFactory xrayDbFactoryFactory, IPropertyCalculatorFactory propertyCalculatorFactory, ILiberationAreaCalculationService liberationAreaCalculationService, ILiberationPerimeterCalculationService liberationPerimeterCalculationService, IESDCalculationService esdCalculationService, IGrainBuilderFactory grainBuilderFactory)
         {
+            _grainBuilderFactory = grainBuilderFactory;
             _xrayDbFactoryFactory = xrayDbFactoryFactory;
             _propertyCalculatorFactory = propertyCalculatorFactory;
             _liberationAreaCalculationService = liberationAreaCalculationService;
@@ -97,6 +101,30 @@ namespace WelterenMineralModel.Reporting
 
                 return results;
             }
+        }
+
+        /// <summary>
+        /// Builds grains from the particles stored in the measurement database. The builder is made
+        /// again from the tile set's stitching, background threshold and pixel size.
+        /// </summary>
+        public Task<List<Grain>> Run(IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay)
+        {
+            Particle[] particles;
+            using (var dc = _xrayDbFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder, null).Connect(DbConnectMode.ReadOnly))
+            {
+                var tileSet = dc.TileSets.Find(measurementDataSource.Guid());
+                particles = dc.ParticlesWithBackground.AsNoTracking()
+                    .Include(p => p.PropertyData)
+                    .Include(p => p.ParticleMineralProperty)
+                    .Include(p => p.ParticleFragments.Select(f => f.MaskData))
+                    .Include(p => p.ParticleFragments.Select(f => f.BSEData))
+                    .Where(p => p.Id != Particle.BackgroundParticleId && p.TilesetId == tileSet.Id)
+                    .ToArray();
+                grainBuilder = _grainBuilderFactory.Create(tileSet.Id, dc.GetStitchInformation(tileSet), tileSet.BackgroundBseThreshold ?? 0,
+                    MicronsPerPixel.Create(tileSet.BsePixelSpacingMicrons));
+            }
+
+            return RunWithParticles(particles, mineralDatabase, measurementDataSource, grainBuilder, progressDisplay);
         }
 
         public Task CancelAsync()

@@ -23,11 +23,15 @@ namespace Welteren.Database
         IDisposable EnterReadLock();
         IReadOnlyList<IClassifiedGrainPoint> GetClassifiedPointsInBounds(Guid tilesetId, Point topLeft, Point bottomRight,
             ConcurrentDictionary<Guid, SolidSolutionCompositionalRangeId> lookupCache, GrainSourceXrayLoad xrayType, bool populatePositionOnly = false);
+        IReadOnlyList<IClassifiedGrainPoint> GetClassifiedPointsOverlappingBounds(Guid particleId, Point topLeft, Point bottomRight,
+            ConcurrentDictionary<Guid, SolidSolutionCompositionalRangeId> lookupCache, GrainSourceXrayLoad xrayType, bool populatePositionOnly,
+            IStitchInformation stitchInformation, CancellationToken cancellationToken);
         Particle GetParticleForPosition(Guid tilesetId, Point position);
+        List<Grain> GetGrainsForParticle(Guid particleId, Rectangle bounds);
         IEnumerable<ReadWriteContextManager.GlobalXrayPosition> FindXraysInsideBounds(Rectangle r);
         ICollection<Grain> LoadGrainsAndProperties(CancellationTokenSource loaderCancellationSource, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup);
         void SaveBulkModalMineralogy(Guid tilesetId, Dictionary<SolidSolutionCompositionalRangeId, VolumeWeight> rawBulkMineralogy);
-        void WriteGrainData(ref ConcurrentBag<Grain> grainsToWrite, ref ConcurrentBag<ParticleMineralProperty> particleMineralProperties, ParticleWeightFactory particleWeightFactory);
+        void WriteGrainData(ref ConcurrentBag<Grain> grainsToWrite, ref ConcurrentBag<ParticleMineralProperty> particleMineralProperties, ParticleWeightFactory particleWeightFactory, ref ConcurrentBag<ParticleSizeMetrics> particleSizeMetrics);
         void WriteParticleWeightSummary(IEnumerable<ParticleCompositionProperty> particleCompositionSummaryData);
     }
 }

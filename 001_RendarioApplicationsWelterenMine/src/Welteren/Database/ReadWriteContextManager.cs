@@ -10,6 +10,7 @@ using Rendario.Applications.WelterenMineral.Utils.Databases;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
@@ -138,6 +139,35 @@ namespace Welteren.Database
             using (new ContextReadLock(_readWriteLock))
             {
                 return GetThreadLocalContext().GetClassifiedPointsInBounds(tilesetId, topLeft, bottomRight, lookupCache, xrayType, populatePositionOnly);
+            }
+        }
+
+        /// <summary>
+        /// The classified points inside the bounds, in the tile set of the given particle.
+        /// </summary>
+        public IReadOnlyList<IClassifiedGrainPoint> GetClassifiedPointsOverlappingBounds(Guid particleId, Point topLeft, Point bottomRight,
+            ConcurrentDictionary<Guid, SolidSolutionCompositionalRangeId> lookupCache, GrainSourceXrayLoad xrayType, bool populatePositionOnly,
+            IStitchInformation stitchInformation, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            using (new ContextReadLock(_readWriteLock))
+            {
+                var context = GetThreadLocalContext();
+                return context.GetClassifiedPointsInBounds(context.LookupParticle(particleId).TilesetId, topLeft, bottomRight, lookupCache, xrayType, populatePositionOnly);
+            }
+        }
+
+        /// <summary>
+        /// The particle's grains whose bounds overlap the given bounds.
+        /// </summary>
+        public List<Grain> GetGrainsForParticle(Guid particleId, Rectangle bounds)
+        {
+            using (new ContextReadLock(_readWriteLock))
+            {
+                return GetThreadLocalContext().RawContext.GrainsWithBackground.AsNoTracking()
+                    .Where(g => g.ParticleId == particleId && g.RegionBounds_MinX < bounds.Right && g.RegionBounds_MaxX > bounds.Left
+                                && g.RegionBounds_MinY < bounds.Bottom && g.RegionBounds_MaxY > bounds.Top)
+                    .ToList();
             }
         }
 
@@ -291,19 +321,22 @@ namespace Welteren.Database
         public void WriteGrainData(
           ref ConcurrentBag<Grain> grainsToWrite,
           ref ConcurrentBag<ParticleMineralProperty> particleMineralProperties,
-          ParticleWeightFactory particleWeightFactory)
+          ParticleWeightFactory particleWeightFactory,
+          ref ConcurrentBag<ParticleSizeMetrics> particleSizeMetrics)
         {
             // Save local copies so they can be re-assigned to the (now empty) concurrent bags after shutting down all read threads
             ConcurrentBag<Grain> grainsToWriteLocalCopy = grainsToWrite;
             ConcurrentBag<ParticleMineralProperty> particleMineralPropertiesLocalCopy = particleMineralProperties;
+            ConcurrentBag<ParticleSizeMetrics> particleSizeMetricsLocalCopy = particleSizeMetrics;
             // The lambda cannot capture ref parameters, so it works on locals;
             // SaveGrainDataToDatabase swaps fresh bags into them, and those are handed back to the
             // caller below.
-            ShutDownReadThreadsAndPerformWriteAction(() => SaveGrainDataToDatabase(ref grainsToWriteLocalCopy, ref particleMineralPropertiesLocalCopy, particleWeightFactory));
+            ShutDownReadThreadsAndPerformWriteAction(() => SaveGrainDataToDatabase(ref grainsToWriteLocalCopy, ref particleMineralPropertiesLocalCopy, particleWeightFactory, ref particleSizeMetricsLocalCopy));
             // After a write the caller's bags are the new empty ones; if both were already empty,
             // the caller keeps its own bags.
             grainsToWrite = grainsToWriteLocalCopy;
             particleMineralProperties = particleMineralPropertiesLocalCopy;
+            particleSizeMetrics = particleSizeMetricsLocalCopy;
         }
 
         /// <summary>
@@ -330,7 +363,8 @@ namespace Welteren.Database
         private void SaveGrainDataToDatabase(
           ref ConcurrentBag<Grain> grainsToWrite,
           ref ConcurrentBag<ParticleMineralProperty> particleMineralPropertiesToWrite,
-          ParticleWeightFactory particleWeightFactory)
+          ParticleWeightFactory particleWeightFactory,
+          ref ConcurrentBag<ParticleSizeMetrics> particleSizeMetricsToWrite)
         {
             // Nothing to write: returns without opening a write connection or touching the weight
             // factory.
@@ -346,6 +380,7 @@ namespace Welteren.Database
             var modalMins = grains.SelectMany(g => g.ModalMinRecords).ToList();
             var associations = grains.SelectMany(g => g.Associations).ToList();
             var particleMinProperties = Interlocked.Exchange(ref particleMineralPropertiesToWrite, new ConcurrentBag<ParticleMineralProperty>()).ToList();
+            var particleSizeMetrics = Interlocked.Exchange(ref particleSizeMetricsToWrite, new ConcurrentBag<ParticleSizeMetrics>()).Where(m => m.SizeMetrics != null).ToList();
 
             // The weight factory is fed before the database write, so it holds these grains even
             // if the write later fails.
@@ -374,6 +409,14 @@ namespace Welteren.Database
                     particleMinPropertyWriter.WriteToDb(particleMinProperties);
                     transaction.Commit();
                 }
+
+                // Each particle's convex hull comes from the merged outline of its grains.
+                foreach (var sizeMetrics in particleSizeMetrics)
+                {
+                    dbContext.ParticleProperties.Find(sizeMetrics.ParticleId).ConvexHull = sizeMetrics.SizeMetrics.ConvexHull.Select(Point.Round).ToArray();
+                }
+
+                dbContext.SaveChanges();
             }
         }
 

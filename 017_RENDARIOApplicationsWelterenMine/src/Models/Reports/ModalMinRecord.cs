@@ -7,6 +7,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports
     using Rendario.Applications.WelterenMineral.BasicTypes.Models.BseCalibration;
     using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
     using Rendario.Applications.WelterenMineral.Utils.Databases;
+    using Rendario.Applications.WelterenMineral.Report.Query.Common;
 
     /// <summary>
     /// Modal amount of one compositional range in a tile set, optionally tied to a grain.
@@ -85,6 +86,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports
                 PixelArea = pixelArea;
                 GreensArea = greensArea;
                 Weight = weight;
+            }
+
+            public ModalValue(AreaMicronsSquared pixelArea, AreaMicronsSquared greensArea, WeightGrams weight)
+                : this(pixelArea.Value, greensArea.Value, weight.Value)
+            {
             }
 
             public double PixelArea { get; }

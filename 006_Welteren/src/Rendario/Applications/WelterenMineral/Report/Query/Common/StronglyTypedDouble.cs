@@ -113,6 +113,14 @@ namespace Rendario.Applications.WelterenMineral.Report.Query.Common
             _value += a.Value;
         }
 
+        /// <summary>
+        /// Scales this instance in place, like Add.
+        /// </summary>
+        internal void Multiply(double factor)
+        {
+            _value *= factor;
+        }
+
         // I have to forget 'addition doesn't need to be in generics because it just makes 
         // code donw below so much easier' because reasons.
         public static T operator +(StronglyTypedDouble<T> a, StronglyTypedDouble<T> b)
