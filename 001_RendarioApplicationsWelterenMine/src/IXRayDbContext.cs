@@ -97,6 +97,8 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<TileSetResults> TileSetsResults { get; }
 
+		IDbSet<BasicTypes.Models.SegmentationSettings.SegmentationSettings> AcquisitionSegmentationSettings { get; }
+
 		IDbSet<MeasurementDuration> MeasurementDurationData { get; }
 
 		IDbSet<MeasuredPoint> MeasuredPoints { get; }

@@ -3,6 +3,9 @@ using System.Data.Entity;
 using System.Linq;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database.BulkInsert;
+using Welteren.Report.Types;
+using WelterenMineralModel.Reporting;
 
 namespace Rendario.Applications.WelterenMineral.Database
 {
@@ -57,6 +60,39 @@ namespace Rendario.Applications.WelterenMineral.Database
             return context.GrainsWithBackground
                 .AsNoTracking().Include(g => g.PropertyData)
                 .Where(g => g.Id != System.Guid.Empty);
+        }
+
+        /// <summary>
+        /// The porosity of a tile set classified with the recipe: enabled when the recipe holds a rule set on the
+        /// porosity mineral; the threshold is the tile set's porosity threshold, the sample type its own (Mineral
+        /// when none is stored).
+        /// </summary>
+        public static PorositySettings GetEffectivePorosityThreshold(this IXRayDbContext context, RecipeId recipeId, TileSet tileSet)
+        {
+            var recipe = recipeId == null ? null : context.RecipesList.AsEnumerable().FirstOrDefault(r => r.Id == recipeId);
+            var enabled = recipe != null && recipe.RuleSets.Any(o => o.MineralId == BusinessConstants.PorosityMineralId);
+            var threshold = tileSet.TileSetProperties?.Range1Threshold ?? TileSetProperties.DefaultRange1Threshold;
+            var sampleType = string.IsNullOrEmpty(tileSet.SampleType) ? SampleType.Mineral : (SampleType)System.Enum.Parse(typeof(SampleType), tileSet.SampleType);
+            return new PorositySettings(enabled, threshold, sampleType);
+        }
+
+        /// <summary>
+        /// Replaces the stored porosity of all particle fragments with the given one, in one transaction.
+        /// </summary>
+        public static void SavePorosityAndDeleteExisting(this IXRayDbContext context, IEnumerable<ParticleFragmentPorosity> porosity)
+        {
+            using (var transaction = context.OpenConnectionAndBeginTransaction())
+            {
+                using (var command = transaction.Connection.CreateCommand())
+                {
+                    command.Transaction = transaction;
+                    command.CommandText = "DELETE FROM ParticleFragmentPorosity";
+                    command.ExecuteNonQuery();
+                }
+
+                new BatchParticleFragmentPorosityWriter(context, transaction).WriteToDb(porosity);
+                transaction.Commit();
+            }
         }
     }
 }

@@ -14,7 +14,10 @@ namespace Rendario.Applications.WelterenMineral.Database
         ReadOnly,
         Write,
         WriterAndReader = Write,
-        ReadWrite = Write
+        ReadWrite = Write,
+        ReadonlyNotMigrationSafe = ReadOnly,
+        WriteReadData = Write,
+        ReadWriteAllowMigration = Write
     }
 
     public delegate void DataMigrationChange();

@@ -51,6 +51,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 		public IDbSet<StagePosition> StagePositions => Set<StagePosition>();
 
 		public IDbSet<TileSetResults> TileSetsResults => Set<TileSetResults>();
+		public IDbSet<BasicTypes.Models.SegmentationSettings.SegmentationSettings> AcquisitionSegmentationSettings => Set<BasicTypes.Models.SegmentationSettings.SegmentationSettings>();
 
 		public IDbSet<MeasurementDuration> MeasurementDurationData => Set<MeasurementDuration>();
 

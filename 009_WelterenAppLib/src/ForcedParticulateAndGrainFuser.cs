@@ -7,6 +7,7 @@ using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using CommonServiceLocator;
+using Welteren.Report.Types;
 
 namespace WelterenAppLib
 {
@@ -70,8 +71,9 @@ namespace WelterenAppLib
         {
             // Particulation has to finish before grain building starts, because grains are built
             // for the same measurement guid; Wait rethrows failures as AggregateException.
-            _particulationRunner.Run(measurementDataSource.DataFolder, measurementDataSource.Guid(),
-                                     bseBackgroundThreshold, progressDisplay).Wait();
+            var particles = _particulationRunner.Run(measurementDataSource, measurementDataSource.Guid(),
+                                     bseBackgroundThreshold, PorositySettings.Disabled, progressDisplay).Result;
+            _particulationRunner.SaveParticlesToDatabase(measurementDataSource.DataFolder, measurementDataSource.Guid(), particles, progressDisplay);
             var grainBuilder = _grainBuilderFactory.Create(measurementDataSource.Guid(), mineralDatabase);
 
             var grainsTask = _grainSegmentationRunner.Run(mineralDatabase, measurementDataSource, grainBuilder, progressDisplay);

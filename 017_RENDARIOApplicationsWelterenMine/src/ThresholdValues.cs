@@ -6,6 +6,15 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
     /// </summary>
     public class ThresholdValues
     {
+        /// <summary>
+        /// A threshold as saved: its current value is the saved one.
+        /// </summary>
+        public ThresholdValues(int savedValue)
+        {
+            CurrentValue = savedValue;
+            SavedValue = savedValue;
+        }
+
         public int CurrentValue { get; set; }
 
         public int SavedValue { get; set; }

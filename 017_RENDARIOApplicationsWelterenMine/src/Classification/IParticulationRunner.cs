@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Welteren.Report.Types;
 using System.Threading.Tasks;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
@@ -13,7 +15,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Classification
         /// <summary>
         /// Pixels are separated into particles using the BSE threshold.
         /// </summary>
-        Task<IList<Particle>> Run(string datadirectory, System.Guid tilesetGuid, double bseThresdhold, IProgressDisplay progressDisplay);
-        Task CancelAsync();
+        Task<Particle[]> Run(IMeasurementDataSource measurementDataSource, System.Guid tilesetGuid, double bseThresdhold, PorositySettings porosityThreshold, IProgressDisplay progressDisplay);
+        void SaveParticlesToDatabase(string datadirectory, System.Guid tilesetGuid, IEnumerable<Particle> newParticles, IProgressDisplay progressDisplay);
+        Task CancelParticleGenerationTask();
     }
 }

@@ -14,6 +14,14 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public ParticleFragment Fragment { get; }
 
+        /// <summary>
+        /// The porosity in the order the database keeps it: by fragment id, as SQLite orders GUIDs.
+        /// </summary>
+        public static System.Collections.Generic.List<ParticleFragmentPorosity> SortIntoDatabaseOrder(System.Collections.Generic.IEnumerable<ParticleFragmentPorosity> porosity)
+        {
+            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(porosity, p => p.Fragment.Id, Database.BulkInsert.SqliteGuidComparer.Instance));
+        }
+
         public PorosityMask Mask { get; }
 
         public class PorosityMask

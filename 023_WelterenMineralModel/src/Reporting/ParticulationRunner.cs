@@ -28,6 +28,7 @@ using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
 using WelterenMineralModel.Classification;
 using WelterenMineralModel.MineralDatabase;
+using Welteren.Report.Types;
 
 namespace WelterenMineralModel.Reporting
 {
@@ -109,7 +110,7 @@ namespace WelterenMineralModel.Reporting
                     {
                         ParticleSplitterSettings = new ParticleSplitterSettings()
                     };
-                    particleSplitterAlgorithm = ParticleSplitterAlgorithm.AllIntensities;
+                    particleSplitterAlgorithm = ParticleSplitterAlgorithm.Old;
                 }
                 else
                 {

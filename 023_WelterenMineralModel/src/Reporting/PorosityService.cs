@@ -17,6 +17,7 @@ namespace WelterenMineralModel.Reporting
     using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
     using Rendario.Applications.WelterenMineral.Report.Query.Common;
     using Rendario.Applications.WelterenMineral.Utils.Geometry;
+    using Welteren.Report.Types;
 
     /// <summary>
     /// Service providing functions relating to porosity measurements.
@@ -117,7 +118,7 @@ namespace WelterenMineralModel.Reporting
         {
             // Path is DataFolder/<prefix>-results/<Bse.FolderName>, built from the data source's
             // processed folder prefix.
-            return Path.Combine(dataSource.DataFolder, dataSource.GetProcessedFolderPrefix() + GetProcessedFolderIdentifier(), Bse.FolderName);
+            return Path.Combine(dataSource.DataFolder, dataSource.GetProcessedFolderPrefix() + GetProcessedFolderIdentifier(), TextureLayer.Bse.FolderName);
         }
 
         /// <summary>
