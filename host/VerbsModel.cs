@@ -20,6 +20,7 @@ using Welteren.SpectrumProcessing.PeakAlignment;
 using Welteren.SpectrumProcessing.Types;
 using WelterenMineralModel;
 using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.LogicMigrations;
 using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
 

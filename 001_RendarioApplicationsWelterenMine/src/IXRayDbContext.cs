@@ -101,6 +101,12 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<MeasuredPoint> MeasuredPoints { get; }
 
+		IDbSet<AcquisitionTile> AcquisitionTiles { get; }
+
+		IDbSet<AcquisitionTilePartVisible> AcquisitionTilePartsVisible { get; }
+
+		IDbSet<MeasurementPointGlobalPosition> MeasurementPointGlobalPosition { get; }
+
 		IDbSet<MeasuredPointSpatialLookup> MeasuredPointsLookup { get; }
 
 		IDbSet<QuantifiedElement> QuantifiedElements { get; }
@@ -197,6 +203,6 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbTransaction OpenConnectionAndBeginTransaction();
 
-		Int64 GetRowCount<T>();
+		Int64 GetRowCount<T>(string filter = null);
 	}
 }

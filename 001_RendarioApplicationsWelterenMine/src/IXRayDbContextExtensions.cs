@@ -22,7 +22,7 @@ namespace Rendario.Applications.WelterenMineral.Database
                 .ToDictionary(s => s.AtomicNumber, s => s);
         }
 
-        public static IEnumerable<Particle> Particles(this IXRayDbContext context)
+        public static IQueryable<Particle> Particles(this IXRayDbContext context)
         {
             return context.ParticlesWithBackground.Where(p => p.Id != System.Guid.Empty);
         }

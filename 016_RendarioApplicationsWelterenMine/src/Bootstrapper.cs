@@ -37,6 +37,7 @@ using WelterenAppLib;
 using WelterenMineralModel;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
 using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.LogicMigrations;
 using WelterenMineralModel.Reporting.SecondaryLists;
 using WelterenMineralModel.RecipeHelpers;
 using WelterenMineralModel.SampleProperties;

@@ -69,7 +69,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double Weight { get; internal set; }
 
         [Column("Perimeter")]
-        protected virtual string _rawPerimeterData { get; set; }
+        protected internal virtual string _rawPerimeterData { get; set; }
 
         /// <summary>
         /// Please disregard.  This is needed to get performant bulk inserts in mssql, but all other purposes of this interface member

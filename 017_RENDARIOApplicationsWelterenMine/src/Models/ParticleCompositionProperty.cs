@@ -38,5 +38,15 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double Density { get; protected set; }
         
         public virtual double Weight { get; protected set; }
+
+        /// <summary>The largest distance across the particle's convex hull, in microns (LongAxisAndEEDCalculator stores it).</summary>
+        public virtual double? LongAxis { get; protected set; }
+
+        /// <summary>The minor axis of the ellipse with the long axis and the particle's area, in microns.</summary>
+        public virtual double? EquivalentEllipseLength { get; protected set; }
+
+        /// <summary>The diameter of the circle of the particle's area, in microns.</summary>
+        [NotMapped]
+        public double EquivalentCircleDiameter => 2 * Math.Sqrt(PixelArea / Math.PI);
     }
 }

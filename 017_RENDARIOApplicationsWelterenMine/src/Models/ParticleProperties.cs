@@ -51,7 +51,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
 
         [Column(nameof(Perimeter))]
-        protected virtual string _rawPerimeterData { get; set; }
+        protected internal virtual string _rawPerimeterData { get; set; }
 
         public virtual double PerimeterLength { get; internal set; }
 

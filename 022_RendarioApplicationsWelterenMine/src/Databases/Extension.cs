@@ -29,6 +29,29 @@ namespace Rendario.Applications.WelterenMineral.Utils.Databases
             return String.Format("X'{0}'", hex);
         }
 
+        /// <summary>
+        /// Reads back the form AsHexSqlReady writes: X'' around the 32 hex digits of the GUID's byte array.
+        /// </summary>
+        public static bool TryParseHexSqlReady(string hexSqlReady, out Guid guid)
+        {
+            guid = Guid.Empty;
+            var text = hexSqlReady?.Trim();
+            if (text == null || text.Length != 35 || !text.StartsWith("X'", StringComparison.OrdinalIgnoreCase) || !text.EndsWith("'"))
+            {
+                return false;
+            }
+            var barray = new byte[16];
+            for (var i = 0; i < barray.Length; i++)
+            {
+                if (!byte.TryParse(text.Substring(2 + 2 * i, 2), System.Globalization.NumberStyles.HexNumber, null, out barray[i]))
+                {
+                    return false;
+                }
+            }
+            guid = new Guid(barray);
+            return true;
+        }
+
         public static Guid NextSequentialGuid()
         {
             Guid guid;

@@ -7,6 +7,7 @@ using WelterenMineralModel.MineralDatabase;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -129,7 +129,7 @@ namespace WelterenMineralModel.MineralDatabase
                 {
                     using (var grainSpectrumFuser = new GrainSpectraFuser(context, _xrayIoFactory, _fileSystem))
                     {
-                        var grains = context.LoadGrainsAndProperties(_loaderCancellationSource.Token, out var solidSolutionCompositionalRangeTypeSafeLookup, out var tilesetDescription);
+                        var grains = context.LoadGrainsAndProperties(_loaderCancellationSource, out var solidSolutionCompositionalRangeTypeSafeLookup, out var tilesetDescription);
                         var grainArray = new GrainMineralArea[grains.Count];
                         var missingMinerals = 0;
                         Parallel.ForEach(
@@ -167,7 +167,7 @@ namespace WelterenMineralModel.MineralDatabase
                                         ParticleId = grain.ParticleId,
                                         GrainId = grain.Id,
                                         Mineral = solidSolutionCompositionalRangeTypeSafeLookup[grain.CompositionalRangeId],
-                                        MineralName = _database.TryGetCompositionalRangeEntry(grain.CompositionalRangeId).Name[MineralDatabaseHierarchy.ReportingLevel.Mineral],
+                                        MineralName = _database.TryGetCompositionalRangeEntry(grain.CompositionalRangeId).Name[MineralDatabaseHierarchy.ReportingLevel.SolidSolution],
                                         TilesetDescription = tilesetDescription,
                                         PixelAreaIncludingInternalPorosityMicronsSquared = grain.PropertyData.PixelArea,
                                         LongAxis = grain.PropertyData.LongAxisMicrons.GetValueOrDefault(),

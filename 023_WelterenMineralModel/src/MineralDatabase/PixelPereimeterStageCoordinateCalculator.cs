@@ -50,7 +50,7 @@ using System.Linq;
         [NotNull]
         public PointDouble GetRectStageCoordinateFromPixelCoordinate(PointDouble pixelCoordinate)
         {
-            return _pixelToStageConverter.TransformPoint(pixelCoordinate);
+            return _pixelToStageConverter.GetRectStageCoordinateFromPixelCoordinate(pixelCoordinate);
         }
 
         [NotNull]
@@ -61,7 +61,7 @@ using System.Linq;
             if (pixelPerimeter != null && pixelPerimeter.Any())
             {
                 var centroidPixels = MomentsPerimeterFactory.ComputeCentroid(pixelPerimeter);
-                var centroidStage = _pixelToStageConverter.TransformPoint(centroidPixels);
+                var centroidStage = _pixelToStageConverter.GetRectStageCoordinateFromPixelCoordinate(centroidPixels);
                 // The size comes from pixel distances, so it stays in pixel units and is never
                 // passed through the stage transform.
                 var sizeUm = centroidPixels.ComputeDistanceFromPoints(pixelPerimeter);

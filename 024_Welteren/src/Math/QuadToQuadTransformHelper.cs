@@ -8,8 +8,8 @@ namespace Welteren.Math
     // MathNet - https://github.com/mathnet/mathnet-numerics/blob/master/src/Numerics/LinearAlgebra/Matrix.cs
     public class QuadToQuadTransformHelper
     {
-        private readonly QuadDouble from;
-        private readonly QuadDouble to;
+        internal readonly QuadDouble from;
+        internal readonly QuadDouble to;
         private readonly Matrix<double> transformationMatrix;
 
         public QuadToQuadTransformHelper(QuadDouble from, QuadDouble to)

@@ -197,7 +197,7 @@ namespace Welteren.Database
             return answer;
         }
 
-        public ICollection<Grain> LoadGrainsAndProperties(CancellationTokenSource loaderCancellationSource, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup)
+        public ICollection<Grain> LoadGrainsAndProperties(CancellationTokenSource loaderCancellationSource, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup, out string tilesetDescription)
         {
             // Create a cache of strongly typed compositional ranges, and the grains keyed off of the base (guid comp range)
             solidSolutionCompositionalRangeTypeSafeLookup = new Dictionary<Guid, SolidSolutionCompositionalRangeId>();
@@ -205,6 +205,7 @@ namespace Welteren.Database
             using (new ContextReadLock(_readWriteLock))
             {
                 var dbContext = GetThreadLocalContext().RawContext;
+                tilesetDescription = dbContext.TileSets.Select(ts => ts.Description).FirstOrDefault();
 
                 foreach (var grain in dbContext.GrainsWithProperties())
                 {
