@@ -97,9 +97,17 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<TileSetResults> TileSetsResults { get; }
 
+		IDbSet<BasicTypes.Models.SegmentationSettings.SegmentationSettings> AcquisitionSegmentationSettings { get; }
+
 		IDbSet<MeasurementDuration> MeasurementDurationData { get; }
 
 		IDbSet<MeasuredPoint> MeasuredPoints { get; }
+
+		IDbSet<AcquisitionTile> AcquisitionTiles { get; }
+
+		IDbSet<AcquisitionTilePartVisible> AcquisitionTilePartsVisible { get; }
+
+		IDbSet<MeasurementPointGlobalPosition> MeasurementPointGlobalPosition { get; }
 
 		IDbSet<MeasuredPointSpatialLookup> MeasuredPointsLookup { get; }
 
@@ -197,6 +205,6 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbTransaction OpenConnectionAndBeginTransaction();
 
-		Int64 GetRowCount<T>();
+		Int64 GetRowCount<T>(string filter = null);
 	}
 }

@@ -69,7 +69,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double Weight { get; internal set; }
 
         [Column("Perimeter")]
-        protected virtual string _rawPerimeterData { get; set; }
+        protected internal virtual string _rawPerimeterData { get; set; }
 
         /// <summary>
         /// Please disregard.  This is needed to get performant bulk inserts in mssql, but all other purposes of this interface member
@@ -133,6 +133,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double? EquivalentEllipseSizeMicrons { get; internal set; }
 
         public virtual double? LongAxisMicrons { get; internal set; }
+
+        /// <summary>
+        /// SVG path of the grain's outline, relative to its particle's top-left corner.
+        /// </summary>
+        public virtual string RenderPath { get; internal set; }
 
         #endregion
     }
