@@ -11,6 +11,7 @@ using Autofac.Extras.DynamicProxy2;
 using Castle.DynamicProxy;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Database;
@@ -119,6 +120,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          configuration.RegisterType<RecipeCopier>().AsImplementedInterfaces();
          configuration.RegisterType<MineralReferenceDataLoaderFactory>().AsImplementedInterfaces();
          configuration.RegisterType<MineralReferenceDataLoader>().AsImplementedInterfaces();
+         configuration.RegisterType<PeakAlignmentResampler>().AsImplementedInterfaces();
 
          configuration.RegisterType<MineralogyLoader>().AsImplementedInterfaces();
          configuration.RegisterType<MineralAssociationRunner>();

@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Threading;
 using Autofac;
 using Autofac.Core;
 using Rendario.Applications.WelterenMineral.BasicTypes;
@@ -10,10 +13,18 @@ using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
 using Rendario.Applications.WelterenMineral.Classification;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Database.Copying;
+using Rendario.Applications.WelterenMineral.Database.MigratorService;
+using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils;
 using Welteren.BulkInsert;
 using WelterenAppLib;
 using WelterenMineralModel;
+using WelterenMineralModel.Measurements.Maps;
+using WelterenMineralModel.MineralDatabase;
+using WelterenMineralModel.Reporting;
 
 namespace Host
 {
@@ -126,6 +137,115 @@ namespace Host
                     Console.WriteLine($"{info.MapsTileLayer.DisplayName}: recipe {info.RecipeName}, classified {(info.ClassificationDate.HasValue ? "yes" : "no")}, stitched {info.IsStitched}, x-rays {info.XraysAvailable}, {info.Width} x {info.Height} um");
                 }
                 Console.WriteLine($"{result.ExistingEdsLayers.Count} of {layers.Count} layers have a tile set");
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// The host's registrations over the Bootstrapper's: the mineral reference database at
+        /// REFDB (the Bootstrapper's default sits in the machine's application data) and the
+        /// project search's metadata reader.
+        /// </summary>
+        private static Bootstrapper CreateBootstrapper(string referenceDatabase)
+        {
+            return CreateBootstrapper(builder =>
+            {
+                builder.Register(c => new MineralReferenceDbContextFactory(Path.GetFullPath(referenceDatabase), XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData,
+                    c.Resolve<IMigratedDatabaseCache>(), c.Resolve<ILogicMigration>())).As<IMineralReferenceDbContextFactory>().SingleInstance();
+                builder.RegisterType<MeasurementMigratorService>().AsImplementedInterfaces();
+                builder.RegisterType<MeasurementMetadataAccessor>().AsImplementedInterfaces();
+            });
+        }
+
+        /// <summary>
+        /// As the host does at start: the reference database created (when missing), migrated and warmed up.
+        /// </summary>
+        private static Bootstrapper CreateWarmBootstrapper(string referenceDatabase)
+        {
+            var bootstrapper = CreateBootstrapper(referenceDatabase);
+            bootstrapper.Container.GetInstance<XRayDbContextWarmup>().Initialize();
+            return bootstrapper;
+        }
+
+        [Verb("engine-recipe-load", "REFDB RECIPE [SEM DETECTOR KV]  load RECIPE's reference data from the mineral reference database REFDB (created when missing) through the engine's container (its recipe loader factory and reference database)")]
+        static int EngineRecipeLoad(string[] args)
+        {
+            var config = args.Length >= 5
+                ? new SystemConfiguration(args[2], args[3], double.Parse(args[4], CultureInfo.InvariantCulture))
+                : new SystemConfiguration("Teneo", "XFlash 6 Series", 15);
+            using (var bootstrapper = CreateWarmBootstrapper(args[0]))
+            {
+                var loaderFactory = bootstrapper.Container.GetInstance<IMineralReferenceDataLoaderFactory>();
+                using (var context = bootstrapper.Container.GetInstance<IMineralReferenceDbContextFactory>().Connect(DbConnectMode.ReadOnly))
+                {
+                    var recipeId = context.RecipesList.AsEnumerable().FirstOrDefault(r => r.Name == args[1])?.Id ?? RecipeId.EmptyRecipeId;
+                    var data = loaderFactory.CreateFromMineralReferenceDatabase().LoadRecipeAndComputeVariations(context, recipeId, config);
+                    Console.WriteLine(data.ValidationError != null
+                        ? $"not loaded: {data.ValidationError}"
+                        : $"recipe {data.RecipeName}: {data.MineralDatabaseVariations.Count} mineral variations, {data.SolidSolutions.Count} solid solutions, {data.ElementSpectra.Count} element references");
+                    return data.ValidationError != null ? 1 : 0;
+                }
+            }
+        }
+
+        [Verb("engine-logic-migrate", "FILE  run the engine's logic migration (the container's ILogicMigration) on the measurement database FILE (created and migrated when missing)")]
+        static int EngineLogicMigrate(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper())
+            {
+                var migration = bootstrapper.Container.GetInstance<ILogicMigration>();
+                Console.WriteLine($"logic migration {migration.GetType().FullName}");
+                var factory = VerbsDatabase.MeasurementFactory(args[0], XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData);
+                factory.MigrateToLatest();
+                using (var context = factory.Connect(DbConnectMode.ReadWrite))
+                {
+                    migration.RunMigration(context);
+                    foreach (var spectrum in context.MineralReferenceSpectra.ToList())
+                    {
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: live time {1}", spectrum.Mineral?.Name, spectrum.LiveTime));
+                    }
+
+                    Console.WriteLine($"mineral spectra {context.MineralReferenceSpectra.Count()}");
+                }
+            }
+            return 0;
+        }
+
+        [Verb("engine-measurement-read", "PROJECT TILESET  the measurement data of a Maps project's tile set as the container gives it for the data source (keyed by the data source's type)")]
+        static int EngineMeasurementRead(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper())
+            {
+                var scope = bootstrapper.Container.GetInstance<ILifetimeScope>();
+                var source = new MapsDataSource(Path.GetFullPath(args[0]), Guid.Parse(args[1]), Path.GetFileNameWithoutExtension(args[0]), "Tile set",
+                    scope.Resolve<IXRayDbContextFactoryFactory>());
+                var data = scope.Resolve<IMeasurementData>(new TypedParameter(typeof(IMeasurementDataSource), source));
+                Console.WriteLine($"measurement data {data.GetType().Name}");
+                if (!data.VerifyFilesExistAndHaveValidData(out var error))
+                {
+                    Console.WriteLine($"not usable: {error}");
+                    return 1;
+                }
+
+                var config = data.MeasurementSemConfiguration;
+                var size = data.MeasurementProperties.ImageSizePixels;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} / {1} / {2} kV, {3} x {4} pixels", config.SemType, config.XrayDetector, config.BeamVoltageKV, size.Width, size.Height));
+            }
+            return 0;
+        }
+
+        [Verb("engine-project-find", "REFDB FOLDER [--classified] [--reporting]  the project search through the engine's container (ProjectFinderFactory): only measurements of a SEM configuration the mineral reference database REFDB supports are listed")]
+        static int EngineProjectFind(string[] args)
+        {
+            using (var bootstrapper = CreateWarmBootstrapper(args[0]))
+            {
+                var finder = bootstrapper.Container.GetInstance<ProjectFinderFactory>()(Path.GetFullPath(args[1]), CancellationToken.None, args.Contains("--classified"));
+                var projects = finder.GetProjectInfo(args.Contains("--reporting")).ToList().Wait();
+                foreach (var project in projects)
+                {
+                    Console.WriteLine($"{project.GetCombinedName()}: {project.DataSource.GetType().Name}, tileset {project.TilesetId}");
+                }
+                Console.WriteLine($"{projects.Count} projects");
             }
             return 0;
         }
