@@ -27,6 +27,7 @@ using Rendario.Mre.Business;
 using Rendario.XrayAnalysis.WelterenMineralAnalysis;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using ImageProcessing.ParticleProcessing;
+using ImageProcessing.GrainProcessing;
 using CommonServiceLocator;
 using Welteren;
 using Welteren.Configuration.Model;
@@ -142,6 +143,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          configuration.RegisterType<GrainFusing>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainBuilderFactory>().AsImplementedInterfaces();
+         configuration.RegisterType<GrainPathCalculator>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainSegmentationRunner>().AsImplementedInterfaces();
 

@@ -7,6 +7,7 @@ using System.Threading;
 using Autofac;
 using Autofac.Core;
 using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.QemScan;
 using Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis;
@@ -63,7 +64,9 @@ namespace Host
                     : new[]
                     {
                         typeof(IMineralDatabase), typeof(IElementDatabase), typeof(IWelterenMineralAnalyser), typeof(IElementalAnalyser),
-                        typeof(IRecipeCopier), typeof(IMapsProjectHelper), typeof(INonLinearProgress), typeof(IDbDataInserter)
+                        typeof(IRecipeCopier), typeof(IMapsProjectHelper), typeof(INonLinearProgress), typeof(IDbDataInserter),
+                        typeof(IMineralReferenceDataLoaderFactory), typeof(IMineralService), typeof(ILogicMigration), typeof(ProjectFinderFactory),
+                        typeof(ProcessedResultsFactoryFactory), typeof(IGrainBuilderFactory)
                     };
                 foreach (var serviceType in serviceTypes)
                 {
