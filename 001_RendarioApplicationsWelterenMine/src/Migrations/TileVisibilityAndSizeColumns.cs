@@ -6,7 +6,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
     /// <summary>
     /// The tables and columns the logic migrations (tile visibility, long axis and equivalent ellipse) and the
     /// particle finder read and write: acquisition tiles with their visible parts, the particles' size measures,
-    /// and the measured points' global bounds as a view over the pixel classifications.
+    /// the measured points' global bounds as a view over the pixel classifications, and the stored element deportment.
     /// </summary>
     [Migration(202102091230)]
     public class TileVisibilityAndSizeColumns : MreMigration
@@ -41,6 +41,15 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
                 .WithColumn("Width").AsInt32().NotNullable()
                 .WithColumn("Height").AsInt32().NotNullable();
             Execute.Sql(CreateMeasurementPointGlobalPositionSql);
+            // The element deportment the classification stores per mineral (BulkMIneralogyFactory reads it back).
+            if (!Schema.Table("CompositionalRangeDeportment").Exists())
+            {
+                Create.Table("CompositionalRangeDeportment")
+                    .WithColumn("TileSet_Id").AsGuid().NotNullable().PrimaryKey()
+                    .WithColumn("AtomicNumber").AsInt32().NotNullable().PrimaryKey()
+                    .WithColumn("CompositionalRangeId").AsGuid().NotNullable().PrimaryKey()
+                    .WithColumn("Percentage").AsDouble().NotNullable();
+            }
         }
 
         public override void Down()

@@ -41,9 +41,9 @@ namespace WelterenMineralModel.MineralDatabase
             IXRayDbContextFactory contextFactory, 
             IMineralDatabase database, 
             Guid tileSetId, 
-            Func<IXrayIO> xrayIoFactory, 
-            IFileSystem fileSystem, 
-            string sumSpectrumFileExtension)
+            Func<IXrayIO> xrayIoFactory = null, 
+            IFileSystem fileSystem = null, 
+            string sumSpectrumFileExtension = null)
         {
             _contextFactory = contextFactory;
             _database = database;
