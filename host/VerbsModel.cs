@@ -189,7 +189,7 @@ namespace Host
 
         private static string SemType(this IEmsSpectrum spectrum) => $"{spectrum.AcquisitionSystem} / {spectrum.RtDet}";
 
-        [Verb("logic-migrate", "FILE  open the measurement database FILE (created and migrated when missing) and run the logic migration on it (mineral spectra live times)")]
+        [Verb("logic-migrate", "FILE  open the measurement database FILE (created and migrated when missing) and run the logic migrations on it (mineral spectra live times, tile visibility, particle long axis and equivalent ellipse, grain inscribed-circle positions)")]
         static int LogicMigrate(string[] args)
         {
             VerbsDatabase.UseSQLite();
@@ -205,6 +205,16 @@ namespace Host
                 }
 
                 Console.WriteLine($"mineral spectra {context.MineralReferenceSpectra.Count()}");
+                Console.WriteLine($"acquisition tiles {context.AcquisitionTiles.Count()}, visible parts {context.AcquisitionTilePartsVisible.Count()}");
+                foreach (var particle in context.ParticleCompositionProperties.ToList())
+                {
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "particle {0}: long axis {1:0.###}, equivalent ellipse {2:0.###}", particle.Id, particle.LongAxis, particle.EquivalentEllipseLength));
+                }
+
+                foreach (var grain in context.GrainProperties.ToList())
+                {
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "grain {0}: inscribed circle at {1:0.###}, {2:0.###}", grain.Id, grain.MaximumInscribedCircleStageX, grain.MaximumInscribedCircleStageY));
+                }
             }
 
             return 0;
