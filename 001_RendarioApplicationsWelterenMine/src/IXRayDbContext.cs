@@ -103,6 +103,14 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<MeasuredPointSpatialLookup> MeasuredPointsLookup { get; }
 
+		IDbSet<MeasuredPointParticleLookup> MeasuredPointParticleLookup { get; }
+
+		DbSet<ReclassifyActions> RequestedReclassifyActions { get; }
+
+		IDbSet<MeasurementSizeView> MeasurementSizeView { get; }
+
+		DbSet<GrainElementQuant> GrainElementQuants { get; }
+
 		IDbSet<QuantifiedElement> QuantifiedElements { get; }
 
 		IDbSet<ParticleCompositionProperty> ParticleCompositionProperties { get; }
@@ -197,6 +205,6 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbTransaction OpenConnectionAndBeginTransaction();
 
-		Int64 GetRowCount<T>();
+		Int64 GetRowCount<T>(string filter = null);
 	}
 }

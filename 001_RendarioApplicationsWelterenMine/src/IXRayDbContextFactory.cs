@@ -14,7 +14,8 @@ namespace Rendario.Applications.WelterenMineral.Database
         ReadOnly,
         Write,
         WriterAndReader = Write,
-        ReadWrite = Write
+        ReadWrite = Write,
+        Open = Write
     }
 
     public delegate void DataMigrationChange();

@@ -154,6 +154,27 @@ WHERE Id in (select Id from temp);";
         public static string DeleteAllMeasuredPointSpatialLookup => "DELETE FROM MeasuredPointSpatialLookup";
 
         public static string DeleteAllElementalClassification => "DELETE FROM ElementalClassificationRecords";
+        public static string DeletaAllElementHistograms => "DELETE FROM TilesetResults WHERE AtomicNumber IS NOT NULL";
+        public static string DeleteParticleFragmentPorosity => "DELETE FROM ParticleFragmentPorosity";
+
+        public static string CreateMeasuredPointParticleLookupIndex => "CREATE INDEX IF NOT EXISTS MeasuredPointParticleLookupParticleIndex ON MeasuredPointParticleLookup (Particle_Id)";
+        public static string DropMeasuredPointParticleLookupIndex => "DROP INDEX IF EXISTS MeasuredPointParticleLookupParticleIndex";
+
+        /// <summary>
+        /// The spatial lookup is rebuilt from the classified pixels (one row per global position of the measured point's tile set).
+        /// </summary>
+        public static string RebuildPixelClassificationSpatialLookup => @"DELETE FROM PixelClassificationSpatialLookup;
+INSERT OR REPLACE INTO PixelClassificationSpatialLookup (TileSetId, GlobalPositionX, GlobalPositionY, MeasuredPoint_Id)
+SELECT mp.TileSetId, pc.GlobalPositionX, pc.GlobalPositionY, pc.Id FROM PixelClassifications pc JOIN MeasuredPoints mp ON mp.Id = pc.Id";
+        public static string CreatePixelClassificationSpatialLookupIndex => "CREATE INDEX IF NOT EXISTS PixelClassificationSpatialLookupIndex ON PixelClassificationSpatialLookup (TileSetId, GlobalPositionX, GlobalPositionY)";
+
+        /// <summary>
+        /// The bounds of all classified pixels' represented regions.
+        /// </summary>
+        public static string CreatePixelClassificationBoundsTable => "CREATE TABLE IF NOT EXISTS PixelClassificationBounds (MinX INTEGER, MinY INTEGER, MaxX INTEGER, MaxY INTEGER)";
+        public static string PopulatePixelClassificationBounds => @"DELETE FROM PixelClassificationBounds;
+INSERT INTO PixelClassificationBounds (MinX, MinY, MaxX, MaxY)
+SELECT MIN(GlobalRepresentedRegionBounds_MinX), MIN(GlobalRepresentedRegionBounds_MinY), MAX(GlobalRepresentedRegionBounds_MaxX), MAX(GlobalRepresentedRegionBounds_MaxY) FROM PixelClassifications";
 
         public static string ParticleLiberation => @"SELECT pl.TilesetId, ts.Description, pl.ParticleId, pl.MineralId, pl.MineralName, pl.LiberationArea, pl.ParticleWeight, ssm.Density AS MineralDensity, pp.PixelArea AS ParticleArea, pp.PerimeterLength AS ParticlePerimeter
 FROM ParticleLiberation pl

@@ -56,6 +56,14 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		public IDbSet<MeasuredPoint> MeasuredPoints => Set<MeasuredPoint>();
 
+		public IDbSet<MeasuredPointParticleLookup> MeasuredPointParticleLookup => Set<MeasuredPointParticleLookup>();
+
+		public DbSet<ReclassifyActions> RequestedReclassifyActions => Set<ReclassifyActions>();
+
+		public IDbSet<MeasurementSizeView> MeasurementSizeView => Set<MeasurementSizeView>();
+
+		public DbSet<GrainElementQuant> GrainElementQuants => Set<GrainElementQuant>();
+
 		public IDbSet<MineralProperty> MineralPropertyList => Set<MineralProperty>();
 
 		public IDbSet<ElementColour> ElementColourList => Set<ElementColour>();
@@ -589,7 +597,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 		/// Returns -1 when T has no [Table] attribute or the count query fails. A real count is
 		/// never negative, so -1 means "unknown".
 		/// </summary>
-		public Int64 GetRowCount<T>()
+		public Int64 GetRowCount<T>(string filter = null)
 		{
 			var tableAttribute = (TableAttribute)Attribute.GetCustomAttribute(typeof(T), typeof(TableAttribute));
 			if(tableAttribute == null)
@@ -599,7 +607,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 			var tableName = tableAttribute.Name;
 			// The table name comes from the attribute and is put straight into the SQL text. A
 			// name that needs quoting in SQLite will make the query fail, which also returns -1.
-			string cmdString = string.Format("SELECT COUNT(*) FROM {0}", tableName);
+			string cmdString = string.Format("SELECT COUNT(*) FROM {0} {1}", tableName, filter);
 			// This opens the connection even when it is not Closed, for example when it is Broken
 			// or Connecting.
 			if (DbConnection.State != ConnectionState.Open)

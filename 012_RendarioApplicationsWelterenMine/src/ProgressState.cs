@@ -198,6 +198,12 @@ namespace Rendario.Applications.WelterenMineral.ProcessingTypes
         { }
     }
 
+    public class SavingParticleDataState : ProgressState<SavingParticleDataState>
+    {
+        public SavingParticleDataState() : base(true, "Saving particle data...")
+        { }
+    }
+
     public class CopyingRecipeFromMreDatabaseState : ProgressState<CopyingRecipeFromMreDatabaseState>
     {
         public CopyingRecipeFromMreDatabaseState() : base(true, "Copying recipe from reference database...")

@@ -12,6 +12,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
     {
         private static readonly MineralId UnclassifiedInstance = new MineralId(new Guid("{FDDCB797-095C-4AB7-B17E-A7F998EA5821}"));
         private static readonly MineralId UnmeasuredInstance = new MineralId(new Guid("92E60CDF-30A1-4959-9716-906084A6432B"));
+        private static readonly MineralId PorosityInstance = new MineralId(Models.BusinessConstants.PorosityMineralId);
         private readonly Guid _guid;
 
         public interface IIdSource
@@ -37,6 +38,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         public static MineralId Unclassified => UnclassifiedInstance;
 
         public static MineralId Unmeasured => UnmeasuredInstance;
+
+        public static MineralId Porosity => PorosityInstance;
 
         public static MineralId CreateAnonymous() => new MineralId(Guid.NewGuid());
 

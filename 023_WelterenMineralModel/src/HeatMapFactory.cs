@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.Utils;
 using Rendario.Applications.WelterenMineral.Utils.Collections;
+using Rendario.Applications.WelterenMineral.Utilities;
 
 namespace WelterenMineralModel
 {

@@ -122,6 +122,16 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
         public BatchQuantifiedElementWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
     }
 
+    public class BatchMeasuredPointParticleLookupWriter : BatchEntityWriterBase<MeasuredPointParticleLookup>
+    {
+        public BatchMeasuredPointParticleLookupWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
+    public class BatchGrainElementQuantWriter : BatchEntityWriterBase<GrainElementQuant>
+    {
+        public BatchGrainElementQuantWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }
+    }
+
     public class BatchPixelClassificationWriter : BatchEntityWriterBase<PixelClassification>
     {
         public BatchPixelClassificationWriter(IXRayDbContext context, IDbTransaction transaction) : base(context, transaction) { }

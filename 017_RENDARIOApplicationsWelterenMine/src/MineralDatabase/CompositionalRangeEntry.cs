@@ -79,6 +79,14 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
 
         public double Density { get; private set; }
 
+        /// <summary>
+        /// Replaces the density with one computed for the sample.
+        /// </summary>
+        public void UpdateDensity(double density)
+        {
+            Density = density;
+        }
+
         public override string ToString()
         {
             return string.Format("CompositionalRangeEntry: {0}", Name[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange]);

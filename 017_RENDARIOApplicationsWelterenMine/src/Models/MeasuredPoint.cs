@@ -312,7 +312,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         /// <summary>
         /// The full mask, if any
         /// </summary>
-        [Column("RepresentedRegionMask")]
+        [Column("RepresentedRegionMaskBitfieldLZ4")]
         protected virtual byte[] _rawMaskData { get; set; }
 
         /// <summary>

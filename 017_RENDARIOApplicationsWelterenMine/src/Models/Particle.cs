@@ -93,6 +93,18 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             return ParticleFragments.Any(f => f.IsPointInFragment(point));
         }
 
+        /// <summary>
+        /// As above, and the point's BSE grey level must also lie above the background threshold (a pore
+        /// inside a fragment's mask is background); a fragment without BSE data takes its mask alone.
+        /// </summary>
+        public bool IsPointInParticle(Point point, double backgroundBseThreshold) {
+            if (!RegionBounds.Contains(point)) {
+                return false;
+            }
+            return ParticleFragments.Any(f => f.IsPointInFragment(point)
+                && (f.BSEData?.BSE == null || f.BSEData.BSE[point.Y - f.RegionBounds.Y, point.X - f.RegionBounds.X, 0] > backgroundBseThreshold));
+        }
+
         #endregion
 
         #region Database Properties

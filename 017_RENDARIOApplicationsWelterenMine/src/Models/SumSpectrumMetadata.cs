@@ -37,6 +37,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public virtual double Density { get; protected set; }
 
         /// <summary>
+        /// The stored spectrum read back from its EMS text.
+        /// </summary>
+        [NotMapped]
+        public EmsSpectrum AsEmsSpectrum => EmsSpectrum.LoadFromEMSStream(new System.IO.StringReader(Encoding.UTF8.GetString(Spectrum)), false);
+
+        /// <summary>
         /// Density is the only value that may change after construction.
         /// </summary>
         public void UpdateSumSpectrumDensity(double d)

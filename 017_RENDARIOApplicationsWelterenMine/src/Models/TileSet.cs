@@ -116,6 +116,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public virtual bool? SkipEdgeParticles { get; set; }
 
+        public virtual int? PorosityThreshold { get; set; }
+
         public virtual double? TotalHorizontalMicrons { get; protected set; }
 
         public virtual double? TotalVerticalMicrons { get; protected set; }
@@ -157,7 +159,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             Centroid,
             Hybrid,
             Unknown,
-            CX
+            CX,
+            NoEds,
+            FullFieldLineScan
         }
 
         /// <summary>
@@ -205,6 +209,24 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
                 return RegionsOfInterest.SingleOrDefault(r => r.RoiNumber == RegionOfInterest.EntireMeasurementRoiCode);
             }
         }
+        #endregion
+
+        /// <summary>
+        /// The regions the last classification was limited to (none: the whole measurement).
+        /// </summary>
+        [NotMapped]
+        public List<RegionOfInterest> ClassifiedRegionsOfInterest
+            => RegionsOfInterest.Where(r => r.RoiNumber == RegionOfInterest.ClassifiedRoiCode).ToList();
+
+        #region Reclassification
+        /// <summary>
+        /// The reclassify actions requested for this tile set, each with its parameter; the dictionary is a copy.
+        /// </summary>
+        public virtual List<ReclassifyActions> ReclassifyActionRequests { get; protected set; }
+
+        [NotMapped]
+        public Dictionary<ReclassifyActions.ReclassifyAction, string> RequestedReclassifyActions
+            => ReclassifyActionRequests.ToDictionary(a => a.Action, a => a.Parameter);
         #endregion
 
         #region How many pixels were X-rayed?
@@ -269,6 +291,19 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public virtual TileSetProperties TileSetProperties { get; set; }
 
+        /// <summary>
+        /// The elemental quantification parameters the stored element results were made with, as JSON (null: none stored).
+        /// </summary>
+        [Column("ElementalQuantificationParams")]
+        protected virtual string ElementalQuantificationParamsStore { get; set; }
+
+        [NotMapped]
+        public XrayAnalysis.ElementalQuantificationParameters DecodedElementalQuantificationParams
+        {
+            get => ElementalQuantificationParamsStore == null ? null : JsonConvert.DeserializeObject<XrayAnalysis.ElementalQuantificationParameters>(ElementalQuantificationParamsStore);
+            set => ElementalQuantificationParamsStore = value == null ? null : JsonConvert.SerializeObject(value);
+        }
+
         #region Classification
         /// <summary>
         /// Intended to be used by the caller to store anything related to Geometallurgy-specific stitching calculations.
@@ -331,8 +366,17 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             RegionsOfInterest = new List<RegionOfInterest>();
             Fiducials = new List<Fiducial>();
             StagePositions = new List<StagePosition>();
+            ReclassifyActionRequests = new List<ReclassifyActions>();
         }
         #endregion
+
+        /// <summary>
+        /// Stores a newly measured Mn FWHM as the EDS detector's resolution.
+        /// </summary>
+        public void OverwriteEdsDetectorResolution(double mnFwhmKeV)
+        {
+            MnFWHMKeV = mnFwhmKeV;
+        }
 
         public void SetMetadata(TilesetMetadata metadata)
         {

@@ -33,13 +33,13 @@ namespace Rendario.Applications.WelterenMineral.Utils.Disposable
         /// Process priority is changed for the whole process, so overlapping instances restore in
         /// reverse order of creation.
         /// </summary>
-        public ProcessPriorityIdle()
+        public ProcessPriorityIdle(ProcessPriorityClass processPriority = ProcessPriorityClass.Idle, ThreadPriority threadPriority = ThreadPriority.Lowest)
         {
             _initialProcessPriority = Process.GetCurrentProcess().PriorityClass;
-            Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Idle;
+            Process.GetCurrentProcess().PriorityClass = processPriority;
 
             _initialThreadPriority = Thread.CurrentThread.Priority;
-            Thread.CurrentThread.Priority = ThreadPriority.Lowest;
+            Thread.CurrentThread.Priority = threadPriority;
         }
 
         public void Dispose()

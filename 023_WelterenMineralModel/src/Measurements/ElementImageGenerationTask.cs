@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Schedulers;
+using static MoreLinq.Extensions.BatchExtension;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
@@ -107,7 +108,7 @@ namespace WelterenMineralModel.Measurements
                             var pixelPositions =
                                 measurementData.GetPixelPositionsForElementQuantification(destinationContext,
                                         stitchInformation, roiRegionsToReclassify)
-                                    .Batch(pixelBatchSize);
+                                    .Batch(pixelBatchSize, batch => batch.ToArray());
 
                             // The queue holds at most 1024*1024/2 = 524288 batches, which is about
                             // one million points. When it is full, the producer blocks until

@@ -40,6 +40,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Schedulers;
+using static MoreLinq.Extensions.BatchExtension;
 using WelterenMineralModel.Measurements.ElementQuant;
 using WelterenMineralModel.Measurements.SumSpectrum;
 
@@ -905,27 +906,27 @@ namespace WelterenMineralModel.Measurements
 								tilesetId: measurementDataSource,
 								mineralDatabase: _mineralDatabase,
 								mineralEndMemberClamp: _mineralEndMemberClamp,
-								settings: _globalMineralListReductionSettings,
-								currentWelterenMineralSettings: WelterenMineralAnalyser.Settings,
+								globalMineralReductionSettings: _globalMineralListReductionSettings,
+								welterenMinSettings: WelterenMineralAnalyser.Settings,
 								semConfiguration: semConfiguration,
-								peakFit: _peakFitter,
+								peakFitter: _peakFitter,
 								curveFitFactory: _curveFitFactory,
-								peakAlignmentResampler: _peakAlignmentResampler);
+								spectrumResampler: _peakAlignmentResampler);
 
 						classificationPasses.Add(pass);
 					}
 
 					var mainPassInput = new MainClassificationPassParams(
-							resultImagesBuilder: _resultImagesBuilder,
+							imageUpdater: _resultImagesBuilder,
 							classificationId: classificationId,
 							measurementDataSource: _measurementDataSource,
 							mineralDatabase: _mineralDatabase,
-							currentWelterenMineralSettings: WelterenMineralAnalyser.Settings,
-							xrayReaderFactory: _measurementData.GetXRayReaderFactory(destinationResultContext),
+							settings: WelterenMineralAnalyser.Settings,
+							xrayReader: _measurementData.GetXRayReaderFactory(destinationResultContext),
 							globalMineralReductionSettings: _globalMineralListReductionSettings,
-							msecsPerDwell: msecsPerDwell,
-							bseResolution: bsePixelResolution,
-							removeLowCountXraysDelegate: _removeLowCountXrays,
+							edsDwellTime: msecsPerDwell,
+							micronsPerPixel: bsePixelResolution,
+							removeLowCountXrays: _removeLowCountXrays,
 							lowCountPhotonThreshold: _lowCountPhotonThreshold);
 
 					//Ensure open
@@ -937,35 +938,35 @@ namespace WelterenMineralModel.Measurements
 					{
 						var spatialReductionInputs = new SpatialReductionClassificationPassInput(
 							mineralDatabase: _mineralDatabase,
-							imageSize: imageSizePixels,
+							size: imageSizePixels,
 							micronsPerPixel: bsePixelResolution,
-							spatialReductionDistanceMicrons: _spatialReductionSettings.RangeInMicrons);
+							rangeInMicrons: _spatialReductionSettings.RangeInMicrons);
 
 						classificationPasses.Add(new SpatialReductionSetupClassificationPass(
 												 mineralDatabase: _mineralDatabase,
-												 enabledSolidSolutionsManager: _mineralEndMemberClamp,
+												 mineralEndMemberClamp: _mineralEndMemberClamp,
 												 spatialReductionSettings: _spatialReductionSettings,
-												 nanominSettings: WelterenMineralAnalyser.Settings,
-							inputs: spatialReductionInputs));
+												 welterenMinSettings: WelterenMineralAnalyser.Settings,
+							spatialReductionInput: spatialReductionInputs));
 
 						mainPass = new NoahClassificationPass(mainPassInput,
 							spatialReductionInputs,
 							mineralDatabase: _mineralDatabase,
 							mineralEndMemberClamp: _mineralEndMemberClamp,
-							mineralHistogram: mineralHistogram,
+							mineralHistograms: mineralHistogram,
 							semConfiguration: semConfiguration,
-							peakFit: _peakFitter,
+							peakFitter: _peakFitter,
 							curveFitFactory: _curveFitFactory,
-							peakAlignmentResampler: _peakAlignmentResampler);
+							spectrumResampler: _peakAlignmentResampler);
 					}
 					else
 					{
 						mainPass = new MainClassificationPass(
 												 mainPassInput, mineralDatabase: _mineralDatabase, mineralEndMemberClamp: _mineralEndMemberClamp,
-							mineralHistogram: mineralHistogram,
+							mineralHistograms: mineralHistogram,
 							semConfiguration: semConfiguration,
-							peakFit: _peakFitter, curveFitFactory: _curveFitFactory,
-							peakAlignmentResampler: _peakAlignmentResampler);
+							peakFitter: _peakFitter, curveFitFactory: _curveFitFactory,
+							spectrumResampler: _peakAlignmentResampler);
 					}
 
 					classificationPasses.Add(mainPass);
@@ -1043,12 +1044,12 @@ namespace WelterenMineralModel.Measurements
 
 					WriteChuckNorris(mainPass, processedFolder);
 
-					_sumSpectrumQuantService.InitialiseFromExternalAnalyser(db: destinationResultContext,
+					_sumSpectrumQuantService.InitialiseFromExternalAnalyser(existingContext: destinationResultContext,
 						mineralDatabase: _mineralDatabase,
-						analyser: WelterenMineralAnalyser,
-						elementalAnalyser: _elementAnalyser,
-						tilesetId: measurementDataSource,
-						mnFwhmKv: _elementAnalyser.EdsXrayDetectorCalibration.CurrentMnFwhmKv.GetValueOrDefault(),
+						welterenMineralAnalyser: WelterenMineralAnalyser,
+						elementAnalyser: _elementAnalyser,
+						tileSetId: measurementDataSource,
+						mnFWHMKeV: _elementAnalyser.EdsXrayDetectorCalibration.CurrentMnFwhmKv.GetValueOrDefault(),
 						WelterenMineralAnalyser.EdsXraySkywalkerCalibration);
 
 					allPhasesDetected =
@@ -1079,8 +1080,8 @@ namespace WelterenMineralModel.Measurements
 			var allDetectedMinerals = mainPass.AllPhasesDetected;
 
 			var measurementQuant = new MeasurementQuantService(
-				analyser: WelterenMineralAnalyser,
-				service: _sumSpectrumQuantService);
+				welterenMineralAnalyser: WelterenMineralAnalyser,
+				sumSpectrumQuantService: _sumSpectrumQuantService);
 
 			measurementQuant.WriteMineralSummaryChemicalAssayData(
 				destinationResultContext,
@@ -1288,13 +1289,13 @@ namespace WelterenMineralModel.Measurements
 			var xraysPerBatchHint = classificationPass.XraysPerBatchHint;
 
 			var pixelPositions = _measurementData.GetPixelPositions(dbContext, stitchInformation, roiRegionsToReclassify)
-				.Batch(xraysPerBatchHint);
+				.Batch(xraysPerBatchHint, batch => batch.ToArray());
 
 			var mapsMeasurementData = _measurementData as MapsMeasurementData;
 
 			if (mapsMeasurementData != null && classificationPass.UsesElementQuantification)
 			{
-				pixelPositions = mapsMeasurementData.GetPixelPositionsForElementQuantification(dbContext, stitchInformation, roiRegionsToReclassify).Batch(xraysPerBatchHint);
+				pixelPositions = mapsMeasurementData.GetPixelPositionsForElementQuantification(dbContext, stitchInformation, roiRegionsToReclassify).Batch(xraysPerBatchHint, batch => batch.ToArray());
 			}
 
 			const int oneMB = 1048576;
@@ -1399,7 +1400,7 @@ namespace WelterenMineralModel.Measurements
 			var mineralWeightResult = new BulkMineralWeight(bulkMineralogy.LoadBulkModalMineralogyFromDatabase(), _mineralDatabase);
 
 			var deportment = _deportmentFactory.CalculateFullDeportment(
-							model: mineralWeightResult);
+							bulkMineralWeight: mineralWeightResult);
 
 			// This builds one row for each element and compositional range pair, which AddRange
 			// enumerates once.

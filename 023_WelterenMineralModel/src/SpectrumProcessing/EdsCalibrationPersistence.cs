@@ -45,6 +45,15 @@ namespace Welteren.SpectrumProcessing
             return LoadCalibrationFromDatabase(context, measurementDataSource.TileSetId);
         }
 
+        /// <summary>
+        /// Forgets the calibrations saved in the measurement database, so the next analysis works them out again.
+        /// </summary>
+        public static void ClearEdsCalibration(this IXRayDbContext context, IProgressDisplay progressDisplay)
+        {
+            context.Database.ExecuteSqlCommand(CreateTable);
+            context.Database.ExecuteSqlCommand("DELETE FROM EdsDetectorCalibration");
+        }
+
         public static void UpdateCalibrationStatus(IXRayDbContext context, Guid tileSetId, bool isCalibrated)
         {
             context.Database.ExecuteSqlCommand(CreateTable);

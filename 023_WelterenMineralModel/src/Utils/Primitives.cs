@@ -16,6 +16,8 @@ namespace Rendario.Applications.WelterenMineral.Report.Query.Common
         /// A voltage given as a plain number of kV (as the detector calibration holds it); null stays null.
         /// </summary>
         public static implicit operator VoltageKv(double? kv) => kv == null ? null : Create(kv.Value);
+
+        public VoltageKv Abs() => Create(Math.Abs(Value));
     }
 
     /// <summary>
@@ -32,6 +34,12 @@ namespace Rendario.Applications.WelterenMineral.Report.Query.Common
         public static LengthMicrons operator *(double pixels, MicronsPerPixel micronsPerPixel)
         {
             return LengthMicrons.Create(pixels * micronsPerPixel.Value);
+        }
+
+        /// <summary>A length in microns as pixels.</summary>
+        public static double operator /(LengthMicrons length, MicronsPerPixel micronsPerPixel)
+        {
+            return length.Value / micronsPerPixel.Value;
         }
     }
 }

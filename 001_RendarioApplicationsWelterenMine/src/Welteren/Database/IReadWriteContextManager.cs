@@ -25,9 +25,11 @@ namespace Welteren.Database
             ConcurrentDictionary<Guid, SolidSolutionCompositionalRangeId> lookupCache, GrainSourceXrayLoad xrayType, bool populatePositionOnly = false);
         Particle GetParticleForPosition(Guid tilesetId, Point position);
         IEnumerable<ReadWriteContextManager.GlobalXrayPosition> FindXraysInsideBounds(Rectangle r);
-        ICollection<Grain> LoadGrainsAndProperties(CancellationTokenSource loaderCancellationSource, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup);
+        ICollection<Grain> LoadGrainsAndProperties(CancellationToken cancellationToken, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup,
+            out string tilesetDescription, bool longAcquisitionGrainsOnly = false);
         void SaveBulkModalMineralogy(Guid tilesetId, Dictionary<SolidSolutionCompositionalRangeId, VolumeWeight> rawBulkMineralogy);
         void WriteGrainData(ref ConcurrentBag<Grain> grainsToWrite, ref ConcurrentBag<ParticleMineralProperty> particleMineralProperties, ParticleWeightFactory particleWeightFactory);
         void WriteParticleWeightSummary(IEnumerable<ParticleCompositionProperty> particleCompositionSummaryData);
+        void WriteBatchGrainElementQuant(IEnumerable<GrainElementQuant> grainElementQuants);
     }
 }

@@ -197,7 +197,8 @@ namespace Welteren.Database
             return answer;
         }
 
-        public ICollection<Grain> LoadGrainsAndProperties(CancellationTokenSource loaderCancellationSource, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup)
+        public ICollection<Grain> LoadGrainsAndProperties(CancellationToken cancellationToken, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup,
+            out string tilesetDescription, bool longAcquisitionGrainsOnly = false)
         {
             // Create a cache of strongly typed compositional ranges, and the grains keyed off of the base (guid comp range)
             solidSolutionCompositionalRangeTypeSafeLookup = new Dictionary<Guid, SolidSolutionCompositionalRangeId>();
@@ -205,14 +206,21 @@ namespace Welteren.Database
             using (new ContextReadLock(_readWriteLock))
             {
                 var dbContext = GetThreadLocalContext().RawContext;
+                tilesetDescription = dbContext.TileSets.Select(t => t.Description).FirstOrDefault();
 
                 foreach (var grain in dbContext.GrainsWithProperties())
                 {
                     // Cancellation is checked once per grain, so a long load stops mid-enumeration
                     // with OperationCanceledException and returns nothing.
-                    if (loaderCancellationSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                     {
-                        loaderCancellationSource.Token.ThrowIfCancellationRequested();
+                        cancellationToken.ThrowIfCancellationRequested();
+                    }
+
+                    // Long-count quantification takes only the grains measured with a long acquisition.
+                    if (longAcquisitionGrainsOnly && !grain.PropertyData.IsLongAcquisition)
+                    {
+                        continue;
                     }
 
                     grains.AddLast(grain);
@@ -375,6 +383,24 @@ namespace Welteren.Database
                     transaction.Commit();
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes the grains' element quantification in one transaction, with the readers shut down.
+        /// </summary>
+        public void WriteBatchGrainElementQuant(IEnumerable<GrainElementQuant> grainElementQuants)
+        {
+            ShutDownReadThreadsAndPerformWriteAction(() =>
+            {
+                using (var dbContext = _xrayDbFactory.Connect(DbConnectMode.Write))
+                {
+                    using (var transaction = dbContext.OpenConnectionAndBeginTransaction())
+                    {
+                        new BatchGrainElementQuantWriter(dbContext, transaction).WriteToDb(grainElementQuants);
+                        transaction.Commit();
+                    }
+                }
+            });
         }
 
         protected virtual void Dispose(bool disposing)

@@ -24,6 +24,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports
 
         public static string MeasurementRoiName => "Measurement";
 
+        /// <summary>
+        /// Reserved number of the regions a classification was limited to.
+        /// </summary>
+        public static int ClassifiedRoiCode => -1;
+
         public RegionOfInterest(Guid tileSetId, int roiNumber, Rectangle area)
             : this(tileSetId, roiNumber, BuildRoiName(roiNumber), area)
         {
@@ -57,6 +62,14 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports
             PositionY = area.Y;
             Width = area.Width;
             Height = area.Height;
+        }
+
+        /// <summary>
+        /// A region the classification of the tile set is limited to.
+        /// </summary>
+        public static RegionOfInterest CreateClassifiedRoi(Guid tileSetId, Rectangle area)
+        {
+            return new RegionOfInterest(tileSetId, ClassifiedRoiCode, "Classified region", area);
         }
 
         /// <summary>

@@ -104,7 +104,7 @@ LIMIT {1} OFFSET {2}";
         {
             // With pageSize 500 and pageNumber 3, the offset is 1500. The values are put into the
             // query text directly, not passed as parameters.
-            return string.Format(_sql, @"RepresentedRegionMask", pageSize, pageSize * pageNumber);
+            return string.Format(_sql, @"RepresentedRegionMaskBitfieldLZ4", pageSize, pageSize * pageNumber);
         }
     }
 }
