@@ -15,7 +15,10 @@ namespace Rendario.Applications.WelterenMineral.Database
         Write,
         WriterAndReader = Write,
         ReadWrite = Write,
-        Open = Write
+        Open = Write,
+        ReadonlyNotMigrationSafe = ReadOnly,
+        WriteReadData = Write,
+        ReadWriteAllowMigration = Write
     }
 
     public delegate void DataMigrationChange();

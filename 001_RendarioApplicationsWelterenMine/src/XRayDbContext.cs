@@ -51,6 +51,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 		public IDbSet<StagePosition> StagePositions => Set<StagePosition>();
 
 		public IDbSet<TileSetResults> TileSetsResults => Set<TileSetResults>();
+		public IDbSet<BasicTypes.Models.SegmentationSettings.SegmentationSettings> AcquisitionSegmentationSettings => Set<BasicTypes.Models.SegmentationSettings.SegmentationSettings>();
 
 		public IDbSet<MeasurementDuration> MeasurementDurationData => Set<MeasurementDuration>();
 
@@ -63,6 +64,12 @@ namespace Rendario.Applications.WelterenMineral.Database
 		public IDbSet<MeasurementSizeView> MeasurementSizeView => Set<MeasurementSizeView>();
 
 		public DbSet<GrainElementQuant> GrainElementQuants => Set<GrainElementQuant>();
+
+		public IDbSet<AcquisitionTile> AcquisitionTiles => Set<AcquisitionTile>();
+
+		public IDbSet<AcquisitionTilePartVisible> AcquisitionTilePartsVisible => Set<AcquisitionTilePartVisible>();
+
+		public IDbSet<MeasurementPointGlobalPosition> MeasurementPointGlobalPosition => Set<MeasurementPointGlobalPosition>();
 
 		public IDbSet<MineralProperty> MineralPropertyList => Set<MineralProperty>();
 

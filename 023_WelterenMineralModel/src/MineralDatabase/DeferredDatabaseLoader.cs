@@ -167,7 +167,7 @@ namespace WelterenMineralModel.MineralDatabase
                                         ParticleId = grain.ParticleId,
                                         GrainId = grain.Id,
                                         Mineral = solidSolutionCompositionalRangeTypeSafeLookup[grain.CompositionalRangeId],
-                                        MineralName = _database.TryGetCompositionalRangeEntry(grain.CompositionalRangeId).Name[MineralDatabaseHierarchy.ReportingLevel.Mineral],
+                                        MineralName = _database.TryGetCompositionalRangeEntry(grain.CompositionalRangeId).Name[MineralDatabaseHierarchy.ReportingLevel.SolidSolution],
                                         TilesetDescription = tilesetDescription,
                                         PixelAreaIncludingInternalPorosityMicronsSquared = grain.PropertyData.PixelArea,
                                         LongAxis = grain.PropertyData.LongAxisMicrons.GetValueOrDefault(),
