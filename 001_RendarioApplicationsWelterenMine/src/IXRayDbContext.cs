@@ -111,6 +111,14 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<MeasuredPointSpatialLookup> MeasuredPointsLookup { get; }
 
+		IDbSet<MeasuredPointParticleLookup> MeasuredPointParticleLookup { get; }
+
+		DbSet<ReclassifyActions> RequestedReclassifyActions { get; }
+
+		IDbSet<MeasurementSizeView> MeasurementSizeView { get; }
+
+		DbSet<GrainElementQuant> GrainElementQuants { get; }
+
 		IDbSet<QuantifiedElement> QuantifiedElements { get; }
 
 		IDbSet<ParticleCompositionProperty> ParticleCompositionProperties { get; }

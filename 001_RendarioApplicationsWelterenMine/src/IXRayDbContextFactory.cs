@@ -15,6 +15,7 @@ namespace Rendario.Applications.WelterenMineral.Database
         Write,
         WriterAndReader = Write,
         ReadWrite = Write,
+        Open = Write,
         ReadonlyNotMigrationSafe = ReadOnly,
         WriteReadData = Write,
         ReadWriteAllowMigration = Write

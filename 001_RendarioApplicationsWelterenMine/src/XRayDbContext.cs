@@ -57,6 +57,14 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		public IDbSet<MeasuredPoint> MeasuredPoints => Set<MeasuredPoint>();
 
+		public IDbSet<MeasuredPointParticleLookup> MeasuredPointParticleLookup => Set<MeasuredPointParticleLookup>();
+
+		public DbSet<ReclassifyActions> RequestedReclassifyActions => Set<ReclassifyActions>();
+
+		public IDbSet<MeasurementSizeView> MeasurementSizeView => Set<MeasurementSizeView>();
+
+		public DbSet<GrainElementQuant> GrainElementQuants => Set<GrainElementQuant>();
+
 		public IDbSet<AcquisitionTile> AcquisitionTiles => Set<AcquisitionTile>();
 
 		public IDbSet<AcquisitionTilePartVisible> AcquisitionTilePartsVisible => Set<AcquisitionTilePartVisible>();
