@@ -37,6 +37,7 @@ using Welteren.LithotypeModel.Infrastructure;
 using Welteren.LithotypeModel.Rules;
 using WelterenAppLib;
 using WelterenMineralModel;
+using WelterenMineralModel.Classification.Pyramids;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.LogicMigrations;
@@ -149,6 +150,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
 
          configuration.RegisterType<RawPyramidAccessFactory>().AsImplementedInterfaces();
          configuration.RegisterType<RawPyramidTileProvider>().AsImplementedInterfaces();
+         configuration.RegisterType<PyramidInfoLoader>().AsImplementedInterfaces();
 
          configuration.RegisterType<XrayIO>().AsImplementedInterfaces();
 
