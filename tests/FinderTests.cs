@@ -19,38 +19,49 @@ namespace Tests
 
         public void Dispose() => Directory.Delete(_dir, true);
 
-        private Guid Measurement(string folder)
+        private static Guid Measurement(string dir, string folder)
         {
-            File.WriteAllText(Path.Combine(_dir, "measurement.txt"), ReportsMeasurement.Data);
-            var line = ReportsMeasurement.Run("reports-fill", folder, Path.Combine(_dir, "measurement.txt")).First(l => l.StartsWith("tileset "));
+            File.WriteAllText(Path.Combine(dir, "measurement.txt"), ReportsMeasurement.Data);
+            var line = ReportsMeasurement.Run("reports-fill", folder, Path.Combine(dir, "measurement.txt")).First(l => l.StartsWith("tileset "));
             return Guid.Parse(line.Split(' ')[1]);
         }
 
-        [Fact]
-        public void FindsMapsMineralogyAndQemscanProjectsAndSkipsAnEmptyOne()
+        /// <summary>
+        /// Lays out under DIR a QEMSCAN project (and one without its measurement), a Maps mineralogy
+        /// data file and a Maps project with one EDS layer; gives their tile set ids.
+        /// </summary>
+        public static (Guid Qemscan, Guid Mineralogy, Guid Maps) LayOutProjects(string dir)
         {
-            Directory.CreateDirectory(_dir);
+            Directory.CreateDirectory(dir);
             // QEMSCAN: the project file beside its measurement; a second one holds no measurement.
-            var qemscan = Measurement(Path.Combine(_dir, "qemscan"));
-            File.WriteAllText(Path.Combine(_dir, "qemscan", "sample.nxd"), "");
-            Directory.CreateDirectory(Path.Combine(_dir, "qemscan", "empty"));
-            File.WriteAllText(Path.Combine(_dir, "qemscan", "empty", "none.nxd"), "");
+            var qemscan = Measurement(dir, Path.Combine(dir, "qemscan"));
+            File.WriteAllText(Path.Combine(dir, "qemscan", "sample.nxd"), "");
+            Directory.CreateDirectory(Path.Combine(dir, "qemscan", "empty"));
+            File.WriteAllText(Path.Combine(dir, "qemscan", "empty", "none.nxd"), "");
             // Maps mineralogy data file naming its acquisition folder.
-            var mineralogy = Measurement(Path.Combine(_dir, "nanomin", "m1"));
-            new MapsMineralogyDataFileHandler().Write(Path.Combine(_dir, "nanomin", "m1" + MapsMineralogyData.FileExtension),
+            var mineralogy = Measurement(dir, Path.Combine(dir, "nanomin", "m1"));
+            new MapsMineralogyDataFileHandler().Write(Path.Combine(dir, "nanomin", "m1" + MapsMineralogyData.FileExtension),
                 new MapsMineralogyData { AcquisitionDataFolder = "m1", TileSetId = mineralogy, TileSetName = "m1 tiles" });
             // Maps project with one EDS layer, its data in the plug-in folder.
-            var maps = Measurement(Path.Combine(_dir, "maps", "PluginData", "Mineralogy", "data"));
-            Directory.Move(Path.Combine(_dir, "maps", "PluginData", "Mineralogy", "data"), Path.Combine(_dir, "maps", "PluginData", "Mineralogy", maps.ToString().Substring(0, 8)));
+            var maps = Measurement(dir, Path.Combine(dir, "maps", "PluginData", "Mineralogy", "data"));
+            Directory.Move(Path.Combine(dir, "maps", "PluginData", "Mineralogy", "data"), Path.Combine(dir, "maps", "PluginData", "Mineralogy", maps.ToString().Substring(0, 8)));
             var project = new MapsProjectInfo
             {
                 DisplayName = "Maps sample", Guid = Guid.NewGuid(),
                 LayerGroups = new System.Collections.Generic.List<LayerGroup> { new LayerGroup { DisplayName = "Site 1", Layers = new System.Collections.Generic.List<ILayer> { new TileLayer { Guid = maps, DisplayName = "Site 1/EDS map", PluginGuid = new Guid("726782A4-563B-40ed-9C4C-0365B69FDFBC") } } } }
             };
-            using (var writer = XmlWriter.Create(Path.Combine(_dir, "maps", MapsProjectInfo.ProjectDataFileName)))
+            using (var writer = XmlWriter.Create(Path.Combine(dir, "maps", MapsProjectInfo.ProjectDataFileName)))
             {
                 new DataContractSerializer(typeof(MapsProjectInfo)).WriteObject(writer, project);
             }
+
+            return (qemscan, mineralogy, maps);
+        }
+
+        [Fact]
+        public void FindsMapsMineralogyAndQemscanProjectsAndSkipsAnEmptyOne()
+        {
+            var (qemscan, mineralogy, maps) = LayOutProjects(_dir);
 
             var lines = ReportsMeasurement.Run("project-find", _dir);
             Assert.Contains(lines, l => l.Contains("QemScanDataSource, tileset " + qemscan));

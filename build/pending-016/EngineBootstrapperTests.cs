@@ -96,5 +96,25 @@ namespace Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
+        [Fact]
+        public void ProjectSearchThroughTheContainerListsOnlyMeasurementsOfASupportedConfiguration()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "engineprojects-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var (qemscan, _, _) = FinderTests.LayOutProjects(Path.Combine(dir, "projects"));
+
+                var output = ReportsMeasurement.Run("engine-project-find", Path.Combine(dir, "reference.db"), Path.Combine(dir, "projects"));
+
+                // The measurements are of SEM / EDS / 20 kV, which the reference data holds no element spectra for: the
+                // container's configuration service drops the Maps layers; a QEMSCAN project is not checked.
+                Assert.Equal(new[] { "qemscan/sample: QemScanDataSource, tileset " + qemscan, "1 projects" }, output);
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
     }
 }
