@@ -33,7 +33,11 @@ namespace Rendario.Applications.WelterenMineral.Utils.Disposable
         /// Process priority is changed for the whole process, so overlapping instances restore in
         /// reverse order of creation.
         /// </summary>
-        public ProcessPriorityIdle(ProcessPriorityClass processPriority = ProcessPriorityClass.Idle, ThreadPriority threadPriority = ThreadPriority.Lowest)
+        public ProcessPriorityIdle() : this(ProcessPriorityClass.Idle, ThreadPriority.Lowest)
+        {
+        }
+
+        public ProcessPriorityIdle(ProcessPriorityClass processPriority, ThreadPriority threadPriority)
         {
             _initialProcessPriority = Process.GetCurrentProcess().PriorityClass;
             Process.GetCurrentProcess().PriorityClass = processPriority;
