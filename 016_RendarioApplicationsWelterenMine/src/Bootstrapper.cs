@@ -28,6 +28,7 @@ using Rendario.XrayAnalysis.WelterenMineralAnalysis;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using ImageProcessing.ParticleProcessing;
 using ImageProcessing.GrainProcessing;
+using ImageProcessing.SampleSegmentation;
 using CommonServiceLocator;
 using Welteren;
 using Welteren.Configuration.Model;
@@ -138,6 +139,8 @@ namespace Rendario.Applications.WelterenMineral.Classification
          configuration.RegisterType<ParticleDbFactory>().AsImplementedInterfaces();
 
          configuration.RegisterType<ParticulationRunner>().AsImplementedInterfaces();
+         configuration.RegisterType<SampleSegmentationSettingsFileHandler>().AsImplementedInterfaces();
+         configuration.RegisterType<PorosityService>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainBuilder>().AsImplementedInterfaces();
 
