@@ -252,5 +252,87 @@ namespace Host
             }
             return 0;
         }
+
+        /// <summary>
+        /// The host's progress display: states and messages to the console; a cancel is asked for
+        /// through RequestCancel.
+        /// </summary>
+        private sealed class ConsoleProgressDisplay : IProgressDisplay
+        {
+            private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
+            private IProgressState _state;
+
+            public void SetProgressState(IProgressState newState)
+            {
+                _state = newState;
+                Console.WriteLine($"state {newState?.GetType().Name}");
+            }
+
+            public IProgressState GetProgressState() => _state;
+
+            public void UpdateProgress(double percentComplete) { }
+
+            public void UpdateStateText(int value) => UpdateStateText(value.ToString(CultureInfo.InvariantCulture));
+
+            public void UpdateStateText(string value) => CurrentStateText = value;
+
+            public string CurrentStateText { get; set; }
+
+            public void CheckIfCancelIsPending() => _cancel.Token.ThrowIfCancellationRequested();
+
+            public void UpdatePreviewImage(System.Drawing.Bitmap previewImage) { }
+
+            public CancellationToken CancellationToken => _cancel.Token;
+
+            public void RequestCancel() => _cancel.Cancel();
+        }
+
+        [Verb("engine-classify", "REFDB RECIPE PROJECT TILESET  classify a Maps project's tile set against RECIPE of the mineral reference database REFDB through the engine's container (DataLoader, MeasurementAnalyser), then load the classified result back and print it")]
+        static int EngineClassify(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper(builder =>
+            {
+                builder.Register(c => new MineralReferenceDbContextFactory(Path.GetFullPath(args[0]), XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData,
+                    c.Resolve<IMigratedDatabaseCache>(), c.Resolve<ILogicMigration>())).As<IMineralReferenceDbContextFactory>().SingleInstance();
+                builder.RegisterType<ConsoleMessageDisplayer>().AsImplementedInterfaces();
+                builder.RegisterType<DataLoader>();
+            }))
+            {
+                bootstrapper.Container.GetInstance<XRayDbContextWarmup>().Initialize();
+                RecipeId recipeId;
+                using (var context = bootstrapper.Container.GetInstance<IMineralReferenceDbContextFactory>().Connect(DbConnectMode.ReadOnly))
+                {
+                    recipeId = context.RecipesList.AsEnumerable().FirstOrDefault(r => r.Name == args[1])?.Id ?? RecipeId.EmptyRecipeId;
+                }
+
+                var container = bootstrapper.Container;
+                var source = new MapsDataSource(Path.GetFullPath(args[2]), Guid.Parse(args[3]), Path.GetFileNameWithoutExtension(args[2]), "Tile set",
+                    container.GetInstance<IXRayDbContextFactoryFactory>());
+                source.Initialize();
+                var loader = container.GetInstance<DataLoader.Factory>()(source, container.GetInstance<IMineralDatabase>(), container.GetInstance<IElementDatabase>(),
+                    container.GetInstance<IWelterenMineralAnalyser>(), container.GetInstance<IElementalAnalyser>());
+                if (!loader.MeasurementOkToLoad(out var error))
+                {
+                    Console.WriteLine($"not usable: {error}");
+                    return 1;
+                }
+
+                var progress = new ConsoleProgressDisplay();
+                loader.ProcessDataAsync(recipeId, progress, _ => { }, ".msa", 0, false).Wait();
+                if (!loader.TryLoadData(out var results, false, progress))
+                {
+                    Console.WriteLine($"not loaded: {progress.CurrentStateText}");
+                    return 1;
+                }
+
+                using (results)
+                {
+                    var images = results.ProcessedImages;
+                    Console.WriteLine($"classified: {images.MineralogySize.Width} x {images.MineralogySize.Height} pixels in {results.Folder}");
+                    Console.WriteLine($"minerals {results.EnabledCompositionalRanges.Count}, texture layers {string.Join(" ", images.AvailableTextureLayers().Select(l => l.Name).OrderBy(n => n))}");
+                }
+            }
+            return 0;
+        }
     }
 }
