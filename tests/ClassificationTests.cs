@@ -59,8 +59,8 @@ namespace Tests
             using (var context = reference.Connect(DbConnectMode.ReadOnly))
             {
                 Assert.Contains("cannot be loaded", loader.LoadRecipeAndComputeVariations(context, RecipeId.EmptyRecipeId, config).ValidationError);
-                // The reference data holds element spectra for O, Mg, Al, Si, Ca and Fe only: the loader requires carbon.
-                var loaded = loader.LoadRecipeAndComputeVariations(context, recipeId, config);
+                // The reference data holds element spectra for O, Mg, Al, Si, Ca and Fe only at Quanta 20 kV: the loader requires carbon.
+                var loaded = loader.LoadRecipeAndComputeVariations(context, recipeId, new SystemConfiguration("Quanta", "XFlash 6 Series", 20));
                 Assert.Equal("Loaded recipe", loaded.RecipeName);
                 Assert.StartsWith("Unable to find carbon", loaded.ValidationError);
                 Assert.Contains("no element spectra", loader.LoadRecipeAndComputeVariations(context, recipeId, new SystemConfiguration("Teneo", "XFlash 6 Series", 5)).ValidationError);
