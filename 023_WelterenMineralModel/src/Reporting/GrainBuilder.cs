@@ -618,7 +618,7 @@ namespace WelterenMineralModel.Reporting
                                      // Each region passes a copy of its mask, so the metadata
                                      // check does not share one mask between threads.
                                      var grainMetadata = grainMetadataService.GetGrainMetadata(grain.MaskCopy(), fragmentBSE, fragment.GlobalBounds, grain.RegionBounds, backgroundThreshold);
-                                     if (grainMetadata.MetadataType == GrainMetadata.GrainMetadataType.Pore)
+                                     if (grainMetadata.MetadataType != GrainMetadata.GrainMetadataType.Pore)
                                      {
                                          pointsExcludingPorosityStore.Add(grain);
                                      }
