@@ -17,6 +17,7 @@ using Rendario.Applications.WelterenMineral.Database.Copying;
 using Rendario.Applications.WelterenMineral.Database.MigratorService;
 using Rendario.Applications.WelterenMineral.Database.MineralReferenceData;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using Rendario.Applications.WelterenMineral.Utils;
@@ -330,6 +331,40 @@ namespace Host
                     var images = results.ProcessedImages;
                     Console.WriteLine($"classified: {images.MineralogySize.Width} x {images.MineralogySize.Height} pixels in {results.Folder}");
                     Console.WriteLine($"minerals {results.EnabledCompositionalRanges.Count}, texture layers {string.Join(" ", images.AvailableTextureLayers().Select(l => l.Name).OrderBy(n => n))}");
+                }
+            }
+            return 0;
+        }
+
+        [Verb("engine-results", "DATAFILE.MapsMinData [X,Y...] [--delete]  the processed results of a Maps mineralogy measurement through the engine's container (ProcessedResultsFactoryFactory): the state of its results folder and, when complete, the results read back from its pyramids (size, texture layers, BSE grey level at points); --delete deletes the results but the unchanging pyramids, and gives the state again")]
+        static int EngineResults(string[] args)
+        {
+            using (var bootstrapper = CreateBootstrapper())
+            {
+                var container = bootstrapper.Container;
+                var file = Path.GetFullPath(args[0]);
+                var source = new MapsMineralogyDataSource(file, container.GetInstance<IMapsMineralogyDataFileHandler>().Read(file));
+                var factory = container.GetInstance<ProcessedResultsFactoryFactory>()(source);
+                Console.WriteLine($"results {factory.CanCreate} in {factory.DataFolder}");
+                if (factory.CanCreate == ProcessedResultsCreation.Complete)
+                {
+                    using (var results = factory.Create(container.GetInstance<IMineralDatabase>(), container.GetInstance<IElementDatabase>(), Tuple.Create(RecipeId.EmptyRecipeId, "recipe"), null))
+                    {
+                        Console.WriteLine($"{results.MineralogySize.Width} x {results.MineralogySize.Height} pixels, texture layers {string.Join(" ", results.AvailableTextureLayers().Select(l => l.Name).OrderBy(n => n))}");
+                        foreach (var point in args.Skip(1).Where(a => a.Contains(',')))
+                        {
+                            var xy = point.Split(',').Select(v => int.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                            Console.WriteLine($"({xy[0]}, {xy[1]}) BSE {results.GetBse(new System.Drawing.Point(xy[0], xy[1])).ToString(CultureInfo.InvariantCulture)}");
+                        }
+
+                    }
+                }
+
+                if (args.Contains("--delete"))
+                {
+                    factory.DeleteResults();
+                    var left = Directory.Exists(factory.DataFolder) ? Directory.EnumerateFileSystemEntries(factory.DataFolder).Select(Path.GetFileName).OrderBy(n => n) : Enumerable.Empty<string>();
+                    Console.WriteLine($"deleted: results {factory.CanCreate}, left {string.Join(" ", left)}");
                 }
             }
             return 0;

@@ -5,6 +5,7 @@ using System.Linq;
 using Host;
 using QemScan.SampleMeasurement;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.Utils.Databases;
 using WelterenMineralModel.Measurements.Maps;
@@ -110,6 +111,36 @@ namespace Tests
                 // The measurements are of SEM / EDS / 20 kV, which the reference data holds no element spectra for: the
                 // container's configuration service drops the Maps layers; a QEMSCAN project is not checked.
                 Assert.Equal(new[] { "qemscan/sample: QemScanDataSource, tileset " + qemscan, "1 projects" }, output);
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void IncompleteProcessedResultsAreDeletedButTheUnchangingPyramids()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "engineresults-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                // The classification's part: the measurement, its result pyramids and its BSE texture.
+                File.WriteAllText(Path.Combine(dir, "measurement.txt"), ReportsMeasurement.Data);
+                var tileSetId = Guid.Parse(ReportsMeasurement.Run("reports-fill", Path.Combine(dir, "m1"), Path.Combine(dir, "measurement.txt")).First(l => l.StartsWith("tileset ")).Split(' ')[1]);
+                var dataFile = Path.Combine(dir, "m1" + MapsMineralogyData.FileExtension);
+                new MapsMineralogyDataFileHandler().Write(dataFile, new MapsMineralogyData { AcquisitionDataFolder = "m1", TileSetId = tileSetId, TileSetName = "m1" });
+                var results = Path.Combine(dir, "m1", "classification-results");
+                ReportsMeasurement.Run("render-results", Path.Combine(dir, "m1", "XRayData.db"), results, "4", "2", "0,0,2,2=Quartz:100:0.9", "2,0,2,2=Pyrite:50:0.5");
+                ReportsMeasurement.Run("pyramid-write", Path.Combine(results, "Texture BSE"), "4", "2", "0,0,2,2=0.5", "2,0,2,2=1.0");
+                // Without the completion marker the results are incomplete; deleting them keeps the BSE pyramid, which does not
+                // change between classifications. (Reading complete results back is left to the engine-results verb: under Mono,
+                // the wait cursor the results show while loading and OpenCV's TIFF reading in one process corrupt the native heap
+                // in about half the runs.)
+                var output = ReportsMeasurement.Run("engine-results", dataFile, "--delete");
+
+                Assert.StartsWith("results Incomplete", output[0]);
+                Assert.Equal("deleted: results Incomplete, left Texture BSE", output.Last());
             }
             finally
             {
