@@ -97,6 +97,8 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		IDbSet<TileSetResults> TileSetsResults { get; }
 
+		IDbSet<BasicTypes.Models.SegmentationSettings.SegmentationSettings> AcquisitionSegmentationSettings { get; }
+
 		IDbSet<MeasurementDuration> MeasurementDurationData { get; }
 
 		IDbSet<MeasuredPoint> MeasuredPoints { get; }
@@ -108,6 +110,14 @@ namespace Rendario.Applications.WelterenMineral.Database
 		IDbSet<MeasurementPointGlobalPosition> MeasurementPointGlobalPosition { get; }
 
 		IDbSet<MeasuredPointSpatialLookup> MeasuredPointsLookup { get; }
+
+		IDbSet<MeasuredPointParticleLookup> MeasuredPointParticleLookup { get; }
+
+		DbSet<ReclassifyActions> RequestedReclassifyActions { get; }
+
+		IDbSet<MeasurementSizeView> MeasurementSizeView { get; }
+
+		DbSet<GrainElementQuant> GrainElementQuants { get; }
 
 		IDbSet<QuantifiedElement> QuantifiedElements { get; }
 

@@ -129,7 +129,7 @@ namespace WelterenMineralModel.MineralDatabase
                 {
                     using (var grainSpectrumFuser = new GrainSpectraFuser(context, _xrayIoFactory, _fileSystem))
                     {
-                        var grains = context.LoadGrainsAndProperties(_loaderCancellationSource, out var solidSolutionCompositionalRangeTypeSafeLookup, out var tilesetDescription);
+                        var grains = context.LoadGrainsAndProperties(_loaderCancellationSource.Token, out var solidSolutionCompositionalRangeTypeSafeLookup, out var tilesetDescription);
                         var grainArray = new GrainMineralArea[grains.Count];
                         var missingMinerals = 0;
                         Parallel.ForEach(
