@@ -33,7 +33,7 @@ namespace Host
         }
 
 #pragma warning disable 612, 618 // the entities are built here the way the database loads them (obsolete setters)
-        public static Loaded Load(string file)
+        public static Loaded Load(string file, SolidSolutionCompositionalRangeDefinition background = null)
         {
             var json = JObject.Parse(File.ReadAllText(file));
             var parser = new ChemicalFormulaParser();
@@ -97,7 +97,7 @@ namespace Host
 
             var database = new MineralDatabase(solidSolutions, definitions, variations.Values.ToList(), new Dictionary<string, double>(),
                 ((string)json["unclassifiedColour"]).FromHexString(), (double)json["unclassifiedDensity"], MineralId.Unclassified,
-                new SolidSolutionCompositionalRangeDefinition(), RecipeId.EmptyRecipeId, assays, new List<SumSpectrumMetadata>());
+                background ?? new SolidSolutionCompositionalRangeDefinition(), RecipeId.EmptyRecipeId, assays, new List<SumSpectrumMetadata>());
             return new Loaded { Database = database, VariationsByName = variations };
         }
 #pragma warning restore 612, 618

@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Infrastructure;
 using System.Linq;
+using System.Reflection;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
@@ -45,11 +48,22 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
             {
                 return;
             }
+            // The references an entity's foreign keys stand for are left out while it is added: the entities they
+            // point at are stored already, and may come from other contexts or no-tracking queries, which the
+            // context cannot take. The foreign key values are written.
+            var references = ForeignKeyReferences();
+            var held = entities.Select(e => references.Select(r => r.GetValue(e)).ToArray()).ToList();
+            foreach (var entity in entities)
+            {
+                references.ForEach(r => r.SetValue(entity, null));
+            }
+
             _context.Database.UseTransaction((DbTransaction)_transaction);
             try
             {
                 _context.Set<T>().AddRange(entities);
-                foreach (var related in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added && !(e.Entity is T)).ToList())
+                // Parts of T's own row (entities split from the same table, e.g. a fragment's mask) are inserted with it.
+                foreach (var related in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added && !(e.Entity is T) && !SharesTable(e.Entity)).ToList())
                 {
                     related.State = EntityState.Unchanged;
                 }
@@ -62,7 +76,24 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
             finally
             {
                 _context.Database.UseTransaction(null);
+                var i = 0;
+                foreach (var entity in entities)
+                {
+                    var values = held[i++];
+                    references.ForEach(r => r.SetValue(entity, values[references.IndexOf(r)]));
+                }
             }
+        }
+
+        private static bool SharesTable(object entity)
+        {
+            var table = TableName(typeof(T));
+            return table != null && table == TableName(System.Data.Entity.Core.Objects.ObjectContext.GetObjectType(entity.GetType()));
+        }
+
+        private static string TableName(System.Type type)
+        {
+            return ((System.ComponentModel.DataAnnotations.Schema.TableAttribute)System.Attribute.GetCustomAttribute(type, typeof(System.ComponentModel.DataAnnotations.Schema.TableAttribute)))?.Name;
         }
 
         private sealed class StreamingWriter : IStreamingDatabaseBulkWriter<T>
@@ -85,6 +116,15 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                 _owner.Insert(_pending);
                 _pending.Clear();
             }
+        }
+
+        private List<PropertyInfo> ForeignKeyReferences()
+        {
+            var entityType = ((IObjectContextAdapter)_context).ObjectContext.MetadataWorkspace.GetItems<EntityType>(DataSpace.CSpace).Single(e => e.Name == typeof(T).Name);
+            return entityType.NavigationProperties
+                .Where(n => n.ToEndMember.RelationshipMultiplicity != RelationshipMultiplicity.Many && n.GetDependentProperties().Any())
+                .Select(n => typeof(T).GetProperty(n.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                .ToList();
         }
     }
 
