@@ -157,7 +157,8 @@ namespace Emgu.CV
 
         public static Mat Imread(string filename, ImreadModes loadType = ImreadModes.Color)
         {
-            return new Mat(OpenCvSharp.Cv2.ImRead(filename, (OpenCvSharp.ImreadModes)loadType));
+            // The code's Windows paths reach here: Mono maps them for its own file calls (MONO_IOMAP), OpenCV does not.
+            return new Mat(OpenCvSharp.Cv2.ImRead(filename.Replace('\\', System.IO.Path.DirectorySeparatorChar), (OpenCvSharp.ImreadModes)loadType));
         }
     }
 }
