@@ -11,6 +11,7 @@ using Autofac.Extras.DynamicProxy2;
 using Castle.DynamicProxy;
 using Rendario.Applications.WelterenMineral.BasicTypes;
 using Rendario.Applications.WelterenMineral.BasicTypes.Classification;
+using Rendario.Applications.WelterenMineral.BasicTypes.EdsCalibration.PeakAlignment;
 using Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.Database;
@@ -26,6 +27,8 @@ using Rendario.Mre.Business;
 using Rendario.XrayAnalysis.WelterenMineralAnalysis;
 using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurements;
 using ImageProcessing.ParticleProcessing;
+using ImageProcessing.GrainProcessing;
+using ImageProcessing.SampleSegmentation;
 using CommonServiceLocator;
 using Welteren;
 using Welteren.Configuration.Model;
@@ -35,6 +38,7 @@ using Welteren.LithotypeModel.Infrastructure;
 using Welteren.LithotypeModel.Rules;
 using WelterenAppLib;
 using WelterenMineralModel;
+using WelterenMineralModel.Classification.Pyramids;
 using WelterenMineralModel.Classification.Pyramids.RawAccess;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.LogicMigrations;
@@ -119,6 +123,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          configuration.RegisterType<RecipeCopier>().AsImplementedInterfaces();
          configuration.RegisterType<MineralReferenceDataLoaderFactory>().AsImplementedInterfaces();
          configuration.RegisterType<MineralReferenceDataLoader>().AsImplementedInterfaces();
+         configuration.RegisterType<PeakAlignmentResampler>().AsImplementedInterfaces();
 
          configuration.RegisterType<MineralogyLoader>().AsImplementedInterfaces();
          configuration.RegisterType<MineralAssociationRunner>();
@@ -134,17 +139,21 @@ namespace Rendario.Applications.WelterenMineral.Classification
          configuration.RegisterType<ParticleDbFactory>().AsImplementedInterfaces();
 
          configuration.RegisterType<ParticulationRunner>().AsImplementedInterfaces();
+         configuration.RegisterType<SampleSegmentationSettingsFileHandler>().AsImplementedInterfaces();
+         configuration.RegisterType<PorosityService>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainBuilder>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainFusing>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainBuilderFactory>().AsImplementedInterfaces();
+         configuration.RegisterType<GrainPathCalculator>().AsImplementedInterfaces();
 
          configuration.RegisterType<GrainSegmentationRunner>().AsImplementedInterfaces();
 
          configuration.RegisterType<RawPyramidAccessFactory>().AsImplementedInterfaces();
          configuration.RegisterType<RawPyramidTileProvider>().AsImplementedInterfaces();
+         configuration.RegisterType<PyramidInfoLoader>().AsImplementedInterfaces();
 
          configuration.RegisterType<XrayIO>().AsImplementedInterfaces();
 
@@ -175,6 +184,7 @@ namespace Rendario.Applications.WelterenMineral.Classification
          // data-source lookup.
          configuration.Register((c, p) => c.Resolve<MeasurementTypeDependentFactory<IMeasurementData>>().Create(p)).OnPreparing(AutofacExtensions.ForwardFactoryParameters);
 
+         configuration.RegisterType<ProcessedResultsFactory>().AsImplementedInterfaces();
          configuration.RegisterGeneratedFactory<ProcessedResultsFactoryFactory>();
 
          configuration.RegisterType<SystemConfigurationBusiness>().AsImplementedInterfaces();
