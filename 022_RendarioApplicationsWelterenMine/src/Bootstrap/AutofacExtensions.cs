@@ -11,9 +11,10 @@ namespace Rendario.Applications.WelterenMineral.Utils.Bootstrap
         private static List<Parameter> _forwardedParameters;
 
         /// <summary>
-        /// A Preparing handler that hands the parameters of a factory call on to the component the
+        /// A Preparing handler that hands the parameters of a factory call on to the components the
         /// factory resolves next on the same thread: a resolve that brings parameters stores them,
-        /// the next one that brings none receives them.
+        /// the ones after it that bring none receive them (a component's dependencies resolve one
+        /// after another, each without the factory's parameters).
         /// </summary>
         public static void ForwardFactoryParameters(PreparingEventArgs e)
         {
@@ -25,7 +26,6 @@ namespace Rendario.Applications.WelterenMineral.Utils.Bootstrap
             else if (_forwardedParameters != null)
             {
                 e.Parameters = _forwardedParameters;
-                _forwardedParameters = null;
             }
         }
     }
