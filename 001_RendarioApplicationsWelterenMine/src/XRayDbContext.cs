@@ -98,7 +98,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		public void ExecuteSql(string sql)
 		{
-			Database.ExecuteSqlCommand(sql);
+			Database.ExecuteSqlCommand(TransactionalBehavior.DoNotEnsureTransaction, sql);
 		}
 
 		public IDbConnection DbConnection => Database.Connection;
