@@ -14,7 +14,6 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
         {
             Alter.Table("Recipe").AddColumn("LongAcquisitionSpectralMatchThreshold").AsFloat().Nullable();
             Alter.Table("RuleSet").AddColumn("LongAcquisitionMinimumPhotons").AsInt32().Nullable();
-            Alter.Table("SolidSolutionCompositionalRange").AddColumn("Impossible").AsBoolean().NotNullable().WithDefaultValue(false);
             Alter.Table("Grains").AddColumn("CompositionalRangeId").AsGuid().Nullable();
             Alter.Table("GrainProperty")
                 .AddColumn("Weight").AsDouble().NotNullable().WithDefaultValue(0)

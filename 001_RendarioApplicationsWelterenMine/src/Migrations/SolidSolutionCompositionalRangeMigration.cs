@@ -98,7 +98,8 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 				.WithColumn("Name").AsString()
 				.WithColumn("Colour").AsString()
 				.WithColumn("RangeStore").AsString().Nullable()
-				.WithColumn("EntireRangeFlag").AsBoolean();
+				.WithColumn("EntireRangeFlag").AsBoolean()
+				.WithColumn("Impossible").AsBoolean().NotNullable().WithDefaultValue(false);
 
 			// For each existing solid solution, create the fully open compositional range list
 			// (which mimics the current way of working).
