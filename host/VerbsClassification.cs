@@ -24,7 +24,7 @@ namespace Host
     /// </summary>
     public static class VerbsClassification
     {
-        [Verb("recipe-load", "REFDB RECIPE [MINERAL...] [--config SEM DETECTOR KV]  load RECIPE's reference data (mineral variations, solid solutions, element references) from the mineral reference database REFDB (created when missing); with MINERALs, the recipe is first made of those minerals")]
+        [Verb("recipe-load", "REFDB RECIPE [MINERAL...] [--config SEM DETECTOR KV]  load RECIPE's reference data (mineral variations, solid solutions, element references) from the mineral reference database REFDB (created when missing) and find the reference mineral nearest in chemistry to each of its minerals; with MINERALs, the recipe is first made of those minerals")]
         static int RecipeLoad(string[] args)
         {
             var at = Array.IndexOf(args, "--config");
@@ -54,7 +54,7 @@ namespace Host
             }
 
             var mineralService = new MineralService(new NearbyMineralFinderService());
-            var loaderFactory = new MineralReferenceDataLoaderFactory(new ElementSpectraService(), mineralService.MineralCalculationService, new NearbyMineralFinderService(), null);
+            var loaderFactory = new MineralReferenceDataLoaderFactory(new ElementSpectraService(), mineralService.MineralCalculationService, mineralService.NearbyFinderService, null);
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
                 var recipe = context.RecipesList.AsEnumerable().FirstOrDefault(r => r.Name == names[1]);
@@ -75,6 +75,13 @@ namespace Host
                 foreach (var variation in data.MineralDatabaseVariations)
                 {
                     Console.WriteLine($"  {variation}");
+                }
+
+                // The reference mineral (with a spectrum at the configuration) closest in chemistry to each of the recipe's minerals.
+                foreach (var ruleSet in recipe.RuleSets)
+                {
+                    var nearby = mineralService.NearbyFinderService.FindClosestMineralTo(context, ruleSet.Mineral, config, out var error);
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "nearby {0}: {1} (chemistry error {2:F2})", ruleSet.Mineral.Name, nearby?.Definition.Name ?? "none", error));
                 }
             }
 

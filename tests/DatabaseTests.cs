@@ -163,6 +163,9 @@ namespace Tests
             using (var connection = factory.ConnectRaw(DbConnectMode.Write))
             using (var transaction = connection.BeginTransaction())
             {
+                // The migrations made the list of the reference data's groups already: it is made again below.
+                Exec(connection, transaction, "DELETE FROM ReportingGroupEntry");
+                Exec(connection, transaction, "DELETE FROM ReportingGroup");
                 // Two ranges of one solid solution in the group 'Carbonate', one in 'Oxide'.
                 Guid grouping = Guid.NewGuid(), level = Guid.NewGuid();
                 Exec(connection, transaction, "INSERT INTO MineralGrouping (Id, Name) VALUES (@a, 'Dana classification')", grouping);
@@ -183,8 +186,9 @@ namespace Tests
 
             Assert.Equal(0, Run("db-secondary-list", file));
 
-            Assert.Equal(2, Scalar(file, "SELECT COUNT(*) FROM ReportingGroup g JOIN ReportingSecondaryList l ON l.Id = g.ReportingSecondaryListId WHERE l.DisplayName = 'standard'"));
-            Assert.Equal(3, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry"));
+            // Besides the reference data's three groups (Quartz, Calcite, Hematite group), one range each.
+            Assert.Equal(5, Scalar(file, "SELECT COUNT(*) FROM ReportingGroup g JOIN ReportingSecondaryList l ON l.Id = g.ReportingSecondaryListId WHERE l.DisplayName = 'standard'"));
+            Assert.Equal(6, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry"));
             Assert.Equal(2, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry e JOIN ReportingGroup g ON g.Id = e.ReportingGroupId WHERE g.DisplayName = 'Carbonate'"));
         }
 

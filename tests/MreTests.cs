@@ -42,8 +42,8 @@ namespace Tests
         private static Mineral AddMineral(MreBusiness mre, string name, params (string Element, float Percent)[] chemistry)
         {
             var levels = mre.MineralGrouping.GetGroupingLevels();
-            var danaClass = mre.MineralGrouping.CreateDanaCategory("Oxides", levels[0], null, Red);
-            var group = mre.MineralGrouping.CreateDanaCategory("Hematite group", levels[1], danaClass, Red);
+            var danaClass = mre.MineralGrouping.CreateDanaCategory("Sulphides", levels[0], null, Red);
+            var group = mre.MineralGrouping.CreateDanaCategory("Pyrite group", levels[1], danaClass, Red);
             var danaMineral = mre.MineralGrouping.CreateDanaCategory(name, levels[2], group, Red);
             var mineral = mre.Mineral.CreateMineral();
             mre.MineralGrouping.CreateDanaVariety(name, levels[3], danaMineral, Red, mineral);
@@ -60,7 +60,8 @@ namespace Tests
             using (var mre = VerbsMre.Open(_db))
             {
                 Assert.True(File.Exists(_db));
-                Assert.Empty(mre.Mineral.GetAll());
+                // The reference minerals the reference data holds.
+                Assert.Equal(new[] { "Quartz", "Calcite", "Hematite" }, mre.Mineral.GetAll().Select(m => m.Name));
                 var service = (ISemConfigurationService)mre.GetService(typeof(ISemConfigurationService));
                 Assert.NotEmpty(service.SupportedConfigurations());
                 Assert.False(mre.HasChanges());
@@ -72,20 +73,20 @@ namespace Tests
         {
             using (var mre = VerbsMre.Open(_db))
             {
-                AddMineral(mre, "Hematite", ("Fe", 69.9f), ("O", 30.1f));
+                AddMineral(mre, "Pyrite", ("Fe", 46.5f), ("S", 53.5f));
                 mre.SaveChanges();
             }
             using (var mre = VerbsMre.Open(_db))
             {
-                var mineral = mre.Mineral.GetAll().Single();
-                Assert.Equal("Hematite", mineral.Name);
+                var mineral = mre.Mineral.GetAll().Last();
+                Assert.Equal("Pyrite", mineral.Name);
                 Assert.Equal(100.0, mineral.ListComponents.Sum(c => c.Percentage.Value), 3);
-                mineral.DanaVarietyCategory.Name = "Specularite";
+                mineral.DanaVarietyCategory.Name = "Bravoite";
                 mre.SaveChanges();
             }
             using (var mre = VerbsMre.Open(_db))
             {
-                Assert.Equal("Oxides | Hematite group | Hematite | Specularite", mre.Mineral.GetAll().Single().DanaVarietyCategory.FullName);
+                Assert.Equal("Sulphides | Pyrite group | Pyrite | Bravoite", mre.Mineral.GetAll().Last().DanaVarietyCategory.FullName);
             }
         }
 
@@ -94,22 +95,22 @@ namespace Tests
         {
             using (var mre = VerbsMre.Open(_db))
             {
-                AddMineral(mre, "Hematite", ("Fe", 69.9f), ("O", 30.1f));
-                var group = mre.MineralGrouping.GetDisplayDanaGroups().Single();
+                AddMineral(mre, "Pyrite", ("Fe", 46.5f), ("S", 53.5f));
+                var group = mre.MineralGrouping.GetDisplayDanaGroups().Single(g => g.Name == "Pyrite group");
                 var corundum = mre.MineralGrouping.CreateDanaCategory("Corundum", mre.MineralGrouping.GetGroupingLevels()[2], group, Red);
                 Assert.True(mre.MineralGrouping.DanaNameAlreadyExists("corundum", group));
-                mre.MineralGrouping.MoveToIndex(corundum, group.SubCategories.Single(c => c.Name == "Hematite"), true);
+                mre.MineralGrouping.MoveToIndex(corundum, group.SubCategories.Single(c => c.Name == "Pyrite"), true);
                 corundum.SetColor(mre.CategoryPalette.GetDefaultPalette(), Color.FromRgb(0x0F, 0x52, 0xBA));
                 mre.SaveChanges();
             }
             using (var mre = VerbsMre.Open(_db))
             {
-                var minerals = mre.MineralGrouping.GetDanaLevelOrderedByPosition(2);
-                Assert.Equal(new[] { "Corundum", "Hematite" }, minerals.Select(c => c.Name));
+                var minerals = mre.MineralGrouping.GetDanaLevelOrderedByPosition(2).Where(c => c.CategoryParent.Name == "Pyrite group").ToList();
+                Assert.Equal(new[] { "Corundum", "Pyrite" }, minerals.Select(c => c.Name));
                 Assert.Equal(minerals[1].CategoryId + ".01", minerals[1].SubCategories.Single().CategoryId);
                 Assert.Equal(Color.FromRgb(0x0F, 0x52, 0xBA), minerals[0].GetColor(mre.CategoryPalette.GetDefaultPalette()));
                 // Only categories holding minerals are displayed.
-                Assert.Equal(new[] { "Hematite" }, mre.MineralGrouping.GetDisplayDanaMinerals().Select(c => c.Name));
+                Assert.Equal(new[] { "Quartz", "Calcite", "Hematite", "Pyrite" }, mre.MineralGrouping.GetDisplayDanaMinerals().Select(c => c.Name));
             }
         }
 
@@ -118,16 +119,16 @@ namespace Tests
         {
             using (var mre = VerbsMre.Open(_db))
             {
-                var hematite = AddMineral(mre, "Hematite", ("Fe", 69.9f), ("O", 30.1f));
-                var solidSolution = new SolidSolution("Hematite-Ilmenite", hematite.DanaGroupCategory);
-                solidSolution.ListEndMembers.Add(hematite);
+                var pyrite = AddMineral(mre, "Pyrite", ("Fe", 46.5f), ("S", 53.5f));
+                var solidSolution = new SolidSolution("Pyrite-Cattierite", pyrite.DanaGroupCategory);
+                solidSolution.ListEndMembers.Add(pyrite);
                 mre.SolidSolution.CreateSolidSolution(solidSolution, mre.CategoryPalette.GetDefaultPalette());
                 mre.SaveChanges();
             }
             using (var mre = VerbsMre.Open(_db))
             {
-                Assert.True(mre.SolidSolution.NameExists("hematite-ilmenite"));
-                Assert.Equal("Hematite-Ilmenite", mre.Mineral.GetAll().Single().ListSolidSolutions.Single().Name);
+                Assert.True(mre.SolidSolution.NameExists("pyrite-cattierite"));
+                Assert.Equal("Pyrite-Cattierite", mre.Mineral.GetAll().Single(m => m.Name == "Pyrite").ListSolidSolutions.Single().Name);
             }
         }
 
@@ -158,7 +159,7 @@ namespace Tests
             }
             using (var mre = VerbsMre.Open(_db))
             {
-                Assert.Empty(mre.Mineral.GetAll());
+                Assert.Equal(new[] { "Quartz", "Calcite", "Hematite" }, mre.Mineral.GetAll().Select(m => m.Name));
             }
         }
     }
