@@ -51,10 +51,19 @@ namespace Rendario.Applications.WelterenMineral.Database
 		public IDbSet<StagePosition> StagePositions => Set<StagePosition>();
 
 		public IDbSet<TileSetResults> TileSetsResults => Set<TileSetResults>();
+		public IDbSet<BasicTypes.Models.SegmentationSettings.SegmentationSettings> AcquisitionSegmentationSettings => Set<BasicTypes.Models.SegmentationSettings.SegmentationSettings>();
 
 		public IDbSet<MeasurementDuration> MeasurementDurationData => Set<MeasurementDuration>();
 
 		public IDbSet<MeasuredPoint> MeasuredPoints => Set<MeasuredPoint>();
+
+		public IDbSet<MeasuredPointParticleLookup> MeasuredPointParticleLookup => Set<MeasuredPointParticleLookup>();
+
+		public DbSet<ReclassifyActions> RequestedReclassifyActions => Set<ReclassifyActions>();
+
+		public IDbSet<MeasurementSizeView> MeasurementSizeView => Set<MeasurementSizeView>();
+
+		public DbSet<GrainElementQuant> GrainElementQuants => Set<GrainElementQuant>();
 
 		public IDbSet<AcquisitionTile> AcquisitionTiles => Set<AcquisitionTile>();
 

@@ -29,9 +29,11 @@ namespace Welteren.Database
         Particle GetParticleForPosition(Guid tilesetId, Point position);
         List<Grain> GetGrainsForParticle(Guid particleId, Rectangle bounds);
         IEnumerable<ReadWriteContextManager.GlobalXrayPosition> FindXraysInsideBounds(Rectangle r);
-        ICollection<Grain> LoadGrainsAndProperties(CancellationTokenSource loaderCancellationSource, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup, out string tilesetDescription);
+        ICollection<Grain> LoadGrainsAndProperties(CancellationToken cancellationToken, out Dictionary<Guid, SolidSolutionCompositionalRangeId> solidSolutionCompositionalRangeTypeSafeLookup,
+            out string tilesetDescription, bool longAcquisitionGrainsOnly = false);
         void SaveBulkModalMineralogy(Guid tilesetId, Dictionary<SolidSolutionCompositionalRangeId, VolumeWeight> rawBulkMineralogy);
         void WriteGrainData(ref ConcurrentBag<Grain> grainsToWrite, ref ConcurrentBag<ParticleMineralProperty> particleMineralProperties, ParticleWeightFactory particleWeightFactory, ref ConcurrentBag<ParticleSizeMetrics> particleSizeMetrics);
         void WriteParticleWeightSummary(IEnumerable<ParticleCompositionProperty> particleCompositionSummaryData);
+        void WriteBatchGrainElementQuant(IEnumerable<GrainElementQuant> grainElementQuants);
     }
 }
