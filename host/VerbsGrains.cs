@@ -55,6 +55,8 @@ namespace Host
             {
                 // The measurement's background (what lies outside the particles), a range of its own.
                 background = Range(context, "Background").SolidSolutionCompositionalRangeDefinition;
+                // The reference data's Background is read from the database: its ranges are loaded while the context is open.
+                background.CompositionalRanges.ToList();
             }
 
             var mineralDatabase = MineralReferenceFile.Load(args[1], background).Database;
@@ -94,7 +96,7 @@ namespace Host
         /// </summary>
         private static CompositionalRange Range(IXRayDbContext context, string name)
         {
-            var stored = context.CompositionalRanges.ToList().FirstOrDefault(r => r.EncompassingSolidSolution.AsString == name);
+            var stored = context.CompositionalRanges.ToList().FirstOrDefault(r => r.EncompassingSolidSolution.AsString == name && r.Name == name);
             if (stored != null)
             {
                 return stored;
