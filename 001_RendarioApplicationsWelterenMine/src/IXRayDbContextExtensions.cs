@@ -64,14 +64,14 @@ namespace Rendario.Applications.WelterenMineral.Database
 
         /// <summary>
         /// The porosity of a tile set classified with the recipe: enabled when the recipe holds a rule set on the
-        /// porosity mineral; the threshold is the tile set's porosity threshold, the sample type its own (Mineral
-        /// when none is stored).
+        /// porosity mineral; the threshold is the tile set's porosity threshold (when none is stored, the floor of its
+        /// background BSE threshold, as the analysis stores it), the sample type its own (Mineral when none is stored).
         /// </summary>
         public static PorositySettings GetEffectivePorosityThreshold(this IXRayDbContext context, RecipeId recipeId, TileSet tileSet)
         {
             var recipe = recipeId == null ? null : context.RecipesList.AsEnumerable().FirstOrDefault(r => r.Id == recipeId);
             var enabled = recipe != null && recipe.RuleSets.Any(o => o.MineralId == BusinessConstants.PorosityMineralId);
-            var threshold = tileSet.TileSetProperties?.Range1Threshold ?? TileSetProperties.DefaultRange1Threshold;
+            var threshold = tileSet.PorosityThreshold ?? (int)System.Math.Floor(tileSet.BackgroundBseThreshold ?? 0);
             var sampleType = string.IsNullOrEmpty(tileSet.SampleType) ? SampleType.Mineral : (SampleType)System.Enum.Parse(typeof(SampleType), tileSet.SampleType);
             return new PorositySettings(enabled, threshold, sampleType);
         }
@@ -86,7 +86,7 @@ namespace Rendario.Applications.WelterenMineral.Database
                 using (var command = transaction.Connection.CreateCommand())
                 {
                     command.Transaction = transaction;
-                    command.CommandText = "DELETE FROM ParticleFragmentPorosity";
+                    command.CommandText = RawSql.DeleteParticleFragmentPorosity;
                     command.ExecuteNonQuery();
                 }
 

@@ -158,7 +158,52 @@ namespace Emgu.CV
         public static Mat Imread(string filename, ImreadModes loadType = ImreadModes.Color)
         {
             // The code's Windows paths reach here: Mono maps them for its own file calls (MONO_IOMAP), OpenCV does not.
-            return new Mat(OpenCvSharp.Cv2.ImRead(filename.Replace('\\', System.IO.Path.DirectorySeparatorChar), (OpenCvSharp.ImreadModes)loadType));
+            filename = filename.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+            // OpenCvSharp's native library carries its own TIFF decoder under the system libtiff's symbol names; once
+            // System.Drawing (libgdiplus) has loaded the system libtiff, OpenCV's TIFF calls mix the two and corrupt the
+            // heap. TIFF files are therefore decoded by System.Drawing and handed over as OpenCV pixels.
+            var extension = System.IO.Path.GetExtension(filename).ToLowerInvariant();
+            if ((extension == ".tif" || extension == ".tiff") && System.IO.File.Exists(filename))
+            {
+                return new Mat(ReadThroughSystemDrawing(filename, loadType));
+            }
+
+            return new Mat(OpenCvSharp.Cv2.ImRead(filename, (OpenCvSharp.ImreadModes)loadType));
+        }
+
+        private static OpenCvSharp.Mat ReadThroughSystemDrawing(string filename, ImreadModes loadType)
+        {
+            using (var bitmap = new Bitmap(filename))
+            {
+                var bgra = new OpenCvSharp.Mat(bitmap.Height, bitmap.Width, OpenCvSharp.MatType.CV_8UC4);
+                var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly,
+                    System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                try
+                {
+                    var row = new byte[bitmap.Width * 4];
+                    for (var y = 0; y < bitmap.Height; y++)
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                        System.Runtime.InteropServices.Marshal.Copy(row, 0, bgra.Ptr(y), row.Length);
+                    }
+                }
+                finally
+                {
+                    bitmap.UnlockBits(data);
+                }
+
+                // As OpenCV reads: grey unless colour is asked for (Color, or AnyColor), alpha only when Unchanged.
+                var result = new OpenCvSharp.Mat();
+                if (loadType == ImreadModes.Unchanged)
+                {
+                    return bgra;
+                }
+
+                OpenCvSharp.Cv2.CvtColor(bgra, result, (loadType & (ImreadModes.Color | ImreadModes.AnyColor)) != 0
+                    ? OpenCvSharp.ColorConversionCodes.BGRA2BGR : OpenCvSharp.ColorConversionCodes.BGRA2GRAY);
+                bgra.Dispose();
+                return result;
+            }
         }
     }
 }

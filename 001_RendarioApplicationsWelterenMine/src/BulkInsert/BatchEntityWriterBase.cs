@@ -49,12 +49,22 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
             try
             {
                 _context.Set<T>().AddRange(entities);
-                foreach (var related in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added && !(e.Entity is T)).ToList())
+                foreach (var related in _context.ChangeTracker.Entries().Where(e => !(e.Entity is T)).ToList())
                 {
-                    related.State = EntityState.Unchanged;
+                    // Parts of T's own row (entities split from the same table, e.g. a fragment's mask) are inserted with it.
+                    if (SharesTable(related.Entity))
+                    {
+                        related.State = EntityState.Added;
+                    }
+                    else if (related.State == EntityState.Added)
+                    {
+                        related.State = EntityState.Unchanged;
+                    }
                 }
                 _context.SaveChanges();
-                foreach (var entry in _context.ChangeTracker.Entries().ToList())
+                // Only the inserted entities are let go: detaching the others would cut the links of entities split from
+                // one row (a fragment loses its mask) before their own writer runs.
+                foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.Entity is T).ToList())
                 {
                     entry.State = EntityState.Detached;
                 }
@@ -63,6 +73,17 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
             {
                 _context.Database.UseTransaction(null);
             }
+        }
+
+        private static bool SharesTable(object entity)
+        {
+            var table = TableName(typeof(T));
+            return table != null && table == TableName(System.Data.Entity.Core.Objects.ObjectContext.GetObjectType(entity.GetType()));
+        }
+
+        private static string TableName(System.Type type)
+        {
+            return ((System.ComponentModel.DataAnnotations.Schema.TableAttribute)System.Attribute.GetCustomAttribute(type, typeof(System.ComponentModel.DataAnnotations.Schema.TableAttribute)))?.Name;
         }
 
         private sealed class StreamingWriter : IStreamingDatabaseBulkWriter<T>
