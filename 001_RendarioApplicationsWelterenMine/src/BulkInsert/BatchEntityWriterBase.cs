@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Infrastructure;
 using System.Linq;
+using System.Reflection;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models;
 using Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification;
@@ -45,6 +48,16 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
             {
                 return;
             }
+            // The references an entity's foreign keys stand for are left out while it is added: the entities they
+            // point at are stored already, and may come from other contexts or no-tracking queries, which the
+            // context cannot take. The foreign key values are written.
+            var references = ForeignKeyReferences();
+            var held = entities.Select(e => references.Select(r => r.GetValue(e)).ToArray()).ToList();
+            foreach (var entity in entities)
+            {
+                references.ForEach(r => r.SetValue(entity, null));
+            }
+
             _context.Database.UseTransaction((DbTransaction)_transaction);
             try
             {
@@ -72,6 +85,12 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
             finally
             {
                 _context.Database.UseTransaction(null);
+                var i = 0;
+                foreach (var entity in entities)
+                {
+                    var values = held[i++];
+                    references.ForEach(r => r.SetValue(entity, values[references.IndexOf(r)]));
+                }
             }
         }
 
@@ -106,6 +125,15 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                 _owner.Insert(_pending);
                 _pending.Clear();
             }
+        }
+
+        private List<PropertyInfo> ForeignKeyReferences()
+        {
+            var entityType = ((IObjectContextAdapter)_context).ObjectContext.MetadataWorkspace.GetItems<EntityType>(DataSpace.CSpace).Single(e => e.Name == typeof(T).Name);
+            return entityType.NavigationProperties
+                .Where(n => n.ToEndMember.RelationshipMultiplicity != RelationshipMultiplicity.Many && n.GetDependentProperties().Any())
+                .Select(n => typeof(T).GetProperty(n.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                .ToList();
         }
     }
 
