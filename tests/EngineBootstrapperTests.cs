@@ -119,27 +119,32 @@ namespace Tests
         }
 
         [Fact]
-        public void IncompleteProcessedResultsAreDeletedButTheUnchangingPyramids()
+        public void ProcessedResultsAreReadBackFromTheResultPyramidsOnceComplete()
         {
             var dir = Path.Combine(Path.GetTempPath(), "engineresults-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             try
             {
-                // The classification's part: the measurement, its result pyramids and its BSE texture.
+                // The classification's part: the measurement, its texture pyramids and (below) the completion marker.
                 File.WriteAllText(Path.Combine(dir, "measurement.txt"), ReportsMeasurement.Data);
                 var tileSetId = Guid.Parse(ReportsMeasurement.Run("reports-fill", Path.Combine(dir, "m1"), Path.Combine(dir, "measurement.txt")).First(l => l.StartsWith("tileset ")).Split(' ')[1]);
                 var dataFile = Path.Combine(dir, "m1" + MapsMineralogyData.FileExtension);
                 new MapsMineralogyDataFileHandler().Write(dataFile, new MapsMineralogyData { AcquisitionDataFolder = "m1", TileSetId = tileSetId, TileSetName = "m1" });
                 var results = Path.Combine(dir, "m1", "classification-results");
-                ReportsMeasurement.Run("render-results", Path.Combine(dir, "m1", "XRayData.db"), results, "4", "2", "0,0,2,2=Quartz:100:0.9", "2,0,2,2=Pyrite:50:0.5");
-                ReportsMeasurement.Run("pyramid-write", Path.Combine(results, "Texture BSE"), "4", "2", "0,0,2,2=0.5", "2,0,2,2=1.0");
-                // Without the completion marker the results are incomplete; deleting them keeps the BSE pyramid, which does not
-                // change between classifications. (Reading complete results back is left to the engine-results verb: under Mono,
-                // the wait cursor the results show while loading and OpenCV's TIFF reading in one process corrupt the native heap
-                // in about half the runs.)
-                var output = ReportsMeasurement.Run("engine-results", dataFile, "--delete");
+                foreach (var layer in new[] { "BSE", "CountRate", "SpectralMatch" })
+                {
+                    ReportsMeasurement.Run("pyramid-write", Path.Combine(results, "Texture " + layer), "4", "2", "0,0,2,2=0.5", "2,0,2,2=1.0");
+                }
+                Assert.StartsWith("results Incomplete", ReportsMeasurement.Run("engine-results", dataFile)[0]);
+                File.WriteAllText(Path.Combine(results, "ClassificationComplete.txt"), "");
 
-                Assert.StartsWith("results Incomplete", output[0]);
+                var output = ReportsMeasurement.Run("engine-results", dataFile, "0,0", "3,1", "--delete");
+
+                Assert.StartsWith("results Complete", output[0]);
+                Assert.Contains("4 x 2 pixels, texture layers BSE CountRate SpectralMatch", output);
+                Assert.Contains("(0, 0) BSE 128", output);
+                Assert.Contains("(3, 1) BSE 255", output);
+                // The BSE pyramid does not change between classifications: it is kept.
                 Assert.Equal("deleted: results Incomplete, left Texture BSE", output.Last());
             }
             finally
