@@ -28,6 +28,11 @@ namespace Tests
             Assert.Contains("resolved IWelterenMineralAnalyser -> Rendario.XrayAnalysis.WelterenMineralAnalysis.WelterenMineralAnalyser", output);
             Assert.Contains("resolved IRecipeCopier -> Rendario.Applications.WelterenMineral.Database.Copying.RecipeCopier", output);
             Assert.Contains(output, l => l.StartsWith("resolved IDbDataInserter -> Castle.Proxies."));
+            // The jobs' services, with what they depend on registered: the recipe loader's resampler, the fuller logic
+            // migration, the grain builder's path calculator.
+            Assert.Contains("resolved IMineralReferenceDataLoaderFactory -> WelterenMineralModel.MineralDatabase.MineralReferenceDataLoaderFactory", output);
+            Assert.Contains("resolved ILogicMigration -> WelterenMineralModel.LogicMigrations.MineralLiveTimeLogicMigration", output);
+            Assert.Contains("resolved IGrainBuilderFactory -> WelterenMineralModel.Reporting.GrainBuilderFactory", output);
         }
 
         [Fact]
