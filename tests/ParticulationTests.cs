@@ -1,0 +1,98 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using Host;
+using Rendario.Applications.WelterenMineral.BasicTypes.Models;
+using Rendario.Applications.WelterenMineral.Database;
+using Rendario.Applications.WelterenMineral.Database.ParticleReading;
+using Rendario.Applications.WelterenMineral.Utils.Databases;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Part 023 post-processing: particulation (ParticulationRunner) and porosity (PorosityService) of a measurement
+    /// made by the project's writers, whose BSE image holds an L-shaped particle with a dark hole and a bar.
+    /// </summary>
+    [Collection("Test collection for Tests.DatabaseTests")]
+    public class ParticulationTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "particulation-" + Guid.NewGuid().ToString("N"));
+        private readonly string _project;
+        private readonly string _tileSet;
+        private readonly string _dataFolder;
+
+        public ParticulationTests()
+        {
+            Directory.CreateDirectory(_dir);
+            var quartz = Path.Combine(_dir, "quartz.msa");
+            Run("mineral-synthesize", Path.Combine(_dir, "reference.db"), "Si=46.74,O=53.26", quartz);
+            _project = Path.Combine(_dir, "sample.mapsproj");
+            var made = Run("measurement-make", _project, quartz, quartz).Trim().Split(' ');
+            _tileSet = made[2];
+            _dataFolder = made[4].Replace('\\', '/');
+            Directory.Delete(Path.Combine(_dataFolder, MapsBsePyramidInfo.BsePyramidFolder), true);
+            // The L: a 10x4 arm on a 4x6 leg, with a 2x2 hole (grey 25) in the arm; the bar has no hole.
+            Run("pyramid-write", Path.Combine(_dataFolder, MapsBsePyramidInfo.BsePyramidFolder), "40", "30",
+                "0,0,40,30=0", "5,5,10,4=0.8", "5,9,4,6=0.8", "10,6,2,2=0.1", "25,10,8,12=0.6");
+        }
+
+        public void Dispose()
+        {
+            XRayDbContextFactory.ReleaseXrayDatabaseLocks();
+            SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private static string Run(params string[] args)
+        {
+            var previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, Program.Main(args));
+                return output.ToString();
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+        }
+
+        private Particle[] StoredParticles()
+        {
+            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            return new ParticleReader(factories.Create(_dataFolder)).ReadAllParticlesAndDetachFromContext();
+        }
+
+        [Fact]
+        public void ParticulationStoresOneParticlePerConnectedRegionAtOrAboveTheThreshold()
+        {
+            Assert.StartsWith("2 particles found, 2 stored", Run("particulate", _project, _tileSet, "50"));
+            var particles = StoredParticles().OrderBy(p => p.RegionBounds.X).ToArray();
+            Assert.Equal(new[] { new System.Drawing.Rectangle(5, 5, 10, 10), new System.Drawing.Rectangle(25, 10, 8, 12) }, particles.Select(p => p.RegionBounds));
+            // The hole counts in the particle's area (10x4 + 4x6 pixels of 1 micron).
+            Assert.Equal(64, particles[0].PropertyData.PixelAreaIncludingInternalPorosity);
+
+            // A higher threshold leaves only the brighter L, and the earlier particles are replaced.
+            Assert.StartsWith("1 particles found, 1 stored", Run("particulate", _project, _tileSet, "170"));
+            Assert.Equal(new System.Drawing.Rectangle(5, 5, 10, 10), StoredParticles().Single().RegionBounds);
+        }
+
+        [Fact]
+        public void PorosityOfAnAnalyticalSampleKeepsToTheOutlineWhileAMineralSampleTakesTheConvexHull()
+        {
+            Run("particulate", _project, _tileSet, "50");
+            var analytical = Run("porosity", _project, _tileSet, "50", "Analytical");
+            Assert.Contains("fragment at 5,5 size 10x10: 4 pore pixel(s) 10,6 11,6 10,7 11,7", analytical);
+            // The dark background in the L's bend lies inside its convex hull.
+            var mineral = Run("porosity", _project, _tileSet, "50", "Mineral");
+            var pores = int.Parse(mineral.Split('\n').Single(l => l.StartsWith("fragment at 5,5")).Split(':')[1].Trim().Split(' ')[0]);
+            Assert.True(pores > 4, mineral);
+            // Only pixels darker than the threshold are pores: the hole (grey 25) is not, at 20.
+            Assert.StartsWith("0 fragment(s) with pores", Run("porosity", _project, _tileSet, "20", "Analytical"));
+        }
+    }
+}
