@@ -12,8 +12,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Part 023 post-processing: particulation (ParticulationRunner) and porosity (PorosityService) of a measurement
-    /// made by the project's writers, whose BSE image holds an L-shaped particle with a dark hole and a bar.
+    /// Part 023 post-processing through the engine's container (run in a child process): particulation
+    /// (ParticulationRunner) and porosity (PorosityService) of a measurement made by the project's writers, whose BSE
+    /// image holds an L-shaped particle with a dark hole and a bar.
     /// </summary>
     [Collection("Test collection for Tests.DatabaseTests")]
     public class ParticulationTests : IDisposable
@@ -61,6 +62,8 @@ namespace Tests
             }
         }
 
+        private static string Engine(params string[] args) => string.Join("\n", ReportsMeasurement.Run(args));
+
         private Particle[] StoredParticles()
         {
             var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
@@ -70,29 +73,29 @@ namespace Tests
         [Fact]
         public void ParticulationStoresOneParticlePerConnectedRegionAtOrAboveTheThreshold()
         {
-            Assert.StartsWith("2 particles found, 2 stored", Run("particulate", _project, _tileSet, "50"));
+            Assert.StartsWith("2 particles found, 2 stored", Engine("particulate", _project, _tileSet, "50"));
             var particles = StoredParticles().OrderBy(p => p.RegionBounds.X).ToArray();
             Assert.Equal(new[] { new System.Drawing.Rectangle(5, 5, 10, 10), new System.Drawing.Rectangle(25, 10, 8, 12) }, particles.Select(p => p.RegionBounds));
             // The hole counts in the particle's area (10x4 + 4x6 pixels of 1 micron).
             Assert.Equal(64, particles[0].PropertyData.PixelAreaIncludingInternalPorosity);
 
             // A higher threshold leaves only the brighter L, and the earlier particles are replaced.
-            Assert.StartsWith("1 particles found, 1 stored", Run("particulate", _project, _tileSet, "170"));
+            Assert.StartsWith("1 particles found, 1 stored", Engine("particulate", _project, _tileSet, "170"));
             Assert.Equal(new System.Drawing.Rectangle(5, 5, 10, 10), StoredParticles().Single().RegionBounds);
         }
 
         [Fact]
         public void PorosityOfAnAnalyticalSampleKeepsToTheOutlineWhileAMineralSampleTakesTheConvexHull()
         {
-            Run("particulate", _project, _tileSet, "50");
-            var analytical = Run("porosity", _project, _tileSet, "50", "Analytical");
+            Engine("particulate", _project, _tileSet, "50");
+            var analytical = Engine("porosity", _project, _tileSet, "50", "Analytical");
             Assert.Contains("fragment at 5,5 size 10x10: 4 pore pixel(s) 10,6 11,6 10,7 11,7", analytical);
             // The dark background in the L's bend lies inside its convex hull.
-            var mineral = Run("porosity", _project, _tileSet, "50", "Mineral");
+            var mineral = Engine("porosity", _project, _tileSet, "50", "Mineral");
             var pores = int.Parse(mineral.Split('\n').Single(l => l.StartsWith("fragment at 5,5")).Split(':')[1].Trim().Split(' ')[0]);
             Assert.True(pores > 4, mineral);
             // Only pixels darker than the threshold are pores: the hole (grey 25) is not, at 20.
-            Assert.StartsWith("0 fragment(s) with pores", Run("porosity", _project, _tileSet, "20", "Analytical"));
+            Assert.StartsWith("0 fragment(s) with pores", Engine("porosity", _project, _tileSet, "20", "Analytical"));
         }
     }
 }
