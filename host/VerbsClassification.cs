@@ -87,10 +87,13 @@ namespace Host
             return new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
         }
 
-        [Verb("measurement-make", "PROJECT SPECTRUM.msa...  make a measurement (tile set) of the Maps project file PROJECT: its database with one stitched tile of one measured point per spectrum in a row, its X-ray data file and its BSE pyramid (each point's grey level its counts against the highest); prints the tile set id")]
+        [Verb("measurement-make", "PROJECT SPECTRUM.msa... [--width N]  make a measurement (tile set) of the Maps project file PROJECT: its database with one stitched tile of one measured point per spectrum in a row (rows of N points with --width), its X-ray data file and its BSE pyramid (each point's grey level its counts against the highest); prints the tile set id")]
         static int MeasurementMake(string[] args)
         {
-            var spectra = args.Skip(1).Select(f => EmsSpectrum.LoadFromFile(f, false)).ToList();
+            var at = Array.IndexOf(args, "--width");
+            var files = at >= 0 ? args.Take(at).Concat(args.Skip(at + 2)).ToArray() : args;
+            var spectra = files.Skip(1).Select(f => EmsSpectrum.LoadFromFile(f, false)).ToList();
+            var width = at >= 0 ? int.Parse(args[at + 1], CultureInfo.InvariantCulture) : spectra.Count;
             var config = new SystemConfiguration(string.IsNullOrEmpty(spectra[0].AcquisitionSystem) ? "Teneo" : spectra[0].AcquisitionSystem,
                 string.IsNullOrEmpty(spectra[0].RtDet) ? "XFlash 6 Series" : spectra[0].RtDet, spectra[0].BeamKeV);
             var mnFwhm = spectra[0].MnFWHMKv ?? 0.13;
@@ -102,7 +105,7 @@ namespace Host
             // Created from the reference database (as db-migrate does), migrated, then opened as the classification opens it.
             VerbsDatabase.MeasurementFactory(Path.Combine(source.DataFolder, factories.DefaultDatabaseFilename), XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
             var factory = factories.CreateFactoryForMeasurementDb(source.DataFolder);
-            var size = new Size(spectra.Count, 1);
+            var size = new Size(width, (spectra.Count + width - 1) / width);
             using (var context = factory.Connect(DbConnectMode.Write))
             {
                 var tileSet = new TileSet(tileSetId, config, 1.0, mnFwhm, 1.0, 0, 1, 1, size.Width, size.Height, size.Width, size.Width, size.Height);
@@ -111,7 +114,7 @@ namespace Host
                 context.TileSets.Add(tileSet);
                 for (var i = 0; i < spectra.Count; i++)
                 {
-                    context.MeasuredPoints.Add(MeasuredPoint.CreateNew(tileSetId, Point.Empty, new Point(i, 0), new Rectangle(i, 0, 1, 1), null, null, i,
+                    context.MeasuredPoints.Add(MeasuredPoint.CreateNew(tileSetId, Point.Empty, new Point(i % width, i / width), new Rectangle(i % width, i / width, 1, 1), null, null, i,
                         spectra[i].LiveTime ?? 1.0, spectra[i].RealTime ?? 1.0));
                 }
 
@@ -134,7 +137,7 @@ namespace Host
             var highest = spectra.Max(s => s.TotalCounts);
             using (var pyramid = new GrayScalePyramid(Path.Combine(source.DataFolder, MapsBsePyramidInfo.BsePyramidFolder), size, new PyramidImageCache()))
             {
-                pyramid.Update(spectra.Select((s, i) => Tuple.Create((IImageRegion)new ImageRegion(new Point(i, 0)), (double)s.TotalCounts / highest)).ToList());
+                pyramid.Update(spectra.Select((s, i) => Tuple.Create((IImageRegion)new ImageRegion(new Point(i % width, i / width)), (double)s.TotalCounts / highest)).ToList());
             }
 
             Console.WriteLine($"tile set {tileSetId} in {source.DataFolder}");

@@ -70,7 +70,8 @@ namespace Emgu.CV
         {
             using (var s = image.GetInputArray())
             {
-                OpenCvSharp.Cv2.FindContours(s.Mat, out var found, out var tree, (OpenCvSharp.RetrievalModes)mode,
+                // The hierarchy is not handed back, so it is not fetched.
+                var found = OpenCvSharp.Cv2.FindContoursAsArray(s.Mat, (OpenCvSharp.RetrievalModes)mode,
                     (OpenCvSharp.ContourApproximationModes)method, new OpenCvSharp.Point(offset.X, offset.Y));
                 contours.Set(found);
             }
