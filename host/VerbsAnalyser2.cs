@@ -188,8 +188,9 @@ namespace Host
                 var progress = new NullProgressDisplay();
                 if (!loader.TryLoadData(out var results, false, progress))
                 {
+                    // The results' state is the answer: nothing to load is no failure of the loading.
                     Console.WriteLine($"not loaded: {progress.CurrentStateText}");
-                    return 1;
+                    return 0;
                 }
 
                 using (results)
@@ -210,10 +211,14 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var container = bootstrapper.Container;
-                var loader = CreateDataLoader(bootstrapper, args[1], args[2]);
-                // The mineral database holds the classified recipe once the results are loaded.
-                loader.GetClassifiedRecipe();
                 var database = MeasurementDatabase(bootstrapper, args[1], args[2]);
+                if (!Classified(database))
+                {
+                    return 1;
+                }
+
+                // The mineral database takes the classified recipe (as the results are loaded).
+                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 using (var quantService = container.GetInstance<ISumSpectrumElementQuantificationService>())
                 {
                     new MeasurementSumSpectrumReanalyser(container.GetInstance<IWelterenMineralAnalyser>(), quantService, 0, container.GetInstance<IMineralDatabase>())
@@ -231,8 +236,13 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var container = bootstrapper.Container;
-                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 var database = MeasurementDatabase(bootstrapper, args[1], args[2]);
+                if (!Classified(database))
+                {
+                    return 1;
+                }
+
+                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 var service = container.GetInstance<ILongCountGrainQuantService>();
                 service.Initialize(database);
                 service.ComputeAllGrainQuantification(new NullProgressDisplay());
@@ -247,6 +257,20 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        private static bool Classified(IXRayDbContextFactory database)
+        {
+            using (var context = database.Connect(DbConnectMode.ReadOnly))
+            {
+                if (context.TileSets.First().ClassifiedRecipeId != null)
+                {
+                    return true;
+                }
+            }
+
+            Console.WriteLine("not classified");
+            return false;
         }
 
         private static void PrintAssays(IXRayDbContextFactory database)
