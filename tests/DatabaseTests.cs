@@ -70,7 +70,7 @@ namespace Tests
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
                 // The element spectra the migrations import from the embedded CSV files.
-                Assert.Equal(66, context.ElementReferenceSpectra.Count());
+                Assert.Equal(75, context.ElementReferenceSpectra.Count());
             }
         }
 
@@ -137,7 +137,7 @@ namespace Tests
             {
                 var service = new ElementSpectraService();
                 var teneo = service.ReferencesForSystemConfig(context, new SystemConfiguration("Teneo", "XFlash 6 Series", 15));
-                Assert.Equal(new[] { 8, 12, 13, 14, 20, 26 }, teneo.Keys.OrderBy(z => z));
+                Assert.Equal(new[] { 6, 8, 12, 13, 14, 20, 26 }, teneo.Keys.OrderBy(z => z));
                 Assert.Empty(service.ReferencesForSystemConfig(context, new SystemConfiguration("Teneo", "XFlash 6 Series", 30)));
                 // A read-only context never writes.
                 Assert.Throws<InvalidOperationException>(() => ((XRayDbContext)context).SaveChanges());
@@ -163,6 +163,9 @@ namespace Tests
             using (var connection = factory.ConnectRaw(DbConnectMode.Write))
             using (var transaction = connection.BeginTransaction())
             {
+                // The migrations made the list of the reference data's groups already: it is made again below.
+                Exec(connection, transaction, "DELETE FROM ReportingGroupEntry");
+                Exec(connection, transaction, "DELETE FROM ReportingGroup");
                 // Two ranges of one solid solution in the group 'Carbonate', one in 'Oxide'.
                 Guid grouping = Guid.NewGuid(), level = Guid.NewGuid();
                 Exec(connection, transaction, "INSERT INTO MineralGrouping (Id, Name) VALUES (@a, 'Dana classification')", grouping);
@@ -183,8 +186,9 @@ namespace Tests
 
             Assert.Equal(0, Run("db-secondary-list", file));
 
-            Assert.Equal(2, Scalar(file, "SELECT COUNT(*) FROM ReportingGroup g JOIN ReportingSecondaryList l ON l.Id = g.ReportingSecondaryListId WHERE l.DisplayName = 'standard'"));
-            Assert.Equal(3, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry"));
+            // Besides the reference data's three groups (Quartz, Calcite, Hematite group), one range each.
+            Assert.Equal(5, Scalar(file, "SELECT COUNT(*) FROM ReportingGroup g JOIN ReportingSecondaryList l ON l.Id = g.ReportingSecondaryListId WHERE l.DisplayName = 'standard'"));
+            Assert.Equal(6, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry"));
             Assert.Equal(2, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry e JOIN ReportingGroup g ON g.Id = e.ReportingGroupId WHERE g.DisplayName = 'Carbonate'"));
         }
 
