@@ -77,9 +77,21 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                 _context.SaveChanges();
                 // Only the inserted entities are let go: detaching the others would cut the links of entities split from
                 // one row (a fragment loses its mask) before their own writer runs.
-                foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.Entity is T).ToList())
+                // Detaching makes the context cut the entity's links to entities it still tracks (a particle would lose
+                // its properties and fragments); the caller keeps using the entities, so their links are put back.
+                var inserted = _context.ChangeTracker.Entries().Where(e => e.Entity is T).ToList();
+                var links = inserted.Select(e => Navigations().Select(n => Snapshot(n.GetValue(e.Entity))).ToArray()).ToList();
+                foreach (var entry in inserted)
                 {
                     entry.State = EntityState.Detached;
+                }
+                for (var k = 0; k < inserted.Count; k++)
+                {
+                    var navigations = Navigations();
+                    for (var n = 0; n < navigations.Count; n++)
+                    {
+                        Restore(inserted[k].Entity, navigations[n], links[k][n]);
+                    }
                 }
             }
             finally
@@ -91,6 +103,36 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                     var values = held[i++];
                     references.ForEach(r => r.SetValue(entity, values[references.IndexOf(r)]));
                 }
+            }
+        }
+
+        /// <summary>
+        /// T's links to other entities: its properties of a class type other than text and arrays (single references and collections).
+        /// </summary>
+        private static List<System.Reflection.PropertyInfo> Navigations()
+        {
+            return typeof(T).GetProperties().Where(p => p.GetSetMethod(true) != null && p.GetIndexParameters().Length == 0 && !p.PropertyType.IsValueType
+                && p.PropertyType != typeof(string) && !p.PropertyType.IsArray).ToList();
+        }
+
+        private static object Snapshot(object value)
+        {
+            return value is System.Collections.IList list ? list.Cast<object>().ToList() : value;
+        }
+
+        private static void Restore(object entity, System.Reflection.PropertyInfo navigation, object held)
+        {
+            if (held is List<object> items && navigation.GetValue(entity) is System.Collections.IList list)
+            {
+                if (list.Count != items.Count)
+                {
+                    list.Clear();
+                    items.ForEach(item => list.Add(item));
+                }
+            }
+            else if (!(held is List<object>) && navigation.GetValue(entity) == null && held != null)
+            {
+                navigation.SetValue(entity, held);
             }
         }
 

@@ -69,7 +69,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
                 // ImageConverter keeps the image's own encoding where it has one and otherwise
                 // saves as png; a null value gives a null array.
                 var converter = new ImageConverter();
-                _thumbnail = (byte[])converter.ConvertTo(value, typeof(byte[]));
+                _thumbnail = value == null ? null : (byte[])converter.ConvertTo(value, typeof(byte[]));
             }
         }
 
