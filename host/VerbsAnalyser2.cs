@@ -168,7 +168,7 @@ namespace Host
                     var tileSet = context.TileSets.First();
                     Console.WriteLine($"classified with {(tileSet.ClassifiedRecipeId == null ? "no recipe" : args[3])}");
                     foreach (var mineral in context.PixelClassifications.Include(p => p.DominantCompositionalRange).ToList()
-                                 .GroupBy(p => p.DominantCompositionalRange.Name).OrderBy(g => g.Key))
+                                 .GroupBy(p => p.DominantCompositionalRange.GetTypeSafeId.AsFriendlyString()).OrderBy(g => g.Key))
                     {
                         Console.WriteLine($"  {mineral.Key}: {mineral.Count()} points");
                     }
@@ -221,6 +221,7 @@ namespace Host
                 CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 using (var quantService = container.GetInstance<ISumSpectrumElementQuantificationService>())
                 {
+                    quantService.Initialise(database);
                     new MeasurementSumSpectrumReanalyser(container.GetInstance<IWelterenMineralAnalyser>(), quantService, 0, container.GetInstance<IMineralDatabase>())
                         .ForceQuant(database).Wait();
                 }
@@ -244,11 +245,13 @@ namespace Host
 
                 CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 var service = container.GetInstance<ILongCountGrainQuantService>();
+                service.SumSpectrumQuantService.Initialise(database);
                 service.Initialize(database);
                 service.ComputeAllGrainQuantification(new NullProgressDisplay());
 
                 using (var context = database.Connect(DbConnectMode.ReadOnly))
                 {
+                    Console.WriteLine($"long-acquisition grains {context.GrainProperties.Count(g => g.IsLongAcquisition)} of {context.Grains().Count()}");
                     foreach (var grain in context.GrainElementQuants.ToList().GroupBy(q => q.GrainId))
                     {
                         Console.WriteLine($"grain {grain.Key}: " + string.Join(", ", grain.OrderBy(q => q.AtomicNumber)

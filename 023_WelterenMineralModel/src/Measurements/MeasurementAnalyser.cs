@@ -1380,8 +1380,6 @@ namespace WelterenMineralModel.Measurements
 
 		void RepopulateMineralDatabase(IXRayDbContextFactory resultsFactory, RecipeId recipeId)
 		{
-			// Read before the read-only connection is held: the measurement data opens its own connection to the same database.
-			var semConfiguration = _measurementData.MeasurementSemConfiguration;
 			using (var dbContext = resultsFactory.Connect(DbConnectMode.ReadOnly))
 			{
 				if (dbContext.DbConnection.State == ConnectionState.Closed)
@@ -1389,7 +1387,7 @@ namespace WelterenMineralModel.Measurements
 
 				_mineralReferenceDataLoaderFactory
 					.CreateFromResultsDatabase()
-					.LoadRecipeAndComputeVariations(dbContext, recipeId, semConfiguration)
+					.LoadRecipeAndComputeVariations(dbContext, recipeId, _measurementData.MeasurementSemConfiguration)
 					.UpdateMineralDatabase(_mineralDatabase);
 			}
 		}
