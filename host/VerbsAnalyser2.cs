@@ -174,6 +174,8 @@ namespace Host
                     }
 
                     Console.WriteLine($"particles {context.Particles().Count()}, grains {context.Grains().Count()}, sum spectra {context.SumSpectrumMetadata.Count()}");
+                    // The element images' quantification: the element concentrations of the measured points.
+                    Console.WriteLine($"element concentrations {context.QuantifiedElements.Count()} of {context.QuantifiedElements.Select(e => e.Id).Distinct().Count()} points");
                 }
             }
             return 0;

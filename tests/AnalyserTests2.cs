@@ -37,7 +37,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ClassificationCancelledAtOnceStoresNothingAndLeavesNoResultsToLoad()
+        public void MeasurementIsClassifiedAgainstARecipeStoredAndLoadedBack()
         {
             // The analysis reads its quantification settings from the program's settings file.
             var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -47,18 +47,26 @@ namespace Tests
                 Directory.CreateDirectory(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin"));
                 File.WriteAllText(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin", "appsettings.json"), "{}");
                 var reference = Path.Combine(_dir, "ref.db");
-                var spectrum = Path.Combine(_dir, "qz.msa");
+                var quartz = Path.Combine(_dir, "qz.msa");
+                var hematite = Path.Combine(_dir, "hm.msa");
                 var project = Path.Combine(_dir, "m", "s.mapsproj");
-                ReportsMeasurement.Run("mineral-synthesize", reference, "Si=46.74,O=53.26", spectrum);
-                ReportsMeasurement.Run("mre-add-mineral", reference, "Silicates|Quartz group|Quartz|Quartz", "#E0E0E0", "Si=46.74", "O=53.26");
-                Assert.Contains("Quartz: density 2.65 g/cm3, solid solution Quartz", ReportsMeasurement.Run("mre-mineral-classifiable", reference, "Quartz", "2.65"));
-                Assert.Contains("recipe Sand: 1 mineral variations, 2 solid solutions, 7 element references", ReportsMeasurement.Run("recipe-load", reference, "Sand", "Quartz"));
-                var tileSet = ReportsMeasurement.Run("measurement-make", project, spectrum, spectrum, spectrum, spectrum, "--width", "2").Last().Split(' ')[2];
+                ReportsMeasurement.Run("mineral-synthesize", reference, "Si=46.74,O=53.26", quartz);
+                ReportsMeasurement.Run("mineral-synthesize", reference, "Fe=69.94,O=30.06", hematite);
+                ReportsMeasurement.Run("recipe-load", reference, "Sand", "Quartz", "Hematite");
+                // An 8 x 8 measurement: its upper half quartz, its lower half hematite.
+                var make = new[] { "measurement-make", project }.Concat(Enumerable.Repeat(quartz, 32)).Concat(Enumerable.Repeat(hematite, 32)).Concat(new[] { "--width", "8" });
+                var tileSet = ReportsMeasurement.Run(make.ToArray()).Last().Split(' ')[2];
 
-                var classified = ReportsMeasurement.Run("measurement-classify", reference, project, tileSet, "Sand", "--cancel");
-
-                Assert.Equal(new[] { "cancelled: classification ended, pending cancel True", "classified with no recipe", "particles 0, grains 0, sum spectra 0" }, classified);
+                Assert.Equal(new[] { "cancelled: classification ended, pending cancel True", "classified with no recipe", "particles 0, grains 0, sum spectra 0", "element concentrations 0 of 0 points" },
+                    ReportsMeasurement.Run("measurement-classify", reference, project, tileSet, "Sand", "--cancel"));
                 Assert.Equal(new[] { "not loaded: The data is not available" }, ReportsMeasurement.Run("measurement-load", reference, project, tileSet));
+
+                Assert.Equal(new[] { "classified with Sand", "  Hematite: 32 points", "  Quartz: 32 points", "particles 1, grains 2, sum spectra 2", "element concentrations 128 of 64 points" },
+                    ReportsMeasurement.Run("measurement-classify", reference, project, tileSet, "Sand"));
+                var loaded = ReportsMeasurement.Run("measurement-load", reference, project, tileSet);
+                Assert.Contains("recipe Sand, 8 x 8 pixels", loaded);
+                Assert.Contains("  Quartz", loaded);
+                Assert.Contains("  Hematite", loaded);
             }
             finally
             {
