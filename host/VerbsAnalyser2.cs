@@ -168,12 +168,14 @@ namespace Host
                     var tileSet = context.TileSets.First();
                     Console.WriteLine($"classified with {(tileSet.ClassifiedRecipeId == null ? "no recipe" : args[3])}");
                     foreach (var mineral in context.PixelClassifications.Include(p => p.DominantCompositionalRange).ToList()
-                                 .GroupBy(p => p.DominantCompositionalRange.Name).OrderBy(g => g.Key))
+                                 .GroupBy(p => p.DominantCompositionalRange.GetTypeSafeId.AsFriendlyString()).OrderBy(g => g.Key))
                     {
                         Console.WriteLine($"  {mineral.Key}: {mineral.Count()} points");
                     }
 
                     Console.WriteLine($"particles {context.Particles().Count()}, grains {context.Grains().Count()}, sum spectra {context.SumSpectrumMetadata.Count()}");
+                    // The element images' quantification: the element concentrations of the measured points.
+                    Console.WriteLine($"element concentrations {context.QuantifiedElements.Count()} of {context.QuantifiedElements.Select(e => e.Id).Distinct().Count()} points");
                 }
             }
             return 0;
@@ -188,8 +190,9 @@ namespace Host
                 var progress = new NullProgressDisplay();
                 if (!loader.TryLoadData(out var results, false, progress))
                 {
+                    // The results' state is the answer: nothing to load is no failure of the loading.
                     Console.WriteLine($"not loaded: {progress.CurrentStateText}");
-                    return 1;
+                    return 0;
                 }
 
                 using (results)
@@ -210,12 +213,17 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var container = bootstrapper.Container;
-                var loader = CreateDataLoader(bootstrapper, args[1], args[2]);
-                // The mineral database holds the classified recipe once the results are loaded.
-                loader.GetClassifiedRecipe();
                 var database = MeasurementDatabase(bootstrapper, args[1], args[2]);
+                if (!Classified(database))
+                {
+                    return 1;
+                }
+
+                // The mineral database takes the classified recipe (as the results are loaded).
+                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 using (var quantService = container.GetInstance<ISumSpectrumElementQuantificationService>())
                 {
+                    quantService.Initialise(database);
                     new MeasurementSumSpectrumReanalyser(container.GetInstance<IWelterenMineralAnalyser>(), quantService, 0, container.GetInstance<IMineralDatabase>())
                         .ForceQuant(database).Wait();
                 }
@@ -231,14 +239,21 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var container = bootstrapper.Container;
-                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 var database = MeasurementDatabase(bootstrapper, args[1], args[2]);
+                if (!Classified(database))
+                {
+                    return 1;
+                }
+
+                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 var service = container.GetInstance<ILongCountGrainQuantService>();
+                service.SumSpectrumQuantService.Initialise(database);
                 service.Initialize(database);
                 service.ComputeAllGrainQuantification(new NullProgressDisplay());
 
                 using (var context = database.Connect(DbConnectMode.ReadOnly))
                 {
+                    Console.WriteLine($"long-acquisition grains {context.GrainProperties.Count(g => g.IsLongAcquisition)} of {context.Grains().Count()}");
                     foreach (var grain in context.GrainElementQuants.ToList().GroupBy(q => q.GrainId))
                     {
                         Console.WriteLine($"grain {grain.Key}: " + string.Join(", ", grain.OrderBy(q => q.AtomicNumber)
@@ -247,6 +262,20 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        private static bool Classified(IXRayDbContextFactory database)
+        {
+            using (var context = database.Connect(DbConnectMode.ReadOnly))
+            {
+                if (context.TileSets.First().ClassifiedRecipeId != null)
+                {
+                    return true;
+                }
+            }
+
+            Console.WriteLine("not classified");
+            return false;
         }
 
         private static void PrintAssays(IXRayDbContextFactory database)
