@@ -94,11 +94,15 @@ namespace Host
             return new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
         }
 
-        [Verb("measurement-make", "PROJECT SPECTRUM.msa... [--width N]  make a measurement (tile set) of the Maps project file PROJECT: its database with one stitched tile of one measured point per spectrum in a row (rows of N points with --width), its X-ray data file and its BSE pyramid (each point's grey level its counts against the highest); prints the tile set id")]
+        [Verb("measurement-make", "PROJECT SPECTRUM.msa... [--width N] [--long I,J...]  make a measurement (tile set) of the Maps project file PROJECT: its database with one stitched tile of one measured point per spectrum in a row (rows of N points with --width; the points numbered I, J... from 0 long-count acquisitions with --long), its X-ray data file and its BSE pyramid (each point's grey level its counts against the highest); prints the tile set id")]
         static int MeasurementMake(string[] args)
         {
             var at = Array.IndexOf(args, "--width");
-            var files = at >= 0 ? args.Take(at).Concat(args.Skip(at + 2)).ToArray() : args;
+            var atLong = Array.IndexOf(args, "--long");
+            var options = new[] { "--width", "--long" };
+            var files = args.Where((a, i) => !options.Contains(a) && (i == 0 || !options.Contains(args[i - 1]))).ToArray();
+            // The acquisition's long-count points (a long dwell): their X-rays are fused per grain.
+            var longPoints = atLong >= 0 ? args[atLong + 1].Split(',').Select(n => int.Parse(n, CultureInfo.InvariantCulture)).ToList() : new List<int>();
             var spectra = files.Skip(1).Select(f => EmsSpectrum.LoadFromFile(f, false)).ToList();
             var width = at >= 0 ? int.Parse(args[at + 1], CultureInfo.InvariantCulture) : spectra.Count;
             var config = new SystemConfiguration(string.IsNullOrEmpty(spectra[0].AcquisitionSystem) ? "Teneo" : spectra[0].AcquisitionSystem,
@@ -121,8 +125,10 @@ namespace Host
                 context.TileSets.Add(tileSet);
                 for (var i = 0; i < spectra.Count; i++)
                 {
-                    context.MeasuredPoints.Add(MeasuredPoint.CreateNew(tileSetId, Point.Empty, new Point(i % width, i / width), new Rectangle(i % width, i / width, 1, 1), null, null, i,
-                        spectra[i].LiveTime ?? 1.0, spectra[i].RealTime ?? 1.0));
+                    var point = MeasuredPoint.CreateNew(tileSetId, Point.Empty, new Point(i % width, i / width), new Rectangle(i % width, i / width, 1, 1), null, null, i,
+                        spectra[i].LiveTime ?? 1.0, spectra[i].RealTime ?? 1.0);
+                    point.IsLongAcquisition = longPoints.Contains(i);
+                    context.MeasuredPoints.Add(point);
                 }
 
                 context.SaveChanges();

@@ -533,8 +533,9 @@ namespace WelterenMineralModel.Measurements.ElementQuant
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception DBGEX)
             {
+                Console.Error.WriteLine("DBG " + DBGEX);
                 elementalAssay = new Dictionary<int, double>();
             }
          

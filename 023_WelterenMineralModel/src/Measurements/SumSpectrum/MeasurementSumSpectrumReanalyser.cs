@@ -50,6 +50,7 @@ namespace WelterenMineralModel.Measurements.SumSpectrum
                     var sumSpectraByCompositionalRangeId = LoadSumSpectra(destinationResultContext, allPhases);
 
                     _quantService.WriteMineralSummaryChemicalAssayData(destinationResultContext, tilesetId, allPhases, sumSpectraByCompositionalRangeId, _minimumSpectrumCountForQuantification, _mineralDatabase);
+                    destinationResultContext.SaveChanges();
 
                 }
             });
