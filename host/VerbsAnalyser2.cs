@@ -254,9 +254,10 @@ namespace Host
                 using (var context = database.Connect(DbConnectMode.ReadOnly))
                 {
                     Console.WriteLine($"long-acquisition grains {context.GrainProperties.Count(g => g.IsLongAcquisition)} of {context.Grains().Count()}");
+                    var phases = context.Grains().ToDictionary(g => g.Id, g => g.CompositionalRange.GetTypeSafeId.AsFriendlyString());
                     foreach (var grain in context.GrainElementQuants.ToList().GroupBy(q => q.GrainId))
                     {
-                        Console.WriteLine($"grain {grain.Key}: " + string.Join(", ", grain.OrderBy(q => q.AtomicNumber)
+                        Console.WriteLine($"grain {grain.Key} ({phases[grain.Key]}): " + string.Join(", ", grain.OrderBy(q => q.AtomicNumber)
                             .Select(q => string.Format(CultureInfo.InvariantCulture, "{0} {1:F2}%", QSPeriodicTable.GetElement(q.AtomicNumber).Symbol, q.WeightPercent))));
                     }
                 }
@@ -282,7 +283,7 @@ namespace Host
         {
             using (var context = database.Connect(DbConnectMode.ReadOnly))
             {
-                var ranges = context.CompositionalRanges.ToList().ToDictionary(r => r.Id, r => r.Name);
+                var ranges = context.CompositionalRanges.ToList().ToDictionary(r => r.Id, r => r.GetTypeSafeId.AsFriendlyString());
                 foreach (var phase in context.CompositionalRangeAssays.ToList().GroupBy(a => a.CompositionalRangeId))
                 {
                     Console.WriteLine($"{(ranges.TryGetValue(phase.Key, out var name) ? name : phase.Key.ToString())}: " + string.Join(", ", phase.OrderBy(a => a.AtomicNumber)

@@ -533,9 +533,8 @@ namespace WelterenMineralModel.Measurements.ElementQuant
                     }
                 }
             }
-            catch (Exception DBGEX)
+            catch (Exception)
             {
-                Console.Error.WriteLine("DBG " + DBGEX);
                 elementalAssay = new Dictionary<int, double>();
             }
          

@@ -58,7 +58,6 @@ namespace WelterenMineralModel.Measurements.SumSpectrum
             IEnumerable<SolidSolutionCompositionalRangeId> mixedPhases = allPhasesIncludingMixedPhases.Where(phase => !pureMinerals.ContainsKey(phase));
 
             // Process the mixed phases first, before we start adding all the fake porosity stuff to the mineral list
-            Console.Error.WriteLine($"DBG phases {allPhasesIncludingMixedPhases.Count} spectra {sumSpectraForPureMinerals.Count} pure {pureMinerals.Count}");
             var pureMineralResults = GetPureMineralSum(pureMinerals, WelterenMineralAnalyser.SemConfiguration, WelterenMineralAnalyser.MnFWHM).ToList();
             var theoreticalMineralResults = GetMixedMineralsTheoreticalSum(mixedPhases, WelterenMineralAnalyser.SemConfiguration);
 
@@ -133,7 +132,6 @@ namespace WelterenMineralModel.Measurements.SumSpectrum
                 List<CompositionalRangeAssay> sumSpectrumElementComposition = sumSpectrumAnalysis.DatabaseAssay;
 
                 // This method isn't parallel safe so we're protecting the changes we need to make to the underlying data.
-                Console.Error.WriteLine($"DBG {pureMineral.CompositionalRange.Name}: {sumSpectrumComposition_dbg(sumSpectrumElementComposition)}");
                 mineralAssay.AddOrUpdate(databaseSpectrumForStorage,
                                          sumSpectrumElementComposition,
                                          (junk1, junk2) => sumSpectrumElementComposition);
@@ -158,7 +156,6 @@ namespace WelterenMineralModel.Measurements.SumSpectrum
             return mineralAssayTheoretical;
         }
 
-        private static string sumSpectrumComposition_dbg(List<CompositionalRangeAssay> l) => l == null ? "null" : l.Count.ToString();
         private void WriteMineralMetadata(IXRayDbContext xrayDbContext,
                                           IEnumerable<KeyValuePair<SumSpectrumMetadata, List<CompositionalRangeAssay>>> pureMineralResults,
                                           IEnumerable<KeyValuePair<SumSpectrumMetadata, List<CompositionalRangeAssay>>> theoreticalMineralResults)
