@@ -248,18 +248,25 @@ namespace Host
         {
             UseSQLite();
             var inserter = DataInserter(args[0], args[1], args[2]);
+            InsertSample(inserter, args[3], args[4]);
+            return 0;
+        }
+
+        /// <summary>Inserts a mineral list (MINERALS.csv), a sample and its particles (PARTICLES.csv) through the inserter.</summary>
+        internal static void InsertSample(IDbDataInserter inserter, string mineralsCsv, string particlesCsv)
+        {
             // MINERALS.csv: Class;Group;MineralName;MineralVariety per line.
             var listId = Guid.NewGuid();
-            var minerals = File.ReadAllLines(args[3]).Where(l => l.Trim().Length > 0).Select(l => l.Split(';')).Select(f => new Welteren.BulkInsert.Mineral
+            var minerals = File.ReadAllLines(mineralsCsv).Where(l => l.Trim().Length > 0).Select(l => l.Split(';')).Select(f => new Welteren.BulkInsert.Mineral
             {
                 Id = Guid.NewGuid(), Class = f[0], Group = f[1], MineralName = f[2], MineralVariety = f[3]
             }).ToArray();
             inserter.InsertMineralList(new MineralList { Id = listId, Minerals = minerals });
             var sampleId = Guid.NewGuid();
-            inserter.AddSample(new Welteren.BulkInsert.Classification { Id = sampleId, Name = Path.GetFileNameWithoutExtension(args[4]), CreationDate = DateTime.Now, MineralListId = listId });
+            inserter.AddSample(new Welteren.BulkInsert.Classification { Id = sampleId, Name = Path.GetFileNameWithoutExtension(particlesCsv), CreationDate = DateTime.Now, MineralListId = listId });
             // PARTICLES.csv: one particle per line, MineralName=pixels pairs separated by ';'.
             var byName = minerals.ToDictionary(m => m.MineralName);
-            var particles = File.ReadAllLines(args[4]).Where(l => l.Trim().Length > 0).Select(line => new Welteren.BulkInsert.Particle
+            var particles = File.ReadAllLines(particlesCsv).Where(l => l.Trim().Length > 0).Select(line => new Welteren.BulkInsert.Particle
             {
                 ImageLayers = line.Split(';').Select(pair => pair.Split('=')).Select(p => new ImageLayer
                 {
@@ -271,7 +278,6 @@ namespace Host
             inserter.AddParticles(new AddParticlesRequest { ClassificationId = sampleId, Particles = particles });
             Console.WriteLine($"mineral list {listId}: {inserter.LoadMineralList(listId).Minerals.Length} minerals");
             Console.WriteLine($"sample {sampleId}: {particles.Length} particles");
-            return 0;
         }
 
         private static float[,] Pixels(int count)

@@ -88,36 +88,7 @@ namespace Host
                 bootstrapper.Container.GetInstance<DataLocation>().Update(Path.GetFullPath(args[1]), args[2]);
                 var inserter = bootstrapper.Container.GetInstance<IDbDataInserter>();
                 Console.WriteLine($"inserter {inserter.GetType().Name}");
-                // MINERALS.csv: Class;Group;MineralName;MineralVariety per line.
-                var listId = Guid.NewGuid();
-                var minerals = File.ReadAllLines(args[3]).Where(l => l.Trim().Length > 0).Select(l => l.Split(';')).Select(f => new Welteren.BulkInsert.Mineral
-                {
-                    Id = Guid.NewGuid(), Class = f[0], Group = f[1], MineralName = f[2], MineralVariety = f[3]
-                }).ToArray();
-                inserter.InsertMineralList(new MineralList { Id = listId, Minerals = minerals });
-                var sampleId = Guid.NewGuid();
-                inserter.AddSample(new Welteren.BulkInsert.Classification { Id = sampleId, Name = Path.GetFileNameWithoutExtension(args[4]), CreationDate = DateTime.Now, MineralListId = listId });
-                // PARTICLES.csv: one particle per line, MineralName=pixels pairs separated by ';'.
-                var byName = minerals.ToDictionary(m => m.MineralName);
-                var particles = File.ReadAllLines(args[4]).Where(l => l.Trim().Length > 0).Select(line => new Welteren.BulkInsert.Particle
-                {
-                    ImageLayers = line.Split(';').Select(pair => pair.Split('=')).Select(p => new ImageLayer
-                    {
-                        ImageType = ImageLayer.ImageTypeEnum.Mineral,
-                        LayerName = byName[p[0].Trim()].Id.ToString(),
-                        Intensities = new float[int.Parse(p[1]), 1]
-                    }).ToArray()
-                }).ToArray();
-                foreach (var layer in particles.SelectMany(p => p.ImageLayers))
-                {
-                    for (var i = 0; i < layer.Intensities.GetLength(0); i++)
-                    {
-                        layer.Intensities[i, 0] = 1;
-                    }
-                }
-                inserter.AddParticles(new AddParticlesRequest { ClassificationId = sampleId, Particles = particles });
-                Console.WriteLine($"mineral list {listId}: {inserter.LoadMineralList(listId).Minerals.Length} minerals");
-                Console.WriteLine($"sample {sampleId}: {particles.Length} particles");
+                VerbsDatabase.InsertSample(inserter, args[3], args[4]);
             }
             return 0;
         }
