@@ -85,9 +85,11 @@ namespace Tests
             var quartz = quants.Single(l => l.Contains("(Quartz)"));
             Assert.Equal(new[] { "O", "Si" }, quartz.Split(new[] { ": " }, StringSplitOptions.None)[1].Split(new[] { ", " }, StringSplitOptions.None).Select(e => e.Split(' ')[0]));
             // The grain's spectrum quantified against the recipe's quartz standard.
-            Assert.InRange(Percent(quartz, "Si"), 42.0, 48.0);
-            Assert.InRange(Percent(quartz, "O"), 52.0, 58.0);
-            Assert.Contains("Fe ", quants.Single(l => l.Contains("(Hematite)")));
+            Assert.Equal(46.74, Percent(quartz, "Si"), 0.5);
+            Assert.Equal(53.26, Percent(quartz, "O"), 0.5);
+            var hematite = quants.Single(l => l.Contains("(Hematite)"));
+            Assert.Equal(69.94, Percent(hematite, "Fe"), 0.7);
+            Assert.Equal(30.06, Percent(hematite, "O"), 0.7);
         }
     }
 }
