@@ -15,6 +15,9 @@ namespace Rendario.Common.Pyramid
     {
         public const string DefinitionFileName = "pyramid.def";
 
+        // Renderers write and read definition files from several threads at once.
+        private static readonly object DefinitionFileLock = new object();
+
         /// <summary>
         /// What a pyramid's definition file holds.
         /// </summary>
@@ -173,7 +176,10 @@ namespace Rendario.Common.Pyramid
                 "PixelSize=" + PixelSize.Width.ToString("R", c) + "," + PixelSize.Height.ToString("R", c),
                 "Levels=" + Levels.ToString(c)
             };
-            File.WriteAllLines(Path.Combine(folder, DefinitionFileName), lines);
+            lock (DefinitionFileLock)
+            {
+                File.WriteAllLines(Path.Combine(folder, DefinitionFileName), lines);
+            }
         }
 
         /// <summary>
@@ -183,7 +189,12 @@ namespace Rendario.Common.Pyramid
         {
             var c = CultureInfo.CurrentCulture;
             var values = new Dictionary<string, string>();
-            foreach (var line in File.ReadAllLines(Path.Combine(folder, DefinitionFileName)))
+            string[] lines;
+            lock (DefinitionFileLock)
+            {
+                lines = File.ReadAllLines(Path.Combine(folder, DefinitionFileName));
+            }
+            foreach (var line in lines)
             {
                 var eq = line.IndexOf('=');
                 if (eq > 0)
