@@ -76,18 +76,18 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                 }
                 _context.SaveChanges();
                 // Only the inserted entities are let go: detaching the others would cut the links of entities split from
-                // one row (a fragment loses its mask) before their own writer runs.
-                // Detaching makes the context cut the entity's links to entities it still tracks (a particle would lose
-                // its properties and fragments); the caller keeps using the entities, so their links are put back.
+                // one row (a fragment loses its mask) before their own writer runs. Detaching also makes the context cut
+                // the entity's links to entities it still tracks (a particle would lose its properties and fragments);
+                // the caller keeps using the entities, so their links are put back.
                 var inserted = _context.ChangeTracker.Entries().Where(e => e.Entity is T).ToList();
-                var links = inserted.Select(e => Navigations().Select(n => Snapshot(n.GetValue(e.Entity))).ToArray()).ToList();
+                var navigations = Navigations();
+                var links = inserted.Select(e => navigations.Select(n => Snapshot(n.GetValue(e.Entity))).ToArray()).ToList();
                 foreach (var entry in inserted)
                 {
                     entry.State = EntityState.Detached;
                 }
                 for (var k = 0; k < inserted.Count; k++)
                 {
-                    var navigations = Navigations();
                     for (var n = 0; n < navigations.Count; n++)
                     {
                         Restore(inserted[k].Entity, navigations[n], links[k][n]);
@@ -101,7 +101,10 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                 foreach (var entity in entities)
                 {
                     var values = held[i++];
-                    references.ForEach(r => r.SetValue(entity, values[references.IndexOf(r)]));
+                    for (var r = 0; r < references.Count; r++)
+                    {
+                        references[r].SetValue(entity, values[r]);
+                    }
                 }
             }
         }
