@@ -213,14 +213,11 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var container = bootstrapper.Container;
-                var database = MeasurementDatabase(bootstrapper, args[1], args[2]);
-                if (!Classified(database))
+                var database = ClassifiedMeasurement(bootstrapper, args[1], args[2]);
+                if (database == null)
                 {
                     return 1;
                 }
-
-                // The mineral database takes the classified recipe (as the results are loaded).
-                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 using (var quantService = container.GetInstance<ISumSpectrumElementQuantificationService>())
                 {
                     quantService.Initialise(database);
@@ -239,13 +236,11 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var container = bootstrapper.Container;
-                var database = MeasurementDatabase(bootstrapper, args[1], args[2]);
-                if (!Classified(database))
+                var database = ClassifiedMeasurement(bootstrapper, args[1], args[2]);
+                if (database == null)
                 {
                     return 1;
                 }
-
-                CreateDataLoader(bootstrapper, args[1], args[2]).GetClassifiedRecipe();
                 var service = container.GetInstance<ILongCountGrainQuantService>();
                 service.SumSpectrumQuantService.Initialise(database);
                 service.Initialize(database);
@@ -265,18 +260,24 @@ namespace Host
             return 0;
         }
 
-        private static bool Classified(IXRayDbContextFactory database)
+        /// <summary>
+        /// The measurement database of a classified tile set, with the classified recipe taken by the mineral database (as
+        /// the results are loaded); null, after saying so, when the tile set is not classified.
+        /// </summary>
+        private static IXRayDbContextFactory ClassifiedMeasurement(Bootstrapper bootstrapper, string project, string tileSet)
         {
+            var database = MeasurementDatabase(bootstrapper, project, tileSet);
             using (var context = database.Connect(DbConnectMode.ReadOnly))
             {
-                if (context.TileSets.First().ClassifiedRecipeId != null)
+                if (context.TileSets.First().ClassifiedRecipeId == null)
                 {
-                    return true;
+                    Console.WriteLine("not classified");
+                    return null;
                 }
             }
 
-            Console.WriteLine("not classified");
-            return false;
+            CreateDataLoader(bootstrapper, project, tileSet).GetClassifiedRecipe();
+            return database;
         }
 
         private static void PrintAssays(IXRayDbContextFactory database)
