@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -16,8 +17,8 @@ namespace Host
         static CrashHandlerServer.ClientConnectionChange _connectionChange;
         static CrashHandlerServer.SuspendProcess _suspend;
 
-        [Verb("crash", "[shared] [attach=FILE] [CRASHTYPE THREADTYPE] | server [PIPE] [SECONDS]   install the crash handler "
-                       + "and raise a crash (e.g. nativeaccessviolation thisthread); dumps go to the dump path")]
+        [Verb("crash", "[shared] [attach=FILE] [CRASHTYPE THREADTYPE | assert] | server [PIPE] [SECONDS]   install the crash handler "
+                       + "and raise a crash (e.g. nativeaccessviolation thisthread; assert: a failed Trace.Assert); dumps go to the dump path")]
         static int Crash(string[] args)
         {
             if (args.Length > 0 && args[0].Equals("server", StringComparison.OrdinalIgnoreCase))
@@ -32,6 +33,15 @@ namespace Host
             CrashHandlerClient.SetClientFilePathsForEmail(attachments.Length, attachments);
             CrashHandlerClient.SetProcessUserModeExceptionProcessCallbackFilter(true);
             Console.WriteLine($"callback filter: {CrashHandlerClient.GetProcessUserModeExceptionCallbackFilterStatus()}");
+
+            if (args.Contains("assert", StringComparer.OrdinalIgnoreCase))
+            {
+                // The handler put CrashOnAssertionFailTraceListener in place of the trace listeners.
+                Console.WriteLine($"trace listeners: {string.Join(", ", Trace.Listeners.Cast<TraceListener>().Select(l => l.GetType().Name))}; asserting");
+                Trace.Assert(false, "host crash assert");
+                Console.WriteLine("still running after the failed assertion");
+                return 1;
+            }
 
             var tester = new CrashTester(args, () => Console.WriteLine("crashing"));
             if (!tester.CrashTypeSpecified)

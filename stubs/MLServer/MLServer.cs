@@ -23,12 +23,18 @@ namespace Stubs
         private readonly object gate = new object();
         private readonly Dictionary<string, Project> projects = new Dictionary<string, Project>();
         private readonly List<string> logs = new List<string>();
+        /// <summary>Device definitions (for training), by name.</summary>
+        private readonly List<string> devices = new List<string>();
         private string training;
         private DateTime trainingStartedAtUtc;
         private TimeSpan trainingDuration;
 
         /// <summary>Seconds of simulated training per uploaded data item.</summary>
         public double TrainingSecondsPerItem { get; set; } = 0.5;
+
+        /// <summary>The pixel sizes (m) the AZA inference accepts.</summary>
+        public float MinAzaPixelSize { get; set; } = 1e-10f;
+        public float MaxAzaPixelSize { get; set; } = 1e-7f;
 
         public MLServer(string host, int port)
         {
@@ -111,25 +117,55 @@ namespace Stubs
             if (method == "POST" && (route.StartsWith("lamella-pose") || route.StartsWith("lamella-devicelineline") || route.StartsWith("device/")
                                      || route.StartsWith("device-anchors/") || route == "aza"))
             {
-                return Infer(JObject.Parse(body), route);
+                // A device route names the device after the slash: only one the server holds answers.
+                var device = route.Contains("/") && route.StartsWith("device") ? route.Substring(route.IndexOf('/') + 1) : null;
+                var lamella = JObject.Parse(body);
+                if (device != null && !AvailableDevices().Contains(device))
+                {
+                    return Fail(404, $"Device {device} is not available for inference.");
+                }
+
+                var pixelSize = (float)lamella["PixelSize"];
+                return route == "aza" && (pixelSize < MinAzaPixelSize || pixelSize > MaxAzaPixelSize)
+                    ? Fail(400, $"PixelSize {pixelSize} is outside the AZA range {MinAzaPixelSize}..{MaxAzaPixelSize}.")
+                    : Infer(lamella, route);
             }
 
             switch (method + " " + route)
             {
                 case "POST lamella-deviceline-roi": return DeviceLineRoi(JObject.Parse(body));
-                case "GET available-devices": return (200, new[] { "lamella-pose", "lamella-devicelineline", "Metrocal" }.Concat(projects.Keys).ToList());
+                case "GET available-devices": return (200, AvailableDevices());
                 case "GET available-promoted-devices": return (200, projects.Values.Where(p => p.Promoted).Select(p => p.Name).ToList());
                 case "GET logs": return Ok(new JObject { ["logs"] = JArray.FromObject(logs) });
                 case "GET server-configuration": return (200, new JObject { ["version"] = typeof(MLServer).Assembly.GetName().Version.ToString(), ["use_gpu"] = false });
+                case "GET aza-conditions": return (200, new JObject { ["min_pixel_size"] = MinAzaPixelSize, ["max_pixel_size"] = MaxAzaPixelSize });
+                case "GET get-dnn-data": return Model(query["project_name"]);
+                case "GET get-all-dnn-data": return (200, projects.Values.Where(p => p.Model).Select(p => new JObject { ["project_name"] = p.Name }).ToList());
+                case "GET device-definition": return Ok(new JObject { ["device_list"] = JArray.FromObject(devices.Select(d => new JObject { ["device_name"] = d })) });
+                case "POST device-definition": return CreateDevice((string)JObject.Parse(body)["device_name"]);
+                case "DELETE device-definition": return devices.Remove(query["device_name"] ?? string.Empty) ? Ok(new JObject()) : Fail(404, $"Device {query["device_name"]} does not exist.");
+                case "GET device-train-configuration":
+                    return devices.Contains(query["device_name"] ?? string.Empty)
+                        ? (200, new JObject { ["device_name"] = query["device_name"] })
+                        : Fail(404, $"Device {query["device_name"]} does not exist.");
                 case "POST create-project": return CreateProject(JObject.Parse(body));
                 case "POST upload-train-data": return Upload(JObject.Parse(body));
                 case "POST train-dnn": return Train(JObject.Parse(body));
                 case "GET train-is-done": return Ok(new JObject { ["is_done"] = IsDone() ? 1 : 0 });
                 case "GET train-get-status": return Status();
-                case "POST train-terminate": training = null; return Ok(new JObject());
+                case "POST train-terminate": return Terminate();
+                case "POST train-reset": return Lifecycle(body, p => !p.Candidate && training != p.Name ? "has no training to reset" : null, p => { p.Candidate = false; training = training == p.Name ? null : training; });
+                case "POST train-apply": return Lifecycle(body, p => p.Candidate ? null : "has no finished training to apply", p => { p.Model = true; p.Candidate = false; });
+                case "POST promote-dnn": return Lifecycle(body, p => p.Model ? null : "has no model to promote", p => p.Promoted = true);
+                case "POST demote-dnn": return Lifecycle(body, p => p.Promoted ? null : "has no promoted model", p => p.Promoted = false);
+                case "POST delete-model": return Lifecycle(body, p => p.Model ? null : "has no model to delete", p => p.Model = p.Promoted = false);
+                case "POST eval-dnn": return Evaluate(JObject.Parse(body));
                 case "GET list-data": return Ok(new JObject { ["data"] = JArray.FromObject(Get(query["project_name"]).Data.Keys) });
+                case "GET list-meta-data": return Ok(new JObject { ["meta_data"] = JArray.FromObject(Get(query["project_name"]).Data.Keys.Select(k => new JObject { ["data_name"] = k })) });
                 case "GET list-classes": return Ok(new JObject { ["data"] = JArray.FromObject(projects.Values.Select(p => p.ClassName).Distinct()) });
-                case "GET get-data": return GetData(query["project_name"], query["data_name"]);
+                case "GET get-data": return GetData(query["project_name"], query["data_name"], RequestedSize(query));
+                case "GET get-all-data":
+                    return Ok(new JObject { ["data"] = JArray.FromObject(Get(query["project_name"]).Data.Values.Select(item => DataItem(item, RequestedSize(query)))) });
                 case "POST delete-data": return DeleteData(JObject.Parse(body));
                 case "POST delete-project": return DeleteProject(JObject.Parse(body));
             }
@@ -293,8 +329,8 @@ namespace Stubs
         {
             public string Name;
             public string ClassName;
-            public bool Trained;
-            public bool Promoted;
+            /// <summary>A finished training not yet applied; the applied model; the model promoted to production.</summary>
+            public bool Candidate, Model, Promoted;
             public Dictionary<string, JObject> Data = new Dictionary<string, JObject>();
         }
 
@@ -342,7 +378,7 @@ namespace Stubs
                 project.Data[name] = item;
             }
 
-            project.Trained = false;
+            project.Candidate = false;
             return Ok(new JObject { ["uploaded_data"] = JArray.FromObject(uploaded), ["updated_data"] = JArray.FromObject(updated) });
         }
 
@@ -367,7 +403,7 @@ namespace Stubs
                 return false;
             }
 
-            projects[training].Trained = true;
+            projects[training].Candidate = true;
             return true;
         }
 
@@ -388,7 +424,7 @@ namespace Stubs
             });
         }
 
-        private (int, object) GetData(string projectName, string dataName)
+        private (int, object) GetData(string projectName, string dataName, Size? size)
         {
             var project = Get(projectName);
             if (dataName == null || !project.Data.TryGetValue(dataName, out var item))
@@ -396,13 +432,35 @@ namespace Stubs
                 return Fail(404, $"Data {dataName} does not exist in {projectName}.");
             }
 
-            return Ok(new JObject
+            var data = DataItem(item, size);
+            data["Success"] = 1;
+            return (200, data);
+        }
+
+        /// <summary>The requested size (resize_x, resize_y; a missing one keeps the image's own), or null.</summary>
+        private static Size? RequestedSize(System.Collections.Specialized.NameValueCollection query) =>
+            query["resize_x"] == null && query["resize_y"] == null ? (Size?)null : new Size(int.Parse(query["resize_x"] ?? "0"), int.Parse(query["resize_y"] ?? "0"));
+
+        /// <summary>A data item's three images (resized when asked) and user tag.</summary>
+        private static JObject DataItem(JObject item, Size? size)
+        {
+            var data = new JObject { ["user_tag"] = item["user_tag"] };
+            foreach (var key in new[] { "image", "segmentation_image", "keypoint_image" })
             {
-                ["image"] = item["image"],
-                ["segmentation_image"] = item["segmentation_image"],
-                ["keypoint_image"] = item["keypoint_image"],
-                ["user_tag"] = item["user_tag"],
-            });
+                if (size == null)
+                {
+                    data[key] = item[key];
+                    continue;
+                }
+
+                using (var image = Decode((string)item[key]))
+                using (var resized = new Bitmap(image, size.Value.Width > 0 ? size.Value.Width : image.Width, size.Value.Height > 0 ? size.Value.Height : image.Height))
+                {
+                    data[key] = Encode(resized);
+                }
+            }
+
+            return data;
         }
 
         private (int, object) DeleteData(JObject details)
@@ -423,6 +481,89 @@ namespace Stubs
                 training = null;
             }
 
+            return Ok(new JObject());
+        }
+
+        private (int, object) Terminate()
+        {
+            // Only a training still running can be terminated; its project keeps no result.
+            var running = training != null && !IsDone();
+            training = running ? null : training;
+            return (200, new JObject { ["Success"] = running ? 1 : 0, ["message"] = running ? "Training terminated." : "No training is running." });
+        }
+
+        /// <summary>A step of a project's training life cycle: refused (400) with the reason the check gives, else done.</summary>
+        private (int, object) Lifecycle(string body, Func<Project, string> refusal, Action<Project> step)
+        {
+            var project = Get((string)JObject.Parse(body)["project_name"]);
+            IsDone();
+            var reason = refusal(project);
+            if (reason != null)
+            {
+                return Fail(400, $"Project {project.Name} {reason}.");
+            }
+
+            step(project);
+            return Ok(new JObject());
+        }
+
+        /// <summary>
+        /// Scores the project's model on each data item: the overlap (intersection over union) of the object it finds
+        /// (the pixels darker than the mean) with the item's segmentation image (its bright pixels).
+        /// </summary>
+        private (int, object) Evaluate(JObject training)
+        {
+            var project = Get((string)training["project_name"]);
+            IsDone();
+            if (!project.Model && !project.Candidate)
+            {
+                return Fail(400, $"Project {project.Name} has no trained model.");
+            }
+
+            var results = new JArray();
+            foreach (var item in project.Data)
+            {
+                using (var image = Decode((string)item.Value["image"]))
+                using (var segmentation = Decode((string)item.Value["segmentation_image"]))
+                {
+                    var grey = Grey(image);
+                    var truth = Grey(segmentation);
+                    var mean = grey.Cast<float>().Average();
+                    int both = 0, either = 0;
+                    for (var y = 0; y < image.Height; y++)
+                    {
+                        for (var x = 0; x < image.Width; x++)
+                        {
+                            bool found = grey[x, y] < mean, marked = x < segmentation.Width && y < segmentation.Height && truth[x, y] >= 128;
+                            both += found && marked ? 1 : 0;
+                            either += found || marked ? 1 : 0;
+                        }
+                    }
+
+                    results.Add(new JObject { ["data_name"] = item.Key, ["score"] = either == 0 ? 1f : (float)both / either });
+                }
+            }
+
+            return Ok(new JObject { ["evaluation_results"] = results });
+        }
+
+        /// <summary>The built-in models and the projects with an applied model.</summary>
+        private List<string> AvailableDevices() =>
+            new[] { "lamella-pose", "lamella-devicelineline", "Metrocal" }.Concat(projects.Values.Where(p => p.Model).Select(p => p.Name)).ToList();
+
+        private (int, object) Model(string projectName) =>
+            projectName != null && projects.TryGetValue(projectName, out var project) && project.Model
+                ? (200, new JObject { ["project_name"] = project.Name })
+                : Fail(404, $"Project {projectName} has no model.");
+
+        private (int, object) CreateDevice(string name)
+        {
+            if (string.IsNullOrEmpty(name) || devices.Contains(name))
+            {
+                return Fail(400, string.IsNullOrEmpty(name) ? "device_name is required." : $"Device {name} exists.");
+            }
+
+            devices.Add(name);
             return Ok(new JObject());
         }
 

@@ -140,7 +140,12 @@ app.MapPost(cos + "/cameraoffloadjobs", async (HttpRequest request) =>
     run.NrOfInProgressOffloads++;
     state.Log($"Camera offload job {job.CameraOffloadJobId} scheduled: {job.OffloadAction} {job.Source} -> {job.AbsoluteAcquisitionFileLocation}");
     await state.PushJob(Constants.CameraOffloadJobCreated, job);
-    _ = Task.Run(() => state.RunJob(job, run));
+    // A job to schedule only stays scheduled; the others run at once.
+    if (job.OffloadAction != CameraOffloadJobAction.Schedule)
+    {
+        _ = Task.Run(() => state.RunJob(job, run));
+    }
+
     return Json.Data(202, parameters);
 });
 
@@ -149,6 +154,12 @@ app.MapDelete(cos + "/cameraoffloadjobs/{id}", async (string id) =>
     if (!state.Jobs.TryRemove(id, out var job))
     {
         return Json.Error(404, $"Camera offload job {id} does not exist.");
+    }
+
+    if (job.OffloadAction == CameraOffloadJobAction.Schedule && state.Runs.TryGetValue(job.AcquisitionRunId, out var run))
+    {
+        // It never ran: it is no longer in progress.
+        run.NrOfInProgressOffloads--;
     }
 
     state.Log($"Camera offload job {id} removed");
