@@ -116,6 +116,17 @@ namespace Tests
         }
 
         [Fact]
+        public void FailedTraceAssertDumpsThroughTheListener()
+        {
+            var (exitCode, output) = RunHost("crash assert");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("trace listeners: CrashOnAssertionFailTraceListener; asserting", output);
+            Assert.DoesNotContain("still running", output);
+            Assert.Contains("Reason: DumpProcessAndTerminate called\nDiagnostic info:\n  host crash assert", SingleDump());
+        }
+
+        [Fact]
         public void CrashTesterNeedsACrashTypeAndAThreadType()
         {
             Assert.False(new CrashTester(new[] { "NullReference" }).CrashTypeSpecified);

@@ -15,6 +15,8 @@ using CameraOffloadService.Interfaces.MetadataJob;
 using CameraOffloadService.Proxies;
 using CameraOffloadService.Proxies.Helpers;
 using Core.Shared.DMPProxies;
+using Core.Shared.DMPProxies.Entities;
+using Core.Shared.DMPProxies.Interfaces;
 using Core.Shared.DMPProxies.Models;
 using Core.Shared.DMPProxies.OfflineEntities;
 using Core.Shared.DMPProxies.Services;
@@ -44,6 +46,34 @@ namespace Tests
             var folder = Path.Combine(Path.GetTempPath(), "webtests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        /// <summary>Runs a host verb; its exit code and what it printed.</summary>
+        public static (int Code, string Output) Host(params string[] args)
+        {
+            var previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                return (global::Host.Program.Main(args), output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+        }
+
+        /// <summary>A file of host/samples.</summary>
+        public static string Sample(string name)
+        {
+            var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "host", "samples", name)))
+            {
+                root = root.Parent;
+            }
+
+            return Path.Combine(root.FullName, "host", "samples", name);
         }
 
         /// <summary>A white 40x30 image with a black 8x12 rectangle at (10, 5).</summary>
@@ -238,6 +268,49 @@ namespace Tests
         }
 
         [Fact]
+        public void PropertiesGoToTheMetadataEndpoint()
+        {
+            var (authentication, _, httpClient) = Login();
+            using (authentication)
+            using (httpClient)
+            {
+                var messages = new List<string>();
+                server.Listener.NewMessage += messages.Add;
+                var url = EntitySettingsBuilder.GetMetadataUrlViaDatasetsUrl(server.Settings.DatasetsUrl);
+                var property = new PropertyModel { ValueFloat = 1.5 };
+                property.AddParentIdToProperty(EntityTypes.Dataset, 12);
+                new DMPProperties(httpClient, url).SendPropertiesAsync(new PropertiesModel { Properties = new List<PropertyModel> { property } }, authentication.AccessToken).Wait();
+                server.Listener.NewMessage -= messages.Add;
+                Assert.Contains(messages, m => m.Contains("Requested Endpoint: /api/metadata/metadata") && m.Contains("Accepted"));
+            }
+        }
+
+        [Fact]
+        public void RefreshTokenLogsInUnlessTheServiceRefuses()
+        {
+            var authentication = new AuthenticationServiceFactory().CreateAuthentication(server.AuthConfig, null);
+            using ((IDisposable)authentication)
+            {
+                var advanced = (IDMPAuthenticationAdvanced)authentication;
+                Assert.True(advanced.OverrideAuthenticatedUserAsync("refresh-1").Result.IsSuccess);
+                Assert.Equal("Token", authentication.AccessToken);
+                SimulationBehavior.LoginAuthorizationResponse = HttpStatusCode.Unauthorized;
+                var refused = advanced.OverrideAuthenticatedUserAsync("refresh-2").Result;
+                Assert.Contains("401", refused.Error);
+                Assert.False(authentication.IsAuthenticated);
+            }
+        }
+
+        [Fact]
+        public void OfflineImportRunsOnTheSimulatedAuthenticationAndOffload()
+        {
+            var (code, output) = WebTestUtils.Host("dmp-offline", "2", "--import", "12", "a/b.mrc", "c.tiff");
+            Assert.Equal(0, code);
+            Assert.Contains("refresh token taken over: True", output);
+            Assert.Matches(@"registered a/b\.mrc: \d+\nregistered c\.tiff: \d+\noffline import job \S+ stopped\nlogged out: True", output.Replace("\r", ""));
+        }
+
+        [Fact]
         public void OfflineDatasetsDropTheDescriptionWhenSimulated()
         {
             var datasets = new OfflineDMPDatasets(new DatasetModel[0]) { SimulateAthenaDescriptionBehavior = true };
@@ -252,7 +325,12 @@ namespace Tests
     {
         private readonly Process process;
 
-        public CameraOffloadServerFixture()
+        public CameraOffloadServerFixture() : this(0)
+        {
+        }
+
+        /// <summary>A server on PORT (0: a free one).</summary>
+        internal CameraOffloadServerFixture(uint port)
         {
             var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (root != null && !Directory.Exists(Path.Combine(root.FullName, "stubs", "CameraOffloadServer")))
@@ -261,7 +339,7 @@ namespace Tests
             }
 
             var dll = Path.Combine(root.FullName, "stubs", "CameraOffloadServer", "server", "bin", "Debug", "net10.0", "CameraOffloadServer.dll");
-            Port = (uint)WebTestUtils.FreePort();
+            Port = port != 0 ? port : (uint)WebTestUtils.FreePort();
             Storage = WebTestUtils.TempFolder();
             process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls http://127.0.0.1:{Port} --root \"{Storage}\"")
             {
@@ -373,6 +451,45 @@ namespace Tests
         }
 
         [Fact]
+        public void JobStoppedBeforeItRunsCancelsTheSchedulersTask()
+        {
+            var source = Path.Combine(WebTestUtils.TempFolder(), "frame.bin");
+            File.WriteAllBytes(source, new byte[100]);
+            var (code, output) = WebTestUtils.Host("cos-job", "127.0.0.1", server.Port.ToString(), source, "job/frame.bin");
+            Assert.Equal(0, code);
+            // The run's update after the copy (the scheduled job may already count as in progress).
+            Assert.Matches(@"run subscription update: run Started, 1 finished, [01] in progress, 100 bytes", output);
+            Assert.Contains("after Refresh the scheduler's task is WaitingForActivation", output);
+            Assert.Matches(@"job subscription update: job \S+ removed", output);
+            Assert.Contains("the scheduler's task is Canceled", output);
+            Assert.Equal(3, output.Split('\n').Count(l => l.StartsWith("refused: ") && l.Contains("does not exist")));
+            Assert.Contains("run subscription update: run Stopped", output);
+        }
+
+        [Fact]
+        public void RefreshCancelsTheJobsARestartedServiceNoLongerHolds()
+        {
+            var first = new CameraOffloadServerFixture();
+            using (var updates = new ProxyFactory().Get<CameraOffloadUpdatesProxy>("127.0.0.1", first.Port))
+            using (var scheduler = new CameraOffloadJobScheduler(first.Proxy, updates))
+            {
+                var disconnected = new ManualResetEventSlim();
+                updates.Events.Disconnected += disconnected.Set;
+                var run = first.Proxy.StartAcquisitionRun(new StartAcquisitionRunParameters2 { ProviderId = "tests" }, TimeSpan.FromSeconds(10));
+                var job = scheduler.StartCameraOffloadJobAsync(new StartCameraOffloadJobParameters { AcquisitionRunId = run.AcquisitionRunId, Source = "a.bin", OffloadAction = CameraOffloadJobAction.Schedule }, true);
+                first.Dispose();
+                Assert.True(disconnected.Wait(TimeSpan.FromSeconds(10)));
+                using (new CameraOffloadServerFixture(first.Port))
+                {
+                    Assert.False(job.IsCompleted);
+                    scheduler.Refresh();
+                    Assert.ThrowsAny<AggregateException>(() => job.Wait(TimeSpan.FromSeconds(10)));
+                    Assert.True(job.IsCanceled);
+                }
+            }
+        }
+
+        [Fact]
         public void MissingSourceFileEndsTheJobFailed()
         {
             var (_, job) = Offload(Path.Combine(WebTestUtils.TempFolder(), "absent.bin"), "absent.bin");
@@ -423,6 +540,7 @@ namespace Tests
         public MachineLearningTests(MlServerFixture server)
         {
             service = new WebService("http://127.0.0.1", server.Port);
+            this.server = server.Port.ToString();
         }
 
         [Fact]
@@ -458,6 +576,70 @@ namespace Tests
             Assert.Equal(new[] { "d1" }, service.ListData(new ProjectDetails { ProjectName = "p1" }));
             Assert.True(service.DeleteProject(new ProjectDetails { ProjectName = "p1" }));
             Assert.Throws<JsonException>(() => service.ListData(new ProjectDetails { ProjectName = "p1" }));
+        }
+
+        private readonly string server;
+
+        private (int Code, string Output) Ml(params string[] args) => WebTestUtils.Host(new[] { args[0], "http://127.0.0.1", server }.Concat(args.Skip(1)).ToArray());
+
+        [Fact]
+        public void TrainingLifeCycleAppliesPromotesAndDeletesTheModel()
+        {
+            Ml("ml-data", "cycle", "upload", "lamella", WebTestUtils.Sample("lamella.png"), WebTestUtils.Sample("lamella-mask.png"), WebTestUtils.Sample("lamella-mask.png"));
+            Assert.Contains("refused: Bad Request : Project cycle has no finished training to apply.", Ml("ml-training", "cycle", "apply").Output);
+            Assert.Equal(0, Ml("ml-training", "cycle", "train").Code);
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!Ml("ml-training", "cycle", "status").Output.StartsWith("done: 1") && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+            }
+
+            // The sample's mask marks 28 of the 32 dark columns.
+            Assert.Equal("lamella: score 0.875", Ml("ml-training", "cycle", "eval").Output.Trim());
+            Assert.Equal(0, Ml("ml-training", "cycle", "apply").Code);
+            Assert.Equal(0, Ml("ml-training", "cycle", "promote").Code);
+            Assert.Contains("promoted: cycle\nconfigurations: cycle\nconfiguration of cycle: project cycle", Ml("ml-device", "inference", "cycle").Output.Replace("\r", ""));
+            Assert.Contains("pose 0: X 15.5 Y 23.5 W 32 H 48", Ml("ml-infer", WebTestUtils.Sample("lamella.png"), "1e-9", "GenericDevice", "--endpoint", "cycle").Output);
+            Assert.Equal(0, Ml("ml-training", "cycle", "demote").Code);
+            Assert.Equal(0, Ml("ml-training", "cycle", "delete-model").Code);
+            Assert.Contains("refused: Not Found : Device cycle is not available for inference.", Ml("ml-infer", WebTestUtils.Sample("lamella.png"), "1e-9", "GenericDevice", "--endpoint", "cycle").Output);
+        }
+
+        [Fact]
+        public void ProjectDataIsListedReadResizedAndDeleted()
+        {
+            var image = WebTestUtils.LamellaImage(WebTestUtils.TempFolder());
+            Ml("ml-data", "data", "upload", "lamella", image, image, image, "d1");
+            Assert.Equal("meta data: d1", Ml("ml-data", "data", "meta").Output.Trim());
+            Assert.Equal("d1: image, segmentation, key points 20x15, 20x15, 20x15, user tag none", Ml("ml-data", "data", "get", "d1", "20x15").Output.Trim());
+            Assert.Contains("1 items\n  image, segmentation, key points 40x30, 40x30, 40x30", Ml("ml-data", "data", "all").Output.Replace("\r", ""));
+            Assert.Equal("refused: Not Found : Data d2 does not exist in data.", Ml("ml-data", "data", "get", "d2").Output.Trim());
+            Assert.Equal("deleted: d1", Ml("ml-data", "data", "delete").Output.Trim());
+            Assert.Equal("data: ", Ml("ml-data", "data", "list").Output.Trim('\r', '\n'));
+        }
+
+        [Fact]
+        public void DevicesAreCreatedConfiguredAndDeleted()
+        {
+            Assert.Equal(0, Ml("ml-device", "create", "FinFET").Code);
+            Assert.Equal("refused: Bad Request : Device FinFET exists.", Ml("ml-device", "create", "FinFET").Output.Trim());
+            Assert.Contains("FinFET", Ml("ml-device", "list").Output);
+            Assert.Equal("training configuration of FinFET", Ml("ml-device", "training", "FinFET").Output.Trim());
+            Assert.Equal(0, Ml("ml-device", "delete", "FinFET").Code);
+            Assert.Equal("refused: Device FinFET does not exist.", Ml("ml-device", "training", "FinFET").Output.Trim());
+        }
+
+        [Fact]
+        public void BitmapAsyncAndLineRegionInferenceAndTheServersConfiguration()
+        {
+            var image = WebTestUtils.LamellaImage(WebTestUtils.TempFolder());
+            Assert.Contains("pose 0: X 13.5 Y 10.5 W 8 H 12", Ml("ml-infer", image, "2e-9", "--bitmap", "--async").Output);
+            // The region's darkest row is the first one crossing the rectangle.
+            Assert.Equal("success 1, device line at y 5, max frequency 2.5E+7", Ml("ml-infer", image, "2e-9", "--roi", "0,0,40,20").Output.Trim());
+            Assert.Contains("refused: Bad Request : PixelSize 1E-05 is outside the AZA range", Ml("ml-infer", image, "1e-5", "aza").Output);
+            var info = Ml("ml-info").Output;
+            Assert.Contains("AZA pixel sizes 1E-10 .. 1E-7 m", info);
+            Assert.Contains("POST /api/v1/aza", info);
         }
 
         [Fact]
