@@ -141,7 +141,7 @@ namespace Tests
             Assert.True(double.IsNaN(none.RawError));
         }
 
-        private static string RunHost(params string[] args)
+        internal static string RunHost(params string[] args)
         {
             var output = new StringWriter();
             var previous = Console.Out;

@@ -82,11 +82,12 @@ namespace Tests
         [Fact]
         public void EmsaSpectrumIsReadWithItsEnergyCalibration()
         {
-            var text = "#FORMAT : EMSA/MAS Spectral Data File\n#NPOINTS : 6\n#XUNITS : eV\n#XPERCHAN : 10.0\n#CHOFFSET : 2\n" +
+            var text = "#FORMAT : EMSA/MAS Spectral Data File\n#NPOINTS : 6\n#XUNITS : eV\n#XPERCHAN : 10.0\n#OFFSET : -20\n#CHOFFSET : 2\n" +
                        "#BEAMKV : 20.0\n#LIVETIME : 0.5\n#MNFWHM : 125\n#SPECTRUM : start\n100, 200, 50\n5, 7, 9\n#ENDOFDATA : \n";
             var spectrum = EmsSpectrum.LoadFromEMSStream(new StringReader(text), false);
             Assert.Equal(new long[] { 100, 200, 50, 5, 7, 9 }, spectrum.ChannelCounts.ToArray());
             Assert.Equal(0.01, spectrum.EnergyPerChannelKeV, 9);
+            Assert.Equal(-0.02, spectrum.ZeroPeakEnergyOffsetKeV.Value, 9);
             Assert.Equal(0.125, spectrum.MnFWHMKv.Value, 9);
             Assert.Equal(2, spectrum.ZeroPeakChannelOffset);
             Assert.Equal(20, spectrum.BeamKeV);
@@ -156,13 +157,10 @@ namespace Tests
         [Fact]
         public void QuadToQuadTransformMapsPixelToStageCoordinates()
         {
-            Func<double, double, PointDouble> p = (x, y) => new PointDouble { X = x, Y = y };
-            var helper = new QuadToQuadTransformHelper(
-                new QuadDouble { TopLeft = p(0, 0), TopRight = p(100, 0), BottomRight = p(100, 100), BottomLeft = p(0, 100) },
-                new QuadDouble { TopLeft = p(10, 20), TopRight = p(210, 20), BottomRight = p(210, 220), BottomLeft = p(10, 220) });
-            var middle = helper.GetRectStageCoordinateFromPixelCoordinate(p(50, 25));
-            Assert.Equal(110, middle.X, 9);
-            Assert.Equal(70, middle.Y, 9);
+            // The square onto a trapezoid narrowing to 20..80 at its foot: H = [1 1/3 0; 0 5/3 0; 0 1/150 1].
+            var output = BasicMineralTests.RunHost("quad-transform", "0,0,100,0,100,100,0,100", "0,0,100,0,80,100,20,100", "100,100", "50,50");
+            Assert.Contains("(100, 100) -> (80, 100)", output);
+            Assert.Contains("(50, 50) -> (50, 62.5)", output); // (66.67, 83.33) / (1 + 50/150)
         }
 
         [Fact]

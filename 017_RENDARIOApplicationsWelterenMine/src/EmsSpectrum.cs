@@ -134,7 +134,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
                 // Starts at 0 rather than null, so a file without a BSE tag still yields a BSE of
                 // 0.
                 double? bse = 0.0;
-                // Divisor that turns per-channel and FWHM values into keV; it stays 1 when XUNITS
+                // Divisor that turns per-channel, offset and FWHM values into keV; it stays 1 when XUNITS
                 // is missing or not recognised.
                 var xUnitScale = 1.0;
 
@@ -278,6 +278,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
                 if (xUnitScale != 1)
                 {
                     energyPerChannelKeV /= xUnitScale;
+                    zeroEnergyOffset /= xUnitScale;
                     
                     if (mnfwhm.HasValue)
                     {

@@ -56,11 +56,11 @@ namespace Welteren.Math
             
             var multiplyResult = transformationMatrix.Multiply(columnVec);
 
-            // Only the first two rows of the product are returned. The third row is not used.
+            // The first two rows divided by the third: x' = (a x + b y + c) / (g x + h y + 1).
             return new PointDouble
             {
-                X = multiplyResult.At(0, 0),
-                Y = multiplyResult.At(1, 0)
+                X = multiplyResult.At(0, 0) / multiplyResult.At(2, 0),
+                Y = multiplyResult.At(1, 0) / multiplyResult.At(2, 0)
             };
         }
 
