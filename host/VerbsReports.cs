@@ -66,6 +66,7 @@ namespace Host
         ///   modal ROI MINERAL AREA
         ///   recipe NAME DENSITY             (the recipe the measurement was classified with; DENSITY of unclassified)
         ///   stitch WIDTH HEIGHT             (the stitched image's size in pixels)
+        ///   fiducial NAME X Y Z R T         (a fiducial's stage position)
         /// Minerals get the ids the mineral reference data gives a solid solution of that name with
         /// its full compositional range.
         /// </summary>
@@ -74,6 +75,7 @@ namespace Host
         {
             var factory = MeasurementDb(args[0], true);
             var ids = new Dictionary<string, Guid>();
+            var densities = new Dictionary<string, double>();
             Guid Id(string name) => ids.TryGetValue(name, out var id) ? id : ids[name] = Guid.NewGuid();
             double D(string text) => double.Parse(text, CultureInfo.InvariantCulture);
             var tileSetId = Guid.NewGuid();
@@ -99,6 +101,7 @@ namespace Host
                         case "mineral":
                             ids["ss:" + f[1]] = GuidUtility.CreateSolidSolutionGuid(f[1]);
                             ids[f[1]] = GuidUtility.CreateSolidSolutionCompositionalRangeGuid(f[1]);
+                            densities[f[1]] = D(f[2]);
                             Execute(db, "INSERT INTO SolidSolution (Id, Name) VALUES (@p0, @p1)", Id("ss:" + f[1]), f[1]);
                             Execute(db, "INSERT INTO SolidSolutionCompositionalRangeDefinition (Id, SolidSolutionId) VALUES (@p0, @p1)", Id("def:" + f[1]), Id("ss:" + f[1]));
                             Execute(db, "INSERT INTO SolidSolutionCompositionalRange (Id, SolidSolutionCompositionalRangeDefinitionId, Name, Colour, EntireRangeFlag) VALUES (@p0, @p1, 'All', '#808080', 1)", Id(f[1]), Id("def:" + f[1]));
@@ -119,8 +122,9 @@ namespace Host
                             break;
                         case "grain":
                             Execute(db, "INSERT INTO Grains (Id, ParticleId, SolidSolutionId, CompositionalRangeId, RegionBounds_MinX, RegionBounds_MinY, RegionBounds_MaxX, RegionBounds_MaxY) VALUES (@p0, @p1, @p2, @p3, 0, 0, 0, 0)", Id(f[2]), Id(f[1]), Id("ss:" + f[3]), Id(f[3]));
-                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength, ESD) VALUES (@p0, @p1, @p1, '', @p2, @p3)", Id(f[2]), D(f[4]), D(f[5]),
-                                new PropertyCalculation.ESDCalculationService().Calculate(D(f[4]), D(f[5])));
+                            // A grain weighs its area times its mineral's density; its equivalent circle has its area.
+                            Execute(db, "INSERT INTO GrainProperty (Id, PixelArea, GreensArea, Perimeter, PerimeterLength, ESD, Weight, EquivalentCircleDiameterMicrons) VALUES (@p0, @p1, @p1, '', @p2, @p3, @p4, @p5)",
+                                Id(f[2]), D(f[4]), D(f[5]), new PropertyCalculation.ESDCalculationService().Calculate(D(f[4]), D(f[5])), D(f[4]) * densities[f[3]], 2 * Math.Sqrt(D(f[4]) / Math.PI));
                             break;
                         case "contact":
                             Execute(db, "INSERT INTO GrainAssociations (Id, GrainId, AssociatedGrainId, AssociationLength) VALUES (@p0, @p1, @p2, @p3)", Guid.NewGuid(), Id(f[1]), Id(f[2]), D(f[3]));
@@ -144,6 +148,10 @@ namespace Host
                             Execute(db, "UPDATE TileSets SET StitchInformation = @p0 WHERE Id = @p1", Newtonsoft.Json.JsonConvert.SerializeObject(
                                 new Rendario.Applications.WelterenMineral.BasicTypes.Models.StitchInformation(new System.Drawing.Size(int.Parse(f[1]), int.Parse(f[2])),
                                     new Rendario.Applications.WelterenMineral.BasicTypes.Models.StitchInformation.Tile[0])), tileSetId);
+                            break;
+                        case "fiducial":
+                            Execute(db, "INSERT INTO Fiducials (Id, TileSetId, Name, X, Y, Z, R, T) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                                Guid.NewGuid(), tileSetId, f[1], D(f[2]), D(f[3]), D(f[4]), D(f[5]), D(f[6]));
                             break;
                         default:
                             throw new InvalidDataException("unknown record: " + line);
@@ -247,8 +255,10 @@ namespace Host
 
         /// <summary>
         /// The measurement's data loaded as the reporting screens load it: the mineralogy of each
-        /// region of interest (MineralogyLoader) and, for the whole measurement, its liberation and
-        /// locking loaded when asked for (LockingAndLiberationLoader).
+        /// region of interest (MineralogyLoader) and, for the whole measurement (region 0), its own
+        /// bulk results with its particles and grains (BulkMIneralogyFactory; grains need the
+        /// measurement's X-ray data file), fiducials, summary, and liberation and locking loaded
+        /// when asked for (LockingAndLiberationLoader).
         /// </summary>
         private static ProjectReport Project(string folder, string minerals, string listName)
         {
@@ -261,25 +271,35 @@ namespace Host
             var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
                 new DbReadWriteSynchroniser(), new DeportmentFactory());
             var sets = loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true);
-            var area = sets.First().ModalArea.RawData;
+            var bulk = new BulkMIneralogyFactory(factory, db, tileSetId, () => new QemScan.SampleMeasurement.XrayIO(), new WelterenAppLib.FileSystem(), ".msa");
+            var area = bulk.LoadBulkModalMineralogyFromDatabase();
             var deportment = new DeportmentFactory().CalculateFullDeportment(new BulkMineralWeight(area, db)).ToDictionary(o => o.Element, o => o);
-            sets.AddCalculationSet(new CalculationSet(area, db, deportment, null, null,
+            List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial> fiducials;
+            using (var context = factory.Connect(DbConnectMode.ReadOnly))
+                fiducials = context.Fiducials.Where(f => f.TileSetId == tileSetId).ToList();
+            var cancellation = new System.Threading.CancellationTokenSource();
+            sets.DeleteRoiCalculationSet(Rendario.Applications.WelterenMineral.BasicTypes.Models.Reports.RegionOfInterest.EntireMeasurementRoiCode);
+            sets.AddCalculationSet(new CalculationSet(area, db, deportment, bulk.LoadParticles(cancellation), bulk.LoadGrains(cancellation),
                 new LockingAndLiberationLoader(factory, tileSetId, 20, SecondaryList(factory, listName)),
-                new List<Rendario.Applications.WelterenMineral.BasicTypes.Models.Fiducial>(), Summary(factory), true, ExportSizeDistributionMetric.EquivalentCircle));
+                fiducials, Summary(factory), true, ExportSizeDistributionMetric.EquivalentCircle));
             var project = new ProjectInfo(path, null, tileSetId, Path.GetFileName(path), "tileset", "", "", "", "", "", null, "", null, null,
                 dataSource, null, false, false, new Dictionary<SecondaryListId, string>(), "", true, false);
             return new ProjectReport(db, project, sets);
         }
 
         /// <summary>
-        /// The aggregate report of the measurement (modal mineralogy, assay, deportment, sample
-        /// properties, liberation and locking by area and by free surface) written by the
-        /// project's AggregateReportWriter to the Excel stand-in, saved as FILE (.xlsx) and opened.
+        /// The aggregate report of the measurement (modal mineralogy, assay, deportment, particle
+        /// and grain size distributions, liberation and locking by area and by free surface, sample
+        /// properties, fiducials, summary) written by the project's AggregateReportWriter to the
+        /// Excel stand-in, saved as FILE (.xlsx) and opened; long-count grain spectra beside it.
+        /// --tables keeps the particle and grain tables (PSD and GSD Data).
         /// </summary>
-        [Verb("reports-excel", "FOLDER MINERALS.json FILE [LIST]  the aggregate report (AggregateReportWriter) as an Excel workbook FILE (.xlsx, Excel stand-in)")]
+        [Verb("reports-excel", "FOLDER MINERALS.json FILE [LIST] [--tables]  the aggregate report (AggregateReportWriter) as an Excel workbook FILE (.xlsx, Excel stand-in)")]
         static int ReportsExcel(string[] args)
         {
-            var writer = new AggregateReportWriter(new[] { Project(args[0], args[1], args.ElementAtOrDefault(3)) }, false) { ExportLiberationByArea = true };
+            var tables = args.Contains("--tables");
+            args = args.Where(a => a != "--tables").ToArray();
+            var writer = new AggregateReportWriter(new[] { Project(args[0], args[1], args.ElementAtOrDefault(3)) }, tables) { ExportLiberationByArea = true };
             writer.Save(Path.GetFullPath(args[2]), p => Console.WriteLine($"progress {p}"));
             return 0;
         }
@@ -348,9 +368,11 @@ namespace Host
         /// The mineralogy of each region of interest of the measurement, loaded as the reporting
         /// screens load it (MineralogyLoader, with 029's deportment) against the mineral database
         /// of MINERALS.json: modal mineralogy by area and by weight, the element assay, the sample
-        /// properties and the element deportment tables of each calculation set.
+        /// properties and the element deportment tables of each calculation set; at another
+        /// reporting LEVEL (Class, Type, SolidSolution, CompositionalRange) and, with ELEMENT, the
+        /// deportment of that element only (CalculationSetCollection.ChangeLevel, ChangeElement).
         /// </summary>
-        [Verb("reports-mineralogy", "FOLDER MINERALS.json  modal mineralogy by area and weight, element assay, sample properties and element deportment of each region of interest")]
+        [Verb("reports-mineralogy", "FOLDER MINERALS.json [LEVEL [ELEMENT]]  modal mineralogy by area and weight, element assay, sample properties and element deportment of each region of interest (at LEVEL; of ELEMENT)")]
         static int ReportsMineralogy(string[] args)
         {
             var factory = MeasurementDb(args[0]);
@@ -360,7 +382,13 @@ namespace Host
                 new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(folder), TileSetId = TileSetId(factory), TileSetName = "tileset" });
             var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
                 new DbReadWriteSynchroniser(), new DeportmentFactory());
-            foreach (var set in loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true))
+            var sets = loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true);
+            if (args.Length > 2)
+                sets.ChangeLevel((MineralDatabaseHierarchy.ReportingLevel)Enum.Parse(typeof(MineralDatabaseHierarchy.ReportingLevel), args[2], true));
+            var element = args.Length > 3 ? Rendario.Applications.WelterenMineral.Utils.QSUtils.QSPeriodicTable.GetElement(args[3]) : null;
+            if (element != null)
+                sets.ChangeElement(element);
+            foreach (var set in sets)
             {
                 foreach (var table in new IDataGridColumnSource[] { set.ModalArea, set.ModalWeight, set.Assay, set.Properties })
                 {
@@ -370,9 +398,15 @@ namespace Host
                     for (var i = 0; i < titles.Count; i++)
                         Console.WriteLine($"  {titles[i]}: {(table.IsDataPercentage ? 100 * data[i] : data[i]).ToString("0.##", CultureInfo.InvariantCulture)}");
                 }
-                Console.WriteLine($"{set.Name} {set.ElementalDeportment.ReportValueDescription} ({set.ElementalDeportment.SelectionDescription}):");
-                foreach (var row in set.ElementalDeportment.GetAllRows("project", "tileset", null, false))
-                    Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
+                var deportment = set.ElementalDeportment;
+                Console.WriteLine($"{set.Name} {deportment.ReportValueDescription} ({deportment.SelectionDescription}{(element == null ? "" : " " + deportment.SelectedElement.Symbol)}):");
+                // The chosen element's deportment over the minerals at the level, as the screen shows it; or every element's.
+                if (element != null)
+                    foreach (var row in deportment.GetRowTitles().Zip(deportment.GetData(), (title, value) => $"  {title} {(100 * value).ToString("0.##", CultureInfo.InvariantCulture)}"))
+                        Console.WriteLine(row);
+                else
+                    foreach (var row in deportment.GetAllRows("project", "tileset", null, false))
+                        Console.WriteLine("  " + string.Join(" ", row.Columns.Skip(1).Select(c => c is double d ? d.ToString("0.###", CultureInfo.InvariantCulture) : c)));
             }
             return 0;
         }

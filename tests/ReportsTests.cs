@@ -137,17 +137,39 @@ modal 1 Quartz 70
         }
 
         [Fact]
-        public void AggregateReportWritesTheWorkbookAndOpensIt()
+        public void AggregateReportWritesEverySheetFromTheMeasurement()
         {
-            var file = Path.Combine(_measurement.Folder, "report.xlsx");
-            var lines = ReportsMeasurement.Run("reports-excel", _measurement.Folder, _measurement.Minerals, file, "Sulphides");
+            // The whole measurement (region 0) beside the regions Whole and Left; Left has no pyrite. Grains need the X-ray data file.
+            var folder = Path.Combine(_measurement.Folder, "regions");
+            var file = Path.Combine(_measurement.Folder, "regions.txt");
+            File.WriteAllText(file, ReportsMeasurement.Data + "roi 0 Measurement\nmodal 0 Chalcopyrite 100\nmodal 0 Pyrite 100\nmodal 0 Quartz 50\n" +
+                "roi 2 Left\nmodal 2 Chalcopyrite 30\nmodal 2 Quartz 10\nfiducial F1 1.5 2.5 0.1 0 0\n");
+            ReportsMeasurement.Run("reports-fill", folder, file);
+            File.WriteAllText(file + ".msa", "#FORMAT : EMSA/MAS Spectral Data File\n#NPOINTS : 4\n#XPERCHAN : 0.01\n#BEAMKV : 20\n#SPECTRUM :\n1, 2, 3, 4\n#ENDOFDATA :\n");
+            ReportsMeasurement.Run("xray-file", Path.Combine(folder, "XRayData.isdx"), file + ".msa");
+            var report = Path.Combine(folder, "report.xlsx");
+            var lines = ReportsMeasurement.Run("reports-excel", folder, _measurement.Minerals, report, "Sulphides");
 
             Assert.Equal("progress 100", lines.Last()); // saved, then opened (Process.Start) without error
-            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            using (var book = new ClosedXML.Excel.XLWorkbook(report))
             {
                 Assert.Equal(new[] { "Modal Mineralogy Area", "Modal Mineralogy Weight", "Elemental Assay", "Deportment", "Deportment Pivot Table",
-                    "Liberation Area%", "Locking Summary Area%", "Locking Details Area%", "Liberation Free Surface%", "Locking Summary Free Surface%",
-                    "Locking Details Free Surface%", "Sample Properties", "Measurement Summary" }, book.Worksheets.Select(w => w.Name));
+                    "Particle Size Distribution 1", "Grain Size Distribution", "Liberation Area%", "Locking Summary Area%", "Locking Details Area%",
+                    "Liberation Free Surface%", "Locking Summary Free Surface%", "Locking Details Free Surface%", "Sample Properties", "Fiducial Data",
+                    "Measurement Summary" }, book.Worksheets.Select(w => w.Name));
+                // Each value under its own region; Left's missing pyrite an empty cell. Measurement: 100:100:50.
+                var modal = book.Worksheet("Modal Mineralogy Area");
+                Assert.Equal(new[] { "", "Left (Area%)", "Measurement (Area%)", "Whole (Area%)" }, Enumerable.Range(1, 4).Select(c => modal.Cell(1, c).GetString()));
+                Assert.Equal(new[] { "Pyrite*", "", "40", "33.3333333333333" }, Enumerable.Range(1, 4).Select(c => modal.Cell(3, c).GetString()));
+                Assert.Equal("25", modal.Cell(2, 2).GetString()); // Left's quartz: 10 of 40
+                // Particles by equivalent circle diameter: p2 (7.98 um, 250 g) of 941 g, then p3 and p1 (10.7, 11.28 um).
+                var particles = book.Worksheet("Particle Size Distribution 1");
+                Assert.Equal(250 / 9.41, particles.Cell(2, 5).GetDouble(), 6);
+                // Chalcopyrite grains g4 (30 um^2, 6.18 um, 126 g) and g1 (60 um^2, 8.74 um, 252 g).
+                var grains = book.Worksheet("Grain Size Distribution");
+                Assert.Equal("Chalcopyrite", grains.Cell(2, 4).GetString());
+                Assert.Equal(new[] { 33.333, 0, 66.667 }, Enumerable.Range(5, 3).Select(c => Math.Round(grains.Cell(2, c).GetDouble(), 3)));
+                Assert.Equal(2.5, book.Worksheet("Fiducial Data").Cell(2, 5).GetDouble());
                 var summary = book.Worksheet("Locking Summary Area%");
                 Assert.Equal("BinaryLocked", summary.Cell(1, 5).GetString());
                 Assert.Equal("Gangue", summary.Cell(3, 3).GetString());
@@ -203,6 +225,16 @@ modal 1 Quartz 70
             Assert.Contains("  Cu: 13.59", lines); // 39.23% chalcopyrite, 34.6% of it copper
             Assert.Contains("  Sample Density: 4.01", lines);
             Assert.Contains("  Pyrite* Fe 0.618", lines);
+        }
+
+        [Fact]
+        public void MineralogyAtAnotherLevelAndForOneElement()
+        {
+            var lines = ReportsMeasurement.Run("reports-mineralogy", _measurement.Folder, _measurement.Minerals, "Type", "O");
+
+            // Groups in place of minerals: 90 of 240 um^2 chalcopyrite; all the oxygen is in the quartz.
+            Assert.Equal("  Chalcopyrite group: 37.5", lines[Array.IndexOf(lines, "Whole (Area%):") + 3]);
+            Assert.Equal(new[] { "Whole Mineral (Element O):", "  Silica 100" }, lines.Skip(lines.Length - 2));
         }
 
         private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));

@@ -46,11 +46,9 @@ namespace WelterenMineralModel.Reporting
 
         public string Name { get; set; }
         /// <summary>
-        /// Columns are sorted by project and then tile set only, while DataForRow also sorts by
-        /// region, so two columns that differ only by region may come out in a different order than
-        /// their values.
+        /// Columns are sorted by project, tile set and region; DataForRow gives its values in this order.
         /// </summary>
-        public IEnumerable<IColumnHeader> ColumnHeaders => _data.Keys2.OrderBy(p => p.Project).ThenBy(p => p.TileSet);
+        public IEnumerable<IColumnHeader> ColumnHeaders => _data.Keys2.OrderBy(p => p.Project).ThenBy(p => p.TileSet).ThenBy(p => p.Region);
 
         public List<string> SortedRowHeaders { get; set; } = new List<string>();
 
@@ -66,10 +64,13 @@ namespace WelterenMineralModel.Reporting
             return Enumerable.Empty<string>();
         }
 
+        /// <summary>
+        /// One value per column of ColumnHeaders; null (an empty cell) where the row has none.
+        /// </summary>
         public IEnumerable<string> DataForRow(string rowHeader)
         {
-            return _data.WithKey1(rowHeader).OrderBy(kvp => kvp.Key.Project).ThenBy(kvp => kvp.Key.TileSet).ThenBy(
-                kvp => kvp.Key.Region).Select(kvp => kvp.Value);
+            var row = _data.WithKey1(rowHeader).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+            return ColumnHeaders.Select(c => row.TryGetValue((ColumnHeader)c, out var value) ? value : null);
         }
 
         /// <summary>
