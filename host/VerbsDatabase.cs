@@ -181,28 +181,48 @@ namespace Host
             return 0;
         }
 
-        [Verb("db-secondary-list", "FILE  create the default secondary list in the measurement database FILE and print its groups")]
+        /// <summary>
+        /// The secondary lists of a measurement database made again, as the classification makes
+        /// them: the old lists are cleared (SecondaryListEngine.ClearSecondaryListEntries), then the
+        /// default list is made; with LIST.csv (Secondary List Name,Group Name,Mineral) also the list
+        /// it names (SecondaryListEngine.CreateAllSecondaryLists) from the ranges of the
+        /// measurement's classified recipe (006 RecipeLoaderFactory; every range when none), the
+        /// recipe's other ranges of MINERALS.json each an entry of its solid solution.
+        /// </summary>
+        [Verb("db-secondary-list", "FILE [LIST.csv [MINERALS.json]]  clear the secondary lists of the measurement database FILE, create the default one (and LIST.csv's), print the lists, groups and their solid solutions")]
         static int DbSecondaryList(string[] args)
         {
             UseSQLite();
             var factory = MeasurementFactory(args[0], XRayDbContextFactory.OnDbNotFound.Throw);
-            using (var connection = factory.ConnectRaw(DbConnectMode.Write))
+            var createDefault = new CreateDefaultSecondaryListCommand();
+            var engine = new WelterenMineralModel.Measurements.SecondaryListEngine(
+                new WelterenMineralModel.Reporting.SecondaryLists.DemonstrationSecondaryListFactoryFactory(), createDefault, new WelterenAppLib.FileSystem());
+            using (var context = factory.Connect(DbConnectMode.ReadWrite))
+            using (var transaction = context.OpenConnectionAndBeginTransaction())
             {
-                using (var transaction = connection.BeginTransaction())
+                engine.ClearSecondaryListEntries(context, transaction);
+                if (args.Length > 1)
                 {
-                    new CreateDefaultSecondaryListCommand().Run(connection, transaction);
-                    transaction.Commit();
+                    var recipeId = new Rendario.Applications.WelterenMineral.Report.Query.Common.RecipeLoaderFactory(context).GetClassifiedRecipeId().FirstOrDefault();
+                    var minerals = args.Length > 2 ? MineralReferenceFile.Load(args[2]).Database : null;
+                    Console.WriteLine("created " + engine.CreateAllSecondaryLists(context, transaction, recipeId, minerals, Path.GetFullPath(args[1]), true));
                 }
+                else
+                {
+                    createDefault.Run(context.DbConnection, transaction);
+                }
+                transaction.Commit();
             }
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
                 foreach (var list in context.SecondaryLists.ToList())
                 {
-                    var groups = context.ReportingGroups.Where(g => g.ReportingSecondaryListId == list.Id).ToList();
+                    var groups = context.ReportingGroups.Where(g => g.ReportingSecondaryListId == list.Id).OrderBy(g => g.DisplayName).ToList();
                     Console.WriteLine($"{list.DisplayName}: {groups.Count} groups");
                     foreach (var group in groups)
                     {
-                        Console.WriteLine($"  {group.DisplayName}");
+                        Console.WriteLine($"  {group.DisplayName}: " + string.Join(" ", group.ReportingGroupEntries
+                            .Select(e => e.CompositionalRange.SolidSolutionCompositionalRangeDefinition.SolidSolution.Name).OrderBy(n => n)));
                     }
                 }
             }

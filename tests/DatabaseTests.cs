@@ -163,9 +163,7 @@ namespace Tests
             using (var connection = factory.ConnectRaw(DbConnectMode.Write))
             using (var transaction = connection.BeginTransaction())
             {
-                // The migrations made the list of the reference data's groups already: it is made again below.
-                Exec(connection, transaction, "DELETE FROM ReportingGroupEntry");
-                Exec(connection, transaction, "DELETE FROM ReportingGroup");
+                // The migrations made the list of the reference data's groups already: the verb makes it again.
                 // Two ranges of one solid solution in the group 'Carbonate', one in 'Oxide'.
                 Guid grouping = Guid.NewGuid(), level = Guid.NewGuid();
                 Exec(connection, transaction, "INSERT INTO MineralGrouping (Id, Name) VALUES (@a, 'Dana classification')", grouping);
@@ -190,6 +188,21 @@ namespace Tests
             Assert.Equal(5, Scalar(file, "SELECT COUNT(*) FROM ReportingGroup g JOIN ReportingSecondaryList l ON l.Id = g.ReportingSecondaryListId WHERE l.DisplayName = 'standard'"));
             Assert.Equal(6, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry"));
             Assert.Equal(2, Scalar(file, "SELECT COUNT(*) FROM ReportingGroupEntry e JOIN ReportingGroup g ON g.Id = e.ReportingGroupId WHERE g.DisplayName = 'Carbonate'"));
+        }
+
+        [Fact]
+        public void SecondaryListIsMadeFromAListFile()
+        {
+            var file = File("lists.db");
+            var list = File("ore.csv");
+            System.IO.File.WriteAllLines(list, new[] { "Secondary List Name,Group Name,Mineral", "Ore,Iron oxide,Hematite", "Ore,Gangue,Class.Silicates", "Ore,Gangue,Group.Calcite group" });
+            Assert.Equal(0, Run("db-migrate", file));
+
+            var output = BasicMineralTests.RunHost("db-secondary-list", file, list);
+
+            // No classified recipe: every range of the reference data; the class and group codes take their minerals.
+            Assert.Contains("Ore: 2 groups" + Environment.NewLine + "  Gangue: Calcite Quartz" + Environment.NewLine + "  Iron oxide: Hematite", output);
+            Assert.Contains("standard: 3 groups", output);
         }
 
         private static void Exec(SQLiteConnection connection, SQLiteTransaction transaction, string sql, params Guid[] ids)
