@@ -137,6 +137,11 @@ namespace Host
             var host = StartTomography(true);
             var menu = TomographyMenu(host);
             Console.WriteLine($"menu item 'Import Tomography Batch Position List...' visible: {menu.EnableBatchPositionsImport}");
+            if (!menu.EnableBatchPositionsImport)
+            {
+                return 1;
+            }
+
             host.Dialogs.FilesToOpen.Enqueue(Path.GetFullPath(args[0]));
             menu.ImportTomographyBatchPositionsCommand.Execute(null);
             host.PrintMessages();
@@ -182,12 +187,18 @@ namespace Host
         /// <summary>The AutoTEM client's side: prints what the bridge tells it.</summary>
         public sealed class AutoTemClient : IAutoTemBridgeServiceCallback
         {
+            private readonly string label;
             private int received;
             public readonly List<string> Lines = new List<string>();
 
+            public AutoTemClient(string label = "callback")
+            {
+                this.label = label;
+            }
+
             private void Add(string line)
             {
-                lock (Lines) { Lines.Add(line); Console.WriteLine("  callback: " + line); }
+                lock (Lines) { Lines.Add(line); Console.WriteLine($"  {label}: {line}"); }
                 Interlocked.Increment(ref received);
             }
 
@@ -225,17 +236,27 @@ namespace Host
             }
 
             /// <summary>Opens a project whose grid "Grid 1" holds a 2 x 2 tile layer (100 um tiles from the stage origin), the
-            /// tiles acquired (image and metadata), and one lamella site.</summary>
-            public void OpenProject(string folder)
+            /// tiles acquired (image and metadata), and the lamella sites given (name, x, y in metres; by default one).</summary>
+            public void OpenProject(string folder, IEnumerable<(string Name, double X, double Y)> sites = null)
+            {
+                LoadProject(folder, sites);
+                Host.Projects.OpenProject("Cryo grid project", folder);
+            }
+
+            /// <summary>The project's layers, as the host loads them before it tells the plug-ins the project is open.</summary>
+            public void LoadProject(string folder, IEnumerable<(string Name, double X, double Y)> sites = null)
             {
                 Grid = Host.Layers.CreateLayerGroup("Grid 1");
                 Tiles = Host.Layers.AddTileLayer("Grid 1 overview", Grid, 0, 0, 0.0001, 0.0001, 2, 2);
                 for (var row = 0; row < 2; row++)
                     for (var column = 0; column < 2; column++)
                         AcquireTile(folder, row, column, new DateTime(2026, 1, 1, 10, row * 2 + column, 0));
-                AddSite("Lamella 1", 0.00005, 0.00015);
-                Host.Projects.OpenProject("Cryo grid project", folder);
+                foreach (var site in sites ?? new[] { ("Lamella 1", 0.00005, 0.00015) }) AddSite(site.Name, site.X, site.Y);
             }
+
+            /// <summary>The Cryo plug-in's parameters of a site (status, milling position, timeline).</summary>
+            public Cryo.SiteParameters Parameters(ILayer site) =>
+                new AnnotationLayerDataCache<Cryo.SiteParameters>(Cryo.PluginGuidHolder.Guid).GetParameters(site);
 
             private void AcquireTile(string folder, int row, int column, DateTime time)
             {
@@ -260,13 +281,36 @@ namespace Host
             new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap11WSAddressing10, System.Text.Encoding.UTF8),
                 new TcpTransportBindingElement { TransferMode = TransferMode.Buffered });
 
-        [Verb("cryo-bridge", "PROJECT_FOLDER [PORT]   host the AutoTEM bridge (net.tcp://127.0.0.1:PORT, default 8737), connect a client and run its calls")]
+        /// <summary>Lamella sites from a text file: a header line, then one site a line: NAME,X,Y (stage metres).</summary>
+        private static List<(string Name, double X, double Y)> ReadSites(string file) =>
+            File.ReadAllLines(file).Skip(1).Where(l => l.Trim().Length > 0).Select(l => l.Split(','))
+                .Select(f => (f[0].Trim(), double.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture), double.Parse(f[2], System.Globalization.CultureInfo.InvariantCulture))).ToList();
+
+        /// <summary>Mono's duplex WCF client cannot read a fault back (the call never returns), so a call that faults is made
+        /// on the service itself, as the WCF dispatcher makes it.</summary>
+        private static void OnService(string call, Func<string> action)
+        {
+            try
+            {
+                Console.WriteLine($"{call}: {action()}");
+            }
+            catch (FaultException e)
+            {
+                var detail = e.GetType().GetProperty("Detail")?.GetValue(e);
+                var guid = detail?.GetType().GetProperty("Guid")?.GetValue(detail);
+                Console.WriteLine($"{call}: fault {detail?.GetType().Name ?? e.Message}" + (guid == null ? "" : " " + guid));
+            }
+        }
+
+        [Verb("cryo-bridge", "PROJECT_FOLDER [PORT] [--sites FILE]   host the AutoTEM bridge (net.tcp://127.0.0.1:PORT, default 8737), connect a client and run its calls (sites: NAME,X,Y a line)")]
         static int CryoBridgeVerb(string[] args)
         {
             var folder = Path.GetFullPath(args[0]);
-            var port = args.Length > 1 ? int.Parse(args[1]) : 8737;
+            var sitesAt = Array.IndexOf(args, "--sites");
+            var sites = sitesAt < 0 ? null : ReadSites(args[sitesAt + 1]);
+            var port = args.Length > 1 && args[1] != "--sites" ? int.Parse(args[1]) : 8737;
             var bridge = new CryoBridge();
-            bridge.OpenProject(folder);
+            bridge.LoadProject(folder, sites);
 
             var address = $"net.tcp://127.0.0.1:{port}/AutoTemBridge";
             var serviceHost = new ServiceHost(bridge.Service);
@@ -277,28 +321,48 @@ namespace Host
             bridge.Service.ClientDisconnected += (s, e) => Console.WriteLine("service: client disconnected " + e.ClientName);
 
             var client = new AutoTemClient();
+            var callbacks = 0;
             var factory = new DuplexChannelFactory<IAutoTemBridgeService>(new InstanceContext(client), BridgeBinding(), new EndpointAddress(address));
             var bridgeClient = factory.CreateChannel();
             bridgeClient.Connect("AutoTEM");
+            Console.WriteLine("GetProject (no project open): " + (bridgeClient.GetProject()?.Name ?? "(none)"));
+            OnService("SetProjectLocked(true) (no project open)", () => { bridge.Service.SetProjectLocked(true); return "done"; });
 
+            Console.WriteLine("host: the project is opened");
+            bridge.Host.Projects.OpenProject("Cryo grid project", folder);
+            client.WaitFor(callbacks += 2);
             var project = bridgeClient.GetProject();
             Console.WriteLine($"GetProject: '{project.Name}' locked {project.IsLocked} sites {project.Sites.Count}");
             bridgeClient.SetProjectLocked(true);
             Console.WriteLine("SetProjectLocked(true); IsProjectLocked: " + bridgeClient.IsProjectLocked());
             Console.WriteLine("GetProjectPath: " + bridgeClient.GetProjectPath());
             foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
+            foreach (var site in bridgeClient.GetAllSites())
+                OnService($"GetSiteImageData('{site.Name}')", () =>
+                {
+                    var data = bridge.Service.GetSiteImageData(site.Guid);
+                    return $"position in tile ({data.NormalizedXPos:0.###}, {data.NormalizedYPos:0.###})";
+                });
 
-            Console.WriteLine("host: a second site is drawn on the grid");
-            var second = bridge.AddSite("Lamella 2", 0.00015, 0.00005);
-            client.WaitFor(1);
-            var first = bridgeClient.GetAllSites().First(s => s.Name == "Lamella 1");
+            Console.WriteLine("host: a site is drawn on the grid");
+            var drawn = bridge.AddSite("Lamella " + (project.Sites.Count + 1), 0.00015, 0.00005);
+            client.WaitFor(callbacks += 1);
+            var first = bridgeClient.GetAllSites().First();
             bridgeClient.SetSiteStatus(first.Guid, ELamellaStatus.InProgress);
-            bridgeClient.SetSiteMillingPosition(first.Guid, new Rendario.Applications.SAL.Position(0.00005, 0.000151, 0, 0, 0.2, 0));
-            bridgeClient.SetSiteEnabled(second.Guid, false);
+            bridgeClient.SetSiteMillingPosition(first.Guid, new Rendario.Applications.SAL.Position(first.Position.X, first.Position.Y + 0.000001, 0, 0, 0.2, 0));
+            var parameters = bridge.Parameters(bridge.Host.Layers.FindLayer(first.Guid));
+            Console.WriteLine($"SetSiteMillingPosition('{first.Name}'): the site's milling position {parameters.LamellaPosition}; timeline: {string.Join("; ", parameters.TimelineItems.Select(t => t.Text))}");
+            bridgeClient.SetSiteEnabled(drawn.Guid, false);
             Console.WriteLine("client: status, milling position and enabled set; GetSite: " + Describe(bridgeClient.GetSite(first.Guid)));
-            Console.WriteLine("host: the second site is renamed");
-            ((Layer)second).DisplayName = "Lamella 2b";
-            client.WaitFor(2);
+            Console.WriteLine("host: the drawn site is renamed");
+            ((Layer)drawn).DisplayName += "b";
+            client.WaitFor(callbacks += 1);
+            Console.WriteLine($"host: '{first.Name}' is marked failed in its parameters");
+            parameters.LamellaStatus = ELamellaStatus.Failed;
+            client.WaitFor(callbacks += 1);
+            Console.WriteLine("host: the drawn site's layer is removed");
+            bridge.Host.Layers.DeleteLayer(drawn);
+            client.WaitFor(callbacks += 1);
             foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
 
             var image = bridgeClient.GetSiteImageData(first.Guid);
@@ -314,23 +378,20 @@ namespace Host
             Console.WriteLine("GetSiteMetadataPath: " + bridgeClient.GetSiteMetadataPath(first.Guid));
             var unknown = Guid.NewGuid();
             Console.WriteLine("GetSite(unknown site): " + Describe(bridgeClient.GetSite(unknown)));
-            // Mono's duplex WCF client cannot read a fault back (the call never returns), so the call that faults is
-            // made on the service itself, as the WCF dispatcher makes it.
-            try
-            {
-                bridge.Service.SetSiteStatus(unknown, ELamellaStatus.Failed);
-            }
-            catch (FaultException<SiteNotFoundFault> fault)
-            {
-                Console.WriteLine($"SetSiteStatus(unknown site): fault SiteNotFoundFault {fault.Detail.Guid}");
-            }
+            OnService("SetSiteStatus(unknown site)", () => { bridge.Service.SetSiteStatus(unknown, ELamellaStatus.Failed); return "done"; });
 
+            Console.WriteLine("a second client connects under the same name");
+            var client2 = new AutoTemClient("callback to the second client");
+            var bridgeClient2 = new DuplexChannelFactory<IAutoTemBridgeService>(new InstanceContext(client2), BridgeBinding(), new EndpointAddress(address)).CreateChannel();
+            bridgeClient2.Connect("AutoTEM");
             Console.WriteLine("host: the project is opened again");
             bridge.Host.Projects.OpenProject("Cryo grid project", folder);
-            client.WaitFor(4);
-            bridgeClient.Disconnect("AutoTEM");
-            // Mono's duplex channel does not finish a graceful close (it times out): the client drops its channel.
+            client2.WaitFor(2);
+            Console.WriteLine($"callbacks to the first client: {client.Lines.Count}, to the second: {client2.Lines.Count}");
+            bridgeClient2.Disconnect("AutoTEM");
+            // Mono's duplex channel does not finish a graceful close (it times out): the clients drop their channels.
             ((IClientChannel)bridgeClient).Abort();
+            ((IClientChannel)bridgeClient2).Abort();
             serviceHost.Close();
             return 0;
         }
@@ -344,15 +405,72 @@ namespace Host
             return (host, xps);
         }
 
-        [Verb("xps-init", "PROJECT_FOLDER   initialise the XPS plug-in and show its menus' and toolbar's state")]
+        [Verb("xps-init", "PROJECT_FOLDER [initialize-holder]   initialise the XPS plug-in and show its menus' and toolbar's state; main menu 'Initialize Holder'")]
         static int XpsInit(string[] args)
         {
             var (host, xps) = StartXps(args[0]);
             Console.WriteLine($"toolbar 'Import XPS data': visible {xps.Toolbar.IsImportXpsDataVisible}, enabled {xps.Toolbar.IsImportXpsDataEnabled} (licence option XpsViewer)");
             Console.WriteLine($"main menu 'Export': visible {xps.MainMenu.ExportCommandVisible}, enabled {xps.MainMenu.ExportCommand.CanExecute(null)}");
             Console.WriteLine($"main menu 'Initialize Holder': visible {xps.MainMenu.InitializeHolderCommandVisible}, enabled {xps.MainMenu.InitializeHolderCommand.CanExecute(null)}");
+            if (!args.Skip(1).Contains("initialize-holder"))
+            {
+                return 0;
+            }
+
+            if (!RunCommand(host, "Initialize Holder", xps.MainMenu.InitializeHolderCommand))
+            {
+                return 1;
+            }
+
+            foreach (var init in host.Workflows.HolderInitializations)
+            {
+                Console.WriteLine($"holder initialization started by {init.PluginGuid} (continue with holder alignment: {init.ContinueWithHolderAlignment}), fiducials:");
+                foreach (var fiducial in init.FiducialSourceInfos)
+                    Console.WriteLine($"  '{fiducial.FiducialInfo.Name}' {fiducial.FiducialInfo.FiducialGuid} on image {fiducial.LayerGuid}");
+            }
+
+            host.Holder.CurrentHolderInitialized = true;
+            Console.WriteLine($"host: holder initialized; 'Initialize Holder': visible {xps.MainMenu.InitializeHolderCommandVisible}, enabled {xps.MainMenu.InitializeHolderCommand.CanExecute(null)}");
             return 0;
         }
+
+        /// <summary>The host runs a menu or panel command only while it is enabled (a disabled item cannot be clicked).</summary>
+        public static bool RunCommand(MapsHost host, string name, System.Windows.Input.ICommand command)
+        {
+            if (!command.CanExecute(null))
+            {
+                Console.WriteLine($"'{name}' is disabled: not run");
+                return false;
+            }
+
+            var messages = host.Dialogs.Messages.Count;
+            var dialogs = host.Dialogs.Dialogs.Count;
+            command.Execute(null);
+            Console.WriteLine($"'{name}' run" + (host.Dialogs.Messages.Count == messages && host.Dialogs.Dialogs.Count == dialogs ? "; nothing shown" : ":"));
+            foreach (var message in host.Dialogs.Messages.Skip(messages)) Console.WriteLine("  message: " + message.Replace("\n", " "));
+            foreach (var dialog in host.Dialogs.Dialogs.Skip(dialogs)) PrintDialog(dialog);
+            return true;
+        }
+
+        private static void PrintDialog(Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.WindowViewModelBase dialog)
+        {
+            Console.WriteLine($"  dialog '{dialog.Title}' (modal {dialog.IsModal})");
+            switch (dialog)
+            {
+                case PeakTableWindowViewModel window:
+                    var table = window.PeakTable.DataTable;
+                    Console.WriteLine("    " + string.Join(" | ", table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName)));
+                    foreach (System.Data.DataRow row in table.Rows) Console.WriteLine("    " + string.Join(" | ", row.ItemArray));
+                    break;
+                case XpsDataMagnifiedViewModel magnified:
+                    Console.WriteLine($"    image {Size(magnified.SpectrumImage)}");
+                    magnified.Close();
+                    Console.WriteLine($"    closed: image {Size(magnified.SpectrumImage)}");
+                    break;
+            }
+        }
+
+        private static string Size(Image image) => image == null ? "none" : $"{image.Width}x{image.Height}";
 
         [Verb("xps-import", "PROJECT_FOLDER FILE   toolbar 'Import XPS data' with FILE picked (refused without the XpsViewer licence option)")]
         static int XpsImport(string[] args)
@@ -387,13 +505,94 @@ namespace Host
             parameters.Technique = "XPS point";
             parameters.PeaksPathInProject = args[1];
             var panel = (XpsDataViewModel)xps.CreateLayerViewModel(layer);
-            Console.WriteLine($"panel of '{layer.DisplayName}': {panel.Technique}; 'Show peak table' enabled {panel.ShowPeakTableCommand.CanExecute(null)}");
-            panel.ShowPeakTableCommand.Execute(null);
-            var window = (PeakTableWindowViewModel)host.Dialogs.Dialogs.Last();
-            Console.WriteLine($"dialog '{window.Title}' (modal {window.IsModal}):");
-            var table = window.PeakTable.DataTable;
-            Console.WriteLine("  " + string.Join(" | ", table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName)));
-            foreach (System.Data.DataRow row in table.Rows) Console.WriteLine("  " + string.Join(" | ", row.ItemArray));
+            Console.WriteLine($"panel of '{layer.DisplayName}': {panel.Technique}");
+            return RunCommand(host, "Show peak table", panel.ShowPeakTableCommand) ? 0 : 1;
+        }
+
+        /// <summary>XPS data stored with a layer (the plug-in's DataContract): a point, a line scan or a snap map.</summary>
+        private static XpsParameters ReadXpsParameters(string file)
+        {
+            using (var reader = System.Xml.XmlReader.Create(file))
+            {
+                var serializer = new[] { typeof(XpsDataParameters), typeof(LineScanParameters), typeof(SnapMapParameters) }
+                    .Select(t => new System.Runtime.Serialization.DataContractSerializer(t)).FirstOrDefault(d => d.IsStartObject(reader));
+                return (XpsParameters)(serializer ?? throw new InvalidDataException(file + " holds no XPS point, line scan or snap map")).ReadObject(reader);
+            }
+        }
+
+        /// <summary>The panel hands the session file to Process.Start; it shows an error message when that fails.</summary>
+        private static void OpenSessionFile(MapsHost host, System.Windows.Input.ICommand command)
+        {
+            var messages = host.Dialogs.Messages.Count;
+            if (RunCommand(host, "Open session file", command) && host.Dialogs.Messages.Count == messages)
+                Console.WriteLine("  the file went to the system's opener (Process.Start returned)");
+        }
+
+        [Verb("xps-panel", "PROJECT_FOLDER PARAMETERS.xml [IMAGE...]   the panel of an XPS point, line scan or snap map (its IMAGEs), and its commands")]
+        static int XpsPanel(string[] args)
+        {
+            var (host, xps) = StartXps(args[0]);
+            var stored = ReadXpsParameters(args[1]);
+            var name = Path.GetFileNameWithoutExtension(args[1]);
+            if (stored is SnapMapParameters snapMap)
+            {
+                // The host's import of a snap map: an image layer per image, each holding the snap map's data.
+                var images = args.Skip(2).Select(file => host.Layers.AddImageLayer(Path.GetFileNameWithoutExtension(file), Path.GetFullPath(file))).ToList();
+                images.ForEach(image => new ImageLayerDataCache<SnapMapParameters>(PluginGuidHolder.Guid).SetParameters(image, snapMap));
+                var snapMapPanel = (SnapMapViewModel)xps.CreateLayerViewModel(images.First());
+                Console.WriteLine($"panel of '{images[0].DisplayName}': {snapMapPanel.GetType().Name} {snapMapPanel.Technique}");
+                var shown = images.Select(image => new SnapMapImageViewModel(snapMapPanel, image)).ToList();
+                string Visible() => string.Join(", ", images.Where(i => i.Visible).Select(i => i.DisplayName).DefaultIfEmpty("none"));
+                Console.WriteLine("images: " + string.Join(", ", shown.Select(i => i.Name)) + "; visible: " + Visible());
+                foreach (var image in shown)
+                {
+                    image.Activate();
+                    Console.WriteLine($"activate '{image.Name}': visible {Visible()}");
+                    image.Deactivate();
+                    Console.WriteLine($"deactivate '{image.Name}': visible {Visible()}");
+                }
+
+                OpenSessionFile(host, snapMapPanel.OpenVgpFileCommand);
+                return 0;
+            }
+
+            var layer = host.Layers.AddAnnotationLayer(name, PluginGuidHolder.Guid, new Position(Length.FromMeters(0), Length.FromMeters(0)));
+            if (stored is LineScanParameters lineScan)
+                new AnnotationLayerDataCache<LineScanParameters>(PluginGuidHolder.Guid).SetParameters(layer, lineScan);
+            else
+                new AnnotationLayerDataCache<XpsDataParameters>(PluginGuidHolder.Guid).SetParameters(layer, (XpsDataParameters)stored);
+            var panel = xps.CreateLayerViewModel(layer);
+            Console.WriteLine($"panel of '{layer.DisplayName}': {panel.GetType().Name}");
+            IList<SpectrumViewModel> spectra;
+            System.Windows.Input.ICommand peakTable, session;
+            if (panel is LineScanViewModel scan)
+            {
+                Console.WriteLine($"{scan.Technique}; profiles (enabled {scan.ProfilesEnabled}): {string.Join(", ", scan.Profiles.Select(p => p.Name))}; spectra (enabled {scan.SpectraEnabled}): {string.Join(", ", scan.Spectra.Select(p => p.Name))}");
+                foreach (var profile in scan.Profiles)
+                {
+                    scan.SelectedProfile = profile;
+                    Console.WriteLine($"profile '{profile.Name}' selected: thumbnail {Size(scan.SelectedProfileThumbnail)}");
+                }
+
+                foreach (var spectrum in scan.Spectra)
+                {
+                    scan.SelectedSpectrum = spectrum;
+                    Console.WriteLine($"spectrum '{spectrum.Name}' selected: thumbnail {Size(scan.SelectedSpectrumThumbnail)}");
+                }
+
+                foreach (var profile in scan.Profiles) RunCommand(host, $"{profile.Name}: magnify", profile.ShowMagnifiedCommand);
+                (spectra, peakTable, session) = (scan.Spectra, scan.ShowPeakTableCommand, scan.OpenVgpFileCommand);
+            }
+            else
+            {
+                var point = (XpsDataViewModel)panel;
+                Console.WriteLine($"{point.Technique}; spectra: {string.Join(", ", point.Spectra.Select(p => p.Name))}; selected '{point.SelectedSpectrum?.Name}': thumbnail {Size(point.SelectedSpectrumThumbnail)}");
+                (spectra, peakTable, session) = (point.Spectra, point.ShowPeakTableCommand, point.OpenVgpFileCommand);
+            }
+
+            foreach (var spectrum in spectra) RunCommand(host, $"{spectrum.Name}: magnify", spectrum.ShowMagnifiedXpsDataCommand);
+            RunCommand(host, "Show peak table", peakTable);
+            OpenSessionFile(host, session);
             return 0;
         }
 
@@ -401,7 +600,7 @@ namespace Host
         static int XpsExport(string[] args)
         {
             var (host, xps) = StartXps(args[0]);
-            host.Layers.AddImageLayer("Snap map C1s", "snapmap_c1s.tif");
+            var c1s = host.Layers.AddImageLayer("Snap map C1s", "snapmap_c1s.tif");
             host.Layers.AddAnnotationLayer("XPS point 1", PluginGuidHolder.Guid, new Position(Length.FromMeters(0.001), Length.FromMeters(0.002)));
             var workflow = (ExportWorkflow)xps.GetWorkflows().Single();
             var step = new ExportWorkflowStepViewModel((ExportWorkflowStep)workflow.Steps[0]);
@@ -416,6 +615,12 @@ namespace Host
             Console.WriteLine($"selected: {host.Selection.CurrentLayer?.DisplayName}; viewer centred on: {string.Join(", ", host.Viewer.CenteredOn.Select(l => l.DisplayName))}");
             host.Layers.AddImageLayer("Snap map O1s", "snapmap_o1s.tif");
             Console.WriteLine("layer added while exporting; step lists: " + string.Join(", ", step.Layers.Select(l => l.Name)));
+            host.Layers.DeleteLayer(c1s);
+            Console.WriteLine("layer removed while exporting; step lists: " + string.Join(", ", step.Layers.Select(l => l.Name)));
+            host.Workflows.EndWorkflow(false);
+            Console.WriteLine($"workflow ended: current workflow {host.Workflows.CurrentWorkflow?.DisplayName ?? "none"}; step lists {step.Layers.Count} layers; Export enabled: {xps.MainMenu.ExportCommand.CanExecute(null)}");
+            host.Layers.AddImageLayer("Snap map Si2p", "snapmap_si2p.tif");
+            Console.WriteLine($"layer added after the end: step lists {step.Layers.Count} layers");
             return 0;
         }
 

@@ -77,8 +77,8 @@ namespace MapsPlugin.XPS
         }
 
         /// <summary>
-        /// The panel for an annotation layer carrying XPS data (a point measurement or a line scan), or null for any
-        /// other layer.
+        /// The panel for an annotation layer carrying XPS data (a point measurement or a line scan) or for an image
+        /// layer of a snap map, or null for any other layer.
         /// </summary>
         public ViewModelBase CreateLayerViewModel(ILayer layer)
         {
@@ -94,6 +94,15 @@ namespace MapsPlugin.XPS
                 if (lineScan != null)
                 {
                     return new LineScanViewModel(this.serviceLocator, annotation, lineScan);
+                }
+            }
+
+            if (layer is IImageLayer image)
+            {
+                var snapMap = new ImageLayerDataCache<SnapMapParameters>(PluginGuidHolder.Guid).GetParameters(image);
+                if (snapMap != null)
+                {
+                    return new SnapMapViewModel(this.serviceLocator, image, snapMap);
                 }
             }
 

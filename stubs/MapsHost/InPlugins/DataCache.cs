@@ -49,6 +49,15 @@ namespace Maps.Plugins.Services.Layers.DataCache
 
             return parameters;
         }
+
+        /// <summary>Attaches parameters the host restores from the project to the layer.</summary>
+        public void SetParameters(ILayer layer, T parameters)
+        {
+            if (CanHold(layer))
+            {
+                Store[(PluginGuid, layer.Guid)] = parameters;
+            }
+        }
     }
 
     public class AnnotationLayerDataCache<T> : LayerDataCache<T> where T : class, new()
@@ -58,6 +67,15 @@ namespace Maps.Plugins.Services.Layers.DataCache
         }
 
         protected override bool CanHold(ILayer layer) => layer is IAnnotationLayer;
+    }
+
+    public class ImageLayerDataCache<T> : LayerDataCache<T> where T : class, new()
+    {
+        public ImageLayerDataCache(Guid pluginGuid) : base(pluginGuid)
+        {
+        }
+
+        protected override bool CanHold(ILayer layer) => layer is IImageLayer;
     }
 
     public class GroupLayerDataCache<T> : LayerDataCache<T> where T : class, new()
