@@ -38,6 +38,30 @@ namespace Tests
             return folder;
         }
 
+        private static (int Code, string Output) Run(params string[] args)
+        {
+            var previous = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                return (Program.Main(args), output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         private static VerbsPlugins.MapsHost StartTomography(bool connected, string presetFolder = ".")
         {
             var host = new VerbsPlugins.MapsHost(new TemMicroscopeManager(new Microscope(presetFolder), connected));
@@ -81,6 +105,15 @@ namespace Tests
             var second = host.Layers.ChildrenOf(positions[0]).Cast<AnnotationLayer>().ToList();
             Assert.DoesNotContain(second, a => a.DisplayName.StartsWith("F"));
             Assert.True(second.Single(a => a.DisplayName.StartsWith("C")).Visible);
+        }
+
+        [Fact]
+        public void TomographyBatchImportShowsWithTheShippedSettingsAndRuns()
+        {
+            var (code, output) = Run("tomo-batch", Path.Combine(Samples, "batch-positions.xml"));
+            Assert.Equal(0, code);
+            Assert.Contains("'Import Tomography Batch Position List...' visible: True", output);
+            Assert.Contains("group 'Set_A001_Position_01' | Initialized Tem", output);
         }
 
         [Fact]
@@ -192,8 +225,40 @@ namespace Tests
             Assert.Same(workflow, host.Workflows.CurrentWorkflow);
             Assert.Equal(new[] { LayerExportType.Image }, step.Layers.Single().AvailableExportTypes.ToArray());
             Assert.False(xps.MainMenu.ExportCommand.CanExecute(null));
-            host.Workflows.EndWorkflow(false);
-            Assert.Empty(step.Layers);
+        }
+
+        [Fact]
+        public void XpsPanelsShowThumbnailsMagnifiedViewsPeaksAndHandOverTheSessionFile()
+        {
+            var xps = Path.Combine(Samples, "xps");
+            var (code, output) = Run("xps-panel", xps, Path.Combine(xps, "linescan.xml"));
+            Assert.Equal(0, code);
+            Assert.Contains("profile 'O1s profile' selected: thumbnail 100x40", output);
+            Assert.Contains("spectrum 'C1s' selected: thumbnail 80x60", output);
+            Assert.Contains("dialog 'Survey' (modal False)\n    image 160x60\n    closed: image none", output);
+            Assert.Contains("    Si2p | 99.3 | 1.2 | 3120.7 | 8.8", output);
+            Assert.Contains("'Open session file' run; nothing shown\n  the file went to the system's opener", output);
+
+            var project = TempFolder();
+            (code, output) = Run("xps-panel", project, Path.Combine(xps, "snapmap.xml"), Path.Combine(xps, "snapmap", "C1s.png"), Path.Combine(xps, "snapmap", "O1s.png"));
+            Assert.Contains("images: C1s, O1s; visible: none\nactivate 'C1s': visible C1s\ndeactivate 'C1s': visible none", output);
+            Assert.Contains($"message: [Error] Error: Failed to open file {Path.Combine(project, "snapmap.vgp")} Please check", output);
+        }
+
+        [Fact]
+        public void XpsMenuCommandsRunOnlyWhenEnabled()
+        {
+            var (code, output) = Run("xps-init", Path.Combine(Samples, "xps"), "initialize-holder");
+            Assert.Equal(0, code);
+            Assert.Contains("(continue with holder alignment: False), fiducials:\n  'xps fiducial' 0b5f3a10-6c2e-4d71-9e84-1a2b3c4d5e01 on image 7d0c9e21-3b4a-4f58-8c69-2e3f4a5b6c01", output);
+            Assert.Contains("holder initialized; 'Initialize Holder': visible False, enabled False", output);
+            Assert.Equal(1, Run("xps-init", TempFolder(), "initialize-holder").Code);
+            (code, output) = Run("xps-peaks", Path.Combine(Samples, "xps"), "");
+            Assert.Equal((1, true), (code, output.Contains("'Show peak table' is disabled: not run")));
+
+            output = Run("xps-export", TempFolder()).Output;
+            Assert.Contains("layer removed while exporting; step lists: XPS point 1, Snap map O1s", output);
+            Assert.Contains("workflow ended: current workflow none; step lists 0 layers; Export enabled: True\nlayer added after the end: step lists 0 layers", output);
         }
 
         [Fact]
@@ -213,7 +278,7 @@ namespace Tests
             var bridge = new VerbsPlugins.CryoBridge();
             var folder = TempFolder();
             bridge.OpenProject(folder);
-            var address = "net.tcp://127.0.0.1:8738/AutoTemBridge";
+            var address = $"net.tcp://127.0.0.1:{FreePort()}/AutoTemBridge";
             var serviceHost = new ServiceHost(bridge.Service);
             serviceHost.AddServiceEndpoint(typeof(IAutoTemBridgeService), VerbsPlugins.BridgeBinding(), address);
             serviceHost.Open();
@@ -249,6 +314,22 @@ namespace Tests
 
             // Mono's duplex client cannot read faults back: the fault is checked on the service itself.
             Assert.Throws<FaultException<SiteNotFoundFault>>(() => bridge.Service.SetSiteEnabled(Guid.NewGuid(), false));
+        }
+
+        [Fact]
+        public void CryoBridgeTakesItsSitesFromAFileAndTellsTheClientOfTheHostsChanges()
+        {
+            var (code, output) = Run("cryo-bridge", TempFolder(), FreePort().ToString(), "--sites", Path.Combine(Samples, "cryo-sites.csv"));
+            Assert.Equal(0, code);
+            Assert.Contains("SetProjectLocked(true) (no project open): fault NoProjectFault", output);
+            Assert.Contains("OnProjectOpened 'Cryo grid project' locked False sites 3", output);
+            Assert.Contains("GetSiteImageData('Lamella 2'): position in tile (0.2, 0.8)", output);
+            Assert.Contains("GetSiteImageData('Off the tiles'): fault SiteImageNotFoundFault", output);
+            Assert.Contains("milling position (5E-05 m, 0.000151 m, 0 m, 0 rad, 0.2 rad, 0 rad)", output);
+            Assert.Contains("callback: OnSiteUpdated 'Lamella 1' grid 'Grid 1' Failed", output);
+            Assert.Contains("callback: OnSiteDeleted", output);
+            Assert.Contains("service: client disconnected AutoTEM\nservice: client connected AutoTEM", output);
+            Assert.Contains("callbacks to the first client: 6, to the second: 2", output);
         }
 
         [Fact]
