@@ -139,6 +139,7 @@ namespace Host
             Console.WriteLine($"menu item 'Import Tomography Batch Position List...' visible: {menu.EnableBatchPositionsImport}");
             if (!menu.EnableBatchPositionsImport)
             {
+                Console.WriteLine("the menu item is hidden: not run");
                 return 1;
             }
 
