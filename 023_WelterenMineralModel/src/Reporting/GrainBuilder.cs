@@ -605,8 +605,8 @@ namespace WelterenMineralModel.Reporting
                              (grain, porosityFilterLoopState, threadPriorityIdle) =>
                              {
                                  // Regions whose dominant range is porosity are kept without
-                                 // checking their mask. Every other region is kept only when its
-                                 // metadata type is Pore.
+                                 // checking their mask. Every other region is kept unless its
+                                 // metadata marks it a pore.
                                  if (porosityCompositionalRange != null && grain.DominantCompositionalRange == porosityCompositionalRange.GetTypeSafeId)
                                  {
                                      // Adding to the ConcurrentBag needs no lock, but the order of
