@@ -348,6 +348,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 				Tuple.Create(RawSql.DeleteAllParticleMineralProperties, "deleting particle mineral properties"),
 				Tuple.Create(RawSql.DeleteParticleCompositionProperty, "deleting cached particle weight"),
 				Tuple.Create("DELETE FROM ParticleProperty", "deleting particle properties"),
+				Tuple.Create(RawSql.DeleteParticleFragmentPorosity, "deleting particle fragment porosity"),
 				Tuple.Create("DELETE FROM ParticleFragments", "deleting particle fragments"),
 				Tuple.Create("DELETE FROM Particles", "deleting all particles"),
 				Tuple.Create(RawSql.EnableForeignKeyConstraintForSqlite, "enabling SQLite foreign key constraints")

@@ -131,8 +131,10 @@ namespace WelterenMineralModel.Reporting
             // A new source for each run, so an earlier cancellation does not affect this run.
             var cancellationTokenSource = new CancellationTokenSource();
             // Stored in the field so CancelParticleGenerationTask and CancelPorosityGenerationTask
-            // can signal it. The worker reads the token from this field, not from the local.
+            // can signal it. The worker takes the token of its own run, which a cancel leaves in
+            // place when it clears the field.
             _cancellationTokenSource = cancellationTokenSource;
+            var cancellationToken = cancellationTokenSource.Token;
             
             _particleCreationTask = Task.Run(() =>
             {
@@ -140,7 +142,7 @@ namespace WelterenMineralModel.Reporting
                 {
                     var particles = CreateParticleModels(measurementDataSource, tilesetGuid,
                         bseThreshold, perimeterCentroidFactory, sampleSegmentationSettings,
-                        particleSplitterAlgorithm, porosityThreshold, progressDisplay);
+                        particleSplitterAlgorithm, porosityThreshold, progressDisplay, cancellationToken);
 
                     var particleBuilder = new MeasuredPointParticleBuilder(xrayDbContextFactory, tilesetGuid);
                     particleBuilder.GenerateAndSave(particles, progressDisplay, true);
@@ -164,7 +166,7 @@ namespace WelterenMineralModel.Reporting
             IPixelPereimeterStageCoordinateCalculator perimeterCentroidFactory,
             SampleSegmentationSettings sampleSegmentationSettings,
             ParticleSplitterAlgorithm particleSplitterAlgorithm,
-            PorositySettings porosityThreshold, IProgressDisplay progressDisplay)
+            PorositySettings porosityThreshold, IProgressDisplay progressDisplay, CancellationToken cancellationToken)
         {
             string datadirectory = measurementDataSource.DataFolder;
             var mapsDataset =
@@ -187,7 +189,7 @@ namespace WelterenMineralModel.Reporting
                 minimumParticleSizeHintInPixels * bsePixelSizeInMicrons;
 
             IParticleCollection particleCollection = sampleSegmentor.FindParticles(
-                mapsDataset, sampleSegmentationSettings.ParticleSplitterSettings, _cancellationTokenSource.Token,
+                mapsDataset, sampleSegmentationSettings.ParticleSplitterSettings, cancellationToken,
                 progressDisplay);
             var particleModels = CreateParticleModels(measurementDataSource, mapsDataset.TileProvider, tilesetGuid,
                 particleCollection, perimeterCentroidFactory, porosityThreshold, bsePixelSizeInMicrons);
