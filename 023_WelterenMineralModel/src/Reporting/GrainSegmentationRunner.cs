@@ -21,7 +21,7 @@ namespace WelterenMineralModel.Reporting
 {
     public class GrainSegmentationRunner : IGrainSegmentationRunner
     {
-        private Task<List<Grain>> _task;
+        private Task _task;
         private CancellationTokenSource _cancellationTokenSource;
         private readonly IXRayDbContextFactoryFactory _xrayDbFactoryFactory;
         private readonly IPropertyCalculatorFactory _propertyCalculatorFactory;
@@ -47,6 +47,10 @@ namespace WelterenMineralModel.Reporting
         public async Task<List<Grain>> RunWithParticles(Particle[] particles, IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay)
         {
             List<Grain> results = new List<Grain>();
+            // Kept for CancelAsync, whose cancel reaches the grain builder through the progress
+            // display's token, the one the builder watches.
+            _cancellationTokenSource = new CancellationTokenSource();
+            _cancellationTokenSource.Token.Register(progressDisplay.RequestCancel);
             var solidSolutions = new List<SolidSolution>();
             var dbFactory = _xrayDbFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder, null);
             Dictionary<SolidSolutionCompositionalRangeId, Rendario.Applications.WelterenMineral.BasicTypes.Models.Classification.VolumeWeight> dictionaryBulkModeWeightAnalysis = null;
@@ -86,7 +90,9 @@ namespace WelterenMineralModel.Reporting
                     var backgroundBseThreshold = tileSet.BackgroundBseThreshold ?? 0;
                     // Runs on a pool thread so the caller's thread stays free during the long
                     // build.
-                    dictionaryBulkModeWeightAnalysis = await Task.Factory.StartNew(() => grainBuilder.CreateGrainsFromParticles(propertyCalculator, grainSource, mineralDatabase, progressDisplay, tilesetId, particles, backgroundBseThreshold, porosityDensity));
+                    var build = Task.Factory.StartNew(() => grainBuilder.CreateGrainsFromParticles(propertyCalculator, grainSource, mineralDatabase, progressDisplay, tilesetId, particles, backgroundBseThreshold, porosityDensity));
+                    _task = build;
+                    dictionaryBulkModeWeightAnalysis = await build;
                 }
                 catch (OperationCanceledException)
                 {
