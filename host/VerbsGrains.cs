@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ImageProcessing.GrainProcessing;
 using ImageProcessing.ParticleProcessing;
 using Rendario.Applications.WelterenMineral.BasicTypes;
@@ -21,6 +22,10 @@ using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Reporting;
 using PropertyCalculation;
+using Rendario.Applications.WelterenMineral.ProcessingTypes;
+using Rendario.Common.Pyramid;
+using WelterenAppLib;
+using WelterenMineralModel.Classification.Pyramids;
 using Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase;
 
 namespace Host
@@ -35,52 +40,123 @@ namespace Host
         private const double MicronsPerPixel = 0.5;
         private const byte ParticleGrey = 200;
 
-        [Verb("grains-segment", "PROJECT MINERALS.json X,Y,W,H[=MINERAL] ...  make a measurement (tile set) of the Maps project file PROJECT with the particles X,Y,W,H (bright BSE on a dark background) and the classified X-ray points X,Y,W,H=MINERAL (the region each represents), segment its grains (GrainSegmentationRunner) and print them")]
+        [Verb("grains-segment", "PROJECT MINERALS.json X,Y,W,H[=MINERAL] ... [--forced] [--cancel]  make a measurement (tile set) of the Maps project file PROJECT with the particles X,Y,W,H (bright BSE on a dark background) and the classified X-ray points X,Y,W,H=MINERAL (the region each represents), segment its grains (the engine's IGrainSegmentationRunner) and print them. --forced: the particles drawn in the measurement's BSE image, then found and fused into grains by the forced particulation and grain fusing (ForcedParticulateAndGrainFuser). --cancel: cancel the running segmentation at once (CancelAsync)")]
         static int GrainsSegment(string[] args)
         {
-            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
-            VerbsDatabase.UseSQLite();
-            var tileSetId = Guid.NewGuid();
-            var source = new MapsDataSource(Path.GetFullPath(args[0]), tileSetId, Path.GetFileNameWithoutExtension(args[0]), "Tile set", factories);
-            Directory.CreateDirectory(source.DataFolder);
-            VerbsDatabase.MeasurementFactory(Path.Combine(source.DataFolder, factories.DefaultDatabaseFilename),
-                XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
-            var factory = factories.CreateFactoryForMeasurementDb(source.DataFolder);
-
-            var particles = args.Skip(2).Where(a => !a.Contains('=')).Select(ParseRectangle).ToList();
-            var points = args.Skip(2).Where(a => a.Contains('=')).Select(a => Tuple.Create(ParseRectangle(a.Split('=')[0]), a.Split('=')[1])).ToList();
-
-            SolidSolutionCompositionalRangeDefinition background;
-            using (var context = factory.Connect(DbConnectMode.Write))
+            using (var bootstrapper = VerbsEngine.CreateBootstrapper())
             {
-                // The measurement's background (what lies outside the particles), a range of its own.
-                background = Range(context, "Background").SolidSolutionCompositionalRangeDefinition;
-                // The reference data's Background is read from the database: its ranges are loaded while the context is open.
-                background.CompositionalRanges.ToList();
-            }
+                var factories = bootstrapper.Container.GetInstance<IXRayDbContextFactoryFactory>();
+                var tileSetId = Guid.NewGuid();
+                var source = new MapsDataSource(Path.GetFullPath(args[0]), tileSetId, Path.GetFileNameWithoutExtension(args[0]), "Tile set", factories);
+                Directory.CreateDirectory(source.DataFolder);
+                VerbsDatabase.MeasurementFactory(Path.Combine(source.DataFolder, factories.DefaultDatabaseFilename),
+                    XRayDbContextFactory.OnDbNotFound.CreateAndPopulateWithDefaultMineralReferenceData).MigrateToLatest();
+                var factory = factories.CreateFactoryForMeasurementDb(source.DataFolder);
 
-            var mineralDatabase = MineralReferenceFile.Load(args[1], background).Database;
-            using (var context = factory.Connect(DbConnectMode.Write))
-            {
+                var regions = args.Skip(2).Where(a => !a.StartsWith("--")).ToList();
+                var particles = regions.Where(a => !a.Contains('=')).Select(ParseRectangle).ToList();
+                var points = regions.Where(a => a.Contains('=')).Select(a => Tuple.Create(ParseRectangle(a.Split('=')[0]), a.Split('=')[1])).ToList();
                 var size = new Size(particles.Concat(points.Select(p => p.Item1)).Max(r => r.Right), particles.Concat(points.Select(p => p.Item1)).Max(r => r.Bottom));
-                var tileSet = new TileSet(tileSetId, new SystemConfiguration("Teneo", "XFlash 6 Series", 15), MicronsPerPixel, 0.13, MicronsPerPixel, ParticleGrey / 2, 1, 1,
-                    size.Width, size.Height, size.Width, size.Width, size.Height);
-                tileSet.MeasurementMode = TileSet.MeasurementModes.Grid;
-                tileSet.StitchInformation = new StitchInformation(size, new[] { new StitchInformation.Tile(Point.Empty, Point.Empty, size) });
-                context.TileSets.Add(tileSet);
-                context.SaveChanges();
 
-                StoreClassifiedPoints(context, tileSetId, points, points.Select(p => p.Item2).Distinct().ToDictionary(name => name, name => Range(context, name)));
-                StoreParticles(context, tileSetId, particles, mineralDatabase);
+                SolidSolutionCompositionalRangeDefinition background;
+                using (var context = factory.Connect(DbConnectMode.Write))
+                {
+                    // The measurement's background (what lies outside the particles), a range of its own.
+                    background = Range(context, "Background").SolidSolutionCompositionalRangeDefinition;
+                    // The reference data's Background is read from the database: its ranges are loaded while the context is open.
+                    background.CompositionalRanges.ToList();
+                }
+
+                var mineralDatabase = MineralReferenceFile.Load(args[1], background).Database;
+                using (var context = factory.Connect(DbConnectMode.Write))
+                {
+                    var tileSet = new TileSet(tileSetId, new SystemConfiguration("Teneo", "XFlash 6 Series", 15), MicronsPerPixel, 0.13, MicronsPerPixel, ParticleGrey / 2, 1, 1,
+                        size.Width, size.Height, size.Width, size.Width, size.Height);
+                    tileSet.MeasurementMode = TileSet.MeasurementModes.Grid;
+                    tileSet.StitchInformation = new StitchInformation(size, new[] { new StitchInformation.Tile(Point.Empty, Point.Empty, size) });
+                    context.TileSets.Add(tileSet);
+                    context.SaveChanges();
+
+                    StoreClassifiedPoints(context, tileSetId, points, points.Select(p => p.Item2).Distinct().ToDictionary(name => name, name => Range(context, name)));
+                    if (!args.Contains("--forced"))
+                    {
+                        StoreParticles(context, tileSetId, particles, mineralDatabase);
+                    }
+                }
+
+                if (args.Contains("--forced"))
+                {
+                    // The measurement's BSE image: the particles bright on a dark background.
+                    using (var pyramid = new GrayScalePyramid(Path.Combine(source.DataFolder, MapsBsePyramidInfo.BsePyramidFolder), size, new PyramidImageCache()))
+                    {
+                        pyramid.Update(particles.Select(r => Tuple.Create((IImageRegion)new ImageRegion(r), ParticleGrey / 255.0)).ToList());
+                    }
+
+                    Console.WriteLine($"forced particulation and grain fusing: {new ForcedParticulateAndGrainFuser().Run(factory, source, mineralDatabase, new NullProgressDisplay())}");
+                }
+                else
+                {
+                    var runner = bootstrapper.Container.GetInstance<IGrainSegmentationRunner>();
+                    var progress = new CancellableProgress();
+                    var run = runner.Run(mineralDatabase, source, bootstrapper.Container.GetInstance<IGrainBuilderFactory>().Create(tileSetId, mineralDatabase), progress);
+                    if (args.Contains("--cancel"))
+                    {
+                        // As the application's cancel button: the runner's own cancel, waited for.
+                        try
+                        {
+                            runner.CancelAsync().Wait();
+                        }
+                        catch (AggregateException e)
+                        {
+                            Console.WriteLine($"grain building stopped: {e.InnerException.GetType().Name}");
+                        }
+                    }
+
+                    Console.WriteLine(run.Result == null ? "grain segmentation cancelled" : "grain segmentation done");
+                }
+
+                PrintGrains(factory);
             }
 
-            var builderFactory = new GrainBuilderFactory(new GrainFusing(), new GrainPathCalculator());
-            var runner = new GrainSegmentationRunner(factories, new PropertyCalculatorFactory(), new LiberationByAreaCalculationService(),
-                new LiberationByPerimeterCalculationService(), new ESDCalculationService(), builderFactory);
-            runner.Run(mineralDatabase, source, builderFactory.Create(tileSetId, mineralDatabase), new NullProgressDisplay()).Wait();
-
-            PrintGrains(factory);
             return 0;
+        }
+
+        /// <summary>
+        /// The host's progress display: shows nothing; its cancel (the application's cancel button) cancels its token.
+        /// </summary>
+        private sealed class CancellableProgress : IProgressDisplay
+        {
+            private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
+
+            public CancellationToken CancellationToken => _cancel.Token;
+
+            public string CurrentStateText { get; set; }
+
+            public void RequestCancel() => _cancel.Cancel();
+
+            public void CheckIfCancelIsPending() => _cancel.Token.ThrowIfCancellationRequested();
+
+            public void SetProgressState(IProgressState newState)
+            {
+            }
+
+            public IProgressState GetProgressState() => null;
+
+            public void UpdateProgress(double percentComplete)
+            {
+            }
+
+            public void UpdateStateText(int value)
+            {
+            }
+
+            public void UpdateStateText(string value)
+            {
+            }
+
+            public void UpdatePreviewImage(Bitmap previewImage)
+            {
+            }
         }
 
         private static Rectangle ParseRectangle(string text)
