@@ -96,7 +96,7 @@ namespace Host
                 foreach (var lithology in sample.LithologyModalMineralogy(ruleSets[args[3]]).GroupBy(m => m.Item1))
                 {
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1}", lithology.Key.Name,
-                        string.Join(", ", lithology.OrderByDescending(m => m.Item3).Select(m => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.#}%", m.Item2.MineralName, m.Item3 * 100)))));
+                        string.Join(", ", lithology.OrderByDescending(m => m.Item3).ThenBy(m => m.Item2.MineralName, StringComparer.Ordinal).Select(m => string.Format(CultureInfo.InvariantCulture, "{0} {1:0.#}%", m.Item2.MineralName, m.Item3 * 100)))));
                 }
             }
 

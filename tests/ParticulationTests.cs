@@ -97,5 +97,32 @@ namespace Tests
             // Only pixels darker than the threshold are pores: the hole (grey 25) is not, at 20.
             Assert.StartsWith("0 fragment(s) with pores", Engine("porosity", _project, _tileSet, "20", "Analytical"));
         }
+
+        [Fact]
+        public void ParticulationWithPorosityOnStoresEachFragmentsPoresWithItsParticles()
+        {
+            // The L's hole (grey 25, below 50): its only pores within the outline.
+            Assert.EndsWith("stored porosity: 1 fragment(s), 4 pore pixel(s)", Engine("particulate", _project, _tileSet, "50", "--porosity", "50", "Analytical"));
+            // As a mineral sample the 10 dark pixels inside the hull in the L's bend join them; the pores stored before go.
+            Assert.EndsWith("stored porosity: 1 fragment(s), 14 pore pixel(s)", Engine("particulate", _project, _tileSet, "50", "--porosity", "50", "Mineral"));
+            // The runner's porosity of the stored particles replaces them too: at 20 the hole is no pore.
+            Assert.EndsWith("stored porosity: 0 fragment(s), 0 pore pixel(s)", Engine("porosity", _project, _tileSet, "20", "Analytical", "--runner"));
+        }
+
+        [Fact]
+        public void ParticulationCancelledAtOnceStoresNothing()
+        {
+            Engine("particulate", _project, _tileSet, "50");
+            Assert.StartsWith("particulation cancelled: OperationCanceledException\nno particles found, 2 stored", Engine("particulate", _project, _tileSet, "170", "--cancel"));
+            Assert.StartsWith("particulation cancelled: OperationCanceledException\nno particles found, 2 stored", Engine("particulate", _project, _tileSet, "170", "--porosity", "50", "--cancel"));
+        }
+
+        [Fact]
+        public void DeletingTheMeasurementsFilesEmptiesItsDataFolder()
+        {
+            // Its database, X-ray data file and BSE image (definition and tile).
+            Assert.EndsWith("4 of 4 file(s) deleted", Engine("measurement-delete-files", _project, _tileSet));
+            Assert.Empty(Directory.GetFiles(_dataFolder, "*", SearchOption.AllDirectories));
+        }
     }
 }
