@@ -18,7 +18,8 @@ namespace Host
     /// <summary>
     /// Post-processing of a measurement (part 023), with the services the engine's container (016
     /// Bootstrapper) gives: its BSE image split into particles stored in its database
-    /// (ParticulationRunner), and the pores of the stored particles (PorosityService).
+    /// (ParticulationRunner, with porosity on or cancelled), and the pores of the stored particles
+    /// (PorosityService, or the runner's).
     /// </summary>
     public static class VerbsParticulation
     {
