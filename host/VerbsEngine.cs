@@ -24,6 +24,8 @@ using Rendario.Applications.WelterenMineral.Utils;
 using Welteren.BulkInsert;
 using WelterenAppLib;
 using WelterenMineralModel;
+using WelterenMineralModel.Classification.Pyramids;
+using WelterenMineralModel.Classification.Pyramids.RawAccess;
 using WelterenMineralModel.Measurements.Maps;
 using WelterenMineralModel.MineralDatabase;
 using WelterenMineralModel.Reporting;
@@ -225,25 +227,37 @@ namespace Host
             return 0;
         }
 
-        [Verb("engine-results", "DATAFILE.MapsMinData [X,Y...] [--delete]  the processed results of a Maps mineralogy measurement through the engine's container (ProcessedResultsFactoryFactory): the state of its results folder and, when complete, the results read back from its pyramids (size, texture layers, BSE grey level at points); --delete deletes the results but the unchanging pyramids, and gives the state again")]
+        [Verb("engine-results", "DATAFILE.MapsMinData|PROJECT.mapsproj TILESET [X,Y...] [--delete]  the processed results of a Maps mineralogy measurement, or of a Maps project's tile set (classified with measurement-classify), through the engine's container (ProcessedResultsFactoryFactory): the state of its results folder and, when complete, the results read back from its pyramids (size, texture layers, element images, BSE and element grey levels at points); --delete deletes the results but the unchanging pyramids, and gives the state again")]
         static int EngineResults(string[] args)
         {
             using (var bootstrapper = CreateBootstrapper())
             {
                 var container = bootstrapper.Container;
                 var file = Path.GetFullPath(args[0]);
-                var source = new MapsMineralogyDataSource(file, container.GetInstance<IMapsMineralogyDataFileHandler>().Read(file));
+                IMeasurementDataSource source = file.EndsWith(".mapsproj")
+                    ? (IMeasurementDataSource)new MapsDataSource(file, Guid.Parse(args[1]), Path.GetFileNameWithoutExtension(file), "Tile set", container.GetInstance<IXRayDbContextFactoryFactory>())
+                    : new MapsMineralogyDataSource(file, container.GetInstance<IMapsMineralogyDataFileHandler>().Read(file));
                 var factory = container.GetInstance<ProcessedResultsFactoryFactory>()(source);
                 Console.WriteLine($"results {factory.CanCreate} in {factory.DataFolder}");
                 if (factory.CanCreate == ProcessedResultsCreation.Complete)
                 {
                     using (var results = factory.Create(container.GetInstance<IMineralDatabase>(), container.GetInstance<IElementDatabase>(), Tuple.Create(RecipeId.EmptyRecipeId, "recipe"), null))
                     {
+                        var elements = results.GetEnabledElements().ToList();
                         Console.WriteLine($"{results.MineralogySize.Width} x {results.MineralogySize.Height} pixels, texture layers {string.Join(" ", results.AvailableTextureLayers().Select(l => l.Name).OrderBy(n => n))}");
+                        Console.WriteLine("element images:" + string.Concat(elements.Select(z => " " + z)));
+                        var elementPyramids = elements.Select(z => container.GetInstance<IPyramidInfoLoader>().LoadFromPath(new PyramidDataPaths(factory.DataFolder).PathToElementPyramid(z))).ToList();
                         foreach (var point in args.Skip(1).Where(a => a.Contains(',')))
                         {
                             var xy = point.Split(',').Select(v => int.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                            Console.WriteLine($"({xy[0]}, {xy[1]}) BSE {results.GetBse(new System.Drawing.Point(xy[0], xy[1])).ToString(CultureInfo.InvariantCulture)}");
+                            var at = new System.Drawing.Point(xy[0], xy[1]);
+                            Console.WriteLine($"({xy[0]}, {xy[1]}) BSE {results.GetBse(at).ToString(CultureInfo.InvariantCulture)}" + string.Concat(elementPyramids.Select((pyramid, i) =>
+                            {
+                                using (var access = container.GetInstance<IRawPyramidAccessFactory>().Create(pyramid))
+                                {
+                                    return $", element {elements[i]} {access.GetValueAtPoint(at)}";
+                                }
+                            })));
                         }
 
                     }

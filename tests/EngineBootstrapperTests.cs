@@ -124,6 +124,40 @@ namespace Tests
         }
 
         [Fact]
+        public void ClassificationWritesAnElementImagePerElementThatTheResultsReadBack()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "elementimages-" + Guid.NewGuid().ToString("N"));
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            // The application's settings, where the installer puts them.
+            Directory.CreateDirectory(Path.Combine(dir, "data", "Brimerel Scientific Nanomin"));
+            File.WriteAllText(Path.Combine(dir, "data", "Brimerel Scientific Nanomin", "appsettings.json"), "{}");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
+            try
+            {
+                var (reference, project, quartz, hematite) = (Path.Combine(dir, "ref.db"), Path.Combine(dir, "m", "s.mapsproj"), Path.Combine(dir, "qz.msa"), Path.Combine(dir, "hm.msa"));
+                ReportsMeasurement.Run("mineral-synthesize", reference, "Si=46.74,O=53.26", quartz);
+                ReportsMeasurement.Run("mineral-synthesize", reference, "Fe=69.94,O=30.06", hematite);
+                ReportsMeasurement.Run("recipe-load", reference, "Sand", "Quartz", "Hematite");
+                var tileSet = ReportsMeasurement.Run(new[] { "measurement-make", project }.Concat(Enumerable.Repeat(quartz, 8)).Concat(Enumerable.Repeat(hematite, 8))
+                    .Concat(new[] { "--width", "4" }).ToArray()).Last().Split(' ')[2];
+                ReportsMeasurement.Run("measurement-classify", reference, project, tileSet, "Sand");
+
+                var output = ReportsMeasurement.Run("engine-results", project, tileSet, "0,0", "3,3");
+
+                Assert.Contains("element images: 8 14 26", output);
+                // Each element's weight fraction in the point's mineral, as a grey level: O 0.5326 and Si 0.4674 of quartz
+                // (upper half), Fe 0.6994 and O 0.3006 of hematite (lower half).
+                Assert.Contains("(0, 0) BSE 255, element 8 136, element 14 119, element 26 0", output);
+                Assert.Contains("(3, 3) BSE 255, element 8 77, element 14 0, element 26 178", output);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
         public void ProcessedResultsAreReadBackFromTheResultPyramidsOnceComplete()
         {
             var dir = Path.Combine(Path.GetTempPath(), "engineresults-" + Guid.NewGuid().ToString("N"));

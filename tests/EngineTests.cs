@@ -130,6 +130,26 @@ namespace Tests
         }
 
         [Fact]
+        public void GalenaIsSynthesisedFromTheElementReferencesAndQuantifiedToItsChemistry()
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "galena-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                var galena = System.IO.Path.Combine(dir, "gn.msa");
+                ReportsMeasurement.Run("mineral-synthesize", System.IO.Path.Combine(dir, "ref.db"), "Pb=86.6,S=13.4", galena);
+
+                // The Pb M line (2.345 keV) lies 4 channels from the S K line (2.307 keV): the fit still parts them.
+                Assert.Equal(new[] { "match 1.0000", "  S     13.40 wt%  peak ratio 0.1340", "  Pb    86.60 wt%  peak ratio 0.8660" },
+                    ReportsMeasurement.Run("spectrum-quantify", System.IO.Path.Combine(dir, "ref.db"), galena));
+            }
+            finally
+            {
+                System.IO.Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void SettingsAreACopyThatTakesEffectWhenSetBack()
         {
             var settings = _analyser.Settings;

@@ -6,16 +6,24 @@ using Rendario.Applications.WelterenMineral.BasicTypes.ProcessedResults.Measurem
 using Rendario.Applications.WelterenMineral.Database;
 using Rendario.Applications.WelterenMineral.ProcessingTypes;
 using WelterenMineralModel.Classification;
+using WelterenMineralModel.Classification.Pyramids.Renderers;
 
 namespace WelterenMineralModel
 {
 	/// <summary>
 	/// The result builder of a Maps measurement's classification: the measurement's BSE image is taken into the results,
-	/// and the classified pixels are stored in the measurement database inside the classification's transaction (the
-	/// result pyramids are rendered from them afterwards).
+	/// the element images are written, and the classified pixels are stored in the measurement database inside the
+	/// classification's transaction (the result pyramids are rendered from them afterwards).
 	/// </summary>
 	public class ResultImagesBuilderFactory : IResultImagesBuilderFactory
 	{
+		private readonly IRenderSinkFactory _renderSinkFactory;
+
+		public ResultImagesBuilderFactory(IRenderSinkFactory renderSinkFactory)
+		{
+			_renderSinkFactory = renderSinkFactory;
+		}
+
 		public IResultImagesBuilder Create(IMeasurementData measurementData,
 			IMineralDatabase mineralDatabase,
 			IMeasurementDataSource measurementDataSource,
@@ -27,7 +35,7 @@ namespace WelterenMineralModel
 		{
 			return new ResultImagesBuilderComposite(new IResultImagesUpdater[]
 			{
-				new BseTextureResultImagesBuilder(processedFolder),
+				new BseTextureResultImagesBuilder(processedFolder, _renderSinkFactory.Create(processedFolder), measurementSizePixels),
 				new MapsClassifiedPixelStorer(destinationContext, measurementDataSource.TileSetId, transaction)
 			});
 		}
