@@ -70,7 +70,7 @@ namespace Tests
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
                 // The element spectra the migrations import from the embedded CSV files.
-                Assert.Equal(75, context.ElementReferenceSpectra.Count());
+                Assert.Equal(295, context.ElementReferenceSpectra.Count());
             }
         }
 
@@ -137,7 +137,7 @@ namespace Tests
             {
                 var service = new ElementSpectraService();
                 var teneo = service.ReferencesForSystemConfig(context, new SystemConfiguration("Teneo", "XFlash 6 Series", 15));
-                Assert.Equal(new[] { 6, 8, 12, 13, 14, 20, 26 }, teneo.Keys.OrderBy(z => z));
+                Assert.Equal(new[] { 6, 8, 11, 12, 13, 14, 15, 16, 19, 20, 22, 24, 25, 26, 27, 28, 29, 30, 33, 39, 40, 46, 47, 56, 78, 79, 82 }, teneo.Keys.OrderBy(z => z));
                 Assert.Empty(service.ReferencesForSystemConfig(context, new SystemConfiguration("Teneo", "XFlash 6 Series", 30)));
                 // A read-only context never writes.
                 Assert.Throws<InvalidOperationException>(() => ((XRayDbContext)context).SaveChanges());
