@@ -38,30 +38,6 @@ namespace Tests
             return folder;
         }
 
-        private static (int Code, string Output) Run(params string[] args)
-        {
-            var previous = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                return (Program.Main(args), output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static VerbsPlugins.MapsHost StartTomography(bool connected, string presetFolder = ".")
         {
             var host = new VerbsPlugins.MapsHost(new TemMicroscopeManager(new Microscope(presetFolder), connected));
@@ -110,7 +86,7 @@ namespace Tests
         [Fact]
         public void TomographyBatchImportShowsWithTheShippedSettingsAndRuns()
         {
-            var (code, output) = Run("tomo-batch", Path.Combine(Samples, "batch-positions.xml"));
+            var (code, output) = WebTestUtils.Host("tomo-batch", Path.Combine(Samples, "batch-positions.xml"));
             Assert.Equal(0, code);
             Assert.Contains("'Import Tomography Batch Position List...' visible: True", output);
             Assert.Contains("group 'Set_A001_Position_01' | Initialized Tem", output);
@@ -231,7 +207,7 @@ namespace Tests
         public void XpsPanelsShowThumbnailsMagnifiedViewsPeaksAndHandOverTheSessionFile()
         {
             var xps = Path.Combine(Samples, "xps");
-            var (code, output) = Run("xps-panel", xps, Path.Combine(xps, "linescan.xml"));
+            var (code, output) = WebTestUtils.Host("xps-panel", xps, Path.Combine(xps, "linescan.xml"));
             Assert.Equal(0, code);
             Assert.Contains("profile 'O1s profile' selected: thumbnail 100x40", output);
             Assert.Contains("spectrum 'C1s' selected: thumbnail 80x60", output);
@@ -240,7 +216,7 @@ namespace Tests
             Assert.Contains("'Open session file' run; nothing shown\n  the file went to the system's opener", output);
 
             var project = TempFolder();
-            (code, output) = Run("xps-panel", project, Path.Combine(xps, "snapmap.xml"), Path.Combine(xps, "snapmap", "C1s.png"), Path.Combine(xps, "snapmap", "O1s.png"));
+            (code, output) = WebTestUtils.Host("xps-panel", project, Path.Combine(xps, "snapmap.xml"), Path.Combine(xps, "snapmap", "C1s.png"), Path.Combine(xps, "snapmap", "O1s.png"));
             Assert.Contains("images: C1s, O1s; visible: none\nactivate 'C1s': visible C1s\ndeactivate 'C1s': visible none", output);
             Assert.Contains($"message: [Error] Error: Failed to open file {Path.Combine(project, "snapmap.vgp")} Please check", output);
         }
@@ -248,15 +224,15 @@ namespace Tests
         [Fact]
         public void XpsMenuCommandsRunOnlyWhenEnabled()
         {
-            var (code, output) = Run("xps-init", Path.Combine(Samples, "xps"), "initialize-holder");
+            var (code, output) = WebTestUtils.Host("xps-init", Path.Combine(Samples, "xps"), "initialize-holder");
             Assert.Equal(0, code);
             Assert.Contains("(continue with holder alignment: False), fiducials:\n  'xps fiducial' 0b5f3a10-6c2e-4d71-9e84-1a2b3c4d5e01 on image 7d0c9e21-3b4a-4f58-8c69-2e3f4a5b6c01", output);
             Assert.Contains("holder initialized; 'Initialize Holder': visible False, enabled False", output);
-            Assert.Equal(1, Run("xps-init", TempFolder(), "initialize-holder").Code);
-            (code, output) = Run("xps-peaks", Path.Combine(Samples, "xps"), "");
+            Assert.Equal(1, WebTestUtils.Host("xps-init", TempFolder(), "initialize-holder").Code);
+            (code, output) = WebTestUtils.Host("xps-peaks", Path.Combine(Samples, "xps"), "");
             Assert.Equal((1, true), (code, output.Contains("'Show peak table' is disabled: not run")));
 
-            output = Run("xps-export", TempFolder()).Output;
+            output = WebTestUtils.Host("xps-export", TempFolder()).Output;
             Assert.Contains("layer removed while exporting; step lists: XPS point 1, Snap map O1s", output);
             Assert.Contains("workflow ended: current workflow none; step lists 0 layers; Export enabled: True\nlayer added after the end: step lists 0 layers", output);
         }
@@ -278,7 +254,7 @@ namespace Tests
             var bridge = new VerbsPlugins.CryoBridge();
             var folder = TempFolder();
             bridge.OpenProject(folder);
-            var address = $"net.tcp://127.0.0.1:{FreePort()}/AutoTemBridge";
+            var address = $"net.tcp://127.0.0.1:{WebTestUtils.FreePort()}/AutoTemBridge";
             var serviceHost = new ServiceHost(bridge.Service);
             serviceHost.AddServiceEndpoint(typeof(IAutoTemBridgeService), VerbsPlugins.BridgeBinding(), address);
             serviceHost.Open();
@@ -319,7 +295,7 @@ namespace Tests
         [Fact]
         public void CryoBridgeTakesItsSitesFromAFileAndTellsTheClientOfTheHostsChanges()
         {
-            var (code, output) = Run("cryo-bridge", TempFolder(), FreePort().ToString(), "--sites", Path.Combine(Samples, "cryo-sites.csv"));
+            var (code, output) = WebTestUtils.Host("cryo-bridge", TempFolder(), WebTestUtils.FreePort().ToString(), "--sites", Path.Combine(Samples, "cryo-sites.csv"));
             Assert.Equal(0, code);
             Assert.Contains("SetProjectLocked(true) (no project open): fault NoProjectFault", output);
             Assert.Contains("OnProjectOpened 'Cryo grid project' locked False sites 3", output);

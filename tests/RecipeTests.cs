@@ -30,25 +30,10 @@ namespace Tests
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        private static (int Code, string Output) Run(params string[] args)
-        {
-            var previous = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                return (Program.Main(args), output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-        }
-
         [Fact]
         public void RecipeOfTheReferenceMineralsLoadsAndEachFindsItselfNearest()
         {
-            var (code, output) = Run("recipe-load", _reference, "Sand", "Quartz", "Hematite");
+            var (code, output) = WebTestUtils.Host("recipe-load", _reference, "Sand", "Quartz", "Hematite");
 
             Assert.Equal(0, code);
             // Quartz, Hematite and Unclassified; each reference mineral has its own spectrum, so it is its own nearest.
@@ -60,9 +45,9 @@ namespace Tests
         [Fact]
         public void MineralAddedWithoutDensityStopsTheRecipe()
         {
-            Assert.Equal(0, Run("mre-add-mineral", _reference, "Sulphides|Pyrite group|Pyrite|Pyrite", "#FFD700", "Fe=46.55", "S=53.45").Code);
+            Assert.Equal(0, WebTestUtils.Host("mre-add-mineral", _reference, "Sulphides|Pyrite group|Pyrite|Pyrite", "#FFD700", "Fe=46.55", "S=53.45").Code);
 
-            var (code, output) = Run("recipe-load", _reference, "Fool's gold", "Pyrite");
+            var (code, output) = WebTestUtils.Host("recipe-load", _reference, "Fool's gold", "Pyrite");
 
             Assert.Equal(1, code);
             Assert.Contains("not loaded: No density defined for mineral Pyrite", output);
@@ -72,16 +57,16 @@ namespace Tests
         public void MeasurementIsReadyForAnalysisWithALoadableRecipeOnly()
         {
             var quartz = Path.Combine(_dir, "quartz.msa");
-            Run("mineral-synthesize", _reference, "Si=46.74,O=53.26", quartz);
-            Run("recipe-load", _reference, "Sand", "Quartz");
+            WebTestUtils.Host("mineral-synthesize", _reference, "Si=46.74,O=53.26", quartz);
+            WebTestUtils.Host("recipe-load", _reference, "Sand", "Quartz");
             var project = Path.Combine(_dir, "sample.mapsproj");
-            var tileSet = Run("measurement-make", project, quartz).Output.Split(' ')[2];
+            var tileSet = WebTestUtils.Host("measurement-make", project, quartz).Output.Split(' ')[2];
 
-            var (code, output) = Run("pre-analysis-check", _reference, "Sand", project, tileSet);
+            var (code, output) = WebTestUtils.Host("pre-analysis-check", _reference, "Sand", project, tileSet);
             Assert.Equal(0, code);
             Assert.StartsWith("ready for analysis with recipe Sand at Teneo / XFlash 6 Series / 15 kV", output);
 
-            (code, output) = Run("pre-analysis-check", _reference, "No such recipe", project, tileSet);
+            (code, output) = WebTestUtils.Host("pre-analysis-check", _reference, "No such recipe", project, tileSet);
             Assert.Equal(1, code);
             Assert.Contains("cannot be loaded from the mineral reference database", output);
         }
