@@ -47,7 +47,7 @@ namespace Host
             {
                 return job(instrument);
             }
-            catch (Exception e) when (e is OmpException || e is ArgumentException || e is InvalidOperationException)
+            catch (Exception e) when (e is OmpException || e is ArgumentException || e is InvalidOperationException || e is NotSupportedException)
             {
                 Console.WriteLine($"{e.GetType().Name}: {e.Message}");
                 if (Environment.GetEnvironmentVariable("TEM_TRACE") == "1") Console.WriteLine(e);
@@ -125,12 +125,13 @@ namespace Host
             return new System.Drawing.SizeF((float)D(p[0]), (float)D(p[1]));
         }
 
-        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] | --piezo [X Y Z [MASK]]  move the stage (metres, radians; MASK e.g. XY, XYZ, A; default: all axes the holder has) or the piezo stage, print limits and position")]
+        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] [holder=NAME] [jog=AXIS:SPEED:SECONDS] [wobbler=AMPLITUDE:SECONDS] | --piezo [X Y Z [MASK]] [reset=X,Y,Z] [jog=VX,VY,VZ:SECONDS]  select a holder, move, jog (speed -1..1 of the axis maximum) or wobble alpha (radians) on the stage; or move, reset or jog (m/s) the piezo stage; print limits and position")]
         static int TemStage(string[] args)
         {
             var relative = args.Contains("--relative");
             var piezo = args.Contains("--piezo");
-            var rest = args.Where(a => !a.StartsWith("--")).ToArray();
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            var rest = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             return WithInstrument(instrument =>
             {
                 var stage = instrument.Column.Stage;
@@ -139,18 +140,42 @@ namespace Host
                     var piezoStage = stage.PiezoStage;
                     piezoStage.GetPositionRange(out var min, out var max);
                     Console.WriteLine($"piezo range: {Pos(min)} .. {Pos(max)}");
+                    if (rest.Length >= 3 || options.Count > 0)
+                    {
+                        if (!piezoStage.IsEnabled) piezoStage.Enable();
+                    }
                     if (rest.Length >= 3)
                     {
                         var mask = rest.Length > 3 ? (StageAxisMask)Enum.Parse(typeof(StageAxisMask), rest[3], true) : StageAxisMask.XYZ;
                         var target = new StagePosition(D(rest[0]), D(rest[1]), D(rest[2]));
-                        if (!piezoStage.IsEnabled) piezoStage.Enable();
                         if (relative) piezoStage.StartGotoRel(mask, target, piezoStage.JogVelocity);
                         else piezoStage.StartGotoAbs(mask, target, piezoStage.JogVelocity);
                         piezoStage.WaitMoveCompleted(mask, 10);
                     }
+                    if (options.TryGetValue("reset", out var reset))
+                    {
+                        var p = reset.Split(',').Select(D).ToArray();
+                        piezoStage.ResetPosition(StageAxisMask.XYZ, new StagePosition(p[0], p[1], p[2]), piezoStage.JogVelocity);
+                        Console.WriteLine($"piezo reset to: {Pos(piezoStage.Position)}");
+                    }
+                    if (options.TryGetValue("jog", out var jog))
+                    {
+                        var parts = jog.Split(':');
+                        var v = parts[0].Split(',').Select(D).ToArray();
+                        piezoStage.StartJog(StageAxisMask.XYZ, new StageVelocity(v[0], v[1], v[2], 0, 0));
+                        var velocity = piezoStage.JogVelocity;
+                        Console.WriteLine($"piezo jogging at: x={F(velocity.X)} y={F(velocity.Y)} z={F(velocity.Z)} m/s");
+                        System.Threading.Thread.Sleep(TimeSpan.FromSeconds(D(parts[1])));
+                        piezoStage.Stop(StageAxisMask.XYZ);
+                    }
                     Console.WriteLine($"piezo position: {Pos(piezoStage.Position)}");
                     return 0;
                 }
+                if (options.TryGetValue("holder", out var holderName))
+                {
+                    stage.SelectSpecimenHolder(new SpecimenHolder(holderName, default, default, default));
+                }
+                Console.WriteLine($"holders: {string.Join(", ", stage.SelectableSpecimenHolders.Select(h => $"{h.Name} ({h.Type}, {h.AxisType})"))}");
                 var axes = StageAxisMask.None;
                 foreach (var axis in new[] { StageAxisMask.X, StageAxisMask.Y, StageAxisMask.Z, StageAxisMask.A, StageAxisMask.B })
                 {
@@ -170,6 +195,29 @@ namespace Host
                     var mask = rest.Length > 5 ? (StageAxisMask)Enum.Parse(typeof(StageAxisMask), rest[5], true) : axes;
                     stage.Move(new StagePosition(D(rest[0]), D(rest[1]), D(rest[2]), D(rest[3]), D(rest[4])), relative, mask);
                 }
+                if (options.TryGetValue("jog", out var stageJog))
+                {
+                    var parts = stageJog.Split(':');
+                    var axis = (StageAxisMask)Enum.Parse(typeof(StageAxisMask), parts[0], true);
+                    stage.StartJogging(axis, D(parts[1]));
+                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(D(parts[2])));
+                    stage.StopJogging(axis);
+                    Console.WriteLine($"jogged {Axis(axis)} for {parts[2]} s");
+                }
+                if (options.TryGetValue("wobbler", out var wobbler))
+                {
+                    var parts = wobbler.Split(':');
+                    stage.StartAlphaWobbler(D(parts[0]));
+                    var alphas = new List<double>();
+                    var until = DateTime.UtcNow.AddSeconds(D(parts[1]));
+                    while (DateTime.UtcNow < until)
+                    {
+                        alphas.Add(stage.Position.A);
+                        System.Threading.Thread.Sleep(20);
+                    }
+                    stage.StopAlphaWobbler();
+                    Console.WriteLine($"wobbler: alpha {F(alphas.Min())} .. {F(alphas.Max())} over {alphas.Count} readings");
+                }
                 Console.WriteLine($"holder: {stage.SelectedSpecimenHolder?.Name}  state: {stage.State}");
                 Console.WriteLine($"position: {Pos(stage.Position)}");
                 return 0;
@@ -180,9 +228,12 @@ namespace Host
 
         private static string Pos(StagePosition p) => $"x={F(p.X)} y={F(p.Y)} z={F(p.Z)} a={F(p.A)} b={F(p.B)}";
 
-        [Verb("tem-camera", "[NAME] [WIDTH HEIGHT] [EXPOSURE_S] [BINNING]  acquire an image with a camera detector (default: the first), print its size and statistics")]
+        [Verb("tem-camera", "[NAME] [WIDTH HEIGHT] [EXPOSURE_S] [BINNING] [--counting] [fractions=N [store=FOLDER]] [--live | --preview]  acquire an image with a camera detector (default: the first), print its size and statistics; --counting: electron counting; fractions: dose-fractionated into N fractions stored in FOLDER (default: a temporary folder); --live: the first frame of a continuous acquisition; --preview: a dose-fraction preview")]
         static int TemCamera(string[] args)
         {
+            var flags = args.Where(a => a.StartsWith("--")).ToList();
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            args = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             return WithInstrument(instrument =>
             {
                 var cameras = instrument.Detectors.Cameras;
@@ -206,14 +257,61 @@ namespace Host
                     var binning = int.Parse(args[4], Inv);
                     acqParams.Readout.Binning = acqParams.Readout.SupportedBinnings.First(b => (int)b.X == binning);
                 }
+                if (flags.Contains("--counting"))
+                {
+                    Console.WriteLine($"counting: linear mode {(camera.Counting.IsLinearModeSupported ? "supported" : "not supported")}");
+                    ((ICountingParams)acqParams).ElectronCounting = true;
+                }
+                string store = null;
+                if (options.TryGetValue("fractions", out var fractions))
+                {
+                    var fractionating = camera.Fractionating;
+                    var count = int.Parse(fractions, Inv);
+                    store = options.TryGetValue("store", out var folder) ? Path.GetFullPath(folder) : Path.Combine(Path.GetTempPath(), "tem-camera-fractions", Guid.NewGuid().ToString("N"));
+                    var fractionatingParams = (IFractionatingParams)acqParams;
+                    acqParams.Readout.IntermediateImages = true;
+                    fractionatingParams.FractionStorageParameters = new ImageStorageParameters(store, "fractions", ImageFileFormat.Mrc, DoseFractionationOutputFormat.Individual);
+                    fractionatingParams.FractionationType = Fractionation(fractionating, count);
+                }
                 if (camera.InsertionState != DetectorInsertionState.Inserted)
                 {
                     camera.Insert();
                 }
-                var result = camera.AcquireImage(acqParams);
+                if (flags.Contains("--live"))
+                {
+                    var live = camera.ContinuousAcquisition;
+                    var first = instrument.Acquisition.ActivateCcdAcquisition(live, acqParams, 1);
+                    PrintImage($"{camera.Name} live, first frame", first);
+                    instrument.Acquisition.DeactivateCcdAcquisition(live);
+                    Console.WriteLine("live acquisition stopped");
+                    return 0;
+                }
+                var result = flags.Contains("--preview") ? camera.Preview.AcquirePreviewImage(acqParams) : camera.AcquireImage(acqParams);
                 PrintImage($"{camera.Name} ({camera.Type})", result.RawImage);
+                if (result.RawImageSet != null)
+                {
+                    Console.WriteLine($"image set: {result.RawImageSet.NumberOfImages} images");
+                    PrintImage("image set, first image", result.RawImageSet.GetImage(0));
+                }
+                if (store != null)
+                {
+                    var files = Directory.Exists(store) ? Directory.GetFiles(store) : new string[0];
+                    Console.WriteLine($"fractions stored: {files.Length} file(s) in {store}, {files.Sum(f => new FileInfo(f).Length)} bytes");
+                }
                 return 0;
             });
+        }
+
+        /// <summary>N equidistant fractions, or N one-frame fractions where the camera takes varidistant ones.</summary>
+        private static IFractionationType Fractionation(IFractionating fractionating, int count)
+        {
+            if (fractionating.SupportsEquidistantFractionation)
+            {
+                var equidistant = new EquidistantFractionation();
+                equidistant.SetNumberOfFractions(count);
+                return equidistant;
+            }
+            return new VaridistantFractionation { DoseFractions = Enumerable.Range(1, count).Select(i => (IDoseFractionDefinition)new DoseFractionDefinition(i, i)).ToList() };
         }
 
         [Verb("tem-stem", "[DETECTOR] [full|half|quarter] [DWELL_S] [BINNING]  acquire a STEM image by scanning (default: first detector, full, 1e-6 s), print its size and statistics")]
@@ -307,10 +405,10 @@ namespace Host
             {
                 Console.WriteLine($"  slot {slot.Key}: {slot.Value}");
             }
-            Console.WriteLine($"  on stage: {(autoloader.StageCartridgeOriginSlot > 0 ? "cartridge from slot " + autoloader.StageCartridgeOriginSlot : "none")}");
+            Console.WriteLine($"  on stage: {(autoloader.StageCartridgeOriginSlot >= 0 ? "cartridge from slot " + autoloader.StageCartridgeOriginSlot : "none")}");
         }
 
-        [Verb("tem-temperature", "  print the temperature control: dewars, refrigerant levels, nitrogen temperature")]
+        [Verb("tem-temperature", "[--refill]  print the temperature control: dewars, refrigerant levels, nitrogen temperature (--refill: fill the dewars first and wait until filling stops)")]
         static int TemTemperature(string[] args)
         {
             return WithInstrument(instrument =>
@@ -320,6 +418,17 @@ namespace Host
                 if (!temperature.IsAvailable)
                 {
                     return 1;
+                }
+                if (args.Contains("--refill"))
+                {
+                    var fill = temperature.FillDewars;
+                    Console.WriteLine($"dewar refill available: {fill.IsAvailable}");
+                    if (!fill.IsAvailable)
+                    {
+                        return 1;
+                    }
+                    fill.Run();
+                    Console.WriteLine($"refilled: dewars busy filling: {fill.DewarsBusyFilling}");
                 }
                 foreach (DewarId dewar in Enum.GetValues(typeof(DewarId)))
                 {

@@ -149,7 +149,14 @@ namespace Rendario.Imaging.IO
     {
         public static void Save(string fileName, RawImage image)
         {
-            using (var writer = new BinaryWriter(File.Create(fileName)))
+            using (var stream = File.Create(fileName))
+                Write(stream, image);
+        }
+
+        /// <summary>Writes one image to the stream (several make a stack).</summary>
+        public static void Write(Stream stream, RawImage image)
+        {
+            using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
             {
                 writer.Write(image.Descriptor.Width);
                 writer.Write(image.Descriptor.Height);

@@ -1,7 +1,8 @@
 // Stands in for the microscope server's camera-capabilities interop (Iom4AcquisitionRCW): acquisition modes built by
 // an acquisition factory, with facets for camera parameters, exposure settings, parameter validation, electron
-// counting, dose fractionation, recording, preview, output and control. The simulated cameras offer none of these
-// modes (the capabilities path is switched on by configuration only), so a factory reports no supported mode.
+// counting, dose fractionation, recording, preview, output and control. The simulated Ceta-F offers them
+// (CameraCapabilities.cs); the application's configuration switches the capabilities path on. The interfaces a mode,
+// exposure setting or fraction type is asked for by carry their interface ids, as the interop's do.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +22,7 @@ namespace Iom4AcquisitionRCW
         object CreateAcquisitionMode(ref Guid interfaceId);
     }
 
+    [System.Runtime.InteropServices.Guid("AD043673-B72F-59BC-A222-8ADCB94D5A12")]
     public interface ISingleAcquisition { }
 
     public interface IJobProgress
@@ -70,6 +72,7 @@ namespace Iom4AcquisitionRCW
         object CreateExposureSettings(Guid interfaceId);
     }
 
+    [System.Runtime.InteropServices.Guid("363F633D-1A47-56D4-87C3-3F95847936EB")]
     public interface IExposureSettingsTimeBased
     {
         double ExposureTime { get; set; }
@@ -96,11 +99,13 @@ namespace Iom4AcquisitionRCW
         int NumberOfFrames { get; }
     }
 
+    [System.Runtime.InteropServices.Guid("46C42CCC-C418-556B-8F18-21CF0BD1D67E")]
     public interface IEquidistantFractions
     {
         int NumberOfFractions { get; set; }
     }
 
+    [System.Runtime.InteropServices.Guid("F2262C5D-EDFE-5484-8BF1-F3F7A6C87FF1")]
     public interface IAllFramesAsFractions { }
 
     public interface IDoseFractionRecordingFormat
@@ -113,6 +118,7 @@ namespace Iom4AcquisitionRCW
         bool SupportsCorrectionChoice { get; }
     }
 
+    [System.Runtime.InteropServices.Guid("7B8DCB9F-DED8-5272-A571-011095A7F846")]
     public interface IDoseFractionRecording
     {
         string FilenamePrefix { get; set; }
@@ -121,6 +127,7 @@ namespace Iom4AcquisitionRCW
         bool SupportSavingIntegratedImage { get; }
     }
 
+    [System.Runtime.InteropServices.Guid("6CBB6C61-52EA-5F2D-91AB-4BE003B4DE00")]
     public interface IDoseFractionPreviewSettings { }
 
     public interface IDoseFractionPreviewTracker
@@ -128,6 +135,7 @@ namespace Iom4AcquisitionRCW
         void WaitForPreview();
     }
 
+    [System.Runtime.InteropServices.Guid("471A2EE8-6F6B-56A4-B709-FCEBDDF467C6")]
     public interface IDoseFractionPreview
     {
         object CreatePreviewSettings(Guid settingsInterfaceId);

@@ -37,17 +37,29 @@ namespace IomStageRCW
         void ResetPosition(int axisMask, StagePosition position, StageVelocity velocity);
     }
 
-    /// <summary>The simulated piezo stage: a setpoint within +-2 um on x and y, +-1 um on z.</summary>
+    /// <summary>The simulated piezo stage: a setpoint within +-2 um on x and y, +-1 um on z; a jog moves the jogged axes
+    /// at the jog velocity (metres per second) until stopped.</summary>
     public sealed class SimulatedPiezoStage : IPiezoStage
     {
         private bool enabled;
         private readonly StagePositionClass setpoint = new StagePositionClass();
+        private int jogMask;
+        private DateTime jogSince;
 
         public bool IsEnabled() => enabled;
-        public StagePosition Setpoint => new StagePositionClass { x = setpoint.x, y = setpoint.y, z = setpoint.z };
+
+        public StagePosition Setpoint
+        {
+            get
+            {
+                FoldJog();
+                return new StagePositionClass { x = setpoint.x, y = setpoint.y, z = setpoint.z };
+            }
+        }
+
         public StageVelocity JogVelocity { get; private set; }
         public void Enable() { enabled = true; JogVelocity = new StageVelocityClass(); }
-        public void Disable() { enabled = false; JogVelocity = null; }
+        public void Disable() { Stop(7); enabled = false; JogVelocity = null; }
 
         public void GetPositionRange(out StagePosition minPosition, out StagePosition maxPosition)
         {
@@ -55,26 +67,52 @@ namespace IomStageRCW
             maxPosition = new StagePositionClass { x = 2e-6, y = 2e-6, z = 1e-6 };
         }
 
+        private void Add(int axisMask, double x, double y, double z)
+        {
+            GetPositionRange(out var min, out var max);
+            if ((axisMask & 1) != 0) setpoint.x = Math.Max(min.x, Math.Min(max.x, setpoint.x + x));
+            if ((axisMask & 2) != 0) setpoint.y = Math.Max(min.y, Math.Min(max.y, setpoint.y + y));
+            if ((axisMask & 4) != 0) setpoint.z = Math.Max(min.z, Math.Min(max.z, setpoint.z + z));
+        }
+
+        private void FoldJog()
+        {
+            var now = DateTime.UtcNow;
+            if (jogMask != 0)
+            {
+                var seconds = (now - jogSince).TotalSeconds;
+                Add(jogMask, JogVelocity.x * seconds, JogVelocity.y * seconds, JogVelocity.z * seconds);
+            }
+            jogSince = now;
+        }
+
         public void StartGotoRel(int axisMask, StagePosition target, StageVelocity velocity)
         {
             if (!enabled) throw new InvalidOperationException("Piezo stage is not enabled.");
-            GetPositionRange(out var min, out var max);
-            if ((axisMask & 1) != 0) setpoint.x = Math.Max(min.x, Math.Min(max.x, setpoint.x + target.x));
-            if ((axisMask & 2) != 0) setpoint.y = Math.Max(min.y, Math.Min(max.y, setpoint.y + target.y));
-            if ((axisMask & 4) != 0) setpoint.z = Math.Max(min.z, Math.Min(max.z, setpoint.z + target.z));
+            FoldJog();
+            Add(axisMask, target.x, target.y, target.z);
         }
 
         public void StartJog(int axisMask, StageVelocity velocity)
         {
             if (!enabled) throw new InvalidOperationException("Piezo stage is not enabled.");
+            FoldJog();
             JogVelocity = velocity;
+            jogMask = axisMask;
         }
 
-        public void Stop(int axisMask) => JogVelocity = new StageVelocityClass();
+        public void Stop(int axisMask)
+        {
+            FoldJog();
+            jogMask &= ~axisMask;
+            if (jogMask == 0 && enabled) JogVelocity = new StageVelocityClass();
+        }
+
         public void WaitMoveCompleted(int axisMask, double timeout) { }
 
         public void ResetPosition(int axisMask, StagePosition position, StageVelocity velocity)
         {
+            FoldJog();
             if ((axisMask & 1) != 0) setpoint.x = position.x;
             if ((axisMask & 2) != 0) setpoint.y = position.y;
             if ((axisMask & 4) != 0) setpoint.z = position.z;

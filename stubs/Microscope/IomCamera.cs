@@ -83,6 +83,7 @@ namespace IomAcquisitionCameraRCW
         {
             Camera = camera;
             ReadoutArea = new RectangleIntClass { left = 0, top = 0, right = camera.SensorSize.width, bottom = camera.SensorSize.height };
+            RootStoragePath = (camera as SimulatedCamera)?.StorageRoot ?? string.Empty;
         }
 
         public ICameraDetector2 Camera { get; }
@@ -112,16 +113,50 @@ namespace IomAcquisitionCameraRCW
         /// <summary>Raised with the name of each fraction file the camera writes.</summary>
         public event Action<string> DataAvailable;
 
-        /// <summary>Writes the image as the fraction file the storage parameters ask for, and reports it.</summary>
-        public string StoreFraction(RawImage image)
+        /// <summary>The fractions the context asks for: the equidistant or varidistant count; EER stores every frame.</summary>
+        public int NumberOfFractions =>
+            Fractionation is IEquidistantFractionation e ? e.NumberOfFractions
+            : Fractionation is IVaridistantFractionation v ? v.Fractions.Count
+            : Fractionation is IEerFractionation ? Math.Max(1, (int)Math.Round(ExposureTime / Camera.FrameTime))
+            : 1;
+
+        /// <summary>
+        /// Writes the fractions of an acquisition (each the image's dose shared out evenly) where the storage parameters
+        /// ask: with a recording label (Falcon) one file of all fractions named prefix + label; otherwise (Gatan) one
+        /// file per fraction named prefix-NNNN with the format's extension, each reported by DataAvailable.
+        /// </summary>
+        public IList<string> StoreFractions(RawImage image)
         {
-            if (FractionStorageParameters == null) return null;
+            var files = new List<string>();
+            if (FractionStorageParameters == null) return files;
             var folder = System.IO.Path.Combine(RootStoragePath ?? string.Empty, FractionStorageParameters.Path ?? string.Empty);
             System.IO.Directory.CreateDirectory(folder);
-            var fileName = System.IO.Path.Combine(folder, (FractionStorageParameters.FileNamePrefix ?? "fractions") + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff") + ".raw");
-            Rendario.Imaging.IO.ImageFileWriter.Save(fileName, image);
-            DataAvailable?.Invoke(fileName);
-            return fileName;
+            var count = NumberOfFractions;
+            var fraction = image.Clone();
+            for (var y = 0; y < image.Descriptor.Height; y++)
+                for (var x = 0; x < image.Descriptor.Width; x++)
+                    fraction.SetValue(x, y, image.GetValue(x, y) / count);
+            var prefix = FractionStorageParameters.FileNamePrefix ?? string.Empty;
+            if (!string.IsNullOrEmpty(RecordingLabel))
+            {
+                var fileName = System.IO.Path.Combine(folder, prefix + RecordingLabel);
+                using (var stream = System.IO.File.Create(fileName + ".part"))
+                    for (var i = 0; i < count; i++)
+                        Rendario.Imaging.IO.ImageFileWriter.Write(stream, fraction);
+                System.IO.File.Move(fileName + ".part", fileName);
+                files.Add(fileName);
+                return files;
+            }
+            var extension = FractionStorageParameters.FileFormat == ImageFileFormat.Mrc || FractionStorageParameters.FileFormat == ImageFileFormat.MrcStack ? ".mrc"
+                : FractionStorageParameters.FileFormat == ImageFileFormat.Emi ? ".emi" : ".tiff";
+            for (var i = 1; i <= count; i++)
+            {
+                var fileName = System.IO.Path.Combine(folder, $"{prefix}-{i:D4}{extension}");
+                Rendario.Imaging.IO.ImageFileWriter.Save(fileName, fraction);
+                files.Add(fileName);
+                DataAvailable?.Invoke(fileName);
+            }
+            return files;
         }
 
         /// <summary>Brings the settings into the camera's limits; returns whether anything changed.</summary>
@@ -171,7 +206,7 @@ namespace IomAcquisitionCameraRCW
             var metadata = new Metadata();
             metadata.Detectors.Add(new ImagingDetector { DetectorName = Camera.Name, DarkGainCorrectionType = ImagingDetector_DarkGainCorrectionType.HW_CORRECT });
             metadata.CustomProperties.Set("ExposureTime", Context.ExposureTime);
-            Context.StoreFraction(image);
+            Context.StoreFractions(image);
             Context.Output.Push(image, metadata);
             if (Context.AcquisitionMode == CameraAcquisitionMode.Snapshot) State = TaskState.eTaskStateIdle;
         }
@@ -248,6 +283,8 @@ namespace IomAcquisitionCameraRCW
         public Size2DInt SensorSize { get; }
         public CoordinateFloat PixelSize { get; }
         public bool Insertable { get; set; } = true;
+        /// <summary>Where the camera's own storage server keeps the files it writes (the fractions of a Falcon).</summary>
+        public string StorageRoot { get; set; } = string.Empty;
         public bool DoseSensitive { get; set; }
         public double InsertionDelay { get; set; } = 0.5;
         public bool IsEnabled { get; private set; }
@@ -298,7 +335,11 @@ namespace IomAcquisitionCameraRCW
 
     public class SimulatedFalcon : SimulatedCamera, IFalconEC
     {
-        public SimulatedFalcon(string name) : base(name, "Falcon 4i", enCameraLocation.BottomMount, 4096, 14e-6) { DoseSensitive = true; }
+        public SimulatedFalcon(string name) : base(name, "Falcon 4i", enCameraLocation.BottomMount, 4096, 14e-6)
+        {
+            DoseSensitive = true;
+            StorageRoot = new StorageServerWrapper.Shared.StorageServerFactoryMultiCamera().StorageRoot;
+        }
     }
 
     public class SimulatedBioQuantum : SimulatedCamera, IGatanDirectDetectionCamera3

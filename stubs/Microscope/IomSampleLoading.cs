@@ -220,7 +220,8 @@ namespace MicroscopeStub
     public sealed class SimulatedAutoloader : IAutoloader_1, IAutoloader3_1, IAutoloaderEvents_Event, ISampleManager2, ISampleManagerEvents_Event,
         IAutoloaderVacuum, IAutoloaderVacuumEvents_Event, IAutoloaderMeasurements, IAutoloaderBufferCycle
     {
-        public IBufferCycle BufferCycle { get; } = new Vacuum();
+        /// <summary>The buffer cycle of the airlock: it pumps the autoloader's buffer tank (gauge "PAL" of the vacuum).</summary>
+        public IBufferCycle BufferCycle => ((Vacuum)SimulatedMicroscope.Current.Vacuum).AutoloaderBufferCycle;
 
         private readonly enCassetteSlotState[] slots;
         private bool turboAutoOff;
@@ -381,20 +382,40 @@ namespace MicroscopeStub
         public enTripInterval TripInterval { get; set; } = enTripInterval.enTripInterval_Off;
     }
 
-    public sealed class Vacuum : IVacuum2, IBufferCycle
+    /// <summary>A buffer cycle: running it pumps its buffer tank down to the tank's base pressure.</summary>
+    public sealed class BufferCycle : IBufferCycle
     {
+        private readonly Gauge tank;
+        private readonly double basePressure;
+
+        public BufferCycle(Gauge tank, double basePressure) { this.tank = tank; this.basePressure = basePressure; }
+
+        public enBufferCycleState State { get; private set; } = enBufferCycleState.enBufferCycleState_User;
+        public void Run() => tank.Pressure = basePressure;
+    }
+
+    public sealed class Vacuum : IVacuum2
+    {
+        public Vacuum()
+        {
+            BufferCycle = new BufferCycle((Gauge)Gauges[2], 1e-3);
+            AutoloaderBufferCycle = new BufferCycle((Gauge)Gauges[3], 1e-3);
+        }
+
         public enVacuumState Status { get; set; } = enVacuumState.enVacuumState_On_Turbo;
         public enColumnValvesState ColumnValvesState { get; set; } = enColumnValvesState.enColumnValvesState_Open;
         public enAirlockTMPState AirlockTMPState { get; set; } = enAirlockTMPState.enAirlockTMPState_Off;
         public coHolderInsertionCycle HolderInsertionCycle { get; set; }
-        public object BufferCycle => this;
-        public enBufferCycleState State { get; private set; } = enBufferCycleState.enBufferCycleState_User;
-        public int BufferCyclesRun { get; private set; }
-        public void Run() { BufferCyclesRun++; State = enBufferCycleState.enBufferCycleState_User; }
+        /// <summary>The column's buffer cycle (it pumps the buffer tank P4).</summary>
+        public object BufferCycle { get; }
+        public BufferCycle AutoloaderBufferCycle { get; }
+        /// <summary>Column (IGPco), prevacuum (PPm), buffer tank (P4) and autoloader buffer tank (PAL), in mbar.</summary>
         public IGauge[] Gauges { get; } =
         {
             new Gauge { Name = "IGPco", Pressure = 2e-6 },
             new Gauge { Name = "PPm", Pressure = 1e-2 },
+            new Gauge { Name = "P4", Pressure = 5e-2 },
+            new Gauge { Name = "PAL", Pressure = 5e-2 },
         };
         public object[] Dewars => new object[0];
     }

@@ -71,10 +71,10 @@ namespace Rendario.Infra.InspectableData
 
 namespace FlucamClientCLRWrapper
 {
-    /// <summary>A handle to the Flucam client; there is no Flucam here, so none is handed out.</summary>
+    /// <summary>A handle to the Flucam client: handed out while the simulated microscope is configured with a Flucam.</summary>
     public sealed class ManagedFlucamHandle : IDisposable
     {
-        public static ManagedFlucamHandle GetHandle() => null;
+        public static ManagedFlucamHandle GetHandle() => MicroscopeStub.SimulatedMicroscope.Current.FluCamAvailable ? new ManagedFlucamHandle() : null;
         public void Dispose() { }
     }
 }

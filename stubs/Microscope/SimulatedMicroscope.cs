@@ -24,7 +24,7 @@ namespace MicroscopeStub
         public bool StemAvailable { get; set; } = true;
         public bool ProbeCorrectorAvailable { get; set; }
         public bool ImageCorrectorAvailable { get; set; }
-        public bool FluCamAvailable { get; set; }
+        public bool FluCamAvailable { get; set; } = true;
         public bool PhasePlateAvailable { get; set; }
         public bool AutomaticAperturesAvailable { get; set; }
         public string BuildVersion { get; set; } = "7.2.0.0";
@@ -54,6 +54,9 @@ namespace MicroscopeStub
             new IomAcquisitionCameraRCW.SimulatedCeta("BM-Ceta"),
             new IomAcquisitionCameraRCW.SimulatedFalcon("BM-Falcon"),
             new IomAcquisitionCameraRCW.SimulatedCamera("BM-Generic", "Generic camera", IomAcquisitionCameraRCW.enCameraLocation.BottomMount, 2048, 15e-6),
+            new IomAcquisitionCameraRCW.SimulatedBioQuantum("BM-BioQuantum"),
+            new IomAcquisitionCameraRCW.SimulatedFlucam("Flucam"),
+            new IomAcquisitionCameraRCW.SimulatedCapCeta("BM-CetaF"),
         };
         public object EnergyFilter { get; set; }
         public object Scan { get; set; } = new IomAcquisitionScanRCW.SimulatedScan();
@@ -118,7 +121,16 @@ namespace MicroscopeStub
             get => state;
             set { state = value; StateChanged?.Invoke(value); }
         }
-        public StagePosition Position => new StagePositionClass { x = position.x, y = position.y, z = position.z, a = position.a, b = position.b };
+        /// <summary>The position now: jogging axes have moved on, the alpha wobbler swings alpha about its centre.</summary>
+        public StagePosition Position
+        {
+            get
+            {
+                FoldJogs();
+                var wobble = wobbler.Amplitude * Math.Sin(2 * Math.PI * (DateTime.UtcNow - wobbler.Since).TotalSeconds / WobblerPeriod);
+                return new StagePositionClass { x = position.x, y = position.y, z = position.z, a = position.a + wobble, b = position.b };
+            }
+        }
         public StagePosition MeasurePosition() => Position;
         public bool IsCableDetected { get; set; } = true;
         public bool IsHolderDetected { get; set; } = true;
@@ -129,14 +141,32 @@ namespace MicroscopeStub
         public IEnumerable SelectableSpecimenHolders => holders.ToArray();
         public SpecimenHolder SelectedSpecimenHolder => selectedHolder;
         public IPiezoStage PiezoStage { get; set; } = new SimulatedPiezoStage();
-        public double AlphaWobblerAmplitude { get; private set; }
-        public Dictionary<enStageAxis, double> JoggingAxes { get; } = new Dictionary<enStageAxis, double>();
+        /// <summary>Seconds per swing of the alpha wobbler.</summary>
+        public const double WobblerPeriod = 1.0;
+        /// <summary>Jog speed 1 (the largest): metres per second on x, y, z, radians per second on alpha and beta.</summary>
+        public static double MaximumJogSpeed(enStageAxis axis) => axis <= enStageAxis.enStageAxis_Z ? 1e-5 : 0.1;
+        private (double Amplitude, DateTime Since) wobbler;
+        private readonly Dictionary<enStageAxis, (double Speed, DateTime Since)> jogs = new Dictionary<enStageAxis, (double, DateTime)>();
+
+        /// <summary>Moves each jogging axis on by speed x time since the last look, stopping at its limits.</summary>
+        private void FoldJogs()
+        {
+            var now = DateTime.UtcNow;
+            foreach (var axis in jogs.Keys.ToList())
+            {
+                var (speed, since) = jogs[axis];
+                var value = Get(position, axis) + speed * MaximumJogSpeed(axis) * (now - since).TotalSeconds;
+                Set(position, axis, Math.Max(Limits[axis].Min, Math.Min(Limits[axis].Max, value)));
+                jogs[axis] = (speed, now);
+            }
+        }
 
         public IIStageAxisParams get_AxisParams(enStageAxis axis) => new AxisParams(Limits[axis].Min, Limits[axis].Max);
 
         /// <summary>Moves the axes in the mask to the position; a target outside the limits is refused.</summary>
         public void Move(StagePosition target, int axisMask)
         {
+            FoldJogs();
             foreach (enStageAxis axis in Enum.GetValues(typeof(enStageAxis)))
             {
                 if ((axisMask & (int)axis) == 0) continue;
@@ -157,10 +187,22 @@ namespace MicroscopeStub
             InSelectHolderState = false;
         }
 
-        public void StartAlphaWobbler(double amplitude) => AlphaWobblerAmplitude = amplitude;
-        public void StopAlphaWobbler() => AlphaWobblerAmplitude = 0;
-        public void StartJoggingAxis(enStageAxis axis, double speed) => JoggingAxes[axis] = speed;
-        public void StopJoggingAxis(enStageAxis axis) => JoggingAxes.Remove(axis);
+        public void StartAlphaWobbler(double amplitude) => wobbler = (amplitude, DateTime.UtcNow);
+        public void StopAlphaWobbler() => wobbler = (0, DateTime.UtcNow);
+
+        /// <summary>Jogs an axis at a speed from -1 to 1 of its maximum jog speed until stopped.</summary>
+        public void StartJoggingAxis(enStageAxis axis, double speed)
+        {
+            FoldJogs();
+            jogs[axis] = (speed, DateTime.UtcNow);
+        }
+
+        public void StopJoggingAxis(enStageAxis axis)
+        {
+            FoldJogs();
+            jogs.Remove(axis);
+            PositionChanged?.Invoke(Position);
+        }
 
         private static double Get(StagePosition p, enStageAxis axis)
         {

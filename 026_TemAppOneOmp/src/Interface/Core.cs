@@ -169,6 +169,9 @@ namespace Rendario.Applications.Common.Omp.Interface
         public double X { get; set; }
         public double Y { get; set; }
         public override string ToString() => $"{X}x{Y}";
+        /// <summary>Resolutions are values: 2x2 equals 2x2 (a binning is looked up among the supported ones).</summary>
+        public override bool Equals(object obj) => obj is IResolution r && r.X == X && r.Y == Y;
+        public override int GetHashCode() => X.GetHashCode() * 397 ^ Y.GetHashCode();
     }
 
     /// <summary>The settings of the instrument layer, read from the application configuration.</summary>

@@ -467,8 +467,9 @@ namespace Rendario.Applications.Common.Omp.Interface.Interface
         ServerTaskStateReady,
         ServerTaskStateRunning,
         ServerTaskStateAborting,
-        Ready,
-        Finished,
+        // An idle server task (ServerTaskStateReady) is ready and has finished: a continuous acquisition starts only then.
+        Ready = ServerTaskStateReady,
+        Finished = ServerTaskStateReady,
     }
 
 }

@@ -8,7 +8,8 @@ using Rendario.Imaging;
 
 namespace Rendario.Applications.Common.Types
 {
-    public enum ImageFileFormat { Tiff, TIF, Mrc, MRC, Mrce, Dm4, EMI }
+    /// <summary>TIF and MRC name the same formats as Tiff and Mrc (the server conversions use the former).</summary>
+    public enum ImageFileFormat { Tiff, TIF = Tiff, Mrc, MRC = Mrc, Mrce, Dm4, EMI }
     public enum EnergyFilterMode { Off, Imaging, Spectroscopy }
     public enum HighVoltageState { Off, On, Disabled, Busy }
     public enum SourceType { FieldEmission, Thermionic }
@@ -403,10 +404,8 @@ namespace Rendario.Applications.Common.Types
         {
             switch (format)
             {
-                case ImageFileFormat.Tiff:
-                case ImageFileFormat.TIF: return ".tiff";
-                case ImageFileFormat.Mrc:
-                case ImageFileFormat.MRC: return ".mrc";
+                case ImageFileFormat.Tiff: return ".tiff";
+                case ImageFileFormat.Mrc: return ".mrc";
                 case ImageFileFormat.Mrce: return ".mrcs";
                 case ImageFileFormat.Dm4: return ".dm4";
                 case ImageFileFormat.EMI: return ".emi";

@@ -69,7 +69,8 @@ namespace TemApp.OneOmp.IOM4.Camera
         /// <summary>The camera-capabilities path (acquisition modes made by the server) is off for the plain IOM camera.</summary>
         protected virtual bool SupportsCapabilities => false;
 
-        protected virtual CapAcquisitionMode[] CapAcquisitionModes => new[] { CapAcquisitionMode.SingleAcquisition, CapAcquisitionMode.ContinuousAcquisition };
+        /// <summary>Without capabilities a dose-fraction recording is a single acquisition whose context carries the fractionation.</summary>
+        protected virtual CapAcquisitionMode[] CapAcquisitionModes => new[] { CapAcquisitionMode.SingleAcquisition, CapAcquisitionMode.ContinuousAcquisition, CapAcquisitionMode.DoseFractionRecording };
 
         protected virtual Detector Id => IOMCameraDetector.Location.ToOmpDetector();
         protected virtual string Name => IOMCameraDetector.Name;
