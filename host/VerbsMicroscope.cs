@@ -47,9 +47,9 @@ namespace Host
             {
                 return job(instrument);
             }
-            catch (Exception e) when (e is OmpException || e is ArgumentException || e is InvalidOperationException || e is NotSupportedException)
+            catch (Exception e) when (Refusal(e) is Exception refusal)
             {
-                Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+                Console.WriteLine($"{refusal.GetType().Name}: {refusal.Message}");
                 if (Environment.GetEnvironmentVariable("TEM_TRACE") == "1") Console.WriteLine(e);
                 return 1;
             }
@@ -57,6 +57,13 @@ namespace Host
             {
                 OneOmpFactory.DestroyOneOMP();
             }
+        }
+
+        /// <summary>A refusal of the driver or the instrument (also when the server's dispatcher thread passes it on); null for other errors.</summary>
+        private static Exception Refusal(Exception e)
+        {
+            if (e is System.Reflection.TargetInvocationException && e.InnerException != null) e = e.InnerException;
+            return e is OmpException || e is ArgumentException || e is InvalidOperationException || e is NotSupportedException ? e : null;
         }
 
         [Verb("tem-create", "[SERVER_VERSION]  create the instrument (stand-in server version, default 7.2.0.0; below 6.15 is refused), print it, destroy it")]
@@ -314,9 +321,11 @@ namespace Host
             return new VaridistantFractionation { DoseFractions = Enumerable.Range(1, count).Select(i => (IDoseFractionDefinition)new DoseFractionDefinition(i, i)).ToList() };
         }
 
-        [Verb("tem-stem", "[DETECTOR] [full|half|quarter] [DWELL_S] [BINNING]  acquire a STEM image by scanning (default: first detector, full, 1e-6 s), print its size and statistics")]
+        [Verb("tem-stem", "[DETECTOR] [full|half|quarter] [DWELL_S] [BINNING] [gain=SEGMENT:G,...] [segments=SEGMENT,...]  acquire a STEM image by scanning (default: first detector, full, 1e-6 s), print its size and statistics; a segmented detector: set segment gains, print its segments, one image per segment named")]
         static int TemStem(string[] args)
         {
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            args = args.Where(a => !a.Contains('=')).ToArray();
             return WithInstrument(instrument =>
             {
                 instrument.Mode = InstrumentMode.STEM;
@@ -333,8 +342,28 @@ namespace Host
                     DwellTime = args.Length > 2 ? D(args[2]) : 1e-6,
                     Binning = args.Length > 3 ? int.Parse(args[3], Inv) : 1,
                 };
-                var image = instrument.Acquisition.AcquireImage(detector, scanParams);
-                PrintImage(detector.Name, image);
+                if (detector is IMultiSegmentStemDetector segmented)
+                {
+                    var segments = segmented.Segments.ToList();
+                    if (options.TryGetValue("gain", out var gains))
+                    {
+                        foreach (var gain in gains.Split(',').Select(g => g.Split(':')))
+                        {
+                            segments.First(x => x.Name == gain[0]).Gain = D(gain[1]);
+                        }
+                    }
+                    Console.WriteLine($"segments: {string.Join(", ", segments.Select(x => $"{x.Name} (gain {F(x.Gain)}, offset {F(x.Offset)})"))}");
+                    if (options.TryGetValue("segments", out var names))
+                    {
+                        scanParams.EnabledSegmentNames = new Dictionary<string, IEnumerable<string>> { [detector.Name] = names.Split(',') };
+                        foreach (var image in instrument.Acquisition.AcquireImages(new List<IScanningDetector> { detector }, scanParams))
+                        {
+                            PrintImage(image.Key, image.Value);
+                        }
+                        return 0;
+                    }
+                }
+                PrintImage(detector.Name, instrument.Acquisition.AcquireImage(detector, scanParams));
                 return 0;
             });
         }
@@ -463,73 +492,91 @@ namespace Host
             });
         }
 
-        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [--missing]  acquire a camera image into the offload service's storage and register it through the camera offload service (--missing: register a file that is not there)")]
+        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [--missing]  dose-fractionated acquisitions (default BM-Falcon, 4 fractions, 1 acquisition) in an acquisition run of the camera offload service: the driver offloads the fractions the camera writes into the service's storage STORAGE_ROOT; prints each acquisition and the run's offloads (--missing: the camera's storage is not the service's, so the offload fails and the next acquisition is refused)")]
         static int TemOffload(string[] args)
         {
             var missing = args.Contains("--missing");
-            args = args.Where(a => !a.StartsWith("--")).ToArray();
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            args = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             if (args.Length < 3)
             {
-                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [--missing]");
+                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [--missing]");
                 return 2;
             }
+            var fractions = options.TryGetValue("fractions", out var f) ? int.Parse(f, Inv) : 4;
+            var count = options.TryGetValue("count", out var c) ? int.Parse(c, Inv) : missing ? 2 : 1;
             var factory = new ProxyFactory();
             var host = args[0];
             var port = uint.Parse(args[1], Inv);
             var cameraOffload = factory.Get<CameraOffloadProxy>(host, port);
+            StartAcquisitionRunParameters2 run;
+            try
+            {
+                run = cameraOffload.StartAcquisitionRun(new StartAcquisitionRunParameters2 { ProviderId = "host", SessionId = Guid.NewGuid().ToString() }, TimeSpan.FromSeconds(10));
+            }
+            catch (InvalidOperationException e)
+            {
+                Console.WriteLine($"camera offload service at {host}:{port}: {e.Message}");
+                return 1;
+            }
+            Console.WriteLine($"acquisition run {run.AcquisitionRunId} started");
+            var jobs = new System.Collections.Concurrent.ConcurrentDictionary<string, CameraOffloadJobModel>();
             using (var updates = factory.Get<CameraOffloadUpdatesProxy>(host, port))
             using (var scheduler = new CameraOffloadJobScheduler(cameraOffload, updates))
             {
                 // The application's bootstrapper provides the scheduler the driver's offload wrapper uses.
                 AccessPoint<ICameraOffloadJobScheduler>.Instance = scheduler;
-                var run = cameraOffload.StartAcquisitionRun(new StartAcquisitionRunParameters2 { ProviderId = "host", SessionId = Guid.NewGuid().ToString() }, TimeSpan.FromSeconds(10));
-                Console.WriteLine($"acquisition run {run.AcquisitionRunId} started");
+                updates.Events.CameraOffloadJobUpdated += update =>
+                {
+                    if (update.CameraOffloadJob.AcquisitionRunId == run.AcquisitionRunId && update.CameraOffloadJob.IsCompleted) jobs[update.CameraOffloadJob.CameraOffloadJobId] = update.CameraOffloadJob;
+                };
                 try
                 {
                     return WithInstrument(instrument =>
                     {
                         var cameras = instrument.Detectors.Cameras;
-                        var camera = args.Length > 3 ? cameras.FirstOrDefault(c => string.Equals(c.Name, args[3], StringComparison.OrdinalIgnoreCase)) : cameras.FirstOrDefault();
+                        var name = args.Length > 3 ? args[3] : "BM-Falcon";
+                        var camera = cameras.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
                         if (camera == null)
                         {
-                            Console.WriteLine($"no camera; cameras: {string.Join(", ", cameras.Select(c => c.Name))}");
+                            Console.WriteLine($"no camera {name}; cameras: {string.Join(", ", cameras.Select(x => x.Name))}");
                             return 1;
                         }
-                        var acqParams = camera.GetDefaultAcqParams();
-                        acqParams.Readout.Area = new System.Drawing.Rectangle(0, 0, 512, 512);
-                        var image = camera.AcquireImage(acqParams).RawImage;
-                        PrintImage(camera.Name, image);
-
-                        // The camera writes its file into the shared storage; the offload service registers it there.
-                        var acquisitionId = CameraOffloadServiceWrapper.GetAcquisitionId(DateTime.Now);
-                        var relative = Path.Combine(run.AcquisitionRunId, acquisitionId + ".raw");
-                        var absolute = Path.Combine(Path.GetFullPath(args[2]), relative);
+                        // The camera's storage server writes into the offload service's storage (unless --missing).
                         if (!missing)
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(absolute));
-                            Rendario.Imaging.IO.ImageFileWriter.Save(absolute, image);
+                            MicroscopeStub.SimulatedMicroscope.Current.CameraList.OfType<IomAcquisitionCameraRCW.SimulatedCamera>().First(x => x.Name == camera.Name).StorageRoot = Path.GetFullPath(args[2]);
                         }
-
-                        var wrapper = new CameraOffloadServiceWrapper();
-                        var storage = new DMPImageStorageParameters { AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = false };
-                        var job = wrapper.RegisterFile(storage, camera.Name, acquisitionId, AcquisitionImageType.IntegratedImage, relative, absolute);
-                        if (!job.Wait(TimeSpan.FromSeconds(30)))
+                        for (var i = 1; i <= count; i++)
                         {
-                            Console.WriteLine("offload job did not end within 30 s");
-                            return 1;
+                            var acqParams = camera.GetDefaultAcqParams();
+                            acqParams.Readout.Area = new System.Drawing.Rectangle(0, 0, 256, 256);
+                            acqParams.Readout.FixedReadoutArea = CameraReadoutArea.EighthSensor;
+                            acqParams.Exposure.ExposureTime = 0.1;
+                            acqParams.Readout.IntermediateImages = true;
+                            var fractionating = (IFractionatingParams)acqParams;
+                            fractionating.FractionationType = Fractionation(camera.Fractionating, fractions);
+                            fractionating.FractionStorageParameters = new DMPImageStorageParameters
+                            {
+                                AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = false, Path = run.AcquisitionRunId, FileNamePrefix = $"{i}_",
+                                FileFormat = ImageFileFormat.Mrc, DoseFractionationOutputFormat = DoseFractionationOutputFormat.Individual,
+                            };
+                            if (camera.InsertionState != DetectorInsertionState.Inserted) camera.Insert();
+                            PrintImage($"acquisition {i} on {camera.Name}", camera.AcquireImage(acqParams).RawImage);
+                            // The offloads of the run end before the next acquisition checks them.
+                            var until = DateTime.UtcNow.AddSeconds(60);
+                            AcquisitionRunModel state;
+                            while (((state = cameraOffload.GetAcquisitionRun(run.AcquisitionRunId, TimeSpan.FromSeconds(10))).NrOfInProgressOffloads > 0
+                                    || state.NrOfFinishedOffloads + state.NrOfFailedOffloads < i) && DateTime.UtcNow < until)
+                            {
+                                System.Threading.Thread.Sleep(100);
+                            }
+                            Console.WriteLine($"run: {state.NrOfFinishedOffloads} offloaded, {state.NrOfFailedOffloads} failed, {state.NrOfInProgressOffloads} in progress, {state.BytesOffloaded} bytes");
                         }
-                        var model = job.Result;
-                        Console.WriteLine(model == null
-                            ? "offload job failed"
-                            : $"offload job {model.CameraOffloadJobId} {model.Status}: {model.BytesOffloaded} bytes at {model.AbsoluteAcquisitionFileLocation}");
-                        try
+                        System.Threading.Thread.Sleep(200);
+                        foreach (var job in jobs.Values.OrderBy(j => j.ScheduledAtUtc))
                         {
-                            wrapper.ThrowWhenPreviousOffloadJobFailed(run.AcquisitionRunId);
-                        }
-                        catch (Exception e)
-                        {
-                            Console.WriteLine($"{e.GetType().Name}: {e.Message}");
-                            return 1;
+                            Console.WriteLine($"  offload job {job.AcquisitionImageType} {job.Status}: {job.BytesOffloaded} bytes at {job.RelativeAcquisitionFileLocation}");
                         }
                         return 0;
                     });

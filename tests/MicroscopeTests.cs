@@ -38,6 +38,27 @@ namespace Tests
             return sum / (image.Descriptor.Width * (double)image.Descriptor.Height);
         }
 
+        /// <summary>Runs a verb on a fresh simulated microscope; its exit code and what it printed.</summary>
+        internal static (int Code, string Output) Verb(params string[] args)
+        {
+            SimulatedMicroscope.Current = new SimulatedMicroscope();
+            var console = Console.Out;
+            var output = new System.IO.StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                return (Host.Program.Main(args), output.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        /// <summary>The number after "name" (and an optional "=" or ":") in the output.</summary>
+        internal static double Figure(string output, string name)
+            => double.Parse(System.Text.RegularExpressions.Regex.Match(output, System.Text.RegularExpressions.Regex.Escape(name) + @"[=:]? ?(-?[0-9.E+-]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+
         [Fact]
         public void CreatesTheInstrumentAndDestroysIt()
         {
@@ -229,12 +250,122 @@ namespace Tests
             Assert.Equal(1, Host.Program.Main(new[] { "tem-stage", "1", "0", "0", "0", "0", "X" }));
             Assert.Equal(0, Host.Program.Main(new[] { "tem-camera", "BM-Falcon", "64", "64" }));
             Assert.Equal(0, Host.Program.Main(new[] { "tem-autoloader", "load", "0", "unload" }));
+            Assert.Contains("on stage: cartridge from slot 0", Verb("tem-autoloader", "load", "0").Output);
             Assert.Equal(1, Host.Program.Main(new[] { "tem-licence" }));
             Assert.Equal(1, Host.Program.Main(new[] { "tem-create", "6.0" }));
         }
     }
 
-    /// <summary>The offload job: a camera image registered through the camera offload service stand-in (part 003's server).</summary>
+    /// <summary>The verbs of the vacuum, dewars, stage, cameras, STEM segments and column parts (their figures and refusals).</summary>
+    [Collection("Microscope")]
+    public class MicroscopeSubsystemTests
+    {
+        private static (int Code, string Output) Verb(params string[] args) => MicroscopeTests.Verb(args);
+        private static double Figure(string output, string name) => MicroscopeTests.Figure(output, name);
+
+        [Fact]
+        public void VacuumDewarsAndAutoloaderBufferCycle()
+        {
+            var vacuum = Verb("tem-vacuum", "valves=closed", "cycle=column");
+            Assert.Equal(0, vacuum.Code);
+            Assert.Contains("vacuum: On  column valves: Close", vacuum.Output);
+            Assert.Equal(1e-3, Figure(vacuum.Output, "gauge P4: On,"));
+            Assert.Equal(5e-2, Figure(vacuum.Output, "gauge PAL: On,"));
+            Assert.Equal(1e-3, Figure(Verb("tem-vacuum", "cycle=autoloader").Output, "gauge PAL: On,"));
+
+            var refill = Verb("tem-temperature", "--refill");
+            Assert.Contains("refilled: dewars busy filling: False", refill.Output);
+            Assert.Equal(100, Figure(refill.Output, "level Level_Column"));
+        }
+
+        [Fact]
+        public void StageSelectsHolderJogsWobblesAndPiezoResetsAndJogs()
+        {
+            var stage = Verb("tem-stage", "holder=Double Tilt", "jog=X:0.5:0.2", "wobbler=0.1:1");
+            Assert.Contains("holder: Double Tilt", stage.Output);
+            Assert.InRange(Figure(stage.Output, "position: x"), 0.9e-6, 3e-6); // half the 10 um/s jog speed for 0.2 s
+            Assert.InRange(Figure(stage.Output, "wobbler: alpha"), -0.1, -0.09);
+            Assert.InRange(Figure(stage.Output.Substring(stage.Output.IndexOf("wobbler")), ".. "), 0.09, 0.1);
+            Assert.Equal(0, Figure(stage.Output, " a="));
+
+            var piezo = Verb("tem-stage", "--piezo", "reset=1e-6,0,0", "jog=1e-6,0,0:0.5");
+            Assert.Equal(1e-6, Figure(piezo.Output, "piezo reset to: x"));
+            Assert.InRange(Figure(piezo.Output, "piezo position: x"), 1.45e-6, 2e-6);
+
+            var refused = Verb("tem-stage", "holder=Cartridge");
+            Assert.Equal(1, refused.Code);
+            Assert.Contains("StageException: Specimen holder is not in the list of selectable holders.", refused.Output);
+        }
+
+        [Fact]
+        public void CamerasAcquireLiveFractionatedCountingAndPreview()
+        {
+            var store = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "microscope-tests-" + Guid.NewGuid().ToString("N"));
+            Assert.Contains("cameras: BM-Ceta, BM-Falcon, BM-Generic, BM-BioQuantum, Flucam, BM-CetaF", Verb("tem-create").Output);
+            Assert.Contains("image from Flucam (CAMERA): 128 x 128", Verb("tem-camera", "Flucam", "128", "128", "0.1").Output);
+            Assert.Contains("image from BM-Generic live, first frame: 64 x 64", Verb("tem-camera", "BM-Generic", "64", "64", "--live").Output);
+            Assert.Contains("counting: linear mode supported", Verb("tem-camera", "BM-Falcon", "64", "64", "--counting").Output);
+
+            var gatan = Verb("tem-camera", "BM-BioQuantum", "64", "64", "0.1", "fractions=4", "store=" + store + "/k2");
+            Assert.Contains("image set: 4 images", gatan.Output);
+            Assert.Equal(Figure(gatan.Output, "(CAMERA): 64 x 64, 16 bits, mean") / 4, Figure(gatan.Output, "first image: 64 x 64, 16 bits, mean"), 0);
+            Assert.Contains("fractions stored: 4 file(s)", gatan.Output);
+            Assert.Contains("fractions stored: 1 file(s)", Verb("tem-camera", "BM-Falcon", "64", "64", "0.1", "fractions=3", "store=" + store + "/falcon").Output);
+
+            // Ceta-F through camera capabilities: an eighth of the sensor side binned 8, fractions previewed one by one.
+            var cetaF = Verb("tem-camera", "BM-CetaF", "0", "0", "0.1", "2", "fractions=4", "store=" + store + "/cetaf", "--preview");
+            Assert.Contains("image from BM-CetaF (CAMERA): 2048 x 2048", cetaF.Output);
+            Assert.Contains("image set: 4 images", cetaF.Output);
+            Assert.Equal(Figure(cetaF.Output, "(CAMERA): 2048 x 2048, 16 bits, mean") / 4, Figure(cetaF.Output, "first image: 2048 x 2048, 16 bits, mean"), 0);
+            Assert.Contains($"fractions stored: 1 file(s) in {store}/cetaf, {4 * (16 + 2048 * 2048 * 2)} bytes", cetaF.Output);
+
+            var refused = Verb("tem-camera", "BM-Falcon", "64", "64", "--live");
+            Assert.Equal(1, refused.Code);
+            Assert.Contains("NotSupportedException: ContinuousAcquisition is not supported for BM-Falcon", refused.Output);
+            Assert.Contains("AcquisitionException: Error while acquiring Preview set.", Verb("tem-camera", "BM-Falcon", "64", "64", "--preview").Output);
+            System.IO.Directory.Delete(store, true);
+        }
+
+        [Fact]
+        public void SegmentedStemDetectorGivesOneImagePerSegment()
+        {
+            var stem = Verb("tem-stem", "DF4", "quarter", "1e-6", "gain=A:2", "segments=A,B");
+            Assert.Contains("segments: A (gain 2, offset 0), B (gain 1, offset 0)", stem.Output);
+            Assert.Equal(2 * Figure(stem.Output, "image from DF4-B: 512 x 512, 16 bits, mean"), Figure(stem.Output, "image from DF4-A: 512 x 512, 16 bits, mean"), 0);
+        }
+
+        [Fact]
+        public void PillarPartsAreSetAndReadBack()
+        {
+            var filter = Verb("tem-pillar", "energy-filter", "mode=Imaging", "slit=in", "width=20", "shift=5", "drift=12", "aperture=5 mm");
+            Assert.Contains("energy filter Selectris X (SelectrisX): IsAvailable, mode Imaging", filter.Output);
+            Assert.Contains("slit: inserted, width 20 eV", filter.Output);
+            Assert.Contains("drift tube: 12 V", filter.Output);
+            Assert.Contains("aperture: 5 mm of 2.5 mm, 5 mm", filter.Output);
+            Assert.Contains("EnergyFilterException: Invalid aperture name '10 mm'.", Verb("tem-pillar", "energy-filter", "aperture=10 mm").Output);
+
+            Assert.Contains("monochromator: Off", Verb("tem-pillar", "monochromator").Output);
+            Assert.Contains("3-fold 1E-06,2E-06, coma 3,4", Verb("tem-pillar", "probe-corrector", "3fold=1e-6,2e-6", "coma=3,4").Output);
+            Assert.Contains("correction collection: 1,2; 3,4", Verb("tem-pillar", "distortion", "collection=1,2;3,4").Output);
+            Assert.Contains("image shift 1E-06,2E-06, diffraction shift 0.003,0.004", Verb("tem-pillar", "projection", "image=1e-6,2e-6", "diffraction=3e-3,4e-3").Output);
+            var beam = Verb("tem-pillar", "beam", "ac-tilt=0.1,0.2", "dc-shift=1e-6,0").Output;
+            Assert.Contains("beam AC deflector: tilt 0.1,0.2", beam);
+            Assert.Contains("shift 1E-06,0", beam);
+            Assert.Contains("measured screen current: 1E-09 A", Verb("tem-pillar", "screen", "position=lowered", "measure=1").Output);
+            Assert.Contains("measured screen current: 0 A", Verb("tem-pillar", "screen", "position=raised", "measure=1").Output);
+            Assert.Contains("state: On", Verb("tem-pillar", "ivis").Output);
+            Assert.Contains("CMOS protector: Open", Verb("tem-pillar", "cmos").Output);
+
+            Assert.Contains("EDX (Simulated SDD, EnergyDispersive): Inserted, enabled", Verb("tem-pillar", "edx", "insert=1", "enable=1", "task=1").Output);
+            Assert.Contains("InvalidOperationException: EDX is not inserted and enabled.", Verb("tem-pillar", "edx", "task=1").Output);
+
+            Assert.Contains("monitored publishers: MicroscopeTests", Verb("tem-pillar", "health", "MicroscopeTests", "start=1").Output);
+            Assert.Contains("HealthMonitoringException: Publisher 'MicroscopeTests' does not have any parameters defined in the registry.",
+                Verb("tem-pillar", "health", "MicroscopeTests", "Temperature=3.5").Output);
+        }
+    }
+
+    /// <summary>The driver's offload path: dose fractions registered and offloaded through the camera offload service stand-in.</summary>
     [Collection("Microscope")]
     public class MicroscopeOffloadTests : IClassFixture<CameraOffloadServerFixture>
     {
@@ -246,15 +377,25 @@ namespace Tests
         }
 
         [Fact]
-        public void OffloadsAnAcquiredImageAndReportsAFailedOne()
+        public void OffloadsTheFractionsAndRefusesAfterAFailedOffload()
         {
-            SimulatedMicroscope.Current = new SimulatedMicroscope();
             var port = server.Port.ToString();
-            Assert.Equal(0, Host.Program.Main(new[] { "tem-offload", "127.0.0.1", port, server.Storage, "BM-Falcon" }));
-            var file = System.IO.Directory.GetFiles(server.Storage, "*.raw", System.IO.SearchOption.AllDirectories).Single();
-            Assert.True(new System.IO.FileInfo(file).Length >= 512 * 512 * 2);
+            var falcon = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "fractions=3");
+            Assert.Equal(0, falcon.Code);
+            Assert.Contains("run: 1 offloaded, 0 failed", falcon.Output);
+            Assert.Contains($"offload job Source_TFS Completed: {3 * (16 + 256 * 256 * 2)} bytes", falcon.Output);
 
-            Assert.Equal(1, Host.Program.Main(new[] { "tem-offload", "127.0.0.1", port, server.Storage, "--missing" }));
+            var cetaF = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-CetaF", "fractions=2");
+            Assert.Contains($"offload job Unknown Completed: {2 * (16 + 512 * 512 * 2)} bytes", cetaF.Output);
+
+            var missing = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "--missing");
+            Assert.Equal(1, missing.Code);
+            Assert.Contains("run: 0 offloaded, 1 failed", missing.Output);
+            Assert.Contains("AcquisitionException: Offloading Fractions failed, check the connection with the storage server.", missing.Output);
+
+            var dead = MicroscopeTests.Verb("tem-offload", "127.0.0.1", WebTestUtils.FreePort().ToString(), server.Storage);
+            Assert.Equal(1, dead.Code);
+            Assert.Contains("Connection refused", dead.Output);
         }
     }
 }

@@ -2,10 +2,11 @@
 // (IomCoreRCW.IDetectors4), the piezo stage (IomStageRCW.IPiezoStage), STEM detectors and scanning
 // (IomAcquisitionStemRCW, IomAcquisitionScanRCW), EDX detectors (IomAcquisitionEdxRCW), the energy filter
 // (IomEnergyFilterRCW) and the camera-capabilities acquisition objects (Iom4AcquisitionRCW). The simulated microscope
-// has no STEM, EDX or energy filter hardware; these types let the code that would drive them build and report so.
+// has a plain (HAADF) and a segmented (DF4) STEM detector, an EDX detector and an imaging filter, each keeping its state.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Rendario.Common.gen;
 using Rendario.Imaging.gen.Pipeline;
 
@@ -193,6 +194,67 @@ namespace IomAcquisitionStemRCW
         IEnumerable Segments { get; }
         IMultiSegmentStemDetectorContext CreateMultiSegmentContext();
     }
+
+    public sealed class StemDetectorSegment : IStemDetectorSegment
+    {
+        private double gain = 1, offset;
+        public StemDetectorSegment(string name) { Name = name; }
+        public string Name { get; }
+        public double GetGain() => gain;
+        public void SetGain(double value) => gain = value;
+        public double GetOffset() => offset;
+        public void SetOffset(double value) => offset = value;
+    }
+
+    public sealed class StemDetectorSegmentContext : IStemDetectorSegmentContext
+    {
+        public StemDetectorSegmentContext(IStemDetectorSegment segment) { Segment = segment; }
+        public bool IsEnabled { get; private set; } = true;
+        public void Enable() => IsEnabled = true;
+        public void Disable() => IsEnabled = false;
+        public IStemDetectorSegment Segment { get; }
+    }
+
+    /// <summary>
+    /// A simulated segmented detector (four segments A to D): each segment sees a quarter of the scattered signal;
+    /// a frame is the sum over the enabled segments of their quarter times gain plus offset.
+    /// </summary>
+    public sealed class SimulatedMultiSegmentStemDetector : IMultiSegmentStemDetector
+    {
+        private readonly List<StemDetectorSegment> segments = new[] { "A", "B", "C", "D" }.Select(n => new StemDetectorSegment(n)).ToList();
+
+        public SimulatedMultiSegmentStemDetector(string name) { Name = name; }
+        public string Name { get; }
+        public bool IsAvailable() => true;
+        public void Enable() { }
+        public IEnumerable Segments => segments;
+        public IStemDetectorContext CreateContext() => CreateMultiSegmentContext();
+        public IMultiSegmentStemDetectorContext CreateMultiSegmentContext() => new Context(segments);
+
+        private sealed class Context : IMultiSegmentStemDetectorContext
+        {
+            private readonly PipelineSourceClass output = new PipelineSourceClass();
+            private readonly List<StemDetectorSegmentContext> segmentContexts;
+
+            public Context(IEnumerable<StemDetectorSegment> segments) { segmentContexts = segments.Select(x => new StemDetectorSegmentContext(x)).ToList(); }
+            public StemDetectorBitDepth BitDepth { get; set; } = StemDetectorBitDepth.e16BitStemDetectorBitDepth;
+            public IPipelineSource Output => output;
+            public IEnumerable SegmentContexts => segmentContexts;
+
+            public void RenderFrame(Rendario.Imaging.gen.Scanning.IRasterScan pattern)
+            {
+                var bits = BitDepth == StemDetectorBitDepth.e8BitStemDetectorBitDepth ? 8 : 16;
+                var signal = new Rendario.Imaging.RawImage(new Rendario.Imaging.RawImage.DescriptorData(pattern.Size.width, pattern.Size.height, 16, Rendario.Imaging.RawImage.Encoding.UNSIGNED), Rendario.Imaging.RawImage.Access.WRITE);
+                MicroscopeStub.SimulatedSpecimen.RenderScan(signal, pattern.DwellTime);
+                var image = new Rendario.Imaging.RawImage(new Rendario.Imaging.RawImage.DescriptorData(pattern.Size.width, pattern.Size.height, bits, Rendario.Imaging.RawImage.Encoding.UNSIGNED), Rendario.Imaging.RawImage.Access.WRITE);
+                var enabled = segmentContexts.Where(c => c.IsEnabled).Select(c => c.Segment).ToList();
+                for (var y = 0; y < pattern.Size.height; y++)
+                    for (var x = 0; x < pattern.Size.width; x++)
+                        image.SetValue(x, y, enabled.Sum(seg => signal.GetValue(x, y) / 4 * seg.GetGain() + seg.GetOffset()));
+                output.Push(image, new Rendario.Common.gen.Metadata.Metadata());
+            }
+        }
+    }
 }
 
 namespace IomAcquisitionScanRCW
@@ -286,6 +348,51 @@ namespace IomAcquisitionEdxRCW
     }
 
     public interface ISuperXDetector : IEdxDetector2 { }
+
+    /// <summary>
+    /// A simulated EDX detector: retractable, enabled or not, with its dispersions and shaping times; a task runs
+    /// only on the inserted, enabled detector and counts the spectra it acquired.
+    /// </summary>
+    public sealed class SimulatedEdxDetector : IEdxDetector2, IDetectorIdentification
+    {
+        private IomAcquisitionCoreRCW.DetectorInsertionState insertion = IomAcquisitionCoreRCW.DetectorInsertionState.eRetracted;
+        private bool enabled;
+
+        public SimulatedEdxDetector(string name, string commercialName) { Name = name; CommercialName = commercialName; }
+        public string Name { get; }
+        public string CommercialName { get; }
+        public int SpectraAcquired { get; private set; }
+        public bool IsAvailable() => true;
+        public bool IsEnabled() => enabled;
+        public bool IsRetractable() => true;
+        public void Enable() => enabled = true;
+        public void Disable() => enabled = false;
+        public void Insert() => insertion = IomAcquisitionCoreRCW.DetectorInsertionState.eInserted;
+        public void Retract() => insertion = IomAcquisitionCoreRCW.DetectorInsertionState.eRetracted;
+        public IomAcquisitionCoreRCW.DetectorInsertionState GetInsertionState() => insertion;
+        public double[] Dispersions { get; } = { 5, 10, 20 };
+        public double[] ShapingTimes { get; } = { 0.5e-6, 1e-6, 2e-6 };
+        public object Shutter => null;
+        public object Protector => null;
+        public IEdxDetectorContext CreateContext() => throw new NotSupportedException("Contexts of the simulated EDX detector are not served.");
+        public IEdxTask2 CreateTask() => new Task(this);
+
+        private sealed class Task : IEdxTask2
+        {
+            private readonly SimulatedEdxDetector detector;
+            public Task(SimulatedEdxDetector detector) { this.detector = detector; }
+
+            public void Start()
+            {
+                if (detector.insertion != IomAcquisitionCoreRCW.DetectorInsertionState.eInserted || !detector.enabled)
+                    throw new InvalidOperationException($"{detector.Name} is not inserted and enabled.");
+                detector.SpectraAcquired++;
+            }
+
+            public void Stop() { }
+            public void Wait() { }
+        }
+    }
 }
 
 namespace IomEnergyFilterRCW
@@ -334,6 +441,53 @@ namespace IomEnergyFilterRCW
     }
 
     public interface IEnergyFilter4 : IEnergyFilter { }
+
+    public sealed class EnergyFilterAperture : IEnergyFilterAperture { public string Name { get; set; } }
+
+    public sealed class EnergyFilterSlit : IEnergyFilterSlit
+    {
+        private bool inserted;
+        private double width = 10;
+        public bool IsAvailable() => true;
+        public bool IsInserted() => inserted;
+        public void Insert() => inserted = true;
+        public void Retract() => inserted = false;
+        public RangeFloat WidthRange { get; } = new RangeFloatClass { begin = 1, end = 100 };
+
+        /// <summary>Slit width in eV, within its range.</summary>
+        public double Width
+        {
+            get => width;
+            set => width = value >= WidthRange.begin && value <= WidthRange.end ? value : throw new ArgumentOutOfRangeException(nameof(Width), value, "Slit width outside its range.");
+        }
+    }
+
+    /// <summary>A simulated imaging filter: mode, slit, energy shifts, drift tube settings and entrance apertures.</summary>
+    public sealed class SimulatedEnergyFilter : IEnergyFilter4
+    {
+        private static readonly EnergyFilterAperture[] Apertures = { new EnergyFilterAperture { Name = "2.5 mm" }, new EnergyFilterAperture { Name = "5 mm" } };
+
+        public SimulatedEnergyFilter()
+        {
+            Aperture = Apertures[0];
+            ActiveDriftTubeSetting = (EnergyFilterDriftTubeSetting)DriftTubeSettings.Cast<object>().First();
+        }
+
+        public string Name => "Selectris X";
+        public bool IsAvailable() => true;
+        public EnergyFilterMode Mode { get; set; } = EnergyFilterMode.EnergyFilterMode_Off;
+        public IEnumerable SupportedModes { get; } = new List<EnergyFilterMode> { EnergyFilterMode.EnergyFilterMode_Off, EnergyFilterMode.EnergyFilterMode_Imaging, EnergyFilterMode.EnergyFilterMode_Spectroscopy };
+        public EnergyFilterDriftTubeSetting ActiveDriftTubeSetting { get; set; }
+        public ICollection DriftTubeSettings { get; } = new List<EnergyFilterDriftTubeSetting> { new EnergyFilterDriftTubeSetting { Name = "Drift tube", Value = 0 } };
+        public ZeroLossPeakCalibration ZeroLossPeakCalibration { get; } = new ZeroLossPeakCalibration();
+        public double HighTensionEnergyShift { get; set; }
+        public RangeFloat HighTensionEnergyShiftRange { get; } = new RangeFloatClass { begin = -1000, end = 1000 };
+        public double PrismEnergyShift { get; set; }
+        public RangeFloat PrismEnergyShiftRange { get; } = new RangeFloatClass { begin = -100, end = 100 };
+        public IEnergyFilterSlit Slit { get; } = new EnergyFilterSlit();
+        public IEnergyFilterAperture Aperture { get; set; }
+        public IEnumerable SupportedApertures => Apertures;
+    }
 }
 
 namespace IomLegacyRCW

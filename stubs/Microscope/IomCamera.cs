@@ -143,6 +143,7 @@ namespace IomAcquisitionCameraRCW
                 using (var stream = System.IO.File.Create(fileName + ".part"))
                     for (var i = 0; i < count; i++)
                         Rendario.Imaging.IO.ImageFileWriter.Write(stream, fraction);
+                System.IO.File.Delete(fileName);
                 System.IO.File.Move(fileName + ".part", fileName);
                 files.Add(fileName);
                 return files;

@@ -129,6 +129,18 @@ namespace IomIVISRCW
     public delegate void IVISStateChangedHandler(enIVISState state);
     public interface IIVISEvents_Event { event IVISStateChangedHandler StateChanged; }
     public interface IIVIS { enIVISState State { get; } }
+
+    /// <summary>The simulated vibration isolation: on unless switched.</summary>
+    public sealed class SimulatedIvis : IIVIS, IIVISEvents_Event
+    {
+        private enIVISState state = enIVISState.enIVISState_On;
+        public event IVISStateChangedHandler StateChanged;
+        public enIVISState State
+        {
+            get => state;
+            set { state = value; StateChanged?.Invoke(value); }
+        }
+    }
 }
 
 namespace IomFluscreenRCW

@@ -28,14 +28,27 @@ namespace Rendario.Applications.Common.Uec
 
 namespace Rendario.Infra.InspectableData
 {
-    /// <summary>Publishes inspectable parameters of a publisher while monitoring runs.</summary>
+    /// <summary>Publishes inspectable parameters of a publisher while monitoring runs; Monitored lists the publishers whose monitoring runs.</summary>
     public sealed class HealthMonitor : IDisposable
     {
         public static Dictionary<string, object> Published { get; } = new Dictionary<string, object>();
+        public static HashSet<string> Monitored { get; } = new HashSet<string>();
         public string Publisher { get; private set; }
         public bool Running { get; private set; }
-        public void StartMonitor(string publisherName) { Publisher = publisherName; Running = true; }
-        public void StopMonitor() => Running = false;
+
+        public void StartMonitor(string publisherName)
+        {
+            Publisher = publisherName;
+            Running = true;
+            lock (Monitored) Monitored.Add(publisherName);
+        }
+
+        public void StopMonitor()
+        {
+            Running = false;
+            if (Publisher != null) lock (Monitored) Monitored.Remove(Publisher);
+        }
+
         public void Dispose() => StopMonitor();
     }
 

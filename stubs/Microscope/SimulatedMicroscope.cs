@@ -1,5 +1,6 @@
 // Stands in for the microscope and its server: one simulated instrument per process that keeps its state
-// (server version, configuration, stage position and holder) and serves the interop interfaces of the stand-in.
+// (server version, configuration, stage position, holder, jogging axes and alpha wobbler) and serves the interop
+// interfaces of the stand-in: cameras, STEM and EDX detectors, energy filter, vibration isolation and the rest.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,7 +29,7 @@ namespace MicroscopeStub
         public bool PhasePlateAvailable { get; set; }
         public bool AutomaticAperturesAvailable { get; set; }
         public string BuildVersion { get; set; } = "7.2.0.0";
-        public bool MonochromatorAvailable { get; set; }
+        public bool MonochromatorAvailable { get; set; } = true;
         public enFieldEmissionSourceType FieldEmissionSourceType { get; set; } = enFieldEmissionSourceType.eESTSchottky;
         public enCondenserLensSystem CondenserLensSystem { get; set; } = enCondenserLensSystem.eCLS2;
         public enCompuStagePiezoConfiguration CompuStagePiezoConfiguration { get; set; } = enCompuStagePiezoConfiguration.eCompuStagePiezoConfigAtXY;
@@ -47,8 +48,13 @@ namespace MicroscopeStub
         public IEnumerable Cameras => CameraList.ToArray();
         public IEnumerable Cameras2 => CameraList.ToArray();
         public IEnumerable Stem => StemDetectorList.ToArray();
-        public List<IomAcquisitionStemRCW.IStemDetector> StemDetectorList { get; } = new List<IomAcquisitionStemRCW.IStemDetector> { new IomAcquisitionStemRCW.SimulatedStemDetector("HAADF") };
-        public IEnumerable Edx => new object[0];
+        public List<IomAcquisitionStemRCW.IStemDetector> StemDetectorList { get; } = new List<IomAcquisitionStemRCW.IStemDetector>
+        {
+            new IomAcquisitionStemRCW.SimulatedStemDetector("HAADF"),
+            new IomAcquisitionStemRCW.SimulatedMultiSegmentStemDetector("DF4"),
+        };
+        public IEnumerable Edx => EdxDetectorList.ToArray();
+        public List<IomAcquisitionEdxRCW.IEdxDetector2> EdxDetectorList { get; } = new List<IomAcquisitionEdxRCW.IEdxDetector2> { new IomAcquisitionEdxRCW.SimulatedEdxDetector("EDX", "Simulated SDD") };
         public List<IomAcquisitionCameraRCW.ICameraDetector2> CameraList { get; } = new List<IomAcquisitionCameraRCW.ICameraDetector2>
         {
             new IomAcquisitionCameraRCW.SimulatedCeta("BM-Ceta"),
@@ -58,10 +64,10 @@ namespace MicroscopeStub
             new IomAcquisitionCameraRCW.SimulatedFlucam("Flucam"),
             new IomAcquisitionCameraRCW.SimulatedCapCeta("BM-CetaF"),
         };
-        public object EnergyFilter { get; set; }
+        public object EnergyFilter { get; set; } = new IomEnergyFilterRCW.SimulatedEnergyFilter();
         public object Scan { get; set; } = new IomAcquisitionScanRCW.SimulatedScan();
         public object CmosProtector { get; set; } = new IomAcquisitionCameraRCW.CmosProtector();
-        public object IntegratedVibrationIsolationSystem { get; set; }
+        public object IntegratedVibrationIsolationSystem { get; set; } = new IomIVISRCW.SimulatedIvis();
         public IFluScreens FluScreens => this;
         public object FluScreen2 { get; set; } = new IomFluscreenRCW.IFluScreen2();
 

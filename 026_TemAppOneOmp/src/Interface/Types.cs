@@ -133,8 +133,20 @@ namespace Rendario.Applications.Common.Omp.Interface
         IAutoLoaderBufferCycle AutoLoaderBufferCycle { get; }
     }
     public interface IColumnAlignments { }
-    public interface IHealthMonitoring { }
-    public interface IHealthMonitoringParameters { }
+    /// <summary>Health monitoring of a publisher (Misc/HealthMonitoring.cs).</summary>
+    public interface IHealthMonitoring
+    {
+        void StartHealthMonitoring();
+        void StopHealthMonitoring();
+    }
+
+    /// <summary>The inspectable parameters a publisher has defined in the registry.</summary>
+    public interface IHealthMonitoringParameters
+    {
+        void SetBoolParameter(string key, bool value);
+        void SetDoubleParameter(string key, double value);
+        void SetLongParameter(string key, int value);
+    }
     public interface IImageStorageParameters
     {
         string Path { get; set; }

@@ -269,13 +269,21 @@ sealed class ServiceState
                     File.Move(job.Source, target, true);
                     break;
                 case CameraOffloadJobAction.Register:
-                    // The file already stands in the storage; it is only registered.
+                    // The file already stands in the storage (at the source when one is named); it is only registered.
+                    target = job.Source ?? target;
                     if (!File.Exists(target))
                     {
                         throw new FileNotFoundException($"{target} does not exist.");
                     }
                     break;
                 default:
+                    if (job.Source == null)
+                    {
+                        // No source: the camera writes the file into the storage itself (fractions, Source_TFS); wait for it.
+                        for (var waited = 0; !File.Exists(target) && waited < 50; waited++) await Task.Delay(100);
+                        if (!File.Exists(target)) throw new FileNotFoundException($"{target} was not written.");
+                        break;
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     File.Copy(job.Source, target, true);
                     break;
