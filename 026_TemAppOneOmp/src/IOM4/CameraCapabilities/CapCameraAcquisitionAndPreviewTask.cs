@@ -20,13 +20,13 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
         {
         }
 
+        /// <summary>The preview starts the acquisition, so it holds the trackers WaitForPreview and ViewSingle use.</summary>
+        protected override void Start() => AcquisitionMode.DoseFractionPreview.Start();
+
         /// <summary>
         /// Relies on the acquisition mode having a DoseFractionPreview; this class does not check
         /// for it.
         /// </summary>
-        /// <summary>The preview starts the acquisition, so it holds the trackers WaitForPreview and ViewSingle use.</summary>
-        protected override void Start() => AcquisitionMode.DoseFractionPreview.Start();
-
         protected virtual void WaitForPreview() => AcquisitionMode.DoseFractionPreview.WaitForPreview();
 
         protected virtual void ViewSingle(int frameNo) => AcquisitionMode.DoseFractionPreview.ViewSingle(frameNo);
