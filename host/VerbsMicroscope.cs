@@ -47,9 +47,9 @@ namespace Host
             {
                 return job(instrument);
             }
-            catch (Exception e) when (e is OmpException || e is ArgumentException || e is InvalidOperationException)
+            catch (Exception e) when (Refusal(e) is Exception refusal)
             {
-                Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+                Console.WriteLine($"{refusal.GetType().Name}: {refusal.Message}");
                 if (Environment.GetEnvironmentVariable("TEM_TRACE") == "1") Console.WriteLine(e);
                 return 1;
             }
@@ -57,6 +57,13 @@ namespace Host
             {
                 OneOmpFactory.DestroyOneOMP();
             }
+        }
+
+        /// <summary>A refusal of the driver or the instrument (also when the server's dispatcher thread passes it on); null for other errors.</summary>
+        private static Exception Refusal(Exception e)
+        {
+            if (e is System.Reflection.TargetInvocationException && e.InnerException != null) e = e.InnerException;
+            return e is OmpException || e is ArgumentException || e is InvalidOperationException || e is NotSupportedException ? e : null;
         }
 
         [Verb("tem-create", "[SERVER_VERSION]  create the instrument (stand-in server version, default 7.2.0.0; below 6.15 is refused), print it, destroy it")]
@@ -125,12 +132,13 @@ namespace Host
             return new System.Drawing.SizeF((float)D(p[0]), (float)D(p[1]));
         }
 
-        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] | --piezo [X Y Z [MASK]]  move the stage (metres, radians; MASK e.g. XY, XYZ, A; default: all axes the holder has) or the piezo stage, print limits and position")]
+        [Verb("tem-stage", "[X Y Z A B [MASK]] [--relative] [holder=NAME] [jog=AXIS:SPEED:SECONDS] [wobbler=AMPLITUDE:SECONDS] | --piezo [X Y Z [MASK]] [reset=X,Y,Z] [jog=VX,VY,VZ:SECONDS]  select a holder, move, jog (speed -1..1 of the axis maximum) or wobble alpha (radians) on the stage; or move, reset or jog (m/s) the piezo stage; print limits and position")]
         static int TemStage(string[] args)
         {
             var relative = args.Contains("--relative");
             var piezo = args.Contains("--piezo");
-            var rest = args.Where(a => !a.StartsWith("--")).ToArray();
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            var rest = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             return WithInstrument(instrument =>
             {
                 var stage = instrument.Column.Stage;
@@ -139,18 +147,42 @@ namespace Host
                     var piezoStage = stage.PiezoStage;
                     piezoStage.GetPositionRange(out var min, out var max);
                     Console.WriteLine($"piezo range: {Pos(min)} .. {Pos(max)}");
+                    if (rest.Length >= 3 || options.Count > 0)
+                    {
+                        if (!piezoStage.IsEnabled) piezoStage.Enable();
+                    }
                     if (rest.Length >= 3)
                     {
                         var mask = rest.Length > 3 ? (StageAxisMask)Enum.Parse(typeof(StageAxisMask), rest[3], true) : StageAxisMask.XYZ;
                         var target = new StagePosition(D(rest[0]), D(rest[1]), D(rest[2]));
-                        if (!piezoStage.IsEnabled) piezoStage.Enable();
                         if (relative) piezoStage.StartGotoRel(mask, target, piezoStage.JogVelocity);
                         else piezoStage.StartGotoAbs(mask, target, piezoStage.JogVelocity);
                         piezoStage.WaitMoveCompleted(mask, 10);
                     }
+                    if (options.TryGetValue("reset", out var reset))
+                    {
+                        var p = reset.Split(',').Select(D).ToArray();
+                        piezoStage.ResetPosition(StageAxisMask.XYZ, new StagePosition(p[0], p[1], p[2]), piezoStage.JogVelocity);
+                        Console.WriteLine($"piezo reset to: {Pos(piezoStage.Position)}");
+                    }
+                    if (options.TryGetValue("jog", out var jog))
+                    {
+                        var parts = jog.Split(':');
+                        var v = parts[0].Split(',').Select(D).ToArray();
+                        piezoStage.StartJog(StageAxisMask.XYZ, new StageVelocity(v[0], v[1], v[2], 0, 0));
+                        var velocity = piezoStage.JogVelocity;
+                        Console.WriteLine($"piezo jogging at: x={F(velocity.X)} y={F(velocity.Y)} z={F(velocity.Z)} m/s");
+                        System.Threading.Thread.Sleep(TimeSpan.FromSeconds(D(parts[1])));
+                        piezoStage.Stop(StageAxisMask.XYZ);
+                    }
                     Console.WriteLine($"piezo position: {Pos(piezoStage.Position)}");
                     return 0;
                 }
+                if (options.TryGetValue("holder", out var holderName))
+                {
+                    stage.SelectSpecimenHolder(new SpecimenHolder(holderName, default, default, default));
+                }
+                Console.WriteLine($"holders: {string.Join(", ", stage.SelectableSpecimenHolders.Select(h => $"{h.Name} ({h.Type}, {h.AxisType})"))}");
                 var axes = StageAxisMask.None;
                 foreach (var axis in new[] { StageAxisMask.X, StageAxisMask.Y, StageAxisMask.Z, StageAxisMask.A, StageAxisMask.B })
                 {
@@ -170,6 +202,29 @@ namespace Host
                     var mask = rest.Length > 5 ? (StageAxisMask)Enum.Parse(typeof(StageAxisMask), rest[5], true) : axes;
                     stage.Move(new StagePosition(D(rest[0]), D(rest[1]), D(rest[2]), D(rest[3]), D(rest[4])), relative, mask);
                 }
+                if (options.TryGetValue("jog", out var stageJog))
+                {
+                    var parts = stageJog.Split(':');
+                    var axis = (StageAxisMask)Enum.Parse(typeof(StageAxisMask), parts[0], true);
+                    stage.StartJogging(axis, D(parts[1]));
+                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(D(parts[2])));
+                    stage.StopJogging(axis);
+                    Console.WriteLine($"jogged {Axis(axis)} for {parts[2]} s");
+                }
+                if (options.TryGetValue("wobbler", out var wobbler))
+                {
+                    var parts = wobbler.Split(':');
+                    stage.StartAlphaWobbler(D(parts[0]));
+                    var alphas = new List<double>();
+                    var until = DateTime.UtcNow.AddSeconds(D(parts[1]));
+                    while (DateTime.UtcNow < until)
+                    {
+                        alphas.Add(stage.Position.A);
+                        System.Threading.Thread.Sleep(20);
+                    }
+                    stage.StopAlphaWobbler();
+                    Console.WriteLine($"wobbler: alpha {F(alphas.Min())} .. {F(alphas.Max())} over {alphas.Count} readings");
+                }
                 Console.WriteLine($"holder: {stage.SelectedSpecimenHolder?.Name}  state: {stage.State}");
                 Console.WriteLine($"position: {Pos(stage.Position)}");
                 return 0;
@@ -180,9 +235,12 @@ namespace Host
 
         private static string Pos(StagePosition p) => $"x={F(p.X)} y={F(p.Y)} z={F(p.Z)} a={F(p.A)} b={F(p.B)}";
 
-        [Verb("tem-camera", "[NAME] [WIDTH HEIGHT] [EXPOSURE_S] [BINNING]  acquire an image with a camera detector (default: the first), print its size and statistics")]
+        [Verb("tem-camera", "[NAME] [WIDTH HEIGHT] [EXPOSURE_S] [BINNING] [--counting] [fractions=N [store=FOLDER]] [--live | --preview]  acquire an image with a camera detector (default: the first), print its size and statistics; --counting: electron counting; fractions: dose-fractionated into N fractions stored in FOLDER (default: a temporary folder); --live: the first frame of a continuous acquisition; --preview: a dose-fraction preview")]
         static int TemCamera(string[] args)
         {
+            var flags = args.Where(a => a.StartsWith("--")).ToList();
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            args = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             return WithInstrument(instrument =>
             {
                 var cameras = instrument.Detectors.Cameras;
@@ -206,19 +264,68 @@ namespace Host
                     var binning = int.Parse(args[4], Inv);
                     acqParams.Readout.Binning = acqParams.Readout.SupportedBinnings.First(b => (int)b.X == binning);
                 }
+                if (flags.Contains("--counting"))
+                {
+                    Console.WriteLine($"counting: linear mode {(camera.Counting.IsLinearModeSupported ? "supported" : "not supported")}");
+                    ((ICountingParams)acqParams).ElectronCounting = true;
+                }
+                string store = null;
+                if (options.TryGetValue("fractions", out var fractions))
+                {
+                    var fractionating = camera.Fractionating;
+                    var count = int.Parse(fractions, Inv);
+                    store = options.TryGetValue("store", out var folder) ? Path.GetFullPath(folder) : Path.Combine(Path.GetTempPath(), "tem-camera-fractions", Guid.NewGuid().ToString("N"));
+                    var fractionatingParams = (IFractionatingParams)acqParams;
+                    acqParams.Readout.IntermediateImages = true;
+                    fractionatingParams.FractionStorageParameters = new ImageStorageParameters(store, "fractions", ImageFileFormat.Mrc, DoseFractionationOutputFormat.Individual);
+                    fractionatingParams.FractionationType = Fractionation(fractionating, count);
+                }
                 if (camera.InsertionState != DetectorInsertionState.Inserted)
                 {
                     camera.Insert();
                 }
-                var result = camera.AcquireImage(acqParams);
+                if (flags.Contains("--live"))
+                {
+                    var live = camera.ContinuousAcquisition;
+                    var first = instrument.Acquisition.ActivateCcdAcquisition(live, acqParams, 1);
+                    PrintImage($"{camera.Name} live, first frame", first);
+                    instrument.Acquisition.DeactivateCcdAcquisition(live);
+                    Console.WriteLine("live acquisition stopped");
+                    return 0;
+                }
+                var result = flags.Contains("--preview") ? camera.Preview.AcquirePreviewImage(acqParams) : camera.AcquireImage(acqParams);
                 PrintImage($"{camera.Name} ({camera.Type})", result.RawImage);
+                if (result.RawImageSet != null)
+                {
+                    Console.WriteLine($"image set: {result.RawImageSet.NumberOfImages} images");
+                    PrintImage("image set, first image", result.RawImageSet.GetImage(0));
+                }
+                if (store != null)
+                {
+                    var files = Directory.Exists(store) ? Directory.GetFiles(store) : new string[0];
+                    Console.WriteLine($"fractions stored: {files.Length} file(s) in {store}, {files.Sum(f => new FileInfo(f).Length)} bytes");
+                }
                 return 0;
             });
         }
 
-        [Verb("tem-stem", "[DETECTOR] [full|half|quarter] [DWELL_S] [BINNING]  acquire a STEM image by scanning (default: first detector, full, 1e-6 s), print its size and statistics")]
+        /// <summary>N equidistant fractions, or N one-frame fractions where the camera takes varidistant ones.</summary>
+        private static IFractionationType Fractionation(IFractionating fractionating, int count)
+        {
+            if (fractionating.SupportsEquidistantFractionation)
+            {
+                var equidistant = new EquidistantFractionation();
+                equidistant.SetNumberOfFractions(count);
+                return equidistant;
+            }
+            return new VaridistantFractionation { DoseFractions = Enumerable.Range(1, count).Select(i => (IDoseFractionDefinition)new DoseFractionDefinition(i, i)).ToList() };
+        }
+
+        [Verb("tem-stem", "[DETECTOR] [full|half|quarter] [DWELL_S] [BINNING] [gain=SEGMENT:G,...] [segments=SEGMENT,...]  acquire a STEM image by scanning (default: first detector, full, 1e-6 s), print its size and statistics; a segmented detector: set segment gains, print its segments, one image per segment named")]
         static int TemStem(string[] args)
         {
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            args = args.Where(a => !a.Contains('=')).ToArray();
             return WithInstrument(instrument =>
             {
                 instrument.Mode = InstrumentMode.STEM;
@@ -235,8 +342,28 @@ namespace Host
                     DwellTime = args.Length > 2 ? D(args[2]) : 1e-6,
                     Binning = args.Length > 3 ? int.Parse(args[3], Inv) : 1,
                 };
-                var image = instrument.Acquisition.AcquireImage(detector, scanParams);
-                PrintImage(detector.Name, image);
+                if (detector is IMultiSegmentStemDetector segmented)
+                {
+                    var segments = segmented.Segments.ToList();
+                    if (options.TryGetValue("gain", out var gains))
+                    {
+                        foreach (var gain in gains.Split(',').Select(g => g.Split(':')))
+                        {
+                            segments.First(x => x.Name == gain[0]).Gain = D(gain[1]);
+                        }
+                    }
+                    Console.WriteLine($"segments: {string.Join(", ", segments.Select(x => $"{x.Name} (gain {F(x.Gain)}, offset {F(x.Offset)})"))}");
+                    if (options.TryGetValue("segments", out var names))
+                    {
+                        scanParams.EnabledSegmentNames = new Dictionary<string, IEnumerable<string>> { [detector.Name] = names.Split(',') };
+                        foreach (var image in instrument.Acquisition.AcquireImages(new List<IScanningDetector> { detector }, scanParams))
+                        {
+                            PrintImage(image.Key, image.Value);
+                        }
+                        return 0;
+                    }
+                }
+                PrintImage(detector.Name, instrument.Acquisition.AcquireImage(detector, scanParams));
                 return 0;
             });
         }
@@ -307,10 +434,10 @@ namespace Host
             {
                 Console.WriteLine($"  slot {slot.Key}: {slot.Value}");
             }
-            Console.WriteLine($"  on stage: {(autoloader.StageCartridgeOriginSlot > 0 ? "cartridge from slot " + autoloader.StageCartridgeOriginSlot : "none")}");
+            Console.WriteLine($"  on stage: {(autoloader.StageCartridgeOriginSlot >= 0 ? "cartridge from slot " + autoloader.StageCartridgeOriginSlot : "none")}");
         }
 
-        [Verb("tem-temperature", "  print the temperature control: dewars, refrigerant levels, nitrogen temperature")]
+        [Verb("tem-temperature", "[--refill]  print the temperature control: dewars, refrigerant levels, nitrogen temperature (--refill: fill the dewars first and wait until filling stops)")]
         static int TemTemperature(string[] args)
         {
             return WithInstrument(instrument =>
@@ -320,6 +447,17 @@ namespace Host
                 if (!temperature.IsAvailable)
                 {
                     return 1;
+                }
+                if (args.Contains("--refill"))
+                {
+                    var fill = temperature.FillDewars;
+                    Console.WriteLine($"dewar refill available: {fill.IsAvailable}");
+                    if (!fill.IsAvailable)
+                    {
+                        return 1;
+                    }
+                    fill.Run();
+                    Console.WriteLine($"refilled: dewars busy filling: {fill.DewarsBusyFilling}");
                 }
                 foreach (DewarId dewar in Enum.GetValues(typeof(DewarId)))
                 {
@@ -354,73 +492,91 @@ namespace Host
             });
         }
 
-        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [--missing]  acquire a camera image into the offload service's storage and register it through the camera offload service (--missing: register a file that is not there)")]
+        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [--missing]  dose-fractionated acquisitions (default BM-Falcon, 4 fractions, 1 acquisition) in an acquisition run of the camera offload service: the driver offloads the fractions the camera writes into the service's storage STORAGE_ROOT; prints each acquisition and the run's offloads (--missing: the camera's storage is not the service's, so the offload fails and the next acquisition is refused)")]
         static int TemOffload(string[] args)
         {
             var missing = args.Contains("--missing");
-            args = args.Where(a => !a.StartsWith("--")).ToArray();
+            var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
+            args = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             if (args.Length < 3)
             {
-                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [--missing]");
+                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [--missing]");
                 return 2;
             }
+            var fractions = options.TryGetValue("fractions", out var f) ? int.Parse(f, Inv) : 4;
+            var count = options.TryGetValue("count", out var c) ? int.Parse(c, Inv) : missing ? 2 : 1;
             var factory = new ProxyFactory();
             var host = args[0];
             var port = uint.Parse(args[1], Inv);
             var cameraOffload = factory.Get<CameraOffloadProxy>(host, port);
+            StartAcquisitionRunParameters2 run;
+            try
+            {
+                run = cameraOffload.StartAcquisitionRun(new StartAcquisitionRunParameters2 { ProviderId = "host", SessionId = Guid.NewGuid().ToString() }, TimeSpan.FromSeconds(10));
+            }
+            catch (InvalidOperationException e)
+            {
+                Console.WriteLine($"camera offload service at {host}:{port}: {e.Message}");
+                return 1;
+            }
+            Console.WriteLine($"acquisition run {run.AcquisitionRunId} started");
+            var jobs = new System.Collections.Concurrent.ConcurrentDictionary<string, CameraOffloadJobModel>();
             using (var updates = factory.Get<CameraOffloadUpdatesProxy>(host, port))
             using (var scheduler = new CameraOffloadJobScheduler(cameraOffload, updates))
             {
                 // The application's bootstrapper provides the scheduler the driver's offload wrapper uses.
                 AccessPoint<ICameraOffloadJobScheduler>.Instance = scheduler;
-                var run = cameraOffload.StartAcquisitionRun(new StartAcquisitionRunParameters2 { ProviderId = "host", SessionId = Guid.NewGuid().ToString() }, TimeSpan.FromSeconds(10));
-                Console.WriteLine($"acquisition run {run.AcquisitionRunId} started");
+                updates.Events.CameraOffloadJobUpdated += update =>
+                {
+                    if (update.CameraOffloadJob.AcquisitionRunId == run.AcquisitionRunId && update.CameraOffloadJob.IsCompleted) jobs[update.CameraOffloadJob.CameraOffloadJobId] = update.CameraOffloadJob;
+                };
                 try
                 {
                     return WithInstrument(instrument =>
                     {
                         var cameras = instrument.Detectors.Cameras;
-                        var camera = args.Length > 3 ? cameras.FirstOrDefault(c => string.Equals(c.Name, args[3], StringComparison.OrdinalIgnoreCase)) : cameras.FirstOrDefault();
+                        var name = args.Length > 3 ? args[3] : "BM-Falcon";
+                        var camera = cameras.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
                         if (camera == null)
                         {
-                            Console.WriteLine($"no camera; cameras: {string.Join(", ", cameras.Select(c => c.Name))}");
+                            Console.WriteLine($"no camera {name}; cameras: {string.Join(", ", cameras.Select(x => x.Name))}");
                             return 1;
                         }
-                        var acqParams = camera.GetDefaultAcqParams();
-                        acqParams.Readout.Area = new System.Drawing.Rectangle(0, 0, 512, 512);
-                        var image = camera.AcquireImage(acqParams).RawImage;
-                        PrintImage(camera.Name, image);
-
-                        // The camera writes its file into the shared storage; the offload service registers it there.
-                        var acquisitionId = CameraOffloadServiceWrapper.GetAcquisitionId(DateTime.Now);
-                        var relative = Path.Combine(run.AcquisitionRunId, acquisitionId + ".raw");
-                        var absolute = Path.Combine(Path.GetFullPath(args[2]), relative);
+                        // The camera's storage server writes into the offload service's storage (unless --missing).
                         if (!missing)
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(absolute));
-                            Rendario.Imaging.IO.ImageFileWriter.Save(absolute, image);
+                            MicroscopeStub.SimulatedMicroscope.Current.CameraList.OfType<IomAcquisitionCameraRCW.SimulatedCamera>().First(x => x.Name == camera.Name).StorageRoot = Path.GetFullPath(args[2]);
                         }
-
-                        var wrapper = new CameraOffloadServiceWrapper();
-                        var storage = new DMPImageStorageParameters { AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = false };
-                        var job = wrapper.RegisterFile(storage, camera.Name, acquisitionId, AcquisitionImageType.IntegratedImage, relative, absolute);
-                        if (!job.Wait(TimeSpan.FromSeconds(30)))
+                        for (var i = 1; i <= count; i++)
                         {
-                            Console.WriteLine("offload job did not end within 30 s");
-                            return 1;
+                            var acqParams = camera.GetDefaultAcqParams();
+                            acqParams.Readout.Area = new System.Drawing.Rectangle(0, 0, 256, 256);
+                            acqParams.Readout.FixedReadoutArea = CameraReadoutArea.EighthSensor;
+                            acqParams.Exposure.ExposureTime = 0.1;
+                            acqParams.Readout.IntermediateImages = true;
+                            var fractionating = (IFractionatingParams)acqParams;
+                            fractionating.FractionationType = Fractionation(camera.Fractionating, fractions);
+                            fractionating.FractionStorageParameters = new DMPImageStorageParameters
+                            {
+                                AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = false, Path = run.AcquisitionRunId, FileNamePrefix = $"{i}_",
+                                FileFormat = ImageFileFormat.Mrc, DoseFractionationOutputFormat = DoseFractionationOutputFormat.Individual,
+                            };
+                            if (camera.InsertionState != DetectorInsertionState.Inserted) camera.Insert();
+                            PrintImage($"acquisition {i} on {camera.Name}", camera.AcquireImage(acqParams).RawImage);
+                            // The offloads of the run end before the next acquisition checks them.
+                            var until = DateTime.UtcNow.AddSeconds(60);
+                            AcquisitionRunModel state;
+                            while (((state = cameraOffload.GetAcquisitionRun(run.AcquisitionRunId, TimeSpan.FromSeconds(10))).NrOfInProgressOffloads > 0
+                                    || state.NrOfFinishedOffloads + state.NrOfFailedOffloads < i) && DateTime.UtcNow < until)
+                            {
+                                System.Threading.Thread.Sleep(100);
+                            }
+                            Console.WriteLine($"run: {state.NrOfFinishedOffloads} offloaded, {state.NrOfFailedOffloads} failed, {state.NrOfInProgressOffloads} in progress, {state.BytesOffloaded} bytes");
                         }
-                        var model = job.Result;
-                        Console.WriteLine(model == null
-                            ? "offload job failed"
-                            : $"offload job {model.CameraOffloadJobId} {model.Status}: {model.BytesOffloaded} bytes at {model.AbsoluteAcquisitionFileLocation}");
-                        try
+                        System.Threading.Thread.Sleep(200);
+                        foreach (var job in jobs.Values.OrderBy(j => j.ScheduledAtUtc))
                         {
-                            wrapper.ThrowWhenPreviousOffloadJobFailed(run.AcquisitionRunId);
-                        }
-                        catch (Exception e)
-                        {
-                            Console.WriteLine($"{e.GetType().Name}: {e.Message}");
-                            return 1;
+                            Console.WriteLine($"  offload job {job.AcquisitionImageType} {job.Status}: {job.BytesOffloaded} bytes at {job.RelativeAcquisitionFileLocation}");
                         }
                         return 0;
                     });

@@ -28,14 +28,27 @@ namespace Rendario.Applications.Common.Uec
 
 namespace Rendario.Infra.InspectableData
 {
-    /// <summary>Publishes inspectable parameters of a publisher while monitoring runs.</summary>
+    /// <summary>Publishes inspectable parameters of a publisher while monitoring runs; Monitored lists the publishers whose monitoring runs.</summary>
     public sealed class HealthMonitor : IDisposable
     {
         public static Dictionary<string, object> Published { get; } = new Dictionary<string, object>();
+        public static HashSet<string> Monitored { get; } = new HashSet<string>();
         public string Publisher { get; private set; }
         public bool Running { get; private set; }
-        public void StartMonitor(string publisherName) { Publisher = publisherName; Running = true; }
-        public void StopMonitor() => Running = false;
+
+        public void StartMonitor(string publisherName)
+        {
+            Publisher = publisherName;
+            Running = true;
+            lock (Monitored) Monitored.Add(publisherName);
+        }
+
+        public void StopMonitor()
+        {
+            Running = false;
+            if (Publisher != null) lock (Monitored) Monitored.Remove(Publisher);
+        }
+
         public void Dispose() => StopMonitor();
     }
 
@@ -71,10 +84,10 @@ namespace Rendario.Infra.InspectableData
 
 namespace FlucamClientCLRWrapper
 {
-    /// <summary>A handle to the Flucam client; there is no Flucam here, so none is handed out.</summary>
+    /// <summary>A handle to the Flucam client: handed out while the simulated microscope is configured with a Flucam.</summary>
     public sealed class ManagedFlucamHandle : IDisposable
     {
-        public static ManagedFlucamHandle GetHandle() => null;
+        public static ManagedFlucamHandle GetHandle() => MicroscopeStub.SimulatedMicroscope.Current.FluCamAvailable ? new ManagedFlucamHandle() : null;
         public void Dispose() { }
     }
 }

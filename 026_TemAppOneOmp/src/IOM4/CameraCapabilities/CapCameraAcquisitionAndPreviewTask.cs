@@ -20,6 +20,9 @@ namespace TemApp.OneOmp.IOM4.CameraCapabilities
         {
         }
 
+        /// <summary>The preview starts the acquisition, so it holds the trackers WaitForPreview and ViewSingle use.</summary>
+        protected override void Start() => AcquisitionMode.DoseFractionPreview.Start();
+
         /// <summary>
         /// Relies on the acquisition mode having a DoseFractionPreview; this class does not check
         /// for it.
