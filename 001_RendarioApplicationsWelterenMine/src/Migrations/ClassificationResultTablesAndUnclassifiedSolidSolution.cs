@@ -2,13 +2,16 @@ using System;
 using System.Data;
 using System.Data.SQLite;
 using FluentMigrator;
+using Rendario.Applications.WelterenMineral.BasicTypes;
+using Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions;
+using Rendario.Applications.WelterenMineral.Utils;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations
 {
     /// <summary>
     /// What a classification reads and writes besides the newer measurement tables, where a database lacks it: the
     /// element assay per phase (CompositionalRangeAssay), the element quantification per measured point
-    /// (ElementalClassificationRecords), the Unclassified solid solution every recipe's solid solutions end with, and a
+    /// (ElementalClassificationRecords), the Unclassified solid solution every recipe's solid solutions end with (with its full range), and a
     /// default element palette (hydrogen to uranium, white) for the recipes of a database that has none; the BSE, count
     /// rate and spectral match descriptors (which FixDuplicateBsePropertyDescriptor wrote as spectrum properties) are
     /// the measured item properties the classification's histograms are made of.
@@ -52,6 +55,24 @@ INSERT INTO SolidSolution (Id, Name, Category_Id, Series)
 SELECT @id, 'Unclassified', NULL, 0
 WHERE NOT EXISTS (SELECT 1 FROM SolidSolution WHERE Name = 'Unclassified');";
                     command.Parameters.Add(new SQLiteParameter("@id", DbType.Guid) { Value = UnclassifiedSolidSolutionId });
+                    command.ExecuteNonQuery();
+                }
+
+                // Its full range, under the id the classified pixels of unmatched points are stored with.
+                var range = SolidSolutionCompositionalRangeId.Unclassified.CompositionalRange;
+                using (var command = c.CreateCommand())
+                {
+                    command.Transaction = t;
+                    command.CommandText = @"
+INSERT INTO SolidSolutionCompositionalRangeDefinition (Id, SolidSolutionId, RecipeId, VertexStore)
+SELECT @definition, Id, NULL, NULL FROM SolidSolution WHERE Name = 'Unclassified'
+AND NOT EXISTS (SELECT 1 FROM SolidSolutionCompositionalRangeDefinition WHERE Id = @definition) LIMIT 1;
+INSERT INTO SolidSolutionCompositionalRange (Id, SolidSolutionCompositionalRangeDefinitionId, Name, Colour, RangeStore, EntireRangeFlag)
+SELECT @range, @definition, @name, @colour, '[]', 1 WHERE NOT EXISTS (SELECT 1 FROM SolidSolutionCompositionalRange WHERE Id = @range);";
+                    command.Parameters.Add(new SQLiteParameter("@definition", DbType.Guid) { Value = GuidUtility.CreateSolidSolutionCompositionalRangeDefinitionGuid(SolidSolutionName.Unclassified.AsString) });
+                    command.Parameters.Add(new SQLiteParameter("@range", DbType.Guid) { Value = range.Id });
+                    command.Parameters.Add(new SQLiteParameter("@name", DbType.String) { Value = range.Name });
+                    command.Parameters.Add(new SQLiteParameter("@colour", DbType.String) { Value = range.ColourStore });
                     command.ExecuteNonQuery();
                 }
 
