@@ -1051,7 +1051,9 @@ namespace WelterenMineralModel.Measurements
 						welterenMineralAnalyser: WelterenMineralAnalyser,
 						elementAnalyser: _elementAnalyser,
 						tileSetId: measurementDataSource,
-						mnFWHMKeV: _elementAnalyser.EdsXrayDetectorCalibration.CurrentMnFwhmKv.GetValueOrDefault(),
+						// With a detector calibration the element analyser holds a no-op calibration without a Mn
+						// FWHM; the calibration's own is the mineral analyser's.
+						mnFWHMKeV: _elementAnalyser.EdsXrayDetectorCalibration.CurrentMnFwhmKv ?? WelterenMineralAnalyser.MnFWHM,
 						WelterenMineralAnalyser.EdsXraySkywalkerCalibration);
 
 					allPhasesDetected =
