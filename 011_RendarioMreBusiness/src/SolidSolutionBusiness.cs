@@ -26,11 +26,15 @@ namespace Rendario.Mre.Business
         }
 
         /// <summary>
-        /// Adds the solid solution; its links to the end-member minerals are stored with it. The
-        /// palette is not needed for what is stored.
+        /// Adds the solid solution; its links to the end-member minerals are stored with it, and, as
+        /// the reference data's solid solutions have, a compositional range definition of no recipe
+        /// holding its full range in its Dana group's colour of the palette (what classification uses).
         /// </summary>
         public SolidSolution CreateSolidSolution(SolidSolution solidSol, Palette palette)
         {
+            var definition = new SolidSolutionCompositionalRangeDefinition(solidSol);
+            definition.CompositionalRanges.Add(new CompositionalRange(definition, "All", solidSol.Category.GetColor(palette), true));
+            _context.SolidSolutionCompositionalRangeList.Add(definition);
             return _context.SolidSolutionsList.Add(solidSol);
         }
 
