@@ -429,7 +429,8 @@ namespace Welteren.Database
         }
 
         /// <summary>
-        /// Writes the grains' element quantification in one transaction, with the readers shut down.
+        /// Writes the grains' element quantification in one transaction, with the readers shut down,
+        /// in place of the measurement's earlier one.
         /// </summary>
         public void WriteBatchGrainElementQuant(IEnumerable<GrainElementQuant> grainElementQuants)
         {
@@ -439,6 +440,13 @@ namespace Welteren.Database
                 {
                     using (var transaction = dbContext.OpenConnectionAndBeginTransaction())
                     {
+                        using (var command = transaction.Connection.CreateCommand())
+                        {
+                            command.Transaction = transaction;
+                            command.CommandText = "DELETE FROM GrainElementQuant";
+                            command.ExecuteNonQuery();
+                        }
+
                         new BatchGrainElementQuantWriter(dbContext, transaction).WriteToDb(grainElementQuants);
                         transaction.Commit();
                     }
