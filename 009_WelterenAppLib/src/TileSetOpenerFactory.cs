@@ -323,7 +323,8 @@ namespace WelterenAppLib
         /// <summary>
         /// Tries three folder layouts in order: a "BseImage-" subfolder, then a path read from
         /// BsePath.txt relative to the base folder, then the fixed Texture BSE path. It returns a
-        /// path without checking that the tile file exists.
+        /// path without checking that the tile file exists. Paths are joined part by part: GDI+ under Mono opens no
+        /// path written with '\'.
         /// </summary>
         private static string FindBseTileImage(string baseFolder)
         {
@@ -336,17 +337,17 @@ namespace WelterenAppLib
 
             if (bseFolder != null)
             {
-                return Path.Combine(bseFolder, @"0\data\l_0\c_0\tile_0.tif");
+                return Path.Combine(bseFolder, "0", "data", "l_0", "c_0", "tile_0.tif");
             }
 
             var bsePathTxt = Path.Combine(baseFolder, "BsePath.txt");
             if (File.Exists(bsePathTxt))
             {
                 var bsePath = File.ReadAllText(bsePathTxt);
-                return Path.Combine(Path.Combine(baseFolder, bsePath), @"data\l_0\c_0\tile_0.tif");
+                return Path.Combine(baseFolder, bsePath, "data", "l_0", "c_0", "tile_0.tif");
             }
 
-            var oldMapsPath = Path.Combine(baseFolder, @"data-results\Texture BSE\data\l_0\c_0");
+            var oldMapsPath = Path.Combine(baseFolder, "data-results", "Texture BSE", "data", "l_0", "c_0");
             if (Directory.Exists(oldMapsPath))
             {
                 return Path.Combine(oldMapsPath, @"tile_0.tif");
