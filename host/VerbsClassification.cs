@@ -123,6 +123,8 @@ namespace Host
                 tileSet.MeasurementMode = TileSet.MeasurementModes.Grid;
                 tileSet.StitchInformation = new StitchInformation(size, new[] { new StitchInformation.Tile(Point.Empty, Point.Empty, size) });
                 context.TileSets.Add(tileSet);
+                // The Maps layer of the tile set (the layer's id its own), as the acquisition records it.
+                context.TileSetIdLookup.Add(new TileSetIdLookup(tileSetId, tileSetId));
                 for (var i = 0; i < spectra.Count; i++)
                 {
                     var point = MeasuredPoint.CreateNew(tileSetId, Point.Empty, new Point(i % width, i / width), new Rectangle(i % width, i / width, 1, 1), null, null, i,
