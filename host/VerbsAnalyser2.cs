@@ -134,15 +134,29 @@ namespace Host
             return 0;
         }
 
-        [Verb("measurement-classify", "REFDB PROJECT TILESET RECIPE [--cancel]  classify a tile set (made with measurement-make) against RECIPE of the mineral reference database REFDB and store the result (DataLoader, MeasurementAnalyser.Analyse); print the classified points per mineral, particles and grains. --cancel: cancel the running classification at once")]
+        [Verb("measurement-classify", "REFDB PROJECT TILESET RECIPE [--cancel] [--region X,Y,W,H]... [--action ACTION[=PARAMETER]]...  classify a tile set (made with measurement-make) against RECIPE of the mineral reference database REFDB and store the result (DataLoader, MeasurementAnalyser.Analyse); print the classified points per mineral, particles and grains. --cancel: cancel the running classification at once; --region: classify only the points in these regions (pixels), as a user's request to reclassify a region; --action: first record a reclassify action of the tile set (RequestedReclassifyActions: InvalidatePreviousResults, ParticleSplittingConfiguration, GeneratePorosityPyramid, PorosityAndRoiPreviewFragments, ClearPreviousPorosityPyramid)")]
         static int MeasurementClassify(string[] args)
         {
+            string[] Options(string name) => args.Where((a, i) => i > 0 && args[i - 1] == name).ToArray();
+            var regions = Options("--region").Select(r => r.Split(',').Select(n => int.Parse(n, CultureInfo.InvariantCulture)).ToArray())
+                .Select(r => new System.Drawing.Rectangle(r[0], r[1], r[2], r[3])).ToList();
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 RecipeId recipeId;
                 using (var context = bootstrapper.Container.GetInstance<IMineralReferenceDbContextFactory>().Connect(DbConnectMode.ReadOnly))
                 {
                     recipeId = context.RecipesList.AsEnumerable().Single(r => r.Name == args[3]).Id;
+                }
+
+                // The actions the application records for the tile set when a user asks for a reclassification.
+                using (var context = MeasurementDatabase(bootstrapper, args[1], args[2]).Connect(DbConnectMode.Write))
+                {
+                    foreach (var action in Options("--action").Select(a => a.Split(new[] { '=' }, 2)))
+                    {
+                        context.RequestedReclassifyActions.Add(new ReclassifyActions(Guid.Parse(args[2]),
+                            (ReclassifyActions.ReclassifyAction)Enum.Parse(typeof(ReclassifyActions.ReclassifyAction), action[0]), action.Length > 1 ? action[1] : null));
+                    }
+                    context.SaveChanges();
                 }
 
                 var loader = CreateDataLoader(bootstrapper, args[1], args[2]);
@@ -152,7 +166,7 @@ namespace Host
                     return 1;
                 }
 
-                var task = loader.ProcessDataAsync(recipeId, new NullProgressDisplay(), scale => { }, ".msa", 0, null);
+                var task = loader.ProcessDataAsync(recipeId, new NullProgressDisplay(), scale => { }, ".msa", 0, null, regions.Count > 0 ? regions : null);
                 if (args.Contains("--cancel"))
                 {
                     loader.CancelProcessingAsync().Wait();
