@@ -192,6 +192,38 @@ namespace Host
             }
         }
 
+        [Verb("mre-edit-solid-solution", "DB NAME [--name NEWNAME] [--members MINERAL,...] [--series true|false]  edit a solid solution (its name, end-member minerals, series flag) and save it through the editor's update")]
+        static int MreEditSolidSolution(string[] args)
+        {
+            string Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+            using (var mre = Open(args[0]))
+            {
+                var solidSolution = mre.SolidSolution.GetAll().Single(s => s.Name == args[1]);
+                solidSolution.Name = Option("--name") ?? solidSolution.Name;
+                if (Option("--members") != null)
+                {
+                    var minerals = mre.Mineral.GetAll();
+                    solidSolution.ListEndMembers.Clear();
+                    solidSolution.ListEndMembers.AddRange(Option("--members").Split(',').Select(name => minerals.Single(m => m.Name == name)));
+                }
+                solidSolution.Series = Option("--series") != null ? bool.Parse(Option("--series")) : solidSolution.Series;
+                mre.SolidSolution.UpdateSolidSolution(solidSolution, mre.CategoryPalette.GetDefaultPalette());
+                Console.WriteLine($"solid solution {solidSolution.Name}{(solidSolution.Series ? " (series)" : "")} of {string.Join(", ", solidSolution.ListEndMembers.Select(m => m.Name))}");
+                return Save(mre);
+            }
+        }
+
+        [Verb("mre-delete-solid-solution", "DB NAME  delete a solid solution (its end-member links and compositional ranges go with it) and save")]
+        static int MreDeleteSolidSolution(string[] args)
+        {
+            using (var mre = Open(args[0]))
+            {
+                mre.SolidSolution.DeleteSolidSolution(mre.SolidSolution.GetAll().Single(s => s.Name == args[1]));
+                Console.WriteLine($"solid solution {args[1]} deleted");
+                return Save(mre);
+            }
+        }
+
         [Verb("mre-recipes", "DB  list the recipes with their minerals")]
         static int MreRecipes(string[] args)
         {

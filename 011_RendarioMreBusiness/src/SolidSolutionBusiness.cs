@@ -52,7 +52,11 @@ namespace Rendario.Mre.Business
         /// </summary>
         public void UpdateSolidSolution(SolidSolution solidSolution, Palette palette)
         {
-            _context.SolidSolutionsList.Attach(solidSolution);
+            // Attaching a tracked one would set it unchanged, dropping the edits made to it.
+            if (!_context.SolidSolutionsList.Local.Contains(solidSolution))
+            {
+                _context.SolidSolutionsList.Attach(solidSolution);
+            }
         }
 
         public bool NameExists(string solidSolutionName)
