@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Drawing;
 using System.IO;
@@ -22,15 +23,40 @@ namespace Tests
     public class AnalyserTests2 : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "analyser2-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private string Reference => Path.Combine(_dir, "ref.db");
+        private string Project => Path.Combine(_dir, "m", "s.mapsproj");
 
         public AnalyserTests2()
         {
-            Directory.CreateDirectory(_dir);
+            // The analysis reads its quantification settings from the program's settings file.
+            Directory.CreateDirectory(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin"));
+            File.WriteAllText(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin", "appsettings.json"), "{}");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
             VerbsDatabase.UseSQLite();
         }
 
+        /// <summary>
+        /// A measurement of rows of WIDTH points, the phases' points one after another, each phase's spectrum made from
+        /// its chemistry. Returns the tile set.
+        /// </summary>
+        private string Measurement(int width, params (string Chemistry, int Points)[] phases)
+        {
+            var make = new List<string> { "measurement-make", Project };
+            foreach (var phase in phases)
+            {
+                var spectrum = Path.Combine(_dir, phase.Chemistry.Split('=')[0] + ".msa");
+                ReportsMeasurement.Run("mineral-synthesize", Reference, phase.Chemistry, spectrum);
+                make.AddRange(Enumerable.Repeat(spectrum, phase.Points));
+            }
+            return ReportsMeasurement.Run(make.Concat(new[] { "--width", width.ToString() }).ToArray()).Last().Split(' ')[2];
+        }
+
+        private const string Quartz = "Si=46.74,O=53.26", Hematite = "Fe=69.94,O=30.06", Corundum = "Al=52.93,O=47.07";
+
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             XRayDbContextFactory.ReleaseXrayDatabaseLocks();
             SQLiteConnection.ClearAllPools();
             try { Directory.Delete(_dir, true); } catch (IOException) { }
@@ -39,39 +65,80 @@ namespace Tests
         [Fact]
         public void MeasurementIsClassifiedAgainstARecipeStoredAndLoadedBack()
         {
-            // The analysis reads its quantification settings from the program's settings file.
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
-            try
-            {
-                Directory.CreateDirectory(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin"));
-                File.WriteAllText(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin", "appsettings.json"), "{}");
-                var reference = Path.Combine(_dir, "ref.db");
-                var quartz = Path.Combine(_dir, "qz.msa");
-                var hematite = Path.Combine(_dir, "hm.msa");
-                var project = Path.Combine(_dir, "m", "s.mapsproj");
-                ReportsMeasurement.Run("mineral-synthesize", reference, "Si=46.74,O=53.26", quartz);
-                ReportsMeasurement.Run("mineral-synthesize", reference, "Fe=69.94,O=30.06", hematite);
-                ReportsMeasurement.Run("recipe-load", reference, "Sand", "Quartz", "Hematite");
-                // An 8 x 8 measurement: its upper half quartz, its lower half hematite.
-                var make = new[] { "measurement-make", project }.Concat(Enumerable.Repeat(quartz, 32)).Concat(Enumerable.Repeat(hematite, 32)).Concat(new[] { "--width", "8" });
-                var tileSet = ReportsMeasurement.Run(make.ToArray()).Last().Split(' ')[2];
+            // An 8 x 8 measurement: its upper half quartz, its lower half hematite.
+            var tileSet = Measurement(8, (Quartz, 32), (Hematite, 32));
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite");
 
-                Assert.Equal(new[] { "cancelled: classification ended, pending cancel True", "classified with no recipe", "particles 0, grains 0, sum spectra 0", "element concentrations 0 of 0 points" },
-                    ReportsMeasurement.Run("measurement-classify", reference, project, tileSet, "Sand", "--cancel"));
-                Assert.Equal(new[] { "not loaded: The data is not available" }, ReportsMeasurement.Run("measurement-load", reference, project, tileSet));
+            Assert.Equal(new[] { "cancelled: classification ended, pending cancel True", "classified with no recipe", "particles 0, grains 0, sum spectra 0", "element concentrations 0 of 0 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand", "--cancel"));
+            Assert.Equal(new[] { "not loaded: The data is not available" }, ReportsMeasurement.Run("measurement-load", Reference, Project, tileSet));
 
-                Assert.Equal(new[] { "classified with Sand", "  Hematite: 32 points", "  Quartz: 32 points", "particles 1, grains 2, sum spectra 2", "element concentrations 128 of 64 points" },
-                    ReportsMeasurement.Run("measurement-classify", reference, project, tileSet, "Sand"));
-                var loaded = ReportsMeasurement.Run("measurement-load", reference, project, tileSet);
-                Assert.Contains("recipe Sand, 8 x 8 pixels", loaded);
-                Assert.Contains("  Quartz", loaded);
-                Assert.Contains("  Hematite", loaded);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
+            Assert.Equal(new[] { "classified with Sand", "  Hematite: 32 points", "  Quartz: 32 points", "particles 1, grains 2, sum spectra 2", "element concentrations 128 of 64 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand"));
+            var loaded = ReportsMeasurement.Run("measurement-load", Reference, Project, tileSet);
+            Assert.Contains("recipe Sand, 8 x 8 pixels", loaded);
+            Assert.Contains("  Quartz", loaded);
+            Assert.Contains("  Hematite", loaded);
+        }
+
+        [Fact]
+        public void PointsMatchingNoMineralOfTheRecipeAreCountedAsUnclassified()
+        {
+            var tileSet = Measurement(8, (Quartz, 24), (Hematite, 18), (Corundum, 6));
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite");
+
+            Assert.Equal(new[] { "classified with Sand", "  Hematite: 18 points", "  Quartz: 24 points", "  Unclassified: 6 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(4));
+        }
+
+        [Fact]
+        public void PhasesOfDifferentSizesAreClassified()
+        {
+            // 10 hematite points beside 100 quartz points: too few counts for the hematite's own sum spectrum, its
+            // chemistry is its mineral's.
+            var tileSet = Measurement(10, (Quartz, 100), (Hematite, 10));
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite");
+
+            Assert.Equal(new[] { "classified with Sand", "  Hematite: 10 points", "  Quartz: 100 points", "particles 1, grains 2, sum spectra 2" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(4));
+        }
+
+        [Fact]
+        public void AMineralAddedInTheEditorIsClassified()
+        {
+            var tileSet = Measurement(8, (Quartz, 24), (Hematite, 18), (Corundum, 6));
+            ReportsMeasurement.Run("mre-add-mineral", Reference, "Oxides|Corundum group|Corundum|Corundum", "#4060C0", "Al=52.93", "O=47.07");
+            ReportsMeasurement.Run("mre-mineral-classifiable", Reference, "Corundum", "4.02");
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite", "Corundum");
+
+            Assert.Equal(new[] { "classified with Sand", "  Corundum: 6 points", "  Hematite: 18 points", "  Quartz: 24 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(4));
+        }
+
+        [Fact]
+        public void AReclassifiedRegionsPointsChangeClass()
+        {
+            // Rows of 4 points: two rows quartz, then two rows hematite, classified first with a recipe of quartz only.
+            var tileSet = Measurement(4, (Quartz, 8), (Hematite, 8));
+            ReportsMeasurement.Run("recipe-load", Reference, "Qz", "Quartz");
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite");
+            Assert.Contains("  Unclassified: 8 points", ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Qz"));
+
+            // The hematite rows reclassified, with the action the application records for it.
+            Assert.Equal(new[] { "classified with Sand", "  Hematite: 8 points", "particles 1, grains 1, sum spectra 1" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand", "--region", "0,2,4,2", "--action", "InvalidatePreviousResults").Take(3));
+        }
+
+        [Fact]
+        public void AClassifiedEdsLayerOpens()
+        {
+            var tileSet = Measurement(4, (Quartz, 8), (Hematite, 8));
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite");
+            ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand");
+
+            // Its thumbnail read from the classification's BSE tile.
+            Assert.Equal(new[] { "Layer: recipe Sand, classified yes, stitched True, x-rays True, 4 x 4 um", "1 of 1 layers have a tile set" },
+                ReportsMeasurement.Run("engine-eds-layers", Project, tileSet + "=Layer"));
         }
 
         [Fact]

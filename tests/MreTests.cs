@@ -133,6 +133,40 @@ namespace Tests
         }
 
         [Fact]
+        public void SolidSolution_IsEditedThroughTheEditorsUpdate()
+        {
+            Assert.Equal(0, Program.Main(new[] { "mre-add-solid-solution", _db, "Qz-Hm", "Oxides | Hematite group", "Quartz", "Hematite" }));
+
+            Assert.Equal(0, Program.Main(new[] { "mre-edit-solid-solution", _db, "Qz-Hm", "--name", "Hematite-Quartz", "--members", "Hematite", "--series", "false" }));
+
+            using (var mre = VerbsMre.Open(_db))
+            {
+                var solidSolution = mre.SolidSolution.GetAll().Single(s => s.Name == "Hematite-Quartz");
+                Assert.False(solidSolution.Series);
+                Assert.Equal(new[] { "Hematite" }, solidSolution.ListEndMembers.Select(m => m.Name));
+                Assert.False(mre.SolidSolution.NameExists("Qz-Hm"));
+            }
+        }
+
+        [Fact]
+        public void SolidSolution_IsDeletedWithItsLinksAndRanges()
+        {
+            Assert.Equal(0, Program.Main(new[] { "mre-add-solid-solution", _db, "Qz-Hm", "Oxides | Hematite group", "Quartz", "Hematite" }));
+
+            Assert.Equal(0, Program.Main(new[] { "mre-delete-solid-solution", _db, "Qz-Hm" }));
+
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.False(mre.SolidSolution.NameExists("Qz-Hm"));
+                Assert.Equal(new[] { "Hematite" }, mre.Mineral.GetAll().Single(m => m.Name == "Hematite").ListSolidSolutions.Select(s => s.Name));
+                // Its compositional range definition went with it: each left belongs to a solid solution.
+                var context = ((IContextProvider)mre).Context;
+                var solidSolutions = context.SolidSolutionsList.ToList().Select(x => x.Id).ToList();
+                Assert.All(context.SolidSolutionCompositionalRangeList.Select(d => d.SolidSolutionId).ToList(), id => Assert.Contains(id, solidSolutions));
+            }
+        }
+
+        [Fact]
         public void RecipesAndElementSpectra_AreListedPerConfiguration()
         {
             using (var mre = VerbsMre.Open(_db))

@@ -79,6 +79,8 @@ namespace Tests
             // One long-count point in the quartz half, one in the hematite half.
             var measurement = ClassifiedMeasurement("--long", "9,50");
 
+            // Run twice: the quantification replaces the grains' stored one.
+            ReportsMeasurement.Run(new[] { "grain-quant" }.Concat(measurement).ToArray());
             var quants = ReportsMeasurement.Run(new[] { "grain-quant" }.Concat(measurement).ToArray());
 
             Assert.Equal("long-acquisition grains 2 of 2", quants[0]);
