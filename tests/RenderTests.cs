@@ -35,8 +35,8 @@ namespace Tests
             var lines = output.Split('\n').Select(l => l.Trim()).ToList();
             // 100 lies half way between the lowest (50, not drawn) and highest (150) count rate.
             Assert.Equal("count rate histogram: 127:1 255:1", lines[0]);
-            // One pyramid per compositional range, the reference data's (Background, Calcite, Hematite) included.
-            Assert.Equal(new[] { "Mineral_Background-Background", "Mineral_Calcite-All", "Mineral_Hematite-All", "Mineral_Pyrite-All", "Mineral_Quartz-All", "Texture CountRate", "Texture SpectralMatch", "Unclassified" },
+            // One pyramid per compositional range, the reference data's (Background, Calcite, Hematite, Unclassified) included.
+            Assert.Equal(new[] { "Mineral_Background-Background", "Mineral_Calcite-All", "Mineral_Hematite-All", "Mineral_Pyrite-All", "Mineral_Quartz-All", "Mineral_Unclassified-All", "Texture CountRate", "Texture SpectralMatch", "Unclassified" },
                 lines.Skip(1).Where(l => l.Length > 0).Select(l => Path.GetFileName(l.Substring(0, l.IndexOf(':')))).ToArray());
         }
     }
