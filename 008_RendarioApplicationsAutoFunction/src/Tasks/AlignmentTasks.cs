@@ -92,7 +92,9 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                     ReportProgress((double)iteration / MaximumIterations);
                     ReportMessage($"Iteration {iteration}: shift ({shift.Width:0.00}, {shift.Height:0.00}) px, {QuantityName} corrected by {correction:0.###e+0} m to {Quantity:0.###e+0} m");
 
-                    if (Math.Abs(correction) < ConvergenceLimit)
+                    // Converged when the whole measured shift, not only its part along the learned
+                    // direction, stands for less than the limit.
+                    if (Math.Sqrt(Dot(shift, shift) / sensitivity) < ConvergenceLimit)
                     {
                         Finish();
                         ReportProgress(1.0);
