@@ -24,7 +24,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     /// the image shift in proportion to the error (defocus or height). The task measures that
     /// shift between an image at each of two tilts, learns how the shift follows the corrected
     /// quantity from one known step (and again from each larger correction), then corrects until
-    /// the correction falls below the convergence limit.
+    /// the measured shift stands for less than the convergence limit.
     /// </summary>
     public abstract class TiltShiftAlignmentTask : AutoFunctionTask
     {
@@ -332,7 +332,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     /// <summary>
     /// Eucentric height by stage tilt: an object off the tilt axis moves in the image when the
     /// stage tilts, in proportion to its height error. The height (Z) is corrected until the
-    /// correction is below MinimumZConvergence. The stage tilt is put back afterwards.
+    /// measured shift stands for less than MinimumZConvergence. The stage tilt is put back afterwards.
     /// </summary>
     public class AutoEucentricHeightStageTiltTask : TiltShiftAlignmentTask
     {
