@@ -60,13 +60,18 @@ namespace Host
             return instrument;
         }
 
-        static TemAcquisitionSettings TemSettings(IInstrument instrument, string camera) => new TemAcquisitionSettings
+        /// <summary>The named camera (default: the first) at binning 8 over the whole readout area it offers.</summary>
+        static TemAcquisitionSettings TemSettings(IInstrument instrument, string camera)
         {
-            Camera = camera ?? instrument.Acquisition.AvailableCameras.First().Name,
-            Binning = 8,
-            ExposureTime = 0.1,
-            ReadOutArea = new Rectangle(0, 0, 4096, 4096)
-        };
+            var detector = instrument.Acquisition.AvailableCameras.FirstOrDefault(c => camera == null || c.Name == camera);
+            return new TemAcquisitionSettings
+            {
+                Camera = camera ?? detector.Name,
+                Binning = 8,
+                ExposureTime = 0.1,
+                ReadOutArea = detector?.GetDefaultAcqParams().Readout.MaxArea ?? Rectangle.Empty
+            };
+        }
 
         static StemAcquisitionSettings StemSettings(IInstrument instrument, string detector) => new StemAcquisitionSettings
         {
@@ -150,6 +155,66 @@ namespace Host
                 Console.WriteLine($"height (stage Z): {instrument.Column.Stage.Position.Z.ToString("0.###e+0", CultureInfo.InvariantCulture)} m");
                 return state == ExecutionState.Aborted ? 0 : 1;
             }
+        }
+
+        [Verb("offline-conversions", "[CAMERA] [MAG_INDEX] [image=WxH] [binning=N] [stage=X,Y,ALPHA] [pixel=X,Y] [angle=RAD] [pixelsize=M] [ht=V]   the offline calibrations' conversions in TEM imaging (defaults Default 4 image=1024x1024 binning=2 stage=1e-5,2e-5,0 pixel=612,412 angle=0.5 pixelsize=1e-9 ht=300000): a pixel of an image to its stage position and back, an angle from pixels to the specimen, the nearest magnification for a pixel size, the counts-to-electrons factor")]
+        static int OfflineConversions(string[] args)
+        {
+            var positional = args.Where(a => !a.Contains("=")).ToArray();
+            var options = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
+            double[] Numbers(string key, string defaultValue) =>
+                (options.TryGetValue(key, out var value) ? value : defaultValue).Split(',', 'x').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+            ICalibrationService calibrations = new OfflineCalibrations();
+            var context = new MicroscopeImagingContext
+            {
+                CameraName = positional.Length > 0 ? positional[0] : "Default",
+                MagnificationIndex = positional.Length > 1 ? int.Parse(positional[1], CultureInfo.InvariantCulture) : 4,
+                InstrumentMode = InstrumentMode.TEM,
+                ProjectorMode = ProjectionMode.Imaging
+            };
+            var basic = calibrations.BasicCalibration;
+            var camera = calibrations.CameraCalibration;
+
+            // The image as its acquisition describes it: size, binning, camera and stage position, the context's
+            // calibrated transformation (unbinned pixels) and its pixel size (binned).
+            var size = Numbers("image", "1024x1024");
+            var binning = (int)Numbers("binning", "2")[0];
+            var stage = Numbers("stage", "1e-5,2e-5,0");
+            var physicalPixelSize = camera.GetPhysicalPixelSize(context);
+            var data = new Rendario.SharedObjects.MicroscopeData();
+            data.Stage.Position = new Rendario.SharedObjects.StagePosition(stage[0], stage[1], 0, stage[2], 0);
+            data.Acquisition.Camera.Name = context.CameraName;
+            data.Acquisition.Camera.Binning = new Point(binning, binning);
+            data.Optics.ColumnOperatingMode = Rendario.SharedObjects.ColumnOperatingMode.TEM;
+            var image = new Rendario.SharedObjects.MicroscopeImage
+            {
+                Size = new Size((int)size[0], (int)size[1]),
+                MicroscopeData = data,
+                ReferenceTransformation = basic.GetReferenceMatrix(context),
+                SpatialScale = new Rendario.SharedObjects.SpatialScale(
+                    new Common.Quantities.Quantity(physicalPixelSize.Width * binning, Rendario.Common.Types.Unit.Meter),
+                    new Common.Quantities.Quantity(physicalPixelSize.Height * binning, Rendario.Common.Types.Unit.Meter))
+            };
+            string Stage(Rendario.SharedObjects.StagePosition p) => FormattableString.Invariant($"X {p.X:0.####e+0} m, Y {p.Y:0.####e+0} m, alpha {p.A} rad");
+            Console.WriteLine(FormattableString.Invariant($"context: {context}; physical pixel size {physicalPixelSize.Width:0.####e+0} m; image {image.Size.Width}x{image.Size.Height} at binning {binning}, pixel size {image.SpatialScale.Value.PixelSize.X.Value:0.####e+0} m, stage {Stage(data.Stage.Position)}"));
+
+            var pixel = Numbers("pixel", "612,412");
+            var stagePosition = basic.GetStagePosition(context, image, new PointF((float)pixel[0], (float)pixel[1]));
+            Console.WriteLine(FormattableString.Invariant($"pixel ({pixel[0]}, {pixel[1]}) is at stage {Stage(stagePosition)}"));
+            var pixelPosition = basic.GetPixelPosition(context, image, stagePosition);
+            Console.WriteLine(FormattableString.Invariant($"stage {Stage(stagePosition)} is at pixel ({pixelPosition.X:0.##}, {pixelPosition.Y:0.##})"));
+
+            var angle = Numbers("angle", "0.5")[0];
+            Console.WriteLine(FormattableString.Invariant($"angle {angle} rad in pixels is {basic.ConvertAngle(context, null, CoordinateSystem.Pixel, CoordinateSystem.Specimen, angle):0.####} rad at the specimen"));
+
+            var wanted = Numbers("pixelsize", "1e-9")[0];
+            camera.GetNearestMagnification(context, wanted, out var magnification, out var calibratedPixelSize);
+            Console.WriteLine(FormattableString.Invariant($"nearest magnification for pixel size {wanted} m: {magnification.ToString().Trim()}, calibrated pixel size {calibratedPixelSize} m"));
+
+            var highTension = (int)Numbers("ht", "300000")[0];
+            Console.WriteLine($"counts to electrons ({context.CameraName}, binning {binning}, {highTension} V): {camera.GetCountsToElectrons(context.CameraName, binning, highTension)}");
+            return 0;
         }
 
         [Verb("offline-calibrations", "[CAMERA] [MAG_INDEX]   the offline calibrations (magnifications, camera, beam radius, autofocus, STEM) of a camera (default Default) at a magnification index (default 4)")]

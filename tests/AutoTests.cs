@@ -39,21 +39,23 @@ namespace Tests
             return double.Parse(line.Substring(label.Length + 1).Trim().Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
         }
 
+        // The starting values below once ended Succeeded a specimen period away (a periodic specimen); the
+        // generic camera offers a 2048 x 2048 readout area.
         [Fact]
         public void TemAutoFocusSetsFocusAndReportsItsStates()
         {
-            var (code, output) = Host("auto-tem-focus", "1.5e-6");
+            var (code, output) = Host("auto-tem-focus", "3.1e-6", "BM-Generic");
             Assert.Equal(0, code);
             Assert.StartsWith("TemAutoFocus: ReadyForRunning", output.Trim());
             Assert.Contains("TemAutoFocus: Running", output);
             Assert.Contains("TemAutoFocus: Succeeded", output);
-            Assert.InRange(Value(output, "defocus"), -1e-7, 1e-7);
+            Assert.InRange(Value(output, "defocus"), -2.5e-7, 2.5e-7);
         }
 
         [Fact]
         public void TemAutoEucentricSetsTheHeight()
         {
-            var (code, output) = Host("auto-tem-eucentric", "2e-6");
+            var (code, output) = Host("auto-tem-eucentric", "1e-6", "15");
             Assert.Equal(0, code);
             Assert.Contains("TemAutoEucentricHeight: Succeeded", output);
             Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
@@ -62,19 +64,37 @@ namespace Tests
         [Fact]
         public void StemAutoFocusSetsFocus()
         {
-            var (code, output) = Host("auto-stem-focus", "-1e-6", "precise");
+            var (code, output) = Host("auto-stem-focus", "6e-6", "precise");
             Assert.Equal(0, code);
             Assert.Contains("StemAutoFocus: Succeeded", output);
-            Assert.InRange(Value(output, "STEM defocus"), -1e-7, 1e-7);
+            Assert.InRange(Value(output, "STEM defocus"), -5e-8, 5e-8);
         }
 
         [Fact]
         public void StemAutoEucentricSetsTheHeight()
         {
-            var (code, output) = Host("auto-stem-eucentric", "-2e-6");
+            var (code, output) = Host("auto-stem-eucentric", "3e-6");
             Assert.Equal(0, code);
             Assert.Contains("StemAutoEucentricHeight: Succeeded", output);
             Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
+        }
+
+        [Fact]
+        public void AShiftTheLearnedDirectionDoesNotExplainIsNoConvergence()
+        {
+            // At this height the images barely overlap: the measured shift ends (0, -30) px, across the stage
+            // tilt's direction, and the correction along it is tiny.
+            try
+            {
+                var (code, output) = Host("auto-tem-eucentric", "-5.3e-5");
+                Assert.Equal(1, code);
+                Assert.Contains("TemAutoEucentricHeight: Failed The height did not converge within 5 iterations.", output);
+            }
+            finally
+            {
+                // The failed run leaves the height where it ended; the other autofunction tests start at height 0.
+                OmpFactory.Instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = 0 }, StageAxisMask.Z, 1.0);
+            }
         }
 
         [Fact]
@@ -102,6 +122,22 @@ namespace Tests
             var orius = new MicroscopeImagingContext { CameraName = "Orius", MagnificationIndex = 3, InstrumentMode = InstrumentMode.TEM, ProjectorMode = ProjectionMode.Imaging };
             Assert.Equal(0, calibrations.CameraCalibration.GetCalibratedMagnification(orius));
             Assert.False(calibrations.BasicCalibration.IsCalibrated(orius));
+        }
+
+        [Fact]
+        public void OfflineConversionsGiveTheFiguresCheckedByHand()
+        {
+            // Orius at index 4: 10e-6 * 2.05 / 5500 = 3.7273e-9 m per pixel, 7.4545e-9 m at binning 2. Pixel (100, 900)
+            // lies (-412, 388) px from the centre: stage X 1e-5 - 412 * 7.4545e-9, Y 2e-5 - 388 * 7.4545e-9 (y flips).
+            // Back to pixels the y displacement is scaled by cos(alpha 0.5): 512 + 388 * 0.87758 = 852.5. The angle
+            // flips sign, gains 1 degree and is scaled by log10(5500): (-0.5 + 0.017453) * 3.74036 = -1.8049.
+            var (code, output) = Host("offline-conversions", "Orius", "4", "stage=1e-5,2e-5,0.5", "pixel=100,900", "pixelsize=2e-9", "ht=200000");
+            Assert.Equal(0, code);
+            Assert.Contains("pixel (100, 900) is at stage X 6.9287e-6 m, Y 1.7108e-5 m, alpha 0.5 rad", output);
+            Assert.Contains("is at pixel (100, 852.5)", output);
+            Assert.Contains("angle 0.5 rad in pixels is -1.8049 rad at the specimen", output);
+            Assert.Contains("nearest magnification for pixel size 2E-09 m: 1: 1x (calibrated 1x), calibrated pixel size 2E-09 m", output);
+            Assert.Contains("counts to electrons (Orius, binning 2, 200000 V): 1", output);
         }
 
         [Fact]

@@ -429,9 +429,9 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
 
         private Rendario.SharedObjects.StagePosition GetStagePositionUsingImage(Rendario.SharedObjects.MicroscopeImage image, PointF pixPos)
         {
-            // StagePosition is modified in place before return; whether this touches the image's
-            // own position depends on it being a value type.
-            var result = image.MicroscopeData.Stage.Position;
+            // A copy of the image's stage position (a class): the image keeps its own.
+            var position = image.MicroscopeData.Stage.Position;
+            var result = new Rendario.SharedObjects.StagePosition(position.X, position.Y, position.Z, position.A, position.B);
 
             SizeF pixelSize;
             if (image.SpatialScale.HasValue)
