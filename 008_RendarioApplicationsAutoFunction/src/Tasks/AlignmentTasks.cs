@@ -24,7 +24,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     /// the image shift in proportion to the error (defocus or height). The task measures that
     /// shift between an image at each of two tilts, learns how the shift follows the corrected
     /// quantity from one known step (and again from each larger correction), then corrects until
-    /// the correction falls below the convergence limit.
+    /// the measured shift stands for less than the convergence limit.
     /// </summary>
     public abstract class TiltShiftAlignmentTask : AutoFunctionTask
     {
@@ -92,7 +92,9 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                     ReportProgress((double)iteration / MaximumIterations);
                     ReportMessage($"Iteration {iteration}: shift ({shift.Width:0.00}, {shift.Height:0.00}) px, {QuantityName} corrected by {correction:0.###e+0} m to {Quantity:0.###e+0} m");
 
-                    if (Math.Abs(correction) < ConvergenceLimit)
+                    // Converged when the whole measured shift, not only its part along the learned
+                    // direction, stands for less than the limit.
+                    if (Math.Sqrt(Dot(shift, shift) / sensitivity) < ConvergenceLimit)
                     {
                         Finish();
                         ReportProgress(1.0);
@@ -330,7 +332,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     /// <summary>
     /// Eucentric height by stage tilt: an object off the tilt axis moves in the image when the
     /// stage tilts, in proportion to its height error. The height (Z) is corrected until the
-    /// correction is below MinimumZConvergence. The stage tilt is put back afterwards.
+    /// measured shift stands for less than MinimumZConvergence. The stage tilt is put back afterwards.
     /// </summary>
     public class AutoEucentricHeightStageTiltTask : TiltShiftAlignmentTask
     {
