@@ -18,21 +18,6 @@ namespace Tests
     [Collection("Microscope")]
     public class AutoTests
     {
-        static (int Code, string Output) Host(params string[] args)
-        {
-            var previous = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                return (global::Host.Program.Main(args), output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-        }
-
         static double Value(string output, string label)
         {
             var line = output.Split('\n').Last(l => l.StartsWith(label + ":"));
@@ -44,7 +29,7 @@ namespace Tests
         [Fact]
         public void TemAutoFocusSetsFocusAndReportsItsStates()
         {
-            var (code, output) = Host("auto-tem-focus", "3.1e-6", "BM-Generic");
+            var (code, output) = WebTestUtils.Host("auto-tem-focus", "3.1e-6", "BM-Generic");
             Assert.Equal(0, code);
             Assert.StartsWith("TemAutoFocus: ReadyForRunning", output.Trim());
             Assert.Contains("TemAutoFocus: Running", output);
@@ -55,7 +40,7 @@ namespace Tests
         [Fact]
         public void TemAutoEucentricSetsTheHeight()
         {
-            var (code, output) = Host("auto-tem-eucentric", "1e-6", "15");
+            var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "1e-6", "15");
             Assert.Equal(0, code);
             Assert.Contains("TemAutoEucentricHeight: Succeeded", output);
             Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
@@ -64,7 +49,7 @@ namespace Tests
         [Fact]
         public void StemAutoFocusSetsFocus()
         {
-            var (code, output) = Host("auto-stem-focus", "6e-6", "precise");
+            var (code, output) = WebTestUtils.Host("auto-stem-focus", "6e-6", "precise");
             Assert.Equal(0, code);
             Assert.Contains("StemAutoFocus: Succeeded", output);
             Assert.InRange(Value(output, "STEM defocus"), -5e-8, 5e-8);
@@ -73,7 +58,7 @@ namespace Tests
         [Fact]
         public void StemAutoEucentricSetsTheHeight()
         {
-            var (code, output) = Host("auto-stem-eucentric", "3e-6");
+            var (code, output) = WebTestUtils.Host("auto-stem-eucentric", "3e-6");
             Assert.Equal(0, code);
             Assert.Contains("StemAutoEucentricHeight: Succeeded", output);
             Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
@@ -86,7 +71,7 @@ namespace Tests
             // tilt's direction, and the correction along it is tiny.
             try
             {
-                var (code, output) = Host("auto-tem-eucentric", "-5.3e-5");
+                var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "-5.3e-5");
                 Assert.Equal(1, code);
                 Assert.Contains("TemAutoEucentricHeight: Failed The height did not converge within 5 iterations.", output);
             }
@@ -100,7 +85,7 @@ namespace Tests
         [Fact]
         public void AbortEndsTheRunAborted()
         {
-            var (code, output) = Host("auto-abort");
+            var (code, output) = WebTestUtils.Host("auto-abort");
             Assert.Equal(0, code);
             Assert.Contains("TemAutoEucentricHeight: Aborted", output);
             Assert.DoesNotContain("Succeeded", output);
@@ -110,7 +95,7 @@ namespace Tests
         [Fact]
         public void OfflineCalibrationsGiveTheTablesValues()
         {
-            var (code, output) = Host("offline-calibrations", "Default", "4");
+            var (code, output) = WebTestUtils.Host("offline-calibrations", "Default", "4");
             Assert.Equal(0, code);
             Assert.Contains("1: 100x (calibrated 110x)", output);
             Assert.Contains("nearest calibrated magnification to 3000: 4: 5000x", output);
@@ -131,7 +116,7 @@ namespace Tests
             // lies (-412, 388) px from the centre: stage X 1e-5 - 412 * 7.4545e-9, Y 2e-5 - 388 * 7.4545e-9 (y flips).
             // Back to pixels the y displacement is scaled by cos(alpha 0.5): 512 + 388 * 0.87758 = 852.5. The angle
             // flips sign, gains 1 degree and is scaled by log10(5500): (-0.5 + 0.017453) * 3.74036 = -1.8049.
-            var (code, output) = Host("offline-conversions", "Orius", "4", "stage=1e-5,2e-5,0.5", "pixel=100,900", "pixelsize=2e-9", "ht=200000");
+            var (code, output) = WebTestUtils.Host("offline-conversions", "Orius", "4", "stage=1e-5,2e-5,0.5", "pixel=100,900", "pixelsize=2e-9", "ht=200000");
             Assert.Equal(0, code);
             Assert.Contains("pixel (100, 900) is at stage X 6.9287e-6 m, Y 1.7108e-5 m, alpha 0.5 rad", output);
             Assert.Contains("is at pixel (100, 852.5)", output);
@@ -143,7 +128,7 @@ namespace Tests
         [Fact]
         public void AFailedRunReportsTheReasonAndLeavesTheFocus()
         {
-            var (code, output) = Host("auto-stem-focus", "1e-6", "rough", "NoSuchDetector");
+            var (code, output) = WebTestUtils.Host("auto-stem-focus", "1e-6", "rough", "NoSuchDetector");
             Assert.Equal(1, code);
             Assert.Contains("StemAutoFocus: Failed No detectors", output);
             Assert.Equal(1e-6, Value(output, "STEM defocus"), 12);

@@ -8,27 +8,12 @@ namespace Tests
     /// <summary>Part 023: result pyramids rendered from a classified measurement.</summary>
     public class RenderTests
     {
-        static (int Code, string Output) Host(params string[] args)
-        {
-            var previous = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                return (global::Host.Program.Main(args), output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-        }
-
         [Fact]
         public void ClassifiedPointsRenderOnePyramidPerMineralAndTheCountRatesBetweenMinAndMax()
         {
             var folder = Path.Combine(Path.GetTempPath(), "render-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            var (code, output) = Host("render-results", Path.Combine(folder, "m.db"), Path.Combine(folder, "images"), "64", "48",
+            var (code, output) = WebTestUtils.Host("render-results", Path.Combine(folder, "m.db"), Path.Combine(folder, "images"), "64", "48",
                 "0,0,16,16=Quartz:100:0.9", "16,0,16,16=Pyrite:50:0.5", "0,16,8,8=Quartz:150:0");
 
             Assert.Equal(0, code);
