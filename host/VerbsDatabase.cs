@@ -205,7 +205,15 @@ namespace Host
                 {
                     var recipeId = new Rendario.Applications.WelterenMineral.Report.Query.Common.RecipeLoaderFactory(context).GetClassifiedRecipeId().FirstOrDefault();
                     var minerals = args.Length > 2 ? MineralReferenceFile.Load(args[2]).Database : null;
-                    Console.WriteLine("created " + engine.CreateAllSecondaryLists(context, transaction, recipeId, minerals, Path.GetFullPath(args[1]), true));
+                    try
+                    {
+                        Console.WriteLine("created " + engine.CreateAllSecondaryLists(context, transaction, recipeId, minerals, Path.GetFullPath(args[1]), true));
+                    }
+                    catch (FileFormatException e)
+                    {
+                        Console.WriteLine("refused: " + e.Message);
+                        return 1;
+                    }
                 }
                 else
                 {
