@@ -58,11 +58,17 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                 references.ForEach(r => r.SetValue(entity, null));
             }
 
-            _context.Database.UseTransaction((DbTransaction)_transaction);
+            // They are added through a context of their own on the caller's connection and transaction, let go with it:
+            // the caller's context may be in use on another thread meanwhile (the element images' quantified elements are
+            // written while the classification queries and writes through it), and a change tracker serves one thread at
+            // a time. (Its lock is its own: the caller's context holds the database's.)
+            var context = XRayDbContext.Factory((DbConnection)_context.Database.Connection, false, ((IXRayDbContext)_context).ConnectionMode,
+                new Utils.ReaderWriterLockSlimTrace(new System.Threading.ReaderWriterLockSlim()));
+            context.Database.UseTransaction((DbTransaction)_transaction);
             try
             {
-                _context.Set<T>().AddRange(entities);
-                foreach (var related in _context.ChangeTracker.Entries().Where(e => !(e.Entity is T)).ToList())
+                context.Set<T>().AddRange(entities);
+                foreach (var related in context.ChangeTracker.Entries().Where(e => !(e.Entity is T)).ToList())
                 {
                     // Parts of T's own row (entities split from the same table, e.g. a fragment's mask) are inserted with it.
                     if (SharesTable(related.Entity))
@@ -74,29 +80,11 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                         related.State = EntityState.Unchanged;
                     }
                 }
-                _context.SaveChanges();
-                // Only the inserted entities are let go: detaching the others would cut the links of entities split from
-                // one row (a fragment loses its mask) before their own writer runs. Detaching also makes the context cut
-                // the entity's links to entities it still tracks (a particle would lose its properties and fragments);
-                // the caller keeps using the entities, so their links are put back.
-                var inserted = _context.ChangeTracker.Entries().Where(e => e.Entity is T).ToList();
-                var navigations = Navigations();
-                var links = inserted.Select(e => navigations.Select(n => Snapshot(n.GetValue(e.Entity))).ToArray()).ToList();
-                foreach (var entry in inserted)
-                {
-                    entry.State = EntityState.Detached;
-                }
-                for (var k = 0; k < inserted.Count; k++)
-                {
-                    for (var n = 0; n < navigations.Count; n++)
-                    {
-                        Restore(inserted[k].Entity, navigations[n], links[k][n]);
-                    }
-                }
+                context.SaveChanges();
             }
             finally
             {
-                _context.Database.UseTransaction(null);
+                context.Dispose();
                 var i = 0;
                 foreach (var entity in entities)
                 {
@@ -106,36 +94,6 @@ namespace Rendario.Applications.WelterenMineral.Database.BulkInsert
                         references[r].SetValue(entity, values[r]);
                     }
                 }
-            }
-        }
-
-        /// <summary>
-        /// T's links to other entities: its properties of a class type other than text and arrays (single references and collections).
-        /// </summary>
-        private static List<System.Reflection.PropertyInfo> Navigations()
-        {
-            return typeof(T).GetProperties().Where(p => p.GetSetMethod(true) != null && p.GetIndexParameters().Length == 0 && !p.PropertyType.IsValueType
-                && p.PropertyType != typeof(string) && !p.PropertyType.IsArray).ToList();
-        }
-
-        private static object Snapshot(object value)
-        {
-            return value is System.Collections.IList list ? list.Cast<object>().ToList() : value;
-        }
-
-        private static void Restore(object entity, System.Reflection.PropertyInfo navigation, object held)
-        {
-            if (held is List<object> items && navigation.GetValue(entity) is System.Collections.IList list)
-            {
-                if (list.Count != items.Count)
-                {
-                    list.Clear();
-                    items.ForEach(item => list.Add(item));
-                }
-            }
-            else if (!(held is List<object>) && navigation.GetValue(entity) == null && held != null)
-            {
-                navigation.SetValue(entity, held);
             }
         }
 
