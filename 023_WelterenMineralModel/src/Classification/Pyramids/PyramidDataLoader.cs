@@ -60,8 +60,7 @@ LIMIT {1} OFFSET {2}";
         }
 
         /// <summary>
-        /// If the table is empty, MIN and MAX return one row of NULLs, and GetDouble throws on
-        /// those.
+        /// If the table is empty, MIN and MAX return one row of NULLs: the range is then (0, 0).
         /// </summary>
         public (double min, double max) GetCountRateMinMax(IXRayDbContext context)
         {
@@ -71,7 +70,7 @@ LIMIT {1} OFFSET {2}";
 
                 using (var reader = command.ExecuteReader())
                 {
-                    if (reader.Read())
+                    if (reader.Read() && !reader.IsDBNull(0))
                         return (reader.GetDouble(0), reader.GetDouble(1));
                 }
             }
