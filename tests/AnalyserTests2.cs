@@ -52,7 +52,7 @@ namespace Tests
             return ReportsMeasurement.Run(make.Concat(new[] { "--width", width.ToString() }).ToArray()).Last().Split(' ')[2];
         }
 
-        private const string Quartz = "Si=46.74,O=53.26", Hematite = "Fe=69.94,O=30.06", Corundum = "Al=52.93,O=47.07";
+        private const string Quartz = "Si=46.74,O=53.26", Hematite = "Fe=69.94,O=30.06", Corundum = "Al=52.93,O=47.07", Pyrite = "S=53.45,Fe=46.55";
 
         public void Dispose()
         {
@@ -104,15 +104,30 @@ namespace Tests
         }
 
         [Fact]
-        public void AMineralAddedInTheEditorIsClassified()
+        public void MineralsAddedInTheEditorAreClassifiedAndQuantified()
         {
-            var tileSet = Measurement(8, (Quartz, 24), (Hematite, 18), (Corundum, 6));
+            // Corundum and a sulphide, pyrite, neither of them reference minerals.
+            var tileSet = Measurement(8, (Quartz, 24), (Hematite, 18), (Corundum, 6), (Pyrite, 8));
             ReportsMeasurement.Run("mre-add-mineral", Reference, "Oxides|Corundum group|Corundum|Corundum", "#4060C0", "Al=52.93", "O=47.07");
             ReportsMeasurement.Run("mre-mineral-classifiable", Reference, "Corundum", "4.02");
-            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite", "Corundum");
+            ReportsMeasurement.Run("mre-add-mineral", Reference, "Sulphides|Pyrite group|Pyrite|Pyrite", "#C0B040", "Fe=46.55", "S=53.45");
+            ReportsMeasurement.Run("mre-mineral-classifiable", Reference, "Pyrite", "5.01");
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite", "Corundum", "Pyrite");
 
-            Assert.Equal(new[] { "classified with Sand", "  Corundum: 6 points", "  Hematite: 18 points", "  Quartz: 24 points" },
-                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(4));
+            Assert.Equal(new[] { "classified with Sand", "  Corundum: 6 points", "  Hematite: 18 points", "  Pyrite: 8 points", "  Quartz: 24 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(5));
+            Assert.Contains("Pyrite: S 53.45%, Fe 46.55%", ReportsMeasurement.Run("measurement-quant", Reference, Project, tileSet));
+        }
+
+        [Fact]
+        public void AMeasurementWithoutParticlesIsClassifiedEmpty()
+        {
+            // 4 x 2 points, in which the particulation finds no particle: no point to classify, no count rate range.
+            var tileSet = Measurement(4, (Quartz, 8));
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Hematite");
+
+            Assert.Equal(new[] { "classified with Sand", "particles 0, grains 0, sum spectra 0", "element concentrations 0 of 0 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand"));
         }
 
         [Fact]
