@@ -31,12 +31,12 @@ namespace Host
         private static string F(double v) => v.ToString("G6", Inv);
 
         /// <summary>Creates the instrument, runs the job, destroys it again; driver errors are printed.</summary>
-        internal static int WithInstrument(Func<IInstrument, int> job)
+        internal static int WithInstrument(Func<IInstrument, int> job, OmpConfigurationBase configuration = null)
         {
             IInstrument instrument;
             try
             {
-                instrument = OneOmpFactory.CreateOneOMP(new OmpConfigurationBase());
+                instrument = OneOmpFactory.CreateOneOMP(configuration ?? new OmpConfigurationBase());
             }
             catch (NotSupportedException e)
             {
@@ -492,19 +492,26 @@ namespace Host
             });
         }
 
-        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [--missing]  dose-fractionated acquisitions (default BM-Falcon, 4 fractions, 1 acquisition) in an acquisition run of the camera offload service: the driver offloads the fractions the camera writes into the service's storage STORAGE_ROOT; prints each acquisition and the run's offloads (--missing: the camera's storage is not the service's, so the offload fails and the next acquisition is refused)")]
+        [Verb("tem-offload", "HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [server=VERSION] [--eer] [--missing]  dose-fractionated acquisitions (default BM-Falcon, 4 fractions, 1 acquisition) in an acquisition run of the camera offload service, registered at the DMP: the driver offloads the fractions the camera writes into the service's storage STORAGE_ROOT (a Falcon's through the service, a BioQuantum's file by file, a Ceta-F's registered); --eer: EER fractions of a Falcon 4 (server 7.3 or later) and its gain reference registered; prints each acquisition, the run's offload jobs and the files stored for the run (--missing: the camera's storage is not the service's, so the offload fails and the next acquisition is refused)")]
         static int TemOffload(string[] args)
         {
             var missing = args.Contains("--missing");
+            var eer = args.Contains("--eer");
             var options = args.Where(a => a.Contains('=')).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0].ToLowerInvariant(), kv => kv[1]);
             args = args.Where(a => !a.StartsWith("--") && !a.Contains('=')).ToArray();
             if (args.Length < 3)
             {
-                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [--missing]");
+                Console.WriteLine("usage: tem-offload HOST PORT STORAGE_ROOT [CAMERA] [fractions=N] [count=K] [server=VERSION] [--eer] [--missing]");
                 return 2;
             }
             var fractions = options.TryGetValue("fractions", out var f) ? int.Parse(f, Inv) : 4;
             var count = options.TryGetValue("count", out var c) ? int.Parse(c, Inv) : missing ? 2 : 1;
+            if (options.TryGetValue("server", out var version))
+            {
+                MicroscopeStub.SimulatedMicroscope.Current.ServerVersion = version;
+            }
+            // The storage root with its closing separator: the names the driver makes relative to it start without one.
+            var root = Path.GetFullPath(args[2]).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var factory = new ProxyFactory();
             var host = args[0];
             var port = uint.Parse(args[1], Inv);
@@ -530,6 +537,8 @@ namespace Host
                 {
                     if (update.CameraOffloadJob.AcquisitionRunId == run.AcquisitionRunId && update.CameraOffloadJob.IsCompleted) jobs[update.CameraOffloadJob.CameraOffloadJobId] = update.CameraOffloadJob;
                 };
+                // The application's configuration: the BioQuantum writes its fractions into the service's storage.
+                var configuration = new OmpConfigurationBase { BioQuantumCameraDetectorRootStoragePath = missing ? string.Empty : root };
                 try
                 {
                     return WithInstrument(instrument =>
@@ -545,7 +554,7 @@ namespace Host
                         // The camera's storage server writes into the offload service's storage (unless --missing).
                         if (!missing)
                         {
-                            MicroscopeStub.SimulatedMicroscope.Current.CameraList.OfType<IomAcquisitionCameraRCW.SimulatedCamera>().First(x => x.Name == camera.Name).StorageRoot = Path.GetFullPath(args[2]);
+                            MicroscopeStub.SimulatedMicroscope.Current.CameraList.OfType<IomAcquisitionCameraRCW.SimulatedCamera>().First(x => x.Name == camera.Name).StorageRoot = root;
                         }
                         for (var i = 1; i <= count; i++)
                         {
@@ -555,20 +564,26 @@ namespace Host
                             acqParams.Exposure.ExposureTime = 0.1;
                             acqParams.Readout.IntermediateImages = true;
                             var fractionating = (IFractionatingParams)acqParams;
-                            fractionating.FractionationType = Fractionation(camera.Fractionating, fractions);
+                            fractionating.FractionationType = eer ? new EerFractionation() : Fractionation(camera.Fractionating, fractions);
                             fractionating.FractionStorageParameters = new DMPImageStorageParameters
                             {
-                                AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = false, Path = run.AcquisitionRunId, FileNamePrefix = $"{i}_",
-                                FileFormat = ImageFileFormat.Mrc, DoseFractionationOutputFormat = DoseFractionationOutputFormat.Individual,
+                                AcquisitionRunId = run.AcquisitionRunId, RegisterAtDMP = true, Path = run.AcquisitionRunId, FileNamePrefix = $"{i}_",
+                                FileFormat = ImageFileFormat.Mrc, DoseFractionationOutputFormat = DoseFractionationOutputFormat.Individual, StoreGainReferenceImage = eer,
                             };
                             if (camera.InsertionState != DetectorInsertionState.Inserted) camera.Insert();
                             PrintImage($"acquisition {i} on {camera.Name}", camera.AcquireImage(acqParams).RawImage);
-                            // The offloads of the run end before the next acquisition checks them.
+                            // The offloads of the run, and those the driver schedules after them, end before the next acquisition checks them.
                             var until = DateTime.UtcNow.AddSeconds(60);
+                            var quietSince = DateTime.UtcNow;
+                            var done = -1;
                             AcquisitionRunModel state;
-                            while (((state = cameraOffload.GetAcquisitionRun(run.AcquisitionRunId, TimeSpan.FromSeconds(10))).NrOfInProgressOffloads > 0
-                                    || state.NrOfFinishedOffloads + state.NrOfFailedOffloads < i) && DateTime.UtcNow < until)
+                            while (true)
                             {
+                                state = cameraOffload.GetAcquisitionRun(run.AcquisitionRunId, TimeSpan.FromSeconds(10));
+                                var now = (int)(state.NrOfFinishedOffloads + state.NrOfFailedOffloads);
+                                if (state.NrOfInProgressOffloads > 0 || now < i || now != done) quietSince = DateTime.UtcNow;
+                                done = now;
+                                if (DateTime.UtcNow - quietSince > TimeSpan.FromSeconds(1) || DateTime.UtcNow > until) break;
                                 System.Threading.Thread.Sleep(100);
                             }
                             Console.WriteLine($"run: {state.NrOfFinishedOffloads} offloaded, {state.NrOfFailedOffloads} failed, {state.NrOfInProgressOffloads} in progress, {state.BytesOffloaded} bytes");
@@ -576,10 +591,15 @@ namespace Host
                         System.Threading.Thread.Sleep(200);
                         foreach (var job in jobs.Values.OrderBy(j => j.ScheduledAtUtc))
                         {
-                            Console.WriteLine($"  offload job {job.AcquisitionImageType} {job.Status}: {job.BytesOffloaded} bytes at {job.RelativeAcquisitionFileLocation}");
+                            Console.WriteLine($"  offload job {job.AcquisitionImageType} {job.Status}: {job.BytesOffloaded} bytes at {job.RelativeAcquisitionFileLocation} ({job.OffloadAction})");
+                        }
+                        var stored = Path.Combine(root, run.AcquisitionRunId);
+                        foreach (var file in Directory.Exists(stored) ? Directory.GetFiles(stored, "*", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal) : Enumerable.Empty<string>())
+                        {
+                            Console.WriteLine($"  stored {file.Substring(root.Length)}: {new FileInfo(file).Length} bytes");
                         }
                         return 0;
-                    });
+                    }, configuration);
                 }
                 finally
                 {

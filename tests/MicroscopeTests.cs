@@ -301,7 +301,7 @@ namespace Tests
         public void CamerasAcquireLiveFractionatedCountingAndPreview()
         {
             var store = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "microscope-tests-" + Guid.NewGuid().ToString("N"));
-            Assert.Contains("cameras: BM-Ceta, BM-Falcon, BM-Generic, BM-BioQuantum, Flucam, BM-CetaF", Verb("tem-create").Output);
+            Assert.Contains("cameras: BM-Ceta, BM-Falcon, BM-Generic, BM-BioQuantum, Flucam, BM-CetaF, BM-Falcon4", Verb("tem-create").Output);
             Assert.Contains("image from Flucam (CAMERA): 128 x 128", Verb("tem-camera", "Flucam", "128", "128", "0.1").Output);
             Assert.Contains("image from BM-Generic live, first frame: 64 x 64", Verb("tem-camera", "BM-Generic", "64", "64", "--live").Output);
             Assert.Contains("counting: linear mode supported", Verb("tem-camera", "BM-Falcon", "64", "64", "--counting").Output);
@@ -387,6 +387,19 @@ namespace Tests
 
             var cetaF = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-CetaF", "fractions=2");
             Assert.Contains($"offload job Unknown Completed: {2 * (16 + 512 * 512 * 2)} bytes", cetaF.Output);
+
+            // EER (a Falcon 4 from server 7.3): every 4 ms frame of 0.1 s stored, the gain reference the server names registered.
+            var eer = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-Falcon4", "server=7.3.0.0", "--eer");
+            Assert.Contains($"offload job Source_TFS_EER Completed: {25 * (16 + 256 * 256 * 2)} bytes", eer.Output);
+            Assert.Matches($"offload job GainReference Completed: {16 + 256 * 256 * 2} bytes at .*\\.gain \\(Register\\)", eer.Output);
+            Assert.Contains("AcquisitionException: EerFractionation is not supported by FALCON4.",
+                MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-Falcon4", "--eer").Output);
+
+            // The BioQuantum's fractions (MRC by the application's setting) moved into the storage one by one.
+            var gatan = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-BioQuantum", "fractions=3");
+            Assert.Contains("run: 3 offloaded, 0 failed", gatan.Output);
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(gatan.Output, $"stored .*_Fractions.mrc: {16 + 256 * 256 * 2} bytes").Count);
+            Assert.DoesNotContain("0001.mrc:", gatan.Output);
 
             var missing = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "--missing");
             Assert.Equal(1, missing.Code);

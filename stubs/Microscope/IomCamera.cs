@@ -1,5 +1,5 @@
 // Stands in for the microscope server's camera interop (IomAcquisitionCoreRCW, IomAcquisitionCameraRCW): simulated
-// cameras (a Ceta, a Falcon, a BioQuantum, a Flucam and a generic one) that insert, retract and acquire 16-bit
+// cameras (a Ceta, a Falcon 4i and a Falcon 4, a BioQuantum, a Flucam and a generic one) that insert, retract and acquire 16-bit
 // images of the asked readout area and binning. The image shows a synthetic specimen that moves with the stage
 // (x, y), and with image shift and beam tilt times defocus, and blurs with defocus and stage height.
 using System;
@@ -160,6 +160,23 @@ namespace IomAcquisitionCameraRCW
             return files;
         }
 
+        /// <summary>
+        /// The gain reference an EER recording needs (its frames are stored uncorrected): the camera's gain over the
+        /// readout area (1 everywhere), written beside the fractions as prefix + label + ".gain"; returns its name
+        /// relative to the storage root.
+        /// </summary>
+        public string StoreEerGainReference(RawImage image)
+        {
+            var root = System.IO.Path.GetFullPath(RootStoragePath);
+            var fileName = System.IO.Path.Combine(root, FractionStorageParameters.Path ?? string.Empty, (FractionStorageParameters.FileNamePrefix ?? string.Empty) + RecordingLabel + ".gain");
+            var gain = image.Clone();
+            for (var y = 0; y < image.Descriptor.Height; y++)
+                for (var x = 0; x < image.Descriptor.Width; x++)
+                    gain.SetValue(x, y, 1);
+            Rendario.Imaging.IO.ImageFileWriter.Save(fileName, gain);
+            return fileName.Substring(root.Length).TrimStart(System.IO.Path.DirectorySeparatorChar);
+        }
+
         /// <summary>Brings the settings into the camera's limits; returns whether anything changed.</summary>
         public bool Revise()
         {
@@ -208,6 +225,11 @@ namespace IomAcquisitionCameraRCW
             metadata.Detectors.Add(new ImagingDetector { DetectorName = Camera.Name, DarkGainCorrectionType = ImagingDetector_DarkGainCorrectionType.HW_CORRECT });
             metadata.CustomProperties.Set("ExposureTime", Context.ExposureTime);
             Context.StoreFractions(image);
+            if (Context.Fractionation is IEerFractionation && !string.IsNullOrEmpty(Context.RecordingLabel))
+            {
+                // The server names the EER gain reference in the image's metadata.
+                metadata.CustomProperties.Set($"Detectors[{Camera.Name}].EerGainReference", Context.StoreEerGainReference(image));
+            }
             Context.Output.Push(image, metadata);
             if (Context.AcquisitionMode == CameraAcquisitionMode.Snapshot) State = TaskState.eTaskStateIdle;
         }
@@ -336,7 +358,7 @@ namespace IomAcquisitionCameraRCW
 
     public class SimulatedFalcon : SimulatedCamera, IFalconEC
     {
-        public SimulatedFalcon(string name) : base(name, "Falcon 4i", enCameraLocation.BottomMount, 4096, 14e-6)
+        public SimulatedFalcon(string name, string commercialName = "Falcon 4i") : base(name, commercialName, enCameraLocation.BottomMount, 4096, 14e-6)
         {
             DoseSensitive = true;
             StorageRoot = new StorageServerWrapper.Shared.StorageServerFactoryMultiCamera().StorageRoot;

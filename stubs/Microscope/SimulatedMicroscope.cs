@@ -63,6 +63,7 @@ namespace MicroscopeStub
             new IomAcquisitionCameraRCW.SimulatedBioQuantum("BM-BioQuantum"),
             new IomAcquisitionCameraRCW.SimulatedFlucam("Flucam"),
             new IomAcquisitionCameraRCW.SimulatedCapCeta("BM-CetaF"),
+            new IomAcquisitionCameraRCW.SimulatedFalcon("BM-Falcon4", "Falcon 4"),
         };
         public object EnergyFilter { get; set; } = new IomEnergyFilterRCW.SimulatedEnergyFilter();
         public object Scan { get; set; } = new IomAcquisitionScanRCW.SimulatedScan();

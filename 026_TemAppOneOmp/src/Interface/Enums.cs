@@ -233,7 +233,8 @@ namespace Rendario.Applications.Common.Omp.Interface
         Undefined,
         FALCON3,
         FALCON4,
-        Falcon4,
+        // The type providers answer FALCON4; the detector's checks name Falcon4: one type.
+        Falcon4 = FALCON4,
     }
 
     public enum FegFlashingType

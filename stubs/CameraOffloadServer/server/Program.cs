@@ -270,25 +270,27 @@ sealed class ServiceState
         try
         {
             var target = job.AbsoluteAcquisitionFileLocation;
+            // A relative source lies in the storage root (the files a Gatan camera writes there).
+            var source = job.Source == null ? null : Path.Combine(Root, job.Source);
             switch (job.OffloadAction)
             {
                 case CameraOffloadJobAction.Delete:
-                    File.Delete(job.Source);
+                    File.Delete(source);
                     break;
                 case CameraOffloadJobAction.Move:
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                    File.Move(job.Source, target, true);
+                    File.Move(source, target, true);
                     break;
                 case CameraOffloadJobAction.Register:
                     // The file already stands in the storage (at the source when one is named); it is only registered.
-                    target = job.Source ?? target;
+                    target = source ?? target;
                     if (!File.Exists(target))
                     {
                         throw new FileNotFoundException($"{target} does not exist.");
                     }
                     break;
                 default:
-                    if (job.Source == null)
+                    if (source == null)
                     {
                         // No source: the camera writes the file into the storage itself (fractions, Source_TFS); wait for it.
                         for (var waited = 0; !File.Exists(target) && waited < 50; waited++) await Task.Delay(100);
@@ -296,7 +298,7 @@ sealed class ServiceState
                         break;
                     }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                    File.Copy(job.Source, target, true);
+                    File.Copy(source, target, true);
                     break;
             }
 
