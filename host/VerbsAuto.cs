@@ -157,6 +157,15 @@ namespace Host
             }
         }
 
+        /// <summary>TEM imaging on [CAMERA] (default Default) at [MAG_INDEX] (default 4).</summary>
+        static MicroscopeImagingContext TemImagingContext(string[] positional) => new MicroscopeImagingContext
+        {
+            CameraName = positional.Length > 0 ? positional[0] : "Default",
+            MagnificationIndex = positional.Length > 1 ? int.Parse(positional[1], CultureInfo.InvariantCulture) : 4,
+            InstrumentMode = InstrumentMode.TEM,
+            ProjectorMode = ProjectionMode.Imaging
+        };
+
         [Verb("offline-conversions", "[CAMERA] [MAG_INDEX] [image=WxH] [binning=N] [stage=X,Y,ALPHA] [pixel=X,Y] [angle=RAD] [pixelsize=M] [ht=V]   the offline calibrations' conversions in TEM imaging (defaults Default 4 image=1024x1024 binning=2 stage=1e-5,2e-5,0 pixel=612,412 angle=0.5 pixelsize=1e-9 ht=300000): a pixel of an image to its stage position and back, an angle from pixels to the specimen, the nearest magnification for a pixel size, the counts-to-electrons factor")]
         static int OfflineConversions(string[] args)
         {
@@ -166,13 +175,7 @@ namespace Host
                 (options.TryGetValue(key, out var value) ? value : defaultValue).Split(',', 'x').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 
             ICalibrationService calibrations = new OfflineCalibrations();
-            var context = new MicroscopeImagingContext
-            {
-                CameraName = positional.Length > 0 ? positional[0] : "Default",
-                MagnificationIndex = positional.Length > 1 ? int.Parse(positional[1], CultureInfo.InvariantCulture) : 4,
-                InstrumentMode = InstrumentMode.TEM,
-                ProjectorMode = ProjectionMode.Imaging
-            };
+            var context = TemImagingContext(positional);
             var basic = calibrations.BasicCalibration;
             var camera = calibrations.CameraCalibration;
 
@@ -221,13 +224,7 @@ namespace Host
         static int OfflineCalibrations(string[] args)
         {
             ICalibrationService calibrations = new OfflineCalibrations();
-            var context = new MicroscopeImagingContext
-            {
-                CameraName = args.Length > 0 ? args[0] : "Default",
-                MagnificationIndex = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 4,
-                InstrumentMode = InstrumentMode.TEM,
-                ProjectorMode = ProjectionMode.Imaging
-            };
+            var context = TemImagingContext(args);
             Console.WriteLine($"context: {context}");
 
             Console.WriteLine("magnifications:");
