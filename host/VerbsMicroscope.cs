@@ -563,7 +563,11 @@ namespace Host
                             acqParams.Readout.FixedReadoutArea = CameraReadoutArea.EighthSensor;
                             acqParams.Exposure.ExposureTime = 0.1;
                             acqParams.Readout.IntermediateImages = true;
-                            var fractionating = (IFractionatingParams)acqParams;
+                            if (!(acqParams is IFractionatingParams fractionating))
+                            {
+                                Console.WriteLine($"{camera.Name} does not record dose fractions: nothing to offload");
+                                return 1;
+                            }
                             fractionating.FractionationType = eer ? new EerFractionation() : Fractionation(camera.Fractionating, fractions);
                             fractionating.FractionStorageParameters = new DMPImageStorageParameters
                             {

@@ -77,7 +77,7 @@ namespace Host
             });
         }
 
-        [Verb("tem-pillar", "SUBSYSTEM [KEY=VALUE]...  set and print a part of the column: energy-filter [mode=Off|Imaging|Spectroscopy] [slit=in|out] [width=EV] [shift=EV] [ht=EV] [drift=V] [adjust=V] [aperture=NAME]; monochromator; probe-corrector [3fold=X,Y] [coma=X,Y] [coarse=X,Y]; distortion [distortion=X,Y] [correction=X,Y] [collection=X,Y;X,Y...]; projection [image=X,Y] [diffraction=X,Y] [magcorrection=X,Y]; beam [ac-tilt=X,Y] [ac-shift=X,Y] [dc-tilt=X,Y] [dc-shift=X,Y]; screen [position=lowered|raised] [measure=1]; ivis; cmos; edx [insert=1|retract=1] [enable=1|disable=1] [task=1]; health PUBLISHER [start=1] [stop=1] [KEY=NUMBER|true|false]")]
+        [Verb("tem-pillar", "SUBSYSTEM [KEY=VALUE]...  set and print a part of the column: energy-filter [mode=Off|Imaging|Spectroscopy] [slit=in|out] [width=EV] [shift=EV] [ht=EV] [drift=V] [adjust=V] [aperture=NAME]; monochromator; probe-corrector [3fold=X,Y] [coma=X,Y] [coarse=X,Y]; distortion [distortion=X,Y] [correction=X,Y] [collection=X,Y;X,Y...]; projection [image=X,Y] [diffraction=X,Y] [magcorrection=X,Y]; beam [ac-tilt=X,Y] [ac-shift=X,Y] [dc-tilt=X,Y] [dc-shift=X,Y]; screen [position=lowered|raised] [measure=1]; ivis; cmos; edx [insert=1|retract=1] [enable=1|disable=1] [bins=N] [dispersion=EV] [shaping=S] [task=1]; health PUBLISHER [start=1] [stop=1] [KEY=NUMBER|true|false]")]
         static int TemPillar(string[] args)
         {
             if (args.Length == 0)
@@ -245,6 +245,8 @@ namespace Host
             Console.WriteLine($"EDX available: {instrument.Configuration.EdxAvailable}");
             foreach (var detector in detectors)
             {
+                // A Super-X detector's task acquires into the contexts made on it.
+                var context = (detector as ISuperXDetector)?.CreateContext();
                 foreach (var option in options)
                 {
                     switch (option.Key)
@@ -253,20 +255,35 @@ namespace Host
                         case "retract": detector.Retract(); break;
                         case "enable": detector.Enable(); break;
                         case "disable": detector.Disable(); break;
+                        case "bins" when context != null: context.BinCount = int.Parse(option.Value, Inv); break;
+                        case "dispersion" when context != null: context.Dispersion = D(option.Value); break;
+                        case "shaping" when context != null: context.ShapingTime = D(option.Value); break;
                         case "task":
                             var task = detector.CreateTask();
                             task.Start();
                             task.Wait();
                             task.Stop();
-                            Console.WriteLine($"{detector.Name}: task started, waited for and stopped");
+                            Console.WriteLine($"{detector.Name} task: {Spectrum(context)}");
                             break;
                         default: return Unknown(option);
                     }
                 }
                 Console.WriteLine($"{detector.Name} ({detector.CommercialName}, {detector.Type}): {detector.InsertionState}, {(detector.IsEnabled ? "enabled" : "disabled")}, {(detector.IsRetractable ? "retractable" : "fixed")}");
                 Console.WriteLine($"  dispersions: {string.Join(", ", detector.Dispersions.Select(F))} eV/channel  shaping times: {string.Join(", ", detector.ShapingTimes.Select(F))} s");
+                if (context != null)
+                    Console.WriteLine($"  context: {context.BinCount} bins, dispersion {F(context.Dispersion)} eV/channel, shaping time {F(context.ShapingTime)} s, offset {F(context.OffSet)} eV");
             }
             return 0;
+        }
+
+        /// <summary>The spectrum the task acquired into the context: channels, counts and the energy of the highest channel.</summary>
+        private static string Spectrum(IEdxDetectorContext context)
+        {
+            var spectrum = context?.Output.LatestImage;
+            if (spectrum == null) return "no spectrum";
+            var counts = Enumerable.Range(0, spectrum.Descriptor.Width).Select(x => spectrum.GetValue(x, 0)).ToList();
+            var peak = counts.IndexOf(counts.Max());
+            return $"spectrum of {counts.Count} channels, {F(counts.Sum())} counts, highest at {F(context.OffSet + (peak + 0.5) * context.Dispersion)} eV";
         }
 
         private static int Health(IInstrument instrument, string publisher, List<KeyValuePair<string, string>> options)

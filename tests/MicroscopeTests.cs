@@ -356,7 +356,11 @@ namespace Tests
             Assert.Contains("state: On", Verb("tem-pillar", "ivis").Output);
             Assert.Contains("CMOS protector: Open", Verb("tem-pillar", "cmos").Output);
 
-            Assert.Contains("EDX (Simulated SDD, EnergyDispersive): Inserted, enabled", Verb("tem-pillar", "edx", "insert=1", "enable=1", "task=1").Output);
+            // The Super-X context's values set and read back through the driver; the task's spectrum acquired into it.
+            var edx = Verb("tem-pillar", "edx", "insert=1", "enable=1", "bins=1024", "dispersion=5", "shaping=2e-6", "task=1").Output;
+            Assert.Contains("EDX (Simulated SDD, EnergyDispersive): Inserted, enabled", edx);
+            Assert.Contains("context: 1024 bins, dispersion 5 eV/channel, shaping time 2E-06 s, offset -100 eV", edx);
+            Assert.Contains("EDX task: spectrum of 1024 channels, 15992 counts, highest at 1487.5 eV", edx);
             Assert.Contains("InvalidOperationException: EDX is not inserted and enabled.", Verb("tem-pillar", "edx", "task=1").Output);
 
             Assert.Contains("monitored publishers: MicroscopeTests", Verb("tem-pillar", "health", "MicroscopeTests", "start=1").Output);
@@ -387,6 +391,12 @@ namespace Tests
 
             var cetaF = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-CetaF", "fractions=2");
             Assert.Contains($"offload job Unknown Completed: {2 * (16 + 512 * 512 * 2)} bytes", cetaF.Output);
+            // Registered where the camera wrote the fractions file in the service's storage.
+            var registered = System.Text.RegularExpressions.Regex.Match(cetaF.Output, @"offload job Unknown Completed: \d+ bytes at (\S+)").Groups[1].Value;
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(server.Storage, registered)), registered);
+            var ceta = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-Ceta");
+            Assert.Equal(1, ceta.Code);
+            Assert.Contains("BM-Ceta does not record dose fractions: nothing to offload", ceta.Output);
 
             // EER (a Falcon 4 from server 7.3): every 4 ms frame of 0.1 s stored, the gain reference the server names registered.
             var eer = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-Falcon4", "server=7.3.0.0", "--eer");

@@ -2,7 +2,7 @@
 // (IomCoreRCW.IDetectors4), the piezo stage (IomStageRCW.IPiezoStage), STEM detectors and scanning
 // (IomAcquisitionStemRCW, IomAcquisitionScanRCW), EDX detectors (IomAcquisitionEdxRCW), the energy filter
 // (IomEnergyFilterRCW) and the camera-capabilities acquisition objects (Iom4AcquisitionRCW). The simulated microscope
-// has a plain (HAADF) and a segmented (DF4) STEM detector, an EDX detector and an imaging filter, each keeping its state.
+// has a plain (HAADF) and a segmented (DF4) STEM detector, a Super-X EDX detector (with its contexts) and an imaging filter, each keeping its state.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -350,13 +350,21 @@ namespace IomAcquisitionEdxRCW
     public interface ISuperXDetector : IEdxDetector2 { }
 
     /// <summary>
-    /// A simulated EDX detector: retractable, enabled or not, with its dispersions and shaping times; a task runs
-    /// only on the inserted, enabled detector and counts the spectra it acquired.
+    /// A simulated Super-X EDX detector: retractable, enabled or not, with its dispersions and shaping times and the
+    /// contexts it made (bin count, dispersion, shaping time; the offset follows from the dispersion); a task runs
+    /// only on the inserted, enabled detector and acquires one spectrum into each of its contexts.
     /// </summary>
-    public sealed class SimulatedEdxDetector : IEdxDetector2, IDetectorIdentification
+    public sealed class SimulatedEdxDetector : ISuperXDetector, IDetectorIdentification
     {
+        /// <summary>The channel of zero energy: the offset of a context is minus this many channels of its dispersion.</summary>
+        private const int ZeroChannel = 20;
+
+        /// <summary>The lines of the simulated specimen (corundum): energy in eV and counts of a spectrum.</summary>
+        private static readonly (double Energy, double Counts)[] Lines = { (525, 6000), (1487, 10000) };
+
         private IomAcquisitionCoreRCW.DetectorInsertionState insertion = IomAcquisitionCoreRCW.DetectorInsertionState.eRetracted;
         private bool enabled;
+        private readonly List<Context> contexts = new List<Context>();
 
         public SimulatedEdxDetector(string name, string commercialName) { Name = name; CommercialName = commercialName; }
         public string Name { get; }
@@ -374,8 +382,71 @@ namespace IomAcquisitionEdxRCW
         public double[] ShapingTimes { get; } = { 0.5e-6, 1e-6, 2e-6 };
         public object Shutter => null;
         public object Protector => null;
-        public IEdxDetectorContext CreateContext() => throw new NotSupportedException("Contexts of the simulated EDX detector are not served.");
+        public IEdxDetectorContext CreateContext()
+        {
+            var context = new Context(this);
+            contexts.Add(context);
+            return context;
+        }
+
         public IEdxTask2 CreateTask() => new Task(this);
+
+        private sealed class Context : IEdxDetectorContext
+        {
+            private readonly SimulatedEdxDetector detector;
+            private readonly PipelineSourceClass output = new PipelineSourceClass();
+            private int binCount = 2048;
+            private double dispersion;
+            private double shapingTime;
+
+            public Context(SimulatedEdxDetector detector)
+            {
+                this.detector = detector;
+                dispersion = detector.Dispersions[0];
+                shapingTime = detector.ShapingTimes[0];
+            }
+
+            public int GetBinCount() => binCount;
+
+            public void SetBinCount(int value)
+            {
+                if (value <= 0) throw new ArgumentOutOfRangeException(nameof(value), value, "The bin count must be positive.");
+                binCount = value;
+            }
+
+            public double GetDispersion() => dispersion;
+
+            public void SetDispersion(double value)
+            {
+                if (!detector.Dispersions.Contains(value)) throw new ArgumentException($"Dispersion {value} is not one of {string.Join(", ", detector.Dispersions)}.");
+                dispersion = value;
+            }
+
+            public double GetShapingTime() => shapingTime;
+
+            public void SetShapingTime(double value)
+            {
+                if (!detector.ShapingTimes.Contains(value)) throw new ArgumentException($"Shaping time {value} is not one of {string.Join(", ", detector.ShapingTimes)}.");
+                shapingTime = value;
+            }
+
+            public double GetOffset() => -ZeroChannel * dispersion;
+            public IPipelineSource Output => output;
+            public IEnumerable SegmentContexts => Enumerable.Empty<object>();
+
+            /// <summary>One spectrum (one row of BinCount channels): each line a Gaussian peak, narrower the longer the shaping time.</summary>
+            public void Acquire()
+            {
+                var sigma = 55 * Math.Sqrt(1e-6 / shapingTime);
+                var spectrum = new Rendario.Imaging.RawImage(new Rendario.Imaging.RawImage.DescriptorData(binCount, 1, 32, Rendario.Imaging.RawImage.Encoding.FLOAT), Rendario.Imaging.RawImage.Access.WRITE);
+                for (var channel = 0; channel < binCount; channel++)
+                {
+                    var energy = GetOffset() + (channel + 0.5) * dispersion;
+                    spectrum.SetValue(channel, 0, Math.Round(Lines.Sum(line => line.Counts * dispersion / (sigma * Math.Sqrt(2 * Math.PI)) * Math.Exp(-Math.Pow(energy - line.Energy, 2) / (2 * sigma * sigma)))));
+                }
+                output.Push(spectrum, new Rendario.Common.gen.Metadata.Metadata());
+            }
+        }
 
         private sealed class Task : IEdxTask2
         {
@@ -386,6 +457,7 @@ namespace IomAcquisitionEdxRCW
             {
                 if (detector.insertion != IomAcquisitionCoreRCW.DetectorInsertionState.eInserted || !detector.enabled)
                     throw new InvalidOperationException($"{detector.Name} is not inserted and enabled.");
+                foreach (var context in detector.contexts) context.Acquire();
                 detector.SpectraAcquired++;
             }
 

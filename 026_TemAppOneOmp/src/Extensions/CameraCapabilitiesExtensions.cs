@@ -97,8 +97,8 @@ namespace TemApp.OneOmp.Extensions
             // and the Dispose below must stay paired.
             sharedCameraAcquisitionMode.AddMe();
 
-            // The file name passed on is the literal text "relativeFileName".
-            string relativeFileName = nameof(relativeFileName);
+            // The camera writes the fractions file into the recording's relative path under the storage root.
+            string relativePath = sharedCameraAcquisitionMode.Object.DoseFractionRecording.RelativePath;
 
             return sharedCameraAcquisitionMode.Object.AcquisitionControl.WaitForOffloadingFinishedAsync().ContinueWith(x =>
             {
@@ -109,14 +109,15 @@ namespace TemApp.OneOmp.Extensions
                 // Faulted and cancelled waits are both reported as a failed offload.
                 if (x.Status != TaskStatus.RanToCompletion)
                 {
-                    cameraOffloadServiceWrapper.OffloadFailed(dmpImageStorageParameters.AcquisitionRunId, AcquisitionImageType.Unknown, relativeFileName, false);
+                    cameraOffloadServiceWrapper.OffloadFailed(dmpImageStorageParameters.AcquisitionRunId, AcquisitionImageType.Unknown, relativePath, false);
                 }
                 else
                 {
                     // Only the first result of the wait is registered; an empty result makes First
                     // throw inside the continuation, and that surfaces only through the returned
                     // task.
-                    cameraOffloadServiceWrapper.RegisterFile(dmpImageStorageParameters, cameraId, acquisitionId, AcquisitionImageType.Unknown, relativeFileName, x.Result.First(), false);
+                    var absoluteFileName = x.Result.First();
+                    cameraOffloadServiceWrapper.RegisterFile(dmpImageStorageParameters, cameraId, acquisitionId, AcquisitionImageType.Unknown, System.IO.Path.Combine(relativePath, System.IO.Path.GetFileName(absoluteFileName)), absoluteFileName, false);
                 }
             });
         }

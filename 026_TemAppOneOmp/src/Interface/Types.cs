@@ -261,7 +261,7 @@ namespace Rendario.Applications.Common.Omp.Interface
         public double Value { get; set; }
     }
     public interface IOffloading { }
-    public interface ISuperXDetectorContext { }
+    public interface ISuperXDetectorContext : IEdxDetectorContext { }
     public interface ISuperXSegment { }
     public interface ISuperXShutter { }
     public interface IFluCam { }

@@ -32,8 +32,9 @@ namespace TemApp.OneOmp.IOM4.Edx
             if (detector != null)
                 return detector;
 
-            // Super-X detectors are taken as EDX detectors: the Super-X wrapper is not in the build (see the part's notes).
-            detector = new EdxDetector(DisposeStack, PlatformAccess, Instrument, (IomAcquisitionEdxRCW.IEdxDetector2)iomDetector);
+            detector = iomDetector is IomAcquisitionEdxRCW.ISuperXDetector iomSuperXDetector
+                ? new SuperX.SuperXDetector(DisposeStack, PlatformAccess, Instrument, iomSuperXDetector)
+                : new EdxDetector(DisposeStack, PlatformAccess, Instrument, (IomAcquisitionEdxRCW.IEdxDetector2)iomDetector);
             AddDetector(name, detector);
             return detector;
         }

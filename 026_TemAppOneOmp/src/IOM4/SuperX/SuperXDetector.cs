@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Core.Shared.Utilities.Extensions;
 using TemApp.OneOmp.Base;
+using TemApp.OneOmp.Interfaces;
+using Core.Shared.Utilities.Interfaces.Dispose;
 using TemApp.OneOmp.IOM4.Edx;
 using TemApp.OneOmp.IOM4.Extensions;
 using IomSuperXDetector = IomAcquisitionEdxRCW.ISuperXDetector;
@@ -26,6 +28,11 @@ namespace TemApp.OneOmp.IOM4.SuperX
     #endregion ISuperXDetector
 
     #region Members
+
+    public SuperXDetector(IDisposeStack disposeStack, IPlatformAccess platformAccess, IInstrument instrument, IomSuperXDetector iomSuperXDetector) :
+      base(disposeStack, platformAccess, instrument, iomSuperXDetector)
+    {
+    }
 
     #region Protected properties
 
