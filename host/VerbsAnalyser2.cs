@@ -201,16 +201,14 @@ namespace Host
             using (var bootstrapper = CreateBootstrapper(args[0]))
             {
                 var loader = CreateDataLoader(bootstrapper, args[1], args[2]);
-                var progress = new NullProgressDisplay();
-                if (!loader.TryLoadData(out var results, false, progress))
+                using (var results = LoadResults(loader))
                 {
                     // The results' state is the answer: nothing to load is no failure of the loading.
-                    Console.WriteLine($"not loaded: {progress.CurrentStateText}");
-                    return 0;
-                }
+                    if (results == null)
+                    {
+                        return 0;
+                    }
 
-                using (results)
-                {
                     Console.WriteLine($"recipe {loader.GetClassifiedRecipe()?.Name}, {results.MeasurementProperties.ImageSizePixels.Width} x {results.MeasurementProperties.ImageSizePixels.Height} pixels");
                     foreach (var range in results.EnabledCompositionalRanges)
                     {
@@ -219,6 +217,40 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        /// <summary>
+        /// A classified tile set's results loaded back as the application loads them (DataLoader.TryLoadData, which loads
+        /// the classified recipe's minerals into the engine's mineral database); null, after saying why, when they do not load.
+        /// </summary>
+        private static MeasurementResults LoadResults(DataLoader loader)
+        {
+            var progress = new NullProgressDisplay();
+            if (loader.TryLoadData(out var results, false, progress))
+            {
+                return results;
+            }
+
+            Console.WriteLine($"not loaded: {progress.CurrentStateText}");
+            return null;
+        }
+
+        /// <summary>
+        /// The mineral database a measurement was classified with (against the mineral reference database REFDB), loaded
+        /// from its data folder as measurement-load loads it; null, after saying why, when its results do not load. The
+        /// data folder is PROJECT's folder/PluginData/PLUGIN/TILESET (MapsDataSource.GetDataFolder).
+        /// </summary>
+        internal static IMineralDatabase ClassifiedMinerals(string referenceDatabase, string dataFolder, Guid tileSet)
+        {
+            var projectFolder = Path.GetFullPath(Path.Combine(dataFolder, "..", "..", ".."));
+            // The bootstrapper configures AutoMapper for the process (its profiles the database set-up's among them), replacing
+            // what the reports' database set-up configured, as its comment says (AutoMapper 8 refuses a second configuration).
+            AutoMapper.Mapper.Reset();
+            using (var bootstrapper = CreateBootstrapper(referenceDatabase))
+            using (var results = LoadResults(CreateDataLoader(bootstrapper, Path.Combine(projectFolder, "project.mapsproj"), tileSet.ToString())))
+            {
+                return results == null ? null : bootstrapper.Container.GetInstance<IMineralDatabase>();
+            }
         }
 
         [Verb("measurement-quant", "REFDB PROJECT TILESET  quantify the elements of each phase of a classified tile set from its stored sum spectra (MeasurementSumSpectrumReanalyser, MeasurementQuantService) and print the stored weight percents")]

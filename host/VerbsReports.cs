@@ -263,9 +263,11 @@ namespace Host
         private static ProjectReport Project(string folder, string minerals, string listName)
         {
             var factory = MeasurementDb(folder);
-            var db = MineralReferenceFile.Load(minerals).Database;
-            var path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
             var tileSetId = TileSetId(factory);
+            var db = Minerals(folder, tileSetId, minerals);
+            if (db == null)
+                return null;
+            var path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
             var dataSource = new MapsMineralogyDataSource(path + MapsMineralogyData.FileExtension,
                 new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(path), TileSetId = tileSetId, TileSetName = "tileset" });
             var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
@@ -291,15 +293,19 @@ namespace Host
         /// The aggregate report of the measurement (modal mineralogy, assay, deportment, particle
         /// and grain size distributions, liberation and locking by area and by free surface, sample
         /// properties, fiducials, summary) written by the project's AggregateReportWriter to the
-        /// Excel stand-in, saved as FILE (.xlsx) and opened; long-count grain spectra beside it.
+        /// Excel stand-in, saved as FILE (.xlsx) and opened; long-count grain spectra beside it. The
+        /// mineral database is MINERALS.json's or, for a classified measurement, REFDB's (Minerals).
         /// --tables keeps the particle and grain tables (PSD and GSD Data).
         /// </summary>
-        [Verb("reports-excel", "FOLDER MINERALS.json FILE [LIST] [--tables]  the aggregate report (AggregateReportWriter) as an Excel workbook FILE (.xlsx, Excel stand-in)")]
+        [Verb("reports-excel", "FOLDER MINERALS.json|REFDB FILE [LIST] [--tables]  the aggregate report (AggregateReportWriter) as an Excel workbook FILE (.xlsx, Excel stand-in); REFDB: the mineral reference database a measurement was classified with, its data folder FOLDER")]
         static int ReportsExcel(string[] args)
         {
             var tables = args.Contains("--tables");
             args = args.Where(a => a != "--tables").ToArray();
-            var writer = new AggregateReportWriter(new[] { Project(args[0], args[1], args.ElementAtOrDefault(3)) }, tables) { ExportLiberationByArea = true };
+            var project = Project(args[0], args[1], args.ElementAtOrDefault(3));
+            if (project == null)
+                return 1;
+            var writer = new AggregateReportWriter(new[] { project }, tables) { ExportLiberationByArea = true };
             writer.Save(Path.GetFullPath(args[2]), p => Console.WriteLine($"progress {p}"));
             return 0;
         }
@@ -365,18 +371,30 @@ namespace Host
         }
 
         /// <summary>
+        /// The mineral database the reports weigh with: MINERALS.json's or, given the mineral reference database REFDB a
+        /// measurement was classified with (measurement-classify), the measurement's own as measurement-load loads it (its
+        /// compositional ranges carry the reference database's ids); null, after saying why, when that does not load.
+        /// </summary>
+        private static IMineralDatabase Minerals(string folder, Guid tileSetId, string minerals) =>
+            Path.GetExtension(minerals).Equals(".json", StringComparison.OrdinalIgnoreCase)
+                ? MineralReferenceFile.Load(minerals).Database
+                : VerbsAnalyser2.ClassifiedMinerals(minerals, folder, tileSetId);
+
+        /// <summary>
         /// The mineralogy of each region of interest of the measurement, loaded as the reporting
         /// screens load it (MineralogyLoader, with 029's deportment) against the mineral database
-        /// of MINERALS.json: modal mineralogy by area and by weight, the element assay, the sample
+        /// of MINERALS.json (or REFDB's, as Minerals): modal mineralogy by area and by weight, the element assay, the sample
         /// properties and the element deportment tables of each calculation set; at another
         /// reporting LEVEL (Class, Type, SolidSolution, CompositionalRange) and, with ELEMENT, the
         /// deportment of that element only (CalculationSetCollection.ChangeLevel, ChangeElement).
         /// </summary>
-        [Verb("reports-mineralogy", "FOLDER MINERALS.json [LEVEL [ELEMENT]]  modal mineralogy by area and weight, element assay, sample properties and element deportment of each region of interest (at LEVEL; of ELEMENT)")]
+        [Verb("reports-mineralogy", "FOLDER MINERALS.json|REFDB [LEVEL [ELEMENT]]  modal mineralogy by area and weight, element assay, sample properties and element deportment of each region of interest (at LEVEL; of ELEMENT; an element not in the measurement refused)")]
         static int ReportsMineralogy(string[] args)
         {
             var factory = MeasurementDb(args[0]);
-            var db = MineralReferenceFile.Load(args[1]).Database;
+            var db = Minerals(args[0], TileSetId(factory), args[1]);
+            if (db == null)
+                return 1;
             var folder = Path.GetFullPath(args[0]).TrimEnd(Path.DirectorySeparatorChar);
             var dataSource = new MapsMineralogyDataSource(folder + MapsMineralogyData.FileExtension,
                 new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(folder), TileSetId = TileSetId(factory), TileSetName = "tileset" });
@@ -387,7 +405,15 @@ namespace Host
                 sets.ChangeLevel((MineralDatabaseHierarchy.ReportingLevel)Enum.Parse(typeof(MineralDatabaseHierarchy.ReportingLevel), args[2], true));
             var element = args.Length > 3 ? Rendario.Applications.WelterenMineral.Utils.QSUtils.QSPeriodicTable.GetElement(args[3]) : null;
             if (element != null)
+            {
+                // The screen offers the elements of the measurement's deportment only.
+                if (!sets.ValidElementsForDeportment.Contains(element))
+                {
+                    Console.WriteLine($"{element.Symbol} is not in the measurement");
+                    return 1;
+                }
                 sets.ChangeElement(element);
+            }
             foreach (var set in sets)
             {
                 foreach (var table in new IDataGridColumnSource[] { set.ModalArea, set.ModalWeight, set.Assay, set.Properties })

@@ -181,6 +181,48 @@ modal 1 Quartz 70
         }
 
         [Fact]
+        public void AggregateReportOfAClassifiedMeasurementWeighsWithTheMineralsItWasClassifiedWith()
+        {
+            // 30 quartz and 10 calcite points in rows of 10, points 5 and 35 long-count acquisitions, classified against a recipe of the
+            // reference database (with the program's settings where the installer puts them).
+            var dir = Path.Combine(_measurement.Folder, "classified");
+            var reference = Path.Combine(dir, "ref.db");
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Directory.CreateDirectory(Path.Combine(dir, "data", "Brimerel Scientific Nanomin"));
+            File.WriteAllText(Path.Combine(dir, "data", "Brimerel Scientific Nanomin", "appsettings.json"), "{}");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
+            try
+            {
+                ReportsMeasurement.Run("mineral-synthesize", reference, "Si=46.74,O=53.26", Path.Combine(dir, "qz.msa"));
+                ReportsMeasurement.Run("mineral-synthesize", reference, "Ca=40.04,C=12.00,O=47.96", Path.Combine(dir, "cc.msa"));
+                ReportsMeasurement.Run("recipe-load", reference, "Lime", "Quartz", "Calcite");
+                var made = ReportsMeasurement.Run(new[] { "measurement-make", Path.Combine(dir, "s.mapsproj") }.Concat(Enumerable.Repeat(Path.Combine(dir, "qz.msa"), 30))
+                    .Concat(Enumerable.Repeat(Path.Combine(dir, "cc.msa"), 10)).Concat(new[] { "--width", "10", "--long", "5,35" }).ToArray()).Last().Split(' ');
+                ReportsMeasurement.Run("measurement-classify", reference, Path.Combine(dir, "s.mapsproj"), made[2], "Lime");
+                var report = Path.Combine(dir, "report.xlsx");
+
+                Assert.Equal("progress 100", ReportsMeasurement.Run("reports-excel", made[4].Replace('\\', '/'), reference, report, "--tables").Last());
+
+                using (var book = new ClosedXML.Excel.XLWorkbook(report))
+                {
+                    double Right(string sheet, string title) => book.Worksheet(sheet).CellsUsed().Single(c => c.GetString() == title).CellRight().GetDouble();
+                    Assert.Equal(75, Right("Modal Mineralogy Area", "Quartz*"), 6);
+                    Assert.Equal(100 * 30 * 2.65 / (30 * 2.65 + 10 * 2.71), Right("Modal Mineralogy Weight", "Quartz*"), 6);
+                    Assert.Equal(12.0 * 10 * 2.71 / (30 * 2.65 + 10 * 2.71), Right("Elemental Assay", "C"), 6); // calcite's carbon
+                    // Each grain's long-count spectrum, beside the workbook, named in its row.
+                    var grains = book.Worksheet("GSD Data");
+                    var files = grains.Column(grains.CellsUsed().Single(c => c.GetString() == "Filename").Address.ColumnNumber).CellsUsed().Skip(1).Select(c => c.GetString().Replace('\\', '/')).ToList();
+                    Assert.Equal(new[] { "Calcite", "Quartz" }, files.Select(f => Path.GetFileName(Path.GetDirectoryName(f))).OrderBy(n => n));
+                    Assert.All(files, f => Assert.True(File.Exists(f), f));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
+        }
+
+        [Fact]
         public void SizesOfASquareOutline()
         {
             // A 10x10-pixel square at 0.5 um per pixel, its outline with two extra points on its sides.
@@ -235,6 +277,15 @@ modal 1 Quartz 70
             // Groups in place of minerals: 90 of 240 um^2 chalcopyrite; all the oxygen is in the quartz.
             Assert.Equal("  Chalcopyrite group: 37.5", lines[Array.IndexOf(lines, "Whole (Area%):") + 3]);
             Assert.Equal(new[] { "Whole Mineral (Element O):", "  Silica 100" }, lines.Skip(lines.Length - 2));
+        }
+
+        [Fact]
+        public void MineralogyRefusesAnElementNotInTheMeasurement()
+        {
+            var (code, output) = WebTestUtils.Host("reports-mineralogy", _measurement.Folder, _measurement.Minerals, "Type", "Zn");
+
+            Assert.Equal(1, code);
+            Assert.Equal("Zn is not in the measurement", output.Trim());
         }
 
         private static MineralInfo Mineral(string name) => new MineralInfo(CompositionalRangeId.Create(Guid.NewGuid()), name, Densitygcm3.Create(3));

@@ -276,8 +276,7 @@ namespace WelterenMineralModel.Reporting
                                                                                                  stitchInfo) =>
                                                                                                 {
                                                                                                     return tileset.
-                                                                                                        SampleType.
-                                                                                                        ToString();
+                                                                                                        SampleType;
                                                                                                 }),
                 Tuple.Create<string, Func<IXRayDbContext, TileSet, IStitchInformation, object>>("# Measured Points",
                                                                                                 (context, tileset,
