@@ -199,7 +199,14 @@ namespace Host
             using (var mre = Open(args[0]))
             {
                 var solidSolution = mre.SolidSolution.GetAll().Single(s => s.Name == args[1]);
-                solidSolution.Name = Option("--name") ?? solidSolution.Name;
+                var name = Option("--name") ?? solidSolution.Name;
+                // As the add does: a name no other solid solution holds; and one at all.
+                if (string.IsNullOrWhiteSpace(name) || !string.Equals(name, solidSolution.Name, StringComparison.OrdinalIgnoreCase) && mre.SolidSolution.NameExists(name))
+                {
+                    Console.WriteLine(string.IsNullOrWhiteSpace(name) ? "a solid solution needs a name" : $"a solid solution named {name} exists already");
+                    return 1;
+                }
+                solidSolution.Name = name;
                 if (Option("--members") != null)
                 {
                     var minerals = mre.Mineral.GetAll();

@@ -149,6 +149,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SolidSolution_EditRefusesANameInUseOrNone()
+        {
+            Assert.Equal(0, Program.Main(new[] { "mre-add-solid-solution", _db, "Qz-Hm", "Oxides | Hematite group", "Quartz", "Hematite" }));
+
+            Assert.Equal(1, Program.Main(new[] { "mre-edit-solid-solution", _db, "Qz-Hm", "--name", "quartz" }));
+            Assert.Equal(1, Program.Main(new[] { "mre-edit-solid-solution", _db, "Qz-Hm", "--name", "" }));
+
+            using (var mre = VerbsMre.Open(_db))
+            {
+                Assert.Equal(new[] { "Quartz", "Qz-Hm" }, mre.SolidSolution.GetAll().Select(s => s.Name).Where(n => n.ToLowerInvariant() == "quartz" || n == "" || n == "Qz-Hm"));
+            }
+        }
+
+        [Fact]
         public void SolidSolution_IsDeletedWithItsLinksAndRanges()
         {
             Assert.Equal(0, Program.Main(new[] { "mre-add-solid-solution", _db, "Qz-Hm", "Oxides | Hematite group", "Quartz", "Hematite" }));
