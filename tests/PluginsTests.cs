@@ -99,6 +99,7 @@ namespace Tests
             host.Dialogs.FilesToOpen.Enqueue(Path.Combine(TempFolder(), "missing.xml"));
             TomographyMenu(host).ImportTomographyBatchPositionsCommand.Execute(null);
             Assert.Contains("Cannot Import Batch Positions", host.Dialogs.Messages.Single());
+            Assert.Contains("due to Could not find file", host.Dialogs.Messages.Single());
             Assert.Empty(host.Layers.GetAllLayers());
         }
 

@@ -71,9 +71,7 @@ namespace Rendario.Applications.Perseus.Plugin.Tomography.Plugin.ViewModels
                 Log.Error("Error importing batch positions", exception);
 
                 var title = Resources.PluginMainMenuViewModel_ImportBatchPositions_CannotImportTitle;
-                // The message resource holds a {0} placeholder, but it is shown as is, without
-                // formatting.
-                var message = Resources.PluginMainMenuViewModel_ImportBatchPositions_CannotImportMessage;
+                var message = string.Format(Resources.PluginMainMenuViewModel_ImportBatchPositions_CannotImportMessage, exception.Message);
                 dialogService.ShowMessage(title, message, MessageDialog.ButtonPreset.OK, MessageDialog.DialogIcon.Error);
             }
         }
