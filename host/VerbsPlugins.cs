@@ -366,17 +366,25 @@ namespace Host
             client.WaitFor(callbacks += 1);
             foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
 
-            var image = bridgeClient.GetSiteImageData(first.Guid);
-            Console.WriteLine($"GetSiteImageData: position in tile ({image.NormalizedXPos:0.###}, {image.NormalizedYPos:0.###}), metadata {image.Metadata.Length} characters, acquired " +
-                              new MetadataService().GetImageMetadata<MetadataQuantified>(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(image.Metadata))).Acquisition.AcquisitionDatetime);
-            using (var stream = bridgeClient.GetSiteImageStream(first.Guid))
+            if (first.Guid == drawn.Guid)
             {
-                var bytes = new MemoryStream();
-                stream.CopyTo(bytes);
-                Console.WriteLine($"GetSiteImageStream: {bytes.Length} bytes");
+                // No site came from the file: the first was the drawn one, whose layer is gone (a fault: made on the service).
+                OnService($"GetSiteImageData('{first.Name}') (removed)", () => bridge.Service.GetSiteImageData(first.Guid).Metadata);
             }
+            else
+            {
+                var image = bridgeClient.GetSiteImageData(first.Guid);
+                Console.WriteLine($"GetSiteImageData: position in tile ({image.NormalizedXPos:0.###}, {image.NormalizedYPos:0.###}), metadata {image.Metadata.Length} characters, acquired " +
+                                  new MetadataService().GetImageMetadata<MetadataQuantified>(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(image.Metadata))).Acquisition.AcquisitionDatetime);
+                using (var stream = bridgeClient.GetSiteImageStream(first.Guid))
+                {
+                    var bytes = new MemoryStream();
+                    stream.CopyTo(bytes);
+                    Console.WriteLine($"GetSiteImageStream: {bytes.Length} bytes");
+                }
 
-            Console.WriteLine("GetSiteMetadataPath: " + bridgeClient.GetSiteMetadataPath(first.Guid));
+                Console.WriteLine("GetSiteMetadataPath: " + bridgeClient.GetSiteMetadataPath(first.Guid));
+            }
             var unknown = Guid.NewGuid();
             Console.WriteLine("GetSite(unknown site): " + Describe(bridgeClient.GetSite(unknown)));
             OnService("SetSiteStatus(unknown site)", () => { bridge.Service.SetSiteStatus(unknown, ELamellaStatus.Failed); return "done"; });

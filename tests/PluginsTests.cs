@@ -310,6 +310,17 @@ namespace Tests
         }
 
         [Fact]
+        public void CryoBridgeWithNoSiteInItsFileEndsWithoutTheRemovedDrawnSite()
+        {
+            var sites = Path.Combine(TempFolder(), "sites.csv");
+            File.WriteAllText(sites, "Name,X (m),Y (m)\n");
+            var (code, output) = WebTestUtils.Host("cryo-bridge", TempFolder(), WebTestUtils.FreePort().ToString(), "--sites", sites);
+            Assert.Equal(0, code);
+            Assert.Contains("GetSiteImageData('Lamella 1') (removed): fault SiteImageNotFoundFault", output);
+            Assert.Contains("callbacks to the first client: 6, to the second: 2", output);
+        }
+
+        [Fact]
         public void CryoSiteGridNameIsTheNearestGroupNamedGridAndNumber()
         {
             var bridge = new VerbsPlugins.CryoBridge();
