@@ -29,7 +29,13 @@ namespace Host
                     Console.WriteLine($"  {v.Verb.Name} {v.Verb.Usage}");
                 return args.Length == 0 ? 0 : 2;
             }
-            return (int)verb.Method.Invoke(null, new object[] { args.Skip(1).ToArray() });
+            var code = (int)verb.Method.Invoke(null, new object[] { args.Skip(1).ToArray() });
+            // Mono 6.8 ends a process whose Main returns by aborting its thread-pool workers and waiting for them; a worker
+            // still finishing an HTTP connection's work (the ML verbs' calls) can miss the abort and hold the process until
+            // its idle timeout (5-60 s). The program ends with its verb (a test calling Main goes on).
+            if (Assembly.GetEntryAssembly() == typeof(Program).Assembly)
+                Environment.Exit(code);
+            return code;
         }
     }
 }

@@ -656,5 +656,19 @@ namespace Tests
             var absent = new WebService("http://127.0.0.1", WebTestUtils.FreePort());
             Assert.Throws<JsonException>(() => absent.ListClasses());
         }
+
+        [Fact]
+        public void VerbProcessesEndWithTheirOutput()
+        {
+            // Ten runs at once of an ML verb in its own process (host.exe as run.sh starts it): none outlives its output.
+            var processes = Enumerable.Range(0, 10).Select(_ => Process.Start(new ProcessStartInfo("mono",
+                $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.exe")}\" ml-training http://127.0.0.1 {server} none status")
+                { UseShellExecute = false, RedirectStandardOutput = true })).ToList();
+            foreach (var process in processes)
+            {
+                Assert.StartsWith("done: ", process.StandardOutput.ReadLine());
+                Assert.True(process.WaitForExit(15000), "the process outlived its output");
+            }
+        }
     }
 }
