@@ -99,6 +99,7 @@ namespace Tests
             host.Dialogs.FilesToOpen.Enqueue(Path.Combine(TempFolder(), "missing.xml"));
             TomographyMenu(host).ImportTomographyBatchPositionsCommand.Execute(null);
             Assert.Contains("Cannot Import Batch Positions", host.Dialogs.Messages.Single());
+            Assert.Contains("due to Could not find file", host.Dialogs.Messages.Single());
             Assert.Empty(host.Layers.GetAllLayers());
         }
 
@@ -305,6 +306,17 @@ namespace Tests
             Assert.Contains("callback: OnSiteUpdated 'Lamella 1' grid 'Grid 1' Failed", output);
             Assert.Contains("callback: OnSiteDeleted", output);
             Assert.Contains("service: client disconnected AutoTEM\nservice: client connected AutoTEM", output);
+            Assert.Contains("callbacks to the first client: 6, to the second: 2", output);
+        }
+
+        [Fact]
+        public void CryoBridgeWithNoSiteInItsFileEndsWithoutTheRemovedDrawnSite()
+        {
+            var sites = Path.Combine(TempFolder(), "sites.csv");
+            File.WriteAllText(sites, "Name,X (m),Y (m)\n");
+            var (code, output) = WebTestUtils.Host("cryo-bridge", TempFolder(), WebTestUtils.FreePort().ToString(), "--sites", sites);
+            Assert.Equal(0, code);
+            Assert.Contains("GetSiteImageData('Lamella 1') (removed): fault SiteImageNotFoundFault", output);
             Assert.Contains("callbacks to the first client: 6, to the second: 2", output);
         }
 
