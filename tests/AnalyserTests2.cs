@@ -52,7 +52,7 @@ namespace Tests
             return ReportsMeasurement.Run(make.Concat(new[] { "--width", width.ToString() }).ToArray()).Last().Split(' ')[2];
         }
 
-        private const string Quartz = "Si=46.74,O=53.26", Hematite = "Fe=69.94,O=30.06", Corundum = "Al=52.93,O=47.07", Pyrite = "S=53.45,Fe=46.55";
+        private const string Quartz = "Si=46.74,O=53.26", Hematite = "Fe=69.94,O=30.06", Corundum = "Al=52.93,O=47.07", Pyrite = "S=53.45,Fe=46.55", Galena = "Pb=86.6,S=13.4";
 
         public void Dispose()
         {
@@ -117,6 +117,47 @@ namespace Tests
             Assert.Equal(new[] { "classified with Sand", "  Corundum: 6 points", "  Hematite: 18 points", "  Pyrite: 8 points", "  Quartz: 24 points" },
                 ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(5));
             Assert.Contains("Pyrite: S 53.45%, Fe 46.55%", ReportsMeasurement.Run("measurement-quant", Reference, Project, tileSet));
+        }
+
+        [Fact]
+        public void GalenasSulphurAndLeadLinesAreOneMeasuredPeak()
+        {
+            // S K-alpha (2.307 keV) and Pb M-alpha (2.342 keV): one peak, one point of the line, no gain from it.
+            var galena = Path.Combine(_dir, "gn.msa");
+            ReportsMeasurement.Run("mineral-synthesize", Reference, Galena, galena);
+
+            Assert.Equal(new[] { "gain 1.00000, offset 0.0000 keV, Mn FWHM 0.1300 keV" }, ReportsMeasurement.Run("eds-align", Reference, galena, Galena));
+        }
+
+        [Fact]
+        public void AMeasurementAlignedOnGalenaAloneKeepsItsPhases()
+        {
+            // Galena the only phase with points enough for its sum spectrum, the one the peak alignment is made from.
+            var tileSet = Measurement(10, (Galena, 100), (Quartz, 10));
+            ReportsMeasurement.Run("mre-add-mineral", Reference, "Sulphides|Galena group|Galena|Galena", "#808080", "Pb=86.6", "S=13.4");
+            ReportsMeasurement.Run("mre-mineral-classifiable", Reference, "Galena", "7.6");
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Quartz", "Galena");
+
+            Assert.Equal(new[] { "classified with Sand", "  Galena: 100 points", "  Quartz: 10 points" },
+                ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand").Take(3));
+        }
+
+        [Fact]
+        public void GalenaBesidePyriteIsQuantifiedToItsChemistry()
+        {
+            // A galena off its mineral's chemistry: its peak of S and Pb lines lies where their ratio puts it, the
+            // alignment is pyrite's.
+            var tileSet = Measurement(10, (Pyrite, 100), ("Pb=85,S=15", 100));
+            ReportsMeasurement.Run("mre-add-mineral", Reference, "Sulphides|Pyrite group|Pyrite|Pyrite", "#C0B040", "Fe=46.55", "S=53.45");
+            ReportsMeasurement.Run("mre-mineral-classifiable", Reference, "Pyrite", "5.01");
+            ReportsMeasurement.Run("mre-add-mineral", Reference, "Sulphides|Galena group|Galena|Galena", "#808080", "Pb=86.6", "S=13.4");
+            ReportsMeasurement.Run("mre-mineral-classifiable", Reference, "Galena", "7.6");
+            ReportsMeasurement.Run("recipe-load", Reference, "Sand", "Pyrite", "Galena");
+            ReportsMeasurement.Run("measurement-classify", Reference, Project, tileSet, "Sand");
+
+            var galena = ReportsMeasurement.Run("measurement-quant", Reference, Project, tileSet).Single(l => l.StartsWith("Galena: "));
+            Assert.Equal(15, QuantTests.Percent(galena, "S"), 0.5);
+            Assert.Equal(85, QuantTests.Percent(galena, "Pb"), 0.5);
         }
 
         [Fact]

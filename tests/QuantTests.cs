@@ -53,7 +53,7 @@ namespace Tests
             return new[] { reference, project, tileSet };
         }
 
-        private static double Percent(string line, string element) =>
+        internal static double Percent(string line, string element) =>
             double.Parse(line.Split(new[] { ": ", ", " }, StringSplitOptions.None).Single(p => p.StartsWith(element + " ")).Split(' ')[1].TrimEnd('%'), CultureInfo.InvariantCulture);
 
         [Fact]
