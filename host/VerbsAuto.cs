@@ -80,6 +80,21 @@ namespace Host
             DwellTime = 1e-6
         };
 
+        /// <summary>Moves the stage to the starting height; a move the stage refuses is reported as the run's failure.</summary>
+        static bool MoveToHeight(IInstrument instrument, double z, AutofunctionId autofunction)
+        {
+            try
+            {
+                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = z }, StageAxisMask.Z, 1.0);
+                return true;
+            }
+            catch (StageException e)
+            {
+                Console.WriteLine($"{autofunction}: Failed {e.Message}");
+                return false;
+            }
+        }
+
         static int Result(ExecutionState state, string what, double value)
         {
             Console.WriteLine($"{what}: {value.ToString("0.###e+0", CultureInfo.InvariantCulture)} m");
@@ -105,7 +120,11 @@ namespace Host
             using (var autofunctions = new AutofunctionsInterface())
             {
                 var instrument = Instrument(InstrumentMode.TEM);
-                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 2e-6) }, StageAxisMask.Z, 1.0);
+                if (!MoveToHeight(instrument, Number(args, 0, 2e-6), AutofunctionId.TemAutoEucentricHeight))
+                {
+                    return Result(ExecutionState.Failed, "height (stage Z)", instrument.Column.Stage.Position.Z);
+                }
+
                 var settings = TemSettings(instrument, args.Length > 2 ? args[2] : null);
                 var tilt = Number(args, 1, 2) * Math.PI / 180;
                 var state = Run(autofunctions, () => autofunctions.StartTemAutoEucentric(settings, tilt));
@@ -133,7 +152,11 @@ namespace Host
             using (var autofunctions = new AutofunctionsInterface())
             {
                 var instrument = Instrument(InstrumentMode.STEM);
-                instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = Number(args, 0, 2e-6) }, StageAxisMask.Z, 1.0);
+                if (!MoveToHeight(instrument, Number(args, 0, 2e-6), AutofunctionId.StemAutoEucentricHeight))
+                {
+                    return Result(ExecutionState.Failed, "height (stage Z)", instrument.Column.Stage.Position.Z);
+                }
+
                 var settings = StemSettings(instrument, args.Length > 2 ? args[2] : null);
                 var tilt = Number(args, 1, 2) * Math.PI / 180;
                 var state = Run(autofunctions, () => autofunctions.StartStemAutoEucentric(settings, tilt));

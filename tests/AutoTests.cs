@@ -67,19 +67,62 @@ namespace Tests
         [Fact]
         public void AShiftTheLearnedDirectionDoesNotExplainIsNoConvergence()
         {
-            // At this height the images barely overlap: the measured shift ends (0, -30) px, across the stage
-            // tilt's direction, and the correction along it is tiny.
+            // At this height the images barely overlap: the measured shift lies across the stage tilt's direction.
             try
             {
                 var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "-5.3e-5");
                 Assert.Equal(1, code);
-                Assert.Contains("TemAutoEucentricHeight: Failed The height did not converge within 5 iterations.", output);
+                Assert.Contains("TemAutoEucentricHeight: Failed The image shift", output);
+                Assert.Contains("deviates from the tilt's direction", output);
             }
             finally
             {
                 // The failed run leaves the height where it ended; the other autofunction tests start at height 0.
                 OmpFactory.Instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = 0 }, StageAxisMask.Z, 1.0);
             }
+        }
+
+        [Fact]
+        public void FeaturelessImagesAreNoMatch()
+        {
+            // 1.1 mm from focus the scan shows only a background a few counts high; it once matched itself at no shift.
+            try
+            {
+                var (code, output) = WebTestUtils.Host("auto-stem-focus", "1.112e-3");
+                Assert.Equal(1, code);
+                Assert.Contains("StemAutoFocus: Failed The images correlate too weakly", output);
+                Assert.Equal(1.112e-3, Value(output, "STEM defocus"), 12);
+            }
+            finally
+            {
+                // The failed run leaves the focus where it was; the other STEM tests image near focus.
+                OmpFactory.Instrument.Column.Optics.Projection.StemFocus = 0;
+            }
+        }
+
+        [Fact]
+        public void AShiftAcrossTheTiltsDirectionIsNoMatch()
+        {
+            // Beyond the measurable height the blurred scans match falsely; the false shifts leave the tilt's direction.
+            try
+            {
+                var (code, output) = WebTestUtils.Host("auto-stem-eucentric", "-2.5e-5");
+                Assert.Equal(1, code);
+                Assert.Contains("deviates from the tilt's direction", output);
+                Assert.DoesNotContain("Succeeded", output);
+            }
+            finally
+            {
+                OmpFactory.Instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = 0 }, StageAxisMask.Z, 1.0);
+            }
+        }
+
+        [Fact]
+        public void AHeightBeyondTheStageIsRefused()
+        {
+            var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "4e-4");
+            Assert.Equal(1, code);
+            Assert.Contains("TemAutoEucentricHeight: Failed Stage position is out of range.", output);
         }
 
         [Fact]

@@ -54,6 +54,11 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 
         protected abstract double ConvergenceLimit { get; }
 
+        /// <summary>
+        /// The largest part of a measured shift across the learned direction, in metres of the quantity.
+        /// </summary>
+        protected virtual double MaximumShiftDirectionDeviation => double.PositiveInfinity;
+
         protected abstract void SetTilt(bool tilted);
 
         /// <summary>
@@ -86,6 +91,14 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                 for (int iteration = 1; iteration <= MaximumIterations; iteration++)
                 {
                     ThrowIfAbortRequested();
+
+                    // The tilt moves the image along one direction only: a part across it, in
+                    // metres of the quantity, that exceeds the limit is no tilt shift but a false match.
+                    double deviation = Math.Abs(shift.Width * shiftPerUnit.Height - shift.Height * shiftPerUnit.Width) / sensitivity;
+                    if (deviation > MaximumShiftDirectionDeviation)
+                    {
+                        throw new InvalidOperationException($"The image shift ({shift.Width:0.00}, {shift.Height:0.00}) px deviates from the tilt's direction by {deviation:0.###e+0} m (more than {MaximumShiftDirectionDeviation:0.###e+0} m): the images do not match.");
+                    }
 
                     double correction = -Dot(shift, shiftPerUnit) / sensitivity;
                     Quantity = Quantity + correction;
@@ -381,6 +394,8 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         protected override double ProbeStep => 4 * MinimumZConvergence;
 
         protected override double ConvergenceLimit => MinimumZConvergence;
+
+        protected override double MaximumShiftDirectionDeviation => MaximumAbsoluteShiftDirectionDeviation;
 
         protected override void SetTilt(bool tilted)
         {

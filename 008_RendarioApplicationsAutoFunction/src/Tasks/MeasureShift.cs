@@ -166,13 +166,24 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
         {
             int height = image.GetLength(0);
             int width = image.GetLength(1);
-            double mean = 0;
-            foreach (var value in image)
+            // The background plane (mean and slope) is removed: a slope times the window would
+            // correlate with itself at no shift whatever the specimen did, so two featureless
+            // images would pass as a match.
+            double mean = 0, slopeX = 0, slopeY = 0;
+            double centreX = (width - 1) / 2.0, centreY = (height - 1) / 2.0;
+            for (int y = 0; y < height; y++)
             {
-                mean += value;
+                for (int x = 0; x < width; x++)
+                {
+                    mean += image[y, x];
+                    slopeX += (x - centreX) * image[y, x];
+                    slopeY += (y - centreY) * image[y, x];
+                }
             }
 
             mean /= image.Length;
+            slopeX /= height * (width * ((double)width * width - 1) / 12);
+            slopeY /= width * (height * ((double)height * height - 1) / 12);
 
             for (int y = 0; y < height; y++)
             {
@@ -180,7 +191,7 @@ namespace Rendario.Applications.AutoTools.BusinessLogic
                 for (int x = 0; x < width; x++)
                 {
                     double wx = applyWindow ? 0.5 - 0.5 * Math.Cos(2 * Math.PI * (x + 0.5) / width) : 1.0;
-                    target[y, x] = (image[y, x] - mean) * wx * wy;
+                    target[y, x] = (image[y, x] - mean - slopeX * (x - centreX) - slopeY * (y - centreY)) * wx * wy;
                 }
             }
         }
