@@ -33,11 +33,11 @@ namespace MicroscopeStub
                 if (beam != null) { tiltX = beam.Alignments.Tilt.x; tiltY = beam.Alignments.Tilt.y; }
                 defocus = optics.Defocus;
             }
-            // A beam tilted by t (rad) displaces a defocused image by t * defocus; a stage tilted by alpha displaces
-            // an object at height z by z * sin(alpha).
+            // A beam tilted by t (rad) displaces a defocused image by t * defocus; a stage tilted by alpha (about the
+            // stage's x axis) displaces an object at height z by z * sin(alpha) across that axis, along y.
             var z = stage.z;
-            return (-stage.x + shiftX + tiltX * (defocus + z) + z * Math.Sin(stage.a),
-                    -stage.y + shiftY + tiltY * (defocus + z));
+            return (-stage.x + shiftX + tiltX * (defocus + z),
+                    -stage.y + shiftY + tiltY * (defocus + z) + z * Math.Sin(stage.a));
         }
 
         /// <summary>Blur radius (meters at the specimen) from the distance to focus.</summary>
