@@ -65,21 +65,14 @@ namespace Tests
         }
 
         [Fact]
-        public void AShiftTheLearnedDirectionDoesNotExplainIsNoConvergence()
+        public void AHeightFarFromEucentricConvergesAtASmallerTiltFirst()
         {
-            // At this height the images barely overlap: the measured shift lies across the stage tilt's direction.
-            try
-            {
-                var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "-5.3e-5");
-                Assert.Equal(1, code);
-                Assert.Contains("TemAutoEucentricHeight: Failed The image shift", output);
-                Assert.Contains("deviates from the tilt's direction", output);
-            }
-            finally
-            {
-                // The failed run leaves the height where it ended; the other autofunction tests start at height 0.
-                OmpFactory.Instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = 0 }, StageAxisMask.Z, 1.0);
-            }
+            // At 15 degrees this height moves the image beyond the field of view; it once ended Succeeded at 1.917e-5.
+            var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "1.86e-5", "15");
+            Assert.Equal(0, code);
+            Assert.Contains("Stage tilt 1.88 degrees", output);
+            Assert.Contains("TemAutoEucentricHeight: Succeeded", output);
+            Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
         }
 
         [Fact]
@@ -103,10 +96,11 @@ namespace Tests
         [Fact]
         public void AShiftAcrossTheTiltsDirectionIsNoMatch()
         {
-            // Beyond the measurable height the blurred scans match falsely; the false shifts leave the tilt's direction.
+            // Even at an eighth of the tilt this height moves the scan beyond its field of view; it once ended Succeeded
+            // at 1.16e-4.
             try
             {
-                var (code, output) = WebTestUtils.Host("auto-stem-eucentric", "-2.5e-5");
+                var (code, output) = WebTestUtils.Host("auto-stem-eucentric", "1.09e-4", "15");
                 Assert.Equal(1, code);
                 Assert.Contains("deviates from the tilt's direction", output);
                 Assert.DoesNotContain("Succeeded", output);

@@ -55,9 +55,19 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         protected abstract double ConvergenceLimit { get; }
 
         /// <summary>
-        /// The largest part of a measured shift across the learned direction, in metres of the quantity.
+        /// The largest part of a measured shift across the learned direction, in metres at the specimen.
         /// </summary>
         protected virtual double MaximumShiftDirectionDeviation => double.PositiveInfinity;
+
+        /// <summary>
+        /// The largest part of a measured shift along the image's x axis, in metres at the specimen.
+        /// </summary>
+        protected virtual double MaximumXShift => double.PositiveInfinity;
+
+        /// <summary>
+        /// The image shift, in metres at the specimen, per metre of the quantity.
+        /// </summary>
+        protected virtual double ShiftPerQuantity => 1;
 
         protected abstract void SetTilt(bool tilted);
 
@@ -92,12 +102,19 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                 {
                     ThrowIfAbortRequested();
 
-                    // The tilt moves the image along one direction only: a part across it, in
-                    // metres of the quantity, that exceeds the limit is no tilt shift but a false match.
-                    double deviation = Math.Abs(shift.Width * shiftPerUnit.Height - shift.Height * shiftPerUnit.Width) / sensitivity;
+                    // The tilt moves the image along one direction only: a part across it, or along x
+                    // where the task expects none, that exceeds its limit (in metres at the specimen,
+                    // from the learned shift per unit) is no tilt shift but a false match.
+                    double metresPerPixel = ShiftPerQuantity / Math.Sqrt(sensitivity);
+                    double deviation = Math.Abs(shift.Width * shiftPerUnit.Height - shift.Height * shiftPerUnit.Width) / Math.Sqrt(sensitivity) * metresPerPixel;
                     if (deviation > MaximumShiftDirectionDeviation)
                     {
                         throw new InvalidOperationException($"The image shift ({shift.Width:0.00}, {shift.Height:0.00}) px deviates from the tilt's direction by {deviation:0.###e+0} m (more than {MaximumShiftDirectionDeviation:0.###e+0} m): the images do not match.");
+                    }
+
+                    if (Math.Abs(shift.Width) * metresPerPixel > MaximumXShift)
+                    {
+                        throw new InvalidOperationException($"The image shift ({shift.Width:0.00}, {shift.Height:0.00}) px moves along x by {Math.Abs(shift.Width) * metresPerPixel:0.###e+0} m (more than {MaximumXShift:0.###e+0} m): the images do not match.");
                     }
 
                     double correction = -Dot(shift, shiftPerUnit) / sensitivity;
@@ -351,6 +368,11 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     {
         private double? alphaBefore;
 
+        /// <summary>
+        /// The present tilt is FinalStageTiltAngle divided by this.
+        /// </summary>
+        private int tiltDivisor = 1;
+
         public AutoEucentricHeightStageTiltTask(string settingsPath, IImagingTask imagingTask) : base(settingsPath, imagingTask)
         {
         }
@@ -367,7 +389,8 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         public double MinimumZConvergence { get; set; } = 2.5e-7;
 
         /// <summary>
-        /// The stage tilt of the second image, relative to the first, in radians.
+        /// The stage tilt of the second image, relative to the first, in radians, that the task ends at. It
+        /// begins at an eighth of it and doubles the tilt after each convergence.
         /// </summary>
         public double FinalStageTiltAngle { get; set; } = 0.2617993877991494;
 
@@ -391,11 +414,25 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>
         /// Four times the convergence limit.
         /// </summary>
-        protected override double ProbeStep => 4 * MinimumZConvergence;
+        protected override double ProbeStep => 4 * ConvergenceLimit;
 
-        protected override double ConvergenceLimit => MinimumZConvergence;
+        /// <summary>
+        /// MinimumZConvergence at the final tilt; at a smaller tilt, the height the same image shift stands for.
+        /// </summary>
+        protected override double ConvergenceLimit => MinimumZConvergence * tiltDivisor;
 
         protected override double MaximumShiftDirectionDeviation => MaximumAbsoluteShiftDirectionDeviation;
+
+        /// <summary>
+        /// The stage tilts about its x axis, which the images show along x (the calibrated tilt axis
+        /// orientation): an object off the eucentric height moves across it, never along it.
+        /// </summary>
+        protected override double MaximumXShift => MaximumAbsoluteXShift;
+
+        /// <summary>
+        /// An object at height z moves by z sin(tilt) at the specimen.
+        /// </summary>
+        protected override double ShiftPerQuantity => Math.Abs(Math.Sin(FinalStageTiltAngle / tiltDivisor));
 
         protected override void SetTilt(bool tilted)
         {
@@ -405,7 +442,22 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                 alphaBefore = stage.Position.A;
             }
 
-            stage.Move(new StagePosition { A = alphaBefore.Value + (tilted ? FinalStageTiltAngle : 0.0) }, StageAxisMask.A, 1.0);
+            stage.Move(new StagePosition { A = alphaBefore.Value + (tilted ? FinalStageTiltAngle / tiltDivisor : 0.0) }, StageAxisMask.A, 1.0);
+        }
+
+        /// <summary>
+        /// A large height error moves the image out of the field of view at the final tilt: the task converges at
+        /// an eighth of it first, where the shift stays measurable, and at each doubled tilt again up to the final.
+        /// </summary>
+        protected override void Execute()
+        {
+            for (tiltDivisor = 8; tiltDivisor >= 1; tiltDivisor /= 2)
+            {
+                ReportMessage($"Stage tilt {FinalStageTiltAngle / tiltDivisor * 180 / Math.PI:0.##} degrees");
+                base.Execute();
+            }
+
+            tiltDivisor = 1;
         }
 
         protected override void Restore()
