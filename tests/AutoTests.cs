@@ -65,21 +65,58 @@ namespace Tests
         }
 
         [Fact]
-        public void AShiftTheLearnedDirectionDoesNotExplainIsNoConvergence()
+        public void AHeightFarFromEucentricConvergesAtASmallerTiltFirst()
         {
-            // At this height the images barely overlap: the measured shift ends (0, -30) px, across the stage
-            // tilt's direction, and the correction along it is tiny.
+            // At 15 degrees this height moves the image beyond the field of view; it once ended Succeeded at 1.917e-5.
+            var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "1.86e-5", "15");
+            Assert.Equal(0, code);
+            Assert.Contains("Stage tilt 1.88 degrees", output);
+            Assert.Contains("TemAutoEucentricHeight: Succeeded", output);
+            Assert.InRange(Value(output, "height (stage Z)"), -2.5e-7, 2.5e-7);
+        }
+
+        [Fact]
+        public void FeaturelessImagesAreNoMatch()
+        {
+            // 1.1 mm from focus the scan shows only a background a few counts high; it once matched itself at no shift.
             try
             {
-                var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "-5.3e-5");
+                var (code, output) = WebTestUtils.Host("auto-stem-focus", "1.112e-3");
                 Assert.Equal(1, code);
-                Assert.Contains("TemAutoEucentricHeight: Failed The height did not converge within 5 iterations.", output);
+                Assert.Contains("StemAutoFocus: Failed The images correlate too weakly", output);
+                Assert.Equal(1.112e-3, Value(output, "STEM defocus"), 12);
             }
             finally
             {
-                // The failed run leaves the height where it ended; the other autofunction tests start at height 0.
+                // The failed run leaves the focus where it was; the other STEM tests image near focus.
+                OmpFactory.Instrument.Column.Optics.Projection.StemFocus = 0;
+            }
+        }
+
+        [Fact]
+        public void AShiftAcrossTheTiltsDirectionIsNoMatch()
+        {
+            // Even at an eighth of the tilt this height moves the scan beyond its field of view; it once ended Succeeded
+            // at 1.16e-4.
+            try
+            {
+                var (code, output) = WebTestUtils.Host("auto-stem-eucentric", "1.09e-4", "15");
+                Assert.Equal(1, code);
+                Assert.Contains("deviates from the tilt's direction", output);
+                Assert.DoesNotContain("Succeeded", output);
+            }
+            finally
+            {
                 OmpFactory.Instrument.Column.Stage.Move(new Rendario.SharedObjects.StagePosition { Z = 0 }, StageAxisMask.Z, 1.0);
             }
+        }
+
+        [Fact]
+        public void AHeightBeyondTheStageIsRefused()
+        {
+            var (code, output) = WebTestUtils.Host("auto-tem-eucentric", "4e-4");
+            Assert.Equal(1, code);
+            Assert.Contains("TemAutoEucentricHeight: Failed Stage position is out of range.", output);
         }
 
         [Fact]
