@@ -392,12 +392,13 @@ namespace Host
         static int ReportsMineralogy(string[] args)
         {
             var factory = MeasurementDb(args[0]);
-            var db = Minerals(args[0], TileSetId(factory), args[1]);
+            var tileSetId = TileSetId(factory);
+            var db = Minerals(args[0], tileSetId, args[1]);
             if (db == null)
                 return 1;
             var folder = Path.GetFullPath(args[0]).TrimEnd(Path.DirectorySeparatorChar);
             var dataSource = new MapsMineralogyDataSource(folder + MapsMineralogyData.FileExtension,
-                new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(folder), TileSetId = TileSetId(factory), TileSetName = "tileset" });
+                new MapsMineralogyData { AcquisitionDataFolder = Path.GetFileName(folder), TileSetId = tileSetId, TileSetName = "tileset" });
             var loader = new MineralogyLoader(new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration()),
                 new DbReadWriteSynchroniser(), new DeportmentFactory());
             var sets = loader.LoadAllMineralogyResults(dataSource, MineralDatabaseHierarchy.ReportingLevel.SolidSolution, db, true);
