@@ -200,7 +200,7 @@ namespace Host
             {
                 var solidSolution = mre.SolidSolution.GetAll().Single(s => s.Name == args[1]);
                 var name = Option("--name") ?? solidSolution.Name;
-                // As the add does: a name no other solid solution holds; and one at all.
+                // As the add does: a name no other solid solution holds. The edit also refuses an empty name.
                 if (string.IsNullOrWhiteSpace(name) || !string.Equals(name, solidSolution.Name, StringComparison.OrdinalIgnoreCase) && mre.SolidSolution.NameExists(name))
                 {
                     Console.WriteLine(string.IsNullOrWhiteSpace(name) ? "a solid solution needs a name" : $"a solid solution named {name} exists already");
