@@ -338,10 +338,12 @@ namespace Host
             Console.WriteLine("SetProjectLocked(true); IsProjectLocked: " + bridgeClient.IsProjectLocked());
             Console.WriteLine("GetProjectPath: " + bridgeClient.GetProjectPath());
             foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
+            var imaged = new HashSet<Guid>();
             foreach (var site in bridgeClient.GetAllSites())
                 OnService($"GetSiteImageData('{site.Name}')", () =>
                 {
                     var data = bridge.Service.GetSiteImageData(site.Guid);
+                    imaged.Add(site.Guid);
                     return $"position in tile ({data.NormalizedXPos:0.###}, {data.NormalizedYPos:0.###})";
                 });
 
@@ -366,10 +368,11 @@ namespace Host
             client.WaitFor(callbacks += 1);
             foreach (var site in bridgeClient.GetAllSites()) Console.WriteLine("GetAllSites: " + Describe(site));
 
-            if (first.Guid == drawn.Guid)
+            if (!imaged.Contains(first.Guid))
             {
-                // No site came from the file: the first was the drawn one, whose layer is gone (a fault: made on the service).
-                OnService($"GetSiteImageData('{first.Name}') (removed)", () => bridge.Service.GetSiteImageData(first.Guid).Metadata);
+                // The first site has no image: it lies off the tiles, or no site came from the file and it was the drawn one,
+                // whose layer is gone (a fault: made on the service).
+                OnService($"GetSiteImageData('{first.Name}') " + (first.Guid == drawn.Guid ? "(removed)" : "(no image)"), () => bridge.Service.GetSiteImageData(first.Guid).Metadata);
             }
             else
             {

@@ -321,6 +321,20 @@ namespace Tests
         }
 
         [Fact]
+        public void CryoBridgeWithItsFirstSiteOffTheTilesEndsAndListsBothSites()
+        {
+            var sites = Path.Combine(TempFolder(), "sites.csv");
+            File.WriteAllText(sites, "Name,X (m),Y (m)\nFar away,0.00035,0.00005\nOnTile,0.00002,0.00003\n");
+            var run = System.Threading.Tasks.Task.Run(() => WebTestUtils.Host("cryo-bridge", TempFolder(), WebTestUtils.FreePort().ToString(), "--sites", sites));
+            Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "cryo-bridge did not end");
+            var (code, output) = run.Result;
+            Assert.Equal(0, code);
+            Assert.Contains("GetAllSites: 'Far away'", output);
+            Assert.Contains("GetSiteImageData('OnTile'): position in tile (0.2, 0.3)", output);
+            Assert.Contains("GetSiteImageData('Far away') (no image): fault SiteImageNotFoundFault", output);
+        }
+
+        [Fact]
         public void CryoSiteGridNameIsTheNearestGroupNamedGridAndNumber()
         {
             var bridge = new VerbsPlugins.CryoBridge();
