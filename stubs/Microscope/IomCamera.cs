@@ -306,8 +306,8 @@ namespace IomAcquisitionCameraRCW
         public Size2DInt SensorSize { get; }
         public CoordinateFloat PixelSize { get; }
         public bool Insertable { get; set; } = true;
-        /// <summary>Where the camera's own storage server keeps the files it writes (the fractions of a Falcon).</summary>
-        public string StorageRoot { get; set; } = string.Empty;
+        /// <summary>Where the camera's own storage server keeps the files it writes (the fractions of a Falcon or a Ceta-F).</summary>
+        public string StorageRoot { get; set; } = new StorageServerWrapper.Shared.StorageServerFactoryMultiCamera().StorageRoot;
         public bool DoseSensitive { get; set; }
         public double InsertionDelay { get; set; } = 0.5;
         public bool IsEnabled { get; private set; }
@@ -361,7 +361,6 @@ namespace IomAcquisitionCameraRCW
         public SimulatedFalcon(string name, string commercialName = "Falcon 4i") : base(name, commercialName, enCameraLocation.BottomMount, 4096, 14e-6)
         {
             DoseSensitive = true;
-            StorageRoot = new StorageServerWrapper.Shared.StorageServerFactoryMultiCamera().StorageRoot;
         }
     }
 
