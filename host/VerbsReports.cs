@@ -375,7 +375,7 @@ namespace Host
         /// measurement was classified with (measurement-classify), the measurement's own as measurement-load loads it (its
         /// compositional ranges carry the reference database's ids); null, after saying why, when that does not load.
         /// </summary>
-        private static IMineralDatabase Minerals(string folder, Guid tileSetId, string minerals) =>
+        internal static IMineralDatabase Minerals(string folder, Guid tileSetId, string minerals) =>
             Path.GetExtension(minerals).Equals(".json", StringComparison.OrdinalIgnoreCase)
                 ? MineralReferenceFile.Load(minerals).Database
                 : VerbsAnalyser2.ClassifiedMinerals(minerals, folder, tileSetId);

@@ -19,15 +19,20 @@ namespace Host
     /// </summary>
     public static class VerbsSizes
     {
-        [Verb("bulk-mineralogy", "FOLDER MINERALS.json  bulk modal mineralogy of the measurement in FOLDER (area and weight % per mineral), element deportment over the minerals (computed, and as stored), and its particles and grains with their sizes (grains need the measurement's X-ray data file)")]
+        [Verb("bulk-mineralogy", "FOLDER MINERALS.json|REFDB  bulk modal mineralogy of the measurement in FOLDER against the minerals of MINERALS.json or, classified with measurement-classify, of its reference database REFDB (area and weight % per mineral), element deportment over the minerals (computed, and as stored), and its particles and grains with their sizes (grains need the measurement's X-ray data file)")]
         static int BulkMineralogy(string[] args)
         {
             var factory = VerbsReports.MeasurementDb(args[0]);
-            var database = MineralReferenceFile.Load(args[1]).Database;
             Guid tileSetId;
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
             {
                 tileSetId = context.TileSets.Select(t => t.Id).First();
+            }
+
+            var database = VerbsReports.Minerals(args[0], tileSetId, args[1]);
+            if (database == null)
+            {
+                return 1;
             }
 
             var bulkMineralogy = new BulkMIneralogyFactory(factory, database, tileSetId, () => new XrayIO(), new FileSystem(), ".msa");
