@@ -537,8 +537,8 @@ namespace Host
                 {
                     if (update.CameraOffloadJob.AcquisitionRunId == run.AcquisitionRunId && update.CameraOffloadJob.IsCompleted) jobs[update.CameraOffloadJob.CameraOffloadJobId] = update.CameraOffloadJob;
                 };
-                // The application's configuration: the BioQuantum writes its fractions into the service's storage.
-                var configuration = new OmpConfigurationBase { BioQuantumCameraDetectorRootStoragePath = missing ? string.Empty : root };
+                // The application's configuration: the BioQuantum writes its fractions into the service's storage (--missing: its own).
+                var configuration = new OmpConfigurationBase { BioQuantumCameraDetectorRootStoragePath = missing ? new StorageServerWrapper.Shared.StorageServerFactoryMultiCamera().StorageRoot : root };
                 try
                 {
                     return WithInstrument(instrument =>

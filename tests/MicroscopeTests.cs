@@ -415,10 +415,14 @@ namespace Tests
             Assert.Equal(1, missing.Code);
             Assert.Contains("run: 0 offloaded, 1 failed", missing.Output);
             Assert.Contains("AcquisitionException: Offloading Fractions failed, check the connection with the storage server.", missing.Output);
-            // The Ceta-F writes its fractions into its own storage server's folder, not the working directory.
-            var cetaFMissing = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, "BM-CetaF", "--missing");
-            Assert.Contains("image from acquisition 1 on BM-CetaF", cetaFMissing.Output);
-            Assert.False(System.IO.Directory.Exists(System.Text.RegularExpressions.Regex.Match(cetaFMissing.Output, @"acquisition run (\S+) started").Groups[1].Value));
+            // The Ceta-F and the BioQuantum write their fractions into their own storage folder, not the working directory.
+            foreach (var camera in new[] { "BM-CetaF", "BM-BioQuantum" })
+            {
+                var cameraMissing = MicroscopeTests.Verb("tem-offload", "127.0.0.1", port, server.Storage, camera, "--missing");
+                Assert.Equal(1, cameraMissing.Code);
+                Assert.Contains("image from acquisition 1 on " + camera, cameraMissing.Output);
+                Assert.False(System.IO.Directory.Exists(System.Text.RegularExpressions.Regex.Match(cameraMissing.Output, @"acquisition run (\S+) started").Groups[1].Value));
+            }
 
             var dead = MicroscopeTests.Verb("tem-offload", "127.0.0.1", WebTestUtils.FreePort().ToString(), server.Storage);
             Assert.Equal(1, dead.Code);

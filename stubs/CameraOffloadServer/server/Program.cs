@@ -284,9 +284,9 @@ sealed class ServiceState
                 case CameraOffloadJobAction.Register:
                     // The file already stands in the storage (at the source when one is named); it is only registered.
                     target = source ?? target;
-                    if (!File.Exists(target))
+                    if (!File.Exists(target) || !Path.GetFullPath(target).StartsWith(Root + Path.DirectorySeparatorChar))
                     {
-                        throw new FileNotFoundException($"{target} does not exist.");
+                        throw new FileNotFoundException($"{target} does not exist in the storage.");
                     }
                     break;
                 default:
