@@ -215,6 +215,11 @@ modal 1 Quartz 70
                     Assert.Equal(new[] { "Calcite", "Quartz" }, files.Select(f => Path.GetFileName(Path.GetDirectoryName(f))).OrderBy(n => n));
                     Assert.All(files, f => Assert.True(File.Exists(f), f));
                 }
+
+                // Its bulk mineralogy weighs with the same minerals; the grains from its X-ray data file: three rows of quartz, one of calcite.
+                var bulk = ReportsMeasurement.Run("bulk-mineralogy", made[4].Replace('\\', '/'), reference);
+                Assert.Contains("  Quartz: 75 / 74.58", bulk);
+                Assert.Contains("grains 2: mineral, area um2, ECD, long axis, ellipse minor axis", bulk);
             }
             finally
             {

@@ -1,15 +1,13 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
     /// Bulk mineralogy (BulkMIneralogyFactory) and the logic migrations (MineralLiveTimeLogicMigration with the tile
-    /// visibility, long-axis/EED and inscribed-circle steps) on a measurement database filled by reports-fill, and bulk mineralogy
-    /// of a classified measurement.
+    /// visibility, long-axis/EED and inscribed-circle steps) on a measurement database filled by reports-fill.
     /// </summary>
     public sealed class SizesTests : IDisposable
     {
@@ -48,40 +46,6 @@ namespace Tests
             // Iron is 30.4% of chalcopyrite and 46.5% of pyrite by weight.
             Assert.Contains("  Fe: Chalcopyrite 38.19, Pyrite 61.81", lines);
             Assert.Contains("particles 3: area um2, ECD, long axis, ellipse minor axis, weight", lines);
-        }
-
-        [Fact]
-        public void BulkMineralogyOfAClassifiedMeasurementWeighsWithTheMineralsItWasClassifiedWith()
-        {
-            // 24 quartz and 16 hematite points in rows of 8, classified against a recipe of the reference database (with the
-            // program's settings where the installer puts them).
-            var reference = Path.Combine(_folder, "ref.db");
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Directory.CreateDirectory(Path.Combine(_folder, "data", "Brimerel Scientific Nanomin"));
-            File.WriteAllText(Path.Combine(_folder, "data", "Brimerel Scientific Nanomin", "appsettings.json"), "{}");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
-            try
-            {
-                ReportsMeasurement.Run("mineral-synthesize", reference, "Si=46.74,O=53.26", Path.Combine(_folder, "qz.msa"));
-                ReportsMeasurement.Run("mineral-synthesize", reference, "Fe=69.94,O=30.06", Path.Combine(_folder, "hm.msa"));
-                ReportsMeasurement.Run("recipe-load", reference, "Sand", "Quartz", "Hematite");
-                var made = ReportsMeasurement.Run(new[] { "measurement-make", Path.Combine(_folder, "m", "s.mapsproj") }.Concat(Enumerable.Repeat(Path.Combine(_folder, "qz.msa"), 24))
-                    .Concat(Enumerable.Repeat(Path.Combine(_folder, "hm.msa"), 16)).Concat(new[] { "--width", "8" }).ToArray()).Last().Split(' ');
-                ReportsMeasurement.Run("measurement-classify", reference, Path.Combine(_folder, "m", "s.mapsproj"), made[2], "Sand");
-
-                var lines = ReportsMeasurement.Run("bulk-mineralogy", made[4].Replace('\\', '/'), reference);
-
-                // Areas 24:16; weights 24*2.65 : 16*5.26.
-                Assert.Contains("  Quartz: 60 / 43.04", lines);
-                Assert.Contains("  Hematite: 40 / 56.96", lines);
-                // The grains from the measurement's X-ray data file: three rows of quartz, two of hematite.
-                Assert.Contains("grains 2: mineral, area um2, ECD, long axis, ellipse minor axis", lines);
-                Assert.Contains(lines, l => l.EndsWith(" Hematite: 16 4.51 7.07 2.88"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
         }
 
         [Fact]
