@@ -32,9 +32,15 @@ namespace Host
             var code = (int)verb.Method.Invoke(null, new object[] { args.Skip(1).ToArray() });
             // Mono 6.8 ends a process whose Main returns by aborting its thread-pool workers and waiting for them; a worker
             // still finishing an HTTP connection's work (the ML verbs' calls) can miss the abort and hold the process until
-            // its idle timeout (5-60 s). The program ends with its verb (a test calling Main goes on).
+            // its idle timeout (5-60 s). The program ends with its verb (a test calling Main goes on). It first destroys the
+            // instrument a verb left open, as the host application does when it closes: Environment.Exit suspends the
+            // instrument's dispatcher threads as they retake their queue's lock, and the finalizer, finalizing the
+            // dispatchers at shutdown, waited for that lock until the runtime gave up on it (42 s).
             if (Assembly.GetEntryAssembly() == typeof(Program).Assembly)
+            {
+                TemApp.OneOmp.OneOmpFactory.DestroyOneOMP();
                 Environment.Exit(code);
+            }
             return code;
         }
     }

@@ -254,6 +254,24 @@ namespace Tests
             Assert.Equal(1, Host.Program.Main(new[] { "tem-licence" }));
             Assert.Equal(1, Host.Program.Main(new[] { "tem-create", "6.0" }));
         }
+
+        [Fact]
+        public void VerbLeavingTheInstrumentOpenEndsWithItsOutput()
+        {
+            // offline-calibrations creates the instrument and leaves it open; its process (host.exe as run.sh starts it) ends with its last line.
+            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                $"\"{System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.exe")}\" offline-calibrations Default 4")
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("beam radius: "))
+                {
+                }
+
+                Assert.Equal("beam radius: 1E-06", line);
+                Assert.True(process.WaitForExit(10000), "the process outlived its output");
+            }
+        }
     }
 
     /// <summary>The verbs of the vacuum, dewars, stage, cameras, STEM segments and column parts (their figures and refusals).</summary>
