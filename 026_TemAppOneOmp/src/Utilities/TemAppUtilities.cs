@@ -502,6 +502,8 @@ namespace Core.Shared.Utilities.Dispatchers
                 stopping = true;
                 Monitor.PulseAll(queue);
             }
+            // The thread ends before the dispatcher is gone (a process exiting at once could stop it holding the queue's lock).
+            if (disposing && Thread.CurrentThread.ManagedThreadId != ThreadId) thread.Join();
             base.Dispose(disposing);
         }
     }

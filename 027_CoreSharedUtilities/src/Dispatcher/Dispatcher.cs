@@ -9,7 +9,7 @@ namespace Core.Shared.Utilities.Dispatcher
 {
     /// <summary>
     /// Runs queued items one at a time, highest priority first, on a background thread of its own.
-    /// Disposing lets the thread finish the items already queued and then end.
+    /// Disposing lets the thread finish the items already queued and waits for it to end.
     /// </summary>
     public sealed class Dispatcher : DisposableObjectBase, IDispatcher
     {
@@ -123,6 +123,12 @@ namespace Core.Shared.Utilities.Dispatcher
                 {
                     _stopping = true;
                     Monitor.Pulse(_queue);
+                }
+
+                // The thread ends before the dispatcher is gone (a process exiting at once could stop it holding the queue's lock).
+                if (Thread.CurrentThread != Thread)
+                {
+                    Thread.Join();
                 }
             }
 
