@@ -162,7 +162,7 @@ namespace Host
             return 0;
         }
 
-        private static Guid TileSetId(IXRayDbContextFactory factory)
+        internal static Guid TileSetId(IXRayDbContextFactory factory)
         {
             using (var context = factory.Connect(DbConnectMode.ReadOnly))
                 return context.TileSets.Select(t => t.Id).First();

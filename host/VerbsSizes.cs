@@ -23,12 +23,7 @@ namespace Host
         static int BulkMineralogy(string[] args)
         {
             var factory = VerbsReports.MeasurementDb(args[0]);
-            Guid tileSetId;
-            using (var context = factory.Connect(DbConnectMode.ReadOnly))
-            {
-                tileSetId = context.TileSets.Select(t => t.Id).First();
-            }
-
+            var tileSetId = VerbsReports.TileSetId(factory);
             var database = VerbsReports.Minerals(args[0], tileSetId, args[1]);
             if (database == null)
             {
