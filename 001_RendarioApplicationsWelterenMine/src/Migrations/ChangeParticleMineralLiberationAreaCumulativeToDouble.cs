@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using System.Globalization;
 
 namespace Rendario.Applications.WelterenMineral.Database.Migrations
 {
@@ -111,17 +112,16 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
                             var liberationPerimeter = rdr.GetDouble(5);
                             var liberationPerimeterCumulative = rdr.GetDouble(6);
 
-                            // TryParse uses the current culture, so the decimal separator written
-                            // in the old rows must match the machine's culture; otherwise, for
-                            // example, "0.5" under a comma-decimal culture becomes 5 or falls back
-                            // to 0.
-                            if (!double.TryParse(liberationAreaCumulativeString, out double liberationAreaCumulative))
+                            // TryParse uses the invariant culture, so the old rows are read with a
+                            // '.' decimal separator whatever the machine's culture is.
+                            if (!double.TryParse(liberationAreaCumulativeString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double liberationAreaCumulative))
                             {
                                 liberationAreaCumulative = 0;
                             }
 
-                            // Parameters are added again for every row on the same command, so
-                            // they build up from one row to the next.
+                            // Parameters are cleared and added again for every row on the same
+                            // command, so each row binds only its own values.
+                            insert.Parameters.Clear();
                             insert.Parameters.Add(new SQLiteParameter("@c1", DbType.Guid) { Value = id });
                             insert.Parameters.Add(new SQLiteParameter("@c2", DbType.Guid) { Value = particleId });
                             insert.Parameters.Add(new SQLiteParameter("@c3", DbType.Guid) { Value = compositionalRangeId });
