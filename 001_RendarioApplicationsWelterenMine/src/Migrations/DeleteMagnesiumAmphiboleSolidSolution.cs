@@ -76,12 +76,13 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 					for (int c2 = 0; c2 < solidSolutionsMinerals.Count; c2++)
 					{
 						// Two solid solutions with identical mineral sets each count as a subset
-						// of the other, so both are removed.
+						// of the other, so only the later one is removed.
 						if (c1 != c2)
 						{
 							//Does the minerals list in ss1 exist again in ss2?
 
-							if (DoesMineralListContainAllMinerals(ss1.MineralsIds, solidSolutionsMinerals[c2].MineralsIds))
+							if (DoesMineralListContainAllMinerals(ss1.MineralsIds, solidSolutionsMinerals[c2].MineralsIds)
+								&& (c1 > c2 || !ss1.MineralsIds.SetEquals(solidSolutionsMinerals[c2].MineralsIds)))
 							{
 								// The dictionary is keyed by id, so a solid solution is recorded
 								// once however many supersets it has.
