@@ -270,7 +270,7 @@ ORDER BY Survey, Sample, SizeFraction, ReportingGroup";
         /// In SQLite, + is numeric addition, not string joining; GetMineralDensities uses || to
         /// join names.
         /// </summary>
-        public static string ModalMineralogyBySizeFraction => @"SELECT Survey, Sample, SizeFraction, ss.Name + ' - ' + sscr.Name, sscr.Colour as MineralColour, Sum(MinParticleWeight) * ts.SizeFractionWeight AS MineralWeight FROM ColorModalParticleMass modalmass
+        public static string ModalMineralogyBySizeFraction => @"SELECT Survey, Sample, SizeFraction, ss.Name || ' - ' || sscr.Name, sscr.Colour as MineralColour, Sum(MinParticleWeight) * ts.SizeFractionWeight AS MineralWeight FROM ColorModalParticleMass modalmass
 JOIN SolidSolutionCompositionalRange sscr ON sscr.Id = MineralId
 JOIN SolidSolutionCompositionalRangeDefinition def ON def.Id = sscr.SolidSolutionCompositionalRangeDefinitionId
 JOIN SolidSolution ss ON ss.Id = def.SolidSolutionId
