@@ -50,8 +50,12 @@ namespace Welteren.Database
             _xrayDbContext = null;
           });
       // Blocks the constructor until the context is connected, so every member can use
-      // _xrayDbContext right away.
-      _setupCompletedEvent.WaitOne();
+      // _xrayDbContext right away; a connection error is rethrown here.
+      WaitHandle.WaitAny(new WaitHandle[] { _setupCompletedEvent, ((IAsyncResult)_contextThread).AsyncWaitHandle });
+      if (_contextThread.IsFaulted)
+      {
+        _contextThread.GetAwaiter().GetResult();
+      }
     }
 
     public void WaitToShutdown()
@@ -154,31 +158,31 @@ namespace Welteren.Database
       // The projection loads only the measured point, position, classification and range id in one
       // query instead of tracked entities.
       var points = candidates
-        .Select(pcl => new {pcl.MeasuredPoint, pcl.GlobalPositionX, pcl.GlobalPositionY, pcl.MeasuredPoint.PixelClassification, pcl.MeasuredPoint.PixelClassification.DominantCompositionalRange.Id })
+        .Select(pcl => new {pcl.MeasuredPoint, pcl.GlobalPositionX, pcl.GlobalPositionY, pcl.MeasuredPoint.PixelClassification, Id = (Guid?)pcl.MeasuredPoint.PixelClassification.DominantCompositionalRange.Id })
         .ToList();
 
       var returnValue = new List<IClassifiedGrainPoint>(points.Count);
       foreach (var point in points)
       {
 
-        SolidSolutionCompositionalRangeId typeSafeCompositionalRange;
+        SolidSolutionCompositionalRangeId typeSafeCompositionalRange = default(SolidSolutionCompositionalRangeId);
         var pc = point.PixelClassification;
         var compositionId = point.Id;
         // The cache is keyed by the compositional range id and may be shared across calls, so each
         // range is converted to its type-safe id once.
-        if (!solidSolutionLookupCache.TryGetValue(compositionId, out typeSafeCompositionalRange))
+        if (pc != null && !solidSolutionLookupCache.TryGetValue(compositionId.Value, out typeSafeCompositionalRange))
         {
           typeSafeCompositionalRange = pc.DominantCompositionalRange.GetTypeSafeId;
-          solidSolutionLookupCache.AddOrUpdate(compositionId, typeSafeCompositionalRange, (a, b) => typeSafeCompositionalRange);
+          solidSolutionLookupCache.AddOrUpdate(compositionId.Value, typeSafeCompositionalRange, (a, b) => typeSafeCompositionalRange);
         }
 
         returnValue.Add(new ClassifiedGrainPoint
         {
           IsClassified = pc != null,
           DominantCompositionalRange = typeSafeCompositionalRange,
-          Composition = pc.EncodedComposition,
+          Composition = pc != null ? pc.EncodedComposition : null,
           GlobalPosition = new Point(point.GlobalPositionX, point.GlobalPositionY),
-          GlobalRepresentedRegion = pc.GlobalRepresentedRegion,
+          GlobalRepresentedRegion = pc != null ? pc.GlobalRepresentedRegion : Rectangle.Empty,
           RepresentedRegionMask = point.MeasuredPoint.RepresentedRegionMask, 
           IsLongAcquisition = point.MeasuredPoint.IsLongAcquisition
         });
