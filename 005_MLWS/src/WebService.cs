@@ -234,7 +234,7 @@ namespace MLWS
 
                 var data = GetDataFromJson<T>(response.Content);
                 // Both server fields are joined as "Error : ErrorMessage" in the exception text.
-                throw new JsonException(data.Error + " : " + data.ErrorMessage);
+                throw new JsonException(data == null ? "HTML status: " + response.StatusDescription : data.Error + " : " + data.ErrorMessage);
             }
 
             return GetDataFromJson<T>(response.Content);
@@ -324,9 +324,9 @@ namespace MLWS
             {
                 ValidateImage(imageName);
 
-                // The path is wrapped as a relative Uri, so ValidateImage and image loading both
-                // work from the path string exactly as given.
-                var currentImage = new BitmapImage(new Uri(imageName, UriKind.Relative));
+                // The path is resolved to a full file path, so ValidateImage and image loading both
+                // work from the same file.
+                var currentImage = new BitmapImage(new Uri(Path.GetFullPath(imageName), UriKind.Absolute));
 
                 // The overloads taking a file path and a Bitmap both converge on the BitmapImage
                 // overload, so every caller gets the same TIFF encoding and request building.
@@ -1017,12 +1017,11 @@ namespace MLWS
             }
 
             byte[] imageBytes = Convert.FromBase64String(base64String);
-            using (MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
-            {
-                // The true argument asks GDI+ to apply any colour-management data embedded in the
-                // image.
-                return System.Drawing.Image.FromStream(ms, true);
-            }
+            // The stream stays open for the lifetime of the image, as GDI+ reads from it on demand.
+            MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
+            // The true argument asks GDI+ to apply any colour-management data embedded in the
+            // image.
+            return System.Drawing.Image.FromStream(ms, true);
         }
     }
 }
