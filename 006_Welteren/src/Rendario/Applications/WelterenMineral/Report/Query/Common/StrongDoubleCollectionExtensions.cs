@@ -25,14 +25,15 @@ namespace Rendario.Applications.WelterenMineral.Report.Query.Common
         {
             if (!dictionary.TryGetValue(key, out var covered))
             {
-                // Stores the caller's own object, so later AddToTotal calls on this key change
-                // that object too.
-                dictionary[key] = value;
+                // Stores a new object holding the value, so later AddToTotal calls on this key
+                // leave the caller's object alone.
+                var total = StronglyTypedDouble<T>.Zero();
+                total.Add(value);
+                dictionary[key] = total;
             }
             else
             {
-                // Adds into the stored instance, so the first value passed for a key gets modified
-                // as well.
+                // Adds into the stored instance, which belongs to the dictionary.
                 covered.Add(value);
             }
         }
