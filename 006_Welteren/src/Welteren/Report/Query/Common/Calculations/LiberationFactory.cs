@@ -106,7 +106,7 @@ namespace Welteren.Report.Query.Common.Calculations
 			_particlesProcessedForReport = 0;
 			// Histograms are shared across threads, so AddValue on HistogramNonLinear must be able
 			// to handle concurrent calls.
-			Parallel.ForEach(_allParticles.Particles, new ParallelOptions { MaxDegreeOfParallelism = Threads }, (reportingParticle, loopState) =>
+			Parallel.ForEach(_allParticles.Particles.Skip(particlesToSkip).Take(maxParticles), new ParallelOptions { MaxDegreeOfParallelism = Threads }, (reportingParticle, loopState) =>
 			{
 				// Particles are recorded as they are visited, so the report lists every particle
 				// the loop reached, including those with no minerals.
