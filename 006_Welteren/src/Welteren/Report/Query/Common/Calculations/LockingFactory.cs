@@ -47,7 +47,7 @@ namespace Welteren.Report.Query.Common.Calculations
 
         /// <summary>
         /// Fills, for each liberation type, each mineral's percentage per locking category, plus
-        /// the per-particle constituents, indexed like the particle array.
+        /// the per-particle constituents, indexed by position within the processed range.
         /// </summary>
         private LockingReportSummary ComputeLockingSummary(int particlesToSkip, int maxParticles, out List<ParticleId> processedParticles)
         {
@@ -55,20 +55,24 @@ namespace Welteren.Report.Query.Common.Calculations
             var reportedMinerals = _allParticles.SecondaryList.ReportingGroups.Keys;
             var lockingSummary = CreateLockingSummary(reportedMinerals);
 
+            var particleCount = _allParticles.Particles.Length;
+            var firstParticle = System.Math.Min(particlesToSkip, particleCount);
+            var particlesInReport = System.Math.Min(maxParticles, particleCount - firstParticle);
+
             Dictionary<LiberationReportType, ParticleConstituents[]> liberationParticles = new Dictionary<LiberationReportType, ParticleConstituents[]>()
             {
-                {LiberationReportType.Area, new ParticleConstituents[_allParticles.Particles.Length] },
-                {LiberationReportType.Perimeter, new ParticleConstituents[_allParticles.Particles.Length] }
+                {LiberationReportType.Area, new ParticleConstituents[particlesInReport] },
+                {LiberationReportType.Perimeter, new ParticleConstituents[particlesInReport] }
             };
 
             _particlesProcessedForReport = 0;
             // Iterations run concurrently. Each index writes only its own array slot, so the two
             // arrays need no lock. The outer summary dictionaries are fully built beforehand and
             // only read here; only the inner ConcurrentDictionary values are mutated.
-            Parallel.For(0, _allParticles.Particles.Length, new ParallelOptions() { MaxDegreeOfParallelism = Threads},
+            Parallel.For(0, particlesInReport, new ParallelOptions() { MaxDegreeOfParallelism = Threads},
                           (i, loopState) =>
                           {
-                              var particle = _allParticles.Particles[i];
+                              var particle = _allParticles.Particles[firstParticle + i];
 
                               // Duplicate particle ids collapse to one key, so the returned list
                               // can be shorter than the particle array. Its order does not follow
