@@ -63,9 +63,36 @@ namespace Welteren.Report.Query.Common.GroupFilteringHelpers
                 var mergedGrain = new MergedGrain(reportingGroup);
                 RecursivelyProcessAssociations(mergedGrain, grain, allGrainsInParticle, mineralIdToReportingGroupLut);
 
-                // Only grains reached from this start grain are marked, so a grain reachable only
-                // by an association pointing at it from a later grain can still start its own
-                // merged grain first.
+                // Grains of the same reporting group whose associations point into the merged grain
+                // belong to it too; walking from them adds their shared perimeter.
+                bool grew;
+                do
+                {
+                    grew = false;
+                    foreach (var other in allGrainsInParticle.Values)
+                    {
+                        if (mergedGrain.Grains.ContainsKey(other.Id) || processedGrains.Contains(other.Id))
+                        {
+                            continue;
+                        }
+
+                        foreach (var association in other.GrainAssociations)
+                        {
+                            if (association.NeighbouringId != GrainId.BackgroundId &&
+                                mergedGrain.Grains.ContainsKey(association.NeighbouringId) &&
+                                mineralIdToReportingGroupLut[other.MineralInfo.Id].Id == reportingGroup.Id)
+                            {
+                                RecursivelyProcessAssociations(mergedGrain, other, allGrainsInParticle,
+                                    mineralIdToReportingGroupLut);
+                                grew = true;
+                                break;
+                            }
+                        }
+                    }
+                } while (grew);
+
+                // Every grain connected to this start grain, in either direction, is marked, so
+                // none of them starts another merged grain.
                 mergedGrain.Grains.Keys.ForEach(mergedGrainId =>
                 {
                     processedGrains.Add(mergedGrainId);
@@ -80,7 +107,7 @@ namespace Welteren.Report.Query.Common.GroupFilteringHelpers
         /// <summary>
         ///     Given the current grain, recursively walk the grain associations graph
         ///     and add the grains to the merged grain when the mineral and thus reporting group matches.
-        ///     Bug in this: associations are one directional, but merged grains are symmetrical.
+        ///     Associations are one directional; FindMergedGrains adds the grains that point into the merged grain.
         /// </summary>
         private void RecursivelyProcessAssociations(
             MergedGrain destinationMergedGrain,
