@@ -16,8 +16,8 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
 
         private StemAcquisitionSettings acquisitionSettings;
         /// <summary>
-        /// This value is stored but never passed to the task. Start reads the shift settings from
-        /// stored settings instead.
+        /// When set, Start passes this value to the task. Otherwise Start reads the shift settings from
+        /// stored settings.
         /// </summary>
         private MeasureShiftSettings measureShiftSettings;
         private double? finalStageTiltAngle;
@@ -79,7 +79,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             }
 
             autoEucentricHeightStageTiltTask.MinimumCrossCorrelationQuality = taskSettings.RetrieveSetting("MinCrossCorrQuality", 0.01);
-            autoEucentricHeightStageTiltTask.MeasureShiftSettings = taskSettings.RetrieveMeasureShiftSettings();
+            autoEucentricHeightStageTiltTask.MeasureShiftSettings = measureShiftSettings ?? taskSettings.RetrieveMeasureShiftSettings();
 
             acquireStemImageTask.AcquisitionDescription = "";
             acquireStemImageTask.BlankBeamAfterAcquisition = false;
