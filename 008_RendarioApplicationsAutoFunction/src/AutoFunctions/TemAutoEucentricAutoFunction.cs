@@ -36,8 +36,15 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             this.acquisitionSettings = acquisitionSettings;
 
             // This runs inside the constructor, before any caller can set UseFluCam. The
-            // auto-property is therefore still false here, and the standard acquisition task is
-            // always chosen.
+            // auto-property is therefore still false here; Start rebuilds the task if UseFluCam
+            // has changed since.
+            CreateTask();
+
+            Id = AutofunctionId.TemAutoEucentricHeight;
+        }
+
+        private void CreateTask()
+        {
             if (UseFluCam)
             {
                 acquireImageTask = new AcquireFlucamImageTask() { OptimizeGainAndExposureTime = true, ReturnDewarpedImages = true };
@@ -49,12 +56,15 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
 
             Task = TaskFactory.CreateTemAutoEucentricHeightStageTiltTask(acquireImageTask);
             SubscribeFeedbackEvents();
-
-            Id = AutofunctionId.TemAutoEucentricHeight;
         }
 
         public override void Start()
         {
+            if (UseFluCam != (acquireImageTask is AcquireFlucamImageTask))
+            {
+                CreateTask();
+            }
+
             var autoEucentricHeightStageTiltTask = Task as AutoEucentricHeightStageTiltTask;
 
             if (autoEucentricHeightStageTiltTask == null)
