@@ -317,6 +317,10 @@ namespace WelterenAppLib
             {
                 // ignore
             }
+            catch (OutOfMemoryException)
+            {
+                // ignore
+            }
             return null;
         }
 
