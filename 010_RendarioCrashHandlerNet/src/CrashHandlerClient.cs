@@ -29,6 +29,9 @@ namespace Rendario.CrashHandler.Net
         [DllImport("Rendario.CrashHandler.Native.dll")]        
         public static extern int GetProcessUserModeExceptionCallbackFilterStatus();
 
+        // Holds the callback handed to native code so it is not collected while still referenced there.
+        private static PreTerminateCallback s_preTerminateCallback;
+
         /// <summary>
         /// Replaces all trace listeners before installing the native handler, so a failed Debug or
         /// Trace assertion dumps the process instead of showing the default assert dialog.
@@ -40,7 +43,8 @@ namespace Rendario.CrashHandler.Net
             Trace.Listeners.Clear();
             Trace.Listeners.Add(new CrashOnAssertionFailTraceListener());
 
-            InstallExceptionHandler_Internal(startDedicatedServer, callback);
+            s_preTerminateCallback = callback;
+            InstallExceptionHandler_Internal(startDedicatedServer, s_preTerminateCallback);
         }
 
         public static void SetDiagnosticInfo(IEnumerable<string> diagStrings)
