@@ -86,6 +86,8 @@ namespace Rendario.Applications.WelterenMineral.ProcessingTypes
                     {
                         // Recompute composition to ensure cache hit; eviction issues
                         compositionalFlattenEngine.ComputeSolidSolutionComposition(mineralCompositionsNormalized, out matchIdList, true);
+                        if (matchIdList.Any() == false)
+                            mineralCoMatchResult = null; // Still empty: treat this point as unclassified
                         break;
                     }
 
