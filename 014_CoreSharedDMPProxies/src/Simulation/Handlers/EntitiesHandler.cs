@@ -80,9 +80,9 @@ namespace Core.Shared.DMPProxies.Simulation.Handlers
                         else if (request.HttpMethod == "PATCH")
                         {
                             var datasetObject = GetDatasetContents<DatasetModel>(request);
-                            // The update task is neither awaited nor observed, so the response can
-                            // be sent before it finishes and its failures go unreported.
-                            DMPEntities.Datasets.UpdateDatasetAsync(Token, datasetObject);
+                            // The update task is waited on, so the response is sent after it
+                            // finishes and its failures surface as an AggregateException.
+                            DMPEntities.Datasets.UpdateDatasetAsync(Token, datasetObject).Wait();
                             responseMessage = string.Empty;
                             // PATCH logs the incoming dataset but returns an empty body.
                             ShowReturnedEntities(request, entity: datasetObject);
