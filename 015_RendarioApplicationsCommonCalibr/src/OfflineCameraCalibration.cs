@@ -135,9 +135,13 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
 
             var magIndex = context.MagnificationIndex;
             var calibratedMagnification = OfflineNominalAndCalibratedMagnifications.GetCalibratedMagnification(context.CameraName, magIndex);
+            if (calibratedMagnification == 0)
+            {
+                calibratedMagnification = 1;
+            }
             var pixelSize = GetCameraPixelSize(context.CameraName);
             // Camera pixel divided by calibrated magnification. Example: 10e-6 at 1000x gives
-            // 1e-8. A magnification of 0 would give infinity.
+            // 1e-8. A magnification of 0 is treated as 1, leaving the camera pixel unscaled.
             var scaledSize = new SizeF((float)(pixelSize.Width / calibratedMagnification), (float)(pixelSize.Height / calibratedMagnification));
             return scaledSize;
         }
