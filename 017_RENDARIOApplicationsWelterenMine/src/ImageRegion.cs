@@ -81,7 +81,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         }
 
         // Indicates if a particular position exists within the region
-        public bool Includes(Point position) => IncludedAreas.Any(r => r.Bounds.Contains(position));
+        public bool Includes(Point position) => IncludedAreas.Any(r => r.Bounds.Contains(position) && r[position.X - r.Location.X, position.Y - r.Location.Y] > 0);
 
         // Indicates if a particular rectangular area intersects the region
         public bool Intersects(Rectangle rectangle) => IncludedAreas.Any(r => r.Bounds.IntersectsWith(rectangle));
