@@ -160,7 +160,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
         {
             var mineralsOfCompVariations = endPointConcentrations.Select(o => o.Key).ToList();
             var mineralsEntries = MineralsBySolidSolutionName[solidSolution.NameTypeSafe];
-            var missingFromMineralEndMembers = mineralsOfCompVariations.Select(GetMineralEntry);
+            var missingFromMineralEndMembers = mineralsOfCompVariations.Where(IsMeasuredVariation).Select(GetMineralEntry);
 
             // Any end member of the solid solution whose mineral has no variation in the
             // composition makes this false, so a solid solution is only a candidate when every one
@@ -324,7 +324,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
                                     variationId =>
                                     {
                                         // Just cut it in half? idk
-                                        unprocessedMineralVariations[variationId] /= 2;
+                                        if (unprocessedMineralVariations.ContainsKey(variationId))
+                                        {
+                                            unprocessedMineralVariations[variationId] /= 2;
+                                        }
                                     });
                             }
                         }
@@ -417,9 +420,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
             SolidSolutionCompositionalRanges = ConstructSolidSolutionStuff(solidSolutionCompositionalRangeDatabaseEntries);
             SolidSolutionCompositionalRangeIds = BuildSolidSolutionEntryLookup(SolidSolutionCompositionalRanges);
             MineralsBySolidSolutionName = BuildSolidSolutionMIneralEntryLookup(_solidSolutions, UnclassifiedMineralDatabaseEntry);
-            // Density for the unclassified range reads UnclassifiedDensity, which is only assigned
-            // a few lines below, so on a reinitialise it still holds the earlier value and on
-            // first build it holds the default 0.
+            // Density for the unclassified range reads UnclassifiedDensity, so it is assigned
+            // before the ranges are built.
+            UnclassifiedDensity = unclassifiedDensity;
             CompositionalRangesById = BuildCompositionalRangeDefinitions(solidSolutionCompositionalRangeDatabaseEntries, compositionalRangeAssays, sumSpectraMetadata, MineralsById);
           
             VariationsById = variations.ToDictionary(v => v.Id);
@@ -540,11 +543,13 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
         private List<SolidSolutionEntry> FindPossibleSolidSolutionsInComposition(List<MineralVariationId> mineralVariationIds)
         {
             return mineralVariationIds
+                .Where(IsMeasuredVariation)
                 .SelectMany(m =>
                 {
                     var mineralId = GetMineralEntry(m).Id;
                     // Every mineral reached here must be in the end-member lookup, which the load
-                    // check guarantees for variations; an unclassified variation would throw here.
+                    // check guarantees for variations; the unclassified and unmeasured variations
+                    // are skipped above.
                     return _solidSolutionEntriesByMineralId[mineralId].Select(ss => new
                     {
                         SolidSolutionEntry = ss,
@@ -554,6 +559,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
                 .Select(s => s.SolidSolutionEntry)
                 .Distinct()
                 .ToList();
+        }
+
+        private static bool IsMeasuredVariation(MineralVariationId id)
+        {
+            return id != MineralVariationId.Unclassified && id != MineralVariationId.Unmeasured;
         }
 
         /// <summary>
