@@ -53,9 +53,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
             if (CategoryParent != null)
             {
                 CategoryParent.SubCategories.Add(this);
-                // Count already includes this category after the Add above, so the +1 makes a
-                // first child end in 02, not 01.
-                CategoryId = $"{CategoryParent.CategoryId}.{parent.SubCategories.Count + 1:00}";
+                // Count already includes this category after the Add above, so a first child
+                // ends in 01.
+                CategoryId = $"{CategoryParent.CategoryId}.{parent.SubCategories.Count:00}";
             }
             else
             {
