@@ -29,7 +29,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public override string ToString()
         {
-            return $"SSCR: {SolidSolutionCompositionalRangeDefinition.SolidSolution.Name} - {Name}";
+            return $"SSCR: {SolidSolutionCompositionalRangeDefinition?.SolidSolution.Name} - {Name}";
         }
 
         [Key]
@@ -189,7 +189,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
                 Name = name,
                 ColourStore = c.ToHexString(),
                 EntireRangeFlag = false,
-                _pointsCache = points
+                Points = points
             };
         }
 
