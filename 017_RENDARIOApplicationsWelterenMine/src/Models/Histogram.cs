@@ -339,10 +339,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         {
             if (!IsLockedForBatchUpdates)
                 throw new NotSupportedException("You cannot call Add without locking the histogram first");
-            // Only a 256-bin histogram with bounds 0 and 255 passes these asserts, yet GetBounds
-            // sets the upper bound one bin-width above the last lower edge.
+            // Only a 256-bin histogram with lower edges 0 to 255 passes these asserts; GetBounds
+            // sets the upper bound one bin-width above the last lower edge, giving 256.
             Trace.Assert(0 == _minValue);
-            Trace.Assert(255 == _maxValue);
+            Trace.Assert(256 == _maxValue);
             Trace.Assert(256 == Y.Count);
             var yData = Y as double [];
             for (int i = 0; i < yData.Length; i++)
