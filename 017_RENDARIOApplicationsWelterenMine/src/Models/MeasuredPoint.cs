@@ -400,12 +400,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
                     globalPoint.Y - bounds.MinY.Value);
 
                 // The mask is indexed [y, x, channel] with only channel 0 read; local coordinates
-                // of 0 on either axis are rejected by the strict comparisons, while the upper
+                // must be zero or more on either axis, while the upper
                 // limit is the mask size.
                 return
-                    localPoint.X > 0
+                    localPoint.X >= 0
                     && localPoint.X < this.RepresentedRegionMask.GetLength(1)
-                    && localPoint.Y > 0
+                    && localPoint.Y >= 0
                     && localPoint.Y < this.RepresentedRegionMask.GetLength(0)
                     && this.RepresentedRegionMask[localPoint.Y, localPoint.X, 0] != 0;
             }
