@@ -400,9 +400,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
         public void SetCustomValidation(Func<object, string> validation)
         {
-            // Replaced on the first validation run unless that run has already happened for this
-            // instance.
+            // Takes the place of the lookup by descriptor id for this instance.
             customValueValidation = validation;
+            isCustomValidationInitialized = true;
         }
     }
 }
