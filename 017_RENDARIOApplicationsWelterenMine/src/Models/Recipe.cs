@@ -875,10 +875,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
                 for (int otherSolidSolutionIndex = 0; otherSolidSolutionIndex < initialSolidSolutions.Count; otherSolidSolutionIndex++)
                 {
-                    // The deletion check looks at the other index only, not ss. An entry already
-                    // marked for deletion can still act as the enclosing solution and cause
-                    // further entries to be removed.
+                    // The deletion check looks at both the other index and ss. An entry already
+                    // marked for deletion does not act as the enclosing solution.
                     if (ss != otherSolidSolutionIndex &&
+                        !solidSolutionsToDelete.Contains(ss) &&
                         !solidSolutionsToDelete.Contains(otherSolidSolutionIndex) &&
                         AreAllSolidSolutionEndMembersPartOfOtherSolidSolution(initialSolidSolutions[otherSolidSolutionIndex], solidSolution, solidSolutionsInRecipe))
                     {
