@@ -44,6 +44,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         public ReportingGroup(Guid id, Guid reportingSecondaryListId, SecondaryList secondaryList, string displayName, string colourStore, List<CompositionalRange> ranges)
         {
             Id = id;
+            ReportingSecondaryListId = reportingSecondaryListId;
+            SecondaryList = secondaryList;
             DisplayName = displayName;
             ColourStore = colourStore;
             ReportingGroupEntries = ranges.Select(re => new ReportingGroupEntry(Id, re)).ToList();
