@@ -202,8 +202,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
 		public override int GetHashCode()
 		{
-			// The hash comes from the base object, not from Id.
-			return base.GetHashCode();
+			// The hash comes from Id, matching Equals.
+			return Id.GetHashCode();
 		}
 	}
 }
