@@ -35,19 +35,18 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Report
 
         public static bool operator ==(BseRange lhs, BseRange rhs)
         {
-            // Throws NullReferenceException when lhs is null.
-            return lhs.Equals(rhs);
+            // Null-safe value comparison.
+            return object.Equals(lhs, rhs);
         }
 
         public static bool operator !=(BseRange lhs, BseRange rhs)
         {
-            return !lhs.Equals(rhs);
+            return !object.Equals(lhs, rhs);
         }
         public override int GetHashCode()
         {
-            // Reference hash, so equal ranges hash differently; hashed collections will not match
-            // them by value.
-            return base.GetHashCode();
+            // Value hash, so equal ranges hash alike and hashed collections match them by value.
+            return unchecked((LowBound * 397) ^ HighBound);
         }
     }
 }
