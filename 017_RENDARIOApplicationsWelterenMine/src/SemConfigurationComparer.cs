@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Rendario.Applications.WelterenMineral.BasicTypes
@@ -10,13 +11,13 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         }
 
         /// <summary>
-        /// Hashing the exact voltage and the case-sensitive names can give different hashes to
-        /// configurations that Equals treats as identical. This breaks dictionary and Distinct
-        /// lookups for near-equal voltages or for names that differ only in case.
+        /// The voltage is left out of the hash and the names are hashed without regard to case,
+        /// so configurations that Equals treats as identical always get the same hash, including
+        /// near-equal voltages and names that differ only in case.
         /// </summary>
         public int GetHashCode(ISemConfiguration sc)
         {
-            return (sc.BeamVoltageKV.GetHashCode() ^ sc.SemType.GetHashCode() ^ sc.XrayDetector.GetHashCode());
+            return (StringComparer.OrdinalIgnoreCase.GetHashCode(sc.SemType.ToString()) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(sc.XrayDetector.ToString()));
         }
     }
 }
