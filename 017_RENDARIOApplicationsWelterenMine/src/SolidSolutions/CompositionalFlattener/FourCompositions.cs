@@ -136,6 +136,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions.Compos
             t[2].Rotate180AndOffset();
             t[3].Rotate270AndOffset();
 
+            // At most one non-zero component: every triangle is skipped, so use that component's corner.
+            if (t.All(c => c.weight == 0))
+            {
+                return GetVerticesImpl()[rawPoints.IndexOf(rawPoints.Max())];
+            }
+
             var w = ComputeWeightedMeanCoordinate(t);
 
             // Scales the unit square to 0..MaximumExtent.
