@@ -23,11 +23,25 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions
                 return;
             }
 
-            // Throws if two non-adjacent edges cross; only then is splitting along the 0-2
-            // diagonal into two triangles valid.
+            // Throws if two non-adjacent edges cross; only then is splitting along an interior
+            // diagonal into two triangles valid. Diagonal 0-2 is interior when points 1 and 3 lie
+            // on opposite sides of it, otherwise diagonal 1-3 is used.
             TestIfEdgesIntersect(points);
-            _t1 = new TriCompositionalRange(new[] {points[0], points[1], points[2]});
-            _t2 = new TriCompositionalRange(new[] {points[2], points[3], points[0]});
+            if (Cross(points[0], points[2], points[1]) * Cross(points[0], points[2], points[3]) < 0)
+            {
+                _t1 = new TriCompositionalRange(new[] {points[0], points[1], points[2]});
+                _t2 = new TriCompositionalRange(new[] {points[2], points[3], points[0]});
+            }
+            else
+            {
+                _t1 = new TriCompositionalRange(new[] {points[1], points[2], points[3]});
+                _t2 = new TriCompositionalRange(new[] {points[3], points[0], points[1]});
+            }
+        }
+
+        private static float Cross(PointF o, PointF a, PointF b)
+        {
+            return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
         }
 
         /// <summary>
