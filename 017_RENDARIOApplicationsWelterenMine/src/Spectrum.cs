@@ -137,8 +137,9 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
             // a long[] or this throws.
             AddSpectrum((long[])ChannelCounts, (long[])other.ChannelCounts);
             TotalCounts += other.TotalCounts;
-            // The Lazy already exists, so this does not rebuild it; a classification view already
-            // computed keeps the counts from before the addition.
+            // The Lazy is dropped and recreated, so the classification view reflects the summed
+            // counts.
+            _spectrumForClassification = null;
             InitializeSpectrumForClassification();
             // A null time stays null; if the other spectrum has no time, the dwell time in ms is
             // added as seconds.
