@@ -31,7 +31,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
         /// systems that need to access the guid as well as some information about
         /// what type of object it represents.
         /// </summary>
-        public string AsUniqueString => $"{GetType().Name}-{_guid}";
+        public string AsUniqueString => $"{typeof(T).Name}-{_guid}";
 
         /// <summary>
         /// ToString is identical to AsUniqueString
