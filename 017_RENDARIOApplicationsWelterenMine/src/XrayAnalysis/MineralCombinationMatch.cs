@@ -107,7 +107,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis
 
             var check = MineralCompositionsNormalized.Sum(kvp => kvp.Value);
             // Allows 0.001 of floating point drift before the sum is treated as not normalised.
-            if (Math.Abs(1 - check) > 1e-3)
+            if (double.IsNaN(check) || Math.Abs(1 - check) > 1e-3)
             {
                 throw new System.Exception("Mineral concentratrion normalized should be 1");
             }
