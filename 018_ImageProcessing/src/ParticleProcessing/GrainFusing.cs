@@ -74,6 +74,8 @@ namespace ImageProcessing.ParticleProcessing
                     // The caller's semaphore limits concurrent work across callers; WaitOne comes
                     // before any allocation so the cap also bounds image memory.
                     semaphore.WaitOne();
+                    try
+                    {
                     var baseGrain = kdGrains[i];
 
                     var grainRegions = kdTree.FindAssociatedGrains(baseGrain);
@@ -90,9 +92,12 @@ namespace ImageProcessing.ParticleProcessing
                         backgroundDominantPoint,
                         encompassingRectangle,
                         grainRegions.Select(c => c.DominantPoint).ToList());
-                    // Release is not in a finally block, so an exception inside
-                    // CreateAssociationMetadata leaves the semaphore count reduced.
-                    semaphore.Release();
+                    }
+                    finally
+                    {
+                        // Released even when CreateAssociationMetadata throws.
+                        semaphore.Release();
+                    }
                 });
 
             return candidateRegionBag;
@@ -118,10 +123,9 @@ namespace ImageProcessing.ParticleProcessing
 
             var newBounds = encompassingRectangle;
             var testImageBounds = new Rectangle(new Point(0, 0), encompassingRectangle.Size);
-            // The test grain is painted 255 and each candidate gets 15 less (240, 225, ...). Ids
-            // stay distinct from 0 only for up to 16 candidates; with 17 the last id is 0 and
-            // overwrites the background entry, and beyond that ids go negative and cannot be
-            // stored in a byte image.
+            // The test grain is painted 255 and each candidate gets 1 less (254, 253, ...). Ids
+            // stay distinct from 0 for up to 254 candidates; beyond that ids reach 0 and overwrite
+            // the background entry, then go negative and cannot be stored in a byte image.
             long id = 255;
             using (var newImage = new Image<Gray, byte>(new byte[newBounds.Height, newBounds.Width, 1]))
             {
@@ -147,7 +151,7 @@ namespace ImageProcessing.ParticleProcessing
 
                     // Candidates are drawn in order, so where two masks overlap the later
                     // candidate's id wins.
-                    id -= 15;
+                    id -= 1;
 
                     grainMapping[id] = candidateRegion;
 
