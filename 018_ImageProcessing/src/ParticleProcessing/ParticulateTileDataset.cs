@@ -57,6 +57,11 @@ namespace ImageProcessing.ParticleProcessing
             // Create an Emgu CV version of the image
             using (var webGLImageData = new Image<Gray, byte>(tile.Pixels))
             {
+                if (webGLImageData.Size != new System.Drawing.Size(tile.Width, tile.Height))
+                {
+                    // Expand the region of interest to the entire size of the image given to us.
+                    webGLImageData.ROI = new Rectangle(0,0, tile.Width, tile.Height);
+                }
                 // The splitter is disposed as soon as this call returns, so the result it gives
                 // back must not depend on the splitter staying alive.
                 using (var particleSplitter = _particleSplitterFactory
