@@ -81,14 +81,14 @@ namespace ImageProcessing.ParticleProcessing
         }
 
         /// <summary>
-        /// Halves both sides until width * height fits under half of int.MaxValue; for example two
+        /// Halves both sides until width * height fits under MaximumImagePixelCount; for example two
         /// halvings give a factor of 0.25.
         /// </summary>
         private double CalculateDownscaleFactor(int width, int height)
         {
             double result = 1.0;
             int divisor = 2;
-            while (width > (int.MaxValue / 2) / height)
+            while (width > MaximumImagePixelCount / Math.Max(height, 1))
             {
                 width /= divisor;
                 height /= divisor;
