@@ -76,7 +76,8 @@ namespace ImageProcessing
 
             foreach (var coords in coordinates)
             {
-                lockedBitmap[coords.GlobalCoordinates.X, coords.GlobalCoordinates.Y] = pixelColour;
+                if (coords.GlobalCoordinates.X >= 0 && coords.GlobalCoordinates.X < lockedBitmap.Width && coords.GlobalCoordinates.Y >= 0 && coords.GlobalCoordinates.Y < lockedBitmap.Height)
+                    lockedBitmap[coords.GlobalCoordinates.X, coords.GlobalCoordinates.Y] = pixelColour;
             }
         }
 
@@ -88,7 +89,8 @@ namespace ImageProcessing
 
             foreach (var coords in coordinates)
             {
-                lockedBitmap[coords.X, coords.Y] = pixelColour;
+                if (coords.X >= 0 && coords.X < lockedBitmap.Width && coords.Y >= 0 && coords.Y < lockedBitmap.Height)
+                    lockedBitmap[coords.X, coords.Y] = pixelColour;
             }
         }
     }
