@@ -73,6 +73,10 @@ namespace ImageProcessing
             {
                 Subside(submergeResultImage, endThresh, sorted, cumHist);
             }
+            else if (eDeaggAmount <= 0)
+            {
+                submergeResultImage = originalBseImg.Mat.ToImage<Gray, int>(false);
+            }
             int totalParticlesFound;
             var idMarkers = CookieCutting(submergeResultImage, out totalParticlesFound);
             return ProcessingParticleCreator.CreateParticlesFromLabelDictionary(inputImage, idMarkers);
