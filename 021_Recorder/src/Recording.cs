@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 
 
 namespace Recorder
@@ -33,7 +34,14 @@ namespace Recorder
             {
                 // FFmpeg treats "q" on stdin as a request to stop, so it finalizes the file
                 // instead of being killed; this needs the redirected input.
-                Process.StandardInput.WriteLine("q");
+                try
+                {
+                    Process.StandardInput.WriteLine("q");
+                }
+                catch (IOException)
+                {
+                    // The process has already exited and closed its input.
+                }
                 // Blocks until FFmpeg has finished writing.
                 Process.WaitForExit();
                 Process.Dispose();
