@@ -56,7 +56,13 @@ namespace Rendario.Applications.WelterenMineral.Utils
                 // without waiting.
                 if (_actions.Count == 0)
                 {
-                    _doingNothing.Set();
+                    lock (_lockObj)
+                    {
+                        if (_actions.Count == 0)
+                        {
+                            _doingNothing.Set();
+                        }
+                    }
                     _wakeUp.WaitOne();
                 }
                 // Checked after waking, so a stop request ends the loop without running any
@@ -96,10 +102,11 @@ namespace Rendario.Applications.WelterenMineral.Utils
             lock (_lockObj)
             {
                 _actions.Enqueue(action);
+                _doingNothing.Reset();
+                // Set under the same lock as the worker's Reset, so a set event always means the
+                // queue holds an item.
+                _wakeUp.Set();  //    wake up thread - there are actions in queue
             }
-            // Set outside the lock. The item is already queued, so the worker will find it even if
-            // it only checks after this call.
-            _wakeUp.Set();  //    wake up thread - there are actions in queue
         }
 
         /// <summary>
