@@ -64,7 +64,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.QSUtils
         /// Equality goes through CompareTo, so it follows the case-insensitive name order of
         /// OtherDefault.
         /// </summary>
-        public override bool Equals(object obj) => CompareTo(obj) == 0;
+        public override bool Equals(object obj) => obj is QSElement && CompareTo(obj) == 0;
 
         public override int GetHashCode() => Symbol.GetHashCode();
 
@@ -77,6 +77,10 @@ namespace Rendario.Applications.WelterenMineral.Utils.QSUtils
             if (obj is QSElement)
             {
                 return CompareTo(obj as QSElement);
+            }
+            if (obj != null)
+            {
+                throw new ArgumentException("Object is not a QSElement.", nameof(obj));
             }
             return Comparer.Default.Compare(this, obj);
         }
