@@ -56,7 +56,10 @@ namespace WelterenMineralModel.Classification
                 pixels
             );
             
-            _pixelClassifications.Enqueue(pixelClassification);
+            lock (_lockObj)
+            {
+                _pixelClassifications.Enqueue(pixelClassification);
+            }
             ScheduleWriteWhenBufferIsLargeEnough();  
         }
 
@@ -71,8 +74,8 @@ namespace WelterenMineralModel.Classification
                 {
                     if (_pixelClassifications.Count > BatchBufferSize)
                     {
-                        // The swap puts a fresh queue in place; enqueues racing the swap may land
-                        // in the old queue after it has been taken.
+                        // The swap puts a fresh queue in place; enqueues hold the same lock, so none
+                        // land in the old queue after it has been taken.
                         currentClassifications = Interlocked.Exchange(ref _pixelClassifications, new ConcurrentQueue<PixelClassification>());
                     }
                 }
