@@ -248,6 +248,12 @@ namespace WelterenMineralModel.Classification
                 mineralConcentrations.AddToTotal(mineralId, concentration);
             }
 
+            // Concentrations are scaled to percent to match the 0 to 100 range.
+            foreach (var kvp in mineralConcentrations)
+            {
+                Minerals[kvp.Key].AddOne((float) (kvp.Value * 100.0));
+            }
+
             // store texture layers
             foreach (var kvp in Textures)
             {
