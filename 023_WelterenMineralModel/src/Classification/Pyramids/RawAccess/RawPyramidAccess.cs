@@ -177,9 +177,9 @@ namespace WelterenMineralModel.Classification.Pyramids.RawAccess
         /// </summary>
         void DoForRegion(IImageRegion region, int readingLevel, Action<ReferenceCounted<BitmapDataCache>, Point, Point> action, CancellationToken? cancellationToken = null)
         {
-            // Materialized before iteration, so every tile reference here is released before any
-            // point is visited.
-            var pyramids = IterateInSubregions(region, readingLevel).ToList();
+            // Iterated lazily, so each tile reference is held while the points of its region are
+            // visited.
+            var pyramids = IterateInSubregions(region, readingLevel);
             foreach (var pyramidRegion in pyramids)
             {
                 if (pyramidRegion == null)
