@@ -418,7 +418,10 @@ namespace WelterenMineralModel
         private void ProcessData(RecipeId recipeId, IProgressDisplay progressDisplay, Action<double> updateScaleBar, string sumSpectrumFileExtension, 
                                  long minimumSpectrumCountForQuantification, bool? includeEdgeParticles, ICollection<Rectangle> roiRegionsToReclassify = null)
         {
-            Thread.CurrentThread.Name = "Nanomin Main Classification Thread";
+            if (Thread.CurrentThread.Name == null)
+            {
+                Thread.CurrentThread.Name = "Nanomin Main Classification Thread";
+            }
 
             string message1;
             if (!MeasurementOkToLoad(out message1))
