@@ -131,7 +131,13 @@ namespace WelterenMineralModel
 
             // First non-zero cumulative count, used as the minimum in the equalisation formula.
             var cdminBin = binnedCount.Zip(Enumerable.Range(0, binnedCount.Length), (cdf, idx) => Tuple.Create(idx, cdf))
-                                      .First(tp => tp.Item2 > 0).Item2;
+                                      .Select(tp => tp.Item2).FirstOrDefault(cdf => cdf > 0);
+
+            // Falls back to the identity lookup when the cumulative count never rises past its first non-zero value.
+            if (cdminBin == binnedCount[binnedCount.Length - 1])
+            {
+                return HeatMapGrayscale.IntensityLookup;
+            }
 
             // Compute the Histogram Equalization Transform
             //
