@@ -60,15 +60,15 @@ namespace WelterenMineralModel
         }
 
         /// <summary>
-        /// A non-empty override wins over the search, so the override folder is what gets renamed
-        /// or deleted.
+        /// A non-empty override means nothing is migrated, so no folder is returned and nothing
+        /// gets renamed or deleted.
         /// </summary>
         private static string GetProcessedFolder(IMeasurementDataSource dataSource)
         {
             //Don't migrate if we are overriding the results folder (clean $$$ folder for example)
             if (!string.IsNullOrEmpty(dataSource.ProcessedFolderOverride))
             {
-                return dataSource.ProcessedFolderOverride;
+                return null;
             }
 
             return GetNewestProcessedFolder(dataSource);
