@@ -8,7 +8,7 @@ namespace WelterenMineralModel.LogicMigrations
     public sealed class TileVisibilityLogicMigration
     {
         private readonly IXRayDbContext _dbContext;
-        private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented };
+        private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.Indented, SerializationBinder = new StitchInformationBinder() };
 
         public TileVisibilityLogicMigration(IXRayDbContext dbContext)
         {
