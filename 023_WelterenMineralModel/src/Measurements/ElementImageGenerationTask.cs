@@ -238,7 +238,15 @@ namespace WelterenMineralModel.Measurements
                                                 }
                                                 else // if we are cancelled or failed, ignore any exceptions that we may have thrown
                                                 {
+                                                    cancellationSource.Cancel();
                                                     producingTask.IgnoreExceptions();
+                                                    try
+                                                    {
+                                                        producingTask.Wait();
+                                                    }
+                                                    catch (AggregateException)
+                                                    {
+                                                    }
                                                 }
                                             }
                                         }
