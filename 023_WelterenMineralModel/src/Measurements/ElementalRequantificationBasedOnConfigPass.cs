@@ -161,12 +161,18 @@ namespace WelterenMineralModel.Measurements
             {
                 if (settings.TryGetValue(key, out string value))
                 {
-                    // A present but unconvertible value does not fall back to the parameter
-                    // default: a NotSupportedException gives default(T), such as 0 or false.
-                    return Convert<T>(value);
+                    // A value of an unsupported type gives default(T), such as 0 or false; an
+                    // unparsable one falls back to the parameter default, as a missing key does.
+                    try
+                    {
+                        return Convert<T>(value);
+                    }
+                    catch (Exception ex) when (ex is FormatException || ex.InnerException is FormatException)
+                    {
+                    }
                 }
 
-                // Keys that are missing take their value from
+                // Keys that are missing or unparsable take their value from
                 // ElementalQuantificationParameters.Empty.
                 return valueSelector.Invoke(ElementalQuantificationParameters.Empty);
             }
