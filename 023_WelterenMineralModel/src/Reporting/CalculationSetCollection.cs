@@ -41,8 +41,11 @@ namespace WelterenMineralModel.Reporting
 
         public CalculationSet GetRoiCalculationSetById(int id)
         {
-            // Reads the list without taking the lock, unlike add, delete and enumeration.
-            return _calculationSets.FirstOrDefault(cs => cs.Id == id);
+            // Reads the list under the lock, like add, delete and enumeration.
+            lock (_lockObj)
+            {
+                return _calculationSets.FirstOrDefault(cs => cs.Id == id);
+            }
         }
 
         public CalculationSet GetTotalCalculationSet()
@@ -85,6 +88,8 @@ namespace WelterenMineralModel.Reporting
                 // A new set takes the collection's current level so all sets report at the same
                 // level.
                 calculationSet.ChangeLevel(_level);
+                if (_selectedElement != null)
+                    calculationSet.ChangeElement(_selectedElement);
             }
 
             calculationSet.IndicateSynthetics = _indicateSynthetics;
@@ -98,7 +103,7 @@ namespace WelterenMineralModel.Reporting
             {
                 // Sorting materialises a snapshot under the lock, so callers can enumerate while
                 // other threads add or delete.
-                result = _calculationSets.OrderBy(set => set.Id).GetEnumerator();
+                result = _calculationSets.OrderBy(set => set.Id).ToList().GetEnumerator();
             }
 
             return result;
@@ -120,7 +125,7 @@ namespace WelterenMineralModel.Reporting
         public void ChangeElement(QSElement selectedElement)
         {
             _selectedElement = selectedElement;
-            // The selected element is stored but never applied to sets added later.
+            // The stored element is applied to sets added later as well as to the existing ones.
             foreach (var calculationSet in this)
                 calculationSet.ChangeElement(selectedElement);
         }
