@@ -299,8 +299,18 @@ namespace WelterenMineralModel.Reporting.ExcelExport
         {
             foreach (var project in _projectsToExport)
             {
+                if (!project.Project.ParticleDataExportable)
+                {
+                    continue;
+                }
+
                 foreach (var calculationSet in project.ReportData)
                 {
+                    if (calculationSet.GrainStatistics == null)
+                    {
+                        continue;
+                    }
+
                     foreach (var grain in calculationSet.GrainStatistics.Grains)
                     {
                         if (grain.IsLongCount)
