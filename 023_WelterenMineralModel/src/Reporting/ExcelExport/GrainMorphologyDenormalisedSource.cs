@@ -108,7 +108,7 @@ namespace WelterenMineralModel.Reporting.ExcelExport
         /// </summary>
         public int? MineralColumn => 1 + seriesNameColumn;
         public int CumulativeYColumn => 1 + percentPassingColumn;
-        public int NonCumulativeYColumn => 1 + grainWeightColumn;
+        public int NonCumulativeYColumn => 1 + grainWeightPercentColumn;
         public int? SeriesNameColumn => 1 + seriesNameColumn;
         /// <summary>
         /// This is the Tileset Name header's column, not the SeriesName column that SampleName
