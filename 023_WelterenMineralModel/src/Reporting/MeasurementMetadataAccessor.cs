@@ -61,8 +61,7 @@ namespace WelterenMineralModel.Reporting
                         bool missingSvgData = DoesThisDatabaseHaveMissingSvgDataOnGrains(sqlConnection);
 
                         // ReadMetadata runs before the null check below, so it must cope with a
-                        // null item; it dereferences the item only when a thumbnail row exists or
-                        // an SQLite error occurs.
+                        // null item; it dereferences the item only when a thumbnail row exists.
                         projectSearchItem = item;
                         ReadMetadata(sqlConnection, tilesetGuid, projectSearchItem);
 
@@ -286,13 +285,13 @@ namespace WelterenMineralModel.Reporting
         }
 
         /// <summary>
-        /// Reads only the first VersionInfo row; throws if the table is empty.
+        /// Reads only the newest VersionInfo row; throws if the table is empty.
         /// </summary>
         private static long GetVersionTimestamp(IDbConnection db)
         {
             using (IDbCommand typeQuery = db.CreateCommand())
             {
-                typeQuery.CommandText = "SELECT vi.Version FROM VersionInfo vi";
+                typeQuery.CommandText = "SELECT vi.Version FROM VersionInfo vi ORDER BY vi.Version DESC LIMIT 1";
                 using (IDataReader reader = typeQuery.ExecuteReader())
                 {
                     if (reader.Read())
@@ -539,7 +538,8 @@ namespace WelterenMineralModel.Reporting
             catch (SQLiteException)
             {
                 // Tilesets and their thumbnails do not get upgraded via our database upgrade sequence. The UI should gracefully cover for all the various tileset versions and missing data within.
-                item.ThumbnailImageData = null;
+                if (item != null)
+                    item.ThumbnailImageData = null;
             }
         }
 
