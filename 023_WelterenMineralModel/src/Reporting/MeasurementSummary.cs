@@ -24,13 +24,13 @@ namespace WelterenMineralModel.Reporting
             var tileset = context.TileSets.FirstOrDefault();
             // The stitch information is fetched once and passed to every generator, so it is not
             // queried again for each row.
-            var stitchInfo = context.GetStitchInformation(tileset);
+            var stitchInfo = tileset == null ? null : context.GetStitchInformation(tileset);
 
             // Rows are added in generator order, and the labels are not checked for duplicates.
             foreach (var tuple in generatorFunctions)
             {
                 var name = tuple.Item1;
-                var value = tuple.Item2(context, tileset, stitchInfo);
+                var value = tileset == null ? "Unknown" : tuple.Item2(context, tileset, stitchInfo);
 
                 // _values already exists at this point, because instance field initialisers run
                 // before the constructor body.
