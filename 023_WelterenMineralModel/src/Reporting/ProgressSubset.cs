@@ -55,9 +55,9 @@ namespace WelterenMineralModel.Reporting
         }
 
         /// <summary>
-        /// Never assigned, so this is always the default token rather than the wrapped display's.
+        /// Returns the wrapped display's token.
         /// </summary>
-        public CancellationToken CancellationToken { get; }
+        public CancellationToken CancellationToken => _progressDisplay.CancellationToken;
 
         /// <summary>
         /// Does nothing here; it does not forward to the wrapped display.
