@@ -97,19 +97,21 @@ namespace WelterenMineralModel.Reporting
 
         /// <summary>
         /// Weighted sum of density times share over every range except unmeasured ones, with
-        /// unclassified material taking the database default density. Shares are used as stored,
-        /// with no rescaling: 50 at 2.6 plus 30 at 3.0 gives 220.
+        /// unclassified material taking the database default density. Shares are rescaled by the
+        /// total measured share: 50 at 2.6 plus 30 at 3.0 gives 220 / 80 = 2.75.
         /// </summary>
         public double GetSampleDensity()
         {
             double sampleDensity = 0.0;
+            double measuredProportion = _areaModal.BulkValuePercent.Where(
+                r => r.Key.Id != SolidSolutionCompositionalRangeId.Unmeasured).Sum(r => r.Value);
             foreach (var kvp in _areaModal.BulkValuePercent)
             {
                 if (kvp.Key.Id == SolidSolutionCompositionalRangeId.Unmeasured)
                     continue;
                 var density = kvp.Key.Id == SolidSolutionCompositionalRangeId.Unclassified
                     ? _database.UnclassifiedDensity : _database.CompositionalRangesById[kvp.Key.Id].Density;
-                var percentNonClassified = kvp.Value;
+                var percentNonClassified = kvp.Value / measuredProportion;
                 sampleDensity += percentNonClassified * density;
             }
             return sampleDensity;
