@@ -89,10 +89,10 @@ namespace WelterenMineralModel.Reporting
                 _micronsPerPixel, perimeters, particlePixelCountIncludingInternalPorosity, particleGreensCount, 
                 CalculateLengthInMicrons,  CalculateAreaInMicronsSquared);
             
-            // Unlike the grain path, the inscribed diameter here converts the boundary distance as
-            // it stands, with no doubling and no half-pixel floor.
+            // Unlike the grain path, the inscribed diameter here doubles the boundary distance
+            // with no half-pixel floor.
             var centroid = _centroidFromPerimeterService.GetStageCentroidFromPixelPerimeter(metricCalculator.MergedPerimeter);
-            var maximumInscribedCircleDiameterMicrons = CalculateLengthInMicrons(centroid.PixelDistanceFromBoundary);
+            var maximumInscribedCircleDiameterMicrons = CalculateLengthInMicrons(centroid.PixelDistanceFromBoundary * 2);
             particle.SetProperties(
                 metricCalculator.PixelAreaMicronsSquared, 
                 metricCalculator.GreensAreaMicronsSquared, 
