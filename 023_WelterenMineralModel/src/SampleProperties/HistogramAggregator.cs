@@ -13,7 +13,7 @@ namespace WelterenMineralModel.SampleProperties
 	public class HistogramAggregator<T>
 	{
 		private readonly Dictionary<T, Histogram8Bit> _bseHistograms;
-		private bool _constructing;
+		private volatile bool _constructing;
 
 		/// <summary>
 		/// Tracking all values lets DoneConstructing enumerate every thread's dictionary when
@@ -71,7 +71,6 @@ namespace WelterenMineralModel.SampleProperties
 				// while this one waited.
 				if (!_constructing)
 					return;
-				_constructing = false;
 				_bseHistogramsLocal.Values.ForEach(bv =>
 				{
 					bv.ForEach(mineralHistogram =>
@@ -86,6 +85,7 @@ namespace WelterenMineralModel.SampleProperties
 				// refers to a disposed ThreadLocal.
 				_bseHistogramsLocal = new ThreadLocal<Dictionary<T, Histogram8Bit>>(true);
 				closingDown.Dispose();
+				_constructing = false;
 			}
 		}
 
