@@ -134,16 +134,22 @@ namespace MapsPlugin.XPS.ViewModels
 
             if (this.SelectedProfile != null)
             {
-                // A missing or unreadable file makes Image.FromFile throw out of the property
-                // setter, after the old thumbnail is already cleared.
-                var absolutePath = Path.Combine(projectService.CurrentProject.FileSystemLocation, this.SelectedProfile.PathInProject);
-                // Copying into a new Bitmap and disposing the source releases the file lock that
-                // Image.FromFile holds for the image's lifetime.
-                using (var old = Image.FromFile(absolutePath))
+                // A missing or unreadable file is logged and leaves the thumbnail empty.
+                try
                 {
-                    var tmp = new Bitmap(old);
+                    var absolutePath = Path.Combine(projectService.CurrentProject.FileSystemLocation, this.SelectedProfile.PathInProject);
+                    // Copying into a new Bitmap and disposing the source releases the file lock that
+                    // Image.FromFile holds for the image's lifetime.
+                    using (var old = Image.FromFile(absolutePath))
+                    {
+                        var tmp = new Bitmap(old);
 
-                    this.SelectedProfileThumbnail = tmp;
+                        this.SelectedProfileThumbnail = tmp;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Error loading profile image " + this.SelectedProfile.PathInProject, ex);
                 }
             }
         }
@@ -200,14 +206,21 @@ namespace MapsPlugin.XPS.ViewModels
 
             if (this.SelectedSpectrum != null)
             {
-                var absolutePath = Path.Combine(projectService.CurrentProject.FileSystemLocation, this.SelectedSpectrum.PathInProject);
-                // Same copy-then-dispose pattern as the profile thumbnail, so the spectrum file is
-                // not kept locked.
-                using (var old = Image.FromFile(absolutePath))
+                try
                 {
-                    var tmp = new Bitmap(old);
+                    var absolutePath = Path.Combine(projectService.CurrentProject.FileSystemLocation, this.SelectedSpectrum.PathInProject);
+                    // Same copy-then-dispose pattern as the profile thumbnail, so the spectrum file is
+                    // not kept locked.
+                    using (var old = Image.FromFile(absolutePath))
+                    {
+                        var tmp = new Bitmap(old);
 
-                    this.SelectedSpectrumThumbnail = tmp;
+                        this.SelectedSpectrumThumbnail = tmp;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Error loading spectrum image " + this.SelectedSpectrum.PathInProject, ex);
                 }
             }
         }
