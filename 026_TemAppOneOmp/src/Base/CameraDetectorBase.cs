@@ -281,14 +281,20 @@ namespace TemApp.OneOmp.Base
                     var metadata = new Rendario.Common.Metadata.MetadataQuantified();
                     Instrument.MetadataConverterHelper.AddMissingParameters(metadata);
 
-                    // If Start or Wait throws, NotAcquiring is never raised; listeners may keep
-                    // seeing Acquiring until a later acquisition completes.
+                    // NotAcquiring is raised even if Start or Wait throws, so listeners do not keep
+                    // seeing Acquiring.
                     RaiseAcquisitionStateChanged(CameraAcquisitionState.Acquiring);
-                    cameraTask.Object.Start();
-                    // Wait blocks the calling thread until the task ends; the image is read only
-                    // after this returns.
-                    cameraTask.Object.Wait();
-                    RaiseAcquisitionStateChanged(CameraAcquisitionState.NotAcquiring);
+                    try
+                    {
+                        cameraTask.Object.Start();
+                        // Wait blocks the calling thread until the task ends; the image is read only
+                        // after this returns.
+                        cameraTask.Object.Wait();
+                    }
+                    finally
+                    {
+                        RaiseAcquisitionStateChanged(CameraAcquisitionState.NotAcquiring);
+                    }
 
                     using (var image = filter.GetImage())
                     {
