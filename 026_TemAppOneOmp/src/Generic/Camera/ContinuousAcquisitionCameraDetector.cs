@@ -64,9 +64,9 @@ namespace TemApp.OneOmp.Generic.Camera
         protected virtual RawImage StartContinuousAcquisition(TCameraAcqParams acqParams, long integrationCount)
         {
             var cameraTask = GetContinuousAcquisitionCameraTask();
-            // Only a Finished task may be restarted, so a freshly created task must report
-            // Finished to start.
-            if (cameraTask.Object.State != ServerTaskState.Finished)
+            // Only a Ready or Finished task may be started; a freshly created task reports Ready.
+            if (cameraTask.Object.State != ServerTaskState.Finished &&
+                cameraTask.Object.State != ServerTaskState.Ready)
             {
                 throw new InvalidOperationException("Cannot start acquisition when another acquisition is active.");
             }
