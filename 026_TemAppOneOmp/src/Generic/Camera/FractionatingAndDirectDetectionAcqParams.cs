@@ -71,11 +71,10 @@ namespace TemApp.OneOmp.Generic.Camera
             var acquisitionSettings = base.ToSharedAcquisition();
 
             var camSpecificInput = acquisitionSettings.Camera.CameraSpecificInput;
-            // An existing entry is kept; only a missing key is filled, with the configured default
-            // rather than the current property.
+            // An existing entry is kept; only a missing key is filled, with the current property.
             if (!camSpecificInput.ContainsKey("ElectronCountingEnabled"))
             {
-                bool electronCounting = AcquisitionConfigurationSection.ElectronCountingEnabled;
+                bool electronCounting = ElectronCounting;
                 camSpecificInput["ElectronCountingEnabled"] = electronCounting;
             }
 
