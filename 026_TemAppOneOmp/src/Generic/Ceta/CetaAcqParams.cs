@@ -96,17 +96,16 @@ namespace TemApp.OneOmp.Generic.Ceta
             var acquisitionSettings = base.ToSharedAcquisition();
             var cameraSpecificInput = acquisitionSettings.Camera.CameraSpecificInput;
 
-            // Existing entries win; only missing keys get the configured defaults, not the current
-            // property values.
+            // Existing entries win; only missing keys get the current property values.
             if (!cameraSpecificInput.ContainsKey("CetaFramesSummed"))
             {
-                var framesSummed = AcquisitionConfigurationSection.FramesSummed;
+                var framesSummed = FramesSummed;
                 cameraSpecificInput.Add("CetaFramesSummed", framesSummed);
             }
 
             if (!cameraSpecificInput.ContainsKey("CetaNoiseReductionEnabled"))
             {
-                var noiseReduction = AcquisitionConfigurationSection.NoiseReduction;
+                var noiseReduction = NoiseReduction;
                 cameraSpecificInput.Add("CetaNoiseReductionEnabled", noiseReduction);
             }
 
