@@ -323,21 +323,25 @@ namespace TemApp.OneOmp.Generic.Ceta
 
                 RaiseAcquisitionStateChanged(CameraAcquisitionState.Acquiring);
 
-                acquisitionTask.Object.Start();
+                try
+                {
+                    acquisitionTask.Object.Start();
 
-                // Blocks until the preview is available; the state is reported as Idle only after
-                // this returns, even though the task may keep running.
-                acquisitionTask.Object.WaitForPreview();
-
-                RaiseAcquisitionStateChanged(CameraAcquisitionState.Idle);
+                    // Blocks until the preview is available; the state is reported as Idle only after
+                    // this returns, even though the task may keep running.
+                    acquisitionTask.Object.WaitForPreview();
+                }
+                finally
+                {
+                    RaiseAcquisitionStateChanged(CameraAcquisitionState.Idle);
+                }
 
                 using (var resultImage = previewImageFilter.GetImage())
                 {
                     var comMetadata = previewImageFilter.GetCOMMetadata(Name);
                                     
-                    // The preview dose uses the Falcon formula while full acquisitions use
-                    // CalculateForCeta; the two can give different values for the same exposure.
-                    var dose = Dose.CalculateForFalcon(comMetadata, resultImage, Name);
+                    // The preview dose uses the same formula as full acquisitions.
+                    var dose = CalculateDose(comMetadata, resultImage, Name);
 
                     // The filter is disconnected only after the image and metadata have been read
                     // from it.
