@@ -315,7 +315,7 @@ namespace TemApp.OneOmp.Generic.Falcon
         /// </summary>
         protected virtual RawImageResult AcquirePreviewImage(ICapCameraAcquisitionMode cameraAcquisitionMode, IFalconECContext context)
         {
-            using var acquisitionAndPreviewTask = IomCameraDetector.CreateAcquisitionAndPreviewTask(cameraAcquisitionMode);
+            var acquisitionAndPreviewTask = IomCameraDetector.CreateAcquisitionAndPreviewTask(cameraAcquisitionMode);
             using var imageBuffer = new SnapshotFilter();
             using IDisposable<ICameraPreviewContext> previewContext =
                 IomCameraDetector.CreatePreviewContext(cameraAcquisitionMode);
