@@ -253,7 +253,7 @@ namespace TemApp.OneOmp.Generic.Gatan
             {
                 // The task is cleared whatever the outcome, so each task is waited on and its
                 // exception surfaced only once.
-                AcquisitionTask.Dispose();
+                if (AcquisitionTask.IsCompleted) { AcquisitionTask.Dispose(); }
                 AcquisitionTask = null;
             }
         }
