@@ -142,6 +142,7 @@ namespace TemApp.OneOmp.Generic.Gatan
             {
                 var entry = PendingOffloads.Values.FirstOrDefault(x => x.SharedContext == sharedContext);
                 if (entry == null) return;
+                entry.SharedCameraAcquisitionMode.Dispose();
                 PendingOffloads.Remove(entry.BioQuantumAcqParams.FractionStorageParameters
                     .FileNamePrefix);
             }
