@@ -94,11 +94,11 @@ namespace TemApp.OneOmp.Generic.Gatan
             // acquisition run surfaces here rather than going unnoticed.
             ThrowWhenPreviousDMPOffloadJobFailed(acqParams);
 
+            // Cleared first so GetAcquisitionResult never returns the result of an earlier
+            // background acquisition.
+            LastAsyncAcquisitionResult = null;
             if (canDoAsync(CameraDetector, acqParams))
             {
-                // Cleared first so GetAcquisitionResult never returns the result of an earlier
-                // background acquisition.
-                LastAsyncAcquisitionResult = null;
                 AcquireImageAsync(acqParams, rootStoragePath, prepareGenericAcquisitionSettings, createCameraAcquisitionMode, prepareCameraContext, doAcquireImage);
             }
             else
@@ -185,12 +185,23 @@ namespace TemApp.OneOmp.Generic.Gatan
             // Creates the folder so the watcher has a path to watch before the camera writes any
             // file.
             Directory.CreateDirectory(path);
-            return Task.Run(() =>
+            var watching = new ManualResetEventSlim(false);
+            var waitTask = Task.Run(() =>
             {
-                // A timeout is only logged. The caller is released either way and the acquisition
-                // task keeps running.
-                WaitForFirstFractionFileCreated(path, TimeSpan.FromSeconds(acqParams.Exposure.ExposureTime) + SaveFractionsTimeout);
+                try
+                {
+                    // A timeout is only logged. The caller is released either way and the acquisition
+                    // task keeps running.
+                    WaitForFirstFractionFileCreated(path, TimeSpan.FromSeconds(acqParams.Exposure.ExposureTime) + SaveFractionsTimeout, watching);
+                }
+                finally
+                {
+                    watching.Set();
+                }
             });
+            // Returns only once the watcher raises events, so no creation event can be missed.
+            watching.Wait();
+            return waitTask;
         }
 
         private RawImageResult AcquireImageSync(IBioQuantumAcqParams acqParams, string rootStoragePath,
@@ -294,11 +305,17 @@ namespace TemApp.OneOmp.Generic.Gatan
 
         private static void WaitForFirstFractionFileCreated(string path, TimeSpan timeout)
         {
+            WaitForFirstFractionFileCreated(path, timeout, null);
+        }
+
+        private static void WaitForFirstFractionFileCreated(string path, TimeSpan timeout, ManualResetEventSlim watching)
+        {
             using (var fsw = GetWatchForFractionFileCreated(path))
             using (var firstFractionCreated = new AutoResetEvent(false))
             {
                 fsw.Created += eventHandler;
                 fsw.EnableRaisingEvents = true;
+                watching?.Set();
                 // Only a created .mrc or .tif file in the folder counts as the first fraction;
                 // other files are ignored.
                 if (!firstFractionCreated.WaitOne(timeout))
