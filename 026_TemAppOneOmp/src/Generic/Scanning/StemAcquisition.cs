@@ -159,8 +159,8 @@ namespace TemApp.OneOmp.Generic.Scanning
 
       StemDetectors.Clear();
 
-      // Release assumes Prepare ran; RasterScan is used here without a null check.
-      RasterScan.ReleaseCOMInstance();
+      // RasterScan is released only when Prepare created it.
+      RasterScan?.ReleaseCOMInstance();
       RasterScan = null;
 
       FrameTime = 0.0;
