@@ -498,9 +498,8 @@ namespace TemApp.OneOmp.IOM4.Pillar
         {
             get
             {
-                // The defocus is read under the default focus strategy but written under the
-                // StemIntensity strategy.
-                return enStemFocusStrategy.Default.Do(IOMColumn, () => { return IOMOptics.Defocus; });
+                // The defocus is read and written under the StemIntensity strategy.
+                return enStemFocusStrategy.StemIntensity.Do(IOMColumn, () => { return IOMOptics.Defocus; });
             }
 
             set
