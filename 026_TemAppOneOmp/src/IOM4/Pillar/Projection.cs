@@ -28,6 +28,8 @@ namespace TemApp.OneOmp.IOM4.Pillar
     {
         private const string InvalidateBuffersNotCalled = "InvalidateBuffers needs to be called first.";
 
+        private bool magnificationBufferIsMag2;
+
         /// <summary>
         /// Reading this before InvalidateBuffers has filled the cache throws; every member that
         /// uses it calls InvalidateBuffers first.
@@ -450,9 +452,10 @@ namespace TemApp.OneOmp.IOM4.Pillar
         private void InvalidateMagnificationBuffer(MagnificationSeries series)
         {
             var isCached = this.IsCached(nameof(MagnificationBuffer));
-            // The buffer is rebuilt only when the series (TEM or EFTEM) changes; within one series
-            // it is read from the instrument once and reused.
-            if (isCached && MagnificationBuffer.MagnificationModeSeries == series)
+            var isMag2Mode = IOMColumn.GetMode().ObjectiveMode == enObjectiveMode.Mag2;
+            // The buffer is rebuilt only when the series (TEM or EFTEM) or the choice between Mag2
+            // and low-mag changes; otherwise it is read from the instrument once and reused.
+            if (isCached && MagnificationBuffer.MagnificationModeSeries == series && magnificationBufferIsMag2 == isMag2Mode)
             {
                 // No update required
                 return;
@@ -505,6 +508,7 @@ namespace TemApp.OneOmp.IOM4.Pillar
             // Only one of Mag2 and low-mag is read, chosen by the mode the column is in now; the
             // other series is absent from the buffer.
             var isMag2Mode = columnMode.ObjectiveMode == enObjectiveMode.Mag2;
+            magnificationBufferIsMag2 = isMag2Mode;
 
             columnMode.ObjectiveMode = enObjectiveMode.Tem;
             // Normal-mode magnifications are numbered from 1, so with 20 of them the low-mag or
