@@ -696,17 +696,18 @@ namespace TemApp.OneOmp.Misc
         {
             string errorMsg = string.Empty;
 
-            // The result is read again before waiting, and a FAILED state seen on this reread is
+            // The result is read again after waiting, and a FAILED state seen on this reread is
             // reported below.
             if (result == FunctionResults.RAS_REG_FUNCTION_RESULTS_BUSY)
             {
-                result = this.RendarioFegRegister.get_FunctionResult(function);
                 // This waits up to two minutes for the completion event. On timeout the server is
                 // reported as still busy.
                 if (!waitAutoResetEvent.WaitOne(BusyWaitTimeInMilliseconds))
                 {
                     errorMsg = $"Failed to {function} FEG Register. Server still busy...";
                 }
+
+                result = this.RendarioFegRegister.get_FunctionResult(function);
             }
 
             if (result == FunctionResults.RAS_REG_FUNCTION_RESULTS_FAILED)
@@ -733,15 +734,15 @@ namespace TemApp.OneOmp.Misc
         {
             string errorMsg = string.Empty;
 
-            // Unlike WaitIfBusy, a FAILED result here returns the server message as given, even if
-            // it is empty.
+            // A FAILED result here is handled as in WaitIfBusy, so an empty server message still
+            // gives error details.
             switch (this.RendarioFegRegister.get_FunctionResult(function))
             {
                 case FunctionResults.RAS_REG_FUNCTION_RESULTS_BUSY:
                     errorMsg = this.WaitIfBusy(FunctionResults.RAS_REG_FUNCTION_RESULTS_BUSY, function, waitAutoResetEvent);
                     break;
                 case FunctionResults.RAS_REG_FUNCTION_RESULTS_FAILED:
-                    errorMsg = this.RendarioFegRegister.get_FunctionResultMessage(function);
+                    errorMsg = this.WaitIfBusy(FunctionResults.RAS_REG_FUNCTION_RESULTS_FAILED, function, waitAutoResetEvent);
                     break;
                 case FunctionResults.RAS_REG_FUNCTION_RESULTS_SUCCESS:
                     break;
