@@ -158,9 +158,9 @@ namespace Omp.Shared.DMP
             {
                 // A faulted, cancelled or incomplete fractions job skips registration, because its
                 // location is needed to build the gain reference path.
-                if (task.IsFaulted || task.IsCanceled || task.Result.Status != CameraOffloadJobStatus.Completed)
+                if (task.IsFaulted || task.IsCanceled || task.Result == null || task.Result.Status != CameraOffloadJobStatus.Completed)
                 {
-                    return null;
+                    return Task.FromResult<CameraOffloadJobModel>(null);
                 }
 
                 var fractionsOffloadJob = task.Result;
