@@ -101,7 +101,7 @@ namespace Core.Shared.Utilities.Generics
 
         private static ICollection<PropertyInfo> GetPublicProperties(this object source)
         {
-            return source.GetType().GetProperties();
+            return source.GetType().GetProperties().Where(x => x.GetIndexParameters().Length == 0).ToList();
         }
 
         private static void CloneProperties(int level, object source, 
@@ -271,7 +271,9 @@ namespace Core.Shared.Utilities.Generics
 
                 // Array and list elements are cloned at the same depth as the owning property, and
                 // copyProperty is not consulted for the elements themselves.
-                if (item != null && itemType.IsClass && itemType != typeof(string))
+                if (item != null && itemType.IsClass && itemType != typeof(string) &&
+                    itemType != typeof(object) && !itemType.IsAbstract &&
+                    itemType.GetConstructor(Type.EmptyTypes) != null)
                 {
                     cloneItem = CloneClass(level, itemType, item, copyProperty);
                 }
@@ -284,13 +286,18 @@ namespace Core.Shared.Utilities.Generics
 
         private static object CloneList(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty)
         {
-            var itemType = sourceType.GetGenericArguments()[0];
+            var listType = sourceType.IsGenericType && !sourceType.IsInterface ? sourceType : sourceValue.GetType();
+
+            var itemType = listType.GetInterfaces()
+                .Where(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IList<>))
+                .Select(x => x.GetGenericArguments()[0])
+                .FirstOrDefault() ?? typeof(object);
 
             var sourceList = (IList)sourceValue;
 
-            // Rebuilds the same generic list definition over the item type, which needs a
-            // parameterless constructor.
-            var cloneList = (IList)Activator.CreateInstance(sourceType.GetGenericTypeDefinition().MakeGenericType(itemType));
+            // Rebuilds the declared generic list type, or the runtime list type when the declared type
+            // is an interface or not generic, which needs a parameterless constructor.
+            var cloneList = (IList)Activator.CreateInstance(listType);
 
             CopyList(level, sourceList, cloneList, itemType, copyProperty);
 
@@ -306,7 +313,9 @@ namespace Core.Shared.Utilities.Generics
             {
                 var cloneItem = item;
 
-                if (item != null && elementType.IsClass && elementType != typeof(string))
+                if (item != null && elementType.IsClass && elementType != typeof(string) &&
+                    elementType != typeof(object) && !elementType.IsAbstract &&
+                    elementType.GetConstructor(Type.EmptyTypes) != null)
                 {
                     cloneItem = CloneClass(level, elementType, item, copyProperty);
                 }
