@@ -19,7 +19,7 @@ namespace Core.Shared.Utilities.Services
     /// </summary>
     public sealed class HttpClientService : IHttpClientService
     {
-        private static HttpClient _httpClient;
+        private readonly HttpClient _httpClient;
 
         public HttpClientService(HttpClient httpClient)
         {
