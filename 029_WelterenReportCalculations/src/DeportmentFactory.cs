@@ -56,9 +56,9 @@ namespace Welteren.Report.Calculations
                 // the indexer in the query below would otherwise throw KeyNotFoundException.
                 if (! mineralDatabase.CompositionalRangesById.ContainsKey(kvp.Key.Id))
                 {
-                    // The whole result becomes null when even one mineral id is unknown, not just
+                    // The whole result becomes empty when even one mineral id is unknown, not just
                     // that mineral's entry.
-                    return null;
+                    return new Dictionary<CompositionalRangeEntry, double>();
                 }
             }
 
