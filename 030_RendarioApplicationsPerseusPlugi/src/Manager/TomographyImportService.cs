@@ -48,7 +48,7 @@ namespace Rendario.Applications.Perseus.Plugin.Tomography.Plugin.Manager
         {
             // FileMode.Open throws if the file does not exist; the stream is disposed even if
             // deserialization fails.
-            using (var inputFileStream = new FileStream(fileName, FileMode.Open))
+            using (var inputFileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 ImportBatchPositions(inputFileStream);
             }
