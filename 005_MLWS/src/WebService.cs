@@ -302,7 +302,7 @@ namespace MLWS
                 }
 
                 var data = GetDataFromJson<T>(response.Content);
-                throw new JsonException(data.Error + " : " + data.ErrorMessage);
+                throw new JsonException(data == null ? "HTML status: " + response.StatusDescription : data.Error + " : " + data.ErrorMessage);
             }
 
             return GetDataFromJson<T>(response.Content);
@@ -369,7 +369,7 @@ namespace MLWS
         ) where T : IImageData
         {
             ValidateImage(imageName);
-            var currentImage = new BitmapImage(new Uri(imageName, UriKind.Relative));
+            var currentImage = new BitmapImage(new Uri(Path.GetFullPath(imageName), UriKind.Absolute));
             return GetDeviceLineROI<T>(currentImage, pixelSize, deviceLineROI);
         }
 
@@ -441,7 +441,7 @@ namespace MLWS
                 }
 
                 var data = GetDataFromJson<T>(response.Content);
-                throw new JsonException(data.Error + " : " + data.ErrorMessage);
+                throw new JsonException(data == null ? "HTML status: " + response.StatusDescription : data.Error + " : " + data.ErrorMessage);
             }
 
             string jsonResponse = response.Content;
@@ -463,7 +463,7 @@ namespace MLWS
             {
                 ValidateImage(imageName);
 
-                var currentImage = new BitmapImage(new Uri(imageName, UriKind.Relative));
+                var currentImage = new BitmapImage(new Uri(Path.GetFullPath(imageName), UriKind.Absolute));
 
                 return await GetImageInferenceDataAsync<T>(currentImage, model, pixelSize, genericEndpoint, anchorThreshold, direction, rotation);
             }
@@ -818,13 +818,13 @@ namespace MLWS
                         foreach (var dataSetItem in training.DataSetList)
                         {
                             ValidateImage(dataSetItem.ImageFileName);
-                            dataSetItem.Image = ImageToBase64(new BitmapImage(new Uri(dataSetItem.ImageFileName, UriKind.Relative)));
+                            dataSetItem.Image = ImageToBase64(new BitmapImage(new Uri(Path.GetFullPath(dataSetItem.ImageFileName), UriKind.Absolute)));
 
                             ValidateImage(dataSetItem.SegmentationFileName);
-                            dataSetItem.Segmentation = ImageToBase64(new BitmapImage(new Uri(dataSetItem.SegmentationFileName, UriKind.Relative)));
+                            dataSetItem.Segmentation = ImageToBase64(new BitmapImage(new Uri(Path.GetFullPath(dataSetItem.SegmentationFileName), UriKind.Absolute)));
 
                             ValidateImage(dataSetItem.KeypointFileName);
-                            dataSetItem.Keypoint = ImageToBase64(new BitmapImage(new Uri(dataSetItem.KeypointFileName, UriKind.Relative)));
+                            dataSetItem.Keypoint = ImageToBase64(new BitmapImage(new Uri(Path.GetFullPath(dataSetItem.KeypointFileName), UriKind.Absolute)));
                         }
                         // Serialized only after the loop, so the body carries all the Base64
                         // images just set.
