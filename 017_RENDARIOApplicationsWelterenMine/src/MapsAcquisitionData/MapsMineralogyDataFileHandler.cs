@@ -14,7 +14,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MapsAcquisitionData
                 throw new FileNotFoundException($"Could not find maps minearlogy data file at : {file}");
             }
 
-            using (var stream = new FileStream(file, FileMode.Open))
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read))
             {
                 var xmlSerializer = new DataContractSerializer(typeof(MapsMineralogyData));
                 // Default reader quotas apply, so very large documents may be rejected.
