@@ -46,7 +46,7 @@ namespace WelterenMineralModel
                         {
                             using (CultureBlock.UseInvariantCulture())
                             {
-                                using (var fs = new FileStream(filepath, FileMode.Open))
+                                using (var fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
                                 {
                                     using (var reader = new StreamReader(fs))
                                     {
