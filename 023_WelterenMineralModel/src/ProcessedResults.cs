@@ -118,7 +118,7 @@ namespace WelterenMineralModel
                             {
                                 // FileMode.Open with the default share mode; the reader disposes
                                 // the stream when the using block ends.
-                                using (var spectrumReader = new StreamReader(new FileStream(chuckNorrisEMS, FileMode.Open)))
+                                using (var spectrumReader = new StreamReader(new FileStream(chuckNorrisEMS, FileMode.Open, FileAccess.Read)))
                                 {
                                     ChuckNorrisSpectrum = EmsSpectrum.LoadFromEMSStream(spectrumReader, false);
                                 }
