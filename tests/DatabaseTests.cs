@@ -276,5 +276,18 @@ namespace Tests
 
             Assert.Throws<ArgumentException>(() => ruleSet.Match(new System.Collections.Generic.Dictionary<Welteren.LithotypeModel.Mineral, double> { [minerals[0]] = 0.5 }, out _));
         }
+
+        [Fact]
+        public void ReaderOfAMissingDatabaseFailsInsteadOfWaitingForever()
+        {
+            var factory = VerbsDatabase.MeasurementFactory(File("none.db"), XRayDbContextFactory.OnDbNotFound.Throw);
+            using (var manager = new Welteren.Database.ReadWriteContextManager(factory))
+            {
+                var lookup = System.Threading.Tasks.Task.Run(() => manager.LookupParticle(Guid.Empty));
+                Assert.True(((IAsyncResult)lookup).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(20)));
+                Assert.True(lookup.IsFaulted);
+                manager.Shutdown();
+            }
+        }
     }
 }
