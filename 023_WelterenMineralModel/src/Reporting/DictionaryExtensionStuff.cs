@@ -6,8 +6,8 @@ namespace WelterenMineralModel.Reporting
     static class DictionaryExtensionStuff
     {
         /// <summary>
-        /// Adds the value onto the stored total in place. On first use the passed object itself is
-        /// stored, so later additions change that instance.
+        /// Adds the value onto the stored total in place. On first use a new object holding the value
+        /// is stored, so later additions leave the caller's object alone.
         /// </summary>
         public static void AddToTotal<TKey, T>(this IDictionary<TKey, T> dict, TKey key, T value) where T : StronglyTypedDouble<T>, new()
         {
@@ -17,7 +17,9 @@ namespace WelterenMineralModel.Reporting
             }
             else
             {
-                dict[key] = value;
+                trait = StronglyTypedDouble<T>.Zero();
+                trait.Add(value);
+                dict[key] = trait;
             }
         }
     }
