@@ -65,7 +65,7 @@ namespace Rendario.Applications.AutoFunctionsInterface.BusinessLogic.AutoFunctio
             autoFocusBeamTiltTask.DesiredDefocus = 0.0;
             autoFocusBeamTiltTask.FocusMethod = Rendario.Applications.AutoFunctions.Datamodel.FocusAdjustmentMethod.Rough;
             autoFocusBeamTiltTask.UseThreeImageMethod = false;
-            autoFocusBeamTiltTask.MeasureShiftSettings = taskSettings.RetrieveMeasureShiftSettings();
+            autoFocusBeamTiltTask.MeasureShiftSettings = measureShiftSettings ?? taskSettings.RetrieveMeasureShiftSettings();
             // Settings are retrieved again at start, so a value assigned through
             // AcquisitionSettings after construction takes effect.
             autoFocusBeamTiltTask.AcquisitionTask.AcquisitionSettings = AcquisitionSettingsRetriever.Retrieve(acquisitionSettings);
