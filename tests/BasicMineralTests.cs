@@ -178,5 +178,15 @@ namespace Tests
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void ClassifiedPointOfAnAcceptedMatchWithoutMineralsIsUnclassified()
+        {
+            var engine = new CompositionalFlattenEngine(_loaded.Database);
+            var empty = new MineralCombinationMatch(new Dictionary<MineralVariationId, double>(), 0.9, 0.1, 2, new List<string>(), 0);
+            var point = PointClassificationResult.Create(engine, new Position(), new List<IMineralCombinationMatch> { empty }, null, 10, 100);
+            Assert.Equal(SolidSolutionCompositionalRangeId.Unclassified.CompositionalRange, point.DominantCompositionalRange);
+            Assert.Equal(0, point.SpectralMatch);
+        }
     }
 }
