@@ -366,5 +366,22 @@ modal 1 Quartz 70
         {
             Assert.Equal(6.0, new ESDCalculationService().Calculate(Math.PI * 9, 2 * Math.PI * 3), 9);
         }
+
+        [Fact]
+        public void MergedGrainsTakeAGrainOnlyPointedAtOnce()
+        {
+            var pyrite = Mineral("Pyrite");
+            var entry = new SecondaryListEntry(SecondaryListEntryId.CreateAnonymous(), "Sulphides");
+            var a = new GrainInfo(GrainId.CreateAnonymous(), pyrite, AreaMicronsSquared.Create(4), LengthMicrons.Create(8));
+            var b = new GrainInfo(GrainId.CreateAnonymous(), pyrite, AreaMicronsSquared.Create(6), LengthMicrons.Create(10));
+            b.AddGrainAssociations(new GrainAssociationInfo(a.Id, LengthMicrons.Create(2)));
+
+            var merged = new MergedGrainCalculator().FindMergedGrains(
+                new Dictionary<CompositionalRangeId, ISecondaryListEntry> { { pyrite.Id, entry } },
+                new Dictionary<GrainId, IClassificationGrain> { { a.Id, a }, { b.Id, b } }).Single();
+
+            Assert.Equal(10, merged.Area.Value);
+            Assert.Equal(16, merged.MergedPerimeter.Value);
+        }
     }
 }
