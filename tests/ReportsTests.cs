@@ -383,5 +383,19 @@ modal 1 Quartz 70
             Assert.Equal(10, merged.Area.Value);
             Assert.Equal(16, merged.MergedPerimeter.Value);
         }
+
+        [Fact]
+        public void TotalsLeaveTheFirstWeightAddedAlone()
+        {
+            var first = WeightGrams.Create(1);
+            var totals = new Dictionary<SecondaryListEntryId, WeightGrams>();
+            var id = SecondaryListEntryId.CreateAnonymous();
+
+            totals.AddToTotal(id, first);
+            totals.AddToTotal(id, WeightGrams.Create(2));
+
+            Assert.Equal(3, totals[id].Value);
+            Assert.Equal(1, first.Value);
+        }
     }
 }
