@@ -127,10 +127,16 @@ namespace MapsPlugin.XPS.ViewModels
 
             if (this.SelectedSpectrum != null)
             {
-                // A missing or unreadable image file makes FromFile throw here, out of the
-                // SelectedSpectrum setter.
-                this.SelectedSpectrumThumbnail = new Bitmap(Image.FromFile(
-                    Path.Combine(this.projectService.CurrentProject.FileSystemLocation, this.SelectedSpectrum.PathInProject)));
+                // A missing or unreadable image file is logged and leaves the thumbnail empty.
+                try
+                {
+                    this.SelectedSpectrumThumbnail = new Bitmap(Image.FromFile(
+                        Path.Combine(this.projectService.CurrentProject.FileSystemLocation, this.SelectedSpectrum.PathInProject)));
+                }
+                catch (Exception e)
+                {
+                    Log.Error("Error loading spectrum image " + this.SelectedSpectrum.PathInProject, e);
+                }
             }
         }
 
