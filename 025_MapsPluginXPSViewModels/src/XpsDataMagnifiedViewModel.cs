@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using Maps.Logging;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
@@ -19,9 +20,17 @@ namespace MapsPlugin.XPS.ViewModels
         {
             Title = title;
             // Wrapping in a new Bitmap copies the pixels, but the Image from FromFile is never
-            // disposed, so the file may stay locked until it is collected.
-            SpectrumImage = new Bitmap(Image.FromFile(Path.Combine(projectService.CurrentProject.FileSystemLocation,
-                pathInProject)));
+            // disposed, so the file may stay locked until it is collected. A missing or unreadable
+            // file is logged and leaves the image empty.
+            try
+            {
+                SpectrumImage = new Bitmap(Image.FromFile(Path.Combine(projectService.CurrentProject.FileSystemLocation,
+                    pathInProject)));
+            }
+            catch (Exception e)
+            {
+                Log.Error("Error loading image " + pathInProject, e);
+            }
 
             Closing += XpsDataMagnifiedViewModel_Closing;
         }
@@ -31,7 +40,7 @@ namespace MapsPlugin.XPS.ViewModels
         /// </summary>
         private void XpsDataMagnifiedViewModel_Closing(object sender, EventArgs e)
         {
-            SpectrumImage.Dispose();
+            SpectrumImage?.Dispose();
             SpectrumImage = null;
         }
 
