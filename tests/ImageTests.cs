@@ -267,5 +267,48 @@ namespace Tests
             Assert.Equal(5, centre.Y);
             Assert.InRange(centre.X, 5, 15);
         }
+
+        [Fact]
+        public void AGrainWithSeventeenNeighboursStillBordersTheBackground()
+        {
+            // A 17x2 particle: its top row one grain, each pixel of the bottom row a grain of its own.
+            var mask = new byte[2, 17, 1];
+            Fill(mask, 255);
+            var fragment = new ParticleFragment(new Rectangle(100, 50, 17, 2), mask, mask, new Point[0]);
+            var regions = new List<IClassifiedGrainPoint> { new ClassifiedRegion(new Rectangle(100, 50, 17, 1)) };
+            regions.AddRange(Enumerable.Range(100, 17).Select(x => new ClassifiedRegion(new Rectangle(x, 51, 1, 1))));
+            var calculator = new WelterenMineralModel.Reporting.PropertyCalculatorFactory().Create(null, new PropertyCalculation.LiberationByAreaCalculationService(),
+                new PropertyCalculation.LiberationByPerimeterCalculationService(), new PropertyCalculation.ESDCalculationService(), null, 0.5);
+            var grainFusing = new GrainFusing();
+            var grains = grainFusing.FitGrainsToMask(null, fragment, regions, calculator, true);
+            var outline = new HashSet<Point>(Enumerable.Range(100, 17).SelectMany(x => new[] { new Point(x, 50), new Point(x, 51) }));
+            var background = new DominantPoint();
+
+            grains = grainFusing.CalculateGrainRegionMetadata(calculator, background, outline, grains, new Semaphore(2, 2));
+
+            // The top row's outline walks there and back: 32 pixels face the background (16 um), two face each inner
+            // bottom grain (1 um) and one each end grain (0.5 um).
+            var top = grains[0].Associations;
+            Assert.Equal(16.0, top.TryGetValue(background, out var length) ? length : 0);
+            var expected = new[] { 0.5 }.Concat(Enumerable.Repeat(1.0, 15)).Concat(new[] { 0.5 });
+            Assert.Equal(expected, grains.Skip(1).Select(g => top.TryGetValue(g, out var l) ? l : 0));
+        }
+
+        [Fact]
+        public void TDeaggWithoutEDeaggKeepsAnUnsplitParticleWhole()
+        {
+            var image = new byte[30, 30, 1];
+            Disc(image, 15, 15, 9, 150);
+
+            using (var tileImage = new Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>(image))
+            {
+                var particle = new ImageProcessing.FirstPassSplitter(tileImage, Threshold, 0, 4).FirstPassDeagg().Single();
+
+                var pieces = new ImageProcessing.TDeagg(tileImage, Threshold, 0, 4).Deagglomerate(particle, 0, 6);
+
+                Assert.Single(pieces);
+                Assert.Equal(particle.Pixels.Count, pieces[0].Pixels.Count);
+            }
+        }
     }
 }
