@@ -191,5 +191,30 @@ namespace Tests
                 Assert.Equal(255, pixels.GetPixelIndex(pixels.PixelOffset(1500, 0)));
             }
         }
+
+        [Fact]
+        public void AnElementIsNotEqualToItsSymbol()
+        {
+            var iron = QSPeriodicTable.GetElement("Fe");
+
+            Assert.False(iron.Equals("Fe"));
+            Assert.Equal(iron, QSPeriodicTable.GetElement(26));
+        }
+
+        [Fact]
+        public void MessagePumpBlockUntilEmptyWaitsForTheQueuedWork()
+        {
+            var pump = new BackgroundMessagePump();
+            pump.Start();
+            for (var i = 0; i < 50; i++)
+            {
+                var done = false;
+                pump.AddWork(() => { System.Threading.Thread.Sleep(2); done = true; });
+                pump.BlockUntilEmpty();
+                Assert.True(done, "pass " + i);
+            }
+
+            Assert.True(pump.StopAsync().Wait(5000));
+        }
     }
 }
