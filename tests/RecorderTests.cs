@@ -23,5 +23,17 @@ namespace Tests
                 File.Delete(output);
             }
         }
+
+        [Fact]
+        public void StopAfterTheRecorderHasEndedFinishesTheRecording()
+        {
+            var recording = new Recorder.Recording();
+            recording.StartRecording("/bin/true", Path.Combine(Path.GetTempPath(), $"record-{Guid.NewGuid():N}.mp4"));
+            recording.Process.WaitForExit();
+
+            recording.StopRecording();
+
+            Assert.False(recording.IsRecordingRunning);
+        }
     }
 }
