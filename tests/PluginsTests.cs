@@ -344,5 +344,25 @@ namespace Tests
                 Angle.Empty, Length.Empty, Length.Empty, bridge.Sites);
             Assert.Equal("Grid 1", bridge.Service.GetSite(site.Guid).GridName);
         }
+
+        [Fact]
+        public void XpsPanelsWhoseImagesAreMissingOpenWithoutThumbnails()
+        {
+            var (host, xps) = StartXps(TempFolder());
+            var images = new System.Collections.Generic.List<XpsImageReference> { new XpsImageReference { Name = "C1s", ImagePathInProject = "images/c1s.png" } };
+            var scan = host.Layers.AddAnnotationLayer("scan", PluginGuidHolder.Guid, new Position(Length.Empty, Length.Empty));
+            new AnnotationLayerDataCache<LineScanParameters>(PluginGuidHolder.Guid).SetParameters(scan, new LineScanParameters { Spectra = images, Profiles = images });
+            var point = host.Layers.AddAnnotationLayer("point", PluginGuidHolder.Guid, new Position(Length.Empty, Length.Empty));
+            new AnnotationLayerDataCache<XpsDataParameters>(PluginGuidHolder.Guid).SetParameters(point, new XpsDataParameters { Spectra = images });
+
+            var scanPanel = (LineScanViewModel)xps.CreateLayerViewModel(scan);
+            var pointPanel = (XpsDataViewModel)xps.CreateLayerViewModel(point);
+            pointPanel.Spectra[0].ShowMagnifiedXpsDataCommand.Execute(null);
+
+            Assert.Null(scanPanel.SelectedProfileThumbnail);
+            Assert.Null(scanPanel.SelectedSpectrumThumbnail);
+            Assert.Null(pointPanel.SelectedSpectrumThumbnail);
+            Assert.Null(((XpsDataMagnifiedViewModel)host.Dialogs.Dialogs.Single()).SpectrumImage);
+        }
     }
 }
