@@ -60,11 +60,11 @@ namespace WelterenMineralModel.Reporting
         public CancellationToken CancellationToken => _progressDisplay.CancellationToken;
 
         /// <summary>
-        /// Does nothing here; it does not forward to the wrapped display.
+        /// Forwards to the wrapped display.
         /// </summary>
         public void CheckIfCancelIsPending()
         {
-
+            _progressDisplay.CheckIfCancelIsPending();
         }
 
         public void UpdatePreviewImage(Bitmap previewImage)
