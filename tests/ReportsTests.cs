@@ -397,5 +397,48 @@ modal 1 Quartz 70
             Assert.Equal(3, totals[id].Value);
             Assert.Equal(1, first.Value);
         }
+
+        [Fact]
+        public void SummaryOfADatabaseWithoutATileSetIsUnknown()
+        {
+            var folder = Path.Combine(_measurement.Folder, "empty");
+            ReportsMeasurement.Run("db-migrate", Path.Combine(folder, "XRayData.db"));
+
+            var lines = ReportsMeasurement.Run("reports-summary", folder);
+
+            Assert.Equal("tileset Unknown", lines[0]);
+            Assert.Contains("Recipe Name: Unknown", lines);
+        }
+
+        [Fact]
+        public void ParticleInscribedCircleDiameterIsTwiceTheCentroidsDistanceFromTheOutline()
+        {
+            // A 10x10-pixel square at 0.5 um per pixel: its centroid 5,5 lies 5 pixels from the middle of each side.
+            var outline = new[] { new System.Drawing.Point(0, 0), new System.Drawing.Point(5, 0), new System.Drawing.Point(10, 0), new System.Drawing.Point(10, 5),
+                new System.Drawing.Point(10, 10), new System.Drawing.Point(5, 10), new System.Drawing.Point(0, 10), new System.Drawing.Point(0, 5) };
+            var bounds = new System.Drawing.Rectangle(0, 0, 11, 11);
+            var particle = new Models.Particle(Guid.NewGuid(), bounds, new List<Models.ParticleFragment> { new Models.ParticleFragment(bounds, new byte[11, 11, 1], new byte[11, 11, 1], outline) });
+            var calculator = new WelterenMineralModel.Reporting.PropertyCalculatorFactory().Create(null, new LiberationByAreaCalculationService(), new LiberationByPerimeterCalculationService(),
+                new ESDCalculationService(), WelterenMineralModel.MineralDatabase.PixelPereimeterStageCoordinateCalculator.CreateAnonymous(), 0.5);
+
+            calculator.Calculate(particle, 121, 121);
+
+            Assert.Equal(5.0, particle.PropertyData.MaximumInscribedCircleDiameterMicrons.Value, 6);
+        }
+
+        [Fact]
+        public void SampleDensityLeavesTheUnmeasuredAreaOut()
+        {
+            var db = Host.MineralReferenceFile.Load(_measurement.Minerals).Database;
+            CompositionalRangeEntry Range(string name) => db.CompositionalRangesById.Values.Single(r => r.Name[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange] == name);
+            var unmeasured = new CompositionalRangeEntry(SolidSolutionCompositionalRangeId.Unmeasured, new Dictionary<MineralDatabaseHierarchy.ReportingLevel, string>(),
+                new Dictionary<MineralDatabaseHierarchy.ReportingLevel, System.Drawing.Color>(), new Dictionary<string, CustomMineralProperty>(),
+                new Dictionary<Rendario.Applications.WelterenMineral.Utils.QSUtils.QSElement, double>(), 0, 0);
+            var area = new WelterenMineralModel.SampleProperties.BulkMineralArea(new Dictionary<CompositionalRangeEntry, double> { { Range("Pyrite"), 40 }, { Range("Quartz"), 20 }, { unmeasured, 40 } });
+
+            var density = new WelterenMineralModel.Reporting.PropertiesDataGridColumnSource(area, db, "region").GetSampleDensity();
+
+            Assert.Equal((40 * 5.0 + 20 * 2.65) / 60, density, 9);
+        }
     }
 }
