@@ -272,6 +272,24 @@ namespace Tests
                 Assert.True(process.WaitForExit(10000), "the process outlived its output");
             }
         }
+
+        [Fact]
+        public void AFailedCameraAcquisitionLeavesTheAcquiringState()
+        {
+            WithInstrument(instrument =>
+            {
+                var camera = instrument.Detectors.Cameras.Single(c => c.Name == "BM-Generic");
+                var states = new System.Collections.Generic.List<CameraAcquisitionState>();
+                // The camera is retracted as the acquisition starts, so the exposure fails.
+                camera.AcquisitionStateChanged += (sender, e) =>
+                {
+                    states.Add(e.Data);
+                    if (e.Data == CameraAcquisitionState.Acquiring) camera.Retract();
+                };
+                Assert.ThrowsAny<Exception>(() => camera.AcquireImage(camera.GetDefaultAcqParams()));
+                Assert.Equal(CameraAcquisitionState.NotAcquiring, states.Last());
+            });
+        }
     }
 
     /// <summary>The verbs of the vacuum, dewars, stage, cameras, STEM segments and column parts (their figures and refusals).</summary>
