@@ -116,22 +116,20 @@ namespace TemApp.OneOmp.Generic.Camera
             var camSpecificInput = acquisitionSettings.Camera.CameraSpecificInput;
             if (!camSpecificInput.ContainsKey("AlignIntegratedImageEnabled"))
             {
-                // Alignment and super-resolution defaults come from the configuration section, not
-                // from the current property values.
-                var integratedImageAlignment = AcquisitionConfigurationSection.AlignIntegratedImageEnabled;
+                // Alignment and super-resolution are filled from the current property values.
+                var integratedImageAlignment = AlignIntegratedImage;
                 camSpecificInput["AlignIntegratedImageEnabled"] = integratedImageAlignment;
             }
 
             if (!camSpecificInput.ContainsKey("SuperResolutionFactor"))
             {
-                var superResolutionFactor = AcquisitionConfigurationSection.SuperResolutionFactor;
+                var superResolutionFactor = StoredSuperResolutionFactor;
                 camSpecificInput["SuperResolutionFactor"] = superResolutionFactor;
             }
 
             if (!camSpecificInput.ContainsKey("FractionationSettings"))
             {
-                // Unlike the other keys, fractionation is filled from the current property, which
-                // may be null.
+                // Fractionation is filled from the current property too, which may be null.
                 camSpecificInput["FractionationSettings"] =
                     FractionationType;
             }
