@@ -310,8 +310,8 @@ namespace TemApp.OneOmp.Generic.Falcon
             });
         /// <summary>
         /// The snapshot filter has to be connected to the context output before the task starts, or
-        /// the preview frame would be missed. The state goes back to Idle only after the preview
-        /// arrives, so a throw while waiting leaves it at Acquiring.
+        /// the preview frame would be missed. The state goes back to Idle once the preview
+        /// arrives, or when starting or waiting throws.
         /// </summary>
         protected virtual RawImageResult AcquirePreviewImage(ICapCameraAcquisitionMode cameraAcquisitionMode, IFalconECContext context)
         {
@@ -326,9 +326,15 @@ namespace TemApp.OneOmp.Generic.Falcon
             imageBuffer.Input.Connect(imageSource);
 
             RaiseAcquisitionStateChanged(CameraAcquisitionState.Acquiring);
-            acquisitionAndPreviewTask.Object.Start();
-            acquisitionAndPreviewTask.Object.WaitForPreview();
-            RaiseAcquisitionStateChanged(CameraAcquisitionState.Idle);
+            try
+            {
+                acquisitionAndPreviewTask.Object.Start();
+                acquisitionAndPreviewTask.Object.WaitForPreview();
+            }
+            finally
+            {
+                RaiseAcquisitionStateChanged(CameraAcquisitionState.Idle);
+            }
 
             using var preview = imageBuffer.GetImage();
             var comMetadata = imageBuffer.GetCOMMetadata(Name);
