@@ -188,5 +188,13 @@ namespace Tests
             Assert.Equal(SolidSolutionCompositionalRangeId.Unclassified.CompositionalRange, point.DominantCompositionalRange);
             Assert.Equal(0, point.SpectralMatch);
         }
+
+        [Fact]
+        public void ConcaveQuadRangeLeavesItsNotchOut()
+        {
+            var quad = new QuadCompositionalRange(new[] { new PointF(0, 0), new PointF(50, 40), new PointF(100, 0), new PointF(50, 100) });
+            Assert.False(quad.Contains(50, 20));
+            Assert.True(quad.Contains(50, 60));
+        }
     }
 }

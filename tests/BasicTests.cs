@@ -216,5 +216,22 @@ namespace Tests
 
             Assert.True(pump.StopAsync().Wait(5000));
         }
+
+        [Fact]
+        public void ImageRegionIncludesOnlyPixelsItsMaskMarks()
+        {
+            var region = new ImageRegion(new[] { new RegionSegment(new Rectangle(10, 10, 2, 1), new byte[,,] { { { 255 }, { 0 } } }) });
+            Assert.True(region.Includes(new Point(10, 10)));
+            Assert.False(region.Includes(new Point(11, 10)));
+        }
+
+        [Fact]
+        public void AddedSpectrumIsClassifiedWithTheSummedCounts()
+        {
+            var spectrum = new Spectrum(Enumerable.Repeat(1L, 1024), 15, 0.01, 0.13, 0, 1, 1, 0);
+            var before = spectrum.SpectrumForClassification.Points.Sum();
+            spectrum.Add(new Spectrum(Enumerable.Repeat(1L, 1024), 15, 0.01, 0.13, 0, 1, 1, 0), 1);
+            Assert.Equal(2 * before, spectrum.SpectrumForClassification.Points.Sum());
+        }
     }
 }
