@@ -170,5 +170,63 @@ namespace Tests
                 Assert.Equal(-0.02, EdsCalibrationPersistence.LoadCalibrationFromDatabase(context, tileSet).OffsetKeV, 6);
             }
         }
+
+        /// <summary>Tiles of 2 x 2 pixels, 4 x 4 of them, each tile one grey level: its number from 1.</summary>
+        private sealed class NumberedTiles : WelterenMineralModel.Classification.Pyramids.RawAccess.IRawPyramidTileProvider,
+            Rendario.Applications.WelterenMineral.ProcessingTypes.IPyramidInfo
+        {
+            public Rendario.Common.Pyramid.ImagePyramid.PyramidParameters PyramidParameters => null;
+            public System.Drawing.Size OverallSize => new System.Drawing.Size(8, 8);
+            public System.Drawing.Size TileSize => new System.Drawing.Size(2, 2);
+            public int Step => 2;
+            public int Levels => 1;
+            public string PathToTile(int level, int column, int row) => null;
+            public bool TileExists(Rendario.Applications.WelterenMineral.ProcessingTypes.IPyramidInfo info, int x, int y, int? level = null) => true;
+
+            public System.Drawing.Bitmap LoadBitmap8Bit(Rendario.Applications.WelterenMineral.ProcessingTypes.IPyramidInfo info, int x, int y, int? level = null)
+            {
+                var bitmap = new System.Drawing.Bitmap(2, 2, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+                var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, 2, 2), System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                var grey = (byte)(1 + y * 4 + x);
+                System.Runtime.InteropServices.Marshal.Copy(Enumerable.Repeat(grey, data.Stride * 2).ToArray(), 0, data.Scan0, data.Stride * 2);
+                bitmap.UnlockBits(data);
+                return bitmap;
+            }
+        }
+
+        [Fact]
+        public void RawPyramidHistogramOfARegionOfMoreTilesThanTheCacheHoldsCountsEveryTile()
+        {
+            // 16 tiles; the access keeps 9 of them.
+            var tiles = new NumberedTiles();
+            using (var access = new WelterenMineralModel.Classification.Pyramids.RawAccess.RawPyramidAccess(tiles, tiles))
+            {
+                var histogram = access.GetHistogram(new ImageRegion(new System.Drawing.Rectangle(0, 0, 8, 8)));
+                Assert.Equal(Enumerable.Repeat(4.0, 16), histogram.Data.Skip(1).Take(16));
+            }
+        }
+
+        [Fact]
+        public void RequantificationSettingThatDoesNotParseTakesTheParametersDefault()
+        {
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Directory.CreateDirectory(File(Path.Combine("data", "Brimerel Scientific Nanomin")));
+            System.IO.File.WriteAllText(File(Path.Combine("data", "Brimerel Scientific Nanomin", "appsettings.json")),
+                "{ 'Zaf_TakeoffAngle': '35 degrees', 'Zaf_EnableCorrections': 'yes', 'Zaf_MinimumRawCarbonConcentration': '0.5' }");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", File("data"));
+            try
+            {
+                using (var pass = new WelterenMineralModel.Measurements.ElementalRequantificationBasedOnConfigPass(new System.IO.Abstractions.FileSystem()))
+                {
+                    Assert.Equal(35, pass.UsedElementalQuantificationParameters.TakeoffAngle);
+                    Assert.False(pass.UsedElementalQuantificationParameters.EnableCorrections);
+                    Assert.Equal(0.5, pass.UsedElementalQuantificationParameters.MinimumRawCarbonConcentration);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
+        }
     }
 }
