@@ -1312,6 +1312,7 @@ namespace WelterenMineralModel.Measurements
 			// is 256 batches of up to 4096 positions each, so the reader task blocks instead of
 			// racing ahead of classification.
 			using (var cache = new BlockingCollection<IMeasuredPointBounds[]>(maximumBatchesInMemory))
+			using (var readerCancel = CancellationTokenSource.CreateLinkedTokenSource(progressBar.CancellationToken))
 			{
 				var partitioner = cache.GetConsumingPartitioner();
 
@@ -1319,7 +1320,7 @@ namespace WelterenMineralModel.Measurements
 				// classification threads. Passing true completes the collection when the
 				// enumeration ends, which lets the consuming partitioner, and so Parallel.ForEach,
 				// finish.
-				Task.Factory.StartNew(() => { cache.AddFromEnumerable(pixelPositions, true, progressBar.CancellationToken); }, progressBar.CancellationToken, TaskCreationOptions.LongRunning, dbReaderScheduler);
+				Task.Factory.StartNew(() => { cache.AddFromEnumerable(pixelPositions, true, readerCancel.Token); }, progressBar.CancellationToken, TaskCreationOptions.LongRunning, dbReaderScheduler);
 
 				ParallelLoopResult? parallelLoopResult = null;
 
@@ -1328,39 +1329,49 @@ namespace WelterenMineralModel.Measurements
 				// Each worker gets one ThreadPriorityIdle through the local-init delegate. It is
 				// returned unchanged from every batch and disposed in the local-finally delegate,
 				// so its priority change spans that worker's whole share of batches.
-				parallelLoopResult = Parallel.ForEach(partitioner,
-					new ParallelOptions
-					{
-						TaskScheduler = taskScheduler,
-						MaxDegreeOfParallelism = classificationThreadCount
-					}, () => new ThreadPriorityIdle(ThreadPriority.Lowest),
-					(pixelArray, loopState, tp) =>
+				try
 				{
-					for (int i = 0; i < pixelArray.Length; i++)
-					{
-						var position = pixelArray[i].PositionAndSpectrum;
-
-						// Positions with no spectrum are counted as processed below but never
-						// classified.
-						if (position != null)
+					parallelLoopResult = Parallel.ForEach(partitioner,
+						new ParallelOptions
 						{
-							classificationPass.ClassifyPixel(WelterenMineralAnalyser, position, xrayReader);
-						}
-					}
-
-					progressBar.AddPixelsProcessed(pixelArray.Length);
-
-					// Cancellation is checked once per batch, not per pixel, so up to one full
-					// batch per worker still runs after the event is set.
-					if (cancel.WaitOne(0))
+							TaskScheduler = taskScheduler,
+							MaxDegreeOfParallelism = classificationThreadCount
+						}, () => new ThreadPriorityIdle(ThreadPriority.Lowest),
+						(pixelArray, loopState, tp) =>
 					{
-						progressBar.RequestCancel();
-						loopState.Stop();
-					}
+						for (int i = 0; i < pixelArray.Length; i++)
+						{
+							var position = pixelArray[i].PositionAndSpectrum;
 
-					return tp;
-				},
-					tp => tp.Dispose());
+							// Positions with no spectrum are counted as processed below but never
+							// classified.
+							if (position != null)
+							{
+								classificationPass.ClassifyPixel(WelterenMineralAnalyser, position, xrayReader);
+							}
+						}
+
+						progressBar.AddPixelsProcessed(pixelArray.Length);
+
+						// Cancellation is checked once per batch, not per pixel, so up to one full
+						// batch per worker still runs after the event is set.
+						if (cancel.WaitOne(0))
+						{
+							progressBar.RequestCancel();
+							loopState.Stop();
+						}
+
+						return tp;
+					},
+						tp => tp.Dispose());
+				}
+				catch
+				{
+					// A failed worker leaves the reader blocked on a full queue; cancelling it lets the
+					// reader scheduler be disposed and the error surface.
+					readerCancel.Cancel();
+					throw;
+				}
 
 				// parallelLoopResult was assigned just above, so Value cannot throw here. A loop
 				// stopped by cancellation reports IsCompleted == false, which the caller treats as
