@@ -343,7 +343,8 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         private static readonly JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Auto,
-            Formatting = Formatting.Indented
+            Formatting = Formatting.Indented,
+            SerializationBinder = new StitchInformationBinder()
         };
 
 
