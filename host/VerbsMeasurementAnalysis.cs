@@ -38,7 +38,7 @@ namespace Host
     /// recipe and stored (DataLoader running MeasurementAnalyser.Analyse), its results loaded back, and the element
     /// quantification on the stored result (sum spectrum per phase, long-count grains), all through the engine's container.
     /// </summary>
-    public static class VerbsAnalyser2
+    public static class VerbsMeasurementAnalysis
     {
         /// <summary>
         /// The host shows no tiles, so it keeps no empty-tile cache to clear.

@@ -378,7 +378,7 @@ namespace Host
         internal static IMineralDatabase Minerals(string folder, Guid tileSetId, string minerals) =>
             Path.GetExtension(minerals).Equals(".json", StringComparison.OrdinalIgnoreCase)
                 ? MineralReferenceFile.Load(minerals).Database
-                : VerbsAnalyser2.ClassifiedMinerals(minerals, folder, tileSetId);
+                : VerbsMeasurementAnalysis.ClassifiedMinerals(minerals, folder, tileSetId);
 
         /// <summary>
         /// The mineralogy of each region of interest of the measurement, loaded as the reporting

@@ -20,14 +20,14 @@ namespace Tests
     /// it reads and writes.
     /// </summary>
     [Collection("Test collection for Tests.DatabaseTests")]
-    public class AnalyserTests2 : IDisposable
+    public class MeasurementAnalysisTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "analyser2-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "measurement-analysis-" + Guid.NewGuid().ToString("N"));
         private readonly string _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         private string Reference => Path.Combine(_dir, "ref.db");
         private string Project => Path.Combine(_dir, "m", "s.mapsproj");
 
-        public AnalyserTests2()
+        public MeasurementAnalysisTests()
         {
             // The analysis reads its quantification settings from the program's settings file.
             Directory.CreateDirectory(Path.Combine(_dir, "data", "Brimerel Scientific Nanomin"));
