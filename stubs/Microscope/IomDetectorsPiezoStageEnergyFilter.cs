@@ -1,7 +1,7 @@
 // Stands in for the rest of the microscope server's interop the instrument layer names: the detector collection
 // (IomCoreRCW.IDetectors4), the piezo stage (IomStageRCW.IPiezoStage), STEM detectors and scanning
 // (IomAcquisitionStemRCW, IomAcquisitionScanRCW), EDX detectors (IomAcquisitionEdxRCW), the energy filter
-// (IomEnergyFilterRCW) and the camera-capabilities acquisition objects (Iom4AcquisitionRCW). The simulated microscope
+// (IomEnergyFilterRCW) and the legacy camera list's detector (IomLegacyRCW). The simulated microscope
 // has a plain (HAADF) and a segmented (DF4) STEM detector, a Super-X EDX detector (with its contexts) and an imaging filter, each keeping its state.
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
-// Stands in for the microscope server's gun, monochromator, vibration isolation, fluorescent screen and CMOS
-// protector interop (IomGunRCW, IomMonochromatorRCW, IomIVISRCW, IomFluscreenRCW, part of IomAcquisitionCameraRCW):
+// Stands in for the microscope server's gun, monochromator, vibration isolation and fluorescent screen interop
+// (IomGunRCW, IomMonochromatorRCW, IomIVISRCW, IomFluscreenRCW):
 // the simulated source keeps its high tension, the screen its position and current.
 using System;
 
