@@ -156,7 +156,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
 
     private void WriteNewOrthoPyroxeneSpeciesRanges(IDbConnection c, IDbTransaction t, List<PyroxeneSpeciesToUpdate> speciesToUpdate)
     {
-      var asdf = @"UPDATE SolidSolutionCompositionalRange SET RangeStore = @RangeStore WHERE Id=@Id";
+      var updateRangeStoreSql = @"UPDATE SolidSolutionCompositionalRange SET RangeStore = @RangeStore WHERE Id=@Id";
 
       foreach (var species in speciesToUpdate)
       {
@@ -169,7 +169,7 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
         using (var cmd = c.CreateCommand())
         {
           cmd.Transaction = t;
-          cmd.CommandText = asdf;
+          cmd.CommandText = updateRangeStoreSql;
           cmd.Parameters.Add(new SQLiteParameter("@Id", DbType.Guid) { Value = id });
           cmd.Parameters.Add(new SQLiteParameter("@RangeStore", DbType.String) { Value = rangeStore });
 
