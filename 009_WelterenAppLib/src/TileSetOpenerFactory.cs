@@ -140,12 +140,12 @@ namespace WelterenAppLib
             var edsLayers = new List<TileLayerInfo>();
             // Runs in parallel because each tileset opens its own database and X-ray file. Result
             // order therefore does not follow the edsLayers order.
-            Parallel.ForEach(backgroundDatabaseMigrations, completedMigrationCrap =>
+            Parallel.ForEach(backgroundDatabaseMigrations, completedMigration =>
             {
                 // The database is opened ReadWrite here, although this block only reads from it.
-                using (var db = completedMigrationCrap.XrayDbContextFactory.Connect(DbConnectMode.ReadWrite))
+                using (var db = completedMigration.XrayDbContextFactory.Connect(DbConnectMode.ReadWrite))
                 {
-                    var tileSetLookup = db.TileSetIdLookup.FirstOrDefault(l => l.ExternalId == completedMigrationCrap.MapsTileLayer.Guid);
+                    var tileSetLookup = db.TileSetIdLookup.FirstOrDefault(l => l.ExternalId == completedMigration.MapsTileLayer.Guid);
                     if (tileSetLookup == null)
                     {
                         // A tileset with no lookup row for its layer Guid is left out of the
@@ -160,14 +160,14 @@ namespace WelterenAppLib
                         var xrayFilePresent = CheckIfXraysAreAvailableForTileset(db);
                         var classificationDate = tileSet.ClassifiedDate;
                         var tilesetImage = GetTilesetImage(tileSet,
-                            Path.GetDirectoryName(completedMigrationCrap.XrayDbContextFactory.DatabaseFilePath));
+                            Path.GetDirectoryName(completedMigration.XrayDbContextFactory.DatabaseFilePath));
                         var isNotStitched = tileSet.StitchInformationStore == null ||
                                             !tileSet.StitchInformationStore.Any();
                         var recipeName = ReadClassifiedRecipeName(db, tileSet.ClassifiedRecipeId);
 
                         var info = new TileLayerInfo
                         {
-                            MapsTileLayer = completedMigrationCrap.MapsTileLayer,
+                            MapsTileLayer = completedMigration.MapsTileLayer,
                             ClassificationDate = classificationDate,
                             IsStitched = !isNotStitched,
                             XraysAvailable = xrayFilePresent,
