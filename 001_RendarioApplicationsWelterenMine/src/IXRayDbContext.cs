@@ -201,7 +201,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 
 		void ClearParticleResults(IProgressDisplay progressDisplay);
 
-		void ClearCalculatedResults(Guid unusedJunk, IProgressDisplay progressDisplay);
+		void ClearCalculatedResults(Guid measurementId, IProgressDisplay progressDisplay);
 
 		bool CheckDatabaseContentsForInvalidParticleAssociationData();
 

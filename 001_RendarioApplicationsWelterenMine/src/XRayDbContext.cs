@@ -356,7 +356,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 			ClearBulkTablesImpl(commandsToExecute, progressDisplay);
 		}
 
-		public void ClearCalculatedResults(Guid unusedJunk, IProgressDisplay progressDisplay)
+		public void ClearCalculatedResults(Guid measurementId, IProgressDisplay progressDisplay)
 		{
 			// This check must run before the cached tables are cleared. It reads
 			// GrainAssociations, which the commands below delete.
