@@ -460,7 +460,7 @@ namespace Rendario.Applications.WelterenMineral.Database
 					{
 						// One command object is reused for every statement. Its Transaction must
 						// be set before each execution so every delete joins the same transaction.
-						commandsToExecute.ForEachWithIndex((sqlCommand, junk) =>
+						commandsToExecute.ForEachWithIndex((sqlCommand, _) =>
 						{
 							var progressMessage = string.Format("{0}{1}", progressStatusMessage, sqlCommand.Item2);
 							progressDisplay?.UpdateStateText(progressMessage);

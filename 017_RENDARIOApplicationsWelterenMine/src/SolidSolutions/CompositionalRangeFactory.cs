@@ -105,7 +105,7 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.SolidSolutions
         {
             // Drops each point in turn and tests whether the remaining three make a degenerate
             // triangle.
-            var colinear = points.SelectWithIndex((junk, i) =>
+            var colinear = points.SelectWithIndex((_, i) =>
             {
                 var remaining = points.Where((p, idx) => idx != i).ToList();
                 var tri = new TriCompositionalRange(remaining, false);

@@ -32,7 +32,7 @@ namespace WelterenMineralModel.Reporting
         /// <summary>
         /// Supplies one null colour per data row so the list matches the row count.
         /// </summary>
-        public List<Color?> RowColours => _data.Select(junk => (Color?)null).ToList();
+        public List<Color?> RowColours => _data.Select(_ => (Color?)null).ToList();
 
         private void BuildReport()
         {

@@ -92,7 +92,7 @@ namespace WelterenMineralModel.Reporting
         public List<Color?> RowColours
         {
             // Uses one null colour per row title so both lists stay the same length.
-            get { return _customPropertyNames.Select(junk => (Color?)null).ToList(); }
+            get { return _customPropertyNames.Select(_ => (Color?)null).ToList(); }
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ namespace WelterenMineralModel.Measurements.SumSpectrum
                 // This method isn't parallel safe so we're protecting the changes we need to make to the underlying data.
                 mineralAssay.AddOrUpdate(databaseSpectrumForStorage,
                                          sumSpectrumElementComposition,
-                                         (junk1, junk2) => sumSpectrumElementComposition);
+                                         (_, __) => sumSpectrumElementComposition);
             });
 
             return mineralAssay;

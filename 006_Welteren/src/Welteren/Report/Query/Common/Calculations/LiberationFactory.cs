@@ -110,7 +110,7 @@ namespace Welteren.Report.Query.Common.Calculations
 			{
 				// Particles are recorded as they are visited, so the report lists every particle
 				// the loop reached, including those with no minerals.
-				processedParticles.AddOrUpdate(reportingParticle.Id, true, (junk1, junk2) => true);
+				processedParticles.AddOrUpdate(reportingParticle.Id, true, (_, __) => true);
 				var particleComposition = ComputeMineralProportionsInParticleRelativeToPopulation(reportingParticle, reportingParticle.MineralsWithinParticleIds);
 				// Each particle adds one weighted sample per mineral to both the area and the
 				// perimeter histograms.

@@ -77,7 +77,7 @@ namespace Welteren.Report.Query.Common.Calculations
                               // Duplicate particle ids collapse to one key, so the returned list
                               // can be shorter than the particle array. Its order does not follow
                               // array index order.
-                              processedParticleStore.AddOrUpdate(particle.Id, true, (junk1, junk2) => true);
+                              processedParticleStore.AddOrUpdate(particle.Id, true, (_, __) => true);
 
                               foreach (var liberationType in EnumExtensions.GetValues<LiberationReportType>())
                               {
