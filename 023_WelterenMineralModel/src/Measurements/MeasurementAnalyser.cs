@@ -1383,12 +1383,12 @@ namespace WelterenMineralModel.Measurements
 		public IMineralCombinationMatch AnalyseSpectrumAsMineral(SolidSolutionCompositionalRangeId mineral,
 			ISpectrumForClassification<long> spectrum, bool applyUnknownFilter)
 		{
-			// Removing the given mineral's solid solution from the enabled set gives a best match
-			// constrained to everything else.
-			var solidSolutions =
+			// Every enabled solid solution except the given mineral's own is disallowed, so the best
+			// match is constrained to the given mineral's solid solution.
+			var disallowedSolidSolutions =
 				WelterenMineralAnalyser.EnabledSolidSolutions.Where(ss => ss != mineral.SolidSolutionName);
 
-			return WelterenMineralAnalyser.AnalyseSpectrumWithMineralConstraint(spectrum, solidSolutions, applyUnknownFilter);
+			return WelterenMineralAnalyser.AnalyseSpectrumWithMineralConstraint(spectrum, disallowedSolidSolutions, applyUnknownFilter);
 		}
 
 		void RepopulateMineralDatabase(IXRayDbContextFactory resultsFactory, RecipeId recipeId)

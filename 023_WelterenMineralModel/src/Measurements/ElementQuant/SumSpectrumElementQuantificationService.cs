@@ -705,10 +705,10 @@ namespace WelterenMineralModel.Measurements.ElementQuant
         public IMineralCombinationMatch AnalyseSpectrumAsMineral(SolidSolutionCompositionalRangeId id,
             ISpectrumForClassification<long> spectrum, bool applyUnknownFilter)
         {
-            IEnumerable<SolidSolutionName> listOfSolidSolutionNamesToInclude =
+            IEnumerable<SolidSolutionName> disallowedSolidSolutions =
                 _welterenMineralAnalyser.EnabledSolidSolutions.Where(ss => ss != id.SolidSolutionName);
 
-            return _welterenMineralAnalyser.AnalyseSpectrumWithMineralConstraint(spectrum, listOfSolidSolutionNamesToInclude,
+            return _welterenMineralAnalyser.AnalyseSpectrumWithMineralConstraint(spectrum, disallowedSolidSolutions,
                 applyUnknownFilter);
         }
 
