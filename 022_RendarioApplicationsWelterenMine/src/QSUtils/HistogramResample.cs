@@ -85,9 +85,9 @@ namespace Rendario.Applications.WelterenMineral.Utils.QSUtils
             // The result is padded with zeros or cut down to exactly finalHistogramLength.
             if (newHistogram.Length < finalHistogramLength)
             {
-                var lengthdEx = new double[finalHistogramLength];
-                Array.Copy(newHistogram, lengthdEx, newHistogram.Length);
-                newHistogram = lengthdEx;
+                var lengthExtended = new double[finalHistogramLength];
+                Array.Copy(newHistogram, lengthExtended, newHistogram.Length);
+                newHistogram = lengthExtended;
             }
             else if (newHistogram.Length > finalHistogramLength)
             {
