@@ -171,8 +171,8 @@ namespace WelterenMineralModel.Measurements.ElementQuant
             _elementAnalyserTls = new ThreadLocal<IElementalAnalyser>(() => _elementAnalyser.CreateCopy(), true);
 
             // Get the list of mineral (categories) where we want to inject the chemical element atomic weight over NM data
-            string temp = ConfigurationManager.AppSettings["UseChemicalCompositionForMinerals"];
-            _useChemicalCompositionForMinerals = string.IsNullOrEmpty(temp) ? Array.Empty<string>() : temp.Split(',');
+            string useChemicalCompositionSetting = ConfigurationManager.AppSettings["UseChemicalCompositionForMinerals"];
+            _useChemicalCompositionForMinerals = string.IsNullOrEmpty(useChemicalCompositionSetting) ? Array.Empty<string>() : useChemicalCompositionSetting.Split(',');
         }
 
         #endregion
