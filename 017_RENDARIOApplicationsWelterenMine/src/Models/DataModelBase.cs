@@ -58,10 +58,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
         {
             // Reads the handler once atomically, so a concurrent unsubscribe cannot null it
             // between the check and the call.
-            var temp = Interlocked.CompareExchange(ref PropertyChanged, null, null);
-            if (temp != null)
+            var handler = Interlocked.CompareExchange(ref PropertyChanged, null, null);
+            if (handler != null)
             {
-                temp(this, new PropertyChangedEventArgs(propertyName));
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
     }
