@@ -278,14 +278,14 @@ namespace ImageProcessing
                 {
                     if (d != xStartPos || e != yStartPos) // Don't check center
                     {
-                        int neat = submergedLabeledData[e, d, 0];
-                        if (neat != 0)
+                        int neighbourLabel = submergedLabeledData[e, d, 0];
+                        if (neighbourLabel != 0)
                         {
-                            if ((nearbyValue != 0) && (nearbyValue != neat))
+                            if ((nearbyValue != 0) && (nearbyValue != neighbourLabel))
                             {
                                 return -1;
                             }
-                            nearbyValue = neat;
+                            nearbyValue = neighbourLabel;
                         }
                     }
                 }
@@ -299,8 +299,8 @@ namespace ImageProcessing
             double minVal = 0;
             double maxVal = 0;
             var minLoc = Point.Empty;
-            var amxLoc = Point.Empty;
-            CvInvoke.MinMaxLoc(img, ref minVal, ref maxVal, ref minLoc, ref amxLoc);
+            var maxLoc = Point.Empty;
+            CvInvoke.MinMaxLoc(img, ref minVal, ref maxVal, ref minLoc, ref maxLoc);
             return Convert.ToInt32(maxVal);
         }
 
