@@ -63,7 +63,7 @@ namespace WelterenMineralModel.Reporting
 
             // Minerals sharing a label at this level collapse to one row: values are summed, the
             // row takes the smallest member sequence and the first member's colour for the level.
-            var things = RawData.BulkValuePercent.GroupBy(kvp => kvp.Key.GetLabelAtLevel(level)).Select(grouping => new
+            var groupedRows = RawData.BulkValuePercent.GroupBy(kvp => kvp.Key.GetLabelAtLevel(level)).Select(grouping => new
             {
                 grouping.Key.DecoratedName,
                 TotalValue = grouping.Sum(g => g.Value),
@@ -71,7 +71,7 @@ namespace WelterenMineralModel.Reporting
                 RawColour = grouping.First().Key.Colour[level],
             }).OrderBy(row => row.SequenceNumber).ToList();
 
-            foreach (var row in things)
+            foreach (var row in groupedRows)
             {
                 _sequenceNumbers.Add(row.SequenceNumber);
                 _headers.Add(row.DecoratedName);
