@@ -118,14 +118,14 @@ namespace WelterenMineralModel.LogicMigrations
 
             // Both lists are queried again even after the count, and the block below runs only if
             // either holds rows.
-            var refee = dbContext.ElementReferenceSpectra.Where(s => !s.MnFWHMKv.HasValue).ToList();
-            var refmins = dbContext.MineralReferenceSpectra.Where(s => !s.MnFWHMKv.HasValue).ToList();
+            var refElements = dbContext.ElementReferenceSpectra.Where(s => !s.MnFWHMKv.HasValue).ToList();
+            var refMinerals = dbContext.MineralReferenceSpectra.Where(s => !s.MnFWHMKv.HasValue).ToList();
 
-            if (refmins.Any() || refee.Any())
+            if (refMinerals.Any() || refElements.Any())
             {
                 // One resolution is computed per distinct system configuration shared by element
                 // and mineral spectra, not per spectrum.
-                var systemConfigs = new System.Collections.Generic.HashSet<SystemConfiguration>(refee.Select(e => e.SystemConfig).Concat(refmins.Select(m => m.SystemConfig)).Distinct());
+                var systemConfigs = new System.Collections.Generic.HashSet<SystemConfiguration>(refElements.Select(e => e.SystemConfig).Concat(refMinerals.Select(m => m.SystemConfig)).Distinct());
 
                 // References are fetched sequentially on the calling thread because they use the
                 // database context; only the calculation below runs in parallel.
@@ -143,8 +143,8 @@ namespace WelterenMineralModel.LogicMigrations
 
                 // Every configuration in these lists was computed above, so the index lookup
                 // always finds a value.
-                refee.ForEach(e => e.MnFWHMKv = resolutions[e.SystemConfig]);
-                refmins.ForEach(m => m.MnFWHMKv = resolutions[m.SystemConfig]);
+                refElements.ForEach(e => e.MnFWHMKv = resolutions[e.SystemConfig]);
+                refMinerals.ForEach(m => m.MnFWHMKv = resolutions[m.SystemConfig]);
 
                 dbContext.SaveChanges();
             }
