@@ -1,5 +1,5 @@
-// 026's own base classes that the first commit lacks: each holds what its subclass overrides and uses,
-// and implements its OMP interface by forwarding to the abstract members.
+// IomModelBase<TIom>, which holds the IOM object a model wraps, and the *Base<TIom> classes of the OMP models: each holds
+// what its subclass overrides and uses, and implements its OMP interface by forwarding to the abstract members.
 using System;
 using System.Collections.Generic;
 using System.Linq;
