@@ -1,6 +1,7 @@
 namespace TemApp.OneOmp.IOM4.CameraCapabilities
 {
    using TemApp.OneOmp.Base;
+   using TemApp.OneOmp.Extensions;
    using Rendario.Applications.Common.Types;
    using Iom4AcquisitionRCW;
 

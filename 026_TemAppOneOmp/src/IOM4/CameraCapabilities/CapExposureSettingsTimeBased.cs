@@ -1,6 +1,7 @@
 namespace TemApp.OneOmp.IOM4.CameraCapabilities
 {
    using TemApp.OneOmp.Base;
+   using TemApp.OneOmp.Extensions;
    using TemApp.OneOmp.Interfaces.CameraCapabilities;
    using Rendario.Applications.Common.Omp.Interface;
    using Rendario.Applications.Common.Types;
