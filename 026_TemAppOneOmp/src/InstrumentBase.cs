@@ -1,4 +1,4 @@
-// 026's instrument base: connects through the subclass, caches the subsystems and exposes them as IInstrument.
+// The instrument base: connects through the subclass, caches the subsystems and exposes them as IInstrument.
 using System;
 using Core.Shared.Utilities.Interfaces;
 using Core.Shared.Utilities.Interfaces.Dispose;

@@ -7,7 +7,7 @@ using Rendario.Types;
 namespace TemApp.OneOmp.Extensions
 {
     /// <summary>
-    /// Conversions the program's code calls that Conversions does not hold (written for this build).
+    /// Converts a float range to RangeData, and a coordinate to a point with the server's sign kept or turned around.
     /// </summary>
     public static class ConversionsMore
     {

@@ -1,4 +1,5 @@
-// The TemApp utility classes that 026 uses and 027 (Core.Shared.Utilities) does not hold; written here in 027's namespaces.
+// The TemApp utility classes, in the Core.Shared.Utilities namespaces: disposable wrappers, COM and generic extensions,
+// retry, cacheable and initializable models, events, the thread dispatcher and the assembly resolver.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -183,7 +184,7 @@ namespace Core.Shared.Utilities.Extensions
 
         public static void ReleaseComObject(this object instance) => instance.ReleaseCOMInstance();
 
-        /// <summary>Releases a COM object; a managed stand-in object is left to the collector.</summary>
+        /// <summary>Releases a COM object; an object that is not a COM object is left to the collector.</summary>
         public static void ReleaseCOMInstance(this object instance)
         {
             if (instance != null && Marshal.IsComObject(instance)) Marshal.ReleaseComObject(instance);
@@ -423,7 +424,7 @@ namespace Core.Shared.Utilities.Events
 
 namespace Core.Shared.Utilities.Dispatchers
 {
-    /// <summary>026's own thread dispatcher: a worker thread (in the given apartment) that runs posted and invoked actions
+    /// <summary>A thread dispatcher: a worker thread (in the given apartment) that runs posted and invoked actions
     /// one after the other, highest priority first.</summary>
     public sealed class Dispatcher : DisposableObjectBase, IDispatcher
     {

@@ -1,4 +1,4 @@
-// Written for this build: the one-handler subscription Monochromator2 calls.
+// The one-handler subscription to the monochromator's StateChanged event that Monochromator2 calls.
 using System;
 using Core.Shared.Utilities.Extensions;
 using IomMonochromatorRCW;

@@ -1,4 +1,5 @@
-// Written for this build: the pillar classes Column, Optics and Source create and the part does not hold.
+// The pillar classes Column, Optics and Source create: beam stopper, aberration-free image beam shift, field emission
+// sources, EnergyFilter4 and aperture mechanism.
 using System;
 using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.Extensions;
