@@ -9,7 +9,7 @@ namespace TemApp.OneOmp.Extensions
     /// <summary>
     /// Converts a float range to RangeData, and a coordinate to a point with the server's sign kept or turned around.
     /// </summary>
-    public static class ConversionsMore
+    public static class RangeAndPointConversions
     {
         public static RangeData<double> ToRangeData(this RangeFloat range, bool releaseCOMInstance = true)
             => range.ReleaseCOMInstance(comInstance => new RangeData<double>(comInstance.begin, comInstance.end), releaseCOMInstance);
