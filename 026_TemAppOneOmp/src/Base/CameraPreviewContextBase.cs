@@ -33,7 +33,7 @@ namespace TemApp.OneOmp.Base
             if (IsDisposed) return;
             if (disposing && ReleasePreviewContext)
             {
-                ((object)IOMCameraPreviewContext).ReleaseCOMInstance();
+                IOMCameraPreviewContext.ReleaseCOMInstance();
             }
             base.Dispose(disposing);
         }

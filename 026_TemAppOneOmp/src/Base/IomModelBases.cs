@@ -923,7 +923,7 @@ namespace TemApp.OneOmp.Base
             if (IsDisposed) return;
             if (disposing && ReleaseDoseFractionType)
             {
-                ((object)IOMDoseFractionTypeLimits)?.ReleaseCOMInstance();
+                IOMDoseFractionTypeLimits?.ReleaseCOMInstance();
             }
             base.Dispose(disposing);
         }
@@ -957,7 +957,7 @@ namespace TemApp.OneOmp.Base
         protected override void Dispose(bool disposing)
         {
             if (IsDisposed) return;
-            if (disposing && ReleaseTask) ((object)IOMServerTask).ReleaseCOMInstance();
+            if (disposing && ReleaseTask) IOMServerTask.ReleaseCOMInstance();
             base.Dispose(disposing);
         }
     }
@@ -1011,7 +1011,7 @@ namespace TemApp.OneOmp.Base
         protected override void Dispose(bool disposing)
         {
             if (IsDisposed) return;
-            if (disposing && ReleaseIOMCameraContext) ((object)IOMCameraContext).ReleaseCOMInstance();
+            if (disposing && ReleaseIOMCameraContext) IOMCameraContext.ReleaseCOMInstance();
             base.Dispose(disposing);
         }
     }

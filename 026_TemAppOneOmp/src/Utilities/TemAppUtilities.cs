@@ -198,12 +198,12 @@ namespace Core.Shared.Utilities.Extensions
             }
             finally
             {
-                if (releaseCOMInstance) ((object)instance).ReleaseCOMInstance();
+                if (releaseCOMInstance) instance.ReleaseCOMInstance();
             }
         }
 
         public static IDisposable<TCom> ToDisposableCOMInstance<TSource, TCom>(this TSource source, Func<TSource, TCom> create)
-            => new Disposable<TCom>(create(source), x => ((object)x).ReleaseCOMInstance());
+            => new Disposable<TCom>(create(source), x => x.ReleaseCOMInstance());
 
         public static IDisposable<T> ToDisposable<T>(this T instance)
             => new Disposable<T>(instance, x => (x as System.IDisposable)?.Dispose());
