@@ -1,6 +1,6 @@
 /*
  * Stand-in for Rendario.CrashHandler.Native.dll (Windows-only, absent), written from the P/Invoke declarations in
- * 010_RendarioCrashHandlerNet (CrashHandlerClient, CrashHandlerServer). Built by build.sh as
+ * Rendario.CrashHandler.Net (CrashHandlerClient, CrashHandlerServer). Built by build.sh as
  * libRendarioCrashHandlerNative.so; Core.Shared.dll.config maps the DLL names to it for Mono.
  *
  * Client: InstallExceptionHandler installs handlers for the fatal signals (SIGSEGV, SIGBUS, SIGILL, SIGFPE, SIGABRT)

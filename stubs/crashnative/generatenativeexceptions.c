@@ -1,6 +1,6 @@
 /*
  * Stand-in for Rendario.GenerateNativeExceptions.dll (Windows-only, absent), written from the P/Invoke declarations
- * in 010_RendarioCrashHandlerNet/CrashTester.cs. Built by build.sh as libRendarioGenerateNativeExceptions.so;
+ * in Rendario.CrashHandler.Net/CrashTester.cs. Built by build.sh as libRendarioGenerateNativeExceptions.so;
  * Core.Shared.dll.config maps the DLL name to it for Mono. Each Test* raises, on this OS, the native fault its name
  * says: what the crash handler must catch.
  */
