@@ -263,6 +263,8 @@ namespace Core.Shared.Utilities.Generics
 
             var cloneList = Array.CreateInstance(itemType, sourceList.Length);
 
+            var cloneItems = IsClonedElementType(itemType);
+
             for (var i = 0; i < sourceList.Length; i++)
             {
                 var item = sourceList.GetValue(i);
@@ -271,9 +273,7 @@ namespace Core.Shared.Utilities.Generics
 
                 // Array and list elements are cloned at the same depth as the owning property, and
                 // copyProperty is not consulted for the elements themselves.
-                if (item != null && itemType.IsClass && itemType != typeof(string) &&
-                    itemType != typeof(object) && !itemType.IsAbstract &&
-                    itemType.GetConstructor(Type.EmptyTypes) != null)
+                if (item != null && cloneItems)
                 {
                     cloneItem = CloneClass(level, itemType, item, copyProperty);
                 }
@@ -309,19 +309,30 @@ namespace Core.Shared.Utilities.Generics
             // Clearing first makes the target mirror the source rather than append to it.
             targetList.Clear();
 
+            var cloneItems = IsClonedElementType(elementType);
+
             foreach (var item in sourceList)
             {
                 var cloneItem = item;
 
-                if (item != null && elementType.IsClass && elementType != typeof(string) &&
-                    elementType != typeof(object) && !elementType.IsAbstract &&
-                    elementType.GetConstructor(Type.EmptyTypes) != null)
+                if (item != null && cloneItems)
                 {
                     cloneItem = CloneClass(level, elementType, item, copyProperty);
                 }
 
                 targetList.Add(cloneItem);
             }
+        }
+
+        /// <summary>
+        /// Elements of a class that can be created (not string, object or abstract, with a parameterless constructor)
+        /// are cloned; others are copied by reference.
+        /// </summary>
+        private static bool IsClonedElementType(Type elementType)
+        {
+            return elementType.IsClass && elementType != typeof(string) &&
+                   elementType != typeof(object) && !elementType.IsAbstract &&
+                   elementType.GetConstructor(Type.EmptyTypes) != null;
         }
     }
 }
