@@ -303,11 +303,6 @@ namespace TemApp.OneOmp.Generic.Gatan
             }
         }
 
-        private static void WaitForFirstFractionFileCreated(string path, TimeSpan timeout)
-        {
-            WaitForFirstFractionFileCreated(path, timeout, null);
-        }
-
         private static void WaitForFirstFractionFileCreated(string path, TimeSpan timeout, ManualResetEventSlim watching)
         {
             using (var fsw = GetWatchForFractionFileCreated(path))
@@ -315,7 +310,7 @@ namespace TemApp.OneOmp.Generic.Gatan
             {
                 fsw.Created += eventHandler;
                 fsw.EnableRaisingEvents = true;
-                watching?.Set();
+                watching.Set();
                 // Only a created .mrc or .tif file in the folder counts as the first fraction;
                 // other files are ignored.
                 if (!firstFractionCreated.WaitOne(timeout))
