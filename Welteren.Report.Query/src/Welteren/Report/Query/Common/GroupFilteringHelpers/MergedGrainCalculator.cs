@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Rendario.Applications.WelterenMineral.Utils;
 using Welteren.Report.Query.Common.ReportingTypes;
 
@@ -76,17 +77,13 @@ namespace Welteren.Report.Query.Common.GroupFilteringHelpers
                             continue;
                         }
 
-                        foreach (var association in other.GrainAssociations)
+                        if (other.GrainAssociations.Any(association => association.NeighbouringId != GrainId.BackgroundId &&
+                                mergedGrain.Grains.ContainsKey(association.NeighbouringId)) &&
+                            mineralIdToReportingGroupLut[other.MineralInfo.Id].Id == reportingGroup.Id)
                         {
-                            if (association.NeighbouringId != GrainId.BackgroundId &&
-                                mergedGrain.Grains.ContainsKey(association.NeighbouringId) &&
-                                mineralIdToReportingGroupLut[other.MineralInfo.Id].Id == reportingGroup.Id)
-                            {
-                                RecursivelyProcessAssociations(mergedGrain, other, allGrainsInParticle,
-                                    mineralIdToReportingGroupLut);
-                                grew = true;
-                                break;
-                            }
+                            RecursivelyProcessAssociations(mergedGrain, other, allGrainsInParticle,
+                                mineralIdToReportingGroupLut);
+                            grew = true;
                         }
                     }
                 } while (grew);
