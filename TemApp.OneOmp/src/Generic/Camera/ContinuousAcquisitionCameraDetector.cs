@@ -64,9 +64,8 @@ namespace TemApp.OneOmp.Generic.Camera
         protected virtual RawImage StartContinuousAcquisition(TCameraAcqParams acqParams, long integrationCount)
         {
             var cameraTask = GetContinuousAcquisitionCameraTask();
-            // Only a Ready or Finished task may be started; a freshly created task reports Ready.
-            if (cameraTask.Object.State != ServerTaskState.Finished &&
-                cameraTask.Object.State != ServerTaskState.Ready)
+            // Only a Finished task may be started; a freshly created task reports Ready, the same state.
+            if (cameraTask.Object.State != ServerTaskState.Finished)
             {
                 throw new InvalidOperationException("Cannot start acquisition when another acquisition is active.");
             }
