@@ -310,5 +310,20 @@ namespace Tests
                 Assert.Equal(particle.Pixels.Count, pieces[0].Pixels.Count);
             }
         }
+
+        [Fact]
+        public void InteriorCentroidOfAnEllipticalGrainIsItsCentre()
+        {
+            // An even grey ellipse, 17 pixels long and 9 high, centred at (10, 10): the distances along its long axis
+            // differ by fractions of a pixel, and the deepest point is the centre.
+            var mask = new byte[21, 21, 1];
+            var bse = new byte[21, 21, 1];
+            for (var y = 0; y < 21; y++) for (var x = 0; x < 21; x++)
+                if ((x - 10) * (x - 10) / 64.0 + (y - 10) * (y - 10) / 16.0 <= 1) { mask[y, x, 0] = 255; bse[y, x, 0] = 150; }
+
+            var centre = new CentroidFactory().FindInteriorCentroid(mask, bse, new Size(21, 21));
+
+            Assert.Equal(new Point(10, 10), centre);
+        }
     }
 }
