@@ -325,5 +325,19 @@ namespace Tests
 
             Assert.Equal(new Point(10, 10), centre);
         }
+
+        [Fact]
+        public void InteriorCentroidWithOffsetOfAnEllipticalGrainIsItsCentre()
+        {
+            // The ellipse of the test above, its grain placed at (7, 3) in a larger bse image.
+            var mask = new byte[21, 21, 1];
+            var bse = new byte[30, 30, 1];
+            for (var y = 0; y < 21; y++) for (var x = 0; x < 21; x++)
+                if ((x - 10) * (x - 10) / 64.0 + (y - 10) * (y - 10) / 16.0 <= 1) { mask[y, x, 0] = 255; bse[y + 3, x + 7, 0] = 150; }
+
+            var centre = new CentroidFactory().FindInteriorCentroid_WithOffset(mask, bse, new Size(21, 21), new Point(7, 3));
+
+            Assert.Equal(new Point(10, 10), centre);
+        }
     }
 }

@@ -80,8 +80,8 @@ namespace ImageProcessing.MaskProcessing
         {
             using (var grainMask = new Image<Gray, byte>(mask))
             using (var webGLImageData = new Image<Gray, byte>(bse))
-            using (var euclideanDistance = new Image<Gray, byte>(grainSize))
-            using (var dummyDepthFrame = new Image<Gray, byte>(grainSize))
+            using (var euclideanDistance = new Image<Gray, float>(grainSize))
+            using (var dummyDepthFrame = new Image<Gray, int>(grainSize))
             {
                 // We need to shift the grain mask to align with the proper region of bse data
                 grainMask.ROI = new Rectangle(0, 0, grainSize.Width, grainSize.Height);
