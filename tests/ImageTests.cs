@@ -339,5 +339,25 @@ namespace Tests
 
             Assert.Equal(new Point(10, 10), centre);
         }
+
+        [Fact]
+        public void AJoinedOutlineJoinsAgainWithAnOutlineItTouches()
+        {
+            // Outlines of three 10x10 squares in a row, walked round from their top-left corner. The first two are
+            // joined (the joined outline keeps only its corners), then joined with the third.
+            Point[] Square(int left) => Enumerable.Range(0, 9).Select(i => new Point(left + i, 200))
+                .Concat(Enumerable.Range(0, 9).Select(i => new Point(left + 9, 200 + i)))
+                .Concat(Enumerable.Range(0, 9).Select(i => new Point(left + 9 - i, 209)))
+                .Concat(Enumerable.Range(0, 9).Select(i => new Point(left, 209 - i))).ToArray();
+            var merge = new PerimeterMerge();
+            var firstTwo = merge.JoinPerimeters(new List<Point[]> { Square(100), Square(110) });
+
+            var joined = merge.JoinPerimeters(new List<Point[]> { firstTwo, Square(120) });
+
+            Assert.Equal(100, joined.Min(p => p.X));
+            Assert.Equal(129, joined.Max(p => p.X));
+            Assert.Equal(200, joined.Min(p => p.Y));
+            Assert.Equal(209, joined.Max(p => p.Y));
+        }
     }
 }

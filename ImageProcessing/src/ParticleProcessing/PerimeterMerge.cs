@@ -11,7 +11,7 @@ namespace ImageProcessing.ParticleProcessing
     using System.Linq;
 
     /// <summary>
-    /// Joins several fragment outlines into one outer outline by drawing their points onto an image
+    /// Joins several fragment outlines into one outer outline by drawing them onto an image
     /// and tracing the external contour.
     /// </summary>
     public class PerimeterMerge : IPerimeterMerge
@@ -115,11 +115,13 @@ namespace ImageProcessing.ParticleProcessing
 
             foreach (var perimeter in perimeters)
             {
-                foreach (var pixel in perimeter)
+                // Each outline is drawn as the closed line through its points, not filled, so an
+                // outline given by its corners only (as this class returns) still touches the
+                // outlines next to it.
+                using (var outline = new VectorOfPoint(perimeter))
+                using (var outlines = new VectorOfVectorOfPoint(outline))
                 {
-                    // Only the outline points are drawn, not filled, so the traced contour is of
-                    // the drawn points.
-                    image[pixel.Y, pixel.X] = grayPixelValue;
+                    CvInvoke.DrawContours(image, outlines, 0, grayPixelValue.MCvScalar);
                 }
             }
 
