@@ -290,6 +290,23 @@ namespace Tests
                 Assert.Equal(CameraAcquisitionState.NotAcquiring, states.Last());
             });
         }
+
+        [Fact]
+        public void ASnapshotRefusedDuringContinuousImagingLeavesTheScanCurrent()
+        {
+            WithInstrument(instrument =>
+            {
+                instrument.Mode = InstrumentMode.STEM;
+                var detector = instrument.Detectors.StemDetectors.Single(d => d.Name == "HAADF");
+                var scanParams = new RasterScanParams { Size = RasterScanImageSize.Quarter, DwellTime = 1e-6 };
+                instrument.Acquisition.ActivateContinuousImaging(detector, scanParams, 1);
+                Assert.Throws<AcquisitionException>(() => instrument.Acquisition.AcquireImage(detector, scanParams));
+                // The continuous scan still runs: a second snapshot is refused as well, until it is deactivated.
+                Assert.Throws<AcquisitionException>(() => instrument.Acquisition.AcquireImage(detector, scanParams));
+                instrument.Acquisition.DeactivateAcquisition();
+                Assert.Equal(512, instrument.Acquisition.AcquireImage(detector, scanParams).Descriptor.Width);
+            });
+        }
     }
 
     /// <summary>The verbs of the vacuum, dewars, stage, cameras, STEM segments and column parts (their figures and refusals).</summary>

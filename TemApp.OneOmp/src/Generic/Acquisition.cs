@@ -115,11 +115,13 @@ namespace TemApp.OneOmp.Generic
             finally
             {
                 // Runs on success and on failure, so a finished single acquisition never stays
-                // current and cannot block the next one.
+                // current and cannot block the next one; another acquisition that refused this one
+                // stays current, so it can still be aborted.
                 lock (Synchronization)
                 {
                     DisposeStack.DisposeItem((IDisposable)stemAcquisition);
-                    CurrentStemAcquisition = null;
+                    if (CurrentStemAcquisition == stemAcquisition)
+                        CurrentStemAcquisition = null;
                 }
             }
         }
