@@ -307,6 +307,23 @@ namespace Tests
                 Assert.Equal(512, instrument.Acquisition.AcquireImage(detector, scanParams).Descriptor.Width);
             });
         }
+
+        [Fact]
+        public void SynchronizedImagingRefusedDuringContinuousImagingLeavesTheScanCurrent()
+        {
+            WithInstrument(instrument =>
+            {
+                instrument.Mode = InstrumentMode.STEM;
+                var detector = instrument.Detectors.StemDetectors.Single(d => d.Name == "HAADF");
+                var scanParams = new RasterScanParams { Size = RasterScanImageSize.Quarter, DwellTime = 1e-6 };
+                instrument.Acquisition.ActivateContinuousImaging(detector, scanParams, 1);
+                Assert.Throws<AcquisitionException>(() => instrument.Acquisition.ActivateSynchronizedImaging(new[] { detector }, scanParams));
+                // The continuous scan still runs: a snapshot is refused, until it is deactivated.
+                Assert.Throws<AcquisitionException>(() => instrument.Acquisition.AcquireImage(detector, scanParams));
+                instrument.Acquisition.DeactivateAcquisition();
+                Assert.Equal(512, instrument.Acquisition.AcquireImage(detector, scanParams).Descriptor.Width);
+            });
+        }
     }
 
     /// <summary>The verbs of the vacuum, dewars, stage, cameras, STEM segments and column parts (their figures and refusals).</summary>

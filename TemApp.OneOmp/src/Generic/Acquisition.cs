@@ -216,10 +216,13 @@ namespace TemApp.OneOmp.Generic
             }
             catch
             {
+                // Another acquisition that refused this one stays current, so it can still be
+                // aborted.
                 lock (Synchronization)
                 {
                     DisposeStack.DisposeItem((IDisposable)stemAcquisition);
-                    CurrentStemAcquisition = null;
+                    if (CurrentStemAcquisition == stemAcquisition)
+                        CurrentStemAcquisition = null;
                 }
 
                 throw;
