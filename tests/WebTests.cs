@@ -318,6 +318,21 @@ namespace Tests
             Assert.Null(created.Description);
             Assert.Same(created, datasets.GetByParentAsync("token", "2").Result.Single());
         }
+
+        [Fact]
+        public void SimulatorGetsASingleFileById()
+        {
+            var (authentication, entities, httpClient) = Login();
+            using (authentication)
+            using (httpClient)
+            {
+                var token = authentication.AccessToken;
+                var file = entities.Files.GetByParentAsync(token, "1").Result.Single();
+                var read = httpClient.Get<FileModel>(server.Settings.FilesUrl + "/" + file.Id, token).Result;
+                Assert.Equal(file.Name, read.Name);
+                Assert.Equal(file.LocationName, read.LocationName);
+            }
+        }
     }
 
     /// <summary>The Camera Offload Service stand-in (stubs/CameraOffloadServer, run with dotnet) on a free port of 127.0.0.1.</summary>

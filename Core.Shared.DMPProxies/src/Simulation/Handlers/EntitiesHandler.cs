@@ -120,8 +120,8 @@ namespace Core.Shared.DMPProxies.Simulation.Handlers
                     {
                         if (request.HttpMethod == "GET")
                         {
-                            // A single file is looked up through the dataset source by its id.
-                            var file = DMPEntities.Datasets.GetAsync(Token, fileParameter).Result;
+                            // A single file is looked up through the file source by its id.
+                            var file = DMPEntities.Files.GetAsync(Token, fileParameter).Result;
                             responseMessage = ConstructResponse(request, entity: file);
                             responseCode = SimulationBehavior.GetDatasetsRequestResponse;
                         }
