@@ -133,5 +133,25 @@ namespace Tests
             public SyncProgress(Action<long> report) => _report = report;
             public void Report(long value) => _report(value);
         }
+
+        [Fact]
+        public void DeepCloneOfAChildPointingToItsParentPointsToTheParentsClone()
+        {
+            var parent = new MapperNode { Name = "parent" };
+            parent.Children.Add(new MapperNode { Name = "child", Parent = parent });
+
+            var clone = Core.Shared.Utilities.Generics.Mapper.CloneTo<MapperNode>(parent);
+
+            Assert.NotSame(parent.Children[0], clone.Children[0]);
+            Assert.Equal("child", clone.Children[0].Name);
+            Assert.Same(clone, clone.Children[0].Parent);
+        }
+
+        public class MapperNode
+        {
+            public string Name { get; set; }
+            public MapperNode Parent { get; set; }
+            public System.Collections.Generic.List<MapperNode> Children { get; set; } = new System.Collections.Generic.List<MapperNode>();
+        }
     }
 }

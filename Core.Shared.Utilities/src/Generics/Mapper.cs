@@ -5,6 +5,7 @@ namespace Core.Shared.Utilities.Generics
     using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// Copies public properties by name through reflection; the copyProperty callback receives
@@ -107,7 +108,8 @@ namespace Core.Shared.Utilities.Generics
         private static void CloneProperties(int level, object source, 
             ICollection<PropertyInfo> sourceProperties, 
             object target, ICollection<PropertyInfo> targetProperties, 
-            IEnumerable<string> propertyNames, Func<(int, string), bool> copyProperty)
+            IEnumerable<string> propertyNames, Func<(int, string), bool> copyProperty,
+            ConditionalWeakTable<object, object> clones = null)
         {
             // Without a callback nothing is kept by reference, so arrays, lists and classes are
             // always cloned deeply.
@@ -115,6 +117,17 @@ namespace Core.Shared.Utilities.Generics
             {
                 copyProperty = args => false;
             }
+
+            // Each source object is recorded with its clone (replacing a clone of another type)
+            // while its members are cloned, so a member pointing back at it (a child's parent)
+            // gets the clone instead of recursing.
+            if (clones == null)
+            {
+                clones = new ConditionalWeakTable<object, object>();
+            }
+
+            clones.Remove(source);
+            clones.Add(source, target);
 
             foreach (var propertyName in propertyNames)
             {
@@ -144,12 +157,15 @@ namespace Core.Shared.Utilities.Generics
                     throw new ArgumentException("Source and Target property types are different");
                 }
 
-                CloneProperty(level, source, target, sourceProperty, targetProperty, copyProperty);
+                CloneProperty(level, source, target, sourceProperty, targetProperty, copyProperty, clones);
             }
+
+            clones.Remove(source);
         }
 
         private static void CloneProperty(int level, object source, object target,
-            PropertyInfo sourceProperty, PropertyInfo targetProperty, Func<(int, string), bool> copyProperty)
+            PropertyInfo sourceProperty, PropertyInfo targetProperty, Func<(int, string), bool> copyProperty,
+            ConditionalWeakTable<object, object> clones)
         {
             // ReSharper disable once PossibleNullReferenceException
             var value = sourceProperty.GetValue(source);
@@ -172,7 +188,7 @@ namespace Core.Shared.Utilities.Generics
             {
                 if (!copyProperty((level, sourceProperty.Name)))
                 {
-                    cloneValue = CloneArray(level, sourceProperty.PropertyType, value, copyProperty);
+                    cloneValue = CloneArray(level, sourceProperty.PropertyType, value, copyProperty, clones);
                 }
             }
             else if (sourceProperty.PropertyType == typeof(string))
@@ -193,7 +209,7 @@ namespace Core.Shared.Utilities.Generics
                     {
                         // Assumes a generic list type; the first generic argument is taken as the
                         // element type.
-                        CopyList(level, (IList)value, (IList) cloneValue, sourceProperty.PropertyType.GetGenericArguments()[0], copyProperty);
+                        CopyList(level, (IList)value, (IList) cloneValue, sourceProperty.PropertyType.GetGenericArguments()[0], copyProperty, clones);
                     }
                 }
                 else
@@ -201,7 +217,7 @@ namespace Core.Shared.Utilities.Generics
                     // Normal cloning as target property has a set method
                     if (!copyProperty((level, sourceProperty.Name)))
                     {
-                        cloneValue = CloneList(level, sourceProperty.PropertyType, value, copyProperty);
+                        cloneValue = CloneList(level, sourceProperty.PropertyType, value, copyProperty, clones);
                     }
                 }
             }
@@ -212,7 +228,7 @@ namespace Core.Shared.Utilities.Generics
                 // Skip clone operation if the source or target don't have a parameterless (implicit or explicit) constructor
                 if (sourceProperty.PropertyType.GetConstructor(Type.EmptyTypes) != null)
                 {
-                    cloneValue = CloneClass(level, sourceProperty.PropertyType, value, copyProperty);
+                    cloneValue = CloneClass(level, sourceProperty.PropertyType, value, copyProperty, clones);
                 }
             }
 
@@ -227,8 +243,16 @@ namespace Core.Shared.Utilities.Generics
         /// Instantiates the declared property type, not the runtime type of the value, so members
         /// of a derived value's subclass are lost.
         /// </summary>
-        private static object CloneClass(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty)
+        private static object CloneClass(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty,
+            ConditionalWeakTable<object, object> clones)
         {
+            // An object whose members are being cloned (for example the parent a child points
+            // back at) gives its clone, when it fits the declared type.
+            if (clones.TryGetValue(sourceValue, out var clone) && sourceType.IsInstanceOfType(clone))
+            {
+                return clone;
+            }
+
             var sourceClassProperties = sourceType.GetProperties();
 
             var sourcePropertyNames = (from x in sourceClassProperties select x.Name).ToList();
@@ -239,12 +263,13 @@ namespace Core.Shared.Utilities.Generics
 
             // Depth rises by one for nested class members, which is what copyProperty sees as
             // level.
-            CloneProperties(level + 1, sourceValue, sourceClassProperties, cloneValue, cloneClassProperties, sourcePropertyNames, copyProperty);
+            CloneProperties(level + 1, sourceValue, sourceClassProperties, cloneValue, cloneClassProperties, sourcePropertyNames, copyProperty, clones);
 
             return cloneValue;
         }
 
-        private static object CloneArray(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty)
+        private static object CloneArray(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty,
+            ConditionalWeakTable<object, object> clones)
         {
             if (sourceType.GetArrayRank() > 1)
             {
@@ -275,7 +300,7 @@ namespace Core.Shared.Utilities.Generics
                 // copyProperty is not consulted for the elements themselves.
                 if (item != null && cloneItems)
                 {
-                    cloneItem = CloneClass(level, itemType, item, copyProperty);
+                    cloneItem = CloneClass(level, itemType, item, copyProperty, clones);
                 }
 
                 cloneList.SetValue(cloneItem, i);
@@ -284,7 +309,8 @@ namespace Core.Shared.Utilities.Generics
             return cloneList;
         }
 
-        private static object CloneList(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty)
+        private static object CloneList(int level, Type sourceType, object sourceValue, Func<(int, string), bool> copyProperty,
+            ConditionalWeakTable<object, object> clones)
         {
             var listType = sourceType.IsGenericType && !sourceType.IsInterface ? sourceType : sourceValue.GetType();
 
@@ -299,12 +325,13 @@ namespace Core.Shared.Utilities.Generics
             // is an interface or not generic, which needs a parameterless constructor.
             var cloneList = (IList)Activator.CreateInstance(listType);
 
-            CopyList(level, sourceList, cloneList, itemType, copyProperty);
+            CopyList(level, sourceList, cloneList, itemType, copyProperty, clones);
 
             return cloneList;
         }
 
-        private static void CopyList(int level, IEnumerable sourceList, IList targetList, Type elementType, Func<(int, string), bool> copyProperty)
+        private static void CopyList(int level, IEnumerable sourceList, IList targetList, Type elementType, Func<(int, string), bool> copyProperty,
+            ConditionalWeakTable<object, object> clones)
         {
             // Clearing first makes the target mirror the source rather than append to it.
             targetList.Clear();
@@ -317,7 +344,7 @@ namespace Core.Shared.Utilities.Generics
 
                 if (item != null && cloneItems)
                 {
-                    cloneItem = CloneClass(level, elementType, item, copyProperty);
+                    cloneItem = CloneClass(level, elementType, item, copyProperty, clones);
                 }
 
                 targetList.Add(cloneItem);
