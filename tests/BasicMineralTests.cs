@@ -196,5 +196,13 @@ namespace Tests
             Assert.False(quad.Contains(50, 20));
             Assert.True(quad.Contains(50, 60));
         }
+
+        [Fact]
+        public void RangeLabelsAreShownAsStoredWithoutTheSyntheticAsterisk()
+        {
+            // No range entry is synthetic: its solid solution and range names are its own, as a report titles them.
+            Assert.Equal("Pyrite", Range("Pyrite").GetLabelAtLevel(MineralDatabaseHierarchy.ReportingLevel.SolidSolution).DecoratedName);
+            Assert.Equal("Fo90-100", Range("Fo90-100").GetLabelAtLevel(MineralDatabaseHierarchy.ReportingLevel.CompositionalRange).DecoratedName);
+        }
     }
 }

@@ -160,7 +160,7 @@ modal 1 Quartz 70
                 // Each value under its own region; Left's missing pyrite an empty cell. Measurement: 100:100:50.
                 var modal = book.Worksheet("Modal Mineralogy Area");
                 Assert.Equal(new[] { "", "Left (Area%)", "Measurement (Area%)", "Whole (Area%)" }, Enumerable.Range(1, 4).Select(c => modal.Cell(1, c).GetString()));
-                Assert.Equal(new[] { "Pyrite*", "", "40", "33.3333333333333" }, Enumerable.Range(1, 4).Select(c => modal.Cell(3, c).GetString()));
+                Assert.Equal(new[] { "Pyrite", "", "40", "33.3333333333333" }, Enumerable.Range(1, 4).Select(c => modal.Cell(3, c).GetString()));
                 Assert.Equal("25", modal.Cell(2, 2).GetString()); // Left's quartz: 10 of 40
                 // Particles by equivalent circle diameter: p2 (7.98 um, 250 g) of 941 g, then p3 and p1 (10.7, 11.28 um).
                 var particles = book.Worksheet("Particle Size Distribution 1");
@@ -206,8 +206,8 @@ modal 1 Quartz 70
                 using (var book = new ClosedXML.Excel.XLWorkbook(report))
                 {
                     double Right(string sheet, string title) => book.Worksheet(sheet).CellsUsed().Single(c => c.GetString() == title).CellRight().GetDouble();
-                    Assert.Equal(75, Right("Modal Mineralogy Area", "Quartz*"), 6);
-                    Assert.Equal(100 * 30 * 2.65 / (30 * 2.65 + 10 * 2.71), Right("Modal Mineralogy Weight", "Quartz*"), 6);
+                    Assert.Equal(75, Right("Modal Mineralogy Area", "Quartz"), 6);
+                    Assert.Equal(100 * 30 * 2.65 / (30 * 2.65 + 10 * 2.71), Right("Modal Mineralogy Weight", "Quartz"), 6);
                     Assert.Equal(12.0 * 10 * 2.71 / (30 * 2.65 + 10 * 2.71), Right("Elemental Assay", "C"), 6); // calcite's carbon
                     // Each grain's long-count spectrum, beside the workbook, named in its row.
                     var grains = book.Worksheet("GSD Data");
@@ -267,11 +267,11 @@ modal 1 Quartz 70
             var lines = ReportsMeasurement.Run("reports-mineralogy", _measurement.Folder, _measurement.Minerals);
 
             // Region 'Whole': 90, 80, 70 of chalcopyrite, pyrite, quartz; weights 378 + 400 + 185.5 = 963.5.
-            Assert.Equal("  Quartz*: 29.17", lines[Array.IndexOf(lines, "Whole (Area%):") + 1]);
-            Assert.Equal("  Pyrite*: 41.52", lines[Array.IndexOf(lines, "Whole (Wt%):") + 2]);
+            Assert.Equal("  Quartz: 29.17", lines[Array.IndexOf(lines, "Whole (Area%):") + 1]);
+            Assert.Equal("  Pyrite: 41.52", lines[Array.IndexOf(lines, "Whole (Wt%):") + 2]);
             Assert.Contains("  Cu: 13.59", lines); // 39.23% chalcopyrite, 34.6% of it copper
             Assert.Contains("  Sample Density: 4.01", lines);
-            Assert.Contains("  Pyrite* Fe 0.618", lines);
+            Assert.Contains("  Pyrite Fe 0.618", lines);
         }
 
         [Fact]

@@ -59,12 +59,12 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase
         }
 
         /// <summary>
-        /// Labels for levels other than All and Type are flagged as synthesised, which makes
-        /// DecoratedName append an asterisk.
+        /// Only a synthetic entry's labels below Class and Type are flagged as synthesised, which
+        /// makes DecoratedName append an asterisk; Synthetic is always false, so no label here is.
         /// </summary>
         public EntryLabel GetLabelAtLevel(MineralDatabaseHierarchy.ReportingLevel level)
         {
-            var synthesised = level != MineralDatabaseHierarchy.ReportingLevel.Class &&
+            var synthesised = Synthetic && level != MineralDatabaseHierarchy.ReportingLevel.Class &&
                               level != MineralDatabaseHierarchy.ReportingLevel.Type;
             return new EntryLabel(Name[level], synthesised);
         }
