@@ -233,5 +233,21 @@ namespace Tests
             spectrum.Add(new Spectrum(Enumerable.Repeat(1L, 1024), 15, 0.01, 0.13, 0, 1, 1, 0), 1);
             Assert.Equal(2 * before, spectrum.SpectrumForClassification.Points.Sum());
         }
+
+        [Fact]
+        public void SpxSpectrumDateWithDotsIsReadDayFirst()
+        {
+            var file = Path.Combine(_dir, "d.spx");
+            File.WriteAllText(file,
+                "<TRTSpectrum><ClassInstance Type=\"TRTSpectrum\"><TRTHeaderedClass>" +
+                "<ClassInstance Type=\"TRTSpectrumHardwareHeader\"><RealTime>600</RealTime><LifeTime>500</LifeTime><DeadTime>17</DeadTime><ZeroPeakPosition>2</ZeroPeakPosition></ClassInstance>" +
+                "<ClassInstance Type=\"TRTDetectorHeader\"><Type>XFlash</Type></ClassInstance>" +
+                "<ClassInstance Type=\"TRTESMAHeader\"><PrimaryEnergy>15</PrimaryEnergy><ElevationAngle>35</ElevationAngle></ClassInstance>" +
+                "</TRTHeaderedClass><ClassInstance Type=\"TRTSpectrumHeader\"><Date>5.3.2020</Date><Time>10:11:12</Time><ChannelCount>4</ChannelCount>" +
+                "<CalibLin>0.01</CalibLin><SigmaAbs>0.0004</SigmaAbs><SigmaLin>0.0009</SigmaLin></ClassInstance>" +
+                "<Channels>1,2,3,4</Channels></ClassInstance></TRTSpectrum>");
+            // 5 March, not 3 May.
+            Assert.Equal(new DateTime(2020, 3, 5, 10, 11, 12), SpxSpectrum.LoadFromFile(file, false).Date);
+        }
     }
 }

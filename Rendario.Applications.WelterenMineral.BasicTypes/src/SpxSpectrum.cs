@@ -288,8 +288,6 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
             using (CultureOverrideFactory.GetInvariantCulture())
             {
                 DateTime result;
-                if (DateTime.TryParse(str, out result))
-                    return result;
 
                 // Only issue is that Spx can be either in western or eastern format:
                 // t + "." : eastern
@@ -310,6 +308,11 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes
                     if (DateTime.TryParseExact(str, format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out result))
                         return result;
                 }
+
+                // Other dates (e.g. western, with "/") are left to the lenient parse, which would
+                // read a dotted day-first date month-first, so it comes after the exact formats.
+                if (DateTime.TryParse(str, out result))
+                    return result;
 
                 return DateTime.Now;
             }
