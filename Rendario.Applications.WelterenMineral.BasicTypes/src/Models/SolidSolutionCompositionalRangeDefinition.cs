@@ -36,8 +36,10 @@ namespace Rendario.Applications.WelterenMineral.BasicTypes.Models
 
 		public SolidSolutionCompositionalRangeDefinition(SolidSolution solidSolution, List<CompositionalRange> compositionalRanges)
 		{
-			// This overload always uses the series Id, whatever the Series flag says.
-			Id = GuidUtility.CreateSolidSolutionSeriesCompositionalRangeDefinitionGuid(solidSolution.Name);
+			// The Id follows the Series flag, as in the constructor above.
+			Id = solidSolution.Series
+				? GuidUtility.CreateSolidSolutionSeriesCompositionalRangeDefinitionGuid(solidSolution.Name)
+				: GuidUtility.CreateSolidSolutionCompositionalRangeDefinitionGuid(solidSolution.Name);
 			SolidSolution = solidSolution;
 			CompositionalRanges = compositionalRanges;
 			SolidSolutionId = solidSolution.Guid;
