@@ -249,5 +249,12 @@ namespace Tests
             // 5 March, not 3 May.
             Assert.Equal(new DateTime(2020, 3, 5, 10, 11, 12), SpxSpectrum.LoadFromFile(file, false).Date);
         }
+
+        [Fact]
+        public void VanadiumLLinesAreItsOwnNotChromiums()
+        {
+            var l = QSPeriodicTable.GetElement("V").Energy.GetEnergies(QSElement.XrayEnergy.ElementLine.L);
+            Assert.Equal(new[] { 511.3, 511.3, 519.2 }, l.Values.Take(3).Select(v => v.Item3));
+        }
     }
 }

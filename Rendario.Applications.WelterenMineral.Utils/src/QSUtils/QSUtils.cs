@@ -301,7 +301,7 @@ namespace Rendario.Applications.WelterenMineral.Utils.QSUtils
             new XrayEnergy(3691.68,3688.09,4012.7,341.3,341.3,344.9,double.NaN,double.NaN,double.NaN),                // Ca 
             new XrayEnergy(4090.6,4086.1,4460.5,395.4,395.4,399.6,double.NaN,double.NaN,double.NaN),                  // Sc 
             new XrayEnergy(4510.84,4504.86,4931.81,452.2,452.2,458.4,double.NaN,double.NaN,double.NaN),               // Ti 
-            new XrayEnergy(4952.2,4944.64,5427.29,572.8,572.8,582.8,double.NaN,double.NaN,double.NaN),                // V 
+            new XrayEnergy(4952.2,4944.64,5427.29,511.3,511.3,519.2,double.NaN,double.NaN,double.NaN),                // V 
             new XrayEnergy(5414.72,5405.51,5946.71,572.8,572.8,582.8,double.NaN,double.NaN,double.NaN),               // Cr 
             new XrayEnergy(5898.75,5887.65,6490.45,637.4,637.4,648.8,double.NaN,double.NaN,double.NaN),               // Mn 
             new XrayEnergy(6403.84,6390.84,7057.98,705.0,705.0,718.5,double.NaN,double.NaN,double.NaN),                // Fe 
