@@ -440,5 +440,21 @@ modal 1 Quartz 70
 
             Assert.Equal((40 * 5.0 + 20 * 2.65) / 60, density, 9);
         }
+
+        [Fact]
+        public void DeportmentGivesTheElementsMassShareOfTheSample()
+        {
+            var db = Host.MineralReferenceFile.Load(_measurement.Minerals).Database;
+            CompositionalRangeEntry Range(string name) => db.CompositionalRangesById.Values.Single(r => r.Name[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange] == name);
+            double Iron(string name) => Range(name).ElementalAssay.Single(a => a.Key.Symbol == "Fe").Value;
+            var area = new WelterenMineralModel.SampleProperties.BulkMineralArea(new Dictionary<CompositionalRangeEntry, double> { { Range("Pyrite"), 40 }, { Range("Chalcopyrite"), 20 }, { Range("Quartz"), 40 } });
+            var weight = new WelterenMineralModel.SampleProperties.BulkMineralWeight(area, db);
+            var iron = Range("Pyrite").ElementalAssay.Keys.Single(e => e.Symbol == "Fe");
+
+            var deportment = new Welteren.Report.Calculations.DeportmentFactory().CalculateForElement(weight, iron);
+
+            // Weights 40 * 5.0, 20 * 4.2 and 40 * 2.65 of 390: the iron of the pyrite and the chalcopyrite in it.
+            Assert.Equal((200 * Iron("Pyrite") + 84 * Iron("Chalcopyrite")) / 390, deportment.ElementMass, 9);
+        }
     }
 }

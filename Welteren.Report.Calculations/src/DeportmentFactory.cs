@@ -39,10 +39,14 @@ namespace Welteren.Report.Calculations
             // InvalidCastException here.
             Dictionary<CompositionalRangeEntry, double> perMineralWeightPercentage = ((BulkSampleResultBase<CompositionalRangeEntry>)bulkMineralWeight).BulkValuePercent;
            
-            Dictionary<CompositionalRangeEntry, double> deportmentPerMineral = GetElementMassPercentPerMineral (
+            Dictionary<CompositionalRangeEntry, double> elementMassPerMineral = GetElementMassPercentPerMineral (
                     desiredElement, perMineralWeightPercentage, bulkMineralWeight.MineralDatabase);
 
-            return BuildDeportment (desiredElement, deportmentPerMineral);
+            // The deportment is each mineral's share of the element; the element's mass share of
+            // the sample is the sum of the products before they are rescaled.
+            ElementalDeportment deportment = BuildDeportment (desiredElement, BulkSampleResultBase<CompositionalRangeEntry>.ComputePercents(elementMassPerMineral));
+            deportment.ElementMass = elementMassPerMineral.Sum(kvp => kvp.Value);
+            return deportment;
         }
 
         private Dictionary<CompositionalRangeEntry, double> GetElementMassPercentPerMineral (
@@ -78,12 +82,12 @@ namespace Welteren.Report.Calculations
                             double elementMassPercentInThisMineral = elementalAssay[element];
 
                             // This is the mineral's share times the element's share within it,
-                            // e.g. 60 × 10 = 600 and 40 × 50 = 2000. ComputePercents then rescales
-                            // these products.
+                            // e.g. 60 × 10 = 600 and 40 × 50 = 2000. CalculateForElement then
+                            // rescales these products.
                             return mineralMassPercent * elementMassPercentInThisMineral;
                 });
        
-            return BulkSampleResultBase<CompositionalRangeEntry>.ComputePercents(result);
+            return result;
         }
 
         /// <inheritdoc/>        
