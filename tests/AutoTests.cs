@@ -208,5 +208,16 @@ namespace Tests
             Assert.True(measurement.Quality > 0.3);
             Assert.Throws<InvalidOperationException>(() => ImageShift.Measure(Render(0, 0), Render(60, 0), new MeasureShiftSettings()));
         }
+
+        [Fact]
+        public void AVectorBetweenTwoPhysicalSystemsIsPassedThrough()
+        {
+            ICalibrationService calibrations = new OfflineCalibrations();
+            var context = new MicroscopeImagingContext { CameraName = "Default", MagnificationIndex = 4, InstrumentMode = InstrumentMode.TEM, ProjectorMode = ProjectionMode.Imaging };
+
+            var vector = calibrations.BasicCalibration.ConvertVector(context, null, CoordinateSystem.Compustage, CoordinateSystem.Specimen, new SizeF(1e-6f, 2e-6f));
+
+            Assert.Equal(new SizeF(1e-6f, 2e-6f), vector);
+        }
     }
 }

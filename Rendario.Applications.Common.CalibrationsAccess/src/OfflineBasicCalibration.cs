@@ -394,9 +394,9 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
             }
 
             {
-                // For two physical systems, ConvertFromPixel is still used, which scales by the
-                // pixel size instead of passing the vector through.
-                var vOut = (SizeF)ConvertFromPixel(vector, pixelSize, to);
+                // Compustage, Specimen and Image are treated alike, so between two physical
+                // systems the vector is passed through.
+                var vOut = vector;
                 return vOut;
             }
         }
