@@ -86,8 +86,8 @@ namespace Rendario.Applications.WelterenMineral.Database.Migrations
             }
             using (var isdx = new XrayIO())
             {
-                 // open the isdx file
-                if (!isdx.OpenForReading(isdxFilename))
+                 // open the isdx file for writing, keeping its spectra; closing it saves the change
+                if (!isdx.OpenAndAppendExistingFile(isdxFilename, true))
                 {                    
                     return;
                 }
