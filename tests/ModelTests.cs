@@ -228,5 +228,27 @@ namespace Tests
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
             }
         }
+
+        /// <summary>A pyramid that keeps what it is asked to do, in order: updates, and its disposal.</summary>
+        private sealed class RecordingPyramid : Rendario.Applications.WelterenMineral.ProcessingTypes.IPyramid<double>
+        {
+            public readonly List<string> Calls = new List<string>();
+            public Rendario.Applications.WelterenMineral.ProcessingTypes.IPyramidInfo PyramidInfo => null;
+            public void Update(IEnumerable<Tuple<IImageRegion, double>> updates) => Calls.Add($"update of {updates.Count()}");
+            public void Dispose() => Calls.Add("dispose");
+        }
+
+        [Fact]
+        public void UpdatesStillQueuedWhenAPyramidAndQueueIsDisposedAreWrittenBeforeItsPyramidIsDisposed()
+        {
+            var pyramid = new RecordingPyramid();
+            using (var pyramidAndQueue = new WelterenMineralModel.Classification.Pyramids.PyramidAndQueue<double>(pyramid))
+            {
+                // One update: far fewer than a batch, so it stays queued until the dispose.
+                pyramidAndQueue.Queue.Add(new ImageRegion(new System.Drawing.Rectangle(5, 5, 10, 4)), 1.0);
+            }
+
+            Assert.Equal(new[] { "update of 1", "dispose" }, pyramid.Calls);
+        }
     }
 }

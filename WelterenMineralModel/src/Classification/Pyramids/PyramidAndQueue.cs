@@ -38,13 +38,13 @@ namespace WelterenMineralModel.Classification.Pyramids
         }
 
         /// <summary>
-        /// The pyramid is disposed before the queue, and disposing the queue runs Flush. Flush
-        /// therefore runs against a pyramid that has already been disposed.
+        /// The queue is disposed before the pyramid: disposing the queue runs Flush, which writes
+        /// the updates still queued into the pyramid while it is open.
         /// </summary>
         public void Dispose()
         {
-            _pyramid?.Dispose();
             _queue?.Dispose();
+            _pyramid?.Dispose();
         }
     }
 }
