@@ -250,5 +250,56 @@ namespace Tests
 
             Assert.Equal(new[] { "update of 1", "dispose" }, pyramid.Calls);
         }
+
+        /// <summary>The solid solutions the spatial reduction's setup pass marks at pixels, as the later pass's input keeps them.</summary>
+        private sealed class MarkedSolidSolutions : WelterenMineralModel.Measurements.ISpatialReductionClassificationPassInput
+        {
+            public readonly List<string> Marked = new List<string>();
+            public IEnumerable<SolidSolutionName> GetDisallowedSolidSolutions(System.Drawing.Point pixelCoordinates) => new SolidSolutionName[0];
+            public void AddSolidSolutionAtPixel(Rendario.Applications.WelterenMineral.ProcessingTypes.IXRayPosition pixel, SolidSolutionName solidSolution) =>
+                Marked.Add($"{solidSolution.AsString} at {pixel.XRayCoordinate.X},{pixel.XRayCoordinate.Y}");
+        }
+
+        [Fact]
+        public void SpatialReductionSetupPassMarksTheSolidSolutionDominatingAClassifiedPixel()
+        {
+            // A quartz-only mineral database, and a measured point whose spectrum is quartz's own.
+            System.IO.File.WriteAllText(File("minerals.json"), @"{ 'unclassifiedColour': '#FFC000', 'unclassifiedDensity': 1.0,
+  'minerals': [ { 'name': 'Quartz', 'class': 'Silicates', 'group': 'Silica', 'formula': 'SiO2', 'colour': '#C0C0FF', 'density': 2.65 } ],
+  'solidSolutions': [ { 'name': 'Quartz', 'endMembers': [ 'Quartz' ], 'colour': '#C0C0FF', 'formula': 'SiO2' } ] }");
+            var minerals = MineralReferenceFile.Load(File("minerals.json"));
+            var references = References();
+            var quartz = new MineralService(new NearbyMineralFinderService())
+                .MineralCalculationService.CreateSyntheticSpectrumForMineral(Config, references, Quartz(), null);
+            using (var writer = new XrayIO())
+            {
+                writer.OpenForWriting(File("m.isdx"));
+                writer.SemConfiguration = Config;
+                writer.ChannelEnergyKeV = quartz.EnergyPerChannelKeV;
+                writer.ZeroPeakChannelOffset = (ushort)quartz.ZeroPeakChannelOffset;
+                writer.MnFwHmKv = 0.13f;
+                writer.AppendSpectra(quartz.SpectrumForClassification.Points);
+            }
+
+            var quartzId = (MineralVariationIdStandard)minerals.VariationsByName["Quartz"].Id;
+            using (var analyser = new Rendario.XrayAnalysis.WelterenMineralAnalysis.WelterenMineralAnalyser())
+            using (var reader = new MapsXRayReader(File("m.isdx"), () => new XrayIO()))
+            {
+                analyser.SetReferencesForConfiguration(Config, references,
+                    new Dictionary<MineralVariationIdStandard, ISpectrumForClassification<long>> { { quartzId, quartz.SpectrumForClassification } },
+                    new[] { new Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis.SolidSolutionSpecification(minerals.Database.SolidSolutionNames.Single(), true, false, new[] { quartzId }) },
+                    new Rendario.Applications.WelterenMineral.BasicTypes.XrayAnalysis.ElementExchangeGroupVariation[0]);
+                var marked = new MarkedSolidSolutions();
+                var pass = new WelterenMineralModel.Measurements.SpatialReductionSetupClassificationPass(minerals.Database, null,
+                    new WelterenMineralModel.Measurements.SpatialReductionSettings(), analyser.Settings, marked);
+                var point = MeasuredPoint.CreateNew(Guid.NewGuid(), System.Drawing.Point.Empty, new System.Drawing.Point(3, 4),
+                    new System.Drawing.Rectangle(3, 4, 1, 1), null, null, 0, 1, 1);
+
+                pass.ClassifyPixel(analyser, new XRayPositionAndSpectrum(new System.Drawing.Point(3, 4),
+                    new ImageRegion(new System.Drawing.Rectangle(3, 4, 1, 1)), point), reader);
+
+                Assert.Equal(new[] { "Quartz at 3,4" }, marked.Marked);
+            }
+        }
     }
 }

@@ -89,7 +89,8 @@ namespace WelterenMineralModel.Measurements
         private void PixelClassified(IEnumerable<IMineralCombinationMatch> classifications, IXRayPosition pixel)
         {
             var matches = classifications.ToList();
-            PointClassificationResult.Create(_compositionalFlattener, pixel, matches, null);
+            var flattened = PointClassificationResult.Create(_compositionalFlattener, pixel, matches, null);
+            AddToNoahInput(pixel, flattened.MineralConcentrationsNormalised.ToDictionary(r => r.Key.SolidSolutionName, r => r.Value.Concentration));
         }
 
         /// <summary>
