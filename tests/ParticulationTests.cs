@@ -124,5 +124,32 @@ namespace Tests
             Assert.EndsWith("4 of 4 file(s) deleted", Engine("measurement-delete-files", _project, _tileSet));
             Assert.Empty(Directory.GetFiles(_dataFolder, "*", SearchOption.AllDirectories));
         }
+
+        /// <summary>The engine's particulation runner, made in this process with the services the container gives it.</summary>
+        private WelterenMineralModel.Reporting.ParticulationRunner Runner(out WelterenMineralModel.Measurements.Maps.MapsDataSource source)
+        {
+            var factories = new XRayDbContextFactoryFactory(new MigratedDatabaseCacheManager(), new VerbsDatabase.NoLogicMigration());
+            source = new WelterenMineralModel.Measurements.Maps.MapsDataSource(Path.GetFullPath(_project), Guid.Parse(_tileSet), "sample", "Tile set", factories);
+            return new WelterenMineralModel.Reporting.ParticulationRunner(new Rendario.Applications.WelterenMineral.BasicTypes.MineralDatabase.MineralDatabase(),
+                factories, new WelterenMineralModel.Reporting.ParticleDbFactory(), new WelterenMineralModel.Reporting.PropertyCalculatorFactory(),
+                new PropertyCalculation.LiberationByAreaCalculationService(), new PropertyCalculation.LiberationByPerimeterCalculationService(),
+                new PropertyCalculation.ESDCalculationService(), new ImageProcessing.SampleSegmentation.SampleSegmentationSettingsFileHandler(),
+                new WelterenMineralModel.Reporting.PorosityService(factories, new WelterenMineralModel.Classification.Pyramids.PyramidInfoLoader(),
+                    new WelterenMineralModel.Classification.Pyramids.RawAccess.RawPyramidAccessFactory(new WelterenMineralModel.Classification.Pyramids.RawAccess.RawPyramidTileProvider())));
+        }
+
+        [Fact]
+        public void ARunAfterOneThatFailedFindsTheParticles()
+        {
+            var runner = Runner(out var source);
+            // The first run finds no BSE image (moved away) and fails; the image back, the next run finds its particles.
+            var bse = Path.Combine(_dataFolder, MapsBsePyramidInfo.BsePyramidFolder);
+            Directory.Move(bse, bse + ".away");
+            var failed = runner.Run(source, source.TileSetId, 50, Welteren.Report.Types.PorositySettings.Disabled, new WelterenMineralModel.NullProgressDisplay());
+            Assert.ThrowsAny<Exception>(() => failed.Wait());
+            Directory.Move(bse + ".away", bse);
+
+            Assert.Equal(2, runner.Run(source, source.TileSetId, 50, Welteren.Report.Types.PorositySettings.Disabled, new WelterenMineralModel.NullProgressDisplay()).Result.Length);
+        }
     }
 }

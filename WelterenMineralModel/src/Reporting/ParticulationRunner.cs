@@ -81,8 +81,9 @@ namespace WelterenMineralModel.Reporting
             IProgressDisplay progressDisplay)
         {
             // Cancels any earlier run and blocks until it ends, so two runs never write particle
-            // results for the same measurement at once.
-            CancelParticleGenerationTask()?.Wait();
+            // results for the same measurement at once. How the earlier run ended (cancelled or
+            // failed) is for its own caller to see: WaitAny does not throw it into this run.
+            Task.WaitAny(CancelParticleGenerationTask());
 
             string datadirectory = measurementDataSource.DataFolder;
 
