@@ -151,5 +151,17 @@ namespace Tests
 
             Assert.Equal(2, runner.Run(source, source.TileSetId, 50, Welteren.Report.Types.PorositySettings.Disabled, new WelterenMineralModel.NullProgressDisplay()).Result.Length);
         }
+
+        [Fact]
+        public void APorosityCancelWhileParticulationRunsHandsBackTheRunToWaitFor()
+        {
+            var runner = Runner(out var source);
+            var run = runner.Run(source, source.TileSetId, 50, Welteren.Report.Types.PorositySettings.Disabled, new WelterenMineralModel.NullProgressDisplay());
+            // As a porosity recalculation asked for while the particulation runs: the shared cancel stops the run, and the
+            // task handed back is the run, so the next run waits for it to end.
+            var cancelled = runner.CancelPorosityGenerationTask();
+            System.Threading.Tasks.Task.WaitAny(run);
+            Assert.Same(run, cancelled);
+        }
     }
 }

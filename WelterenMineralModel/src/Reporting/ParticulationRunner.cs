@@ -137,7 +137,9 @@ namespace WelterenMineralModel.Reporting
             _cancellationTokenSource = cancellationTokenSource;
             var cancellationToken = cancellationTokenSource.Token;
             
-            _particleCreationTask = Task.Run(() =>
+            // The run's porosity is found within this task, and the shared token stops it, so it
+            // is the task either cancel hands back to wait for.
+            _porosityCalculationTask = _particleCreationTask = Task.Run(() =>
             {
                 try
                 {
@@ -288,8 +290,9 @@ namespace WelterenMineralModel.Reporting
             PorositySettings porosityThreshold)
         {
             // Both cancel methods share the same token source, so this also cancels a running
-            // particulation and clears the token source it uses.
-            CancelPorosityGenerationTask()?.Wait();
+            // particulation, clears the token source it uses and waits for it to end (without
+            // throwing its cancellation here).
+            Task.WaitAny(CancelPorosityGenerationTask());
             // When porosity is disabled, any running porosity task is still cancelled first, and
             // an empty result is returned.
             if (!porosityThreshold.Enabled)
@@ -446,8 +449,8 @@ namespace WelterenMineralModel.Reporting
             if (_cancellationTokenSource != null)
             {
                 _cancellationTokenSource.Cancel();
-                // Hands back the porosity task for the caller to wait on. This cancels the shared
-                // token source and sets it to null.
+                // Hands back the porosity task (the running particulation) for the caller to wait
+                // on. This cancels the shared token source and sets it to null.
                 Task result = _porosityCalculationTask;
 
                 _cancellationTokenSource = null;
