@@ -163,5 +163,12 @@ namespace Tests
             System.Threading.Tasks.Task.WaitAny(run);
             Assert.Same(run, cancelled);
         }
+
+        [Fact]
+        public void ARunWithNoProgressDisplayFindsTheParticles()
+        {
+            var runner = Runner(out var source);
+            Assert.Equal(2, runner.Run(source, source.TileSetId, 50, Welteren.Report.Types.PorositySettings.Disabled, null).Result.Length);
+        }
     }
 }

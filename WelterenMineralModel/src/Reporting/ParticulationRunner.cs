@@ -148,7 +148,7 @@ namespace WelterenMineralModel.Reporting
                         particleSplitterAlgorithm, porosityThreshold, progressDisplay, cancellationToken);
 
                     var particleBuilder = new MeasuredPointParticleBuilder(xrayDbContextFactory, tilesetGuid);
-                    particleBuilder.GenerateAndSave(particles, progressDisplay, true);
+                    particleBuilder.GenerateAndSave(particles, progressDisplay ?? new NullProgressDisplay(), true);
 
                     return particles;
                 }
@@ -178,9 +178,8 @@ namespace WelterenMineralModel.Reporting
             var sampleSegmentor = new SampleSegmentor();
             sampleSegmentor.ParticleSplitAlgorithm = particleSplitterAlgorithm;
 
-            // Unlike the calls in Run, this one is not null-checked, so progressDisplay must not
-            // be null here.
-            progressDisplay.SetProgressState(new ParticulationProgressState());
+            // Null-checked as the calls in Run are, since Run allows no progress display.
+            progressDisplay?.SetProgressState(new ParticulationProgressState());
 
             double bsePixelSizeInMicrons = GetBsePixelSpacingMicrons(datadirectory, tilesetGuid);
             // The cast to short drops the fraction, so a threshold of 31.7 becomes 31.
