@@ -292,7 +292,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ASnapshotRefusedDuringContinuousImagingLeavesTheScanCurrent()
+        public void AcquisitionsRefusedDuringContinuousImagingLeaveTheScanCurrent()
         {
             WithInstrument(instrument =>
             {
@@ -300,25 +300,9 @@ namespace Tests
                 var detector = instrument.Detectors.StemDetectors.Single(d => d.Name == "HAADF");
                 var scanParams = new RasterScanParams { Size = RasterScanImageSize.Quarter, DwellTime = 1e-6 };
                 instrument.Acquisition.ActivateContinuousImaging(detector, scanParams, 1);
+                // The continuous scan still runs after each refusal: the next one is refused as well, until it is deactivated.
                 Assert.Throws<AcquisitionException>(() => instrument.Acquisition.AcquireImage(detector, scanParams));
-                // The continuous scan still runs: a second snapshot is refused as well, until it is deactivated.
-                Assert.Throws<AcquisitionException>(() => instrument.Acquisition.AcquireImage(detector, scanParams));
-                instrument.Acquisition.DeactivateAcquisition();
-                Assert.Equal(512, instrument.Acquisition.AcquireImage(detector, scanParams).Descriptor.Width);
-            });
-        }
-
-        [Fact]
-        public void SynchronizedImagingRefusedDuringContinuousImagingLeavesTheScanCurrent()
-        {
-            WithInstrument(instrument =>
-            {
-                instrument.Mode = InstrumentMode.STEM;
-                var detector = instrument.Detectors.StemDetectors.Single(d => d.Name == "HAADF");
-                var scanParams = new RasterScanParams { Size = RasterScanImageSize.Quarter, DwellTime = 1e-6 };
-                instrument.Acquisition.ActivateContinuousImaging(detector, scanParams, 1);
                 Assert.Throws<AcquisitionException>(() => instrument.Acquisition.ActivateSynchronizedImaging(new[] { detector }, scanParams));
-                // The continuous scan still runs: a snapshot is refused, until it is deactivated.
                 Assert.Throws<AcquisitionException>(() => instrument.Acquisition.AcquireImage(detector, scanParams));
                 instrument.Acquisition.DeactivateAcquisition();
                 Assert.Equal(512, instrument.Acquisition.AcquireImage(detector, scanParams).Descriptor.Width);
